@@ -1,0 +1,16 @@
+using Norberio.Common;
+
+
+namespace Norberio.Tibbo
+{
+    /// <summary>
+    /// Each value is a distinct bit, so several fields can be OR'd into one int.
+    /// </summary>
+    public enum EditableParmeters 
+    {
+        SubnetMask=1,
+        Dhcp=2,
+        Gateway=4
+    }
+    
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace SeldeVo.DataList
+{
+    /// <summary>
+    /// A Dictionary containing enumeration values.
+    /// </summary>
+    public class EnumValues : Dictionary<int, string>
+    {
+    }
+}

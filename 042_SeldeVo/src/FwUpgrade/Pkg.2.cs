@@ -1,0 +1,5 @@
+using Ionic.Zip;
+
+namespace SeldeVo.FwUpgrade
+{
+}

@@ -1,0 +1,26 @@
+using System;
+namespace SeldeVo
+{
+    /// <summary>
+    /// Wireless device on the PL bus, with channel, diversity, bus ID and index.
+    /// </summary>
+    public class PLDevice : WDevice
+    {
+        public enum Type
+        {
+            All,
+            BFA,
+            LFA,
+            ADFA
+        };
+
+        public int Channel { get; set; }
+        public int Diversity { get; set; }
+        public UInt32 BusID { get; set; }
+        public int Index { get; set; }
+
+        public PLDevice()
+        {
+        }
+    }
+}

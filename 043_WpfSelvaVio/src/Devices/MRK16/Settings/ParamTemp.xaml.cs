@@ -1,0 +1,82 @@
+using Brarolio.Core.DataList;
+using SeldeVo.MRK16.DataId.UserBasic;
+using Wpf_SelvaVio.Plugin;
+
+namespace Wpf_SelvaVio.Devices.MRK16.Settings
+{
+    /// <summary>
+    /// ParamTemp.xaml の相互作用ロジック
+    /// </summary>
+    public partial class ParamTemp : MRK16DeviceSettings
+    {
+        public ParamTemp() : base()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// No setup is needed, because the one readout is filled by UpdateMain.
+        /// </summary>
+        protected override void IntilizeControls()
+        {
+        }
+
+        public override void AttachEvents()
+        {
+            base.AttachEvents();
+
+            // Every processor parameter is subscribed, but only MainTemp in domain 0 changes the
+            // display.
+            foreach (var param in _proc.UserParameters.Values)
+            {
+                param.PropertyChanged += Parameter_ValueChanged;
+            }
+        }
+
+        public override void DetachEvents()
+        {
+            base.DetachEvents();
+
+            foreach (var param in _proc.UserParameters.Values)
+            {
+                param.PropertyChanged -= Parameter_ValueChanged;
+            }
+        }
+
+        private void Parameter_ValueChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // As in the other panels, the readout is only written on the dispatcher thread. Invoke
+            // blocks the sender until then.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(new System.Action(() => {
+                    Parameter_ValueChanged(sender, e);
+                }));
+                return;
+            }
+
+            if (!(sender is Parameter param))
+                return;
+
+            if (param.DomainId != 0)
+                return;
+
+            switch (param.ID)
+            {
+                case (uint)UserBasic.UserId.MainTemp:
+                    UpdateMain();
+                    break;
+            }
+        }
+
+        protected override void UpdateParameters()
+        {
+            UpdateMain();
+        }
+
+        private void UpdateMain()
+        {
+            DeviceSetting.UpdateTemp(this.txtMainTemp, this._proc.UserParameters[(uint)UserBasic.UserId.MainTemp]);
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+
+using Norberio.Common;
+
+using SeldeVo;
+using SeldeVo.DataList;
+
+using Norberio.Protocol.Msg;
+using Norberio.Protocol.NETv21Msg;
+
+
+namespace Wpf_SelvaVio.Devices.RPU500.Settings
+{
+    /// <summary>
+    /// Logica di interazione per ParamTxStatus.xaml
+    /// </summary>
+    public partial class ParamTxStatus : RPU500DeviceSettings
+    {
+        public ParamTxStatus()
+        {
+            InitializeComponent();
+        }
+
+        protected override void IntilizeControls()
+        {
+
+        }
+        public override void AttachEvents()
+        {
+            base.AttachEvents();
+            foreach (var par in _transmitter.Parameters.Values)
+                par.PropertyChanged += Parameter_ValueChanged;
+        }
+        public override void DetachEvents()
+        {
+            base.DetachEvents();
+            foreach (var par in _transmitter.Parameters.Values)
+                par.PropertyChanged -= Parameter_ValueChanged;
+        }
+        protected override void UpdateParameters()
+        {
+            UpdateTargetPower();
+            UpdatePower();
+        }
+        protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
+        {
+            // Going on air or to standby decides whether readings exist, so they are redrawn.
+            if (e.Group == (byte)CommandGroup.CGRP_DEVICE_SETTING)
+            {
+                if (e.Command == (uint)Command.CMD_DEVICE_SETTING_START_ON_AIR ||
+                    e.Command == (uint)Command.CMD_DEVICE_SETTING_START_STANDBY)
+                    UpdatePower();
+            }
+        }
+
+        private void Parameter_ValueChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.Invoke(new Action(() => { Parameter_ValueChanged(sender, e); }));
+                return;
+            }
+            if (sender is Parameter param && param.DomainId == 0)
+            {
+                switch (param.ID)
+                {
+                    // Only target power reacts to parameter changes; forward power, reflected
+                    // power and SWR come from transmitter status.
+                    case DataList.RF_PARM_TX_TARGET_POWER_IDX: UpdateTargetPower(); break;
+                }
+            }
+        }
+        private void UpdateTargetPower()
+        {
+            // The parameter is cast to IntParameter and its value truncated to whole milliwatts.
+            txtTargetPower.Text = string.Format("{0} mW", (int)((IntParameter)_transmitter.Parameters[DataList.RF_PARM_TX_TARGET_POWER_IDX]).Value);
+        }
+        private void UpdatePower()
+        {
+            // Readings are shown only while on air; otherwise each field shows "-".
+            if (_transmitter.Status.IsOnAir)
+            {
+                // Two decimals, e.g. an SWR of 1.5 shows as "1.50".
+                txtSwr.Text = string.Format("{0:F2}", _transmitter.Status.SWR);
+                txtFfPower.Text = string.Format("{0} mW", _transmitter.Status.PowerForward);
+                txtRevPower.Text = string.Format("{0} mW", _transmitter.Status.PowerReflected);
+            }
+            else
+                txtSwr.Text = txtFfPower.Text = txtRevPower.Text = "-";
+        }
+    }
+}

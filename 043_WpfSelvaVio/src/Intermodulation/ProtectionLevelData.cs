@@ -1,0 +1,18 @@
+using System.Windows;
+using Common.Extension;
+using Wpf_SelvaVio.Intermodulation.ViewModels;
+using SeldeVo.Tasks;
+
+namespace Wpf_SelvaVio.Intermodulation
+{
+  /// <summary>
+  /// dBuV is zero, so an unset ScanYAxis defaults to dBuV.
+  /// </summary>
+  public enum ScanYAxis
+  {
+    dBuV,
+    dBm
+  }
+
+  public delegate void SolutionDoubleClickedHandler(object sender, SolutionViewModel solution);
+}

@@ -1,0 +1,7 @@
+using Common.Extension;
+using Email.Services;
+using SeldeVo;
+
+namespace Norberio.Remote
+{
+}
