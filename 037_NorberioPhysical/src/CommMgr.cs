@@ -190,7 +190,7 @@ namespace Norberio.Physical
 
             }
 
-            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.WisyLink, LogEvents.Communication.OPEN, "{Name:l}.", Name);
+            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.Communication, LogEvents.Communication.OPEN, "{Name:l}.", Name);
 
             // Opened is raised on the caller's thread after both threads are already running.
             OnOpened(); // lancio evento OPENED
@@ -223,7 +223,7 @@ namespace Norberio.Physical
 
             CloseGlobalCommunicationLog();
 
-            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.WisyLink, LogEvents.Communication.CLOSE, "{Name:l}.", Name);
+            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.Communication, LogEvents.Communication.CLOSE, "{Name:l}.", Name);
 
             OnClosed();
 
@@ -262,7 +262,7 @@ namespace Norberio.Physical
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, ex, "Error stopping thread '{Name:l}.", thread.Name);
+                    LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.Communication, LogEvents.Communication.THREAD, ex, "Error stopping thread '{Name:l}.", thread.Name);
                 }
                 finally
                 {
@@ -331,7 +331,7 @@ namespace Norberio.Physical
             }
             else
             {
-                LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.WisyLink, LogEvents.Communication.TX, "{Name:l}: communication not opened!.", Name);
+                LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.Communication, LogEvents.Communication.TX, "{Name:l}: communication not opened!.", Name);
             }
 
         }
@@ -357,7 +357,7 @@ namespace Norberio.Physical
                 if (LastSentMsg != null)
                     if (!receivedMessage.IsRelatedTo(LastSentMsg))
                     {
-                        LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD,"{Name:l}: Received message NOT related to last sent command", Name);
+                        LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Communication, LogEvents.Communication.THREAD,"{Name:l}: Received message NOT related to last sent command", Name);
                         return; // pid:420
                     }
            
@@ -421,11 +421,11 @@ namespace Norberio.Physical
                     try
                     {
                         if (LastSentMsg != null)
-                            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.WisyLink, LogEvents.Communication.TX, "{Name:l}: resend [{Attempt}] message: {Message:l}!.", Name, _sendTry, LastSentMsg.ToString());
+                            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Communication, LogEvents.Communication.TX, "{Name:l}: resend [{Attempt}] message: {Message:l}!.", Name, _sendTry, LastSentMsg.ToString());
                     }
                     catch (Exception ex)
                     {
-                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.WisyLink, LogEvents.Communication.TX, ex, "{Name:l}: error resending message.", Name);
+                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Communication, LogEvents.Communication.TX, ex, "{Name:l}: error resending message.", Name);
                     }
                 }
                 // It still returns true when nothing was resent because there was no last message
@@ -558,7 +558,7 @@ namespace Norberio.Physical
                         // A failed send frees the slot again. Without this, a failed send would
                         // block all further transmission until Close.
                         ReleaseSemaphore(6);
-                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.WisyLink, LogEvents.Communication.TX, ex, "{Name:l}: error sending message.", Name);
+                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Communication, LogEvents.Communication.TX, ex, "{Name:l}: error sending message.", Name);
                     }
                 }
 
@@ -575,7 +575,7 @@ namespace Norberio.Physical
 
             int watchcount = 0; // per fare alive in debug
 
-            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, "TX Thread {Name:l} started.", Name); // pid:420
+            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Communication, LogEvents.Communication.THREAD, "TX Thread {Name:l} started.", Name); // pid:420
 
             // fintantochè la communication è 
             while (IsOpen)
@@ -614,7 +614,7 @@ namespace Norberio.Physical
                         }
                         catch (Exception ex)
                         {
-                            LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.WisyLink, LogEvents.Communication.TX, ex, "{Name:l}: error sending message.", Name);
+                            LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Communication, LogEvents.Communication.TX, ex, "{Name:l}: error sending message.", Name);
                             /* Release semaphore */
                             ReleaseSemaphore(8);
                         }
@@ -629,13 +629,13 @@ namespace Norberio.Physical
                 if (++watchcount == 1000)
                 {
                     watchcount = 0;
-                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, "Thread {Name:l} is running.", Name);
+                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Communication, LogEvents.Communication.THREAD, "Thread {Name:l} is running.", Name);
                 }
 
 
             } // while (IsOpen)
 
-            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, "TX Thread {Name:l} ended.", Name); //pid:420
+            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Communication, LogEvents.Communication.THREAD, "TX Thread {Name:l} ended.", Name); //pid:420
         }
 
        
@@ -651,7 +651,7 @@ namespace Norberio.Physical
             // crea una thread per il logging
             Task.Run(() =>
             {
-                if (LogConfig.IsLogEnabled(LogDomains.ID.WisyLink, LogEventLevel.Verbose))
+                if (LogConfig.IsLogEnabled(LogDomains.ID.Communication, LogEventLevel.Verbose))
                 {
                     var sb = new StringBuilder();
                     for (int i = 0; i < length; i++)
@@ -664,7 +664,7 @@ namespace Norberio.Physical
                     // ATTENZIONE: SE LASCIO DEBUG  SATURA DI LOG FILE!!!
                     
                     //Qui continua a stampare anche se sto giù con _isLogOpened
-                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.WisyLink, tx ? LogEvents.Communication.TX : LogEvents.Communication.RX, "[{Name:l}]: {message:l}", Name, sb);
+                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Communication, tx ? LogEvents.Communication.TX : LogEvents.Communication.RX, "[{Name:l}]: {message:l}", Name, sb);
                    
                 }
             });
@@ -683,17 +683,17 @@ namespace Norberio.Physical
         {
             try
             {
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.WisyLink, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: taking semaphore.", Name);
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Communication, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: taking semaphore.", Name);
                 // The 10 s wait bounds how long a request with no reply can block the queue. After
                 // that the message is logged as not sent.
                 if (_waitRx.Wait(TimeSpan.FromSeconds(10))) return true;
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, ex, "{Name:l}: error taking semaphore.", Name);
+                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Communication, LogEvents.Communication.THREAD, ex, "{Name:l}: error taking semaphore.", Name);
             }
 
-            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.WisyLink, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: failed to take semaphore.", Name);
+            LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Communication, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: failed to take semaphore.", Name);
 
             return false;
         }
@@ -707,14 +707,14 @@ namespace Norberio.Physical
                 // allow more than one request in flight.
                 if (_waitRx != null)
                 {
-                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.WisyLink, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: semaphore releasing.", Name);
+                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Communication, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: semaphore releasing.", Name);
                     _waitRx.Release();
-                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.WisyLink, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: semaphore released.", Name);
+                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Communication, LogEvents.Communication.ACCESS_CTRL, "{Name:l}: semaphore released.", Name);
                 }
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.WisyLink, LogEvents.Communication.THREAD, ex, "{Name:l}: error releasing semaphore.", Name);
+                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Communication, LogEvents.Communication.THREAD, ex, "{Name:l}: error releasing semaphore.", Name);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 using System.Net.NetworkInformation;
 using System.Threading;
 
@@ -125,7 +126,7 @@ namespace Norberio.Physical
 				{
 					LogWrapper.LogMessage(
 						Serilog.Events.LogEventLevel.Debug,
-						LogDomains.ID.Physical,
+						LogDomains.ID.Communication,
 						LogEvents.Communication.OPEN,
 						"{RemoteIP:l}:{IpRemotePort}: close pending socked before opening.",
 						RemoteIP, IpRemotePort
@@ -183,7 +184,7 @@ namespace Norberio.Physical
 						{
 							LogWrapper.LogMessage(
 								Serilog.Events.LogEventLevel.Error,
-								LogDomains.ID.Physical,
+								LogDomains.ID.Communication,
 								LogEvents.Communication.OPEN,
 								e,
 								"{RemoteIP:l}:{IpRemotePort}: UDP RX socket binding error.",
@@ -213,7 +214,7 @@ namespace Norberio.Physical
 				{
           LogWrapper.LogMessage(
             Serilog.Events.LogEventLevel.Error,
-            LogDomains.ID.Physical,
+            LogDomains.ID.Communication,
             LogEvents.Communication.OPEN,
             e,
             "{RemoteIP:l}:{IpRemotePort}: TX socket binding error.",
@@ -227,7 +228,7 @@ namespace Norberio.Physical
 			{
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Verbose,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.OPEN,
 					"{RemoteIP:l}:{IpRemotePort}: connecting.",
 					RemoteIP, IpRemotePort
@@ -249,7 +250,7 @@ namespace Norberio.Physical
 						{
 							LogWrapper.LogMessage(
 								Serilog.Events.LogEventLevel.Verbose,
-								LogDomains.ID.Physical,
+								LogDomains.ID.Communication,
 								LogEvents.Communication.OPEN,
 								"{RemoteIP:l}:{IpRemotePort}: connected.",
 								RemoteIP, IpRemotePort
@@ -282,7 +283,7 @@ namespace Norberio.Physical
 						{
 							LogWrapper.LogMessage(
 								Serilog.Events.LogEventLevel.Error,
-								LogDomains.ID.Physical,
+								LogDomains.ID.Communication,
 								LogEvents.Communication.OPEN,
 								ei,
 								"{RemoteIP:l}:{IpRemotePort}: on opened handling error.",
@@ -296,7 +297,7 @@ namespace Norberio.Physical
 				{
 					LogWrapper.LogMessage(
 						Serilog.Events.LogEventLevel.Warning,
-						LogDomains.ID.Physical,
+						LogDomains.ID.Communication,
 						LogEvents.Communication.OPEN,
 						"{RemoteIP:l}:{IpRemotePort}: socket opening failed.",
 						RemoteIP, IpRemotePort
@@ -310,7 +311,7 @@ namespace Norberio.Physical
 					{
 						LogWrapper.LogMessage(
 							Serilog.Events.LogEventLevel.Verbose,
-							LogDomains.ID.Physical,
+							LogDomains.ID.Communication,
 							LogEvents.Communication.PING,
 							"Pinging {RemoteIP:l}.",
 							RemoteIP
@@ -320,7 +321,7 @@ namespace Norberio.Physical
 
 						LogWrapper.LogMessage(
 							Serilog.Events.LogEventLevel.Debug,
-							LogDomains.ID.Physical,
+							LogDomains.ID.Communication,
 							LogEvents.Communication.PING,
 							"Ping {RemoteIP:l}. Result: {Status}.",
 							RemoteIP, reply.Status
@@ -330,7 +331,7 @@ namespace Norberio.Physical
 					{
 						LogWrapper.LogMessage(
 							Serilog.Events.LogEventLevel.Error,
-							LogDomains.ID.Physical,
+							LogDomains.ID.Communication,
 							LogEvents.Communication.PING,
 							"Error pinging {RemoteIP:l} address.",
 							RemoteIP
@@ -342,7 +343,7 @@ namespace Norberio.Physical
 			{
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.OPEN,
 					e,
 					"Error opening connection to {RemoteIP:l}:{IpRemotePort}.",
@@ -350,7 +351,7 @@ namespace Norberio.Physical
 					);
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.OPEN,
 					e,
 					"Error opening connection to {RemoteIP:l}:{IpRemotePort}. SocketException = {Message:l}, Stack={Stack:l}, code={Code:X8}",
@@ -362,7 +363,7 @@ namespace Norberio.Physical
 			{
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.OPEN,
 					e,
 					"Error opening connection to {RemoteIP:l}:{IpRemotePort}.",
@@ -370,7 +371,7 @@ namespace Norberio.Physical
 					);
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.OPEN,
 					e,
 					"Error opening connection to {RemoteIP:l}:{IpRemotePort}. GenericException = {Message:l}, Stack={Stack:l}, Name={Name:l}",
@@ -420,7 +421,7 @@ namespace Norberio.Physical
 							catch (Exception ei){
 								LogWrapper.LogMessage(
 									Serilog.Events.LogEventLevel.Error,
-									LogDomains.ID.Physical,
+									LogDomains.ID.Communication,
 									LogEvents.Communication.CLOSE,
 									ei,
 									"{Name:l}: socket shutdown error.",
@@ -436,7 +437,7 @@ namespace Norberio.Physical
 							catch (Exception ep){
 								LogWrapper.LogMessage(
 									Serilog.Events.LogEventLevel.Error,
-									LogDomains.ID.Physical,
+									LogDomains.ID.Communication,
 									LogEvents.Communication.CLOSE,
 									ep,
 									"{Name:l}: socket disconnect error.",
@@ -468,7 +469,7 @@ namespace Norberio.Physical
             {
               LogWrapper.LogMessage(
                 Serilog.Events.LogEventLevel.Error,
-                LogDomains.ID.Physical,
+                LogDomains.ID.Communication,
                 LogEvents.Communication.CLOSE,
                 ep,
                 "{Name:l}: UDP socket close error.",
@@ -514,7 +515,7 @@ namespace Norberio.Physical
         {
           LogWrapper.LogMessage(
             Serilog.Events.LogEventLevel.Error,
-            LogDomains.ID.Physical,
+            LogDomains.ID.Communication,
             LogEvents.Communication.TX,
             e,
             "{Name:l}: socket TX error.",
@@ -540,7 +541,7 @@ namespace Norberio.Physical
 				{
 					LogWrapper.LogMessage(
 						Serilog.Events.LogEventLevel.Error,
-						LogDomains.ID.Physical,
+						LogDomains.ID.Communication,
 						LogEvents.Communication.TX,
 						e,
 						"{Name:l}: socket TX error.",
@@ -574,7 +575,7 @@ namespace Norberio.Physical
 				client.BeginReceive(state.buffer, 0, StateObject.BUFFER_SIZE, SocketFlags.None, new AsyncCallback(AsyncTcpIpReceive), state);
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Debug,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.RX,
 					"{Name:l}: TCP start receiving.",
 					Name					);
@@ -583,7 +584,7 @@ namespace Norberio.Physical
 			{
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.RX,
 					e,
 					"{Name:l}: TCP start receiving error.",
@@ -617,7 +618,7 @@ namespace Norberio.Physical
 			{
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.RX,
 					e,
 					"{Name:l}: UDP start receiving error.",
@@ -689,7 +690,7 @@ namespace Norberio.Physical
           default:
             LogWrapper.LogMessage(
               Serilog.Events.LogEventLevel.Error,
-              LogDomains.ID.Physical,
+              LogDomains.ID.Communication,
               LogEvents.Communication.RX,
               se,
               "{Name:l}: TCP receiving error.",
@@ -706,7 +707,7 @@ namespace Norberio.Physical
 				}
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.RX,
 					e,
 					"{Name:l}: TCP receiving error.",
@@ -773,7 +774,7 @@ namespace Norberio.Physical
           default:
             LogWrapper.LogMessage(
               Serilog.Events.LogEventLevel.Error,
-              LogDomains.ID.Physical,
+              LogDomains.ID.Communication,
               LogEvents.Communication.RX,
               se,
               "{Name:l}: UDP receiving error.",
@@ -785,7 +786,7 @@ namespace Norberio.Physical
       catch (Exception e) {
 				LogWrapper.LogMessage(
 					Serilog.Events.LogEventLevel.Error,
-					LogDomains.ID.Physical,
+					LogDomains.ID.Communication,
 					LogEvents.Communication.RX,
 					e,
 					"{Name:l}: UDP receiving error.",

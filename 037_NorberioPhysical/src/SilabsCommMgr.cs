@@ -5,7 +5,6 @@ using System.Threading;
 using Norberio.Protocol;
 using Norberio.Common;
 using Log.Core;
-using Norberio.Common.Message;
 
 
 namespace Norberio.Physical
@@ -78,7 +77,7 @@ namespace Norberio.Physical
 			if (_loadDriverFailed)
 			{
                 Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning
-				                                , LogDomains.ID.PHYSICAL
+				                                , LogDomains.ID.Communication
 				                                , Log.Core.LogEvents.Communication.SILABS
 				                                , "Can not load SiLabs USB driver." + "\n" + 
                                                   "UPK300 and MRK9x0 USB communication not available." + "\n" +

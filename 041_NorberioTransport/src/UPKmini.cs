@@ -24,14 +24,14 @@ namespace Norberio.Transport
 		public UPKmini(ConnectionData connData) :
 			base(connData.AppProtocol)
 		{
-			if (connData.LogicalPort == ConnectionData.LogicPort.RfeUpkmini)
+			if (connData.LogicalPort == ConnectionData.LogicPort.UPKmini)
 				_commMgr = new SerialCommMgr(connData.Serial.Name, connData.Serial.BaudRate);
 			else throw new Exception("UPKmini::Constructor(): invalid communication port!");
 
-			connData.TransProtocol = ConnectionData.TransportProtocol.RfeNETv2;
+			connData.TransProtocol = ConnectionData.TransportProtocol.NETV2;
 			InitCommMgr(connData);
 
-			_netv2 = new NETv2Pkt(ProtocolType.RawASCII);
+			_netv2 = new NETv2Pkt(ProtocolType.NETv2);
 
 			_browsed = false;
 			_opened = false;
@@ -62,7 +62,7 @@ namespace Norberio.Transport
 							StopTimer();
 						switch (netMsg.Command)
 						{
-							case NETv2Msg.Cmd.EventBrowser:
+							case NETv2Msg.Cmd.OPEN:
 								_opened = true;
 								_browsed = false;
 								base.OnCommMgr_Opened(null, EventArgs.Empty);
@@ -71,7 +71,7 @@ namespace Norberio.Transport
 								// 970.
 								SendCmd_WriteNetTimeout(RespTimeout - 30);
 								break;
-							case NETv2Msg.Cmd.Close:
+							case NETv2Msg.Cmd.CLOSE:
 								// A Close reply counts only when this side sent Close; sendNext
 								// stays false so nothing more is sent on a closing link.
 								if (_closeSent)
@@ -81,26 +81,26 @@ namespace Norberio.Transport
 									_closeReceived = true;
 								}
 								break;
-							case NETv2Msg.Cmd.RfBox_Msg:
-								if (netMsg.ResponseCode == NetMsg.RespCode.Ok &&
-									netMsg.SubCommand == NETv2Msg.SubCmd.RfBoxMsg)
+							case NETv2Msg.Cmd.NET:
+								if (netMsg.ResponseCode == NetMsg.RespCode.OK &&
+									netMsg.SubCommand == NETv2Msg.SubCmd.NET_RAW)
 								{
 									Msg msg2 = null;
 									// The first good reply fixes the protocol: the NETv2 format is
 									// tried before NETv1, and later replies use only the chosen
 									// format.
-									if (AppProtocol == ConnectionData.ApplicationProtocol.Undefined)
+									if (AppProtocol == ConnectionData.ApplicationProtocol.Undef)
 									{
 										msg2 = UPKminiPkt.ExtractNetV2Msg(netMsg);
 										if (msg2 != null)
 										{
-											AppProtocol = ConnectionData.ApplicationProtocol.RfeNETv2;
+											AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
 										}
 										else
 										{
 											msg2 = UPKminiPkt.ExtractNetV1Msg(netMsg);
 											if (msg2 != null)
-												AppProtocol = ConnectionData.ApplicationProtocol.RfeNETv1;
+												AppProtocol = ConnectionData.ApplicationProtocol.NETv1;
 										}
 										if (msg2 != null)
 											RxMsgQueue[0].Put(msg2);
@@ -109,10 +109,10 @@ namespace Norberio.Transport
 									{
 										switch (AppProtocol)
 										{
-											case Physical.ConnectionData.ApplicationProtocol.RfeNETv1:
+											case Physical.ConnectionData.ApplicationProtocol.NETv1:
 												msg2 = UPKminiPkt.ExtractNetV1Msg(netMsg);
 												break;
-											case Physical.ConnectionData.ApplicationProtocol.RfeNETv2:
+											case Physical.ConnectionData.ApplicationProtocol.NETv2:
 												msg2 = UPKminiPkt.ExtractNetV2Msg(netMsg);
 												break;
 										}
@@ -120,7 +120,7 @@ namespace Norberio.Transport
 											RxMsgQueue[0].Put(msg2);
 									}
 								}
-								else if (netMsg.ResponseCode == NetMsg.RespCode.IR) //Busy
+								else if (netMsg.ResponseCode == NetMsg.RespCode.NET_BUSY) //Busy
 								{
 									if( _commMgr.ResendLastMsg() == false )
 									{
@@ -163,7 +163,7 @@ namespace Norberio.Transport
 
 		private void SendCmd_Open()
 		{
-			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.EventBrowser, UPKMINI_AD), ProtocolType.RawASCII));
+			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.OPEN, UPKMINI_AD, null), ProtocolType.NETv2));
 		}
 
 		private void SendCmd_Close()
@@ -174,7 +174,7 @@ namespace Norberio.Transport
 
 			// MaxTries is forced to 1 only while the close packet is queued, so the unit is not
 			// asked to close again if it stays silent.
-			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.Close, UPKMINI_AD), ProtocolType.RawASCII));
+			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.CLOSE, UPKMINI_AD, null), ProtocolType.NETv2));
 
 			this.MaxTries = tries;
 
@@ -204,7 +204,7 @@ namespace Norberio.Transport
 			int idx = 0;
 			pkt[idx++] = 5;
 			System.Array.Copy(timeout, 0, pkt, idx, timeout.Length);
-			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.RfBox_Msg, UPKMINI_AD, pkt), ProtocolType.RawASCII), CommMgr.TxPriorityLevel.High);
+			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.NET, UPKMINI_AD, pkt), ProtocolType.NETv2), CommMgr.TxPriorityLevel.High);
 		}
 
 
@@ -242,7 +242,7 @@ namespace Norberio.Transport
 			return opened;
 		}
 
-		public void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+		public override void Send(Msg msg, CommMgr.TxPriorityLevel priority)
 		{
 			// wrap msg in a pkt
 			byte[] payload = new byte[1 + msg.Data.Length];
@@ -250,7 +250,7 @@ namespace Norberio.Transport
 			payload[0] = 6;
 			for (int i = 0; i < msg.Data.Length; ++i)
 				payload[1 + i] = msg.Data[i];
-			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.RfBox_Msg, UPKMINI_AD, payload), ProtocolType.RawASCII), priority);
+			_commMgr.SendMsg(NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.NET, UPKMINI_AD, payload), ProtocolType.NETv2), priority);
 		}
 
 		private void OnTimerClose_Tick(object sender, System.Timers.ElapsedEventArgs e)
@@ -292,7 +292,7 @@ namespace Norberio.Transport
 			}
 			catch (Exception ex)
 			{
-				Log.TraceException(ex);
+				Common.Log.TraceException(ex);
 			}
 			finally
 			{

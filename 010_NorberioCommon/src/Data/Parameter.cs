@@ -1,6 +1,6 @@
 namespace Norberio.Common.Data;
 
-using Log.Core;
+using global::Log.Core;
 using ReactiveUI;
 using Serilog.Events;
 using System;
@@ -91,7 +91,7 @@ public abstract class Parameter : ReactiveObject
 			}
 			else
 			{
-				LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.Instance, LogEvents.Devices.SETTINGS,
+				LogWrapper.LogMessage(LogEventLevel.Warning, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS,
 					"Can't find parameter for address: 0x{ad:l}.", address);
 				throw new Exception($"Can't find parameters for address: 0x{address:X08}.");
 			}
@@ -327,7 +327,7 @@ public abstract class Parameter<T> : Parameter, IParameter<T>
 
 	protected void LogReadParameter()
 	{
-		LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Instance, LogEvents.Devices.SETTINGS,
+		LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS,
 			"{Device:l}: read parameter {Name:l} = {Value}.",
 			DeviceName, QualifiedName, Value);
 	}

@@ -175,7 +175,7 @@ namespace Norberio.Common.Services
                     file = Path.Combine(path, name + "(" + i.ToString() + ").log");
                 i++;
             }
-            while (File.Exists(file));
+            while (System.IO.File.Exists(file));
 
             return file;
         }
@@ -204,7 +204,7 @@ namespace Norberio.Common.Services
                     {
                         // A file that cannot be deleted, for example one still open, is skipped
                         // and the rest are still checked.
-                        File.Delete(f);
+                        System.IO.File.Delete(f);
                     }
                     catch
                     {

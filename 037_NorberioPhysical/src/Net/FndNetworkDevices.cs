@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Timers;
+using Brarolio.Core.Data;
 using Log.Core;
 using Norberio.Common;
 using Norberio.Common.Data;

@@ -459,7 +459,7 @@ namespace Brarolio.Core.DataList
                 foreach(var parameterElement in presetElement.Elements(PresetTags.PARAMETER))
                 {
                     string domainName = "";
-                    parameterElement.GetAttribute(PresetTags.DOMAIN_NAME, ref domainName, false);
+                    XmlParser.GetAttribute(parameterElement, PresetTags.DOMAIN_NAME, ref domainName, false);
                     
                     var domain = this.Domains.Where(kvp => kvp.Value.Name == domainName)
                         .Select(kvp => kvp.Value)
@@ -467,13 +467,13 @@ namespace Brarolio.Core.DataList
                     if(domain != null)
                     {
                         string groupName = "";
-                        parameterElement.GetAttribute(PresetTags.GROUP_NAME, ref groupName, isMandatory: true);
+                        XmlParser.GetAttribute(parameterElement, PresetTags.GROUP_NAME, ref groupName, true);
 
                         string parameterName = "";
-                        parameterElement.GetAttribute(PresetTags.NAME, ref parameterName, isMandatory: true);
+                        XmlParser.GetAttribute(parameterElement, PresetTags.NAME, ref parameterName, true);
 
                         int index = -1;
-                        parameterElement.GetAttribute(PresetTags.INDEX, ref index, isMandatory: true);
+                        XmlParser.GetAttribute(parameterElement, PresetTags.INDEX, ref index, true);
 
                         var parameter = domain.Parameters.Where(kvp => kvp.Value.Name == parameterName && kvp.Value.Index == index && kvp.Value.GroupName == groupName)
                             .Select(kvp => kvp.Value)
@@ -485,13 +485,13 @@ namespace Brarolio.Core.DataList
                                 if(parameter.DataType == DataType.String)
                                 {
                                     string val = string.Empty;
-                                    parameterElement.GetAttribute(PresetTags.VALUE, ref val, isMandatory: true);
+                                    XmlParser.GetAttribute(parameterElement, PresetTags.VALUE, ref val, true);
                                     device.SendCmd_DataListWriteData(parameter, val);
                                 }
                                 else
                                 {
                                     double val = 0.0d;
-                                    parameterElement.GetAttribute(PresetTags.VALUE, ref val, isMandatory: true);
+                                    XmlParser.GetAttribute(parameterElement, PresetTags.VALUE, ref val, true);
                                     device.SendCmd_DataListWriteData(parameter, val);
                                 }
                             }

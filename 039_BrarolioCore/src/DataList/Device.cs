@@ -1,15 +1,12 @@
 using Brarolio.Core.Data;
 using Brarolio.Core.Diagnostic;
 using Brarolio.Core.Log;
-using Brarolio.Core.Timers;
-using Brarolio.Core.Extensions;
 using System;
 using System.Threading;
 using System.Globalization;
 using Brarolio.Core.Communication.Protocol;
 using Brarolio.Core.Communication.Framing;
 using Brarolio.Core.Communication.Physical;
-using Brarolio.Core.Communication.Protocol.DataList;
 using Brarolio.Core.Communication.Protocol.Netv21;
 using Brarolio.Core.DataList.Configuration;
 using System.Threading.Tasks;

@@ -1,10 +1,9 @@
 using Brarolio.Core.Data;
 using Brarolio.Core.DataList.Configuration;
-using Brarolio.Core.Protocol.Netv21;
-using Brarolio.Core.Protocol.Netv3;
+using Brarolio.Core.Communication.Protocol.Netv21;
 using System;
 using System.Xml.Linq;
-using static Brarolio.Core.DataList.Configuration.DataListConfiguration;
+using static Brarolio.Core.DataList.DataListConfiguration;
 
 namespace Brarolio.Core.DataList
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using Brarolio.Core.Attributes;
 using Brarolio.Core.Data;
 
 namespace Brarolio.Core.DataList

@@ -30,7 +30,7 @@ namespace Brarolio.Core.Communication.Protocol.Netv21
             {
                 // Any response code other than OK throws to the caller, so nothing below runs for
                 // a failed reply.
-                if (msg.ResponseCode == ResponseCode.OK)
+                if (msg.ResponseCode == Netv21Message.RespCode.OK)
                 {
                     switch (msg.Header.Group)
                     {

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using Norberio.Common.File;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    public class CommonFileTests
+    {
+        private static string WriteTemp(params string[] lines)
+        {
+            var path = Path.GetTempFileName();
+            System.IO.File.WriteAllLines(path, lines);
+            return path;
+        }
+
+        // Intel HEX checksum: two's complement of the byte sum of count, address, type and data.
+        //   02 0000 04 0001     : 02+04+01 = 07         -> F9
+        //   04 0000 00 01020304 : 04+01+02+03+04 = 0E  -> F2
+        //   04 0004 00 05060708 : 04+04+05+06+07+08 = 22 -> DE
+        //   00 0000 01          : 01                   -> FF
+        private static readonly string[] HexLines =
+        {
+            ":020000040001F9",
+            ":0400000001020304F2",
+            ":0400040005060708DE",
+            ":00000001FF",
+        };
+
+        [Fact]
+        public void HexLoadShiftsByExtendedAddressAndMergesContiguousData()
+        {
+            var path = WriteTemp(HexLines);
+            try
+            {
+                var hex = new Hex();
+                hex.Load(path, 256);
+
+                var record = Assert.Single(hex.Records);
+                Assert.Equal(0x10000u, record.LoadOffset);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, record.Data);
+                Assert.Same(record, hex.FindRecord(0x10007));
+                Assert.Null(hex.FindRecord(0x10008));
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+
+        [Fact]
+        public void HexLineWithBadChecksumIsRejected()
+        {
+            var path = WriteTemp(HexLines[0], ":0400000001020304F3", HexLines[3]);
+            try
+            {
+                var ex = Assert.Throws<Exception>(() => new Hex().Load(path, 0));
+                Assert.Contains("Invalid checksum", ex.Message);
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+
+        // S-record checksum: ones' complement of the byte sum of count, address and data.
+        //   S0 06 0000 484452   : 06+48+44+52 = E4        -> 1B
+        //   S1 07 1000 01020304 : 07+10+01+02+03+04 = 21  -> DE
+        //   S1 07 1004 05060708 : 07+10+04+05+06+07+08 = 35 -> CA
+        //   S9 03 1000          : 03+10 = 13              -> EC
+        [Fact]
+        public void SRecLoadMergesContiguousDataBetweenHeaderAndStart()
+        {
+            var path = WriteTemp("S00600004844521B", "S107100001020304DE", "S107100405060708CA", "S9031000EC");
+            try
+            {
+                var srec = new SRec();
+                srec.Load(path, 256);
+
+                Assert.Equal(3, srec.Records.Count);
+                var header = (SRec.Record)srec.Records[0];
+                var data = (SRec.Record)srec.Records[1];
+                var start = (SRec.Record)srec.Records[2];
+                Assert.Equal(SRec.Record.Type.S0, header.RecordType);
+                Assert.Equal("HDR", System.Text.Encoding.ASCII.GetString(header.Data));
+                Assert.Equal(SRec.Record.Type.S1, data.RecordType);
+                Assert.Equal(0x1000u, data.LoadOffset);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, data.Data);
+                Assert.Equal(SRec.Record.Type.S9, start.RecordType);
+                Assert.Equal(0x1000u, start.LoadOffset);
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+
+        [Fact]
+        public void SRecLineWithBadChecksumIsRejected()
+        {
+            var path = WriteTemp("S107100001020304DF");
+            try
+            {
+                var ex = Assert.Throws<Exception>(() => new SRec().Load(path, 256));
+                Assert.Contains("Invalid checksum", ex.Message);
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+    }
+}
