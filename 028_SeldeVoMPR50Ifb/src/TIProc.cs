@@ -6,7 +6,7 @@ using SeldeVo.FwUpgrade;
 using Norberio.Transport;
 using Norberio.Physical;
 using Norberio.Common;
-using SeldeVo.FwUpgrade.Pkg;
+using static SeldeVo.FwUpgrade.Pkg;
 using Norberio.Physical.CommMgr;
 using System.Xml.Serialization;
 using System.Timers;

@@ -11,7 +11,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Norberio.Common;
 using Norberio.Physical;
-using Norberio.Physical.DeviceHelpers;
+using static Norberio.Physical.DeviceHelpers;
 
 namespace SeldeVo
 {

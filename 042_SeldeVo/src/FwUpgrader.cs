@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Norberio.Common.File;
-using SeldeVo.FwUpgrade.Pkg;
+using static SeldeVo.FwUpgrade.Pkg;
 using Norberio.Protocol;
 using Norberio.Common;
 using System.Linq;
-using SeldeVo.CmdEnum;
 using Log.Core;
 using Serilog.Events;
 using Microsoft.Extensions.Logging;

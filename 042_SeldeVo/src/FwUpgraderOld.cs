@@ -1,9 +1,8 @@
 using System;
 using Norberio.Common.File;
-using SeldeVo.FwUpgrade.Pkg;
+using static SeldeVo.FwUpgrade.Pkg;
 using Norberio.Protocol;
 using Norberio.Common;
-using SeldeVo.CmdEnum;
 using Log.Core;
 using Serilog.Events;
 using Microsoft.Extensions.Logging;

@@ -127,17 +127,9 @@ namespace SeldeVo
             return ((Major * 256 + Minor) * 65536 + Build) * 256 + Rc;
         }
 
-        /// <summary>
-        /// The number part without the release candidate, e.g. "1.2.0".
-        /// </summary>
-        public string Version()
-        {
-            return string.Format("{0}.{1}.{2}", Major, Minor, Build);
-        }
-
         public override string ToString()
         {
-            return string.Format("{0}-rc{1}", Version(), Rc);
+            return string.Format("{0}.{1}.{2}-rc{3}", Major, Minor, Build, Rc);
         }
     }
 }

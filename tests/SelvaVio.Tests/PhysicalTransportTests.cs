@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.Transport;
+using Xunit;
+using ProtocolType = Norberio.Protocol.ProtocolType;
+
+namespace SelvaVio.Tests
+{
+    public class PhysicalTransportTests
+    {
+        /// <summary>
+        /// Test transport over TCP: NETv2 frames both ways, like the device transports.
+        /// </summary>
+        private class TcpNetv2Transport : TransportBase
+        {
+            private readonly NETv2Pkt _pkt = new NETv2Pkt(ProtocolType.NETv2);
+
+            public TcpNetv2Transport(ConnectionData connData) : base(connData.AppProtocol)
+            {
+                _commMgr = new EthCommMgr(connData.Eth.RemoteIP, connData.Eth.LocalIP, connData.Eth.IpPort, EthCommMgr.IpProtocol.Tcp);
+                InitCommMgr(connData);
+                RxMsgQueue = new[] { new MsgQueue() };
+            }
+
+            protected override bool HandleRxMsg(Msg msg)
+            {
+                bool rx = false;
+                int idx = 0;
+                while (idx < msg.Size)
+                {
+                    NetMsg netMsg = _pkt.Decode(msg.Data, msg.Size, ref idx);
+                    if (netMsg != null)
+                    {
+                        rx = true;
+                        StopTimer();
+                        RxMsgQueue[0].Put(netMsg);
+                        _commMgr.ContinueSend();
+                    }
+                }
+                return rx;
+            }
+
+            public override void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+            {
+                _commMgr.SendMsg(NETv2Pkt.Encode((NetMsg)msg, ProtocolType.NETv2), priority);
+            }
+        }
+
+        private static TcpListener StartListener()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            return listener;
+        }
+
+        private static int PortOf(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        private static byte[] ReadAtLeast(NetworkStream stream, int count, int timeoutMs = 5000)
+        {
+            var data = new List<byte>();
+            var buf = new byte[256];
+            stream.ReadTimeout = timeoutMs;
+            while (data.Count < count)
+            {
+                int n = stream.Read(buf, 0, buf.Length);
+                if (n <= 0) break;
+                data.AddRange(buf.Take(n));
+            }
+            return data.ToArray();
+        }
+
+        private static List<NETv2Msg> ReadFrames(NetworkStream stream, int frames, int timeoutMs = 5000)
+        {
+            var decoder = new NETv2Pkt(ProtocolType.NETv2);
+            var result = new List<NETv2Msg>();
+            var buf = new byte[256];
+            stream.ReadTimeout = timeoutMs;
+            while (result.Count < frames)
+            {
+                int n = stream.Read(buf, 0, buf.Length);
+                if (n <= 0) break;
+                int idx = 0;
+                while (idx < n)
+                {
+                    var msg = decoder.Decode(buf, n, ref idx) as NETv2Msg;
+                    if (msg != null) result.Add(msg);
+                }
+            }
+            return result;
+        }
+
+        private static ConnectionData TcpConnData(int port)
+        {
+            var cd = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet, PhysicalPort = ConnectionData.PhyPort.Ethernet };
+            cd.Eth.RemoteIP = IPAddress.Loopback;
+            cd.Eth.IpPort = port;
+            cd.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+            cd.TransProtocol = ConnectionData.TransportProtocol.NETV2;
+            return cd;
+        }
+
+        [Fact]
+        public void EthCommMgr_Tcp_SentBytesReachListener_AndReplyIsRaisedAsRxMsg()
+        {
+            var listener = StartListener();
+            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Any, PortOf(listener), EthCommMgr.IpProtocol.Tcp);
+            try
+            {
+                var received = new ManualResetEventSlim();
+                byte[] rxData = null;
+                comm.RxMsg += (s, e) => { rxData = e.Message.Data; received.Set(); };
+
+                Assert.True(comm.Open());
+                Assert.True(comm.IsOpen);
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    comm.SendMsg(new PhyMsg(new byte[] { 0x01, 0x02, 0x03 }, 3));
+                    Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, ReadAtLeast(stream, 3));
+
+                    stream.Write(new byte[] { 0xAA, 0xBB }, 0, 2);
+                    Assert.True(received.Wait(5000));
+                    Assert.Equal(new byte[] { 0xAA, 0xBB }, rxData);
+                }
+            }
+            finally
+            {
+                comm.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void CommMgr_HigherPriorityQueueIsSentFirst()
+        {
+            var listener = StartListener();
+            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Any, PortOf(listener), EthCommMgr.IpProtocol.Tcp) { NoTxThread = true };
+            try
+            {
+                Assert.True(comm.Open());
+                using (var client = listener.AcceptTcpClient())
+                {
+                    Msg Make(byte b) => new PhyMsg(new[] { b }, 1) { ResponseRequired = false };
+                    comm.SendMsg(Make((byte)'L'), CommMgr.TxPriorityLevel.Low);
+                    comm.SendMsg(Make((byte)'M'), CommMgr.TxPriorityLevel.Medium);
+                    comm.SendMsg(Make((byte)'H'), CommMgr.TxPriorityLevel.High);
+                    for (int i = 0; i < 3; i++)
+                        comm.TxNoThread();
+
+                    Assert.Equal("HML", System.Text.Encoding.ASCII.GetString(ReadAtLeast(client.GetStream(), 3)));
+                }
+            }
+            finally
+            {
+                comm.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void EthCommMgr_ConnectionRefused_OpenFails()
+        {
+            var listener = StartListener();
+            int port = PortOf(listener);
+            listener.Stop();
+
+            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Any, port, EthCommMgr.IpProtocol.Tcp);
+            try
+            {
+                Assert.False(comm.Open());
+                Assert.False(comm.IsOpen);
+            }
+            finally
+            {
+                comm.Close();
+            }
+        }
+
+        [Fact]
+        public void Sender_MessageArrivesFramedAtDevice_AndAnswerReachesRxQueue()
+        {
+            var listener = StartListener();
+            var transport = new TcpNetv2Transport(TcpConnData(PortOf(listener)));
+            try
+            {
+                int timeouts = 0;
+                transport.Timeout += (s, e) => Interlocked.Increment(ref timeouts);
+                Assert.True(transport.Open());
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var sender = new Sender(transport);
+                    Assert.Equal(ConnectionData.ApplicationProtocol.NETv2, sender.AppProtocol);
+                    sender.Send(NETv2Msg.Create(NETv2Msg.Cmd.NAME, 1, null));
+
+                    var request = ReadFrames(stream, 1).Single();
+                    Assert.Equal(NETv2Msg.Cmd.NAME, request.Command);
+
+                    var answer = new NETv2Msg(new NETv2Msg.Hdr(1, 254, request.Header.Token, 0, 0x40), NETv2Msg.Cmd.NAME, null);
+                    var pkt = NETv2Pkt.Encode(answer, ProtocolType.NETv2);
+                    stream.Write(pkt.Data, 0, pkt.Size);
+
+                    Msg rx = null;
+                    for (int i = 0; i < 500 && rx == null; i++)
+                    {
+                        rx = transport.RxMsgQueue[0].Get();
+                        if (rx == null) Thread.Sleep(10);
+                    }
+                    var reply = Assert.IsType<NETv2Msg>(rx);
+                    Assert.True(reply.IsCmdAck);
+                    Assert.Equal(request.Header.Token, reply.Header.Token);
+
+                    // Answered in time: no resend, no timeout.
+                    Thread.Sleep(3 * transport.RespTimeout);
+                    Assert.Equal(0, timeouts);
+                    Assert.Equal(0, transport.TimeoutCount);
+                }
+            }
+            finally
+            {
+                transport.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void Transport_UnansweredMessage_IsSentMaxTriesThenTimesOut()
+        {
+            var listener = StartListener();
+            var connData = TcpConnData(PortOf(listener));
+            connData.RespTimeout = 150;
+            var transport = new TcpNetv2Transport(connData);
+            try
+            {
+                var timedOut = new ManualResetEventSlim();
+                Msg timedOutMsg = null;
+                transport.Timeout += (s, e) => { timedOutMsg = e.Message; timedOut.Set(); };
+                Assert.True(transport.Open());
+                transport.MaxTries = 2;
+                using (var client = listener.AcceptTcpClient())
+                {
+                    new Sender(transport).Send(NETv2Msg.Create(NETv2Msg.Cmd.SERIAL, 1, null), CommMgr.TxPriorityLevel.High);
+
+                    var frames = ReadFrames(client.GetStream(), 2);
+                    Assert.Equal(2, frames.Count);
+                    Assert.Equal(frames[0].Header.Token, frames[1].Header.Token);
+
+                    Assert.True(timedOut.Wait(5000));
+                    Assert.NotNull(timedOutMsg);
+                    Assert.Equal(1, transport.TimeoutCount);
+                    // No third copy after the timeout.
+                    client.GetStream().ReadTimeout = 500;
+                    Assert.Throws<IOException>(() => client.GetStream().Read(new byte[16], 0, 16));
+                }
+            }
+            finally
+            {
+                transport.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void UPKmini_FirstRawNetAnswer_FixesAppProtocolAndQueuesInnerMessage()
+        {
+            var connData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.UPKmini };
+            connData.Serial.Name = "/dev/null-upkmini";
+            connData.Serial.BaudRate = 115200;
+            var upk = new TestUPKmini(connData);
+            upk.RxMsgQueue = new[] { new MsgQueue() };
+
+            var inner = NETv2Msg.Create(NETv2Msg.Cmd.SERIAL, 3, new byte[] { 0x11, 0x22 });
+            var payload = new byte[1 + inner.Data.Length];
+            payload[0] = (byte)NETv2Msg.SubCmd.NET_RAW;
+            Array.Copy(inner.Data, 0, payload, 1, inner.Data.Length);
+            var outer = NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.NET, 0, payload), ProtocolType.NETv2);
+
+            Assert.True(upk.Receive(new PhyMsg(outer.Data, outer.Size)));
+            Assert.Equal(ConnectionData.ApplicationProtocol.NETv2, upk.AppProtocol);
+            var got = Assert.IsType<NETv2Msg>(upk.RxMsgQueue[0].Get());
+            Assert.Equal(inner.Data, got.Data);
+            Assert.Equal(ConnectionData.TransportProtocol.NETV2, upk.TransportProtocol);
+        }
+
+        private class TestUPKmini : UPKmini
+        {
+            public TestUPKmini(ConnectionData connData) : base(connData) { }
+            public bool Receive(Msg msg) => HandleRxMsg(msg);
+        }
+    }
+}
