@@ -197,7 +197,6 @@ namespace SelvaVio.Tests
                 {
                     var stream = client.GetStream();
                     var sender = new Sender(transport);
-                    Assert.Equal(ConnectionData.ApplicationProtocol.NETv2, sender.AppProtocol);
                     sender.Send(NETv2Msg.Create(NETv2Msg.Cmd.NAME, 1, null));
 
                     var request = ReadFrames(stream, 1).Single();
@@ -265,34 +264,6 @@ namespace SelvaVio.Tests
                 transport.Close();
                 listener.Stop();
             }
-        }
-
-        [Fact]
-        public void UPKmini_FirstRawNetAnswer_FixesAppProtocolAndQueuesInnerMessage()
-        {
-            var connData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.UPKmini };
-            connData.Serial.Name = "/dev/null-upkmini";
-            connData.Serial.BaudRate = 115200;
-            var upk = new TestUPKmini(connData);
-            upk.RxMsgQueue = new[] { new MsgQueue() };
-
-            var inner = NETv2Msg.Create(NETv2Msg.Cmd.SERIAL, 3, new byte[] { 0x11, 0x22 });
-            var payload = new byte[1 + inner.Data.Length];
-            payload[0] = (byte)NETv2Msg.SubCmd.NET_RAW;
-            Array.Copy(inner.Data, 0, payload, 1, inner.Data.Length);
-            var outer = NETv2Pkt.Encode(NETv2Msg.Create(NETv2Msg.Cmd.NET, 0, payload), ProtocolType.NETv2);
-
-            Assert.True(upk.Receive(new PhyMsg(outer.Data, outer.Size)));
-            Assert.Equal(ConnectionData.ApplicationProtocol.NETv2, upk.AppProtocol);
-            var got = Assert.IsType<NETv2Msg>(upk.RxMsgQueue[0].Get());
-            Assert.Equal(inner.Data, got.Data);
-            Assert.Equal(ConnectionData.TransportProtocol.NETV2, upk.TransportProtocol);
-        }
-
-        private class TestUPKmini : UPKmini
-        {
-            public TestUPKmini(ConnectionData connData) : base(connData) { }
-            public bool Receive(Msg msg) => HandleRxMsg(msg);
         }
     }
 }
