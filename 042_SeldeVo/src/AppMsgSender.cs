@@ -1,6 +1,7 @@
 using System;
 using Norberio.Common.Data;
 using SeldeVo.DataList;
+using Parameter = SeldeVo.DataList.Parameter;
 using Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.Transport;

@@ -17,11 +17,6 @@ namespace MahApps.Metro.Controls
         public static readonly RoutedEvent ToggledEvent = EventManager.RegisterRoutedEvent(
             nameof(Toggled), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(ToggleSwitch));
 
-        public ToggleSwitch()
-        {
-            IsChecked = false;
-        }
-
         public bool IsOn
         {
             get => (bool)GetValue(IsOnProperty);
