@@ -155,7 +155,7 @@ namespace Norberio.Digi
             }
             catch (Exception ex)
             {
-                Log.TraceException(ex, "");
+                Common.Log.TraceException(ex, "");
                 throw ex;
             }
         }
@@ -233,7 +233,7 @@ namespace Norberio.Digi
                     }
                     catch (Exception ex)
                     {
-                        Log.TraceException(ex, "");
+                        Common.Log.TraceException(ex, "");
                     }
                 }
             }

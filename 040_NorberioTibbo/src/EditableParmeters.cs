@@ -8,6 +8,7 @@ namespace Norberio.Tibbo
     /// </summary>
     public enum EditableParmeters 
     {
+        NONE=0,
         SubnetMask=1,
         Dhcp=2,
         Gateway=4

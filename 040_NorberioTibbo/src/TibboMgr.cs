@@ -146,7 +146,7 @@ namespace Norberio.Tibbo
         {
             Disconnect();
 
-            _commMgr = new EthCommMgr(System.Net.IPAddress.Broadcast, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.UDP, false);
+            _commMgr = new EthCommMgr(System.Net.IPAddress.Broadcast, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, false);
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
@@ -177,7 +177,7 @@ namespace Norberio.Tibbo
         {
             Disconnect();
 
-            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.UDP, true);
+            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, true);
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
@@ -207,7 +207,7 @@ namespace Norberio.Tibbo
 
             // The last argument is false only for the broadcast address, where no single peer is
             // expected.
-            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.UDP, (remoteIP.ToString() != IPAddress.Broadcast.ToString()));
+            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, (remoteIP.ToString() != IPAddress.Broadcast.ToString()));
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
@@ -230,7 +230,7 @@ namespace Norberio.Tibbo
             }
             catch (Exception ex)
             {
-                Log.TraceException(ex, "");
+                Common.Log.TraceException(ex, "");
                 // Rethrowing the caught variable resets the exception's stack trace.
                 throw ex;
             }
@@ -262,7 +262,7 @@ namespace Norberio.Tibbo
             _lastTxMsg = null;
 
 
-            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.UDP, (remoteIP.ToString() != IPAddress.Broadcast.ToString()));
+            _commMgr = new EthCommMgr(remoteIP, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, (remoteIP.ToString() != IPAddress.Broadcast.ToString()));
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
@@ -364,7 +364,7 @@ namespace Norberio.Tibbo
             }
             catch (Exception exc)
             {
-                Log.TraceException(exc);
+                Common.Log.TraceException(exc);
             }
 
             return false;
@@ -387,7 +387,7 @@ namespace Norberio.Tibbo
             }
             catch (Exception exc)
             {
-                Log.TraceException(exc);
+                Common.Log.TraceException(exc);
             }
 
         }
@@ -891,7 +891,7 @@ namespace Norberio.Tibbo
             }
             catch (Exception exc)
             {
-                Log.TraceException(exc);
+                Common.Log.TraceException(exc);
             }
         }
 
@@ -1084,7 +1084,7 @@ namespace Norberio.Tibbo
 
             Disconnect();
 
-            _commMgr = new EthCommMgr(System.Net.IPAddress.Broadcast, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.UDP, false);
+            _commMgr = new EthCommMgr(System.Net.IPAddress.Broadcast, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, false);
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
@@ -1540,7 +1540,7 @@ namespace Norberio.Tibbo
                     || _lastTxMsg.CmdCode == TibboTxMsg.Cmd.LOGOUT
                     || _lastTxMsg.CmdCode == TibboTxMsg.Cmd.ASSIGN_IP_AD) ? "***" : _lastTxMsg.Parameters;
 
-                Log.Trace(string.Format("TIBBO: error response. Command = {0}|{1} - Response = {2}",
+                Common.Log.Trace(string.Format("TIBBO: error response. Command = {0}|{1} - Response = {2}",
                     _lastTxMsg.CmdCode, loggedParameters, msg.ResponseCode));
 
                 // An InvalidCrC reply to REBOOT is reported as a firmware-version change rather

@@ -129,14 +129,33 @@ namespace Norberio.Transport
             Closed?.Invoke(this, e);
         }
 
+        /// <summary>
+        /// False for a transport that rides on a CommMgr whose own transport already times every
+        /// answer on it, so a message is not resent twice.
+        /// </summary>
+        protected virtual bool TimesResponses
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// CommandHash of a sent message, to find its SetEventTimeout value; a transport that sends
+        /// packets decodes the packet back.
+        /// </summary>
+        protected virtual string CommandHashOf(Msg msg)
+        {
+            return (msg as NetMsg)?.CommandHash;
+        }
+
         private void OnCommMgr_TxMsg(object sender, Msg.MsgEventArgs e)
         {
             Msg msg = e.Message;
             // Same rule as CommMgr.Send: raw messages and those without a response hold no slot.
-            if (msg.ResponseRequired && !(msg is RawMsg))
+            if (TimesResponses && msg.ResponseRequired && !(msg is RawMsg))
             {
                 int timeout;
-                if (!(msg is NetMsg netMsg) || !_eventTimeouts.TryGetValue(netMsg.CommandHash, out timeout))
+                string hash = CommandHashOf(msg);
+                if (hash == null || !_eventTimeouts.TryGetValue(hash, out timeout))
                     timeout = RespTimeout;
                 _tmrResponse.Stop();
                 _tmrResponse.Interval = timeout;

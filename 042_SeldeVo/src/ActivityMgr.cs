@@ -5,9 +5,10 @@ using System.Linq;
 using System.Timers;
 using Norberio.Common;
 using Norberio.Common.Data;
-using Norberio.Physical.ConnectionData;
+using Brarolio.Core.Data;
+using static Norberio.Physical.ConnectionData;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using static SeldeVo.WDevice;
 
 namespace SeldeVo

@@ -1,8 +1,9 @@
 using System;
 using Norberio.Common.Data;
+using Common = Norberio.Common;
 using SeldeVo.DataList;
 using Parameter = SeldeVo.DataList.Parameter;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.Transport;
 
@@ -59,7 +60,7 @@ namespace SeldeVo
         /// <summary>
         /// Send request to read the device serial number
         /// </summary>
-        public virtual void SendCmd_ReadSerial(TxPriorityLevel priority = TxPriorityLevel.Normal) { }
+        public virtual void SendCmd_ReadSerial(TxPriorityLevel priority = TxPriorityLevel.Medium) { }
         /// <summary>
         /// Send request to read the application version
         /// </summary>

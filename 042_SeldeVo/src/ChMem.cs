@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using Norberio.Common.File;
 using Norberio.Common;
 using System.Xml.Linq;

@@ -1,5 +1,6 @@
 using System;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using Norberio.Protocol;
 
 namespace SeldeVo

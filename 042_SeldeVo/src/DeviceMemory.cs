@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices.ComTypes;
 using Ionic.Zip;
 using Norberio.Common.Data;
-using Norberio.Common.StringParser;
-using Norberio.Transport.PhysicalLayers;
 
 namespace SeldeVo
 {

@@ -1,6 +1,5 @@
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Transport.PhysicalLayers;
 
 namespace SeldeVo
 {

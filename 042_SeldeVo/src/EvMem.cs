@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Transport.PhysicalLayers;
 
 namespace SeldeVo
 {

@@ -2,6 +2,7 @@ using System;
 using System.Xml.Linq;
 using Norberio.Physical;
 using Norberio.Protocol;
+using Transport = Norberio.Transport;
 
 namespace SeldeVo
 {
@@ -51,6 +52,22 @@ namespace SeldeVo
         /// Read-only. The Index of the port TX (starting from 1)
         /// </summary>
         int PortIndex { get; }
+    }
+
+    /// <summary>
+    /// Interface that a composite parent device (a hub for child devices) needs to respect
+    /// </summary>
+    public interface ICompositeParentDevice
+    {
+        /// <summary>
+        /// Read/Write. The ID (USB instance or socket) that identifies the parent
+        /// </summary>
+        string CompositeParentDeviceID { get; set; }
+
+        /// <summary>
+        /// Read-only. The child devices currently joined to the parent
+        /// </summary>
+        System.Collections.Generic.List<ICompositeChildDevice> Children { get; }
     }
 
     /// <summary>
@@ -402,7 +419,7 @@ namespace SeldeVo
 
         U16Data PlmTimeout { get; }
         BoolData IsPwrLineDeviceScaRunning { get; }
-        Devices.PowerLineDevices PowerLineDevices { get; }
+        PowerLineDevices PowerLineDevices { get; }
 
         void SendCmd_ReadPlmDiscoveryMode();
         void SendCmd_WritePlmDiscoveryMode(AntennaScanMode.Mode mode);

@@ -1,6 +1,7 @@
 using System;
 using Norberio.Common;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using Norberio.Common.Exceptions;
 
 namespace SeldeVo

@@ -9,6 +9,8 @@ using Norberio.Common;
 using Norberio.Transport;
 using Norberio.Physical;
 using Norberio.Protocol;
+using static Norberio.Protocol.MsgData;
+using Common = Norberio.Common;
 using Norberio.Common.Data;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -96,7 +98,7 @@ namespace SeldeVo
         /// <summary>
         /// The priority argument is not used; the message always goes at the default priority.
         /// </summary>
-        public override void SendCmd_ReadSerial(CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.Normal)
+        public override void SendCmd_ReadSerial(CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.Medium)
         {
             Send(NETv21Msg.Create(MsgGroup.SYSTEM, MsgCommand.SYSTEM.ReadSerial, _ad, null));
         }
@@ -287,9 +289,9 @@ namespace SeldeVo
 
         public override void SendCmd_StopRemoteScan()
         {
-            // Stopping the scan is queued at Foreground priority so it is not held behind
+            // Stopping the scan is queued at High priority so it is not held behind
             // background traffic.
-            Send(NETv21Msg.Create(MsgGroup.AUTOSTATUS, MsgCommand.AUTOSTATUS.RemoteScanStop, _ad, null), CommMgr.TxPriorityLevel.Foreground);
+            Send(NETv21Msg.Create(MsgGroup.AUTOSTATUS, MsgCommand.AUTOSTATUS.RemoteScanStop, _ad, null), CommMgr.TxPriorityLevel.High);
         }
 
         public void SendCmd_StartRemoteGroupScan(int gr, int timeout)
@@ -420,7 +422,7 @@ namespace SeldeVo
 
         /// <summary>
         /// Raw network payloads are tunnelled through the powerline communication command. The
-        /// overload without a priority uses Foreground.
+        /// overload without a priority uses High.
         /// </summary>
         public override void SendCmd_NetRaw(byte[] payload, CommMgr.TxPriorityLevel priority)
         {
@@ -429,10 +431,10 @@ namespace SeldeVo
 
         public override void SendCmd_NetRaw(byte[] payload)
         {
-            SendCmd_WritePlmCommunication(payload, CommMgr.TxPriorityLevel.Foreground);
+            SendCmd_WritePlmCommunication(payload, CommMgr.TxPriorityLevel.High);
         }
 
-        public void SendCmd_WritePlmCommunication(byte[] payload, CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.Foreground)
+        public void SendCmd_WritePlmCommunication(byte[] payload, CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.High)
         {
             Send(NETv21Msg.Create(MsgGroup.PROTOCOL_EXTENSION, MsgCommand.PROTOCOL_EXTENSION.PlmCommunication, _ad, payload), priority);
         }
@@ -609,7 +611,7 @@ namespace SeldeVo
         {
             byte[] payload = new byte[MsgFormat.UInt8.Size];
             payload[0] = (byte)mode;
-            Send(NETv21Msg.Create(MsgGroup.PARAMS, MsgCommand.PARAMS.BridgeEnable, _ad, payload), CommMgr.TxPriorityLevel.Foreground);
+            Send(NETv21Msg.Create(MsgGroup.PARAMS, MsgCommand.PARAMS.BridgeEnable, _ad, payload), CommMgr.TxPriorityLevel.High);
         }
 
         public override void SendCmd_DataListReadVer()
@@ -1090,9 +1092,9 @@ namespace SeldeVo
             byte[] payload = new byte[MsgFormat.UInt8.Size * 2];
             payload[0] = (byte)gr;
             payload[1] = (byte)ch;
-            // Channel table reads and writes are queued at Background priority, so they yield to
+            // Channel table reads and writes are queued at Low priority, so they yield to
             // interactive commands.
-            Send(NETv21Msg.Create(MsgGroup.OPTIONS, MsgCommand.OPTIONS.Channel, _ad, payload), CommMgr.TxPriorityLevel.Background);
+            Send(NETv21Msg.Create(MsgGroup.OPTIONS, MsgCommand.OPTIONS.Channel, _ad, payload), CommMgr.TxPriorityLevel.Low);
         }
 
         public override void SendCmd_WriteCh(int gr, int ch, byte flags, double freq)
@@ -1120,7 +1122,7 @@ namespace SeldeVo
                 payload[4] = (byte)((f >> 8) & 0xFF);
                 payload[5] = (byte)((f & 0xFF));
             }
-            Send(NETv21Msg.Create(MsgGroup.OPTIONS, MsgCommand.OPTIONS.Channel, _ad, payload), CommMgr.TxPriorityLevel.Background);
+            Send(NETv21Msg.Create(MsgGroup.OPTIONS, MsgCommand.OPTIONS.Channel, _ad, payload), CommMgr.TxPriorityLevel.Low);
         }
 
         public void SendCmd_ReadGrFull(int gr)

@@ -1,7 +1,6 @@
 using System;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Transport.PhysicalLayers;
 
 namespace SeldeVo
 {

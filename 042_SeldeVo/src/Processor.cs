@@ -5,9 +5,11 @@ using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
 using Norberio.Common;
+using Common = Norberio.Common;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using System.Xml.Linq;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo
 {

@@ -1,4 +1,5 @@
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 
 namespace SeldeVo
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Brarolio.Core.Data;
+using Norberio.Physical;
 
 namespace SeldeVo
 {
@@ -138,6 +139,7 @@ namespace SeldeVo
             AntennaDistributionFilter,
             MRT3000R,
             MRT3100R,
+            MRT240,
         }
 
         public enum Endianness
@@ -408,6 +410,16 @@ namespace SeldeVo
         {
             get { return (this as INetSlave)?.NetParent?.IsPortOpened ?? false; }
         }
+
+        /// <summary>
+        /// Connection data of the device's connection (see GetIConnection); null if it has none.
+        /// </summary>
+        public ConnectionData ConnectionData { get => GetIConnection(this)?.ConnectionData; }
+
+        /// <summary>
+        /// Set while settings written to the device wait for the flash write acknowledge.
+        /// </summary>
+        public bool IsSettingWriteRunning { get; set; }
 
         /// <summary>
         /// Set on a device that stands for one controlled through a remote (master) manager.

@@ -4,7 +4,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using Abt.Controls.SciChart.Model;
-using Abt.Controls.SciChart.Visuals.Annotations;
 using Abt.Controls.SciChart.Visuals.Axes;
 using Abt.Controls.SciChart.Visuals.ChartModifiers;
 using Abt.Controls.SciChart.Visuals.RenderableSeries;
@@ -16,9 +15,7 @@ namespace Abt.Controls.SciChart
         ObservableCollection<IRenderableSeries> RenderableSeries { get; }
         AxisCollection XAxes { get; }
         AxisCollection YAxes { get; }
-        IAxis XAxis { get; set; }
-        IAxis YAxis { get; set; }
-        AnnotationCollection Annotations { get; set; }
+        IAxis YAxis { get; }
         ChartModifierSurface ModifierSurface { get; }
 
         void ZoomExtents();
@@ -41,6 +38,5 @@ namespace Abt.Controls.SciChart
         /// </summary>
         public Point MousePoint { get; }
         public MouseButtons MouseButtons { get; }
-        public bool Handled { get; set; }
     }
 }

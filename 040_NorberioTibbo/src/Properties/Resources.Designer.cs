@@ -24,13 +24,6 @@ namespace Norberio.Tibbo.Properties
 
         private static global::System.Resources.ResourceManager resourceMan;
 
-        private static global::System.Globalization.CultureInfo resourceCulture;
-
-        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal Resources()
-        {
-        }
-
         /// <summary>
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
@@ -49,30 +42,13 @@ namespace Norberio.Tibbo.Properties
         }
 
         /// <summary>
-        ///   Overrides the current thread's CurrentUICulture property for all
-        ///   resource lookups using this strongly typed resource class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture
-        {
-            get
-            {
-                return resourceCulture;
-            }
-            set
-            {
-                resourceCulture = value;
-            }
-        }
-
-        /// <summary>
         ///   Looks up a localized string similar to The IP address cannot be changed while DHCP is enabled..
         /// </summary>
         internal static string IDS_CHANGE_IP_WITH_DCHP
         {
             get
             {
-                return ResourceManager.GetString("IDS_CHANGE_IP_WITH_DCHP", resourceCulture);
+                return ResourceManager.GetString("IDS_CHANGE_IP_WITH_DCHP");
             }
         }
 
@@ -83,7 +59,7 @@ namespace Norberio.Tibbo.Properties
         {
             get
             {
-                return ResourceManager.GetString("IDS_INVALID_ECHO_PAR", resourceCulture);
+                return ResourceManager.GetString("IDS_INVALID_ECHO_PAR");
             }
         }
 
@@ -94,7 +70,7 @@ namespace Norberio.Tibbo.Properties
         {
             get
             {
-                return ResourceManager.GetString("IDS_NULL_CMD_DATA", resourceCulture);
+                return ResourceManager.GetString("IDS_NULL_CMD_DATA");
             }
         }
 
@@ -105,7 +81,7 @@ namespace Norberio.Tibbo.Properties
         {
             get
             {
-                return ResourceManager.GetString("IDS_NULL_PARAM_DATA", resourceCulture);
+                return ResourceManager.GetString("IDS_NULL_PARAM_DATA");
             }
         }
 
@@ -116,7 +92,7 @@ namespace Norberio.Tibbo.Properties
         {
             get
             {
-                return ResourceManager.GetString("ID_INVALID_PORT", resourceCulture);
+                return ResourceManager.GetString("ID_INVALID_PORT");
             }
         }
     }

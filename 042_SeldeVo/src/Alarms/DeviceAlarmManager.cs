@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using DynamicData;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using System.Xml.Linq;
 using Log.Core;
 

@@ -136,7 +136,6 @@ namespace Abt.Controls.SciChart.ChartModifiers
                 double a = calc.GetDataValue(start.Y), b = calc.GetDataValue(end.Y);
                 axis.VisibleRange = new DoubleRange(Math.Min(a, b), Math.Max(a, b));
             }
-            e.Handled = true;
         }
     }
 
@@ -148,7 +147,6 @@ namespace Abt.Controls.SciChart.ChartModifiers
         public override void OnModifierDoubleClick(ModifierMouseArgs e)
         {
             ParentSurface?.ZoomExtents();
-            e.Handled = true;
         }
     }
 }

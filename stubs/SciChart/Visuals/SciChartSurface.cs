@@ -44,7 +44,6 @@ namespace Abt.Controls.SciChart.Visuals
         public AnnotationCollection Annotations { get; set; } = new AnnotationCollection();
         public GridLinesPanel GridLinesPanel { get; } = new GridLinesPanel();
         public ChartModifierSurface ModifierSurface { get; } = new ChartModifierSurface();
-        public bool IsSuspended => _suspendCount > 0;
 
         /// <summary>
         /// The first X axis; setting it replaces the first one, or adds it when there is none.

@@ -14,15 +14,12 @@ namespace Abt.Controls.SciChart.Model.DataSeries
         IList XValues { get; }
         IList YValues { get; }
         int Count { get; }
-        bool AcceptsUnsortedData { get; set; }
-        bool IsSuspended { get; }
         IRange XRange { get; }
         IRange YRange { get; }
 
         void Clear();
         IUpdateSuspender SuspendUpdates();
         int FindIndex(IComparable x, SearchMode searchMode = SearchMode.Exact);
-        IDataSeries Clone();
     }
 
     /// <summary>

@@ -53,9 +53,6 @@ namespace Abt.Controls.SciChart.Visuals.Annotations
         IComparable X2 { get; set; }
         IComparable Y1 { get; set; }
         IComparable Y2 { get; set; }
-        bool IsHidden { get; set; }
-        string XAxisId { get; set; }
-        string YAxisId { get; set; }
     }
 
     public class AnnotationCollection : ObservableCollection<IAnnotation>
@@ -81,10 +78,8 @@ namespace Abt.Controls.SciChart.Visuals.Annotations
 
         public bool IsEditable { get; set; }
         public XyDirection DragDirections { get; set; } = XyDirection.XYDirection;
-        public double XDragStep { get; set; }
         public double YDragStep { get; set; }
         public AnnotationCoordinateMode CoordinateMode { get; set; }
-        public string XAxisId { get; set; } = AxisBase.DefaultAxisId;
         public string YAxisId { get; set; } = AxisBase.DefaultAxisId;
 
         public IComparable X1

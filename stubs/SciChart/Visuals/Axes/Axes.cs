@@ -32,12 +32,10 @@ namespace Abt.Controls.SciChart.Visuals.Axes
     public interface IAxis : IAxisParams
     {
         string Id { get; set; }
-        bool IsXAxis { get; }
         IRange VisibleRangeLimit { get; set; }
         AutoRange AutoRange { get; set; }
         string TextFormatting { get; set; }
         ILabelProvider LabelProvider { get; set; }
-        ITickProvider TickProvider { get; set; }
 
         event EventHandler<VisibleRangeChangedEventArgs> VisibleRangeChanged;
 

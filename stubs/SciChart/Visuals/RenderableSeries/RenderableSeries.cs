@@ -40,6 +40,7 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
             nameof(IsVisible), typeof(bool), typeof(BaseRenderableSeries), new PropertyMetadata(true));
 
         public IDataSeries DataSeries { get; set; }
+        public bool AntiAliasing { get; set; } = true;
         public bool IsSelected { get; set; }
         public Style SelectedSeriesStyle { get; set; }
         public string XAxisId { get; set; } = AxisBase.DefaultAxisId;
@@ -105,8 +106,6 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
             {
                 IsHit = isHit,
                 DataSeriesIndex = index,
-                DataSeriesName = DataSeries.SeriesName,
-                HitTestPoint = new Point(xCalc.GetCoordinate(x), yCalc.GetCoordinate(y)),
                 XValue = x,
                 YValue = y
             };
@@ -139,8 +138,6 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
 
         public bool IsHit { get; set; }
         public int DataSeriesIndex { get; set; }
-        public string DataSeriesName { get; set; }
-        public Point HitTestPoint { get; set; }
         public IComparable XValue { get; set; }
         public IComparable YValue { get; set; }
     }
@@ -152,12 +149,10 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
             RenderableSeries = renderableSeries;
             SeriesName = renderableSeries.DataSeries?.SeriesName;
             XValue = hitTestInfo.XValue;
-            IsHit = hitTestInfo.IsHit;
         }
 
         public IRenderableSeries RenderableSeries { get; }
         public string SeriesName { get; }
         public IComparable XValue { get; }
-        public bool IsHit { get; }
     }
 }
