@@ -13,6 +13,8 @@ using SeldeVo;
 
 namespace Norberio.EmberPlusServer
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Process-wide Ember+ provider; attach, detach, start and stop are serialized on one lock so
     /// the device map and provider change together.

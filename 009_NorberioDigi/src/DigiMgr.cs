@@ -45,6 +45,11 @@ namespace Norberio.Digi
         private const String NULL_MAC_AD = "255.255.255.255.255.255";
 
         /// <summary>
+        /// Address Search, ChangeIP and Reboot send to; the multicast group unless set otherwise.
+        /// </summary>
+        public static String GroupAddress { get; set; } = DIGI_IP_AD;
+
+        /// <summary>
         /// Set on every send here. After Connect it is also set for every message the comm manager
         /// reports as transmitted.
         /// </summary>
@@ -66,7 +71,7 @@ namespace Norberio.Digi
         /// Searches for devices (Ethernet only)
         public void Search(int timeout, IPAddress localIP)
         {
-            IPAddress groupIp = IPAddress.Parse(DIGI_IP_AD);
+            IPAddress groupIp = IPAddress.Parse(GroupAddress);
 
             // Releases the previous comm manager before _commMgr is replaced. Otherwise its RxMsg
             // handler would stay subscribed alongside the new one.
@@ -95,7 +100,7 @@ namespace Norberio.Digi
 
         public void ChangeIP(System.Net.IPAddress localIP, System.Net.IPAddress newIpAddress, System.Net.IPAddress newSubMask, System.Net.IPAddress newDefGateway, String MacAddress, String Password)
         {
-            IPAddress groupIp = IPAddress.Parse(DIGI_IP_AD);
+            IPAddress groupIp = IPAddress.Parse(GroupAddress);
 
             Disconnect();
 
@@ -116,7 +121,7 @@ namespace Norberio.Digi
 
         public void Reboot(System.Net.IPAddress localIP, String MacAddress, String Password)
         {
-            IPAddress groupIp = IPAddress.Parse(DIGI_IP_AD);
+            IPAddress groupIp = IPAddress.Parse(GroupAddress);
 
             Disconnect();
 

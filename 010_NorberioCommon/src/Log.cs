@@ -12,6 +12,11 @@ namespace Norberio.Common
         private static readonly object _locker = new object();
         private static StreamWriter _writer;
 
+        /// <summary>
+        /// Counter that numbers the connection threads in trace output.
+        /// </summary>
+        public static int NThread;
+
         public static void OpenLog(string path, int level, string header)
         {
             lock (_locker)

@@ -211,7 +211,7 @@ namespace Norberio.Protocol
 
 		}
 
-		public static MRKOldMsg Create(byte ad, Cmd cmd, byte[] payload)
+		public static MRKOldMsg Create(byte ad, Cmd cmd, byte[] payload = null)
 		{
 			return new MRKOldMsg(new Hdr(ad, cmd), payload, MsgStatus.EOT);
 		}

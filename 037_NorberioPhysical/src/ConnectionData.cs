@@ -29,7 +29,9 @@ namespace Norberio.Physical
             UPK300,
             UPKmini,
             Ethernet,
-            Netv21Bridge
+            Netv21Bridge,
+            Bluetooth,
+            BLE = Bluetooth
 
         }
 

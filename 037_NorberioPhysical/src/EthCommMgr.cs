@@ -507,8 +507,9 @@ namespace Norberio.Physical
 					if (_socketTx != null)
 					{
 						TraceData(true, msg.Data, msg.Size);
-						_socketTx.Send(msg.Data, 0, msg.Size, SocketFlags.None);
+						// LastSentMsg and TxMsg come first: a reply on a fast link can arrive before the write returns.
 						base.Send(msg);
+						_socketTx.Send(msg.Data, 0, msg.Size, SocketFlags.None);
 					}
 				}
         catch (SocketException e)

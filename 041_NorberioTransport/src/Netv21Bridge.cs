@@ -4,53 +4,27 @@ using Norberio.Protocol;
 namespace Norberio.Transport
 {
     /// <summary>
-    /// Virtual connection to a device behind a bridge device, on the bridge device's CommMgr:
-    /// each message goes out inside a NETv21 Net/Net_Bridge command, and bridged answers are
-    /// unwrapped by Netv21BridgeDecoder. The link and its answer timing belong to the bridge
-    /// device's own transport.
+    /// Virtual connection to a device behind a bridge device, on the bridge device's CommMgr: each
+    /// message goes out inside a NETv21 Net/Net_Bridge command. The link, its events and the timing
+    /// of its answers belong to the bridge device's own transport, so this one only sends.
     /// </summary>
     public class Netv21Bridge : TransportBase
     {
-        private NETv2Pkt _netv21;
-        private Netv21BridgeDecoder _decoder;
-
         public Netv21Bridge(ConnectionData connData, CommMgr commMgr) :
             base(connData.AppProtocol)
         {
             _commMgr = commMgr;
-            InitCommMgr(connData);
-
-            _netv21 = new NETv2Pkt(ProtocolType.NETv21);
-            _decoder = new Netv21BridgeDecoder();
+            TransportProtocol = connData.TransProtocol;
+            RespTimeout = connData.RespTimeout;
         }
 
         /// <summary>
-        /// The bridge device's transport sees every packet on the shared CommMgr and already
-        /// resends and times out the bridged ones.
+        /// Not subscribed: answers come in on the bridge device's transport, and the far device's
+        /// processor unwraps them with Netv21BridgeDecoder.
         /// </summary>
-        protected override bool TimesResponses
-        {
-            get { return false; }
-        }
-
         protected override bool HandleRxMsg(Msg msg)
         {
-            bool rxEvent = false;
-            lock (_lock)
-            {
-                int idx = 0;
-                while (idx < msg.Size)
-                {
-                    Msg bridged = _decoder.Extract(_netv21.Decode(msg.Data, msg.Size, ref idx) as NETv21Msg);
-                    if (bridged != null)
-                    {
-                        rxEvent = true;
-                        // A virtual connection may be made without receive queues.
-                        RxMsgQueue?[(int)MsgQueue.PriorityLevel.High].Put(bridged);
-                    }
-                }
-            }
-            return rxEvent;
+            return false;
         }
 
         /// <summary>

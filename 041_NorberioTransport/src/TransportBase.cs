@@ -130,15 +130,6 @@ namespace Norberio.Transport
         }
 
         /// <summary>
-        /// False for a transport that rides on a CommMgr whose own transport already times every
-        /// answer on it, so a message is not resent twice.
-        /// </summary>
-        protected virtual bool TimesResponses
-        {
-            get { return true; }
-        }
-
-        /// <summary>
         /// CommandHash of a sent message, to find its SetEventTimeout value; a transport that sends
         /// packets decodes the packet back.
         /// </summary>
@@ -151,7 +142,7 @@ namespace Norberio.Transport
         {
             Msg msg = e.Message;
             // Same rule as CommMgr.Send: raw messages and those without a response hold no slot.
-            if (TimesResponses && msg.ResponseRequired && !(msg is RawMsg))
+            if (msg.ResponseRequired && !(msg is RawMsg))
             {
                 int timeout;
                 string hash = CommandHashOf(msg);

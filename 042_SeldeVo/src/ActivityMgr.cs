@@ -13,6 +13,8 @@ using static SeldeVo.WDevice;
 
 namespace SeldeVo
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Runs one activity (firmware upgrade, channel-memory read or write) over a batch of devices.
     /// Each device moves through a State sequence driven by connection, browse, timer and processor
@@ -790,7 +792,7 @@ namespace SeldeVo
                 if (conn != null)
                 {
                     LogicPort port = conn.ConnectionData.LogicalPort;
-                    if (port == LogicPort.USB2 || port == LogicPort.USB)
+                    if (port == LogicPort.UPK300 || port == LogicPort.SiUSB)
                     {
                         if (data.Device.DeviceModel == Device.MTK982)
                             timer = 100;
@@ -1451,7 +1453,7 @@ namespace SeldeVo
                 && _activityData.ContainsKey(proc.Parent))
             {
                 var data = _activityData[proc.Parent];
-                if ((ActivityResult)e.Result == ActivityResult.Success)
+                if ((ActivityResultCode)e.Result == ActivityResultCode.Success)
                 {
                     // A started secondary step returns early, leaving State, Success and the
                     // subscriptions untouched for the next Done.
@@ -1555,7 +1557,7 @@ namespace SeldeVo
             // Once a secondary image has been written, the device may need a boot operation to
             // apply it. Null means none is needed, and the upgrade counts as finished.
             FwUpdateExecOperation operation = multiFwUpdaterDevice.MultiFwUpdateManager.GetFwUpdateRequiredBootOperation(fwFileIndex);
-            if (operation != FwUpdateExecOperation.Null)
+            if (operation != FwUpdateExecOperation.None)
             {
                 fwUpdateDevice.FwUpdateManager.Execute((int)operation);
                 multiFwUpdaterDevice.MultiFwUpdateManager.SetFwFileState(fwFileIndex, FwUpdateState.Executing);

@@ -317,7 +317,7 @@ namespace SeldeVo
         /// </summary>
         bool _ReadChMem(int firstGr, int nGroups, int firstCh, int nChannels, bool rdAll)
         {
-            Log.Trace("Start reading ChMem from target.");
+            Norberio.Common.Log.Trace("Start reading ChMem from target.");
 
             if (_status != Status.Idle)
             {
@@ -457,7 +457,7 @@ namespace SeldeVo
             }
             catch (Exception ex)
             {
-                Log.TraceException(ex);
+                Norberio.Common.Log.TraceException(ex);
                 _status = Status.Idle;
             }
 
@@ -546,13 +546,13 @@ namespace SeldeVo
 
             switch (msg.Command)
             {
-                case NETv2Msg.Cmd.SET_CHANNEL:
+                case NETv2Msg.Cmd.MEMCHANNEL:
                     msgHandled = SetCh(msg.Payload);
                     break;
-                case NETv2Msg.Cmd.SET_GROUP:
+                case NETv2Msg.Cmd.MEMGROUP:
                     msgHandled = SetGr(msg.Payload);
                     break;
-                case NETv2Msg.Cmd.WRITE_CHANNEL_EXP:
+                case NETv2Msg.Cmd.CH_MEM2:
                     // Only the default subcommand with an 11-byte payload is a channel
                     // name/expander reply. Byte 1 is the channel number.
                     if (msg.SubCommand == default(NETv2Msg.SubCmd) && msg.PayloadSize == 11)
@@ -632,16 +632,16 @@ namespace SeldeVo
 
             switch ((NETv21Msg.Command)msg.Header.Command)
             {
-                case NETv21Msg.Command.WhRrfCh:
+                case NETv21Msg.Command.ChannelMemmory_Ch:
                     msgHandled = SetCh(msg.Payload);
                     break;
-                case NETv21Msg.Command.WhRrfGr:
+                case NETv21Msg.Command.ChannelMemmory_Gr:
                     msgHandled = SetGr(msg.Payload);
                     break;
-                case NETv21Msg.Command.WhRrfFullGr:
+                case NETv21Msg.Command.ChannelMemmory_Gr_Full:
                     msgHandled = SetFullGr(msg.Payload);
                     break;
-                case NETv21Msg.Command.WhRrfChName:
+                case NETv21Msg.Command.ChannelMemory_Ch_Name:
                     msgHandled = SetChName(msg.Payload);
                     break;
             }
@@ -657,20 +657,20 @@ namespace SeldeVo
             switch (msg.Header.Command)
             {
                 // AMX Tx
-                case NETv1Msg.Cmd.READ_GRHEADER_COMP:
+                case NETv1Msg.Cmd.CH_MEM_GR_NAME_EXT_RD:
                     msgHandled = SetGrv1(msg.Payload);
                     break;
-                case NETv1Msg.Cmd.READ_CH_COMP:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_EXT_RD:
                     msgHandled = SetChv1(msg.Payload);
                     break;
-                case NETv1Msg.Cmd.READ_MULTIPLE_CH_COMP:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_6_RD:
                     msgHandled = SetNChv1(msg.Payload);
                     break;
-                case NETv1Msg.Cmd.SET_GR:
+                case NETv1Msg.Cmd.CH_MEM_GR_NAME_EXT_WR:
                     OnSetGr();
                     msgHandled = true;
                     break;
-                case NETv1Msg.Cmd.SET_CH_COMP:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_EXT_WR:
                     msgHandled = OnSetCh();
                     break;
             }

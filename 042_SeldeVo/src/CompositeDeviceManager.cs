@@ -49,7 +49,7 @@ namespace SeldeVo
         {
             try
             {
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                     LogEvents.Discovery.DISCOVERY, "Found USB HUB: {Path:l}.", hub.DevicePath);
 
                 var target = hub.ChildDevices.FirstOrDefault(x => 
@@ -221,7 +221,7 @@ namespace SeldeVo
 
                             if (look != null)
                             {
-                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY, 
+                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, 
                                     LogEvents.Discovery.DISCOVERY, "Found USB parent: {Path:l}.", ((UsbDevice)look).ComPort);
 
                                 var parent = FindCompositeDeviceByParentId(look.InstanceId);
@@ -237,7 +237,7 @@ namespace SeldeVo
                                     lock (parent)
                                     {
                                         parent.Children.Add(device);
-                                        LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                                        LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                                             LogEvents.Discovery.DISCOVERY, "Added child: {Child:l}.", ((WDevice)device).DeviceModel);
                                     }
                                 }
@@ -248,13 +248,13 @@ namespace SeldeVo
                                 // depends on how the hub enumerates its children.
                                 device.PortNumber = hub.ChildDevices.IndexOf(usbDevice);
 
-                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                                     LogEvents.Discovery.DISCOVERY, "Found USB child device. Parent HUB DevicePath = {Path:l}. USB ID = {ID:l}.", hub.DevicePath, comPortInfo.PnPDeviceId);
 
                                 return;
                             }
 
-                            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                                 LogEvents.Discovery.DISCOVERY, "NOT Found USB HUB for device = {ID:l}.", comPortInfo.PnPDeviceId);
                         }
 
@@ -264,7 +264,7 @@ namespace SeldeVo
                     }
                 }
 
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                     LogEvents.Discovery.DISCOVERY, "NOT Found USB HUB for device = {ID:l}.", comPortInfo.PnPDeviceId);
             });
         }
@@ -298,13 +298,13 @@ namespace SeldeVo
                                     device.PortNumber = socketParameters.Item2;
                                 }
 
-                                LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.DISCOVERY,
+                                LogWrapper.LogMessage(LogEventLevel.Debug, LogDomains.ID.Discovery,
                                     LogEvents.Discovery.COMPOSITE, "Found ETH child device. Parent ID = {Parent}. Child ID = {Child}.",
                                     parent, socketId);
                             }
                             else
                             {
-                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DISCOVERY,
+                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery,
                                     LogEvents.Discovery.COMPOSITE, "Found ETH child device ({Child})" +
                                     $"already registered on parent ({{parentId}}).",
                                     socketId, parent);
@@ -314,7 +314,7 @@ namespace SeldeVo
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.DISCOVERY,
+                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Discovery,
                         LogEvents.Discovery.COMPOSITE, ex,
                         "Error registering ETH child device: {socketId}.", socketId);
                 }

@@ -9,6 +9,9 @@ using Norberio.Transport;
 
 namespace SeldeVo
 {
+    using Log = Norberio.Common.Log;
+    using Protocol = Norberio.Protocol;
+
     /// <summary>
     /// Owns one transport plus the two priority receive queues and the transmit queue it shares
     /// with that transport, and runs a background thread that dispatches received messages to
@@ -111,24 +114,24 @@ namespace SeldeVo
                         case ConnectionData.LogicPort.Bluetooth:
                             _transport = new NETv2(
                                 connData,
-                                ConnectionData.ApplicationProtocol.Norberio);
+                                ConnectionData.ApplicationProtocol.NETv2);
                             break;
                         case ConnectionData.LogicPort.Serial:
                             // A Serial or Ethernet AppProtocol not listed here for Serial leaves
                             // _transport null, and the lines after the switch then throw.
                             switch (connData.AppProtocol)
                             {
-                                case ConnectionData.ApplicationProtocol.Norberio:
+                                case ConnectionData.ApplicationProtocol.NETv2:
                                     _transport = new NETv2(
                                         connData,
-                                        ConnectionData.ApplicationProtocol.Norberio);
+                                        ConnectionData.ApplicationProtocol.NETv2);
                                     ((NETv2)_transport).Instance = Instance;
                                     ((NETv2)_transport).CommMgr.Instance = Instance;
                                     break;
-                                case ConnectionData.ApplicationProtocol.Wiview:
+                                case ConnectionData.ApplicationProtocol.NETv21:
                                     _transport = new NETv2(
                                         connData,
-                                        ConnectionData.ApplicationProtocol.Wiview);
+                                        ConnectionData.ApplicationProtocol.NETv21);
                                     ((NETv2)_transport).Instance = Instance;
                                     ((NETv2)_transport).CommMgr.Instance = Instance;
                                     break;
@@ -137,21 +140,21 @@ namespace SeldeVo
                         case ConnectionData.LogicPort.Ethernet:
                             switch (connData.AppProtocol)
                             {
-                                case ConnectionData.ApplicationProtocol.Norberio:
+                                case ConnectionData.ApplicationProtocol.NETv2:
                                     _transport = new NETv2(
                                         connData, 
-                                        ConnectionData.ApplicationProtocol.Norberio);
+                                        ConnectionData.ApplicationProtocol.NETv2);
                                     ((NETv2)_transport).Instance = Instance;
                                     ((NETv2)_transport).CommMgr.Instance = Instance;
                                     break;
-                                case ConnectionData.ApplicationProtocol.Wiview:
+                                case ConnectionData.ApplicationProtocol.NETv21:
                                     _transport = new NETv2(
                                         connData,
-                                        ConnectionData.ApplicationProtocol.Wiview);
+                                        ConnectionData.ApplicationProtocol.NETv21);
                                     ((NETv2)_transport).Instance = Instance;
                                     ((NETv2)_transport).CommMgr.Instance = Instance;
                                     break;
-                                case ConnectionData.ApplicationProtocol.MarkoneOld:
+                                case ConnectionData.ApplicationProtocol.OldMRK:
                                     _transport = new MRKOld(
                                         connData);
                                     break;
@@ -159,13 +162,13 @@ namespace SeldeVo
                                     throw new System.Exception("Invalid application protocol for Ethernet physical connection.");
                             }
                             break;
-                        case ConnectionData.LogicPort.UsbPipe10K:
+                        case ConnectionData.LogicPort.UPK300:
                             _transport = new UPK300(
                                     connData);
                             ((UPK300)_transport).Instance = Instance;
                             ((UPK300)_transport).CommMgr.Instance = Instance;
                             break;
-                        case ConnectionData.LogicPort.UsbMini:
+                        case ConnectionData.LogicPort.UPKmini:
                             _transport = new UPKmini(
                                     connData);
                             ((UPKmini)_transport).Instance = Instance;
@@ -197,7 +200,7 @@ namespace SeldeVo
         /// </summary>
         public bool VirtualConnect(ConnectionData connData, CommMgr commMgr)
         {
-            if (connData.LogicalPort == ConnectionData.LogicPort.NetLogic)
+            if (connData.LogicalPort == ConnectionData.LogicPort.Netv21Bridge)
             {
                 _connData = connData;
                 _transport = new Netv21Bridge(
@@ -294,7 +297,7 @@ namespace SeldeVo
         }
         public void BridgeCommunicationTimeout(Msg.MsgEventArgs e)
         {
-            if (_connData.LogicalPort == ConnectionData.LogicPort.NetLogic)
+            if (_connData.LogicalPort == ConnectionData.LogicPort.Netv21Bridge)
                 FireCommunicationTimeout(e);
         }
         private void FireCommunicationTimeout(Msg.MsgEventArgs e)
@@ -378,14 +381,14 @@ namespace SeldeVo
                 // Once the medium queue holds more than the limit, the whole backlog is discarded
                 // rather than only the overflow; for example, with the default of 30, a 31st
                 // queued message clears all 31.
-                if (_maxMediumQueueLevel >= 0 && _queueRxMsg[(int)MsgQueue.PriorityLevel.MEDIUM].Count > _maxMediumQueueLevel)
+                if (_maxMediumQueueLevel >= 0 && _queueRxMsg[(int)MsgQueue.PriorityLevel.Medium].Count > _maxMediumQueueLevel)
                 {
-                    Log.Trace(_logHeader + $" - RX medium priority queue flushed: {_queueRxMsg[(int)MsgQueue.PriorityLevel.MEDIUM].Count} msgs");
-                    _queueRxMsg[(int)MsgQueue.PriorityLevel.MEDIUM].Flush();
+                    Log.Trace(_logHeader + $" - RX medium priority queue flushed: {_queueRxMsg[(int)MsgQueue.PriorityLevel.Medium].Count} msgs");
+                    _queueRxMsg[(int)MsgQueue.PriorityLevel.Medium].Flush();
                 }
                 // Stops at the first non-empty queue, so one message is taken per pass with HIGH
                 // first.
-                for (MsgQueue.PriorityLevel i = MsgQueue.PriorityLevel.HIGH; (int)i < 2; i++)
+                for (MsgQueue.PriorityLevel i = MsgQueue.PriorityLevel.High; (int)i < 2; i++)
                 {
                     msg = _queueRxMsg[(int)i].Get();
                     if (msg != null)

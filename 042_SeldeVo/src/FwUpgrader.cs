@@ -507,7 +507,7 @@ namespace SeldeVo
                                         trying = false;
                                     }
                                     break;
-                                case Hex.Record.Type.ExtendedLinearAddress:
+                                case Hex.Record.Type.ExtLinearAd:
                                     // The two data bytes form the upper 16 address bits. Example:
                                     // data 0x08 0x00 gives 0x08000000.
                                     _wrMemAdH = (hexRecord.Data[0] << 8) + hexRecord.Data[1];
@@ -537,9 +537,9 @@ namespace SeldeVo
                             var srecFile = _upgFile.Records[_pktIdx] as SRec.Record;
                             switch (srecFile.RecordType)
                             {
-                                case SRec.Record.Type.Data_16:
-                                case SRec.Record.Type.Data_24:
-                                case SRec.Record.Type.Data_32:
+                                case SRec.Record.Type.S1:
+                                case SRec.Record.Type.S2:
+                                case SRec.Record.Type.S3:
                                     int wrAd = (int)srecFile.LoadOffset;
                                     if (!WriteRecord(wrAd, srecFile))
                                     {
@@ -550,13 +550,13 @@ namespace SeldeVo
                                         trying = false;
                                     }
                                     break;
-                                case SRec.Record.Type.EndOfBlock_16:
-                                case SRec.Record.Type.EndOfBlock_24:
-                                case SRec.Record.Type.EndOfBlock_32:
+                                case SRec.Record.Type.S9:
+                                case SRec.Record.Type.S8:
+                                case SRec.Record.Type.S7:
                                     trying = false;
                                     r = false;
                                     break;
-                                case SRec.Record.Type.BlockHeader:
+                                case SRec.Record.Type.S0:
                                 default:
                                     _pktIdx++;
                                     break;
@@ -647,13 +647,13 @@ namespace SeldeVo
 
         private void EraseMemory(int ad, int size)
         {
-            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.USER, LogEvents.FwUpdate.ERASE, "Erasing memory at address 0x{ad:X8} with size 0x{size:X}", ad, size);
+            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.FwUpdate, LogEvents.FwUpdate.ERASE, "Erasing memory at address 0x{ad:X8} with size 0x{size:X}", ad, size);
             ((IFwUpgrader)_processor.AppMsgSender).SendCmd_EraseMemory(ad, size);
         }
 
         private void WriteMemory(int ad, byte[] data)
         {
-            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.USER, LogEvents.FwUpdate.WRITE, "Writing memory at address 0x{ad:X8} with size 0x{size:X}", ad, data.Length);
+            LogWrapper.LogMessage(LogEventLevel.Information, LogDomains.ID.FwUpdate, LogEvents.FwUpdate.WRITE, "Writing memory at address 0x{ad:X8} with size 0x{size:X}", ad, data.Length);
             ((IFwUpgrader)_processor.AppMsgSender).SendCmd_WriteMemory(ad, data);
         }
 

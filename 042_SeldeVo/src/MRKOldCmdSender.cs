@@ -47,17 +47,17 @@ namespace SeldeVo
                 }
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_111, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.OPEN, buffer));
         }
 
         public override void SendCmd_Close()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_99));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.CLOSE));
         }
 
         public override void SendCmd_ReadID()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_73));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.ID_RD));
         }
 
         public void SendCmd_ExecBootloader(string text)
@@ -68,13 +68,13 @@ namespace SeldeVo
                 buffer[i] = (byte)(text[i]);
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_85, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.BOOT_WR, buffer));
         }
 
         // Lettura configurazioni uscite digitali
         public void SendCmd_ReadAdvOutConfig()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_75));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.AOC_RD));
         }
 
         // Scrittura configurazioni uscite digitali
@@ -91,12 +91,12 @@ namespace SeldeVo
             data[4] = (byte)(48 + comTsqAdv);
             data[5] = (byte)(48 + gpiTsqAdv);
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_203, data));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.AOC_WR, data));
         }
 
         public void SendCmd_ReadCh()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_67));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.CH_RD));
         }
 
         public void SendCmd_WriteCh(bool userGr, int gr, int ch)
@@ -112,12 +112,12 @@ namespace SeldeVo
             buffer[3] = (byte)str[0];
             buffer[4] = (byte)str[1];
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_195, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.CH_WR, buffer));
         }
 
         public void SendCmd_ReadDisp()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_68));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.DISP_RD));
         }
 
         public void SendCmd_WriteDisp(int mode)
@@ -126,17 +126,17 @@ namespace SeldeVo
             // Only the first character of the number is sent, so mode 12 goes out as '1' and a
             // negative mode as '-'.
             buffer[0] = (byte)mode.ToString()[0];
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_196, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.DISP_WR, buffer));
         }
 
         public void SendCmd_ReadError()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_69));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.ERROR_RD));
         }
 
         public void SendCmd_ReadTunedFreq()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_70));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.FREQ_RD));
         }
 
         public void SendCmd_WriteTunedFreq(int freqHz)
@@ -156,7 +156,7 @@ namespace SeldeVo
                 buffer[i] = (byte)str[i];
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_198, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.FREQ_WR, buffer));
         }
 
         public void SendCmd_WriteTunedTmpFreq(int freqHz)
@@ -172,17 +172,17 @@ namespace SeldeVo
                 buffer[i] = (byte)str[i];
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_230, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.FRQTMP_WR, buffer));
         }
 
         public void SendCmd_WriteLocal()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_204));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.LOCAL_WR));
         }
 
         public void SendCmd_ReadName()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_78));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.NAME_RD));
         }
 
         public void SendCmd_WriteName(string name, bool saveE2)
@@ -205,17 +205,17 @@ namespace SeldeVo
             // The ninth byte is the save flag, '1' or '0'.
             buffer[8] = (byte)(saveE2 ? '1' : '0');
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_206, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.NAME_WR, buffer));
         }
 
         public void SendCmd_ReadNCh()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_110));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.NCH_RD));
         }
 
         public void SendCmd_ReadNrSys()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_88));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.NRSYS_RD));
         }
 
         public void SendCmd_WriteNrSys(int nr)
@@ -223,63 +223,63 @@ namespace SeldeVo
             byte[] buffer = new byte[1];
             // Single ASCII digit, so nr must be 0..9.
             buffer[0] = (byte)(48 + nr);
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_216, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.NRSYS_WR, buffer));
         }
 
         public void SendCmd_ReadPeakHold()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_80));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.PKHOLD_RD));
         }
 
         public void SendCmd_WritePeakHold(bool enabled)
         {
             byte[] buffer = new byte[1];
             buffer[0] = (byte)(enabled ? '1' : '0');
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_208, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.PKHOLD_WR, buffer));
         }
 
         public void SendCmd_ReadRange()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_82));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RANGE_RD));
         }
 
         public void SendCmd_ReadRead()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_63));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.READ_RD));
         }
 
         public void SendCmd_WriteRemote()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_242));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.REMOTE_WR));
         }
 
         public void SendCmd_ReadRfMax()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_94));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFMAX_RD));
         }
 
         public void SendCmd_WriteRfdMax(bool enabled)
         {
             byte[] buffer = new byte[1];
             buffer[0] = (byte)(enabled ? '1' : '0');
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_222, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFMAX_WR, buffer));
         }
 
         public void SendCmd_ReadRfMin()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_95));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFMIN_RD));
         }
 
         public void SendCmd_WriteRfMin(bool enabled)
         {
             byte[] buffer = new byte[1];
             buffer[0] = (byte)(enabled ? '1' : '0');
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_223, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFMIN_WR, buffer));
         }
 
         public void SendCmd_ReadSquelch()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_81));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.SQUELCH_RD));
         }
 
         public void SendCmd_WriteSquelch(int squelch, bool saveE2)
@@ -290,27 +290,27 @@ namespace SeldeVo
             buffer[0] = (byte)str[0];
             buffer[1] = (byte)str[1];
             buffer[2] = (byte)(saveE2 ? '1' : '0');
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_209, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.SQUELCH_WR, buffer));
         }
 
         public void SendCmd_ReadStatus()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_83));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.STATUS_RD));
         }
 
         public void SendCmd_ReadStep()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_115));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.STEP_RD));
         }
 
         public void SendCmd_ReadTemp()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_84));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.TEMP_RD));
         }
 
         public void SendCmd_ReadTone()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_116));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.TONE_RD));
         }
 
         public void SendCmd_WriteTone(int tone)
@@ -318,7 +318,7 @@ namespace SeldeVo
             byte[] buffer = new byte[1];
             // Single ASCII digit, so tone must be 0..9.
             buffer[0] = (byte)(48 + tone);
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_244, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.TONE_WR, buffer));
         }
 
         public void SendCmd_ReadMemCh(bool userGr, int gr, int ch)
@@ -332,7 +332,7 @@ namespace SeldeVo
             buffer[3] = (byte)str[0];
             buffer[4] = (byte)str[1];
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_60, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.WCH_RD, buffer));
         }
 
         public void SendCmd_WriteMemCh(bool userGr, int gr, int ch, double freqMHz)
@@ -354,12 +354,12 @@ namespace SeldeVo
                 buffer[5 + i] = (byte)str[i];
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_62, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.WCH_WR, buffer));
         }
 
         public void SendCmd_ReadAbias()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_66));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.ABIAS_RD));
         }
 
         public void SendCmd_WriteAbias(bool rfAOn, bool rfBOn)
@@ -367,12 +367,12 @@ namespace SeldeVo
             byte[] buffer = new byte[2];
             buffer[0] = (byte)(rfAOn ? '1' : '0');
             buffer[1] = (byte)(rfBOn ? '1' : '0');
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_194, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.ABIAS_WR, buffer));
         }
 
         public void SendCmd_ReadConfig()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_103));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.CONFIG_RD));
         }
 
         public void SendCmd_WritePassword(string oldPsw, string newPsw)
@@ -392,17 +392,17 @@ namespace SeldeVo
                 buffer[16 + i] = (byte)newPsw[i];
             }
 
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_112, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.PASSW_WR, buffer));
         }
 
         public void SendCmd_ReadPss()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_65));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.PSS_RD));
         }
 
         public void SendCmd_ReadRfBand()
         {
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_114));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFBAND_RD));
         }
 
         public void SendCmd_WriteRfBand(byte config)
@@ -411,7 +411,7 @@ namespace SeldeVo
             var str = String.Format("{0:D2}", config);
             buffer[0] = (byte)str[0];
             buffer[1] = (byte)str[1];
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_210, buffer));
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RFBAND_WR, buffer));
         }
 
         public void SendCmd_WriteRun(bool[] run)
@@ -425,7 +425,7 @@ namespace SeldeVo
             }
 
             // This command is queued at high priority, unlike the other commands here.
-            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.C_64, data), CommMgr.TxPriorityLevel.High);
+            Send(MRKOldMsg.Create(_ad, MRKOldMsg.Cmd.RUN_RD, data), CommMgr.TxPriorityLevel.High);
         }
     }
 }

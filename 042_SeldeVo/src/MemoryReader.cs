@@ -9,6 +9,8 @@ using Norberio.Common;
 
 namespace SeldeVo
 {
+    using Log = Norberio.Common.Log;
+
     public class MemoryReader
     {
         private string _fname;

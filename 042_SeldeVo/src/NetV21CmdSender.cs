@@ -649,7 +649,7 @@ namespace SeldeVo
             // A null parameter, or one that is not readable, is skipped silently.
             if (parameter != null && parameter.IsReadable)
             {
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Device, LogEvents.Devices.SETTINGS, "{Device:l}: reading parameter {Name:l}.", parameter.DeviceName, parameter.QualifiedName);
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS, "{Device:l}: reading parameter {Name:l}.", parameter.DeviceName, parameter.QualifiedName);
 
                 SendCmd_DataListReadData(parameter.Address);
             }
@@ -663,13 +663,13 @@ namespace SeldeVo
         {
             if (parameter == null)
             {
-                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Device, LogEvents.Devices.SETTINGS, "{Device:l}: writing null parameter.", parameter?.DeviceName);
+                LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS, "{Device:l}: writing null parameter.", parameter?.DeviceName);
                 throw new NullReferenceException("Writing null parameter");
             }
 
             if (parameter.IsWritable)
             {
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Device, LogEvents.Devices.SETTINGS, "{Device:l}: writing parameter {Name:l} = {Value}.", parameter.DeviceName, parameter.QualifiedName, value);
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS, "{Device:l}: writing parameter {Name:l} = {Value}.", parameter.DeviceName, parameter.QualifiedName, value);
 
                 int payloadOffset = 0;
                 // The payload is sized from the descriptor. The 4-byte address comes first and the
@@ -688,7 +688,7 @@ namespace SeldeVo
                         break;
                     }
 
-                    case DataType.Enumerator:
+                    case DataType.Enum:
                     {
                         // An enumerator is written with its underlying EnumType width. Any other
                         // EnumType throws before anything is sent.
@@ -779,7 +779,7 @@ namespace SeldeVo
         {
             if (parameter != null && parameter.IsWritable)
             {
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Device, LogEvents.Devices.SETTINGS, "{Device:l}: writing settings parameter {Name:l} = {Value:l}.", parameter.DeviceName, parameter.QualifiedName, settingsData.Value);
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS, "{Device:l}: writing settings parameter {Name:l} = {Value:l}.", parameter.DeviceName, parameter.QualifiedName, settingsData.Value);
 
                 int payloadOffset = 0;
                 var payload = new byte[sizeof(UInt32) + parameter.Descriptor.PayloadSize];
@@ -793,7 +793,7 @@ namespace SeldeVo
                         Array.Copy(asciiValue, 0, payload, payloadOffset, Math.Min(asciiValue.Length, parameter.Descriptor.PayloadSize));
                         break;
                     }
-                    case DataType.Enumerator:
+                    case DataType.Enum:
                     {
                         switch (parameter.Descriptor.EnumType)
                         {
@@ -937,40 +937,40 @@ namespace SeldeVo
             // after the address.
             switch (parameter.DataType)
             {
-                case Brarolio.Core.DataList.DataType.DataBool:
+                case Brarolio.Core.DataList.DataType.Bool:
                     // Bool and the 8-bit types are stored directly at the offset without advancing
                     // it. This is enough because nothing is appended after the value.
                     payload[offset] = (byte)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value);
                     break;
-                case Brarolio.Core.DataList.DataType.DataUInt8:
-                case Brarolio.Core.DataList.DataType.DataEnumU8:
+                case Brarolio.Core.DataList.DataType.UInt8:
+                case Brarolio.Core.DataList.DataType.Enum:
                     payload[offset] = (byte)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value);
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumI8:
+                case Brarolio.Core.DataList.DataType.Int8:
                     AppendInt8(payload, ref offset, (sbyte)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumI16:
+                case Brarolio.Core.DataList.DataType.Int16:
                     AppendInt16(payload, ref offset, (short)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumU16:
+                case Brarolio.Core.DataList.DataType.UInt16:
                     AppendUInt16(payload, ref offset, (ushort)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumI32:
+                case Brarolio.Core.DataList.DataType.Int32:
                     AppendInt32(payload, ref offset, (int)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumU32:
+                case Brarolio.Core.DataList.DataType.UInt32:
                     AppendUInt32(payload, ref offset, (uint)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumI64:
+                case Brarolio.Core.DataList.DataType.Int64:
                     AppendInt64(payload, ref offset, (long)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataEnumU64:
+                case Brarolio.Core.DataList.DataType.UInt64:
                     AppendUInt64(payload, ref offset, (ulong)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataFloat32:
+                case Brarolio.Core.DataList.DataType.Float32:
                     AppendFloat32(payload, ref offset, (float)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
-                case Brarolio.Core.DataList.DataType.DataFloat64:
+                case Brarolio.Core.DataList.DataType.Float64:
                     AppendFloat64(payload, ref offset, (double)((Brarolio.Core.DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
             }

@@ -41,20 +41,20 @@ namespace SeldeVo
                 switch (rxMsg.Header.Command)
                 {
                     // erase
-                    case NETv1Msg.Cmd.C_69:
+                    case NETv1Msg.Cmd.ERASE:
 
                         HandleRxErase(true);
                         break;
 
                     // read
-                    case NETv1Msg.Cmd.C_68:
+                    case NETv1Msg.Cmd.READ:
 
                         HandleRxRead(rxMsg);
 
                         break;
 
                     // write
-                    case NETv1Msg.Cmd.C_196:
+                    case NETv1Msg.Cmd.WRITE:
 
                         HandleRxWrite(true);
 

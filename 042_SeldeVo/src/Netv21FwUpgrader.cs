@@ -1,7 +1,6 @@
 using System;
 using Norberio.Common;
 using Norberio.Protocol;
-using Norberio.Sessions;
 using Norberio.Transport;
 
 
@@ -60,22 +59,22 @@ namespace SeldeVo
 
 			switch (rxNetMsg.Header.Command)
 			{
-				case (byte)NETv21Msg.Command.ErasePage:
+				case (byte)NETv21Msg.Command.Bootloader_Erase:
 					{
-						HandleRxErase(rxNetMsg.ResponseCode == NetMsg.RespCode.Positive);
+						HandleRxErase(rxNetMsg.ResponseCode == NetMsg.RespCode.OK);
 						break;
 					}
-				case (byte)NETv21Msg.Command.Read:
+				case (byte)NETv21Msg.Command.Bootloader_Read:
 					{
 						HandleRxRead(rxNetMsg);
 						break;
 					}
-				case (byte)NETv21Msg.Command.Write:
+				case (byte)NETv21Msg.Command.Bootloader_Write:
 					{
-						HandleRxWrite(rxNetMsg.ResponseCode == NetMsg.RespCode.Positive);
+						HandleRxWrite(rxNetMsg.ResponseCode == NetMsg.RespCode.OK);
 						break;
 					}
-				case (byte)NETv21Msg.Command.Execute:
+				case (byte)NETv21Msg.Command.Bootloader_Exec:
 					{
 						HandleExecute(rxNetMsg);
 						break;
@@ -94,7 +93,7 @@ namespace SeldeVo
 				{
 					// A positive-class code other than plain Positive on an event is ignored
 					// without reporting progress or completion.
-					if (netv2Msg.ResponseCode != NetMsg.RespCode.Positive)
+					if (netv2Msg.ResponseCode != NetMsg.RespCode.OK)
 					{
 						return;
 					}

@@ -44,19 +44,19 @@ namespace SeldeVo
 
             NETv2Msg m = msg as NETv2Msg;
 
-            if (m.Command == NETv2Msg.Cmd.BCMD)
+            if (m.Command == NETv2Msg.Cmd.BOOTLOADER)
             {
                 switch (m.SubCommand)
                 {
-                    case NETv2Msg.SubCmd.BlErase:
+                    case NETv2Msg.SubCmd.BL_ERASE:
                         // Erase and write succeed only when the unit answers OK; any other
                         // response code is passed on as a failure.
                         HandleRxErase(m.ResponseCode == NETv2Msg.RespCode.OK);
                         break;
-                    case NETv2Msg.SubCmd.BlRawRead:
+                    case NETv2Msg.SubCmd.BL_READ:
                         HandleRxRead(m);
                         break;
-                    case NETv2Msg.SubCmd.BlRawWrite:
+                    case NETv2Msg.SubCmd.BL_WRITE:
                         HandleRxWrite(m.ResponseCode == NETv2Msg.RespCode.OK);
                         break;
                 }

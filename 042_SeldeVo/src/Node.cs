@@ -55,11 +55,11 @@ namespace SeldeVo
             {
                 switch (msg.Header.Command)
                 {
-                    case NETv1Msg.Cmd.NETv1_Rep_Open:
+                    case NETv1Msg.Cmd.OPEN:
                         handled = true;
                         // An open reply counts only when it is a single OK byte; anything else is
                         // handled without changing state.
-                        if (msg.PayloadSize == 1 && msg.Payload[0] == NETv1Msg.MsgResponse.NETv1_MSG_OK)
+                        if (msg.PayloadSize == 1 && msg.Payload[0] == (byte)NETv1Msg.MsgStatus.ACK)
                         {
                             if (!IsOpened)
                             {
@@ -71,11 +71,11 @@ namespace SeldeVo
                             }
                         }
                         break;
-                    case NETv1Msg.Cmd.NETv1_Rep_Close:
+                    case NETv1Msg.Cmd.CLOSE:
                         handled = true;
                         if (msg.PayloadSize == 1)
                         {
-                            if ((msg.Payload[0] == NETv1Msg.MsgResponse.NETv1_MSG_OK) && IsOpened)
+                            if ((msg.Payload[0] == (byte)NETv1Msg.MsgStatus.ACK) && IsOpened)
                             {
                                 IsOpened = false;
                                 if (Closed != null)
@@ -87,15 +87,15 @@ namespace SeldeVo
                         else
                             overflow = true;
                         break;
-                    case NETv1Msg.Cmd.NETv1_Rep_ID:
+                    case NETv1Msg.Cmd.ID_RD:
                         handled = true;
                         ID.SetFromNetv1Payload(msg.Payload, 0);
                         break;
-                    case NETv1Msg.Cmd.NETv1_Rep_Serial:
+                    case NETv1Msg.Cmd.SERIAL_RD:
                         handled = true;
                         Serial.SetFromPayload(msg.Payload, 0);
                         break;
-                    case NETv1Msg.Cmd.NETv1_Cmd_Status:
+                    case NETv1Msg.Cmd.STATUS_RD:
                         handled = true;
                         break;
                 }
@@ -133,7 +133,7 @@ namespace SeldeVo
             {
                 switch (msg.Command)
                 {
-                    case NETv2Msg.Cmd.INFO:
+                    case NETv2Msg.Cmd.OPEN:
                         handled = true;
                         if (msg.PayloadSize == 1)
                         {
@@ -179,7 +179,7 @@ namespace SeldeVo
                         handled = true;
                         Who.SetFromPayload(msg.Payload, 0);
                         break;
-                    case NETv2Msg.Cmd.BL_VER:
+                    case NETv2Msg.Cmd.BOOTVER:
                         handled = true;
                         // A boot loader version needs at least three bytes; the format comes from
                         // the payload size.
@@ -217,11 +217,11 @@ namespace SeldeVo
 
             try
             {
-                if (msg.Header.Group == (int)NETv21Msg.HeaderGroup.GENERIC)
+                if (msg.Header.Group == (int)NETv21Msg.Group.System)
                 {
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.INFO:
+                        case NETv21Msg.Command.System_Open:
                             handled = true;
                             if (msg.PayloadSize == 1)
                             {
@@ -237,7 +237,7 @@ namespace SeldeVo
                             else
                                 overflow = true;
                             break;
-                        case NETv21Msg.Command.CLOSE:
+                        case NETv21Msg.Command.System_Close:
                             handled = true;
                             if (msg.PayloadSize == 0)
                             {
@@ -253,19 +253,19 @@ namespace SeldeVo
                             else
                                 overflow = true;
                             break;
-                        case NETv21Msg.Command.ID:
+                        case NETv21Msg.Command.System_Id:
                             handled = true;
                             ID.SetFromNetv2Payload(msg.Payload, 0);
                             break;
-                        case NETv21Msg.Command.SERIAL:
+                        case NETv21Msg.Command.System_Serial:
                             handled = true;
                             Serial.SetFromPayload(msg.Payload, 0);
                             break;
-                        case NETv21Msg.Command.WHO:
+                        case NETv21Msg.Command.System_Who:
                             handled = true;
                             Who.SetFromPayload(msg.Payload, 0);
                             break;
-                        case NETv21Msg.Command.FW_BOOT_VERSION:
+                        case NETv21Msg.Command.System_BootVer:
                             handled = true;
                             if (msg.PayloadSize >= 3)
                             {
@@ -330,7 +330,7 @@ namespace SeldeVo
             {
                 switch (msg.Header.Command)
                 {
-                    case PLMsg.Cmd.INFO:
+                    case PLMsg.Cmd.OPEN:
                         handled = true;
                         // A PL INFO opens the session whatever its payload, unlike the NETv2
                         // variants, which check bit 0.
@@ -371,7 +371,7 @@ namespace SeldeVo
                         handled = true;
                         Who.SetFromPayload(msg.Payload, 0);
                         break;
-                    case PLMsg.Cmd.BL_VER:
+                    case PLMsg.Cmd.BOOTVER:
                         handled = true;
                         if (msg.PayloadSize >= 3)
                         {

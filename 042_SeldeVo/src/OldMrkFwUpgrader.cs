@@ -6,6 +6,8 @@ using Norberio.Protocol;
 
 namespace SeldeVo
 {
+    using Log = Norberio.Common.Log;
+
     using FwUpgrade;
 
     /// <summary>
@@ -84,7 +86,7 @@ namespace SeldeVo
         public override void RxMsg(Msg msg)
         {
             MRKOldMsg m = msg as MRKOldMsg;
-            if (m.Status == MRKOldMsg.MsgStatus.OK)
+            if (m.Status == MRKOldMsg.MsgStatus.ACK)
             {
                 switch (_upgStatus)
                 {

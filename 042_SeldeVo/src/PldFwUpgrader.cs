@@ -40,19 +40,19 @@ namespace SeldeVo
 
             PLMsg m = msg as PLMsg;
 
-            if (m.Header.Command == PLMsg.Cmd.CMD)
+            if (m.Header.Command == PLMsg.Cmd.BL)
             {
                 switch (m.SubCommand)
                 {
-                    case PLMsg.SubCmd.BL_ERASE:
+                    case PLMsg.SubCmd.BL__ERASE:
                          // The response code is not checked, so every erase reply counts as
                          // success.
                          HandleRxErase(true);
                         break;
-                    case PLMsg.SubCmd.BL_RAW_READ:
+                    case PLMsg.SubCmd.BL__READ:
                         HandleRxRead(m);
                         break;
-                    case PLMsg.SubCmd.BL_RAW_WRITE:
+                    case PLMsg.SubCmd.BL__WRITE:
                         HandleRxWrite(true); // there is no ack for write operations in "out" messages
                         break;
                 }

@@ -210,7 +210,7 @@ namespace SeldeVo
                 }
                 switch (msg.Header.Command)
                 {
-                    case NETv1Msg.Cmd.AppInfo:
+                    case NETv1Msg.Cmd.ID_RD:
                         // When a different known model is reported while one is already set, an
                         // error is raised and the version payload is not parsed.
                         WDevice.Device model = WDevice.SetDeviceModel(_node.ID);
@@ -223,7 +223,7 @@ namespace SeldeVo
                             else
                             {
                                 
-                                OnErrorResponse(msg, Msg.ParseError.MustBeUnderReview, null);
+                                OnErrorResponse(msg, Msg.ParseError.ERROR_IDENTIFY, null);
                                 return ret;
                             }
                         }
@@ -244,18 +244,18 @@ namespace SeldeVo
                             ExecBrowse();
                         break;
 
-                    case NETv1Msg.Cmd.BlStatus:
+                    case NETv1Msg.Cmd.OPEN:
                         if (_browseData.Browsing && _inquireFirstCommand==InquireFirstCommand.Open)
                         {
                             ExecBrowse();
                         }
                         break;
 
-                    case NETv1Msg.Cmd.Heartbeat:
+                    case NETv1Msg.Cmd.STATUS_RD:
                         if (_browseData.Browsing)
                         {
 
-                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.Default,
+                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.App,
                             Log.Core.LogEvents.Devices.CONNECTION, "{Device:l}: browse completed.", _device);
 
                             // FullDelayed makes a heartbeat during browsing start one more full
@@ -284,13 +284,13 @@ namespace SeldeVo
                 // which image will run next and mark the session closed.
                 switch (msg.Header.Command)
                 {
-                    case NETv1Msg.Cmd.RespRestart:
+                    case NETv1Msg.Cmd.RESET_EXEC_APP:
                         _node.Who.IsBLRunning = false;
                         _node.IsOpened = false;
                         ret = true;
                     break;
 
-                    case NETv1Msg.Cmd.RespRestartBL:
+                    case NETv1Msg.Cmd.RESET_EXEC_BL:
                         _node.Who.IsBLRunning = true;
                         _node.IsOpened = false;
                         ret = true;
@@ -311,14 +311,14 @@ namespace SeldeVo
             if (IsMsgForMe(msg.Header.Source))
             {
 
-                if (msg.ResponseCode == NetMsg.RespCode.NoError)
+                if (msg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     if (_node.HandleRxNetv2Msg(msg))
                     {
                         ret = true;
                         switch (msg.Command)
                         {
-                            case NETv2Msg.Cmd.Appinfo:
+                            case NETv2Msg.Cmd.ID:
                                 WDevice.Device model = WDevice.SetDeviceModel(_node.ID);
                                 if ((model != WDevice.Device.Unknown) && (model != _device.DeviceModel))
                                 {
@@ -330,7 +330,7 @@ namespace SeldeVo
                                     }
                                     else
                                     {
-                                        OnErrorResponse(msg, Msg.ParseError.MustBeUnderReview, null);
+                                        OnErrorResponse(msg, Msg.ParseError.ERROR_IDENTIFY, null);
                                         _device.DeviceModel = model;
                                         _node.DeviceModel = model;
                                     }
@@ -344,7 +344,7 @@ namespace SeldeVo
                                     ExecBrowse();
                                 break;
 
-                            case NETv2Msg.Cmd.Heartbeat:
+                            case NETv2Msg.Cmd.BOOTVER:
                                 if (_browseData.Browsing)
                                 {
                                     if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)
@@ -364,16 +364,16 @@ namespace SeldeVo
                                 break;
                         }
                     }
-                    else if (msg.Command == NETv2Msg.Cmd.JumpToApplication)
+                    else if (msg.Command == NETv2Msg.Cmd.BOOTLOADER)
                     {
                         ret = true;
                     }
                 }
                 else
                 {
-                    // Any non-NoError response code is reported as MsgLengthTooHigh, whatever the
+                    // Any response code other than OK is reported as WRONG_PAYLOAD_SIZE, whatever the
                     // actual code.
-                    OnErrorResponse(msg, Msg.ParseError.MsgLengthTooHigh, null);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
                     
                 }
             }
@@ -388,7 +388,7 @@ namespace SeldeVo
             if (IsMsgForMe(msg.Header.Source))
             {
 
-                if (msg.ResponseCode == NetMsg.RespCode.NoError)
+                if (msg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     // Only Common-group commands are dispatched here. Bootloader-group messages
                     // count as handled only when this first node call returns false and the second
@@ -396,12 +396,12 @@ namespace SeldeVo
                     if (_node.HandleRxNetv21Msg(msg))
                     {
                         //Handle common commands (this commands share Cmd, not Gruop)
-                        if (msg.Header.Group == (byte)NETv21Msg.Group.Common)
+                        if (msg.Header.Group == (byte)NETv21Msg.Group.System)
                         {
                             ret = true;
                             switch ((NETv21Msg.Command)msg.Header.Command)
                             {
-                                case NETv21Msg.Command.Appinfo:
+                                case NETv21Msg.Command.System_Id:
                                     WDevice.Device model = WDevice.SetDeviceModel(_node.ID);
                                     // Unlike NETv2 and PelizziNet, NETv21 adopts a newly reported
                                     // model with no supported-list check and no error.
@@ -419,7 +419,7 @@ namespace SeldeVo
                                         ExecBrowse();
                                     break;
 
-                                case NETv21Msg.Command.Heartbeat:
+                                case NETv21Msg.Command.System_BootVer:
                                     if (_browseData.Browsing)
                                     {
                                         if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)
@@ -451,7 +451,7 @@ namespace SeldeVo
                 }
                 else
                 {
-                    OnErrorResponse(msg, Msg.ParseError.MsgLengthTooHigh, null); 
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null); 
                 }
             }
 
@@ -465,14 +465,14 @@ namespace SeldeVo
             if (IsMsgForMe(msg.Header.Src))
             {
 
-                if (msg.ResponseCode == PLMsg.RespCode.NoError)
+                if (msg.ResponseCode == PLMsg.RespCode.OK)
                 {
                     if (_node.HandleRxPlMsg(msg))
                     {
                         ret = true;
                         switch (msg.Header.Command)
                         {
-                            case PLMsg.Cmd.Appinfo:
+                            case PLMsg.Cmd.ID:
                                 WDevice.Device model = WDevice.SetDeviceModel(_node.ID);
                                 if ((model != WDevice.Device.Unknown) && (model != _device.DeviceModel))
                                 {
@@ -495,7 +495,7 @@ namespace SeldeVo
                                     ExecBrowse();
                                 break;
 
-                            case PLMsg.Cmd.Heartbeat:
+                            case PLMsg.Cmd.BOOTVER:
                                 if (_browseData.Browsing)
                                 {
                                     if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)
@@ -515,14 +515,14 @@ namespace SeldeVo
                                 break;
                         }
                     }
-                    else if (msg.Header.Command == PLMsg.Cmd.JumpToApplication)
+                    else if (msg.Header.Command == PLMsg.Cmd.BL)
                     {
                         ret = true;
                     }
                 }
                 else
                 {
-                    OnErrorResponse(msg, Msg.ParseError.MsgLengthTooHigh, null); 
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null); 
                 }
             }
 
@@ -542,27 +542,27 @@ namespace SeldeVo
             {
                 // Only NETv1 traffic marks the bootloader as supported.
                 _node.Who.IsBlSupported = true;
-                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Unknown)
+                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Undef)
                     this.ApplicationProtocol = ConnectionData.ApplicationProtocol.NETv1;
                 ret = HandleRxNetv1Msg(msg as NETv1Msg);
             }
             else if (msg is NETv2Msg)
             {
-                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Unknown)
+                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Undef)
                     this.ApplicationProtocol = ConnectionData.ApplicationProtocol.NETv2;
                 ret = HandleRxNetv2Msg(msg as NETv2Msg);
             }
             else if (msg is NETv21Msg)
             {
-                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Unknown)
+                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Undef)
                     this.ApplicationProtocol = ConnectionData.ApplicationProtocol.NETv21;
                 ret = HandleRxNetv21Msg(msg as NETv21Msg);
             }
             else if (msg is PLMsg)
             {
 
-                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Unknown)
-                    this.ApplicationProtocol = ConnectionData.ApplicationProtocol.PelizziNet;
+                if (ApplicationProtocol == ConnectionData.ApplicationProtocol.Undef)
+                    this.ApplicationProtocol = ConnectionData.ApplicationProtocol.PLS60;
                 ret = HandleRxPlMsg(msg as PLMsg);
             }
 
@@ -666,7 +666,7 @@ namespace SeldeVo
                     exec = true;
                     break;
 
-                case ConnectionData.ApplicationProtocol.PelizziNet:
+                case ConnectionData.ApplicationProtocol.PLS60:
 
                     ((PldOnNetV2CmdSender)_sender).SendCmd_Reset(execBL);
                     exec = true;
@@ -710,7 +710,7 @@ namespace SeldeVo
             {
                 throw new Exception(string.Format("Device: {0}: Null reference for sender class.", this.Parent.DeviceModel));
             }
-            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, Log.Core.LogDomains.ID.Default,
+            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, Log.Core.LogDomains.ID.App,
             Log.Core.LogEvents.Devices.CONNECTION, "{Device:l}: browsing mode: {Mode}.", _device, mode);
             // Captured before Browsed is cleared. When the device was already browsed, the ID/Open
             // inquiry is skipped and ExecBrowse runs directly, re-reading only the application
@@ -780,7 +780,7 @@ namespace SeldeVo
                         ((NetV21CmdSender)_sender).SendCmd_ReadBlVer();
                         break;
 
-                    case ConnectionData.ApplicationProtocol.PelizziNet:
+                    case ConnectionData.ApplicationProtocol.PLS60:
                         ((PldOnNetV2CmdSender)_sender).SendCmd_ReadBlVer();
                         break;
                 }
@@ -930,7 +930,7 @@ namespace SeldeVo
         }
 
         /// <summary>
-        /// Returns whatever NETv2Pkt.ExcedsDeviceRxBuffer reports for SLIP, HDLC and NTP, and 0 for
+        /// Returns whatever NETv2Pkt.ExcedsDeviceRxBuffer reports for the NETV2 and UPKmini transports, and 0 for
         /// any other transport. The per-message overhead passed in is 18 bytes for NETv21 (10 + 8)
         /// and 13 bytes for every other protocol (7 + 6).
         /// </summary>
@@ -951,12 +951,11 @@ namespace SeldeVo
 
             switch (protocol)
             {
-                case ConnectionData.TransportProtocol.SLIP:
-                case ConnectionData.TransportProtocol.HDLC:
+                case ConnectionData.TransportProtocol.NETV2:
                     ret = NETv2Pkt.ExcedsDeviceRxBuffer(data, rxBufferSize, overheadLen);  
                     break;
 
-                case ConnectionData.TransportProtocol.NTP:
+                case ConnectionData.TransportProtocol.UPKmini:
                     ret = NETv2Pkt.ExcedsDeviceRxBuffer(data, rxBufferSize, overheadLen);  
                     break;
             }
@@ -1121,7 +1120,7 @@ namespace SeldeVo
                     }
                     catch (Exception e)
                     {
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.Default,
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App,
                             Log.Core.LogEvents.Devices.SETTINGS, "{Device:l}: Failed to write settings parameter {Parameter:l}.", e, Parent.UniqueId, pair.Key.QualifiedName);
                     }
                 }

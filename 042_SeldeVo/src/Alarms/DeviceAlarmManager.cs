@@ -280,7 +280,7 @@ namespace SeldeVo.Alarms
 
 		public IObservable<IChangeSet<AlarmData>> Connect() => _entries.Connect();
 
-		public IReadOnlyList<AlarmData> Items => _entries.Items;
+		public IReadOnlyList<AlarmData> Items => _entries.Items.ToList();
 
 		#region descriptor
 

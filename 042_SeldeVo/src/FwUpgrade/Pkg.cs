@@ -14,6 +14,8 @@ using Norberio.Common;
 
 namespace SeldeVo.FwUpgrade
 {
+    using Log = Norberio.Common.Log;
+
     public class Pkg
     {
         static MD5 _md5 = new MD5CryptoServiceProvider();
