@@ -3,9 +3,6 @@ using SeldeVo;
 using Norberio.Protocol;
 using static SeldeVo.WDevice;
 using Norberio.Transport;
-using static Norberio.Transport.Tcp;
-using static Norberio.Physical.Serial;
-using static Norberio.Transport.UsbHid;
 
 namespace SeldeVo.MRK920
 {
@@ -13,7 +10,7 @@ namespace SeldeVo.MRK920
     /// Device-specific channel memory manager: decodes channel replies from the legacy message
     /// protocol and counts them against sent requests to report reading or writing progress.
     /// </summary>
-    public class ChMemMgr: Devices.ChMemMgr
+    public class ChMemMgr: SeldeVo.ChMemMgr
     {
         private FreqData _freq;
 

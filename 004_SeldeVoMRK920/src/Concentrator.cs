@@ -7,6 +7,7 @@ namespace SeldeVo.MRK920
     using Norberio.Common;
     using Norberio.Common.Exceptions;
     using Norberio.Protocol;
+    using Transport = Norberio.Transport;
 
     #region Concentrator
 

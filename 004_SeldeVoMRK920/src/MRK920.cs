@@ -2,7 +2,7 @@ using System;
 
 using Norberio.Physical;
 
-using Norberio.Protocol.Msg;
+using MsgEventArgs = Norberio.Protocol.Msg.MsgEventArgs;
 
 using Common = Norberio.Common;
 using Transport = Norberio.Transport;

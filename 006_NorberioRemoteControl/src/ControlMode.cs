@@ -1,4 +1,3 @@
-using Norberio.Common.Protocol.Data;
 using System.ServiceModel;
 
 namespace Norberio.RemoteControl

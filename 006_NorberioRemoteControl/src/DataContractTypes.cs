@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using SeldeVo;
-using Norberio.Physical.ConnectionData;
+using static Norberio.Physical.ConnectionData;
 
 namespace Norberio.RemoteControl
 {

@@ -1,5 +1,5 @@
 using System.Net;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Transport;
 
 namespace Norberio.RemoteControl

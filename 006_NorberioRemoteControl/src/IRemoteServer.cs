@@ -1,5 +1,5 @@
 using System.ServiceModel;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace Norberio.RemoteControl
 {

@@ -43,7 +43,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, ex, "Error on AddMonitoringClient to device {deviceUniqueId:l} from client {machineName:l}.{userName:l}.{clientIp:l}.", new object[]{deviceUniqueId, machineName, userName, clientIp});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, ex, "Error on AddMonitoringClient to device {deviceUniqueId:l} from client {machineName:l}.{userName:l}.{clientIp:l}.", new object[]{deviceUniqueId, machineName, userName, clientIp});
             }
 
             return false;
@@ -53,17 +53,17 @@ namespace Norberio.RemoteControl
         {
             if (_items.ContainsKey(deviceUniqueId))
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Removing slave manager {clientIp:l} from monitoring device {deviceUniqueId:l}.", new object[]{clientIp, deviceUniqueId});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Removing slave manager {clientIp:l} from monitoring device {deviceUniqueId:l}.", new object[]{clientIp, deviceUniqueId});
                 if (IsDeviceMonitored(deviceUniqueId, clientIp))
                 {
                     _items[deviceUniqueId].Remove(clientIp);
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Slave manager {clientIp:l} removed from monitoring device {deviceUniqueId:l}.", new object[]{clientIp, deviceUniqueId});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Slave manager {clientIp:l} removed from monitoring device {deviceUniqueId:l}.", new object[]{clientIp, deviceUniqueId});
 
                     return true;
                 }
             }
 
-            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Removing slave manager {clientIp:l} from monitoring device {deviceUniqueId:l} failed.", new object[]{clientIp, deviceUniqueId});
+            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Removing slave manager {clientIp:l} from monitoring device {deviceUniqueId:l} failed.", new object[]{clientIp, deviceUniqueId});
             return false;
         }
 

@@ -2,7 +2,7 @@ using Log.Core;
 using System;
 using System.ServiceModel;
 using Norberio.Physical;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.Transport;
 
@@ -29,7 +29,7 @@ namespace Norberio.RemoteControl
         {
             this._remoteServer = remoteServer;
             this.DeviceUniqueId = deviceUniqueId;
-            this.TransportProtocol = ConnectionData.TransportProtocol.TCP;
+            this.TransportProtocol = ConnectionData.TransportProtocol.None;
             this._clientIp = clientIp;
         }
 
@@ -56,7 +56,7 @@ namespace Norberio.RemoteControl
                 }
                 catch (Exception ex)
                 {
-                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.Application, LogEvents.Remote.MASTER_MGR,
+                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.ID.App, LogEvents.Remote.MASTER_MGR,
                                     ex,
                                     "An error occurred sending data of device {UniqueId:l} to remote slave SelvaVio {clientIp:l}.\nConnection will be closed",
                                     DeviceUniqueId, _clientIp);

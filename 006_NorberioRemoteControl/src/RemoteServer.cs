@@ -5,7 +5,7 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Discovery;
 using System.Linq;
 using System.Net;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Log.Core;
 using Serilog;
 using SeldeVo;
@@ -52,25 +52,25 @@ namespace Norberio.RemoteControl
                     var baseAddress = new Uri(string.Format(CONNECTION_URI, LocalIp, SERVER_PORT));
                     var smb = new ServiceDiscoveryBehavior();
 
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.OPEN, "Opening remote devices service on {Address:l}.", new object[]{baseAddress});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.OPEN, "Opening remote devices service on {Address:l}.", new object[]{baseAddress});
                     _host.AddServiceEndpoint(typeof(IRemoteServer), GetBinding(new TimeSpan(12, 0, 0)), baseAddress);
                     _host.Description.Behaviors.Add(smb);
                     _host.AddServiceEndpoint(new UdpDiscoveryEndpoint());
                     smb.AnnouncementEndpoints.Add(new UdpAnnouncementEndpoint());
                     _host.Faulted += OnHost_Faulted;
                     _host.Open();
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.OPEN, "Remote devices service on {Address:l} opened.", new object[]{baseAddress});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.OPEN, "Remote devices service on {Address:l} opened.", new object[]{baseAddress});
                 }
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.OPEN, ex, "Error opening remote devices service server.");
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.OPEN, ex, "Error opening remote devices service server.");
             }
         }
 
         private void OnHost_Faulted(object sender, EventArgs e)
         {
-            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SERVICE, "Remote devices service faulted.");
+            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SERVICE, "Remote devices service faulted.");
         }
 
         public void CloseService()
@@ -79,18 +79,18 @@ namespace Norberio.RemoteControl
             {
                 try
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.CLOSE, "Closing remote devices service.");
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.CLOSE, "Closing remote devices service.");
                     DisconnectAllAttachedDevices();
                     _host.Close(new TimeSpan(0, 0, 2));
                     _host.Abort();                }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.CLOSE, ex, "Error closing remote devices service.");
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.CLOSE, ex, "Error closing remote devices service.");
                 }
                 finally
                 {
                     _host = null;
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.CLOSE, "Remote devices service closed.");
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.CLOSE, "Remote devices service closed.");
                 }
             }
         }
@@ -111,13 +111,13 @@ namespace Norberio.RemoteControl
             // must be a remotable device
             if (!(device is IRemotableDevice)) return;
             // must be a remotable device allowed
-            if (mode == MasterControlAllowedMode.NoControl) return;
+            if (mode == MasterControlAllowedMode.None) return;
             // only devices with a connection or belonging to a rack
             if (!(device is IDeviceConnection) && !(device is IRackDevice)) return;
             try
             {
                 if (ConnectedDevices.AddDevice(device, mode))
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Device {Device:l}: available for remote connection.", new object[]{device});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Device {Device:l}: available for remote connection.", new object[]{device});
                 else if (ConnectedDevices.ContainsDevice(device.UniqueId))
                 {
                     ConnectedDevices.LocalConnectedDevices[device.UniqueId].ControlMode = mode;
@@ -126,7 +126,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, ex, "Device {Device:l}: error on local device connection handling.", new object[]{device});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, ex, "Device {Device:l}: error on local device connection handling.", new object[]{device});
             }
         }
 
@@ -138,11 +138,11 @@ namespace Norberio.RemoteControl
                     NotifyClientsLocalDeviceDisconnected(device, connectionLost);
 
                 if (ConnectedDevices.RemoveDevice(device))
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Device {Device:l}: no more available for remote connection.", new object[]{device});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Device {Device:l}: no more available for remote connection.", new object[]{device});
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, ex, "Device {Device:l}: error on local device disconnection handling.", new object[]{device});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, ex, "Device {Device:l}: error on local device disconnection handling.", new object[]{device});
             }
         }
 
@@ -157,7 +157,7 @@ namespace Norberio.RemoteControl
                     var clients = MonitoredDevices.GetClientsMonitoringDevice(device.UniqueId);
                     if (clients != null)
                     {
-                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Notifying to connected slave Managers disconnection of device {Device:l}.", new object[]{device});
+                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Notifying to connected slave Managers disconnection of device {Device:l}.", new object[]{device});
                         foreach (var monitoringClient in clients.Values.ToList())
                         {
                             if (ConnectedDevices.ContainsDevice(device.UniqueId))
@@ -171,7 +171,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, ex, "Error on notifying to connected slave Managers disconnection of device {Device:l}.", new object[]{device});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, ex, "Error on notifying to connected slave Managers disconnection of device {Device:l}.", new object[]{device});
             }
         }
 
@@ -186,7 +186,7 @@ namespace Norberio.RemoteControl
                     var clients = MonitoredDevices.GetClientsMonitoringDevice(device.UniqueId);
                     if (clients != null)
                     {
-                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, "Notifying to connected slave Managers that device {Device:l} has changed remote control mode.", new object[]{device});
+                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, "Notifying to connected slave Managers that device {Device:l} has changed remote control mode.", new object[]{device});
                         foreach (var monitoringClient in clients.Values)
                         {
                             if (ConnectedDevices.ContainsDevice(device.UniqueId))
@@ -199,7 +199,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.REM_DEVICE, ex, "Error on notifying to connected slave Managers that device {Device:l} has changed remote control mode.", new object[]{device});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.REM_DEVICE, ex, "Error on notifying to connected slave Managers that device {Device:l} has changed remote control mode.", new object[]{device});
             }
         }
 
@@ -207,18 +207,18 @@ namespace Norberio.RemoteControl
         {
             try
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} connection required.", new object[]{clientIP});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} connection required.", new object[]{clientIP});
                 if (!string.IsNullOrEmpty(clientIP))
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} connected to local service.", new object[]{clientIP});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} connected to local service.", new object[]{clientIP});
                     return true;
                 }
 
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager requires to connect with null IP.");
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager requires to connect with null IP.");
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, ex, "RPC: remote slave Manager ({ClientIp:l} connection to local service failed.", new object[]{clientIP});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, ex, "RPC: remote slave Manager ({ClientIp:l} connection to local service failed.", new object[]{clientIP});
             }
 
             return false;
@@ -226,7 +226,7 @@ namespace Norberio.RemoteControl
 
         public void Disconnect(string clientIP)
         {
-            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} disconnected to local service.", new object[]{clientIP});
+            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: remote slave Manager ({ClientIp:l} disconnected to local service.", new object[]{clientIP});
         }
 
         // slave Manager will control ONLY devices of type allowed by Master Manager
@@ -235,12 +235,12 @@ namespace Norberio.RemoteControl
         {
             try
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager required for local connected devices.");
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager required for local connected devices.");
                 return ConnectedDevices.GetRemotableDevices();
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, ex, "RPC: GetRemotableDevices failed.");
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, ex, "RPC: GetRemotableDevices failed.");
             }
 
             return null;
@@ -253,7 +253,7 @@ namespace Norberio.RemoteControl
         // websudio: monitored device are websudio selectable devices
         public bool ConnectToDevice(string clientIP, string machineName, string userName, string deviceUniqueId, string password = "")
         {
-            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) required to connect to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
+            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) required to connect to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
             try
             {
                 var device = ConnectedDevices.GetDevice(deviceUniqueId);
@@ -262,22 +262,22 @@ namespace Norberio.RemoteControl
                     if (MonitoredDevices.AddMonitoringClient(deviceUniqueId, clientIP, machineName, userName))
                     {
                         ((IRemotableDevice)device).RemoteControlled = MonitoredDevices.GetRemoteClientsConnectedToDevice(deviceUniqueId) > 0;
-                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) connected to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
+                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) connected to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
 
                         ApplyControlPassword(clientIP, deviceUniqueId, password);
                         OnClientConnected(deviceUniqueId, MonitoredDevices.GetClientMonitoringDevice(clientIP, deviceUniqueId));
                         return true;
                     }
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) connection to local device {DeviceId:l} failed.", new object[]{clientIP, machineName, userName, deviceUniqueId});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) connection to local device {DeviceId:l} failed.", new object[]{clientIP, machineName, userName, deviceUniqueId});
                 }
                 else
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) required to connected to device {DeviceId:l} to controlled by this Manager.", new object[]{clientIP, machineName, userName, deviceUniqueId});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) required to connected to device {DeviceId:l} to controlled by this Manager.", new object[]{clientIP, machineName, userName, deviceUniqueId});
                 }
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, ex, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) error on connection to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, ex, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) error on connection to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
             }
 
             return false;
@@ -285,7 +285,7 @@ namespace Norberio.RemoteControl
 
         public bool DisconnectFromDevice(string clientIP, string deviceUniqueId)
         {
-            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}) required to disconnect from local device {DeviceId:l}.", new object[]{clientIP, deviceUniqueId});
+            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}) required to disconnect from local device {DeviceId:l}.", new object[]{clientIP, deviceUniqueId});
             return DisconnectRemotedDevice(clientIP, ConnectedDevices.GetDevice(deviceUniqueId));
         }
 
@@ -301,7 +301,7 @@ namespace Norberio.RemoteControl
                         if (MonitoredDevices.RemoveMonitoringClient(device.UniqueId, clientIP))
                         {
                             ((IRemotableDevice)device).RemoteControlled = MonitoredDevices.GetRemoteClientsConnectedToDevice(device.UniqueId) > 0;
-                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}) disconnected from local device {DeviceId:l}.", new object[]{clientIP, device.UniqueId});
+                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}) disconnected from local device {DeviceId:l}.", new object[]{clientIP, device.UniqueId});
                             OnClientDisconnected(device.UniqueId, monitoringClient);
                             return true;
                         }
@@ -309,7 +309,7 @@ namespace Norberio.RemoteControl
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, ex, "RPC: slave Manager ({clientIp:l}) error on disconnection from local device {DeviceId:l}.", new object[]{clientIP, device.UniqueId});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, ex, "RPC: slave Manager ({clientIp:l}) error on disconnection from local device {DeviceId:l}.", new object[]{clientIP, device.UniqueId});
                 }
             }
 
@@ -326,12 +326,12 @@ namespace Norberio.RemoteControl
             {
                 try
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, "RPC: remote send command to local device {DeviceId:l}.", new object[] { deviceUniqueId });
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: remote send command to local device {DeviceId:l}.", new object[] { deviceUniqueId });
                     device.SendCommand(data, priority);
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.SLAVE_MGR, ex, "RPC: error on remote send command to local device {DeviceId:l}.", new object[] { deviceUniqueId });
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, ex, "RPC: error on remote send command to local device {DeviceId:l}.", new object[] { deviceUniqueId });
                 }
             }
         }
@@ -402,7 +402,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, ex, "RPC: error on apply control password to local device {DeviceId:l}.", new object[]{deviceUniqueId});
+                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, ex, "RPC: error on apply control password to local device {DeviceId:l}.", new object[]{deviceUniqueId});
             }
 
             return false;
@@ -431,22 +431,22 @@ namespace Norberio.RemoteControl
                     {
                         if (callbackchannel.State == CommunicationState.Faulted)
                         {
-                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, "Remote channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} is faulted.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
+                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, "Remote channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} is faulted.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
 
                             MonitoredDevices.RemoveMonitoringClient(device.UniqueId, monitoringClient.IP);
                             // try connect again
                             if (!MonitoredDevices.AddMonitoringClient(device.UniqueId, monitoringClient.IP,
                                 monitoringClient.MachineName, monitoringClient.UserName))
                             {
-                                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, "Failed to recreate channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l}.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
+                                LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, "Failed to recreate channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l}.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
                                 return;
                             }
 
-                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, "Channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} created.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
+                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, "Channel to device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} created.", new object[]{device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP});
                         }
                         else if (callbackchannel.State == CommunicationState.Closed)
                         {
-                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, "Removed closed channel of device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} created.", new object[] { device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP });
+                            LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, "Removed closed channel of device {Device:l}] remote controlled by slave manager {MachineName:l}.{UserName:l}.{clientIp:l} created.", new object[] { device, monitoringClient.MachineName, monitoringClient.UserName, monitoringClient.IP });
                             MonitoredDevices.RemoveMonitoringClient(device.UniqueId, monitoringClient.IP);
                         }
                         else if (callbackchannel.State != CommunicationState.Opened)
@@ -457,16 +457,16 @@ namespace Norberio.RemoteControl
                 }
                 catch (CommunicationException ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, ex, "Error occurred sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, ex, "Error occurred sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
                     MonitoredDevices.RemoveMonitoringClient(device.UniqueId, monitoringClient.IP);
                 }
                 catch (TimeoutException ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, ex, "Communication timeout sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, ex, "Communication timeout sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.RemoteControl, RemoteControl_Events.MASTER_MGR, ex, "Error occurred sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomain.Remote, RemoteControl_Events.MASTER_MGR, ex, "Error occurred sending data of device {Device:l}] remote controlled by client {clientIp:l}.", new object[]{device, monitoringClient.IP});
                 }
             }
         }

@@ -9,7 +9,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Discovery;
 using System.Threading.Tasks;
 using SeldeVo;
-using Norberio.Physical.ConnectionData;
+using static Norberio.Physical.ConnectionData;
 using Norberio.Transport;
 
 namespace Norberio.RemoteControl
@@ -61,7 +61,7 @@ namespace Norberio.RemoteControl
 
             try
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 "Searching for master SelvaVio.");
 
                 // we request to discover the current connected devices from
@@ -75,7 +75,7 @@ namespace Norberio.RemoteControl
 
                         if (ipAndPort.Contains(SERVER_PORT.ToString()) && !ipAndPort.Contains(localIp.ToString()))
                         {
-                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                             "Founded remote SelvaVio master. Endpoint: {Endpoint:l}.",
                                             e.Address);
 
@@ -86,7 +86,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 ex,
                                 "Error occurred searching for master Managers.");
             }
@@ -118,7 +118,7 @@ namespace Norberio.RemoteControl
                             return true;
                     }
                 }
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, Log.Core.LogDomains.General, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 "Connecting to master manager: {RemoteIp:l}.",
                                 remoteIp);
 
@@ -139,7 +139,7 @@ namespace Norberio.RemoteControl
                             _factory = factory;
                             _factory.Faulted += OnFactory_Faulted;
 
-                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.General, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                             "Connected to master manager: {RemoteIp:l}.",
                                             remoteIp);
                             // If another thread stored a channel for this IP first, TryAdd fails
@@ -149,7 +149,7 @@ namespace Norberio.RemoteControl
                     }
                     catch (Exception ex)
                     {
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                         ex,
                                         "Error connecting to master manager: {RemoteIp:l}.",
                                         remoteIp);
@@ -158,7 +158,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 ex,
                                 "Error connecting to master manager: {RemoteIp:l}.",
                                 remoteIp);
@@ -169,7 +169,7 @@ namespace Norberio.RemoteControl
 
         private void OnFactory_Faulted(object sender, EventArgs e)
         {
-            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                             "Remote server faulted.");
         }
 
@@ -184,7 +184,7 @@ namespace Norberio.RemoteControl
                 if (!_servers.ContainsKey(ip))
                     return;
 
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 "Disconnecting from remote devices service on IP: {ip:l}.",
                                 ip);
 
@@ -192,7 +192,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 ex,
                                 "Error disconnecting from remote devices service on IP: {ip:l}.",
                                 ip);
@@ -201,7 +201,7 @@ namespace Norberio.RemoteControl
 
         private void ReconnectToService(string localIp, string remoteIp)
         {
-            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                             "Reconnect to remote SelvaVio {ip:l}.",
                             remoteIp);
 
@@ -246,7 +246,7 @@ namespace Norberio.RemoteControl
                     }
                     catch (Exception ex)
                     {
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                         ex,
                                         "Error handling data received from remote devices {UniqueId:l}.",
                                         deviceUniqueId);
@@ -314,7 +314,7 @@ namespace Norberio.RemoteControl
             {
                 if (_servers.ContainsKey(remoteIp))
                 {
-                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                     "Get controlled devices from master SelvaVio {RemoteIp:l}.",
                                     remoteIp);
 
@@ -370,7 +370,7 @@ namespace Norberio.RemoteControl
                                     sender.CommunicationFaulted += OnRemoteDeviceCommunicationFaulted;
                                     (device as IRemotableDevice).RemoteConnectionOpened(new Sender(sender));
 
-                                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                                     "Connected to device {DeviceId:l} controlled by master SelvaVio {RemoteIp:l}.",
                                                     deviceUniqueId, remoteIp);
                                     return true;
@@ -378,7 +378,7 @@ namespace Norberio.RemoteControl
                             }
                             else
                             {
-                                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                                 "Failed to connect to device {DeviceId:l} controlled by master SelvaVio {RemoteIp:l}.",
                                                 deviceUniqueId, remoteIp);
                             }
@@ -386,7 +386,7 @@ namespace Norberio.RemoteControl
                     }
                     catch (Exception ex)
                     {
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                         ex,
                                         "Error connecting to device {DeviceId:l} controlled by master SelvaVio {RemoteIp:l}.",
                                         deviceUniqueId, remoteIp);
@@ -410,7 +410,7 @@ namespace Norberio.RemoteControl
         {
             if (_remoteControlledDevices.TryGetValue(deviceUniqueId, out RemoteDevice dev))
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Warning, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 "No more data received since {Time}ms from remote device {DeviceId:l} hosted by master SelvaVio {RemoteIp:l}.",
                                 dev.Timer.Interval, dev.Device.UniqueId, dev.RemoteMasterManagerIp);
 
@@ -437,14 +437,14 @@ namespace Norberio.RemoteControl
                         _remoteControlledDevices[remote.DeviceUniqueId].StopCommunicationTimer();
                         _remoteControlledDevices.TryRemove(remote.DeviceUniqueId, out RemoteDevice comm);
 
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                         "EDisconnect from remote device {DeviceId:l} due to communication fault.",
                                         remote.DeviceUniqueId);
                     }
                 }
                 catch (Exception ex)
                 {
-                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                     ex,
                                     "Error handling fault on communication to device {DeviceId:l}.",
                                     remote.DeviceUniqueId);
@@ -468,7 +468,7 @@ namespace Norberio.RemoteControl
                     {
                         if (_servers.ContainsKey(remoteIp))
                         {
-                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                             "Disconnecting from remote device {DeviceId:l} controlled by master manager {RemoteIp:l}.",
                                             deviceUniqueId, remoteIp);
 
@@ -481,7 +481,7 @@ namespace Norberio.RemoteControl
                 }
                 catch (Exception ex)
                 {
-                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                     ex,
                                     "Error occurred disconnecting from remote device {DeviceId:l} controlled by master manager {RemoteIp:l}.",
                                     deviceUniqueId, remoteIp);
@@ -499,7 +499,7 @@ namespace Norberio.RemoteControl
                     }
                     catch { }
 
-                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                    Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Information, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                     "Disconnected from remote device {DeviceId:l} controlled by master manager {RemoteIp:l}.",
                                     deviceUniqueId, remoteIp);
                 }
@@ -560,7 +560,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 ex,
                                 "Error occurred applying control password on device {DeviceId:l}.",
                                 deviceUniqueId);
@@ -589,7 +589,7 @@ namespace Norberio.RemoteControl
             }
             catch (Exception ex)
             {
-                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.Application, Log.Core.LogEvents.Remote.SLAVE_MGR,
+                Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                 ex,
                                 "Error occurred get allowed slave control mode on device {DeviceId:l}.",
                                 deviceUniqueId);

@@ -1339,7 +1339,7 @@ namespace Norberio.Protocol
         /// </summary>
         public override string CommandHash
         {
-            get { return string.Format("{0:D02}", Command); }
+            get { return string.Format("{0:D02}", (int)Command); }
         }
     }
 }

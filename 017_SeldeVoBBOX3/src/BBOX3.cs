@@ -3,6 +3,7 @@ using Norberio.Common;
 using Norberio.Common.Exceptions;
 using Norberio.Physical;
 using Norberio.Transport;
+using Protocol = Norberio.Protocol;
 
 namespace SeldeVo.BBOX3
 {

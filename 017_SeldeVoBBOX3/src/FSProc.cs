@@ -1,9 +1,21 @@
 using System;
 using Norberio.Common;
+using Protocol = Norberio.Protocol;
+using Transport = Norberio.Transport;
+using Common = Norberio.Common;
+using System.Collections.Generic;
+using Norberio.Physical;
 namespace SeldeVo.BBOX3
 {
+	using Log = Norberio.Common.Log;
 	public class FSProc : Processor, IFwUpdateDevice
 	{
+		public FSProc(WDevice device, WDevice.Device model)
+			: base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 1 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+		{
+			_upgrader = new Netv21FwUpgrader(this);
+		}
+
 		#region Rx & Tx message handlers
 
 		public override bool HandleRxMsg(Protocol.Msg msg)
@@ -20,7 +32,7 @@ namespace SeldeVo.BBOX3
 					if (!handled) handled = base.HandleRxMsg(m);
 					if (!handled)
 					{
-						OnErrorResponse(m, Protocol.Msg.ParseError.RxWrongFormat, null);
+						OnErrorResponse(m, Protocol.Msg.ParseError.UNHANDLED_CMD, null);
 					}
 					else if (evtDataChanged)
 					{
@@ -31,40 +43,40 @@ namespace SeldeVo.BBOX3
 				catch (Common.Exceptions.MsgPayloadSizeException ex)
 				{
 					Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-					OnErrorResponse(m, Protocol.Msg.ParseError.RxPayloadTooBig, ex);
+					OnErrorResponse(m, Protocol.Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
 				}
 				catch (Exception ex)
 				{
 					Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-					OnErrorResponse(m, Protocol.Msg.ParseError.RxParsing, ex);
+					OnErrorResponse(m, Protocol.Msg.ParseError.RAISED_EX, ex);
 				}
 			}
 			else // Negative response
 			{
 				// In the case of a negative response, the request is followed ONLY IF it was for Firmware update
 				// This is necessary otherwise no logging would be done
-				if (m.Header.Group == (int)Protocol.NETv21Msg.Group.FWUpdate)
+				if (m.Header.Group == (int)Protocol.NETv21Msg.Group.Bootloader)
 				{
 					Protocol.NETv21Msg.Command command = (Protocol.NETv21Msg.Command)m.Header.Command;
 					switch (command)
 					{
-						case Protocol.NETv21Msg.Command.FWUpdWriteInit:
-						case Protocol.NETv21Msg.Command.FWUpdWriteData:
-						case Protocol.NETv21Msg.Command.FWUpdWriteComplete:
-						case Protocol.NETv21Msg.Command.FWUpdAbort:
+						case Protocol.NETv21Msg.Command.Bootloader_Erase:
+						case Protocol.NETv21Msg.Command.Bootloader_Read:
+						case Protocol.NETv21Msg.Command.Bootloader_Write:
+						case Protocol.NETv21Msg.Command.Bootloader_Exec:
 							if (_upgrader.Running)
 							{
 								_upgrader.RxMsg(m);
 							}
 							break;
 						default:
-							OnErrorResponse(m, Protocol.Msg.ParseError.RxUnrequestedMsg, null);
+							OnErrorResponse(m, Protocol.Msg.ParseError.UNHANDLED_CMD, null);
 							break;
 					}
 				}
 				else
 				{
-					OnErrorResponse(m, Protocol.Msg.ParseError.RxUnrequestedMsg, null);
+					OnErrorResponse(m, Protocol.Msg.ParseError.UNHANDLED_CMD, null);
 				}
 			}
 
@@ -79,24 +91,18 @@ namespace SeldeVo.BBOX3
 			Protocol.NETv21Msg.Group group = (Protocol.NETv21Msg.Group)msg.Header.Group;
 			switch (group)
 			{
-				case Protocol.NETv21Msg.Group.CommonModuleControl:
+				case Protocol.NETv21Msg.Group.System:
 
 					Protocol.NETv21Msg.Command command = (Protocol.NETv21Msg.Command)msg.Header.Command;
 					switch (command)
 					{
-						case Protocol.NETv21Msg.Command.JumpToLBoot:
+						case Protocol.NETv21Msg.Command.System_Reset:
 							break;
-						case Protocol.NETv21Msg.Command.ResetSystem:
-							break;
-						case Protocol.NETv21Msg.Command.ConfirmReset:
-							break;
-						case Protocol.NETv21Msg.Command.Blink:
-							break;
-						case Protocol.NETv21Msg.Command.ReadFwMain:
+						case Protocol.NETv21Msg.Command.System_AppVer:
 							_verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.BBOX,
 								 true, 0);
 							break;
-						case Protocol.NETv21Msg.Command.ReadWho:
+						case Protocol.NETv21Msg.Command.System_Who:
 							break;
 						default:
 							ok = false;
@@ -104,14 +110,15 @@ namespace SeldeVo.BBOX3
 					}
 					break;
 
-				case Protocol.NETv21Msg.Group.FWUpdate:
+				case Protocol.NETv21Msg.Group.Bootloader:
 
 					Protocol.NETv21Msg.Command commandLera = (Protocol.NETv21Msg.Command)msg.Header.Command;
 					switch (commandLera)
 					{
-						case Protocol.NETv21Msg.Command.FWUpdWriteInit:
-						case Protocol.NETv21Msg.Command.FWUpdWriteData:
-						case Protocol.NETv21Msg.Command.FWUpdWriteComplete:
+						case Protocol.NETv21Msg.Command.Bootloader_Erase:
+						case Protocol.NETv21Msg.Command.Bootloader_Read:
+						case Protocol.NETv21Msg.Command.Bootloader_Write:
+						case Protocol.NETv21Msg.Command.Bootloader_Exec:
 							if (_upgrader.Running)
 							{
 								_upgrader.RxMsg(msg);
@@ -127,10 +134,6 @@ namespace SeldeVo.BBOX3
 					}
 					break;
 
-				case Protocol.NETv21Msg.Group.FWUpdateSession:
-					break;
-				case Protocol.NETv21Msg.Group.NetworkReflection:
-					break;
 				default:
 					ok = false;
 					break;

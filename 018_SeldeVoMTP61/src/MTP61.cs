@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 
 using SeldeVo.Extensions;
-using Norberio.Physical.CommMgr;
+using Norberio.Physical;
 using Norberio.Protocol;
 
 namespace SeldeVo.MTP61

@@ -3,13 +3,15 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Norberio.Common;
-using Norberio.Common.Data;
 using Norberio.Common.Exceptions;
 using SeldeVo.DataList;
 using Norberio.Protocol;
+using Parameter = SeldeVo.DataList.Parameter;
 
 namespace SeldeVo.MCR54
 {
+	using Log = Norberio.Common.Log;
+
 	public enum Rx
 	{
 		RX1 = 0,
@@ -236,23 +238,23 @@ namespace SeldeVo.MCR54
 							case NETv21Msg.Group.System:
 								switch (netMsg.Header.Command)
 								{
-									case (int)NETv21Msg.Command.Status:
+									case (int)NETv21Msg.Command.System_Status:
 										UpdateStatus(netMsg.Payload, 0);
 										break;
-									case (int)NETv21Msg.Command.Errors:
+									case (int)NETv21Msg.Command.System_Error:
 										if (netMsg.PayloadSize >= 1)
                                         {
                                             Errors.SetFromPayload(netMsg.Payload, 0);
-											// INVALID_COMMAND is dropped from the error list, so
+											// UNKWNOWN is dropped from the error list, so
 											// it is never reported to listeners through this
 											// channel.
-											if (Errors.Codes.Contains(Errors.Code.INVALID_COMMAND))
+											if (Errors.Codes.Contains(Errors.Code.UNKWNOWN))
 											{
-												Errors.Codes.Remove(Errors.Code.INVALID_COMMAND);
+												Errors.Codes.Remove(Errors.Code.UNKWNOWN);
 											}
                                         }
 										break;
-									case (int)NETv21Msg.Command.EventsRead:
+									case (int)NETv21Msg.Command.System_Event:
 										Events.SetFromPayload(netMsg.Payload, 0);
 										// An installed-base event means the device set changed, so
 										// the whole parameter list is read again.
@@ -266,21 +268,21 @@ namespace SeldeVo.MCR54
 										break;
 								}
 								break;
-							case NETv21Msg.Group.RaceIII:
+							case NETv21Msg.Group.Control:
 								switch (netMsg.Header.Command)
 								{
-									case (int)NETv21Msg.Command.ScanResult:
-									case (int)NETv21Msg.Command.ScanResultGR:
+									case (int)NETv21Msg.Command.Control_ScanStart:
+									case (int)NETv21Msg.Command.Control_ScanGrStart:
 										// Both frequency and group scan results go into the same
 										// RemoteScanData, and an extended status read follows each
 										// one so the scan state stays current.
 										RemoteScanData.SetFromPayload(netMsg.Payload, 0);
 										_proc.SendCmd_ReadStatusExt();
 										break;
-									case (int)NETv21Msg.Command.ScanRunning:
+									case (int)NETv21Msg.Command.Control_ScanStop:
 										_proc.SendCmd_ReadStatusExt();
 										break;
-									case (int)NETv21Msg.Command.TuneCh:
+									case (int)NETv21Msg.Command.Control_TunedCh:
                                         TunedChannel.SetFromPayload(netMsg.Payload, 0);
 										OnTunedChannelParameterChanged();
 
@@ -310,12 +312,12 @@ namespace SeldeVo.MCR54
 					catch (MsgPayloadSizeException ex)
 					{
 						Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-						OnErrorResponse(netMsg, Msg.ParseError.InvalidPayloadLength, ex);
+						OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
 					}
 					catch (Exception ex)
 					{
 						Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-						OnErrorResponse(netMsg, Msg.ParseError.PayloadFormat, ex);
+						OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, ex);
 					}
 				}
 			}
@@ -401,7 +403,7 @@ namespace SeldeVo.MCR54
 	        UpdateStatus(data, index);
 	        if (raiseEvt)
 	        {
-		        OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.Status);
+		        OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.System_Status);
 	        }
 
             // Pending events and errors flagged in the status are fetched right away.

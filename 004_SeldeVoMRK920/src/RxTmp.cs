@@ -1,0 +1,1 @@
+namespace SeldeVo.MRK920 { public class Rx { public class RdChData {} } }

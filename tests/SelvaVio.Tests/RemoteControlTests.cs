@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.ServiceModel;
+using System.Threading;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.RemoteControl;
+using Norberio.Transport;
+using SeldeVo;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    /// <summary>
+    /// Master side: RemoteServer hosted on 127.0.0.1 with the part's own binding and address (the
+    /// UDP discovery endpoints of OpenService are left out: they multicast). Slave side: ServerProxy.
+    /// </summary>
+    public class RemoteControlTests : IClassFixture<RemoteControlTests.MasterHost>
+    {
+        private const string Local = "127.0.0.1";
+        // Mono's IPAddress.Loopback is a read-only subclass that the data contract serializer refuses
+        private static readonly IPAddress LocalIp = IPAddress.Parse(Local);
+
+        public class MasterHost : ServiceBase, IDisposable
+        {
+            private readonly ServiceHost _host;
+
+            public MasterHost()
+            {
+                _host = new ServiceHost(RemoteServer.Instance);
+                _host.AddServiceEndpoint(typeof(IRemoteServer), GetBinding(TimeSpan.FromMinutes(1)),
+                                         new Uri(string.Format(CONNECTION_URI, Local, SERVER_PORT)));
+                _host.Open();
+            }
+
+            public void Dispose()
+            {
+                ServerProxy.Instance.Close();
+                _host.Abort();
+            }
+        }
+
+        private class TestProc : Processor
+        {
+            public TestProc(WDevice device)
+                : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 7 }, null, WDevice.Endianness.Big, WDevice.Device.MRK980)
+            {
+            }
+
+            public override Sender Sender
+            {
+                set { _sender = new NetV2CmdSender(value, _ad[0], _endianness); }
+            }
+        }
+
+        private class RemotableTestDevice : ConnectionDevice, IRemotableDevice
+        {
+            public readonly ManualResetEventSlim Got = new ManualResetEventSlim();
+            public byte[] Command;
+            public byte[] Data;
+            public Sender RemoteSender;
+
+            public RemotableTestDevice(string serial)
+            {
+                _mainProc = new TestProc(this);
+                InitMainProcessor();
+                DeviceModel = Device.MRK980;
+                _mainProc.DeviceData.Serial.Value = serial;
+                ConnectionData = new ConnectionData();
+                ConnectionData.Eth.RemoteIP = LocalIp;
+                ConnectionData.Eth.LocalIP = LocalIp;
+                ConnectionData.Eth.IpPort = 5000;
+                ConnectionData.Eth.MAC = "00:00:00:00:00:07";
+            }
+
+            public MasterControlAllowedMode MasterControlMode { get; set; }
+            public SlaveControlMode SlaveControlMode { get; set; }
+            public bool RemoteControlled { get; set; }
+            public bool ControlledBySlaveManager => RemoteSender != null;
+            public void RemoteDataRecevied(byte[] data) { Data = data; Got.Set(); }
+            public void RemoteConnectionOpened(Sender sender) { RemoteSender = sender; }
+            public void RemoteConnectionClosed() { RemoteSender = null; }
+            public void SendCommand(byte[] data, CommMgr.TxPriorityLevel priority) { Command = data; Got.Set(); }
+            public IPAddress MasterManagerIp { get; set; }
+            public string SlaveInputPassword { get; set; }
+        }
+
+        [Fact]
+        public void SlaveListsMasterDevices_AndCommandsAndDataCrossTheLink()
+        {
+            var master = new RemotableTestDevice("RC00000001") { MasterControlMode = MasterControlAllowedMode.MonitoringControl };
+            var slave = new RemotableTestDevice("RC00000001") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                var devices = ServerProxy.Instance.GetRemotableDevices2(Local, Local);
+                Assert.NotNull(devices);
+                var listed = devices[master.UniqueId];
+                Assert.Equal(WDevice.Device.MRK980, listed.Model);
+                Assert.Equal(5000, listed.Port);
+                Assert.Equal(LocalIp, listed.DeviceIP);
+
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave).Result);
+                Assert.True(master.RemoteControlled);
+                Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+
+                // slave -> master: a command sent through the slave's Sender reaches the master device
+                var cmd = new NETv2Msg(new NETv2Msg.Hdr(254, 7, 1, 0, 0), NETv2Msg.Cmd.CLOSE, null);
+                slave.RemoteSender.Send(cmd);
+                Assert.True(master.Got.Wait(5000));
+                Assert.Equal(cmd.Data, master.Command);
+
+                // master -> slave: data the master device receives is passed back through the callback
+                var answer = new NETv2Msg(new NETv2Msg.Hdr(7, 254, 1, 0, 0x40), NETv2Msg.Cmd.CLOSE, null);
+                RemoteServer.Instance.DeviceReceivedData(master, answer);
+                Assert.True(slave.Got.Wait(5000));
+                Assert.Equal(answer.Data, slave.Data);
+
+                Assert.True(ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Result);
+                Assert.False(master.RemoteControlled);
+                Assert.Null(slave.RemoteSender);
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+            }
+        }
+
+        [Fact]
+        public void PasswordMode_GivesControlOnlyWithTheRightPassword()
+        {
+            var master = new RemotableTestDevice("RC00000002") { MasterControlMode = MasterControlAllowedMode.MonitoringControlPswReq };
+            var slave = new RemotableTestDevice("RC00000002") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.RemoteControlPassword = "secret";
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToServer(Local, Local));
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "wrong").Result);
+                Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+
+                Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+
+                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+            }
+        }
+
+        [Fact]
+        public void DeviceWithoutAllowedMode_IsNotOffered()
+        {
+            var master = new RemotableTestDevice("RC00000003");
+            RemoteServer.Instance.LocalDeviceConnected(master, MasterControlAllowedMode.None);
+
+            var devices = ServerProxy.Instance.GetRemotableDevices2(Local, Local);
+            Assert.NotNull(devices);
+            Assert.DoesNotContain(master.UniqueId, devices.Keys.ToList());
+        }
+    }
+}
