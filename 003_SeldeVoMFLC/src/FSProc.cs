@@ -6,11 +6,13 @@ using Norberio.Common.Exceptions;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.RemoteControl;
 
 namespace SeldeVo.MFLC
 {
+    using Log = Norberio.Common.Log;
+
     public class FSProc : Processor, IFwUpdateDevice, IRecognizable, IAlarmGetter  
     {
         public const int CHANNELS_NUM = 4;
@@ -127,7 +129,7 @@ namespace SeldeVo.MFLC
                     // for handled replies, and only when the decoder asked for them.
                     if (!msgForMe)
                     {
-                        base.OnErrorResponse(netMsg, Msg.ParseError.Unhandled, null);
+                        base.OnErrorResponse(netMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (RaiseEvent)
                     {
@@ -139,12 +141,12 @@ namespace SeldeVo.MFLC
                 catch (MsgPayloadSizeException exc)
                 {
                     Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-                    base.OnErrorResponse(netMsg, Msg.ParseError.InvalidPayloadDataLen, exc);
+                    base.OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, exc);
                 }
                 catch (Exception exc)
                 {
                     Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-                    base.OnErrorResponse(netMsg, Msg.ParseError.InvalidPayloadData, exc);
+                    base.OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, exc);
                 }
                 #endregion
 
@@ -168,17 +170,17 @@ namespace SeldeVo.MFLC
             raiseEvt = true;
 
             ret = true;
-            if (msg.ResponseCode == NetMsg.RespCode.Success)
+            if (msg.ResponseCode == NetMsg.RespCode.OK)
             {
                 switch(msg.Command)
                 {
-                    case NETv2Msg.Cmd.Sync:
-                    case NETv2Msg.Cmd.Flash:
-                    case NETv2Msg.Cmd.Idle:
+                    case NETv2Msg.Cmd.SAVE_PARAM:
+                    case NETv2Msg.Cmd.MESSAGE:
+                    case NETv2Msg.Cmd.IP:
                         //Not useful for this device
                         break;
 
-                    case NETv2Msg.Cmd.Info:
+                    case NETv2Msg.Cmd.APPVER:
                         _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MFDS, true, 0);
                         _verApp = Version.CreateFromPayload(false, msg.Payload, 4, WDevice.Device.MFDS, false, 0);
                         // The RX status block size depends on this flag, so it must be set from
@@ -186,17 +188,17 @@ namespace SeldeVo.MFLC
                         _isRxStatusExt = _verMain >= _minVerForRxStatusExt;
                         this.Blinker.AppVersion = _verMain;
                         //High optic power alarm support available with app fw >= 1.7rc0.
-                        this.IsHighOpticalPwrAlarmSupported = _verMain >= Norberio.Common.Version.CreateFromString("1.7-rc0", false);
+                        this.IsHighOpticalPwrAlarmSupported = _verMain >= Version.CreateFromString("1.7-rc0", false);
                         //Power module support available with app fw >= 1.8rc4.
-                        this.IsPowerModuleSupported = _verMain >= Norberio.Common.Version.CreateFromString("1.8-rc4", false);
+                        this.IsPowerModuleSupported = _verMain >= Version.CreateFromString("1.8-rc4", false);
                         break;
 
-                    case NETv2Msg.Cmd.Update:
+                    case NETv2Msg.Cmd.BOOTLOADER:
                         switch (msg.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.UpgradeErase:
-                            case NETv2Msg.SubCmd.UpgradeData:
-                            case NETv2Msg.SubCmd.UpgradeDone:
+                            case NETv2Msg.SubCmd.BL_ERASE:
+                            case NETv2Msg.SubCmd.BL_WRITE:
+                            case NETv2Msg.SubCmd.BL_READ:
                                 // Upgrade replies are accepted only while an upgrade is running.
                                 // Otherwise they fall back to the base handler.
                                 if (_upgrader.Running)
@@ -214,11 +216,11 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.Name:
+                    case NETv2Msg.Cmd.NAME:
                         Name.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.Status:
+                    case NETv2Msg.Cmd.STATUS_EXT:
                         Status.SetFromPayload(msg.Payload, 0);
                         // Pending errors and events are read as soon as the status reports them.
                         if (Status.ErrorsPending)
@@ -273,21 +275,21 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.Errors:
+                    case NETv2Msg.Cmd.ERRORS:
                         Errors.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.Events:
+                    case NETv2Msg.Cmd.EVENTS:
                         Events.SetFromPayload(msg.Payload, 0);
-                        // A boot failure can leave user settings out of date, so they are read
+                        // After a power-on the user settings may be out of date, so they are read
                         // again.
-                        if (Events.Codes.Contains(Events.Code.BootFailed))
+                        if (Events.Codes.Contains(Events.Code.PWR_ON))
                         {
                             this.BrowseMainUserData();
                         }
                         break;
 
-                    case NETv2Msg.Cmd.Config:
+                    case NETv2Msg.Cmd.CONFIG:
                         DeviceConfig.SetFromPayload(msg.Payload, 0);
                         RxNum = 0;
                         TxNum = 0;
@@ -385,11 +387,11 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.Display:
+                    case NETv2Msg.Cmd.DISPLAY:
                         Display.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.Temp:
+                    case NETv2Msg.Cmd.TEMP:
                         DeviceTemp.SetFromPayload(msg.Payload, 0);
                         MainTemp = DeviceTemp.Values[0];
 
@@ -404,11 +406,11 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.Voltages:
+                    case NETv2Msg.Cmd.V_MONITOR:
                         VoltMonitor.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.Currents:
+                    case NETv2Msg.Cmd.CURRENT:
                         CurrentMonitor.SetFromPayload(msg.Payload, 0);
                         // The power is worked out from the raw main current and the +12 V reading,
                         // scaled by 1.25/1000 and rounded to one decimal. Example: a current of
@@ -417,12 +419,12 @@ namespace SeldeVo.MFLC
                         MainRawPower = Math.Round((CurrentMonitor.MainRawCurrent * VoltMonitor.Pos12Raw) * 1.25 / 1000 , 1);
                         break;
 
-                    case NETv2Msg.Cmd.OptConnection:
+                    case NETv2Msg.Cmd.OPT_CON:
                         switch (msg.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.OptConnectionRead:
-                            case NETv2Msg.SubCmd.OptConnectorRead:
-                            case NETv2Msg.SubCmd.OptLinkRead:
+                            case NETv2Msg.SubCmd.OPT_CON_CONNECTION:
+                            case NETv2Msg.SubCmd.OPT_CON_CONNECTOR_DESCR:
+                            case NETv2Msg.SubCmd.OPT_CON_COMPONENT:
                                 // The byte after the subcommand is the view type. Only the factory
                                 // view (0) is decoded, starting at byte 2.
                                 if (msg.PayloadSize > 2)
@@ -448,22 +450,22 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.DateTime:
+                    case NETv2Msg.Cmd.DATE_TIME:
                         DateTime.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.WorkTime:
+                    case NETv2Msg.Cmd.WORK_TIME:
                         WorkTime.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.Memory90:
+                    case NETv2Msg.Cmd.EV_MEM:
                         AlarmEvents.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.AutoStatus:
+                    case NETv2Msg.Cmd.AUTOSTATUS:
                         AutoStatus.SetFromPayload(msg.Payload, 0);
                         break;
-                    case NETv2Msg.Cmd.PanelLock:
+                    case NETv2Msg.Cmd.LOCK:
                         if (msg.PayloadSize == 1)
                         {
                             IsPanelLocked = (msg.Payload[0] != 0);
@@ -472,8 +474,8 @@ namespace SeldeVo.MFLC
                             throw new MsgPayloadSizeException("Lock: invalid payload data length.");
                         break;
 
-                    case NETv2Msg.Cmd.FanModuleDetect:
-                        if(msg.SubCommand == NETv2Msg.SubCmd.XferOut)
+                    case NETv2Msg.Cmd.FAN_MOD:
+                        if(msg.SubCommand == NETv2Msg.SubCmd.FAN_MOD_CONN)
                         {
                             if (msg.PayloadSize == 2)
                             {
@@ -488,16 +490,16 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.PowerModulePowerEnable:
-                        if (msg.SubCommand != NETv2Msg.SubCmd.XferOut)
+                    case NETv2Msg.Cmd.POWER_MODULE:
+                        if (msg.SubCommand != NETv2Msg.SubCmd.POWER_MODULE_ENABLED)
                         {
                             break;
                         }
                         IsPowerModuleEnabled.SetFromPayload(msg.Payload, 1);
                         break;
 
-                    case NETv2Msg.Cmd.BlinkDevice:
-                        if(msg.SubCommand == NETv2Msg.SubCmd.Config)
+                    case NETv2Msg.Cmd.BLINK:
+                        if(msg.SubCommand == NETv2Msg.SubCmd.BLINK_ACTIVATE)
                         {
                             Blinker.SetFromPayload(msg.Payload, 0);
                         }
@@ -507,15 +509,15 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.PWRSupply120:
+                    case NETv2Msg.Cmd.PWR_SUPPLY:
                         switch (msg.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.XferOut:
+                            case NETv2Msg.SubCmd.PWR_SUPPLY_ENUM:
                                 if (msg.PayloadSize == 3)
                                 {
                                     PwrSupplySrc pwrsrc = (PwrSupplySrc)msg.Payload[1];
                                     int thCount = (int)msg.Payload[2];
-                                    if ((Int32)pwrsrc < (Int32)PwrSupplySrc.Count)
+                                    if ((Int32)pwrsrc < (Int32)PwrSupplySrc.NUM)
                                     {
                                         // Each power supply source is registered only once. Its
                                         // thresholds are read only when it is first seen, so a
@@ -539,7 +541,7 @@ namespace SeldeVo.MFLC
                                     throw new MsgPayloadSizeException("Pwr supplies enum: invalid payload data length.");
                                 }
                                 break;
-                            case NETv2Msg.SubCmd.Config:
+                            case NETv2Msg.SubCmd.PWR_SUPPLY_TH:
                                 if (msg.PayloadSize >= 2)
                                 {
                                     int index = (Int32)msg.Payload[1];
@@ -559,7 +561,7 @@ namespace SeldeVo.MFLC
                                     throw new MsgPayloadSizeException("Pwr supplies th: invalid payload data length.");
                                 }
                                 break;
-                            case NETv2Msg.SubCmd.Data:
+                            case NETv2Msg.SubCmd.PWR_SUPPLY_SHARE:
                                 if (msg.PayloadSize == 2)
                                 {
                                     this.IsPwrSupplyShared = msg.Payload[1] != 0;
@@ -576,8 +578,8 @@ namespace SeldeVo.MFLC
                         }
                         break;
 
-                    case NETv2Msg.Cmd.AlarmEnable:
-                        if(msg.SubCommand == NETv2Msg.SubCmd.XferOut)
+                    case NETv2Msg.Cmd.ALARM:
+                        if(msg.SubCommand == NETv2Msg.SubCmd.ALARM_ENABLE)
                         {
                             this.HighOpticalPwrAlarmEnabled.SetFromPayload(msg.Payload, 2);
                         }
@@ -594,10 +596,10 @@ namespace SeldeVo.MFLC
             }
             else
             {
-                base.OnErrorResponse(msg, Msg.ParseError.ResponseError, null);
+                base.OnErrorResponse(msg, Msg.ParseError.NONE, null);
                 // Even if the config read fails, Who is still sent during channel identity
                 // browsing so the browse can finish.
-                if ((msg.Command == NETv2Msg.Cmd.Config) 
+                if ((msg.Command == NETv2Msg.Cmd.CONFIG) 
                     && (this._browseData.Browsing == true) 
                     && (this._browseData.Mode == WDevice.BrowsingMode.ChannelIdentity))
                 {
@@ -646,7 +648,7 @@ namespace SeldeVo.MFLC
 
         public void SendCmd_ReadStatusEx()
         {
-            ((NetV2CmdSender)_sender).SendCmd_ReadStatusEx(TxPriorityLevel.Normal);
+            ((NetV2CmdSender)_sender).SendCmd_ReadStatusEx(TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadDisplay()
@@ -944,7 +946,7 @@ namespace SeldeVo.MFLC
                         PwrSupplySrc pwrSrc;
                         // Every supply source is enumerated first. Threshold reads then follow
                         // from the enumeration replies.
-                        for (pwrSrc = PwrSupplySrc.Pri; pwrSrc < PwrSupplySrc.Count; pwrSrc++)
+                        for (pwrSrc = PwrSupplySrc.Pri; pwrSrc < PwrSupplySrc.NUM; pwrSrc++)
                         {
                             this.SendCmd_ReadPwrSupplyEnum(pwrSrc);
                         }
@@ -997,7 +999,7 @@ namespace SeldeVo.MFLC
         protected override void OnNodeOpened(object sender, EventArgs e)
         {
             // Over TCP, the device is told the remote IP before the base open handling runs.
-            if (((IDeviceConnection)_device).ConnectionData.LogicalPort == ConnectionData.LogicPort.TCP)
+            if (((IDeviceConnection)_device).ConnectionData.LogicalPort == ConnectionData.LogicPort.Ethernet)
             {
                 SendCmd_WriteIp(((IDeviceConnection)_device).ConnectionData.Eth.RemoteIP.ToString());
             }
@@ -1370,7 +1372,7 @@ namespace SeldeVo.MFLC
                 // The subcommand is read from byte 0 of the whole payload, not from index.
                 switch ((NETv2Msg.SubCmd)data[0])
                 {
-                    case NETv2Msg.SubCmd.OptConnectionRead:
+                    case NETv2Msg.SubCmd.OPT_CON_CONNECTION:
                         // A connection needs an index byte plus the 4-byte Src/Dst pair, so more
                         // than 4 bytes are needed.
                         if (data.Length - index > Connection.PAYLOAD_SIZE)
@@ -1390,7 +1392,7 @@ namespace SeldeVo.MFLC
                             throw new MsgPayloadSizeException("OpticalConnection.Connection: invalid payload data length.");
                         }
                         break;
-                    case NETv2Msg.SubCmd.OptConnectorRead:
+                    case NETv2Msg.SubCmd.OPT_CON_CONNECTOR_DESCR:
                         if (data.Length - index > Component.PAYLOAD_SIZE)
                         {
                             switch ((ConnectorType)data[index])
@@ -1427,7 +1429,7 @@ namespace SeldeVo.MFLC
                             throw new MsgPayloadSizeException("OpticalConnection.Component: invalid payload data length.");
                         }
                         break;
-                    case NETv2Msg.SubCmd.OptLinkRead:
+                    case NETv2Msg.SubCmd.OPT_CON_COMPONENT:
                         if (data.Length - index > Component.PAYLOAD_SIZE)
                         {
                             subject = (Int32)data[index];

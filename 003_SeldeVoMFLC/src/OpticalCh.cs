@@ -3,7 +3,7 @@ using System.Linq;
 
 using Norberio.Protocol;
 
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.MFLC
 {

@@ -89,7 +89,7 @@ namespace SeldeVo.MPR30Iem
 
                         switch (nMsg.Command)
                         {
-                            case NETv2Msg.Cmd.READ_NAME:
+                            case NETv2Msg.Cmd.NAME:
                                 // The name reply is 5 bytes long; only the first two, group and
                                 // channel, are kept here.
                                 if (nMsg.PayloadSize == 5)
@@ -98,13 +98,13 @@ namespace SeldeVo.MPR30Iem
                                     _ch = nMsg.Payload[1];
                                 }
                                 else
-                                    OnErrorResponse(nMsg, Msg.ParseError.WrongPayloadSize);
+                                    OnErrorResponse(nMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
                                 break;
-                            case NETv2Msg.Cmd.RX_CFG_READ:
+                            case NETv2Msg.Cmd.RXCONFIG:
                                 if (nMsg.PayloadSize == Config.PAYLOAD_SIZE)
                                     _config = Config.CreteFormPalyload(nMsg.Payload);
                                 else
-                                    OnErrorResponse(nMsg, Msg.ParseError.WrongPayloadSize);
+                                    OnErrorResponse(nMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
                                 break;
                             default:
                                 handled = false;             // Not recognized message
@@ -119,13 +119,13 @@ namespace SeldeVo.MPR30Iem
                 }
                 catch (MsgPayloadSizeException ex)
                 {
-                    Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(nMsg, Msg.ParseError.WrongPayloadSize, ex);
+                    Norberio.Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+                    OnErrorResponse(nMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (System.Exception ex)
                 {
-                    Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(nMsg, Msg.ParseError.DecodingError, ex);
+                    Norberio.Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+                    OnErrorResponse(nMsg, Msg.ParseError.RAISED_EX, ex);
                 }
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using Norberio.Physical;
 using Norberio.Protocol;
 
 namespace SeldeVo.MPR30Iem
@@ -14,6 +15,17 @@ namespace SeldeVo.MPR30Iem
         Config _config;
 
         RfRx _rx;
+
+        /// <summary>
+        /// One NETv2 address serves the unit and its receiver. The channel memory manager is built
+        /// when the config reply gives the group and channel counts.
+        /// </summary>
+        public TIProc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 1 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MPR30IEM)
+        {
+            _upgrader = new Netv2FwUpgrader(this);
+            _rx = new RfRx(this, _ad[0]);
+        }
 
         #region IProcessor
 
@@ -30,7 +42,7 @@ namespace SeldeVo.MPR30Iem
 
             // Replies that carry an error response code are never decoded; they are reported as
             // error responses.
-            if (msg.ResponseCode == NETv2Msg.RespCode.SUCCESS)
+            if (msg.ResponseCode == NETv2Msg.RespCode.OK)
             {
                 try
                 {
@@ -48,7 +60,7 @@ namespace SeldeVo.MPR30Iem
                             // converted from MHz to Hz; for example, min 470 MHz becomes
                             // 470000000. The products are computed in int arithmetic and fit only
                             // while the value is at most 2147 MHz.
-                            if (msg.Command == NETv2Msg.Cmd.RX_CFG_READ)
+                            if (msg.Command == NETv2Msg.Cmd.RXCONFIG)
                                 _chMemWrManager.ValidationData = new ChMem.ValidationData(_rx.RxConfig.MinFreqMHz * 1000000,
                                     _rx.RxConfig.MaxFreqMHz * 1000000, _rx.RxConfig.PllStepHz, null);
                         }
@@ -59,7 +71,7 @@ namespace SeldeVo.MPR30Iem
 
                     // Only a message that no handler accepted is reported as not recognised.
                     if (!rCode)
-                        OnErrorResponse(msg, Msg.ParseError.NotRecognisedMsg);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                     else
                         if (raiseEvt)
                             OnDataChanged((byte)msg.Command, (byte)msg.SubCommand);
@@ -67,16 +79,16 @@ namespace SeldeVo.MPR30Iem
                 catch (Norberio.Common.Exceptions.MsgPayloadSizeException ex)
                 {
                     Norberio.Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.WrongPayloadSize, ex);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (System.Exception ex)
                 {
                     Norberio.Common.Log.TraceException(ex, SeldeVo.WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.DecodingError, ex);
+                    OnErrorResponse(msg, Msg.ParseError.RAISED_EX, ex);
                 }
             }
             else
-                OnErrorResponse(msg, Msg.ParseError.ErrorResponse);
+                OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
 
             return rCode;
         }
@@ -88,18 +100,18 @@ namespace SeldeVo.MPR30Iem
 
             switch (msg.Command)
             {
-                case NETv2Msg.Cmd.VERSION_READ:
+                case NETv2Msg.Cmd.APPVER:
                     // The main version is taken from payload offset 0 and the application version
                     // from offset 4.
                     _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.RM300, true, 0);
                     _verApp = Version.CreateFromPayload(false, msg.Payload, 4, WDevice.Device.RM300, false, 0);
                     break;
-                case NETv2Msg.Cmd.FWUPDATE:
+                case NETv2Msg.Cmd.BOOTLOADER:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.FWUPDATE_START:
-                        case NETv2Msg.SubCmd.FWUPDATE_DATA:
-                        case NETv2Msg.SubCmd.FWUPDATE_END:
+                        case NETv2Msg.SubCmd.BL_ERASE:
+                        case NETv2Msg.SubCmd.BL_WRITE:
+                        case NETv2Msg.SubCmd.BL_READ:
                             // Firmware update replies are accepted only while an update is
                             // running; otherwise they count as unrecognised.
                             if (_upgrader.Running)
@@ -112,16 +124,20 @@ namespace SeldeVo.MPR30Iem
                             break;
                     }
                     break;
-                case NETv2Msg.Cmd.CFG_READ:
+                case NETv2Msg.Cmd.CONFIG:
                     // A payload of the wrong size is reported as an error, yet the message still
                     // counts as decoded and data changed is still raised.
                     if (msg.PayloadSize == Config.PAYLOAD_SIZE)
+                    {
                         _config = SeldeVo.MPR30Iem.Config.CreteFormPalyload(msg.Payload);
+                        if (_chMemWrManager == null)
+                            _chMemWrManager = new ChMemMgr(this, _config.ChMemGroups, _config.ChMemChannels, 250, _endianness, SyncGroup);
+                    }
                     else
-                        OnErrorResponse(msg, Msg.ParseError.WrongPayloadSize);
+                        OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
                     break;
-                case NETv2Msg.Cmd.CHMEM_READ:
-                case NETv2Msg.Cmd.CHMEM_WRITE:
+                case NETv2Msg.Cmd.MEMCHANNEL:
+                case NETv2Msg.Cmd.MEMGROUP:
                     // No data changed event is raised when the channel memory manager takes the
                     // message, so it can report progress through its own events.
                     raiseEvt = !_chMemWrManager.RxMsg(msg);

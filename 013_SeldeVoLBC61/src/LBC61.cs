@@ -4,7 +4,11 @@ using System.Linq;
 using System.Xml.Linq;
 using Brarolio.Core.DataList;
 using Norberio.Common.Exceptions;
-using ProtocolDataTypes = Norberio.Protocol.DataTypes;
+using Protocol = Norberio.Protocol;
+using Physical = Norberio.Physical;
+using Transport = Norberio.Transport;
+using Common = Norberio.Common;
+using Tibbo = Norberio.Tibbo;
 
 namespace SeldeVo.LBC61
 {

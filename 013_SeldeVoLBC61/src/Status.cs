@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using ProtocolDataTypes = Norberio.Protocol.DataTypes;
 
 namespace SeldeVo.LBC61
 {

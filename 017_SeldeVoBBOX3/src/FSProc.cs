@@ -11,7 +11,7 @@ namespace SeldeVo.BBOX3
 	public class FSProc : Processor, IFwUpdateDevice
 	{
 		public FSProc(WDevice device, WDevice.Device model)
-			: base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 1 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+			: base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
 		{
 			_upgrader = new Netv21FwUpgrader(this);
 		}

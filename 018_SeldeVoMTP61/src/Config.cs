@@ -72,17 +72,17 @@ namespace SeldeVo.MTP61
             }
             Ranges.Clear();
             // MTP2.1.2 delivers the frequency in unsigned integer instead of an FP number
-            FreqRange.Unit freqUnit = (data.Length - index == BandsNum * 4) ? FreqRange.Unit.HZ : FreqRange.Unit.MHZ;
+            FreqRange.Unit freqUnit = (data.Length - index == BandsNum * 4) ? FreqRange.Unit.MHZ : FreqRange.Unit.HZ;
             // The unit is chosen from the bytes left after the header. Exactly 4 bytes per band
-            // means integer Hz; any other length means 8-byte MHz entries. For example, 3 bands
-            // with 12 bytes left gives Hz, and with 24 bytes left gives MHz.
+            // means two 16-bit MHz limits; any other length means 8-byte entries of two 32-bit Hz
+            // limits. For example, 3 bands with 12 bytes left gives MHz, and with 24 bytes left Hz.
             for (int i = 0; i < BandsNum; i++)
             {
                 Ranges.Add(new FreqRange(_endianness, freqUnit));
                 Ranges[i].SetFromPayload(data, index);
                 // The stride must match the unit picked above, or every following range is read
                 // misaligned.
-                index += (freqUnit == FreqRange.Unit.HZ) ? 4 : 8;
+                index += (freqUnit == FreqRange.Unit.MHZ) ? 4 : 8;
             }
         }
     }

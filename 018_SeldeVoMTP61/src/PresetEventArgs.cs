@@ -97,7 +97,7 @@ namespace SeldeVo.MTP61
       {
          switch ((NETv21Msg.Command)msg.Header.Command)
          {
-            case NETv21Msg.Command.PRESET_ENUMERATE:
+            case NETv21Msg.Command.Prs_Enum:
                // The enumerate reply must be exactly 4 bytes. The count at byte 1 sizes both lists
                // before both are browsed.
                if (msg.PayloadSize == 4)
@@ -111,7 +111,7 @@ namespace SeldeVo.MTP61
                }
 
                break;
-            case NETv21Msg.Command.PRESET_GET_INFO:
+            case NETv21Msg.Command.Prs_GetInfo:
                 if (msg.PayloadSize >= 2)
                 {
                     PresetType type = (PresetType)msg.Payload[0];
@@ -137,7 +137,7 @@ namespace SeldeVo.MTP61
                 }
 
                 break;
-            case NETv21Msg.Command.PRESET_SAVE:
+            case NETv21Msg.Command.Prs_Save:
                 if (msg.PayloadSize >= 2)
                 {
                     PresetType type = (PresetType)msg.Payload[0];
@@ -152,7 +152,7 @@ namespace SeldeVo.MTP61
                 }
 
                 break;
-            case NETv21Msg.Command.PRESET_LOAD:
+            case NETv21Msg.Command.Prs_Load:
                 if (msg.PayloadSize >= 2)
                 {
                     PresetType type = (PresetType)msg.Payload[0];
@@ -164,7 +164,7 @@ namespace SeldeVo.MTP61
                 }
 
                 break;
-            case NETv21Msg.Command.PRESET_READ_NAME:
+            case NETv21Msg.Command.Prs_Name:
                 if (msg.PayloadSize >= 2)
                 {
                     PresetType type = (PresetType)msg.Payload[0];
@@ -176,7 +176,7 @@ namespace SeldeVo.MTP61
                 }
 
                 break;
-            case NETv21Msg.Command.PRESET_CLEAR:
+            case NETv21Msg.Command.Prs_Clear:
                 // Expects exactly 2 bytes. Only the validity flag is reset; the stored name is
                 // kept.
                 if (msg.PayloadSize == 2)
@@ -191,11 +191,11 @@ namespace SeldeVo.MTP61
                 }
 
                 break;
-            case NETv21Msg.Command.PRESET_RESTORE_FACTORY:
+            case NETv21Msg.Command.Prs_Factory:
                 // No payload check is done for this command.
                 OnFactoryRestored();
                 break;
-            case NETv21Msg.Command.PRESET_CLEAR_ALL:
+            case NETv21Msg.Command.Prs_ClearAll:
                 if (msg.PayloadSize == 1)
                 {
                     PresetType type = (PresetType)msg.Payload[0];

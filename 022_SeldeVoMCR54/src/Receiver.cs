@@ -256,9 +256,9 @@ namespace SeldeVo.MCR54
 										break;
 									case (int)NETv21Msg.Command.System_Event:
 										Events.SetFromPayload(netMsg.Payload, 0);
-										// An installed-base event means the device set changed, so
-										// the whole parameter list is read again.
-										if (Events.Codes.Contains(Events.Code.INSTALLED_BASE_DEVICE))
+										// A parameters-modified event means the settings changed on
+										// the device, so the whole parameter list is read again.
+										if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
 										{
 											Browse();
 										}

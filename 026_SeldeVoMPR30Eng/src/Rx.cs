@@ -3,10 +3,12 @@ using Norberio.Common;
 using Norberio.Common.Exceptions;
 using Norberio.Protocol;
 using Norberio.Transport;
-using static SeldeVo.MPR30Eng.RemoteScanData;
+using static SeldeVo.RemoteScanData;
 
 namespace SeldeVo.MPR30Eng
 {
+	using Log = Norberio.Common.Log;
+
     public class Rx : Channel, ITunableChannel, INamedChannel, IRemoteScanChannel, IWalkTestChannel
 	{
 		#region Constants
@@ -213,7 +215,7 @@ namespace SeldeVo.MPR30Eng
 		/// Constructor.
 		/// </summary>
 		public Rx(TIProc proc, byte ad)
-			: base(ad)
+			: base(ad, WDevice.Endianness.Little)
 		{
 			_proc = proc;
 			Name = new Name(NAME_SIZE);
@@ -257,31 +259,31 @@ namespace SeldeVo.MPR30Eng
 
 						switch (m.Command)
 						{
-							case NETv2Msg.Cmd.ReadName:
+							case NETv2Msg.Cmd.NAME:
 								// Response is name.
 								Name.SetFromPayload(m.Payload, 0);
 								OnTunedChannelParameterChanged();
 								break;
 
-							case NETv2Msg.Cmd.ReadTsq:
+							case NETv2Msg.Cmd.AUDIOMATRIX:
 								TsqConfig.SetFromPayload(m.Payload, 0);
 								break;
 
-							case NETv2Msg.Cmd.ReadTuneCh:
+							case NETv2Msg.Cmd.TUNECHANNEL:
 								TunedChannel.SetFromPayload(m.Payload, 0);
 								OnTunedChannelParameterChanged();
 								break;
 
-							case NETv2Msg.Cmd.ReadTuneFreq:
+							case NETv2Msg.Cmd.TUNEFREQUENCY:
 								TunedFreq.SetFromPayload(m.Payload, 0);
 								OnTunedChannelParameterChanged();
 								break;
 
-							case NETv2Msg.Cmd.ReadRxConfig:
+							case NETv2Msg.Cmd.RXCONFIG:
 								RxConfig.SetFromPayload(m.Payload, 0);
 								break;
 
-							case NETv2Msg.Cmd.SelectSquelch:
+							case NETv2Msg.Cmd.SQUELCH:
 								if (m.PayloadSize == 1)
 								{
 									SquelchIndex = m.Payload[0];
@@ -298,8 +300,8 @@ namespace SeldeVo.MPR30Eng
 								}
 								break;
 
-							case NETv2Msg.Cmd.NrMenu:
-								if (m.SubCommand == NETv2Msg.SubCmd.NrMenuSelectionSetup)
+							case NETv2Msg.Cmd.NRSYSTEM:
+								if (m.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_SELECT)
 								{
 									if (m.PayloadSize == 2)
 									{
@@ -318,29 +320,29 @@ namespace SeldeVo.MPR30Eng
 								}
 								break;
 
-							case NETv2Msg.Cmd.ReadRemoteScanData:
+							case NETv2Msg.Cmd.SCAN:
 								RemoteScanData.SetFromPayload(m.Payload, 0);
 								// A status read follows each scan data block, so the host keeps
 								// polling the device while a remote scan runs.
 								_proc.SendCmd_ReadStatus();
 								break;
 
-							case NETv2Msg.Cmd.WriteOutLineLevel:
+							case NETv2Msg.Cmd.LINE_LEVEL:
 								OutLineLevel.SetFromPayload(m.Payload, 0);
 								break;
 
-							case NETv2Msg.Cmd.WriteRSSIDetectorSetup:
+							case NETv2Msg.Cmd.DETECTOR:
 								RssiDetector.SetFromPayload(m.Payload, 0);
 								// The walk test manager gets the detector the device confirmed,
 								// not the one that was requested.
 								_walkTestMgr.RssiDetector = RssiDetector.Value;
 								break;
 
-							case NETv2Msg.Cmd.ReadCalTone:
+							case NETv2Msg.Cmd.CAL_TONE:
 								CalTone.SetFromPayload(m.Payload, 0);
 								break;
 
-							case NETv2Msg.Cmd.ReadSignalInversion:
+							case NETv2Msg.Cmd.SIG_INVERSION:
 								if (m.PayloadSize == 1)
 								{
 									SignalInversion = (m.Payload[0] == 0) ? false : true;
@@ -366,12 +368,12 @@ namespace SeldeVo.MPR30Eng
 				catch (MsgPayloadSizeException e)
 				{
 					Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-					OnErrorResponse(m, Msg.ParseError.InvalidPayload, e);
+					OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
 				}
 				catch (Exception e)
 				{
 					Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-					OnErrorResponse(m, Msg.ParseError.ExpArgumentError, e);
+					OnErrorResponse(m, Msg.ParseError.RAISED_EX, e);
 				}
 			}
 
@@ -502,11 +504,11 @@ namespace SeldeVo.MPR30Eng
 		/// <param name="timeout">Scan timeout value in msec.</param>
 		/// <param name="bw">Scan filter bandwidth.</param>
 		/// <exception cref="Exception">If provided bandwidth is different from default value.</exception>.
-		public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.Invalid)
+		public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
 		{
 			// Only the default bandwidth is accepted, because this device's scan command carries
 			// no bandwidth.
-			if (bw != ScanFilterBw.Invalid)
+			if (bw != ScanFilterBw.None)
 			{
 				throw new Exception("Filter bandwidth not supported.");
 			}

@@ -2,7 +2,6 @@ using Norberio.Protocol;
 
 using ArgException = Norberio.Common.Exceptions.InvalidParamException;
 using LenException = Norberio.Common.Exceptions.MsgPayloadSizeException;
-using Delay = Norberio.Common.Delay;
 
 namespace SeldeVo.MPR50Iem {
     /// <summary>

@@ -75,7 +75,7 @@ namespace SeldeVo.MPR50Iem
 
         public event EventHandler ConnectionOpened;
         public event EventHandler ConnectionClosed;
-        public event Protocol.Msg.EventHandler Timeout
+        public event Msg.EventHandler Timeout
         {
             // The subscription is forwarded straight to the manager, so handlers stay attached to
             // it and not to this object.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Norberio.Protocol;
 using ArgException = Norberio.Common.Exceptions.InvalidParamException;
 using LenException = Norberio.Common.Exceptions.MsgPayloadSizeException;
-using Delay = Norberio.Common.Delay;
+using Common = Norberio.Common;
 
 
 namespace SeldeVo.MPR50Iem {
@@ -68,7 +68,7 @@ namespace SeldeVo.MPR50Iem {
         /// <param name="proc">Parent processor.</param>
         /// <param name="ad"> Address</param> 
         public RfRx(TIProc proc, byte ad)
-            : base(ad, WDevice.Endianness.Linear) {
+            : base(ad, WDevice.Endianness.Little) {
 
             _proc = proc;
 
@@ -122,32 +122,32 @@ namespace SeldeVo.MPR50Iem {
 
                         switch (netV2Msg.Command) {
                             #region Message decoding
-                            case NETv2Msg.Cmd.Name:
+                            case NETv2Msg.Cmd.NAME:
                                 Name.SetFromPayload(netV2Msg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.TunedCh:
+                            case NETv2Msg.Cmd.TUNECHANNEL:
                                 TunedChannel.SetFromPayload(netV2Msg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.TunedFreq:
+                            case NETv2Msg.Cmd.TUNEFREQUENCY:
                                 TunedFreq.SetFromPayload(netV2Msg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.RfConfig:
+                            case NETv2Msg.Cmd.RXCONFIG:
                                 // A wrong-sized config reply is reported without throwing, and the
                                 // previous RxConfig is kept.
                                 if (netV2Msg.PayloadSize == Config.PAYLOAD_SIZE) {
                                     RxConfig = Config.CreteFormPalyload(netV2Msg.Payload);
                                 }
                                 else
-                                    OnErrorResponse(netV2Msg, Msg.ParseError.PayloadSize);
+                                    OnErrorResponse(netV2Msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, null);
                                 break;
 
-                            case NETv2Msg.Cmd.Squelch:
+                            case NETv2Msg.Cmd.SQUELCH:
                                 if (netV2Msg.PayloadSize == 1) {
                                     SquelchIndex = netV2Msg.Payload[0];
                                     // An index outside the table is still stored, but SquelchLevel
@@ -160,22 +160,22 @@ namespace SeldeVo.MPR50Iem {
                                     throw new Norberio.Common.Exceptions.MsgPayloadSizeException("Invalid squelch payload size.");
                                 break;
 
-                            case NETv2Msg.Cmd.RemoteScan:
+                            case NETv2Msg.Cmd.SCAN:
                                 RemoteScanData.SetFromPayload(netV2Msg.Payload, 0);
                                 // A status read follows each scan payload so that IsScanRunning
                                 // stays current.
                                 _proc.SendCmd_ReadStatus();
                                 break;
 
-                            case NETv2Msg.Cmd.RssiDetector:
+                            case NETv2Msg.Cmd.DETECTOR:
                                 RssiDetector.SetFromPayload(netV2Msg.Payload, 0);
                                 // The walk test uses the detector the device reports, not the one
                                 // that was requested.
                                 _walkTestMgr.RssiDetector = RssiDetector.Value;
                                 break;
 
-                            case NETv2Msg.Cmd.RfSettings:
-                                if (netV2Msg.SubCommand == NETv2Msg.SubCmd.Pilot) {
+                            case NETv2Msg.Cmd.RF_SETTINGS:
+                                if (netV2Msg.SubCommand == NETv2Msg.SubCmd.RF_SETTINGS_PILOT_SQUELCH) {
                                     // Payload byte 1 holds the mode and byte 2 on holds the flag;
                                     // modes outside the dictionary are ignored but still count as
                                     // valid.
@@ -203,11 +203,11 @@ namespace SeldeVo.MPR50Iem {
                 } 
                 catch (Norberio.Common.Exceptions.MsgPayloadSizeException e) {
                     Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(netV2Msg, Msg.ParseError.PayloadSize,e);
+                    OnErrorResponse(netV2Msg, Msg.ParseError.WRONG_PAYLOAD_SIZE,e);
                 }
                 catch (Exception e) {
                     Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(netV2Msg, Msg.ParseError.Invalid, e);
+                    OnErrorResponse(netV2Msg, Msg.ParseError.RAISED_EX, e);
                 }
 
             }
@@ -318,10 +318,10 @@ namespace SeldeVo.MPR50Iem {
         /// <param name="stop">Stop address in MHz.</param>
         /// <param name="step">Step in kHz.</param>
         /// <param name="timeout">Planned duration in milliseconds.</param>
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.NA) {
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None) {
 
-            // This unit has no selectable scan filter, so any bandwidth other than NA is refused.
-            if(bw != ScanFilterBw.NA)
+            // This unit has no selectable scan filter, so any bandwidth other than None is refused.
+            if(bw != ScanFilterBw.None)
                 throw new Exception("Filter bandwidth not supported.");
 
             (_sender as NetV2CmdSender).SendCmd_StartRemoteScan(start, stop, step, timeout);

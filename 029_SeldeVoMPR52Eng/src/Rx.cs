@@ -4,11 +4,13 @@ using System.Timers;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
 using SeldeVo;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 
 namespace SeldeVo.MPR52Eng
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// One receiver channel of the engine, addressed on the bus by its own device address. Replies
     /// for other addresses are ignored, and walk-test sampling is driven from status replies.
@@ -64,6 +66,7 @@ namespace SeldeVo.MPR52Eng
         /// </summary>
         internal const int NAME_SIZE = 12;
         private TIProc _proc;
+        private new NetV2CmdSender _sender => (NetV2CmdSender)base._sender;
 
         public RX RxId { get; private set; }
         public RxStatus Status { get; private set; }
@@ -144,28 +147,28 @@ namespace SeldeVo.MPR52Eng
                         msgHandlerFound = true;
                         switch (recvMsg.Command)
                         {
-                            case NETv2Msg.Cmd.READ_LIST_STATUS:
+                            case NETv2Msg.Cmd.STATUS:
                                 UpdateStatus(recvMsg.Payload, 0);
                                 break;
-                            case NETv2Msg.Cmd.READ_LIST_EQ_TYPE:
+                            case NETv2Msg.Cmd.ID:
                                 _proc.RfBoardID.SetFromNetv2Payload(recvMsg.Payload, 0);
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_NAME:
+                            case NETv2Msg.Cmd.NAME:
                                 this.Name.SetFromPayload(recvMsg.Payload, 0);
                                 // Name, tuned channel and tuned frequency changes all raise
                                 // TunedChannelParameterChanged, as well as the general
                                 // data-changed event.
                                 OnTunedChannelParameterChanged();
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_TUNED_CHANNEL:
+                            case NETv2Msg.Cmd.TUNECHANNEL:
                                 this.TunedChannel.SetFromPayload(recvMsg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_TUNED_FREQUENCY:
+                            case NETv2Msg.Cmd.TUNEFREQUENCY:
                                 this.TunedFreq.SetFromPayload(recvMsg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_SQUELCH:
+                            case NETv2Msg.Cmd.SQUELCH:
                                 if (recvMsg.PayloadSize == 1)
                                 {
                                     this.SquelchIndex = recvMsg.Payload[0];
@@ -177,10 +180,10 @@ namespace SeldeVo.MPR52Eng
                                 else
                                     throw new MsgPayloadSizeException("Invalid squelch payload size.");
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_EXPANDER:
+                            case NETv2Msg.Cmd.NRSYSTEM:
                                 // Only read replies carry the selection, in byte 1. Other
                                 // subcommands are left unhandled.
-                                if (recvMsg.SubCommand == NETv2Msg.SubCmd.RW.READ_ACT)
+                                if (recvMsg.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_SELECT)
                                 {
                                     if (recvMsg.PayloadSize == 2)
                                         this.SelectedExpander = (NR)recvMsg.Payload[1];
@@ -190,36 +193,36 @@ namespace SeldeVo.MPR52Eng
                                 else
                                     msgHandlerFound = false;
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_REMOTE_SCAN:
+                            case NETv2Msg.Cmd.SCAN:
                                 this.RemoteScanData.SetFromPayload(recvMsg.Payload, 0);
                                 // A scan reply can change the scan-running state, so status is
                                 // refreshed straight after it.
                                 _proc.SendCmd_ReadStatus();
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_TSQ_TYPE:
+                            case NETv2Msg.Cmd.AUDIOMATRIX:
                                 this.TsqConfig.SetFromPayload(recvMsg.Payload, 0);
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_WT_RESULTS:
+                            case NETv2Msg.Cmd.DETECTOR:
                                 this.RssiDetector.SetFromPayload(recvMsg.Payload, 0);
 
                                 // Keeps the walk-test manager's detector in step with the value
                                 // the device reports.
                                 _walkTestMgr.RssiDetector = this.RssiDetector.Value;
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_CAL_TONE:
+                            case NETv2Msg.Cmd.CAL_TONE:
                                 this.CalTone.SetFromPayload(recvMsg.Payload, 0);
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_SIGNAL_INVERSION:
+                            case NETv2Msg.Cmd.SIG_INVERSION:
                                 if (recvMsg.PayloadSize == 1)
                                     SignalInversion = recvMsg.Payload[0] == 0 ? false : true;
                                 else
                                     throw new MsgPayloadSizeException("Invalid SignalInversion payload size.");
                                 break;
-                            case NETv2Msg.Cmd.RW_LIST_RX_CUSTOM_2:
+                            case NETv2Msg.Cmd.AUDIO:
 
                                 switch (recvMsg.SubCommand)
                                 {
-                                    case NETv2Msg.SubCmd.CustomRw.RW_OUT_GAIN:
+                                    case NETv2Msg.SubCmd.AUDIO_OUT_GAIN:
                                         // Payload layout: byte 1 is the output, byte 2 is the mode
                                         // and the level starts at byte 3. An unknown output or
                                         // mode is ignored but still counts as handled.
@@ -254,7 +257,7 @@ namespace SeldeVo.MPR52Eng
                                                 break;
                                         }
                                         break;
-                                    case NETv2Msg.SubCmd.CustomRw.RW_TSQ_DELAY:
+                                    case NETv2Msg.SubCmd.AUDIO_TSQ_DELAY:
                                         // The delay value starts after the one-byte subcommand
                                         // prefix.
                                         TsqDelay.SetFromPayload(recvMsg.Payload, 1);
@@ -264,19 +267,19 @@ namespace SeldeVo.MPR52Eng
                                         break;
                                 }
                                 break;
-                            case NETv2Msg.Cmd.READ_LIST_ERRORS: 
+                            case NETv2Msg.Cmd.ERRORS: 
                                 if (recvMsg.PayloadSize >= 1)
                                     this.Errors.SetFromPayload(recvMsg.Payload, 0);
                                 else
                                     throw new MsgPayloadSizeException("Invalid Errors payload size.");
                                 break;
-                            case NETv2Msg.Cmd.READ_LIST_EVENTS: 
+                            case NETv2Msg.Cmd.EVENTS: 
                                 if (recvMsg.PayloadSize >= 0)
                                 {
                                     this.Events.SetFromPayload(recvMsg.Payload, 0);
-                                    // A battery status change triggers a full re-read of the
+                                    // A parameters-modified event triggers a full re-read of the
                                     // channel.
-                                    if (this.Events.Codes.Contains(Events.Code.BATTERY_STATUS_CHANGE))
+                                    if (this.Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                         Browse();
                                 }
                                 else
@@ -297,12 +300,12 @@ namespace SeldeVo.MPR52Eng
                 catch (MsgPayloadSizeException e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(recvMsg, Msg.ParseError.INVALID_PACKET_FORMAT, e);
+                    OnErrorResponse(recvMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(recvMsg, Msg.ParseError.PROCESS_ERROR, e);
+                    OnErrorResponse(recvMsg, Msg.ParseError.RAISED_EX, e);
                 }
             }
 
@@ -318,7 +321,7 @@ namespace SeldeVo.MPR52Eng
             UpdateStatus(data, index);
 
             if (raiseEvt)
-                base.OnDataChanged((byte)NETv2Msg.Cmd.READ_LIST_STATUS, (byte)NETv2Msg.SubCmd.NONE);
+                base.OnDataChanged((byte)NETv2Msg.Cmd.STATUS, (byte)NETv2Msg.SubCmd.UNDEF);
 
             // Pending errors and events are fetched right away, because the status block only
             // flags that they exist.
@@ -378,7 +381,7 @@ namespace SeldeVo.MPR52Eng
 
         public void SendCmd_ReadStatus()
         {
-           _sender.SendCmd_ReadStatus(TxPriorityLevel.HIGH);
+           _sender.SendCmd_ReadStatus(TxPriorityLevel.High);
         }
         public void SendCmd_ReadErrors()
         {
@@ -452,11 +455,11 @@ namespace SeldeVo.MPR52Eng
         {
             _sender.SendCmd_WriteSelectNr(nr);
         }
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.NONE)
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
         {
-            // This model cannot set a scan filter bandwidth, so any value other than NONE is
+            // This model cannot set a scan filter bandwidth, so any value other than None is
             // refused.
-            if (bw != ScanFilterBw.NONE)
+            if (bw != ScanFilterBw.None)
                 throw new Exception("Filter bandwidth not supported.");
             else
                 _sender.SendCmd_StartRemoteScan(start, stop, step, timeout);
@@ -542,7 +545,7 @@ namespace SeldeVo.MPR52Eng
             SendCmd_ReadOutGain(OutSel.Line, LineMode.Mode.ANALOG_LINE_MODE);
             SendCmd_ReadOutGain(OutSel.Line, LineMode.Mode.DIG_LINE_MODE);
             // Only channel A has the COM output, so only A reads its levels.
-            if (this.RxId == RX.A)
+            if (this.RxId == RX.RX1)
             {
                 SendCmd_ReadOutGain(OutSel.Com, LineMode.Mode.ANALOG_LINE_MODE);
                 SendCmd_ReadOutGain(OutSel.Com, LineMode.Mode.DIG_LINE_MODE);
@@ -591,7 +594,7 @@ namespace SeldeVo.MPR52Eng
         internal void OnNewScanData(int rssiA, int rssiB, int freq)
         {
             // Send new rssi only for 'A' channel
-            if (this.RxId == RX.A)
+            if (this.RxId == RX.RX1)
             {
                 this.EvalScanData.FreqHz = freq;
                 this.EvalScanData.RssiA = rssiA;

@@ -8,6 +8,8 @@ using Norberio.Common;
 
 namespace SeldeVo.MRK9x0
 {
+    using Log = Norberio.Common.Log;
+
     #region Ausilliary Datatypes
     public enum OutSel { Line=0, Count=1};
     public enum OutType { Codec=0, AesEbu=1};
@@ -64,8 +66,8 @@ namespace SeldeVo.MRK9x0
         /// accepts the MrkSiT and MrkSiR models and starts by reading Who.
         /// </summary>
         public SiProc(WDevice device, byte baseAd, WDevice.Device model) :
-            base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NetV2, new byte[] { baseAd }, null, WDevice.Endianness.BigEndian, model,
-                new List<WDevice.Device>() { WDevice.Device.MrkSiT, WDevice.Device.MrkSiR }, InquireFirstCommand.ReadWho)
+            base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NETv2, new byte[] { baseAd }, null, WDevice.Endianness.BigEndian, model,
+                new List<WDevice.Device>() { WDevice.Device.MrkSiT, WDevice.Device.MrkSiR }, InquireFirstCommand.Id)
         {
             // The name holds 8 characters; SendCmd_WriteName passes this size on when writing.
             Name = new Name(8);
@@ -112,13 +114,13 @@ namespace SeldeVo.MRK9x0
                 {
                     Log.TraceException(x, "");
 
-                    OnErrorResponse(msg, Msg.ParseError.WrongPayloadSize, x);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, x);
                 }
                 catch (Exception x)
                 {
                     Log.TraceException(x, "");
 
-                    OnErrorResponse(msg, Msg.ParseError.HandleCmdFailed, x);
+                    OnErrorResponse(msg, Msg.ParseError.RAISED_EX, x);
                 }
             }
 
@@ -134,30 +136,30 @@ namespace SeldeVo.MRK9x0
 
             // Any non-success response is reported as a refused request and still counts as
             // handled, so HandleRxMsg can raise a data-changed event for it.
-            if (msg.ResponseCode == NetMsg.RespCode.Success)
+            if (msg.ResponseCode == NetMsg.RespCode.OK)
             {
                 switch (msg.Command)
                 {
                     //0x00: System
-                    case NETv2Msg.Cmd.ReadBootloaderVersion:
+                    case NETv2Msg.Cmd.BOOTVER:
                         _verMain = Version.CreateFromPayload(false, msg.Payload, 0, _device.DeviceModel, true);
 
                         break;
                     // Errors and events replies are accepted as handled but their payload is not
                     // decoded here.
-                    case NETv2Msg.Cmd.ReadErrors:
+                    case NETv2Msg.Cmd.ERRORS:
                         break;
-                    case NETv2Msg.Cmd.ReadEvents:
+                    case NETv2Msg.Cmd.EVENTS:
                         break;
                     // The status reply is decoded only as the unit name, starting at the first
                     // payload byte.
-                    case NETv2Msg.Cmd.ReadStatus:
+                    case NETv2Msg.Cmd.STATUS:
                         Name.SetFromPayload(msg.Payload, 0);
                         break;
                     // The whole payload is the list of real-time devices, one byte each. The list
                     // is cleared first so a shorter or empty reply removes devices left over from
                     // an earlier reply instead of adding to them.
-                    case NETv2Msg.Cmd.GetNetDevMap:
+                    case NETv2Msg.Cmd.AUTOSTATUS_SI:
                         //RealTimeDevices
                         RealTimeDevices.Clear();
                         for (var i = 0; i < msg.PayloadSize; i++)
@@ -166,10 +168,10 @@ namespace SeldeVo.MRK9x0
                         }
 
                         break;
-                    case NETv2Msg.Cmd.ReadAbias:
+                    case NETv2Msg.Cmd.ABIAS_SI:
                         Abias.SetFromPayload(msg.Payload, 0);
                         break;
-                    case NETv2Msg.Cmd.ReadTemperature:
+                    case NETv2Msg.Cmd.TEMP_SI:
                         Temp.SetFromPayload(msg.Payload, 0);
                         break;
                     // Commands this class does not decode return false so the caller does not
@@ -181,7 +183,7 @@ namespace SeldeVo.MRK9x0
             }
             else
             {
-                OnErrorResponse(msg, Msg.ParseError.RequestNACK);
+                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
             }
 
             return handled;

@@ -68,6 +68,11 @@ namespace SeldeVo
         /// Read-only. The child devices currently joined to the parent
         /// </summary>
         System.Collections.Generic.List<ICompositeChildDevice> Children { get; }
+
+        /// <summary>
+        /// Read-only. The port number of the first child (children's PortIndex counts from it)
+        /// </summary>
+        int FirstPortNumber { get; }
     }
 
     /// <summary>

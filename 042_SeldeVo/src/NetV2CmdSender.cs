@@ -495,7 +495,7 @@ namespace SeldeVo
 
         public void SendCmd_SaveParam(byte address) => SendNetV2To(address, NETv2Msg.Cmd.SAVE_PARAM, null);
 
-        public void SendCmd_EvMemRead(int type, int index)
+        public void SendCmd_EvMemRead(EvMem.Type type, int index)
         {
             int offset = 0;
             byte[] payload = new byte[2 + sizeof(ushort)];
@@ -505,7 +505,7 @@ namespace SeldeVo
             SendNetV2(NETv2Msg.Cmd.EV_MEM, payload);
         }
 
-        public void SendCmd_EvMemEraseAll(int type) => SendSubCmd(NETv2Msg.Cmd.EV_MEM, NETv2Msg.SubCmd.EV_MEM_ERASE, (byte)type);
+        public void SendCmd_EvMemEraseAll(EvMem.Type type) => SendSubCmd(NETv2Msg.Cmd.EV_MEM, NETv2Msg.SubCmd.EV_MEM_ERASE, (byte)type);
 
         public virtual void SendCmd_ReadAutoStatus() => SendNetV2(NETv2Msg.Cmd.AUTOSTATUS);
 

@@ -6,7 +6,7 @@ using JetBrains.Annotations;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
 using SeldeVo.DataList;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 
 namespace SeldeVo.xFA

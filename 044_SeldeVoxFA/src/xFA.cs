@@ -1,4 +1,4 @@
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.xFA
 {

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.Transport;
+using SeldeVo;
+using SeldeVo.MRK9x0;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    public class MRK9x0Tests
+    {
+        private const byte SiAd = 0x05;
+
+        /// <summary>
+        /// Keeps what the processor sends; nothing goes on a wire.
+        /// </summary>
+        private class CapturingTransport : ISender
+        {
+            public readonly List<NETv2Msg> Sent = new List<NETv2Msg>();
+
+            public void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+            {
+                Sent.Add((NETv2Msg)msg);
+            }
+
+            public ConnectionData.TransportProtocol TransportProtocol => ConnectionData.TransportProtocol.NETV2;
+
+            public ConnectionData.ApplicationProtocol AppProtocol { get; set; }
+        }
+
+        private static NETv2Msg Reply(NETv2Msg.Cmd cmd, params byte[] payload)
+        {
+            return new NETv2Msg(new NETv2Msg.Hdr(SiAd, 254, 0, (byte)payload.Length, 0x40), cmd, payload);
+        }
+
+        private static SiProc CreateSiProc(CapturingTransport transport)
+        {
+            var proc = new SiProc(new WDevice(), SiAd, WDevice.Device.MrkSiT);
+            proc.Sender = new Sender(transport);
+            return proc;
+        }
+
+        [Fact]
+        public void SiStatusRepliesAreDecoded_AndBoosterSettingIsSent()
+        {
+            var transport = new CapturingTransport();
+            var proc = CreateSiProc(transport);
+
+            // low nibble booster A: on, ok, current ok; high nibble booster B: on, ok
+            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.ABIAS_SI, 0x5D)));
+            Assert.True(proc.Abias.BoosterA.CurrentOk);
+            Assert.False(proc.Abias.BoosterA.BoosterOnFromRemote);
+            Assert.True(proc.Abias.BoosterB.BoosterOk);
+            Assert.False(proc.Abias.BoosterB.CurrentOk);
+
+            // -5 degrees, fan 1 in error, fan 2 running
+            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.TEMP_SI, 0xFB, 0x06)));
+            Assert.Equal(-5, proc.Temp.Temperature);
+            Assert.True(proc.Temp.Fan1Error);
+            Assert.True(proc.Temp.Fan2Active);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.AUTOSTATUS_SI, 3, 4, 9)));
+            Assert.Equal(new byte[] { 3, 4, 9 }, proc.RealTimeDevices.ToArray());
+
+            proc.SendCmd_WriteAbias(true, false);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.ABIAS_SI, sent.Command);
+            Assert.Equal(SiAd, sent.Header.Dest);
+            Assert.Equal(new byte[] { 1, 0 }, sent.Payload);
+        }
+
+        [Fact]
+        public void ShortTemperatureReplyIsReportedAndLeavesValues()
+        {
+            var proc = CreateSiProc(new CapturingTransport());
+            Msg.ErrorMsgEventArgs error = null;
+            proc.ErrorResponse += (s, e) => error = e;
+            proc.HandleRxMsg(Reply(NETv2Msg.Cmd.TEMP_SI, 0x1E, 0x01));
+
+            proc.HandleRxMsg(Reply(NETv2Msg.Cmd.TEMP_SI, 0x20));
+
+            Assert.NotNull(error);
+            Assert.Equal(Msg.ParseError.WRONG_PAYLOAD_SIZE, error.ParseError);
+            Assert.Equal(30, proc.Temp.Temperature);
+            Assert.True(proc.Temp.Fan1Active);
+        }
+    }
+}
