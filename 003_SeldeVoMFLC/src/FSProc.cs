@@ -20,6 +20,7 @@ namespace SeldeVo.MFLC
 
         private const byte FAN_MOD_AD = 9;
         private const byte PWR_MOD_AD = 10;
+        private const int ALARM_REC_NUM = 16;
 
         private List<OpticalCh> _optCh = null;
         private Version _verApp = null;
@@ -27,6 +28,39 @@ namespace SeldeVo.MFLC
         private Version _minVerForRxStatusExt = Version.CreateFromString("1.3-rc0", false);
         private bool _isRxStatusExt = false;
         private Blinker Blinker;
+
+        /// <summary>
+        /// Address i of the unit is _ad[i]: 0 the main board, 1-4 the optical channels, 5-8 their
+        /// band pass filters, FAN_MOD_AD and PWR_MOD_AD the fan and power modules. The channels are
+        /// created when the config reply arrives.
+        /// </summary>
+        public FSProc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, FAN_MOD_AD, PWR_MOD_AD }, null, WDevice.Endianness.Little, WDevice.Device.MFLC)
+        {
+            _optCh = new List<OpticalCh>(new OpticalCh[CHANNELS_NUM]);
+            _upgrader = new Netv2FwUpgrader(this);
+            Blinker = new Blinker(this, Version.CreateFromString("1.0-rc0", false));
+
+            Status = new MainStatus();
+            Name = new Name(NAME_SIZE);
+            Errors = new Errors();
+            Events = new Events();
+            DeviceConfig = new Config(_endianness);
+            DeviceTemp = new Temperature();
+            VoltMonitor = new Voltages(_endianness);
+            CurrentMonitor = new Currents(_endianness);
+            Display = new Display(_endianness);
+            DateTime = new DeviceDateTime();
+            FactoryOpticalConnections = new OpticalConnection(_endianness);
+            WorkTime = new DeviceWorkTime(_endianness);
+            AlarmEvents = new EvMem(_endianness, EvMem.Type.Alarm, ALARM_REC_NUM);
+            AutoStatus = new AutoStatus(_endianness);
+            FanModule = new FanModule(FAN_MOD_AD, _endianness);
+            PowerModule = new SeldeVo.MFLC.PowerModule.Device(PWR_MOD_AD, _endianness);
+            IsPowerModuleEnabled = new BoolData();
+            HighOpticalPwrAlarmEnabled = new BoolData();
+            PwrSuppliesTh = new Dictionary<int, PwrSupplyTh>();
+        }
 
         #region public Properties
 

@@ -107,7 +107,7 @@ namespace SeldeVo.MFLC
                     {
                         switch (nmsg.Command)
                         {
-                            case NETv2Msg.Cmd.ReadID:
+                            case NETv2Msg.Cmd.ID:
                                 ID.SetFromNetv2Payload(nmsg.Payload, 0);
 
                                 // FansCount is set only for known models. Other models keep the
@@ -125,30 +125,30 @@ namespace SeldeVo.MFLC
                                 }
                                 break;
 
-                            case NETv2Msg.Cmd.ReadSerial:
+                            case NETv2Msg.Cmd.SERIAL:
                                 Serial.SetFromPayload(nmsg.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.Params:
+                            case NETv2Msg.Cmd.CONFIG:
                                 Config.SetFromPayload(nmsg.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.ReadAppVer:
+                            case NETv2Msg.Cmd.APPVER:
                                 // One reply carries two versions: the product version at offset 0
                                 // and the application version at offset 4.
                                 ProdVer = Version.CreateFromPayload(false, nmsg.Payload, 0, WDevice.Device.MFLCB6_FM, true);
                                 AppVer = Version.CreateFromPayload(false, nmsg.Payload, 4, WDevice.Device.MFLCB6_FM);
                                 break;
 
-                            case NETv2Msg.Cmd.ReadBlVer:
+                            case NETv2Msg.Cmd.BOOTVER:
                                 BLVer = Version.CreateFromPayload(true, nmsg.Payload, 0, WDevice.Device.MFLCB6_FM);
                                 break;
 
-                            case NETv2Msg.Cmd.Status:
+                            case NETv2Msg.Cmd.STATUS:
                                 Status.SetFromPayload(nmsg.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.ReadHwOpt:
+                            case NETv2Msg.Cmd.HW_OPT:
                                 // Payload[1] holds the option index. The option record is parsed
                                 // starting from that same byte.
                                 if (nmsg.PayloadSize > 1)
@@ -189,7 +189,7 @@ namespace SeldeVo.MFLC
                     }
                     else
                     {
-                        OnErrorResponse(nmsg);
+                        OnErrorResponse(nmsg, Msg.ParseError.NONE, null);
                     }
                 }
             }

@@ -54,7 +54,7 @@ namespace SeldeVo.MFLC
             Info = new BPInfo(this, endianness);
             Param = new WorkingParam(this, endianness);
 
-            this.FixedFilters = new MFLC.FixedFilters(endianness);
+            this.FixedFilters = new FixedFilters(endianness);
         }
         #endregion INITIALIZATION
 
@@ -79,17 +79,17 @@ namespace SeldeVo.MFLC
                     {
                         switch (nmsg.Command)
                         {
-                            case NETv2Msg.Cmd.ReadID:
+                            case NETv2Msg.Cmd.ID:
                                 ID.SetFromNetv2Payload(nmsg.Payload, 0);
                                 // FilterModel decides which BPInfo layout is parsed, so it must be
                                 // set from the ID before BPInfo data arrives.
                                 AssignModel();
                                 break;
 
-                            case NETv2Msg.Cmd.ReadSerial:
+                            case NETv2Msg.Cmd.SERIAL:
                                 Serial.SetFromPayload(nmsg.Payload, 0);
                                 break;
-                            case NETv2Msg.Cmd.ReadAppVer:
+                            case NETv2Msg.Cmd.APPVER:
                                 // Shorter version payloads are ignored and leave AppVer as it was.
                                 if (nmsg.Payload.Length >= 3)
                                 {
@@ -114,7 +114,7 @@ namespace SeldeVo.MFLC
                     }
                     else
                     {
-                        OnErrorResponse(nmsg);
+                        OnErrorResponse(nmsg, Msg.ParseError.NONE, null);
                     }
                 }
             }

@@ -7,6 +7,8 @@ using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.MFLC
 {
+    using Common = Norberio.Common;
+
     /// <summary>
     /// Channel direction. Invalid takes the value 2, the first value after TX.
     /// </summary>
@@ -24,6 +26,7 @@ namespace SeldeVo.MFLC
     public class OpticalCh : Channel
     {
         protected MFLC _device;
+        protected new NetV2CmdSender _sender { get => (NetV2CmdSender)base._sender; set => base._sender = value; }
         public ChType Type;
 
         public ID ID { get; private set; }
@@ -278,38 +281,38 @@ namespace SeldeVo.MFLC
             {
                 handled = true;
 
-                if (nMsg.ResponseCode == NetMsg.RespCode.SUCCESS)
+                if (nMsg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     switch (nMsg.Command)
                     {
-                        case NETv2Msg.Cmd.DEV_INFO:
+                        case NETv2Msg.Cmd.ID:
                             // Payloads of top-level commands start at 0. LINK payloads start at 1
                             // because byte 0 holds the sub-command data.
                             ID.SetFromNetv2Payload(nMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.DEV_SERIAL:
+                        case NETv2Msg.Cmd.SERIAL:
                             Serial.SetFromPayload(nMsg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.STATUS_CH1:
+                        case NETv2Msg.Cmd.STATUS:
                             // raiseEvt is false because OnDataChanged is raised further down for
                             // every handled message.
                             SetStatus(nMsg.Payload, 0, false);
                             break;
-                        case NETv2Msg.Cmd.ERROR:
+                        case NETv2Msg.Cmd.ERRORS:
                             Errors.SetFromPayload(nMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.EVENT_CH1:
+                        case NETv2Msg.Cmd.EVENTS:
                             Events.SetFromPayload(nMsg.Payload, 0);
-                            // A PROGRAMMED event triggers a partial Browse; Browse(false) does not
+                            // A PAR_MODIFIED event triggers a partial Browse; Browse(false) does not
                             // read ID, serial or name again.
-                            if (Events.Codes.Contains(Events.Code.PROGRAMMED))
+                            if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                             {
                                 // upon programming done, perform Browse because maybe the device was locked during programming
                                 // if so, we need to refresh Optical Ch info
                                 Browse(false);
                             }
-                            if (Events.Codes.Contains(Events.Code.NOMINAL_GAIN_CHNG))
+                            if (Events.Codes.Contains(Events.Code.GAIN_RANGE_MODIFIED))
                             {
                                 SendCmd_LinkReadGainRange();
                             }
@@ -364,13 +367,13 @@ namespace SeldeVo.MFLC
                                 case NETv2Msg.SubCmd.LINK_LASER_CAL_DATA:
                                     Laser.SetFromPayload(nMsg.Payload, 1);
                                     break;
-                                case NETv2Msg.SubCmd.LINK_BOOSTER:
+                                case NETv2Msg.SubCmd.LINK_BOOST:
                                     if (nMsg.PayloadSize == 2)
                                         IsBoostActive = (nMsg.Payload[1] != 0);
                                     else
                                         throw new Common.Exceptions.MsgPayloadSizeException("Link booster: invalid payload data length.");
                                     break;
-                                case NETv2Msg.SubCmd.LINK_MAIN_WAVELENGTH:
+                                case NETv2Msg.SubCmd.LINK_MAIN_WL:
                                     MainWavelength.SetFromPayload(nMsg.Payload, 1);
                                     break;
                                 default:
@@ -383,7 +386,7 @@ namespace SeldeVo.MFLC
                         case NETv2Msg.Cmd.WORK_TIME:
                             WorkTime.SetFromPayload(nMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.WORK_TIME_SAVE:
+                        case NETv2Msg.Cmd.SAVE_PARAM:
                             /* Expect nothing */
                             break;
 
@@ -402,7 +405,7 @@ namespace SeldeVo.MFLC
                         OnDataChanged((byte)nMsg.Command, (byte)nMsg.SubCommand);
                 }
                 else
-                    OnErrorResponse(nMsg);
+                    OnErrorResponse(nMsg, Msg.ParseError.NONE, null);
             }
 
             return (handled);
@@ -417,7 +420,7 @@ namespace SeldeVo.MFLC
         {
             /* notify interface */
             if (raiseEvt)
-                OnDataChanged((byte)NETv2Msg.Cmd.STATUS_CH1, (byte)0xFF);
+                OnDataChanged((byte)NETv2Msg.Cmd.STATUS, (byte)0xFF);
 
             if (Status.EventsPending)
                 SendCmd_ReadEvents();
@@ -444,12 +447,12 @@ namespace SeldeVo.MFLC
 
         public void SendCmd_ReadSerial()
         {
-            _sender.SendCmd_ReadSerial(TxPriorityLevel.ANT_RF);
+            _sender.SendCmd_ReadSerial(TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadStatus()
         {
-            _sender.SendCmd_ReadStatus(TxPriorityLevel.TX_HIGH);
+            _sender.SendCmd_ReadStatus(TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadName()

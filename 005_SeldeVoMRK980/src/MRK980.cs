@@ -5,7 +5,7 @@ using System.Net;
 using EmberPlusProviderClassLib.EmberHelpers;
 using Norberio.EmberPlusServer;
 using Norberio.Physical;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.RemoteControl;
 using Norberio.Transport;
@@ -155,7 +155,7 @@ namespace SeldeVo.MRK980
                     {
                         // Setting None withdraws the device from the remote server; any other mode
                         // (re)publishes it with that mode.
-                        RemoteServer.Instance.LocalDeviceDisconnected(this, isDeviceAlreadyDisconnected: false);
+                        RemoteServer.Instance.LocalDeviceDisconnected(this, connectionLost: false);
                     }
                     else
                     {

@@ -1,4 +1,3 @@
-using Brarolio.Core.Extension;
 using Norberio.Common;
 using Norberio.Protocol;
 

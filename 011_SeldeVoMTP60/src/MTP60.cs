@@ -15,7 +15,8 @@ using Brarolio.Core.Log;
 
 using Norberio.Common;
 using SeldeVo.Extensions;
-using SeldeVo.Tests;
+
+using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {

@@ -9,11 +9,12 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Norberio.Common;
-using Norberio.Common.Tools;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.Transport;
 using static Norberio.Protocol.NETv21Msg;
+
+using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {

@@ -2,9 +2,9 @@ using System;
 using System.Timers;
 using Brarolio.Core.DataList;
 using Norberio.Common;
-using SeldeVo.MTP60.Commands;
-using SeldeVo.MTP60.Commands.REQ;
 using Norberio.Protocol;
+
+using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {

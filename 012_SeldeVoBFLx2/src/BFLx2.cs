@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Net;
 
 using Brarolio.Core.DataList;
-using Brarolio.Core.DSP.FreqBands;
 
 using Norberio.Common;
-using Norberio.Common.ExceptionHelper;
-using Norberio.Common.FreqRanges;
-using Norberio.Communications;
-using Norberio.Communications.Serializer.Binary.POD;
-using SeldeVo.BFLx2.Commands;
-using SeldeVo.BFLx2.Commands.MasterManager;
 using SeldeVo.Extensions;
 using Norberio.Physical;
 using Norberio.Protocol;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Brarolio.Core.DataList;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Communications;
-using Norberio.Communications.Serializer.Binary.POD;
 using SeldeVo.Extensions;
 using Norberio.Physical;
 using Norberio.Protocol;
@@ -247,6 +245,12 @@ namespace SeldeVo.BFLx2
             {
                 _sender.SendCmd_DataListReadData(p);
             }
+        }
+
+        /// <summary> Reads this channel's status chunk (command, length, payload) and returns the bytes used </summary>
+        internal virtual int SetStatus(byte[] data, int index)
+        {
+            return data[index + 1] + 2;
         }
 
         public void SendCmd_ReadErrors()

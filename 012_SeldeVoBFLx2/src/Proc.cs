@@ -11,8 +11,6 @@ using System.Timers;
 using Brarolio.Core.DataList;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using SeldeVo.BFL;
-using SeldeVo.BFLx;
 using SeldeVo.Extensions;
 using Norberio.Physical;
 using Norberio.Protocol;

@@ -1,7 +1,6 @@
 using System;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Common.FreqRanges;
 
 namespace SeldeVo.BFLx2
 {

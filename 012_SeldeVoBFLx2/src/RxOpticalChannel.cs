@@ -6,8 +6,6 @@ using System.Linq;
 using Brarolio.Core.DataList;
 using SeldeVo;
 using SeldeVo.Extensions;
-using SeldeVo.MathHelper;
-using com.tibbo.xfa.dp.dataset.simple;
 using SeldeVo.BFLx2;
 
 namespace SeldeVo.BFLx2

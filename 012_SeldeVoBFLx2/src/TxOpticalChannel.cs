@@ -5,8 +5,6 @@ using System.Linq;
 
 using SeldeVo;
 using SeldeVo.Extensions;
-using SeldeVo.MathHelper;
-using com.tibbo.xfa.dp.dataset.simple;
 
 namespace SeldeVo.BFLx2
 {

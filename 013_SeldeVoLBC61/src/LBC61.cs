@@ -45,7 +45,7 @@ namespace SeldeVo.LBC61
             {
                 return new Tibbo.TibboMgr
                 {
-                    EditableParmeters = Tibbo.EditableParmeters.DHCP_Flag | Tibbo.EditableParmeters.Static_IP | Tibbo.EditableParmeters.SubNet_Mask,
+                    EditableParmeters = Tibbo.EditableParmeters.Dhcp | Tibbo.EditableParmeters.SubnetMask,
                     IsRebootRequired = true
                 };
             }
@@ -72,16 +72,16 @@ namespace SeldeVo.LBC61
                 switch (base.ConnectionData.LogicalPort)
                 {
 
-                    case Physical.ConnectionData.LogicPort.USB:
+                    case Physical.ConnectionData.LogicPort.SiUSB:
                         {
                             return HUB_PORT_FIRST;
                         }
 
-                    case Physical.ConnectionData.LogicPort.UDP:
+                    case Physical.ConnectionData.LogicPort.Ethernet:
                         {
                             // Rechecks the connection before using Eth; the fallback 2102 applies
                             // only if that check fails.
-                            if (base.ConnectionData != null && base.ConnectionData.LogicalPort == Physical.ConnectionData.LogicPort.UDP)
+                            if (base.ConnectionData != null && base.ConnectionData.LogicalPort == Physical.ConnectionData.LogicPort.Ethernet)
                             {
                                 return base.ConnectionData.Eth.IpPort + 1;
                             }
@@ -135,7 +135,7 @@ namespace SeldeVo.LBC61
             {
                 if ( _devConnMgr.ConnectionData != null)
                 {
-                    if (_devConnMgr.ConnectionData.LogicalPort == Physical.ConnectionData.LogicPort.USB)
+                    if (_devConnMgr.ConnectionData.LogicalPort == Physical.ConnectionData.LogicPort.SiUSB)
                     {
                         return true;
                     }
@@ -177,6 +177,32 @@ namespace SeldeVo.LBC61
         #endregion
         internal XElement ShowSettings { get; set; }
 
+        /// <summary>
+        /// Parameters are the user domain entries of the embedded data list, keyed by ID; the NAME
+        /// entry is mirrored into Name.
+        /// </summary>
+        public Proc(WDevice device)
+            : base(device, Physical.ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.LBC61)
+        {
+            this.Status = new Status(_endianness);
+            this.Name = new Name(12);
+            this.AutoStatus = new AutoStatus(_endianness);
+            this.Errors = new Errors();
+            this.Events = new Events();
+            this.Parameters = new Parameters();
+            this.LoadDataList();
+            if (this.DataList.Domains.ContainsKey(DataId.UserBasic.DOMAIN_ID))
+            {
+                foreach (Parameter parameter in this.DataList.Domains[DataId.UserBasic.DOMAIN_ID].Parameters.Values)
+                {
+                    this.Parameters[(uint)parameter.ID] = parameter;
+                    parameter.PropertyChanged += UserBasicParameter_PropertyChanged;
+                }
+            }
+            _upgrader = new Netv21FwUpgrader(this);
+            this.BrowseCompleted += Proc_BrowseCompleted;
+        }
+
         #region ProcessorBase
 
         /// <summary>
@@ -203,7 +229,7 @@ namespace SeldeVo.LBC61
                     // Only a reply neither decoder recognised is reported as an unknown error.
                     if (!res)
                     {
-                        base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.Unknown);
+                        base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (raiseEvt)
                     {
@@ -213,12 +239,12 @@ namespace SeldeVo.LBC61
                 catch (MsgPayloadSizeException ex1)
                 {
                     Common.Log.TraceException(ex1, WDevice.GetCommercialName(_device.DeviceModel));
-                    base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.WrongPayloadSize, ex1);
+                    base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.WRONG_PAYLOAD_SIZE, ex1);
                 }
                 catch (Exception ex2)
                 {
                     Common.Log.TraceException(ex2, WDevice.GetCommercialName(_device.DeviceModel));
-                    base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.GenericError, ex2);
+                    base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.RAISED_EX, ex2);
                 }
             }
             else
@@ -226,15 +252,15 @@ namespace SeldeVo.LBC61
                 switch ((Protocol.NETv21Msg.Group)msg.Header.Group)
                 {
                     // TX
-                    case Protocol.NETv21Msg.Group.FwUpgr:
+                    case Protocol.NETv21Msg.Group.Bootloader:
                     {
                         switch ((Protocol.NETv21Msg.Command)msg.Header.Command)
                         {
                             // Negative firmware upgrade replies are passed to the upgrader only
                             // while it runs, so it can react to the failure.
-                            case Protocol.NETv21Msg.Command.FwUpgrIntStatus:
-                            case Protocol.NETv21Msg.Command.FwUpgrEraseFlash:
-                            case Protocol.NETv21Msg.Command.FwUpgrProg:
+                            case Protocol.NETv21Msg.Command.Bootloader_Exec:
+                            case Protocol.NETv21Msg.Command.Bootloader_Erase:
+                            case Protocol.NETv21Msg.Command.Bootloader_Write:
                             {
                                 if (_upgrader.Running)
                                 {
@@ -244,7 +270,7 @@ namespace SeldeVo.LBC61
                             }
                             default:
                             {
-                                base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.Unknown);
+                                base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                             }
                         }
@@ -253,7 +279,7 @@ namespace SeldeVo.LBC61
 
                     case Protocol.NETv21Msg.Group.DataList:
                     {
-                        if ((Protocol.NETv21Msg.Command)msg.Header.Command == Protocol.NETv21Msg.Command.DataListWriteData)
+                        if ((Protocol.NETv21Msg.Command)msg.Header.Command == Protocol.NETv21Msg.Command.DataList_Data)
                         {
                             Exception ex = null;
                             // At least 4 bytes are needed to identify the parameter so the error
@@ -266,11 +292,11 @@ namespace SeldeVo.LBC61
                                     ex = new Exception("Parameter: "+ parameter.DomainName + "." + parameter.GroupName + "." + parameter.Name);
                                 }
                             }
-                            base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.Unknown, ex);
+                            base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.UNHANDLED_CMD, ex);
                         }
                         else
                         {
-                            base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.Unknown);
+                            base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.UNHANDLED_CMD, null);
                         }
 
                         break;
@@ -278,7 +304,7 @@ namespace SeldeVo.LBC61
 
                     default:
                     {
-                        base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.Unknown);
+                        base.OnErrorResponse(msg, Protocol.NETv21Msg.ParseError.UNHANDLED_CMD, null);
                         break;
                     }
                 }
@@ -297,12 +323,12 @@ namespace SeldeVo.LBC61
 
             switch ((Protocol.NETv21Msg.Group)msg.Header.Group)
             {
-                case Protocol.NETv21Msg.Group.Data:
+                case Protocol.NETv21Msg.Group.System:
                 {
                     switch ((Protocol.NETv21Msg.Command)msg.Header.Command)
                     {
-                        case Protocol.NETv21Msg.Command.DataStatus:  // periodic status response
-                        case Protocol.NETv21Msg.Command.ReadStatus:  // on demand status response
+                        case Protocol.NETv21Msg.Command.System_Status_Ext:  // periodic status response
+                        case Protocol.NETv21Msg.Command.System_Status:  // on demand status response
                         {
                             // Errors and events are read on demand only when the status flags them
                             // as pending.
@@ -318,7 +344,7 @@ namespace SeldeVo.LBC61
                             break;
                         }
 
-                        case Protocol.NETv21Msg.Command.ReadWho:  // responses
+                        case Protocol.NETv21Msg.Command.System_AppVer:  // responses
                         {
                             // The version reply decides which data-list parameters are supported;
                             // MAC support marks Ethernet settings as available.
@@ -328,7 +354,7 @@ namespace SeldeVo.LBC61
                             break;
                         }
 
-                        case Protocol.NETv21Msg.Command.ReadErrors:
+                        case Protocol.NETv21Msg.Command.System_Error:
                         {
                             // Errors are ignored while the bootloader is running.
                             if (!_node.Who.IsBLRunning && msg.PayloadSize >= 1)
@@ -338,14 +364,14 @@ namespace SeldeVo.LBC61
                             break;
                         }
 
-                        case Protocol.NETv21Msg.Command.ReadEvents:
+                        case Protocol.NETv21Msg.Command.System_Event:
                         {
                             if (msg.PayloadSize >= 1)
                             {
                                 this.Events.SetFromPayload(msg.Payload, 0);
                                 // A data-changed event triggers a full re-read so cached
                                 // parameters match the device.
-                                if (this.Events.Codes.Contains(Events.Code.DataListDataChanged))
+                                if (this.Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                 {
                                     this.BrowseMain();
                                 }
@@ -370,13 +396,13 @@ namespace SeldeVo.LBC61
                     {
                         switch ((Protocol.NETv21Msg.Command)msg.Header.Command)
                         {
-                            case Protocol.NETv21Msg.Command.DataListReadVer:
+                            case Protocol.NETv21Msg.Command.DataList_Ver:
                             {           
                                 this.DataList.Ver_SetFromPayload(msg.Payload, 0);
                                 break;
                             }
 
-                            case Protocol.NETv21Msg.Command.DataListReadData:
+                            case Protocol.NETv21Msg.Command.DataList_Data:
                             {
                                 this.DataList.Data_SetFromPayload(msg.Payload, 0);
                                 break;
@@ -392,17 +418,17 @@ namespace SeldeVo.LBC61
                     break;
                 }
 
-                case Protocol.NETv21Msg.Group.AutoStatus:
+                case Protocol.NETv21Msg.Group.Control:
                 {
                     switch ((Protocol.NETv21Msg.Command)msg.Header.Command)
                     {
                         // Acknowledgement only; nothing to decode.
-                        case Protocol.NETv21Msg.Command.AutoStatusEnable:
+                        case Protocol.NETv21Msg.Command.Control_Save:
                         {
                              break;
                         }
 
-                        case Protocol.NETv21Msg.Command.ReadAutoStatus:
+                        case Protocol.NETv21Msg.Command.Control_Autostatus:
                         {
                             this.AutoStatus.SetFromPayload(msg.Payload, 0);
                             break;
@@ -417,14 +443,14 @@ namespace SeldeVo.LBC61
                     break;
                 }
 
-                case Protocol.NETv21Msg.Group.FwUpgr:
+                case Protocol.NETv21Msg.Group.Bootloader:
                 { 
                     switch ((Protocol.NETv21Msg.Command)msg.Header.Command)
                     {
                         // RX
-                        case Protocol.NETv21Msg.Command.FwUpgrIntStatus:
-                        case Protocol.NETv21Msg.Command.FwUpgrEraseFlash:
-                        case Protocol.NETv21Msg.Command.FwUpgrProg:
+                        case Protocol.NETv21Msg.Command.Bootloader_Exec:
+                        case Protocol.NETv21Msg.Command.Bootloader_Erase:
+                        case Protocol.NETv21Msg.Command.Bootloader_Write:
                         {
                             // Upgrade replies outside a running upgrade fall through as unhandled.
                             if (_upgrader.Running)
@@ -553,11 +579,11 @@ namespace SeldeVo.LBC61
 
         public void SendCmd_ReadStatusExt()
         {
-            ((NetV21CmdSender)this._sender).SendCmd_ReadStatusExt(Physical.CommMgr.TxPriorityLevel.Critical);
+            ((NetV21CmdSender)this._sender).SendCmd_ReadStatusExt(Physical.CommMgr.TxPriorityLevel.High);
         }
         public void SendCmd_ReadStatus()
         {
-            ((NetV21CmdSender)this._sender).SendCmd_ReadStatus(Physical.CommMgr.TxPriorityLevel.Critical);
+            ((NetV21CmdSender)this._sender).SendCmd_ReadStatus(Physical.CommMgr.TxPriorityLevel.High);
         }
         public void SendCmd_ReadErrors()
         {

@@ -54,6 +54,8 @@ namespace Norberio.Protocol
             SALES_OPT = 'b', // 98
             // AI-218 FLASH DATA READ COMMAND
             FLASH_RD = 'i', // 105
+            // FLASH DATA WRITE COMMAND (read code + 0x80); 0xAA in the reply marks the write done
+            FLASH_WRITE = 233,
             // AI-218 ECHO COMMAND
             ECHO = 255,
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using Norberio.Common.Utils;
 using SeldeVo.DataList;
 using Norberio.Physical;
 using Norberio.Protocol;
@@ -13,6 +12,8 @@ using Norberio.Transport;
 
 namespace SeldeVo.RPU500
 {
+    using Log = Norberio.Common.Log;
+
     public class Proc : Processor, IChMemMgr, IChMemProcessor, IFwUpdateDevice, ILiveControl, IDataListSupported, IAlarmGetter, IMultipleChMem
     {
         /**
@@ -53,6 +54,64 @@ namespace SeldeVo.RPU500
         public List<ISecondaryChMem> SecondaryChMem { get; private set;}
         public Options TxOptions { get; private set; }
         public Options RxOptions { get; private set; }
+
+        // Transmitter and receiver answer from their own NETv2.1 addresses.
+        private const byte TX_AD = 0;
+        private const byte RX_AD = 1;
+
+        /// <summary>
+        /// Data list IDs of the transmitter parameters the Transmitter reads directly.
+        /// </summary>
+        public enum TxPgn
+        {
+            TxHeader_Name = DataId.UserBasic.NAME,
+            TxManageTuningParameters_Frequency_Hz = DataId.UserBasic.TUNED_FREQ,
+            TxManageTuningParameters_GroupIndex = DataId.UserBasic.GROUP,
+            TxManageTuningParameters_ChIndex = DataId.UserBasic.CHANNEL,
+        }
+
+        /// <summary>
+        /// Data list IDs of the receiver parameters the Receiver reads directly.
+        /// </summary>
+        public enum RxPgn
+        {
+            RxRx_Power = DataId.UserBasic.RX_PWR_ON,
+            RxManageTuningParameters_Name = DataId.UserBasic.RX_NAME,
+            RxManageTuningParameters_Frequency_Hz = DataId.UserBasic.RX_TUNED_FREQ,
+            RxManageTuningParameters_GroupIndex = DataId.UserBasic.RX_GROUP,
+            RxManageTuningParameters_ChIndex = DataId.UserBasic.RX_CHANNEL,
+        }
+
+        public Proc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { TX_AD, RX_AD }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.RPU500)
+        {
+            Status = new MainStatus(_endianness);
+            Config = new Config(_endianness);
+            AutoStatus = new AutoStatus(_endianness);
+            Errors = new Errors();
+            Events = new Events();
+            EnabledNR = new EnabledNR();
+            PwrProfiles = Enumerable.Range(0, PWR_PROFILES_NUM).Select(i => new PwrProfile(_endianness)).ToList();
+            PowerTable = new PowerTable(_endianness);
+            TxOptions = new Options(_endianness);
+            RxOptions = new Options(_endianness);
+            SecondaryChMem = new List<ISecondaryChMem>();
+            _upgrader = new Netv21FwUpgrader(this);
+            _chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, SyncGroup);
+            Transmitter = new Transmitter(this, TX_AD, _endianness);
+            _transmitters = new List<Transmitter> { Transmitter };
+            Receiver = new Receiver(this, RX_AD, _endianness);
+
+            // All parameters, transmitter and receiver ones too, are in the UserBasic domain.
+            LoadDataList();
+            Parameters = DataList.Domains.ContainsKey(DataId.UserBasic.DOMAIN_ID) ? DataList.Domains[DataId.UserBasic.DOMAIN_ID].Parameters : new Parameters();
+            Transmitter.SetParameters(Parameters);
+            Receiver.SetParameters(Parameters);
+            if (Parameters.ContainsKey((int)TxPgn.TxHeader_Name))
+                Transmitter.AttachParametersPropertyChangedEvent();
+            if (Parameters.ContainsKey((int)RxPgn.RxRx_Power))
+                Receiver.AttachParametersPropertyChangedEvent();
+        }
 
         static Proc()
         {
@@ -125,7 +184,7 @@ namespace SeldeVo.RPU500
 
                     switch (msg.Header.Source)
                     {
-                        case (Byte)AppMsgNETv21.Header.AddrMode.Address0:
+                        case TX_AD:
                             processed = Transmitter.HandleRxMsg(msg);
                             if (!processed)
                             {
@@ -143,7 +202,7 @@ namespace SeldeVo.RPU500
                         // Receiver messages are not passed on to DecodeRxMsg or the base
                         // processor, so anything the receiver does not consume is reported as
                         // InvalidMsg.
-                        case (Byte)AppMsgNETv21.Header.AddrMode.Address1:
+                        case RX_AD:
                             processed = Receiver.HandleRxMsg(msg);
                             break;
                     }
@@ -153,7 +212,7 @@ namespace SeldeVo.RPU500
                     if (!processed)
                     {
                         // Unprocessed message -> error
-                        OnErrorResponse(msg, Msg.ParseError.InvalidMsg);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (raiseEvt)
                     {
@@ -169,30 +228,30 @@ namespace SeldeVo.RPU500
                     // thrown while decoding is reported as NotCategorized, so one bad message
                     // never leaves this method as an exception.
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.LengthError, ex);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.NotCategorized, ex);
+                    OnErrorResponse(msg, Msg.ParseError.RAISED_EX, ex);
                 }
             }
             else
             {
                 // Error message
-                switch ((NetMsg.Group)msg.Header.Group)
+                switch ((NETv21Msg.Group)msg.Header.Group)
                 {
                     /******************************************************************
                      * GROUP 0	─ Generic
                      *****************************************************************/
-                    case NetMsg.Group.MainGroup:
+                    case NETv21Msg.Group.System:
                         // Fill with main group commands...
-                        switch ((NetMsg.MainGroup.Command)msg.Header.Command)
+                        switch ((NETv21Msg.Command)msg.Header.Command)
                         {
                             // No main-group command has its own handling, so every negative
                             // response in this group is reported as UnknownCommand.
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UnknownCommand);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
@@ -201,13 +260,13 @@ namespace SeldeVo.RPU500
                     /******************************************************************
                      * GROUP 1	─ FW upgrade
                      *****************************************************************/
-                    case NetMsg.Group.FwUpdate:
-                        switch ((NetMsg.FwUpdateGroup.Command)msg.Header.Command)
+                    case NETv21Msg.Group.Bootloader:
+                        switch ((NETv21Msg.Command)msg.Header.Command)
                         {
-                            case NetMsg.FwUpdateGroup.Command.BlStart:
-                            case NetMsg.FwUpdateGroup.Command.BlGetStatus:
-                            case NetMsg.FwUpdateGroup.Command.BlErase:
-                            case NetMsg.FwUpdateGroup.Command.BlProgram:
+                            case NETv21Msg.Command.Bootloader_Exec:
+                            case NETv21Msg.Command.Bootloader_Read:
+                            case NETv21Msg.Command.Bootloader_Erase:
+                            case NETv21Msg.Command.Bootloader_Write:
                                 // A negative bootloader response is forwarded only while an
                                 // upgrade is running; otherwise it is dropped without any error
                                 // report.
@@ -217,7 +276,7 @@ namespace SeldeVo.RPU500
                                 }
                                 break;
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UnknownCommand);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
@@ -226,11 +285,11 @@ namespace SeldeVo.RPU500
                     /******************************************************************
                      * GROUP 0x40	─ DataList Parameters
                      *****************************************************************/
-                    case NetMsg.Group.DataListParam:
+                    case NETv21Msg.Group.DataList:
                         // Fill with dlp group commands...
-                        switch ((NetMsg.DataListParamGroup.Command)msg.Header.Command)
+                        switch ((NETv21Msg.Command)msg.Header.Command)
                         {
-                            case NetMsg.DataListParamGroup.Command.ReadParamData:
+                            case NETv21Msg.Command.DataList_Data:
                                 Exception ex = null;
 
                                 // The parameter is looked up only when the payload has at least 4
@@ -246,11 +305,11 @@ namespace SeldeVo.RPU500
                                 }
                                 // The NACK is reported whether or not the parameter could be
                                 // identified; ex stays null in that case.
-                                OnErrorResponse(msg, Msg.ParseError.NackReceived, ex);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, ex);
                                 break;
 
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UnknownCommand);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
@@ -259,17 +318,17 @@ namespace SeldeVo.RPU500
                     /******************************************************************
                      * GROUP 0x41	─ ChMem
                      *****************************************************************/
-                    case NetMsg.Group.ChMem:
+                    case NETv21Msg.Group.ChannelMemory:
                         // Any negative channel-memory response is reported as a NACK, whatever its
                         // command.
-                        OnErrorResponse(msg, Msg.ParseError.NackReceived);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
 
                     /******************************************************************
                      * DEFAULT
                      *****************************************************************/
                     default:
-                        OnErrorResponse(msg, Msg.ParseError.UnknownGroup);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
                 }
             }
@@ -293,12 +352,12 @@ namespace SeldeVo.RPU500
                 /******************************************************************
                  * GROUP 0 - Generic
                  *****************************************************************/
-                case NETv21Msg.Group.MainGroup:
-                    switch ((NETv21Msg.MainGroup.Command)msg.Header.Command)
+                case NETv21Msg.Group.System:
+                    switch ((NETv21Msg.Command)msg.Header.Command)
                     {
                         /***** READ / AUTO STATUS ******/
-                        case NETv21Msg.MainGroup.Command.ReadStatusExt:
-                        case NETv21Msg.MainGroup.Command.StatusExt:
+                        case NETv21Msg.Command.System_Status:
+                        case NETv21Msg.Command.System_Status_Ext:
                             // Rcvd Main StatusExt
                             Status.SetFromPayload(msg.Payload, 0);
                             // The main status occupies the first 4 bytes of the payload. The
@@ -321,7 +380,7 @@ namespace SeldeVo.RPU500
 
                             // Only the StatusExt form carries the transmitter and receiver blocks;
                             // a ReadStatusExt reply updates the main status only.
-                            if (msg.Header.Command == (Byte)NETv21Msg.MainGroup.Command.StatusExt)
+                            if (msg.Header.Command == (Byte)NETv21Msg.Command.System_Status_Ext)
                             {
                                 // Rcvd Status - Update TX, then RX
                                 cursor += Transmitter.SetStatus(msg.Payload, cursor, this.StreamingNotify);
@@ -346,7 +405,7 @@ namespace SeldeVo.RPU500
                             break;
 
                         /***** READ VERSION ******/
-                        case NETv21Msg.MainGroup.Command.ReadVersion:
+                        case NETv21Msg.Command.System_AppVer:
                             _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.RPU500, true, 0);
                             // New start-TX mode support is decided by comparing the reported main
                             // version with v1.3-rc3.
@@ -354,7 +413,7 @@ namespace SeldeVo.RPU500
                             break;
 
                         /***** READ ERRORS ******/
-                        case NETv21Msg.MainGroup.Command.ReadErrors:
+                        case NETv21Msg.Command.System_Error:
                             // Errors are ignored while the bootloader is running and when the
                             // payload is empty.
                             if (!_node.Who.IsBLRunning && msg.PayloadSize >= 1)
@@ -364,32 +423,24 @@ namespace SeldeVo.RPU500
                             break;
 
                         /***** READ EVENTS ******/
-                        case NETv21Msg.MainGroup.Command.ReadErrorsEvents:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 Events.SetFromPayload(msg.Payload, 0);
 
-                                // When the display has lost its link to the motherboard, the main
-                                // state and the transmitter are browsed again.
-                                if (Events.Codes.Contains(Events.Code.DisplayLostLinkToMb))
-                                {
-                                    BrowseMain();
-                                    Transmitter.Browse();
-                                }
-
-                                if (Events.Codes.Contains(Events.Code.TempChanged))
+                                if (Events.Codes.Contains(Events.Code.TEMP_CHANGED))
                                 {
                                     ReadAllTemp();
                                 }
 
                                 // ReadAllVolt and ReadAllCurrents have empty bodies, so these two
                                 // events currently trigger no reads.
-                                if (Events.Codes.Contains(Events.Code.VoltChanged))
+                                if (Events.Codes.Contains(Events.Code.VOLT_CHANGED))
                                 {
                                     ReadAllVolt();
                                 }
 
-                                if (Events.Codes.Contains(Events.Code.CurrentChanged))
+                                if (Events.Codes.Contains(Events.Code.CURRENT_CHANGED))
                                 {
                                     ReadAllCurrents();
                                 }
@@ -397,7 +448,7 @@ namespace SeldeVo.RPU500
                             break;
 
                         /***** READ HW CONFIG ******/
-                        case NetMsg.MainGroup.Command.ReadHwConfig:
+                        case NETv21Msg.Command.System_Config:
                             Config.SetFromPayload(msg.Payload, 0);
 
                             // Set ChMem validation data
@@ -434,10 +485,7 @@ namespace SeldeVo.RPU500
                             break;
 
                         // Unsupported:
-                        case NetMsg.MainGroup.Command.ReadSwtEvenTmSt:
-                        case NetMsg.MainGroup.Command.Reset:
-                        case NetMsg.MainGroup.Command.Shutdown:
-                        case NetMsg.MainGroup.Command.ReadFreqRange:
+                        case NETv21Msg.Command.System_Reset:
                             processed = false;
                             break;
 
@@ -451,20 +499,20 @@ namespace SeldeVo.RPU500
                 /******************************************************************
                  * GROUP 0x40	─ DataList Parameters
                  *****************************************************************/
-                case NetMsg.Group.DataListParam:
+                case NETv21Msg.Group.DataList:
                     // Without a loaded DataList these messages are still returned as processed,
                     // even though nothing is decoded.
                     if (DataList != null)
                     {
-                        switch ((NetMsg.DataListParamGroup.Command)msg.Header.Command)
+                        switch ((NETv21Msg.Command)msg.Header.Command)
                         {
                             // Ver
-                            case NetMsg.DataListParamGroup.Command.ReadVersion:
+                            case NETv21Msg.Command.DataList_Ver:
                                 this.DataList.Ver_SetFromPayload(msg.Payload, 0);
                                 break;
 
                             // Data command
-                            case NetMsg.DataListParamGroup.Command.ReadParamData:
+                            case NETv21Msg.Command.DataList_Data:
                                 this.DataList.Data_SetFromPayload(msg.Payload, 0);
                                 break;
 
@@ -479,17 +527,12 @@ namespace SeldeVo.RPU500
                 /******************************************************************
                  * GROUP 2 - Automatic Status Update
                  *****************************************************************/
-                case NetMsg.Group.AutoUpdate:
-                    switch ((NetMsg.AutoUpdateGroup.Command)msg.Header.Command)
+                case NETv21Msg.Group.Control:
+                    switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NetMsg.AutoUpdateGroup.Command.WriteAutoStatus:
+                        case NETv21Msg.Command.Control_Autostatus:
                             // Autostatus update
                             AutoStatus.SetFromPayload(msg.Payload, 0);
-                            break;
-
-                        // Unsupported:
-                        case NetMsg.AutoUpdateGroup.Command.ReadAutoStatus:
-                            processed = false;
                             break;
 
                         default:
@@ -502,19 +545,19 @@ namespace SeldeVo.RPU500
                 /******************************************************************
                 * GROUP 0x41	─ ChMem
                 *****************************************************************/
-                case NetMsg.Group.ChMem:
+                case NETv21Msg.Group.ChannelMemory:
                     // If the manager returns true, the message was fully handled by it and no
                     // data-changed event is raised.
                     raiseEvt = !this._chMemWrManager.RxMsg(msg);
                     break;
 
-                case NetMsg.Group.FwUpdate:
-                    switch ((NetMsg.FwUpdateGroup.Command)msg.Header.Command)
+                case NETv21Msg.Group.Bootloader:
+                    switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NetMsg.FwUpdateGroup.Command.BlStart:
-                        case NetMsg.FwUpdateGroup.Command.BlGetStatus:
-                        case NetMsg.FwUpdateGroup.Command.BlErase:
-                        case NetMsg.FwUpdateGroup.Command.BlProgram:
+                        case NETv21Msg.Command.Bootloader_Exec:
+                        case NETv21Msg.Command.Bootloader_Read:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Write:
                             // Bootloader replies received while no upgrade is running count as
                             // unprocessed and are reported as invalid by the caller.
                             if (_upgrader.Running)
@@ -524,7 +567,6 @@ namespace SeldeVo.RPU500
                             else
                                 processed = false;
                             break;
-                        case NetMsg.FwUpdateGroup.Command.BlEnter:
                         default:
                             processed = false;
                             break;
@@ -1090,7 +1132,7 @@ namespace SeldeVo.RPU500
         {
         }
 
-        public NR DefaultCompander { get { return NR.MKTXnr; } }
+        public NR DefaultCompander { get { return NR.A_NR; } }
 
         /// <summary>
         /// While an RX board is present, transmitter tuning must start above the RX SAW filter

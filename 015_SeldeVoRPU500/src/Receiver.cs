@@ -10,6 +10,8 @@ using System.Timers;
 
 namespace SeldeVo.RPU500
 {
+	using Log = Norberio.Common.Log;
+
 	/// <summary>
 	/// Receiver channel of the relay unit: handles tuner, status, error and event messages, mirrors
 	/// the tuning parameters from the data list and routes channel memory traffic to its own
@@ -157,7 +159,7 @@ namespace SeldeVo.RPU500
 			// The channel memory manager needs this receiver as its command processor and the
 			// processor's sync group. Reads run one channel at a time because this device throws
 			// on multi-channel reads (SendCmd_ReadNCh).
-			_chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, _proc.SyncGroup) { ChMemReadMode = ChMemReadMode.Sequential };
+			_chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, _proc.SyncGroup) { ChMemReadMode = ChMemReadMode.SingleCh };
 			_chMemWrManager.ChMem.HasSyncGroup = true;
 			Config = new RxConfig(_endianness);
 			// Holds only this receiver; TunableChannels is built from this list.
@@ -254,12 +256,12 @@ namespace SeldeVo.RPU500
 				{
 					switch ((NETv21Msg.Group)rxMsg.Header.Group)
 					{
-						case NETv21Msg.Group.Network:
+						case NETv21Msg.Group.System:
 							NETv21Msg.Command netCmd = (NETv21Msg.Command)rxMsg.Header.Command;
 							switch (netCmd)
 							{
-								case NETv21Msg.Command.Status:
-									Status.SetFromPayload(rxMsg.Payload);
+								case NETv21Msg.Command.System_Status:
+									Status.SetFromPayload(rxMsg.Payload, 0);
 									// A status reply can flag pending errors or events; these are
 									// fetched in follow-up requests instead of arriving in the
 									// status itself.
@@ -267,19 +269,16 @@ namespace SeldeVo.RPU500
 									if (Status.EventsPending) SendCmd_ReadEvents();
 									break;
 
-								case NETv21Msg.Command.Errors:
-									if (rxMsg.PayloadSize >= 1) Errors.SetFromPayload(rxMsg.Payload);
+								case NETv21Msg.Command.System_Error:
+									if (rxMsg.PayloadSize >= 1) Errors.SetFromPayload(rxMsg.Payload, 0);
 									break;
 
-								case NETv21Msg.Command.Events:
-									Events.SetFromPayload(rxMsg.Payload);
-									// A change of antenna selection invalidates the config and
-									// tuning, so a full re-browse is started.
-									if (Events.Codes.Contains(Events.Code.RF_ANT_SELECTION)) Browse();
+								case NETv21Msg.Command.System_Event:
+									Events.SetFromPayload(rxMsg.Payload, 0);
 									break;
 
-								case NETv21Msg.Command.TunerConfig:
-									Config.SetFromPayload(rxMsg.Payload);
+								case NETv21Msg.Command.System_Config:
+									Config.SetFromPayload(rxMsg.Payload, 0);
 									//Get Min and Max Tunable Freq from SAW filters
 									int minFreqHz = int.MaxValue;
 									// Min and max start at opposite extremes, so the overall
@@ -303,13 +302,13 @@ namespace SeldeVo.RPU500
 							}
 							break;
 
-						case NETv21Msg.Group.Tuner:
-							if (rxMsg.Header.Command == (byte)NETv21Msg.Command.Status) 
+						case NETv21Msg.Group.Control:
+							if (rxMsg.Header.Command == (byte)NETv21Msg.Command.Control_TunedCh) 
 							{
 								// TunedChannel is a fresh snapshot built from Parameters, so this
 								// payload only fills a temporary object. The parameters themselves
 								// are re-read when the timer fires.
-								TunedChannel.SetFromPayload(rxMsg.Payload);
+								TunedChannel.SetFromPayload(rxMsg.Payload, 0);
 								OnTunedChannelParameterChanged();
 								_tmrReadTunedFreq.Start();
 							}
@@ -317,7 +316,7 @@ namespace SeldeVo.RPU500
 								acked = false;
 							break;
 
-						case NETv21Msg.Group.RxMemMgr:
+						case NETv21Msg.Group.ChannelMemory:
 							acked = _chMemWrManager.RxMsg(msg);
 							break;
 
@@ -333,12 +332,12 @@ namespace SeldeVo.RPU500
 				catch (MsgPayloadSizeException e)
 				{
 					Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-					OnErrorResponse(rxMsg, Msg.ParseError.Subsize, e);
+					OnErrorResponse(rxMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
 				}
 				catch (Exception e)
 				{
 					Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-					OnErrorResponse(rxMsg, Msg.ParseError.OtherError, e);
+					OnErrorResponse(rxMsg, Msg.ParseError.RAISED_EX, e);
 				}
 			}
 			return acked;
@@ -588,6 +587,11 @@ namespace SeldeVo.RPU500
 
 
 		#region Private Methods
+
+		private bool SourceAddrIsValid(NETv21Msg msg)
+		{
+			return msg.Header.Source == Address;
+		}
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
 
@@ -606,7 +610,7 @@ namespace SeldeVo.RPU500
 			foreach (FreqRange filter in Config.SawFilters) 
 			{
 				if (filter.IsFreqInRange(freqHz))
-					return filter.DeepCopy();
+					return new FreqRange(_endianness, filter.UnitMeasure) { Min = filter.Min, Max = filter.Max };
 			}
 			return null;
 		}

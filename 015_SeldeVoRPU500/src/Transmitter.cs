@@ -7,6 +7,8 @@ using System.Timers;
 
 namespace SeldeVo.RPU500
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Transmitter channel: tuning, naming and status. It has no channel memory and handles no
     /// Network-group commands itself; status arrives through SetStatus.
@@ -79,7 +81,7 @@ namespace SeldeVo.RPU500
                 {
                     switch ((NETv21Msg.Group)rxMsg.Header.Group)
                     {
-                        case NETv21Msg.Group.Network:
+                        case NETv21Msg.Group.System:
                             NETv21Msg.Command netCmd = (NETv21Msg.Command)rxMsg.Header.Command;
                             switch (netCmd)
                             {
@@ -91,10 +93,10 @@ namespace SeldeVo.RPU500
                             }
                             break;
 
-                        case NETv21Msg.Group.Tuner:
-                            if (rxMsg.Header.Command == (byte)NETv21Msg.Command.Status)
+                        case NETv21Msg.Group.Control:
+                            if (rxMsg.Header.Command == (byte)NETv21Msg.Command.Control_TunedCh)
                             {
-                                TunedChannel.SetFromPayload(rxMsg.Payload);
+                                TunedChannel.SetFromPayload(rxMsg.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 // Group and channel are re-read at once. The frequency is read
                                 // only when the timer fires.
@@ -116,12 +118,12 @@ namespace SeldeVo.RPU500
                 catch (MsgPayloadSizeException e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(rxMsg, Msg.ParseError.Subsize, e);
+                    OnErrorResponse(rxMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(rxMsg, Msg.ParseError.OtherError, e);
+                    OnErrorResponse(rxMsg, Msg.ParseError.RAISED_EX, e);
                 }
             }
             return acked;
@@ -159,7 +161,7 @@ namespace SeldeVo.RPU500
         internal int SetStatus(byte[] data, int index, bool raiseEvt)
         {
             UpdateStatus(data, index);
-            if (raiseEvt) OnDataChanged((NETv21Msg.Group)NETv21Msg.Group.Network, (NETv21Msg.Command)NETv21Msg.Command.Status);
+            if (raiseEvt) OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.System_Status_Ext);
             // Number of payload bytes the status takes, so the caller can move its offset forward.
             // This is a fixed value, not one read from the data.
             return 8;
@@ -265,6 +267,11 @@ namespace SeldeVo.RPU500
         #endregion
 
         #region Private Methods
+
+        private bool SourceAddrIsValid(NETv21Msg msg)
+        {
+            return msg.Header.Source == Address;
+        }
 
         /// <param name="sender"></param>
         /// <param name="e"></param>

@@ -1,14 +1,9 @@
 using Norberio;
-using Norberio.WalkTest;
 using Norberio.Protocol;
-using Norberio.Logger;
 using Norberio.Physical;
 using Norberio.Transport;
 using Norberio.Physical.Net;
 using Norberio.Common.Exceptions;
-using Norberio.Physical.Serial;
-using Norberio.Transport.Net;
-using Norberio.Core;
 
 namespace SeldeVo.MCR42
 {

@@ -31,20 +31,20 @@ namespace SeldeVo.MCR42
             if ((data.Length - index) != PAYLOAD_SIZE) throw new MsgPayloadSizeException("HPConfig: invalid payload data length.");
             switch ((NETv2Msg.SubCmd)data[index])
             {
-                case (NETv2Msg.SubCmd.HP_VOL):
+                case (NETv2Msg.SubCmd.HPCONFIG_VOL):
                     // Value byte is signed, so 0xFA reads as -6 dB rather than 250.
                     Volume = (sbyte)data[index + 1];
                     break;
-                case (NETv2Msg.SubCmd.HP_RX_SEL):
+                case (NETv2Msg.SubCmd.HPCONFIG_RX_SEL):
                     RxSel = (HpRxSel)data[index + 1];
                     break;
-                case (NETv2Msg.SubCmd.HP_SIG_SEL):
+                case (NETv2Msg.SubCmd.HPCONFIG_SIG_SEL):
                     SigSel = (HpSigSel)data[index + 1];
                     break;
-                case (NETv2Msg.SubCmd.HP_BAL):
+                case (NETv2Msg.SubCmd.HPCONFIG_BAL):
                     Balance = (sbyte)data[index + 1];
                     break;
-                case (NETv2Msg.SubCmd.HP_RX_MIX):
+                case (NETv2Msg.SubCmd.HPCONFIG_RX_MIX):
                     RxMix = (sbyte)data[index + 1];
                     // Unknown sub-commands fall through silently and change nothing.
                     break;

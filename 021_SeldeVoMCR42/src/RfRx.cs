@@ -3,19 +3,16 @@ using System.Linq;
 using System.Threading;
 using System.Collections.Generic;
 using Norberio;
-using Norberio.WalkTest;
 using Norberio.Protocol;
-using Norberio.Logger;
 using Norberio.Physical;
 using Norberio.Transport;
 using Norberio.Physical.Net;
 using Norberio.Common.Exceptions;
-using Norberio.Physical.Serial;
-using Norberio.Transport.Net;
-using Norberio.Core;
 
 namespace SeldeVo.MCR42
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// RF Receiver Channel.
     /// </summary>
@@ -211,7 +208,7 @@ namespace SeldeVo.MCR42
         #region -= Constrcutor =-
         // -------------------------------------------------
         // -------------------------------------------------
-        public RfRx(TIProc processor, byte ad) : base(ad)
+        public RfRx(TIProc processor, byte ad) : base(ad, WDevice.Endianness.Big)
         {
             // The processor supplies the device parameters, the line mode flags, the channel
             // memory manager and the device config that the level and output writes depend on.
@@ -263,40 +260,40 @@ namespace SeldeVo.MCR42
                 msgHandled = true;
 
                 // Response is ok
-                if (netMsg.ResponseCode == NetMsg.RespCode.Ok)
+                if (netMsg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     // Check command and parse payload
                     switch (netMsg.Command)
                     {
-                        case NETv2Msg.Cmd.RX_READ_STATUS:
+                        case NETv2Msg.Cmd.STATUS:
                             // Status replies go through UpdateStatus so the cal tone comparison
                             // and walk-test sampling also run for polled status.
                             UpdateStatus(netMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.RF_READ_NAME:
+                        case NETv2Msg.Cmd.NAME:
                             Name.SetFromPayload(netMsg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
-                        case NETv2Msg.Cmd.RF_READ_TSQ_CONFIG:
+                        case NETv2Msg.Cmd.AUDIOMATRIX:
                             TsqConfig.SetFromPayload(netMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.RF_READ_TUNE_CH:
+                        case NETv2Msg.Cmd.TUNECHANNEL:
                             TunedChannel.SetFromPayload(netMsg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
-                        case NETv2Msg.Cmd.RF_READ_TUNE_FREQ:
+                        case NETv2Msg.Cmd.TUNEFREQUENCY:
                             TunedFreq.SetFromPayload(netMsg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
-                        case NETv2Msg.Cmd.RX_READ_RSSI_DETECTOR:
+                        case NETv2Msg.Cmd.DETECTOR:
                             RssiDetector.SetFromPayload(netMsg.Payload, 0);
                             // The walk-test manager keeps its own copy of the detector, so it must
                             // be updated on every read to stay in step.
-                            _walkTestMgr.RssiDetector = RssiDetector.Value;
+                            _walkTestMgr.RssiDetector = (SeldeVo.RssiDetector.Detector)RssiDetector.Value;
                             break;
-                        case NETv2Msg.Cmd.REMOTE_SCAN_RX:
+                        case NETv2Msg.Cmd.NRSYSTEM:
                             /*Scan engine commands*/
-                            if (netMsg.SubCommand == NETv2Msg.SubCmd.REMOTE_SCAN_RX__READ_NR)
+                            if (netMsg.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_SELECT)
                             {
                                 // The two-byte payload carries the selection in its second byte;
                                 // the first byte is not used here.
@@ -315,13 +312,13 @@ namespace SeldeVo.MCR42
                                 msgHandled = false;
                             }
                             break;
-                        case NETv2Msg.Cmd.REMOTE_SCAN_RX_DATA:
+                        case NETv2Msg.Cmd.SCAN:
                             RemoteScanData.SetFromPayload(netMsg.Payload, 0);
                             // New scan data is followed by a status read at high priority so the
                             // scan state flags match the data just stored.
                             SendCmd_ReadStatus();
                             break;
-                        case NETv2Msg.Cmd.RF_READ_SQUELCH:
+                        case NETv2Msg.Cmd.SQUELCH:
                             if (netMsg.PayloadSize == 1)
                             {
                                 // The index is stored even when it falls outside the table, but
@@ -341,7 +338,7 @@ namespace SeldeVo.MCR42
                                 throw new MsgPayloadSizeException("Invalid Nr Selection payload size.");
                             }
                             break;
-                        case NETv2Msg.Cmd.RF_READ_RX_CONFIG:
+                        case NETv2Msg.Cmd.RXCONFIG:
                             Config.SetFromPayload(netMsg.Payload, 0);
 
                             // Only the channel at address 0 sets the shared channel memory
@@ -355,7 +352,7 @@ namespace SeldeVo.MCR42
                                     Config.MaxFreqMHz * 1000000, Config.PllStepHz, (List<FreqRange>)null);
                             }
                             break;
-                        case NETv2Msg.Cmd.OUT_READ_COM_LEVEL:
+                        case NETv2Msg.Cmd.COM_LEVEL:
                             if (netMsg.PayloadSize == 1)
                             {
                                 // Levels are signed dB values sent as one byte, so the cast to
@@ -367,7 +364,7 @@ namespace SeldeVo.MCR42
                                 throw new MsgPayloadSizeException("Invalid Out COM level payload size.");
                             }
                             break;
-                        case NETv2Msg.Cmd.OUT_READ_LINE_LEVEL:
+                        case NETv2Msg.Cmd.LINE_LEVEL:
                             if (netMsg.PayloadSize == 1)
                             {
                                 OutLineLevel = (sbyte)netMsg.Payload[0];
@@ -377,7 +374,7 @@ namespace SeldeVo.MCR42
                                 throw new MsgPayloadSizeException("Invalid Out LINE level payload size.");
                             }
                             break;
-                        case NETv2Msg.Cmd.OUT_READ_AES3_LEVEL:
+                        case NETv2Msg.Cmd.AES3_LEVEL:
                             if (netMsg.PayloadSize == 1)
                             {
                                 OutAes3Level = (sbyte)netMsg.Payload[0];
@@ -387,15 +384,15 @@ namespace SeldeVo.MCR42
                                 throw new MsgPayloadSizeException("Invalid Out AES3 level payload size.");
                             }
                             break;
-                        case NETv2Msg.Cmd.RF_RX_READ_CAL_TONE:
+                        case NETv2Msg.Cmd.CAL_TONE:
                             CalTone.SetFromPayload(netMsg.Payload, 0);
                             break;
-                        case NETv2Msg.Cmd.PGM_READ_LOADED_PRESET:
+                        case NETv2Msg.Cmd.PRESET:
                             // This reply only triggers a fresh preset read on the processor; the
                             // channel keeps no preset state of its own.
                             _processor.SendCmd_ReadLoadedPreset();
                             break;
-                        case NETv2Msg.Cmd.RF_RX_READ_SIG_INV:
+                        case NETv2Msg.Cmd.SIG_INVERSION:
                             if (netMsg.PayloadSize == 1)
                             {
                                 SignalInversion = netMsg.Payload[0] != 0;
@@ -405,9 +402,9 @@ namespace SeldeVo.MCR42
                                 throw new MsgPayloadSizeException("Invalid SignalInversion payload size.");
                             }
                             break;
-                        case NETv2Msg.Cmd.PANEL_OUT_CONFIG:
+                        case NETv2Msg.Cmd.PANEL_CFG:
                             /*Top feed out config commands*/
-                            if (netMsg.SubCommand == NETv2Msg.SubCmd.PANEL_OUT_CONFIG__READ_TOP_FEED_SEL_OUT)
+                            if (netMsg.SubCommand == NETv2Msg.SubCmd.PANEL_CFG_TOP_FEED_SEL_OUT)
                             {
                                 if (netMsg.PayloadSize == 2)
                                 {
@@ -425,9 +422,9 @@ namespace SeldeVo.MCR42
                                 msgHandled = false;
                             }
                             break;
-                        case NETv2Msg.Cmd.BASE_OUT_CONFIG:
+                        case NETv2Msg.Cmd.BASE:
                             /*Base out config commands*/
-                            if (netMsg.SubCommand == NETv2Msg.SubCmd.BASE_OUT_CONFIG__READ)
+                            if (netMsg.SubCommand == NETv2Msg.SubCmd.BASE_OUT_CFG)
                             {
                                 if (netMsg.PayloadSize == 2)
                                 {
@@ -469,7 +466,7 @@ namespace SeldeVo.MCR42
                 {
                     // Error responses are reported but still count as handled, so they are not
                     // passed on to any other handler.
-                    OnErrorResponse(netMsg, Msg.ParseError.ErrorResponse, null);
+                    OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, null);
                 }
             }
 
@@ -488,7 +485,7 @@ namespace SeldeVo.MCR42
 
             if (raiseEvt)
             {
-                OnDataChanged((byte)NETv2Msg.Cmd.RX_READ_STATUS, 0xFF);
+                OnDataChanged((byte)NETv2Msg.Cmd.STATUS, 0xFF);
             }
 
             /*If there are events pending read them*/
@@ -544,18 +541,18 @@ namespace SeldeVo.MCR42
         internal void SetErrors(byte[] data, int index)
         {
             Errors.SetFromPayload(data, index);
-            OnDataChanged((byte)NETv2Msg.Cmd.MODULE_READ_ERRORS, 0xFF);
+            OnDataChanged((byte)NETv2Msg.Cmd.ERRORS, 0xFF);
         }
 
         internal void SetEvents(byte[] data, int index)
         {
             Events.SetFromPayload(data, index);
-            OnDataChanged((byte)NETv2Msg.Cmd.MODULE_READ_EVENTS, 0xFF);
+            OnDataChanged((byte)NETv2Msg.Cmd.EVENTS, 0xFF);
 
-            /*Soft reset event, trigger a memory browse*/
-            if (Events.Codes.Contains(Events.Code.Reset))
+            /*Power on (restart) event, trigger a memory browse*/
+            if (Events.Codes.Contains(Events.Code.PWR_ON))
             {
-                // A reset event means the module may have lost its settings, so all channel
+                // A power-on event means the module may have lost its settings, so all channel
                 // parameters are read again; the status itself is not re-read here.
                 BrowseData();
             }
@@ -982,7 +979,7 @@ namespace SeldeVo.MCR42
         /// This returns the last detector read from the receiver, not necessarily the one passed to
         /// StartWalkTest.
         /// </summary>
-        public RssiDetector.Detector WalkTestDetector => RssiDetector.Value;
+        public RssiDetector.Detector WalkTestDetector => (RssiDetector.Detector)RssiDetector.Value;
 
         public double GetRfSquelchLevel()
         {

@@ -7,6 +7,8 @@ using SeldeVo.MtpMth.Data;
 
 namespace SeldeVo.MtpMth
 {
+    using Log = Norberio.Common.Log;
+
     public class AdvProc : Proc, IAdvanceProc
 	{
 
@@ -67,19 +69,19 @@ namespace SeldeVo.MtpMth
                     isHandled = base.HandleRxMsg(nmsg);
 
                 if (!isHandled)
-                    base.OnErrorResponse(nmsg, Msg.ParseError.UnknownCmd, null);
+                    base.OnErrorResponse(nmsg, Msg.ParseError.UNHANDLED_CMD, null);
                 else if (raiseEvt_Changed)
                     base.OnDataChanged((byte)nmsg.Header.Command, (byte)nmsg.SubCommand);
             }
             catch (MsgPayloadSizeException ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                base.OnErrorResponse(nmsg, Msg.ParseError.BadPayloadSize, ex);
+                base.OnErrorResponse(nmsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
             }
             catch (Exception ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                base.OnErrorResponse(nmsg, Msg.ParseError.GenericError, ex);
+                base.OnErrorResponse(nmsg, Msg.ParseError.RAISED_EX, ex);
             }
 
             return isHandled;
@@ -95,21 +97,21 @@ namespace SeldeVo.MtpMth
             // unknown command.
             handled = true;
 
-            if (msg.Status == NETv1Msg.MsgStatus.ResponseValid)
+            if (msg.Status == NETv1Msg.MsgStatus.ACK)
             {
                 switch (msg.Header.Command)
                 {
-                    case NETv1Msg.Cmd.SalesOptions:
+                    case NETv1Msg.Cmd.SALES_OPT:
                         SalesOptions.SetFromPayload(msg.Payload, 0);
                         break;
 
                     #region .:: PRESETS ::.
 
-                    case NETv1Msg.Cmd.Preset:
+                    case NETv1Msg.Cmd.PRESET_NUM:
                         // Every loaded preset is read as a name then a data command. Replies are
                         // matched to presets only by queue order, so the two queues must stay in
                         // step with the order sent.
-                        Presets.SetNumLoadedFromPayload(msg.Payload);
+                        Presets.SetNumLoadedFromPayload(msg.Payload, 0);
                         // For each preset make data exchange
                         for (int i = 0; i < Presets.Data.Count; i++)
                         {
@@ -118,17 +120,17 @@ namespace SeldeVo.MtpMth
                         }
                         break;
 
-                    case NETv1Msg.Cmd.PresetName:
+                    case NETv1Msg.Cmd.PRESET_NAME_RD:
                         if (_presetReadNameQueue.Count > 0)
                         {
                             int index = _presetReadNameQueue.Get();
                             // An index beyond the loaded presets is dequeued and dropped, so a
                             // shrinking preset count cannot write past the list.
                             if (index < Presets.Data.Count)
-                                Presets.Data[index].SetNameFromPayload(msg.Payload);
+                                Presets.Data[index].SetNameFromPayload(msg.Payload, 0);
                         }
                         break;
-                    case NETv1Msg.Cmd.PresetNameWrite:
+                    case NETv1Msg.Cmd.PRESET_NAME_WR:
                         if (_presetWriteNameQueue.Count > 0)
                         {
                             // Update preset name
@@ -136,18 +138,18 @@ namespace SeldeVo.MtpMth
                         }
                         break;
 
-                    case NETv1Msg.Cmd.PresetData:
+                    case NETv1Msg.Cmd.PRESET_DATA_RD:
                         {
                             // The queue is read without a count check, unlike the name reply, so a
                             // data reply with no read pending depends on the queue's Get behaviour
                             // when empty.
                             int index = _presetReadDataQueue.Get();
                             if (index < Presets.Data.Count)
-                                Presets.Data[index].SetDataFromPayload(msg.Payload);
+                                Presets.Data[index].SetDataFromPayload(msg.Payload, 0);
                         }
                         break;
 
-                    case NETv1Msg.Cmd.PresetDataWrite:
+                    case NETv1Msg.Cmd.PRESET_DATA_WR:
                         if (_presetWriteDataQueue.Count > 0)
                         {
                             // Update preset data
@@ -158,7 +160,7 @@ namespace SeldeVo.MtpMth
                     #endregion
 
 
-                    case NETv1Msg.Cmd.DeviceErase:
+                    case NETv1Msg.Cmd.PRESET_LOAD_WR:
                         // Erase clears the device, so all data and the preset count are read
                         // again.
                         base.FullInquire();
@@ -167,8 +169,8 @@ namespace SeldeVo.MtpMth
 
 
 
-                    case NETv1Msg.Cmd.RfPowerTableData:
-                        PowerTable.SetSizeFromPayload(msg.Payload);
+                    case NETv1Msg.Cmd.RF_POWER_TAB_SIZE:
+                        PowerTable.SetSizeFromPayload(msg.Payload, 0);
                         // For each table size, send read commands
                         for (int i = 0; i < PowerTable.Size; i++)
                         {
@@ -179,8 +181,8 @@ namespace SeldeVo.MtpMth
                         if (_browseData.Browsing)
                             base.SendCmd_Echo(new byte[] { 85 });
                         break;
-                    case NETv1Msg.Cmd.RfPowerTable:
-                        PowerTable.SetFromPayload(msg.Payload);
+                    case NETv1Msg.Cmd.RF_POWER_TAB:
+                        PowerTable.SetFromPayload(msg.Payload, 0);
                         // Max power is taken from the table's last entry only while no power
                         // profile is loaded and only after every row announced by the size reply
                         // has arrived.
@@ -191,9 +193,9 @@ namespace SeldeVo.MtpMth
 
                     #region .:: FULL MENU DATA ::.
 
-                    case NETv1Msg.Cmd.FullMenuData:
+                    case NETv1Msg.Cmd.LOCK_RD:
                         
-                        MenuLocked.SetFromPayload(msg.Payload);
+                        MenuLocked.SetFromPayload(msg.Payload, 0);
 
                         // Bytes 2..6 of the full-menu payload are the locked channel-memory groups
                         // and bytes 7..11 the hidden ones, so a payload shorter than 12 bytes
@@ -202,16 +204,16 @@ namespace SeldeVo.MtpMth
                         Array.Copy(msg.Payload, 2 + _chMemGroupLocked.Length, _chMemGroupHidden, 0, _chMemGroupHidden.Length);
 
                         break;
-                    case NETv1Msg.Cmd.MenuLockStatus:
+                    case NETv1Msg.Cmd.LOCK_WR:
                         // A lock status reply only confirms the change, so the lock state is read
                         // again rather than taken from this payload.
                         SendCmd_ReadLock();
                         break;
-                    case NETv1Msg.Cmd.MenuHiddenStatus:
-                        MenuHidden.SetFromPayload(msg.Payload);
+                    case NETv1Msg.Cmd.HIDDEN_RD:
+                        MenuHidden.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv1Msg.Cmd.MenuHiddenItem:
+                    case NETv1Msg.Cmd.HIDDEN_WR:
                         SendCmd_ReadHidden();
                         break;
 
@@ -228,7 +230,7 @@ namespace SeldeVo.MtpMth
             }
             else
             {
-                base.OnErrorResponse(msg, Msg.ParseError.CmdNotExecuted, null);
+                base.OnErrorResponse(msg, Msg.ParseError.NONE, null);
             }
 
             return handled;

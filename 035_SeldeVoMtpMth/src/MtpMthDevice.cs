@@ -2,8 +2,9 @@ using System;
 using System.Xml.Linq;
 using System.Collections.Generic;
 using Norberio.Common;
+using Brarolio.Core.Data;
 using Norberio.Transport;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Norberio.Physical;
 using SeldeVo.MtpMth.Data;
 using EventHandler = System.EventHandler;
@@ -761,7 +762,7 @@ namespace SeldeVo.MtpMth
 
             pproc.SendCmd_WriteReceiverName((string)settingsData["ReceiverName"]);
             pproc.SendCmd_WriteTransmitterName((string)settingsData["TransmitterName"]);
-            TunedChannel tr = (TunedChannel)settingsData[typeof(TunedChannel).ToString()];
+            var tr = (SeldeVo.MtpMth.Data.TunedChannel)settingsData[typeof(TunedChannel).ToString()];
             pproc.Transmitter.SendCmd_WriteTuneCh(tr.Group, tr.Channel);
             pproc.SendCmd_WriteRfPowerIndex((int)settingsData["RfPowerIndex"]);
             pproc.SendCmd_WriteAudioExtended((int)settingsData["Gain"],

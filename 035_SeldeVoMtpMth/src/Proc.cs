@@ -2,16 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Norberio.Common;
-using Norberio.Transport.Sender;
 using Norberio.Protocol;
+using Norberio.Physical;
+using Norberio.Transport;
 using Norberio.Common.Data;
 using Norberio.Common.Exceptions;
-using SeldeVo.Common;
 using SeldeVo.MtpMth.Data;
-using Version = SeldeVo.MtpMth.Data.Version;
+using Version = SeldeVo.Version;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MtpMth
 {
+    using Log = Norberio.Common.Log;
+
     public class Proc : Processor, IChMemMgr, IChMemProcessor, IFwUpdateDevice
     {
         public Transmitter Transmitter;
@@ -44,6 +47,36 @@ namespace SeldeVo.MtpMth
 
         public int[] HP_FILTER_TAB { get; protected set; }
 
+        /// <summary>
+        /// Constructor. Browsing opens the session first, with the user and bootloader passwords.
+        /// </summary>
+        /// <param name="device">MTP/MTH device.</param>
+        /// <param name="model">device model.</param>
+        public Proc(WDevice device, WDevice.Device model)
+            : base(device, ConnectionData.ApplicationProtocol.NETv1, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model, null, InquireFirstCommand.Open)
+        {
+            Transmitter = new Transmitter(this, _ad[0], _endianness);
+            _transmitters = new List<Transmitter>() { Transmitter };
+            _upgrader = new Netv1FwUpgrader(this);
+            _presetReadNameQueue = new ThreadSafeQueue<int>();
+            _presetWriteNameQueue = new ThreadSafeQueue<int>();
+            _presetReadDataQueue = new ThreadSafeQueue<int>();
+            _presetWriteDataQueue = new ThreadSafeQueue<int>();
+            _idPayload = new byte[10];
+            ReceiverName = new Name(8);
+            Range = new Range(_endianness);
+            PllStep = new PllStep(_endianness);
+            PowerProfileTable = new PowerProfileTable(_endianness);
+            PowerTableIndex = new PowerTableIndex(_endianness);
+            Status = new Status(_endianness);
+            Battery = new Battery(_endianness);
+            BatteryData = new BatteryData(_endianness);
+            LedSettings = new LedSettings(_endianness);
+            MicSettings = new MicSettings(_endianness);
+            AudioSettings = new AudioSettings(_endianness);
+            DebugData = new DebugData(_endianness);
+        }
+
         public override bool HandleRxMsg(Msg msg)
         {
             bool valid = false;
@@ -53,7 +86,7 @@ namespace SeldeVo.MtpMth
 
             try
             {
-                if (nmsg.Status == NETv1Msg.MsgStatus.IsResponse)
+                if (nmsg.Status == NETv1Msg.MsgStatus.ACK)
                 {
                     // Bootloader decoding runs first so that, while a firmware upgrade is running,
                     // the audio-level and audio-ext responses it reuses go to the upgrader instead
@@ -83,7 +116,7 @@ namespace SeldeVo.MtpMth
                                 // The identity payload is copied only when the base handler
                                 // accepted a READ_ID response, so _idPayload holds the last
                                 // identity the device reported.
-                                if (valid && nmsg.Header.Command == NETv1Msg.Cmd.READ_ID)
+                                if (valid && nmsg.Header.Command == NETv1Msg.Cmd.ID_RD)
                                 {
                                     // Only _idPayload.Length bytes are copied; a shorter response
                                     // payload makes Array.Copy throw, and the catch below reports
@@ -98,7 +131,7 @@ namespace SeldeVo.MtpMth
                     // command and raises no DataChanged.
                     if (!valid)
                     {
-                        OnErrorResponse(nmsg, Msg.ParseError.InvalidCmd);
+                        OnErrorResponse(nmsg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (raiseDataChanged)
                     {
@@ -109,18 +142,18 @@ namespace SeldeVo.MtpMth
                 {
                     // Messages that are not responses are never decoded; they only produce an
                     // error report.
-                    OnErrorResponse(msg, Msg.ParseError.IsNotResponse);
+                    OnErrorResponse(msg, Msg.ParseError.NONE, null);
                 }
             }
             catch (MsgPayloadSizeException ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                OnErrorResponse(nmsg, Msg.ParseError.InvalidSize, ex);
+                OnErrorResponse(nmsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
             }
             catch (Exception ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                OnErrorResponse(nmsg, Msg.ParseError.InvalidPayload, ex);
+                OnErrorResponse(nmsg, Msg.ParseError.RAISED_EX, ex);
             }
 
             return valid;
@@ -142,7 +175,7 @@ namespace SeldeVo.MtpMth
             switch (cmd)
             {
                 #region READ
-                case NETv1Msg.Cmd.READ_RANGE:
+                case NETv1Msg.Cmd.RANGE_RD:
                     // These commands are accepted only when the header start byte is 77; any other
                     // value leaves them unhandled here so the base handler can try them.
                     if (msg.Header.Start == 77)
@@ -157,21 +190,21 @@ namespace SeldeVo.MtpMth
                         valid = false;
                     }
                     break;
-                case NETv1Msg.Cmd.WRITE_ID:
+                case NETv1Msg.Cmd.ID_WR:
                     // After an identity write, the identity is read back so _idPayload and the
                     // base data show what the device stored.
                     SendCmd_ReadID();
                     break;
-                case NETv1Msg.Cmd.READ_STATUS:
+                case NETv1Msg.Cmd.STATUS_RD:
                     Status.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.READ_STEP:
+                case NETv1Msg.Cmd.STEP_RD:
                     PllStep.SetFromPayload(msg.Payload, 0);
                     // The PLL step arrives in Hz and is stored in MHz, rounded to 6 decimals (1
                     // Hz). For example, 25000 becomes 0.025.
                     PowerProfileTable.FrequencyStep = Math.Round(PllStep.Value / 1000000.0, 6);
                     break;
-                case NETv1Msg.Cmd.READ_BOOTLOADER_VERSION:
+                case NETv1Msg.Cmd.FLASH_RD:
                     // The version starts at payload offset 3, so a shorter payload throws and the
                     // message is reported as invalid.
                     BootloaderVersion = Version.CreateFromPayload(true, msg.Payload, 3, _device.DeviceModel);
@@ -211,19 +244,19 @@ namespace SeldeVo.MtpMth
                         valid = false;
                     }
                     break;
-                case NETv1Msg.Cmd.READ_RECEIVER_NAME:
+                case NETv1Msg.Cmd.RX_NAME_RD:
                     ReceiverName.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.WRITE_RECEIVER_NAME:
+                case NETv1Msg.Cmd.RX_NAME_WR:
                     SendCmd_ReadReceiverName();
                     break;
-                case NETv1Msg.Cmd.WRITE_TRANSMITTER_NAME:
+                case NETv1Msg.Cmd.TX_NAME_WR:
                     SendCmd_ReadTransmitterName();
                     break;
-                case NETv1Msg.Cmd.READ_RF_POWER:
+                case NETv1Msg.Cmd.RF_POWER_RD:
                     PowerTableIndex.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.READ_RF_PROFILE_SIZE:
+                case NETv1Msg.Cmd.RF_POWER_WR:
                     if (msg.Header.Start == 77)
                     {
                         // The size response triggers a read of the current power index instead of
@@ -235,7 +268,7 @@ namespace SeldeVo.MtpMth
                         valid = false;
                     }
                     break;
-                case NETv1Msg.Cmd.READ_RF_PROFILE:
+                case NETv1Msg.Cmd.RF_POWER_PROFILE_TAB_SIZE:
                     {
                         // The size is set from this response first, and then one read request goes
                         // out for each entry. A size of zero sends nothing.
@@ -247,10 +280,10 @@ namespace SeldeVo.MtpMth
                         }
                     }
                     break;
-                case NETv1Msg.Cmd.WRITE_RF_POWER:
+                case NETv1Msg.Cmd.RF_POWER_PROFILE_TAB:
                     PowerProfileTable.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.READ_CH_MEM_INFO:
+                case NETv1Msg.Cmd.CH_MEM_INFO_RD:
                     // The manager is built only once, from the first info response. Later info
                     // responses do not resize it, even when the group or channel counts change.
                     if (_chMemWrManager == null)
@@ -262,7 +295,7 @@ namespace SeldeVo.MtpMth
 
                         // The manager is built with sync group 40, taken from SyncGroup.
                         _chMemWrManager = new ChMemMgr(this, channels, groups, 1000, _endianness, SyncGroup);
-                        _chMemWrManager.ChMemReadMode = ChMemReadMode.GROUP;
+                        _chMemWrManager.ChMemReadMode = ChMemReadMode.MultipleCh;
                         // Reads are done per group, 6 channels per request, which matches
                         // SendCmd_ReadNCh.
                         _chMemWrManager.ChannelsReadOnSingleCommand = 6;                        
@@ -277,18 +310,18 @@ namespace SeldeVo.MtpMth
                             PllStep.Value);
                     }
                     break;
-                case NETv1Msg.Cmd.READ_CH_SELES:
-                case NETv1Msg.Cmd.READ_CH_MEM_GROUP:
-                case NETv1Msg.Cmd.READ_CH_MEM_FREQ:
-                case NETv1Msg.Cmd.WRITE_CH_MEM_FREQ:
-                case NETv1Msg.Cmd.WRITE_CH_MEM_GROUP:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_6_RD:
+                case NETv1Msg.Cmd.CH_MEM_GR_NAME_EXT_RD:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_EXT_RD:
+                case NETv1Msg.Cmd.CH_MEM_CH_FREQ_EXT_WR:
+                case NETv1Msg.Cmd.CH_MEM_GR_NAME_EXT_WR:
                     // This requires the manager to exist. A channel-memory response that comes
                     // before READ_CH_MEM_INFO throws a null reference, and the error is reported
                     // as an invalid payload. DataChanged is suppressed when the manager consumed
                     // the message.
                     raiseEvt = !_chMemWrManager.RxMsg(msg);
                     break;
-                case NETv1Msg.Cmd.READ_AUDIO_LEVEL:
+                case NETv1Msg.Cmd.AUDIO_EXT_RD:
                     if (msg.Header.Start == 77)
                     {
                         AudioSettings.SetFromPayload(msg.Payload, 0);
@@ -298,7 +331,7 @@ namespace SeldeVo.MtpMth
                         valid = false;
                     }
                     break;
-                case NETv1Msg.Cmd.WRITE_AUDIO_EXT:
+                case NETv1Msg.Cmd.AUDIO_EXT_WR:
                     if (msg.Header.Start == 77)
                     {
                         SendCmd_ReadAudioExtended();
@@ -308,60 +341,60 @@ namespace SeldeVo.MtpMth
                         valid = false;
                     }
                     break;
-                case NETv1Msg.Cmd.READ_MIC_PTT:
+                case NETv1Msg.Cmd.MIC_RD:
                     MicSettings.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.WRITE_MIC_MODE:
+                case NETv1Msg.Cmd.MIC_WR:
                     SendCmd_ReadMic();
                     break;
-                case NETv1Msg.Cmd.READ_BATTERY_MODE:
+                case NETv1Msg.Cmd.BATTERY_RD:
                     Battery.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.READ_BATTERY_MODE_EXT:
+                case NETv1Msg.Cmd.BATTERY_MODE_RD:
                     BatteryData.SetFromPayload(msg.Payload, 0);
                     // The extended battery response also updates the data mode in Battery, so both
                     // objects stay consistent.
                     Battery.BatteryDataMode = BatteryData.Value;
                     break;
-                case NETv1Msg.Cmd.WRITE_BATTERY_TYPE:
+                case NETv1Msg.Cmd.BATTERY_MODE_WR:
                     SendCmd_ReadBatteryMode();
                     break;
-                case NETv1Msg.Cmd.HIDE:
+                case NETv1Msg.Cmd.BATTERY_WR:
                     // The HIDE acknowledgement triggers a battery read.
                     SendCmd_ReadBattery();
                     break;
-                case NETv1Msg.Cmd.READ_LED_DIMMER:
+                case NETv1Msg.Cmd.LED_MODE_RD:
                     LedSettings.SetFromPayload(msg.Payload, 0);
                     break;
-                case NETv1Msg.Cmd.WRITE_LED_DIMMER:
+                case NETv1Msg.Cmd.LED_MODE_WR:
                     SendCmd_ReadLed();
                     break;
-                case NETv1Msg.Cmd.READ_DEBUG:
+                case NETv1Msg.Cmd.DEBUG:
                     DebugData.SetFromPayload(msg.Payload, 0);
 
                     // Payload byte 0 selects which follow-up read is sent after a debug response.
                     // Unknown sub-commands only update DebugData.
                     switch ((NETv1Msg.SubCmd)msg.Payload[0])
                     {
-                        case NETv1Msg.SubCmd.READ_MOD:
+                        case NETv1Msg.SubCmd.DEBUG_MOD_INDEX_WR:
                             SendCmd_ReadModulationIndex();
                             break;
-                        case NETv1Msg.SubCmd.READ_TX:
+                        case NETv1Msg.SubCmd.DEBUG_SUB_CARRIER_MOD_POT_WR:
                             SendCmd_ReadSubCarrierModulationPot();
                             break;
-                        case NETv1Msg.SubCmd.READ_MOD_CAL_TAB:
+                        case NETv1Msg.SubCmd.DEBUG_SUB_CARRIER_MOD_CAL_TAB_WR:
                             SendCmd_ReadModulationCalTable();
                             break;
-                        case NETv1Msg.SubCmd.READ_TX_SUB_MODE:
+                        case NETv1Msg.SubCmd.DEBUG_TX_SUB_CARRIER_MODE_WR:
                             SendCmd_ReadTxSubCarrierMode();
                             break;
-                        case NETv1Msg.SubCmd.READ_TUNED_FREQ:
+                        case NETv1Msg.SubCmd.DEBUG_TUNE_FREQ_HI_CURR_WR:
                             SendCmd_ReadTunedFrequency();
                             break;
-                        case NETv1Msg.SubCmd.READ_NB_WB_CAL:
+                        case NETv1Msg.SubCmd.DEBUG_NB_WB_CAL_WR:
                             SendCmd_ReadNbWbCalibration();
                             break;
-                        case NETv1Msg.SubCmd.READ_SELES:
+                        case NETv1Msg.SubCmd.DEBUG_SALES_OPT_WR:
                             // Sales options can be read only by an AdvProc; for a plain Proc this
                             // sub-command does nothing.
                             AdvProc thr = this as AdvProc;
@@ -374,9 +407,8 @@ namespace SeldeVo.MtpMth
                     }
 
                     break;
-                case NETv1Msg.Cmd.FWUPGR_APP_WRITE:
-                case NETv1Msg.Cmd.FWUPGR_START:
-                case NETv1Msg.Cmd.FWUPGR_VERIFY_APP:
+                case NETv1Msg.Cmd.ERASE:
+                case NETv1Msg.Cmd.CRC_RD:
                     // Firmware upgrade acknowledgements are accepted, so they do not show up as
                     // invalid commands. The upgrader handles the data itself.
                     break;
@@ -402,9 +434,9 @@ namespace SeldeVo.MtpMth
 
             switch (cmd)
             {
-                case NETv1Msg.Cmd.READ_AUDIO_LEVEL:
-                case NETv1Msg.Cmd.WRITE_AUDIO_LEVEL:
-                case NETv1Msg.Cmd.WRITE_AUDIO_EXT:
+                case NETv1Msg.Cmd.AUDIO_EXT_RD:
+                case NETv1Msg.Cmd.ERASE:
+                case NETv1Msg.Cmd.AUDIO_EXT_WR:
                     if (_upgrader.Running)
                     {
                         _upgrader.RxMsg(msg);

@@ -6,6 +6,8 @@ using SeldeVo.MtpMth.Data;
 
 namespace SeldeVo.MtpMth
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Common object between MTP30 and MTP41 transmitter.
     /// Mainly used by Processor own code.
@@ -55,14 +57,14 @@ namespace SeldeVo.MtpMth
             {
                 switch (m.Header.Command)
                 {
-                    case NETv1Msg.Cmd.TX_PARAM_READ:
+                    case NETv1Msg.Cmd.TX_NAME_RD:
                         _transmitterName.SetFromPayload(m.Payload, 0);
                         // Every tuned parameter update raises the same event, so subscribers
                         // re-read both TunedChannel and TunedFreq.
                         OnTunedChannelParameterChanged();
                         break;
 
-                    case NETv1Msg.Cmd.TUNED_CH_READ:
+                    case NETv1Msg.Cmd.TUNED_CH_RD:
                         // Replies with any other start value are ignored and raise no event, but
                         // they still count as handled.
                         if (m.Header.Start == 77)
@@ -72,7 +74,7 @@ namespace SeldeVo.MtpMth
                         }
                         break;
 
-                    case NETv1Msg.Cmd.FREQUENCY:
+                    case NETv1Msg.Cmd.TUNED_FREQ_RD:
                         _tunedFrequency.SetFromPayload(m.Payload, 0);
                         OnTunedChannelParameterChanged();
                         break;
@@ -80,11 +82,11 @@ namespace SeldeVo.MtpMth
                     #region Eco system CMD support.
                     // Setting a mode or preset changes the tuned values, so they are read back
                     // instead of being decoded from this reply.
-                    case NETv1Msg.Cmd.TUNING_MODE_SET:
+                    case NETv1Msg.Cmd.TUNED_FREQ_WR:
                         _proc.SendCmd_ReadTunedFrequency();
                         break;
 
-                    case NETv1Msg.Cmd.PRESET_SET:
+                    case NETv1Msg.Cmd.TUNED_CH_WR:
                         SendCmd_ReadTuneCh();
                         break;
 
@@ -98,12 +100,12 @@ namespace SeldeVo.MtpMth
             catch (MsgPayloadSizeException e)
             {
                 Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.BAD_FORMAT_ERROR, e);
+                OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
             }
             catch (Exception e)
             {
                 Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.UNEXPECTED_ERROR, e);
+                OnErrorResponse(m, Msg.ParseError.RAISED_EX, e);
             }
 
             return msgHandled;

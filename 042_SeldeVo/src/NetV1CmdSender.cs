@@ -238,9 +238,9 @@ namespace SeldeVo
         #endregion
 
         #region Debug and calibration
-        public void SendCmd_ReadSalesOptions(int index) => SendDebug(NETv1Msg.SubCmd.DEBUG_SALES_OPT_RD, (byte)index);
+        public void SendCmd_ReadSalesOptions(int index) => SendNetV1(NETv1Msg.Cmd.SALES_OPT, new byte[] { (byte)index });
 
-        public void SendCmd_WriteSelesOption(int index, int option) => SendDebug(NETv1Msg.SubCmd.DEBUG_SALES_OPT_WR, (byte)index, (byte)option);
+        public void SendCmd_WriteSelesOption(int index, string option) => SendDebug(NETv1Msg.SubCmd.DEBUG_SALES_OPT_WR, TextPayload(option, (byte)index));
 
         public void SendCmd_ReadRfCalibrationLimit() => SendDebug(NETv1Msg.SubCmd.DEBUG_RF_CAL_LIMIT_RD);
 

@@ -7,7 +7,7 @@ namespace SeldeVo
     /// Commands for a power line device reached through its master: each PL message (channel,
     /// device index, command, status 0, data) travels as raw net bytes of the master's sender.
     /// </summary>
-    public class PldOnNetV2CmdSender : AppMsgSender
+    public partial class PldOnNetV2CmdSender : AppMsgSender
     {
         private readonly IPlmCmdSender _plmSender;
         private readonly byte _channel;

@@ -6,11 +6,14 @@ using JetBrains.Annotations;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
 using SeldeVo.DataList;
+using Norberio.Physical;
 using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 
 namespace SeldeVo.xFA
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Device Communication Status.
     /// </summary>
@@ -104,6 +107,28 @@ namespace SeldeVo.xFA
         public bool IsFilterTypeNameSupported { get; private set; }
 
         /// <summary>
+        /// Constructor. The model is taken from the ID reply; PL replies carry no source address.
+        /// </summary>
+        /// <param name="device">xFA device.</param>
+        public TIProc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.PLS60, new byte[] { 0 }, null, WDevice.Endianness.Little, WDevice.Device.Unknown)
+        {
+            _upgrader = new PldFwUpgrader(this);
+            StatusSampler = new StatusSampler(PollStatusRead);
+            Status = new Status();
+            Errors = new Errors();
+            Events = new Events();
+            FilterId = new ID();
+            FiltersInfo = new FiltersInfo();
+            TunableInfo = new TunableInfo();
+            GainInfo = new GainInfo();
+            FilterTypeNames = new FilterTypeNames();
+            _tmrBrowse = new Timer(xFA.PLD_DEVICE_BROWSE_TIMEOUT) { AutoReset = false };
+            _tmrBrowse.Elapsed += OnBrowseIdentifyTimerTimeout;
+            BrowseCompleted += _browseData_Finished;
+        }
+
+        /// <summary>
         /// Handles a receveid message.
         /// </summary>
         /// <param name="msg">received message <see cref="Msg"/>.</param>
@@ -133,11 +158,11 @@ namespace SeldeVo.xFA
                         {
                             switch (plmMsg.Header.Command)
                             {
-                                case PLMsg.Cmd.ReadParam:
+                                case PLMsg.Cmd.PARAM_INFO:
                                 {
                                     break;
                                 }
-                                case PLMsg.Cmd.ReadAppVer:
+                                case PLMsg.Cmd.APPVER:
                                 {
                                     // The app version answer marks the known data as validated and
                                     // then reports the browsed state that matches the browse mode.
@@ -167,7 +192,7 @@ namespace SeldeVo.xFA
 
                     // task ended -> raise Event
                     if (!handled)
-                        base.OnErrorResponse(plmMsg, Msg.ParseError.InvalidCmd, null);
+                        base.OnErrorResponse(plmMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     else if (raiseEvt)
                         OnDataChanged((byte)plmMsg.Header.Command, (byte)plmMsg.SubCommand);
                 }
@@ -177,13 +202,13 @@ namespace SeldeVo.xFA
                     // cleared before the error is reported.
                     BrowseFailed();
                     Log.TraceException(e, "xFA");
-                    OnErrorResponse(plmMsg, Msg.ParseError.InvalidPayloadSize, e);
+                    OnErrorResponse(plmMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     BrowseFailed();
                     Log.TraceException(e, "xFA");
-                    OnErrorResponse(plmMsg, Msg.ParseError.Undefined, e);
+                    OnErrorResponse(plmMsg, Msg.ParseError.RAISED_EX, e);
                 }
             }
             else // Error
@@ -192,7 +217,7 @@ namespace SeldeVo.xFA
 
                 // A failed firmware record write during an upgrade is retried by resending the
                 // last record; only when the resend is refused does the device go to Error.
-                if (_upgrader.Running && plmMsg.Header.Command == PLMsg.Cmd.WriteFwRecord && _upgrader.RunningOperation == FwUpgrader.Status.Upgrading)
+                if (_upgrader.Running && plmMsg.Header.Command == PLMsg.Cmd.BL && _upgrader.RunningOperation == FwUpgrader.Status.Writing)
                 {
                     Log.AddToLog("xFA: error during upgrade");
                     if (_upgrader.ResendLastWrCommand())
@@ -202,7 +227,7 @@ namespace SeldeVo.xFA
                     }
                     else
                     {
-                        OnErrorResponse(plmMsg, Msg.ParseError.DeviceError, null);
+                        OnErrorResponse(plmMsg, Msg.ParseError.NONE, null);
                         OnDeviceCommunicationChanged(DeviceCommunicationStatus.Error);
                     }
                 }
@@ -211,23 +236,23 @@ namespace SeldeVo.xFA
                 {
                     switch (plmMsg.ResponseCode)
                     {
-                        case PLMsg.RespCode.NotAvail:
-                        case PLMsg.RespCode.NotExecuted:
+                        case PLMsg.RespCode.NOT_SUPPORTED:
+                        case PLMsg.RespCode.ERROR_EXEC:
                         {
                             // NotAvail or NotExecuted puts the device in Error only when no
                             // firmware path is set; otherwise it is handled like bootloader mode
                             // and the device is reported as not responding.
                             BrowseFailed();
-                            if (_browseData.FwPath == "")
+                            if (!_upgrader.IsFwUpdateProcessActive)
                             {
-                                OnErrorResponse(plmMsg, Msg.ParseError.DeviceError, null);
+                                OnErrorResponse(plmMsg, Msg.ParseError.NONE, null);
                                 OnDeviceCommunicationChanged(DeviceCommunicationStatus.Error);
                                 break;
                             }
-                            goto case PLMsg.RespCode.FwBlMode;
+                            goto case PLMsg.RespCode.EXC_NOT_ALLOWED;
                         }
-                        case PLMsg.RespCode.FwBlMode:
-                        case PLMsg.RespCode.NotIdentified:
+                        case PLMsg.RespCode.EXC_NOT_ALLOWED:
+                        case PLMsg.RespCode.DEV_NOT_PRESENT:
                         {
                             OnDeviceCommunicationChanged(DeviceCommunicationStatus.NotResponding);
                             break;
@@ -250,7 +275,7 @@ namespace SeldeVo.xFA
             {
                 switch (msg.Header.Command)
                 {
-                    case PLMsg.Cmd.ReadAppVer:
+                    case PLMsg.Cmd.APPVER:
                         _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.BodyPackFilter, true, 0);
                         // Filter type names are requested only from application version 1.4-rc1
                         // onward.
@@ -259,7 +284,7 @@ namespace SeldeVo.xFA
                         // data list browse.
                         BrowseMainUserData();
                         break;
-                    case PLMsg.Cmd.ReadStatus:
+                    case PLMsg.Cmd.STATUS:
                         Status.SetFromPayload(msg.Payload, 0);
                         // Pending events and errors are fetched right away, so one status poll can
                         // lead to two more commands.
@@ -268,12 +293,12 @@ namespace SeldeVo.xFA
                         if (Status.ErrorsPending)
                             SendCmd_ReadErrors();
                         break;
-                    case PLMsg.Cmd.AdvFwUpgradeSpecificCommand:
+                    case PLMsg.Cmd.BL:
                         switch (msg.SubCommand)
                         {
-                            case PLMsg.SubCmd.UpgBegin:
-                            case PLMsg.SubCmd.UpgRec:
-                            case PLMsg.SubCmd.UpgEnd:
+                            case PLMsg.SubCmd.BL__ERASE:
+                            case PLMsg.SubCmd.BL__WRITE:
+                            case PLMsg.SubCmd.BL__READ:
                                 // Upgrade answers are accepted only while an upgrade is running;
                                 // otherwise they fall through to the base handler.
                                 if (_upgrader.Running)
@@ -286,10 +311,10 @@ namespace SeldeVo.xFA
                                 break;
                         }
                         break;
-                    case PLMsg.Cmd.Blink:
-                    case PLMsg.Cmd.SaveParam:
+                    case PLMsg.Cmd.BLINK:
+                    case PLMsg.Cmd.SAVE:
                         break;
-                    case PLMsg.Cmd.ReadDevice:
+                    case PLMsg.Cmd.DATA_LIST:
                         // ReadDevice is ignored until the data list has been loaded, which happens
                         // only in Full browse.
                         if (Data != null)
@@ -300,14 +325,14 @@ namespace SeldeVo.xFA
                                 SendCmd_ReadWho();
                         }
                         break;
-                    case PLMsg.Cmd.ReadError:
+                    case PLMsg.Cmd.ERRORS:
                         Errors.SetFromPayload(msg.Payload, 0);
                         break;
-                    case PLMsg.Cmd.ReadEvent:
+                    case PLMsg.Cmd.EVENTS:
                         Events.SetFromPayload(msg.Payload, 0);
                         // When the device recommends a browse, the main user data is browsed
                         // again.
-                        if (Events.Codes.Contains(Events.Code.BrowseRecommended))
+                        if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                             BrowseMainUserData();
 
                         break;
@@ -676,7 +701,7 @@ namespace SeldeVo.xFA
                     || status == DeviceCommunicationStatus.NotResponding
                     || status == DeviceCommunicationStatus.Error)
                 {
-                    ResetBrowseStatus();
+                    ResetBrowseStatus(true);
                 }
                 DeviceCommunicationStatusChanged?.Invoke(this, EventArgs.Empty);
             }

@@ -7,6 +7,8 @@ namespace SeldeVo.MFLC.PowerModule
     /// </summary>
     public class Device : Channel
     {
+        protected new NetV2CmdSender _sender { get => (NetV2CmdSender)base._sender; set => base._sender = value; }
+
         #region === DEVICE DATA ================================================
 
         public ID ID { get; private set; }
@@ -49,19 +51,19 @@ namespace SeldeVo.MFLC.PowerModule
             {
                 handled = true;
 
-                if (nMsg.ResponseCode == NetMsg.RespCode.SUCCESS)
+                if (nMsg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     switch (nMsg.Command)
                     {
-                        case NETv2Msg.Cmd.DEV_INFO:
+                        case NETv2Msg.Cmd.ID:
                             ID.SetFromNetv2Payload(nMsg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.DEV_SERIAL:
+                        case NETv2Msg.Cmd.SERIAL:
                             Serial.SetFromPayload(nMsg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.DEV_CONFIG:
+                        case NETv2Msg.Cmd.CONFIG:
                             Config.SetFromPayload(nMsg.Payload, 0);
                             // The config reply marks the end of browsing because Browse requests
                             // it last.
@@ -69,22 +71,22 @@ namespace SeldeVo.MFLC.PowerModule
                             Browsed = true;
                             break;
 
-                        case NETv2Msg.Cmd.DEV_APP_VER:
+                        case NETv2Msg.Cmd.APPVER:
                             App = Version.CreateFromPayload(false, nMsg.Payload, 0, WDevice.Device.POW_MOD_RX, true);
                             break;
 
-                        case NETv2Msg.Cmd.DEV_BL_VER:
-                            Bootloader = Bootloader = new Version(nMsg.Payload, 0);
+                        case NETv2Msg.Cmd.BOOTVER:
+                            Bootloader = Bootloader = new Version(true, nMsg.Payload, 0, WDevice.Device.POW_MOD_RX);
                             break;
 
-                        case NETv2Msg.Cmd.STATUS_CH1:
+                        case NETv2Msg.Cmd.STATUS:
                             Status.SetFromPayload(nMsg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.PM_CFG_DATA:
+                        case NETv2Msg.Cmd.POWER_MODULE:
                             // Only read replies update the settings; the parameter id starts at
                             // payload byte 1.
-                            if (nMsg.SubCommand == NETv2Msg.SubCmd.PM_RD_CFG_DATA)
+                            if (nMsg.SubCommand == NETv2Msg.SubCmd.POWER_MODULE_DATA)
                                UserSettings.SetFromPayload(nMsg.Payload, 1);
                             break;
 
@@ -100,7 +102,7 @@ namespace SeldeVo.MFLC.PowerModule
                         OnDataChanged((byte)nMsg.Command, (byte)nMsg.SubCommand);
                 }
                 else
-                    OnErrorResponse(nMsg);
+                    OnErrorResponse(nMsg, Msg.ParseError.NONE, null);
             }
 
             return handled;
@@ -140,7 +142,7 @@ namespace SeldeVo.MFLC.PowerModule
 
         public void SendCmd_ReadSerial()
         {
-            _sender.SendCmd_ReadSerial(Physical.CommMgr.TxPriorityLevel.NON_CRITICAL);
+            _sender.SendCmd_ReadSerial(Norberio.Physical.CommMgr.TxPriorityLevel.Low);
         }
 
         public void SendCmd_ReadConfig()
@@ -160,7 +162,7 @@ namespace SeldeVo.MFLC.PowerModule
 
         public void SendCmd_ReadStatus()
         {
-            _sender.SendCmd_ReadStatus(Physical.CommMgr.TxPriorityLevel.TX_HIGH);
+            _sender.SendCmd_ReadStatus(Norberio.Physical.CommMgr.TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadPowerModuleData(UserSettings.Param param)

@@ -41,19 +41,19 @@ namespace SeldeVo.MtpMth.Data
 
             switch (subCmd)
             {
-                case NETv1Msg.SubCmd.FreqCalibRange:
+                case NETv1Msg.SubCmd.DEBUG_RF_CAL_LIMIT_RD:
                     FreqCalibrationRange.SetFromPayload(data, index);
                     break;
 
-                case NETv1Msg.SubCmd.ModulationIndex:
+                case NETv1Msg.SubCmd.DEBUG_MOD_INDEX_RD:
                     ModulationIndex = ExtractUInt8(data, ref index);
                     break;
 
-                case NETv1Msg.SubCmd.SubCarrierModulationPotentiometer:
+                case NETv1Msg.SubCmd.DEBUG_SUB_CARRIER_MOD_POT_RD:
                     SubCarrierModulationPotentiometer = ExtractUInt8(data, ref index);
                     break;
 
-                case NETv1Msg.SubCmd.SubCarrierModulationCalib:
+                case NETv1Msg.SubCmd.DEBUG_SUB_CARRIER_MOD_CAL_TAB_RD:
                     // A calibration packet shorter than the table is ignored completely, so the
                     // table is never left half updated.
                     if (data.Length - index >= SUB_CARRIER_MOD_CAL_TAB_SIZE)
@@ -65,13 +65,13 @@ namespace SeldeVo.MtpMth.Data
                     }
                     break;
 
-                case NETv1Msg.SubCmd.BatteryTxMode:
+                case NETv1Msg.SubCmd.DEBUG_TX_SUB_CARRIER_MODE_RD:
                     // The byte is cast without range checking. Values other than 0 to 2 produce an
                     // unnamed BatteryTxMode.
                     BatteryTxMode = (BatteryTxMode)ExtractUInt8(data, ref index);
                     break;
 
-                case NETv1Msg.SubCmd.NarrowBandMode:                                // Debug menu << Narrow Band   
+                case NETv1Msg.SubCmd.DEBUG_NB_WB_CAL_RD:                                // Debug menu << Narrow Band   
                     IsDeviceCalibratedNarrowBand = ExtractBool(data, ref index);
                     break;
             }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Norberio.Common.Exceptions;
-using Norberio.Common.PacketMsg;
-using SeldeVo.MtpMth.Messages;
 
 namespace SeldeVo.MtpMth.Data
 {

@@ -18,13 +18,13 @@ namespace SeldeVo.MtpMth.Data
         public int Group
         {
             get;
-            private set;
+            internal set;
         }
 
         public int Channel
         {
             get;
-            private set;
+            internal set;
         }
 
         public TunedChannel(WDevice.Endianness endianness) : base(endianness)

@@ -8,6 +8,8 @@ using SeldeVo.MtpMth.Data;
 
 namespace SeldeVo.MtpMth.MTP30
 {
+    using Log = Norberio.Common.Log;
+
     public class MTP30 : MtpMthDevice
     {
         public MTP30(WDevice.Device model) : base("MTP30_PW")
@@ -52,7 +54,7 @@ namespace SeldeVo.MtpMth.MTP30
                 // No processed, send response error !!
                 if (!processed)
                 {
-                    OnErrorResponse(m, Msg.ParseError.MESSAGE_NOT_RECOGNIZED_ERROR);
+                    OnErrorResponse(m, Msg.ParseError.UNHANDLED_CMD, null);
                 }
                 else if (raiseEvt)
                 {
@@ -62,12 +64,12 @@ namespace SeldeVo.MtpMth.MTP30
             catch (MsgPayloadSizeException e)
             {
                 Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.BAD_FORMAT_ERROR, e);
+                OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
             }
             catch (Exception e)
             {
                 Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.UNEXPECTED_ERROR, e);
+                OnErrorResponse(m, Msg.ParseError.RAISED_EX, e);
             }
 
             return processed;
@@ -83,11 +85,11 @@ namespace SeldeVo.MtpMth.MTP30
             raiseEvt = true;
 
             processed = true;
-            if (msg.Status == NETv1Msg.MsgStatus.CMD_SUCCESSFULLY)
+            if (msg.Status == NETv1Msg.MsgStatus.ACK)
             {
                 switch (msg.Header.Command)
                 {
-                    case NETv1Msg.Cmd.FULL_LOCK:
+                    case NETv1Msg.Cmd.LOCK_RD:
                         LockSettings.SetFromPayload(msg.Payload, 0);
                         break;
 
@@ -98,7 +100,7 @@ namespace SeldeVo.MtpMth.MTP30
             }
             else
             {
-                OnErrorResponse(msg, Msg.ParseError.NO_ERROR);
+                OnErrorResponse(msg, Msg.ParseError.NONE, null);
             }
 
             return processed;

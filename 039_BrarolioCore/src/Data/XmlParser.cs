@@ -41,7 +41,7 @@ namespace Brarolio.Core.Data
         /// The return value is always false, including when the element was found; callers should
         /// not use it to detect presence.
         /// </summary>
-        public static bool GetElementValue(XElement parent, string name, ref int value, bool mandatory = true)
+        public static bool GetElementValue(this XElement parent, string name, ref int value, bool mandatory = true)
         {
             var result = false;
             XElement element = parent.Element(name);
@@ -59,7 +59,7 @@ namespace Brarolio.Core.Data
             return result;
         }
 
-        public static bool GetElementValue(XElement parent, string name, ref bool value, bool mandatory = true)
+        public static bool GetElementValue(this XElement parent, string name, ref bool value, bool mandatory = true)
         {
             var result = false;
             XElement element = parent.Element(name);
@@ -77,7 +77,7 @@ namespace Brarolio.Core.Data
             return result;
         }
 
-        public static bool GetElementValue(XElement parent, string name, ref string value,  bool mandatory = true)
+        public static bool GetElementValue(this XElement parent, string name, ref string value,  bool mandatory = true)
         {
             var result = false;
             XElement element = parent.Element(name);
@@ -105,7 +105,7 @@ namespace Brarolio.Core.Data
         /// Attribute getters return true only when found and leave value unchanged otherwise; they
         /// are optional by default, unlike the element getters.
         /// </summary>
-        public static bool GetAttribute(XElement node, string name, ref string value, bool mandatory = false)
+        public static bool GetAttribute(this XElement node, string name, ref string value, bool mandatory = false)
         {
             var getResult = false;
             XAttribute attribute = node.Attribute(name);
@@ -122,7 +122,7 @@ namespace Brarolio.Core.Data
             return getResult;
         }
 
-        public static bool GetAttribute(XElement node, string name, ref int value, bool mandatory = false)
+        public static bool GetAttribute(this XElement node, string name, ref int value, bool mandatory = false)
         {
             var getResult = false;
             XAttribute attribute = node.Attribute(name);
@@ -139,7 +139,7 @@ namespace Brarolio.Core.Data
             return getResult;
         }
 
-        public static bool GetAttribute(XElement node, string name, ref double value, bool mandatory = false)
+        public static bool GetAttribute(this XElement node, string name, ref double value, bool mandatory = false)
         {
             var getResult = false;
             XAttribute attribute = node.Attribute(name);
@@ -167,7 +167,7 @@ namespace Brarolio.Core.Data
             return getResult;
         }
 
-        public static bool GetAttribute(XElement node, string name, ref bool value, bool mandatory = false)
+        public static bool GetAttribute(this XElement node, string name, ref bool value, bool mandatory = false)
         {
             var getResult = false;
             XAttribute attribute = node.Attribute(name);

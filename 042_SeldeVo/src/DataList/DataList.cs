@@ -17,7 +17,7 @@ namespace SeldeVo.DataList
     /// value changes. An address holds the domain in bits 28-31, the ID in bits 16-27 and the index
     /// in bits 0-15.
     /// </summary>
-    public class DataList
+    public partial class DataList
     {
         private const int DOMAIN_BIT_POS = 28;
         private const int ID_BIT_POS = 16;
