@@ -114,21 +114,21 @@ namespace SeldeVo.MRK980
             Outs = new ParamEnumViewItems();
             Outs.Add(new ParamEnumViewItem { Text = "MAIN", Value = (byte)CalToneOut.Main });
             Outs.Add(new ParamEnumViewItem { Text = "AUX", Value = (byte)CalToneOut.Aux });
-            Outs.Add(new ParamEnumViewItem { Text = "MAIN + AUX", Value = (byte)CalToneOut.Both });
+            Outs.Add(new ParamEnumViewItem { Text = "MAIN + AUX", Value = (byte)CalToneOut.MainAux });
             ToneFreqs = new ParamEnumViewItems();
-            ToneFreqs.Add(new ParamEnumViewItem { Text = "1000 Hz", Value = (byte)CalToneFreq.Hz1000 });
-            ToneFreqs.Add(new ParamEnumViewItem { Text = "440 Hz", Value = (byte)CalToneFreq.Hz440 });
-            ToneFreqs.Add(new ParamEnumViewItem { Text = "442 Hz", Value = (byte)CalToneFreq.Hz442 });
-            ToneFreqs.Add(new ParamEnumViewItem { Text = "444 Hz", Value = (byte)CalToneFreq.Hz444 });
+            ToneFreqs.Add(new ParamEnumViewItem { Text = "1000 Hz", Value = (byte)CalToneFreq.Freq_1000 });
+            ToneFreqs.Add(new ParamEnumViewItem { Text = "440 Hz", Value = (byte)CalToneFreq.Freq_440 });
+            ToneFreqs.Add(new ParamEnumViewItem { Text = "442 Hz", Value = (byte)CalToneFreq.Freq_442 });
+            ToneFreqs.Add(new ParamEnumViewItem { Text = "444 Hz", Value = (byte)CalToneFreq.Freq_444 });
             SweepFreqSteps = new ParamEnumViewItems();
-            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "Octave", Value = (byte)CalToneSweepFreqStep.O1 });
-            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/3 Octave", Value = (byte)CalToneSweepFreqStep.O3 });
-            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/6 Octave", Value = (byte)CalToneSweepFreqStep.O6 });
-            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/12 Octave", Value = (byte)CalToneSweepFreqStep.O12 });
-            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/24 Octave", Value = (byte)CalToneSweepFreqStep.O24 });
+            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "Octave", Value = (byte)CalToneSweepFreqStep.Octave });
+            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/3 Octave", Value = (byte)CalToneSweepFreqStep.Octave_1_3 });
+            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/6 Octave", Value = (byte)CalToneSweepFreqStep.Octave_1_6 });
+            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/12 Octave", Value = (byte)CalToneSweepFreqStep.Octave_1_12 });
+            SweepFreqSteps.Add(new ParamEnumViewItem { Text = "1/24 Octave", Value = (byte)CalToneSweepFreqStep.Octave_1_24 });
             SweepTimeSteps = new ParamEnumViewItems();
-            SweepTimeSteps.Add(new ParamEnumViewItem { Text = "100 ms", Value = (byte)CalToneSweepTimeStep.T0 });
-            SweepTimeSteps.Add(new ParamEnumViewItem { Text = "1 s", Value = (byte)CalToneSweepTimeStep.T1 });
+            SweepTimeSteps.Add(new ParamEnumViewItem { Text = "100 ms", Value = (byte)CalToneSweepTimeStep.Time_100ms });
+            SweepTimeSteps.Add(new ParamEnumViewItem { Text = "1 s", Value = (byte)CalToneSweepTimeStep.Time_1s });
         }
 
         public CalTone(WDevice.Endianness endianness)

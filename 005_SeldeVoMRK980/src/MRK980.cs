@@ -29,7 +29,7 @@ namespace SeldeVo.MRK980
 
         public List<ServiceTest> AvailableTests { get; private set; } = new List<ServiceTest>
         {
-            new ServiceTest(ServiceTestId.Test1, "Transmitter calibration", "", isStarted: true, "")
+            new ServiceTest(0, "Transmitter calibration", "", isSupported: true, "")
         };
 
         public MRK980()
@@ -70,7 +70,7 @@ namespace SeldeVo.MRK980
             EmberPlusDetachRequired?.Invoke(this, EventArgs.Empty);
         }
 
-        protected void OnRxMsg(object sender, MsgEventArgs e)
+        protected void OnRxMsg(object sender, Msg.MsgEventArgs e)
         {
             _mainProc.HandleRxMsg(e.Message);
         }
@@ -130,10 +130,10 @@ namespace SeldeVo.MRK980
         {
             get
             {
-                var tibboMgr = new Tibbo.TibboMgr();
+                var tibboMgr = new Norberio.Tibbo.TibboMgr();
                 // Every network interface parameter except the model name may be edited, and edits
                 // apply without a reboot.
-                tibboMgr.EditableParmeters = Tibbo.EditableParmeters.All & ~Tibbo.EditableParmeters.ModelName;
+                tibboMgr.EditableParmeters = Norberio.Tibbo.EditableParmeters.SubnetMask | Norberio.Tibbo.EditableParmeters.Dhcp | Norberio.Tibbo.EditableParmeters.Gateway;
                 tibboMgr.IsRebootRequired = false;
                 return tibboMgr;
             }
@@ -174,9 +174,9 @@ namespace SeldeVo.MRK980
                 if (_slaveControlMode != value)
                 {
                     _slaveControlMode = value;
-                    // Any mode other than SlaveNotControlled marks the device as driven by a slave
+                    // Any mode other than None marks the device as driven by a slave
                     // manager.
-                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.SlaveNotControlled;
+                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.None;
                     OnPropertyChanged("SlaveControlMode");
                 }
             }
@@ -198,9 +198,9 @@ namespace SeldeVo.MRK980
 
         public void RemoteConnectionOpened(Sender sender)
         {
-            // Remote traffic always uses the Wisylink application protocol, whatever the local
+            // Remote traffic always uses the NETv21 application protocol, whatever the local
             // connection uses.
-            sender.AppProtocol = ConnectionData.ApplicationProtocol.Wisylink;
+            sender.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
             _mainProc.Sender = sender;
             // This flag must be set before ConnectionOpened fires so handlers see IsPortOpened as
             // true.
@@ -220,7 +220,7 @@ namespace SeldeVo.MRK980
             // Commands arriving while the local port is closed are dropped silently.
             if (_devConnMgr.IsPortOpened)
             {
-                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.WisyLink), priority);
+                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETv21), priority);
             }
         }
 
@@ -316,7 +316,7 @@ namespace SeldeVo.MRK980
         #region IEmberPlusDevice
         public event EventHandler EmberPlusDetachRequired;
 
-        public IEmberPlusDeviceProvider EmberPlusDeviceProvider => EmberPlusServer.EmberPlusServer.Instance;
+        public IEmberPlusDeviceProvider EmberPlusDeviceProvider => Norberio.EmberPlusServer.EmberPlusServer.Instance;
 
         public bool AttchRequired { get; set; }
 
@@ -357,7 +357,7 @@ namespace SeldeVo.MRK980
             {
                 var deviceData = new DeviceSubscriptionData();
 
-                var mrk980Proc = MainProcessor as Devices.MRK980.Proc;
+                var mrk980Proc = MainProcessor as Proc;
 
                 id = _devConnMgr.ConnectionData.Eth.RemoteIP.GetAddressBytes()[3];
 
@@ -417,9 +417,9 @@ namespace SeldeVo.MRK980
 
                     subscriptions.Add("squelch_on", rxNode.AddIntegerParameter(paramIndex++, funcCreateIdentifier(nameof(MRK980), id, "squelch_on", rxIndex), provider, false, rx.Status.NoScan.MainOutActive ? 1 : 0, 0, 1, "Receiver squelch state"));
 
-                    // The range upper bound is the Undefined enum value, so every defined
+                    // The range upper bound is the last enum value (Squelch), so every defined
                     // sub-carrier index plus -1 fits.
-                    subscriptions.Add("audio_routing", rxNode.AddIntegerParameter(paramIndex++, funcCreateIdentifier(nameof(MRK980), id, "audio_routing", rxIndex), provider, false, (int)rx.Status.NoScan.SubCarrierIndex, -1, (int)SubCarrierIndex.Undefined, "Receiver audio routing"));
+                    subscriptions.Add("audio_routing", rxNode.AddIntegerParameter(paramIndex++, funcCreateIdentifier(nameof(MRK980), id, "audio_routing", rxIndex), provider, false, (int)rx.Status.NoScan.SubCarrierIndex, -1, (int)SubCarrierIndex.Squelch, "Receiver audio routing"));
 
                     rxIndex++;
                 }

@@ -63,7 +63,7 @@ namespace SeldeVo.MRK980
         {
             switch ((NETv21Msg.Command)msg.Header.Command)
             {
-                case NETv21Msg.Command.PresetEnumerateResponse:
+                case NETv21Msg.Command.Prs_Enum:
                     if (msg.PayloadSize == 4)
                     {
                         // Both preset types take their count from the same byte, so user and
@@ -77,7 +77,7 @@ namespace SeldeVo.MRK980
                     }
 
                     break;
-                case NETv21Msg.Command.PresetGetInfoResponse:
+                case NETv21Msg.Command.Prs_GetInfo:
                     if (msg.PayloadSize >= 2)
                     {
                         PresetType type = (PresetType)msg.Payload[0];
@@ -107,7 +107,7 @@ namespace SeldeVo.MRK980
                         }
                     }
                     break;
-                case NETv21Msg.Command.PresetSaveReceipt:
+                case NETv21Msg.Command.Prs_Save:
                     if (msg.PayloadSize >= 2)
                     {
                         PresetType type = (PresetType)msg.Payload[0];
@@ -124,7 +124,7 @@ namespace SeldeVo.MRK980
                         }
                     }
                     break;
-                case NETv21Msg.Command.PresetLoadReceipt:
+                case NETv21Msg.Command.Prs_Load:
                     if (msg.PayloadSize >= 2)
                     {
                         PresetType type = (PresetType)msg.Payload[0];
@@ -137,7 +137,7 @@ namespace SeldeVo.MRK980
                         }
                     }
                     break;
-                case NETv21Msg.Command.PresetReadNameResponse:
+                case NETv21Msg.Command.Prs_Name:
                     if (msg.PayloadSize >= 2)
                     {
                         PresetType type = (PresetType)msg.Payload[0];
@@ -150,7 +150,7 @@ namespace SeldeVo.MRK980
                         }
                     }
                     break;
-                case NETv21Msg.Command.PresetClearReceipt:
+                case NETv21Msg.Command.Prs_Clear:
                     if (msg.PayloadSize == 2)
                     {
                         PresetType type = (PresetType)msg.Payload[0];
@@ -164,10 +164,10 @@ namespace SeldeVo.MRK980
                         }
                     }
                     break;
-                case NETv21Msg.Command.PresetRestoreFactoryResponse:
+                case NETv21Msg.Command.Prs_Factory:
                     OnFactoryRestored();
                     break;
-                case NETv21Msg.Command.PresetClearAllReceipt:
+                case NETv21Msg.Command.Prs_ClearAll:
                     if (msg.PayloadSize == 1)
                     {
                         PresetType type = (PresetType)msg.Payload[0];

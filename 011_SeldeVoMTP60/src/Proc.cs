@@ -18,6 +18,9 @@ using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {
+    using Log = Norberio.Common.Log;
+    using Common = Norberio.Common;
+
     /// <summary>
     /// Device processor for the MTP60 transmitter. It sends the read commands that fill cached
     /// device state and decodes the replies into Status, Config, Errors, Events, AutoStatus and the
@@ -76,9 +79,9 @@ namespace SeldeVo.MTP60
             {
                 switch (p.Value.ID)
                 {
-                    case (int)DataList.ReqID.RX_FREEZE:
-                    case (int)DataList.ReqID.FUNCTION_BUTTON:
-                    case (int)DataList.ReqID.SPECIAL_FUNCTIONS:
+                    case (int)ReqID.RX_FREEZE:
+                    case (int)ReqID.FUNCTION_BUTTON:
+                    case (int)ReqID.SPECIAL_FUNCTIONS:
                     default:
                         break;
                 }
@@ -123,7 +126,7 @@ namespace SeldeVo.MTP60
 
                     if (isHandled == false)
                     {
-                        OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else
                     {
@@ -140,44 +143,43 @@ namespace SeldeVo.MTP60
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
 
-                    OnErrorResponse(msg, Msg.ParseError.BACKAGE_ERROR, e);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
 
-                    OnErrorResponse(msg, Msg.ParseError.ERROR, e);
+                    OnErrorResponse(msg, Msg.ParseError.RAISED_EX, e);
                 }
             }
             else
             {
                 switch ((Group)msg.Header.Group)
                 {
-                    case Group.CONTROL:
+                    case Group.System:
                         switch ((NETv21Msg.Command)msg.Header.Command)
                         {
-                            case NETv21Msg.Command.WHO:
-                            case NETv21Msg.Command.OPEN:
-                            case NETv21Msg.Command.CLOSE:
-                            case NETv21Msg.Command.PING:
+                            case NETv21Msg.Command.System_Who:
+                            case NETv21Msg.Command.System_Open:
+                            case NETv21Msg.Command.System_Close:
+                            case NETv21Msg.Command.System_Ping:
                                 break;
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
                         break;
 
-                    case Group.PARAM:
-                        OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                    case Group.Prs:
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
 
-                    case Group.DATALIST:
+                    case Group.DataList:
                         {
                             switch ((Command)msg.Header.Command)
                             {
-                                case Command.READ_FIRMWARE_VERSION:
-                                case Command.WRITE_DATA:
-                                case Command.READ_DATA:
+                                case Command.DataList_Ver:
+                                case Command.DataList_Data:
                                     {
                                         Exception exception = null;
                                         // Only payloads of at least 4 bytes are handed to
@@ -186,54 +188,54 @@ namespace SeldeVo.MTP60
                                         // reported without that detail.
                                         if (msg.PayloadSize >= 4)
                                         {
-                                            Parameter parameter = DataList.GetParameterFromPayload(msg.Payload);
+                                            Parameter parameter = DataList.GetParameterFromPayload(msg.Payload, 0);
                                             if (parameter != null)
                                             {
                                                 exception = new Exception("Parameter: " + parameter.DomainName + "." + parameter.GroupName + "." + parameter.Name);
                                             }
                                         }
-                                        OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD, exception);
+                                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, exception);
                                     }
                                     break;
                                 default:
-                                    OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                                    OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                     break;
                             }
                         }
                         break;
 
-                    case (Group)NETv21Msg.USER_NOTIFICATIONS_CODES.AUTOSTATUS:
+                    case Group.Control:
                         switch ((NETv21Msg.Command)msg.Header.Command)
                         {
-                            case Command.WRITE_AUTOSTATUS:
-                            case Command.READ_AUTOSTATUS:
+                            case Command.Control_Autostatus:
                                 break;
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
                         break;
 
-                    case Group.CH_MEM_STATIC:
-                        OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                    case Group.ChannelMemory:
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
 
-                    case Group.FIRMWARE_UPDATE:
+                    case Group.Bootloader:
                         switch ((Command)msg.Header.Command)
                         {
-                            case Command.UPDATE:
-                            case Command.START_UPDATE:
-                            case Command.GET_INFO:
+                            case Command.Bootloader_Write:
+                            case Command.Bootloader_Erase:
+                            case Command.Bootloader_Read:
+                            case Command.Bootloader_Exec:
                                 break;
                             default:
-                                OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                                OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
                         break;
 
                     default:
-                        OnErrorResponse(msg, Msg.ParseError.UNSUPPORTED_MSG_CMD);
+                        OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
                 }
             }
@@ -250,18 +252,18 @@ namespace SeldeVo.MTP60
 
             switch ((Group)msg.Header.Group)
             {
-                case Group.CONTROL:
+                case Group.System:
 
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.STATUS_STATIC:
-                        case NETv21Msg.Command.STATUS_STATIC_EXT:
+                        case NETv21Msg.Command.System_Status:
+                        case NETv21Msg.Command.System_Status_Ext:
 
                             // Status is always parsed from offset 0; its PayloadSize is where the
                             // extended transmitter block starts, so Status must be decoded before
                             // Transmitter.SetStatus reads at that offset.
                             Status.SetFromPayload(msg.Payload, 0);
-                            int payloadOffset = Status.PayloadSize;
+                            int payloadOffset = MainStatus.PAYLOAD_SIZE;
 
                             // Reading errors and events is what clears their pending flags on the
                             // device, so each status reply with a pending flag triggers one read.
@@ -270,14 +272,14 @@ namespace SeldeVo.MTP60
                             if (Status.EventsPending)
                                 SendCmd_ReadEvents(); // if ERR_PENDING read errors to clear error
 
-                            if (msg.Header.Command == (byte)NETv21Msg.Command.STATUS_STATIC_EXT)
+                            if (msg.Header.Command == (byte)NETv21Msg.Command.System_Status_Ext)
                             {
                                 payloadOffset += Transmitter.SetStatus(msg.Payload, payloadOffset, StreamingNotify);
                             }
 
                             break;
 
-                        case NETv21Msg.Command.VERSION:
+                        case NETv21Msg.Command.System_AppVer:
                             // The format is picked from the payload length, so longer version
                             // replies from newer firmware are parsed with the matching layout.
                             _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MTP60, update_JPProfile: true, Version.GetFormatFromSize(msg.PayloadSize, 1));
@@ -297,7 +299,7 @@ namespace SeldeVo.MTP60
 
                             break;
 
-                        case NETv21Msg.Command.READ_ERRORS:
+                        case NETv21Msg.Command.System_Error:
                             // Check payload size is more than 1.
                             // This will cause the deserialization of parameter on Desktop app, when
                             // 1. Serial command clear error
@@ -308,7 +310,7 @@ namespace SeldeVo.MTP60
 
                             break;
 
-                        case NETv21Msg.Command.READ_EVENTS:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 Events.SetFromPayload(msg.Payload, 0);
@@ -326,7 +328,7 @@ namespace SeldeVo.MTP60
                             }
                             break;
 
-                        case NETv21Msg.Command.READ_CONFIG:
+                        case NETv21Msg.Command.System_Config:
                             {
                                 Config.SetFromPayload(msg.Payload, 0);
                                 #region channel frequency
@@ -358,16 +360,16 @@ namespace SeldeVo.MTP60
                     }
                     break;
 
-                case Group.PARAM:
+                case Group.Prs:
 
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
                         // These write replies carry no data to cache; they are taken as handled
                         // only so the base handler does not report them as unsupported.
-                        case NETv21Msg.Command.APPLY_PRESET:
-                        case NETv21Msg.Command.WRITE_MANUAL_SELECTS:
-                        case NETv21Msg.Command.CMD_WRITE_PROFILE:
-                        case NETv21Msg.Command.CMD_WRITE_PROFILE_AB:
+                        case NETv21Msg.Command.Prs_Load:
+                        case NETv21Msg.Command.Prs_StoreAllPar:
+                        case NETv21Msg.Command.Prs_Save:
+                        case NETv21Msg.Command.Prs_Name:
                             break;
 
                         default:
@@ -376,20 +378,19 @@ namespace SeldeVo.MTP60
                     }
                     break;
 
-                case Group.DATALIST:
+                case Group.DataList:
                     // Without a loaded DataList, datalist replies fall through as unhandled.
                     if (this.DataList != null)
                     {
                         switch ((NETv21Msg.Command)msg.Header.Command)
                         {
                             #region from HBT40
-                            case Command.READ_FIRMWARE_VERSION:
-                                this.DataList.Ver_SetFromPayload(msg.Payload);
+                            case Command.DataList_Ver:
+                                this.DataList.Ver_SetFromPayload(msg.Payload, 0);
                                 break;
 
-                            case Command.WRITE_DATA:
-                            case Command.READ_DATA:
-                                this.DataList.Data_SetFromPayload(msg.Payload);
+                            case Command.DataList_Data:
+                                this.DataList.Data_SetFromPayload(msg.Payload, 0);
                                 break;
                             #endregion from HBT40
                             default:
@@ -399,13 +400,13 @@ namespace SeldeVo.MTP60
                     }
                     break;
 
-                case Group.BATTERY:
+                case Group.Control:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.DISCHG_CLEAR_STATUS:
+                        case NETv21Msg.Command.Control_Save:
                             break;
 
-                        case NETv21Msg.Command.READ_AUTOSTATUS:
+                        case NETv21Msg.Command.Control_Autostatus:
                             AutoStatus.SetFromPayload(msg.Payload, 0);
                             break;
 
@@ -414,20 +415,21 @@ namespace SeldeVo.MTP60
                             break;
                     }
                     break;
-                case Group.CH_MEM_STATIC:
+                case Group.ChannelMemory:
 
                     // When the manager consumes the reply, no data-changed event is raised; one
                     // comes from its own completion events instead.
                     raiseEvt = !_chMemWrManager.RxMsg(msg);
                     break;
 
-                case Group.FIRMWARE_UPDATE:
+                case Group.Bootloader:
 
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.UPDATE:
-                        case NETv21Msg.Command.START_UPDATE:
-                        case NETv21Msg.Command.GET_INFO:
+                        case NETv21Msg.Command.Bootloader_Write:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Read:
+                        case NETv21Msg.Command.Bootloader_Exec:
                             {
                                 // Firmware replies count as handled only while an upgrade is
                                 // running; otherwise they fall back to the base handler.
@@ -569,7 +571,7 @@ namespace SeldeVo.MTP60
             // Checks the 16 preset indices; an index with no RX_FREEZE parameter is skipped.
             for (int i = 0; i < 16; i++)
             {
-                var param_RXFreeze = DataList.Domains[0].Parameters.Where(x => x.Value.Index == i && x.Value.ID == (int)DataList.ReqID.RX_FREEZE).FirstOrDefault().Value;
+                var param_RXFreeze = DataList.Domains[0].Parameters.Where(x => x.Value.Index == i && x.Value.ID == (int)ReqID.RX_FREEZE).FirstOrDefault().Value;
                 if (param_RXFreeze != null)
                     _sender.SendCmd_DataListReadData(param_RXFreeze);
             }
@@ -655,7 +657,7 @@ namespace SeldeVo.MTP60
 
         public void SendCmd_ReadStatusExt()
         {
-            ((NetV21CmdSender)_sender).SendCmd_ReadStatusExt();
+            ((NetV21CmdSender)_sender).SendCmd_ReadStatusExt(TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadErrors()
@@ -922,7 +924,7 @@ namespace SeldeVo.MTP60
         /// <summary>
         /// Return default compander mode - start from software 2.3.0, default mode is NR 22.
         /// </summary>
-        public NR DefaultCompander => NR.Nr22;
+        public NR DefaultCompander => NR.D_DSP_ENS;
 
         /// <summary>
         /// Raise progrss changed event.
@@ -1030,13 +1032,13 @@ namespace SeldeVo.MTP60
         {
             // The PWR_PROFILE value is used as the profile index. A negative value means no
             // profile is active, and then every frequency is allowed.
-            int margin = (int)Parameters[(uint)DataList.ReqID.PWR_PROFILE].GetDoubleValue();
+            int margin = (int)Parameters[(uint)ReqID.PWR_PROFILE].GetDoubleValue();
             return margin < 0 ? true : PwrProfiles[margin].IsNarrowModAllowed(freqHz);
         }
 
         public bool IsWideModAllowed(int freqHz)
         {
-            int margin = (int)Parameters[(uint)DataList.ReqID.PWR_PROFILE].GetDoubleValue();
+            int margin = (int)Parameters[(uint)ReqID.PWR_PROFILE].GetDoubleValue();
             return margin < 0 ? true : PwrProfiles[margin].IsWideModAllowed(freqHz);
         }
 

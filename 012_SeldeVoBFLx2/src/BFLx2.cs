@@ -50,7 +50,7 @@ namespace SeldeVo.BFLx2
         /// </summary>  
         public INetIfDevice GetNetIfDevice { get { return new TibboMgr()
         {
-            EditableParmeters = EditableParmeters.HostnameRadioButton | EditableParmeters.Mac | EditableParmeters.MicrosoftNetBiosServiceRadioButton,
+            EditableParmeters = EditableParmeters.NONE,
             IsRebootRequired = true
         }; } }
 
@@ -104,8 +104,8 @@ namespace SeldeVo.BFLx2
                 {
                     _masterControlMode = value;
 
-                    // Any mode other than NoAccess registers the unit; NoAccess unregisters it.
-                    if (_masterControlMode != MasterControlAllowedMode.NoAccess)
+                    // Any mode other than None registers the unit; None unregisters it.
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
                     }
@@ -153,8 +153,8 @@ namespace SeldeVo.BFLx2
 
         public void RemoteConnectionOpened(Sender sender)
         {
-            // Remote traffic is always NetV2, whatever the sender was set to before.
-            sender.AppProtocol = ConnectionData.ApplicationProtocol.NetV2;
+            // Remote traffic is always NETv21, whatever the sender was set to before.
+            sender.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
             _mainProc.Sender = sender;
             IsConnectedThroughSlaveManager = true;
 
@@ -173,7 +173,7 @@ namespace SeldeVo.BFLx2
             // packet first.
             if (_devConnMgr.IsPortOpened)
             {
-                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.pkNetv2), priority);
+                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETv21), priority);
             }
         }
 

@@ -9,6 +9,8 @@ using Norberio.Protocol;
 
 namespace SeldeVo.BFLx2
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary> Class to manage an optical channel </summary>
     public class OpticalChannel : Channel
     {
@@ -113,31 +115,31 @@ namespace SeldeVo.BFLx2
             {
                 try
                 {
-                    if (v21msg.Header.Group == (byte)NETv21Msg.Group.GroupDevice)
+                    if (v21msg.Header.Group == (byte)NETv21Msg.Group.System)
                     {
                         switch ((NETv21Msg.Command)v21msg.Header.Command)
                         {
                             // Accepted as handled with no data, so it still raises a data change.
-                            case NETv21Msg.Command.ReadMute:
+                            case NETv21Msg.Command.System_Status:
                                 break;
 
-                            case NETv21Msg.Command.ReadLockRF:
-                                if (v21msg.PayloadSize < 1) throw new MsgPayloadSizeException();
+                            case NETv21Msg.Command.System_Error:
+                                if (v21msg.PayloadSize < 1) throw new MsgPayloadSizeException("Invalid payload size for channel errors");
                                 Errors.SetFromPayload(v21msg.Payload, 0);
                                 break;
 
-                            case NETv21Msg.Command.ReadEvents:
+                            case NETv21Msg.Command.System_Event:
                                 Events.SetFromPayload(v21msg.Payload, 0);
                                 // A configuration change event makes the channel read all its user
                                 // parameters again.
-                                if (Events.Codes.Contains(Events.Code.configurationModified)) Browse(); // The group config was modified, re-read it!
+                                if (Events.Codes.Contains(Events.Code.PAR_MODIFIED)) Browse(); // The group config was modified, re-read it!
                                 break;
 
-                            case NETv21Msg.Command.ReadID:
+                            case NETv21Msg.Command.System_Id:
                                 ID.SetFromNetv2Payload(v21msg.Payload, 0);
                                 break;
 
-                            case NETv21Msg.Command.ReadAux:
+                            case NETv21Msg.Command.System_SerialAux:
                                 SerialBoard.SetFromPayload(v21msg.Payload, 0);
                                 break;
 
@@ -158,12 +160,12 @@ namespace SeldeVo.BFLx2
                 catch (MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(v21msg, Msg.ParseError.InvalidPayloadSize, ex);
+                    OnErrorResponse(v21msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(v21msg, Msg.ParseError.Exception, ex);
+                    OnErrorResponse(v21msg, Msg.ParseError.RAISED_EX, ex);
                 }
             }
 

@@ -19,6 +19,8 @@ using Norberio.Transport;
 
 namespace SeldeVo.BFLx2
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Device processor for the fiber-optic link unit. Address 0 of _ad is the main board; channel
     /// i uses _ad[1 + i]. Every loop that builds a per-channel sender keeps this offset, so channel
@@ -100,6 +102,48 @@ namespace SeldeVo.BFLx2
 
         public bool IsLoraSupported { get; private set; }
         public bool IsAgcSupported { get; private set; }
+
+        /// <summary> Power-line antennas are managed only in the TX role </summary>
+        public bool IsPowerLineSupported { get; private set; }
+
+        /// <summary> The antenna devices found on the power line are the devices of this net master </summary>
+        internal List<WDevice> NetDeviceList => PowerLineDevices.SelectMany(list => list).Cast<WDevice>().ToList();
+
+        /// <summary>
+        /// Address 0 is the main board, addresses 1 and 2 the two optical channels.
+        /// </summary>
+        public Proc(WDevice device, WDevice.Device model)
+            : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0, 1, 2 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+        {
+            OpticalChannels = new List<OpticalChannel>();
+            UserParameters = new Parameters();
+            DiagnosticParameters = new Parameters();
+            AutoStatus = new AutoStatus(_endianness);
+            Errors = new Errors();
+            Events = new Events();
+            SerialBoard = new Name(24);
+            Config = new Config(_endianness);
+            Status = new Status(_endianness);
+            _upgrader = new Netv21FwUpgrader(this);
+
+            LoadDataList();
+            if (DataList.Domains.ContainsKey(DataId.UserBasic.DOMAIN_ID))
+            {
+                // The main board parameters are the groups no channel takes.
+                foreach (var kvp in DataList.Domains[DataId.UserBasic.DOMAIN_ID].Parameters.Where(x =>
+                    x.Value.GroupName == DataId.UserBasic.GroupNames.MISC || x.Value.GroupName == DataId.UserBasic.GroupNames.BT || x.Value.GroupName == DataId.UserBasic.GroupNames.LORA_RMT))
+                {
+                    if (!UserParameters.ContainsKey((uint)kvp.Value.ID))
+                    {
+                        UserParameters.Add((uint)kvp.Value.ID, kvp.Value);
+                    }
+                }
+                if (UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.MAC_ADDR))
+                {
+                    UserParameters[(uint)DataId.UserBasic.UserId.MAC_ADDR].PropertyChanged += MacAddr_PropertyChanged;
+                }
+            }
+        }
 
         /// <summary>
         /// Reformats a 12-character hex string into six dash-separated upper-case pairs, for
@@ -407,7 +451,7 @@ namespace SeldeVo.BFLx2
 
                     if (!handled)
                     {
-                        OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                        OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else
                     {
@@ -422,12 +466,12 @@ namespace SeldeVo.BFLx2
                 catch (MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msgV2, Msg.ParseError.PayloadSize, ex);
+                    OnErrorResponse(msgV2, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msgV2, Msg.ParseError.PayloadData, ex);
+                    OnErrorResponse(msgV2, Msg.ParseError.RAISED_EX, ex);
                 }
             }
             else
@@ -438,13 +482,14 @@ namespace SeldeVo.BFLx2
                 var group = (NETv21Msg.Group)msgV2.Header.Group;
                 switch (group)
                 {
-                    case NETv21Msg.Group.Firmware:
+                    case NETv21Msg.Group.Bootloader:
                         var cmdFw = (NETv21Msg.Command)msgV2.Header.Command;
                         switch (cmdFw)
                         {
-                            case NETv21Msg.Command.Fw_Update_Check:
-                            case NETv21Msg.Command.Fw_Update_Start:
-                            case NETv21Msg.Command.Fw_Update_Content:
+                            case NETv21Msg.Command.Bootloader_Read:
+                            case NETv21Msg.Command.Bootloader_Erase:
+                            case NETv21Msg.Command.Bootloader_Write:
+                            case NETv21Msg.Command.Bootloader_Exec:
                                 if (_upgrader.Running)
                                 {
                                     _upgrader.RxMsg(msg);
@@ -452,16 +497,16 @@ namespace SeldeVo.BFLx2
                                 break;
 
                             default:
-                                OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                                OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
                         break;
 
-                    case NETv21Msg.Group.PowerLine:
-                        if (msgV2.Header.Command == (byte)NETv21Msg.Command.PL_ForwardToAddr)
+                    case NETv21Msg.Group.Plm:
+                        if (msgV2.Header.Command == (byte)NETv21Msg.Command.Plm_Communication)
                         {
-                            if (msgV2.ResponseCode == NetMsg.RespCode.Power_Line_Error)
+                            if (msgV2.ResponseCode == NetMsg.RespCode.NET_ERROR)
                             {
                                 var plm = PLMsg.CreateFromNetv2(msgV2, out byte input, out byte deviceIndex);
                                 // Input and device index come from the reply. Out-of-range values
@@ -476,46 +521,46 @@ namespace SeldeVo.BFLx2
                             else
                             {
                                 Log.Trace($"NOT HANDLED PLM ERROR: {msgV2.ResponseCode}");
-                                OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                                OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                             }
                         }
                         else
                         {
-                            OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                            OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                         }
                         break;
 
-                    case NETv21Msg.Group.Data:
+                    case NETv21Msg.Group.DataList:
                         var cmdData = (NETv21Msg.Command)msgV2.Header.Command;
                         switch (cmdData)
                         {
-                            case NETv21Msg.Command.PL_ForwardToAddr:
+                            case NETv21Msg.Command.DataList_Data:
                             {
                                 Exception ex = null;
                                 // With at least 4 payload bytes, the error is tagged with the
                                 // parameter it refers to so the log names it.
                                 if (msgV2.PayloadSize >= 4)
                                 {
-                                    var param = DataList.GetParameterFromPayload(msgV2.Payload);
+                                    var param = DataList.GetParameterFromPayload(msgV2.Payload, 0);
                                     if (param != null)
                                     {
                                         ex = new Exception($"Parameter: {param.DomainName}.{param.GroupName}.{param.Name}");
                                     }
                                 }
 
-                                OnErrorResponse(msgV2, Msg.ParseError.NotHandled, ex);
+                                OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, ex);
                             }
                                 break;
 
                             default:
-                                OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                                OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
 
                         break;
 
                     default:
-                        OnErrorResponse(msgV2, Msg.ParseError.NotHandled);
+                        OnErrorResponse(msgV2, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
                 }
             }
@@ -542,12 +587,12 @@ namespace SeldeVo.BFLx2
             var group = (NETv21Msg.Group)msg.Header.Group;
             switch (group)
             {
-                case NETv21Msg.Group.Who:
+                case NETv21Msg.Group.System:
                     var gw = (NETv21Msg.Command)msg.Header.Command;
                     switch (gw)
                     {
-                        case NETv21Msg.Command.Who_Status:
-                        case NETv21Msg.Command.Who_StatusExt:
+                        case NETv21Msg.Command.System_Status:
+                        case NETv21Msg.Command.System_Status_Ext:
                             // Payload layout: byte 0 is the status group, byte 1 is the offset
                             // where the per-channel status begins (relative to byte 2), and the
                             // main status starts at byte 2 when the group is 1.
@@ -571,7 +616,7 @@ namespace SeldeVo.BFLx2
                                 }
                             }
 
-                            if (msg.Header.Command == (byte)NETv21Msg.Command.Who_StatusExt)
+                            if (msg.Header.Command == (byte)NETv21Msg.Command.System_Status_Ext)
                             {
                                 // Each channel consumes its own part of the payload and returns
                                 // its length, so channels are parsed back to back in list order.
@@ -586,7 +631,7 @@ namespace SeldeVo.BFLx2
 
                             break;
 
-                        case NETv21Msg.Command.Who_VersionExt:
+                        case NETv21Msg.Command.System_AppVer:
                             _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.BFLX2, true,
                                 Version.GetFormatFromSize(msg.PayloadSize));
                             // Feature flags come from firmware version thresholds. Parameter
@@ -596,7 +641,7 @@ namespace SeldeVo.BFLx2
                             DataList.VerifyParameterSupport(IsVersionSupported);
                             break;
 
-                        case NETv21Msg.Command.Who_Errors:
+                        case NETv21Msg.Command.System_Error:
                             // Errors are ignored while the bootloader is running and when the
                             // payload is empty.
                             if (!_node.Who.IsBLRunning && msg.PayloadSize >= 1)
@@ -605,20 +650,20 @@ namespace SeldeVo.BFLx2
                             }
                             break;
 
-                        case NETv21Msg.Command.Who_Events:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 Events.SetFromPayload(msg.Payload, 0);
                                 // A ReinitMain event triggers a re-read of the main data. Antenna
                                 // devices are not re-requested here.
-                                if (Events.Codes.Contains(Events.Code.ReinitMain))
+                                if (Events.Codes.Contains(Events.Code.PWR_ON))
                                 {
                                     BrowseMain(false);
                                 }
                             }
                             break;
 
-                        case NETv21Msg.Command.Who_Config:
+                        case NETv21Msg.Command.System_Config:
                             // The config must be stored before InitializeChannels, which reads
                             // RfType, ChannelsNum and ChannelsConfig from it.
                             Config.SetFromPayload(msg.Payload, 0);
@@ -626,7 +671,7 @@ namespace SeldeVo.BFLx2
                             InitializeChannels();
                             break;
 
-                        case NETv21Msg.Command.Who_SerialAux:
+                        case NETv21Msg.Command.System_SerialAux:
                             SerialBoard.SetFromPayload(msg.Payload, 0);
                             break;
 
@@ -637,7 +682,7 @@ namespace SeldeVo.BFLx2
 
                     break;
 
-                case NETv21Msg.Group.Data:
+                case NETv21Msg.Group.DataList:
                     // Data replies that arrive before the data list is loaded are reported as
                     // handled, because handled stays true.
                     if (DataList != null)
@@ -645,12 +690,12 @@ namespace SeldeVo.BFLx2
                         var gd = (NETv21Msg.Command)msg.Header.Command;
                         switch (gd)
                         {
-                            case NETv21Msg.Command.Data_Ver:
-                                DataList.Ver_SetFromPayload(msg.Payload);
+                            case NETv21Msg.Command.DataList_Ver:
+                                DataList.Ver_SetFromPayload(msg.Payload, 0);
                                 break;
 
-                            case NETv21Msg.Command.Data_Data:
-                                DataList.Data_SetFromPayload(msg.Payload);
+                            case NETv21Msg.Command.DataList_Data:
+                                DataList.Data_SetFromPayload(msg.Payload, 0);
                                 break;
 
                             default:
@@ -660,15 +705,15 @@ namespace SeldeVo.BFLx2
                     }
                     break;
 
-                case NETv21Msg.Group.AutoStatus:
+                case NETv21Msg.Group.Control:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.Who_AutoStatus:
+                        case NETv21Msg.Command.Control_Autostatus:
                             AutoStatus.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        // Periodic status pushes are accepted without any decoding.
-                        case NETv21Msg.Command.AutoStatus_Status:
+                        // Save replies are accepted without any decoding.
+                        case NETv21Msg.Command.Control_Save:
                             break;
 
                         default:
@@ -678,7 +723,7 @@ namespace SeldeVo.BFLx2
 
                     break;
 
-                case NETv21Msg.Group.PowerLine:
+                case NETv21Msg.Group.Plm:
                     // Power-line replies are decoded only in the TX role. In the RX role they
                     // still count as handled.
                     if (Config.RfType == RfType.TX)
@@ -688,13 +733,14 @@ namespace SeldeVo.BFLx2
 
                     break;
 
-                case NETv21Msg.Group.Firmware:
+                case NETv21Msg.Group.Bootloader:
                     var cmdFw = (NETv21Msg.Command)msg.Header.Command;
                     switch (cmdFw)
                     {
-                        case NETv21Msg.Command.Fw_Update_Check:
-                        case NETv21Msg.Command.Fw_Update_Start:
-                        case NETv21Msg.Command.Fw_Update_Content:
+                        case NETv21Msg.Command.Bootloader_Read:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Write:
+                        case NETv21Msg.Command.Bootloader_Exec:
                             if (_upgrader.Running)
                             {
                                 _upgrader.RxMsg(msg);
@@ -839,42 +885,42 @@ namespace SeldeVo.BFLx2
         }
         public void SendCmd_ReadWho()
         {
-            _sender.SendCmd_ReadWho();
+            ((NetV21CmdSender)_sender).SendCmd_ReadWho();
         }
 
         public void SendCmd_ReadStatusExt()
         {
-            _sender.SendCmd_ReadStatusExt();
+            ((NetV21CmdSender)_sender).SendCmd_ReadStatusExt(CommMgr.TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadStatus()
         {
-            _sender.SendCmd_ReadStatus();
+            ((NetV21CmdSender)_sender).SendCmd_ReadStatus(CommMgr.TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadErrors()
         {
-            _sender.SendCmd_ReadErrors();
+            ((NetV21CmdSender)_sender).SendCmd_ReadErrors();
         }
 
         public void SendCmd_ReadEvents()
         {
-            _sender.SendCmd_ReadEvents();
+            ((NetV21CmdSender)_sender).SendCmd_ReadEvents();
         }
 
         public void SendCmd_ReadConfig()
         {
-            _sender.SendCmd_ReadConfig();
+            ((NetV21CmdSender)_sender).SendCmd_ReadConfig();
         }
 
         public void SendCmd_ReadSerialAux()
         {
-            _sender.SendCmd_ReadSerialAux();
+            ((NetV21CmdSender)_sender).SendCmd_ReadSerialAux();
         }
 
         public void SendCmd_ReadAutoStatus()
         {
-            _sender.SendCmd_ReadAutoStatus();
+            ((NetV21CmdSender)_sender).SendCmd_ReadAutoStatus();
         }
 
         /// <summary>
@@ -888,17 +934,17 @@ namespace SeldeVo.BFLx2
 
             if (enabled && ms == 0)
                 throw new InvalidParamException("Can't enable autostatus with 0 ms period.");
-            _sender.SendCmd_WriteAutoStatus(enabled, ms);
+            ((NetV21CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
         }
 
         public void SendCmd_SaveAllParam()
         {
-            _sender.SendCmd_SaveAllParams();
+            ((NetV21CmdSender)_sender).SendCmd_SaveAllParams();
         }
 
         public void SendCmd_WriteActCodeSet(byte[] code)
         {
-            _sender.SendCmd_WriteActCodeSet(code);
+            ((NetV21CmdSender)_sender).SendCmd_WriteActCodeSet(code);
         }
 
         public void SendCmd_DataListReadData(SeldeVo.DataList.Parameter parameter)

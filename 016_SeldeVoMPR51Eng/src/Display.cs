@@ -2,7 +2,6 @@ using Norberio.Common;
 using Norberio.Common.Exceptions;
 using Norberio.Physical;
 using Norberio.Protocol;
-using Norberio.Protocol.WNetV2.Common;
 
 namespace SeldeVo.MPR51Eng
 {

@@ -1,6 +1,6 @@
 using System;
 using SeldeVo;
-using SeldeVo.Common;
+using Protocol = Norberio.Protocol;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;

@@ -4,10 +4,11 @@ using Norberio.Common;
 using Norberio.Common.Exceptions;
 using Norberio.Physical;
 using Norberio.Protocol;
-using Norberio.Protocol.WNetV2.Common;
 
 namespace SeldeVo.MPR51Eng
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// One receiver channel. It caches tuning, squelch, noise reduction, output gain, scan and
     /// walk-test state, and updates them from replies whose source is this channel's address.
@@ -88,7 +89,7 @@ namespace SeldeVo.MPR51Eng
         public WalkTestMgr _walkTestMgr;
 
         public Rx(TIProc proc, byte ad)
-            : base(ad)
+            : base(ad, proc.Endianness)
         {
             _proc = proc;
 
@@ -136,30 +137,30 @@ namespace SeldeVo.MPR51Eng
                         isValid = true;
                         switch (m.Command)
                         {
-                            case NETv2Msg.Cmd.CH_GET_TUNE_NAME:
+                            case NETv2Msg.Cmd.NAME:
                                 Name.SetFromPayload(m.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_TSQ_TYPE:
+                            case NETv2Msg.Cmd.AUDIOMATRIX:
                                 TsqConfig.SetFromPayload(m.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_TUNE_CH:
+                            case NETv2Msg.Cmd.TUNECHANNEL:
                                 TunedChannel.SetFromPayload(m.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_TUNE_FREQ:
+                            case NETv2Msg.Cmd.TUNEFREQUENCY:
                                 TunedFreq.SetFromPayload(m.Payload, 0);
                                 OnTunedChannelParameterChanged();
                                 break;
 
-                            case NETv2Msg.Cmd.SYS_GET_RF_CONFIG:
+                            case NETv2Msg.Cmd.RXCONFIG:
                                 RxConfig.SetFromPayload(m.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_RF_SQUELCH:
+                            case NETv2Msg.Cmd.SQUELCH:
                                 // The squelch reply is a single byte giving an index into the
                                 // squelch table. An index outside the table updates SquelchIndex
                                 // but leaves SquelchLevel at its previous value.
@@ -177,8 +178,8 @@ namespace SeldeVo.MPR51Eng
                                 }
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_NR:
-                                if (m.SubCommand == NETv2Msg.SubCmd.CH_GET_NR_SEL)
+                            case NETv2Msg.Cmd.NRSYSTEM:
+                                if (m.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_SELECT)
                                 {
                                     if (m.PayloadSize == 2)
                                     {
@@ -197,25 +198,25 @@ namespace SeldeVo.MPR51Eng
                                 }
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_SCAN_SAMPLE:
+                            case NETv2Msg.Cmd.SCAN:
                                 RemoteScanData.SetFromPayload(m.Payload, 0);
                                 // Each scan sample triggers a status read, and that status reply
                                 // carries the scan frequency and RSSI.
                                 _proc.SendCmd_ReadStatus();
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_DETECTOR_MODE:
+                            case NETv2Msg.Cmd.DETECTOR:
                                 RssiDetector.SetFromPayload(m.Payload, 0);
                                 // The walk-test manager keeps its own copy of the detector mode,
                                 // so it is refreshed whenever the device reports it.
                                 _walkTestMgr.RssiDetector = RssiDetector.Value;
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_CAL_TONE:
+                            case NETv2Msg.Cmd.CAL_TONE:
                                 CalTone.SetFromPayload(m.Payload, 0);
                                 break;
 
-                            case NETv2Msg.Cmd.CH_GET_INVERT_RF_SIGNAL:
+                            case NETv2Msg.Cmd.SIG_INVERSION:
                                 if (m.PayloadSize == 1)
                                 {
                                     SignalInversion = m.Payload[0] != 0;
@@ -226,10 +227,10 @@ namespace SeldeVo.MPR51Eng
                                 }
                                 break;
 
-                            case NETv2Msg.Cmd.OUT_CUSTOM_COMMAND:
+                            case NETv2Msg.Cmd.AUDIO:
                                 switch (m.SubCommand)
                                 {
-                                    case NETv2Msg.SubCmd.CH_GET_LINE_SELECT_MODE:
+                                    case NETv2Msg.SubCmd.AUDIO_OUT_GAIN:
                                         // Byte 1 must be output 0, matching the 0 that
                                         // SendCmd_ReadOutGain and SendCmd_WriteOutGain send. Byte
                                         // 2 selects the digital or analog line, and the gain byte
@@ -257,7 +258,7 @@ namespace SeldeVo.MPR51Eng
                                         }
                                         break;
 
-                                    case NETv2Msg.SubCmd.CH_GET_TSQ_DELAY_TIME:
+                                    case NETv2Msg.SubCmd.AUDIO_TSQ_DELAY:
                                         // The TSQ delay value starts after the leading sub-command
                                         // byte.
                                         TsqDelay.SetFromPayload(m.Payload, sizeof(byte));
@@ -283,12 +284,12 @@ namespace SeldeVo.MPR51Eng
                 catch (MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(m, Msg.ParseError.BAD_PAYLOAD_LENGTH, ex);
+                    OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(m, Msg.ParseError.GENERIC_ERROR, ex);
+                    OnErrorResponse(m, Msg.ParseError.RAISED_EX, ex);
                 }
             }
 
@@ -369,10 +370,10 @@ namespace SeldeVo.MPR51Eng
             ((NetV2CmdSender)_sender).SendCmd_WriteSelectNr(nr);
         }
 
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.NONE)
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
         {
             // This receiver has no scan filter bandwidth option, so only NONE is accepted.
-            if (bw != ScanFilterBw.NONE)
+            if (bw != ScanFilterBw.None)
                 throw new Exception("Filter bandwidth not supported.");
 
             ((NetV2CmdSender)_sender).SendCmd_StartRemoteScan(start, stop, step, timeout);

@@ -4,11 +4,13 @@ using System.Linq;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
 using Norberio.Protocol;
-using SeldeVo.MPR51Eng.ChMem;
-using Norberio.Physical.CommMgr;
+using Norberio.Physical;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.MPR51Eng
 {
+    using Log = Norberio.Common.Log;
+
     public class TIProc : 
         Processor, 
         IChMemMgr, 
@@ -106,7 +108,7 @@ namespace SeldeVo.MPR51Eng
             // falls through and returns false.
             if (IsMsgForMe(netv2Msg.Header.Source))
             {
-                if (netv2Msg.ResponseCode == NETv2Msg.RespCode.Success)
+                if (netv2Msg.ResponseCode == NETv2Msg.RespCode.OK)
                 {
                     try
                     {
@@ -115,7 +117,7 @@ namespace SeldeVo.MPR51Eng
                         handled = Receiver.HandleRxMsg(netv2Msg);
                         if (handled)
                         {
-                            if (netv2Msg.Command == NETv2Msg.Cmd.SetRxCfg)
+                            if (netv2Msg.Command == NETv2Msg.Cmd.RXCONFIG)
                             {
                                 // The RX config reports limits in MHz while channel memory
                                 // validation works in Hz, so both are scaled by 1000000. For
@@ -145,7 +147,7 @@ namespace SeldeVo.MPR51Eng
                         // event is raised only when a decoder handled the reply and did not
                         // suppress the event.
                         if (!handled)
-                            OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.UnknownCmd);
+                            OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.UNHANDLED_CMD, null);
                         else if (handled == true && raiseEvt == true) 
                             OnDataChanged((byte)netv2Msg.Command, (byte)netv2Msg.SubCommand);
                     }
@@ -154,19 +156,19 @@ namespace SeldeVo.MPR51Eng
                         Log.TraceException(e, "");
                         // After a parse failure, the error is reported and the handled flag is
                         // returned as it stood before the exception.
-                        OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.BadPayloadSize, e); return handled;
+                        OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.WRONG_PAYLOAD_SIZE, e); return handled;
                     }
                     catch (Exception e)
                     {
                         Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                        OnErrorResponse(netv2Msg,  Norberio.Protocol.Msg.ParseError.Generic, e); return handled;
+                        OnErrorResponse(netv2Msg,  Norberio.Protocol.Msg.ParseError.RAISED_EX, e); return handled;
                     }
                 }
                 else
                 {
                     // A reply with a non-success response code is reported as an error and is not
                     // decoded.
-                    OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.ErrorResponse); return handled;
+                    OnErrorResponse(netv2Msg, Norberio.Protocol.Msg.ParseError.UNHANDLED_CMD, null); return handled;
                 }
             }
             return handled;
@@ -183,7 +185,7 @@ namespace SeldeVo.MPR51Eng
             handled = true;
             switch (msg.Command)
             {
-                case NETv2Msg.Cmd.Status:
+                case NETv2Msg.Cmd.STATUS:
                     Status.SetFromPayload(msg.Payload, 0);
                     // A status reply announces pending errors and events, and this triggers
                     // follow-up reads of both. Scan data and walk test data both go to the first
@@ -198,7 +200,7 @@ namespace SeldeVo.MPR51Eng
                         _receivers[0].UpdateWalkTest(Status);
                     break;
 
-                case NETv2Msg.Cmd.Version:
+                case NETv2Msg.Cmd.APPVER:
                     // The payload carries three versions at offsets 0, 4 and 8. Feature flags are
                     // derived from the main version by comparing it against fixed thresholds.
                     _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MPR51Eng, true, 0);
@@ -208,12 +210,12 @@ namespace SeldeVo.MPR51Eng
                     IsPrsLoadGrChSupported = _verMain >= Version.CreateFromString("1.5-rc3", false);
                     break;
 
-                case NETv2Msg.Cmd.LoadUpgradeInfo:
+                case NETv2Msg.Cmd.BOOTLOADER:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.UpgInfoReqBlockData:
-                        case NETv2Msg.SubCmd.UpgInfoReset:
-                        case NETv2Msg.SubCmd.UpgInfoLoadStart:
+                        case NETv2Msg.SubCmd.BL_READ:
+                        case NETv2Msg.SubCmd.BL_ERASE:
+                        case NETv2Msg.SubCmd.BL_WRITE:
                             // Upgrade replies are consumed only while an upgrade is running.
                             // Otherwise they are left unhandled so the base processor can try
                             // them.
@@ -228,7 +230,7 @@ namespace SeldeVo.MPR51Eng
                     }
                     break;
 
-                case NETv2Msg.Cmd.Errors:
+                case NETv2Msg.Cmd.ERRORS:
                     // Errors replies are ignored while the bootloader is running;
                     // SendCmd_ReadErrors skips the request in that state as well.
                     if (_node.Who.IsBLRunning)
@@ -241,13 +243,13 @@ namespace SeldeVo.MPR51Eng
                         throw new MsgPayloadSizeException("Invalid Errors payload size.");
                     break;
 
-                case NETv2Msg.Cmd.Events:
+                case NETv2Msg.Cmd.EVENTS:
                     // The size check always passes, so any Events payload is parsed. An Init event
                     // re-reads the whole device state.
                     if (msg.PayloadSize >= 0)
                     {
                         Events.SetFromPayload(msg.Payload, 0);
-                        if (Events.Codes.Contains(Events.Code.Init))
+                        if (Events.Codes.Contains(Events.Code.PWR_ON))
                         {
                             BrowseMain();
                             Receiver.Browse();
@@ -257,31 +259,33 @@ namespace SeldeVo.MPR51Eng
                         throw new MsgPayloadSizeException("Invalid Events payload size.");
                     break;
 
-                case NETv2Msg.Cmd.SetConfig:
+                case NETv2Msg.Cmd.CONFIG:
                     DeviceConfig.SetFromPayload(msg.Payload, 0);
+                    if (_chMemWrManager == null)
+                        _chMemWrManager = new ChMemMgr(this, DeviceConfig.ChMemGroups, DeviceConfig.ChMemChannels, 250, _endianness, SyncGroup);
                     break;
 
-                case NETv2Msg.Cmd.GetChMemBegin:
-                case NETv2Msg.Cmd.GetChMemEnd:
+                case NETv2Msg.Cmd.MEMCHANNEL:
+                case NETv2Msg.Cmd.MEMGROUP:
                     // When the channel memory manager consumes the reply, no data-changed event is
                     // raised.
                     raiseEvt = !_chMemWrManager.RxMsg(msg);
                     break;
 
-                case NETv2Msg.Cmd.SetHPMicNR:
-                    if (msg.SubCommand == NETv2Msg.SubCmd.MicNR)
+                case NETv2Msg.Cmd.NRSYSTEM:
+                    if (msg.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_ENUM)
                         EnabledNR.SetFromPayload(msg.Payload, 1);
                     else
                         handled = false;
                     break;
 
-                case NETv2Msg.Cmd.GetHPMicNR:
+                case NETv2Msg.Cmd.HPCONFIG:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.HpOutputLevel:
+                        case NETv2Msg.SubCmd.HPCONFIG_VOL:
                             HpVolume.SetFromPayload(msg.Payload, 1);
                             break;
-                        case NETv2Msg.SubCmd.HpSignalSel:
+                        case NETv2Msg.SubCmd.HPCONFIG_SIG_SEL:
                             HpSignalSel.SetFromPayload(msg.Payload, 1);
                             break;
                         default:
@@ -290,26 +294,26 @@ namespace SeldeVo.MPR51Eng
                     }
                     break;
 
-                case NETv2Msg.Cmd.SetDisplay:
+                case NETv2Msg.Cmd.DISPLAY:
                     Display.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.GetDisplayOff:
+                case NETv2Msg.Cmd.DISPLAY_OFF_TIMEOUT:
                     Display.SetOffTimeoutFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.Presets:
+                case NETv2Msg.Cmd.PRESET:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.SavePreset:
+                        case NETv2Msg.SubCmd.PRESET_SAVE:
                             break;
-                        case NETv2Msg.SubCmd.LoadPreset:
+                        case NETv2Msg.SubCmd.PRESET_LOAD:
                             // Loading a preset changes the device settings, so everything is
                             // browsed again.
                             BrowseMain();
                             Receiver.Browse();
                             break;
-                        case NETv2Msg.SubCmd.GetPresetName:
+                        case NETv2Msg.SubCmd.PRESET_NAME:
                             {
                                 // Byte 1 holds the preset index. Indexes outside the preset list
                                 // are accepted as handled but dropped.
@@ -323,17 +327,17 @@ namespace SeldeVo.MPR51Eng
                     }
                     break;
 
-                case NETv2Msg.Cmd.LedMode:
+                case NETv2Msg.Cmd.LED_MODE:
                     LedMode.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.PanelCfg:
+                case NETv2Msg.Cmd.PANEL_CFG:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.PanelDisplay:
+                        case NETv2Msg.SubCmd.PANEL_CFG_DPY_DIR:
                             DisplayDirection.SetFromPayload(msg.Payload, 1);
                             break;
-                        case NETv2Msg.SubCmd.PanelLedBrightness:
+                        case NETv2Msg.SubCmd.PANEL_CFG_LED_BRIGHTNESS:
                                 LedBrightness.SetFromPayload(msg.Payload, 1);
                             break;
                         default:
@@ -342,20 +346,20 @@ namespace SeldeVo.MPR51Eng
                     }
                     break;
 
-                case NETv2Msg.Cmd.GetAutoStatus:
+                case NETv2Msg.Cmd.AUTOSTATUS:
                     AutoStatus.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.GetLowBattery:
+                case NETv2Msg.Cmd.BATTERY:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.LowBatteryWarn:
+                        case NETv2Msg.SubCmd.BATTERY_MVOLT:
                             BatteryVoltage.SetFromPayload(msg.Payload, 1);
                             break;
-                        case NETv2Msg.SubCmd.LowBatteryShutdown:
+                        case NETv2Msg.SubCmd.BATTERY_CHARGE:
                             BatteryChargeTime.SetFromPayload(msg.Payload, 1);
                             break;
-                        case NETv2Msg.SubCmd.LowBatteryType:
+                        case NETv2Msg.SubCmd.BATTERY_TYPE:
                             BatteryType.SetFromPayload(msg.Payload, 1);
                         break;
                     default:
@@ -364,18 +368,18 @@ namespace SeldeVo.MPR51Eng
                     }
                     break;
 
-                case NETv2Msg.Cmd.SetLineMode:
+                case NETv2Msg.Cmd.LINE_MODE:
                     LineMode.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.SetRfSettings:
-                    if (msg.SubCommand == NETv2Msg.SubCmd.RfSettingsIfOption)
+                case NETv2Msg.Cmd.RF_SETTINGS:
+                    if (msg.SubCommand == NETv2Msg.SubCmd.RF_SETTINGS_IF)
                         IntermediateFilter.SetFromPayload(msg.Payload, 1);
                     else
                         handled = false;
                     break;
 
-                case NETv2Msg.Cmd.ActCodeSet:
+                case NETv2Msg.Cmd.ACT_CODE:
                     // ActCodeSet replies are accepted with no state to update.
                     break;
 
@@ -523,7 +527,7 @@ namespace SeldeVo.MPR51Eng
 
         public void SendCmd_WriteLedMode(LedMode.Mode mode)
         {
-            ((NetV2CmdSender)_sender).SendCmd_WriteLedMode(mode);
+            ((NetV2CmdSender)_sender).SendCmd_WriteLedMode((byte)mode);
         }
 
         public void SendCmd_SaveAllParam()
@@ -704,7 +708,7 @@ namespace SeldeVo.MPR51Eng
 
         #region IFwUpdateDevice
 
-        public FwUpdater.IFwUpdater FwUpdateManager { get { return _upgrader; } }
+        public IFwUpdater FwUpdateManager { get { return _upgrader; } }
 
         #endregion
 
@@ -843,8 +847,7 @@ namespace SeldeVo.MPR51Eng
             {
                 switch ((_device as IDeviceConnection).ConnectionData.LogicalPort)
                 {
-                    case ConnectionData.LogicPort.UDP:
-                    case ConnectionData.LogicPort.TCP:
+                    case ConnectionData.LogicPort.Ethernet:
                         return true;
                 }
                 return false;
@@ -904,14 +907,14 @@ namespace SeldeVo.MPR51Eng
             {
                 switch ((NETv2Msg.Cmd)item.Code)
                 {
-                    case NETv2Msg.Cmd.Status:
+                    case NETv2Msg.Cmd.STATUS:
                         if (!AutoStatus.Enabled)
                             SendCmd_ReadStatus();
                         break;
-                    case NETv2Msg.Cmd.Serial:
-                        base.SendCmd_ReadSerial(TxPriorityLevel.Lowest);
+                    case NETv2Msg.Cmd.SERIAL:
+                        base.SendCmd_ReadSerial(TxPriorityLevel.Low);
                         break;
-                    case NETv2Msg.Cmd.GetLowBattery:
+                    case NETv2Msg.Cmd.BATTERY:
                         // Items without parameters are skipped, which keeps Params[0] from being
                         // read on a null array.
                         if ((item.Params != null) && (item.Params[0] == 0))

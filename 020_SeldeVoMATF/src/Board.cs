@@ -8,6 +8,7 @@ using SeldeVo.MATF;
 using SeldeVo.Alarms;
 using System.Xml.Linq;
 using SeldeVo.MATF.Data;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF
 {

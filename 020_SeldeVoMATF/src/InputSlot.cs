@@ -7,6 +7,7 @@ using Norberio.Common.Exceptions;
 using SeldeVo.MATF.Data;
 using Norberio.Physical;
 using Norberio.Protocol;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF;
 

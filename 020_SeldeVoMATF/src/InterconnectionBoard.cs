@@ -4,6 +4,7 @@ using Norberio.Protocol;
 using Norberio.Common.Exceptions;
 using Norberio.Common.Data;
 using SeldeVo.MATF.Data;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF;
 

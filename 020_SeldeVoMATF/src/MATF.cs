@@ -8,7 +8,6 @@ using System.Net;
 using System.Xml.Linq;
 using Norberio.Common.Data;
 using SeldeVo.MATF.Data;
-using Norberio.Interface;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.RemoteControl;

@@ -8,6 +8,7 @@ using Norberio.Common.Exceptions;
 using Norberio.Common.Data;
 using SeldeVo.MATF.Data;
 using SeldeVo.Alarms;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF;
 

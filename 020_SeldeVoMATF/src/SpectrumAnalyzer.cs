@@ -122,11 +122,11 @@ namespace SeldeVo.MATF
         #region Commands  
         /// <summary>
         /// The step and bw arguments are ignored: the step sent is always fixed at 50000. Any
-        /// filter bandwidth other than NA throws before anything is sent.
+        /// filter bandwidth other than None throws before anything is sent.
         /// </summary>
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.NA)
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
         {
-            if (bw != ScanFilterBw.NA) throw new Exception("Filter bandwidth not supported.");
+            if (bw != ScanFilterBw.None) throw new Exception("Filter bandwidth not supported.");
             
             ((NetV21CmdSender)_sender).SendCmd_StartRemoteScan(
                 start,

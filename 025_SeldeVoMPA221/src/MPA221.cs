@@ -6,7 +6,7 @@ using Norberio.Protocol;
 using Norberio.Common.Exceptions;
 using Norberio.Tibbo;
 using Norberio.RemoteControl;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using System.Threading;
 
 namespace SeldeVo.MPA221
@@ -114,7 +114,7 @@ namespace SeldeVo.MPA221
         /// <summary>
         /// Handles the RxMsg event of the _devConnMgr object.
         /// </summary>
-        protected void OnRxMsg(object sender, MsgEventArgs e)
+        protected void OnRxMsg(object sender, Msg.MsgEventArgs e)
         {
             _mainProc.HandleRxMsg(e.Message);
         }
@@ -295,7 +295,7 @@ namespace SeldeVo.MPA221
                 // not shared with the next read.
                 return new TibboMgr()
                 {
-                    EditableParmeters = Tibbo.EditableParmeters.ALL
+                    EditableParmeters = EditableParmeters.SubnetMask | EditableParmeters.Dhcp | EditableParmeters.Gateway
                 };
             }
         }
@@ -320,7 +320,7 @@ namespace SeldeVo.MPA221
                 {
                     _masterControlMode = value;
 
-                    if (_masterControlMode != MasterControlAllowedMode.MASTER_NOT_ALLOWED)
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         // Any mode other than MASTER_NOT_ALLOWED registers the device as
                         // connected, with the chosen mode.
@@ -352,7 +352,7 @@ namespace SeldeVo.MPA221
 
                     // ControlledBySlaveManager is derived from the mode and is never set
                     // independently.
-                    this.ControlledBySlaveManager = (_slaveControlMode != SlaveControlMode.SLAVE_NOT_ALLOWED);
+                    this.ControlledBySlaveManager = (_slaveControlMode != SlaveControlMode.None);
                     
                     OnPropertyChanged("SlaveControlMode");
                 }

@@ -1,8 +1,7 @@
 using System;
-using SeldeVo.Util;
 using Norberio.Protocol;
 using Norberio.Common.Exceptions;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.MPA221
 {
@@ -109,32 +108,32 @@ namespace SeldeVo.MPA221
             // it and no data-changed event is raised.
             if (netMsg.ResponseCode != NetMsg.RespCode.OK)
             {
-                OnErrorResponse(netMsg);
+                OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                 return msgHandled;
             }
 
             switch (netMsg.Command)
             {
-                case NETv2Msg.Cmd.Device_Status:
+                case NETv2Msg.Cmd.STATUS:
                     SetStatus(netMsg.Payload, 0, false);
                     break;
-                case NETv2Msg.Cmd.Device_Info_EquipName:
+                case NETv2Msg.Cmd.NAME:
                     Name.SetFromPayload(netMsg.Payload, 0);
                     break;
-                case NETv2Msg.Cmd.Cmd_Rec_Trasm_Status:
+                case NETv2Msg.Cmd.TUNEFREQUENCY:
                     TunedFreq.SetFromPayload(netMsg.Payload, 0);
                     break;
-                case NETv2Msg.Cmd.Cmd_RfTrans_Measurements:
+                case NETv2Msg.Cmd.READ_PWR:
                     RfMeasData.SetFromPayload(netMsg.Payload, 0);
                     break;
-                case NETv2Msg.Cmd.Cmd_RfTrans_Level:
+                case NETv2Msg.Cmd.RF_PWR:
                     RfTxPwr.SetFromPayload(netMsg.Payload, 0);
 					// Only a nonzero level is remembered, so PreviousRfPower keeps the last real
 					// power after the output is switched to zero or off.
 					if (RfTxPwr.Value > 0)
 						PreviousRfPower = RfTxPwr.Value;
                     break;
-                case NETv2Msg.Cmd.CMD_NETv2_RF_ATTENUATION:
+                case NETv2Msg.Cmd.EXT_ATT_MEAS:
                     // These single-byte flags throw on any other length. The exception leaves this
                     // method without raising a data-changed notification.
                     if (netMsg.PayloadSize != 1)
@@ -143,7 +142,7 @@ namespace SeldeVo.MPA221
                     }
                     IsExtAntMeasEnabled = (netMsg.Payload[0] != 0x0);
                     break;
-                case NETv2Msg.Cmd.CMD_NETv2_ONOFF: // Power on startup
+                case NETv2Msg.Cmd.PWR_ON_STARTUP: // Power on startup
                     if (netMsg.PayloadSize != 1)
                     {
                         throw new MsgPayloadSizeException("PwrOnStartup: invalid payload data length.");
@@ -152,7 +151,7 @@ namespace SeldeVo.MPA221
                     break;
                // The save acknowledgement has no data, but the message still counts as handled and
                // raises a data-changed notification.
-               case NETv2Msg.Cmd.Cmd_RF_Save_param:
+               case NETv2Msg.Cmd.SAVE_PARAM:
                     break;
                 default:
                     msgHandled = false;
@@ -190,7 +189,7 @@ namespace SeldeVo.MPA221
             // Status that arrives as a Device_Status reply passes false here, because HandleRxMsg
             // raises its own notification afterwards.
             if (raiseEvt)
-                OnDataChanged((byte)NETv2Msg.Cmd.Device_Status, 0xff);
+                OnDataChanged((byte)NETv2Msg.Cmd.STATUS, 0xff);
 
             // Events take precedence over errors. While events remain pending, errors are not
             // requested, and they are fetched on a later status once events are cleared.
@@ -207,23 +206,23 @@ namespace SeldeVo.MPA221
         internal void SetErrors(byte[] data, int index)
         {
             Errors.SetFromPayload(data, index);
-            OnDataChanged((byte)NETv2Msg.Cmd.Cmd_Device_Errors, 0xff);
+            OnDataChanged((byte)NETv2Msg.Cmd.ERRORS, 0xff);
         }
 
         internal void SetEvents(byte[] data, int index)
         {
             Events.SetFromPayload(data, index);
-            OnDataChanged((byte)NETv2Msg.Cmd.Cmd_Device_Events, 0xff);
+            OnDataChanged((byte)NETv2Msg.Cmd.EVENTS, 0xff);
 
             // A power-on event triggers a full re-read of the channel, because settings may have
             // changed while the unit was off.
-            if (Events.Codes.Contains(Events.Code.Device_Powered_On))
+            if (Events.Codes.Contains(Events.Code.PWR_ON))
             {
                 Browse();
             }
             // A frequency change can change the permitted power, so both the frequency and the RF
             // level are read again.
-            if (Events.Codes.Contains(Events.Code.RF_Frequency_Changed))
+            if (Events.Codes.Contains(Events.Code.FREQ_MODIFIED))
             {
                 SendCmd_ReadTuneFreq();
                 SendCmd_ReadRfPwr();

@@ -7,13 +7,11 @@ using Norberio.Transport;
 using Norberio.Physical;
 using Norberio.Common;
 using static SeldeVo.FwUpgrade.Pkg;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using System.Xml.Serialization;
 using System.Timers;
 using System.Diagnostics;
-using Norberio.Protocol.License;
-using SeldeVo.TechInfoProc;
-using SeldeVo.TechInfoProc.RMon;
+using SeldeVo.MPR50Iem;
 using Norberio.Common.Exceptions;
 
 namespace SeldeVo.MPR50Ifb
@@ -65,6 +63,7 @@ namespace SeldeVo.MPR50Ifb
         private List<RfRx> _receivers;
         private StatusSampler _statusSampler;
         private BackgroundReader BackgroundReader;
+        private new NetV2CmdSender _sender => (NetV2CmdSender)base._sender;
         
         /// <summary>
         /// Software version.
@@ -93,7 +92,7 @@ namespace SeldeVo.MPR50Ifb
         /// <summary>
         /// Display settings.
         /// </summary>
-        public Display Display { get; private set; }
+        public DisplayExt Display { get; private set; }
         public LedMode LedMode { get; private set; }
         /// <summary>
         /// Power limit settings.
@@ -195,17 +194,61 @@ namespace SeldeVo.MPR50Ifb
         #region Constructor/Destructor
         /// <summary>
         /// Built once for all instances. The list order is the display order, and each value must
-        /// be a VolBoost member below VolBoost.Num to pass the checks on read and write.
+        /// be a VolBoost member below VolBoost.VolBoost_Count to pass the checks on read and write.
         /// </summary>
         static TIProc()
         {
             VolumeBoostItems = new ParamEnumViewItems
                 {
-                    new ParamEnumViewItem { Text = "OFF", Value = (int)VolBoost.Off }
-                    , new ParamEnumViewItem { Text = "5 dB", Value = (int)VolBoost.dB5 }
-                    , new ParamEnumViewItem { Text = "10 dB", Value = (int)VolBoost.dB10 }
-                    , new ParamEnumViewItem { Text = "15 dB", Value = (int)VolBoost.dB15 }
+                    new ParamEnumViewItem { Text = "OFF", Value = (int)VolBoost.VolBoost_OFF }
+                    , new ParamEnumViewItem { Text = "5 dB", Value = (int)VolBoost.VolBoost_5dB }
+                    , new ParamEnumViewItem { Text = "10 dB", Value = (int)VolBoost.VolBoost_10dB }
+                    , new ParamEnumViewItem { Text = "15 dB", Value = (int)VolBoost.VolBoost_15dB }
                 };
+        }
+
+        /// <summary>
+        /// The unit and its receiver answer on address 1, little endian. The channel memory is
+        /// built when the configuration reply gives its size.
+        /// </summary>
+        public TIProc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 1 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MPR50IFB)
+        {
+            _upgrader = new Netv2FwUpgrader(this);
+            Receiver = new RfRx(_ad[0]);
+            _receivers = new List<RfRx> { Receiver };
+            _statusSampler = new StatusSampler(PollStatusRead);
+            BackgroundReader = new BackgroundReader(ReaderFunction);
+
+            Errors = new Errors();
+            Events = new Events();
+            Status = new Status(_endianness);
+            DeviceConfig = new Config();
+            Display = new DisplayExt();
+            LedMode = new LedMode();
+            PwrLimit = new PwrLimit();
+            Eq = new Eq2B(_endianness);
+            Mix = new Mix();
+            OutMode = new OutMode();
+            Balance = new Balance();
+            OutLoad = new OutLoad();
+            HPJack = new HPJack();
+            IemIfb = new IemIfb();
+            QuickMenus = new Dictionary<IemIfb.Mode, QuickMenu>();
+            UpdateQuickMenuAvailableItems();
+            AutoStatus = new AutoStatus(_endianness);
+            LedBrightness = new LedBrightness();
+            BatteryVoltage = new BatteryVoltage(_endianness);
+            BatteryChargeTime = new BatteryChargeTime(_endianness);
+            BatteryType = new BatteryType();
+            LedTop = new LedTop();
+            DisplayDirection = new DisplayDirection();
+            VolumeLock = new VolumeLock();
+            ShowVolume = new BoolData();
+            VolumeLockMode = new VolumeLockMode();
+            MonoOut = new MonoOut();
+            RemoteScanRange = new RemoteScanRange();
+            RemoteScanRanges = new RemoteScanRanges { RemoteScanRange };
         }
         #endregion
 
@@ -225,7 +268,7 @@ namespace SeldeVo.MPR50Ifb
             NETv2Msg msg = mgs as NETv2Msg;
             if (IsMsgForMe(msg.Header.Source))
             {
-                if (msg.ResponseCode == NetMsg.RespCode.NO_ERR)
+                if (msg.ResponseCode == NetMsg.RespCode.OK)
                 {
                     try
                     {
@@ -237,7 +280,7 @@ namespace SeldeVo.MPR50Ifb
                         {
                             switch (msg.Command)
                             {
-                                case NETv2Msg.Cmd.RF_RX_RANGE:
+                                case NETv2Msg.Cmd.RXCONFIG:
                                     // The receiver range is kept in MHz and the channel memory
                                     // validation in Hz. For example a 470 MHz minimum becomes
                                     // 470,000,000 Hz. The scan range is copied from the same
@@ -260,7 +303,7 @@ namespace SeldeVo.MPR50Ifb
                             {
                                 ret = base.HandleRxMsg(msg);
                                 
-                                if ( ret && ( NETv2Msg.Cmd.READ_WHO == msg.Command ) )
+                                if ( ret && ( NETv2Msg.Cmd.WHO == msg.Command ) )
                                 {
                                     // Mono output support depends on the hardware revision
                                     // reported in the WHO reply. Revision 6 gives false and
@@ -275,7 +318,7 @@ namespace SeldeVo.MPR50Ifb
                         // handled message raises DataChanged unless the decoder cleared raiseEvt.
                         if (!ret)
                         {
-                            OnErrorResponse(msg, NetMsg.ParseError.MSG, null);
+                            OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                         }
                         else if (raiseEvt)
                         {
@@ -285,17 +328,17 @@ namespace SeldeVo.MPR50Ifb
                     catch (MsgPayloadSizeException e)
                     {
                         Norberio.Common.Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                        OnErrorResponse(msg, NetMsg.ParseError.PAYLOAD_SIZE, e);
+                        OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                     }
                     catch (Exception e)
                     {
                         Norberio.Common.Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                        OnErrorResponse(msg, NetMsg.ParseError.PAYLOAD_DATA, e);
+                        OnErrorResponse(msg, Msg.ParseError.RAISED_EX, e);
                     }
                 }
                 else
                 {
-                    OnErrorResponse(msg, NetMsg.ParseError.NoParseMsg, null);
+                    OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                 }
             }
             return ret;
@@ -316,7 +359,7 @@ namespace SeldeVo.MPR50Ifb
             switch (msg.Command)
             {
                 #region Status & Health
-                case NETv2Msg.Cmd.STATUS_READ:
+                case NETv2Msg.Cmd.STATUS:
 
                     // Every status reply can trigger more traffic. Pending errors and pending
                     // events each queue a follow-up read, and scan samples are pushed to the scan
@@ -342,18 +385,18 @@ namespace SeldeVo.MPR50Ifb
                     }                        
                     
                     break;                        
-                case NETv2Msg.Cmd.VERSION_GET:
+                case NETv2Msg.Cmd.APPVER:
                     // Both versions come from the same payload: the main version at offset 0 and
                     // the application version at offset 4, with different trailing flags.
                     _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MPR50IFB, true);
                     AppVersion = Version.CreateFromPayload(false, msg.Payload, 4, WDevice.Device.MPR50IFB, false);
                     break;
-                case NETv2Msg.Cmd.BOOT:
+                case NETv2Msg.Cmd.BOOTLOADER:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.MSG_BOOT_UPGR_START:
-                        case NETv2Msg.SubCmd.MSG_BOOT_UPGR:
-                        case NETv2Msg.SubCmd.MSG_BOOT_UPGR_END:
+                        case NETv2Msg.SubCmd.BL_ERASE:
+                        case NETv2Msg.SubCmd.BL_WRITE:
+                        case NETv2Msg.SubCmd.BL_READ:
 
                             // Upgrade boot replies are passed on only while an upgrade is running.
                             // Outside an upgrade they count as unhandled and end up reported as
@@ -374,7 +417,7 @@ namespace SeldeVo.MPR50Ifb
                     break;                       
                 #endregion
                 #region Errors & Events
-                case NETv2Msg.Cmd.ERROR:
+                case NETv2Msg.Cmd.ERRORS:
 
                     // Not for BL.
                     if (!_node.Who.IsBLRunning)
@@ -391,14 +434,14 @@ namespace SeldeVo.MPR50Ifb
                         }
                     }
                     break;                        
-                case NETv2Msg.Cmd.EVENT:
+                case NETv2Msg.Cmd.EVENTS:
 
                     if (msg.PayloadSize >= 0)
                     {
                         Events.SetFromPayload(msg.Payload, 0);
 
                         // See 7244. On "Apply to ALL" need to update the display. 
-                        if (Events.Codes.Contains(Events.Code.RX_CFG_CHG))
+                        if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                         {
                             BrowseMain();
                             Receiver.Browse();
@@ -414,12 +457,17 @@ namespace SeldeVo.MPR50Ifb
 
                 #region Config, Device mode & Display
 
-                case NETv2Msg.Cmd.CONFIG_READ:
+                case NETv2Msg.Cmd.CONFIG:
                     DeviceConfig.SetFromPayload(msg.Payload, 0);
+                    // The channel memory takes its size from the first configuration reply.
+                    if (_chMemWrManager == null)
+                    {
+                        _chMemWrManager = new ChMemMgr(this, DeviceConfig.ChMemGroups, DeviceConfig.ChMemChannels, 250, _endianness, SyncGroup);
+                    }
                     break;
 
-                case NETv2Msg.Cmd.PARAM_READ: 
-                case NETv2Msg.Cmd.PARAM_WRITE: 
+                case NETv2Msg.Cmd.MEMCHANNEL:
+                case NETv2Msg.Cmd.MEMGROUP:
 
                     // The channel memory manager reports its progress through its own done and
                     // failed events. When it consumes a parameter reply, DataChanged is suppressed
@@ -427,47 +475,17 @@ namespace SeldeVo.MPR50Ifb
                     raiseEvt = !_chMemWrManager.RxMsg(msg);
                     break;
 
-                case NETv2Msg.Cmd.DISPLAY_CFG_READ:
+                case NETv2Msg.Cmd.DISPLAY:
                     Display.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RF_RX_CTRL: 
-
-                    switch (msg.SubCommand)
-                    {
-
-                        case NETv2Msg.SubCmd.MSG_RX_CTRL_STATE_GET:
-                        {
-                            // A state reply is answered by re-reading all device and receiver
-                            // settings, the same as an ON_LINE browse.
-                            BrowseMain();
-                            Receiver.Browse();
-                            break;
-                        }
-
-                        case NETv2Msg.SubCmd.MSG_RX_CTRL_STATE_SELECT:
-                        {
-                            // A select reply is accepted with no data to store. It still counts as
-                            // handled, so DataChanged is raised.
-                            break;
-                        }
-
-                        default: 
-                        
-                            ret = false; 
-                            break;
-
-                    }
-
-                    break;
-
-                case NETv2Msg.Cmd.DISPLAY_CFG_SET_OFF_TOUT:    
+                case NETv2Msg.Cmd.DISPLAY_OFF_TIMEOUT:    
                     if (msg.PayloadSize == 1)
                     {
                         // The display OFF timeout travels in tens of seconds, so a payload byte of
                         // 3 becomes 30 s. SendCmd_WriteDisplayOffTimeout divides by the same
                         // factor of 10, and the two must stay in step.
-                        Display.OffTimeout = msg.Payload[0] * 10;
+                        Display.SetOffTimeoutFromPayload(msg.Payload, 0);
                     }
                     else
                     {
@@ -476,7 +494,7 @@ namespace SeldeVo.MPR50Ifb
                     break;
                     
                    
-                case NETv2Msg.Cmd.MODE_LED:
+                case NETv2Msg.Cmd.LED_MODE:
 
                     LedMode.SetFromPayload(msg.Payload, 0);
 
@@ -487,7 +505,7 @@ namespace SeldeVo.MPR50Ifb
                 #region Pwr limit & Vol Boost
                 case NETv2Msg.Cmd.PWR_LIMIT:       
 
-                    PwrLimit.SetFromPayload(msg.Payload, 0);                     
+                    PwrLimit.SetFromPayload(msg.Payload, 1);                     
 
                     break;
 
@@ -496,9 +514,9 @@ namespace SeldeVo.MPR50Ifb
                     if (msg.PayloadSize == 1)
                     {
                         int val = msg.Payload[0];
-                        // Only values below VolBoost.Num are stored. Anything else is a data
+                        // Only values below VolBoost.VolBoost_Count are stored. Anything else is a data
                         // error, not a size error.
-                        if (val < (int)VolBoost.Num)
+                        if (val < (int)VolBoost.VolBoost_Count)
                         {
                             this.VolBoost = (VolBoost)val;
                         }
@@ -514,14 +532,14 @@ namespace SeldeVo.MPR50Ifb
                     break;
                 #endregion
                 #region Equalizer
-                case NETv2Msg.Cmd.EQ_BAND1:
+                case NETv2Msg.Cmd.EQ:
 
-                    Eq.SetFromPayload(msg.Payload, 0);
+                    Eq.SetFromPayload(msg.Payload, 1);
                     
                     break;
                 #endregion
                 #region Mix, Out mode, Balance, Out Load, Hp Jack
-                case NETv2Msg.Cmd.VOL_MIX:
+                case NETv2Msg.Cmd.MIX:
                     
                     Mix.SetFromPayload(msg.Payload, 0);
                     break;
@@ -531,7 +549,7 @@ namespace SeldeVo.MPR50Ifb
                     OutMode.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.VOL_BALANCE:
+                case NETv2Msg.Cmd.BALANCE:
                     
                     Balance.SetFromPayload(msg.Payload, 0);
                     break;
@@ -541,7 +559,7 @@ namespace SeldeVo.MPR50Ifb
                     OutLoad.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.HP_JACK:
+                case NETv2Msg.Cmd.HEAD_JACK:
                     
                     HPJack.SetFromPayload(msg.Payload, 0);
                     break;
@@ -549,12 +567,12 @@ namespace SeldeVo.MPR50Ifb
                 #endregion
                 #region IEM/IFB
 
-                case NETv2Msg.Cmd.PRESET_PURP:
+                case NETv2Msg.Cmd.IEM_IFB_PARAM:
 
                     switch (msg.SubCommand)
                     {
 
-                        case NETv2Msg.SubCmd.MSG_PRESET_PURP_GET:
+                        case NETv2Msg.SubCmd.OP_MODE:
                         {
                             // These sub-command replies are parsed from payload offset 1, unlike
                             // the whole-command replies here that start at offset 0. Panel,
@@ -576,37 +594,37 @@ namespace SeldeVo.MPR50Ifb
                     switch (msg.SubCommand)
                     {
 
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_QUICK_MENU2_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_QUICK_MENU2:
                         {
                             IemIfb.Mode mode = (IemIfb.Mode)msg.Payload[1];
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_LED_BRIGHTNESS_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_LED_BRIGHTNESS:
                         {
                             LedBrightness.SetFromPayload(msg.Payload, 1);
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_DPY_DIR_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_DPY_DIR:
                         {
                             DisplayDirection.SetFromPayload(msg.Payload, 1);
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_LED_TOP_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_TOP_LED:
                         {
                             LedTop.SetFromPayload(msg.Payload, 1);
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_VOL_LOCK_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_VOL_LOCK:
                         {
                             VolumeLock.SetFromPayload(msg.Payload, 1);
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_SHOW_VOL_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_SHOW_VOL:
                         {
                             ShowVolume.SetFromPayload(msg.Payload, 1);
                             break;
                         }
-                        case NETv2Msg.SubCmd.MSG_PANEL_CFG_LOCKED_VOL_MODE_GET:
+                        case NETv2Msg.SubCmd.PANEL_CFG_VOL_LOCK_MODE:
                         {
                             VolumeLockMode.SetFromPayload(msg.Payload, 1);
                             break;
@@ -621,11 +639,6 @@ namespace SeldeVo.MPR50Ifb
                 #endregion
                 #region AutoStatus 
                 case NETv2Msg.Cmd.AUTOSTATUS:
-                    
-                    // AUTOSTATUS replies carry nothing to store. Returning handled keeps them from
-                    // being reported as parse errors.
-                    break;
-                case NETv2Msg.Cmd.AUTOSTATUS_CFG:
 
                     AutoStatus.SetFromPayload(msg.Payload, 0);
                     break;
@@ -634,11 +647,11 @@ namespace SeldeVo.MPR50Ifb
                 case NETv2Msg.Cmd.BATTERY:
                     switch (msg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.BATTERY_VOLTAGE_VALUE:
+                        case NETv2Msg.SubCmd.BATTERY_MVOLT:
 
                             BatteryVoltage.SetFromPayload(msg.Payload, 1);
                             break;
-                        case NETv2Msg.SubCmd.BATTERY_CHARGE_REMAINING_TIME:
+                        case NETv2Msg.SubCmd.BATTERY_CHARGE:
 
                             BatteryChargeTime.SetFromPayload(msg.Payload, 1);
                             break;
@@ -655,10 +668,10 @@ namespace SeldeVo.MPR50Ifb
                 #endregion
                 #region mono out
 
-                case NETv2Msg.Cmd.VOL_MONO:
+                case NETv2Msg.Cmd.AUDIO:
                     switch (msg.SubCommand)
                     {
-						case NETv2Msg.SubCmd.VOL_MONO_RW: 
+						case NETv2Msg.SubCmd.AUDIO_MONO_OUT: 
                              MonoOut.SetFromPayload(msg.Payload, 1);
                              break;
                          default:
@@ -781,25 +794,32 @@ namespace SeldeVo.MPR50Ifb
         }
         #endregion
 
-        #region SeldeVo.FwUpgrade.IUpgradable Members
-        event ActivityDoneEventHandler SeldeVo.FwUpgrade.IUpgradable.Done
+        #region SeldeVo.IUpgradable Members
+        event ActivityDoneEventHandler IUpgradable.Done
         {
             // Subscriptions are forwarded straight to the upgrader's Done event.
             add { _upgrader.Done += value; }
             remove { _upgrader.Done -= value; }
         }
 
-        void SeldeVo.FwUpgrade.IUpgradable.FwUpgrade(string fileName,
+        void IUpgradable.FwUpgrade(string fileName,
             FileType fileType,
-            bool check)
+            bool check,
+            Version updatingVersion)
         {
-            _upgrader.FwUpgrade(fileName, fileType, check);
+            _upgrader.FwUpgrade(fileName, fileType, check, updatingVersion);
         }
 
-        bool SeldeVo.FwUpgrade.IUpgradable.IsBootRequired
+        bool IUpgradable.IsBootRequired
         {
             get { return _upgrader.IsBootRequired; }
             set { _upgrader.IsBootRequired = value; }
+        }
+
+        bool IUpgradable.IsFwUpdateProcessActive
+        {
+            get { return _upgrader.IsFwUpdateProcessActive; }
+            set { _upgrader.IsFwUpdateProcessActive = value; }
         }
         #endregion  
         
@@ -811,7 +831,7 @@ namespace SeldeVo.MPR50Ifb
         {
             // Status reads use high priority so polling is not delayed behind long read sequences.
             // All other reads use the sender's default.
-            _sender.SendCmd_ReadStatus(TxPriorityLevel.HIGH);
+            _sender.SendCmd_ReadStatus(TxPriorityLevel.High);
         }
         
         /// <summary>
@@ -940,7 +960,7 @@ namespace SeldeVo.MPR50Ifb
 
         public void SendCmd_WriteLedMode(LedMode.Mode mode)
         {
-            _sender.SendCmd_WriteLedMode(mode);
+            _sender.SendCmd_WriteLedMode((byte)mode);
         }
 
         /// <summary>
@@ -980,7 +1000,7 @@ namespace SeldeVo.MPR50Ifb
         /// </summary>
         public void SendCmd_WriteVolBoost(VolBoost value)
         {
-            if (value < VolBoost.Num)
+            if (value < VolBoost.VolBoost_Count)
             {
                 _sender.SendCmd_WriteVolBoost((int)value);
             }
@@ -1246,7 +1266,7 @@ namespace SeldeVo.MPR50Ifb
             }
 
             // If the connection is USB, the device itself does the autostatus.
-            if (((IDeviceConnection)Parent).ConnectionData.LogicalPort == ConnectionData.LogicPort.USB)
+            if (((IDeviceConnection)Parent).ConnectionData.LogicalPort == ConnectionData.LogicPort.SiUSB)
             {
                 _sender.SendCmd_WriteAutoStatus(enabled, ms);
             }
@@ -1412,6 +1432,15 @@ namespace SeldeVo.MPR50Ifb
         /// </summary>
         public ChMem.ValidationData ChMemValidationData { get { return _chMemWrManager.ValidationData; } }
 
+        public bool IsChCompanderSupported { get { return _chMemWrManager.IsChCompanderSupported; } }
+
+        public int SyncGroup { get { return 100; } }
+
+        public void SendCmd_ReadNCh(int gr, int ch)
+        {
+            throw new Exception("Not supported by this device.");
+        }
+
 
         /// <summary>
         /// Send CMD_MEM_WCH_G_HEADER.
@@ -1463,7 +1492,7 @@ namespace SeldeVo.MPR50Ifb
         /// <param name="ch"></param>
         /// <param name="name"></param>
         /// <param name="nr"></param>
-        public void SendCmd_WriteChNameExp(int ch, string name, NR nr)
+        public void SendCmd_WriteChNameExp(int ch, string name, byte nr)
         {
             throw new Exception("Not supported by this device.");
         }
@@ -1512,17 +1541,17 @@ namespace SeldeVo.MPR50Ifb
 
             // The order of the adds is the order the choices are listed in. Values are QuickMenu
             // members as written by SendCmd_WritePanelCfgQuickMenu.
-            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Balance/Mix", Value = (int)QuickMenu.BalanceMixModify });
-            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Clone", Value = (int)QuickMenu.CloneModify });
-            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Channel", Value = (int)QuickMenu.ChannelModify });
-            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Volume view", Value = (int)QuickMenu.VolumeView });
-            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "OFF", Value = (int)QuickMenu.Off });
+            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Balance/Mix", Value = (int)QuickMenu.BalanceMix });
+            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Clone", Value = (int)QuickMenu.Clone });
+            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Channel", Value = (int)QuickMenu.Channel });
+            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "Volume view", Value = (int)QuickMenu.Volume });
+            QuickMenuIemAvailableItems.Add(new ParamEnumViewItem { Text = "OFF", Value = (int)QuickMenu.OFF });
 
             // No "Balance/Mix" for IFB.
-            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Clone", Value = (int)QuickMenu.CloneModify });
-            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Channel", Value = (int)QuickMenu.ChannelModify });
-            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Volume view", Value = (int)QuickMenu.VolumeView });
-            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "OFF", Value = (int)QuickMenu.Off });
+            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Clone", Value = (int)QuickMenu.Clone });
+            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Channel", Value = (int)QuickMenu.Channel });
+            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "Volume view", Value = (int)QuickMenu.Volume });
+            QuickMenuIfbAvailableItems.Add(new ParamEnumViewItem { Text = "OFF", Value = (int)QuickMenu.OFF });
         }
 
         private void PollStatusRead()
@@ -1591,7 +1620,7 @@ namespace SeldeVo.MPR50Ifb
 			// Execute queued messages.
 			foreach (BackgroundReaderItem item in items) {
 				switch ((NETv2Msg.Cmd)item.Code) {
-					case NETv2Msg.Cmd.STATUS_READ:
+					case NETv2Msg.Cmd.STATUS:
                         // A periodic status read is skipped while autostatus is enabled, so status
                         // is not requested twice. Codes other than STATUS_READ are ignored.
                         if ( !AutoStatus.Enabled)
@@ -1611,6 +1640,17 @@ namespace SeldeVo.MPR50Ifb
         //IRemoteScanDevice
 
         public RemoteScanRange RemoteScanRange { get; private set; }
+
+        /// <summary>
+        /// The one range of the receiver, RemoteScanRange.
+        /// </summary>
+        public RemoteScanRanges RemoteScanRanges { get; private set; }
+
+        public List<RemoteScanRange> PredefinedSanRanges { get { return null; } }
+
+        public List<int> ScanSteps { get { return null; } }
+
+        public bool IsScanSupported { get { return true; } }
 
         /// <summary>
         /// Define if freq is inside tuning range. 
@@ -1678,7 +1718,7 @@ namespace SeldeVo.MPR50Ifb
             {
                 // The processor and the receiver each get their own command sender on the same
                 // transport and the same address, _ad[0].
-                _sender = new NetV2CmdSender(value, _ad[0], _endianness);
+                base._sender = new NetV2CmdSender(value, _ad[0], _endianness);
 
                 // Receiver
                 Receiver.Sender = new NetV2CmdSender(value, _ad[0], _endianness);
@@ -1736,8 +1776,8 @@ namespace SeldeVo.MPR50Ifb
                 // false.
                 switch (BatteryType.Value)
                 {
-                    case MPR50Ifb.BatteryType.Type.NI_MH:
-                    case MPR50Ifb.BatteryType.Type.LIION:
+                    case BatteryType.Type.NI_MH:
+                    case BatteryType.Type.LIION:
                         return true;
                     default:
                         return false;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using SeldeVo;
 using Norberio.Common;
 using Norberio.Physical;
@@ -8,11 +9,21 @@ using Norberio.Common.Exceptions;
 
 namespace SeldeVo.MTP30
 {
+    using Log = Norberio.Common.Log;
+
 	/// <summary>
 	/// Sync processor of the MTP30 device.
 	/// </summary>
 	public class FSProc : Processor
 	{
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="device">MTP30 device.</param>
+		public FSProc(WDevice device)
+			: base(device, ConnectionData.ApplicationProtocol.NETv1, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MTP30)
+		{
+		}
 
 		#region protected sync methods
 
@@ -39,22 +50,22 @@ namespace SeldeVo.MTP30
 					ret = base.HandleRxMsg(rxMsg);
 
 				if (!ret)
-					OnErrorResponse(rxMsg, Msg.ParseError.MsgNotRecognized, null);
+					OnErrorResponse(rxMsg, Msg.ParseError.UNHANDLED_CMD, null);
 				else
 				{
 					if (raiseEvt)
-						OnDataChanged(rxMsg.Header.Command, rxMsg.SubCommand);
+						OnDataChanged((byte)rxMsg.Header.Command, (byte)rxMsg.SubCommand);
 				}
 			}
 			catch(MsgPayloadSizeException exception)
 			{
 				Log.TraceException(exception, "MTP30");
-				OnErrorResponse(rxMsg, Msg.ParseError.MsgPayloadSizeError, exception);
+				OnErrorResponse(rxMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, exception);
 			}
 			catch (Exception e)
 			{
 				Log.TraceException(e, "MTP30");
-				OnErrorResponse(rxMsg, Msg.ParseError.MsgNotRecognized, e);
+				OnErrorResponse(rxMsg, Msg.ParseError.UNHANDLED_CMD, e);
 			}
 
 			return ret;
@@ -74,15 +85,15 @@ namespace SeldeVo.MTP30
 			recognized = true;
 			// A non-OK status is reported here and still counts as recognized, so the base handler
 			// never sees it. OK messages return false and fall through to the base.
-			if (msg.Status == NETv1Msg.MsgStatus.OK)
+			if (msg.Status == NETv1Msg.MsgStatus.ACK)
 			{
-				CommandVal command = msg.Header.Command;
+				NETv1Msg.Cmd command = msg.Header.Command;
 
 				recognized = false;
 			}
 			else
 			{
-				OnErrorResponse(msg, Msg.ParseError.MsgStatusError, null);
+				OnErrorResponse(msg, Msg.ParseError.NONE, null);
 			}
 
 			return recognized;
@@ -108,7 +119,7 @@ namespace SeldeVo.MTP30
 			}
 
 			// First priority puts the serial read ahead of other queued commands.
-			SendCmd_ReadSerial(Norberio.Physical.CommMgr.TxPriorityLevel.First);
+			SendCmd_ReadSerial(Norberio.Physical.CommMgr.TxPriorityLevel.High);
 		}
 
 

@@ -11,6 +11,9 @@ using EventHandler = System.EventHandler;
 
 namespace SeldeVo.MtpMth
 {
+    using BatteryType = SeldeVo.MtpMth.Data.BatteryType;
+    using LedMode = SeldeVo.MtpMth.Data.LedMode;
+
     /// <summary>
     /// MTP device
     /// </summary>

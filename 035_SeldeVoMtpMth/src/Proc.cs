@@ -14,6 +14,8 @@ using static SeldeVo.WDevice;
 namespace SeldeVo.MtpMth
 {
     using Log = Norberio.Common.Log;
+    using BatteryType = SeldeVo.MtpMth.Data.BatteryType;
+    using LedMode = SeldeVo.MtpMth.Data.LedMode;
 
     public class Proc : Processor, IChMemMgr, IChMemProcessor, IFwUpdateDevice
     {

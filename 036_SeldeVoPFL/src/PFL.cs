@@ -3,13 +3,9 @@ using System.Net;
 using Norberio.Protocol;
 using Norberio.Physical;
 using Norberio.Transport;
-using Norberio.PLKRA;
-using Norberio.ASSP;
 using Norberio.Common;
 using Norberio.Tibbo;
 using Norberio.RemoteControl;
-using Brarolio.Windows.Model.Device;
-using Brarolio.Windows.Model;
 
 namespace SeldeVo.PFL
 {

@@ -31,7 +31,9 @@ namespace Norberio.Physical
             Ethernet,
             Netv21Bridge,
             Bluetooth,
-            BLE = Bluetooth
+            BLE = Bluetooth,
+            IR,
+            XSND_IR
 
         }
 

@@ -11,7 +11,14 @@ namespace SeldeVo
             All,
             BFA,
             LFA,
-            ADFA
+            ADFA,
+            // names other units give the same three xFA types
+            HA = BFA,
+            IA = LFA,
+            LA = ADFA,
+            PD2x24_Vega_SlotCAM = BFA,
+            PD_Vega_SlotCAM = LFA,
+            PD2x24_Pairing = ADFA
         };
 
         public int Channel { get; set; }

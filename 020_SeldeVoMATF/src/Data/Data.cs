@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Common = Norberio.Common;
 
 #pragma warning disable CS8618 // Non-nullable field must contain a value upon exit.
 

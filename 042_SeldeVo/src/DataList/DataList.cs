@@ -105,8 +105,9 @@ namespace SeldeVo.DataList
                     case DataType.UInt32:
                     case DataType.Int64:
                     case DataType.UInt64:
-                        // Int8/UInt8 take 1 byte, Int16/UInt16 2 and so on.
-                        p = new IntParameter { ProtcolDataSize = 1 << (((int)type % 4)), EnumId = (int?)x.Attribute(XmlTag.ENUM_ID) ?? -1 };
+                        // DataType lists the signed sizes, then the unsigned ones: Int8/UInt8 take 1 byte,
+                        // Int16/UInt16 2, Int32/UInt32 4 and Int64/UInt64 8.
+                        p = new IntParameter { ProtcolDataSize = 1 << ((int)type % 4), EnumId = (int?)x.Attribute(XmlTag.ENUM_ID) ?? -1 };
                         break;
                     default:
                         throw new InvalidDataException(string.Format("Data list parameter {0}.0x{1:X}: type '{2}' not supported.", domain.ID, id, typeName));

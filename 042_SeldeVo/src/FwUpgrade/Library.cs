@@ -82,19 +82,18 @@ namespace SeldeVo.FwUpgrade
         }
 
         /// <summary>
-        /// Copies the file into the library folder, replacing an equal package.
+        /// Copies the file into the library folder; it replaces the packages equal to pkg and the
+        /// one read from a file of the same name.
         /// </summary>
         public bool ImportPkg(Pkg pkg, string fname)
         {
-            string target = Path.Combine(_dir, Path.GetFileName(fname));
-            LibraryItem equal = Packages.FirstOrDefault(x => x.Package.IsEqual(pkg));
-            if (equal != null && Path.GetFullPath(equal.File) != Path.GetFullPath(fname))
-                Remove(equal);
-            else if (equal != null)
-                return false;
+            string target = Path.GetFullPath(Path.Combine(_dir, Path.GetFileName(fname)));
+            if (Path.GetFullPath(fname) != target)
+                System.IO.File.Copy(fname, target, true);
 
-            System.IO.File.Copy(fname, target, true);
-            Packages.RemoveAll(x => Path.GetFullPath(x.File) == Path.GetFullPath(target));
+            foreach (LibraryItem old in Packages.Where(x => x.Package.IsEqual(pkg) && Path.GetFullPath(x.File) != target).ToList())
+                Remove(old);
+            Packages.RemoveAll(x => Path.GetFullPath(x.File) == target);
             Packages.Add(new LibraryItem(pkg, target));
             return true;
         }

@@ -1,0 +1,33 @@
+using Norberio.Common.Exceptions;
+
+namespace SeldeVo
+{
+    /// <summary>
+    /// LED mode of a receiver (LED_MODE reply, one byte). The codes are the device's own; the
+    /// value is kept as read and written back as a byte.
+    /// </summary>
+    public class LedMode : ISetFromPayload
+    {
+        private const int PAYLOAD_SIZE = 1;
+
+        public enum Mode
+        {
+        }
+
+        public Mode Value { get; private set; }
+
+        public void SetFromPayload(byte[] data, int index)
+        {
+            if (data == null)
+            {
+                throw new MsgPayloadSizeException("LedMode: null payload data.");
+            }
+            if ((data.Length - index) < PAYLOAD_SIZE)
+            {
+                throw new MsgPayloadSizeException("LedMode: invalid payload data length.");
+            }
+
+            Value = (Mode)data[index];
+        }
+    }
+}

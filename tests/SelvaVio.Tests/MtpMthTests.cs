@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using System.Linq;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.Transport;
+using SeldeVo;
+using SeldeVo.MtpMth;
+using SeldeVo.MtpMth.Data;
+using SeldeVo.MtpMth.MTP40S;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    public class MtpMthTests
+    {
+        /// <summary>
+        /// Keeps what the processor sends; nothing goes on a wire.
+        /// </summary>
+        private class CapturingTransport : ISender
+        {
+            public readonly List<NETv1Msg> Sent = new List<NETv1Msg>();
+
+            public void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+            {
+                Sent.Add((NETv1Msg)msg);
+            }
+
+            public ConnectionData.TransportProtocol TransportProtocol => ConnectionData.TransportProtocol.NETV2;
+
+            public ConnectionData.ApplicationProtocol AppProtocol { get; set; }
+        }
+
+        /// <summary>
+        /// Application reply as the serial link delivers it: 'M', command, payload.
+        /// </summary>
+        private static NETv1Msg Reply(NETv1Msg.Cmd cmd, params byte[] payload)
+        {
+            byte[] data = new byte[] { (byte)'M', (byte)cmd }.Concat(payload).ToArray();
+            return NETv1Msg.CreateFromStream(data, data.Length);
+        }
+
+        private static Proc Connect(MtpMthDevice device, CapturingTransport transport)
+        {
+            var proc = (Proc)device.MainProcessor;
+            proc.Sender = new Sender(transport);
+            return proc;
+        }
+
+        [Fact]
+        public void LedWriteIsAcknowledgedAndReadBack()
+        {
+            var transport = new CapturingTransport();
+            var proc = Connect(new MTP40S(), transport);
+
+            proc.SendCmd_WriteLed(8, SeldeVo.MtpMth.Data.LedMode.ModPeak);
+            Assert.Equal(new byte[] { (byte)'M', 204, 8, 1 }, transport.Sent[0].Data);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.LED_MODE_WR, (byte)NETv1Msg.MsgStatus.ACK)));
+            Assert.Equal(NETv1Msg.Cmd.LED_MODE_RD, transport.Sent[1].Header.Command);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.LED_MODE_RD, 8, 1)));
+            Assert.Equal(8, proc.LedSettings.Intensity);
+            Assert.Equal((int)SeldeVo.MtpMth.Data.LedMode.ModPeak, proc.LedSettings.Mode);
+        }
+
+        [Fact]
+        public void SalesOptionsAreReadOneByOneAndTellAJapaneseModel()
+        {
+            var transport = new CapturingTransport();
+            var proc = (AdvProc)Connect(new MTP40S(), transport);
+
+            proc.ReadAllSalesOptions();
+            Assert.Equal(7, transport.Sent.Count);
+            Assert.Equal(new byte[] { (byte)'M', (byte)'b', 6 }, transport.Sent[6].Data);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.SALES_OPT, 0, (byte)'J', (byte)'P', (byte)'1')));
+            Assert.Equal("JP1", proc.SalesOptions.Options[0]);
+            Assert.True(proc.IsJapanModel);
+        }
+
+        [Fact]
+        public void NackedWriteIsReportedAndNotReadBack()
+        {
+            var transport = new CapturingTransport();
+            var proc = Connect(new SeldeVo.MtpMth.MTP30.MTP30(WDevice.Device.MTP30), transport);
+            Msg.ErrorMsgEventArgs error = null;
+            proc.ErrorResponse += (s, e) => error = e;
+
+            proc.HandleRxMsg(Reply(NETv1Msg.Cmd.LED_MODE_WR, (byte)NETv1Msg.MsgStatus.NACK));
+
+            Assert.NotNull(error);
+            Assert.Empty(transport.Sent);
+        }
+    }
+}

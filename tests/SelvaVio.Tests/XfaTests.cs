@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using Norberio.Physical;
+using Norberio.Protocol;
+using SeldeVo;
+using SeldeVo.xFA;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    public class XfaTests
+    {
+        /// <summary>
+        /// Stands for the PL master's sender: keeps each PL payload the filter sends through it.
+        /// </summary>
+        private class CapturingPlmSender : AppMsgSender, IPlmCmdSender
+        {
+            public readonly List<byte[]> Sent = new List<byte[]>();
+
+            public CapturingPlmSender() : base(null, WDevice.Endianness.Little)
+            {
+            }
+
+            public void SendCmd_NetRaw(byte[] payload, CommMgr.TxPriorityLevel priority) => Sent.Add(payload);
+
+            public void SendCmd_NetRaw(byte[] payload) => Sent.Add(payload);
+        }
+
+        private static TIProc NewFilterProc(CapturingPlmSender master)
+        {
+            var filter = new xFA(new PLDevice()) { Channel = 2, Index = 3 };
+            filter.MainProcessor.AppMsgSender = master;
+            return (TIProc)filter.MainProcessor;
+        }
+
+        /// <summary>
+        /// PL reply of antenna channel 2, device 3, as the master gets it inside a NETv2 payload.
+        /// </summary>
+        private static PLMsg Reply(PLMsg.Cmd cmd, byte status, params byte[] data)
+        {
+            var payload = new byte[5 + data.Length];
+            payload[1] = 2;
+            payload[2] = 3;
+            payload[3] = (byte)cmd;
+            payload[4] = status;
+            data.CopyTo(payload, 5);
+            var net = new NETv2Msg(new NETv2Msg.Hdr(1, 254, 0, (byte)payload.Length, 0x40), NETv2Msg.Cmd.STATUS, payload);
+            return PLMsg.CreateFromNetv2(net, out _, out _);
+        }
+
+        [Fact]
+        public void StatusWithPendingEventsAndErrorsReadsBothBack()
+        {
+            var master = new CapturingPlmSender();
+            var proc = NewFilterProc(master);
+
+            // events and errors pending, led green
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.STATUS, 0x40, 0x83)));
+
+            Assert.True(proc.Status.EventsPending);
+            Assert.True(proc.Status.ErrorsPending);
+            Assert.False(proc.Status.AlarmDcIn);
+            Assert.Equal(SeldeVo.xFA.Status.LedColor.Green, proc.Status.Led);
+            Assert.Equal(new[] { new byte[] { 2, 3, (byte)PLMsg.Cmd.EVENTS, 0 }, new byte[] { 2, 3, (byte)PLMsg.Cmd.ERRORS, 0 } }, master.Sent);
+        }
+
+        [Fact]
+        public void BlinkTimeIsClampedToThirtySeconds()
+        {
+            var master = new CapturingPlmSender();
+            var proc = NewFilterProc(master);
+
+            proc.SendCmd_BlinkOn(45);
+
+            Assert.Equal(new byte[] { 2, 3, (byte)PLMsg.Cmd.BLINK, 0, 30 }, Assert.Single(master.Sent));
+        }
+
+        [Fact]
+        public void NotSupportedReplyOutsideAnUpgradeSetsError()
+        {
+            var proc = NewFilterProc(new CapturingPlmSender());
+            Msg.ErrorMsgEventArgs error = null;
+            proc.ErrorResponse += (s, e) => error = e;
+
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.STATUS, 0x40 | (byte)PLMsg.RespCode.NOT_SUPPORTED)));
+
+            Assert.NotNull(error);
+            Assert.Equal(DeviceCommunicationStatus.Error, proc.DeviceCommunicationStatus);
+            Assert.False(proc.Status.EventsPending);
+        }
+    }
+}
