@@ -14,6 +14,14 @@ namespace SeldeVo.MTP60
     public enum PresetType : int { User = 0, Preset }
     public enum BatteryRecMode : int { RecNow = 0, RecOnReboot }
     public enum BatteryType : int { Alkaline = 0, NiMh, Lithium }
+    /// <summary>
+    /// Data list IDs named by the processor; PWR_PROFILE is the selected power profile index.
+    /// </summary>
+    public enum ReqID : int { PWR_PROFILE = 208, RX_FREEZE = 1034, FUNCTION_BUTTON = 1041, SPECIAL_FUNCTIONS = 1042 }
+    /// <summary>
+    /// Data list IDs of the transmitter's tuning parameters.
+    /// </summary>
+    public enum TransmitterParameterIndex : int { Name = 0, TuneGroup = 1, TuneChannel = 2, FreqMHz = 3 }
 
     #endregion Enums
 }

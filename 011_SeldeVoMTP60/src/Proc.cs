@@ -56,8 +56,8 @@ namespace SeldeVo.MTP60
         /// </summary>
         public Parameter[] PwrProfileParameters { get; internal set; }
 
-        public MainStatus Status = new MainStatus();
-        public Config Config = new Config();
+        public MainStatus Status = new MainStatus(WDevice.Endianness.Little);
+        public Config Config = new Config(WDevice.Endianness.Little);
         public AutoStatus AutoStatus { get; private set; }
         public Errors Errors { get; private set; }
         public Events Events { get; private set; }
@@ -69,7 +69,7 @@ namespace SeldeVo.MTP60
         private List<Parameter> _powerProfileParameters = new List<Parameter>();
         public List<Parameter> BatteryProfileParameters = new List<Parameter>();
 
-        public readonly PresetsCollection Presets = new PresetsCollection();
+        public readonly PresetsCollection Presets = new PresetsCollection(Version.CreateFromString("1.0.0"));
 
         private void LoadPresetParameter(int index)
         {
@@ -317,12 +317,12 @@ namespace SeldeVo.MTP60
 
                                 // A channel name change triggers a full main browse so the names
                                 // and parameters that depend on it are read again.
-                                if (Events.Codes.Contains(Events.Code.CHANNEL_NAME_CHANGE))
+                                if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                     BrowseMain();
 
                                 // Pilot-tone events always go to the first transmitter; this
                                 // assumes _transmitters holds at least one entry.
-                                if (Events.Codes.Contains(Events.Code.PILOT_TONE))
+                                if (Events.Codes.Contains(Events.Code.TUNED_FREQ_CHANGED))
                                     _transmitters[0].BrowseIdentify();
 
                             }

@@ -99,6 +99,35 @@ namespace SeldeVo.MPR51Eng
         private List<Rx> _receivers;
         private StatusSampler _statusSampler;
 
+        public TIProc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 1 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MPR51Eng)
+        {
+            DeviceConfig = new Config();
+            Errors = new Errors();
+            Events = new Events();
+            Status = new Status(_endianness);
+            Display = new DisplayExt();
+            DisplayDirection = new DisplayDirection();
+            LedMode = new LedMode();
+            AutoStatus = new AutoStatus(_endianness);
+            EnabledNR = new EnabledNR();
+            HpVolume = new OutLevel();
+            BatteryVoltage = new BatteryVoltage(_endianness);
+            LineMode = new LineMode();
+            IntermediateFilter = new IntermediateFilter(_endianness);
+            HpSignalSel = new HpSignalSel();
+            LedBrightness = new LedBrightness();
+            BatteryChargeTime = new BatteryChargeTime(_endianness);
+            BatteryType = new BatteryType();
+            Presets = Enumerable.Range(0, PRESET_NUM).Select(i => new Preset(_endianness)).ToList();
+            RemoteScanRanges = new RemoteScanRanges();
+            _upgrader = new Netv2FwUpgrader(this);
+            Receiver = new Rx(this, _ad[0]);
+            _receivers = new List<Rx> { Receiver };
+            _statusSampler = new StatusSampler(PollStatusRead);
+            BackgroundReader = new BackgroundReader(ReaderFunction);
+        }
+
         public override bool HandleRxMsg(Msg mgs)
         {
             bool handled = false;

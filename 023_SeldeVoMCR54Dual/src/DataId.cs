@@ -1,5 +1,3 @@
-using SeldeVo.Common;
-
 namespace SeldeVo.MCR54_Dual
 {
     /// <summary>

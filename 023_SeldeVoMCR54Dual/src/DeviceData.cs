@@ -1,10 +1,11 @@
 using System; 
 using System.Collections.Generic;
 using Norberio.Common;
-using SeldeVo.Common;
 
 namespace SeldeVo.MCR54_Dual
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Raw data
     /// </summary>

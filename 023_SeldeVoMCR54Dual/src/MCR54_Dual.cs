@@ -317,26 +317,26 @@ namespace SeldeVo.MCR54_Dual
         {
             var proc = MainProcessor as Proc;
 
-            root.Add(new XElement(XmlTags.DPY_BR, proc.Parameters[Proc.ParamIds.DPY_BR].GetIntValue()));
-            root.Add(new XElement(XmlTags.DPY_LOW_TIMEOUT, proc.Parameters[Proc.ParamIds.DPY_LOW_TIMEOUT].GetIntValue()));
-            root.Add(new XElement(XmlTags.DPY_OFF_TIMEOUT, proc.Parameters[Proc.ParamIds.DPY_OFF_TIMEOUT].GetIntValue()));
-            root.Add(new XElement(XmlTags.LED_MODE, proc.Parameters[Proc.ParamIds.LED_MODE].GetIntValue()));
-            root.Add(new XElement(XmlTags.PANEL_LOCKED, proc.Parameters[Proc.ParamIds.PANEL_LOCK].GetIntValue()));
-            root.Add(new XElement(XmlTags.HP_VOL, proc.Parameters[Proc.ParamIds.HP_VOL].GetIntValue()));
-            root.Add(new XElement(XmlTags.HP_SIG_SEL, proc.Parameters[Proc.ParamIds.HP_SIG_SEL].GetIntValue()));
-            root.Add(new XElement(XmlTags.HP_RX_SEL, proc.Parameters[Proc.ParamIds.HP_RX_SEL].GetIntValue()));
-            root.Add(new XElement(XmlTags.CAMERA_SIGNALLING_AUDIO, proc.Parameters[Proc.ParamIds.CAMERA_SIGNALLING_AUDIO].GetIntValue()));
-            root.Add(new XElement(XmlTags.CAMERA_SIGNALLING_TX_BATT_LOW, proc.Parameters[Proc.ParamIds.CAMERA_SIGNALLING_TX_BATT_LOW].GetIntValue()));
-            root.Add(new XElement(XmlTags.CAL_TONE_FREQ, proc.Parameters[Proc.ParamIds.CAL_TONE_FREQ].GetIntValue()));
-            root.Add(new XElement(XmlTags.LOCAL_SCAN_MODE, proc.Parameters[Proc.ParamIds.LOCAL_SCAN_MODE].GetIntValue()));
-            root.Add(new XElement(XmlTags.CAL_TONE_LEVEL, proc.Parameters[Proc.ParamIds.CAL_TONE_LEVEL].GetIntValue()));
+            root.Add(new XElement(XmlTags.DPY_BR, proc.Parameters[DataId.UserBasic.Common.DPY_BR].GetIntValue()));
+            root.Add(new XElement(XmlTags.DPY_LOW_TIMEOUT, proc.Parameters[DataId.UserBasic.Common.DPY_LOW_TIMEOUT].GetIntValue()));
+            root.Add(new XElement(XmlTags.DPY_OFF_TIMEOUT, proc.Parameters[DataId.UserBasic.Common.DPY_OFF_TIMEOUT].GetIntValue()));
+            root.Add(new XElement(XmlTags.LED_MODE, proc.Parameters[DataId.UserBasic.Common.LED_MODE].GetIntValue()));
+            root.Add(new XElement(XmlTags.PANEL_LOCKED, proc.Parameters[DataId.UserBasic.Common.PANEL_LOCKED].GetIntValue()));
+            root.Add(new XElement(XmlTags.HP_VOL, proc.Parameters[DataId.UserBasic.Common.HP_VOL].GetIntValue()));
+            root.Add(new XElement(XmlTags.HP_SIG_SEL, proc.Parameters[DataId.UserBasic.Common.HP_SIG_SEL].GetIntValue()));
+            root.Add(new XElement(XmlTags.HP_RX_SEL, proc.Parameters[DataId.UserBasic.Common.HP_RX_SEL].GetIntValue()));
+            root.Add(new XElement(XmlTags.CAMERA_SIGNALLING_AUDIO, proc.Parameters[DataId.UserBasic.Common.CAMERA_SIGNALLING_AUDIO].GetIntValue()));
+            root.Add(new XElement(XmlTags.CAMERA_SIGNALLING_TX_BATT_LOW, proc.Parameters[DataId.UserBasic.Common.CAMERA_SIGNALLING_TX_BATT_LOW].GetIntValue()));
+            root.Add(new XElement(XmlTags.CAL_TONE_FREQ, proc.Parameters[DataId.UserBasic.Common.CAL_TONE_FREQ].GetIntValue()));
+            root.Add(new XElement(XmlTags.LOCAL_SCAN_MODE, proc.Parameters[DataId.UserBasic.Common.LOCAL_SCAN_MODE].GetIntValue()));
+            root.Add(new XElement(XmlTags.CAL_TONE_LEVEL, proc.Parameters[DataId.UserBasic.Common.CAL_TONE_LEVEL].GetIntValue()));
             // The tag name and the parameter id differ in form; the XML tag is the name a stored
             // show will be read by.
-            root.Add(new XElement(XmlTags.SONY2_OUT_ATT, proc.Parameters[Proc.ParamIds.SONY_OUT2_ANALOGUE_OUT_ATT].GetIntValue()));
-            root.Add(new XElement(XmlTags.SONY_OUT_ATT, proc.Parameters[Proc.ParamIds.SONY_OUTPUT_ATT].GetIntValue()));
+            root.Add(new XElement(XmlTags.SONY2_OUT_ATT, proc.Parameters[DataId.UserBasic.Common.SONY2_OUT_ATT].GetIntValue()));
+            root.Add(new XElement(XmlTags.SONY_OUT_ATT, proc.Parameters[DataId.UserBasic.Common.SONY_OUT_ATT].GetIntValue()));
             // Base2Sel has a tag but is not written, so a stored show never contains it.
-            root.Add(new XElement(XmlTags.BASE1_SEL, proc.Parameters[Proc.ParamIds.BASE1_SEL].GetIntValue()));
-            root.Add(new XElement(XmlTags.TOP_SEL, proc.Parameters[Proc.ParamIds.TOP_SEL].GetIntValue()));
+            root.Add(new XElement(XmlTags.BASE1_SEL, proc.Parameters[DataId.UserBasic.Common.BASE1_SEL].GetIntValue()));
+            root.Add(new XElement(XmlTags.TOP_SEL, proc.Parameters[DataId.UserBasic.Common.TOP_SEL].GetIntValue()));
 
             var xReceivers = new XElement(XmlTags.RECEIVERS);
             foreach (var rx in proc.Receivers)
@@ -344,19 +344,19 @@ namespace SeldeVo.MCR54_Dual
                 var xRx = new XElement(XmlTags.RECEIVER);
                 // The name is the only value stored as a string; every other receiver value is
                 // stored as an integer.
-                xRx.Add(new XElement(XmlTags.RX_NAME, rx.Parameters[Receiver.ParamIds.RX_USER_STR].GetStringValue()));
-                xRx.Add(new XElement(XmlTags.PWR_ON, rx.Parameters[Receiver.ParamIds.RX_PWR_ON].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.GROUP, rx.Parameters[Receiver.ParamIds.GROUP].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.CHANNEL, rx.Parameters[Receiver.ParamIds.CHANNEL].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.SQ_INDEX, rx.Parameters[Receiver.ParamIds.SQ_INDEX].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.TSQ_SEL, rx.Parameters[Receiver.ParamIds.TSQ_SEL].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.NOISE_SQ, rx.Parameters[Receiver.ParamIds.NOISE_SQ].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.SQ_ON_DELAY, rx.Parameters[Receiver.ParamIds.SQ_ON_DELAY].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.TSQ_ON_DELAY, rx.Parameters[Receiver.ParamIds.TSQ_ON_DELAY].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.RX_BAND, rx.Parameters[Receiver.ParamIds.RX_BAND].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.COMPANDER, rx.Parameters[Receiver.ParamIds.COMPANDER].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.TX_BATTERY_MONITOR, rx.Parameters[Receiver.ParamIds.BATT_MONITOR].GetIntValue()));
-                xRx.Add(new XElement(XmlTags.DIVERSITY_MODE, rx.Parameters[Receiver.ParamIds.DIVERSITY_MODE].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.RX_NAME, rx.Parameters[DataId.UserBasic.Channeled.RX_NAME].GetStringValue()));
+                xRx.Add(new XElement(XmlTags.PWR_ON, rx.Parameters[DataId.UserBasic.Channeled.PWR_ON].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.GROUP, rx.Parameters[DataId.UserBasic.Channeled.GROUP].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.CHANNEL, rx.Parameters[DataId.UserBasic.Channeled.CHANNEL].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.SQ_INDEX, rx.Parameters[DataId.UserBasic.Channeled.SQ_INDEX].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.TSQ_SEL, rx.Parameters[DataId.UserBasic.Channeled.TSQ_SEL].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.NOISE_SQ, rx.Parameters[DataId.UserBasic.Channeled.NOISE_SQ].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.SQ_ON_DELAY, rx.Parameters[DataId.UserBasic.Channeled.SQ_ON_DELAY].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.TSQ_ON_DELAY, rx.Parameters[DataId.UserBasic.Channeled.TSQ_ON_DELAY].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.RX_BAND, rx.Parameters[DataId.UserBasic.Channeled.RX_BAND].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.COMPANDER, rx.Parameters[DataId.UserBasic.Channeled.COMPANDER].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.TX_BATTERY_MONITOR, rx.Parameters[DataId.UserBasic.Channeled.TX_BATTERY_MONITOR].GetIntValue()));
+                xRx.Add(new XElement(XmlTags.DIVERSITY_MODE, rx.Parameters[DataId.UserBasic.Channeled.DIVERSITY_MODE].GetIntValue()));
                 xReceivers.Add(xRx);
             }
             root.Add(xReceivers);

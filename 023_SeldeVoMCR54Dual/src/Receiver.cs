@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using SeldeVo.Transceiver;
 using Norberio.Protocol;
 using SeldeVo.DataList;
 using Norberio.Common;
@@ -8,6 +7,8 @@ using Norberio.Common.Exceptions;
 
 namespace SeldeVo.MCR54_Dual
 {
+	using Log = Norberio.Common.Log;
+
 	public enum RxBandwidth
 	{
 		Narrow = 0,
@@ -108,7 +109,7 @@ namespace SeldeVo.MCR54_Dual
 			{
 				// The stored value is an index into SQUELCH_DBUV_TAB. An index past the end falls
 				// back to entry 0. A negative index is not caught here and throws.
-				int index = (int)((IntParameter)(Parameters[(int)Proc.ParamId.RxSquelchThr])).Value;
+				int index = (int)((IntParameter)(Parameters[DataId.UserBasic.Channeled.SQ_INDEX])).Value;
 				return index < Proc.SQUELCH_DBUV_TAB.Length ? Proc.SQUELCH_DBUV_TAB[index] : Proc.SQUELCH_DBUV_TAB[0];
 			}
 		}
@@ -148,10 +149,10 @@ namespace SeldeVo.MCR54_Dual
 			this.Parameters = parameters;
 			// Parameters that correspond to methods below
 
-			this.Parameters[(int)Proc.ParamId.RxName].PropertyChanged += Receiver_PropertyChanged;
-			this.Parameters[(int)Proc.ParamId.ChTuneFreq].PropertyChanged += Receiver_PropertyChanged;			
-			this.Parameters[(int)Proc.ParamId.ChTuneGroup].PropertyChanged += Receiver_PropertyChanged;
-			this.Parameters[(int)Proc.ParamId.ChTuneChannel].PropertyChanged += Receiver_PropertyChanged;
+			this.Parameters[DataId.UserBasic.Channeled.RX_NAME].PropertyChanged += Receiver_PropertyChanged;
+			this.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ].PropertyChanged += Receiver_PropertyChanged;			
+			this.Parameters[DataId.UserBasic.Channeled.GROUP].PropertyChanged += Receiver_PropertyChanged;
+			this.Parameters[DataId.UserBasic.Channeled.CHANNEL].PropertyChanged += Receiver_PropertyChanged;
 		}
 
 		void Receiver_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -164,20 +165,20 @@ namespace SeldeVo.MCR54_Dual
 			if (parameter == null) return;
 
 			// Only values from the NONE domain are copied into Name, TunedChannel and TunedFreq.
-			if (parameter.DomainId == (ushort)Proc.DomainID.NONE)
+			if (parameter.DomainId == DataId.UserBasic.DOMAIN_ID)
 			{
 				switch (parameter.ID)
 				{
-					case (int)Proc.ParamId.RxName:
+					case DataId.UserBasic.Channeled.RX_NAME:
 						this.Name.Value = ((StringParameter)parameter).Value;
 						break;
-					case (int)Proc.ParamId.ChTuneGroup:
+					case DataId.UserBasic.Channeled.GROUP:
 						TunedChannel.Group = parameter.GetIntValue();
 						break;
-					case (int)Proc.ParamId.ChTuneChannel:
+					case DataId.UserBasic.Channeled.CHANNEL:
 						TunedChannel.Channel = parameter.GetIntValue();
 						break;
-					case (int)Proc.ParamId.ChTuneFreq:
+					case DataId.UserBasic.Channeled.TUNED_FREQ:
 						TunedFreq.FreqHz = parameter.GetIntValue();
 						break;
 					default:
@@ -199,22 +200,22 @@ namespace SeldeVo.MCR54_Dual
 			{
 				switch ((NETv21Msg.Group)message.Header.Group)
 				{
-					case NETv21Msg.Group.NETMSG_GROUP_DEVICE:
+					case NETv21Msg.Group.System:
 						switch ((NETv21Msg.Command)message.Header.Command)
 						{
-							case NETv21Msg.Command.NETMSG_CODE_READ_STATUS:
+							case NETv21Msg.Command.System_Status:
 								// Status starts at offset 0 here because the whole payload belongs
 								// to this channel; SetStatus is the entry point for status blocks
 								// with an offset.
 								this.UpdateStatus(message.Payload, 0); // msgHandled set in method parameter
 								break;
-							case NETv21Msg.Command.NETMSG_CODE_READ_ERRORS:
-								if (message.PayloadSize >= 1) this.Errors.SetFromPayload(((NetMsg)message).Payload);
+							case NETv21Msg.Command.System_Error:
+								if (message.PayloadSize >= 1) this.Errors.SetFromPayload(((NetMsg)message).Payload, 0);
 								break;
-							case NETv21Msg.Command.NETMSG_CODE_READ_EVENTS:
-								this.Events.SetFromPayload(((NetMsg)message).Payload);
-								// An IDENTIFY event makes the whole parameter list be read again.
-								if (Events.Codes.Contains(Events.Code.IDENTIFY))
+							case NETv21Msg.Command.System_Event:
+								this.Events.SetFromPayload(((NetMsg)message).Payload, 0);
+								// A PAR_MODIFIED event makes the whole parameter list be read again.
+								if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
 								{
 									this.Browse();
 								}
@@ -224,29 +225,29 @@ namespace SeldeVo.MCR54_Dual
 								break;
 						}
 						break;
-					case NETv21Msg.Group.NETMSG_GROUP_REMOTE_SCAN:
+					case NETv21Msg.Group.Control:
 						switch ((NETv21Msg.Command)message.Header.Command)
 						{
-							case NETv21Msg.Command.NETMSG_CODE_SR_START:
-							case NETv21Msg.Command.NETMSG_CODE_SR_STOP:
+							case NETv21Msg.Command.Control_ScanStart:
+							case NETv21Msg.Command.Control_ScanStop:
 							  // response contains only scan settings, which we already know
 							  this.RemoteScanData.SetFromPayload(((NetMsg)message).Payload);
 							  // status = more up-to-date scan state
 							  _proc.SendCmd_ReadStatusExt();
 							  break;
-							case NETv21Msg.Command.NETMSG_CODE_SR_GROUP_SCAN:
+							case NETv21Msg.Command.Control_ScanGrStart:
 							  _proc.SendCmd_ReadStatusExt();
 							  break;
-							case NETv21Msg.Command.NETMSG_CODE_READ_TUNE_CH:
-								this.TunedChannel.SetFromPayload(((NetMsg)message).Payload);
+							case NETv21Msg.Command.Control_TunedCh:
+								this.TunedChannel.SetFromPayload(((NetMsg)message).Payload, 0);
 								OnTunedChannelParameterChanged();                                
 								//	Add a delay as the parameters can be queried to quickly following this message
 								System.Threading.Tasks.Task.Delay(500)
 										.ContinueWith(_ =>
 										{
-											this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneGroup]); // query param
-											this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneChannel]); // query param
-											this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneFreq]); // query param
+											this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.GROUP]); // query param
+											this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.CHANNEL]); // query param
+											this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]); // query param
 										});
 								break;
 							default:
@@ -267,13 +268,13 @@ namespace SeldeVo.MCR54_Dual
 				// Parse failures are logged and reported through OnErrorResponse, and the method
 				// still returns msgHandled. That value is true when the failure came from a
 				// handled command.
-				Log.TraceException(ex, _proc.Parent.DeviceModel.GetCommercialName());
-				OnErrorResponse(message, Msg.ParseError.PayloadSize, ex);
+				Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+				OnErrorResponse(message, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
 			}
 			catch (Exception ex)
 			{
-				Log.TraceException(ex, _proc.Parent.DeviceModel.GetCommercialName());
-				OnErrorResponse(message, Msg.ParseError.General, ex);
+				Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+				OnErrorResponse(message, Msg.ParseError.RAISED_EX, ex);
 			}
 
 			return msgHandled;
@@ -286,11 +287,11 @@ namespace SeldeVo.MCR54_Dual
 		{
 			// Power state is requested first, so IsPowered is known before the identification
 			// values arrive.
-			this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.RxPowerOnOff]);  // Read power/no power state before the rest
-			this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.RxName]);
-			this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneGroup]);
-			this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneChannel]);
-			this._sender.SendCmd_DataListReadData(this.Parameters[(int)Proc.ParamId.ChTuneFreq]);
+			this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.PWR_ON]);  // Read power/no power state before the rest
+			this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.RX_NAME]);
+			this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.GROUP]);
+			this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.CHANNEL]);
+			this._sender.SendCmd_DataListReadData(this.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]);
 		}
 
 		internal void Browse()
@@ -339,7 +340,7 @@ namespace SeldeVo.MCR54_Dual
 			{
 				if (oldCalToneOn != this.Status.NoScan.CalToneOn)
 				{
-					_proc.SendCmd_DataListReadData(_proc.Parameters[(int)Proc.ParamId.CalToneState]);
+					_proc.SendCmd_DataListReadData(_proc.Parameters[DataId.UserBasic.Common.CAL_TONE_ACTIVATION]);
 				}
 			}
 			// Walk-test samples are only taken outside a remote scan, because during a scan the
@@ -384,7 +385,7 @@ namespace SeldeVo.MCR54_Dual
 
 			if (raiseEvt)
 			{
-				this.OnDataChanged(NETv21Msg.Group.NETMSG_GROUP_DEVICE, NETv21Msg.Command.NETMSG_CODE_READ_STATUS);
+				this.OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.System_Status);
 			}
 
 			// Events and errors are read again only when the status says some are pending.
@@ -429,7 +430,7 @@ namespace SeldeVo.MCR54_Dual
 		/// <summary>
 		/// bw is accepted to satisfy the interface but is not passed on to the sender.
 		/// </summary>
-		public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.NOT_APPLICABLE)
+		public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
 		{
 			((NetV21CmdSender)this._sender).SendCmd_StartRemoteScan(start, stop, step, timeout);
 		}
@@ -448,20 +449,20 @@ namespace SeldeVo.MCR54_Dual
 
 		public void SendCmd_ReadRssiDetector()
 		{
-			this._sender.SendCmd_DataListReadData(Parameters[(int)Proc.ParamId.RxDetector]);
+			this._sender.SendCmd_DataListReadData(Parameters[DataId.UserBasic.Channeled.RSSI_DETECTOR]);
 		}
 
 		public void SendCmd_WriteRssiDetector(RssiDetector.Detector detector)
 		{
 			// The walk-test manager is given the detector right away, so later samples are
 			// labelled with it without waiting for the device to confirm.
-			this._sender.SendCmd_DataListWriteData(Parameters[(int)Proc.ParamId.RxDetector], (double)detector);
+			this._sender.SendCmd_DataListWriteData(Parameters[DataId.UserBasic.Channeled.RSSI_DETECTOR], (double)detector);
 			_walkTestMgr.RssiDetector = detector;
 		}
 
 		public void SendCmd_ReadTuneFreq()
 		{
-			this._sender.SendCmd_DataListReadData(Parameters[(int)Proc.ParamId.ChTuneFreq]);
+			this._sender.SendCmd_DataListReadData(Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]);
 		}
 
 		/// <param name="freq">In MHz</param>
@@ -469,7 +470,7 @@ namespace SeldeVo.MCR54_Dual
 		{
 			// The value arrives in MHz and is sent in Hz, rounded to a whole number. Example:
 			// 606.125 MHz is sent as 606125000.
-			this._sender.SendCmd_DataListWriteData(Parameters[(int)Proc.ParamId.ChTuneFreq], Math.Round(freq * 1e6, 0));
+			this._sender.SendCmd_DataListWriteData(Parameters[DataId.UserBasic.Channeled.TUNED_FREQ], Math.Round(freq * 1e6, 0));
 		}
 
 		public void SendCmd_DataListReadData(SeldeVo.DataList.Parameter parameter)
@@ -479,7 +480,7 @@ namespace SeldeVo.MCR54_Dual
 
 		public void SendCmd_WriteName(string name)
 		{
-			this._sender.SendCmd_DataListWriteData(Parameters[(int)Proc.ParamId.RxName], name);
+			this._sender.SendCmd_DataListWriteData(Parameters[DataId.UserBasic.Channeled.RX_NAME], name);
 		}
 
 		public void SendCmd_ReadTuneCh()
@@ -572,12 +573,12 @@ namespace SeldeVo.MCR54_Dual
 
 		public RssiDetector.Detector WalkTestDetector
 		{
-			get { return (RssiDetector.Detector)((IntParameter)Parameters[(int)Proc.ParamId.RxDetector]).Value; }
+			get { return (RssiDetector.Detector)((IntParameter)Parameters[DataId.UserBasic.Channeled.RSSI_DETECTOR]).Value; }
 		}
 
 		public double GetRfSquelchLevel()
 		{
-			int idx = (int)((IntParameter)Parameters[(int)Proc.ParamId.RxSquelchThr]).Value;
+			int idx = (int)((IntParameter)Parameters[DataId.UserBasic.Channeled.SQ_INDEX]).Value;
 			// Unlike SquelchLevel, an out-of-range index here returns 0.0, not the first table
 			// entry. The bound of 15 is fixed and does not come from the table length.
 			return (idx >= 0 && idx < 15) ? Proc.SQUELCH_DBUV_TAB[idx] : 0.0;
@@ -585,7 +586,7 @@ namespace SeldeVo.MCR54_Dual
 
         public double GetNoiseSquelchLevel()
         {
-            int idx = (int)((IntParameter)Parameters[(int)Proc.ParamId.RxWideSqCriterion]).Value;
+            int idx = (int)((IntParameter)Parameters[DataId.UserBasic.Channeled.NOISE_SQ]).Value;
             // An index outside 0 to 4 returns 0.0.
             return (idx >= 0 && idx < 5) ? Proc.NOISE_SQUELCH_DB_TAB[idx] : 0.0;
         }
@@ -594,6 +595,6 @@ namespace SeldeVo.MCR54_Dual
 
 
         // power = instant state, not the one selected
-        public override bool IsPowered => ((IntParameter)Parameters[(int)Proc.ParamId.RxPowerOnOff]).Value == 1.0;
+        public override bool IsPowered => ((IntParameter)Parameters[DataId.UserBasic.Channeled.PWR_ON]).Value == 1.0;
     }
 }

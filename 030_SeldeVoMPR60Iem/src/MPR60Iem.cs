@@ -3,33 +3,18 @@ using System;
 using System.Reactive.Subjects;
 using System.Xml.Linq;
 using Norberio.Common.Data;
-using Norberio.Common.Data.Protocol;
-using Norberio.Common.Device.Protocol;
-using Norberio.Common.Hardware.Protocol;
 using SeldeVo.MPR60Iem.Data;
-using SeldeVo.MPR60Iem.Agents;
 using Serilog.Events;
 using Log.Core;
 using System.Collections.Generic;
-using SeldeVo.WDevices;
 using System.Xml.Linq;
 using Norberio.Common;
 using ReactiveUI;
 using Norberio.Common.Data;
-using Norberio.Common.Data.Protocol;
-using Norberio.Common.Device;
-using Norberio.Common.Device.MessagesProc;
-using Norberio.Common.Device.Protocol;
-using Norberio.Common.Device.Protocol.ListChMem;
-using Norberio.Common.Hardware.Protocol;
-using SeldeVo.MPR60Iem.Agents;
 using SeldeVo.MPR60Iem.Data;
-using SeldeVo.WDevices;
 using Serilog.Events;
 using Log.Core;
-using Norberio.Common.Data.DataChecks;
 using System.Linq;
-using Norberio.Common.Data.Enums;
 
 namespace SeldeVo.MPR60Iem
 {

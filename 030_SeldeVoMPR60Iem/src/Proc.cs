@@ -11,12 +11,12 @@ using Norberio.Common.Exceptions;
 using SeldeVo.Alarms;
 using SeldeVo.DataList;
 using SeldeVo.MPR60Iem.Data;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
-using Norberio.Protocol.NetParameters;
 using Norberio.Transport;
 using Device = SeldeVo.WDevice.Device;
 using Parameter = Norberio.Common.Data.Parameter;
+using Unit = System.Reactive.Unit;
 
 namespace SeldeVo.MPR60Iem
 {

@@ -278,7 +278,7 @@ namespace SeldeVo.MPR60Iem
         /// <param name="step">Frequency step.</param>
         /// <param name="timeout">Scan timeout (s).</param>
         /// <param name="bw">Scan filter bandwidth.</param>
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.ON_SCAN_BW)
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
         {
             ((NetV2CmdSender)_sender).SendCmd_StartRemoteScan(start, stop, step, timeout);
         }

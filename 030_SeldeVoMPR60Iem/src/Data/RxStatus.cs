@@ -2,6 +2,7 @@ using System;
 
 using Norberio.Common;
 using Norberio.Common.Data;
+using Brarolio.Core.Data;
 
 namespace SeldeVo.MPR60Iem.Data
 {
