@@ -372,7 +372,7 @@ namespace SeldeVo.MPR51Eng
 
         public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.None)
         {
-            // This receiver has no scan filter bandwidth option, so only NONE is accepted.
+            // This receiver has no scan filter bandwidth option, so only None is accepted.
             if (bw != ScanFilterBw.None)
                 throw new Exception("Filter bandwidth not supported.");
 

@@ -12,6 +12,8 @@ using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>
     /// Define all the common point the MATF devices boards
     /// </summary>
@@ -69,16 +71,16 @@ namespace SeldeVo.MATF
                     // as Slot can try the message next.
                     switch ((NETv21Msg.Group)rxMsg.Header.Group)
                     {
-                        case NETv21Msg.Group.Query:
+                        case NETv21Msg.Group.System:
                             switch ((NETv21Msg.Command)rxMsg.Header.Command)
                             {
-                                case NETv21Msg.Command.ID:
+                                case NETv21Msg.Command.System_Id:
                                     ID.SetFromNetv2Payload(rxMsg.Payload, 0);
                                     break;
-                                case NETv21Msg.Command.Serial:
+                                case NETv21Msg.Command.System_Serial:
                                     Serial.SetFromPayload(rxMsg.Payload, 0);
                                     break;
-                                case NETv21Msg.Command.SerialAux:
+                                case NETv21Msg.Command.System_SerialAux:
                                     OlBoard.SetFromPayload(rxMsg.Payload, 0);
                                     break;
                                 default:
@@ -91,19 +93,19 @@ namespace SeldeVo.MATF
                             {
                                 // Alarm notifications are accepted but carry nothing to parse;
                                 // they still count as handled and raise OnDataChanged.
-                                case NETv21Msg.Command.Alarm:
+                                case NETv21Msg.Command.Alarms_Reset:
                                     break;
-                                case NETv21Msg.Command.State:
+                                case NETv21Msg.Command.Alarms_State:
                                     // An empty payload is accepted and ignored; startIndex is
                                     // passed by reference so the manager can read several entries
                                     // in turn.
                                     if (rxMsg.PayloadSize > 0)
                                     {
                                         int startIndex = 0;
-                                        ParentProcessor.AlarmManager.SetState(rxMsg.Header.Source, Label, rxMsg.Payload, ref startIndex);
+                                        ParentProcessor.AlarmManager.SetState(rxMsg.Header.Source, Label, rxMsg.Payload, ref startIndex, false);
                                     }
                                     break;
-                                case NETv21Msg.Command.Type:
+                                case NETv21Msg.Command.Alarms_Queue:
                                     if (rxMsg.PayloadSize > 0)
                                     {
                                         int startIndex = 0;
@@ -131,12 +133,12 @@ namespace SeldeVo.MATF
                 catch (MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(ParentProcessor.Parent.DeviceModel));
-                    OnErrorResponse(rxMsg, NETv21Msg.ParseError.IllFormed, ex);
+                    OnErrorResponse(rxMsg, NETv21Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(ParentProcessor.Parent.DeviceModel));
-                    OnErrorResponse(rxMsg, NETv21Msg.ParseError.Exception, ex);
+                    OnErrorResponse(rxMsg, NETv21Msg.ParseError.RAISED_EX, ex);
                 }
             }
             return rc;
@@ -159,7 +161,7 @@ namespace SeldeVo.MATF
             {
                 return;
             }
-            _sender.SendCmd_ReadAlarmQueue();
+            ((NetV21CmdSender)_sender).SendCmd_ReadAlarmQueue();
         }
 
         /// <summary>
@@ -172,7 +174,7 @@ namespace SeldeVo.MATF
 
         private void SendCmd_ReadSerialAux()
         {
-            _sender.SendCmd_ReadSerialAux();
+            ((NetV21CmdSender)_sender).SendCmd_ReadSerialAux();
         }
 
         private void SendCmd_ReadID()
@@ -186,7 +188,7 @@ namespace SeldeVo.MATF
             {
                 return;
             }
-            _sender.SendCmd_ReadAlarmState(type);
+            ((NetV21CmdSender)_sender).SendCmd_ReadAlarmState(type);
         }
 
         /// <summary>

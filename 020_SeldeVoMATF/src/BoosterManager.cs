@@ -6,7 +6,7 @@ using SeldeVo.MATF.Data;
 namespace SeldeVo.MATF;
 
 /// <summary>
-/// Counts input slots whose DC setting is Boost_07_40V or higher and reports which slots may select
+/// Counts input slots whose DC setting is HMinus (high boost) or higher and reports which slots may select
 /// high boost, up to a limit.
 /// </summary>
 public class BoosterManager
@@ -51,7 +51,7 @@ public class BoosterManager
     {
         bool hasChanged = false;
         var newList = new List<InputSlotId>();
-        var boosterCount = _values.Count(x => x.Value >= DL_DcType.Boost_07_40V);
+        var boosterCount = _values.Count(x => x.Value >= DL_DcType.HMinus);
 
         // The event fires only when the high-boost count changes, not on every setting change.
         if (_highBoostCount != boosterCount)
@@ -62,7 +62,7 @@ public class BoosterManager
 
             foreach (var item in _values)
             {
-                if (item.Value >= DL_DcType.Boost_07_40V || !permission)
+                if (item.Value >= DL_DcType.HMinus || !permission)
                 {
                     newList.Add(item.Key);
                 }

@@ -46,7 +46,7 @@ namespace SeldeVo.MATF
 			{
 				return new TibboMgr
 				{
-					EditableParmeters = EditableParmeters.IpAddress | EditableParmeters.Settings | EditableParmeters.InputPassword,
+					EditableParmeters = EditableParmeters.Dhcp | EditableParmeters.SubnetMask | EditableParmeters.Gateway,
 					IsRebootRequired = true
 				};
 			}
@@ -94,10 +94,10 @@ namespace SeldeVo.MATF
 				{
 					_masterControlMode = value;
 
-					// Every mode except NotAllowed registers this device with the remote server;
-					// switching to NotAllowed unregisters it. Setting the same value again does
+					// Every mode except None registers this device with the remote server;
+					// switching to None unregisters it. Setting the same value again does
 					// nothing.
-					if (_masterControlMode != MasterControlAllowedMode.NotAllowed)
+					if (_masterControlMode != MasterControlAllowedMode.None)
 					{
 						RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
 					}
@@ -173,7 +173,7 @@ namespace SeldeVo.MATF
 			{
 				// The raw data is wrapped in a NETv2 packet and sent only while the port is open;
 				// otherwise it is silently dropped.
-				_devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NetProtocol), priority);
+				_devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETv21), priority);
 			}
 		}
 

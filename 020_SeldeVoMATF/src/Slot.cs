@@ -12,6 +12,8 @@ using static SeldeVo.WDevice;
 
 namespace SeldeVo.MATF;
 
+using Log = Norberio.Common.Log;
+
 /// <summary>
 /// Define all the common point the KMF specific devices
 /// </summary>
@@ -61,16 +63,16 @@ public abstract class Slot : Board
                 {
                     switch (rxMsg.Header.Group)
                     {
-                        case (byte)NETv21Msg.Group.Query:
+                        case (byte)NETv21Msg.Group.System:
                             switch (rxMsg.Header.Command)
                             {
-                                case (byte)NETv21Msg.Command.Event:
-                                    // A State event code means the slot's state may have changed,
+                                case (byte)NETv21Msg.Command.System_Event:
+                                    // A parameter change event code means the slot's state may have changed,
                                     // so its parameters are read again.
                                     if (rxMsg.PayloadSize >= 1)
                                     {
                                         Events.SetFromPayload(rxMsg.Payload, 0);
-                                        if (Events.Codes.Contains(Events.Code.State))
+                                        if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                         {
                                             Browse(false);
                                         }
@@ -95,12 +97,12 @@ public abstract class Slot : Board
             catch (MsgPayloadSizeException ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(ParentProcessor.Parent.DeviceModel));
-                OnErrorResponse(rxMsg, NETv21Msg.ParseError.IllFormed, ex);
+                OnErrorResponse(rxMsg, NETv21Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
             }
             catch (Exception ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(ParentProcessor.Parent.DeviceModel));
-                OnErrorResponse(rxMsg, NETv21Msg.ParseError.Exception, ex);
+                OnErrorResponse(rxMsg, NETv21Msg.ParseError.RAISED_EX, ex);
             }
         }
         return rc;
@@ -147,7 +149,7 @@ public abstract class Slot : Board
                 // Null entries from the supplied table are skipped rather than sent.
                 if (parameter != null)
                 {
-                    ParentProcessor.AppMsgSender.SendCmd_ReadParameter(parameter);
+                    ((IParameterCommandSender)ParentProcessor.AppMsgSender).SendCmd_ReadParameter(parameter);
                 }
             }
         }
@@ -158,7 +160,7 @@ public abstract class Slot : Board
         // No null check here, unlike Browse.
         foreach (var parameter in _diagnosticParameters)
         {
-            ParentProcessor.AppMsgSender.SendCmd_ReadParameter(parameter);
+            ((IParameterCommandSender)ParentProcessor.AppMsgSender).SendCmd_ReadParameter(parameter);
         }
     }
     internal void SendCmd_ReadEvents()
@@ -167,7 +169,7 @@ public abstract class Slot : Board
         {
             return;
         }
-        _sender.SendCmd_ReadEvents();
+        ((NetV2CmdSender)_sender).SendCmd_ReadEvents();
     }
     #endregion
 }

@@ -5,6 +5,7 @@ using Serilog.Events;
 using SeldeVo.MATF.Data;
 using Norberio.Protocol;
 using WNetCmd = Norberio.Protocol.NETv21Msg.Command;
+using Common = Norberio.Common;
 
 namespace SeldeVo.MATF
 {
@@ -43,8 +44,8 @@ namespace SeldeVo.MATF
         #endregion
         #region Properties
         /// <summary>
-        /// Set only from replies. START_FREQ_SCAN sets it true and START_FREQ_SCAN_SG sets it
-        /// false, so the stop reply is expected to arrive under the SG command code.
+        /// Set only from replies. Control_ScanStart sets it true and Control_ScanStop sets it
+        /// false.
         /// </summary>
         public bool IsScanRunning { get; internal set; }
         #endregion Properties
@@ -73,18 +74,18 @@ namespace SeldeVo.MATF
                     {
                         switch (m.Header.Group)
                         {
-                            case (byte)NETv21Msg.Group.SAMPLING:
+                            case (byte)NETv21Msg.Group.Control:
                                 // check command
                                 switch ((WNetCmd)m.Header.Command)
                                 {
-                                    case WNetCmd.START_FREQ_SCAN:
-                                    case WNetCmd.START_FREQ_SCAN_SG:
+                                    case WNetCmd.Control_ScanStart:
+                                    case WNetCmd.Control_ScanStop:
                                         RemoteScanData.SetFromPayload(m.Payload, 0);
-                                        IsScanRunning = m.Header.Command == (byte)WNetCmd.START_FREQ_SCAN;
-                                        LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.DEVICE_COMM, LogEvents.Devices.FREQ_SCAN,
+                                        IsScanRunning = m.Header.Command == (byte)WNetCmd.Control_ScanStart;
+                                        LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.FREQ_SCAN,
                                             ((Processor)ParentProcessor).Parent.UniqueId + ": SpectrumAnalyzer: Scan " + (IsScanRunning ? "started" : "stopped"));
                                         break;
-                                    case WNetCmd.SCAN_DATA:
+                                    case WNetCmd.Control_SaData:
                                         SetScanData(m.Payload);
                                         break;
                                     default:
@@ -107,12 +108,12 @@ namespace SeldeVo.MATF
                 catch (Common.Exceptions.MsgPayloadSizeException ex)
                 {
                     Common.Log.TraceException(ex, WDevice.GetCommercialName(((Processor)ParentProcessor).Parent.DeviceModel));
-                    OnErrorResponse(m, Msg.ParseError.INVALID_REMOTE_RESPONSE, ex);
+                    OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Common.Log.TraceException(ex, WDevice.GetCommercialName(((Processor)ParentProcessor).Parent.DeviceModel));
-                    OnErrorResponse(m, Msg.ParseError.CANT_PROCESS_REMOTE_RESPONSE, ex);
+                    OnErrorResponse(m, Msg.ParseError.RAISED_EX, ex);
                 }
             }
 
@@ -184,7 +185,7 @@ namespace SeldeVo.MATF
                     // Only the first point of the batch is logged, to limit verbose log volume.
                     LogWrapper.LogMessage(
                         LogEventLevel.Verbose,
-                        LogDomains.ID.DEVICE_COMM,
+                        LogDomains.ID.Devices,
                         LogEvents.Devices.FREQ_SCAN,
                         $"{((Processor)ParentProcessor).Parent.UniqueId}: ScanData: Freq= {sdList[0].FreqHz}Hz, A={sdList[0].RssiA}dBuV, B={sdList[0].RssiB}dBuV");
                     MultipleFreqScanData?.Invoke(this, new MultipleFreqScanDataEventArgs() { ScanData = sdList });

@@ -193,8 +193,8 @@ namespace SeldeVo.MCR54_Dual
 
 			NETv21Msg message = msg as NETv21Msg;
 
-			// Do not handle the command if it's from us
-			if (message.Header.Source == this.Address) return false;
+			// Only messages from this receiver's address are handled here
+			if (message.Header.Source != this.Address) return false;
 
 			try
 			{

@@ -57,7 +57,8 @@ namespace SelvaVio.Tests
             Assert.Equal(-60, proc.Status.Common.RssiB);
             Assert.True(proc.Status.NoScan.RxB);
             Assert.Equal(48, proc.Status.NoScan.AudioDevPeak);
-            Assert.Equal(70, proc.DeviceBattery == 80 ? proc.Status.NoScan.TrasmitterBatteryPercentage : -1);
+            Assert.Equal(80, proc.Status.NoScan.DeviceBatteryLevel);
+            Assert.Equal(70, proc.Status.NoScan.TrasmitterBatteryPercentage);
             Assert.Equal(NETv2Msg.Cmd.ERRORS, Assert.Single(transport.Sent).Command);
         }
 

@@ -20,7 +20,7 @@ namespace Brarolio.Core.Data
         /// <summary>
         /// Get and XML element.
         /// </summary>
-        public static XElement GetElement(XElement parent, string name, bool mandatory = true)
+        public static XElement GetElement(this XElement parent, string name, bool mandatory = true)
         {
             XElement element = parent.Element(name);
             if( element != null )
