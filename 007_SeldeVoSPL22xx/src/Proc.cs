@@ -1,5 +1,4 @@
 using System;
-using Tibbo.UI;
 using System.Linq;
 using System.IO.Ports;
 using System.Timers;
@@ -12,10 +11,8 @@ using SeldeVo.xFA;
 using Norberio.Common.Exceptions;
 using SeldeVo.DataList;
 using Brarolio.Core.DataList;
-using Brarolio.Core.FW;
 using Norberio.RemoteControl;
-using Norberio.Physical.CommMgr;
-using Norberio.Physical.SideCarrier;
+using static Norberio.Physical.CommMgr;
 using Norberio.Common;
 
 namespace SeldeVo.SPL22xx

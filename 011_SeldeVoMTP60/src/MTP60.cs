@@ -20,6 +20,8 @@ using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {
+    using Log = Norberio.Common.Log;
+
     public class MTP60 : ConnectionDevice, IServiceDevice
     {
         public List<ServiceTest> AvailableTests { get; private set; } = new List<ServiceTest>();

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Norberio.Common;
+using Norberio.Physical;
 using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.Transport;
@@ -70,6 +71,41 @@ namespace SeldeVo.MTP60
         public List<Parameter> BatteryProfileParameters = new List<Parameter>();
 
         public readonly PresetsCollection Presets = new PresetsCollection(Version.CreateFromString("1.0.0"));
+
+        /// <summary>
+        /// One transmitter shares the unit's NETv21 address. Parameters are the index 0 entries of
+        /// the data list's first domain, shared with the transmitter. The channel memory manager is
+        /// built when the config reply gives the group and channel counts.
+        /// </summary>
+        public Proc(WDevice device)
+            : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MTP60)
+        {
+            AutoStatus = new AutoStatus(_endianness);
+            Errors = new Errors();
+            Events = new Events();
+            PowerTable = new PowerTable(_endianness);
+            PwrProfiles = new List<PwrProfile>();
+            for (int i = 0; i < PWR_PROFILES_NUM; i++)
+                PwrProfiles.Add(new PwrProfile(_endianness));
+            BatteryAAProfiles = new List<BatteryProfile>();
+            for (int i = 0; i < BATTERY_PROFILE_NUM; i++)
+                BatteryAAProfiles.Add(new BatteryProfile { Index = i });
+            Transmitter = new Transmitter(this, _ad[0], _endianness);
+            _transmitters = new List<Transmitter> { Transmitter };
+            _upgrader = new Netv21FwUpgrader(this);
+
+            LoadDataList();
+            Parameters = new Parameters();
+            if (DataList.Domains.ContainsKey(0))
+            {
+                foreach (Parameter p in DataList.Domains[0].Parameters.Values.Where(x => x.Index == 0))
+                    Parameters[(uint)p.ID] = p;
+            }
+            Transmitter.SetParameters(Parameters);
+            if (Parameters.Count > 0)
+                Transmitter.AttachParametersPropertyChangedEvent();
+            BrowseCompleted += Proc_BrowseCompleted;
+        }
 
         private void LoadPresetParameter(int index)
         {
@@ -347,6 +383,8 @@ namespace SeldeVo.MTP60
                                 }
                                 // Channel-memory writes are checked against these limits, so
                                 // ReadConfig must have been answered before channels are written.
+                                if (_chMemWrManager == null)
+                                    _chMemWrManager = new ChMemMgr(this, Config.GrNum, Config.ChNum, 250, _endianness, SyncGroup);
                                 _chMemWrManager.ValidationData = new ChMem.ValidationData(
                                     freqMin, freqMax, Config.PllStep, Config.Ranges);
                                 #endregion channel frequency

@@ -8,6 +8,10 @@ using SeldeVo.MTP61;
 
 namespace SeldeVo.MTP60
 {
+    using Log = Norberio.Common.Log;
+    using Common = Norberio.Common;
+    using Protocol = Norberio.Protocol;
+
     public class Transmitter : Channel, ITunableChannel, INamedChannel
     {
         private Proc _proc;
@@ -77,10 +81,10 @@ namespace SeldeVo.MTP60
                     {
                         #region First response processing: Status
 
-                        case (int)General.GROUP:
+                        case (int)NETv21Msg.Group.System:
                             switch (nmsg.Header.Command)
                             {
-                                case (int)General.RSP.STATUS:
+                                case (int)NETv21Msg.Command.System_Ping:
                                     parsed = true;
                                     break;
 
@@ -95,10 +99,10 @@ namespace SeldeVo.MTP60
 
                         #region RSP command
 
-                        case (int)NetV21MsgGroup.GRP_WRITE_SETUP:
-                            if (nmsg.Header.Command == (int)DataList.CMD_RSP_WRITE)
+                        case (int)NETv21Msg.Group.Control:
+                            if (nmsg.Header.Command == (int)NETv21Msg.Command.Control_TunedCh)
                             {
-                                this.TunedChannel.SetFromPayload(((Norberio.Protocol.NetMsg)nmsg).Payload);
+                                this.TunedChannel.SetFromPayload(((Norberio.Protocol.NetMsg)nmsg).Payload, 0);
 
                                 // Update parameters
                                 OnTunedChannelParameterChanged();
@@ -138,12 +142,12 @@ namespace SeldeVo.MTP60
                     // A payload of the wrong size is reported as a payload error, separately from
                     // any other parse failure.
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(nmsg, Protocol.Msg.ParseError.ErrorInPayload, e);
+                    OnErrorResponse(nmsg, Protocol.Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(nmsg, Protocol.Msg.ParseError.ErrorIn, e);
+                    OnErrorResponse(nmsg, Protocol.Msg.ParseError.RAISED_EX, e);
                 }
             }
 
@@ -202,7 +206,7 @@ namespace SeldeVo.MTP60
 
             if (raiseEvt)
             {
-                OnDataChanged(General.GROUP, General.REQ.STATUS);
+                OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.System_Status_Ext);
             }
 
             // Returns the number of payload bytes the status takes up, so the caller can move its

@@ -13,9 +13,12 @@ using SeldeVo.MATF.Data;
 using Norberio.Protocol;
 using Norberio.RemoteControl;
 using Norberio.Transport;
+using Brarolio.Core.Data;
 
 namespace SeldeVo.MATF
 {
+    using Log = Norberio.Common.Log;
+
     public class Proc : PwrLineMasterProc, IFwUpdateDevice, ILiveControl, IPlmMasterBeginEndCommunication, IPowerLineDevMaster, ISaScanDeviceMultiChannels, ISaScanDevice, IRemoteScanDevice, IDeviceNewAlarmManager, IDeviceSaveConfig
     {
         public List<InputSlot> InputSlots;
@@ -149,15 +152,15 @@ namespace SeldeVo.MATF
                 ScanInputIndexesList.Clear();
                 foreach (InputSlot slot in InputSlots)
                 {
-                    // Only detected audio input slots are offered for power-line scanning, and the
+                    // Only detected RF input slots are offered for power-line scanning, and the
                     // list holds their zero-based slot ids.
-                    if (slot.SlotDetectionState == SlotDetectionState.Detected && slot.InputSlotType == InputSlotType.Audio)
+                    if (slot.SlotDetectionState == SlotDetectionState.Detected && slot.InputSlotType == InputSlotType.Rf)
                         ScanInputIndexesList.Add((int)(slot.InputSlotId));
                 }
             }
 
             //Create Interconnection Board
-            if (Config.DetectedConnectionBoard == ModelType.Command_Connection)
+            if (Config.DetectedConnectionBoard == ConnectionBoardType.COB5XX)
             {
                 InterConnection = new InterconnectionBoard(this, _ad[(int)NetAd.ControlBoard], _endianness);
 
@@ -524,7 +527,7 @@ namespace SeldeVo.MATF
 
                     if (!done)
                     {
-                        OnErrorResponse(netMsg, Msg.ParseError.InternalError, null);
+                        OnErrorResponse(netMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (updateClient)
                     {
@@ -534,12 +537,12 @@ namespace SeldeVo.MATF
                 catch (MsgPayloadSizeException exc)
                 {
                     Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(netMsg, Msg.ParseError.PayloadSizeInvalid, exc);
+                    OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, exc);
                 }
                 catch (Exception exc)
                 {
                     Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(netMsg, Msg.ParseError.PayloadDataInvalid, exc);
+                    OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, exc);
                 }
                 #endregion Hierarchical branching
             }
@@ -547,14 +550,14 @@ namespace SeldeVo.MATF
             {   //Response NOT POSITIVE
                 switch ((NETv21Msg.Group)(int)netMsg.Header.Group)
                 {
-                    case NETv21Msg.Group.Upgrader:
+                    case NETv21Msg.Group.Bootloader:
 
                         switch ((NETv21Msg.Command)netMsg.Header.Command)
                         {
-                            case NETv21Msg.Command.Read:
-                            case NETv21Msg.Command.Erase:
-                            case NETv21Msg.Command.Write:
-                            case NETv21Msg.Command.CheckIntegrity:
+                            case NETv21Msg.Command.Bootloader_Read:
+                            case NETv21Msg.Command.Bootloader_Erase:
+                            case NETv21Msg.Command.Bootloader_Write:
+                            case NETv21Msg.Command.Bootloader_Exec:
                                 // Negative upgrader replies are passed to the upgrader only while
                                 // an upgrade is running. Otherwise they are dropped silently,
                                 // without an error response.
@@ -564,13 +567,13 @@ namespace SeldeVo.MATF
 
                             default:
                                 {
-                                    OnErrorResponse(netMsg, Msg.ParseError.NegativeResponse, null);
+                                    OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                                 }
                                 break;
                         }
 
                         break;
-                    case NETv21Msg.Group.PowerLineDevice:
+                    case NETv21Msg.Group.Plm:
                         {
                             //#
                             //#       ATTENTION !!!!!!!!!!!!!!!
@@ -578,13 +581,13 @@ namespace SeldeVo.MATF
                             //#
                             switch ((NETv21Msg.Command)netMsg.Header.Command)
                             {
-                                case NETv21Msg.Command.Information:
+                                case NETv21Msg.Command.Plm_Communication:
                                     // Only an invalid-argument reply to Information is treated as
                                     // belonging to an antenna device. The channel and device index
                                     // decoded from it are bounds-checked before the device lookup,
                                     // and a match returns early, so the remote server notification
                                     // at the end is not reached on that path.
-                                    if (netMsg.ResponseCode == NetMsg.RespCode.NegNvalidArgument)
+                                    if (netMsg.ResponseCode == NetMsg.RespCode.INVALID_PARAM)
                                     {
                                         PLMsg plmsg = PLMsg.CreateFromNetv2(netMsg, out byte channel, out byte deviceIndex);
                                         if (channel < PowerLineDevices.Count && deviceIndex < PowerLineDevices[channel].Count)
@@ -595,11 +598,11 @@ namespace SeldeVo.MATF
                                     else
                                     {
                                         Log.Trace($"NOT HANDLED PLM ERROR: {netMsg.ResponseCode}");
-                                        OnErrorResponse(netMsg, Msg.ParseError.NegativeResponse, null);
+                                        OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                                     }
                                     break;
                                 default:
-                                    OnErrorResponse(netMsg, Msg.ParseError.NegativeResponse, null);
+                                    OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                                     break;
                             }
                         }
@@ -609,7 +612,7 @@ namespace SeldeVo.MATF
                         // instead of an error response. When the payload carries at least 4 bytes,
                         // its first four are read as the parameter address so the alarm text can
                         // name the parameter.
-                        if (netMsg.Header.Command == (byte)NETv21Msg.Command.DataListRead)
+                        if (netMsg.Header.Command == (byte)NETv21Msg.Command.DataList_Data)
                         {
                             var reason = "DataList Rd/Wr error.";
 
@@ -632,7 +635,7 @@ namespace SeldeVo.MATF
                         }
                         break;
                     default:
-                        OnErrorResponse(netMsg, Msg.ParseError.NegativeResponse, null);
+                        OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                         break;
                 }
             }
@@ -652,11 +655,11 @@ namespace SeldeVo.MATF
             raiseEvt = true;
             switch ((NETv21Msg.Group)(int)msg.Header.Group)
             {
-                case NETv21Msg.Group.Config:
+                case NETv21Msg.Group.System:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.ReadStatus:
-                        case NETv21Msg.Command.ReadStatusEvent:
+                        case NETv21Msg.Command.System_Status:
+                        case NETv21Msg.Command.System_Status_Ext:
                             // After the status is applied, pending events and alarms are fetched
                             // from the main board, the interconnection board and each input, so
                             // one status poll triggers all the follow-up reads.
@@ -710,12 +713,12 @@ namespace SeldeVo.MATF
                                 }
                             }
                             break;
-                        case NETv21Msg.Command.ReadVersion:
+                        case NETv21Msg.Command.System_AppVer:
                             _verMain = Version.CreateFromPayload(false, msg.Payload, 0,
                                                   WDevice.Device.MATF_23A, true,
                                                   Version.GetFormatFromSize(msg.PayloadSize));
                             break;
-                        case NETv21Msg.Command.ReadVersionExtended:
+                        case NETv21Msg.Command.System_BootVer:
                             base.HandleRxMsg(msg);   //Per leggere Version
                             // The Boot0 version is read only when the payload is longer than 5
                             // bytes and at most 10 bytes long, starting at offset 5.
@@ -726,20 +729,20 @@ namespace SeldeVo.MATF
                                                           1);
                             }
                             break;
-                        case NETv21Msg.Command.ReadEvents:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 Events.SetFromPayload(msg.Payload, 0);
-                                // A configuration-changed event triggers a re-read of the main
+                                // A parameter-changed event triggers a re-read of the main
                                 // parameters. Antenna devices are not re-listed in that case.
-                                if (Events.Codes.Contains(Events.Code.ConfigurationChanged))
+                                if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                 {
                                     BrowseMain(false);
                                 }
                             }
                             break;
 
-                        case NETv21Msg.Command.ReadConfig:
+                        case NETv21Msg.Command.System_Config:
 
                             // Slots are (re)initialised only after the configuration has been
                             // applied, because slot creation reads the detected and declared board
@@ -768,10 +771,10 @@ namespace SeldeVo.MATF
                 case NETv21Msg.Group.DataList:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.DataListWrite:
+                        case NETv21Msg.Command.DataList_Ver:
                             break;
 
-                        case NETv21Msg.Command.DataListRead:
+                        case NETv21Msg.Command.DataList_Data:
                             {
                                 int indx = 0;
                                 Parameter.SetFromPayload(_parameters, msg.Payload, ref indx);
@@ -784,17 +787,17 @@ namespace SeldeVo.MATF
                     }
 
                     break;
-                case NETv21Msg.Group.Scan:
+                case NETv21Msg.Group.Control:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.ReadStatus_Vs3:
+                        case NETv21Msg.Command.Control_Save:
                             break;
 
-                        case NETv21Msg.Command.ReadAutoStatus:
+                        case NETv21Msg.Command.Control_Autostatus:
                             this.AutoStatus.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv21Msg.Command.ScanRange:
+                        case NETv21Msg.Command.Control_SaData:
                             this.SpectrumAnalyzer.SetScanData(msg.Payload);
                             break;
 
@@ -803,26 +806,26 @@ namespace SeldeVo.MATF
                             break;
                     }
                     break;
-                case NETv21Msg.Group.PowerLineDevice:
+                case NETv21Msg.Group.Plm:
                     done = base.HandlePlmRxMsg(msg);
                     break;
                 #region New Alarm Generic Definition
-                case NETv21Msg.Group.Alarms:
+                case NETv21Msg.Group.Alarm:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.AlarmReset:
+                        case NETv21Msg.Command.Alarms_Reset:
                             break;
-                        case NETv21Msg.Command.AlarmClearQueue:
+                        case NETv21Msg.Command.Alarms_Ver:
                             AlarmManager.Clear();
                             break;
-                        case NETv21Msg.Command.AlarmRead:
+                        case NETv21Msg.Command.Alarms_State:
                             if (msg.PayloadSize > 0)
                             {
                                 int indx = 0;
-                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref indx);
+                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref indx, false);
                             }
                             break;
-                        case NETv21Msg.Command.AlarmQueueSpareRead:
+                        case NETv21Msg.Command.Alarms_Queue:
                             if (msg.PayloadSize > 0)
                             {
                                 int indx = 0;
@@ -835,12 +838,13 @@ namespace SeldeVo.MATF
                     }
                     break;
                 #endregion New Alarm Generic Definition
-                case NETv21Msg.Group.Upgrader:
+                case NETv21Msg.Group.Bootloader:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.Read:
-                        case NETv21Msg.Command.Erase:
-                        case NETv21Msg.Command.Write:
+                        case NETv21Msg.Command.Bootloader_Read:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Write:
+                        case NETv21Msg.Command.Bootloader_Exec:
                             // Upgrader replies count as handled only while an upgrade is running.
                             // Otherwise they fall through to the base handler.
                             if (_upgrader.Running)
@@ -971,7 +975,7 @@ namespace SeldeVo.MATF
 
         public void SendCmd_ReadStatusExt()
         {
-            ((NetV21CmdSender)_sender).SendCmd_ReadStatusExt();
+            ((NetV21CmdSender)_sender).SendCmd_ReadStatusExt(Norberio.Physical.CommMgr.TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadStatus()

@@ -96,7 +96,7 @@ namespace SeldeVo.MCR54_Dual
         {
             // The processor sends through a new sender built on the current transport; the sender
             // is created again on each open and cleared on close.
-            _mainProc.Sender = new Transport.Sender((ISender)_devConnMgr.Transport);
+            _mainProc.Sender = new Norberio.Transport.Sender((ISender)_devConnMgr.Transport);
             if (ConnectionOpened != null)
             {
                 ConnectionOpened(sender, e);
@@ -267,7 +267,7 @@ namespace SeldeVo.MCR54_Dual
                 // Only a USB connection is gated on the bootloader; any other logical port, or no
                 // connection data at all, falls through to the final return and reports the
                 // firmware as updatable.
-                if (_devConnMgr.ConnectionData != null && _devConnMgr.ConnectionData.LogicalPort == ConnectionData.LogicPort.Usb)
+                if (_devConnMgr.ConnectionData != null && _devConnMgr.ConnectionData.LogicalPort == ConnectionData.LogicPort.SiUSB)
                 {
                     // An unknown bootloader version on USB refuses the update without setting
                     // FwCantUpdateMessage, so any earlier message is left as it was.
@@ -391,9 +391,9 @@ namespace SeldeVo.MCR54_Dual
                 {
                     _masterControlMode = value;
 
-                    // Any mode other than Disabled registers the device with the shared remote
-                    // server; switching to Disabled unregisters it.
-                    if (_masterControlMode != MasterControlAllowedMode.Disabled)
+                    // Any mode other than None registers the device with the shared remote
+                    // server; switching to None unregisters it.
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         RemoteServer.Instance.LocalDeviceConnected(this, MasterControlMode);
                     }
@@ -419,8 +419,8 @@ namespace SeldeVo.MCR54_Dual
                 {
                     _slaveControlMode = value;
                     // ControlledBySlaveManager has a private setter and changes only here; it
-                    // stays true for every mode except Disabled.
-                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.Disabled;
+                    // stays true for every mode except None.
+                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.None;
                     OnPropertyChanged("SlaveControlMode");
                 }
             }
@@ -446,7 +446,7 @@ namespace SeldeVo.MCR54_Dual
         {
             // Data from the remote link is NET/TCP framed, so the sender's protocol is set before
             // the processor starts sending through it.
-            sender.AppProtocol = ConnectionData.ApplicationProtocol.NetTcp;
+            sender.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
             _mainProc.Sender = sender;
 
             // This is set before ConnectionOpened is raised, so handlers that read IsPortOpened on
@@ -477,7 +477,7 @@ namespace SeldeVo.MCR54_Dual
             {
                 // The raw bytes are wrapped as a HID application packet before being queued on the
                 // local connection.
-                _devConnMgr.CommMgr.SendMsg((Norberio.Protocol.Msg)Norberio.Protocol.NETv2Pkt.Encode(data, Norberio.Protocol.ProtocolType.HidApp), priority);
+                _devConnMgr.CommMgr.SendMsg((Norberio.Protocol.Msg)Norberio.Protocol.NETv2Pkt.Encode(data, Norberio.Protocol.ProtocolType.NETv21), priority);
             }
         }
 
