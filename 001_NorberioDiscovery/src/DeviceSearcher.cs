@@ -13,12 +13,13 @@ using SeldeVo.MtpMth;
 using Norberio.Digi;
 using Norberio.Physical;
 using Norberio.Physical.Net;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Norberio.Tibbo;
 using Norberio.Transport;
 using static SeldeVo.WDevice;
 using static SeldeVo.WDevice.Device;
-using Rack = SeldeVo.MRK9x0.Rack;
+//using Rack = SeldeVo.MRK9x0.Rack; // left out: no part of this version holds this class (LEFT_OUT.md)
+using COMPortInfo = Norberio.Physical.DeviceHelpers.ComPortInfo;
 
 namespace Norberio.Discovery
 {
@@ -421,7 +422,7 @@ namespace Norberio.Discovery
                         {
                             // The probe rides on the bridge's comm manager, with its logical port
                             // set to BRIDGE.
-                            IDeviceVirtualConnection ds = new SearchingDevice(false) { ConnectionData = new ConnectionData(((IDeviceConnection)item).ConnectionData) { LogicalPort = ConnectionData.LogicPort.BRIDGE }, BridgeDevice = (WDevice)item };
+                            IDeviceVirtualConnection ds = new SearchingDevice(false) { ConnectionData = new ConnectionData(((IDeviceConnection)item).ConnectionData) { LogicalPort = ConnectionData.LogicPort.Netv21Bridge }, BridgeDevice = (WDevice)item };
                             if (ds.VirtualConnect(((IDeviceConnection)ds).ConnectionData, ((IDeviceConnection)item).DevConnMgr.CommMgr))
                             {
                                 item.RemoteDevice = (WDevice)ds;
@@ -557,16 +558,16 @@ namespace Norberio.Discovery
                     // probed; other serial ports are ignored.
                     if (comInfo.DeviceID.Contains("VID_2860") || comInfo.DeviceID.Contains("VID_0403+PID_6001"))
                     {
-                        var lPort = ConnectionData.LogicPort.INQUIRE;
+                        var lPort = ConnectionData.LogicPort.Serial;
                         // A matching product id or "UPKmini" in the description marks the port as
                         // UPKCOM, which later gets a 250 ms timeout and the open command.
                         if (comInfo.DeviceID != null && comInfo.DeviceID.Contains("VID_2860&PID_1003"))
                         {
-                            lPort = ConnectionData.LogicPort.UPKCOM;
+                            lPort = ConnectionData.LogicPort.UPKmini;
                         }
                         if (comInfo.Description.Contains("UPKmini"))
                         {
-                            lPort = ConnectionData.LogicPort.UPKCOM;
+                            lPort = ConnectionData.LogicPort.UPKmini;
                         }
 
                         try
@@ -577,7 +578,7 @@ namespace Norberio.Discovery
                                 CommMgr netCommsMgr = new SerialCommMgr(portName, SerialBr, lPort);
                                 netCommsMgr.Opened += OnOpened;
                                 netCommsMgr.SendMaxTries = 1;
-                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.Main, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: opening serial port {com:l}", portName);
+                                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: opening serial port {com:l}", portName);
                                 // Close before Open resets any earlier open state of the port.
                                 netCommsMgr.Close();
                                 if (netCommsMgr.Open())
@@ -588,7 +589,7 @@ namespace Norberio.Discovery
                                 }
                                 else
                                 {
-                                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.Main, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: port {com:l} open failed", portName);
+                                    LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: port {com:l} open failed", portName);
                                 }
                             }));
                         }
@@ -650,7 +651,7 @@ namespace Norberio.Discovery
                 InitEthSearch();
             }
 
-            var netCommsMgr = new EthCommMgr(ip, LocalIP, port, EthCommMgr.IpProtocol.UDP, false);
+            var netCommsMgr = new EthCommMgr(ip, LocalIP, port, EthCommMgr.IpProtocol.Udp, false);
             netCommsMgr.Opened += OnOpened;
             netCommsMgr.SendMaxTries = 1;
             // The flag is never reset in the code shown, so it stays true for later searches of
@@ -739,7 +740,7 @@ namespace Norberio.Discovery
         {
             ConnectionData connectionData = new ConnectionData()
             {
-                PhysicalPort = ConnectionData.PhyPort.ETHERNET,
+                PhysicalPort = ConnectionData.PhyPort.Ethernet,
                 Psw = "",
                 RespTimeout = 1000,
                 MaxTries = 1,
@@ -754,7 +755,7 @@ namespace Norberio.Discovery
             connectionData.Eth.DefGateway = netDevice.DefGateway;
             connectionData.Eth.Fw = netDevice.Fw;
 
-            connectionData.LogicalPort = ConnectionData.LogicPort.ETHERNET;
+            connectionData.LogicalPort = ConnectionData.LogicPort.Ethernet;
             
             InquireDevice(model, connectionData);
         }
@@ -774,136 +775,136 @@ namespace Norberio.Discovery
         {
             IDeviceConnection deviceConnection = null;
 
-            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.Main, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: found device {Model}", model);
+            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: found device {Model}", model);
 
             switch (model)
             {
                 case MTK952:
                 case MTK952B:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MTK952.MTK952();
                     break;
                 case MTK982:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MTK952.MTK952();
                     break;
                 case MPA221:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPA221.MPA221();
                     break;
                 case MRK980:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MRK980.MRK980();
                     break;
                 case MRK16:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MRK16.MRK16();
                     break;
                 
                 case MFL:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MFL.MFL();
                     break;
                 case MFLC:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MFLC.MFLC();
                     break;
                 case MAT288:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                    deviceConnection = new SeldeVo.MAT2xx.MAT288();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                    //deviceConnection = new SeldeVo.MAT2xx.MAT288(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
                 case MAT244:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                    deviceConnection = new SeldeVo.MAT2xx.MAT244();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                    //deviceConnection = new SeldeVo.MAT2xx.MAT244(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
                 case MATF:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MATF.MATF();
                     break;
 
                 // MPR30IEM
                 case MPR30IEM:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR30Iem.MPR30Iem();
                     break;
                 // MPR30ENG
                 case MPR30ENG:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR30Eng.MPR30Eng();
                     break;
                 // MPR50IEM
                 case MPR50IEM:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR50Iem.MPR50Iem();
                     break;
                 // MPR50IFB
                 case MPR50IFB:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR50Ifb.MPR50Ifb();
                     break;
                 // MPR51ENG
                 case MPR51ENG:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR51Eng.MPR51Eng();
                     break;
                 // MPR52ENG
                 case MPR52ENG:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MPR52Eng.MPR52Eng();
                     break;
                 // MPR60IEM
                 case MPR60IEM:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
-                    deviceConnection = new SeldeVo.MPR60Iem.MPR60Iem();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
+                    //deviceConnection = new SeldeVo.MPR60Iem.MPR60Iem(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
 
                 // MCR42
                 case MCR4206:
                 case MCR42:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
                     deviceConnection = new SeldeVo.MCR42.MCR42();
                     break;
 
                 // MCR54
                 case MCR54:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MCR54.MCR54();
                     break;
 
                 // MCR54-D
                 case MCR54_Dual:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MCR54_Dual.MCR54_Dual();
                     break;
 
                 // RPU500
                 case RPU500:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.RPU500.Rpu500();
                     break;
                 // MTP60
                 case MTP60:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MTP60.MTP60();
                     break;
 
                 // MTP61
                 case MTP61:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.MTP61.MTP61();
                     break;
 
                 // MTH610
                 case MTH610:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
-                    deviceConnection = new SeldeVo.MTH610.MTH610();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
+                    //deviceConnection = new SeldeVo.MTH610.MTH610(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
 
                 // BFLx2
                 case BFLX2:
                 case BFLR:
                 case BFLT:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.BFLx2.BFLx2(model);
                     break;
 
@@ -911,7 +912,7 @@ namespace Norberio.Discovery
                 case PFLX:
                 case PFLR:
                 case PFLT:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.PFL.PFL(model);
                     break;
 
@@ -919,8 +920,8 @@ namespace Norberio.Discovery
                 case MRK950:
                 case MRK960:
                     {
-                        connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                        deviceConnection = new Rack();
+                        connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                        //deviceConnection = new Rack(); // left out: no part of this version holds this class (LEFT_OUT.md)
                         break;
                     }
 
@@ -929,13 +930,13 @@ namespace Norberio.Discovery
                 case MTP30S:
                 case MTP30SHF:
                     deviceConnection = new SeldeVo.MtpMth.MTP30.MTP30(model);
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     break;
 
                 case MTP40:
                     deviceConnection = new SeldeVo.MtpMth.MTP40S.MTP40S();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -945,7 +946,7 @@ namespace Norberio.Discovery
 
                 case MTH400:
                     deviceConnection = new SeldeVo.MtpMth.MTH400.MTH400();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -955,7 +956,7 @@ namespace Norberio.Discovery
 
                 case MTH410:
                     deviceConnection = new SeldeVo.MtpMth.MTH410.MTH410();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -966,7 +967,7 @@ namespace Norberio.Discovery
 
                 case MTP51:
                     deviceConnection = new SeldeVo.MtpMth.MTP51.MTP51();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -976,7 +977,7 @@ namespace Norberio.Discovery
 
                 case MTB40S:
                     deviceConnection = new SeldeVo.MtpMth.MTB40S.MTB40S();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -986,7 +987,7 @@ namespace Norberio.Discovery
 
                 case MTP41:
                     deviceConnection = new SeldeVo.MtpMth.MTP41S.MTP41S();
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.AUTO;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.Undef;
                     connectionData.Psw = ((MtpMthDevice)deviceConnection).Password;
                     if (!string.IsNullOrEmpty(blPassword))
                     {
@@ -996,34 +997,34 @@ namespace Norberio.Discovery
 
                 // FAN33
                 case FAN33:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                    deviceConnection = new SeldeVo.FAN33.FAN33();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                    //deviceConnection = new SeldeVo.FAN33.FAN33(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
                 case FRKv6:
                 case FRKv5:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                    deviceConnection = new SeldeVo.FAN33.FRKv5();
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                    //deviceConnection = new SeldeVo.FAN33.FRKv5(); // left out: no part of this version holds this class (LEFT_OUT.md)
                     break;
                 case BBOX3:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.BBOX3.BBOX3();
                     break;
 
                 // LBC61
                 case LBC61:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.LBC61.LBC61();
                     break;
 
                 // MRK920
                 case MRK920:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.BL;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.OldMRK;
                     connectionData.Psw = "<DEVICE_PASSWORD>";
                     deviceConnection = new SeldeVo.MRK920.MRK920();
                     break;
                 case SPL2216:
                 case SPL2208:
-                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.WDS;
+                    connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                     deviceConnection = new SeldeVo.SPL22xx.SPL22xx();
                     break;
             }
@@ -1102,7 +1103,7 @@ namespace Norberio.Discovery
                     // The probe connection only identifies the model; once its browse completes it
                     // is closed and the real model-specific connection is opened on the same link
                     // data.
-                    IDeviceConnection deviceConnection = new SearchingDevice(port.LogicPort == ConnectionData.LogicPort.ETHERNET);
+                    IDeviceConnection deviceConnection = new SearchingDevice(port.LogicPort == ConnectionData.LogicPort.Ethernet);
 
                     deviceConnection.ConnectionOpened += OnDeviceConnectionOpened;
                     deviceConnection.BrowseCompleted += OnSerchingDeviceBrowseCompleted;
@@ -1112,20 +1113,20 @@ namespace Norberio.Discovery
                     conndata.Psw = "";
                     conndata.LogicalPort = port.LogicPort;
                     conndata.PhysicalPort = port.PhysicalPort;
-                    conndata.AppProtocol = ConnectionData.ApplicationProtocol.WRS;
-                    conndata.TransProtocol = ConnectionData.TransportProtocol.RSPROTOCOL;
+                    conndata.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
+                    conndata.TransProtocol = ConnectionData.TransportProtocol.NETV2;
                     conndata.RespTimeout = BROADCATS_SEARCH_TIMEOUT_MS;
                     conndata.SendOpenCmd = false;
                     switch (port.PhysicalPort)
                     {
-                        case ConnectionData.PhyPort.SERIALPORT:
+                        case ConnectionData.PhyPort.Serial:
                             SerialCommMgr serialcomm = port as SerialCommMgr;
                             conndata.Serial.BaudRate = serialcomm.BaudRate;
                             conndata.Serial.Name = serialcomm.COM;
                             // Adding the port's UniqueId keeps completion pending until a timeout,
                             // a skipped model or the final close removes it again.
                             _lstPortOpened.Add(conndata.UniqueId);
-                            if (port.LogicPort == ConnectionData.LogicPort.UPKCOM)
+                            if (port.LogicPort == ConnectionData.LogicPort.UPKmini)
                             {
                                 conndata.MaxTries = 1;
                                 conndata.RespTimeout = 250;
@@ -1137,7 +1138,7 @@ namespace Norberio.Discovery
                                 conndata.RespTimeout = 100;
                             }
                             break;
-                        case ConnectionData.PhyPort.ETHERNET:
+                        case ConnectionData.PhyPort.Ethernet:
                             {
                                 EthCommMgr ethComm = port as EthCommMgr;
                                 conndata.Eth.RemoteIP = ethComm.RemoteIP;
@@ -1149,7 +1150,7 @@ namespace Norberio.Discovery
                             }
                             _lstPortOpened.Add(conndata.UniqueId);
                             break;
-                        case ConnectionData.PhyPort.USB:
+                        case ConnectionData.PhyPort.SiUSB:
                             SilabsCommMgr silabsComm = port as SilabsCommMgr;
                             conndata.Silabs.DeviceIndex = silabsComm.SiUsbDevIndex;
                             conndata.MaxTries = 2;
@@ -1244,7 +1245,7 @@ namespace Norberio.Discovery
                 // Bridge links are not opened here. The device is wired to the bridge's existing
                 // sender and browsed straight away, and it is registered as browsing before the
                 // browse starts so completion cannot fire in between.
-                if (ctp.ConnectionData.LogicalPort == ConnectionData.LogicPort.BRIDGE)
+                if (ctp.ConnectionData.LogicalPort == ConnectionData.LogicPort.Netv21Bridge)
                 {
                     SeldeVo.WDevice wd = ctp.Device as SeldeVo.WDevice;
                     if (wd != null)
@@ -1318,7 +1319,7 @@ namespace Norberio.Discovery
                             // On a bridge, disconnecting would tear down the bridge's own link, so
                             // only a close command is sent and the closed handler is called
                             // directly.
-                            if (searchingDevice.ConnectionData.LogicalPort == ConnectionData.LogicPort.BRIDGE)
+                            if (searchingDevice.ConnectionData.LogicalPort == ConnectionData.LogicPort.Netv21Bridge)
                             {
                                 deviceConn.MainProcessor.SendCmd_Close();
                                 OnDeviceConnectionClosedAfterBrowseCompleted(sender, e);
@@ -1350,7 +1351,7 @@ namespace Norberio.Discovery
                 device.Timeout -= OnDeviceCommTimeout;
                 device.BrowseCompleted -= OnDeviceBrowseCompleted;
 
-                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.Main, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: timeout searching device on {link:l}", device.ConnectionData.LinkName);
+                LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: timeout searching device on {link:l}", device.ConnectionData.LinkName);
                 device.Disconnect();
 
                 _lstPortOpened.Remove(device.ConnectionData.UniqueId);
@@ -1500,7 +1501,7 @@ namespace Norberio.Discovery
         private void OnDiscoveryCompleted()
         {
             IsRunning = false;
-            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.Main, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: {mode}.{name:l} - discovery completed", SearchMode, Name);
+            LogWrapper.LogMessage(LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "DeviceSearcher: {mode}.{name:l} - discovery completed", SearchMode, Name);
             if (DiscoveryCompleted != null)
             {
                 DiscoveryCompleted.Invoke(this, EventArgs.Empty);

@@ -84,7 +84,7 @@ namespace Norberio.Discovery
         {
             // Network details from the Tibbo search are copied only when that search actually
             // identified a device; otherwise the browse result stands alone.
-            if ((ConnectionData.PhysicalPort == ConnectionData.PhyPort.NET) && (_tibboMgr != null) && (_tibboMgr.Data != null) && (_tibboMgr.Data.Device != null))
+            if ((ConnectionData.PhysicalPort == ConnectionData.PhyPort.Ethernet) && (_tibboMgr != null) && (_tibboMgr.Data != null) && (_tibboMgr.Data.Device != null))
             {
                 ConnectionData.Eth.Fw = _tibboMgr.Data.Fw;
                 ConnectionData.Eth.MAC = _tibboMgr.Data.MAC;
@@ -123,7 +123,7 @@ namespace Norberio.Discovery
             bool r = false;
             if (connData != null)
             {
-                if (connData.PhysicalPort == ConnectionData.PhyPort.NET)
+                if (connData.PhysicalPort == ConnectionData.PhyPort.Ethernet)
                 {
                     // On the network port the Tibbo search runs alongside the protocol probe;
                     // whichever identifies the device first completes the browse.

@@ -27,7 +27,7 @@ namespace Norberio.Discovery
         int _micOpeningIdx;
 
         Netv21BridgeDecoder _netv21BridgeDecoder;
-        public VirtualProcessor(WDevice device) : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[]{ 0 }, null, WDevice.Endianness.Little)
+        public VirtualProcessor(WDevice device) : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[]{ 0 }, null, WDevice.Endianness.Little, WDevice.Device.INVALID)
         {
             this.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
 
@@ -65,7 +65,7 @@ namespace Norberio.Discovery
                 NETv1Msg.Cmd command = msg.Header.Command;
                 switch (command)
                 {
-                    case NETv1Msg.Cmd.TEST:
+                    case NETv1Msg.Cmd.ID_RD:
                         r = base.HandleRxMsg(msg);
                         if (r)
                         {
@@ -73,9 +73,9 @@ namespace Norberio.Discovery
                         }                        
                         break;
 
-                    case NETv1Msg.Cmd.MIC_OPEN:
+                    case NETv1Msg.Cmd.OPEN:
                         // A successful open is followed by reading the ID, which later arrives as
-                        // a TEST reply.
+                        // an ID_RD reply.
                         SendCmd_ReadID();
                         r = true;
                         break;
@@ -90,7 +90,7 @@ namespace Norberio.Discovery
         private bool HandleRxNetv2Msg(NETv2Msg msg)
         {
             bool r = false;
-            if (msg.Command == NETv2Msg.Cmd.TEST)
+            if (msg.Command == NETv2Msg.Cmd.ID)
             {
                 r = base.HandleRxMsg(msg);
                 if (r)
@@ -107,8 +107,8 @@ namespace Norberio.Discovery
             NETv21Msg.Group group = (NETv21Msg.Group)msg.Header.Group;
             switch (group)
             {
-                case NETv21Msg.Group.APPLICATION_CMD:
-                    if (msg.Header.Command == (byte)ApplicationMsg.Command.CMD_NOOP)
+                case NETv21Msg.Group.System:
+                    if (msg.Header.Command == (byte)NETv21Msg.Command.System_Id)
                     {
                         r = base.HandleRxMsg(msg);
                         if (r)
@@ -118,11 +118,11 @@ namespace Norberio.Discovery
                     }
                     break;
 
-                case NETv21Msg.Group.CARRIER_MNG_CMD:
-                    if(msg.Header.Command == (byte)CarrierMngMsg.Cmd.TX_CARRIER_CHANGE_CHANNEL)
+                case NETv21Msg.Group.Net:
+                    if(msg.Header.Command == (byte)NETv21Msg.Command.Net_Bridge)
                     {
-                        // On a channel change reply, OK carries a bridged NETv1 or NETv2 frame,
-                        // while INVALID means the far device did not answer and is treated as a
+                        // On a bridge reply, OK carries a bridged NETv1 or NETv2 frame,
+                        // while TIMEOUT means the far device did not answer and is treated as a
                         // probe timeout.
                         NetMsg.RespCode respCode = (msg as NetMsg).ResponseCode;
                         switch (respCode)
@@ -140,7 +140,7 @@ namespace Norberio.Discovery
                                 }
                                 break;
 
-                            case NetMsg.RespCode.INVALID:
+                            case NetMsg.RespCode.TIMEOUT:
                                 //TibboTCU bridge also UPK300;
                                 if (OnConnectionTimeout())
                                 {
@@ -186,16 +186,16 @@ namespace Norberio.Discovery
                 case ConnectionData.ApplicationProtocol.NETv2:      //switch to NETv1;
                     switch (((IDeviceConnection)_device).ConnectionData.LogicalPort)
                     {
-                        case ConnectionData.LogicPort.NET:
-                        case ConnectionData.LogicPort.WEB:
-                        case ConnectionData.LogicPort.SERIAL:
+                        case ConnectionData.LogicPort.Ethernet:
+                        case ConnectionData.LogicPort.UPK300:
+                        case ConnectionData.LogicPort.Serial:
                             AppProtocol = ConnectionData.ApplicationProtocol.NETv1;
                             r = false;
                             // The transport protocol must change before the sender is wrapped, so
                             // the NETv1 sender writes NETv1 frames.
                             _sender.Sender.AppProtocol = this.AppProtocol;
                             _sender = new NetV1CmdSender(_sender.Sender);
-                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.EMB, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: switch to NETv1 protocol.", ((IDeviceConnection)_device).ConnectionData.LinkName);
+                            Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: switch to NETv1 protocol.", ((IDeviceConnection)_device).ConnectionData.LinkName);
 
                             // The password list restarts at the first entry each time the probe
                             // falls back to NETv1.
@@ -203,15 +203,15 @@ namespace Norberio.Discovery
                             _sender.SendCmd_Open(_micAppPsw[_micOpeningIdx]);
                             break;
 
-                        case ConnectionData.LogicPort.WIRELESS_IR:
-                        case ConnectionData.LogicPort.WIRELESS_RF:
+                        case ConnectionData.LogicPort.IR:
+                        case ConnectionData.LogicPort.XSND_IR:
                             //silabs? switch from NETv2 to NETv21 without openning;
                             if (_sender.Sender.AppProtocol == ConnectionData.ApplicationProtocol.NETv2)
                             {
                                 AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
                                 r = false;
                                 _sender.Sender.AppProtocol = this.AppProtocol;
-                                _sender = new NetV21CmdSender(_sender.Sender);
+                                _sender = new NetV21CmdSender(_sender.Sender, _ad[0], _endianness);
                                 _sender.SendCmd_ReadID();
                             }
                             break;
@@ -227,7 +227,7 @@ namespace Norberio.Discovery
                     if (_micOpeningIdx < _micAppPsw.Length - 1)
                     {
                         _micOpeningIdx++;
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.EMB, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: NETv1 change open password.", ((IDeviceConnection)_device).ConnectionData.LinkName);
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: NETv1 change open password.", ((IDeviceConnection)_device).ConnectionData.LinkName);
 
                         r = false;
                         if(_micOpeningIdx < MIC_DEV_NUM)
@@ -246,7 +246,7 @@ namespace Norberio.Discovery
                         // The protocol is reset to NETv2 so a later probe starts from the top of
                         // the chain; r stays true, which reports the timeout.
                         AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.EMB, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: discovery timeout.", ((IDeviceConnection)_device).ConnectionData.LinkName);
+                        Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.Discovery, LogEvents.Discovery.DISCOVERY, "Virtual Processor {Link:l}: discovery timeout.", ((IDeviceConnection)_device).ConnectionData.LinkName);
                     }
                     break;
 

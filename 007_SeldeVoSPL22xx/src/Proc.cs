@@ -17,6 +17,8 @@ using Norberio.Common;
 
 namespace SeldeVo.SPL22xx
 {
+    using Log = Norberio.Common.Log;
+
     public class Proc : Processor, IFwUpdateDevice, ILiveControl, IDataListSupported, IAlarmGetter, IPowerLineDevMaster
     {
         #region Alarms
@@ -194,6 +196,34 @@ namespace SeldeVo.SPL22xx
         public int PowerLineDeviceCount;
 
         /// <summary>
+        /// NETv21 unit at address 0; one power line device list per antenna input.
+        /// </summary>
+        public Proc(WDevice device, WDevice.Device model)
+            : base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+        {
+            AutoStatus = new AutoStatus(_endianness);
+            Errors = new Errors();
+            Events = new Events();
+            NetDeviceList = new List<WDevice>();
+            Status = new Status(_endianness);
+            PowerLineDevices = new PowerLineDevices((int)AntennaId.ANTENNA_NUM);
+            for (int i = 0; i < (int)AntennaId.ANTENNA_NUM; i++)
+                PowerLineDevices.Add(new List<PLDevice>());
+            ScanInputIndexesList = new List<int> { (int)AntennaId.Ant1A, (int)AntennaId.Ant1B, (int)AntennaId.Ant2A, (int)AntennaId.Ant2B };
+            PlmTimeout = new U16Data(_endianness);
+            IsPwrLineDeviceScaRunning = new BoolData();
+            AntennaScanMode = new AntennaScanMode();
+            _upgrader = new Netv21FwUpgrader(this);
+            Blinker = new Blinker(this, null);
+            _pldBrowsing = new List<WDevice>();
+            _tmrScan = new System.Timers.Timer(1000);
+            _tmrScan.Elapsed += OnTmrScan_Elapsed;
+
+            LoadDataList();
+            Parameters = DataList.Domains.ContainsKey(DataId.UserBasic.DOMAIN) ? DataList.Domains[DataId.UserBasic.DOMAIN].Parameters : new DataList.Parameters();
+        }
+
+        /// <summary>
         /// Positive replies are decoded; negative ones are routed by group so firmware, antenna and
         /// data list errors are handled apart.
         /// </summary>
@@ -218,7 +248,7 @@ namespace SeldeVo.SPL22xx
                     }
 
                     if (!handled)
-                        OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND);
+                        OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     else
                         if (raiseEvt)
                             OnDataChanged((NETv21Msg.Group)dMsg.Header.Group, (NETv21Msg.Command)dMsg.Header.Command);
@@ -226,24 +256,25 @@ namespace SeldeVo.SPL22xx
                 catch (MsgPayloadSizeException e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(this._device.DeviceModel));
-                    OnErrorResponse(dMsg, Msg.ParseError.PAYLOAD_SIZE_ERROR, e);
+                    OnErrorResponse(dMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(this._device.DeviceModel));
-                    OnErrorResponse(dMsg, Msg.ParseError.DATA_ERROR, e);
+                    OnErrorResponse(dMsg, Msg.ParseError.RAISED_EX, e);
                 }
             }
             else
             {
                 switch ((NETv21Msg.Group)dMsg.Header.Group)
                 {
-                    case NETv21Msg.Group.FW_UPGRADE:
+                    case NETv21Msg.Group.Bootloader:
                         switch ((NETv21Msg.Command)dMsg.Header.Command)
                         {
-                            case NETv21Msg.Command.FW_START:
-                            case NETv21Msg.Command.FW_DATA_STREAM:
-                            case NETv21Msg.Command.FW_END:
+                            case NETv21Msg.Command.Bootloader_Read:
+                            case NETv21Msg.Command.Bootloader_Erase:
+                            case NETv21Msg.Command.Bootloader_Write:
+                            case NETv21Msg.Command.Bootloader_Exec:
                                 // Firmware replies that are not positive still go to the upgrader
                                 // while it runs, so it can react to a refused step; outside an
                                 // update they are dropped.
@@ -255,16 +286,16 @@ namespace SeldeVo.SPL22xx
                                 break;
 
                             default:
-                                OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND);
+                                OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, null);
                                 break;
                         }
                         break;
 
-                    case NETv21Msg.Group.ANTENNA_PLM:
-                        if (dMsg.Header.Command == (byte)NETv21Msg.Command.PLM_MODULE_CTL)
+                    case NETv21Msg.Group.Plm:
+                        if (dMsg.Header.Command == (byte)NETv21Msg.Command.Plm_Communication)
                         {
                             //Handle Antenna error responses.
-                            if (dMsg.ResponseCode == NetMsg.RespCode.ANTENNA_ERROR)
+                            if (dMsg.ResponseCode == NetMsg.RespCode.NET_ERROR)
                             {
                                 byte targetDeviceChannel = 0;
                                 byte targetDeviceIndex = 0;
@@ -286,16 +317,16 @@ namespace SeldeVo.SPL22xx
                             }                            
                             
                             Log.Trace(string.Format("NOT HANDLED PLM ERROR: {0}", dMsg.ResponseCode.ToString()));
-                            OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND);
+                            OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, null);
                         }
                         else
                         {
-                            OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND);
+                            OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, null);
                         }
                         break;
 
-                    case NETv21Msg.Group.DATA_LIST:
-                        if (dMsg.Header.Command == (byte)NETv21Msg.Command.DATA_LIST_CTL)
+                    case NETv21Msg.Group.DataList:
+                        if (dMsg.Header.Command == (byte)NETv21Msg.Command.DataList_Data)
                         {
                             Exception ex = null;
 
@@ -312,12 +343,12 @@ namespace SeldeVo.SPL22xx
                                     ex = new Exception("Parameter: " + param.DisplayName);
                                 }
                             }
-                            OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND, ex);
+                            OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, ex);
                         }
                         break;
 
                     default:
-                        OnErrorResponse(dMsg, Msg.ParseError.INVALID_COMMAND);
+                        OnErrorResponse(dMsg, Msg.ParseError.UNHANDLED_CMD, null);
                         break;
                 }
             }
@@ -338,10 +369,10 @@ namespace SeldeVo.SPL22xx
 
             switch ((NETv21Msg.Group)msg.Header.Group)
             {
-                case NETv21Msg.Group.SYSTEM:
+                case NETv21Msg.Group.System:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.SYS_STATUS:
+                        case NETv21Msg.Command.System_Status:
                             this.Status.SetFromPayload(msg.Payload, 0);
                             // Pending errors and events flagged in the status are fetched right
                             // away, so they are read only when the unit reports them.
@@ -349,24 +380,24 @@ namespace SeldeVo.SPL22xx
                             if (this.Status.EventsPending) this.SendCmd_ReadEvents();
                             break;
 
-                        case NETv21Msg.Command.SYS_WHO:
-                            this._verMain = Version.CreateFromPayload(false, msg.Payload, 0, Device.Spl_22xx, true, 0);
+                        case NETv21Msg.Command.System_Who:
+                            this._verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.Spl_22xx, true, 0);
                             break;
 
-                        case NETv21Msg.Command.SYS_ERRORS:
+                        case NETv21Msg.Command.System_Error:
                             // Errors are ignored while the bootloader is running, and an empty
                             // payload is skipped.
                             if (!this._node.Who.IsBLRunning && msg.PayloadSize >= 1)
                                 this.Errors.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv21Msg.Command.SYS_EVENTS:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 this.Events.SetFromPayload(msg.Payload, 0);
                                 // A new-amplifier event refreshes status and parameters but not
                                 // the device list; the list is rebuilt when discovery ends.
-                                if (Events.Codes.Contains(Events.Code.NewPowerLineDevice))
+                                if (Events.Codes.Contains(Events.Code.PWR_ON))
                                     BrowseMain(false);
                             }
                             break;
@@ -377,16 +408,16 @@ namespace SeldeVo.SPL22xx
                     }
                     break;
 
-                case NETv21Msg.Group.DATA_LIST:
+                case NETv21Msg.Group.DataList:
                     if (this.DataList != null)
                     {
                         switch ((NETv21Msg.Command)msg.Header.Command)
                         {
-                            case NETv21Msg.Command.DATA_LIST_VER:
+                            case NETv21Msg.Command.DataList_Ver:
                                 this.DataList.Ver_SetFromPayload(msg.Payload, 0);
                                 break;
 
-                            case NETv21Msg.Command.DATA_LIST_CTL:
+                            case NETv21Msg.Command.DataList_Data:
                                 this.DataList.Data_SetFromPayload(msg.Payload, 0);
                                 break;
 
@@ -401,18 +432,18 @@ namespace SeldeVo.SPL22xx
                     }
                     break;
 
-                case NETv21Msg.Group.CONFIG:
+                case NETv21Msg.Group.Control:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.CFG_AUTO:
+                        case NETv21Msg.Command.Control_Autostatus:
                             AutoStatus.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv21Msg.Command.CFG_BLINKER:
+                        case NETv21Msg.Command.Control_Blink:
                             this.Blinker.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv21Msg.Command.CFG_SAVE:
+                        case NETv21Msg.Command.Control_Save:
                             break;
 
                         default:
@@ -421,12 +452,13 @@ namespace SeldeVo.SPL22xx
                     }
                     break;
 
-                case NETv21Msg.Group.FW_UPGRADE:
+                case NETv21Msg.Group.Bootloader:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.FW_START:
-                        case NETv21Msg.Command.FW_DATA_STREAM:
-                        case NETv21Msg.Command.FW_END:
+                        case NETv21Msg.Command.Bootloader_Read:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Write:
+                        case NETv21Msg.Command.Bootloader_Exec:
                             //Checks if the upgrade manager is running.
                             if (_upgrader.Running)
                             {
@@ -444,10 +476,10 @@ namespace SeldeVo.SPL22xx
                     }
                     break;
 
-                case NETv21Msg.Group.ANTENNA_PLM:
+                case NETv21Msg.Group.Plm:
                     switch ((NETv21Msg.Command)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.PLM_MODULE_CTL:
+                        case NETv21Msg.Command.Plm_Communication:
                             //Retrieve the target device id (channel and device index in that channel)
                             byte targetDeviceChannel = 0;
                             byte targetDeviceIndex = 0;
@@ -464,11 +496,11 @@ namespace SeldeVo.SPL22xx
                             
 
                             break;
-                        case NETv21Msg.Command.PLM_COM_TIMEOUT:
+                        case NETv21Msg.Command.Plm_CommunicationTimeout:
                             this.PlmTimeout.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv21Msg.Command.PLM_GET_DEVICE_LIST:
+                        case NETv21Msg.Command.Plm_GetDevices:
                             if (msg.PayloadSize == 4)
                             {
                                 //Reset the network device lists.
@@ -507,7 +539,7 @@ namespace SeldeVo.SPL22xx
                             }
                             break;
                         
-                        case NETv21Msg.Command.PLM_GET_SCAN_RUNNING:                                                        
+                        case NETv21Msg.Command.Plm_Discovery:                                                        
                             IsPwrLineDeviceScaRunning.SetFromPayload(msg.Payload, 0);
                                                         
                             //In case of the master is connected by RCS the time slave tries to check the state
@@ -519,7 +551,7 @@ namespace SeldeVo.SPL22xx
 
                             break;
 
-                        case NETv21Msg.Command.PLM_GET_SCAN_STATUS:
+                        case NETv21Msg.Command.Plm_DiscoveryInfo:
                             if (msg.PayloadSize >= 3)
                             {
                                 byte runninProcess = msg.Payload[0];
@@ -557,7 +589,7 @@ namespace SeldeVo.SPL22xx
                             
                             break;
 
-                        case NETv21Msg.Command.PLM_GET_DEVICE_INFO:
+                        case NETv21Msg.Command.Plm_DeviceInfo:
                             // The info reply must be exactly 8 bytes: channel, index, input, type
                             // and a 4-byte bus id.
                             if (msg.PayloadSize == 8)
@@ -580,9 +612,9 @@ namespace SeldeVo.SPL22xx
                                 PLDevice dev;
                                 switch (deviceType)
                                 {
-                                    case PLDevice.Type.Xfa13:
-                                    case PLDevice.Type.Xfa12:
-                                    case PLDevice.Type.Xfa23:
+                                    case PLDevice.Type.BFA:
+                                    case PLDevice.Type.LFA:
+                                    case PLDevice.Type.ADFA:
                                         dev = new xFA.xFA(this.Parent);
                                         break;
 
@@ -608,12 +640,8 @@ namespace SeldeVo.SPL22xx
                             }
                             break;
 
-                        case NETv21Msg.Command.PLM_GET_DISCOVERY:
+                        case NETv21Msg.Command.Plm_DiscoveryMode:
                             this.AntennaScanMode.SetFromPayload(msg.Payload, 0);
-                            break;
-
-                        case NETv21Msg.Command.PLM_END_DISCOVERY_INFO:
-                            this.SendCmd_ReadPlmGetDevices();
                             break;
 
                         default:
@@ -674,7 +702,7 @@ namespace SeldeVo.SPL22xx
 
         private void BrowseIdentify()
         {
-            this._sender.SendCmd_DataListReadData(this.Parameters[P.PRODUCT_VER]);
+            this.SendCmd_ReadAppVer();
             
             this.SendCmd_ReadPlmGetDevices();
         }
@@ -713,7 +741,7 @@ namespace SeldeVo.SPL22xx
             {
                 // A data list that fails to load is only logged, so the processor keeps working
                 // with whatever was loaded.
-                this.DataList.LoadFromXml(dl, this.SetFormPayloadBinaryDataListParameter);
+                this.DataList.LoadFromXml(dl, null);
             }
             catch (Exception e)
             {
@@ -729,7 +757,7 @@ namespace SeldeVo.SPL22xx
         }
         public void SendCmd_ReadStatus()
         {
-            ((NetV2CmdSender)this._sender).SendCmd_ReadStatus(TxPriorityLevel.LEVEL_1);
+            ((NetV2CmdSender)this._sender).SendCmd_ReadStatus(TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadErrors()
@@ -1012,7 +1040,7 @@ namespace SeldeVo.SPL22xx
         {
             string inputName = "";
 
-            switch ((Devices.AntennaId)input)
+            switch ((AntennaId)input)
             {
                 case AntennaId.Ant1A:
                     inputName = "1A";

@@ -26,7 +26,8 @@ namespace SeldeVo.SPL22xx
         Red,
         Yellow,
         Blue,
-        Cyan
+        Cyan,
+        Magenta
     };
 
     public class SPL22xx : WDevice, IDeviceConnection, INetMaster, INetIfSupported, IRemotableDevice
@@ -160,7 +161,7 @@ namespace SeldeVo.SPL22xx
 
         public List<WDevice> ConnectedDeviceList
         {
-            get { return _mainProc.NetDeviceList; }
+            get { return ((Proc)_mainProc).NetDeviceList; }
         }
 
         public INetIfDevice GetNetIfDevice
@@ -169,8 +170,8 @@ namespace SeldeVo.SPL22xx
             {
                 // A new TibboMgr is built on every read, so edits made to one instance never reach
                 // the next.
-                INetIfDevice defDevice = new TibboMgr();
-                defDevice.EditableParmeters = EditableParmeters.IP | EditableParmeters.DHCP | EditableParmeters.Subnet;
+                TibboMgr defDevice = new TibboMgr();
+                defDevice.EditableParmeters = EditableParmeters.Dhcp | EditableParmeters.SubnetMask;
                 return defDevice;
             }
         }
@@ -191,7 +192,7 @@ namespace SeldeVo.SPL22xx
 
                     // Every mode other than disabled registers the device with the remote server,
                     // passing along the chosen mode.
-                    if (_masterControlMode != MasterControlAllowedMode.disabled)
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);           // notify listener that this device has been booted
                     }
@@ -219,7 +220,7 @@ namespace SeldeVo.SPL22xx
 
                     // Any slave mode other than disabled turns the device into a slave driven by
                     // the slave manager.
-                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.disabled;      // We enable ControlledBySlaveManager and turn the device into a slave on remote master controling
+                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.None;      // We enable ControlledBySlaveManager and turn the device into a slave on remote master controling
                     OnPropertyChanged("SlaveControlMode");
                 }
             }

@@ -91,6 +91,53 @@ namespace SeldeVo.MATF
         private List<RemoteScanRange> _predefinedScanRanges;
         #endregion
 
+        /// <summary> Antenna devices are reached only once the unit reports its power line initialised </summary>
+        public bool IsPowerLineSupported => Config.PlmInitialized;
+
+        /// <summary> The antenna devices found on the power line are the devices of this net master </summary>
+        internal List<WDevice> NetDeviceList => PowerLineDevices.SelectMany(list => list).Cast<WDevice>().ToList();
+
+        /// <summary>
+        /// Board addresses run from the main board (0) to the spectrum analyzer (0x0C), one address
+        /// array entry each.
+        /// </summary>
+        public Proc(WDevice device, WDevice.Device model)
+            : base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NETv21, Enumerable.Range(0, (int)NetAd.SpectrumAnalizer + 1).Select(i => (byte)i).ToArray(),
+                   new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+        {
+            InputSlots = new List<InputSlot>();
+            OutputSlots = new List<OutputSlot>();
+            Data = new Data.Data();
+            Parameters = Data.Parameters;
+            _parameters = Parameters.Values.Where(p => p != null).ToDictionary(p => p.Address, p => p);
+            Name = (StringParameter)Parameters[ParameterId.CONFIG_NAME_8TO4];
+            Name_14 = (StringParameter)Parameters[ParameterId.CONFIG_NAME_4TO2_1ST];
+            Name_58 = (StringParameter)Parameters[ParameterId.CONFIG_NAME_4TO2_2ND];
+            matrixConfig = (EnumParameter<DL_Config>)Parameters[ParameterId.CONFIG_CONFIG];
+            _saInputSelection = (EnumParameter<DL_5xxSaInSel>)Parameters[ParameterId.SA_IN__GROUP_FIRST];
+            _saMode = (EnumParameter<SaMode>)SeldeVo.MATF.Data.SaParameters.Parameters[SeldeVo.MATF.Data.SaParameters.SA_MODE_AD];
+            _saSweepTime = (UInt16Parameter)SeldeVo.MATF.Data.SaParameters.Parameters[SeldeVo.MATF.Data.SaParameters.SA_MEASURE_TIME];
+
+            _upgrader = new Netv21FwUpgrader(this);
+            AutoStatus = new AutoStatus(_endianness);
+            AlarmManager = new DeviceAlarmManager(this);
+            Events = new Events();
+            Status = new Status(_endianness);
+            Config = new Config(_endianness);
+            BoosterManager = new BoosterManager();
+            SpectrumAnalyzer = new SpectrumAnalyzer(this, _ad[(int)NetAd.SpectrumAnalizer], _endianness);
+            InterConnection = new InterconnectionBoard(this, _ad[(int)NetAd.ControlBoard], _endianness);
+            _channels = new List<Channel> { SpectrumAnalyzer };
+
+            RemoteScanRanges = new RemoteScanRanges();
+            _predefinedScanRanges = new List<RemoteScanRange>();
+            // The analyzer scans with a fixed 50 kHz step (see SpectrumAnalyzer.SendCmd_StartRemoteScan).
+            ScanSteps = new List<int> { 50000 };
+            SweepTimeList = new List<int>();
+            AttenuationList = Enum.GetValues(typeof(SaMode)).Cast<int>().ToList();
+            InputSelections = new List<SpectrumAnalyzerInput>();
+        }
+
         //Matrix
         private void InitializeSlots()
         {

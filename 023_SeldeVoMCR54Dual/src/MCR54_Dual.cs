@@ -444,7 +444,7 @@ namespace SeldeVo.MCR54_Dual
 
         public void RemoteConnectionOpened(Norberio.Transport.Sender sender)
         {
-            // Data from the remote link is NET/TCP framed, so the sender's protocol is set before
+            // Data from the remote link is NETv2.1 framed, so the sender's protocol is set before
             // the processor starts sending through it.
             sender.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
             _mainProc.Sender = sender;
@@ -475,7 +475,7 @@ namespace SeldeVo.MCR54_Dual
             // queued or reported.
             if (_devConnMgr.IsPortOpened)
             {
-                // The raw bytes are wrapped as a HID application packet before being queued on the
+                // The raw bytes are wrapped as a NETv2.1 packet before being queued on the
                 // local connection.
                 _devConnMgr.CommMgr.SendMsg((Norberio.Protocol.Msg)Norberio.Protocol.NETv2Pkt.Encode(data, Norberio.Protocol.ProtocolType.NETv21), priority);
             }

@@ -140,8 +140,10 @@ namespace SeldeVo.MCR54_Dual
             foreach (var rx in Receivers)
             {
                 Parameters rxParameters = null;
+                // A receiver's parameters are there only when the data list was loaded.
                 user?.ChParameters.TryGetValue((int)rx.RxIndex, out rxParameters);
-                rx.SetParameters(rxParameters ?? new Parameters());
+                if (rxParameters != null)
+                    rx.SetParameters(rxParameters);
             }
         }
 
@@ -346,7 +348,7 @@ namespace SeldeVo.MCR54_Dual
                 case WDevice.BrowsingMode.ChMemAccess:
                     break;
                 case WDevice.BrowsingMode.Identify:
-                    foreach (var rx in Receivers)
+                    foreach (var rx in Receivers.Where(r => r.Parameters != null))
                         rx.BrowseIdentify();
                     break;
                 default:
@@ -356,7 +358,7 @@ namespace SeldeVo.MCR54_Dual
                     SendCmd_ReadBridgeEnable();
                     foreach (var p in Parameters.Values.Where(p => p.IsSupportedByTarget(_verMain)))
                         SendCmd_DataListReadData(p);
-                    foreach (var rx in Receivers)
+                    foreach (var rx in Receivers.Where(r => r.Parameters != null))
                         rx.Browse();
                     break;
             }
@@ -388,6 +390,8 @@ namespace SeldeVo.MCR54_Dual
                 if (rxIndex >= Receivers.Count)
                     break;
                 var rx = Receivers[rxIndex++];
+                if (rx.Parameters == null)
+                    continue;
                 foreach (XElement e in xRx.Elements())
                 {
                     int id;

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using Norberio.Common;
 using SeldeVo.Extensions;
 using Norberio.Protocol;
-using Norberio.Protocol.Dantev3;
 using Norberio.Transport;
 using Brarolio.Core.DataList;
 

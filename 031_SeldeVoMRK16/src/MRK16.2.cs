@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using Norberio.Protocol;
 using Norberio.Common;
 using SeldeVo.MRK16;
-using SeldeVo.MRK16.RTypes;
-using Protocol.Constants;
-using Tibbo.Shared;
 using Log.Core;
 using Norberio.Common.Exceptions;
 using Brarolio.Core.DataList;
-using Brarolio.Core.Dal;
 
 
 namespace SeldeVo.MRK16
@@ -169,11 +165,11 @@ namespace SeldeVo.MRK16
 
         #region IRemoteScanChannelExt
 
-        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.BW_50MHZ)
+        public void SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw = ScanFilterBw.Wide)
         {
             // Only the 50 MHz filter is accepted. The step argument is not sent; a fixed 50000 is
             // passed instead.
-            if (bw != ScanFilterBw.BW_50MHZ)
+            if (bw != ScanFilterBw.Wide)
             {
                 throw new Exception("Filter bandwidth not supported.");
             }
@@ -189,7 +185,7 @@ namespace SeldeVo.MRK16
         {
             // The name is written through the processor's user parameter list, not through this
             // channel's sender.
-            _proc.SendCmd_DataListWriteData(_proc.UserParameters[Names.N_NAME], name);
+            _proc.SendCmd_DataListWriteData(_proc.UserParameters[(uint)DataId.UserBasic.UserId.DEVICE_NAME], name);
         }
         public void SendCmd_ReadTuneCh() { }
         public void SendCmd_WriteTuneCh(int gr, int ch) { }

@@ -6,7 +6,7 @@ using Brarolio.Core.DataList;
 using Norberio.Common;
 using SeldeVo.Extensions;
 using Norberio.Physical;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.RemoteControl;
 using Norberio.Tibbo;
@@ -105,7 +105,7 @@ namespace SeldeVo.MRK16
         /// <summary>
         /// Forwards Timeout event on each communication
         /// </summary>
-        public event Protocol.Msg.EventHandler Timeout
+        public event Msg.EventHandler Timeout
         {
             add { _devConnMgr.CommunicationTimeout += value; }
             remove { _devConnMgr.CommunicationTimeout -= value; }

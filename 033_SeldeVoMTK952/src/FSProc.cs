@@ -7,13 +7,12 @@ using Norberio.Common.Data;
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
 using Norberio.Physical;
-using Norberio.Physical.ConnectionData;
-using Norberio.Physical.ConnectionData.Target;
+using static Norberio.Physical.ConnectionData;
 using Norberio.Protocol;
 using Norberio.Transport;
 using Norberio.RemoteControl;
 using SeldeVo.MTK952.Preset;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using static Norberio.Protocol.NETv2Msg;
 using System.Threading;
 
@@ -1983,7 +1982,7 @@ namespace SeldeVo.MTK952
 				netSenderGen.SendCmd_WriteAutoStatus(enabled, ms);
 		}
 
-		public void SendCmd_ReadStatusEx(CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.Normal)
+		public void SendCmd_ReadStatusEx(CommMgr.TxPriorityLevel priority = CommMgr.TxPriorityLevel.Medium)
 		{
 			((NetV2CmdSender)_sender).SendCmd_ReadStatusEx(priority);
 		}

@@ -1,5 +1,3 @@
-using SeldeVo.Transport;
-
 namespace SeldeVo.MTK952
 {
     public enum MenuType { Basic, Advance };

@@ -1,7 +1,6 @@
 using Norberio.Common.Exceptions;
 using System;
 using System.Collections.Generic;
-using Norberio.Tibbo.Utilities;
 
 namespace SeldeVo.MTK952
 {

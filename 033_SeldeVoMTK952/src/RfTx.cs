@@ -1146,7 +1146,7 @@ namespace SeldeVo.MTK952
             /// <summary>
             /// Operations modes modified flag.
             /// </summary>
-            public Dictionary<Param.Index, Boolean> Modified;
+            public Dictionary<Mode.Param.Index, Boolean> Modified;
             #endregion
 
             /// <summary>
@@ -2558,7 +2558,7 @@ namespace SeldeVo.MTK952
         /// Send cmd to read mode ctrl.
         /// </summary>
         /// <param name="param">Mode param.</param>
-        public void SendCmd_ReadModeCtrl(Param.Index param)
+        public void SendCmd_ReadModeCtrl(Mode.Param.Index param)
         {
             ((NetV2CmdSender)this._sender).SendCmd_ReadModeCtrl((byte)param);
         }
@@ -2567,7 +2567,7 @@ namespace SeldeVo.MTK952
         /// Check mode write.
         /// </summary>
         /// <param name="param">Mode param.</param>
-        private void CheckModeWrite(Param.Index param)
+        private void CheckModeWrite(Mode.Param.Index param)
         {
             // This checks only that the selected mode is enabled; param is not used here.
             if(!Modes.IsEnabled(SelectedMode))

@@ -1,8 +1,5 @@
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
-using Norberio.Tibbo.Common;
-using Norberio.Tibbo.Common.Physical;
-using Norberio.Tibbo.Utilities;
 using System.Collections.Generic;
 
 namespace SeldeVo.MTK952

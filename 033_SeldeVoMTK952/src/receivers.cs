@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SeldeVo.MTK952.Mode;
-using Norberio.Tibbo.Common.Physical;
 
 namespace SeldeVo.MTK952
 {

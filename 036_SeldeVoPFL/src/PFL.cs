@@ -1,14 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using Norberio.Protocol;
 using Norberio.Physical;
 using Norberio.Transport;
 using Norberio.Common;
+using Norberio.Common.Exceptions;
 using Norberio.Tibbo;
 using Norberio.RemoteControl;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.PFL
 {
+	using Log = Norberio.Common.Log;
+
 	//*************************************************************************
 
 	public class PFL : ConnectionDevice, INetIfSupported, IRemotableDevice
@@ -46,7 +51,7 @@ namespace SeldeVo.PFL
 		{
 			// A new TibboMgr is built on every read, with IP, subnet and gateway taken from the
 			// database. Changes take effect only after a reboot.
-			get { return new TibboMgr() { EditableParmeters = EditableParmeters.IpFromDb | EditableParmeters.SubnetFromDb | EditableParmeters.GatewayFromDb, IsRebootRequired = true }; }
+			get { return new TibboMgr() { EditableParmeters = EditableParmeters.SubnetMask | EditableParmeters.Gateway, IsRebootRequired = true }; }
 		}
 
 		#endregion
@@ -65,7 +70,7 @@ namespace SeldeVo.PFL
 					// Any mode other than NONE registers this device with the remote server under
 					// that mode, and NONE unregisters it. This only happens on a real change, so
 					// setting the same value again sends nothing.
-					if (_masterControlMode != MasterControlAllowedMode.NONE)
+					if (_masterControlMode != MasterControlAllowedMode.None)
 					{
 						RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
 					}
@@ -119,7 +124,7 @@ namespace SeldeVo.PFL
 			// The remote link must use the NETV21 application protocol, and the processor sender
 			// is replaced before the connected flag and event are raised. Listeners therefore
 			// already send through the manager.
-			sender.AppProtocol = ConnectionData.ApplicationProtocol.NETV21;
+			sender.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
 			_mainProc.Sender = sender;
 
 			IsConnectedThroughSlaveManager = true;
@@ -184,6 +189,15 @@ namespace SeldeVo.PFL
 
 		#endregion
 
+		public Proc(WDevice device, WDevice.Device model)
+			: base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(), WDevice.Endianness.Little, model)
+		{
+			AutoStatus = new AutoStatus(_endianness);
+			Errors = new Errors();
+			Events = new Events();
+			_upgrader = new Netv21FwUpgrader(this);
+		}
+
 		//---------------------------------------------------------------------
 		//	Core : receiver
 		//---------------------------------------------------------------------
@@ -207,7 +221,7 @@ namespace SeldeVo.PFL
 					if (!bDone)
 						bDone = base.HandleRxMsg(m);
 					if (!bDone)
-						OnErrorResponse(m, Msg.ParseError.Unknown);
+						OnErrorResponse(m, Msg.ParseError.UNHANDLED_CMD, null);
 					else
 						if (raiseEvt)
 						OnDataChanged((NETv21Msg.Group)m.Header.Group, (NETv21Msg.Command)m.Header.Command);
@@ -215,25 +229,25 @@ namespace SeldeVo.PFL
 				catch (MsgPayloadSizeException exc)
 				{
 					Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-					OnErrorResponse(m, Msg.ParseError.MsgLength, exc);
+					OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, exc);
 				}
 				catch (Exception exc)
 				{
 					Log.TraceException(exc, WDevice.GetCommercialName(_device.DeviceModel));
-					OnErrorResponse(m, Msg.ParseError.Other, exc);
+					OnErrorResponse(m, Msg.ParseError.RAISED_EX, exc);
 				}
 			}
 			else
 			{
 				switch (((NETv21Msg.Group)m.Header.Group))
 				{
-					case NETv21Msg.Group.WUPGRADE:
+					case NETv21Msg.Group.Bootloader:
 						switch ((NETv21Msg.Command)m.Header.Command)
 						{
-							case NETv21Msg.Command.START_UPGRADE:
-							case NETv21Msg.Command.START_BOOTPBIT_UPGRADE_R1:
-							case NETv21Msg.Command.DONE:
-							case NETv21Msg.Command.WRITE:
+							case NETv21Msg.Command.Bootloader_Erase:
+							case NETv21Msg.Command.Bootloader_Read:
+							case NETv21Msg.Command.Bootloader_Exec:
+							case NETv21Msg.Command.Bootloader_Write:
 								// A negative reply to an upgrade step still goes to the upgrader
 								// while it runs, so it can react to the refusal. When no upgrade
 								// is running the reply is dropped without an error.
@@ -241,16 +255,12 @@ namespace SeldeVo.PFL
 									_upgrader.RxMsg(m);
 								break;
 							default:
-								OnErrorResponse(m, Msg.ParseError.MsgId);
+								OnErrorResponse(m, Msg.ParseError.UNHANDLED_CMD, null);
 								break;
 						}
 						break;
-					// Negative replies in the TIBBO_EEPROM group are ignored on purpose and raise
-					// no error.
-					case NETv21Msg.Group.TIBBO_EEPROM:
-						break;
 					default:
-						OnErrorResponse(m, Msg.ParseError.MsgId);
+						OnErrorResponse(m, Msg.ParseError.UNHANDLED_CMD, null);
 						break;
 				}
 
@@ -273,40 +283,39 @@ namespace SeldeVo.PFL
 
 			switch ((NETv21Msg.Group)msg.Header.Group)
 			{
-				case NETv21Msg.Group.GENERAL:
+				case NETv21Msg.Group.System:
 					switch ((NETv21Msg.Command)msg.Header.Command)
 					{
-						case NETv21Msg.Command.READ_PRODUCTVER_BL_V2:
-						case NETv21Msg.Command.READ_PRODUCTVER_NON_BL: //it is the reply to the device that is not in boot loader mode and should provide the running product ver
+						case NETv21Msg.Command.System_ProdName: //it is the reply to the device that is not in boot loader mode and should provide the running product ver
 							break;
-						case NETv21Msg.Command.READ_FIRMWAREVER_BL_V2:
+						case NETv21Msg.Command.System_AppVer:
 							// The version layout is chosen from the payload size rather than
 							// fixed, so different firmware reply formats decode through one path.
 							_verMain = Version.CreateFromPayload(false, msg.Payload, 0, Device.PFL, true, Version.GetFormatFromSize(msg.PayloadSize, 1));
 							break;
 
-						case NETv21Msg.Command.READ_ERROR:
+						case NETv21Msg.Command.System_Error:
 							// Error payloads are ignored while the boot loader is running, and an
 							// empty payload leaves Errors unchanged.
 							if (!_node.Who.IsBLRunning)
 								if (msg.PayloadSize >= 1)
 								this.Errors.SetFromPayload(msg.Payload, 0);
 							break;
-						case NETv21Msg.Command.READ_EVENT:
+						case NETv21Msg.Command.System_Event:
 							if (msg.PayloadSize >= 1)
 							{
 								this.Events.SetFromPayload(msg.Payload, 0);
-								// When the device reports a completed firmware update, the
-								// extended status is read again so the cached state matches the
-								// new firmware.
-								if (this.Events.Codes.Contains(Events.Code.FirmwareUpdated))
+								// When the device reports it powered on (as after a firmware
+								// update), the extended status is read again so the cached state
+								// matches the device.
+								if (this.Events.Codes.Contains(Events.Code.PWR_ON))
 								{
 									BrowseMain(false);
 								}
 							}
 							break;
 
-						case NETv21Msg.Command.READ_WHO_NETV21:
+						case NETv21Msg.Command.System_Who:
 							// In the antenna browsing modes, ExecBrowse does not send read-who.
 							// Instead each who reply received while browsing sends the next
 							// read-who request.
@@ -320,7 +329,8 @@ namespace SeldeVo.PFL
 										break;
 								}
 							}
-
+							// The base processor stores the who data.
+							bDone = false;
 							break;
 
 						default:
@@ -329,24 +339,12 @@ namespace SeldeVo.PFL
 					}
 					break;
 
-				case NETv21Msg.Group.TIBBO_EEPROM:
+				case NETv21Msg.Group.Control:
 					switch ((NETv21Msg.Command)msg.Header.Command)
 					{
-						case NETv21Msg.Command.READ:
-						case NETv21Msg.Command.TIBBO_WRITE:
+						case NETv21Msg.Command.Control_Save:
 							break;
-						default:
-							bDone = false;
-							break;
-					}
-					break;
-
-				case NETv21Msg.Group.WAUTOSTT:
-					switch ((NETv21Msg.Command)msg.Header.Command)
-					{
-						case NETv21Msg.Command.WRITE:
-							break;
-						case NETv21Msg.Command.READ:
+						case NETv21Msg.Command.Control_Autostatus:
 							this.AutoStatus.SetFromPayload(msg.Payload, 0);
 							break;
 						default:
@@ -355,12 +353,13 @@ namespace SeldeVo.PFL
 					}
 					break;
 
-				case NETv21Msg.Group.WUPGRADE:
+				case NETv21Msg.Group.Bootloader:
 					switch ((NETv21Msg.Command)msg.Header.Command)
 					{
-						case NETv21Msg.Command.START_UPGRADE:
-						case NETv21Msg.Command.START_BOOTPBIT_UPGRADE_R1:
-						case NETv21Msg.Command.DONE:
+						case NETv21Msg.Command.Bootloader_Erase:
+						case NETv21Msg.Command.Bootloader_Read:
+						case NETv21Msg.Command.Bootloader_Exec:
+						case NETv21Msg.Command.Bootloader_Write:
 							// Upgrade replies that arrive while no upgrade is running are left to
 							// the base processor.
 							if (_upgrader.Running)
@@ -487,7 +486,7 @@ namespace SeldeVo.PFL
 			}
 
 			if (enabled && ms == 0)
-				throw new Common.Exceptions.InvalidParamException("Can't enable autostatus with 0 ms period.");
+				throw new InvalidParamException("Can't enable autostatus with 0 ms period.");
 			((NetV2CmdSender)(NetV21CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
 		}
 		public void SendCmd_SaveAllParam()

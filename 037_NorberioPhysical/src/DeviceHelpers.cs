@@ -16,6 +16,15 @@ namespace Norberio.Physical
             public string PnPDeviceId { get; set; }
 
             public string ParentDeviceId { get; set; }
+            public string Description { get; set; }
+
+            /// <summary>
+            /// Port number of a "COMn" port name, e.g. 3 for "COM3".
+            /// </summary>
+            public int COM => int.Parse(Port.Substring(3));
+            public string DeviceID => PnPDeviceId;
+
+            public static List<ComPortInfo> GetCOMPortsInfo() => GetActivePorts();
         }
 
         /// <summary>
@@ -112,6 +121,7 @@ namespace Norberio.Physical
                         var ci = new ComPortInfo();
                         ci.Port = (string)device.GetPropertyValue("DeviceID");
                         ci.PnPDeviceId = (string)device.GetPropertyValue("PNPDeviceID");
+                        ci.Description = (string)device.GetPropertyValue("Description");
 
                         if (!string.IsNullOrEmpty(ci.Port) && !string.IsNullOrEmpty(ci.PnPDeviceId))
                         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Norberio.Common.Exceptions;
-using WMeta.Mode;
 
 namespace SeldeVo.MTK952.Mode
 {

@@ -1,5 +1,6 @@
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {

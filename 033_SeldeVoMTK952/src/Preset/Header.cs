@@ -1,4 +1,5 @@
 using System;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {

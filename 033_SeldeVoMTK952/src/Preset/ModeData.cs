@@ -1,6 +1,7 @@
 using System;
 
 using SeldeVo.MTK952.Mode;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {
@@ -120,7 +121,7 @@ namespace SeldeVo.MTK952.Preset
                         {
                             // Editability is copied from the mode definition before parsing, so
                             // the parser sees this mode's rules.
-                            HPF.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.HP_FILTER].IsEditable;
+                            HPF.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.HP_FILTER].IsEditable;
                             HPF.SetFromPayload(data, index);
                         }
                         break;
@@ -130,8 +131,8 @@ namespace SeldeVo.MTK952.Preset
                         {
                             // The values table must be set before SetFromPayload, because the
                             // parser maps the raw byte through it.
-                            LPF.ValuesTable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.LP_FILTER].ValuesTable;
-                            LPF.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.LP_FILTER].IsEditable;
+                            LPF.ValuesTable = Modes.Data[ModeCode].Params[Mode.Param.Index.LP_FILTER].ValuesTable;
+                            LPF.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.LP_FILTER].IsEditable;
                             LPF.SetFromPayload(data, index);
                         }
                         break;
@@ -139,7 +140,7 @@ namespace SeldeVo.MTK952.Preset
                     case Param.ModePre:
                         if (Modes.Data.ContainsKey(ModeCode))
                         {
-                            Preemphasis.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.PRE_EMPHASIS].IsEditable;
+                            Preemphasis.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.PRE_EMPHASIS].IsEditable;
                             Preemphasis.SetFromPayload(data, index);
                         }
                         break;
@@ -149,8 +150,8 @@ namespace SeldeVo.MTK952.Preset
                         {
                             // The ranges come from the current mode and are set before parsing, so
                             // the payload is read against this mode's limits.
-                            ParamPeakDev.Ranges = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.PEAK_DEV].Ranges;
-                            ParamPeakDev.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.PEAK_DEV].IsEditable;
+                            ParamPeakDev.Ranges = Modes.Data[ModeCode].Params[Mode.Param.Index.PEAK_DEV].Ranges;
+                            ParamPeakDev.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.PEAK_DEV].IsEditable;
                             ParamPeakDev.SetFromPayload(data, index);
                         }
                         break;
@@ -160,8 +161,8 @@ namespace SeldeVo.MTK952.Preset
                         {
                             // As with peak deviation, ranges and editability come from the current
                             // mode before parsing.
-                            Tsq.Ranges = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.TSQ].Ranges;
-                            Tsq.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.TSQ].IsEditable;
+                            Tsq.Ranges = Modes.Data[ModeCode].Params[Mode.Param.Index.TSQ].Ranges;
+                            Tsq.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.TSQ].IsEditable;
                             Tsq.SetFromPayload(data, index);
                         }
                         break;
@@ -169,8 +170,8 @@ namespace SeldeVo.MTK952.Preset
                     case Param.ModeTsqDev:
                         if (Modes.Data.ContainsKey(ModeCode))
                         {
-                            TsqDev.Ranges = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.TSQ_DEV].Ranges;
-                            TsqDev.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.TSQ_DEV].IsEditable;
+                            TsqDev.Ranges = Modes.Data[ModeCode].Params[Mode.Param.Index.TSQ_DEV].Ranges;
+                            TsqDev.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.TSQ_DEV].IsEditable;
                             TsqDev.SetFromPayload(data, index);
                         }
                         break;
@@ -178,8 +179,8 @@ namespace SeldeVo.MTK952.Preset
                     case Param.ModeCompander:
                         if (Modes.Data.ContainsKey(ModeCode))
                         {
-                            Compander.ValuesTable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.COMPANDER].ValuesTable;
-                            Compander.IsEditable = Modes.Data[ModeCode].Params[MTK952.Mode.Param.Index.COMPANDER].IsEditable;
+                            Compander.ValuesTable = Modes.Data[ModeCode].Params[Mode.Param.Index.COMPANDER].ValuesTable;
+                            Compander.IsEditable = Modes.Data[ModeCode].Params[Mode.Param.Index.COMPANDER].IsEditable;
                             Compander.SetFromPayload(data, index);
                         }
                         break;

@@ -2,6 +2,7 @@ using System;
 
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {
@@ -31,7 +32,7 @@ namespace SeldeVo.MTK952.Preset
         /// <param name="code">Code.</param>
         /// <param name="endianness">Endianness.</param>
         /// <param name="modes">Modes.</param>
-        public ModePreset(MTK952.Mode.Mode.CodeId code, Endianness endianness, Modes modes)
+        public ModePreset(Mode.Mode.CodeId code, Endianness endianness, Modes modes)
             : base(Type.Mode, (int)code, endianness)
         {
             // For mode presets the index equals the mode code, so PresetMgr can look them up by

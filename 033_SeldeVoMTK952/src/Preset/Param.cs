@@ -1,6 +1,4 @@
 using System;
-using SeldeVo.Config;
-using SeldeVo.Transport;
 using Timer = System.Windows.Forms.Timer;
 
 namespace SeldeVo.MTK952.Preset
@@ -105,7 +103,4 @@ namespace SeldeVo.MTK952.Preset
     }
 
     public enum Type { None, Default, User, Mode }
-
-    public delegate void PresetReadEventHandler(object sender, PresetReadEventArgs e);
-    public delegate void ValidReadEventHandler(object sender, ValidReadEventArgs e);
 }

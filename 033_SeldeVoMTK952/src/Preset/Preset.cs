@@ -1,4 +1,5 @@
 using Norberio.Common.Exceptions;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {
@@ -31,7 +32,7 @@ namespace SeldeVo.MTK952.Preset
         /// Gets the type.
         /// </summary>
         /// <value>The type.</value>
-        public MTK952.Preset.Type Type
+        public Type Type
         {
             // The type and index identify this preset in PresetMgr and in its event arguments.
             get; internal set;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {

@@ -2,6 +2,7 @@ using System;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
 using SeldeVo.MTK952.Mode;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MTK952.Preset
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Norberio.Controls;
-using SeldeVo.Transport;
 
 namespace SeldeVo.MTK952.RxSync
 {

@@ -19,7 +19,7 @@ namespace SeldeVo.MTK952.RxSync
         /// Gets this parameter Index.
         /// </summary>
         /// <value>This parameter Index.</value>
-        public MTK952.Param.Index Index
+        public Index Index
         {
             get; private set;
         }
@@ -111,7 +111,7 @@ namespace SeldeVo.MTK952.RxSync
         /// <param name="type">MTK952.Type.</param>
         /// <param name="unit">Unit.</param>
         /// <param name="values">Available values.</param>
-        public Param(MTK952.Param.Index index, string name, Type type, string unit, StringCollection values)
+        public Param(Index index, string name, Type type, string unit, StringCollection values)
         {
             Index = index;
             Type = type;

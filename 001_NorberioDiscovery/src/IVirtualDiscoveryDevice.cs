@@ -1,0 +1,9 @@
+namespace Norberio.Discovery
+{
+    /// <summary>
+    /// Marks the probe device that only identifies the model during discovery.
+    /// </summary>
+    public interface IVirtualDiscoveryDevice
+    {
+    }
+}

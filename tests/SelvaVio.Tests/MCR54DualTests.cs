@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.Transport;
+using SeldeVo.MCR54_Dual;
+using Xunit;
+
+namespace SelvaVio.Tests
+{
+    public class MCR54DualTests
+    {
+        /// <summary>
+        /// Keeps what the processor sends; nothing goes on a wire.
+        /// </summary>
+        private class CapturingTransport : ISender
+        {
+            public readonly List<NETv21Msg> Sent = new List<NETv21Msg>();
+
+            public void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+            {
+                var m = (NETv21Msg)msg;
+                Sent.Add(new NETv21Msg(m.Data, m.Data.Length));
+            }
+
+            public ConnectionData.TransportProtocol TransportProtocol => ConnectionData.TransportProtocol.NETV2;
+
+            public ConnectionData.ApplicationProtocol AppProtocol { get; set; }
+        }
+
+        private static NETv21Msg Reply(byte source, NETv21Msg.Group group, NETv21Msg.Command command, params byte[] payload)
+        {
+            var data = new byte[10 + payload.Length];
+            data[2] = source;
+            data[3] = 254;
+            data[6] = (byte)group;
+            data[7] = (byte)command;
+            data[8] = (byte)payload.Length;
+            payload.CopyTo(data, 10);
+            return new NETv21Msg(data, data.Length);
+        }
+
+        private static (Proc, CapturingTransport) NewProc()
+        {
+            var proc = (Proc)new MCR54_Dual().MainProcessor;
+            var transport = new CapturingTransport();
+            proc.Sender = new Sender(transport);
+            return (proc, transport);
+        }
+
+        [Fact]
+        public void ExtendedStatusIsSplitOverTheTwoReceivers()
+        {
+            var (proc, transport) = NewProc();
+            var scanned = 0;
+            proc.Receivers[1].ScanData += (s, e) => scanned++;
+
+            var payload = new List<byte>();
+            // unit: nothing pending
+            payload.AddRange(new byte[] { 0x00, 0x00 });
+            // RX1: powered, PLL locked, green LED, RSSI -60/-70, quality 40/50; A active, out of
+            // band, battery valid, deviation 26214/32767, battery level 3 at 75 %
+            payload.AddRange(new byte[] { 0x84, 0x02, 0xC4, 0xBA, 40, 50, 0x09, 0x01, 0x66, 0x66, 0xFF, 0x7F, 3, 75 });
+            // RX2: frequency scan at 606125000 Hz, RSSI -80/-90
+            payload.AddRange(new byte[] { 0x20, 0x00, 0xB0, 0xA6, 0, 0, 0xC8, 0xBB, 0x20, 0x24 });
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.System, NETv21Msg.Command.System_Status_Ext, payload.ToArray())));
+
+            var rx1 = proc.Receivers[0].Status;
+            Assert.True(rx1.Common.PoweredOn);
+            Assert.True(rx1.Common.PllLocked);
+            Assert.Equal(LedColor.Green, rx1.Common.Led);
+            Assert.Equal(new[] { -60, -70 }, rx1.Common.Rssi);
+            Assert.True(rx1.NoScan.RxA);
+            Assert.True(rx1.NoScan.RxOutOfBand);
+            Assert.Equal(100, rx1.NoScan.AudioDevLevel);
+            Assert.Equal(125, rx1.NoScan.AudioDevPeak);
+            Assert.Equal(75, rx1.NoScan.TrasmitterBatteryPercentage);
+
+            var rx2 = proc.Receivers[1];
+            Assert.Equal(RemoteScanMode.Frequency, rx2.Status.Common.RemoteScanMode);
+            Assert.Equal(606125000, rx2.Status.Scan.Freq);
+            Assert.Equal(1, scanned);
+            Assert.Equal(606125000, rx2.EvalScanData.FreqHz);
+            Assert.Equal(-80, rx2.EvalScanData.RssiA);
+            Assert.Empty(transport.Sent);
+        }
+
+        [Fact]
+        public void ReplyOfAReceiverGoesToThatReceiver_AndItsTuningIsSentToItsAddress()
+        {
+            var (proc, transport) = NewProc();
+
+            // tuned channel reply of RX2 (address 2): group, channel, frequency
+            Assert.True(proc.HandleRxMsg(Reply(2, NETv21Msg.Group.Control, NETv21Msg.Command.Control_TunedCh, 5, 9, 0, 0, 0)));
+            Assert.Equal(5, proc.Receivers[1].TunedChannel.Group);
+            Assert.Equal(9, proc.Receivers[1].TunedChannel.Channel);
+            Assert.Equal(0, proc.Receivers[0].TunedChannel.Group);
+
+            // a parameters-modified event of RX1 makes it read its tuning again
+            Assert.True(proc.HandleRxMsg(Reply(1, NETv21Msg.Group.System, NETv21Msg.Command.System_Event, 1)));
+            var read = Assert.Single(transport.Sent);
+            Assert.Equal(1, read.Header.Destination);
+            Assert.Equal((byte)NETv21Msg.Command.Control_TunedCh, read.Header.Command);
+
+            transport.Sent.Clear();
+            proc.Receivers[1].SendCmd_WriteTuneCh(3, 7);
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(2, sent.Header.Destination);
+            Assert.Equal((byte)NETv21Msg.Group.Control, sent.Header.Group);
+            Assert.Equal((byte)NETv21Msg.Command.Control_TunedCh, sent.Header.Command);
+            Assert.Equal(new byte[] { 3, 7 }, sent.Payload);
+        }
+    }
+}
