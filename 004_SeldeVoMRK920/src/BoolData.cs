@@ -1,3 +1,5 @@
+using Common = Norberio.Common;
+
 namespace SeldeVo.MRK920
 {
     /// <summary>

@@ -30,7 +30,7 @@ namespace SeldeVo.MRK920
             bool ret = false;
             MRKOldMsg mg = msg as MRKOldMsg;
 
-            if ((mg != null) && (mg.Header.Command == MRKOldMsg.Cmd.PARAM) && 
+            if ((mg != null) && (mg.Header.Command == MRKOldMsg.Cmd.WCH_RD) && 
                 (mg.PayloadSize == 7))
             {
                 // The reply payload carries only a frequency, so the group and channel come from
@@ -67,7 +67,7 @@ namespace SeldeVo.MRK920
                                 ChMem.SaveToWDF(_rdFile);
 
                             _processor.OnActivity(100, "Channels memory read.");
-                            OnAllChMemRead(ActivityResultCode.Ok, "");
+                            OnAllChMemRead(ActivityResultCode.Success, "");
                         }
                     }
                     else if (_status == Status.Writing)
@@ -79,7 +79,7 @@ namespace SeldeVo.MRK920
                         if (_rxCmd == _txCmd)
                         {
                             _processor.OnActivity(100, "Channels memory written.");
-                            OnAllChMemWritten(ActivityResultCode.Ok, "");
+                            OnAllChMemWritten(ActivityResultCode.Success, "");
                         }
                     }
                 }

@@ -21,6 +21,26 @@ namespace SeldeVo.MRK920
 
         public event EventHandler AllRxLockedChanged;
 
+        /// <summary>
+        /// The concentrator answers at address '0' (0x30) and its receivers at '1'..'8' (0x31..0x38).
+        /// Receiver slots stay empty until a configuration read during browsing fills them.
+        /// </summary>
+        public Concentrator(WDevice device)
+            : base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.OldMRK, new byte[] { 0x30, 0x31, 0x32, 0x33, 0x34, 0x35, 0x36, 0x37, 0x38 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MRK920)
+        {
+            _receivers = new List<Rx>(new Rx[8]);
+            _autostatusPending = new bool[8];
+            Autostatus = new bool[8];
+            Name = new Name(NAME_SIZE);
+            Status = new StatusData();
+            Config = new ConfigData();
+            LastError = new ErrorData();
+            Abias = new AbiasData();
+            Supplies = new SupplyData();
+            RfBand = new RfBandData();
+            Upgrader = new OldMrkFwUpgrader(this);
+        }
+
         #region Firmware upgrader
 
         internal OldMrkFwUpgrader Upgrader { get; private set; }
@@ -73,7 +93,7 @@ namespace SeldeVo.MRK920
             try
             {
                 // Receiver fw upgrading update check
-                if (rxMsg.Header.Command == MRKOldMsg.Cmd.NONE)
+                if (rxMsg.Header.Command == MRKOldMsg.Cmd.NULL)
                 {
                     if (Upgrader.Running)
                     {
@@ -99,7 +119,7 @@ namespace SeldeVo.MRK920
                 {
                     // While browsing has not completed, status objects are acknowledged and
                     // dropped so they do not touch receivers that are still being recreated.
-                    if (rxMsg.Header.Command == MRKOldMsg.Cmd.RETURN_OBJ)
+                    if (rxMsg.Header.Command == MRKOldMsg.Cmd.RUN_RD)
                         if (!_browseData.Browsed)
                         {
                             handled = true;
@@ -117,7 +137,7 @@ namespace SeldeVo.MRK920
                         if (!handled)
                             handled = base.HandleRxMsg(rxMsg);
                         if (!handled)
-                            base.OnErrorResponse(rxMsg, Msg.ParseError.Unknown); // error on concentrator itself. This message is not processed.
+                            base.OnErrorResponse(rxMsg, Msg.ParseError.UNHANDLED_CMD, null); // error on concentrator itself. This message is not processed.
                         else
                             if (raiseEvt)
                             base.OnDataChanged((byte)rxMsg.Header.Command, 0xFF); // DataChanged event from concentrator
@@ -137,8 +157,8 @@ namespace SeldeVo.MRK920
                                     // A receiver status change may alter its remote-lock flag, so
                                     // the combined lock state is recomputed after every receiver
                                     // status.
-                                    case MRKOldMsg.Cmd.READ_STATUS:
-                                    case MRKOldMsg.Cmd.STATUS:
+                                    case MRKOldMsg.Cmd.READ_RD:
+                                    case MRKOldMsg.Cmd.STATUS_RD:
                                         AreAllRxLocked();
                                         break;
                                     default:
@@ -151,12 +171,12 @@ namespace SeldeVo.MRK920
             catch (MsgPayloadSizeException ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                base.OnErrorResponse(rxMsg, Msg.ParseError.Size, ex);
+                base.OnErrorResponse(rxMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
             }
             catch (Exception ex)
             {
                 Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                base.OnErrorResponse(rxMsg, Msg.ParseError.Processing, ex);
+                base.OnErrorResponse(rxMsg, Msg.ParseError.RAISED_EX, ex);
             }
             
             return handled;
@@ -174,18 +194,18 @@ namespace SeldeVo.MRK920
             handled = true;
             // A general NACK is still reported as handled so the caller does not also raise an
             // Unknown error for it.
-            if (msg.Status == MRKOldMsg.MsgStatus.NACK_GEN)
+            if (msg.Status == MRKOldMsg.MsgStatus.NACK)
             {
-                base.OnErrorResponse(msg, Msg.ParseError.Incomplete);
+                base.OnErrorResponse(msg, Msg.ParseError.UNHANDLED_CMD, null);
                 return handled;
             }
 
             switch (msg.Header.Command)
             {
-                case MRKOldMsg.Cmd.RETURN_OBJ: // Status concentrator
+                case MRKOldMsg.Cmd.RUN_RD: // Status concentrator
                     // ACK_OUT_FORMAT on a status object acknowledges the last WriteRun, so the run
                     // array sent then is adopted as the current autostatus.
-                    if (msg.Status == MRKOldMsg.MsgStatus.ACK_OUT_FORMAT)
+                    if (msg.Status == MRKOldMsg.MsgStatus.EOT)
                     {
                         Autostatus = _autostatusPending;
                         break;
@@ -218,7 +238,7 @@ namespace SeldeVo.MRK920
                     }
 
                     break;
-                case MRKOldMsg.Cmd.STATUS: // Status concentrator
+                case MRKOldMsg.Cmd.STATUS_RD: // Status concentrator
                     Status.SetFromPayload(msg.Payload, 0);
 
                     // During browsing the status reply is the first step of the browse sequence,
@@ -231,14 +251,14 @@ namespace SeldeVo.MRK920
                     OnStatusUpdated();
 
                     break;
-                case MRKOldMsg.Cmd.NAME: // Name of concentrator
+                case MRKOldMsg.Cmd.NAME_RD: // Name of concentrator
                     Name.SetFromPayload(msg.Payload, 0);
                     break;
-                case MRKOldMsg.Cmd.ABIAS: // Abias state
+                case MRKOldMsg.Cmd.ABIAS_RD: // Abias state
                     Abias.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case MRKOldMsg.Cmd.READ_CONFIG:
+                case MRKOldMsg.Cmd.CONFIG_RD:
                     Status.SetFromPayload(msg.Payload, 0);
                     Config.SetFromPayload(msg.Payload, 1);
 
@@ -276,12 +296,12 @@ namespace SeldeVo.MRK920
                     
                     OnStatusUpdated();
                     break;
-                case MRKOldMsg.Cmd.ERROR:
+                case MRKOldMsg.Cmd.ERROR_RD:
                     LastError.SetFromPayload(msg.Payload, 0);
                     break;
-                case MRKOldMsg.Cmd.ID:
+                case MRKOldMsg.Cmd.ID_RD:
                     _node.ID.SetFromNetv1Payload(msg.Payload, 0);
-                    _verMain = Version.CreateFromPayload(false, msg.Payload, 11, WDevice.Device.MRKC, false);
+                    _verMain = SeldeVo.Version.CreateFromPayload(false, msg.Payload, 11, WDevice.Device.MRKC, false);
 
                     // Region is the decimal value of the raw payload byte, not the character it
                     // encodes.
@@ -298,24 +318,24 @@ namespace SeldeVo.MRK920
                         break;
                     }
                     break;
-                case MRKOldMsg.Cmd.READ_SUPPLY:
+                case MRKOldMsg.Cmd.PARAMETERS_RD:
                     Supplies.SetFromPayload(msg.Payload, 0);
                     break;
 
-                case MRKOldMsg.Cmd.READ_RF_BAND:
+                case MRKOldMsg.Cmd.RFBAND_RD:
                     RfBand.SetFromPayload(msg.Payload, 0);
                     break;
 
                 case MRKOldMsg.Cmd.OPEN:
-                case MRKOldMsg.Cmd.PSS:
-                case MRKOldMsg.Cmd.WRITE_ABIAS:
-                case MRKOldMsg.Cmd.WRITE_NAME:
-                case MRKOldMsg.Cmd.WRITE_RUN:
+                case MRKOldMsg.Cmd.PSS_RD:
+                case MRKOldMsg.Cmd.ABIAS_WR:
+                case MRKOldMsg.Cmd.NAME_WR:
+                case MRKOldMsg.Cmd.RUN_WR:
                     break;
 
                 #region Firmware Upgrade
 
-                case MRKOldMsg.Cmd.FW_KEY: // Remote Upgrade
+                case MRKOldMsg.Cmd.BOOT_WR: // Remote Upgrade
                     Upgrader.RxMsg(msg);
                     break;
                 #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Common = Norberio.Common;
 
 namespace SeldeVo.MRK920
 {

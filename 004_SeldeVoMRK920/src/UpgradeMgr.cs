@@ -72,7 +72,7 @@ namespace SeldeVo.MRK920
 				throw new Exception("File '" + fname + "' doesn't exist.");
 			// Decode upgrade file for MRK920.
 			Pkg pkg = new Pkg();
-			pkg.Open(fname, Pkg.OpenMode.Decode);
+			pkg.Open(fname, Pkg.OpenMode.Download);
 			// Region check runs before any selection, so a package for another region fails
 			// without touching the device.
 			if (!pkg.Upgrade.Device.Regions.Contains(_mainProcessor.Region))
@@ -167,7 +167,7 @@ namespace SeldeVo.MRK920
 				// reused for several steps is not double-subscribed.
 				upgr.Done += new ActivityDoneEventHandler(OnProcUpgradeDone);
 				UpgradeStatus = upgrStat;
-				upgr.FwUpgrade(file, Pkg.FileType.Remote, false);
+				upgr.FwUpgrade(file, Pkg.FileType.SRec, false);
 			} // Do it if processor can be updated.
 		}
 
@@ -177,7 +177,7 @@ namespace SeldeVo.MRK920
 			if (upgr != null)
 			{
 				upgr.Done -= OnProcUpgradeDone;
-				if (e.Result == ActivityResultCode.OK)
+				if (e.Result == ActivityResultCode.Success)
 				{
 					// Advances only on OK; the first failure stops the sequence and reports that
 					// result.
@@ -191,7 +191,7 @@ namespace SeldeVo.MRK920
 						// Idle is restored only on success; on failure UpgradeStatus keeps the
 						// last step's value.
 						UpgradeStatus = Status.Idle;
-						OnDone(ActivityResultCode.OK, "MRK920 device FW upgrade completed.");
+						OnDone(ActivityResultCode.Success, "MRK920 device FW upgrade completed.");
 					} // Done, no processor left.
 				} // No error occured.
 				else

@@ -150,7 +150,7 @@ namespace SeldeVo.MPR60Iem
                     }
                     catch (Exception e)
                     {
-                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.Devices, LogEvents.Devices.SETTINGS,
+                        LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.SETTINGS,
                             "{Device:l}: Failed to write settings parameter {Parameter:l}.", e, proc.Parent.UniqueId, pair.Key.QualifiedName);
                     }
                 }

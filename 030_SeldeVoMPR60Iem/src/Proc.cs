@@ -20,6 +20,8 @@ using Unit = System.Reactive.Unit;
 
 namespace SeldeVo.MPR60Iem
 {
+    using Log = Norberio.Common.Log;
+
     public class Proc : Processor, IChMemMgrEx, IChMemMgr, IChMemProcessor, IFwUpdateDevice, IRemoteScanDevice,
         ILiveControl, IDeviceNewAlarmManager, IDeviceSaveConfig
     {
@@ -38,6 +40,30 @@ namespace SeldeVo.MPR60Iem
         public EnabledNR AvailableCompanders { get; private set; }
         public IObservable<Unit> AvailableCompandersChanged => _availableCompandersChanged;
         public Dictionary<ParameterId, IParameter> Parameters { get; private set; }
+
+        /// <summary>
+        /// One receiver at the device's own NETv21 address 0. The channel memory is sized to the
+        /// largest one the channel memory manager supports (40 groups of 60 channels), because a
+        /// browse reads it before the configuration reply arrives.
+        /// </summary>
+        public Proc(WDevice device)
+            : base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0 }, new List<DeviceMemory>(),
+                   WDevice.Endianness.Little, Device.MPR60Iem)
+        {
+            Parameters = Data.Parameters;
+            _parameters = Parameters.Values.Where(p => p != null).ToDictionary(p => p.Address, p => p);
+            Config = new Config(_endianness);
+            AutoStatus = new AutoStatus(_endianness);
+            Events = new Events();
+            AlarmManager = new DeviceAlarmManager(this);
+            AvailableCompanders = new EnabledNR();
+            RemoteScanRanges = new RemoteScanRanges();
+            _upgrader = new Netv21FwUpgrader(this);
+            _chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, SyncGroup);
+            Receiver = new Receiver(this, _ad[0], _endianness);
+            Receiver.SetParameters(Parameters);
+            _receivers = new List<Receiver> { Receiver };
+        }
 
         private void AssignParametersDeviceId()
         {
@@ -84,7 +110,7 @@ namespace SeldeVo.MPR60Iem
                     }
                     if (!handled)
                     {
-                        OnErrorResponse(msg2, Msg.ParseError.UnknownMsg);
+                        OnErrorResponse(msg2, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else
                     {
@@ -97,12 +123,12 @@ namespace SeldeVo.MPR60Iem
                 catch (MsgPayloadSizeException e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg2, Msg.ParseError.SizeMismatch, e);
+                    OnErrorResponse(msg2, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg2, Msg.ParseError.GenericException, e);
+                    OnErrorResponse(msg2, Msg.ParseError.RAISED_EX, e);
                 }
                 // After an exception this still returns whatever the handler chain reported before
                 // the throw.
@@ -110,14 +136,14 @@ namespace SeldeVo.MPR60Iem
             }
             switch ((NETv21Msg.Group) msg2.Header.Group)
             {
-                case NETv21Msg.Group.FW_UPGRADE:
+                case NETv21Msg.Group.Bootloader:
                 {
                     switch ((NETv21Msg.Command) msg2.Header.Command)
                     {
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_REQ:
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_FLASH_START:
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_REBOOT_REQ:
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_FILE_CHUNK:
+                        case NETv21Msg.Command.Bootloader_UpdateSize:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Exec:
+                        case NETv21Msg.Command.Bootloader_Write:
                             // Upgrade replies are ignored while no upgrade is running, so a late
                             // reply from an earlier session cannot disturb the upgrader.
                             if (_upgrader.Running)
@@ -126,13 +152,13 @@ namespace SeldeVo.MPR60Iem
                             }
                             return handled;
                         default:
-                            OnErrorResponse(msg2, Msg.ParseError.None);
+                            OnErrorResponse(msg2, Msg.ParseError.NONE, null);
                             return handled;
                     }
                 }
-                case NETv21Msg.Group.DATALIST:
+                case NETv21Msg.Group.DataList:
                 {
-                    if (msg2.Header.Command != (byte) NETv21Msg.Command.DATALIST_RD_WR)
+                    if (msg2.Header.Command != (byte) NETv21Msg.Command.DataList_Data)
                     {
                         return handled;
                     }
@@ -153,7 +179,7 @@ namespace SeldeVo.MPR60Iem
                     return handled;
                 }
                 default:
-                    OnErrorResponse(msg2, Msg.ParseError.None);
+                    OnErrorResponse(msg2, Msg.ParseError.NONE, null);
                     return handled;
             }
         }
@@ -170,12 +196,12 @@ namespace SeldeVo.MPR60Iem
             raiseEvt = true;
             switch ((NETv21Msg.Group) msg.Header.Group)
             {
-                case NETv21Msg.Group.SYSTEM:
+                case NETv21Msg.Group.System:
                 {
                     switch ((NETv21Msg.Command) msg.Header.Command)
                     {
-                        case NETv21Msg.Command.GENERIC_STATUS:
-                        case NETv21Msg.Command.GENERIC_STATUS_UPDATE:
+                        case NETv21Msg.Command.System_Status:
+                        case NETv21Msg.Command.System_Status_Ext:
                             // The status is stored before the pending flags are checked, because
                             // the flags are read back from the newly decoded status.
                             Receiver.SetStatus(msg.Payload, 0, true);
@@ -188,36 +214,36 @@ namespace SeldeVo.MPR60Iem
                                 SendCmd_ReadEvents();
                             }
                             break;
-                        case NETv21Msg.Command.GENERIC_INFO:
+                        case NETv21Msg.Command.System_AppVer:
                             _verMain = Version.CreateFromPayload(false, msg.Payload, 0, Device.Mpr60Protocol, true,
                                 Version.GetFormatFromSize(msg.PayloadSize, 1));
                             _chMemWrManager.ChMem.HasFreeGroup = _verMain.IsGreaterOrEqual(1, 4, 0, 1);
                             break;
-                        case NETv21Msg.Command.GENERIC_WHO:
+                        case NETv21Msg.Command.System_Who:
                             if (_node.Who.IsBLRunning || msg.PayloadSize < 1)
                             {
                                 break;
                             }
                             break;
-                        case NETv21Msg.Command.GENERIC_ALARM_EVENTS:
+                        case NETv21Msg.Command.System_Event:
                             if (msg.PayloadSize >= 1)
                             {
                                 Events.SetFromPayload(msg.Payload, 0);
                                 // A device configuration or identity change re-reads status and
                                 // all main parameters. A channel update re-reads the channel
                                 // memory and the frequency plan.
-                                if (Events.Codes.Contains(Events.Code.DEVICE_CONFIG_OR_ID))
+                                if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                 {
                                     BrowseMain();
                                 }
-                                if (Events.Codes.Contains(Events.Code.UPDATE_CH))
+                                if (Events.Codes.Contains(Events.Code.FREQ_MODIFIED))
                                 {
                                     _chMemWrManager.ReadChMem(true);
                                     SendCmd_DataListReadData(Parameters[ParameterId.MISC_FREQ_PLAN]);
                                 }
                             }
                             break;
-                        case NETv21Msg.Command.MPR_RF_CONFIG:
+                        case NETv21Msg.Command.System_Config:
                         {
                             Config.SetFromPayload(msg.Payload, 0);
                             // Start from the opposite extremes of int, so the first range sets
@@ -252,24 +278,25 @@ namespace SeldeVo.MPR60Iem
                                 new ChMem.ValidationData(num, num2, Config.PllStep, Config.Ranges);
                             break;
                         }
-                        case NETv21Msg.Command.MPR_SQ_STATUS_UPDATE:
-                            break;
                         default:
                             flag = false;
                             break;
                     }
                     break;
                 }
-                case NETv21Msg.Group.AUTO_STATUS:
+                case NETv21Msg.Group.Control:
                 {
                     switch ((NETv21Msg.Command) msg.Header.Command)
                     {
-                        case NETv21Msg.Command.MPR_AUTOSTATUS_EVENT:
+                        case NETv21Msg.Command.Control_Autostatus:
+                            // An autostatus event is accepted without decoding; the reply to a
+                            // read carries the autostatus settings.
+                            if (!msg.IsEvent)
+                            {
+                                AutoStatus.SetFromPayload(msg.Payload, 0);
+                            }
                             break;
-                        case NETv21Msg.Command.MPR_AUTOSTATUS_RD:
-                            AutoStatus.SetFromPayload(msg.Payload, 0);
-                            break;
-                        case NETv21Msg.Command.MPR_AVAILABLE_COMPANDERS:
+                        case NETv21Msg.Command.Control_AvailableComp:
                             AvailableCompanders.SetFromPayload(msg.Payload, 0);
                             // Subscribers are notified only after the new compander set is stored,
                             // so they read the updated values.
@@ -281,7 +308,7 @@ namespace SeldeVo.MPR60Iem
                     }
                     break;
                 }
-                case NETv21Msg.Group.DATALIST:
+                case NETv21Msg.Group.DataList:
                 {
                     var command = msg.Header.Command;
                     // Data list command 0 is accepted without decoding. Command 1 carries
@@ -301,18 +328,18 @@ namespace SeldeVo.MPR60Iem
                     }
                     break;
                 }
-                case NETv21Msg.Group.CH_MEM:
+                case NETv21Msg.Group.ChannelMemory:
                     // When the channel memory manager consumes a reply itself, the generic
                     // data-changed event is suppressed.
                     raiseEvt = !_chMemWrManager.RxMsg(msg);
                     break;
-                case NETv21Msg.Group.ALARM:
+                case NETv21Msg.Group.Alarm:
                 {
                     switch ((NETv21Msg.Command) msg.Header.Command)
                     {
-                        case NETv21Msg.Command.ALARM_ENABLE_NTF:
+                        case NETv21Msg.Command.Alarms_Enable:
                             break;
-                        case NETv21Msg.Command.ALARM_QUEUE:
+                        case NETv21Msg.Command.Alarms_Queue:
                             // Empty alarm payloads are skipped. The queue reply and the state
                             // reply differ only in the last flag passed to the alarm manager.
                             if (msg.PayloadSize > 0)
@@ -321,7 +348,7 @@ namespace SeldeVo.MPR60Iem
                                 AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref index2, false);
                             }
                             break;
-                        case NETv21Msg.Command.ALARM_STATE:
+                        case NETv21Msg.Command.Alarms_State:
                             if (msg.PayloadSize > 0)
                             {
                                 var index3 = 0;
@@ -334,13 +361,13 @@ namespace SeldeVo.MPR60Iem
                     }
                     break;
                 }
-                case NETv21Msg.Group.FW_UPGRADE:
+                case NETv21Msg.Group.Bootloader:
                 {
                     switch ((NETv21Msg.Command) msg.Header.Command)
                     {
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_REQ:
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_FLASH_START:
-                        case NETv21Msg.Command.GENERIC_FW_UPGRADE_REBOOT_REQ:
+                        case NETv21Msg.Command.Bootloader_UpdateSize:
+                        case NETv21Msg.Command.Bootloader_Erase:
+                        case NETv21Msg.Command.Bootloader_Exec:
                             // In the decoder only the request, flash start and reboot replies are
                             // taken, and only while an upgrade is running. File chunk replies are
                             // not included here.
@@ -657,19 +684,7 @@ namespace SeldeVo.MPR60Iem
 
         public int FreeGroup => 101;
 
-        public ChMemExtendedFeature ChMemExtFeature { get; } = new ChMemExtendedFeature
-        {
-            Locks = true,
-            Name = true,
-            Description = true,
-            Links = true,
-            FirstFreeGroup = true,
-            Attenuation = true,
-            Phase = true,
-            BackupGroup = true,
-            Comm = true,
-            CueTone = true
-        };
+        public ChMemExtendedFeature ChMemExtFeature { get; } = ChMemExtendedFeature.CompanderAndChMod;
 
         /// <summary>
         /// These keys are the compander codes used on the wire, and the strings are the display
@@ -861,11 +876,11 @@ namespace SeldeVo.MPR60Iem
         {
             SendCmd_DataListReadData(Parameters[ParameterId.MISC_FREQ_PLAN_TITLE]);
             SendCmd_DataListReadData(Parameters[ParameterId.MISC_FREQ_PLAN_DESCR]);
-            // Restoring the default frequency plan re-reads only the title and description. Any
-            // other plan change reloads the channel memory as well.
-            if (x != DL_FreqPlan.SetDefault)
+            // Setting no frequency plan (None) re-reads only the title and description. Any other
+            // plan change reloads the channel memory as well.
+            if (x != DL_FreqPlan.None)
             {
-                _chMemWrManager.ReadChMem();
+                _chMemWrManager.ReadChMem(true);
             }
         }
     }

@@ -11,6 +11,8 @@ using Norberio.Protocol;
 
 namespace SeldeVo.MPR60Iem
 {
+    using Log = Norberio.Common.Log;
+
     /// <summary>Manages a receiver channel in a group.</summary>
     public class Receiver : Channel, ITunableChannel, INamedChannel, IRemoteScanChannel
     {
@@ -135,7 +137,7 @@ namespace SeldeVo.MPR60Iem
                     switch (rxGroup)
                     {
                         // RF Common Commands
-                        case NETv21Msg.Group.RF:
+                        case NETv21Msg.Group.System:
                             rxCmd = (NETv21Msg.Command)nmsg.Header.Command;
                             switch (rxCmd)
                             {
@@ -146,19 +148,19 @@ namespace SeldeVo.MPR60Iem
                             break;
 
                         // RF Commands
-                        case NETv21Msg.Group.RX:
+                        case NETv21Msg.Group.Control:
 
                             rxCmd = (NETv21Msg.Command)nmsg.Header.Command;
                             switch (rxCmd)
                             {
                                 // Channels and Power
-                                case (NETv21Msg.Command.CmdScanStatus):
+                                case (NETv21Msg.Command.Control_ScanStart):
                                     RemoteScanData.SetFromPayload((((NetMsg)nmsg).Payload), 0);
                                     // After scan status arrives, an extended status read is
                                     // requested.
                                     _proc.SendCmd_ReadStatusExt();
                                     break;
-                                case (NETv21Msg.Command.CmdTuneCh):
+                                case (NETv21Msg.Command.Control_TunedCh):
                                     TunedChannel.SetFromPayload((((NetMsg)nmsg).Payload), 0);
                                     // Listeners are told first, then the group, channel and
                                     // frequency parameters are read back so the subscriptions
@@ -186,15 +188,15 @@ namespace SeldeVo.MPR60Iem
                         OnDataChanged((NETv21Msg.Group)(int)nmsg.Header.Group, (NETv21Msg.Command)(int)nmsg.Header.Command);
                     }
                 }
-                catch (Exceptions.MsgPayloadSizeException ex)
+                catch (Norberio.Common.Exceptions.MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.Payload, ex);
+                    OnErrorResponse(msg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                    OnErrorResponse(msg, Msg.ParseError.Common, ex);
+                    OnErrorResponse(msg, Msg.ParseError.RAISED_EX, ex);
                 }
             }
             // This returns false for unhandled groups or commands and true otherwise, including
@@ -232,7 +234,7 @@ namespace SeldeVo.MPR60Iem
             {
                 // The event is raised as RF/DC_RF_STATUS whatever message delivered the status
                 // bytes.
-                OnDataChanged(NETv21Msg.Group.RF, NETv21Msg.Command.DC_RF_STATUS);
+                OnDataChanged(NETv21Msg.Group.System, NETv21Msg.Command.System_Status);
             }
         }
         #region Methods - Protocol Commands

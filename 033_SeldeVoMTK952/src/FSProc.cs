@@ -18,6 +18,8 @@ using System.Threading;
 
 namespace SeldeVo.MTK952
 {
+	using Log = Norberio.Common.Log;
+
 	/// <summary>
 	/// Device processor for a two-transmitter unit. It decodes replies from both NETv2 and NETv21
 	/// and routes them to the owning transmitter, to this device or to the base processor. It also
@@ -1264,7 +1266,7 @@ namespace SeldeVo.MTK952
 								// If the device did not say which step is selected, the step is
 								// derived from the configured PLL step.
 								UserFrequencyStep?.SetFromPayload(msg.Payload, sizeof(byte));
-								if(UserFrequencyStep.FrequencyStepSelection == Mode.Param.FrequencyStep.Unknown)
+								if(UserFrequencyStep.FrequencyStepSelection == FrequencyStep.Step_DefaultHw)
                                 {
 									UserFrequencyStep.SelectByFreq((int)DeviceConfig.PllStepHz);
                                 }
@@ -1637,7 +1639,7 @@ namespace SeldeVo.MTK952
 											{
 												UserFrequencyStep?.SetFromPayload(msg.Payload, sizeof(byte));
 
-												if (UserFrequencyStep.FrequencyStepSelection == Mode.Param.FrequencyStep.Unknown)
+												if (UserFrequencyStep.FrequencyStepSelection == FrequencyStep.Step_DefaultHw)
 												{
 													UserFrequencyStep.SelectByFreq((int)DeviceConfig.PllStepHz);
 												}
@@ -2029,7 +2031,7 @@ namespace SeldeVo.MTK952
 			}
 		}
 
-		public void SendCmd_ReadModeMem(Mode.Mode.CodeId code, Param.Index param)
+		public void SendCmd_ReadModeMem(Mode.Mode.CodeId code, Mode.Param.Index param)
 		{
 			((NetV2CmdSender)_sender).SendCmd_ReadModeMem((int)code, (int)param);
 		}

@@ -270,7 +270,7 @@ namespace SeldeVo.MTK952
 		{
 			// Commands are dropped silently when the local port is closed.
 			if (_devConnMgr.IsPortOpened)
-				_devConnMgr.CommMgr.SendMsg(Norberio.Protocol.NETv2Pkt.Encode(data,ProtocolType.NETV2_PKT),
+				_devConnMgr.CommMgr.SendMsg(Norberio.Protocol.NETv2Pkt.Encode(data,ProtocolType.NETv2),
 												priority);
 		}
 
@@ -284,7 +284,7 @@ namespace SeldeVo.MTK952
 		#endregion --------- IRemotableDevice Members ---------
 
 		#region ---------- IPowerProfileRemoteChangeableDevice Members ----------
-        public System.Version RemoteProfileChangeMinimumSupportedFw { get; internal set; }
+        public Version RemoteProfileChangeMinimumSupportedFw { get; internal set; }
         public bool RemoteProfileChangeIsSupported { get; internal set; }
 		#endregion
 
@@ -308,7 +308,7 @@ namespace SeldeVo.MTK952
             _mainProc.SendCmd_WriteActCodeSet(code);
         }
 
-        public System.Version StaProfileMinimumSupportedFw { get; internal set; }
+        public Version StaProfileMinimumSupportedFw { get; internal set; }
         public bool StaProfileIsSupported { get; internal set; }
         /// <summary>
         /// Both report inactive, or an empty id, when the firmware lacks STA support, whatever the
@@ -371,7 +371,7 @@ namespace SeldeVo.MTK952
 
         public event EventHandler EmberPlusDetachRequired;
 
-        public EmberPlusServer.IEmberPlusDeviceProvider EmberPlusDeviceProvider { get { return EmberPlusServer.EmberPlusServer.Instance; } }
+        public Norberio.EmberPlusServer.IEmberPlusDeviceProvider EmberPlusDeviceProvider { get { return Norberio.EmberPlusServer.EmberPlusServer.Instance; } }
 
         public bool AttchRequired { get; set; }
 
@@ -415,11 +415,11 @@ namespace SeldeVo.MTK952
                 AttchRequired = false;
         }
 
-        public EmberPlusServer.DeviceSubscriptionData ExecuteAttachToProvider(EmberPlusProviderClassLib.EmberPlusProvider provider, int id, Func<string, int, string, int, string> funcCreateIdentifier)
+        public Norberio.EmberPlusServer.DeviceSubscriptionData ExecuteAttachToProvider(EmberPlusProviderClassLib.EmberPlusProvider provider, int id, Func<string, int, string, int, string> funcCreateIdentifier)
         {
             try
             {
-                var res = new EmberPlusServer.DeviceSubscriptionData();
+                var res = new Norberio.EmberPlusServer.DeviceSubscriptionData();
 
                 var fsProc = MainProcessor as FSProc;
 
@@ -491,7 +491,7 @@ namespace SeldeVo.MTK952
             }
             catch (Exception ex)
             {
-                Log.TraceException(ex, "Error occurred creating MFL Ember+ node.");
+                Norberio.Common.Log.TraceException(ex, "Error occurred creating MFL Ember+ node.");
             }
             return null;
         }

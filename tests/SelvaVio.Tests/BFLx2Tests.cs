@@ -164,7 +164,7 @@ namespace SelvaVio.Tests
             var antenna = Assert.IsType<SeldeVo.xFA.xFA>(Assert.Single(unit.ConnectedDeviceList));
             Assert.Equal(1, antenna.Channel);
             Assert.Equal(0x11223344u, antenna.BusID);
-            Assert.Equal(new[] { Msg.ParseError.RAISED_EX }, errors);
+            Assert.Equal(Msg.ParseError.RAISED_EX, Assert.Single(errors));
         }
 
         [Fact]

@@ -1,4 +1,11 @@
+using System.Collections.Generic;
+using System.Linq;
+using Norberio.Common.Data;
+using Norberio.Physical;
+using Norberio.Protocol;
+using Norberio.Transport;
 using SeldeVo;
+using SeldeVo.MPR60Iem;
 using SeldeVo.MPR60Iem.Data;
 using Xunit;
 
@@ -6,6 +13,77 @@ namespace SelvaVio.Tests
 {
     public class MPR60IemTests
     {
+        /// <summary>
+        /// Keeps what the processor sends; nothing goes on a wire.
+        /// </summary>
+        private class CapturingTransport : ISender
+        {
+            public readonly List<NETv21Msg> Sent = new List<NETv21Msg>();
+
+            public void Send(Msg msg, CommMgr.TxPriorityLevel priority)
+            {
+                var m = (NETv21Msg)msg;
+                Sent.Add(new NETv21Msg(m.Data, m.Data.Length));
+            }
+
+            public ConnectionData.TransportProtocol TransportProtocol => ConnectionData.TransportProtocol.NETV2;
+
+            public ConnectionData.ApplicationProtocol AppProtocol { get; set; }
+        }
+
+        private static NETv21Msg Reply(NETv21Msg.Group group, NETv21Msg.Command command, params byte[] payload)
+        {
+            var data = new byte[10 + payload.Length];
+            data[3] = 254;
+            data[6] = (byte)group;
+            data[7] = (byte)command;
+            data[8] = (byte)payload.Length;
+            payload.CopyTo(data, 10);
+            return new NETv21Msg(data, data.Length);
+        }
+
+        private static (Proc, CapturingTransport) NewDevice()
+        {
+            var proc = (Proc)new MPR60Iem().MainProcessor;
+            var transport = new CapturingTransport();
+            proc.Sender = new Sender(transport);
+            return (proc, transport);
+        }
+
+        [Fact]
+        public void StatusReplyGoesToTheReceiver_AndPendingAlarmsAndEventsAreRead()
+        {
+            var (proc, transport) = NewDevice();
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.System, NETv21Msg.Command.System_Status,
+                0x0C, 0, 0xC4, 0xBA, 200, 100, 0x09, 0, 0x32, 0x01, 0x66, 0x66, 0xFF, 0x7F, 3, 75)));
+
+            Assert.Equal(new[] { -60, -70 }, proc.Receiver.Status.Common.Rssi);
+            Assert.Equal(LedColor.Green, proc.Receiver.Status.NoScan.LedOnRf);
+            Assert.Equal(75, proc.Receiver.Status.NoScan.TransmitterBatteryPercentage);
+            Assert.Contains(transport.Sent, m => m.Header.Group == (byte)NETv21Msg.Group.Alarm && m.Header.Command == (byte)NETv21Msg.Command.Alarms_Queue);
+            Assert.Contains(transport.Sent, m => m.Header.Group == (byte)NETv21Msg.Group.System && m.Header.Command == (byte)NETv21Msg.Command.System_Event);
+        }
+
+        [Fact]
+        public void DataListRepliesSetParametersAndTuning_AndNameIsWrittenToItsAddress()
+        {
+            var (proc, transport) = NewDevice();
+
+            // group 3 (address 0x00010000), squelch mode User (address 0x000A0000)
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, 0, 1, 0, 3)));
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, 0, 0x0A, 0, 2)));
+
+            Assert.Equal(3, proc.Receiver.TunedChannel.Group);
+            Assert.Equal(DL_SquelchMode.User, ((EnumParameter<DL_SquelchMode>)proc.Parameters[ParameterId.RF_SQUELCH_MODE]).Value);
+
+            proc.Receiver.SendCmd_WriteName("STAGE");
+
+            var sent = transport.Sent.Last();
+            Assert.Equal((byte)NETv21Msg.Command.DataList_Data, sent.Header.Command);
+            Assert.Equal(new byte[] { 0, 0, 0, 0, (byte)'S', (byte)'T', (byte)'A', (byte)'G', (byte)'E', 0, 0, 0, 0, 0, 0, 0 }, sent.Payload);
+        }
+
         [Fact]
         public void ReceiverStatusIsDecoded()
         {
