@@ -109,23 +109,23 @@ namespace SeldeVo.MRK16
             {
                 switch (m.Header.Group)
                 {
-                    case (byte)NETv21Msg.Group.RADIO:
+                    case (byte)NETv21Msg.Group.Control:
                         {
                             switch ((NETv21Msg.Command)m.Header.Command)
                             {
-                                case NETv21Msg.Command.START_REMOTE_SCAN_RESP:
-                                case NETv21Msg.Command.STOP_REMOTE_SCAN_RESP:
+                                case NETv21Msg.Command.Control_ScanStart:
+                                case NETv21Msg.Command.Control_ScanStop:
                                     {
                                         // The scan state in the reply payload is applied before
                                         // IsScanRunning is set, so both reflect the same response.
                                         // IsScanRunning is true only after a start response.
                                         RemoteScanData.SetFromPayload(m.Payload, 0);
-                                        IsScanRunning = m.Header.Command == (byte)NETv21Msg.Command.START_REMOTE_SCAN_RESP;
-                                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.Devices, LogEvents.Devices.FREQ_SCAN,
+                                        IsScanRunning = m.Header.Command == (byte)NETv21Msg.Command.Control_ScanStart;
+                                        LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.FREQ_SCAN,
                                             _proc.Parent.UniqueId + ": SpectrumAnalyzer: Scan " + (IsScanRunning ? "started" : "stopped"));
                                         break;
                                     }
-                                case NETv21Msg.Command.SCAN_DATA:
+                                case NETv21Msg.Command.Control_SaData:
                                     {
                                         SetScanData(m.Payload);
                                         break;
@@ -150,13 +150,13 @@ namespace SeldeVo.MRK16
             }
             catch (MsgPayloadSizeException e)
             {
-                Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.MSG_LEN, e);
+                Norberio.Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+                OnErrorResponse(m, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
             }
             catch (Exception e)
             {
-                Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
-                OnErrorResponse(m, Msg.ParseError.MALFORMED_PAYLOAD, e);
+                Norberio.Common.Log.TraceException(e, WDevice.GetCommercialName(_proc.Parent.DeviceModel));
+                OnErrorResponse(m, Msg.ParseError.RAISED_EX, e);
             }
 
             return retVal;
@@ -235,7 +235,7 @@ namespace SeldeVo.MRK16
                 // The log shows only the first entry of the batch.
                 if (dl.Count > 0)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.Devices, LogEvents.Devices.FREQ_SCAN,
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomains.ID.Devices, LogEvents.Devices.FREQ_SCAN,
                         $"{_proc.Parent.UniqueId}: ScanData: Freq= {dl[0].FreqHz}Hz, A={dl[0].RssiA}dBuV, B={dl[0].RssiB}dBuV");
                     MultipleFreqScanData?.Invoke(this, new MultipleFreqScanDataEventArgs() { ScanData = dl });
                 }

@@ -133,13 +133,13 @@ namespace SeldeVo.MRK16
                 // Serves the port after the device's Ethernet port, e.g. 2102 when IpPort is 2101;
                 // non-Ethernet or absent connection data falls back to 2102.
                 return ConnectionData != null &&
-                       ConnectionData.LogicalPort == CD.LogicPort.ETH
+                       ConnectionData.LogicalPort == CD.LogicPort.Ethernet
                     ? ConnectionData.Eth.IpPort + 1
                     : 2102;  // Default port number
             }
         }
 
-        private MasterControlAllowedMode _masterControlMode = MasterControlAllowedMode.NONE;
+        private MasterControlAllowedMode _masterControlMode = MasterControlAllowedMode.None;
         public MasterControlAllowedMode MasterControlMode
         {
             get
@@ -153,7 +153,7 @@ namespace SeldeVo.MRK16
                 if (_masterControlMode != value)
                 {
                     _masterControlMode = value;
-                    if (_masterControlMode != MasterControlAllowedMode.NONE)
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
                     }
@@ -180,7 +180,7 @@ namespace SeldeVo.MRK16
             }
         }
 
-        private SlaveControlMode _slaveControlMode = SlaveControlMode.Automatic;
+        private SlaveControlMode _slaveControlMode = SlaveControlMode.Control;
         public SlaveControlMode SlaveControlMode
         {
             get
@@ -193,9 +193,9 @@ namespace SeldeVo.MRK16
                 if (_slaveControlMode != value)
                 {
                     _slaveControlMode = value;
-                    // Every mode except Disabled, including Automatic, lets the remote manager
+                    // Every mode except None, including Control, lets the remote manager
                     // control this device.
-                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.Disabled;
+                    ControlledBySlaveManager = _slaveControlMode != SlaveControlMode.None;
                     OnPropertyChanged("SlaveControlMode");
                 }
             }
@@ -243,7 +243,7 @@ namespace SeldeVo.MRK16
             // without an error.
             if (_devConnMgr.IsPortOpened)
             {
-                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETV2), priority);
+                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETv2), priority);
             }
         }
 
@@ -369,7 +369,7 @@ namespace SeldeVo.MRK16
                 // not carry over to the next.
                 return new TibboMgr()
                 {
-                    EditableParmeters = EditableParmeters.ADDRESSING | EditableParmeters.ADVANCED,
+                    EditableParmeters = EditableParmeters.SubnetMask | EditableParmeters.Dhcp | EditableParmeters.Gateway,
                     IsRebootRequired = false
                 };
             }

@@ -12,6 +12,7 @@ using Norberio.Protocol;
 using Norberio.Transport;
 using Norberio.RemoteControl;
 using SeldeVo.MTK952.Preset;
+using Param = SeldeVo.MTK952.Mode.Param;
 using static Norberio.Physical.CommMgr;
 using static Norberio.Protocol.NETv2Msg;
 using System.Threading;
@@ -2105,7 +2106,7 @@ namespace SeldeVo.MTK952
 
 		public void SendCmd_ReadPresetParams(Preset.Type type, int index)
 		{
-			for (Preset.Param p = Preset.Param.GeneralFirst; p < Preset.Param.GeneralCount; p++)
+			for (Preset.Param p = Preset.Param.GeneralFirst; p < Preset.Param.GeneralLast; p++)
 			{
 				SendCmd_ReadPresetMemParam(type, index, p);
 			}
@@ -2113,19 +2114,19 @@ namespace SeldeVo.MTK952
 			// config, RF, audio and mode groups.
 			if (type != Preset.Type.Mode)
 			{ 
-				for (Preset.Param p = Preset.Param.ConfigFirst; p < Preset.Param.ConfigCount; p++)
+				for (Preset.Param p = Preset.Param.ConfigFirst; p < Preset.Param.ConfigLast; p++)
 				{ 
 					SendCmd_ReadPresetMemParam(type, index, p);
 				}
-				for (Preset.Param p = Preset.Param.RfFirst; p < Preset.Param.RfCount; p++)
+				for (Preset.Param p = Preset.Param.RfFirst; p < Preset.Param.RfLast; p++)
 				{ 
 					SendCmd_ReadPresetMemParam(type, index, p);
 				}
-				for (Preset.Param p = Preset.Param.AudioFirst; p < Preset.Param.AudioCount; p++)
+				for (Preset.Param p = Preset.Param.AudioFirst; p < Preset.Param.AudioLast; p++)
 				{ 
 					SendCmd_ReadPresetMemParam(type, index, p);
 				}
-				for (Preset.Param p = Preset.Param.ModeFirst; p < Preset.Param.ModeCount; p++)
+				for (Preset.Param p = Preset.Param.ModeFirst; p < Preset.Param.ModeLast; p++)
 				{ 
 					SendCmd_ReadPresetMemParam(type, index, p);
 				}
@@ -2159,7 +2160,7 @@ namespace SeldeVo.MTK952
 
 		public void SendCmd_WritePresetMemLoadLockFlags(Preset.Type type, int index, Preset.LoadLockFlags falgs)
 		{
-			((NetV2CmdSender)_sender).SendCmd_WritePresetMemParamArray((int)type, index, (int)Preset.Param.LoadLockFlags, falgs.GetBytes());
+			((NetV2CmdSender)_sender).SendCmd_WritePresetMemParamArray((int)type, index, (int)Preset.Param.LockLoadFlags, falgs.GetBytes());
 		}
 
 		public void SendCmd_WritePresetMemParamByte(Preset.Type type, int index, Preset.Param param, byte value)

@@ -8,6 +8,7 @@ using Norberio.Common.Exceptions;
 using Norberio.EmberPlusServer;
 using SeldeVo.MTK952.Mode;
 using SeldeVo.MTK952.Preset;
+using Param = SeldeVo.MTK952.Mode.Param;
 
 namespace SeldeVo.MTK952
 {
@@ -1164,7 +1165,7 @@ namespace SeldeVo.MTK952
                 TsqDev = new ParamTsqDev(_endianness, false);
                 // The compander starts with no value table. SetMode fills it in from the selected
                 // mode.
-                Compander = new ParamCompander(_endianness, NR.Off, null);
+                Compander = new ParamCompander(_endianness, NR.D_DSP_NONE, null);
 
                 // MONO has no entry, so it is added the first time a MONO payload arrives.
                 Modified = new Dictionary<Param.Index, bool>();

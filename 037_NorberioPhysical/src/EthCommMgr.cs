@@ -459,7 +459,9 @@ namespace Norberio.Physical
 					// UDP: if used, close Rx socket
 					if (_socketRxUdp != null)
 					{
-						_socketRxUdp.Shutdown(SocketShutdown.Both);
+						// The RX socket is bound, never connected: where shutdown of an unconnected UDP
+						// socket fails (Linux/Mono), the close goes on.
+						try { _socketRxUdp.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
             _socketRxUdp.Close(1);
 						try {
 							if(_socketRxUdp.Connected)

@@ -154,7 +154,7 @@ namespace SeldeVo.MTK952.Mode
             Value = new Name(NAME_SIZE);
         }
 
-        internal ParamName(WDevice.Endianness endianness, string def, bool isEditable) : base(endianness, def, isEditable)
+        internal ParamName(WDevice.Endianness endianness, string def, bool isEditable = false) : base(endianness, def, isEditable)
         {
             Init();
         }
@@ -231,7 +231,7 @@ namespace SeldeVo.MTK952.Mode
         /// The parameter is editable only when a table of allowed values is given. Without a table,
         /// SetFromPayload stores the byte unchecked.
         /// </summary>
-        internal ParamCompander(WDevice.Endianness endianness, NR def, List<NR> table) : base(endianness, def, (table != null))
+        internal ParamCompander(WDevice.Endianness endianness, NR def, List<NR> table = null) : base(endianness, def, (table != null))
         {
             Init(table);
         } 
@@ -287,7 +287,7 @@ namespace SeldeVo.MTK952.Mode
             Value = ValuesTable[0];
         }
 
-        internal ParamHPF(WDevice.Endianness endianness, int def, bool isEditable) : base(endianness, def, isEditable)
+        internal ParamHPF(WDevice.Endianness endianness, int def, bool isEditable = false) : base(endianness, def, isEditable)
         {
             Init();
         }
@@ -350,7 +350,7 @@ namespace SeldeVo.MTK952.Mode
             Init(values);
         }
 
-        internal ParamLPF(WDevice.Endianness endianness, bool isEditable, int[] values) : base(endianness, isEditable)
+        internal ParamLPF(WDevice.Endianness endianness, bool isEditable, int[] values = null) : base(endianness, isEditable)
         {
             Init(values);
         }
@@ -411,7 +411,7 @@ namespace SeldeVo.MTK952.Mode
             }
         }
 
-        internal ParamPreemphasis(WDevice.Endianness endianness, int def, bool isEditable) : base(endianness, def, isEditable)
+        internal ParamPreemphasis(WDevice.Endianness endianness, int def, bool isEditable = false) : base(endianness, def, isEditable)
         {
             Init();
         }
@@ -458,7 +458,7 @@ namespace SeldeVo.MTK952.Mode
             Init(range);
         }
 
-        internal ParamPeakDev(WDevice.Endianness endianness, bool isEditable, Param.Range range) : base(endianness, isEditable)
+        internal ParamPeakDev(WDevice.Endianness endianness, bool isEditable, Param.Range range = null) : base(endianness, isEditable)
         {
             Init(range);
         }
@@ -519,7 +519,7 @@ namespace SeldeVo.MTK952.Mode
             }
         }
 
-        internal ParamTsq(WDevice.Endianness endianness, double def, bool isEditable, RangeSel rangeSel) : base(endianness, def, isEditable)
+        internal ParamTsq(WDevice.Endianness endianness, double def, bool isEditable, RangeSel rangeSel = RangeSel.Off) : base(endianness, def, isEditable)
         {
             Init(rangeSel);
         }
@@ -570,7 +570,7 @@ namespace SeldeVo.MTK952.Mode
             Init(ranges);
         }
 
-        internal ParamTsqDev(WDevice.Endianness endianness, bool isEditable, List<Param.Range> ranges) : base(endianness, isEditable)
+        internal ParamTsqDev(WDevice.Endianness endianness, bool isEditable, List<Param.Range> ranges = null) : base(endianness, isEditable)
         {
             Init(ranges);
         }

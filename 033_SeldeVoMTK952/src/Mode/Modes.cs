@@ -62,8 +62,8 @@ namespace SeldeVo.MTK952.Mode
             // ENS_ST
             mode = new Mode(endianness, Mode.CodeId.ENS_ST);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENS-Wisy Stereo"));            
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -77,8 +77,8 @@ namespace SeldeVo.MTK952.Mode
             // ENR_ST
             mode = new Mode(endianness, Mode.CodeId.ENR_ST);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENR-Wisy Stereo"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.BC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -90,8 +90,8 @@ namespace SeldeVo.MTK952.Mode
             // ENL_ST
             mode = new Mode(endianness, Mode.CodeId.ENL_ST);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENS Wisy St L.L."));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15001, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15001 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -103,8 +103,8 @@ namespace SeldeVo.MTK952.Mode
             // EVO-ST
             mode = new Mode(endianness, Mode.CodeId.EVO_ST);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "EVO Stereo"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.EVO));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_EVO));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -116,8 +116,8 @@ namespace SeldeVo.MTK952.Mode
             // SR_ST
             mode = new Mode(endianness, Mode.CodeId.SR_ST);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "SR Stereo"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.SR));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, false, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_SR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -129,8 +129,8 @@ namespace SeldeVo.MTK952.Mode
             // ENS mode.
             mode = new Mode(endianness, Mode.CodeId.ENS);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENS-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -144,8 +144,8 @@ namespace SeldeVo.MTK952.Mode
             // ENS-NB mode.
             mode = new Mode(endianness, Mode.CodeId.ENS_NB);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENS-NB-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15001, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15001 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -157,8 +157,8 @@ namespace SeldeVo.MTK952.Mode
             // ENR mode.
             mode = new Mode(endianness, Mode.CodeId.ENR);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENR-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.BC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -170,8 +170,8 @@ namespace SeldeVo.MTK952.Mode
             // ENC mode.
             mode = new Mode(endianness, Mode.CodeId.ENC);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENC-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.L));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR_C));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 12));
@@ -183,8 +183,8 @@ namespace SeldeVo.MTK952.Mode
             // JNR mode.
             mode = new Mode(endianness, Mode.CodeId.JNR);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "JNR-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.BC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -196,8 +196,8 @@ namespace SeldeVo.MTK952.Mode
             // JNC mode.
             mode = new Mode(endianness, Mode.CodeId.JNC);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "JNC-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.L));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR_C));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 12));
@@ -209,8 +209,8 @@ namespace SeldeVo.MTK952.Mode
             // ENS-IFB mode.
             mode = new Mode(endianness, Mode.CodeId.ENS_IFB);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "ENS-IFB-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 12000, true, new int[] { 3000, 4000, 6000, 7000, 12000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -222,8 +222,8 @@ namespace SeldeVo.MTK952.Mode
             // IFB mode.
             mode = new Mode(endianness, Mode.CodeId.IFB);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "IFB-Wisy"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.BC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 12000, true, new int[] { 3000, 4000, 6000, 7000, 12000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 75));
@@ -235,8 +235,8 @@ namespace SeldeVo.MTK952.Mode
             // EVO mode.
             mode = new Mode(endianness, Mode.CodeId.EVO);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "EVO"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.EVO));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_EVO));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -248,8 +248,8 @@ namespace SeldeVo.MTK952.Mode
             // SEN mode.
             mode = new Mode(endianness, Mode.CodeId.SEN);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "SEN"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.L48));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_SEN));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -261,8 +261,8 @@ namespace SeldeVo.MTK952.Mode
             // SEN-d0 mode.
             mode = new Mode(endianness, Mode.CodeId.SEN_d0);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "SEN-d0"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.L48));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_SEN));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -274,8 +274,8 @@ namespace SeldeVo.MTK952.Mode
             //NONE_d50 mode.
             mode = new Mode(endianness, Mode.CodeId.NONE_d50);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "NONE-d50"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.OFF));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NONE));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 20));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 20000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000, 20000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -287,8 +287,8 @@ namespace SeldeVo.MTK952.Mode
             //NONE_d75 mode.
             mode = new Mode(endianness, Mode.CodeId.NONE_d75);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "NONE-d75"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.OFF));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NONE));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 20));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 15000, true, new int[] { 3000, 4000, 6000, 7000, 12000, 15000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 75));
@@ -300,9 +300,9 @@ namespace SeldeVo.MTK952.Mode
             //COM-Wisy 50K mode.
             mode = new Mode(endianness, Mode.CodeId.COM_WISY_50K);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-Wisy 50K"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
             // Unlike the other presets, this compander list is limited to OFF and AC.
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.AC, new List<NR>() { NR.OFF, NR.AC }));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NR, new List<NR>() { NR.D_DSP_NONE, NR.D_DSP_NR }));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 7000, true, new int[] { 3000, 4000,  6000, 7000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0, true));
@@ -316,8 +316,8 @@ namespace SeldeVo.MTK952.Mode
             // COM-ENS 50K
             mode = new Mode(endianness, Mode.CodeId.COM_ENS_50K);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-ENS-50K"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 6000, true, new int[] { 3000, 4000, 6000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -329,8 +329,8 @@ namespace SeldeVo.MTK952.Mode
             // COM-ENS 12K5
             mode = new Mode(endianness, Mode.CodeId.COM_ENS_12K5);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-ENS-12K5"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.ON));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_ENS));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 3000, true, new int[] { 3000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -342,8 +342,8 @@ namespace SeldeVo.MTK952.Mode
             // AFDMA
             mode = new Mode(endianness, Mode.CodeId.AFDMA);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "3ch-IFB"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.AFDMA));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_AFDMA));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 7000, true, new int[] { 3000, 4000, 6000, 7000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0));
@@ -355,8 +355,8 @@ namespace SeldeVo.MTK952.Mode
             // COM WISY 25K
             mode = new Mode(endianness, Mode.CodeId.COM_WISY_25K);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-Wisy 25K"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.AC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 4000, true, new int[] { 3000, 4000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0, true));
@@ -368,8 +368,8 @@ namespace SeldeVo.MTK952.Mode
             // COM WISY 20K
             mode = new Mode(endianness, Mode.CodeId.COM_WISY_20K);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-Wisy 20K"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.AC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 4000, true, new int[] { 3000, 4000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0, true));
@@ -381,8 +381,8 @@ namespace SeldeVo.MTK952.Mode
             // COM WISY 12K5
             mode = new Mode(endianness, Mode.CodeId.COM_WISY_12K5);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "COM-Wisy 12k5"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.AC));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NR));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 3000, true, new int[] { 3000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 0, true));
@@ -394,8 +394,8 @@ namespace SeldeVo.MTK952.Mode
             // MOTO-ZDF
             mode = new Mode(endianness, Mode.CodeId.MOTO_ZDF);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "MOTO-ZDF"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.OFF));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_NONE));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 300, isEditable: false));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 4000, isEditable: false, new int[] { 3000, 4000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 100));
@@ -409,8 +409,8 @@ namespace SeldeVo.MTK952.Mode
             // OVL
             mode = new Mode(endianness, Mode.CodeId.OVL);
             mode.Params.Add(Param.Index.FIRST, new ParamName(_endianness, "OVL"));
-            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true));
-            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.OVL));
+            mode.Params.Add(Param.Index.MONO, new ParamMono(_endianness, true, false));
+            mode.Params.Add(Param.Index.COMPANDER, new ParamCompander(_endianness, NR.D_DSP_OVL));
             mode.Params.Add(Param.Index.HP_FILTER, new ParamHPF(_endianness, 0));
             mode.Params.Add(Param.Index.LP_FILTER, new ParamLPF(_endianness, 12000, true, new int[] { 3000, 4000, 6000, 7000, 12000 }));
             mode.Params.Add(Param.Index.PRE_EMPHASIS, new ParamPreemphasis(_endianness, 50));
@@ -446,7 +446,7 @@ namespace SeldeVo.MTK952.Mode
             NETv2Msg.SubCmd subCmd = (NETv2Msg.SubCmd)data[index];
             switch (subCmd)
             {
-                case NETv2Msg.SubCmd.GetSet:
+                case NETv2Msg.SubCmd.MODE_MEM:
                     index++;
                     // Needs at least three bytes after the sub command: mode code, parameter index
                     // and one or more value bytes. For example, with index at 5 after the
@@ -468,7 +468,7 @@ namespace SeldeVo.MTK952.Mode
                     {
                         // Only the upper bound is checked here. The parameter must also exist in
                         // this mode's Params, because the indexer below looks it up directly.
-                        if ((int)paramIndex < (int)Param.Index.MAX)
+                        if ((int)paramIndex < (int)Param.Index.NUM)
                         {
                             this.LastReadModeCode = code;
                             this.LastReadParamIndex = paramIndex;
@@ -534,7 +534,7 @@ namespace SeldeVo.MTK952.Mode
 
                     break;
                 // This case carries the full loadable-mode bitmap rather than a single parameter.
-                case NETv2Msg.SubCmd.GetSetLoadable: // When enumerate a group,
+                case NETv2Msg.SubCmd.MODE_ENUM: // When enumerate a group,
                 {
                     index++; // sub cmd.
                     // The length must match exactly. A shorter or longer bitmap is rejected, so a

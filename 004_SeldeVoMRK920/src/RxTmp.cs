@@ -1,1 +1,0 @@
-namespace SeldeVo.MRK920 { public class Rx { public class RdChData {} } }
