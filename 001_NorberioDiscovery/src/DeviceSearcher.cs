@@ -421,7 +421,7 @@ namespace Norberio.Discovery
                         if (item.IsRemoteDiscoveryEnabled && !remoteDeviceOcuppied)
                         {
                             // The probe rides on the bridge's comm manager, with its logical port
-                            // set to BRIDGE.
+                            // set to Netv21Bridge.
                             IDeviceVirtualConnection ds = new SearchingDevice(false) { ConnectionData = new ConnectionData(((IDeviceConnection)item).ConnectionData) { LogicalPort = ConnectionData.LogicPort.Netv21Bridge }, BridgeDevice = (WDevice)item };
                             if (ds.VirtualConnect(((IDeviceConnection)ds).ConnectionData, ((IDeviceConnection)item).DevConnMgr.CommMgr))
                             {
@@ -560,7 +560,7 @@ namespace Norberio.Discovery
                     {
                         var lPort = ConnectionData.LogicPort.Serial;
                         // A matching product id or "UPKmini" in the description marks the port as
-                        // UPKCOM, which later gets a 250 ms timeout and the open command.
+                        // UPKmini, which later gets a 250 ms timeout and the open command.
                         if (comInfo.DeviceID != null && comInfo.DeviceID.Contains("VID_2860&PID_1003"))
                         {
                             lPort = ConnectionData.LogicPort.UPKmini;

@@ -293,12 +293,12 @@ namespace SeldeVo.MRK920
 
         #region Commands
 
-        public void SendCmd_ReadName() { Sender.SendCmd_ReadName(); }
-        public void SendCmd_ReadStatus() { Sender.SendCmd_ReadStatus(); }
-        public void SendCmd_ReadRead() { Sender.SendCmd_ReadRead(); }
-        public void SendCmd_ReadSquelch() { Sender.SendCmd_ReadSquelch(); }
-        public void SendCmd_ReadTunedChannel() { Sender.SendCmd_ReadCh(); }
-        public void SendCmd_ReadTunedFreq() { Sender.SendCmd_ReadTunedFreq(); }
+        public void SendCmd_ReadName() { CmdSender.SendCmd_ReadName(); }
+        public void SendCmd_ReadStatus() { CmdSender.SendCmd_ReadStatus(); }
+        public void SendCmd_ReadRead() { CmdSender.SendCmd_ReadRead(); }
+        public void SendCmd_ReadSquelch() { CmdSender.SendCmd_ReadSquelch(); }
+        public void SendCmd_ReadTunedChannel() { CmdSender.SendCmd_ReadCh(); }
+        public void SendCmd_ReadTunedFreq() { CmdSender.SendCmd_ReadTunedFreq(); }
 
         /// <summary>
         /// Remote control on or back to local, followed by a status read to show the new state.
@@ -306,13 +306,13 @@ namespace SeldeVo.MRK920
         public void SendCmd_RemoteLock(bool active)
         {
             if (active)
-                Sender.SendCmd_WriteRemote();
+                CmdSender.SendCmd_WriteRemote();
             else
-                Sender.SendCmd_WriteLocal();
+                CmdSender.SendCmd_WriteLocal();
             SendCmd_ReadStatus();
         }
 
-        private new MRKOldCmdSender Sender { get { return (MRKOldCmdSender)_sender; } }
+        private MRKOldCmdSender CmdSender { get { return (MRKOldCmdSender)_sender; } }
 
         public override AppMsgSender AppMsgSender
         {
@@ -382,7 +382,7 @@ namespace SeldeVo.MRK920
         public void SendCmd_ReadCh(int gr, int ch)
         {
             _pendingRdCh.Enqueue(new RdChData { Gr = gr, Ch = ch });
-            Sender.SendCmd_ReadMemCh(gr >= FACTORY_GR_NUM, gr % FACTORY_GR_NUM, ch);
+            CmdSender.SendCmd_ReadMemCh(gr >= FACTORY_GR_NUM, gr % FACTORY_GR_NUM, ch);
         }
 
         /// <summary>
@@ -391,7 +391,7 @@ namespace SeldeVo.MRK920
         /// </summary>
         public void SendCmd_WriteCh(int gr, int ch, byte flags, double freq)
         {
-            Sender.SendCmd_WriteMemCh(gr >= FACTORY_GR_NUM, gr % FACTORY_GR_NUM, ch, freq);
+            CmdSender.SendCmd_WriteMemCh(gr >= FACTORY_GR_NUM, gr % FACTORY_GR_NUM, ch, freq);
             SendCmd_ReadCh(gr, ch);
         }
 

@@ -1,9 +1,12 @@
 using System;
 using Norberio;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MFL
 {
+    using Common = Norberio.Common;
+
     public class FixedFilter
     {
         public int MinFreq { get; internal set; }
@@ -130,20 +133,20 @@ namespace SeldeVo.MFL
             if (netMsg.Header.Source == Address)
             {
                 retv = true;
-                if (netMsg.ResponseCode == Norberio.Protocol.NetMsg.RespCode.RESP_OK)
+                if (netMsg.ResponseCode == Norberio.Protocol.NetMsg.RespCode.OK)
                 {
                     switch (netMsg.Command)
                     {
-                        case Norberio.Protocol.NETv2Msg.Cmd.READ_ID:
+                        case Norberio.Protocol.NETv2Msg.Cmd.ID:
                             ID.SetFromNetv2Payload(netMsg.Payload, 0);
                             // FilterModel must be set before the info payload is decoded, because
                             // BPInfo chooses its layout from it.
                             AssignModel(); //型番を取得後にモデルを判別
                             break;
-                        case Norberio.Protocol.NETv2Msg.Cmd.READ_SERIAL:
+                        case Norberio.Protocol.NETv2Msg.Cmd.SERIAL:
                             Serial.SetFromPayload(netMsg.Payload, 0);
                             break;
-                        case Norberio.Protocol.NETv2Msg.Cmd.READ_APP_VERSION:
+                        case Norberio.Protocol.NETv2Msg.Cmd.APPVER:
                             if (netMsg.Payload.Length >= 3)
                             {
                                 // Replies shorter than 3 bytes leave AppVer as it was, and it
@@ -170,7 +173,7 @@ namespace SeldeVo.MFL
                 {
                     // Error replies from this address still return true and raise no data-changed
                     // event.
-                    OnErrorResponse(netMsg);
+                    OnErrorResponse(netMsg, Norberio.Protocol.Msg.ParseError.NONE, null);
                 }
             }
             return retv;
@@ -206,7 +209,7 @@ namespace SeldeVo.MFL
 
         public void SendCmd_ReadSerial()
         {
-            _sender.SendCmd_ReadSerial(Norberio.Physical.CommMgr.TxPriorityLevel.Interactive);
+            _sender.SendCmd_ReadSerial(Norberio.Physical.CommMgr.TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadAppVer()

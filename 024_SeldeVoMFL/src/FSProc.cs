@@ -3,20 +3,23 @@ using System.Collections.Generic;
 using System.Linq;
 using Norberio.Common;
 using Norberio.Common.Exceptions;
-using SeldeVo.WDevice;
+using static SeldeVo.WDevice;
 using Norberio.EmberPlusServer;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 using Norberio.Protocol;
 using Norberio.RemoteControl;
 using Norberio.Transport;
 
 namespace SeldeVo.MFL
 {
+    using Log = Norberio.Common.Log;
+
     public class FSProc : Processor, IFwUpdateDevice, IRecognizable, IAlarmGetter
     {
         public const int CHANNELS_NUM = 4;
         public const int OPTICAL_CONNECTORS_NUM = 5;
         public const int NAME_SIZE = 12;
+        private const int ALARM_REC_NUM = 16;
 
         private List<OpticalCh> _optCh;
         private Version _verApp;
@@ -25,7 +28,38 @@ namespace SeldeVo.MFL
         private bool _isRxStatusExt;
         private Blinker Blinker;
         private static AlarmsCollection AlarmsCollection;
-        
+
+        protected new NetV2CmdSender _sender { get => (NetV2CmdSender)base._sender; set => base._sender = value; }
+
+        /// <summary>
+        /// _ad[0] is the main board, _ad[1 + i] the optical channel of slot i and
+        /// _ad[1 + i + CHANNELS_NUM] its band pass filter; the channels are created when the
+        /// config reply arrives.
+        /// </summary>
+        public FSProc(MFL device)
+            : base(device, Norberio.Physical.ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8 }, new List<DeviceMemory>(), WDevice.Endianness.Big, WDevice.Device.MFL)
+        {
+            _emberPlusDevice = device;
+            _optCh = new List<OpticalCh>(new OpticalCh[CHANNELS_NUM]);
+            _upgrader = new Netv2FwUpgrader(this);
+            _minVerForRxStatusExt = Version.CreateFromString("1.3-rc0", false);
+            Blinker = new Blinker(this, Version.CreateFromString("1.0-rc0", false));
+            Status = new MainStatus();
+            Name = new Name(NAME_SIZE);
+            Errors = new Errors();
+            Events = new Events();
+            DeviceConfig = new Config(_endianness);
+            DeviceTemp = new Temperature();
+            VoltMonitor = new Voltages(_endianness);
+            Display = new Display(_endianness);
+            DateTime = new DeviceDateTime();
+            OpticalConnectors = new OpticalConnDescr(_endianness, OPTICAL_CONNECTORS_NUM);
+            WorkTime = new DeviceWorkTime(_endianness);
+            AlarmEvents = new EvMem(_endianness, EvMem.Type.Alarm, ALARM_REC_NUM);
+            AutoStatus = new AutoStatus(_endianness);
+            HighOpticalPwrAlarmEnabled = new BoolData();
+        }
+
         #region Public properties
 
         public MainStatus Status { get; private set; }
@@ -277,7 +311,7 @@ namespace SeldeVo.MFL
 
         /// <summary>
         /// A band-pass filter address maps to its channel by subtracting CHANNELS_NUM. For example,
-        /// filter address 9 finds the channel at address 5.
+        /// filter address 5 finds the channel at address 1.
         /// </summary>
         private OpticalCh GetChannelFromBPFAddress(byte address)
         {
@@ -395,7 +429,7 @@ namespace SeldeVo.MFL
                     // Source addresses in the OCH1..OCH4 range go to the matching optical channel,
                     // BPF1..BPF4 to that channel's band-pass filter, and anything else is decoded
                     // here and then by the base processor.
-                    if (netMsg.Header.Source >= (Byte)NETv2Msg.To.OCH1 && netMsg.Header.Source <= (Byte)NETv2Msg.To.OCH4)
+                    if (netMsg.Header.Source >= _ad[1] && netMsg.Header.Source <= _ad[CHANNELS_NUM])
                     {
                         ch = GetChannelFromAddress(netMsg.Header.Source);
                         if (ch != null)
@@ -403,7 +437,7 @@ namespace SeldeVo.MFL
                             ret = ch.HandleRxMsg(netMsg);
                         }
                     }
-                    else if (netMsg.Header.Source >= (Byte)NETv2Msg.To.BPF1 && netMsg.Header.Source <= (Byte)NETv2Msg.To.BPF4)
+                    else if (netMsg.Header.Source >= _ad[1 + CHANNELS_NUM] && netMsg.Header.Source <= _ad[2 * CHANNELS_NUM])
                     {
                         ch = GetChannelFromBPFAddress(netMsg.Header.Source);
                         // Only TX channels own a band-pass filter, so a BPF reply whose channel is
@@ -434,7 +468,7 @@ namespace SeldeVo.MFL
                     // channels that are not configured.
                     if (!ret)
                     {
-                        OnErrorResponse(netMsg, Msg.ParseError.CmdNotSupported, null);
+                        OnErrorResponse(netMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else if (raiseEvt)
                     {
@@ -444,12 +478,12 @@ namespace SeldeVo.MFL
                 catch (MsgPayloadSizeException ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(netMsg, Msg.ParseError.InvalidPayloadSize, ex);
+                    OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, ex);
                 }
                 catch (Exception ex)
                 {
                     Log.TraceException(ex, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(netMsg, Msg.ParseError.InvalidPayload, ex);
+                    OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, ex);
                 }
 
                 // The raw message is forwarded to the remote server whether or not decoding
@@ -469,7 +503,7 @@ namespace SeldeVo.MFL
             // ret is true from here on, so a NACK returns true: HandleRxMsg then raises no
             // CmdNotSupported error and still fires OnDataChanged.
             ret = true;
-            if (msg.ResponseCode == NetMsg.RespCode.MSG_ACK)
+            if (msg.ResponseCode == NetMsg.RespCode.OK)
             {
                 switch (msg.Command)
                 {
@@ -486,12 +520,12 @@ namespace SeldeVo.MFL
                         IsHighOpticalPwrAlarmSupported = (_verMain >= Version.CreateFromString("1.15-rc0", false));
                         break;
 
-                    case NETv2Msg.Cmd.FW_UPDATE:
+                    case NETv2Msg.Cmd.BOOTLOADER:
                         switch (msg.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.SUPPORTED_MODELS:
-                            case NETv2Msg.SubCmd.ERASE_INFO:
-                            case NETv2Msg.SubCmd.FLASH_INFO:
+                            case NETv2Msg.SubCmd.BL_ERASE:
+                            case NETv2Msg.SubCmd.BL_WRITE:
+                            case NETv2Msg.SubCmd.BL_READ:
                                 // These replies are only meaningful during an update; outside one
                                 // they count as unsupported.
                                 if (_upgrader.Running)
@@ -515,7 +549,7 @@ namespace SeldeVo.MFL
                         _emberPlusDevice.UpdateParameter(0, "name", this.Name.Value);
                         break;
 
-                    case NETv2Msg.Cmd.STATUS_EX:
+                    case NETv2Msg.Cmd.STATUS_EXT:
                         // The first 2 bytes of the payload are the main status; per-channel blocks
                         // follow.
                         Status.SetFromPayload(msg.Payload, 0);
@@ -545,17 +579,17 @@ namespace SeldeVo.MFL
 
                                 if (_optCh[i].Type == ChType.TX)
                                 {
-                                    offset += OptChTx.PAYLOAD_SIZE;
+                                    offset += OptChTx.TxStatus.PAYLOAD_SIZE;
                                 }
                                 else
                                 {
                                     if (_isRxStatusExt)
                                     {
-                                        offset += OptChRx.PAYLOAD_SIZE_EXT;
+                                        offset += OptChRx.RxStatus.PAYLOAD_SIZE_EXT;
                                     }
                                     else
                                     {
-                                        offset += OptChRx.PAYLOAD_SIZE;
+                                        offset += OptChRx.RxStatus.PAYLOAD_SIZE;
                                     }
                                 }
                             }
@@ -572,7 +606,7 @@ namespace SeldeVo.MFL
 
                         // After this event the device's user data may have changed, so name,
                         // display and alarm enable are read again.
-                        if (Events.Codes.Contains(Events.Code.EV_REBOOTED_BEFORE_CFG_WRITE))
+                        if (Events.Codes.Contains(Events.Code.PWR_ON))
                         {
                             BrowseMainUserData();
                         }
@@ -709,16 +743,16 @@ namespace SeldeVo.MFL
                         }
                         break;
 
-                    case NETv2Msg.Cmd.VOLTAGES:
+                    case NETv2Msg.Cmd.V_MONITOR:
                         VoltMonitor.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.CONNECTORS:
+                    case NETv2Msg.Cmd.OPT_CON:
                         switch (msg.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.FACTORY:
-                            case NETv2Msg.SubCmd.USER:
-                            case NETv2Msg.SubCmd.INDEX:
+                            case NETv2Msg.SubCmd.OPT_CON_READ_FACTORY:
+                            case NETv2Msg.SubCmd.OPT_CON_USER:
+                            case NETv2Msg.SubCmd.OPT_CON_SEL:
                                 OpticalConnectors.SetFromPayload(msg.Payload, 0);
                                 break;
 
@@ -736,15 +770,15 @@ namespace SeldeVo.MFL
                         WorkTime.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.ALARM_EVENTS:
+                    case NETv2Msg.Cmd.EV_MEM:
                         AlarmEvents.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.AUTO_STATUS:
+                    case NETv2Msg.Cmd.AUTOSTATUS:
                         AutoStatus.SetFromPayload(msg.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.PANEL_LOCK:
+                    case NETv2Msg.Cmd.LOCK:
                         if (msg.PayloadSize == 1)
                         {
                             IsPanelLocked = msg.Payload[0] != 0;
@@ -756,7 +790,7 @@ namespace SeldeVo.MFL
                         break;
                         
                     case NETv2Msg.Cmd.BLINK:
-                        if (msg.SubCommand == NETv2Msg.SubCmd.LED)
+                        if (msg.SubCommand == NETv2Msg.SubCmd.BLINK_ACTIVATE)
                         {
                             this.Blinker.SetFromPayload(msg.Payload, 0);
                         }
@@ -767,7 +801,7 @@ namespace SeldeVo.MFL
                         break;
 
                     case NETv2Msg.Cmd.ALARM:
-                        if (msg.SubCommand == NETv2Msg.SubCmd.ENABLED)
+                        if (msg.SubCommand == NETv2Msg.SubCmd.ALARM_ENABLE)
                         {
                             // The enabled flag sits at offset 2, after bytes that are not decoded
                             // here.
@@ -786,7 +820,7 @@ namespace SeldeVo.MFL
             }
             else
             {
-                OnErrorResponse(msg, Msg.ParseError.Nack, null);
+                OnErrorResponse(msg, Msg.ParseError.NONE, null);
 
                 // Exception when device doesn't propperly response to browsing command.
                 // Just in case the device doesn't understand a command defined in the aplication
@@ -837,7 +871,7 @@ namespace SeldeVo.MFL
 
         public void SendCmd_ReadStatusEx()
         {
-            _sender.SendCmd_ReadStatusEx(TxPriorityLevel.NORMAL);
+            _sender.SendCmd_ReadStatusEx(TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadDisplay()
@@ -1102,11 +1136,11 @@ namespace SeldeVo.MFL
 
         protected override void OnNodeOpened(object sender, System.EventArgs e)
         {
-            // The remote IP is written only for a direct service walkie connection, and before the
+            // The remote IP is written only for a direct Ethernet connection, and before the
             // base handler runs.
             if (!_device.IsConnectedThroughSlaveManager)
             {
-                if (_device.ConnectionData.LogicalPort == LogicPort.SERV_WALKIE_COMM)
+                if (_device.ConnectionData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.Ethernet)
                 {
                     SendCmd_WriteIp(_device.ConnectionData.Eth.RemoteIP.ToString());
                 }

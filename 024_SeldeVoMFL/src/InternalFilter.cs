@@ -1,8 +1,11 @@
 using Norberio;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
+using static SeldeVo.WDevice;
 
 namespace SeldeVo.MFL
 {
+    using Common = Norberio.Common;
+
     public class InternalFilter : DeviceData, ISetFromPayload
     {
         internal const int PAYLOAD_SIZE = 4;

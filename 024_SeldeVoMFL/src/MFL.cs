@@ -7,9 +7,6 @@ using EmberPlusProviderClassLib.EmberHelpers;
 using EmberPlusProviderClassLib.Model;
 using EmberPlusProviderClassLib.Model.Parameters;
 using Norberio.Common;
-using Norberio.Common.Device;
-using Norberio.Common.Sender;
-using SeldeVo.MFL.BaseProcessor;
 using Norberio.EmberPlusServer;
 using Norberio.Physical;
 using Norberio.Protocol;
@@ -19,6 +16,9 @@ using Norberio.Transport;
 
 namespace SeldeVo.MFL
 {
+    using Log = Norberio.Common.Log;
+    using Node = EmberPlusProviderClassLib.Model.Node;
+
     /// <summary>
     /// M'Fiber lite Device Framework Class
     /// </summary>
@@ -85,7 +85,7 @@ namespace SeldeVo.MFL
         /// </summary>
         /// <param name="sender">port manager class</param>
         /// <param name="e">message event arguments</param>
-        protected void OnRxMsg(object sender, Protocol.Msg.MsgEventArgs e)
+        protected void OnRxMsg(object sender, Msg.MsgEventArgs e)
         {
             // Messages from the local port and from remote control both end up in the main
             // processor.
@@ -109,7 +109,7 @@ namespace SeldeVo.MFL
         /// <summary>
         /// Subscriptions pass straight through to the connection manager's CommunicationTimeout.
         /// </summary>
-        public event Protocol.Msg.EventHandler Timeout
+        public event Msg.EventHandler Timeout
         {
             add
             {
@@ -265,11 +265,11 @@ namespace SeldeVo.MFL
         {
             get
             {
-                // A new manager is created on every read, with IP and both DNS entries editable.
+                // A new manager is created on every read; no further entries are marked editable.
                 TibboMgr _netifDevice = new TibboMgr();
                 if (_netifDevice != null)
                 {
-                    _netifDevice.EditableParmeters = EditableParmeters.IP | EditableParmeters.DNS1 | EditableParmeters.DNS2;
+                    _netifDevice.EditableParmeters = EditableParmeters.NONE;
                 }
                 return _netifDevice;
             }
@@ -293,7 +293,7 @@ namespace SeldeVo.MFL
                     _masterControlMode = value;
                     // Acts only on a real change. Any mode except OFF registers this device with
                     // RemoteServer, and OFF unregisters it; the change is then announced.
-                    if (_masterControlMode != MasterControlAllowedMode.OFF)
+                    if (_masterControlMode != MasterControlAllowedMode.None)
                     {
                         RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
                     }
@@ -320,7 +320,7 @@ namespace SeldeVo.MFL
                 {
                     _slaveControlMode = value;
                     // ControlledBySlaveManager is true for every mode except OFF.
-                    ControlledBySlaveManager = ((SlaveControlMode)_slaveControlMode != SlaveControlMode.OFF);
+                    ControlledBySlaveManager = ((SlaveControlMode)_slaveControlMode != SlaveControlMode.None);
                     OnPropertyChanged("SlaveControlMode");
                 }
             }
@@ -362,14 +362,14 @@ namespace SeldeVo.MFL
         }
 
         /// <summary>
-        /// Commands are wrapped as encrypted NETv2 packets and silently dropped while the local
+        /// Commands are wrapped as NETv2 packets and silently dropped while the local
         /// port is closed.
         /// </summary>
         public void SendCommand(byte[] data, CommMgr.TxPriorityLevel priority)
         {
             if (_devConnMgr.IsPortOpened)
             {
-                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.Encrypted), priority);
+                _devConnMgr.CommMgr.SendMsg(NETv2Pkt.Encode(data, ProtocolType.NETv2), priority);
             }
         }
 
@@ -399,7 +399,7 @@ namespace SeldeVo.MFL
 
         public IEmberPlusDeviceProvider EmberPlusDeviceProvider
         {
-            get { return EmberPlusServer.EmberPlusServer.Instance; }
+            get { return EmberPlusServer.Instance; }
         }
 
         public bool AttchRequired { get; set; }

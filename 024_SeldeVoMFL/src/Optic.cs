@@ -1,11 +1,11 @@
 namespace SeldeVo.MFL
 {
     using System;
-    using EmberPlusServer;
+    using Norberio.EmberPlusServer;
     using Norberio.Common;
     using Norberio.Common.Exceptions;
-    using SeldeVo.MFT;
     using Norberio.Protocol;
+    using Log = Norberio.Common.Log;
 
     // Optical channel(RX/TX)
     public class OptChRx : OpticalCh
@@ -51,7 +51,7 @@ namespace SeldeVo.MFL
                             switch (rxMsg.SubCommand)
                             {
                                 // Link optical power correction
-                                case NETv2Msg.SubCmd.LINK_OPTICAL_POWER_CORRECTION:
+                                case NETv2Msg.SubCmd.LINK_OPT_PWR_CORR:
                                     // The reply must be exactly 2 bytes; byte 1 holds the flag and
                                     // any non-zero value means active.
                                     if (rxMsg.PayloadSize == 2)
@@ -65,7 +65,7 @@ namespace SeldeVo.MFL
                                         throw new MsgPayloadSizeException("Link optical power correction: invalid payload data length.");
                                     break;
                                 // Link read optical power loss vs optical input power
-                                case NETv2Msg.SubCmd.LINK_READ_OPT_PWR_LOSS:
+                                case NETv2Msg.SubCmd.LINK_OPT_PWR_CAL:
                                     this.OpticalPwrLoss.SetFromPayload(rxMsg.Payload, 1);
                                     break;
                                 default:
@@ -88,7 +88,7 @@ namespace SeldeVo.MFL
                         base.OnDataChanged((byte)rxMsg.Command, (byte)rxMsg.SubCommand);
                 }
                 else
-                    base.OnErrorResponse(rxMsg, Msg.ParseError.UNKNOWN);
+                    base.OnErrorResponse(rxMsg, Msg.ParseError.NONE, null);
             }
             return dataParsed;
         }
@@ -410,7 +410,7 @@ namespace SeldeVo.MFL
                                         throw new MsgPayloadSizeException("Link filter: invalid payload data length.");
                                     break;
                                 // Link band pass filter
-                                case NETv2Msg.SubCmd.LINK_BAND_PASS:
+                                case NETv2Msg.SubCmd.LINK_BP_FREQ:
                                     // Band-pass replies are dropped silently while no filter
                                     // object exists, yet they are still reported as parsed.
                                     if (this.BandPassFilter != null)
@@ -429,12 +429,12 @@ namespace SeldeVo.MFL
                                     }
                                     break;
                                 // Link extended filter attenuation
-                                case NETv2Msg.SubCmd.LINK_EXT_FILTER_ATT:
+                                case NETv2Msg.SubCmd.LINK_EXT_FIL_ATT:
                                     this.ExtFilterAtt.SetFromPayload(rxMsg.Payload, 1);
                                     _emberPlusDevice.UpdateParameter(this.OpticalChIndex + 1, "ext_filter_att", (Double)this.ExtFilterAtt.Value);
                                     break;
                                 // Link band pass info
-                                case NETv2Msg.SubCmd.LINK_READ_BANDPASS_INFO:
+                                case NETv2Msg.SubCmd.LINK_BP_INFO:
                                     if (this.BandPassFilter != null)
                                     {
                                         this.BandPassFilter.Info.SetFromPayload(rxMsg.Payload, 1);
@@ -462,14 +462,14 @@ namespace SeldeVo.MFL
                                     }
                                     break;
                                 // Link fixed filter info
-                                case NETv2Msg.SubCmd.LINK_READ_FIXED_FILTER_INFO:
+                                case NETv2Msg.SubCmd.LINK__EXT_FIL_FIX_INFO:
                                     if (this.BandPassFilter != null)
                                     {
                                         this.BandPassFilter.FixedFilters.SetFromPayload(rxMsg.Payload, 1);
                                     }
                                     break;
                                 // Link tun filter bandwidth
-                                case NETv2Msg.SubCmd.LINK_READ_TUN_FILTER_BW:
+                                case NETv2Msg.SubCmd.LINK__EXT_FIL_TUN_BW:
                                     if (this.BandPassFilter != null)
                                     {
                                         this.BandPassFilter.Param.SetBandwidthFromPayload(rxMsg.Payload, 1);
@@ -493,7 +493,7 @@ namespace SeldeVo.MFL
                         base.OnDataChanged((byte)rxMsg.Command, (byte)rxMsg.SubCommand);
                 }
                 else
-                    base.OnErrorResponse(rxMsg, Msg.ParseError.UNKNOWN);
+                    base.OnErrorResponse(rxMsg, Msg.ParseError.NONE, null);
             }
 
             return dataParsed;
@@ -522,7 +522,7 @@ namespace SeldeVo.MFL
         {
             CheckSendWrCmd();
             // Filter writes are refused unless the channel is in analog mode.
-            if (this.Mode == TxMode.Analog)
+            if (this.Mode == Mode.ANT)
                 ((NetV2CmdSender)_sender).SendCmd_LinkWriteFilter((byte)filter);
             else
                 throw new Exception("Filter modifiable only in ANT mode.");

@@ -2,7 +2,7 @@ using Norberio.Common.Exceptions;
 using Norberio.Protocol;
 using System;
 using Norberio.EmberPlusServer;
-using Norberio.Physical.CommMgr;
+using static Norberio.Physical.CommMgr;
 
 namespace SeldeVo.MFL
 {
@@ -72,38 +72,39 @@ namespace SeldeVo.MFL
                 return false;
             else error = true;
 
-            if (m.ResponseCode == NetMsg.RespCode.RESP_OK)
+            if (m.ResponseCode == NetMsg.RespCode.OK)
             {
                 switch (m.Command)
                 {
-                    case NETv2Msg.Cmd.READ_ID:
-                        ID.SetFromNetv2Payload(m.Payload);
+                    case NETv2Msg.Cmd.ID:
+                        ID.SetFromNetv2Payload(m.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.READ_SERIAL:
-                        Serial.SetFromPayload(m.Payload);
+                    case NETv2Msg.Cmd.SERIAL:
+                        Serial.SetFromPayload(m.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.READ_STATUS:
+                    case NETv2Msg.Cmd.STATUS:
                         SetStatus(m.Payload, 0, false);
                         break;
 
-                    case NETv2Msg.Cmd.READ_ERRORS:
-                        Errors.SetFromPayload(m.Payload);
+                    case NETv2Msg.Cmd.ERRORS:
+                        Errors.SetFromPayload(m.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.READ_EVENTS:
-                        Events.SetFromPayload(m.Payload);
-                        // A BROWSE event asks for a partial re-read of the channel; a BOOSTER
-                        // event changes the usable gain range, so that range is read again.
-                        if (Events.Codes.Contains(Events.Code.BROWSE))
+                    case NETv2Msg.Cmd.EVENTS:
+                        Events.SetFromPayload(m.Payload, 0);
+                        // A PAR_MODIFIED event asks for a partial re-read of the channel; a
+                        // GAIN_RANGE_MODIFIED event (booster) changes the usable gain range, so
+                        // that range is read again.
+                        if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                             Browse(false);
-                        if (Events.Codes.Contains(Events.Code.BOOSTER))
+                        if (Events.Codes.Contains(Events.Code.GAIN_RANGE_MODIFIED))
                             SendCmd_LinkReadGainRange();
                         break;
 
-                    case NETv2Msg.Cmd.READ_MODULE_NAME:
-                        Name.SetFromPayload(m.Payload);
+                    case NETv2Msg.Cmd.NAME:
+                        Name.SetFromPayload(m.Payload, 0);
                         // Ember+ parameters use one-based channel numbers, hence the + 1.
                         _emberPlusDevice.UpdateParameter(this.OpticalChIndex + 1, "ch_name", this.Name.Value);
                         break;
@@ -111,7 +112,7 @@ namespace SeldeVo.MFL
                     case NETv2Msg.Cmd.LINK:
                         switch (m.SubCommand)
                         {
-                            case NETv2Msg.SubCmd.ON:
+                            case NETv2Msg.SubCmd.LINK_ACTIVATE:
                                 // A one-byte payload header followed by one value byte; any other
                                 // size is treated as a malformed reply.
                                 if (m.PayloadSize == 2)
@@ -119,7 +120,7 @@ namespace SeldeVo.MFL
                                 else throw new MsgPayloadSizeException("Link activate: invalid payload data length.");
                                 break;
 
-                            case NETv2Msg.SubCmd.MODE:
+                            case NETv2Msg.SubCmd.LINK_MODE:
                                 if (m.PayloadSize == 2)
                                 {
                                     // Only values 0 to 5 are taken as a Mode; anything else is
@@ -148,12 +149,12 @@ namespace SeldeVo.MFL
                                 else throw new MsgPayloadSizeException("Link mode: invalid payload data length.");
                                 break;
 
-                            case NETv2Msg.SubCmd.GAIN:
+                            case NETv2Msg.SubCmd.LINK_GAIN:
                                 Gain.SetFromPayload(m.Payload, 1);
                                 _emberPlusDevice.UpdateParameter(this.OpticalChIndex + 1, "gain_level", (double)Gain.Value);
                                 break;
 
-                            case NETv2Msg.SubCmd.FAILSAFE:
+                            case NETv2Msg.SubCmd.LINK_FAILSAFE:
                                 if (m.PayloadSize == 2)
                                 {
                                     IsFailsafeActive = m.Payload[1] != 0;
@@ -162,7 +163,7 @@ namespace SeldeVo.MFL
                                 else throw new MsgPayloadSizeException("Link failsafe: invalid payload data length.");
                                 break;
 
-                            case NETv2Msg.SubCmd.GAIN_MODE:
+                            case NETv2Msg.SubCmd.LINK_GAIN_MODE:
                                 if (m.PayloadSize == 2)
                                 {
                                     GainMode = (GainMode)m.Payload[1];
@@ -172,15 +173,15 @@ namespace SeldeVo.MFL
                                 else throw new MsgPayloadSizeException("Link gain mode: invalid payload data length.");
                                 break;
 
-                            case NETv2Msg.SubCmd.GAIN_RANGE:
+                            case NETv2Msg.SubCmd.LINK_GAIN_RANGE:
                                 GainRanges.SetFromPayload(m.Payload, 1);
                                 break;
 
-                            case NETv2Msg.SubCmd.LASER_CALIBRATION_DATA:
+                            case NETv2Msg.SubCmd.LINK_LASER_CAL_DATA:
                                 Laser.SetFromPayload(m.Payload, 1);
                                 break;
 
-                            case NETv2Msg.SubCmd.BOOSTER:
+                            case NETv2Msg.SubCmd.LINK_BOOST:
                                 if (m.PayloadSize == 2)
                                 {
                                     IsBoostActive = m.Payload[1] != 0;
@@ -189,7 +190,7 @@ namespace SeldeVo.MFL
                                 else throw new MsgPayloadSizeException("Link booster: invalid payload data length.");
                                 break;
 
-                            case NETv2Msg.SubCmd.MAIN_WAVELENGTH:
+                            case NETv2Msg.SubCmd.LINK_MAIN_WL:
                                 MainWavelength.SetFromPayload(m.Payload, 1);
                                 break;
 
@@ -199,11 +200,11 @@ namespace SeldeVo.MFL
                         }
                         break;
 
-                    case NETv2Msg.Cmd.READ_WORK_TIME:
-                        WorkTime.SetFromPayload(m.Payload);
+                    case NETv2Msg.Cmd.WORK_TIME:
+                        WorkTime.SetFromPayload(m.Payload, 0);
                         break;
 
-                    case NETv2Msg.Cmd.WRITE_SAVE:
+                    case NETv2Msg.Cmd.SAVE_PARAM:
                         break;
 
                     default:
@@ -221,7 +222,7 @@ namespace SeldeVo.MFL
                 if (error)
                     OnDataChanged((byte)m.Command, (byte)m.SubCommand);
             }
-            else OnErrorResponse(m);
+            else OnErrorResponse(m, Msg.ParseError.NONE, null);
 
             return error;
         }
@@ -233,7 +234,7 @@ namespace SeldeVo.MFL
         internal virtual void SetStatus(byte[] data, int index, bool raiseEvt)
         {
             if (raiseEvt)
-                OnDataChanged((byte)NETv2Msg.Cmd.READ_STATUS);
+                OnDataChanged((byte)NETv2Msg.Cmd.STATUS, 0xFF);
 
             // Events take priority: when both are pending only events are read this round, and
             // errors are read on a later status poll.
@@ -265,12 +266,12 @@ namespace SeldeVo.MFL
 
         public void SendCmd_ReadSerial()
         {
-            ((AppMsgSender)_sender).SendCmd_ReadSerial(TxPriorityLevel.NORMAL);
+            ((AppMsgSender)_sender).SendCmd_ReadSerial(TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadStatus()
         {
-            ((NetV2CmdSender)_sender).SendCmd_ReadStatus(TxPriorityLevel.HIGH);
+            ((NetV2CmdSender)_sender).SendCmd_ReadStatus(TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadName()

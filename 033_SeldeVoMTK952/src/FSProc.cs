@@ -595,6 +595,44 @@ namespace SeldeVo.MTK952
 		#endregion
 
 		/// <summary>
+		/// The device answers at address 0 and its two transmitters at addresses 0 and 1, big
+		/// endian. The model stays as the device has it until the ID reply names it.
+		/// </summary>
+		public FSProc(WDevice device)
+			: base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { (byte)TX.TX0, (byte)TX.TX1 }, new List<DeviceMemory>(),
+				  WDevice.Endianness.Big, device.DeviceModel, new List<WDevice.Device> { WDevice.Device.MTK952, WDevice.Device.MTK952_PLUS, WDevice.Device.MTK982 })
+		{
+			AlarmsCollection = new AlarmsCollection();
+			Status = new MainStatus();
+			Errors = new Errors();
+			Events = new Events();
+			EnabledNR = new EnabledNR();
+			Modes = new Mode.Modes(_endianness, EnabledNR);
+			PwrTable = new Pwr(_endianness);
+			Receivers = new Receivers(_endianness);
+			PowerProfileInfo = new PowerProfileInfo(_endianness);
+			TemporaryToken = new U32Data(_endianness);
+			IntGen = new InternalGeneration(_endianness);
+			PowerLimit = new PwrLimit(_endianness);
+			AutoStatus = new AutoStatus(_endianness);
+
+			PresetMgr = new Preset.PresetMgr(_endianness, Modes);
+			foreach (Preset.Preset preset in PresetMgr.DefaultPrs.Concat(PresetMgr.UserPrs))
+			{
+				preset.ValidRead += OnPreset_ValidRead;
+				preset.PresetRead += OnPreset_ReadComplete;
+			}
+
+			_transmiters = new List<RfTx>();
+			for (int tx = 0; tx < (int)TX.Count; tx++)
+			{
+				RfTx rfTx = new RfTx(tx, (MTK952)device, _ad[tx]);
+				rfTx.TunedChannelParameterChanged += OnTx_TunedChannelChanged;
+				_transmiters.Add(rfTx);
+			}
+		}
+
+		/// <summary>
 		/// Returns 0 when no table entry applies. In service mode the frequency is ignored. The
 		/// loop runs backwards and keeps overwriting, so the result is the first positive entry in
 		/// table order.
@@ -716,22 +754,22 @@ namespace SeldeVo.MTK952
 					{
 						// Sixteen flash areas, each 0x4000 bytes, at a spacing of 0x10000, with a
 						// 0x1000 sector size. They are used only on the MTK952_PLUS and MTK982.
-						_memories.Add(new DeviceMemory(0xE88000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xE98000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xEA8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xEB8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xEC8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xED8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xEE8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xEF8000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF08000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF18000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF28000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF38000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF48000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF58000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF68000, 0x4000, WDevice.MemType.Flash, 0x1000));
-						_memories.Add(new DeviceMemory(0xF78000, 0x4000, WDevice.MemType.Flash, 0x1000));
+						_memories.Add(new DeviceMemory(0xE88000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xE98000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xEA8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xEB8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xEC8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xED8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xEE8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xEF8000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF08000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF18000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF28000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF38000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF48000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF58000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF68000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
+						_memories.Add(new DeviceMemory(0xF78000, 0x4000, WDevice.MemType.Flash, 0x1000, true));
 					}
 					break;
 			}
@@ -822,10 +860,8 @@ namespace SeldeVo.MTK952
 			{
 				_chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, false, SyncGroup, 101, 2);
                 _chMemWrManager.ChMem.HasSyncGroup = true;
-                // Only the MTK982 reads channel memory channel by channel.
-                _chMemWrManager.ChMemReadMode = (_device.DeviceModel == WDevice.Device.MTK982) 
-                    ? ChMemReadMode.ChannelBased 
-                    : ChMemReadMode.None;
+                // Channels are read one by one on every model: there is no multi-channel read.
+                _chMemWrManager.ChMemReadMode = ChMemReadMode.SingleCh;
             }
 		}
 
@@ -847,7 +883,7 @@ namespace SeldeVo.MTK952
 				NETv2Msg msg1 = appMsg as NETv2Msg;
 				if (msg1 != null)
                 {
-					if (msg1.Command != NETv2Msg.Cmd.Ver)
+					if (msg1.Command != NETv2Msg.Cmd.ID)
 					{
 						Console.WriteLine($"Skipped msg {msg1.Command}");
 						return false;
@@ -858,7 +894,7 @@ namespace SeldeVo.MTK952
 					NETv21Msg msg2 = appMsg as NETv21Msg;
 					if (msg2 != null)
                     {
-						if(msg2.Header.Group != (int)NETv21Msg.Group.System || msg2.Header.Command != (int)NETv21Msg.Command.Ver)
+						if(msg2.Header.Group != (int)NETv21Msg.Group.System || msg2.Header.Command != (int)NETv21Msg.Command.System_Id)
 						{
 							string data = (msg2.PayloadSize > 0) ? msg2.Payload[0].ToString("X2") : "";
 							Console.WriteLine($"Skipped msg {(NETv21Msg.Group)msg2.Header.Group}.{(NETv21Msg.Command)msg2.Header.Command} - {data}");
@@ -893,22 +929,22 @@ namespace SeldeVo.MTK952
 						// A reply that no handler claimed is reported as an error response, even
 						// when its response code was OK.
 						if (!res)
-							OnErrorResponse(appMsg, Msg.ParseError.DataWasHandled);
+							OnErrorResponse(appMsg, Msg.ParseError.UNHANDLED_CMD, null);
 
                     }
                     catch (MsgPayloadSizeException e)
 					{
 						Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-						OnErrorResponse(appMsg, Msg.ParseError.BadSize, e);
+						OnErrorResponse(appMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
 					}
 					catch (Exception e)
 					{
 						Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-						OnErrorResponse(appMsg, Msg.ParseError.DataNoHandled, e);
+						OnErrorResponse(appMsg, Msg.ParseError.RAISED_EX, e);
 					}
 				}
 				else
-					OnErrorResponse(appMsg, Msg.ParseError.CommunicationFailed);
+					OnErrorResponse(appMsg, Msg.ParseError.NONE, null);
 			}
 
 			if (Parent is IRemotableDevice)
@@ -943,7 +979,7 @@ namespace SeldeVo.MTK952
 							// The model is verified only after the base processor has taken the
 							// version reply, because VerifyModel relies on the device data the
 							// base stores.
-							if (appMsg.Command == NETv2Msg.Cmd.Ver)
+							if (appMsg.Command == NETv2Msg.Cmd.ID)
 							{
 								VerifyModel();
 							}
@@ -980,7 +1016,7 @@ namespace SeldeVo.MTK952
 						res = base.HandleRxMsg(appMsg);
 						if (res)
 						{
-							if (appMsg.Header.Group == (int)NETv21Msg.Group.System && appMsg.Header.Command  == (int)NETv21Msg.Command.Ver)
+							if (appMsg.Header.Group == (int)NETv21Msg.Group.System && appMsg.Header.Command  == (int)NETv21Msg.Command.System_Id)
 							{
 								VerifyModel();
 							}
@@ -1009,10 +1045,10 @@ namespace SeldeVo.MTK952
 			{
 				switch (msg.Command)
 				{
-					case NETv2Msg.Cmd.BootVer:
+					case NETv2Msg.Cmd.BOOTVER:
 						break;
 
-					case NETv2Msg.Cmd.Ver:
+					case NETv2Msg.Cmd.APPVER:
 						// The version payload holds three versions at offsets 0, 4 and 8: main,
 						// application and DSP. All three are parsed with the MTK952 layout,
 						// whatever the actual model.
@@ -1022,13 +1058,13 @@ namespace SeldeVo.MTK952
 						CheckVersionCapabilities();
 						break;
 
-					case NETv2Msg.Cmd.Update:
+					case NETv2Msg.Cmd.BOOTLOADER:
 						NETv2Msg.SubCmd cmd = (NETv2Msg.SubCmd)msg.Payload[0];
 						switch (cmd)
 						{
-							case NETv2Msg.SubCmd.EraseSector:
-							case NETv2Msg.SubCmd.WriteProgramMemory:
-							case NETv2Msg.SubCmd.ReadProgramMemory:
+							case NETv2Msg.SubCmd.BL_ERASE:
+							case NETv2Msg.SubCmd.BL_WRITE:
+							case NETv2Msg.SubCmd.BL_READ:
 								// Update replies are accepted only while an upgrade is running.
 								// Otherwise the message is reported as unhandled.
 								if (_upgrader.Running)
@@ -1042,7 +1078,7 @@ namespace SeldeVo.MTK952
 						}
 						break;
 
-					case NETv2Msg.Cmd.Config:
+					case NETv2Msg.Cmd.CONFIG:
 						DeviceConfig.SetFromPayload(msg.Payload, 0);
 						// The configuration is in MHz, but channel validation works in Hz. For
 						// example, 470 MHz becomes 470000000.
@@ -1054,33 +1090,32 @@ namespace SeldeVo.MTK952
 						};
 						break;
 
-					case NETv2Msg.Cmd.ReadChMem:
-					case NETv2Msg.Cmd.WriteChMem:
+					case NETv2Msg.Cmd.MEMCHANNEL:
+					case NETv2Msg.Cmd.MEMGROUP:
 						// When the channel memory manager consumes the reply, it returns true and
 						// the per-message data-changed event is suppressed.
 						raiseEvt = !_chMemWrManager.RxMsg(msg);
 						break;
 
-					case NETv2Msg.Cmd.Temp:
+					case NETv2Msg.Cmd.TEMP:
 						DeviceTemp.SetFromPayload(msg.Payload, 0);
 						break;
 					
-					case NETv2Msg.Cmd.IntGen:
+					case NETv2Msg.Cmd.INT_GEN:
 						IntGen.SetFromPayload(msg.Payload, 0);
 						break;
 					
-					case NETv2Msg.Cmd.Voltages:
+					case NETv2Msg.Cmd.V_MONITOR:
 						VoltMonitor.SetFromPayload(msg.Payload, 0);
 						break;
 
-					case NETv2Msg.Cmd.PwrLimit:
+					case NETv2Msg.Cmd.PWR_LIMIT:
 						SubCmd sub = (SubCmd)msg.Payload[0];
 						switch (sub)
 						{
-							case SubCmd.Name:
-							case SubCmd.Data:
-							case SubCmd.STAData:
-							case SubCmd.STAReadState:
+							case SubCmd.PWR_LIMIT_NAME:
+							case SubCmd.PWR_LIMIT_DATA:
+							case SubCmd.PWR_LIMIT_STA:
 								// PwrLimit reads its sub-command from payload byte 0, and its
 								// fields start after it.
 								PowerLimit.SetFromPayload(msg.Payload, 1);
@@ -1091,14 +1126,14 @@ namespace SeldeVo.MTK952
 						}
 						break;
 
-                    case NETv2Msg.Cmd.PresetMem:
+                    case NETv2Msg.Cmd.PRESET:
                         switch ((SubCmd)msg.Payload[0])
                         {
-                            case SubCmd.Type:
+                            case SubCmd.PRESET_MEM:
                                 PresetMgr.SetFromPayload(msg.Payload, 1);
                                 break;
 
-                            case SubCmd.IsValid:
+                            case SubCmd.PRESET_VALID:
                                 PresetMgr.SetPresetValidFromPayload(msg.Payload, 1);
                                 break;
 
@@ -1108,11 +1143,11 @@ namespace SeldeVo.MTK952
                         }
                         break;
 
-                    case NETv2Msg.Cmd.AutoStatus:
+                    case NETv2Msg.Cmd.AUTOSTATUS:
 						AutoStatus.SetFromPayload(msg.Payload, 0);
 						break;
 
-					case NETv2Msg.Cmd.Status:
+					case NETv2Msg.Cmd.STATUS:
 						Status.SetFromPayload(msg.Payload, 0);
 						// A pending-errors or pending-events flag starts a device-wide read, using
 						// 0xFF as the selector.
@@ -1122,14 +1157,14 @@ namespace SeldeVo.MTK952
 							SendCmd_ReadEvents();
 
 						// exception for MTK 952 BL model
-						if (msg.PayloadSize == MainStatus.PAYLOAD_SIZE + 2 * MTK952Tx.PAYLOAD_SIZE)
+						if (msg.PayloadSize == MainStatus.PAYLOAD_SIZE + 2 * RfTx.TxStatus.PAYLOAD_SIZE)
 						{
 							_transmiters[(int)TX.TX0].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE));
-							_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + MTK952Tx.PAYLOAD_SIZE));
+							_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + RfTx.TxStatus.PAYLOAD_SIZE));
 						}
 						break;
 
-					case NETv2Msg.Cmd.Errors:
+					case NETv2Msg.Cmd.ERRORS:
 						if(msg.PayloadSize >= 1)
 						{ 
 							// The first byte selects the target: 0 and 1 are the transmitters, and
@@ -1153,7 +1188,7 @@ namespace SeldeVo.MTK952
 							throw new MsgPayloadSizeException("Invalid Errors payload size.");
 						break;
 
-					case NETv2Msg.Cmd.Events:
+					case NETv2Msg.Cmd.EVENTS:
 						if (msg.PayloadSize >= 1)
 						{
 							byte _tx = msg.Payload[0];
@@ -1170,7 +1205,7 @@ namespace SeldeVo.MTK952
 									// A modes-modified event re-reads the menu type and the user
 									// frequency step, because both can change along with the
 									// modes.
-									if(Events.Codes.Contains(Events.Code.MODES_MODIFIED))
+									if(Events.Codes.Contains(Events.Code.MODE_MODIFIED))
 										ParModifiedBrowse();
 									break;
 							}
@@ -1180,13 +1215,13 @@ namespace SeldeVo.MTK952
 						break;
 
 
-					case NETv2Msg.Cmd.Mode:
+					case NETv2Msg.Cmd.MODE:
 						switch ((SubCmd)msg.Payload[0])
 						{
-							case SubCmd.MODES_ENUM:
+							case SubCmd.MODE_MEM:
 								Modes.SetFromPayload(msg.Payload, 0);
 								break;
-							case SubCmd.MODE_STATE:
+							case SubCmd.MODE_ENUM:
 								Modes.SetFromPayload(msg.Payload, 0);
 								// During a self browse, the validity of every mode preset is
 								// requested again. The handler is removed before it is added, so
@@ -1202,7 +1237,7 @@ namespace SeldeVo.MTK952
 									}
 								}
 								break;
-							case SubCmd.MODE_ENUM_RX:
+							case SubCmd.MODE_RX_ENUM:
 								{
 									Receivers.SetFromPayload(msg.Payload, sizeof(byte));
 								}
@@ -1214,7 +1249,7 @@ namespace SeldeVo.MTK952
 
 						break;
 
-					case NETv2Msg.Cmd.Nr:
+					case NETv2Msg.Cmd.NRSYSTEM:
 						if (msg.Payload[0] == 0x00)
 						{
 							EnabledNR.SetFromPayload(msg.Payload, sizeof(byte));
@@ -1223,7 +1258,7 @@ namespace SeldeVo.MTK952
 							res = false;
 						break;
 
-					case NETv2Msg.Cmd.Lock:
+					case NETv2Msg.Cmd.LOCK:
 						if (msg.PayloadSize == sizeof(byte))
 						{
 							IsPanelLocked = msg.Payload[0] != 0;
@@ -1232,7 +1267,7 @@ namespace SeldeVo.MTK952
 							throw new MsgPayloadSizeException("Lock: invalid payload data length.");
 						break;
 
-					case NETv2Msg.Cmd.PwrSet:
+					case NETv2Msg.Cmd.PWR:
 						if (msg.Payload[0] == 0)
 						{
 							PwrTable.SetFromPayload(msg.Payload, sizeof(byte));
@@ -1241,8 +1276,8 @@ namespace SeldeVo.MTK952
 							res = false;
 						break;
 
-					case NETv2Msg.Cmd.MenuMode:
-						if (msg.Payload[0] == (byte)PanelCfg.ParameterID.MenuType)
+					case NETv2Msg.Cmd.PANEL_CFG:
+						if (msg.Payload[0] == (byte)SubCmd.PANEL_CFG_MENU_TYPE)
 						{
 							MenuType = (MenuType)msg.Payload[1];
 							// A menu type change can alter what each transmitter exposes, so each
@@ -1256,14 +1291,14 @@ namespace SeldeVo.MTK952
 							res = false;
 						break;
 					
-					case NETv2Msg.Cmd.RfSettings:
+					case NETv2Msg.Cmd.RF_SETTINGS:
 						switch ((SubCmd)msg.Payload[0])
 						{
-							case SubCmd.RfSettingsCurrentPowerProfile:
+							case SubCmd.RF_SETTINGS_PWR_PROFILE:
 								PowerProfileInfo.SetFromPayload(msg.Payload, sizeof(byte));
 								break;
 
-							case SubCmd.RfSettingsUserFreqTuneStep:
+							case SubCmd.RF_SETTINGS_TUNE_STEP_SEL:
 								// If the device did not say which step is selected, the step is
 								// derived from the configured PLL step.
 								UserFrequencyStep?.SetFromPayload(msg.Payload, sizeof(byte));
@@ -1286,13 +1321,10 @@ namespace SeldeVo.MTK952
 						}						
 						break;
 
-                    case NETv2Msg.Cmd.Token:
+                    case NETv2Msg.Cmd.ACT_CODE:
                         switch (((SubCmd)msg.Payload[0]))
                         {
-                            case SubCmd.FreezeSlavesChanges:
-                            case SubCmd.UnfreezeSlavesChanges:
-                                break;
-                            case SubCmd.TemporaryToken:
+                            case SubCmd.ACT_CODE_GET_TEMP_TOKEN:
                                 TemporaryToken.SetFromPayload(msg.Payload, 1);
                                 break;
                         }
@@ -1305,7 +1337,7 @@ namespace SeldeVo.MTK952
 				}
 			}
 			else
-				OnErrorResponse(msg, Msg.ParseError.DataNoChanged);
+				OnErrorResponse(msg, Msg.ParseError.NONE, null);
 			
 			return res;
 		}
@@ -1326,7 +1358,7 @@ namespace SeldeVo.MTK952
 							NETv21Msg.Command cmd = (NETv21Msg.Command)msg.Header.Command;
 							switch (cmd)
 							{
-								case NETv21Msg.Command.Version:
+								case NETv21Msg.Command.System_AppVer:
 									if(msg.Payload != null)
 									{ 
 										_verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MTK952, true);
@@ -1335,7 +1367,7 @@ namespace SeldeVo.MTK952
 										CheckVersionCapabilities();
 									}
 									break;
-								case NETv21Msg.Command.Config:
+								case NETv21Msg.Command.System_Config:
 									DeviceConfig.SetFromPayload(msg.Payload, 0);
 									_chMemWrManager.ValidationData = new ChMem.ValidationData(DeviceConfig.MinFreqMHz * 1000000,
 																								DeviceConfig.MaxFreqMHz * 1000000,
@@ -1346,10 +1378,10 @@ namespace SeldeVo.MTK952
                                     // On NETv21, a new configuration is followed by re-reading
                                     // both tuned frequencies, because their validation limits may
                                     // have changed.
-                                    _transmiters[(int)RfTx.Channel.TX0].SendCmd_ReadTuneFreq();
-                                    _transmiters[(int)RfTx.Channel.TX1].SendCmd_ReadTuneFreq();
+                                    _transmiters[(int)TX.TX0].SendCmd_ReadTuneFreq();
+                                    _transmiters[(int)TX.TX1].SendCmd_ReadTuneFreq();
                                     break;
-								case NETv21Msg.Command.Errors:
+								case NETv21Msg.Command.System_Error:
 									if (msg.PayloadSize >= 1)
 									{
 										byte _tx = msg.Payload[0];
@@ -1370,7 +1402,7 @@ namespace SeldeVo.MTK952
 										throw new MsgPayloadSizeException("Invalid Errors payload size.");
 									break;
 
-								case NETv21Msg.Command.Events:
+								case NETv21Msg.Command.System_Event:
 									if (msg.PayloadSize >= 1)
 									{
 										byte _tx = msg.Payload[0];
@@ -1384,13 +1416,25 @@ namespace SeldeVo.MTK952
 												break;
 											case 0xFF:
 												Events.SetFromPayload(msg.Payload, sizeof(byte));
-												if (Events.Codes.Contains(Events.Code.MODES_MODIFIED))
+												if (Events.Codes.Contains(Events.Code.MODE_MODIFIED))
 													ParModifiedBrowse();
 												break;
 										}
 									}
 									else
 										throw new MsgPayloadSizeException("Invalid Events payload size.");
+									break;
+
+								// The status reply carries the main status followed by the block of
+								// each transmitter.
+								case NETv21Msg.Command.System_Status:
+									Status.SetFromPayload(msg.Payload, 0);
+									if (Status.ErrorsPending)
+										SendCmd_ReadErrors();
+									if (Status.EventsPending)
+										SendCmd_ReadEvents();
+									_transmiters[(int)TX.TX0].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE));
+									_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + RfTx.TxStatus.PAYLOAD_SIZE));
 									break;
 
 								// Unknown NETv21 commands are not claimed, and no event is raised
@@ -1402,42 +1446,14 @@ namespace SeldeVo.MTK952
 							}
 						}
 						break;
-					case NETv21Msg.Group.Status:
+					case NETv21Msg.Group.ChannelMemory:
 						{
 							NETv21Msg.Command cmd = (NETv21Msg.Command)msg.Header.Command;
 							switch (cmd)
 							{
-								case NETv21Msg.Command.StatusAuto:
-								case NETv21Msg.Command.Status:
-									Status.SetFromPayload(msg.Payload, 0);
-									if (Status.ErrorsPending)
-										SendCmd_ReadErrors();
-									if (Status.EventsPending)
-										SendCmd_ReadEvents();
-									// Only the plain Status command carries the per-transmitter
-									// blocks. StatusAuto replies update the main status alone.
-									if (msg.Header.Command == (int)NETv21Msg.Command.Status)
-									{ 
-										_transmiters[(int)TX.TX0].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE));
-										_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + MTK952Tx.PAYLOAD_SIZE));
-									}
-									break;
-								default:
-									res = false;
-									raiseEvt = false;
-									break;
-							}
-						}
-						break;
-
-					case NETv21Msg.Group.ChMem:
-						{
-							NETv21Msg.Command cmd = (NETv21Msg.Command)msg.Header.Command;
-							switch (cmd)
-							{
-								case NETv21Msg.Command.ReadAllGrs:
-								case NETv21Msg.Command.WriteAllGrs:
-								case NETv21Msg.Command.ReadGrHdr:
+								case NETv21Msg.Command.ChannelMemmory_Gr_Full:
+								case NETv21Msg.Command.ChannelMemmory_Ch:
+								case NETv21Msg.Command.ChannelMemmory_Gr:
 									raiseEvt = !_chMemWrManager.RxMsg(msg);
 									break;
 								default:
@@ -1447,14 +1463,14 @@ namespace SeldeVo.MTK952
 							}
 						}
 						break;
-					case NETv21Msg.Group.FwUpdate:
+					case NETv21Msg.Group.Bootloader:
 						{
 							NETv21Msg.Command cmd = (NETv21Msg.Command)msg.Header.Command;
 							switch (cmd)
 							{
-								case NETv21Msg.Command.EraseSector:
-								case NETv21Msg.Command.WriteProgramMemory:
-								case NETv21Msg.Command.ReadProgramMemory:
+								case NETv21Msg.Command.Bootloader_Erase:
+								case NETv21Msg.Command.Bootloader_Write:
+								case NETv21Msg.Command.Bootloader_Read:
 									if (_upgrader.Running)
 										_upgrader.RxMsg(msg);
 									else
@@ -1468,50 +1484,32 @@ namespace SeldeVo.MTK952
 						}
 						break;
 
-					case NETv21Msg.Group.PwrLimit:
+					case NETv21Msg.Group.Netv2:
 						{
-							NETv21Msg.Command cmd = (NETv21Msg.Command)msg.Header.Command;
-							switch (cmd)
-							{
-								case NETv21Msg.Command.PwrLimitControl:
-								case NETv21Msg.Command.PwrLimitStaControl:
-									PowerLimit.SetFromPayload(msg.Payload, 0);
-									break;
-								default:
-									res = false;
-									raiseEvt = false;
-									break;
-							}
-						}
-						break;
-
-					case NETv21Msg.Group.CapData:
-						{
-							// CapData commands use the NETv2 command numbers, so they are decoded
+							// Netv2 group commands use the NETv2 command numbers, so they are decoded
 							// with the same logic as NETv2.
 							NETv2Msg.Cmd cmd = (NETv2Msg.Cmd)msg.Header.Command;
 							switch (cmd)
 							{
-								case NETv2Msg.Cmd.Temp:
+								case NETv2Msg.Cmd.TEMP:
 									DeviceTemp.SetFromPayload(msg.Payload, 0);
 									break;
 
-								case NETv2Msg.Cmd.IntGen:
+								case NETv2Msg.Cmd.INT_GEN:
 									IntGen.SetFromPayload(msg.Payload, 0);
 									break;
 
-								case NETv2Msg.Cmd.Voltages:
+								case NETv2Msg.Cmd.V_MONITOR:
 									VoltMonitor.SetFromPayload(msg.Payload, 0);
 									break;
 
-								case NETv2Msg.Cmd.PwrLimit:
+								case NETv2Msg.Cmd.PWR_LIMIT:
 									SubCmd sub = (SubCmd)msg.Payload[0];
 									switch (sub)
 									{
-										case SubCmd.Name:
-										case SubCmd.Data:
-										case SubCmd.STAData:
-										case SubCmd.STAReadState:
+										case SubCmd.PWR_LIMIT_NAME:
+										case SubCmd.PWR_LIMIT_DATA:
+										case SubCmd.PWR_LIMIT_STA:
 											PowerLimit.SetFromPayload(msg.Payload, 1);
 											break;
 										default:
@@ -1520,14 +1518,14 @@ namespace SeldeVo.MTK952
 									}
 									break;
 
-                                case NETv2Msg.Cmd.PresetMem:
+                                case NETv2Msg.Cmd.PRESET:
                                     switch ((SubCmd)msg.Payload[0])
                                     {
-                                        case SubCmd.Type:
+                                        case SubCmd.PRESET_MEM:
                                             PresetMgr.SetFromPayload(msg.Payload, 1);
                                             break;
 
-                                        case SubCmd.IsValid:
+                                        case SubCmd.PRESET_VALID:
                                             PresetMgr.SetPresetValidFromPayload(msg.Payload, 1);
                                             break;
 
@@ -1537,11 +1535,11 @@ namespace SeldeVo.MTK952
                                     }
                                     break;
 
-                                case NETv2Msg.Cmd.AutoStatus:
+                                case NETv2Msg.Cmd.AUTOSTATUS:
 									AutoStatus.SetFromPayload(msg.Payload, 0);
 									break;
 
-								case NETv2Msg.Cmd.Status:
+								case NETv2Msg.Cmd.STATUS:
 									Status.SetFromPayload(msg.Payload, 0);
 									if (Status.ErrorsPending)
 										SendCmd_ReadErrors();
@@ -1549,23 +1547,23 @@ namespace SeldeVo.MTK952
 										SendCmd_ReadEvents();
 
 									// exception for MTK 952 BL model
-									if (msg.PayloadSize == MainStatus.PAYLOAD_SIZE + 2 * MTK952Tx.PAYLOAD_SIZE)
+									if (msg.PayloadSize == MainStatus.PAYLOAD_SIZE + 2 * RfTx.TxStatus.PAYLOAD_SIZE)
 									{
 										_transmiters[(int)TX.TX0].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE));
-										_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + MTK952Tx.PAYLOAD_SIZE));
+										_transmiters[(int)TX.TX1].SetStatus(msg.Payload, (MainStatus.PAYLOAD_SIZE + RfTx.TxStatus.PAYLOAD_SIZE));
 									}
 									break;
 
-								case NETv2Msg.Cmd.Mode:
+								case NETv2Msg.Cmd.MODE:
 									NETv2Msg.SubCmd subCmd = (SubCmd)msg.Payload[0];
 
 									switch (subCmd)
 									{
-										case SubCmd.MODES_ENUM:
+										case SubCmd.MODE_MEM:
 											Modes.SetFromPayload(msg.Payload, 0);
 											break;
 
-										case SubCmd.MODE_STATE:
+										case SubCmd.MODE_ENUM:
 											Modes.SetFromPayload(msg.Payload, 0);
 											if (_browseData.Mode == WDevice.BrowsingMode.Self)
 											{
@@ -1579,7 +1577,7 @@ namespace SeldeVo.MTK952
 											}
 											break;
 
-										case SubCmd.MODE_ENUM_RX:
+										case SubCmd.MODE_RX_ENUM:
 											Receivers.SetFromPayload(msg.Payload, sizeof(byte));
 											break;
 
@@ -1590,7 +1588,7 @@ namespace SeldeVo.MTK952
 
 									break;
 
-								case NETv2Msg.Cmd.Nr:
+								case NETv2Msg.Cmd.NRSYSTEM:
 									if (msg.Payload[0] == 0x00)
 									{
 										EnabledNR.SetFromPayload(msg.Payload, sizeof(byte));
@@ -1599,7 +1597,7 @@ namespace SeldeVo.MTK952
 										res = false;
 									break;
 
-								case NETv2Msg.Cmd.Lock:
+								case NETv2Msg.Cmd.LOCK:
 									if (msg.PayloadSize == sizeof(byte))
 									{
 										IsPanelLocked = msg.Payload[0] != 0;
@@ -1608,7 +1606,7 @@ namespace SeldeVo.MTK952
 										throw new MsgPayloadSizeException("Lock: invalid payload data length.");
 									break;
 
-								case NETv2Msg.Cmd.PwrSet:
+								case NETv2Msg.Cmd.PWR:
 									if (msg.Payload[0] == 0)
 									{
 										PwrTable.SetFromPayload(msg.Payload, sizeof(byte));
@@ -1617,8 +1615,8 @@ namespace SeldeVo.MTK952
 										res = false;
 									break;
 
-								case NETv2Msg.Cmd.MenuMode:
-									if (msg.Payload[0] == (byte)PanelCfg.ParameterID.MenuType)
+								case NETv2Msg.Cmd.PANEL_CFG:
+									if (msg.Payload[0] == (byte)SubCmd.PANEL_CFG_MENU_TYPE)
 									{
 										// Unlike the NETv2 path, the transmitters do not browse
 										// again after a menu type change here.
@@ -1629,14 +1627,14 @@ namespace SeldeVo.MTK952
 										res = false;
 									break;
 
-								case NETv2Msg.Cmd.RfSettings:
+								case NETv2Msg.Cmd.RF_SETTINGS:
 									switch ((SubCmd)msg.Payload[0])
 									{
-										case SubCmd.RfSettingsCurrentPowerProfile:
+										case SubCmd.RF_SETTINGS_PWR_PROFILE:
 											PowerProfileInfo.SetFromPayload(msg.Payload, sizeof(byte));
 											break;
 
-										case SubCmd.RfSettingsUserFreqTuneStep:
+										case SubCmd.RF_SETTINGS_TUNE_STEP_SEL:
 											{
 												UserFrequencyStep?.SetFromPayload(msg.Payload, sizeof(byte));
 
@@ -1658,13 +1656,10 @@ namespace SeldeVo.MTK952
 									}
 									break;
 
-                                case NETv2Msg.Cmd.Token:
+                                case NETv2Msg.Cmd.ACT_CODE:
                                     switch (((SubCmd)msg.Payload[0]))
                                     {
-                                        case SubCmd.FreezeSlavesChanges:
-                                        case SubCmd.UnfreezeSlavesChanges:
-                                            break;
-                                        case SubCmd.TemporaryToken:
+                                        case SubCmd.ACT_CODE_GET_TEMP_TOKEN:
                                             TemporaryToken.SetFromPayload(msg.Payload, 1);
                                             break;
                                     }
@@ -1684,7 +1679,7 @@ namespace SeldeVo.MTK952
 				}
 			}
 			else
-				OnErrorResponse(msg, Msg.ParseError.DataNoHandled);
+				OnErrorResponse(msg, Msg.ParseError.NONE, null);
 
 			return res;
 		}
@@ -1746,8 +1741,8 @@ namespace SeldeVo.MTK952
 					break;
 			}
 
-			_transmiters[(int)RfTx.Channel.TX0].SetFwVer(_verMain);
-			_transmiters[(int)RfTx.Channel.TX1].SetFwVer(_verMain);
+			_transmiters[(int)TX.TX0].SetFwVer(_verMain);
+			_transmiters[(int)TX.TX1].SetFwVer(_verMain);
 		}
 
 		/// <summary>
@@ -1992,7 +1987,7 @@ namespace SeldeVo.MTK952
 
 		public void ReadModeParams(Mode.Mode.CodeId code)
 		{
-			for (Param.Index i = Param.Index.FIRST; i < Param.Index.COUNT; i++)
+			for (Param.Index i = Param.Index.FIRST; i < Param.Index.NUM; i++)
 			{
 				SendCmd_ReadModeMem(code, i);
 			}
@@ -2354,7 +2349,7 @@ namespace SeldeVo.MTK952
 			// The IP is sent only over a direct Ethernet WiBUS link, never through the slave
 			// manager.
 			if(!_device.IsConnectedThroughSlaveManager 
-				&& ((IDeviceConnection)_device).ConnectionData.LogicalPort == ConnectionData.LogicPort.EthWiBUS)
+				&& ((IDeviceConnection)_device).ConnectionData.LogicalPort == ConnectionData.LogicPort.Ethernet)
 				SendCmd_WriteIp(((IDeviceConnection)_device).ConnectionData.Eth.RemoteIP.ToString());
 		}
 		public event ActivityDoneEventHandler RdDone
@@ -2467,16 +2462,16 @@ namespace SeldeVo.MTK952
 				NETv2Msg amsg = (NETv2Msg)msg;
 				switch (amsg.Command)
 				{
-					case NETv2Msg.Cmd.PresetMem:
+					case NETv2Msg.Cmd.PRESET:
 						// The preset detail needs at least 5 payload bytes. Type, index and
 						// parameter are read from bytes 1 to 3.
 						if (amsg.PayloadSize >= 5)
 							descr = descr + String.Format(" type: {0}, index: {1}, param {2}", ((Preset.Type)amsg.Payload[1]).ToString(), amsg.Payload[2], ((Preset.Param)amsg.Payload[3]).ToString());
 						break;
-					case NETv2Msg.Cmd.EqSetting:
+					case NETv2Msg.Cmd.EQ:
 						switch (amsg.SubCommand)
 						{
-							case NETv2Msg.SubCmd.EqType:
+							case NETv2Msg.SubCmd.EQ_BAND:
 								descr = descr + "Eq band";
 								break;
 						}
@@ -2558,7 +2553,7 @@ namespace SeldeVo.MTK952
 						case ConnectionData.ApplicationProtocol.NETv21:
 							newProtocol = true;
 							break;
-						case ConnectionData.ApplicationProtocol.Wibus:
+						case ConnectionData.ApplicationProtocol.NETv2:
 							{
 								newProtocol = _device.DeviceModel == WDevice.Device.MTK982;
 								break;
@@ -2571,10 +2566,10 @@ namespace SeldeVo.MTK952
 				if (newProtocol)
 				{
 					ApplicationProtocol = ConnectionData.ApplicationProtocol.NETv21;
-					_sender = new NetV21CmdSender(value, _ad[0], _endianness);
+					_sender = new NetV21CmdSender(value, _ad[0], _endianness, true);
 
 					for (int tx = 0; tx < (int)TX.Count; tx++)
-						_transmiters[tx].Sender = new NetV21CmdSender(value, _ad[tx], _endianness);
+						_transmiters[tx].Sender = new NetV21CmdSender(value, _ad[tx], _endianness, true);
 				}
 				else
 				{

@@ -170,8 +170,8 @@ namespace SeldeVo.MTK952
 		{
 			// Indexes at or beyond RF_TX_COUNT return null rather than throwing. Negative values
 			// are not filtered.
-			if (index < FSProc.TX.RF_TX_COUNT)
-				return _mainProc.Transmitters[(int)index];
+			if (index < FSProc.TX.Count)
+				return ((FSProc)_mainProc).Transmitters[(int)index];
 			else
 				return null;
 			
@@ -185,7 +185,7 @@ namespace SeldeVo.MTK952
         public INetIfDevice GetNetIfDevice 
         {
             // Each read returns a new Tibbo manager, with IP and MAC editable.
-            get { return new Norberio.Tibbo.TibboMgr() { EditableParmeters = Norberio.Tibbo.EditableParmeters.EditedIpAndCurrentIpAndMac }; }
+            get { return new Norberio.Tibbo.TibboMgr() { EditableParmeters = Norberio.Tibbo.EditableParmeters.NONE }; }
         }
 
         #endregion
@@ -200,10 +200,10 @@ namespace SeldeVo.MTK952
 				if (_masterControlMode != value)
 				{
 					_masterControlMode = value;
-					// Any mode other than Disabled registers the device with the remote server in
-					// that mode. Disabled unregisters it. Setting the same value again does
+					// Any mode other than None registers the device with the remote server in
+					// that mode. None unregisters it. Setting the same value again does
 					// nothing.
-					if (_masterControlMode != Norberio.RemoteControl.MasterControlAllowedMode.Disabled)						
+					if (_masterControlMode != Norberio.RemoteControl.MasterControlAllowedMode.None)						
 						Norberio.RemoteControl.RemoteServer.Instance.LocalDeviceConnected(this, _masterControlMode);
 					else
 						Norberio.RemoteControl.RemoteServer.Instance.LocalDeviceDisconnected(this, false);
@@ -252,7 +252,7 @@ namespace SeldeVo.MTK952
 		{
 			// The slave-manager link always uses NetV2, regardless of the device's own connection
 			// settings.
-			sender.AppProtocol = Norberio.Physical.ConnectionData.ApplicationProtocol.NetV2;
+			sender.AppProtocol = Norberio.Physical.ConnectionData.ApplicationProtocol.NETv2;
 			_mainProc.Sender = sender;
 			IsConnectedThroughSlaveManager = true;
 			if (ConnectionOpened != null) ConnectionOpened(this, EventArgs.Empty);
@@ -290,22 +290,22 @@ namespace SeldeVo.MTK952
 
         #region ---------- IStaPowerProfileDevice Members ----------
 
-        public PowerProfileInfo PowerProfileInfo { get { return _mainProc.PowerProfileInfo; } }        
+        public PowerProfileInfo PowerProfileInfo { get { return ((FSProc)_mainProc).PowerProfileInfo; } }        
         public bool IsBigEndian { get { return true; } }
         /// <summary>
         /// Throws if no token has been received yet, since Value is read from a nullable without
         /// checking.
         /// </summary>
-        public uint TemporaryToken { get { return _mainProc.TemporaryToken.Value; } }
+        public uint TemporaryToken { get { return ((FSProc)_mainProc).TemporaryToken.Value; } }
 
         public void SendCmd_GetTemporaryToken()
         {
-            _mainProc.SendCmd_WriteGetActCodeToken();
+            ((FSProc)_mainProc).SendCmd_WriteGetActCodeToken();
         }
 
         public void SendCmd_WriteActivationCode(byte[] code)
         {
-            _mainProc.SendCmd_WriteActCodeSet(code);
+            ((FSProc)_mainProc).SendCmd_WriteActCodeSet(code);
         }
 
         public Version StaProfileMinimumSupportedFw { get; internal set; }
@@ -314,8 +314,8 @@ namespace SeldeVo.MTK952
         /// Both report inactive, or an empty id, when the firmware lacks STA support, whatever the
         /// power limit holds.
         /// </summary>
-        public bool IsStaActive { get { return StaProfileIsSupported && _mainProc.PowerLimit.IsStaActive; } }
-        public string StaId { get { return StaProfileIsSupported ? _mainProc.PowerLimit.StaId : ""; } }        
+        public bool IsStaActive { get { return StaProfileIsSupported && ((FSProc)_mainProc).PowerLimit.IsStaActive; } }
+        public string StaId { get { return StaProfileIsSupported ? ((FSProc)_mainProc).PowerLimit.StaId : ""; } }        
         #endregion
 
         #region  Membri di IEthIfReaderDevice

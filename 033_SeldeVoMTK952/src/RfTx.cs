@@ -1497,7 +1497,7 @@ namespace SeldeVo.MTK952
                 else
                 {
                     // Responses that are not OK are reported as errors and counted as not handled.
-                    OnErrorResponse(netMsg, NetMsg.ParseError.NoError, null);
+                    OnErrorResponse(netMsg, NetMsg.ParseError.NONE, null);
                 }
             }
             return handled;
@@ -1516,13 +1516,13 @@ namespace SeldeVo.MTK952
 
             switch (command)
             {
-                case NETv2Msg.Cmd.StatusEvt:                                    //0x0D
+                case NETv2Msg.Cmd.STATUS:                                    //0x0D
                     // Passing false here means no status event is raised inside SetStatus. The
                     // OnDataChanged at the end of this method reports the message once.
                     SetStatus(appMsg.Payload, 0, false);
                     break;
                   
-                case NETv2Msg.Cmd.RxTxName:                                     //0x20
+                case NETv2Msg.Cmd.NAME:                                     //0x20
                     Name.SetFromPayload(appMsg.Payload, 0);
                     OnTunedChannelParameterChanged();
                     // The Ember+ "name" parameter is pushed after every name reply, for this
@@ -1530,41 +1530,41 @@ namespace SeldeVo.MTK952
                     _emberPlusDevice.UpdateParameter(Index, "name", Name.Value);
                     break;
 
-                case NETv2Msg.Cmd.RxTxTunningCh:                                //0x22
+                case NETv2Msg.Cmd.TUNECHANNEL:                                //0x22
                     TunedChannel.SetFromPayload(appMsg.Payload, 0);
                     OnTunedChannelParameterChanged();
                     ((FSProc)this.ParentDevice.MainProcessor).UpdateGroupChannelLocked(TunedChannel.Group, TunedChannel.Channel);
                     break;
 
-                case NETv2Msg.Cmd.RxTxTunningFreq:                              //0x23
+                case NETv2Msg.Cmd.TUNEFREQUENCY:                              //0x23
                     TunedFreq.SetFromPayload(appMsg.Payload, 0);
                     OnTunedChannelParameterChanged();
                     _emberPlusDevice.UpdateParameter(Index, "freq_hz", (long)TunedFreq.FreqHz);
                     break;
 
-                case NETv2Msg.Cmd.RxTxDisplay:                                  //0x27
+                case NETv2Msg.Cmd.DISPLAY:                                  //0x27
                     Display.SetFromPayload(appMsg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RfTxPowerMeas | NETv2Msg.Cmd.Reading:         //0x3F
+                case NETv2Msg.Cmd.READ_PWR:         //0x3F
                     RfMeasData.SetFromPayload(appMsg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxRfPower:                                  //0x3E
+                case NETv2Msg.Cmd.RF_PWR:                                  //0x3E
                     RfTxPwr.SetFromPayload(appMsg.Payload, 0);
                     // Ember+ shows 0 power while RF is off, whatever power level is configured.
                     _emberPlusDevice.UpdateParameter(Index, "tx_power", RfTxPwr.IsPowered.Value ? (long)RfTxPwr.Value : 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxAudioSrc:                                 //0x42
+                case NETv2Msg.Cmd.AUDIO_SRC:                                 //0x42
                     AudioSrc.SetFromPayload(appMsg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxAudioMono:                                //0x4E
+                case NETv2Msg.Cmd.MONO_CONFIG:                                //0x4E
                     Mono.SetFromPayload(appMsg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxMasterSlave:                              //0x52
+                case NETv2Msg.Cmd.MASTER_SLAVE:                              //0x52
                     // The payload must be exactly one byte; nonzero means master.
                     if (appMsg.PayloadSize != 1)
                     {
@@ -1573,21 +1573,21 @@ namespace SeldeVo.MTK952
                     IsMasterMode = (appMsg.Payload[0] != 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTXExtAntAttMeasEn:                          //0x53
+                case NETv2Msg.Cmd.EXT_ATT_MEAS:                          //0x53
                     // The length is not checked, so an empty payload throws
                     // IndexOutOfRangeException.
                     IsExtAntMeasEnabled = (appMsg.Payload[0] != 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxAudio:
+                case NETv2Msg.Cmd.INPUT_LEVEL:
                     switch (appMsg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_InputLevelModGain:                      //Subcmd = 0x00
+                        case NETv2Msg.SubCmd.INPUT_LEVEL_MOD_GAIN:                      //Subcmd = 0x00
                             // Byte 0 of the payload is the sub-command, so gain data starts at 1.
                             Audio.ModulationGain.SetFromPayload(appMsg.Payload, 1);
                             break;
 
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_InputGainAnalog:                        //Subcmd = 0x01
+                        case NETv2Msg.SubCmd.INPUT_LEVEL_DSP_ANALOG:                        //Subcmd = 0x01
                             {
                                 // Byte 1 is the audio channel, where 0 is left and 1 is right.
                                 // Values of 2 and above throw.
@@ -1603,7 +1603,7 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_InputGainDigital:                       //Subcmd = 0x02
+                        case NETv2Msg.SubCmd.INPUT_LEVEL_DSP_DIGITAL:                       //Subcmd = 0x02
                             {
                                 int channel = appMsg.Payload[1];
                                 if (channel < (int)AudioSettings.Ch.NUM)
@@ -1617,7 +1617,7 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_InputLinked:                            //Subcmd = 0x03
+                        case NETv2Msg.SubCmd.INPUT_LEVEL_LINKED:                            //Subcmd = 0x03
                             if (appMsg.PayloadSize != 2)
                             {
                                 throw new MsgPayloadSizeException("Input Linked: invalid payload data length.");
@@ -1631,11 +1631,11 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxEq:
+                case NETv2Msg.Cmd.EQ:
                     switch (appMsg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_EqParam:
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_EqBypass:
+                        case NETv2Msg.SubCmd.EQ_BAND:
+                        case NETv2Msg.SubCmd.EQ_BYPASS:
                             // The equalizer parser reads its own selector from byte 0, which is
                             // the same value as the sub-command.
                             Eq.SetFromPayload(appMsg.Payload, 0);
@@ -1647,10 +1647,10 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxModeSelect:
+                case NETv2Msg.Cmd.MODE:
                     switch (appMsg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeSelectImmediate: //subcmd = 0x00  
+                        case NETv2Msg.SubCmd.MODE_SELECT: //subcmd = 0x00  
                             if (appMsg.PayloadSize != 2)
                             {
                                 throw new MsgPayloadSizeException("Mode sub sel: invalid payload data length.");
@@ -1661,11 +1661,11 @@ namespace SeldeVo.MTK952
                             OpModeData.SetMode(SelectedMode, Modes);
                             break;
 
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeCtrl:    // subcmd 0x03;  Mode param write
+                        case NETv2Msg.SubCmd.MODE_CTRL:    // subcmd 0x03;  Mode param write
                             OpModeData.SetFromPayload(appMsg.Payload, 1);
                             break;
 
-                        case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeReceiverSelect:    // subcmd 0x05;  receiver code read
+                        case NETv2Msg.SubCmd.MODE_RX_SELECT:    // subcmd 0x05;  receiver code read
                             SelectedReceiverCode = (ReceiverCode)appMsg.Payload[1];
                             // Changing the receiver code can change the mode choices, so the
                             // selected mode is read again.
@@ -1678,12 +1678,12 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxDefPwrOn:         //0x5E
+                case NETv2Msg.Cmd.PWR_ON_STARTUP:         //0x5E
                     PwrOn.SetFromPayload(appMsg.Payload, 0);
                     break;
 
-                case NETv2Msg.Cmd.RxTxLoadPreset: //0x39
-                    if (appMsg.SubCommand == NETv2Msg.SubCmd.Read)
+                case NETv2Msg.Cmd.PRESET: //0x39
+                    if (appMsg.SubCommand == NETv2Msg.SubCmd.PRESET_LOAD)
                     {
                         LoadedPreset.SetFromPayload(appMsg.Payload, 1);
                     }
@@ -1693,8 +1693,8 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxBlink:       //0x12
-                    if (appMsg.SubCommand == NETv2Msg.SubCmd.Read)
+                case NETv2Msg.Cmd.BLINK:       //0x12
+                    if (appMsg.SubCommand == NETv2Msg.SubCmd.BLINK_ACTIVATE)
                     {
                         // Blinker is null until SetFwVer creates it, so a blink reply received
                         // before that throws NullReferenceException.
@@ -1706,14 +1706,14 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxSyncParam: //0x64 -- Sync param received
+                case NETv2Msg.Cmd.SYNC: //0x64 -- Sync param received
                     switch (appMsg.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.Read:
+                        case NETv2Msg.SubCmd.SYNC_SAVE:
                             // Read replies only acknowledge the request. Values arrive in Write
                             // replies, where byte 1 is the parameter index.
                             break;
-                        case NETv2Msg.SubCmd.Write:
+                        case NETv2Msg.SubCmd.SYNC_PARAM:
                             int idx = appMsg.Payload[1];
                             // Indexes out of range are ignored without an error.
                             if (idx < RxSyncParameters.Count)
@@ -1727,10 +1727,10 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv2Msg.Cmd.RxTxValueSaved:         //subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
+                case NETv2Msg.Cmd.SAVE_PARAM:         //subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
                 // These are save acknowledgements. They are counted as handled but change no
                 // state.
-                case NETv2Msg.Cmd.RxTxWriteFactoryPrsLocation:         //subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
+                case NETv2Msg.Cmd.MESSAGE:         //subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
                     break;
 
                 default:
@@ -1766,7 +1766,7 @@ namespace SeldeVo.MTK952
             // byte 0 of the payload, not in the header.
             switch ((NETv21Msg.Group)(Byte)msg.Header.Group)
             {
-                case NETv21Msg.Group.Core:
+                case NETv21Msg.Group.System:
                     switch (msg.Header.Command)
                     {
                         case 0x0A: //Status Vs21
@@ -1776,13 +1776,13 @@ namespace SeldeVo.MTK952
                             break;
                     }
                     break;
-                case NETv21Msg.Group.ChannelHandling:
+                case NETv21Msg.Group.Control:
                     switch ((NETv21Msg.Command)(Byte)msg.Header.Command)
                     {
-                        case NETv21Msg.Command.Blink:
+                        case NETv21Msg.Command.Control_Blink:
                             Blinker.SetFromPayload(msg.Payload, 0);
                             break;
-                        case NETv21Msg.Command.ChannelActive:
+                        case NETv21Msg.Command.Control_TunedCh:
                             TunedChannel.SetFromPayload(msg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             ((FSProc)this.ParentDevice.MainProcessor).UpdateGroupChannelLocked(TunedChannel.Group, TunedChannel.Channel);
@@ -1792,52 +1792,52 @@ namespace SeldeVo.MTK952
                     }
                     break;
 
-                case NETv21Msg.Group.ApplicationSettings:
+                case NETv21Msg.Group.Netv2:
                     // In this group, the command codes are the same as the NETv2 commands, so the
                     // NETv2 enum is reused.
                     switch ((NETv2Msg.Cmd)msg.Header.Command)
                     {
-                        case NETv2Msg.Cmd.RxTxName: //0x20
+                        case NETv2Msg.Cmd.NAME: //0x20
                             Name.SetFromPayload(msg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             _emberPlusDevice.UpdateParameter(Index, "name", Name.Value);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxTunningCh: //0x22
+                        case NETv2Msg.Cmd.TUNECHANNEL: //0x22
                             TunedChannel.SetFromPayload(msg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             // Unlike in the NETv2 handler, this does not update the processor's
                             // locked group and channel.
                             break;
 
-                        case NETv2Msg.Cmd.RxTxTunningFreq: //0x23
+                        case NETv2Msg.Cmd.TUNEFREQUENCY: //0x23
                             TunedFreq.SetFromPayload(msg.Payload, 0);
                             OnTunedChannelParameterChanged();
                             _emberPlusDevice.UpdateParameter(Index, "freq_hz", (long)TunedFreq.FreqHz);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxDisplay://0x27
+                        case NETv2Msg.Cmd.DISPLAY://0x27
                             Display.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.RfTxPowerMeas | NETv2Msg.Cmd.Reading: //0x3F
+                        case NETv2Msg.Cmd.READ_PWR: //0x3F
                             RfMeasData.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxRfPower: //0x3E
+                        case NETv2Msg.Cmd.RF_PWR: //0x3E
                             RfTxPwr.SetFromPayload(msg.Payload, 0);
                             _emberPlusDevice.UpdateParameter(Index, "tx_power", RfTxPwr.IsPowered.Value ? (long)RfTxPwr.Value : 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxAudioSrc://0x42:
+                        case NETv2Msg.Cmd.AUDIO_SRC://0x42:
                             AudioSrc.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxAudioMono: //0x4E
+                        case NETv2Msg.Cmd.MONO_CONFIG: //0x4E
                             Mono.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxMasterSlave: //0x52
+                        case NETv2Msg.Cmd.MASTER_SLAVE: //0x52
                             if (msg.PayloadSize != 1)
                             {
                                 throw new MsgPayloadSizeException("MasterSlave: invalid payload data length.");
@@ -1845,17 +1845,17 @@ namespace SeldeVo.MTK952
                             IsMasterMode = (msg.Payload[0] != 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTXExtAntAttMeasEn: //0x53
+                        case NETv2Msg.Cmd.EXT_ATT_MEAS: //0x53
                             IsExtAntMeasEnabled = (msg.Payload[0] != 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxAudio: //0x43
+                        case NETv2Msg.Cmd.INPUT_LEVEL: //0x43
                             switch ((NETv2Msg.SubCmd)msg.Payload[0])
                             {
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_InputLevelModGain: //0x00 Mod gain
+                                case NETv2Msg.SubCmd.INPUT_LEVEL_MOD_GAIN: //0x00 Mod gain
                                     Audio.ModulationGain.SetFromPayload(msg.Payload, 1);
                                     break;
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_InputGainAnalog: //0x01 RD AN gain left / right
+                                case NETv2Msg.SubCmd.INPUT_LEVEL_DSP_ANALOG: //0x01 RD AN gain left / right
                                     {
                                         int channel = msg.Payload[1];
                                         if (channel < (int)AudioSettings.Ch.NUM)
@@ -1868,7 +1868,7 @@ namespace SeldeVo.MTK952
                                         }
                                     }
                                     break;
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_InputGainDigital: //0x02 RD DG gain left / right
+                                case NETv2Msg.SubCmd.INPUT_LEVEL_DSP_DIGITAL: //0x02 RD DG gain left / right
                                     {
                                         int channel = msg.Payload[1];
                                         if (channel < (int)AudioSettings.Ch.NUM)
@@ -1881,7 +1881,7 @@ namespace SeldeVo.MTK952
                                         }
                                     }
                                     break;
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_InputLinked: //0x03 RD Input Linked
+                                case NETv2Msg.SubCmd.INPUT_LEVEL_LINKED: //0x03 RD Input Linked
                                     if (msg.PayloadSize != 2)
                                     {
                                         throw new MsgPayloadSizeException("Input Linked: invalid payload data length.");
@@ -1895,12 +1895,12 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxEq: //0x47
+                        case NETv2Msg.Cmd.EQ: //0x47
                             switch ((NETv2Msg.SubCmd)msg.Payload[0])
                             {
                                 //0x00 Eq param, 0x01 EQ ByPass
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_EqParam:
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_EqBypass:
+                                case NETv2Msg.SubCmd.EQ_BAND:
+                                case NETv2Msg.SubCmd.EQ_BYPASS:
                                     Eq.SetFromPayload(msg.Payload, 0);
                                     break;
                                 default:
@@ -1909,11 +1909,11 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxModeSelect: //0x40
+                        case NETv2Msg.Cmd.MODE: //0x40
                             switch ((NETv2Msg.SubCmd)msg.Payload[0])
                             {
                                 //Mode selection  
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeSelectImmediate: //subcmd = 0x00
+                                case NETv2Msg.SubCmd.MODE_SELECT: //subcmd = 0x00
                                     if (msg.PayloadSize == 2)
                                     {
                                         SelectedMode = (Mode.Mode.CodeId)msg.Payload[1];
@@ -1926,11 +1926,11 @@ namespace SeldeVo.MTK952
                                     break;
 
                                 //Mode param res
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeCtrl:    // subcmd 0x03;  Mode param write
+                                case NETv2Msg.SubCmd.MODE_CTRL:    // subcmd 0x03;  Mode param write
                                     OpModeData.SetFromPayload(msg.Payload, 1);
                                     break;
 
-                                case NETv2Msg.SubCmd.ReadWrite_RxTx_ModeReceiverSelect:    // subcmd 0x05;  receiver code read
+                                case NETv2Msg.SubCmd.MODE_RX_SELECT:    // subcmd 0x05;  receiver code read
                                     SelectedReceiverCode = (ReceiverCode)msg.Payload[1];
                                     SendCmd_ReadModeSelect();
                                     break;
@@ -1941,11 +1941,11 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxDefPwrOn: //0x5E
+                        case NETv2Msg.Cmd.PWR_ON_STARTUP: //0x5E
                             PwrOn.SetFromPayload(msg.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.RxTxLoadPreset: //0x39: Loaded preset
+                        case NETv2Msg.Cmd.PRESET: //0x39: Loaded preset
                             // 0x01 corresponds to SubCmd.Read in the NETv2 handler.
                             if (msg.Payload[0] == 0x01)
                             {
@@ -1957,10 +1957,10 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxBlink: //0x12
+                        case NETv2Msg.Cmd.BLINK: //0x12
                             switch ((NETv2Msg.SubCmd)msg.Payload[0])
                             {
-                                case NETv2Msg.SubCmd.Read:
+                                case NETv2Msg.SubCmd.BLINK_ACTIVATE:
                                     Blinker.SetFromPayload(msg.Payload, 0);
                                     break;
 
@@ -1970,12 +1970,12 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxSyncParam: //0x64 
+                        case NETv2Msg.Cmd.SYNC: //0x64 
                             switch ((NETv2Msg.SubCmd)msg.Payload[0])
                             {
-                                case NETv2Msg.SubCmd.Read: //0x01
+                                case NETv2Msg.SubCmd.SYNC_SAVE: //0x01
                                     break;
-                                case NETv2Msg.SubCmd.Write: //0x00
+                                case NETv2Msg.SubCmd.SYNC_PARAM: //0x00
                                     int idx = msg.Payload[1];
                                     if (idx < RxSyncParameters.Count)
                                     {
@@ -1988,8 +1988,8 @@ namespace SeldeVo.MTK952
                             }
                             break;
 
-                        case NETv2Msg.Cmd.RxTxValueSaved://0x59 subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
-                        case NETv2Msg.Cmd.RxTxWriteFactoryPrsLocation://0x2B subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
+                        case NETv2Msg.Cmd.SAVE_PARAM://0x59 subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
+                        case NETv2Msg.Cmd.MESSAGE://0x2B subcmd = 0x00 ACK OK. subcmd = 0x01 ACK NO
                             break;
 
                         default: handled = false;
@@ -2026,13 +2026,13 @@ namespace SeldeVo.MTK952
         /// <param name="data">Payload data.</param>
         /// <param name="index">Index for data inside payload.</param>
         /// <param name="raiseEvt">True to raise on data changed event.</param>
-        internal void SetStatus(Byte[] data, Int32 index, bool raiseEvt)
+        internal void SetStatus(Byte[] data, Int32 index, bool raiseEvt = true)
         {
             Status.SetFromPayload(data, index);
 
             if (raiseEvt)
             {
-                OnDataChanged((Byte)NETv2Msg.Cmd.StatusEvt, (byte)NETv2Msg.SubCmd.NONE);
+                OnDataChanged((Byte)NETv2Msg.Cmd.STATUS, (byte)NETv2Msg.SubCmd.UNDEF);
             }
 
             // Events are read before errors. Errors are read only when no events are pending, so
@@ -2055,7 +2055,7 @@ namespace SeldeVo.MTK952
         internal void SetErrors(Byte[] data, Int32 index)
         {
             Errors.SetFromPayload(data, index);
-            OnDataChanged((Byte)NETv2Msg.Cmd.ErrorsRd, (byte)NETv2Msg.SubCmd.NONE);
+            OnDataChanged((Byte)NETv2Msg.Cmd.ERRORS, (byte)NETv2Msg.SubCmd.UNDEF);
         }
 
         /// <summary>
@@ -2066,36 +2066,36 @@ namespace SeldeVo.MTK952
         internal void SetEvents(Byte[] data, Int32 index)
         {
             Events.SetFromPayload(data, index);
-            OnDataChanged((Byte)NETv2Msg.Cmd.EventsRd, (byte)NETv2Msg.SubCmd.NONE);
+            OnDataChanged((Byte)NETv2Msg.Cmd.EVENTS, (byte)NETv2Msg.SubCmd.UNDEF);
 
             // A STARTUP event re-reads the whole channel, because its settings may have been
             // reset.
-            if (Events.Codes.Contains(Events.Code.STARTUP))
+            if (Events.Codes.Contains(Events.Code.PWR_ON))
             {
                 Browse();
             }
 
-            if (Events.Codes.Contains(Events.Code.MODE_CTRL))
+            if (Events.Codes.Contains(Events.Code.MODE_MODIFIED))
             {
                 ReadAllOpModeParams();
             }
 
             // Both tuning events re-read channel and frequency, since each determines the other. A
             // channel change also re-reads RF power.
-            if (Events.Codes.Contains(Events.Code.TUNING_FREQ))
+            if (Events.Codes.Contains(Events.Code.FREQ_MODIFIED))
             {
                 SendCmd_ReadTuneFreq();
                 SendCmd_ReadTuneCh();
             }
 
-            if (Events.Codes.Contains(Events.Code.TUNING_CHANNEL))
+            if (Events.Codes.Contains(Events.Code.TUNED_FREQ_CHANGED))
             {
                 SendCmd_ReadTuneCh();
                 SendCmd_ReadTuneFreq();
                 SendCmd_ReadRfPwr();
             }
 
-            if (Events.Codes.Contains(Events.Code.RX_SYNC_OFFSET))
+            if (Events.Codes.Contains(Events.Code.SYNC_PAR_MODIFIED))
             {
                 RxSyncParBrowse();
             }
@@ -2777,7 +2777,7 @@ namespace SeldeVo.MTK952
         /// <param name="param">Sync param index.</param>
         public void SendCmd_ReadSyncParam(RxSync.Index param)
         {
-            if (param < RxSync.Index.NUM)
+            if (param < RxSync.Index.COUNT)
             {
                 ((NetV2CmdSender)this._sender).SendCmd_ReadSyncParam((byte)param);
             }
@@ -2795,7 +2795,7 @@ namespace SeldeVo.MTK952
         /// <param name="noChange">True to not change value on device.</param>
         public void SendCmd_WriteSyncParam(RxSync.Index param, SByte value, Boolean noChange)
         {
-            if (param < RxSync.Index.NUM)
+            if (param < RxSync.Index.COUNT)
             {
                 ((NetV2CmdSender)this._sender).SendCmd_WriteSyncParam((byte)param, RxSync.Param.FormatTx(value, noChange, this.RxSyncParameters[(int)param].Min));
             }

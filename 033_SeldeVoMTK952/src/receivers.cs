@@ -29,10 +29,10 @@ namespace SeldeVo.MTK952
 		public void SetFromPayload(byte[] data, int index)
 		{
 			if (data == null)
-				throw new Common.Exceptions.MsgPayloadSizeException("Receivers: null payload data.");
+				throw new Norberio.Common.Exceptions.MsgPayloadSizeException("Receivers: null payload data.");
 
 			if (data.Length - index < ENUM_PAYLOAD_SIZE)
-				throw new Common.Exceptions.MsgPayloadSizeException("Receivers: invalid payload size.");
+				throw new Norberio.Common.Exceptions.MsgPayloadSizeException("Receivers: invalid payload size.");
 
 			int code = 0; //receiver code
 			

@@ -263,19 +263,19 @@ namespace SeldeVo.MTK952.Preset
 
                 case Param.AudioInAnalogGainL:
                     // The channel type selects the slot in the analog and digital arrays.
-                    Audio.Analog[(int)RfTx.ChannelType.L].SetFromPayload(data, index);
+                    Audio.Analog[(int)RfTx.AudioSettings.Ch.Left].SetFromPayload(data, index);
                     break;
 
                 case Param.AudioInAnalogGainR:
-                    Audio.Analog[(int)RfTx.ChannelType.R].SetFromPayload(data, index);
+                    Audio.Analog[(int)RfTx.AudioSettings.Ch.Right].SetFromPayload(data, index);
                     break;
 
                 case Param.AudioInDigitalGainL:
-                    Audio.Digital[(int)RfTx.ChannelType.L].SetFromPayload(data, index);
+                    Audio.Digital[(int)RfTx.AudioSettings.Ch.Left].SetFromPayload(data, index);
                     break;
 
                 case Param.AudioInDigitalGainR:
-                    Audio.Digital[(int)RfTx.ChannelType.R].SetFromPayload(data, index);
+                    Audio.Digital[(int)RfTx.AudioSettings.Ch.Right].SetFromPayload(data, index);
                     break;
 
                 case Param.AudioModGain:

@@ -84,10 +84,10 @@ namespace SeldeVo.MTK952.Preset
 
             ParamPeakDev = new ParamPeakDev(_endianness, false);
 
-            Tsq = new ParamTsq(_endianness, false);
+            Tsq = new ParamTsq(_endianness, false, ParamTsq.RangeSel.Off);
             TsqDev = new ParamTsqDev(_endianness, false);
 
-            Compander = new ParamCompander(_endianness);
+            Compander = new ParamCompander(_endianness, NR.D_DSP_NONE);
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace SeldeVo.MTK952.Preset
             }
             catch (Exception e)
             {
-                Common.Log.TraceException(e, string.Format("Error on ModeData.SetFromPayload. ModeCode = {0}. Parameter: {1}.", ModeCode, param));
+                Norberio.Common.Log.TraceException(e, string.Format("Error on ModeData.SetFromPayload. ModeCode = {0}. Parameter: {1}.", ModeCode, param));
             }
         }
     }
