@@ -8,9 +8,7 @@ using Norberio.Common;
 using SeldeVo.MRK9x0;
 using Norberio.Physical;
 using Norberio.Protocol;
-using Norberio.Protocol.Utility;
 
-using Norberio.Protocol.Cmd.MRK9x0;
 
 using Norberio.Common.Exceptions;
 using System.IO.Ports;
@@ -163,7 +161,7 @@ namespace SeldeVo.MRK9x0
                 {
                     NoScan.Dev = data[index + 3];
                     // The raw deviation byte is halved before conversion, so a raw 60 becomes 30.0
-                    // kHz. That is 40 % under the OFF or ShureR curve.
+                    // kHz. That is 40 % under the A_NONE (off) or A_FLAT (Shure R) curve.
                     NoScan.DevRmsPerc = DevToPercentage(NoScan.Dev / 2.0);
 
                     bVal = data[index + 4];
@@ -239,7 +237,7 @@ namespace SeldeVo.MRK9x0
             }
 
             /// <summary>
-            /// This is an ordered table of deviation in kHz to percentage, used by the Client
+            /// This is an ordered table of deviation in kHz to percentage, used by the A_NR (client)
             /// curve. DevToPercentage reads it by position with ElementAt, so the entries must stay
             /// sorted by ascending key, and at least two entries are needed for interpolation.
             /// </summary>
@@ -261,17 +259,17 @@ namespace SeldeVo.MRK9x0
 
                 switch (Compander)
                 {
-                    case NR.OFF:
-                    case NR.ShureR:
+                    case NR.A_NONE:
+                    case NR.A_FLAT:
                         res = (int)((devKHz / 75.0) * 100.0);
                         break;
-                    case NR.Internal:
+                    case NR.A_ENR:
                         res = (int)((devKHz / 28.4) * 100.0);
                         break;
-                    case NR.NTLD1:
+                    case NR.A_75us:
                         res = (int)((devKHz / 25.12) * 100.0);
                         break;
-                    case NR.Client:
+                    case NR.A_NR:
                         // Above the last key (75 kHz) the result scales linearly from the last
                         // point: 80 kHz gives (80 / 75) * 141 = 150.
                         if (devKHz > devLedNrShureR.Keys.ElementAt<double>(devLedNrShureR.Keys.Count - 1))
@@ -471,22 +469,22 @@ namespace SeldeVo.MRK9x0
             {
                 msgConsumed = true;
 
-                if (pkt.ResponseCode == NetMsg.RespCode.Ok)
+                if (pkt.ResponseCode == NetMsg.RespCode.OK)
                 {
                     switch (pkt.Command)
                     {
-                        case NETv2Msg.Cmd.READ_ERRORS:
+                        case NETv2Msg.Cmd.ERRORS:
                             Errors.SetFromPayload(pkt.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.READ_EVENTS:
+                        case NETv2Msg.Cmd.EVENTS:
                             Events.SetFromPayload(pkt.Payload, 0);
                             // A BROWSE event asks for a full re-read of this channel's state.
-                            if (Events.Codes.Contains(Events.Code.BROWSE))
+                            if (Events.Codes.Contains(Events.Code.PAR_MODIFIED))
                                 Browse();
                             break;
 
-                        case NETv2Msg.Cmd.READ_RX_STATUS:
+                        case NETv2Msg.Cmd.STATUS:
                             Status.SetFromPayload(pkt.Payload, 0);
                             // Pending events are fetched before pending errors. When both are
                             // flagged, only events are requested on this status, and errors are
@@ -504,26 +502,26 @@ namespace SeldeVo.MRK9x0
                                 UpdateWalkTest(Status);
                             break;
 
-                        case NETv2Msg.Cmd.READ_NAME:
+                        case NETv2Msg.Cmd.NAME:
                             Name.SetFromPayload(pkt.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
 
-                        case NETv2Msg.Cmd.READ_TSQ:
+                        case NETv2Msg.Cmd.AUDIOMATRIX:
                             TsqConfig.SetFromPayload(pkt.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.READ_TUNE_CH:
+                        case NETv2Msg.Cmd.TUNECHANNEL:
                             TunedChannel.SetFromPayload(pkt.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
 
-                        case NETv2Msg.Cmd.READ_FREQ:
+                        case NETv2Msg.Cmd.TUNEFREQUENCY:
                             TunedFreq.SetFromPayload(pkt.Payload, 0);
                             OnTunedChannelParameterChanged();
                             break;
 
-                        case NETv2Msg.Cmd.READ_DISPLAY:
+                        case NETv2Msg.Cmd.DISPLAY:
                             // The display payload layout differs by model. Only MRK964 uses the
                             // Display class; every other model uses the 2-byte Dpy950 format.
                             if (_device.DeviceModel == MRK9x0Models.MRK964)
@@ -532,26 +530,26 @@ namespace SeldeVo.MRK9x0
                                 Display950.SetFromPayload(pkt.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.READ_LOCK:
+                        case NETv2Msg.Cmd.LOCK:
                             if (pkt.PayloadSize == 1)
                                 IsPanelLocked = (pkt.Payload[0] != 0);
                             else
                                 throw new MsgPayloadSizeException("Lock: invalid payload data length.");
                             break;
 
-                        case NETv2Msg.Cmd.READ_RSSI_DET:
+                        case NETv2Msg.Cmd.DETECTOR:
                             RssiDetector.SetFromPayload(pkt.Payload, 0);
                             // The walk-test manager is kept in step with the detector the receiver
                             // reports.
                             _walkTestMgr.RssiDetector = RssiDetector.Value;
                             break;
 
-                        case NETv2Msg.Cmd.READ_OUT:
+                        case NETv2Msg.Cmd.OUTPUT:
                             Output.SetFromPayload(pkt.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.NR:
-                            if (pkt.SubCommand == NETv2Msg.SubCmd.NrRead)
+                        case NETv2Msg.Cmd.NRSYSTEM:
+                            if (pkt.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_SELECT)
                             {
                                 if (pkt.PayloadSize == 2)
                                 {
@@ -568,11 +566,11 @@ namespace SeldeVo.MRK9x0
                                 msgConsumed = false;
                             break;
 
-                        case NETv2Msg.Cmd.READ_REMOTE_SCAN_DATA:
+                        case NETv2Msg.Cmd.SCAN:
                             RemoteScanData.SetFromPayload(pkt.Payload, 0);
                             break;
 
-                        case NETv2Msg.Cmd.READ_SQUELCH:
+                        case NETv2Msg.Cmd.SQUELCH:
                             if (pkt.PayloadSize == 1)
                             {
                                 // Indexes 0..48 are accepted, the same bound SendCmd_WriteSquelch
@@ -590,7 +588,7 @@ namespace SeldeVo.MRK9x0
                             else
                                 throw new MsgPayloadSizeException("Invalid squlch tab index payload size.");
                             break;
-                        case NETv2Msg.Cmd.FREQ_DIVERSITY:
+                        case NETv2Msg.Cmd.FREQ_DIV:
                             if (pkt.PayloadSize == 1)
                                 IsFreqDivActive = Convert.ToBoolean(pkt.Payload[0]);
                             else
@@ -605,16 +603,16 @@ namespace SeldeVo.MRK9x0
                             break;
 
                         case NETv2Msg.Cmd.BATTERY:
-                            if (pkt.SubCommand == NETv2Msg.SubCmd.BatteryTxBattDecEn)
+                            if (pkt.SubCommand == NETv2Msg.SubCmd.BATTERY_TX_BATT_DEC_EN)
                                 IsTxBattDecEnabled.SetFromPayload(pkt.Payload, 1);
                             else
                                 msgConsumed = false;
                             break;
 
-                        case NETv2Msg.Cmd.OUT_GAIN:
+                        case NETv2Msg.Cmd.AUDIO:
                             switch (pkt.SubCommand)
                             {
-                                case NETv2Msg.SubCmd.OutGainRead:
+                                case NETv2Msg.SubCmd.AUDIO_OUT_GAIN:
                                     // first byte - device
                                     if (pkt.Payload[1] == 0)
                                     {
@@ -637,8 +635,8 @@ namespace SeldeVo.MRK9x0
                                         msgConsumed = false;
                                     }
                                     break;
-                                case NETv2Msg.SubCmd.TsqOnDelay:
-                                    // The TSQ on-delay arrives under the OUT_GAIN command with its
+                                case NETv2Msg.SubCmd.AUDIO_TSQ_DELAY:
+                                    // The TSQ on-delay arrives under the AUDIO command with its
                                     // own subcommand, and its data starts at byte 1.
                                     TsqDelay.SetFromPayload(pkt.Payload, 1);
                                     break;
@@ -647,10 +645,6 @@ namespace SeldeVo.MRK9x0
                                     break;
                             }
                             break;
-                        // Ignored
-                        case NETv2Msg.Cmd.READ_UC:
-                            break;
-
                         default:
                             msgConsumed = false;
                             break;
@@ -663,7 +657,7 @@ namespace SeldeVo.MRK9x0
                 }
                 else
                 {
-                    OnErrorResponse(pkt);
+                    OnErrorResponse(pkt, Msg.ParseError.NONE, null);
                 }
             }
 
@@ -689,7 +683,7 @@ namespace SeldeVo.MRK9x0
             Status.SetFromPayload(data, index);
 
             if (raiseEvt)
-                OnDataChanged((byte)NETv2Msg.Cmd.READ_RX_STATUS);
+                OnDataChanged((byte)NETv2Msg.Cmd.STATUS, (byte)NETv2Msg.SubCmd.UNDEF);
 
             if (Status.Common.EventsPending == true)
                 SendCmd_ReadEvents();
@@ -758,7 +752,7 @@ namespace SeldeVo.MRK9x0
 
         public void SendCmd_ReadStatus()
         {
-            ((NetV2CmdSender)_sender).SendCmd_ReadStatus(Physical.CommMgr.TxPriorityLevel.Higher);
+            ((NetV2CmdSender)_sender).SendCmd_ReadStatus(CommMgr.TxPriorityLevel.High);
         }
 
         public void SendCmd_ReadName()

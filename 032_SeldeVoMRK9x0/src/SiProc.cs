@@ -101,6 +101,12 @@ namespace SeldeVo.MRK9x0
                     // reported as an error response instead of stopping message handling. A
                     // payload-size failure is reported separately from any other failure.
                     handled = DecodeRxMsg(nmsg, out raiseEvt);
+                    // The node keeps identity, serial, versions and who and drives the browse, so
+                    // it also gets the bootloader version and every reply not decoded here.
+                    if (!handled || (nmsg.ResponseCode == NetMsg.RespCode.OK && nmsg.Command == NETv2Msg.Cmd.BOOTVER))
+                    {
+                        handled = base.HandleRxMsg(msg) || handled;
+                    }
 
                     if (handled == true)
                     {

@@ -626,7 +626,7 @@ namespace SeldeVo.MTK952
 			_transmiters = new List<RfTx>();
 			for (int tx = 0; tx < (int)TX.Count; tx++)
 			{
-				RfTx rfTx = new RfTx(tx, (MTK952)device, _ad[tx]);
+				RfTx rfTx = new RfTx(tx, (MTK952)device, _ad[tx]) { Modes = Modes };
 				rfTx.TunedChannelParameterChanged += OnTx_TunedChannelChanged;
 				_transmiters.Add(rfTx);
 			}

@@ -13,7 +13,7 @@ namespace SeldeVo
     /// With netv2OverNetv21 the same command and payload travel in a NETv21 frame of group Netv2,
     /// whose command codes equal the NETv2 ones.
     /// </summary>
-    public partial class NetV2CmdSender : AppMsgSender
+    public partial class NetV2CmdSender : AppMsgSender, IFwUpgrader
     {
         /// <summary>
         /// Channel and scan frequencies are 24-bit values in 250 Hz units (4000 per MHz), as

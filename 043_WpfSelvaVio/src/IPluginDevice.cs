@@ -1,14 +1,10 @@
 using Wpf_SelvaVio;
-using Wpf_SelvaVio.Interface;
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Windows.Controls;
 
-using Tibbo.Project.Library;
 using System.Windows;
-using SeldeVo.XSettings.Setting;
-using SeldeVo.XSettings.Rule;
 using Norberio.Remote;
 using SeldeVo;
 

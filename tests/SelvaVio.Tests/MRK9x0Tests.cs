@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
@@ -31,7 +32,12 @@ namespace SelvaVio.Tests
 
         private static NETv2Msg Reply(NETv2Msg.Cmd cmd, params byte[] payload)
         {
-            return new NETv2Msg(new NETv2Msg.Hdr(SiAd, 254, 0, (byte)payload.Length, 0x40), cmd, payload);
+            return From(SiAd, cmd, payload);
+        }
+
+        private static NETv2Msg From(byte source, NETv2Msg.Cmd cmd, params byte[] payload)
+        {
+            return new NETv2Msg(new NETv2Msg.Hdr(source, 254, 0, (byte)payload.Length, 0x40), cmd, payload);
         }
 
         private static SiProc CreateSiProc(CapturingTransport transport)
@@ -69,6 +75,39 @@ namespace SelvaVio.Tests
             Assert.Equal(NETv2Msg.Cmd.ABIAS_SI, sent.Command);
             Assert.Equal(SiAd, sent.Header.Dest);
             Assert.Equal(new byte[] { 1, 0 }, sent.Payload);
+        }
+
+        [Fact]
+        public void RackBrowsesTheModulesOfTheSiDeviceList_ThenRaisesRackBuilt()
+        {
+            var transport = new CapturingTransport();
+            var rack = new Rack();
+            rack.MainProcessor.Sender = new Sender(transport);
+            int built = 0;
+            rack.RackBuilt += (s, e) => built++;
+
+            rack.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+            rack.MainProcessor.HandleRxMsg(From(0, NETv2Msg.Cmd.BOOTVER, 1, 2, 0, 0));
+            Assert.Equal(NETv2Msg.Cmd.AUTOSTATUS_SI, transport.Sent.Last().Command);
+
+            rack.MainProcessor.HandleRxMsg(From(0, NETv2Msg.Cmd.AUTOSTATUS_SI, 3, 9));
+
+            Assert.Equal(2, rack.Devices.Count);
+            Assert.Equal(new byte[] { 3, 9 }, transport.Sent.Where(m => m.Command == NETv2Msg.Cmd.ID && m.Header.Dest != 0).Select(m => m.Header.Dest));
+            Assert.Equal(0, built);
+
+            foreach (MRK9x0 module in rack.Devices)
+            {
+                module.MainProcessor.HandleRxMsg(From(module.MainProcessor.Adresses[0], NETv2Msg.Cmd.BOOTVER, 1, 0, 0, 0));
+            }
+
+            Assert.Equal(1, built);
+            Assert.True(rack.BrowseData.Browsed);
+            var second = (MRK9x0)rack.Devices[1];
+            Assert.Same(rack, second.Rack);
+            // the second receiver of the module at 9 answers at 10: squelch index 4 is 9 dBuV
+            Assert.True(second.MainProcessor.HandleRxMsg(From(10, NETv2Msg.Cmd.SQUELCH, 4)));
+            Assert.Equal(9, second.GetReceiver(FSProc.RX.Rx2).SquelchLevel);
         }
 
         [Fact]
