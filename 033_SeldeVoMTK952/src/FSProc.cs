@@ -2027,7 +2027,7 @@ namespace SeldeVo.MTK952
 			}
 		}
 
-		public void SendCmd_ReadModeMem(Mode.Mode.CodeId code, Mode.Param.Index param)
+		public void SendCmd_ReadModeMem(Mode.Mode.CodeId code, Param.Index param)
 		{
 			((NetV2CmdSender)_sender).SendCmd_ReadModeMem((int)code, (int)param);
 		}

@@ -1147,7 +1147,7 @@ namespace SeldeVo.MTK952
             /// <summary>
             /// Operations modes modified flag.
             /// </summary>
-            public Dictionary<Mode.Param.Index, Boolean> Modified;
+            public Dictionary<Param.Index, Boolean> Modified;
             #endregion
 
             /// <summary>
@@ -2559,7 +2559,7 @@ namespace SeldeVo.MTK952
         /// Send cmd to read mode ctrl.
         /// </summary>
         /// <param name="param">Mode param.</param>
-        public void SendCmd_ReadModeCtrl(Mode.Param.Index param)
+        public void SendCmd_ReadModeCtrl(Param.Index param)
         {
             ((NetV2CmdSender)this._sender).SendCmd_ReadModeCtrl((byte)param);
         }
@@ -2568,7 +2568,7 @@ namespace SeldeVo.MTK952
         /// Check mode write.
         /// </summary>
         /// <param name="param">Mode param.</param>
-        private void CheckModeWrite(Mode.Param.Index param)
+        private void CheckModeWrite(Param.Index param)
         {
             // This checks only that the selected mode is enabled; param is not used here.
             if(!Modes.IsEnabled(SelectedMode))

@@ -449,8 +449,8 @@ where T : Enum
     }
 
     /// <summary>
-    /// The wire width comes from Descriptor.EnumType, not from T. The raw integer is reinterpreted
-    /// in place as T, so T's underlying size must match that width.
+    /// The wire width comes from Descriptor.EnumType, not from T. The raw integer is converted to
+    /// T, so an enum of any underlying type can travel in a narrower field.
     /// </summary>
     public override int SetFromPayload(byte[] data, ref int offset)
     {
@@ -460,32 +460,32 @@ where T : Enum
         {
             case DataType.UInt8:
                 ret = ExtractUint8(data, ref offset, out byte value_uint8);
-                Value = Unsafe.As<byte, T>(ref value_uint8);
+                Value = (T)Enum.ToObject(typeof(T), value_uint8);
                 break;
 
             case DataType.Int8:
                 ret = ExtractInt8(data, ref offset, out sbyte value_int8);
-                Value = Unsafe.As<sbyte, T>(ref value_int8);
+                Value = (T)Enum.ToObject(typeof(T), value_int8);
                 break;
 
             case DataType.UInt16:
                 ret = ExtractUint16(data, ref offset, out ushort value_uint16);
-                Value = Unsafe.As<ushort, T>(ref value_uint16);
+                Value = (T)Enum.ToObject(typeof(T), value_uint16);
                 break;
 
             case DataType.Int16:
                 ret = ExtractInt16(data, ref offset, out short value_int16);
-                Value = Unsafe.As<short, T>(ref value_int16);
+                Value = (T)Enum.ToObject(typeof(T), value_int16);
                 break;
 
             case DataType.UInt32:
                 ret = ExtractUint32(data, ref offset, out uint value_uint32);
-                Value = Unsafe.As<uint, T>(ref value_uint32);
+                Value = (T)Enum.ToObject(typeof(T), value_uint32);
                 break;
 
             case DataType.Int32:
                 ret = ExtractInt32(data, ref offset, out int value_int32);
-                Value = Unsafe.As<int, T>(ref value_int32);
+                Value = (T)Enum.ToObject(typeof(T), value_int32);
                 break;
 
             default:
