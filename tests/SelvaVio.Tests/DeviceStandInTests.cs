@@ -221,7 +221,7 @@ namespace SelvaVio.Tests
                         upgrader.Done += (s, e) => { result = e.Result; done.Set(); };
 
                         // Erases the area, writes every record and reads each one back.
-                        upgrader.FwUpgrade(file, FwUpgrade.Pkg.FileType.Hex, true, null, 0);
+                        upgrader.FwUpgrade(file, SeldeVo.FwUpgrade.Pkg.FileType.Hex, true, null, 0);
 
                         Assert.True(done.Wait(TimeoutMs));
                         Assert.Equal(ActivityResultCode.Success, result);
@@ -255,6 +255,7 @@ namespace SelvaVio.Tests
                         // The browse's configuration and band replies set up the channel memory.
                         WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
                         proc.SendCmd_WriteCh(1, 2, 0x03, 606.125);
+                        WaitFor(() => proc.ChMem.Groups[1].Channels[2].Freq == 606125000);
                         var read = new ManualResetEventSlim();
                         proc.RdDone += (s, e) => read.Set();
 
