@@ -18,7 +18,7 @@ using Norberio.Tibbo;
 using Norberio.Transport;
 using static SeldeVo.WDevice;
 using static SeldeVo.WDevice.Device;
-//using Rack = SeldeVo.MRK9x0.Rack; // left out: no part of this version holds this class (LEFT_OUT.md)
+using Rack = SeldeVo.MRK9x0.Rack;
 using COMPortInfo = Norberio.Physical.DeviceHelpers.ComPortInfo;
 
 namespace Norberio.Discovery
@@ -855,7 +855,7 @@ namespace Norberio.Discovery
                 // MPR60IEM
                 case MPR60IEM:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
-                    //deviceConnection = new SeldeVo.MPR60Iem.MPR60Iem(); // left out: no part of this version holds this class (LEFT_OUT.md)
+                    deviceConnection = new SeldeVo.MPR60Iem.MPR60Iem();
                     break;
 
                 // MCR42
@@ -921,7 +921,7 @@ namespace Norberio.Discovery
                 case MRK960:
                     {
                         connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                        //deviceConnection = new Rack(); // left out: no part of this version holds this class (LEFT_OUT.md)
+                        deviceConnection = new Rack();
                         break;
                     }
 

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using SeldeVo;
 using Wpf_SelvaVio.Data;
-using Wpf_SelvaVio.DataServices;
 using Wpf_SelvaVio.ViewModels;
 using Log;
 

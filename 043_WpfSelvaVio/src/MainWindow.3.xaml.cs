@@ -17,14 +17,9 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using Norberio.Common;
 using SeldeVo;
-using SeldeVo.Digi;
 using Norberio.Physical;
-using Norberio.Physical.Silabs;
-using Norberio.Physical.TibboV2engine;
-using XFA.SPL22xx.SplLib;
 using Wpf_SelvaVio.Classes;
 using Wpf_SelvaVio.Data;
-using Wpf_SelvaVio.FirmwareUpdate;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.ViewModels;
 

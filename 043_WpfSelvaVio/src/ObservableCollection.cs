@@ -10,7 +10,6 @@ using System.Linq;
 
 using SeldeVo;
 using Norberio.Physical;
-using Norberio.Physical.MTK;
 
 using System.Collections.ObjectModel;
 
@@ -19,8 +18,6 @@ using System.Windows;
 using Wpf_SelvaVio;
 using System.Windows.Controls;
 using MahApps.Metro.IconPacks;
-using Norberio.MTPs;
-using Norberio.Physical.EmberPlus;
 using Norberio.Protocol;
 
 namespace Wpf_SelvaVio

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using DeviceStandIn;
 using Norberio.Discovery;
@@ -63,6 +64,28 @@ namespace SelvaVio.Tests
             {
                 _mainProc = new FlashProc(this);
                 InitMainProcessor();
+            }
+        }
+
+        /// <summary>
+        /// Keeps the lines the stand-in prints; read while the stand-in may still be writing.
+        /// </summary>
+        private class LogLines : TextWriter
+        {
+            private readonly List<string> _lines = new List<string>();
+
+            public override Encoding Encoding => Encoding.UTF8;
+
+            public override void WriteLine(string value)
+            {
+                lock (_lines)
+                    _lines.Add(value);
+            }
+
+            public bool Contains(string line)
+            {
+                lock (_lines)
+                    return _lines.Contains(line);
             }
         }
 
@@ -206,7 +229,7 @@ namespace SelvaVio.Tests
             File.WriteAllLines(file, Enumerable.Range(0, 4)
                 .Select(i => HexRecord(0x8000 + 16 * i, 0, image.Skip(16 * i).Take(16).ToArray()))
                 .Concat(new[] { HexRecord(0, 1, new byte[0]) }));
-            var log = new StringWriter();
+            var log = new LogLines();
             try
             {
                 using (var standIn = new StandIn("MCR42", 0, log))
@@ -226,7 +249,7 @@ namespace SelvaVio.Tests
                         Assert.True(done.Wait(TimeoutMs));
                         Assert.Equal(ActivityResultCode.Success, result);
                         device.MainProcessor.SendCmd_Reset(false);
-                        WaitFor(() => log.ToString().Contains("received 64 firmware bytes"));
+                        WaitFor(() => log.Contains("DeviceStandIn: received 64 firmware bytes"));
                     }
                     finally
                     {

@@ -13,10 +13,11 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using SeldeVo.FwUpgrade;
-using SeldeVo.FwUpgrade.Pkg.UpgradeInfo;
+using static SeldeVo.FwUpgrade.Pkg.UpgradeInfo;
 using static SeldeVo.WDevice;
 using Wpf_SelvaVio.Plugin;
-using Wpf_SelvaVio.UserControls;
+using System.Reactive.Disposables;
+using Wpf_SelvaVio.ViewModels;
 
 namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
 {
@@ -101,6 +102,37 @@ namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
         /// by every instance of this view model.
         /// </summary>
         static FwLibWndViewModel() => InitializeDeviceSelectionsList();
+
+        private readonly CompositeDisposable _disposables = new CompositeDisposable();
+
+        public FwLibWndViewModel(IFwLibrary fwLibrary, ViewMode viewMode)
+        {
+            _fwLibrary = fwLibrary;
+            ViewMode = viewMode;
+
+            FwPackages = new ObservableCollection<FwPackageViewModel>();
+            UpgradableProcessors = new ObservableCollection<UpgradableProcessorViewModel>();
+            ReleaseNotes = new ObservableCollection<ReleaseNoteViewModel>();
+
+            SelectNewPackageInteraction = new Interaction<Unit, string>();
+            AskConfirmOverWriteInteraction = new Interaction<string, bool>();
+            AskConfirmRemovePackagesInteraction = new Interaction<string, bool>();
+            CloseWindowInteraction = new Interaction<Unit, Unit>();
+
+            ImportPackageCommand = ReactiveCommand.CreateFromTask(ImportPackage);
+            RemovePackagesCommand = ReactiveCommand.CreateFromTask(RemovePackages,
+                this.WhenAnyValue(x => x.SelectedPackage).Select(CanExecuteRemovePackages));
+            CloseWindowCommand = ReactiveCommand.CreateFromTask(CloseWindow);
+
+            this.WhenAnyValue(x => x.SelectedDevice, x => x.ViewOnlyMostRecentPackage, x => x.ViewOnlyBootUpdatePackage)
+                .Subscribe(OnFilterChanged).DisposeWith(_disposables);
+            this.WhenAnyValue(x => x.SelectedPackage, x => x.FwPackagesSelectedCount)
+                .Subscribe(UpdatePackageDetails).DisposeWith(_disposables);
+            this.WhenAnyValue(x => x.SelectedUpgradableProcessor)
+                .Subscribe(UpdateReleaseNotes).DisposeWith(_disposables);
+        }
+
+        public void Dispose() => _disposables.Dispose();
 
         #endregion
 
@@ -526,9 +558,9 @@ namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
                     var newPackage = new Pkg();
                     var performImort = true;
 
-                    // SkipExtract opens the package without extracting it, which is enough to read
+                    // Inspect opens the package without extracting it, which is enough to read
                     // the metadata used for the duplicate check and the prompt.
-                    newPackage.Open(filePath, Pkg.OpenMode.SkipExtract);
+                    newPackage.Open(filePath, Pkg.OpenMode.Inspect);
 
                     if (_fwLibrary.ContainsPkg(newPackage))
                     {

@@ -1,4 +1,3 @@
-using Norberio.Core.Network;
 
 namespace Wpf_SelvaVio.Tools.Diagnostic.ViewModels
 {

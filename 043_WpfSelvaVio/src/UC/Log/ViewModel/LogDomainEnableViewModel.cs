@@ -2,7 +2,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System.Reactive;
 using System.Reactive.Linq;
-using Log.Core.LogDomains;
+using static Log.Core.LogDomains;
 
 namespace Wpf_SelvaVio.UC.Log.ViewModel
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Log.Core.LogDomains;
+using static Log.Core.LogDomains;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Serilog.Events;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using SeldeVo;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using System.Dynamic;
 using Serilog.Events;
 using System.Reactive.Linq;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using SeldeVo;
 

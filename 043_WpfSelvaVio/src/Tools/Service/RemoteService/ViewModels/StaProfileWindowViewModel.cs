@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reactive.Linq;
 
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
 {
