@@ -11,15 +11,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using Common;
+using Wpf_SelvaVio.Helper;
 using Microsoft.Win32;
 using ReactiveUI;
 using Splat;
 using SeldeVo;
-using SeldeVo.CommonInterfaces;
 using SeldeVo.FwUpgrade;
 using Wpf_SelvaVio.Upgrade_Tool.ViewModels;
-using Util = SeldeVo.CommonInterfaces.Util;
 
 #endregion
 
@@ -207,7 +205,7 @@ namespace Wpf_SelvaVio.Upgrade_Tool
         {
             // Manual creation to be able to display the different categories
             var viewSource = new ListCollectionView(ViewModel.ReleaseNotes);
-            viewSource.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ReleaseNoteRecordViewModel.Category)));
+            viewSource.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ReleaseNoteViewModel.Category)));
 
             lstReleaseNotes.ItemsSource = viewSource;
         }
@@ -243,7 +241,7 @@ namespace Wpf_SelvaVio.Upgrade_Tool
         /// </summary>
         private void ExpandAll(bool expand)
         {
-            var expanders = lvwLib.GetVisualTreeObjects<Expander>();
+            var expanders = lvwLib.FindVisualChildren<Expander>();
             if (expanders != null)
                 foreach (var expander in expanders)
                     expander.IsExpanded = expand;
