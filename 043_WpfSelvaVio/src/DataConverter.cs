@@ -3,54 +3,19 @@ using System;
 namespace Wpf_SelvaVio
 {
     /// <summary>
-    /// Frequency unit conversions of the program: Hz, kHz and MHz. Conversions to Hz give whole Hz
-    /// (rounded), as the devices take integer Hz.
+    /// Frequency unit conversions. To a larger unit the result is a double, rounded to the given
+    /// decimals when they are given; to a smaller unit it is a whole number.
     /// </summary>
     public static class DataConverter
     {
-        public static double FreqHzToMHz(double freqHz)
-        {
-            return freqHz / 1000000.0;
-        }
-
-        public static double FreqHzToMHz(double freqHz, int decimals)
-        {
-            return Math.Round(freqHz / 1000000.0, decimals);
-        }
-
-        public static double FreqHzToKHz(double freqHz)
-        {
-            return freqHz / 1000.0;
-        }
-
-        public static double FreqHzToKHz(double freqHz, int decimals)
-        {
-            return Math.Round(freqHz / 1000.0, decimals);
-        }
-
-        public static double FreqKHzToMHz(double freqKHz)
-        {
-            return freqKHz / 1000.0;
-        }
-
-        public static double FreqKHzToMHz(double freqKHz, int decimals)
-        {
-            return Math.Round(freqKHz / 1000.0, decimals);
-        }
-
-        public static int FreqKHzToHz(double freqKHz)
-        {
-            return (int)Math.Round(freqKHz * 1000.0);
-        }
-
-        public static int FreqMHzToHz(double freqMHz)
-        {
-            return (int)Math.Round(freqMHz * 1000000.0);
-        }
-
-        public static double FreqMHzToKHz(double freqMHz)
-        {
-            return freqMHz * 1000.0;
-        }
+        public static double FreqHzToKHz(this double hz) { return hz / 1000.0; }
+        public static double FreqHzToKHz(this double hz, int decimals) { return Math.Round(hz / 1000.0, decimals); }
+        public static double FreqHzToMHz(this double hz) { return hz / 1000000.0; }
+        public static double FreqHzToMHz(this double hz, int decimals) { return Math.Round(hz / 1000000.0, decimals); }
+        public static double FreqKHzToMHz(this double khz) { return khz / 1000.0; }
+        public static double FreqKHzToMHz(this double khz, int decimals) { return Math.Round(khz / 1000.0, decimals); }
+        public static int FreqKHzToHz(this double khz) { return (int)Math.Round(khz * 1000.0); }
+        public static int FreqMHzToKHz(this double mhz) { return (int)Math.Round(mhz * 1000.0); }
+        public static int FreqMHzToHz(this double mhz) { return (int)Math.Round(mhz * 1000000.0); }
     }
 }

@@ -9,7 +9,7 @@ namespace Wpf_SelvaVio.Plugin
     /// Finds the plug-in of a device model: each model folder of the program holds a class named
     /// PluginDevice in its own namespace. One plug-in object is kept per model and per namespace.
     /// </summary>
-    public static class PluginMgr
+    public static partial class PluginMgr
     {
         private const string PLUGIN_CLASS = "PluginDevice";
         /// <summary>

@@ -186,7 +186,7 @@ namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
             {
                 // Sorting newest first is what makes Take(1) and the per-group FirstOrDefault
                 // below return the most recent package.
-                var query = _fwLibrary.Packages.OrderByDescending(x => x.Package.Info.Date);
+                IEnumerable<LibraryItem> query = _fwLibrary.Packages.OrderByDescending(x => x.Package.Info.Date);
 
                 if (device.Model != Device.None)
                 {

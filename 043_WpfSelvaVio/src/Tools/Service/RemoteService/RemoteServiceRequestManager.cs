@@ -11,6 +11,7 @@ using ReactiveUI.Fody.Helpers;
 using Log.Core;
 using Serilog.Events;
 using Newtonsoft.Json;
+using Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels;
 
 namespace Wpf_SelvaVio.Tools.Service.RemoteService
 {

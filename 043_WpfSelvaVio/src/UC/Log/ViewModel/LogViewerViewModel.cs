@@ -17,7 +17,6 @@ using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Wpf_SelvaVio.Extensions;
 using Wpf_SelvaVio.Services;
 using Wpf_SelvaVio.Views;
 
@@ -120,12 +119,12 @@ namespace Wpf_SelvaVio.UC.Log.ViewModel
             _hasWarning = this
                 .WhenAnyValue(x => x.UnreadWarningCount)
                 .Select(x => x > 0)
-                .ToProperty(this, x => x.HasWarning, false);
+                .ToProperty(this, x => x.HasWarning, initialValue: false);
 
             _hasErrors = this
                 .WhenAnyValue(x => x.UnreadErrorCount)
                 .Select(x => x > 0)
-                .ToProperty(this, x => x.HasErrors, false);
+                .ToProperty(this, x => x.HasErrors, initialValue: false);
 
             // Commands
             ClearLogCommand = ReactiveCommand.CreateFromTask(() =>
@@ -211,7 +210,7 @@ namespace Wpf_SelvaVio.UC.Log.ViewModel
                     }
                     catch (System.Exception exc)
                     {
-                        global::Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, global::Log.Core.LogDomains.ID.Unknown, "Error exporting application logs.", exc);
+                        global::Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, global::Log.Core.LogDomains.ID.App, "Error exporting application logs.", exc);
                     }
                 }
             });

@@ -44,21 +44,21 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                 {
                     return (x == RemoteLoginState.RequiringLogin) ? true : false;
                 })
-                .ToProperty(this, x => x.IsRemoteLoginRunning, false);
+                .ToProperty(this, x => x.IsRemoteLoginRunning, initialValue: false);
 
             _isRemoteLoginPanelVisible = this.WhenAnyValue(x => x.RemoteServiceRequestManager.RemoteLoginState)
                 .Select(x =>
                 {
                     return (x == RemoteLoginState.RequiringLogin || x == RemoteLoginState.Failed) ? true : false;
                 })
-                .ToProperty(this, x => x.IsRemoteLoginPanelVisible, false);
+                .ToProperty(this, x => x.IsRemoteLoginPanelVisible, initialValue: false);
 
             _isRemoteLoginToolBarVisible = this.WhenAnyValue(x => x.RemoteServiceRequestManager.RemoteLoginState)
                 .Select(x =>
                 {
                     return (x == RemoteLoginState.Failed) ? true : false;
                 })
-                .ToProperty(this, x => x.IsRemoteLoginToolBarVisible, false);
+                .ToProperty(this, x => x.IsRemoteLoginToolBarVisible, initialValue: false);
 
 
             // Execute is available only while an operation is selected, so Handle never receives
@@ -81,7 +81,7 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                 }
                 catch (Exception e)
                 {
-                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Default, LogEvents.App.GUI, e,
+                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.App, LogEvents.App.GUI, e,
                         "Error refreshing pending remote requests.");
                 }
             });

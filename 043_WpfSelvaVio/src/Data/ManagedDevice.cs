@@ -1,0 +1,87 @@
+using System.Windows.Controls;
+using DynamicData;
+using Norberio.Physical;
+using ReactiveUI;
+using SeldeVo;
+
+namespace Wpf_SelvaVio.Data
+{
+    /// <summary>
+    /// A device the program knows of: found by discovery or loaded from a show, with the list
+    /// control its plug-in made for it and the state the grid and the tools show.
+    /// </summary>
+    public class ManagedDevice : ReactiveObject
+    {
+        private ManagedDeviceStatus _status;
+        private int _connectionsLost;
+        private UserControl _controlInterface;
+
+        public ManagedDevice(WDevice device)
+        {
+            Device = device;
+        }
+
+        public WDevice Device { get; }
+
+        public string UniqueId => Device.UniqueId;
+
+        public string Model => WDevice.GetCommercialName(Device.DeviceModel);
+
+        public string Serial => Device.Serial?.Value;
+
+        public ConnectionData ConnectionData => WDevice.GetIConnection(Device)?.ConnectionData;
+
+        /// <summary>
+        /// The link as the grid shows it: remote IP, serial port name or USB index.
+        /// </summary>
+        public string LinkName
+        {
+            get
+            {
+                ConnectionData cd = ConnectionData;
+                if (cd == null)
+                    return "";
+                switch (cd.LogicalPort)
+                {
+                    case ConnectionData.LogicPort.Ethernet:
+                        return cd.Eth.RemoteIP.ToString();
+                    case ConnectionData.LogicPort.SiUSB:
+                    case ConnectionData.LogicPort.UPK300:
+                        return "USB :" + cd.Silabs.DeviceIndex;
+                    default:
+                        return cd.Serial?.Name ?? "";
+                }
+            }
+        }
+
+        public bool IsChildDevice { get; set; }
+
+        public ManagedDeviceStatus Status
+        {
+            get => _status;
+            set => this.RaiseAndSetIfChanged(ref _status, value);
+        }
+
+        public int ConnectionsLost
+        {
+            get => _connectionsLost;
+            set => this.RaiseAndSetIfChanged(ref _connectionsLost, value);
+        }
+
+        public UserControl ControlInterface
+        {
+            get => _controlInterface;
+            set => this.RaiseAndSetIfChanged(ref _controlInterface, value);
+        }
+    }
+
+    /// <summary>
+    /// Managed devices keyed by the device's unique id.
+    /// </summary>
+    public class ManagedDevices : SourceCache<ManagedDevice, string>
+    {
+        public ManagedDevices() : base(d => d.UniqueId)
+        {
+        }
+    }
+}
