@@ -17,5 +17,20 @@ namespace Wpf_SelvaVio
         public static int FreqKHzToHz(this double khz) { return (int)Math.Round(khz * 1000.0); }
         public static int FreqMHzToKHz(this double mhz) { return (int)Math.Round(mhz * 1000.0); }
         public static int FreqMHzToHz(this double mhz) { return (int)Math.Round(mhz * 1000000.0); }
+        /// <summary>
+        /// IPv4 address held in a 32-bit value whose bytes, least significant first, are the
+        /// address bytes in order (as BitConverter.ToUInt32 packs IPAddress.GetAddressBytes()).
+        /// </summary>
+        public static System.Net.IPAddress IpFromUint32(uint value) { return new System.Net.IPAddress(BitConverter.GetBytes(value)); }
+        /// <summary>
+        /// MAC address text without separators ("0011AABBCCDD") as pairs joined by ':'.
+        /// </summary>
+        public static string MacFromStringNoSeparators(string mac)
+        {
+            var pairs = new System.Collections.Generic.List<string>();
+            for (int i = 0; i < mac.Length; i += 2)
+                pairs.Add(mac.Substring(i, Math.Min(2, mac.Length - i)));
+            return string.Join(":", pairs);
+        }
     }
 }

@@ -216,19 +216,19 @@ namespace Wpf_SelvaVio
                     {
                         switch (connectionData.LogicalPort)
                         {
-                            case ConnectionData.LogicPort.Eth:
+                            case ConnectionData.LogicPort.Ethernet:
                                 tagt = connectionData.Eth.RemoteIP.ToString() + connectionData.Eth.LocalIP.ToString();
                                 break;
                             case ConnectionData.LogicPort.Serial:
                                 tagt = connectionData.Serial.Name;
                                 break;
-                            case ConnectionData.LogicPort.Silabs:
+                            case ConnectionData.LogicPort.SiUSB:
                                 tagt = "USB :" + connectionData.Silabs.DeviceIndex;
                                 break;
-                            case ConnectionData.LogicPort.UPK:
+                            case ConnectionData.LogicPort.UPK300:
                                 tagt = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                 break;
-                            case ConnectionData.LogicPort.UPKMini:
+                            case ConnectionData.LogicPort.UPKmini:
                                 tagt = $"UPKMini {connectionData.Serial.Name}";
                                 break;
                         }
@@ -241,19 +241,19 @@ namespace Wpf_SelvaVio
                             string tagti = "";
                             switch (connectionData.LogicalPort)
                             {
-                                case ConnectionData.LogicPort.Eth:
+                                case ConnectionData.LogicPort.Ethernet:
                                     tagti = connectionData.Eth.RemoteIP.ToString() + connectionData.Eth.LocalIP.ToString();
                                     break;
                                 case ConnectionData.LogicPort.Serial:
                                     tagti = connectionData.Serial.Name;
                                     break;
-                                case ConnectionData.LogicPort.Silabs:
+                                case ConnectionData.LogicPort.SiUSB:
                                     tagti = "USB :" + connectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPK:
+                                case ConnectionData.LogicPort.UPK300:
                                     tagti = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPKMini:
+                                case ConnectionData.LogicPort.UPKmini:
                                     tagti = $"UPKMini {connectionData.Serial.Name}";
                                     break;
                             }
@@ -279,19 +279,19 @@ namespace Wpf_SelvaVio
                         {
                             switch (connectionData.LogicalPort)
                             {
-                                case ConnectionData.LogicPort.Eth:
+                                case ConnectionData.LogicPort.Ethernet:
                                     strComp = connectionData.Eth.RemoteIP.ToString();
                                     break;
                                 case ConnectionData.LogicPort.Serial:
                                     strComp = connectionData.Serial.Name;
                                     break;
-                                case ConnectionData.LogicPort.Silabs:
+                                case ConnectionData.LogicPort.SiUSB:
                                     strComp = "USB :" + connectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPK:
+                                case ConnectionData.LogicPort.UPK300:
                                     strComp = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPKMini:
+                                case ConnectionData.LogicPort.UPKmini:
                                     strComp = $"UPKMini {connectionData.Serial.Name}";
                                     break;
                             }
@@ -383,19 +383,19 @@ namespace Wpf_SelvaVio
                                 {
                                     switch (connectionData.LogicalPort)
                                     {
-                                        case ConnectionData.LogicPort.Eth:
+                                        case ConnectionData.LogicPort.Ethernet:
                                             strCompte = connectionData.Eth.RemoteIP.ToString();
                                             break;
                                         case ConnectionData.LogicPort.Serial:
                                             strCompte = connectionData.Serial.Name;
                                             break;
-                                        case ConnectionData.LogicPort.Silabs:
+                                        case ConnectionData.LogicPort.SiUSB:
                                             strCompte = "USB :" + connectionData.Silabs.DeviceIndex;
                                             break;
-                                        case ConnectionData.LogicPort.UPK:
+                                        case ConnectionData.LogicPort.UPK300:
                                             strCompte = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                             break;
-                                        case ConnectionData.LogicPort.UPKMini:
+                                        case ConnectionData.LogicPort.UPKmini:
                                             strCompte = $"UPKMini {connectionData.Serial.Name}";
                                             break;
                                     }
@@ -451,19 +451,19 @@ namespace Wpf_SelvaVio
                                         {
                                            switch (connectionData.LogicalPort)
                                             {
-                                                case ConnectionData.LogicPort.Eth:
+                                                case ConnectionData.LogicPort.Ethernet:
                                                     strCompte = connectionData.Eth.RemoteIP.ToString();
                                                     break;
                                                 case ConnectionData.LogicPort.Serial:
                                                     strCompte = connectionData.Serial.Name;
                                                     break;
-                                                case ConnectionData.LogicPort.Silabs:
+                                                case ConnectionData.LogicPort.SiUSB:
                                                     strCompte = "USB :" + connectionData.Silabs.DeviceIndex;
                                                     break;
-                                                case ConnectionData.LogicPort.UPK:
+                                                case ConnectionData.LogicPort.UPK300:
                                                     strCompte = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                                     break;
-                                                case ConnectionData.LogicPort.UPKMini:
+                                                case ConnectionData.LogicPort.UPKmini:
                                                     strCompte = $"UPKMini {connectionData.Serial.Name}";
                                                     break;
                                             }
@@ -505,19 +505,19 @@ namespace Wpf_SelvaVio
                                     {
                                         switch (connectionData.LogicalPort)
                                         {
-                                            case ConnectionData.LogicPort.Eth:
+                                            case ConnectionData.LogicPort.Ethernet:
                                                 strCompte = connectionData.Eth.RemoteIP.ToString();
                                                 break;
                                             case ConnectionData.LogicPort.Serial:
                                                 strCompte = connectionData.Serial.Name;
                                                 break;
-                                            case ConnectionData.LogicPort.Silabs:
+                                            case ConnectionData.LogicPort.SiUSB:
                                                 strCompte = "USB :" + connectionData.Silabs.DeviceIndex;
                                                 break;
-                                            case ConnectionData.LogicPort.UPK:
+                                            case ConnectionData.LogicPort.UPK300:
                                                 strCompte = "UPK300 :" + connectionData.Silabs.DeviceIndex;
                                                 break;
-                                            case ConnectionData.LogicPort.UPKMini:
+                                            case ConnectionData.LogicPort.UPKmini:
                                                 strCompte = $"UPKMini {connectionData.Serial.Name}";
                                                 break;
                                         }
@@ -991,19 +991,19 @@ namespace Wpf_SelvaVio
                             // Eth. IDDevice is not recomputed here.
                             switch (connection.ConnectionData.LogicalPort)
                             {
-                                case ConnectionData.LogicPort.Eth:
+                                case ConnectionData.LogicPort.Ethernet:
                                     tag = connection.ConnectionData.Eth.RemoteIP.ToString();
                                     break;
                                 case ConnectionData.LogicPort.Serial:
                                     tag = connection.ConnectionData.Serial.Name;
                                     break;
-                                case ConnectionData.LogicPort.Silabs:
+                                case ConnectionData.LogicPort.SiUSB:
                                     tag = "USB :" + connection.ConnectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPK:
+                                case ConnectionData.LogicPort.UPK300:
                                     tag = "UPK300 :" + connection.ConnectionData.Silabs.DeviceIndex;
                                     break;
-                                case ConnectionData.LogicPort.UPKMini:
+                                case ConnectionData.LogicPort.UPKmini:
                                     tag = $"UPKMini {connection.ConnectionData.Serial.Name}";
                                     break;
                             }
@@ -1635,6 +1635,8 @@ namespace Wpf_SelvaVio
             if (currentRow != null)
             {
                 bool test = currentRow.IsEditing;
+                if (!test && mainWndRef != null)
+                    mainWndRef.ShowDeviceProperties(((DevicesGridChItem)currentRow.Item).Device);
             }
         }
 

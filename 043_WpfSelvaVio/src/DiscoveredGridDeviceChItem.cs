@@ -7,6 +7,7 @@ using Norberio.Physical;
 using Norberio.Physical.Net;
 using System.ComponentModel;
 using Norberio.Discovery;
+using Finder = Norberio.Discovery.DeviceSearcher;
 
 namespace Wpf_SelvaVio
 {

@@ -126,7 +126,7 @@ namespace Wpf_SelvaVio
                                 }
                                 catch (Exception ex)
                                 {
-                                    ApplicationLog.WriteException(ex, "VerifyShowChanged");
+                                    Log.WriteStringToLog(ex, "VerifyShowChanged");
                                 }
                             }
 

@@ -306,7 +306,7 @@ namespace Wpf_SelvaVio
             }
             catch (Exception ex)
             {
-                ApplicationLog.WriteException(ex, "CheckLastNetIf");
+                Log.WriteStringToLog(ex, "CheckLastNetIf");
             }
         }
 
@@ -348,10 +348,10 @@ namespace Wpf_SelvaVio
                                         case ConnectionData.LogicPort.UPK300:
                                             comname = "UPK300: " + cd.Silabs.DeviceIndex.ToString();
                                             break;
-                                        case ConnectionData.LogicPort.USB:
+                                        case ConnectionData.LogicPort.SiUSB:
                                             comname = "USB: " + cd.Silabs.DeviceIndex.ToString();
                                             break;
-                                        case ConnectionData.LogicPort.UPKMini:
+                                        case ConnectionData.LogicPort.UPKmini:
                                             comname = "UPKMini: " + cd.Serial.Name;
                                             break;
                                     }

@@ -499,7 +499,7 @@ namespace Wpf_SelvaVio
                             ConnectionData conn = WDevice.GetIConnection(item.Key).ConnectionData;
                             if (conn != null)
                             {
-                                if (conn.LogicalPort == ConnectionData.LogicPort.LAN)
+                                if (conn.LogicalPort == ConnectionData.LogicPort.Ethernet)
                                 {
                                     // A LAN key is the remote IP text followed directly by the
                                     // local IP text, with no separator. The same remote and local
@@ -508,25 +508,25 @@ namespace Wpf_SelvaVio
                                     if (!listPort.ContainsKey(key))
                                         listPort.Add(key, null);
                                 }
-                                if (conn.LogicalPort == ConnectionData.LogicPort.RS232_22)
+                                if (conn.LogicalPort == ConnectionData.LogicPort.Serial)
                                 {
                                     string key = conn.Serial.Name;
                                     if (!listPort.ContainsKey(key))
                                         listPort.Add(key, null);
                                 }
-                                if (conn.LogicalPort == ConnectionData.LogicPort.Tibbo)
+                                if (conn.LogicalPort == ConnectionData.LogicPort.UPKmini)
                                 {
                                     string key = conn.Serial.Name;
                                     if (!listPort.ContainsKey(key))
                                         listPort.Add(key, null);
                                 }
-                                if (conn.LogicalPort == ConnectionData.LogicPort.Silabs1)
+                                if (conn.LogicalPort == ConnectionData.LogicPort.SiUSB)
                                 {
                                     string key = conn.Silabs.DeviceIndex.ToString();
                                     if (!listPort.ContainsKey(key))
                                         listPort.Add(key, null);
                                 }
-                                if (conn.LogicalPort == ConnectionData.LogicPort.Silabs2)
+                                if (conn.LogicalPort == ConnectionData.LogicPort.UPK300)
                                 {
                                     string key = conn.Silabs.DeviceIndex.ToString();
                                     if (!listPort.ContainsKey(key))

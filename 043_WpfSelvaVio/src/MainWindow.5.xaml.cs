@@ -425,7 +425,7 @@ namespace Wpf_SelvaVio
 
 				_DevicePortToAvoid = GetFixedPort();
 
-				Splat.Locator.Current.GetService<ManagerPacket.IShowManager>().IsShowLoaded = false;
+				Splat.Locator.Current.GetService<IShowManager>().IsShowLoaded = false;
 			}
 			catch (Exception e)
 			{

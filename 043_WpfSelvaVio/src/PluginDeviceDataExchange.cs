@@ -240,7 +240,7 @@ namespace Wpf_SelvaVio
                                             // ethernet logical port. A device open on any other
                                             // port is left out, and so is one with no connection
                                             // object.
-                                            if ((!deviceConn.IsPortOpened) || (deviceConn.ConnectionData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.ethernet))
+                                            if ((!deviceConn.IsPortOpened) || (deviceConn.ConnectionData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.Ethernet))
                                             {
                                                 listUpgradeDevices.Add(dev.Device);
                                             }

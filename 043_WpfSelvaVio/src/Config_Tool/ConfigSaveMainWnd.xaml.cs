@@ -13,7 +13,7 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using SeldeVo;
 using Norberio.Physical;
-using Norberio.Protocol.Msg;
+using MsgEventArgs = Norberio.Protocol.Msg.MsgEventArgs;
 using Wpf_SelvaVio.Classes;
 using Wpf_SelvaVio.Tools;
 
@@ -243,7 +243,7 @@ namespace Wpf_SelvaVio.Config_Tool
 			if (Device != null)
 			{
 				device = Device;
-				if (ConnData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.HS_USB)
+				if (ConnData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.UPK300)
 				{
 					isSelected = false;
 				}

@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Windows.Controls;
 using DynamicData;
+using DynamicData.Kernel;
 using Norberio.Physical;
 using ReactiveUI;
 using SeldeVo;
@@ -68,6 +71,11 @@ namespace Wpf_SelvaVio.Data
             set => this.RaiseAndSetIfChanged(ref _connectionsLost, value);
         }
 
+        /// <summary>
+        /// The scenes (tabs) that show a live control of this device.
+        /// </summary>
+        public HashSet<Scene> Scenes { get; } = new HashSet<Scene>();
+
         public UserControl ControlInterface
         {
             get => _controlInterface;
@@ -78,10 +86,22 @@ namespace Wpf_SelvaVio.Data
     /// <summary>
     /// Managed devices keyed by the device's unique id.
     /// </summary>
-    public class ManagedDevices : SourceCache<ManagedDevice, string>
+    public class ManagedDevices
     {
-        public ManagedDevices() : base(d => d.UniqueId)
-        {
-        }
+        private readonly SourceCache<ManagedDevice, string> _cache = new SourceCache<ManagedDevice, string>(d => d.UniqueId);
+
+        public IEnumerable<ManagedDevice> Items => _cache.Items;
+
+        public IObservable<IChangeSet<ManagedDevice, string>> Connect() => _cache.Connect();
+
+        public Optional<ManagedDevice> Lookup(string uniqueId) => _cache.Lookup(uniqueId);
+
+        public void AddOrUpdate(ManagedDevice device) => _cache.AddOrUpdate(device);
+
+        public void RemoveKey(string uniqueId) => _cache.RemoveKey(uniqueId);
+
+        public void RemoveKeys(IEnumerable<string> uniqueIds) => _cache.RemoveKeys(uniqueIds);
+
+        public void Clear() => _cache.Clear();
     }
 }

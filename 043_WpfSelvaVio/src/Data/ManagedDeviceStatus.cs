@@ -2,15 +2,10 @@ using System.Threading;
 using System.Windows.Controls;
 using Norberio;
 using SeldeVo;
-using Common.Extension;
 using Log.Core;
 using ReactiveUI;
-using Norberio.Core;
-using Norberio.Core.DeviceDiscovery;
 using Norberio.Physical;
 using Timer = System.Timers.Timer;
-using SeldeVo.Tasks;
-using Norberio.Core.DeviceSettings.Model;
 using Norberio.Remote;
 using DynamicData.Binding;
 

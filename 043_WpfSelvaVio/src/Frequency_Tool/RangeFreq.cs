@@ -44,13 +44,22 @@ namespace Wpf_SelvaVio.Frequency_Tool
         /// Name has no setter, so it is fixed here; the frequencies and Selected stay editable.
         /// Values are stored as given, and Selected defaults to false.
         /// </summary>
-        public RangeFreq(string Name, double StartFreq, double StopFreq, double IntergapFreq, bool selected = false)
+        public RangeFreq(string Name, double StartFreq, double StopFreq, double IntergapFreq = 0, bool selected = false)
         {
             _sName = Name;
             _StartFreq = StartFreq;
             _StopFreq = StopFreq;
             _IntergapFreq = IntergapFreq;
             _Selected = selected;
+        }
+
+        public RangeFreq(RangeFreq other) : this(other.Name, other.StartFreq, other.StopFreq, other.IntergapFreq, other.Selected)
+        {
+        }
+
+        public override string ToString()
+        {
+            return $"{StartFreq} - {StopFreq}";
         }
     }
 }

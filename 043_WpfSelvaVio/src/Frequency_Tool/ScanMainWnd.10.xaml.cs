@@ -18,10 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SeldeVo.Plugin;
-using SeldeVo.Protocol.Devices.ScanData;
-using SeldeVo.Protocol.Devices.ScanData.Fmax2000;
-using Wpf_SelvaVio.AutoScan;
 using Wpf_SelvaVio.Plugin;
 using Point = System.Windows.Point;
 

@@ -27,7 +27,6 @@ namespace Wpf_SelvaVio.Frequency_Tool
   /// </summary>
   public partial class ScanMainWnd : ReactiveWindow<ViewModels.ScanMainWndViewModel>
   {
-    public static RoutedCommand ShowAll = new RoutedCommand();
 
     private void OnMarkerDeleteClick(object sender, RoutedEventArgs e)
     {
@@ -411,7 +410,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
       // command.
       foreach (ScanDeviceItem item in this._ListDevices)
       {
-        if (item.ItemVisibility != ScanVisibility.ALL)
+        if (item.ItemVisibility != Visibility.Visible)
         {
           e.CanExecute = true;
           return;

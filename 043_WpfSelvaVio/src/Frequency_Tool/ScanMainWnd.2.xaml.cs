@@ -3,18 +3,12 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
-using Tibbo.DeviceManagement;
 using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Linq;
 using SeldeVo;
-using Wpf_RcClient_Legacy.Forms;
-using AppSettings;
 using System.Windows.Threading;
 using Wpf_SelvaVio.Frequency_Tool.ViewModels;
-using OnlineUpdateLib;
-using Wpf_SelvaVio.CommonObjects;
-using Wpf_SelvaVio.ToolsWindows;
 using Wpf_SelvaVio.Plugin;
 using Log.Core;
 using Serilog.Events;
@@ -24,7 +18,6 @@ namespace Wpf_SelvaVio.Frequency_Tool
 {
     public partial class ScanMainWnd : ReactiveWindow<ScanMainWndViewModel>
     {
-        private ObservableCollection<ScanDeviceItem> _ListDevices;
 
         /// <summary>
         /// Adds a found device to the list, or fills a free slot that has the same connection.
@@ -37,7 +30,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
             WDevice NewDev = null;
             if (Device != null)
             {
-                if (ConnData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.Wifi)
+                if (ConnData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.Ethernet)
 				{
 					Selected = false;
 				}
@@ -53,7 +46,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
                 }
                 catch (Exception ex)
 				{
-                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.USER, LogEvents.FrequencyScan.INIT, ex, "{Device:l}: error on scan control initialization}.", Device);
+                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.FrequencyScan, LogEvents.FrequencyScan.INIT, ex, "{Device:l}: error on scan control initialization}.", Device);
                 }
                 // An empty string stands in when the device reports no serial.
                 string serial = "";

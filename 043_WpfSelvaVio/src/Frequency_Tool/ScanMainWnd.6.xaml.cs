@@ -1,10 +1,5 @@
 namespace Wpf_SelvaVio.Frequency_Tool
 {
-    using AppSettings;
-    using Common;
-    using DevicesLib;
-    using Log;
-    using LogViewer.Core;
     using MahApps.Metro.Controls;
     using ReactiveUI;
     using System;
@@ -12,11 +7,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
     using System.Reactive;
     using System.Windows;
     using System.Windows.Controls;
-    using TouchScreenOperation;
-    using Wpf_SelvaVio.Frequency_Tool.CustomControls;
     using Wpf_SelvaVio.Frequency_Tool.ViewModels;
-    using Wpf_SelvaVio.Helpers;
-    using Wpf_SelvaVio.Helpers.Enums;
     using Wpf_SelvaVio.Plugin;
     
     public partial class ScanMainWnd : ReactiveWindow<ScanMainWndViewModel>
@@ -218,7 +209,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
                     {
                         // Only enabled, visible devices have their ranges selected or cleared.
                         // Hidden or disabled ones keep their current selection.
-                        if ((SDevice.Device != null) && (SDevice.CheckEnabled) && (SDevice.ItemVisibility == tagItemVisivility.Visible))
+                        if ((SDevice.Device != null) && (SDevice.CheckEnabled) && (SDevice.ItemVisibility == Visibility.Visible))
                         {
                             try
                             {

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
 using Wpf_SelvaVio.Frequency_Tool.ViewModels;
-using static SelvaVio.Mcr43.Manager.Receiver;
 
 namespace Wpf_SelvaVio.Frequency_Tool
 {

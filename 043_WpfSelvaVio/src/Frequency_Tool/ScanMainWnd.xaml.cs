@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using Tweaking;
 
 using Wpf_SelvaVio.Frequency_Tool.ViewModels;
 
@@ -31,16 +30,11 @@ using System.Windows.Threading;
 using System.Reactive.Disposables;
 using ReactiveUI;
 using ReactiveUI.Wpf;
-using Wpf_SelvaVio.Frequency_Tool.ViewModels.MarkerFreq;
-using Wpf_SelvaVio.Frequency_Tool.ViewModels.UCControl;
-using Tibbo;
 using System.Reflection;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Tools;
 using Microsoft.Win32;
 using Wpf_SelvaVio.Classes;
-using static Wpf_SelvaVio.Frequency_Tool.ScanFileHeader;
-using Colours;
 using System.Windows.Documents;
 
 namespace Wpf_SelvaVio.Frequency_Tool
@@ -494,8 +488,8 @@ namespace Wpf_SelvaVio.Frequency_Tool
 					}
 					else if ((ListConnected[i].DeviceModel == WDevice.Device.MRK_940)|| (ListConnected[i].DeviceModel == WDevice.Device.MRK_950))
 					{
-						minFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).Config.MinFreqMHz * 1000000;
-						maxFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).Config.MaxFreqMHz * 1000000;
+						minFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).ChMemValidationData.MinFreqHz;
+						maxFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).ChMemValidationData.MaxFreqHz;
 					}
 					else
 					{

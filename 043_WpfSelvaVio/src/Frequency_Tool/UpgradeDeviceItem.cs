@@ -61,7 +61,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
             }
         }
         ConnectionData _ConnectionData;
-        Finder _Finder;
+        DeviceSearcher _Finder;
         string _IDDevice;
         WDevice _Device;
         public WDevice Device

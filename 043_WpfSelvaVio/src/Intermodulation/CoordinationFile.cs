@@ -14,6 +14,7 @@ using Brarolio.Core.Data;
 using Norberio.Common.Data.Extensions;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
 using Application = System.Windows.Application;
+using Wpf_SelvaVio.Frequency_Tool;
 
 #endregion // Using Directives
 

@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SelvaVio.Interfaces;
-using SelvaVio;
-using SelvaVio.Dialogs;
 using Microsoft.Win32;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
 

@@ -1,3 +1,4 @@
+using Wpf_SelvaVio.Frequency_Tool;
 using Brarolio;
 using System;
 using System.Collections.Generic;

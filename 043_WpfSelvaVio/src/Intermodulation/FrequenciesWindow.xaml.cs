@@ -7,9 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
-using SelvaVio;
-using LogViewer.Utilities;
-using Common.Logging;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
-using SeldeVo.Tasks;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
 
 namespace Wpf_SelvaVio.Intermodulation

@@ -1,8 +1,6 @@
-using AShowFreqSel;
 using DynamicData;
 using DynamicData.Binding;
 using Path = System.IO.Path;
-using Protocol;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -18,6 +16,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
 using Wpf_SelvaVio.UC;
 using Xceed.Wpf.Toolkit;
@@ -27,6 +26,7 @@ using Color = System.Windows.Media.Color;
 using ColorPicker = Xceed.Wpf.Toolkit.ColorPicker;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
+using Wpf_SelvaVio.Frequency_Tool;
 
 
 namespace Wpf_SelvaVio.Intermodulation
@@ -78,6 +78,22 @@ namespace Wpf_SelvaVio.Intermodulation
         private FrequencyDragData _dragData;
         private DeviceControllerChannelViewModel _dragTargetChannel;
         private System.Windows.Point _startReorderDragPosition;
+        private Abt.Controls.SciChart.IViewportManager _viewportManager;
+        private string SelRegion;
+
+        public IntermodulationMainWnd()
+        {
+            InitializeComponent();
+            DataContext = ViewModel = new IntermodulationMainWndViewModel();
+        }
+
+        /// <summary>
+        /// Called by MainWindow when the window closes, before it reads the values below back.
+        /// The plain view has no controls of its own whose state would go into them.
+        /// </summary>
+        public void SaveControls()
+        {
+        }
         /// <summary>
         /// This only exposes the _viewportManager field. There is no setter, so the manager cannot
         /// be replaced through this property.

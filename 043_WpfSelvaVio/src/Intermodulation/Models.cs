@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using MathNet.Numerics.LinearAlgebra.Double;
 using System.Windows.Documents;
-using static Wpf_SelvaVio.Intermodulation.Utils;
-using SelvaVio;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
 using Wpf_SelvaVio.Intermodulation.Models;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

@@ -1,7 +1,4 @@
-using Norberio.Core;
 using SeldeVo;
-using SeldeVo.XSettings.Rule;
-using SeldeVo.XSettings.Setting;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

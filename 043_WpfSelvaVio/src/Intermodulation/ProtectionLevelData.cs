@@ -1,7 +1,5 @@
 using System.Windows;
-using Common.Extension;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
-using SeldeVo.Tasks;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

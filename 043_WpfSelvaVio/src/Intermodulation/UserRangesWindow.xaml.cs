@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using ReactiveUI;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

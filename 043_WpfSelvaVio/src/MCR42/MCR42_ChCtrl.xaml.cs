@@ -17,9 +17,10 @@ using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MCR42;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
+using EventHandler = System.EventHandler;
 using Wpf_SelvaVio.Devices;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 
 namespace Wpf_SelvaVio.MCR42
 {

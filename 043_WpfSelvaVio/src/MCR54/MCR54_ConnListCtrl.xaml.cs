@@ -6,7 +6,7 @@ using Norberio.Common;
 using SeldeVo;
 using SeldeVo.DataList;
 using SeldeVo.MCR54;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MCR54

@@ -7,8 +7,9 @@ using System.Security.Cryptography;
 using System;
 using SeldeVo;
 using SeldeVo.MPA221;
-using Norberio.Protocol.NETv2Msg;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
+using EventHandler = System.EventHandler;
 using Norberio.Protocol;
 using System.Collections.Generic;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using SeldeVo;
 using SeldeVo.MPR30Eng;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MPR30_ENG

@@ -5,7 +5,7 @@ using Norberio.Common;
 using SeldeVo;
 using SeldeVo.MPR30Eng;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using PUD = Wpf_SelvaVio.Plugin.PluginUpgradeData;
 

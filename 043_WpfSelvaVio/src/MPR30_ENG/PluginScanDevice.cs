@@ -5,7 +5,7 @@ using SeldeVo;
 using SeldeVo.MPR30Eng;
 using Norberio.Discovery;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 

@@ -11,15 +11,12 @@ using System.Windows.Media.Animation;
 using System.Globalization;
 
 using SeldeVo;
-using Norberio.Protocol.NETv2Msg;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MPR50Ifb;
 
-using RemoteCtrl = Norberio.Protocol.RemoteCtrl;
 using Ionic.Zlib;
-using ThDigital;
-using ThRfHelper;
 
 namespace Wpf_SelvaVio.MPR50_IFB
 {
@@ -386,7 +383,7 @@ namespace Wpf_SelvaVio.MPR50_IFB
             if (!_device.IsPortOpened)
                 return;
 
-            SeldeVo.MPR50Ifb.Status status = _proc.Status;
+            SeldeVo.MPR50Iem.Status status = _proc.Status;
 
             this.ledRxA.LedColor = (status.RxA == true) ? Colors.Blue : Colors.Black;
             this.ledRxB.LedColor = (status.RxB == true) ? Colors.Blue : Colors.Black;

@@ -6,7 +6,7 @@ using SeldeVo;
 using SeldeVo.DivOpMode;
 using SeldeVo.MPR52Eng;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.MPR52_ENG
 {

@@ -8,8 +8,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
-using SeldeVo.Logging;
-using Wpf_SelvaVio.Commons;
 using Wpf_SelvaVio.Plugin.ViewModels;
 using SeldeVo;
 using SeldeVo.Alarms;
@@ -217,23 +215,23 @@ namespace Wpf_SelvaVio.Plugin
 					IRemotableDevice rd = (IRemotableDevice)Device;
 
 					// SLAVE CONTROL - PRESENT ONLY ON SLAVE REMOTE CONTROLLED DEVICES
-					if (rd.SlaveControlMode != SlaveControlMode.NotSlave)
+					if (rd.SlaveControlMode != SlaveControlMode.None)
 					{
 						panelRemote.Visibility = Visibility.Visible;
 						_txtRemoteControlMode.Text = "SLAVE CONTROL: ";
 						switch (rd.SlaveControlMode)
 						{
-							case SlaveControlMode.MonitoringOnly:
+							case SlaveControlMode.Monitoring:
 								_txtRemoteControlMode.Text += "monitoring only";
 								_controlEnabled = false;
 								break;
 
-							case SlaveControlMode.FullAccess:
+							case SlaveControlMode.Control:
 								_txtRemoteControlMode.Text += "full access";
 								_controlEnabled = true;
 								break;
 
-							case SlaveControlMode.LimitedAccess:
+							case SlaveControlMode.CustomControl:
 								_txtRemoteControlMode.Text += "limited access";
 								_controlEnabled = false;
 								break;
@@ -1047,15 +1045,15 @@ namespace Wpf_SelvaVio.Plugin
 				_txtRemoteControlMode.Text = "SLAVE CONTROL: ";
 				switch (rd.SlaveControlMode)
 				{
-					case SlaveControlMode.MonitoringOnly:
+					case SlaveControlMode.Monitoring:
 						_controlEnabled = false;
 						_txtRemoteControlMode.Text += "monitoring only";
 						break;
-					case SlaveControlMode.FullAccess:
+					case SlaveControlMode.Control:
 						_controlEnabled = true;
 						_txtRemoteControlMode.Text += "full access";
 						break;
-					case SlaveControlMode.LimitedAccess:
+					case SlaveControlMode.CustomControl:
 						_txtRemoteControlMode.Text += "limited access";
 						_controlEnabled = false;
 						break;
@@ -1100,7 +1098,7 @@ namespace Wpf_SelvaVio.Plugin
 				}
 				catch (Exception ex)
 				{
-					global::Log.Core.LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Hardware, LogEvents.Devices.CONFIG, ex, "{Device:l}: error loading device settings to file '{File:l}'.", Device, ofd.FileName);
+					global::Log.Core.LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.CONFIG, ex, "{Device:l}: error loading device settings to file '{File:l}'.", Device, ofd.FileName);
 
 					StringBuilder sb = new StringBuilder();
 					sb.AppendLine("Error loading device settings from file: '" + ofd.FileName + "'.");
@@ -1143,7 +1141,7 @@ namespace Wpf_SelvaVio.Plugin
 				}
 				catch (Exception ex)
 				{
-					global::Log.Core.LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Hardware, LogEvents.Devices.CONFIG, ex, "{Device:l}: error saving device settings to file '{File:l}'.", Device, sfd.FileName);
+					global::Log.Core.LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.CONFIG, ex, "{Device:l}: error saving device settings to file '{File:l}'.", Device, sfd.FileName);
 
 					StringBuilder sb = new StringBuilder();
 					sb.AppendLine("Error saving device settings from file: '" + sfd.FileName + "'.");

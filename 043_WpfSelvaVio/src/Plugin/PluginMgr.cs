@@ -45,6 +45,7 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MRK16, "Wpf_SelvaVio.Devices.MRK16" },
             { WDevice.Device.MTH610, "Wpf_SelvaVio.Devices.MTH610" },
             { WDevice.Device.TREMOLO, "Wpf_SelvaVio.Devices.MTP61" },
+            { WDevice.Device.LBC61, "Wpf_SelvaVio.Devices.LBC61" },
         };
 
         private static readonly Dictionary<WDevice.Device, object> _devicesByModel = new Dictionary<WDevice.Device, object>();

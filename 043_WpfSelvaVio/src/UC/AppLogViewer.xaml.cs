@@ -179,7 +179,7 @@ namespace Wpf_SelvaVio.UC
         }
 
         /// <summary>
-        /// Fatal shares the Error toggle and Assertion shares the Warning toggle; any other type is
+        /// Alarm shares the Error toggle and Debug shares the Warning toggle; any other type is
         /// always shown.
         /// </summary>
         private bool IsTypeAllowed(LogType type)
@@ -187,12 +187,12 @@ namespace Wpf_SelvaVio.UC
             var allowed = true;
             switch (type)
             {
-                case LogType.Fatal:
+                case LogType.Alarm:
                 case LogType.Error:
                     allowed = btnError.IsChecked.GetValueOrDefault();
                     break;
                 case LogType.Warning:
-                case LogType.Assertion:
+                case LogType.Debug:
                     allowed = btnWarning.IsChecked.GetValueOrDefault();
                     break;
                 case LogType.Info:
@@ -230,7 +230,7 @@ namespace Wpf_SelvaVio.UC
                         NotViewedErrors++;
                     break;
                 case LogType.Warning:
-                case LogType.Assertion:
+                case LogType.Debug:
                     WarningEventsNumber = _wariningEventsNumber + 1;
                     if (!IsVisible)
                         NotViewedWarnings++;

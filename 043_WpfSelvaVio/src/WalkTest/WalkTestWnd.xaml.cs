@@ -22,7 +22,7 @@ using System.Windows.Threading;
 using SeldeVo;
 using SeldeVo.MCR42;
 using SeldeVo.MRK9x0;
-using SeldeVo.RssiDetector;
+using static SeldeVo.RssiDetector;
 using Wpf_SelvaVio.Helper;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Tools;
@@ -1291,9 +1291,9 @@ namespace Wpf_SelvaVio.WalkTest
 						int ch = 0;
 						foreach (IWalkTestChannel channel in d.WalkTestChannels) {
 							if (channel.IsWalkTestRunning) {
-								// Running channels are put back to the MediumSlow detector before
+								// Running channels are put back to the None detector before
 								// the walk test stops.
-								channel.SendCmd_WriteRssiDetector(Detector.MediumSlow);
+								channel.SendCmd_WriteRssiDetector(Detector.None);
 								d.Status.SetStatus(ch, ChannelStatus.Idle);
 							}
 							// StopWalkTest is called on every channel of visible devices, started

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using SeldeVo;
-using SeldeVo.ActivityMgr;
+using static SeldeVo.ActivityMgr;
 using Norberio.Physical;
 using System.Windows.Media;
 using System.Windows;

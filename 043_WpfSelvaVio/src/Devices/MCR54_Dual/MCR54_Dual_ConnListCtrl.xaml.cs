@@ -4,7 +4,7 @@ using System.Linq;
 using SeldeVo;
 using SeldeVo.DataList;
 using SeldeVo.MCR54_Dual;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_AppSettings;
 using Wpf_SelvaVio.Plugin;
 using System.Windows;

@@ -6,7 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 using System.ComponentModel;

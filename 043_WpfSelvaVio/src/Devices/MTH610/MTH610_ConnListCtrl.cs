@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MTH610;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Brarolio.Core.DataList;
 using Wpf_SelvaVio.Plugin;
 

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 using Brarolio.Core.DataList;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MTP61
 {
@@ -82,9 +82,9 @@ namespace Wpf_SelvaVio.Devices.MTP61
         /// When online, each getter also refreshes its backing field from the transmitter
         /// parameters, so reading the property updates the cached value that is used when offline.
         /// </summary>
-        public string Ch1_TunedFreq { get { if (!Offline && _device != null) _ch1_TunedFreq = Formatter.FreqMHz((int)_transmitter.Parameters[(uint)ParamIdx.RF_FREQ].GetDoubleValue(), true, 3); return _ch1_TunedFreq; } set { _ch1_TunedFreq = value; OnPropertyChanged("Ch1_TunedFreq"); } }
-        public string Ch1_Name { get { if (!Offline && _device != null) _ch1_Name = _transmitter.Parameters[(uint)ParamIdx.NAME].GetStringValue(); return _ch1_Name; } set { _ch1_Name = value; OnPropertyChanged("Ch1_Name"); } }
-        public string Ch1_GrCh { get { if (!Offline && _device != null) _ch1_GrCh = Formatter.GrCh((int)_transmitter.Parameters[(uint)ParamIdx.RF_GROUP].GetDoubleValue(), (int)_transmitter.Parameters[(uint)ParamIdx.RF_CHANNEL].GetDoubleValue(), _proc.SyncGroup); return _ch1_GrCh; } set { _ch1_GrCh = value; OnPropertyChanged("Ch1_GrCh"); } }
+        public string Ch1_TunedFreq { get { if (!Offline && _device != null) _ch1_TunedFreq = Formatter.FreqMHz((int)_transmitter.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.TUNED_FREQ].GetDoubleValue(), true, 3); return _ch1_TunedFreq; } set { _ch1_TunedFreq = value; OnPropertyChanged("Ch1_TunedFreq"); } }
+        public string Ch1_Name { get { if (!Offline && _device != null) _ch1_Name = _transmitter.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.NAME].GetStringValue(); return _ch1_Name; } set { _ch1_Name = value; OnPropertyChanged("Ch1_Name"); } }
+        public string Ch1_GrCh { get { if (!Offline && _device != null) _ch1_GrCh = Formatter.GrCh((int)_transmitter.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.GROUP].GetDoubleValue(), (int)_transmitter.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.CHANNEL].GetDoubleValue(), _proc.SyncGroup); return _ch1_GrCh; } set { _ch1_GrCh = value; OnPropertyChanged("Ch1_GrCh"); } }
         public string Ch1_Type { get { return _ch1_Type; } set { _ch1_Type = value; OnPropertyChanged("Ch1_Type"); } }
         /// <summary>
         /// Failures from OpenCloseConnection are logged and swallowed, so the new value is kept and
@@ -167,17 +167,17 @@ namespace Wpf_SelvaVio.Devices.MTP61
                 switch (_readPrescaler)
                 {
                     case 0:
-                        _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)ParamMainIdx.BUTTONS_LOCKED]);
+                        _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.PANEL_LOCKED]);
                         break;
                     case 2:
-                        _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)ParamMainIdx.BODY_TEMPERATURE]);
+                        _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.BAT_TEMP]);
                         break;
                     default:
                         break;
                 }
 
-                _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)ParamMainIdx.BATT_RUN_RATIO]);
-                _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)ParamMainIdx.BATT_SEG_REMAINED]);
+                _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.BAT_LEVEL]);
+                _proc.SendCmd_DataListReadData(_proc.Parameters[(uint)SeldeVo.MTP61.DataId.UserBasic.BAT_TIME]);
 
                 // The counter runs 0 to 9, so the lock state is read on call 0 and the temperature
                 // on call 2, each once every ten calls. Battery values are read on every call, and
@@ -282,11 +282,11 @@ namespace Wpf_SelvaVio.Devices.MTP61
             // error view only when that handler did not take the event.
             if (!this._OnNetv21_DeviceDataChanged(sender, e))
             {
-                if (e.Group == 0x00)
-                { // System
+                if (e.Group == (byte)Norberio.Protocol.NETv21Msg.Group.Control)
+                { // Control
                     switch (e.Command)
                     {
-                        case (byte)SeldeVo.MTx60.SystemGroupCmd.CMD_WRITE_AUTOSTATUS_ON_OFF:
+                        case (byte)Norberio.Protocol.NETv21Msg.Command.Control_Autostatus:
                             this.UpdateErrors(_proc.Errors, "");
                             break;
                     }
@@ -308,11 +308,11 @@ namespace Wpf_SelvaVio.Devices.MTP61
             {
                 // Index + 1 builds the property name, so only index 0 maps to a Ch1_ property
                 // here. Other indexes raise names no property on this control has.
-                if (prm.ID == (uint)ParamIdx.NAME)
+                if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.NAME)
                     OnPropertyChanged(string.Format("Ch{0}_Name", prm.Index + 1));
-                else if (prm.ID == (uint)ParamIdx.RF_GROUP || prm.ID == (uint)ParamIdx.RF_CHANNEL)
+                else if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.GROUP || prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.CHANNEL)
                     OnPropertyChanged(string.Format("Ch{0}_GrCh", prm.Index + 1));
-                else if (prm.ID == (uint)ParamIdx.RF_FREQ)
+                else if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.TUNED_FREQ)
                     OnPropertyChanged(string.Format("Ch{0}_TunedFreq", prm.Index + 1));
             }
         }
@@ -326,7 +326,7 @@ namespace Wpf_SelvaVio.Devices.MTP61
                 return;
             }
 
-            if (e.Group == 0x00)
+            if (e.Group == (byte)Norberio.Protocol.NETv21Msg.Group.Control)
             {
                 switch (e.Command)
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Reactive.Linq;
 using System.ServiceModel.Security;
 using SeldeVo;
-using SeldeVo.Interfaces;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System.Reactive.Disposables;
@@ -28,16 +27,16 @@ namespace Wpf_SelvaVio.Frequency_Tool.ViewModels
             IsSelectable = input.CanBeSelected;
 
             // Updates are marshalled to the UI thread before the reactive property is set. Each
-            // subscription ends when _disp is disposed.
+            // subscription ends when _disposables is disposed.
             input.WhenAnyValue(x => x.Name)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x => Text = x)
-                .DisposeWith(_disp);
+                .DisposeWith(_disposables);
 
             input.WhenAnyValue(x => x.CanBeSelected)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x => IsSelectable = x)
-                .DisposeWith(_disp);
+                .DisposeWith(_disposables);
         }
     }
 }

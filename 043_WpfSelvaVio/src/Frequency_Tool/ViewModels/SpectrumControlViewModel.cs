@@ -9,7 +9,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows;
 using SeldeVo;
-using SeldeVo.Interfaces;
 
 namespace Wpf_SelvaVio.Frequency_Tool.ViewModels
 {

@@ -5,7 +5,6 @@ using System;
 namespace Wpf_SelvaVio.Intermodulation.Models
 {
     using ViewModels;
-    using Intermod.Settings;
 
     public class FrequencySolution : ViewModelBase
     {

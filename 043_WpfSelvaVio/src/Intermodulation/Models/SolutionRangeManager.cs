@@ -11,6 +11,7 @@ using System.Reactive.Linq;
 using System.Text;
 using SeldeVo;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
+using Wpf_SelvaVio.Frequency_Tool;
 #nullable enable
 
 namespace Wpf_SelvaVio.Intermodulation.Models
@@ -104,6 +105,36 @@ namespace Wpf_SelvaVio.Intermodulation.Models
         [Reactive]
         public string AvoidedUserRangesInfo { get; private set; }
         #endregion Properties
+
+        public IObservableList<RangeFreq> NoScanRanges => _noScanRanges;
+
+        /// <summary>
+        /// Every exclusion source recomputes AvoidRanges when it changes.
+        /// </summary>
+        public SolutionRangeManager( IntermodulationMainWndViewModel mainViewModel )
+        {
+            MainViewModel = mainViewModel;
+            AllowedTvChannelsRanges = new SourceList<RangeFreq>();
+            _rangeTvChannelsAvoid = new SourceList<RangeFreq>();
+            _regionAvoidRanges = new SourceList<RangeFreq>();
+            ScanRanges = new SourceList<RangeFreq>();
+            AllowedUserRanges = new SourceList<RangeFreq>();
+            AvoidedUserRanges = new SourceList<RangeFreq>();
+            _noScanRanges = new SourceList<RangeFreq>();
+            _noTxBandRanges = new SourceList<RangeFreq>();
+            _userAvoidedRanges = new SourceList<RangeFreq>();
+            _userNoWorkRange = new List<RangeFreq>();
+            _tvChannelsBindings = new List<IDisposable>();
+            TvChannels = new SourceList<TvChViewModel>();
+            AvoidRanges = new List<RangeFreq>();
+            CalculationRanges = new ObservableCollection<RangeFreq>();
+
+            _noScanRanges.Connect().ForEachChange( OnNoScanRangesChanged ).Subscribe();
+            _rangeTvChannelsAvoid.Connect().ForEachChange( OnTvChannelsAvoidChanged ).Subscribe();
+            _regionAvoidRanges.Connect().ForEachChange( OnRegionAvoidRangesChanged ).Subscribe();
+            _noTxBandRanges.Connect().ForEachChange( OnNoTxBandRangesChanged ).Subscribe();
+            _userAvoidedRanges.Connect().ForEachChange( OnUserAvoidedRangesChanged ).Subscribe();
+        }
 
 
         /// <summary>

@@ -1,19 +1,9 @@
 using System.Reactive;
 using System.Windows.Controls;
-using Common.Extension;
-using Norberio.Core.Data;
-using Norberio.Core.Extensions;
-using SeldeVo.Tasks;
-using SeldeVo.Tasks.Extensions;
-using SeldeVo.Utility;
 using Norberio.Physical;
 using Wpf_SelvaVio.Intermodulation.Models;
 using ReactiveUI;
 using SeldeVo;
-using Norberio.Core.Exceptions;
-using Norberio.Core.Scales;
-using Norberio.Core.Scanner;
-using Norberio.Core;
 using System.Windows;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels

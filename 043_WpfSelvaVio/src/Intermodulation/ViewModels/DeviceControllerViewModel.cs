@@ -16,7 +16,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
@@ -475,7 +475,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                         AreFrequenciesAssigned = Frequencies.Count > 0;
                         var assignStatus = removed.Count > 0 ? AssignStatus.PartialAssignInvalid : AssignStatus.ReadyToWrite;
 
-                        if (assignStatus == AssignStatus.ReadyToWrite && Device.DeviceModel == WDevice.Model.MCR54)
+                        if (assignStatus == AssignStatus.ReadyToWrite && Device.DeviceModel == WDevice.Device.MCR54)
                         {
                             List<AssignTuneChannel> freqList = Frequencies.OrderBy(x => x.FreqHz).ToList();
 
@@ -575,7 +575,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 
                 AssignStatus = AssignStatus.Writing;
 
-                _chMemProcessor.SendCmd_WriteGrHeader(groupIx: SelectedGroupIndex, enable: true, priority: false, name: GroupName, comment: "Calculated frequencies");
+                _chMemProcessor.SendCmd_WriteGrHeader(gr: SelectedGroupIndex, locked: false, hidden: false, name: GroupName, descr: "Calculated frequencies");
 
                 var validationData = _chMemMgr.ChMemValidationData;
                 // The placeholder frequency is the lower end of the first tuning range, or
@@ -585,7 +585,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                     : DataConverter.FreqHzToMHz(validationData.MinFreqHz, 3);
 
                 // First frequency expected to be the first one in valid range
-                _chMemProcessor.SendCmd_WriteCh(groupIx: SelectedGroupIndex, channelIx: 0, enable: 0, freq: freqMHz);
+                _chMemProcessor.SendCmd_WriteCh(gr: SelectedGroupIndex, ch: 0, flags: 0, freq: freqMHz);
 
                 // Slot i takes Frequencies[i - 1]. Slots past the last assigned frequency are
                 // written disabled at the placeholder frequency. With 16 slots and 3 frequencies,
@@ -608,7 +608,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                         mhz    = freqMHz;
                     }           
 
-                    _chMemProcessor.SendCmd_WriteCh(groupIx: SelectedGroupIndex, channelIx: i, enable: enable, freq: mhz);
+                    _chMemProcessor.SendCmd_WriteCh(gr: SelectedGroupIndex, ch: i, flags: enable, freq: mhz);
                 }
 
                 foreach (DeviceControllerChannelViewModel channel in Channels)
@@ -654,11 +654,11 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
             if (AssignStatus != AssignStatus.Writing)
                 return;
 
-            if (e.Group == (int)Norberio.Protocol.Msg.BaseMsg.eMsgGroups.GRP_RFU)
+            if (e.Group == 0xFF /* NETv2: no group */)
             {
                 switch ((Norberio.Protocol.NETv2Msg.Cmd)e.Command)
                 {                    
-                    case Norberio.Protocol.NETv2Msg.Cmd.WRITE_RF_NTCHS_CMD:
+                    case Norberio.Protocol.NETv2Msg.Cmd.MEMGROUP:
                         // The handler may run off the UI thread, so counting and the GroupName
                         // refresh are marshalled to the dispatcher. GroupName is reloaded from the
                         // group header the device returns.
@@ -669,7 +669,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                         });
                         break;
 
-                    case Norberio.Protocol.NETv2Msg.Cmd.WRITE_RF_CH:
+                    case Norberio.Protocol.NETv2Msg.Cmd.MEMCHANNEL:
                         IncrementReceivedCommandResponse();
                         break;
                 }
@@ -678,11 +678,11 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
             {
                 switch ((Norberio.Protocol.NETv21Msg.Command)e.Command)
                 {
-                    case Norberio.Protocol.NETv21Msg.Command.DRFU_FREQRANGE_W:
+                    case Norberio.Protocol.MsgData.MsgCommand.OPTIONS.Channel:
                         IncrementReceivedCommandResponse();
                         break;
 
-                    case Norberio.Protocol.NETv21Msg.Command.DRFU_FREQRANGE_RW:
+                    case Norberio.Protocol.MsgData.MsgCommand.OPTIONS.Group:
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             IncrementReceivedCommandResponse();
@@ -713,16 +713,16 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
             if (AssignStatus != AssignStatus.Writing)
                 return;
 
-            if (e.Group == (int)Norberio.Protocol.Msg.BaseMsg.eMsgGroups.GRP_RFU)
+            if (e.Group == 0xFF /* NETv2: no group */)
             {
-                if (e.Command == (int)Norberio.Protocol.NETv2Msg.Cmd.WRITE_RF_TCH)
+                if (e.Command == (int)Norberio.Protocol.NETv2Msg.Cmd.TUNECHANNEL)
                 {
                     IncrementReceivedCommandResponse();
                 }
             }
-            else if (e.Group == (int)Norberio.Protocol.Msg.BaseMsg.eMsgGroups.GRP_TUNEABLECHANNEL)
+            if (e.Group == 0xFF /* NETv2: no group */)
             {                
-                if (e.Command == (int)Norberio.Protocol.NETv2Msg.Cmd.WRITE_TUNEABLECHANNEL_NAME)
+                if (e.Command == (int)Norberio.Protocol.NETv2Msg.Cmd.NAME)
                 {
                     IncrementReceivedCommandResponse();
                 }

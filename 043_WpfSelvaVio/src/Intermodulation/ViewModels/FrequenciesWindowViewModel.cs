@@ -16,7 +16,6 @@ using System.Collections.ObjectModel;
 using Wpf_SelvaVio.Properties;
 using Wpf_SelvaVio.Intermodulation.Models;
 using Wpf_SelvaVio.Intermodulation.Controls;
-using Norberio.CommonWpf.View.Sliders.SliderLogarithmic;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {

@@ -1,5 +1,6 @@
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {
+    using Wpf_SelvaVio.Frequency_Tool;
     using Abt.Controls.SciChart;
     using Abt.Controls.SciChart.Model.DataSeries;
     using Abt.Controls.SciChart.Visuals;

@@ -1,12 +1,6 @@
-using Common.Extension;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Norberio.Core.Scanner.Extensions;
-using SeldeVo.Tasks.Extensions;
-using SeldeVo.XSettings.Rule;
-using SeldeVo.XSettings.Setting;
 using Wpf_SelvaVio.Intermodulation.Models;
-using Norberio.Core.Extensions;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {

@@ -2,6 +2,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
 using Wpf_SelvaVio.Intermodulation.Models;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {

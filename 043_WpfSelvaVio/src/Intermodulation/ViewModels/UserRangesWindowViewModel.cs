@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {

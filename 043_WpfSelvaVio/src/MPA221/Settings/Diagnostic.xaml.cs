@@ -1,7 +1,7 @@
 using System;
 
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.MPA221.Settings
 {

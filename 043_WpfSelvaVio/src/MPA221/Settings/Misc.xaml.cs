@@ -6,7 +6,7 @@ using MahApps.Metro.Controls;
 using SeldeVo;
 using SeldeVo.MPA221;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using MCommon = Wpf_SelvaVio.Plugin;
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MPA221;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using MCommon = Wpf_SelvaVio.Plugin;
 

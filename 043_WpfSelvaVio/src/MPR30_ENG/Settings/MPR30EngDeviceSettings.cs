@@ -1,5 +1,5 @@
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MPR30Eng;
 

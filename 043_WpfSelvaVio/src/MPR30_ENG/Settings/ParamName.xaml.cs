@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MPR30Eng;
 

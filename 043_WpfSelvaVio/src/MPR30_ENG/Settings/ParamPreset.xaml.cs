@@ -4,7 +4,7 @@ using SeldeVo;
 using Norberio.Protocol;
 using SeldeVo.MPR30Eng;
 using SeldeVo.WDevice_EEPROM_Presets.MPR30;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.Settings;
 

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using Aga.Controls.Tree;
 using ReactiveUI;
 using SeldeVo.Alarms;
-using SeldeVo.Enumerations;
 using Wpf_SelvaVio.Helper;
 using Wpf_SelvaVio.Plugin.Alarms.ViewModels;
 using Wpf_SelvaVio.UC;

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.xFA;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
  {

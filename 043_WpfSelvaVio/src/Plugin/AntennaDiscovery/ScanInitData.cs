@@ -1,4 +1,4 @@
-using SeldeVo.AntennaScanMode;
+using static SeldeVo.AntennaScanMode;
 
 namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
 {

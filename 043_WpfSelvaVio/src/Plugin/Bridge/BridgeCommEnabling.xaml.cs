@@ -2,7 +2,7 @@ using System.Windows.Controls;
 using System.Windows;
 using Norberio.Common;
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Plugin.Bridge
 {
@@ -72,7 +72,7 @@ namespace Wpf_SelvaVio.Plugin.Bridge
         /// </summary>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            if (e.Group == GroupId.EXT_IO && e.Command == ExtIoCmdId.CMD_BRIDGE_EN)
+            if (e.Group == (int)Norberio.Protocol.NETv21Msg.Group.Net && e.Command == (int)Norberio.Protocol.NETv21Msg.Command.Net_Bridge_Enable)
             {
                 UpdateCommEn();
             }
@@ -109,7 +109,7 @@ namespace Wpf_SelvaVio.Plugin.Bridge
         {
             if (_bridgeService.IsBridgeModeSupported)
             {
-                BridgeEnableMode chkenabled = chkCommEn.IsChecked.Value ? BridgeEnableMode.ENABLED : BridgeEnableMode.DISABLED;
+                BridgeEnableMode chkenabled = chkCommEn.IsChecked.Value ? BridgeEnableMode.EnabledNormal : BridgeEnableMode.Disabled;
                 // Sends the command only when the chosen mode differs from the device's current
                 // one, so an unchanged Apply sends nothing.
                 if (_bridgeService.BridgeEnableMode != chkenabled)

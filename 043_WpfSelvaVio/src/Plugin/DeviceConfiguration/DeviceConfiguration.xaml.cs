@@ -90,7 +90,7 @@ namespace Wpf_SelvaVio.Plugin.DeviceConfiguration
                 catch (Exception ex)
                 {
                     // Serilog's ":l" format renders the string values without surrounding quotes.
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.ID.All, LogEvents.Devices.CONFIG,
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.CONFIG,
                                           ex,
                                           "{Device:l}: error loading device settings to file '{File:l}'.", Device, dlg.FileName);
 
@@ -132,7 +132,7 @@ namespace Wpf_SelvaVio.Plugin.DeviceConfiguration
                 }
                 catch (Exception ex)
                 {
-                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.ID.All, LogEvents.Devices.CONFIG,
+                    LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.CONFIG,
                                           ex,
                                           "{Device:l}: error saving device settings to file '{File:l}'.", Device, dlg.FileName);
 

@@ -1,8 +1,7 @@
 using System.Windows.Controls;
 using System.Windows;
 using SeldeVo;
-using Norberio.Protocol.Msg;
-using Wpf_SelvaVio.Plugin.Firmware;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Plugin.DeviceStatusLog
 {

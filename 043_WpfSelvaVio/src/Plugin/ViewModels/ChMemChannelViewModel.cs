@@ -3,7 +3,7 @@ using ReactiveUI.Fody.Helpers;
 using System;
 using System.Reactive.Linq;
 using Norberio.Common;
-using SeldeVo.ChMem;
+using static SeldeVo.ChMem;
 
 namespace Wpf_SelvaVio.Plugin.ViewModels
 {

@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Media;
 using Norberio.Common;
-using SeldeVo.ChMem;
+using static SeldeVo.ChMem;
 using Wpf_SelvaVio.ViewModels;
 
 namespace Wpf_SelvaVio.Plugin.ViewModels

@@ -4,7 +4,7 @@ using System;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using Norberio.Common;
-using SeldeVo.ChMem;
+using static SeldeVo.ChMem;
 
 namespace Wpf_SelvaVio.Plugin.ViewModels
 {

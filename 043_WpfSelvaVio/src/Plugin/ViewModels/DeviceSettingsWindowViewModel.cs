@@ -2,7 +2,6 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System.Windows;
 using Norberio.Common.Data;
-using Wpf_SelvaVio.Plugin.ChMem;
 
 namespace Wpf_SelvaVio.Plugin.ViewModels
 {

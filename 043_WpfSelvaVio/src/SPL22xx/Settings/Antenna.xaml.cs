@@ -5,9 +5,8 @@ using System.Windows.Media;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.DataList;
 using SeldeVo.SPL22xx;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using SeldeVo;
-using SeldeVo.Digi;
 
 namespace Wpf_SelvaVio.SPL22xx.Settings {
     /// <summary>
@@ -43,7 +42,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings {
             // Parameter IDs are laid out per channel 0..3, matching 1A, 1B, 2A, 2B: name 1+ch, on
             // 5+ch, booster 9+ch, bias voltage 1024+ch, bias current 1028+ch. Any other ChIndex
             // leaves the label unchanged.
-            switch (_chIndex) {
+            switch (ChIndex) {
                 case 0: txtAntennaId.Text = "1A"; break;
                 case 1: txtAntennaId.Text = "1B"; break;
                 case 2: txtAntennaId.Text = "2A"; break;

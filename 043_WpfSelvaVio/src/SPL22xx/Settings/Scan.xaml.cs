@@ -2,8 +2,8 @@ using System.Diagnostics;
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.SPL22xx;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv21Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv21Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.SPL22xx.Settings

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.DataList;
 using SeldeVo.SPL22xx;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.SPL22xx.Settings {
     /// <summary>

@@ -17,7 +17,6 @@ using static SeldeVo.FwUpgrade.Pkg.UpgradeInfo;
 using static SeldeVo.WDevice;
 using Wpf_SelvaVio.Plugin;
 using System.Reactive.Disposables;
-using Wpf_SelvaVio.ViewModels;
 
 namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
 {
@@ -103,8 +102,6 @@ namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
         /// </summary>
         static FwLibWndViewModel() => InitializeDeviceSelectionsList();
 
-        private readonly CompositeDisposable _disposables = new CompositeDisposable();
-
         public FwLibWndViewModel(IFwLibrary fwLibrary, ViewMode viewMode)
         {
             _fwLibrary = fwLibrary;
@@ -131,8 +128,6 @@ namespace Wpf_SelvaVio.Upgrade_Tool.ViewModels
             this.WhenAnyValue(x => x.SelectedUpgradableProcessor)
                 .Subscribe(UpdateReleaseNotes).DisposeWith(_disposables);
         }
-
-        public void Dispose() => _disposables.Dispose();
 
         #endregion
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Norberio.Physical;
 using SeldeVo.xFA;
 

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.BFLx2;
 using Brarolio.Core.DataList;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.BFLx2.Settings

@@ -7,8 +7,8 @@ using Brarolio.Core.DataList;
 
 using SeldeVo;
 using SeldeVo.Extensions;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv21Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv21Msg;
 
 using Wpf_SelvaVio.Plugin;
 
@@ -56,15 +56,15 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
 
             if (_proc.AreEthSettingsSupported)
             {
-                txtMacAd.Text = DataConverter.MacFromStringNoSeparators(_proc.Parameters[(uint)UserId.MAC_ADDRES].GetStringValue());
-                DeviceSetting.InitializeCheckBox(chkDhcp, _proc.Parameters[(uint)UserId.NET_IP_DHCP_ENABLE]);
+                txtMacAd.Text = DataConverter.MacFromStringNoSeparators(_proc.Parameters[(uint)UserId.MAC_AD].GetStringValue());
+                DeviceSetting.InitializeCheckBox(chkDhcp, _proc.Parameters[(uint)UserId.DHCP]);
 
                 var dev = _device as IDeviceConnection;
                 if (dev != null)
                 {
                     // Network fields are editable only over the LPT logical port; on any other
                     // port they stay visible but read-only.
-                    _ethSettingsEditable = dev.DevConnMgr.ConnectionData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.LPT;
+                    _ethSettingsEditable = dev.DevConnMgr.ConnectionData.LogicalPort == Norberio.Physical.ConnectionData.LogicPort.SiUSB;
                     if (_ethSettingsEditable == false)
                     {
                         chkDhcp.IsEnabled = false;
@@ -109,12 +109,12 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
         /// </summary>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            if (e.Group != Command.SETT)
+            if (e.Group != (byte)Group.System && e.Group != (byte)Group.DataList)
                 return;
             switch ((Command)e.Command)
             {
-                case Command.Fast:
-                case Command.DataList:
+                case Command.System_Status_Ext:
+                case Command.DataList_Data:
                     UpdateTemp();
                     break;
             }
@@ -130,18 +130,18 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
                 return;
             }
             var param = sender as Parameter;
-            if (param != null && param.DomainId == DataId.Domain.UserBasic)
+            if (param != null && param.DomainId == SeldeVo.LBC61.DataId.UserBasic.DOMAIN_ID)
             {
                 // Only these three IDs affect this panel; all others are ignored.
                 switch ((UserId)param.ID)
                 {
-                    case UserId.NET_IP_DHCP_ENABLE:
+                    case UserId.DHCP:
                         UpdateDhcp();
                         break;
-                    case UserId.NET_IP_ADDR:
+                    case UserId.STATIC_IP:
                         UpdateStaticIp();
                         break;
-                    case UserId.NET_SUBNET_ADDR:
+                    case UserId.SUB_NET:
                         UpdateSubnet();
                         break;
                 }
@@ -163,13 +163,13 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
         void UpdateStaticIp()
         {
             if (_proc.AreEthSettingsSupported)
-                txtStaticIp.Text = DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_IP_ADDR].GetInt()).ToString();
+                txtStaticIp.Text = DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.STATIC_IP].GetInt()).ToString();
         }
 
         void UpdateSubnet()
         {
             if (_proc.AreEthSettingsSupported)
-                txtSubnetMask.Text = DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_SUBNET_ADDR].GetInt()).ToString();
+                txtSubnetMask.Text = DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.SUB_NET].GetInt()).ToString();
         }
 
         #endregion
@@ -185,8 +185,8 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
             if (_proc.AreEthSettingsSupported)
             {
                 DeviceSetting.CheckChanged(chkDhcp);
-                DeviceSetting.CheckChanged(txtStaticIp, DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_IP_ADDR].GetInt()).ToString());
-                DeviceSetting.CheckChanged(txtSubnetMask, DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_SUBNET_ADDR].GetInt()).ToString());
+                DeviceSetting.CheckChanged(txtStaticIp, DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.STATIC_IP].GetInt()).ToString());
+                DeviceSetting.CheckChanged(txtSubnetMask, DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.SUB_NET].GetInt()).ToString());
             }
         }
 
@@ -213,10 +213,10 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
                     // nothing". Each field has its own try, so a bad IP does not block the mask.
                     // Comparing string forms sends a write only when the address differs.
                     var ip = IPAddress.Parse(txtStaticIp.Text.Trim());
-                    if (ip.ToString() != DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_IP_ADDR].GetInt()).ToString())
+                    if (ip.ToString() != DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.STATIC_IP].GetInt()).ToString())
                     {
                         byte[] data = ip.GetAddressBytes();
-                        (_device.MainProcessor as IDataListSupported).SendCmd_DataListWriteData(_proc.Parameters[(uint)UserId.NET_IP_ADDR], BitConverter.ToUInt32(data, 0));
+                        (_device.MainProcessor as IDataListSupported).SendCmd_DataListWriteData(_proc.Parameters[(uint)UserId.STATIC_IP], BitConverter.ToUInt32(data, 0));
                     }
                 }
                 catch
@@ -228,10 +228,10 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
                 try
                 {
                     var ip = IPAddress.Parse(txtSubnetMask.Text.Trim());
-                    if (ip.ToString() != DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.NET_SUBNET_ADDR].GetInt()).ToString())
+                    if (ip.ToString() != DataConverter.IpFromUint32((uint)_proc.Parameters[(uint)UserId.SUB_NET].GetInt()).ToString())
                     {
                         byte[] data = ip.GetAddressBytes();
-                        (_device.MainProcessor as IDataListSupported).SendCmd_DataListWriteData(_proc.Parameters[(uint)UserId.NET_SUBNET_ADDR], BitConverter.ToUInt32(data, 0));
+                        (_device.MainProcessor as IDataListSupported).SendCmd_DataListWriteData(_proc.Parameters[(uint)UserId.SUB_NET], BitConverter.ToUInt32(data, 0));
                     }
                 }
                 catch

@@ -9,8 +9,8 @@ using SeldeVo;
 using SeldeVo.Extensions;
 using SeldeVo.LBC61;
 using SeldeVo.MTP61;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv21Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv21Msg;
 
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.UC;
@@ -169,12 +169,12 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
         /// </summary>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            if (e.Group != Command.SETT)
+            if (e.Group != (byte)Group.System && e.Group != (byte)Group.DataList)
                 return;
             switch ((Command)e.Command)
             {
-                case Command.Fast:
-                case Command.DataList:
+                case Command.System_Status_Ext:
+                case Command.DataList_Data:
                     UpdateParameters();
                     break;
             }
@@ -192,12 +192,12 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
                 return;
             }
 
-            if (e.Group != Command.SETT)
+            if (e.Group != (byte)Group.System && e.Group != (byte)Group.DataList)
                 return;
             switch ((Command)e.Command)
             {
-                case Command.Fast:
-                case Command.DataList:
+                case Command.System_Status_Ext:
+                case Command.DataList_Data:
                     UpdateLed();
                     break;
             }
@@ -211,7 +211,7 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
                 return;
             }
             var param = sender as Parameter;
-            if (param != null && param.DomainId == DataId.Domain.UserBasic)
+            if (param != null && param.DomainId == SeldeVo.MTP61.DataId.UserBasic.DOMAIN_ID)
             {
                 // ID 0 comes from Transmitter.Parameters, while the rest come from the processor's
                 // Parameters. All are filtered by the UserBasic domain.
@@ -255,19 +255,19 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
             // A state not listed keeps the previous colour, since there is no default branch here.
             switch (_proc.Status.SlotStatuses[ChIndex].Led)
             {
-                case SeldeVo.LBC61.LedColor.OFF:
+                case SeldeVo.LBC61.LedColor.Off:
                     ledLocalBattery.ColorOn = Colors.DarkGray;
                     break;
-                case SeldeVo.LBC61.LedColor.RED:
+                case SeldeVo.LBC61.LedColor.Red:
                     ledLocalBattery.ColorOn = (Color)this.Resources["LedRedColor"];
                     break;
-                case SeldeVo.LBC61.LedColor.GREEN:
+                case SeldeVo.LBC61.LedColor.Green:
                     ledLocalBattery.ColorOn = Colors.Green;
                     break;
-                case SeldeVo.LBC61.LedColor.BLUE:
+                case SeldeVo.LBC61.LedColor.Blue:
                     ledLocalBattery.ColorOn = Colors.Blue;
                     break;
-                case SeldeVo.LBC61.LedColor.PURPLE:
+                case SeldeVo.LBC61.LedColor.Magenta:
                     ledLocalBattery.ColorOn = Colors.Magenta;
                     break;
             }

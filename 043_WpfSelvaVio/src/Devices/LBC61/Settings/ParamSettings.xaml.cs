@@ -3,8 +3,8 @@ using System.Windows.Controls;
 using Brarolio.Core.DataList;
 
 using SeldeVo.LBC61;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv21Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv21Msg;
 
 using Wpf_SelvaVio.Plugin;
 
@@ -64,7 +64,7 @@ namespace Wpf_SelvaVio.Devices.LBC61.Settings
             }
             var param = sender as Parameter;
             // Only the name parameter, UserBasic ID 0, refreshes this panel.
-            if (param != null && param.DomainId == DataId.Domain.UserBasic && param.ID == 0)
+            if (param != null && param.DomainId == DataId.UserBasic.DOMAIN_ID && param.ID == 0)
                 UpdateName();
         }
         #region Check Changes

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MATF;
 using SeldeVo.MATF.Data;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Settings;
 using Brarolio.Core.DataList;
 using Wpf_SelvaVio.Plugin;

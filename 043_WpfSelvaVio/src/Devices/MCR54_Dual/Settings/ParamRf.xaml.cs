@@ -7,7 +7,7 @@ using System.Windows.Data;
 using SeldeVo;
 using SeldeVo.DataList;
 using SeldeVo.MCR54_Dual;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.ViewModels;
 using Wpf_SelvaVio.UC;

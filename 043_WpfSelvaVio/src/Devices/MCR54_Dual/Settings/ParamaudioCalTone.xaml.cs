@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo.DataList;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using SeldeVo.MCR54_Dual;
 

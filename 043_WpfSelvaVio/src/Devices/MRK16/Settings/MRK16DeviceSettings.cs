@@ -4,7 +4,7 @@ using Brarolio.Core.Helpers;
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MRK16;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings

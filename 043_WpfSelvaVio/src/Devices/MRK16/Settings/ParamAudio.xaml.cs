@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Controls;
 using SeldeVo.MRK16;
 using SeldeVo.MRK16.DataId;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using static Wpf_SelvaVio.Plugin.DeviceSetting;
 using UserId = SeldeVo.MRK16.DataId.UserBasic.UserId;
 

@@ -2,7 +2,7 @@ using Brarolio.Core.DataList;
 using Brarolio.Core.DataList.Mapping;
 using Brarolio.Core.Helpers;
 using Brarolio.Core.Localization;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings
 {

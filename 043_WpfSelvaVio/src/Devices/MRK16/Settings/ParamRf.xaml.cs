@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MRK16;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Brarolio.Core.Utility;
 using SeldeVo.MRK16.DataId.UserBasic;

@@ -1,7 +1,7 @@
 using SeldeVo;
 using SeldeVo.MRK16;
 using SeldeVo.MRK16.DataId.UserBasic;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Brarolio.Core.DataList;
 

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Brarolio.Core.DataList;
 using SeldeVo;
 using SeldeVo.MTH610;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MTH610.Settings

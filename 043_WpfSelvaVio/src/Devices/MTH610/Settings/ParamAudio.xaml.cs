@@ -6,7 +6,7 @@ using Brarolio.Core.Data;
 using Brarolio.Core.DataList;
 using SeldeVo;
 using SeldeVo.MTH610;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MTH610.Settings
 {

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using SeldeVo;
 using SeldeVo.MTP60;
 

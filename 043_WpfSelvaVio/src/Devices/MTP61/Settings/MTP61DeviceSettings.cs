@@ -1,4 +1,4 @@
-using Brarolio.Core.Device.Command;
+using IBackgroundReader = SeldeVo.IBackgroundReader;
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Messages;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.ViewModels;

@@ -2,7 +2,7 @@ using Wpf_SelvaVio.Plugin;
 using SeldeVo.MtpMth.MTH400;
 using SeldeVo;
 using static SeldeVo.WDevice;
-using Wpf_SelvaVio.Interface;
+using Wpf_SelvaVio;
 using System.Windows.Controls;
 
 namespace Wpf_SelvaVio.Devices.MtpMth.MTH400

@@ -2,7 +2,7 @@ using Wpf_SelvaVio.Plugin;
 using SeldeVo.MtpMth.MTP41S;
 using SeldeVo;
 using static SeldeVo.WDevice;
-using Wpf_SelvaVio.Interface;
+using Wpf_SelvaVio;
 using System.Windows.Controls;
 
 namespace Wpf_SelvaVio.Devices.MtpMth.MTP41S

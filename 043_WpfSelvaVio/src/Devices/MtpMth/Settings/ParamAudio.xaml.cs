@@ -2,7 +2,7 @@ using MahApps.Metro.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo.MtpMth.Data;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using WUITypes = SeldeVo.WDevice.Device;
 using Device = SeldeVo.WDevice.Device;
@@ -93,8 +93,8 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
             // it only when it is editable.
             if (_proc.IsModBandwidthSupported)
             {
-                cmbModBw.Items.Add(new ComboBoxItem { Content = "Wide", Tag = ModulationBandwidth.WIDE });
-                cmbModBw.Items.Add(new ComboBoxItem { Content = "Narrow", Tag = ModulationBandwidth.NARROW });
+                cmbModBw.Items.Add(new ComboBoxItem { Content = "Wide", Tag = ModulationBandwidth.Wide });
+                cmbModBw.Items.Add(new ComboBoxItem { Content = "Narrow", Tag = ModulationBandwidth.Narrow });
                 cmbModBw.IsEnabled = _proc.IsModBandwidthEditable;
             }
             else
@@ -109,8 +109,8 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
                 if (this._device.DeviceModel == WUITypes.MTP41 || this._device.DeviceModel == WUITypes.MRT240)
                 {
                     lblMicMode.Text = "Phantom (48V)";
-                    cmbMicMode.Items.Add(new ComboBoxItem { Content = "OFF", Tag = MicMode.OFF });
-                    cmbMicMode.Items.Add(new ComboBoxItem { Content = "ON", Tag = MicMode.ON });
+                    cmbMicMode.Items.Add(new ComboBoxItem { Content = "OFF", Tag = MicMode.Wires2 });
+                    cmbMicMode.Items.Add(new ComboBoxItem { Content = "ON", Tag = MicMode.Wires2_Phase });
                     DeviceSetting.InitializeOnOffComboBox(cmbMicMode);
                 }
                 else
@@ -130,20 +130,20 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
             cmbSigPhase.Items.Add(new ComboBoxItem { Content = "0°", Tag = 0 });
             cmbSigPhase.Items.Add(new ComboBoxItem { Content = "180°", Tag = 1 });
 
-            // On these models the row is a data switch. OFF stores PttMode.TSQ and ON stores
-            // PttMode.DISABLED, and only these two modes can be picked here.
+            // On these models the row is a data switch. OFF stores PttMode.NoData and ON stores
+            // PttMode.Disabled, and only these two modes can be picked here.
             if (this._device.DeviceModel == WUITypes.MTP41 || this._device.DeviceModel == WUITypes.MRT240)
             {
                 lblPtt.Text = "Data (TSQ):";
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "OFF", Tag = PttMode.TSQ });
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "ON", Tag = PttMode.DISABLED });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "OFF", Tag = PttMode.NoData });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "ON", Tag = PttMode.Disabled });
             }
             else
             {
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "Disabled", Tag = PttMode.DISABLED });
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "Normal", Tag = PttMode.NORMAL });
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "Muting", Tag = PttMode.MUTING });
-                cmbPtt.Items.Add(new ComboBoxItem { Content = "No data", Tag = PttMode.TSQ });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "Disabled", Tag = PttMode.Disabled });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "Normal", Tag = PttMode.Normal });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "Muting", Tag = PttMode.Muting });
+                cmbPtt.Items.Add(new ComboBoxItem { Content = "No data", Tag = PttMode.NoData });
             }
         }
 
@@ -165,7 +165,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         {
             switch (e.Command)
             {
-                case (byte)Norberio.Protocol.NETv1Msg.Cmd.READ_AUDIO_EXTENDED:
+                case (byte)Norberio.Protocol.NETv1Msg.Cmd.AUDIO_EXT_RD:
                     this.UpdateCompander();
                     this.UpdateLimiter();
                     this.UpdateHPF();
@@ -174,7 +174,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
                     this.UpdateAfInSel();
                     this.UpdateGain();
                     break;
-                case (byte)Norberio.Protocol.NETv1Msg.Cmd.READ_MIC:
+                case (byte)Norberio.Protocol.NETv1Msg.Cmd.MIC_RD:
                     this.UpdateMicMode();
                     this.UpdateSignalPhase();
                     this.UpdatepttMode();

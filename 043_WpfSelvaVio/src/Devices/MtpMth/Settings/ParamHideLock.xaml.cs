@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
 using SeldeVo.MtpMth.Data;
-using Norberio.Protocol.Msg;
+using Wpf_SelvaVio.Plugin;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MtpMth.Settings
 {
@@ -25,38 +26,38 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
             _gridMain = gridMain;
 
             _hideControls = new Dictionary<MenuSettings.Id, CheckBox>();
-            _hideControls.Add(MenuSettings.Id.TUNING, chkHideTuning);
-            _hideControls.Add(MenuSettings.Id.AUDIO, chkHideAudio);
-            _hideControls.Add(MenuSettings.Id.RF_OUTPUT, chkHideRfPower);
-            _hideControls.Add(MenuSettings.Id.BATTERY, chkHideBattery);
-            _hideControls.Add(MenuSettings.Id.MIC, chkHideMic);
-            _hideControls.Add(MenuSettings.Id.LED_MODE, chkHideLedMode);
-            _hideControls.Add(MenuSettings.Id.PRESET, chkHidePreset);
-            _hideControls.Add(MenuSettings.Id.LP_FILTER, chkHideLpf);
-            _hideControls.Add(MenuSettings.Id.ENCE, chkHideCompander);
-            _hideControls.Add(MenuSettings.Id.HP_FILTER, chkHideHpf);
-            _hideControls.Add(MenuSettings.Id.LIMITER, chkHideLimiter);
-            _hideControls.Add(MenuSettings.Id.PHASE, chkHideSignalPhase);
-            _hideControls.Add(MenuSettings.Id.PTT, chkHidePtt);
-            _hideControls.Add(MenuSettings.Id.LED_INTENSITY, chkHideLedIntensity);
+            _hideControls.Add(MenuSettings.Id.Tuning, chkHideTuning);
+            _hideControls.Add(MenuSettings.Id.Audio, chkHideAudio);
+            _hideControls.Add(MenuSettings.Id.RfPower, chkHideRfPower);
+            _hideControls.Add(MenuSettings.Id.Battery, chkHideBattery);
+            _hideControls.Add(MenuSettings.Id.Mic, chkHideMic);
+            _hideControls.Add(MenuSettings.Id.LedMode, chkHideLedMode);
+            _hideControls.Add(MenuSettings.Id.Preset, chkHidePreset);
+            _hideControls.Add(MenuSettings.Id.Lpf, chkHideLpf);
+            _hideControls.Add(MenuSettings.Id.Compander, chkHideCompander);
+            _hideControls.Add(MenuSettings.Id.Hpf, chkHideHpf);
+            _hideControls.Add(MenuSettings.Id.Limiter, chkHideLimiter);
+            _hideControls.Add(MenuSettings.Id.SignalPhase, chkHideSignalPhase);
+            _hideControls.Add(MenuSettings.Id.Ptt, chkHidePtt);
+            _hideControls.Add(MenuSettings.Id.LedLight, chkHideLedIntensity);
 
             _lockControls = new Dictionary<MenuSettings.Id, CheckBox>();
-            _lockControls.Add(MenuSettings.Id.TUNING, chkLockTuning);
-            _lockControls.Add(MenuSettings.Id.AUDIO, chkLockAudio);
-            _lockControls.Add(MenuSettings.Id.RF_OUTPUT, chkLockRfPower);
-            _lockControls.Add(MenuSettings.Id.BATTERY, chkLockBattery);
-            _lockControls.Add(MenuSettings.Id.MIC, chkLockMic);
-            _lockControls.Add(MenuSettings.Id.LED_MODE, chkLockLedMode);
+            _lockControls.Add(MenuSettings.Id.Tuning, chkLockTuning);
+            _lockControls.Add(MenuSettings.Id.Audio, chkLockAudio);
+            _lockControls.Add(MenuSettings.Id.RfPower, chkLockRfPower);
+            _lockControls.Add(MenuSettings.Id.Battery, chkLockBattery);
+            _lockControls.Add(MenuSettings.Id.Mic, chkLockMic);
+            _lockControls.Add(MenuSettings.Id.LedMode, chkLockLedMode);
             // Preset can be hidden but not locked. The null entry keeps the key present for the
             // loops, and Apply then leaves the preset lock bit as the device reported it.
-            _lockControls.Add(MenuSettings.Id.PRESET, null);
-            _lockControls.Add(MenuSettings.Id.LP_FILTER, chkLockLpf);
-            _lockControls.Add(MenuSettings.Id.ENCE, chkLockCompander);
-            _lockControls.Add(MenuSettings.Id.HP_FILTER, chkLockHpf);
-            _lockControls.Add(MenuSettings.Id.LIMITER, chkLockLimiter);
-            _lockControls.Add(MenuSettings.Id.PHASE, chkLockSignalPhase);
-            _lockControls.Add(MenuSettings.Id.PTT, chkLockPtt);
-            _lockControls.Add(MenuSettings.Id.LED_INTENSITY, chkLockLedIntensity);
+            _lockControls.Add(MenuSettings.Id.Preset, null);
+            _lockControls.Add(MenuSettings.Id.Lpf, chkLockLpf);
+            _lockControls.Add(MenuSettings.Id.Compander, chkLockCompander);
+            _lockControls.Add(MenuSettings.Id.Hpf, chkLockHpf);
+            _lockControls.Add(MenuSettings.Id.Limiter, chkLockLimiter);
+            _lockControls.Add(MenuSettings.Id.SignalPhase, chkLockSignalPhase);
+            _lockControls.Add(MenuSettings.Id.Ptt, chkLockPtt);
+            _lockControls.Add(MenuSettings.Id.LedLight, chkLockLedIntensity);
         }
 
         /// <summary>
@@ -81,10 +82,10 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         {
             switch (e.Command)
             {
-                case (byte)Norberio.Protocol.NETv1Msg.Cmd.READ_LOCK:
+                case (byte)Norberio.Protocol.NETv1Msg.Cmd.LOCK_RD:
                     this.UpdateLocked();
                     break;
-                case (byte)Norberio.Protocol.NETv1Msg.Cmd.READ_HIDDEN:
+                case (byte)Norberio.Protocol.NETv1Msg.Cmd.HIDDEN_RD:
                     this.UpdateHidden();
                     break;
             }
@@ -104,7 +105,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
             {
                 // This assumes the ids are contiguous from TUNING to LED_INTENSITY. An id outside
                 // that range is never shown or written.
-                for (MenuSettings.Id id = MenuSettings.Id.TUNING; id <= MenuSettings.Id.LED_INTENSITY; id += 1)
+                for (MenuSettings.Id id = MenuSettings.Id.Tuning; id <= MenuSettings.Id.LedLight; id += 1)
                 {
                     if (_lockControls[id] != null)
                     {
@@ -122,7 +123,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         {
             if (_advanceProc != null)
             {
-                for (MenuSettings.Id id = MenuSettings.Id.TUNING; id <= MenuSettings.Id.LED_INTENSITY; id += 1)
+                for (MenuSettings.Id id = MenuSettings.Id.Tuning; id <= MenuSettings.Id.LedLight; id += 1)
                 {
                     if (_lockControls[id] != null)
                     {
@@ -136,7 +137,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         {
             if (_advanceProc != null)
             {
-                for (MenuSettings.Id id = MenuSettings.Id.TUNING; id <= MenuSettings.Id.LED_INTENSITY; id += 1)
+                for (MenuSettings.Id id = MenuSettings.Id.Tuning; id <= MenuSettings.Id.LedLight; id += 1)
                 {
                     if (_hideControls[id] != null)
                     {
@@ -157,7 +158,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
                 MenuSettings locks = new MenuSettings(_advanceProc.MenuLocked);
                 MenuSettings hides = new MenuSettings(_advanceProc.MenuHidden);
 
-                for (MenuSettings.Id id = MenuSettings.Id.TUNING; id <= MenuSettings.Id.LED_INTENSITY; id += 1)
+                for (MenuSettings.Id id = MenuSettings.Id.Tuning; id <= MenuSettings.Id.LedLight; id += 1)
                 {
                     if (_lockControls[id] != null)
                     {

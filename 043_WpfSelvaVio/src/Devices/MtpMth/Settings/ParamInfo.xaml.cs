@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Wpf_SelvaVio.Plugin;
 
 using SeldeVo.MtpMth;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MtpMth.Settings
 {

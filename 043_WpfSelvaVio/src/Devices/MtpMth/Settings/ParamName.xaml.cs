@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using Wpf_SelvaVio.Plugin;
 
@@ -52,7 +52,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         {
             // Only a name change from the device overwrites the text box; other data changes leave
             // the user's edit untouched.
-            if (e.Command == Commands.Name)
+            if (e.Command == (byte)Norberio.Protocol.NETv1Msg.Cmd.TX_NAME_RD)
                 UpdateName();
         }
 

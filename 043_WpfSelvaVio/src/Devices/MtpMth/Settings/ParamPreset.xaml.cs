@@ -2,7 +2,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
 using SeldeVo.MtpMth;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using Wpf_SelvaVio.Plugin;
 

@@ -1,7 +1,7 @@
 using SeldeVo;
 using SeldeVo.DataList;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using System;
 using System.ComponentModel;

@@ -1,6 +1,6 @@
 using SeldeVo;
 using SeldeVo.DataList;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using System.Windows;
 using System.Windows.Controls;

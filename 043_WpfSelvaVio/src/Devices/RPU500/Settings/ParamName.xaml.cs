@@ -1,6 +1,6 @@
 using SeldeVo.DataList;
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using System.ComponentModel;
 using Wpf_SelvaVio.Plugin;
 

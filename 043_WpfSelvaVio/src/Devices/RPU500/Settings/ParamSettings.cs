@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.DataList;
 
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 using Wpf_SelvaVio.Plugin;
 

@@ -5,8 +5,8 @@ using Norberio.Common;
 using SeldeVo;
 using SeldeVo.DataList;
 
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv21Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv21Msg;
 
 
 namespace Wpf_SelvaVio.Devices.RPU500.Settings

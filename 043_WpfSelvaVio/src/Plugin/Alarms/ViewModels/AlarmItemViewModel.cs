@@ -50,7 +50,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
 
             AlarmData.WhenAnyValue(x => x.State.IsActive).
                 ObserveOn(RxApp.MainThreadScheduler).
-                Subscribe(x => Status = x ? "Active" : "Resolved").DisposeWith(_disp);
+                Subscribe(x => Status = x ? "Active" : "Resolved").DisposeWith(_disposables);
 
             // Throttle waits for 500 ms of quiet, so a burst of IsSeen/IsActive changes applies
             // only its last pair, and even the first value arrives late.
@@ -69,7 +69,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                         ItemForeground = Brushes.Cyan;
                         ItemFontWeight = FontWeights.DemiBold;
                     }
-                }).DisposeWith(_disp);
+                }).DisposeWith(_disposables);
 
             ResetCommand = ReactiveCommand.Create(() => ResetAlarm?.Invoke(AlarmData));
         }
@@ -96,13 +96,13 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                 Occurrences = alarmData.State.Count.ToString(),
                 AlarmForeground = alarmData.Severity switch
                 {
-                    Severity.None => alarmData.IsActive ? Brushes.Yellow : new SolidColorBrush(Color.FromArgb((byte)0x30, (byte)0xFF, (byte)0xFF, (byte)0x00)),
+                    Severity.Warning => alarmData.IsActive ? Brushes.Yellow : new SolidColorBrush(Color.FromArgb((byte)0x30, (byte)0xFF, (byte)0xFF, (byte)0x00)),
                     Severity.Critical => alarmData.IsActive ? Brushes.Magenta : new SolidColorBrush(Color.FromArgb((byte)0x30, (byte)0xFF, (byte)0x00, (byte)0xFF)),
                     _ => alarmData.IsActive ? Brushes.Red : new SolidColorBrush(Color.FromArgb((byte)0x30, (byte)0xFF, (byte)0x00, (byte)0x00)),
                 },
                 SeverityName = alarmData.Severity switch
                 {
-                    Severity.None => "Warning",
+                    Severity.Warning => "Warning",
                     Severity.Critical => "Alarm Critical",
                     _ => "Alarm",
                 },

@@ -67,7 +67,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform((p) => AlarmItemViewModel.Build(alarmManager, p, ResetAlarm))
                 .Bind(out _items)
-                .Subscribe().DisposeWith(_disp);
+                .Subscribe().DisposeWith(_disposables);
             
             // Throttle holds back bursts of changes until 500 ms pass with none, then recounts
             // once. AutoRefresh also re-emits when an item's IsSeen flips. Throttle emits off the
@@ -81,7 +81,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                 {
                     TotalEvents = Items.Count;
                     TotalEventsToSee = Items.Count(x => !x.AlarmData.IsSeen && x.AlarmData.IsActive);
-                }).DisposeWith(_disp);
+                }).DisposeWith(_disposables);
             
             // The severity filter only decides which changes trigger a recount. The counts
             // themselves are taken over all of Items, so both active and resolved totals stay in
@@ -97,20 +97,20 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                     ActiveWarning = Items.Count(x => x.AlarmData.Severity == Severity.Warning && x.AlarmData.IsActive);
                     ResolvedWarning =
                         Items.Count(x => x.AlarmData.Severity == Severity.Warning && !x.AlarmData.IsActive);
-                }).DisposeWith(_disp);
+                }).DisposeWith(_disposables);
             
             Items
                 .ToObservableChangeSet()
                 .AutoRefresh(x => x.AlarmData.IsSeen)
-                .Filter(x => x.AlarmData.Severity == Severity.Alarm)
+                .Filter(x => x.AlarmData.Severity == Severity.Error)
                 .Throttle(TimeSpan.FromMilliseconds(500))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(a =>
                 {
-                    ActiveAlarm = Items.Count(x => x.AlarmData.Severity == Severity.Alarm && x.AlarmData.IsActive);
+                    ActiveAlarm = Items.Count(x => x.AlarmData.Severity == Severity.Error && x.AlarmData.IsActive);
                     ResolvedAlarm =
-                        Items.Count(x => x.AlarmData.Severity == Severity.Alarm && !x.AlarmData.IsActive);
-                }).DisposeWith(_disp);
+                        Items.Count(x => x.AlarmData.Severity == Severity.Error && !x.AlarmData.IsActive);
+                }).DisposeWith(_disposables);
             
             Items
                 .ToObservableChangeSet()
@@ -123,7 +123,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                     ActiveCritical = Items.Count(x => x.AlarmData.Severity == Severity.Critical && x.AlarmData.IsActive);
                     ResolvedCritical =
                         Items.Count(x => x.AlarmData.Severity == Severity.Critical && !x.AlarmData.IsActive);
-                }).DisposeWith(_disp);
+                }).DisposeWith(_disposables);
 
             // This count is not throttled, so selection-dependent commands enable and disable
             // immediately.
@@ -136,7 +136,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                 {
                     SelectedCount = x;
                     Console.WriteLine($"Selected={x}");
-                }).DisposeWith(_disp);
+                }).DisposeWith(_disposables);
 
             ClearCommand = ReactiveCommand
                 .CreateFromTask(async () =>
@@ -205,7 +205,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                                 {
                                     // Save errors are logged and swallowed so the command itself
                                     // does not fault.
-                                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.MAIN, LogEvents.Devices.ALARM, e, "{Device:l}: error occurred saving alarm file.", AlarmManager.AlarmManager.LogDeviceId);
+                                    LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.Devices, LogEvents.Devices.ALARM, e, "{Device:l}: error occurred saving alarm file.", AlarmManager.AlarmManager.LogDeviceId);
                                 }
                             }
                         },

@@ -15,6 +15,8 @@ using Wpf_SelvaVio.Data;
 
 namespace Wpf_SelvaVio.Tools.Diagnostic.ViewModels
 {
+    using Log = Norberio.Common.Log;
+
     public class DeviceUnderDiagnosticViewModel : ViewModelBase
     {
         /// <summary>
@@ -83,9 +85,9 @@ namespace Wpf_SelvaVio.Tools.Diagnostic.ViewModels
             IDeviceConnection dc = dev as IDeviceConnection;
             if (dc != null)
             {
-                // Ping is offered only for the ethernet_TLN logical port. The command returns at
+                // Ping is offered only for the Ethernet logical port. The command returns at
                 // once otherwise.
-                IsPingAvailable = (dc.ConnectionData.LogicalPort == ConnectionData.LogicPort.ethernet_TLN);
+                IsPingAvailable = (dc.ConnectionData.LogicalPort == ConnectionData.LogicPort.Ethernet);
 
                 _disposables.Add(dc.WhenAnyValue(x => x.Transport.RespTimeout)
 					.ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => ResponseTimeout = x, ex => Log.TraceException(ex)));                

@@ -33,13 +33,13 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                 {
                     switch ((NETv2Msg.SubCmd)e.SubCommand)
                     {
-                        case NETv2Msg.SubCmd.SetActivationCode:
+                        case NETv2Msg.SubCmd.ACT_CODE_SET:
                         // A TargetTokenRequest reply is handled the same way as a
                         // set-activation-code reply.
-                        case NETv2Msg.SubCmd.TargetTokenRequest:
+                        case NETv2Msg.SubCmd.ACT_CODE_SET_PKT_LAST:
                             HandleSetActivationCodeResponse(sender);
                             break;
-                        case NETv2Msg.SubCmd.FlexOpToken:
+                        case NETv2Msg.SubCmd.ACT_CODE_GET_TEMP_TOKEN:
                             HandleGetTokenResponse(sender);
                             break;
                     }
@@ -66,19 +66,19 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                     if (e.Message is NETv2Msg msg)
                     {
                         // Is response to SET_ACTIVATION or GET_TOKEN
-                        if (msg.Command == (NETv2Msg.Cmd)101 && (NETv2Msg.SubCmd)msg.SubCommand == NETv2Msg.SubCmd.SetActivationCode)
+                        if (msg.Command == (NETv2Msg.Cmd)101 && (NETv2Msg.SubCmd)msg.SubCommand == NETv2Msg.SubCmd.ACT_CODE_SET)
                             SetTargetFailure(targetDevice, "Device error response on set activation code.");
-                        else if (msg.Command == (NETv2Msg.Cmd)101 && (NETv2Msg.SubCmd)msg.SubCommand == NETv2Msg.SubCmd.FlexOpToken)
+                        else if (msg.Command == (NETv2Msg.Cmd)101 && (NETv2Msg.SubCmd)msg.SubCommand == NETv2Msg.SubCmd.ACT_CODE_GET_TEMP_TOKEN)
                             SetTargetFailure(targetDevice, "Device error response on get temporary token.");
                     }
                     else if (e.Message is NETv21Msg msg2 && msg2.Header.Group == 0x42 && msg2.Header.Command == 101)
                     {
                         switch ((NETv2Msg.SubCmd)msg2.Payload[0])
                         {
-                            case NETv2Msg.SubCmd.SetActivationCode:
+                            case NETv2Msg.SubCmd.ACT_CODE_SET:
                                 SetTargetFailure(targetDevice, "Device error response on set activation code.");
                                 break;
-                            case NETv2Msg.SubCmd.FlexOpToken:
+                            case NETv2Msg.SubCmd.ACT_CODE_GET_TEMP_TOKEN:
                                 SetTargetFailure(targetDevice, "Device error response on get temporary token.");
                                 break;
                         }
@@ -129,7 +129,7 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                         _tmrOperationCompletion.Dispose();
                         _tmrOperationCompletion = null;
 
-                        // Devices still Running after 60 s are failed. Those at Verify or later
+                        // Devices still Running after 60 s are failed. Those at OpDone (verify)
                         // get "Verify failed", others a timeout. This relies on the ExecutionPhase
                         // ordering. Each failure recomputes IsRunning, so the last one ends the
                         // run.
@@ -138,7 +138,7 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
                         {
                             foreach (var tD in tmpdev)
                             {
-                                if (tD.RunningPhase >= TargetDevice.ExecutionPhase.Verify)
+                                if (tD.RunningPhase >= TargetDevice.ExecutionPhase.OpDone)
                                     SetTargetFailure(tD, "Operation done. Verify failed.");
                                 else
                                     SetTargetFailure(tD, "Operation execution timeout.");

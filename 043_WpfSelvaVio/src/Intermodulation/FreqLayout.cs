@@ -1,0 +1,7 @@
+namespace Wpf_SelvaVio.Intermodulation
+{
+  public enum FreqLayout
+  {
+    RF_SORTED
+  }
+}
