@@ -16,7 +16,11 @@ namespace SeldeVo.SPL22xx
         Ant1B,
         Ant2A,
         Ant2B,
-        ANTENNA_NUM
+        ANTENNA_NUM,
+        /// <summary>
+        /// No single input: a scan or clear of every input (input byte 0xFF).
+        /// </summary>
+        None = 0xFF
     }
 
     public enum LedColor

@@ -31,6 +31,8 @@ namespace Wpf_SelvaVio
                 .CreateLogger();
 
             Locator.CurrentMutable.RegisterConstant<IFwLibrary>(new Library(Path.Combine(Const.SETTINGS_APP_DIR, "FwLibrary")));
+            Locator.CurrentMutable.RegisterConstant<IShowManager>(new ShowManager());
+            Locator.CurrentMutable.RegisterConstant<Intermodulation.IInterModulationData>(new Intermodulation.InterModulationData());
 
             MainWindow = new MainWindow(new Settings(Const.SETTINGS_APP_DIR));
             MainWindow.Show();

@@ -14,6 +14,7 @@ namespace Wpf_SelvaVio
         public static double FreqHzToMHz(this double hz, int decimals) { return Math.Round(hz / 1000000.0, decimals); }
         public static double FreqKHzToMHz(this double khz) { return khz / 1000.0; }
         public static double FreqKHzToMHz(this double khz, int decimals) { return Math.Round(khz / 1000.0, decimals); }
+        public static double FreqKHzToMHz(this int khz, int decimals) { return Math.Round(khz / 1000.0, decimals); }
         public static int FreqKHzToHz(this double khz) { return (int)Math.Round(khz * 1000.0); }
         public static int FreqMHzToKHz(this double mhz) { return (int)Math.Round(mhz * 1000.0); }
         public static int FreqMHzToHz(this double mhz) { return (int)Math.Round(mhz * 1000000.0); }

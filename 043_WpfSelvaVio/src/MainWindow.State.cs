@@ -18,6 +18,7 @@ using Wpf_SelvaVio.Classes;
 using Wpf_SelvaVio.Data;
 using Wpf_SelvaVio.Intermodulation;
 using Wpf_SelvaVio.Plugin;
+using Wpf_SelvaVio.Tools.Options;
 using Wpf_SelvaVio.ViewModels;
 
 namespace Wpf_SelvaVio
@@ -47,6 +48,8 @@ namespace Wpf_SelvaVio
         /// ("DevicePosIndex-n", "DevicePosX-n", ...).
         /// </summary>
         private readonly Dictionary<WDevice, Dictionary<int, List<string>>> _DevicePosMap = new Dictionary<WDevice, Dictionary<int, List<string>>>();
+
+        public Dictionary<WDevice, Dictionary<string, List<UserControl>>> DeviceMap => _DeviceMap;
 
         private Dictionary<string, object> _DevicePortToAvoid;
         private readonly SplashWindow _splashWindow = new SplashWindow();
@@ -193,6 +196,40 @@ namespace Wpf_SelvaVio
         private void btnLoadFreq_Click(object sender, RoutedEventArgs e) => ShowLoadFreqWindow();
         private void btnLoadSettings_Click(object sender, RoutedEventArgs e) => ShowLoadSettingsWindow();
         private void btnSaveSettings_Click(object sender, RoutedEventArgs e) => ShowSaveSettingsWindow();
+        #endregion
+
+        #region User settings
+        /// <summary>
+        /// Opens the options on the page whose menu text is page (else the first); true when the
+        /// user applied and saved them.
+        /// </summary>
+        public bool ShowUserSettings(string page)
+        {
+            var pages = new List<IOptionControl> { new OptionAlarms { UserSettings = UserSettings.Instance } };
+            var tabs = new TabControl();
+            foreach (IOptionControl option in pages)
+            {
+                option.InitializeSettings();
+                tabs.Items.Add(new TabItem { Header = option.MenuText, Content = option, ToolTip = option.Title });
+            }
+            tabs.SelectedIndex = Math.Max(0, pages.FindIndex(o => string.Equals(o.MenuText, page, StringComparison.OrdinalIgnoreCase)));
+
+            var ok = new Button { Content = "OK", MinWidth = 75, Margin = new Thickness(5), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            var panel = new DockPanel();
+            DockPanel.SetDock(ok, Dock.Bottom);
+            panel.Children.Add(ok);
+            panel.Children.Add(tabs);
+            var wnd = new Window { Title = "Options", Owner = this, Content = panel, Width = 600, Height = 450, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            ok.Click += (s, e) =>
+            {
+                if (!pages.All(o => o.Validate()))
+                    return;
+                pages.ForEach(o => o.ApplyChanges());
+                UserSettings.Instance.Save();
+                wnd.DialogResult = true;
+            };
+            return wnd.ShowDialog() == true;
+        }
         #endregion
 
         #region Device map and live controls

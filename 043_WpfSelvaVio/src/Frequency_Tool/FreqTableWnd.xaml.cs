@@ -1,6 +1,5 @@
 using System.Windows;
 using SeldeVo;
-using Wpf_SelvaVio.Delegates;
 
 namespace Wpf_SelvaVio.Frequency_Tool
 {

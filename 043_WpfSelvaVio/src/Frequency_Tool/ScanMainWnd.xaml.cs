@@ -144,7 +144,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
 			_MatchingLineDataSeries = new Dictionary<XyDataSeries<double, double>, XyDataSeries<double, double>>();
 			_MatchingLastDataLineDataSeries = new Dictionary<XyDataSeries<double, double>, XyDataSeries<double, double>>();
 
-			_DataSeriesColors = new Dictionary<string, Color>();
+			_DataSeriesColors = _DataSeriesColors ?? new Dictionary<string, Color>();
 			CompleteColors();
 
 			stpAutosave.Visibility = Visibility.Visible;

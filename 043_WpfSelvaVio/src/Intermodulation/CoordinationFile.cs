@@ -451,21 +451,21 @@ namespace Wpf_SelvaVio.Intermodulation
                 if (xScan != null)
                 {
                     bool scanLoaded = false;
-                    xScan.GetAttribute(XML_TAGS.SCAN_LOADED, out scanLoaded);
+                    xScan.GetAttribute(XML_TAGS.SCAN_LOADED, ref scanLoaded);
 
                     string scanFreqUnit = "";
-                    xScan.GetAttribute(XML_TAGS.FREQ_UNIT, out scanFreqUnit);
+                    xScan.GetAttribute(XML_TAGS.FREQ_UNIT, ref scanFreqUnit);
 
                     
                     var xView = xScan.GetElement(XML_TAGS.VIEW);
                     ScanYAxis unit = ScanYAxis.dBuV;
                     var valU = "";
-                    xView.GetAttribute(XML_TAGS.UNIT, out valU);
+                    xView.GetAttribute(XML_TAGS.UNIT, ref valU);
                     unit = valU.ToEnum(ScanYAxis.dBuV);
                     _fileCoordinationData.ScanYAxis = unit;
                     
                     int exclusionThreshold = 0;
-                    xView.GetAttribute(XML_TAGS.THRESHOLD, out exclusionThreshold);
+                    xView.GetAttribute(XML_TAGS.THRESHOLD, ref exclusionThreshold);
                     // The threshold is stored in the unit the view showed at save time, so it is
                     // passed on together with that unit.
                     _fileCoordinationData.SetExclusionThreshold(exclusionThreshold, unit);
@@ -476,18 +476,18 @@ namespace Wpf_SelvaVio.Intermodulation
                     if (scanLoaded)
                     {
                         var xData = xScan.GetElement(XML_TAGS.DATA);
-                        xData.GetAttribute(XML_TAGS.NAME, out _scanName);
+                        xData.GetAttribute(XML_TAGS.NAME, ref _scanName);
                         ScanYAxis dataYAxis = ScanYAxis.dBuV;
                         var valDU = "";
-                        xData.GetAttribute(XML_TAGS.UNIT, out valDU);
+                        xData.GetAttribute(XML_TAGS.UNIT, ref valDU);
                         dataYAxis = valDU.ToEnum(ScanYAxis.dBuV);
 
                         foreach (var xPoint in xData.Elements(XML_TAGS.POINT))
                         {
                             double x = 0;
                             double y = 0;
-                            xPoint.GetAttribute(XML_TAGS.X, out x);
-                            xPoint.GetAttribute(XML_TAGS.Y, out y);
+                            xPoint.GetAttribute(XML_TAGS.X, ref x);
+                            xPoint.GetAttribute(XML_TAGS.Y, ref y);
                             // Points are always held in dBuV. dBm data is converted per point, and
                             // X is brought to MHz using the scan's FreqUnit.
                             if (dataYAxis == ScanYAxis.dBm)
@@ -509,9 +509,9 @@ namespace Wpf_SelvaVio.Intermodulation
                 var xRanges = root.GetElement(XML_TAGS.RANGES);
                 var xWorking = xRanges.GetElement(XML_TAGS.WORKING);
                 var mmFreqUnit = "";
-                xWorking.GetAttribute(XML_TAGS.FREQ_UNIT, out mmFreqUnit);
-                xWorking.GetAttribute(XML_TAGS.MIN, out _workRangeMin);
-                xWorking.GetAttribute(XML_TAGS.MAX, out _workRangeMax);
+                xWorking.GetAttribute(XML_TAGS.FREQ_UNIT, ref mmFreqUnit);
+                xWorking.GetAttribute(XML_TAGS.MIN, ref _workRangeMin);
+                xWorking.GetAttribute(XML_TAGS.MAX, ref _workRangeMax);
 
                 var xRegion = xRanges.GetElement(XML_TAGS.REGION).Value;
                 // An unknown region name falls back to Europe. Unknown profile, layout and
@@ -528,20 +528,20 @@ namespace Wpf_SelvaVio.Intermodulation
 
                 var xTvChannels = xRanges.GetElement(XML_TAGS.TV_CHANNELS);
                 var freqUnit = "";
-                xTvChannels.GetAttribute(XML_TAGS.FREQ_UNIT, out freqUnit);
+                xTvChannels.GetAttribute(XML_TAGS.FREQ_UNIT, ref freqUnit);
                 _tvChannels = new List<Tuple<string, bool>>();
                 foreach (var xChannel in xTvChannels.Elements(XML_TAGS.CHANNEL))
                 {
                     string name = "";
-                    xChannel.GetAttribute(XML_TAGS.NAME, out name);
+                    xChannel.GetAttribute(XML_TAGS.NAME, ref name);
                     bool isSelected = true;
-                    xChannel.GetAttribute(XML_TAGS.ALLOWED, out isSelected);
+                    xChannel.GetAttribute(XML_TAGS.ALLOWED, ref isSelected);
                     _tvChannels.Add(new Tuple<string, bool>(name, isSelected));
                 }
 
                 var xUserRanges = xRanges.GetElement(XML_TAGS.USER_RANGES);
                 freqUnit = "";
-                xUserRanges.GetAttribute(XML_TAGS.FREQ_UNIT, out freqUnit);
+                xUserRanges.GetAttribute(XML_TAGS.FREQ_UNIT, ref freqUnit);
                 var xAllowed = xUserRanges.GetElement(XML_TAGS.ALLOWED);
                 var xDenied = xUserRanges.GetElement(XML_TAGS.DENIED);
 
@@ -549,10 +549,10 @@ namespace Wpf_SelvaVio.Intermodulation
                 foreach (var xRange in xAllowed.Elements(XML_TAGS.RANGE))
                 {
                     double min = 0;
-                    xRange.GetAttribute(XML_TAGS.MIN, out min);
+                    xRange.GetAttribute(XML_TAGS.MIN, ref min);
                     min = DataToMHz(min, freqUnit);
                     double max = 0;
-                    xRange.GetAttribute(XML_TAGS.MAX, out max);
+                    xRange.GetAttribute(XML_TAGS.MAX, ref max);
                     max = DataToMHz(max, freqUnit);
                     // File ranges carry no name. Min and max are brought to MHz using the
                     // UserRanges FreqUnit, e.g. 470000 with "KHz" gives 470.
@@ -562,10 +562,10 @@ namespace Wpf_SelvaVio.Intermodulation
                 foreach (var xRange in xDenied.Elements(XML_TAGS.RANGE))
                 {
                     double min = 0;
-                    xRange.GetAttribute(XML_TAGS.MIN, out min);
+                    xRange.GetAttribute(XML_TAGS.MIN, ref min);
                     min = DataToMHz(min, freqUnit);
                     double max = 0;
-                    xRange.GetAttribute(XML_TAGS.MAX, out max);
+                    xRange.GetAttribute(XML_TAGS.MAX, ref max);
                     max = DataToMHz(max, freqUnit);
                     _userDeniedRanges.Add(new RangeFreq("", min, max, 0, false));
                 }
@@ -588,7 +588,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
                 var xSolutions = xSettings.GetElement(XML_TAGS.SOLUTIONS);
                 var freqUnit = "";
-                xSolutions.GetAttribute(XML_TAGS.FREQ_UNIT, out freqUnit);
+                xSolutions.GetAttribute(XML_TAGS.FREQ_UNIT, ref freqUnit);
                 var xImposed = xSolutions.GetElement(XML_TAGS.IMPOSED);
                 _imposedSolution = new List<FrequencyViewModel>();
                 foreach (var xFreq in xImposed.Elements(XML_TAGS.FREQ))
@@ -607,7 +607,7 @@ namespace Wpf_SelvaVio.Intermodulation
                 var xCustomProtLevels = xSettings.GetElement(XML_TAGS.CUSTOM_PROT_LEVELS);
                 // These levels are converted from their own FreqUnit attribute to kHz and
                 // truncated to int.
-                xCustomProtLevels.GetAttribute(XML_TAGS.FREQ_UNIT, out freqUnit);
+                xCustomProtLevels.GetAttribute(XML_TAGS.FREQ_UNIT, ref freqUnit);
                 _fileCoordinationData.CustomProtectionLevelData.ChannelsSpacing = (int)DataToKHz(double.Parse(xCustomProtLevels.GetElement(XML_TAGS.TX_CH_SPACE).Value), freqUnit);
                 _fileCoordinationData.CustomProtectionLevelData.Tx2Intermodulation = (int)DataToKHz(double.Parse(xCustomProtLevels.GetElement(XML_TAGS.TX2_3ORD).Value), freqUnit);
                 _fileCoordinationData.CustomProtectionLevelData.Tx3Intermodulation = (int)DataToKHz(double.Parse(xCustomProtLevels.GetElement(XML_TAGS.TX3_3ORD).Value), freqUnit);

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

@@ -616,11 +616,11 @@ namespace Wpf_SelvaVio.MCR42
 
                 switch ((Cmd)e.Command)
                 {
-                    case Cmd.CMD_0020:
+                    case Cmd.NAME:
                         m_lTitle.Text = rx.Name.ToString();
                         break;
 
-                    case Cmd.CMD_0022: // Channel & Preset
+                    case Cmd.TUNECHANNEL: // Channel & Preset
                         _TunedChannel = string.Format("CH: {0}\r\nGR: {1}", _TxRx.TunedChannel.Channel, _TxRx.TunedChannel.Group);
                         _lGrCh.Content = _TunedChannel;
                         // Only the group and channel are shown here. The frequency label is
@@ -628,7 +628,7 @@ namespace Wpf_SelvaVio.MCR42
                         _TxRx.SendCmd_ReadTuneFreq();
                         break;
 
-                    case Cmd.CMD_0023: // Tuned RF
+                    case Cmd.TUNEFREQUENCY: // Tuned RF
                         _TunedChannel = string.Format("CH: {0}\r\nGR: {1}", _TxRx.TunedChannel.Channel, _TxRx.TunedChannel.Group);
                         _lGrCh.Content = _TunedChannel;
                         // Hertz to megahertz with three decimals, e.g. 470125000 gives "470.125".
@@ -637,7 +637,7 @@ namespace Wpf_SelvaVio.MCR42
                         _lFreq.Content = _TunedFreq;
                         break;
 
-                    case Cmd.CMD_002C:
+                    case Cmd.NRSYSTEM:
                         // Only sub-command 2 carries the expander selection. Other sub-commands
                         // are ignored.
                         if (e.SubCommand == 2)
@@ -656,7 +656,7 @@ namespace Wpf_SelvaVio.MCR42
                         }
                         break;
 
-                    case Cmd.CMD_002E:
+                    case Cmd.SQUELCH:
                         try
                         {
                             if (_TxRx.SquelchIndex == 0)
@@ -820,7 +820,7 @@ namespace Wpf_SelvaVio.MCR42
 
             string resp;
 
-            if (e.ParseError == ParseError.None)
+            if (e.ParseError == ParseError.NONE)
             {
                 resp = NetMsg.GetResponseDescr(e.Code);
             }
@@ -1447,7 +1447,7 @@ namespace Wpf_SelvaVio.MCR42
                 {
                     // The device interface must be an MCR42_ConnListCtrl. Any other type throws
                     // and is only logged. Clicking acknowledges the alarm by clearing it.
-                    MCR42_ConnListCtrl dev = (MCR42_ConnListCtrl)_DeviceInterface;
+                    ConnListCtrl dev = (ConnListCtrl)_DeviceInterface;
                     dev.Alarm = false;
                 }
             }
@@ -1463,7 +1463,7 @@ namespace Wpf_SelvaVio.MCR42
             {
                 if (_DeviceInterface != null)
                 {
-                    MCR42_ConnListCtrl dev = (MCR42_ConnListCtrl)_DeviceInterface;
+                    ConnListCtrl dev = (ConnListCtrl)_DeviceInterface;
 
                     // The menu comes from the device interface and is opened on this tile.
                     var contextMenu = dev.GetContextMenu();

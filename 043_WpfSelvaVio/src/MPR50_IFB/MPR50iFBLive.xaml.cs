@@ -15,6 +15,7 @@ using static Norberio.Protocol.NETv2Msg;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MPR50Ifb;
+using LedColor = SeldeVo.MPR50Iem.LedColor;
 
 using Ionic.Zlib;
 
@@ -159,11 +160,11 @@ namespace Wpf_SelvaVio.MPR50_IFB
                 switch ((Cmd)e.Command)
                 {
 
-                    case Cmd.ReadRfName: // read RF chan. name
+                    case Cmd.NAME: // read RF chan. name
                         UpdateName(rf.Name.Value);
                         break;
 
-                    case Cmd.ReadRfGrCh: // read RF group/chan from tuner
+                    case Cmd.TUNECHANNEL: // read RF group/chan from tuner
                         UpdateChGr(rf.TunedChannel.Channel, rf.TunedChannel.Group);
                         // A new group/channel is followed by a frequency request. Its reply comes
                         // back as ReadTuneFreq and updates the label.
@@ -171,20 +172,20 @@ namespace Wpf_SelvaVio.MPR50_IFB
 
                         break;
 
-                    case Cmd.ReadTuneGrCh: // read tuned chan
+                    case Cmd.TUNEFREQUENCY: // read tuned chan
                         UpdateChGr(rf.TunedChannel.Channel, rf.TunedChannel.Group);
                         UpdateFreq(rf.TunedFreq.FreqHz);
                         break;
 
-                    case Cmd.ReadSqLevel: // read squelch level
+                    case Cmd.SQUELCH: // read squelch level
                         UpdateSquelchLevel(rf.SquelchLevel);
                         break;
 
-                    case Cmd.ReadTuneFreq: // read freq. Khz
+                    case Cmd.RXCONFIG: // read freq. Khz
                         UpdateFreq(rf.TunedFreq.FreqHz);
                         break;
 
-                    case Cmd.ReadGroupChan:
+                    case Cmd.MEMCHANNEL:
                         break;
 
                     default:

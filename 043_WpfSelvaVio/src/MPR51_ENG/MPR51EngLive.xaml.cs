@@ -171,23 +171,23 @@ namespace Wpf_SelvaVio.MPR51_ENG
                         UpdateName(rx.Name.Value);
                         break;
 
-                    case (int)Cmd.CHANNEL:
+                    case (int)Cmd.TUNECHANNEL:
                         UpdateChGr(rx.TunedChannel.Channel, rx.TunedChannel.Group);
                         // A channel change asks the device for the new frequency. The frequency
                         // label updates when the TUNED_FREQ reply arrives.
                         rx.SendCmd_ReadTuneFreq();
                         break;
 
-                    case (int)Cmd.TUNED_FREQ:
+                    case (int)Cmd.TUNEFREQUENCY:
                         UpdateChGr(rx.TunedChannel.Channel, rx.TunedChannel.Group);
                         UpdateFreq(rx.TunedFreq.FreqHz);
                         break;
 
-                    case (int)Cmd.READ_SQUELCH_LEVEL:
+                    case (int)Cmd.SQUELCH:
                         UpdateSquelchLevel(rx.SquelchLevel);
                         break;
 
-                    case (int)Cmd.READ_NR:
+                    case (int)Cmd.NRSYSTEM:
                         // Only subcommand 2 of READ_NR updates the expander name.
                         if (e.SubCommand == 2)
                         {
@@ -195,11 +195,11 @@ namespace Wpf_SelvaVio.MPR51_ENG
                         }
                         break;
 
-                    case (int)Cmd.STEP_FREQ:
+                    case (int)Cmd.RXCONFIG:
                         UpdateFreq(rx.TunedFreq.FreqHz);
                         break;
                         
-                    case (int)Cmd.LOCKSTATUS:
+                    case (int)Cmd.LOCK:
                         break;
                 }
 
@@ -492,19 +492,19 @@ namespace Wpf_SelvaVio.MPR51_ENG
             // Colours not listed leave the LED unchanged.
             switch (color)
             {
-                case LedColor.BLACK:
+                case LedColor.Off:
                     led.LedColor = Colors.Black;
                     break;
 
-                case LedColor.RED:
+                case LedColor.Red:
                     led.LedColor = Colors.Red;
                     break;
 
-                case LedColor.GREEN:
+                case LedColor.Green:
                     led.LedColor = Colors.Green;
                     break;
 
-                case LedColor.BLUE:
+                case LedColor.Blue:
                     led.LedColor = Colors.Blue;
                     break;
             }

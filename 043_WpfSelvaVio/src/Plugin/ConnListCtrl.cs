@@ -18,7 +18,7 @@ namespace Wpf_SelvaVio.Plugin
     /// (ShowCtrlLive/HideCtrlLive), follows its errors and opens its settings window. The rows
     /// bind to their own properties ("ChN_Xxx"), which the grid also reads by name.
     /// </summary>
-    public class ConnListCtrl : UserControl, INotifyPropertyChanged
+    public class ConnListCtrl : UserControl, INotifyPropertyChanged, Devices.IDeviceControl
     {
         private const int PERIODIC_MS = 1000;
 
@@ -76,6 +76,11 @@ namespace Wpf_SelvaVio.Plugin
         public string LogicalName { get; set; }
 
         public WDevice OwnDevice { get { return _device; } }
+
+        /// <summary>
+        /// The main window's entry of the unit this row shows.
+        /// </summary>
+        public Data.ManagedDevice ManagedDevice { get; set; }
 
         /// <summary>
         /// A row built without a unit (from a saved show) shows the values last read.

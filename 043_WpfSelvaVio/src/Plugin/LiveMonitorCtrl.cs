@@ -15,7 +15,7 @@ namespace Wpf_SelvaVio.Plugin
     /// selected in its ConnListCtrl row. The tile draws its bars into a bitmap shared by all tiles
     /// (RenderLayer / Refresh) and grows in steps 4 (default size), 5 and 6.
     /// </summary>
-    public class LiveMonitorCtrl : UserControl
+    public class LiveMonitorCtrl : UserControl, IChannelInterface
     {
         private const int DEFAULT_STEP_SIZE = 4;
         private const int BLINK_PERIOD_MS = 500;
@@ -64,6 +64,11 @@ namespace Wpf_SelvaVio.Plugin
         public WDevice Device { get { return _device; } }
 
         public Channel Channel { get { return _ch as Channel; } }
+
+        /// <summary>
+        /// The row (ConnListCtrl) the tile belongs to.
+        /// </summary>
+        public Devices.IDeviceControl DeviceController { get { return _deviceInterface as Devices.IDeviceControl; } }
 
         /// <summary>
         /// Toggled every half second while the tile is loaded; tiles blink values with it.

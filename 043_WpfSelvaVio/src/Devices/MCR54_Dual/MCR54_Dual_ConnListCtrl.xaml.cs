@@ -5,7 +5,7 @@ using SeldeVo;
 using SeldeVo.DataList;
 using SeldeVo.MCR54_Dual;
 using static Norberio.Protocol.Msg;
-using Wpf_AppSettings;
+using BrarolioLib.AppSettings;
 using Wpf_SelvaVio.Plugin;
 using System.Windows;
 using System.Windows.Controls;

@@ -5,9 +5,9 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem {
     using System.Windows;
     using Norberio.Common;
     using SeldeVo;
-    using SeldeVo.Attributes;
+    using SeldeVo.MPR60Iem.Data;
     using SeldeVo.MPR60Iem;
-    using Norberio.Protocol.Msg;
+    using static Norberio.Protocol.Msg;
     using Wpf_SelvaVio.Plugin;
 
     public partial class MPR60Iem_ConnListCtrl : ConnListCtrl {

@@ -13,9 +13,7 @@ using System.Threading.Tasks;
 using ReactiveUI.Fody.Helpers;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Wpf_SelvaVio.Properties;
 using Wpf_SelvaVio.Intermodulation.Models;
-using Wpf_SelvaVio.Intermodulation.Controls;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
 {
@@ -221,7 +219,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 			}
 			catch (Exception e)
 			{
-				Norberio.CommonWpf.Global.ApplicationLog.WriteException(e, nameof(CopyToClipboard));
+				Log.WriteStringToLog(e, nameof(CopyToClipboard));
 			}
 		}
 		private async Task ImportSolutions(ObservableCollection<FrequencyViewModel> frequencies)
@@ -286,7 +284,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 				// is shown.
 				if (xgroups != null)
 				{
-					var xfrequencies = Norberio.Common.XmlParser.GetElement(xgroups, "frequencies");
+					var xfrequencies = Brarolio.Core.Data.XmlParser.GetElement(xgroups, "frequencies");
 
 					if (xfrequencies != null)
 					{
@@ -298,7 +296,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 						{
 							var value = 0;
 
-							if (Norberio.Common.XmlParser.GetAttribute(xchannel, "frequency", ref value))
+							if (Brarolio.Core.Data.XmlParser.GetAttribute(xchannel, "frequency", ref value))
 							{
 								// The channel attribute holds kHz and is converted to Hz for the
 								// range check. A channel whose attribute GetAttribute rejects is

@@ -52,11 +52,6 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
         public IntermodulationMainWndViewModel()
         {
             Data = Locator.Current.GetService<IInterModulationData>();
-            if (Data == null)
-            {
-                Data = new InterModulationData();
-                Locator.CurrentMutable.RegisterConstant(Data, typeof(IInterModulationData));
-            }
             SolutionRangeManager = new SolutionRangeManager(this);
         }
 

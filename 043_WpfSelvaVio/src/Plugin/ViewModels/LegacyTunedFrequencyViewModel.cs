@@ -5,9 +5,10 @@ using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using SeldeVo;
-using SeldeVo.ChMem;
+using static SeldeVo.ChMem;
 using SeldeVo.DataList;
-using Norberio.Protocol.Msg;
+using NumericParameter = Brarolio.Core.DataList.NumericParameter;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Plugin.ViewModels
 {
@@ -46,14 +47,14 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
         {
             // WhenAnyValue also emits the current value, so ParameterFrequencyMHz is filled soon
             // after construction. The update lands on the main-thread scheduler, and the
-            // subscription is released through _disp.
+            // subscription is released through _disposables.
             parameter.WhenAnyValue(x => x.Value)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(value =>
                 {
                     ParameterFrequencyMHz = DataConverter.FreqHzToMHz(value, 3);
                 })
-                .DisposeWith(_disp);
+                .DisposeWith(_disposables);
         }
 
         public LegacyTunedFrequencyViewModel(NumericParameter parameter)
@@ -66,7 +67,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
                     // receives.
                     ParameterFrequencyMHz = DataConverter.FreqHzToMHz((uint)value, 3);
                 })
-                .DisposeWith(_disp);
+                .DisposeWith(_disposables);
         }
         #endregion
 

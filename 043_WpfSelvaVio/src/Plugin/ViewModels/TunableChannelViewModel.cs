@@ -5,7 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.ObjectModel;
 using SeldeVo;
-using SeldeVo.ChMem;
+using static SeldeVo.ChMem;
 using System.Windows;
 using System.Reactive.Linq;
 using System.Text;

@@ -39,12 +39,12 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             InitializeInputList();
 
             // Verify is a channel scan
-            if (_initData.Channel >= (int)AntennaId.InA)
+            if (_initData.Channel >= (int)AntennaId.Ant1A)
             {
                 // Zero height collapses the row that holds btnScanAll.
                 rowScanAll.Height = new System.Windows.GridLength(0);
 
-                btnScanOnInput.Content = string.Format("Scan on input {0}...", _proc.GetInputName((AntennaId)_initData.Channel));
+                btnScanOnInput.Content = string.Format("Scan on input {0}...", _proc.GetInputName((int)_initData.Channel));
 
                 // Hidden keeps the combo's layout space, so the button column does not shift.
                 cmbInput.Visibility = System.Windows.Visibility.Hidden;
@@ -67,7 +67,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
 
             for (int i = 0; i < 4; i++)
             {
-                cmbInput.Items.Add(new ComboBoxItem { Content = _proc.GetInputName((AntennaId)i), Tag = i });
+                cmbInput.Items.Add(new ComboBoxItem { Content = _proc.GetInputName((int)i), Tag = i });
             }
 
             cmbInput.SelectedIndex = 0;
@@ -116,12 +116,12 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
         {
             switch (e.Group)
             {
-                case (byte)Norberio.Protocol.DataGroup.RxRecMPPPIN:
+                case (byte)Group.Plm:
                     switch ((Command)e.Command)
                     {
                         // When the scan is no longer running, the page shows "Scan completed. "
                         // and the result is appended later on ScanChRsRes.
-                        case Command.ScanRecStat:
+                        case Command.Plm_Discovery:
                             UpdateScan();
                             OnTreeViewEnableRequired();
 
@@ -130,7 +130,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
                             {
                                 txtScanCh.Text = "";
                                 txtDevFound.Text = "";
-                                OnActivity(new ActivityEventArgs(DeviceActivity.Write));
+                                OnActivity(new ActivityEventArgs("Please wait..."));
                                 txtScanCh.Text = "Scan completed. ";
                                 txtDevFound.Text = "Please wait...";
                             }
@@ -138,7 +138,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
 
                         // Appends to the "Scan completed. " text, using the count from the last
                         // ScanRunInfo.
-                        case Command.ScanChRsRes:
+                        case Command.Plm_GetDevices:
                             switch (_devicesFound)
                             {
                                 case 0:
@@ -155,7 +155,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
                             }
                             break;
 
-                        case Command.ScanType:
+                        case Command.Plm_DiscoveryMode:
                             UpdateScanMode();
                             break;
                     }
@@ -203,7 +203,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             byte inputIndex;
 
             // Verify is a channel scan.
-            if (_initData.Channel >= (int)AntennaId.InA)
+            if (_initData.Channel >= (int)AntennaId.Ant1A)
             {
                 inputIndex = (byte)_initData.Channel;
             }
@@ -257,7 +257,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             try
             {
                 _proc.SendCmd_WritePlmDiscoveryMode(mode);
-                _proc.SendCmd_SendCmd_WriteAntennaScanStart(ch);
+                _proc.SendCmd_WriteAntennaScanStart(ch);
             }
             catch (System.Exception error)
             {
@@ -269,7 +269,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
         private void BtnStopScan_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // After stopping, the device list is requested from the processor.
-            _proc.SendCmd_SendCmd_WriteAntennaScanStop();
+            _proc.SendCmd_WriteAntennaScanStop();
             _proc.SendCmd_ReadPlmGetDevices();
         }
 
@@ -279,9 +279,9 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             var sMsg = "";
             byte inputId;
             // A page bound to one input clears only that input; otherwise AntennaId.None is sent.
-            if (_initData.Channel >= (int)AntennaId.InA)
+            if (_initData.Channel >= (int)AntennaId.Ant1A)
             {
-                sMsg = $"All stored scan devices information on input {_proc.GetInputName((AntennaId)_initData.Channel)} will be cleared.\n";
+                sMsg = $"All stored scan devices information on input {_proc.GetInputName((int)_initData.Channel)} will be cleared.\n";
                 inputId = (byte)_initData.Channel;
             }
             else
@@ -310,7 +310,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             }
             
             // display channel and device found
-            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName((AntennaId)e.ChRunning));
+            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName((int)e.ChRunning));
 
             _devicesFound = e.DevicesFound;
             txtDevFound.Text = string.Format("Devices found: {0}", e.DevicesFound);

@@ -1,7 +1,7 @@
 namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings {
     using Norberio.Common;
     using SeldeVo.MPR60Iem;
-    using Norberio.Protocol.Msg;
+    using static Norberio.Protocol.Msg;
     using Wpf_SelvaVio.Plugin;
 
     /// <summary>
