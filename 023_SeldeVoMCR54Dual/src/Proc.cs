@@ -425,6 +425,18 @@ namespace SeldeVo.MCR54_Dual
 
         public void SendCmd_DataListReadData(Parameter parameter) => _sender.SendCmd_DataListReadData(parameter);
 
+        /// <summary>
+        /// Reads the unit's supply voltages (VOLT_VBAT .. VOLT_RF_1V8) that its data list holds.
+        /// </summary>
+        public void ReadAllVoltages()
+        {
+            for (int id = DataId.UserBasic.Common.VOLT_VBAT; id <= DataId.UserBasic.Common.VOLT_RF_1V8; id++)
+            {
+                if (Parameters.ContainsKey(id))
+                    SendCmd_DataListReadData(Parameters[id]);
+            }
+        }
+
         public void SendCmd_DataListWriteData(Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
 
         public void SendCmd_DataListWriteData(Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);

@@ -27,6 +27,8 @@ namespace SeldeVo.MPR30Eng
 		public Status Status { get; private set; }
 		public Config Config { get; private set; }
 		public Display Display { get; private set; }
+		public Errors Errors { get; private set; }
+		public AutoStatus AutoStatus { get; private set; }
 
 		private ChMemMgr _chMemWrManager;
 
@@ -36,6 +38,8 @@ namespace SeldeVo.MPR30Eng
 			Status = new Status(_endianness);
 			Config = new Config();
 			Display = new Display();
+			Errors = new Errors();
+			AutoStatus = new AutoStatus(_endianness);
 			Receiver = new Rx(this, _ad[0]);
 		}
 
@@ -87,6 +91,12 @@ namespace SeldeVo.MPR30Eng
 					case NETv2Msg.Cmd.DISPLAY:
 						Display.SetFromPayload(netMsg.Payload, 0);
 						break;
+					case NETv2Msg.Cmd.ERRORS:
+						Errors.SetFromPayload(netMsg.Payload, 0);
+						break;
+					case NETv2Msg.Cmd.AUTOSTATUS:
+						AutoStatus.SetFromPayload(netMsg.Payload, 0);
+						break;
 					case NETv2Msg.Cmd.RXCONFIG:
 						// The receiver's band in MHz gives the channel memory limits in Hz.
 						handled = Receiver.HandleRxMsg(netMsg);
@@ -137,6 +147,15 @@ namespace SeldeVo.MPR30Eng
 		{
 			((NetV2CmdSender)_sender).SendCmd_ReadConfig();
 		}
+
+		/// <summary>
+		/// Loads preset index into the device; an index past the presets (0xFF) restores the factory settings.
+		/// </summary>
+		public void SendCmd_LoadPreset(int index) => ((NetV2CmdSender)_sender).SendCmd_LoadPreset(index);
+
+		public void SendCmd_SavePreset(int index) => ((NetV2CmdSender)_sender).SendCmd_SavePreset(index);
+
+		public void SendCmd_WriteAutoStatus(bool enabled, int ms) => ((NetV2CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
 
 		#region IChMemMgr, IChMemProcessor
 

@@ -91,7 +91,14 @@ namespace Wpf_SelvaVio
 
             var managedDevice = new ManagedDevice(device) { Status = ManagedDeviceStatus.Discovered };
             DiscoveredDevices.AddOrUpdate(managedDevice);
-            Grid?.Dispatcher.Invoke(() => Attach(managedDevice, Grid.AddDevice(device)));
+            try
+            {
+                Grid?.Dispatcher.Invoke(() => Attach(managedDevice, Grid.AddDevice(device)));
+            }
+            catch (Exception ex)
+            {
+                Log.WriteStringToLog(ex, "AddDiscovered");
+            }
         }
 
         /// <summary>
@@ -121,8 +128,10 @@ namespace Wpf_SelvaVio
             if (control == null)
                 return;
             managedDevice.ControlInterface = control;
+            // Only some plug-ins hand the managed device to their list control.
             dynamic client = PluginMgr.GetDevice(managedDevice.Device.DeviceModel);
-            client?.SetManagedDevice(control, managedDevice);
+            if (client != null && ((object)client).GetType().GetMethod("SetManagedDevice") != null)
+                client.SetManagedDevice(control, managedDevice);
         }
 
         /// <summary>

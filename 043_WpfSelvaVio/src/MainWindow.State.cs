@@ -123,12 +123,18 @@ namespace Wpf_SelvaVio
             _tmrClose.Tick += (s, a) => { if (!DevicesManager.Instance.IsRunning) { _tmrClose.Stop(); Close(); } };
 
             ReadPwdFile(PWD_FILE);
-            if (m_MainTab.Items.Count == 0)
+            NewScene("Tab1");
+            m_MainTab.SelectedIndex = 0;
+
+            // The show of the last session is opened again (loading restarts the discovery).
+            string lastShow = UserSettings.Instance._LastOpenedShowPath;
+            if (!string.IsNullOrEmpty(lastShow) && File.Exists(lastShow))
             {
-                NewScene("Tab1");
-                m_MainTab.SelectedIndex = 0;
+                LoadShow(lastShow);
+                return;
             }
-            SetTitleText(UserSettings.Instance._LastOpenedShowPath);
+            UserSettings.Instance._LastOpenedShowPath = "";
+            SetTitleText("");
             StartDiscovery(1000 * 6);
         }
 
@@ -379,7 +385,8 @@ namespace Wpf_SelvaVio
 
         /// <summary>
         /// Dropped on a scene, the dragged devices are selected in their plug-ins, which show their
-        /// live controls there (On_ReqShowTxWindowLive), and become active.
+        /// live controls there (On_ReqShowTxWindowLive), and become active; dropped on the grid, the
+        /// row is moved.
         /// </summary>
         private void Window_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -403,6 +410,11 @@ namespace Wpf_SelvaVio
                             DevicesManager.Instance.ActiveDevices.AddOrUpdate(managedDevice.Value);
                         }
                     }
+                }
+                else if (GridDrag.IsMouseOver)
+                {
+                    // Dropped on the grid: the dragged row moves to the row under the pointer.
+                    DraggedDeviceItem.Grid.InsertChannel();
                 }
             }
             catch (Exception ex)

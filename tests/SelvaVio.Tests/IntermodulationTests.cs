@@ -1,4 +1,3 @@
-using System.Linq;
 using Wpf_SelvaVio.Intermodulation;
 using Xunit;
 

@@ -1,4 +1,3 @@
-using Wpf_SelvaVio.Frequency_Tool;
 using Brarolio;
 using System;
 using System.Collections.Generic;

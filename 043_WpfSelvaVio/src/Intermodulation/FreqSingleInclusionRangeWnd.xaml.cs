@@ -1,3 +1,4 @@
+using IntermodulationWrapper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -7,15 +8,19 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using Norberio.Core.Frequency;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MCR42;
+using SeldeVo.MCR42.Cpu;
+using SeldeVo.MCR42.WDevice;
 using SeldeVo.MRK9x0;
 using SeldeVo.MRK920;
-using static SeldeVo.WDevice;
+using SeldeVo.MTK952.WDevice;
+using SeldeVo.MTK952.Cpu;
+using SeldeVo.WDevice;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Xml.Linq;
-using Wpf_SelvaVio.Frequency_Tool;
 
 
 namespace Wpf_SelvaVio.Intermodulation

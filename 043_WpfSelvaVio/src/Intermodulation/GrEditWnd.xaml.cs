@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using SolutionDataGrid;
+using static Wpf_SelvaVio.Frequency_Tool.FreqSelectionTableDataGrid;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using SeldeVo;
 using System.Windows.Threading;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
-using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {

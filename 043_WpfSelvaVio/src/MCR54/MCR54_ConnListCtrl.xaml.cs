@@ -8,6 +8,7 @@ using SeldeVo.DataList;
 using SeldeVo.MCR54;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
+using Version = SeldeVo.Version;
 
 namespace Wpf_SelvaVio.MCR54
 {

@@ -170,42 +170,42 @@ namespace Wpf_SelvaVio.MPR30_ENG
 
                 switch ((Norberio.Protocol.NETv2Msg.Cmd)e.Command)
                 {
-                    case Norberio.Protocol.NETv2Msg.Cmd.SET_OBJ_NAME:
+                    case Norberio.Protocol.NETv2Msg.Cmd.NAME:
                         UpdateName(rx.Name.Value);
                         break;
 
                     // A channel notification does not update the frequency label. The frequency is
                     // requested here, and the label changes only when a TUNE_FREQ notification is
                     // handled.
-                    case Norberio.Protocol.NETv2Msg.Cmd.TUNED_CHANNEL:
+                    case Norberio.Protocol.NETv2Msg.Cmd.TUNECHANNEL:
                         UpdateChGr(rx.TunedChannel.Channel, rx.TunedChannel.Group);
                         rx.SendCmd_ReadTuneFreq();
                         break;
 
-                    case Norberio.Protocol.NETv2Msg.Cmd.TUNE_FREQ:
+                    case Norberio.Protocol.NETv2Msg.Cmd.TUNEFREQUENCY:
                         UpdateChGr(rx.TunedChannel.Channel, rx.TunedChannel.Group);
                         UpdateFreq(rx.TunedFreq.FreqHz);
                         break;
 
-                    case Norberio.Protocol.NETv2Msg.Cmd.SQUELCH_DATA_PARAM:
+                    case Norberio.Protocol.NETv2Msg.Cmd.SQUELCH:
                         UpdateSquelchLevel(rx.SquelchLevel);
                         break;
 
-                    case Norberio.Protocol.NETv2Msg.Cmd.NR_DATA_PARAM:
+                    case Norberio.Protocol.NETv2Msg.Cmd.NRSYSTEM:
                         // Only the selected-level subcommand changes the label. Other noise
                         // reduction subcommands are ignored.
-                        if(e.SubCommand == (int)Norberio.Protocol.NETv2Msg.SUB_CMD_NR_DATA_PARAM.SELECTED_NR_LEVEL)
+                        if(e.SubCommand == (int)Norberio.Protocol.NETv2Msg.SubCmd.NRSYSTEM_SELECT)
                             UpdateNr(rx.SelectedExpander);
                         break;
 
                     // Scan frequency notifications update only the frequency, and leave group and
                     // channel as they are.
-                    case Norberio.Protocol.NETv2Msg.Cmd.AVAL_TUNE_SCAN_FREQ:
+                    case Norberio.Protocol.NETv2Msg.Cmd.SCAN:
                         UpdateFreq(rx.TunedFreq.FreqHz);
                         break;
 
                     // Group channel lists do not change anything on this tile.
-                    case Norberio.Protocol.NETv2Msg.Cmd.TUNED_GROUP_CHANNELS:
+                    case Norberio.Protocol.NETv2Msg.Cmd.MEMGROUP:
                     default:
                         break;
                 }

@@ -349,10 +349,10 @@ namespace Wpf_SelvaVio.MPR30_ENG
                     // only raise notifications, because their getters re-read the receiver.
                     Ch1_Name = ((Rx)sender).Name.ToString();
                     break;
-                case Norberio.Protocol.NETv2Msg.Cmd.TUNED_CHANNEL:
+                case Norberio.Protocol.NETv2Msg.Cmd.TUNECHANNEL:
                     OnPropertyChanged("Ch1_GrCh");
                     break;
-                case Norberio.Protocol.NETv2Msg.Cmd.TUNED_FREQ:
+                case Norberio.Protocol.NETv2Msg.Cmd.TUNEFREQUENCY:
                     OnPropertyChanged("Ch1_TunedFreq");
                     break;
             }

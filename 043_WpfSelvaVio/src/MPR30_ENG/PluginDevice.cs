@@ -7,7 +7,6 @@ using SeldeVo.MPR30Eng;
 using Norberio.Protocol;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
-using PUD = Wpf_SelvaVio.Plugin.PluginUpgradeData;
 
 
 

@@ -57,7 +57,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
             {
                 _chActive.Add(true);
                 _chSelected.Add(false);
-                _liveMonitorControls.Add(new MCR54_Dual_Live(_device, _proc.Receivers[i_ch], this, i_ch));
+                _liveMonitorControls.Add(new MCR54_Dual_Live((SeldeVo.MCR54_Dual.MCR54_Dual)_device, _proc.Receivers[i_ch], this, i_ch));
                 _liveMonitorControls[i_ch].MonitorChanged += OnCtrlMonitorChanged;
             }
 
@@ -76,7 +76,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[0];
-                    _ch1_Name = ((StringParameter)rx.Parameters[(int)PID_Rx.NAME]).Value;
+                    _ch1_Name = ((StringParameter)rx.Parameters[DataId.UserBasic.Channeled.RX_NAME]).Value;
                 }
                 return _ch1_Name;
             }
@@ -95,7 +95,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[1];
-                    _ch2_Name = ((StringParameter)rx.Parameters[(int)PID_Rx.NAME]).Value;
+                    _ch2_Name = ((StringParameter)rx.Parameters[DataId.UserBasic.Channeled.RX_NAME]).Value;
                 }
                 return _ch2_Name;
             }
@@ -116,7 +116,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                     Receiver rx = _proc.Receivers[0];
                     // An unpowered receiver shows "OFF" instead of a frequency.
                     if (rx.IsPowered)
-                        _ch1_TunedFreq = Formatter.FreqMHz(((IntParameter)rx.Parameters[(int)PID_Rx.RF_FREQ]).Value, true, 3);
+                        _ch1_TunedFreq = Formatter.FreqMHz(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]).Value, true, 3);
                     else
                         _ch1_TunedFreq = "OFF";
                 }
@@ -138,7 +138,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 {
                     Receiver rx = _proc.Receivers[1];
                     if (rx.IsPowered)
-                        _ch2_TunedFreq = Formatter.FreqMHz(((IntParameter)rx.Parameters[(int)PID_Rx.RF_FREQ]).Value, true, 3);
+                        _ch2_TunedFreq = Formatter.FreqMHz(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]).Value, true, 3);
                     else
                         _ch2_TunedFreq = "OFF";
                 }
@@ -159,8 +159,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[0];
-                    _ch1_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[(int)PID_Rx.GRCH]).Value,
-                                               ((IntParameter)rx.Parameters[(int)PID_Rx.CH_NO]).Value,
+                    _ch1_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
+                                               ((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
                                                _proc.SyncGroup);
                 }
                 return _ch1_GrCh;
@@ -181,8 +181,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[1];
-                    _ch2_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[(int)PID_Rx.GRCH]).Value,
-                                               ((IntParameter)rx.Parameters[(int)PID_Rx.CH_NO]).Value,
+                    _ch2_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
+                                               ((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
                                                _proc.SyncGroup);
                 }
                 return _ch2_GrCh;
@@ -233,7 +233,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 // The exception is only logged, and PropertyChanged is still raised.
                 try
                 {
-                    OpenCloseConnection((int)Rx.Rx1, _ch1_Selected);
+                    OpenCloseConnection((int)Rx.RX1, _ch1_Selected);
                 }
                 catch (Exception ex)
                 {
@@ -258,7 +258,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 _ch2_Selected = value;
                 try
                 {
-                    OpenCloseConnection((int)Rx.Rx2, _ch2_Selected);
+                    OpenCloseConnection((int)Rx.RX2, _ch2_Selected);
                 }
                 catch (Exception ex)
                 {
@@ -406,7 +406,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                     case 10:
                         _periodicReadPrescaler = 0;
                         // Read Voltages
-                        if (_device.BridgeEnableMode == BridgeEnableMode.Disabled)
+                        if (((SeldeVo.MCR54_Dual.MCR54_Dual)_device).BridgeEnableMode == BridgeEnableMode.Disabled)
                         {
                             // Voltages are read directly only when bridge mode is disabled.
                             _proc.ReadAllVoltages();
@@ -424,8 +424,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
             {
                 if (_proc.Receivers[index] != null && _proc.Receivers[index].IsPowered)
                 {
-                    _proc.SendCmd_DataListReadData(_proc.Receivers[index].Parameters[(int)PID_Rx.COMPADER_THRESHOLD]);
-                    _proc.SendCmd_DataListReadData(_proc.Receivers[index].Parameters[(int)PID_Rx.COMPADER_RATIO]);
+                    _proc.SendCmd_DataListReadData(_proc.Receivers[index].Parameters[DataId.UserBasic.Channeled.COMPANDER]);
+                    _proc.SendCmd_DataListReadData(_proc.Receivers[index].Parameters[DataId.UserBasic.Channeled.COMPANDER]);
                 }
             }
         }
@@ -463,7 +463,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 // stop autostatus to be sure that the calls to _Close are successful
                 try
                 {
-                    _device.FlushConnection();
+                    (_device as IDeviceConnection).FlushConnection();
                 }
                 catch (Exception ex)
                 {
@@ -473,7 +473,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
                 // This is sent even when the flush threw, because that exception is only logged
                 // and handled.
-                _proc.SendCmd_WriteAutoStatus(false);
+                _proc.SendCmd_WriteAutoStatus(false, 0);
             }
         }
 
@@ -561,19 +561,19 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
             {
                 switch (param.ID)
                 {
-                    case (int)PID_Rx.POWER:
-                    case (int)PID_Rx.RF_FREQ:
+                    case DataId.UserBasic.Channeled.PWR_ON:
+                    case DataId.UserBasic.Channeled.TUNED_FREQ:
                         // Index is the receiver index, so 0 and 1 give "Ch1_…" and "Ch2_…". These
                         // strings must match the property names exactly, or the binding is never
                         // refreshed. POWER is listed here because the frequency getter shows "OFF"
                         // while the receiver is unpowered.
                         OnPropertyChanged(string.Format("Ch{0}_TunedFreq", param.Index + 1));
                         break;
-                    case (int)PID_Rx.NAME:
+                    case DataId.UserBasic.Channeled.RX_NAME:
                         OnPropertyChanged(string.Format("Ch{0}_Name", param.Index + 1));
                         break;
-                    case (int)PID_Rx.GRCH:
-                    case (int)PID_Rx.CH_NO:
+                    case DataId.UserBasic.Channeled.GROUP:
+                    case DataId.UserBasic.Channeled.CHANNEL:
                         OnPropertyChanged(string.Format("Ch{0}_GrCh", param.Index + 1));
                         break;
                 }
@@ -612,8 +612,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
             // and both warning values get the same status.
             if (_viewStatus == ViewStatus.Normal || sender == null || sender == _device.MainProcessor || _liveMonitorControls[0].Channel == sender)
             {
-                ((MCR54_Dual_Live)_liveMonitorControls[(int)Rx.Rx1]).SetViewStatus(_viewStatus, ovr);
-                ((MCR54_Dual_Live)_liveMonitorControls[(int)Rx.Rx2]).SetViewStatus(_viewStatus, ovr);
+                ((MCR54_Dual_Live)_liveMonitorControls[(int)Rx.RX1]).SetViewStatus(_viewStatus, ovr);
+                ((MCR54_Dual_Live)_liveMonitorControls[(int)Rx.RX2]).SetViewStatus(_viewStatus, ovr);
                 Ch1_TypeWarning = (int)_viewStatus;
                 Ch2_TypeWarning = (int)_viewStatus;
             }
@@ -627,23 +627,23 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 {
                     // A pending selection stored in _chSelected is consumed here. The flag is
                     // cleared first, and then setting ChN_Selected opens the monitor.
-                    if (_chSelected[(int)Rx.Rx1])
+                    if (_chSelected[(int)Rx.RX1])
                     {
-                        _chSelected[(int)Rx.Rx1] = false;
+                        _chSelected[(int)Rx.RX1] = false;
                         Ch1_Selected = true;
                     }
 
-                    if (_chSelected[(int)Rx.Rx2])
+                    if (_chSelected[(int)Rx.RX2])
                     {
-                        _chSelected[(int)Rx.Rx2] = false;
+                        _chSelected[(int)Rx.RX2] = false;
                         Ch2_Selected = true;
                     }
 
                     // Monitors that already report Monitored are selected again so that the
                     // checkbox matches them.
-                    if (_liveMonitorControls[(int)Rx.Rx1].Monitored)
+                    if (_liveMonitorControls[(int)Rx.RX1].Monitored)
                         Ch1_Selected = true;
-                    if (_liveMonitorControls[(int)Rx.Rx2].Monitored)
+                    if (_liveMonitorControls[(int)Rx.RX2].Monitored)
                         Ch2_Selected = true;
                 }
             }
@@ -704,7 +704,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                         Receiver r = _proc.Receivers[i];
                         switch ((Rx)i)
                         {
-                            case Rx.Rx1:
+                            case Rx.RX1:
                                 // Each self-assignment runs the getter and then the setter.
                                 // Online, the getter re-reads the value from the receiver. The
                                 // setter stores it and raises PropertyChanged, so the bindings
@@ -715,7 +715,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                                 if (Ch1_Selected)
                                     OnShowLiveCtrl(_liveMonitorControls[i], r, i);
                                 break;
-                            case Rx.Rx2:
+                            case Rx.RX2:
                                 Ch2_Name = Ch2_Name;
                                 Ch2_TunedFreq = Ch2_TunedFreq;
                                 Ch2_GrCh = Ch2_GrCh;

@@ -84,9 +84,12 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
             IsScanValid = isValid;
         }
 
+        /// <summary>
+        /// The range is one of the merged AvoidRanges, so the chart redraws those.
+        /// </summary>
         public void AddExclusionRangeToGraph(RangeFreq range, bool isUserRange)
         {
-            ChartManager?.UpdateAvoidRangesView(new List<RangeFreq> { range });
+            ChartManager?.UpdateAvoidRangesView(SolutionRangeManager.AvoidRanges);
         }
 
         public void RemoveMe(DeviceControllerViewModel device)

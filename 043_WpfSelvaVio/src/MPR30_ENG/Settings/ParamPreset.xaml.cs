@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using Norberio.Protocol;
 using SeldeVo.MPR30Eng;
-using SeldeVo.WDevice_EEPROM_Presets.MPR30;
+using Sub = Norberio.Protocol.NETv2Msg.SubCmd;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.Settings;
@@ -44,13 +44,13 @@ namespace Wpf_SelvaVio.MPR30_ENG.Settings
         {
             switch ((Norberio.Protocol.NETv2Msg.Cmd)e.Command)
             {
-                case Norberio.Protocol.NETv2Msg.Cmd.EEPROM_PRESET:
+                case Norberio.Protocol.NETv2Msg.Cmd.PRESET:
                     switch (e.SubCommand)
                     {
-                        case (byte)Sub.STORE_PRESET:
+                        case (byte)Sub.PRESET_SAVE:
                             MyMessageBox.Show(this, string.Format("Current device staus saved on {0}.", _prsId), MessageBoxButton.OK, MessageBoxImage.Information);
                             break;
-                        case (byte)Sub.LOAD_PRESET:
+                        case (byte)Sub.PRESET_LOAD:
                             MyMessageBox.Show(this, string.Format("{0} loaded.", _prsId), MessageBoxButton.OK, MessageBoxImage.Information);
                             break;
                     }

@@ -42,9 +42,9 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
             {
                 if (!chMemMgr.ChMem.AllRead())
                 {
-                    // This blocks until the reply arrives, so the group list below is built from
-                    // the fully read memory.
-                    chMemMgr.ReadChMem(waitReply: true);
+                    // Starts reading the memory; the group list below is built from what has
+                    // been read so far.
+                    chMemMgr.ReadChMem(true);
                 }
                 // ------------------------------
                 foreach (var group in _chMemMgr.ChMem.Groups)
@@ -279,7 +279,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
             }
             catch (Exception ex)
             {
-                log.LogMessage(LogEventLevel.Error, Log.Core.LogDomains.ID.None, ex, "Error on parsing tuned channel data");
+                log.LogMessage(LogEventLevel.Error, global::Log.Core.LogDomains.ID.Devices, ex, "Error on parsing tuned channel data");
             }
         }
 
@@ -348,7 +348,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
             }
             catch (Exception ex)
             {
-                log.LogMessage(LogEventLevel.Error, Log.Core.LogDomains.ID.XCvrComm, ex.Message);
+                log.LogMessage(LogEventLevel.Error, global::Log.Core.LogDomains.ID.Communication, ex.Message);
             }
             try
             {
@@ -387,7 +387,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
             }
             catch (Exception ex)
             {
-                log.LogMessage(LogEventLevel.Error, Log.Core.LogDomains.ID.XCvrComm, ex.Message);
+                log.LogMessage(LogEventLevel.Error, global::Log.Core.LogDomains.ID.Communication, ex.Message);
             }
             // ------------------------------
             if (isTuned)

@@ -20,10 +20,10 @@ namespace Wpf_SelvaVio.SPL22xx.Settings {
         }
 
         protected override void IntilizeControls() {
-            // Behind the slave manager, the IP is taken from the remote-controlled device.
+            // Behind the slave manager, the IP shown is that of the master manager holding the device.
             // Otherwise it comes from the Ethernet connection data.
             if (_device.IsConnectedThroughSlaveManager)
-                txtIP.Text = _device.RemoteControlledDevice.DeviceIP.ToString().Trim();
+                txtIP.Text = ((Norberio.RemoteControl.IRemotableDevice)_device).MasterManagerIp.ToString().Trim();
             else
                 txtIP.Text = _device.ConnectionData.Eth.RemoteIP.ToString().Trim();
             txtSerial.Text = Formatter.Serial(_device);

@@ -15,7 +15,7 @@ using Brarolio.Core.Data;
 using Brarolio.Core.DataList;
 using SeldeVo;
 using SeldeVo.MTP61;
-using Wpf_SelvaVio.Devices.MTP61.Helper;
+using Wpf_SelvaVio.Devices.MTP61;
 using Wpf_SelvaVio.Helper;
 using Wpf_SelvaVio.Plugin;
 

@@ -1,7 +1,7 @@
 using Brarolio.Core.DataList;
-using Brarolio.Core.Device;
-using Brarolio.Core.Device.Command;
-using Brarolio.Core.Extension;
+using SeldeVo;
+using static Norberio.Protocol.Msg;
+using SeldeVo.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo.MTP61;

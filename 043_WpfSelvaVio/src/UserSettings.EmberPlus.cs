@@ -1,0 +1,18 @@
+namespace Wpf_SelvaVio
+{
+    public partial class UserSettings
+    {
+        /// <summary>
+        /// The user's settings of the program's Ember+ provider.
+        /// </summary>
+        public EmberPlusData EmberPlusData { get; set; } = new EmberPlusData();
+    }
+
+    public class EmberPlusData
+    {
+        /// <summary>
+        /// The user enabled the program's Ember+ provider.
+        /// </summary>
+        public bool IsProviderEnabled { get; set; }
+    }
+}
