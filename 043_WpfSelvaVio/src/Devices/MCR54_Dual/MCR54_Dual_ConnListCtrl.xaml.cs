@@ -159,8 +159,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[0];
-                    _ch1_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
-                                               ((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
+                    _ch1_GrCh = Formatter.GrCh((int)((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
+                                               (int)((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
                                                _proc.SyncGroup);
                 }
                 return _ch1_GrCh;
@@ -181,8 +181,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
                 if (Offline == false && _device != null)
                 {
                     Receiver rx = _proc.Receivers[1];
-                    _ch2_GrCh = Formatter.GrCh(((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
-                                               ((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
+                    _ch2_GrCh = Formatter.GrCh((int)((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.GROUP]).Value,
+                                               (int)((IntParameter)rx.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value,
                                                _proc.SyncGroup);
                 }
                 return _ch2_GrCh;
