@@ -19,7 +19,7 @@ namespace SeldeVo.MRK16
     /// the data list of the unit, its antennas (user parameters with the antenna's Index), the
     /// scan receiver and the antenna devices found on the power line.
     /// </summary>
-    public class Proc : PwrLineMasterProc, IFwUpdateDevice, IPowerLineDevMaster
+    public class Proc : PwrLineMasterProc, IFwUpdateDevice, IPowerLineDevMaster, IDataListSupported
     {
         private static readonly Dictionary<AntennaInput, string> _inputNames = new Dictionary<AntennaInput, string>
         {
@@ -34,6 +34,10 @@ namespace SeldeVo.MRK16
         public Brarolio.Core.DataList.DataList DataList { get; private set; }
         public Parameters UserParameters { get; } = new Parameters();
         public List<Antenna> Antennas { get; } = new List<Antenna>();
+        /// <summary>
+        /// PTT audio routing parameters (RX_n_PTT_*) of each receiver of a slot: item i holds those with Index i.
+        /// </summary>
+        public List<Parameters> AudioParameters { get; } = Enumerable.Range(0, Status.MCRStatus.RX_NUM).Select(i => new Parameters()).ToList();
         public Receiver Receiver { get; private set; }
         public Name Name { get; } = new Name(12);
         public Config Config { get; private set; }
@@ -91,6 +95,8 @@ namespace SeldeVo.MRK16
             Func<Parameter, bool> isAntennaParam = p => p.ID >= (int)DataId.UserBasic.UserId.ANTENNA_NAME && p.ID <= (int)DataId.UserBasic.UserId.RF;
             foreach (var p in parameters.Values.Where(p => p.Index == 0 && !isAntennaParam(p)))
                 UserParameters[(uint)p.ID] = p;
+            foreach (var p in parameters.Values.Where(p => p.ID >= (int)DataId.UserBasic.UserId.RX_1_PTT_EN && p.ID <= (int)DataId.UserBasic.UserId.RX_4_PTT_DIG_OUT && p.Index < AudioParameters.Count))
+                AudioParameters[p.Index][(uint)p.ID] = p;
             foreach (var antenna in Antennas)
                 antenna.InitializeParameters(parameters.Where(p => isAntennaParam(p.Value)));
             if (UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.DEVICE_NAME))
@@ -112,6 +118,13 @@ namespace SeldeVo.MRK16
         }
 
         public override List<Channel> Channels => new List<Channel> { Receiver };
+
+        /// <summary>
+        /// True when the unit's data list holds the DHCP, static address and net mask parameters
+        /// and its firmware supports them.
+        /// </summary>
+        public bool AreEthSettingsSupported => new[] { DataId.UserBasic.UserId.DHCP, DataId.UserBasic.UserId.STATIC_IP, DataId.UserBasic.UserId.NETMASK }
+            .All(id => UserParameters.TryGetValue((uint)id, out Parameter p) && p.IsSupportedByTarget);
 
         public string GetInputName(int input)
         {
@@ -278,6 +291,31 @@ namespace SeldeVo.MRK16
         public void SendCmd_DataListWriteData(Parameter parameter, double value)
         {
             _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListWriteData(Parameter parameter, byte[] data)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, data);
+        }
+
+        public void SendCmd_DataListReadData(SeldeVo.DataList.Parameter parameter)
+        {
+            _sender.SendCmd_DataListReadData(parameter);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, string value)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, double value)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, byte[] data)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, data);
         }
 
         /// <summary>

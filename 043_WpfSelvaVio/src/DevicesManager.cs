@@ -128,10 +128,8 @@ namespace Wpf_SelvaVio
             if (control == null)
                 return;
             managedDevice.ControlInterface = control;
-            // Only some plug-ins hand the managed device to their list control.
-            dynamic client = PluginMgr.GetDevice(managedDevice.Device.DeviceModel);
-            if (client != null && ((object)client).GetType().GetMethod("SetManagedDevice") != null)
-                client.SetManagedDevice(control, managedDevice);
+            if (control is ConnListCtrl connListCtrl)
+                connListCtrl.ManagedDevice = managedDevice;
         }
 
         /// <summary>

@@ -114,7 +114,10 @@ namespace SeldeVo.DataList
                 }
 
                 if (p is NumericParameter n)
+                {
                     n.Resolution = (double?)x.Attribute(XmlTag.RESOLUTION) ?? 1.0;
+                    n.Maximum = (double?)x.Attribute(XmlTag.MAX) ?? double.MaxValue;
+                }
                 p.ID = id;
                 p.DomainId = domain.ID;
                 p.Index = (count > 1) ? i : -1;

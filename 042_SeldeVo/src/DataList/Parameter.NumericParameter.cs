@@ -9,6 +9,10 @@ namespace SeldeVo.DataList
     public abstract class NumericParameter : Parameter
     {
         public double Resolution { get; protected internal set; }
+        /// <summary>
+        /// Highest value the data list allows ("max"); double.MaxValue when it gives none.
+        /// </summary>
+        public double Maximum { get; protected internal set; } = double.MaxValue;
 
         /// <summary>
         /// Value as sent to the device, e.g. 25.5 with resolution 0.1 gives 255.

@@ -19,9 +19,27 @@ namespace Wpf_SelvaVio.Data
         private int _connectionsLost;
         private UserControl _controlInterface;
 
+        /// <summary>
+        /// Status follows the device's link: Connected when it opens, Discovered when it closes,
+        /// ConnectionLost (counted in ConnectionsLost) when it times out.
+        /// </summary>
         public ManagedDevice(WDevice device)
         {
             Device = device;
+            IDeviceConnection connection = WDevice.GetIConnection(device);
+            if (connection != null)
+            {
+                connection.ConnectionOpened += (s, e) => Status = ManagedDeviceStatus.Connected;
+                connection.ConnectionClosed += (s, e) => Status = ManagedDeviceStatus.Discovered;
+                connection.Timeout += (s, e) =>
+                {
+                    if (Status == ManagedDeviceStatus.Connected)
+                    {
+                        Status = ManagedDeviceStatus.ConnectionLost;
+                        ConnectionsLost++;
+                    }
+                };
+            }
         }
 
         public WDevice Device { get; }

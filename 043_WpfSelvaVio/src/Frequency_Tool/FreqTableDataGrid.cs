@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SeldeVo;
 
 namespace Wpf_SelvaVio.Frequency_Tool
 {
@@ -8,6 +9,30 @@ namespace Wpf_SelvaVio.Frequency_Tool
     /// </summary>
     public class FreqTableDataGrid : FreqSelectionTableDataGrid
     {
+        public enum ChMemOpStatus
+        {
+            WaitRdOperation
+        }
+
         public Dictionary<byte, string> ExpList { get; set; } = new Dictionary<byte, string>();
+
+        /// <summary>
+        /// The one device a device's own table shows (DeviceFreqTableCtrl).
+        /// </summary>
+        public WDevice Device { get; set; }
+
+        /// <summary>
+        /// Shows Device's channel memory and reads it from the device.
+        /// </summary>
+        public void StartReadingChMem(ChMemOpStatus status)
+        {
+            ReloadDevices(new List<WDevice.Device> { Device.DeviceModel }, new List<WDevice> { Device });
+            ChMemReadFromDevice();
+        }
+
+        public void DetachEvents()
+        {
+            ResetAll();
+        }
     }
 }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using Colors = System.Windows.Media.Colors;
-using Pens = System.Windows.Media.Pens;
 
 namespace Wpf_SelvaVio.MFLC
 {

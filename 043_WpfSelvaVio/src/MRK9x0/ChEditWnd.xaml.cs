@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using SeldeVo;
-using Wpf_SelvaVio.Common;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.MRK9x0
 {

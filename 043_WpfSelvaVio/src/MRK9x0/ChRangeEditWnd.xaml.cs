@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Wpf_SelvaVio.Common;
+using Wpf_SelvaVio.Frequency_Tool;
 
 
 namespace Wpf_SelvaVio.MRK9x0

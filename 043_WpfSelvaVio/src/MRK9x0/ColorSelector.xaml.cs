@@ -35,7 +35,7 @@ namespace Wpf_SelvaVio.MRK9x0
             }
             catch (Exception ex)
             {
-                Common.Log.WriteStringToLog(ex);
+                Log.WriteStringToLog(ex);
                 MessageBox.Show("Error Apply Values", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 this.DialogResult = false;
             }

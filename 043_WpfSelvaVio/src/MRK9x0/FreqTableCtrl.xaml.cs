@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Effects;
 using SeldeVo.MRK9x0;
+using Wpf_SelvaVio.Frequency_Tool;
 
 
 namespace Wpf_SelvaVio.MRK9x0

@@ -13,8 +13,10 @@ using System.Windows.Threading;
 
 using SeldeVo;
 using SeldeVo.MRK9x0;
-using Norberio.Protocol.NETv2Msg;
-using Wpf_SelvaVio.Discovery;
+using static Norberio.Protocol.NETv2Msg;
+using DataChangedEventArgs = Norberio.Protocol.Msg.DataChangedEventArgs;
+using ErrorMsgEventArgs = Norberio.Protocol.Msg.ErrorMsgEventArgs;
+using Norberio.Discovery;
 
 namespace Wpf_SelvaVio.MRK9x0
 {

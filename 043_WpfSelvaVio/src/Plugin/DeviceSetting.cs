@@ -14,7 +14,7 @@ namespace Wpf_SelvaVio.Plugin
     /// shows the unit's values (UpdateParameters, through SetValue), marks the inputs the user
     /// changed (EvidenceChanges, through CheckChanged) and writes them on Apply.
     /// </summary>
-    public class DeviceSetting : UserControl
+    public partial class DeviceSetting : UserControl
     {
         /// <summary>
         /// Background of an input whose value differs from the unit's.

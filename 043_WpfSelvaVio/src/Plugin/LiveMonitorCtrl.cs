@@ -29,6 +29,9 @@ namespace Wpf_SelvaVio.Plugin
         protected UIElement _renderLayer;
         protected WriteableBitmap bkgContext;
         protected dynamic _batteryBar;
+        /// <summary>
+        /// Subscriptions the tile makes for its whole life.
+        /// </summary>
         protected CompositeDisposable _disposable = new CompositeDisposable();
 
         private bool _monitored;
@@ -265,7 +268,6 @@ namespace Wpf_SelvaVio.Plugin
         {
             if (Channel != null)
                 Channel.DataChanged -= OnChannelDataChanged;
-            _disposable.Clear();
         }
 
         protected virtual void Initialize()

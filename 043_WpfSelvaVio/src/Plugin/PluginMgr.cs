@@ -46,6 +46,7 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MTH610, "Wpf_SelvaVio.Devices.MTH610" },
             { WDevice.Device.TREMOLO, "Wpf_SelvaVio.Devices.MTP61" },
             { WDevice.Device.LBC61, "Wpf_SelvaVio.Devices.LBC61" },
+            { WDevice.Device.MTP60, "Wpf_SelvaVio.Devices.MTP60" },
         };
 
         private static readonly Dictionary<WDevice.Device, object> _devicesByModel = new Dictionary<WDevice.Device, object>();

@@ -179,7 +179,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
     private void UpdateName()
     {
-      m_lTitle.Text = ((StringParameter)_receiver.Parameters[(int)ParameterID.ReceiverLabel]).Value;
+      m_lTitle.Text = ((StringParameter)_receiver.Parameters[DataId.UserBasic.Channeled.RX_NAME]).Value;
     }
 
     private void UpdatePowerOn()
@@ -196,7 +196,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
     private void UpdateChGr()
     {
-      _lGrCh.Content = FormatGrCh((int)((IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverGroupNumber]).Value, (int)((IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverFreqChannel]).Value, _proc.SyncGroup);
+      _lGrCh.Content = FormatGrCh((int)((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.GROUP]).Value, (int)((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.CHANNEL]).Value, _proc.SyncGroup);
     }
 
     private void UpdateFreq(int freqHz, bool show = true)
@@ -231,7 +231,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
     private void UpdateNoiseSquelch()
     {
-      int value = (int)((IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverAFNoiseSquelch]).Value;
+      int value = (int)((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.NOISE_SQ]).Value;
       // Zero or a negative value means noise squelch is off.
       if (value <= 0)
       {
@@ -250,7 +250,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
     private void UpdateReceiverBandWidth()
     {
-      IntParameter prm = (IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverBandWidth];
+      IntParameter prm = (IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.RX_BAND];
       // The parameter value is used directly as the index into the enum's display values.
       lblRxBw.Content = _proc.DataList.Enums[prm.EnumId].Values[(int)prm.Value];
     }
@@ -258,7 +258,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
     private IntParameter _forceMute = null;
     private void InitializeAudioMute()
     {
-      _forceMute = (IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverForceAudioMute];
+      _forceMute = (IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.FORCE_MUTE];
       btnForceMute.Visibility = _forceMute.IsSupportedByTarget(_device.ProductVer) ? Visibility.Visible : Visibility.Collapsed;
     }
     private void UpdateAudioMute()
@@ -280,7 +280,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
     {
       try
       {
-        _lEnr.Content = WDevice.GetNrName((NR)(int)((IntParameter)_receiver.Parameters[(int)ParameterID.ReceiverNoiseReducer]).Value);
+        _lEnr.Content = WDevice.GetNrName((NR)(int)((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.COMPANDER]).Value);
       }
       catch (Exception ex)
       {
@@ -320,7 +320,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
       }
 
       // Only the RF frequency command of group 2 is handled; all other channel data is ignored.
-      if (e.Group == 2 && e.Command == (int)Receiver.Commands.RfFrequency)
+      if (e.Group == 2 && e.Command == (int)Norberio.Protocol.NETv21Msg.Command.Control_TunedCh)
       {
         UpdateFreq(_receiver.TunedFreq.FreqHz);
       }
@@ -341,37 +341,37 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
       {
         switch (prm.ID)
         {
-          case (int)ParameterID.ReceiverLabel:
+          case DataId.UserBasic.Channeled.RX_NAME:
             UpdateName();
             break;
 
-          case (int)ParameterID.ReceiverPower:
+          case DataId.UserBasic.Channeled.PWR_ON:
             UpdatePowerOn();
             break;
 
-          case (int)ParameterID.ReceiverGroupNumber:
-          case (int)ParameterID.ReceiverFreqChannel:
+          case DataId.UserBasic.Channeled.GROUP:
+          case DataId.UserBasic.Channeled.CHANNEL:
             UpdateChGr();
             break;
 
-          case (int)ParameterID.ReceiverRfFrequency:
+          case DataId.UserBasic.Channeled.TUNED_FREQ:
             UpdateFreq(_receiver.TunedFreq.FreqHz);
             break;
 
-          case (int)ParameterID.ReceiverNoiseReducer:
+          case DataId.UserBasic.Channeled.COMPANDER:
             UpdateNr();
             break;
 
-          case (int)ParameterID.ReceiverAFSquelchThreshold:
+          case DataId.UserBasic.Channeled.SQ_INDEX:
             UpdateSquelchLevel();
             break;
-          case (int)ParameterID.ReceiverAFNoiseSquelch:
+          case DataId.UserBasic.Channeled.NOISE_SQ:
             UpdateNoiseSquelch();
             break;
-          case (int)ParameterID.ReceiverBandWidth:
+          case DataId.UserBasic.Channeled.RX_BAND:
             UpdateReceiverBandWidth();
             break;
-          case (int)ParameterID.ReceiverForceAudioMute:
+          case DataId.UserBasic.Channeled.FORCE_MUTE:
             UpdateAudioMute();
             break;
         }
@@ -457,7 +457,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
         {
           if (_ch != null)
           {
-            int nidx = ((Receiver)_ch).RxIndex;
+            int nidx = (int)((Receiver)_ch).RxIndex;
             // The property name is 1-based: RxIndex 0 sets "Ch1_Clicked". If the interface object
             // has no such property, nothing is set.
             PropertyDescriptor property = TypeDescriptor.GetProperties(_deviceInterface)[string.Format("Ch{0}_Clicked", nidx + 1)];
@@ -576,7 +576,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
       if (IsVisible == false) return;
       if (_device.IsPortOpened == false) return;
 
-      SeldeVo.MCR54_Dual.ProcStatus ps = _proc.Status;
+      SeldeVo.MCR54_Dual.MainStatus ps = _proc.Status;
       RxStatus rs = _receiver.Status;
 
       // Check PLL lock
@@ -623,7 +623,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual
 
       // Battery, deviation, quality and out-of-band are read only in NoScan mode; during a scan
       // the scan frequency is shown instead.
-      if (rs.Common.RemoteScanMode == RemoteScanMode.NoScan)
+      if (rs.Common.RemoteScanMode == RemoteScanMode.None)
       {
         if (_receiver.IsPowered)
         {

@@ -15,6 +15,10 @@ namespace Wpf_SelvaVio.Devices.MRK16
     public class MRK16_ConnListCtrl : ConnListCtrl
     {
         private const string LIST_CTRL_PRE_NAME = "MRK16";
+        /// <summary>
+        /// Receiver slots: the PTT routing ids run RX_1..RX_4 (one per slot of four receivers).
+        /// </summary>
+        private const int SLOTS_NUM = 4;
         private SeldeVo.MRK16.Proc _proc;
 
         public MRK16_ConnListCtrl(SeldeVo.MRK16.MRK16 device, SeldeVo.Version minVersion)
@@ -66,10 +70,9 @@ namespace Wpf_SelvaVio.Devices.MRK16
 
                 _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamName";
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RF", Title = "Radio frequency settings", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamRfCommon", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "ANTENNAS", Title = "Antenna inputs", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamRf", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamAudio", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Scan", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.Scan", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "EXPANSION", Title = "Expansion board", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamExp2Board", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "ANTENNAS", Title = "Antenna inputs", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamRf", Level = 0, ChannelsNum = (int)SeldeVo.MRK16.AntennaId.Antenna_Num });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamAudio", Level = 0, ChannelsNum = SLOTS_NUM });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Scan", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.Scan", Level = 0, ChannelsNum = 1, InitParameter = new Plugin.AntennaDiscovery.ScanInitData { Channel = -1 } });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "VOLTAGES", Title = "Voltages", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamVolt", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "TEMPERATURES", Title = "Temperatures", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamTemp", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });

@@ -28,7 +28,7 @@ namespace Wpf_SelvaVio.MFL.Settings
             bool info = true;
             string error = "Not present";
 
-            if( _opticalChannel.Type == ChType.ct_TX)
+            if( _opticalChannel.Type == ChType.TX)
             {
                 OptChTx optChTx = _opticalChannel as OptChTx;
 
@@ -42,7 +42,7 @@ namespace Wpf_SelvaVio.MFL.Settings
                         txtCenterFreq.Text = String.Format("{0} - {1} MHz", optChTx.BandPassFilter.Info.MinFreq, optChTx.BandPassFilter.Info.MaxFreq);
 
                         // Bandwidth is shown only for the fixed model. Any other model shows "-".
-                        if( optChTx.BandPassFilter.FilterModel == BandPassFilter.Model.Fixed)
+                        if( optChTx.BandPassFilter.FilterModel == BandPassFilter.Model.TBF04)
                             txtFilterBand.Text = String.Format("{0} MHz", optChTx.BandPassFilter.Info.BandWidth);
                         else
                             txtFilterBand.Text = "-";

@@ -27,7 +27,7 @@ namespace Wpf_SelvaVio.MFL.Settings
         /// </summary>
         protected override void _OnDeviceDataChanged(Norberio.Protocol.Msg.DataChangedEventArgs e)
         {
-			if (e.Command == (byte)Cmd.ReadTemperature)
+			if (e.Command == (byte)NETv2Msg.Cmd.TEMP)
                 UpdateTemperature();
         }
         

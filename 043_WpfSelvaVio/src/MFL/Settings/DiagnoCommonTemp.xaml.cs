@@ -24,7 +24,7 @@ namespace Wpf_SelvaVio.MFL.Settings
         protected override void _OnDeviceDataChanged(Norberio.Protocol.Msg.DataChangedEventArgs e)
         {
 			// Only temperature replies trigger a refresh.
-			if (e.Command == (byte)Cmd.ReadTemperature)
+			if (e.Command == (byte)NETv2Msg.Cmd.TEMP)
                 UpdateTemperature();
         }
         

@@ -23,7 +23,7 @@ namespace Wpf_SelvaVio.MFL.Settings
         
         protected override void _OnDeviceDataChanged(Norberio.Protocol.Msg.DataChangedEventArgs e)
         {
-			if (e.Command == (byte)Cmd.ReadAllSuppliesParameters)
+			if (e.Command == (byte)NETv2Msg.Cmd.V_MONITOR)
                 UpdateSupplies();
         }
 

@@ -19,7 +19,7 @@ namespace Wpf_SelvaVio.MFL.Settings
         {
             // Update IP
             if( _device.IsConnectedThroughSlaveManager)
-                txtIP.Text = _device.RemoteControlledDevice.DeviceIP.ToString().Trim();
+                txtIP.Text = ((Norberio.RemoteControl.IRemotableDevice)_device).MasterManagerIp.ToString().Trim();
             else
                 txtIP.Text = ((SeldeVo.IDeviceConnection)_device).ConnectionData.Eth.RemoteIP.ToString().Trim();
             

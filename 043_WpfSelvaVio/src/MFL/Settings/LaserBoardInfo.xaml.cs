@@ -40,7 +40,7 @@ namespace Wpf_SelvaVio.MFL.Settings
             {
                 // RX shows a power range and a gain. It has no current limits, so that field shows
                 // "-".
-                case ChType.ct_RX:
+                case ChType.RX:
                 {
                     var laserData = (OptChRx.RxLaserCalData)_opticalChannel.Laser;
 
@@ -64,7 +64,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 
                 // TX shows a current range and a single optical power. It has no gain, so that
                 // field shows "-".
-                case ChType.ct_TX:
+                case ChType.TX:
                 {
                     var laserData = (OptChTx.TxLaserCalData)_opticalChannel.Laser;
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MFL;
 using SeldeVo;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
    
 
 namespace Wpf_SelvaVio.MFL.Settings
@@ -70,7 +70,7 @@ public abstract class MFLDeviceSettings : DeviceSetting
 
     protected bool IsTunableFilterAvailable()
     {
-        if( _opticalChannel.Type == ChType.ct_TX)
+        if( _opticalChannel.Type == ChType.TX)
         {
             OptChTx optChTx = _opticalChannel as OptChTx;
 

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Wpf_SelvaVio.Plugin;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using SeldeVo.MFL;
 using Wpf_SelvaVio.UC;
 
@@ -55,25 +55,25 @@ namespace Wpf_SelvaVio.MFL.Settings
 			// Each device reply refreshes only the controls it concerns.
 			switch ((Cmd) e.Command )
 			{
-                case Cmd.ReadDisplay:
+                case Cmd.DISPLAY:
                     UpdateDisplay();
                     break;
 
-                case Cmd.ReadRemoteLock:
+                case Cmd.LOCK:
                     UpdateMiscLock();
                     break;
 
-                case Cmd.Identify:
+                case Cmd.BLINK:
                 {
-                    // Identify replies refresh the button only for the Old and Blink subcommands.
-                    if(e.SubCommand == (byte)SubCmd.Old || e.SubCommand == (byte)SubCmd.Blink)
+                    // Blink replies refresh the button only for the activate subcommand.
+                    if(e.SubCommand == (byte)SubCmd.BLINK_ACTIVATE)
                         UpdateIdentify();
                 }
                 break;
 
-                case Cmd.WriteInvalidatePort:
-                    // Only the HIOPTPWR subcommand concerns this page.
-                    if( e.SubCommand == (byte) WriteInvPortSubCmd.HIOPTPWR )
+                case Cmd.ALARM:
+                    // Only the alarm enable subcommand concerns this page.
+                    if( e.SubCommand == (byte) SubCmd.ALARM_ENABLE )
                     {
                         UpdateHiOptPwrAlarmEnable();
                     }

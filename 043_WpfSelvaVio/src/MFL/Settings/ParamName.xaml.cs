@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Controls;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.MFL.Settings
 {
@@ -44,7 +44,7 @@ namespace Wpf_SelvaVio.MFL.Settings
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
             // Only replies to the name write refresh the box. Other commands leave it untouched.
-            if (e.Command == (byte)Commands.CMD_WRITE_NAME)
+            if (e.Command == (byte)Norberio.Protocol.NETv2Msg.Cmd.NAME)
             {
                 UpdateName();
             }

@@ -1,8 +1,8 @@
 using MahApps.Metro.Controls;
 using System;
 using SeldeVo.MFL;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
 using Wpf_SelvaVio.Plugin;
 using Cmd = Norberio.Protocol.NETv2Msg.Cmd;
 
@@ -70,15 +70,15 @@ namespace Wpf_SelvaVio.MFL.Settings
 			cmbFilter.Items.Clear();
 			// The full filter list exists only for a Tx channel in ANT mode. Otherwise there is a
 			// single disabled Intern1 entry, so Apply never writes a filter.
-			if (_opticalChannel.Type == ChType.Tx && _opticalChannel.Mode == Mode.ANT)
+			if (_opticalChannel.Type == ChType.TX && _opticalChannel.Mode == Mode.ANT)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 
-				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter1.MinFreq, _proc.DeviceConfig.IntFilter1.MaxFreq), Tag = Filter.Intern1 });
-				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter2.MinFreq, _proc.DeviceConfig.IntFilter2.MaxFreq), Tag = Filter.Intern2 });
+				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter1.MinFreq, _proc.DeviceConfig.IntFilter1.MaxFreq), Tag = Filter.INT_1 });
+				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter2.MinFreq, _proc.DeviceConfig.IntFilter2.MaxFreq), Tag = Filter.INT_2 });
 				if (IsTunableFilterAvailable() == true)
 				{
-					cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("BPF {0} MHz", ((OptChTx)_opticalChannel).BandPassFilter.Param.FreqMHz), Tag = Filter.Variable });
+					cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("BPF {0} MHz", ((OptChTx)_opticalChannel).BandPassFilter.Param.FreqMHz), Tag = Filter.BAND_PASS });
 				}
 				if (optChTx.IsBPFilterPresent && optChTx.BandPassFilter.Info.Validated)
 				{
@@ -87,12 +87,12 @@ namespace Wpf_SelvaVio.MFL.Settings
 						cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", iFilt.MinFreq, iFilt.MaxFreq), Tag = iFilt.Code });
 					}
 				}
-				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "EXTERNAL", Tag = Filter.External });
+				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = "EXTERNAL", Tag = Filter.EXTERNAL });
 				cmbFilter.IsEnabled = _opticalChannel.Status.On;
 			}
 			else
 			{
-				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter1.MinFreq, _proc.DeviceConfig.IntFilter1.MaxFreq), Tag = Filter.Intern1 });
+				cmbFilter.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = string.Format("{0}-{1}", _proc.DeviceConfig.IntFilter1.MinFreq, _proc.DeviceConfig.IntFilter1.MaxFreq), Tag = Filter.INT_1 });
 				cmbFilter.IsEnabled = false;
 			}
 			// Clearing the items drops the selection, so the current filter is reselected after
@@ -121,7 +121,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 
 		private void InitializeOpticalPowerCorrection()
 		{
-			if (_opticalChannel.Type == ChType.Rx)
+			if (_opticalChannel.Type == ChType.RX)
 			{
 				chkOptPwrCorr.Visibility = System.Windows.Visibility.Visible;
 			}
@@ -133,7 +133,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 
 		private void InitializeBpFilter()
 		{
-			if (_opticalChannel.Type == ChType.Tx)
+			if (_opticalChannel.Type == ChType.TX)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				if (optChTx.IsBPFilterPresent && optChTx.BandPassFilter.Info.Validated)
@@ -158,7 +158,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 
 		private void InitializeExternaleFilterAttenuation()
 		{
-			if (_opticalChannel.Type == ChType.Tx)
+			if (_opticalChannel.Type == ChType.TX)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				nudExtFiltAtt.Minimum = optChTx.ExtFilterAtt.Min;
@@ -199,14 +199,14 @@ namespace Wpf_SelvaVio.MFL.Settings
 		{
 			switch ((Cmd)e.Command)
 			{
-				case Cmd.CMD_STATUS:
+				case Cmd.LINK:
 					switch ((SubCmd)e.SubCommand)
 					{
-						case SubCmd.RF_STATUS:
+						case SubCmd.LINK_ACTIVATE:
 							UpdateStatus();
 							UpdateControlEnabledOnStatusChanged();
 							break;
-						case SubCmd.RF_MODE:
+						case SubCmd.LINK_MODE:
 							// InitializeStatus clears the list, which drops the selection, so
 							// UpdateStatus must follow to reselect it. The OFF/Standby label
 							// depends on the mode.
@@ -215,36 +215,36 @@ namespace Wpf_SelvaVio.MFL.Settings
 							UpdateMode();
 							UpdateFilterEnable();
 							break;
-						case SubCmd.RF_FILTER:
+						case SubCmd.LINK_FILTER:
 							UpdateFilter();
 							break;
-						case SubCmd.RF_BPFREQ:
+						case SubCmd.LINK_BP_FREQ:
 							UpdateBpFilter();
 							break;
-						case SubCmd.RF_GAIN_MODE:
+						case SubCmd.LINK_GAIN_MODE:
 							UpdateGainMode();
 							break;
-						case SubCmd.RF_GAIN_RANGE:
+						case SubCmd.LINK_GAIN_RANGE:
 							UpdateGainRange();
 							break;
-						case SubCmd.RF_GAIN:
+						case SubCmd.LINK_GAIN:
 							UpdateGain();
 							break;
-						case SubCmd.RF_BOOSTER:
+						case SubCmd.LINK_BOOST:
 							UpdateBooster();
 							break;
-						case SubCmd.RF_FAILSAFE:
+						case SubCmd.LINK_FAILSAFE:
 							UpdateFailesafe();
 							break;
-						case SubCmd.RF_OPTICAL_PWR_CORR:
+						case SubCmd.LINK_OPT_PWR_CORR:
 							UpdateOpticalPowerCorrection();
 							break;
-						case SubCmd.RF_EXTERNAL_FILTER_ATTENUATION:
+						case SubCmd.LINK_EXT_FIL_ATT:
 							UpdateExternalFilterAttenuation();
 							break;
 					}
 					break;
-				case Cmd.CMD_BOOSTED_SUPPLY:
+				case Cmd.STATUS:
 					UpdateBoosterSupply();
 					break;
 			}
@@ -272,11 +272,11 @@ namespace Wpf_SelvaVio.MFL.Settings
 			}
 			DeviceSetting.CheckChanged(cmbBooster, _opticalChannel.IsBoostActive);
 			DeviceSetting.CheckChanged(chkFailsafe, _opticalChannel.IsFailsafeActive);
-			if (_opticalChannel.Type == ChType.Rx)
+			if (_opticalChannel.Type == ChType.RX)
 			{
 				DeviceSetting.CheckChanged(chkOptPwrCorr, ((OptChRx)_opticalChannel).IsOptPwrCorrActive);
 			}
-			else if (_opticalChannel.Type == ChType.Tx)
+			else if (_opticalChannel.Type == ChType.TX)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				if (optChTx.IsBPFilterPresent && optChTx.BandPassFilter.Info.Validated)
@@ -311,13 +311,13 @@ namespace Wpf_SelvaVio.MFL.Settings
 		{
 			// Outside Tx ANT the combo holds only Intern1, so that item is selected whatever the
 			// device filter is.
-			if ((_opticalChannel.Type == ChType.Tx) && (_opticalChannel.Mode == Mode.ANT))
+			if ((_opticalChannel.Type == ChType.TX) && (_opticalChannel.Mode == Mode.ANT))
 			{
 				DeviceSetting.SetValue(cmbFilter, (int)_opticalChannel.Filter);
 			}
 			else
 			{
-				DeviceSetting.SetValue(cmbFilter, (int)Filter.Intern1);
+				DeviceSetting.SetValue(cmbFilter, (int)Filter.INT_1);
 			}
 			UpdateBpFilter();
 
@@ -325,14 +325,14 @@ namespace Wpf_SelvaVio.MFL.Settings
 
 		private void UpdateBpFilter()
 		{
-			if ((_opticalChannel.Type == ChType.Tx) && (_opticalChannel.Mode == Mode.ANT))
+			if ((_opticalChannel.Type == ChType.TX) && (_opticalChannel.Mode == Mode.ANT))
 			{
 				OptChTx optChTx = (OptChTx)_opticalChannel;
 				// If the BPF is absent or not validated, visibility is left as InitializeBpFilter
 				// set it.
 				if (optChTx.IsBPFilterPresent && optChTx.BandPassFilter.Info.Validated)
 				{
-					if (optChTx.Filter == Filter.Variable)
+					if (optChTx.Filter == Filter.BAND_PASS)
 					{
 						DeviceSetting.SetValue(nudBpFreq, optChTx.BandPassFilter.Param.FreqMHz);
 						// The band text is shown only when Bandwidth > 0; otherwise it keeps its
@@ -345,7 +345,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 							txtBpBand.Text = string.Format("[{0}-{1}]", minFreq, maxFreq);
 						}
 						nudBpFreq.Visibility = System.Windows.Visibility.Visible;
-						nudBpFreq.IsEnabled = _opticalChannel.Filter == Filter.Variable;
+						nudBpFreq.IsEnabled = _opticalChannel.Filter == Filter.BAND_PASS;
 					}
 					else
 					{
@@ -400,13 +400,13 @@ namespace Wpf_SelvaVio.MFL.Settings
 				{
 					switch (_opticalChannel.Type)
 					{
-						case ChType.Rx:
+						case ChType.RX:
 							// Status is cast to the status type matching the channel type.
 							OptChRx.RxStatus rxStatus = (OptChRx.RxStatus)_opticalChannel.Status;
 							txtVolt.Text = string.Format("{0} V", rxStatus.BoostVoltage);
 							txtCurr.Text = string.Format("{0} mA", rxStatus.BoostCurrent);
 							break;
-						case ChType.Tx:
+						case ChType.TX:
 							OptChTx.TxStatus txStatus = (OptChTx.TxStatus)_opticalChannel.Status;
 							txtVolt.Text = string.Format("{0} V", txStatus.BoostVoltage);
 							txtCurr.Text = string.Format("{0} mA", txStatus.BoostCurrent);
@@ -433,14 +433,14 @@ namespace Wpf_SelvaVio.MFL.Settings
 
 		private void UpdateOpticalPowerCorrection()
 		{
-			if (_opticalChannel.Type == ChType.Rx)
+			if (_opticalChannel.Type == ChType.RX)
 			{
 				DeviceSetting.SetValue(chkOptPwrCorr, ((OptChRx)_opticalChannel).IsOptPwrCorrActive);
 			}
 		}
 		private void UpdateExternalFilterAttenuation()
 		{
-			if (_opticalChannel.Type == ChType.Tx)
+			if (_opticalChannel.Type == ChType.TX)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				DeviceSetting.SetValue(nudExtFiltAtt, (double)optChTx.ExtFilterAtt.Value);
@@ -451,7 +451,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 		{
 			switch (_opticalChannel.Type)
 			{
-				case ChType.Rx:
+				case ChType.RX:
 					// On Rx the booster needs BoosterOnRx and a non-ANT mode. On Tx it is
 					// available only in ANT mode.
 					if (_proc.DeviceConfig.Boards.BoosterOnRx == true)
@@ -475,7 +475,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 						txtBooster.Text = "NOT available";
 					}
 					break;
-				case ChType.Tx:
+				case ChType.TX:
 					if (_opticalChannel.Mode == Mode.ANT)
 					{
 						cmbBooster.Visibility = System.Windows.Visibility.Visible;
@@ -550,7 +550,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 			}
 			// The BPF frequency is written only for a Tx channel in ANT mode. The value is
 			// truncated to an int, matching the 1 MHz step set in InitializeBpFilter.
-			if (nudBpFreq.IsEnabled && (_opticalChannel.Type == ChType.Tx) && (_opticalChannel.Mode == Mode.ANT))
+			if (nudBpFreq.IsEnabled && (_opticalChannel.Type == ChType.TX) && (_opticalChannel.Mode == Mode.ANT))
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				if (optChTx.IsBPFilterPresent && optChTx.BandPassFilter.Info.Validated)
@@ -620,7 +620,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 				_opticalChannel.SendCmd_LinkWriteFailsafe((bool)chkFailsafe.IsChecked);//RF_FAILSAFE
 				_needRestart = true;
 			}
-			if (_opticalChannel.Type == ChType.Rx)
+			if (_opticalChannel.Type == ChType.RX)
 			{
 				OptChRx optChRx = (OptChRx)_opticalChannel;
 				if (optChRx.IsOptPwrCorrActive != chkOptPwrCorr.IsChecked.Value)
@@ -629,7 +629,7 @@ namespace Wpf_SelvaVio.MFL.Settings
 					_needRestart = true;
 				}
 			}
-			if (_opticalChannel.Type == ChType.Tx)
+			if (_opticalChannel.Type == ChType.TX)
 			{
 				OptChTx optChTx = _opticalChannel as OptChTx;
 				if (optChTx.ExtFilterAtt.Value != (double)nudExtFiltAtt.Value)

@@ -6,8 +6,8 @@ using System.Windows.Media;
 using SeldeVo;
 using SeldeVo.MFLC;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
 
 using Wpf_SelvaVio.Plugin;
 
@@ -40,7 +40,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
             bool showIsNotPresent = true;
             string invalidcause = "Not present";
 
-            if (_opticalChannel.Type == ChType.Right)
+            if (_opticalChannel.Type == ChType.TX)
             {
                 OptChTx pxopchtx = _opticalChannel as OptChTx;
 
@@ -59,7 +59,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
                         txtCenterFreq.Text = String.Format("{0} - {1} MHz", pxopchtx.BandPassFilter.Info.MinFreq, pxopchtx.BandPassFilter.Info.MaxFreq);
 
                         // Bandwidth is shown only for the EXP model. Other models display "-".
-                        if (pxopchtx.BandPassFilter.FilterModel == BandPassFilter.Model.EXP)
+                        if (pxopchtx.BandPassFilter.FilterModel == BandPassFilter.Model.TBF04)
                             txtFilterBand.Text = String.Format("{0} MHz", pxopchtx.BandPassFilter.Info.BandWidth);
                         else
                             txtFilterBand.Text = "-"; // Not Implemented as protocol doesn't give this value

@@ -5,9 +5,9 @@ using Wpf_SelvaVio.Plugin;
 using SeldeVo;
 using SeldeVo.MFLC;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Microsoft.Win32;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using LogViewer.Core;
 
 namespace Wpf_SelvaVio.MFLC.Settings
@@ -40,7 +40,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
         /// </summary>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            if ((Cmd)e.Command == Cmd.MAIN)
+            if ((Cmd)e.Command == Cmd.TEMP)
                 UpdateTemperature();
         }
 

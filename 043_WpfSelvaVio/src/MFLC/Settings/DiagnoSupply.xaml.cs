@@ -6,9 +6,9 @@ using Wpf_SelvaVio.Plugin;
 using SeldeVo;
 using SeldeVo.MFLC;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Microsoft.Win32;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using LogViewer.Core;
 
 namespace Wpf_SelvaVio.MFLC.Settings
@@ -40,14 +40,15 @@ namespace Wpf_SelvaVio.MFLC.Settings
 
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            // The supply source comes from PSU_REFRESH, while the voltages, current and power come
-            // from PSU_SUPPLIES. Other commands are ignored.
+            // The supply source comes from the status, while the voltages, current and power come
+            // from the voltage and current replies. Other commands are ignored.
             switch((Cmd)e.Command)
             {
-                case Cmd.PSU_REFRESH:
+                case Cmd.STATUS_EXT:
                     UpdateSupplySource();
                     break;
-                case Cmd.PSU_SUPPLIES:
+                case Cmd.V_MONITOR:
+                case Cmd.CURRENT:
                     UpdateSupplies();
                     break;
             }

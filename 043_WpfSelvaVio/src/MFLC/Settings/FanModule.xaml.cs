@@ -3,9 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Wpf_SelvaVio.Plugin;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using SeldeVo.MFLC;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 
 
 namespace Wpf_SelvaVio.MFLC.Settings
@@ -63,13 +63,13 @@ namespace Wpf_SelvaVio.MFLC.Settings
             Cmd cmd = (Cmd)e.Command;
             switch (cmd)
             {
-                case Cmd.RD_STATUS:
-                case Cmd.RD_STATUS_FX8:
+                case Cmd.STATUS:
+                case Cmd.STATUS_EXT:
                     {
                         this.UpdateDataValidLed();
                     }
                     break;
-                case Cmd.WR_CH_ENABLE:
+                case Cmd.FAN_MOD:
                     {
                         if (e.SubCommand == 0)
                         {
@@ -95,7 +95,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
 
             // Only fan parameter reads refresh temperatures and fans. Other fan module commands
             // leave the page unchanged.
-            if ((Cmd)e.Command == Cmd.RD_FAN_PARMS)
+            if ((Cmd)e.Command == Cmd.STATUS)
             {
                 this.UpdateTemperatures();
                 this.UpdateFans();
@@ -209,17 +209,17 @@ namespace Wpf_SelvaVio.MFLC.Settings
                             ledStatus.ColorOn = Colors.DarkGray;
                             ledStatus.ToolTip = "Fan stopped";
                         } break;
-                    case SeldeVo.MFLC.FanModule.FanStatus.Working:
+                    case SeldeVo.MFLC.FanModule.FanStatus.Running:
                         {
                             ledStatus.ColorOn = Colors.Green; 
                             ledStatus.ToolTip = "Fan is working properly";
                         }break;
-                    case SeldeVo.MFLC.FanModule.FanStatus.NotWorkingIncrementing:
+                    case SeldeVo.MFLC.FanModule.FanStatus.IncDuty:
                         {
                             ledStatus.ColorOn = Colors.Yellow;
                             ledStatus.ToolTip = "Fan not working: incrementing speed...";
                         } break;
-                    case SeldeVo.MFLC.FanModule.FanStatus.NotWorking:
+                    case SeldeVo.MFLC.FanModule.FanStatus.Alarm:
                         {
                             ledStatus.ColorOn = (Color)this.Resources["LedRedColor"];
                             ledStatus.ToolTip = "Fan not working";

@@ -4,8 +4,8 @@ using System.Windows.Controls;
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MFLC;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
 
 namespace Wpf_SelvaVio.MFLC.Settings
 {

@@ -4,8 +4,8 @@ using System.Windows.Controls;
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MFLC;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
 
 namespace Wpf_SelvaVio.MFLC.Settings
 {
@@ -25,7 +25,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
             // the remote IP of the Ethernet connection.
             if (_device.IsConnectedThroughSlaveManager)
             {
-                this.txtIP.Text = _device.RemoteControlledDevice.DeviceIP.ToString().Trim();
+                this.txtIP.Text = ((Norberio.RemoteControl.IRemotableDevice)_device).MasterManagerIp.ToString().Trim();
             }
             else
             {

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Wpf_SelvaVio.Plugin;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using SeldeVo.MFLC;
 using Norberio.Common;
 
@@ -36,7 +36,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
             // CurrentMin 20 and CurrentMax 80 show as "20 : 80 mA".
             switch (_opticalChannel.Type)
             {
-                case ChType.Tx:
+                case ChType.TX:
                     {
                         OptChTx.TxLaserCalData laserData = (OptChTx.TxLaserCalData)_opticalChannel.Laser;
                         txtCurrentLimits.Text = string.Format("{0} : {1} mA",
@@ -47,7 +47,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
                         txtOffsetGain.Text = "-";
                     }
                     break;
-                case ChType.Rx:
+                case ChType.RX:
                     {
                         OptChRx.RxLaserCalData laserData = (OptChRx.RxLaserCalData)_opticalChannel.Laser;
                         txtCurrentLimits.Text = "-";

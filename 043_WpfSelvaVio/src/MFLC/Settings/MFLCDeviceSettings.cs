@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 using SeldeVo;
 using Wpf_SelvaVio.Plugin;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using SeldeVo.MFLC;
 
 
@@ -71,7 +71,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
         {
             bool retValue = false;
 
-            if (_opticalChannel != null && _opticalChannel.Type == ChType.Tx)
+            if (_opticalChannel != null && _opticalChannel.Type == ChType.TX)
             {
                 OptChTx optChTx = _opticalChannel as OptChTx;
                 // All three conditions must hold. BandPassFilter is consulted only once

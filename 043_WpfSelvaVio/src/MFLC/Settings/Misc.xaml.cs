@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using SeldeVo;
 using SeldeVo.MTP60;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.UC;
 
@@ -54,19 +54,20 @@ namespace Wpf_SelvaVio.MFLC.Settings
         {
             switch ((Cmd)e.Command)
             {
-                case Cmd.NET_HOST_MOD_DISPLAY:
+                case Cmd.DISPLAY:
                     UpdateDisplay();
                     break;
 
-                case Cmd.NET_HOST_MOD_MODE:
+                case Cmd.LOCK:
                     UpdateMiscLock();
                     break;
 
-                case Cmd.NET_HOST_MOD_DIAGNOSTIC:
-                    // The diagnostic command carries both the blink state and the alarm enable, so
-                    // the sub-command selects which control to refresh.
-                    if (e.SubCommand == (int)DiagSubType.NET_HOST_MOD_SUBMOD_MODEVICEBLINK) UpdateIdentify();
-                    else if (e.SubCommand == (int)OtherSubType.NET_HOST_MOD_SUBMOD_SET_EN_DIS) UpdateHiOptPwrAlarmEnable(); // the enable/disable high optical power alarm was set in the diagnostics parameter
+                case Cmd.BLINK:
+                case Cmd.ALARM:
+                    // The blink state and the alarm enable come with their own commands; the
+                    // sub-command selects which control to refresh.
+                    if ((Cmd)e.Command == Cmd.BLINK && e.SubCommand == (int)SubCmd.BLINK_ACTIVATE) UpdateIdentify();
+                    else if ((Cmd)e.Command == Cmd.ALARM && e.SubCommand == (int)SubCmd.ALARM_ENABLE) UpdateHiOptPwrAlarmEnable();
                     break;
             }
         }

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using SeldeVo.MFLC;
+using PowerModule = SeldeVo.MFLC.PowerModule;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MFLC.Settings
@@ -34,12 +35,12 @@ namespace Wpf_SelvaVio.MFLC.Settings
             // Each supply is shown as the ToString text of its entry in EnabledPowerSupplies, one
             // TextBlock per SupplyId, so a new supply needs both a line here and a row in the
             // XAML.
-            DeviceSetting.SetValue(txt24V, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.V24].ToString());
-            DeviceSetting.SetValue(txt48V, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.V48].ToString());
-            DeviceSetting.SetValue(txtLead, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.Lead].ToString());
-            DeviceSetting.SetValue(txtExternal, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.External].ToString());
-            DeviceSetting.SetValue(txtLithium1, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.Lithium1].ToString());
-            DeviceSetting.SetValue(txtLithium2, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.Lithium2].ToString());
+            DeviceSetting.SetValue(txt24V, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.Supply24V].ToString());
+            DeviceSetting.SetValue(txt48V, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.Supply48V].ToString());
+            DeviceSetting.SetValue(txtLead, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.SupplyLead].ToString());
+            DeviceSetting.SetValue(txtExternal, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.SupplyExt].ToString());
+            DeviceSetting.SetValue(txtLithium1, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.SupplyLithium1].ToString());
+            DeviceSetting.SetValue(txtLithium2, _proc.PowerModule.Config.EnabledPowerSupplies[PowerModule.SupplyId.SupplyLithium2].ToString());
         }
 
     }

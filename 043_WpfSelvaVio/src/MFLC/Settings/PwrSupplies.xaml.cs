@@ -7,9 +7,9 @@ using Wpf_SelvaVio.Plugin;
 using SeldeVo;
 using SeldeVo.MFLC;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
+using static Norberio.Protocol.Msg;
 using Microsoft.Win32;
-using Norberio.Protocol.NETv2Msg;
+using static Norberio.Protocol.NETv2Msg;
 using MahApps.Metro.Controls.Dialogs;
 using Convert = System.Convert;
 
@@ -43,13 +43,13 @@ namespace Wpf_SelvaVio.MFLC.Settings
         /// </summary>
         private void InitilizeDisplay()
         {
-            updPriAlarmTh.Minimum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Min;
-            updPriAlarmTh.Maximum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Max;
-            updPriAlarmTh.Interval = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Step;
+            updPriAlarmTh.Minimum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Min;
+            updPriAlarmTh.Maximum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Max;
+            updPriAlarmTh.Interval = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Step;
 
-            updSecAlarmTh.Minimum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Min;
-            updSecAlarmTh.Maximum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Max;
-            updSecAlarmTh.Interval = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Step;
+            updSecAlarmTh.Minimum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Min;
+            updSecAlarmTh.Maximum = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Max;
+            updSecAlarmTh.Interval = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Step;
         }
         #endregion
 
@@ -59,17 +59,17 @@ namespace Wpf_SelvaVio.MFLC.Settings
         {
             // Only PSU_SUPPLIES replies matter here. Any other command leaves this panel
             // unchanged.
-            if ((Cmd)e.Command == Cmd.PSU_SUPPLIES)
+            if ((Cmd)e.Command == Cmd.PWR_SUPPLY)
             {
                 switch((SubCmd)e.SubCommand)
                 {
                     // A primary-channel read reply refreshes both the primary and the secondary
                     // rows.
-                    case SubCmd.PSU_SUPPLIES_READ_CHS_PRIMARY:
+                    case SubCmd.PWR_SUPPLY_TH:
                         UpdateExtPrim();
                         UpdateExtSec();
                         break;
-                    case SubCmd.PSU_SUPPLIES_READ_SHARE_POWERSUPPLIES:
+                    case SubCmd.PWR_SUPPLY_SHARE:
                         UpdateShareAlim();
                         break;
                 }
@@ -85,11 +85,11 @@ namespace Wpf_SelvaVio.MFLC.Settings
         /// </summary>
         protected override void EvidenceChanges()
         {
-            DeviceSetting.CheckChanged(chkPriAlarmEn, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Value[0] > 0);
-            DeviceSetting.CheckChanged(updPriAlarmTh, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Value[0]);
+            DeviceSetting.CheckChanged(chkPriAlarmEn, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Value[0] > 0);
+            DeviceSetting.CheckChanged(updPriAlarmTh, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Value[0]);
 
-            DeviceSetting.CheckChanged(chkSecAlarmEn, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Value[0] > 0);
-            DeviceSetting.CheckChanged(updSecAlarmTh, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Value[0]);
+            DeviceSetting.CheckChanged(chkSecAlarmEn, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Value[0] > 0);
+            DeviceSetting.CheckChanged(updSecAlarmTh, _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Value[0]);
 
             base.EvidenceChanges();
         }
@@ -109,7 +109,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
         private void UpdateExtPrim()
         {
             // A threshold of 0 means the alarm is disabled, so the checkbox follows "value > 0".
-            double val = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Value[0];
+            double val = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Value[0];
             DeviceSetting.SetValue(chkPriAlarmEn, val > 0.0);
 
             // A 0 threshold would fall outside the spinner range, so the spinner shows its Minimum
@@ -125,7 +125,7 @@ namespace Wpf_SelvaVio.MFLC.Settings
         {
             // Same rule as the primary row: 0 means disabled, and the spinner falls back to its
             // Minimum.
-            double val = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Value[0];
+            double val = _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Value[0];
             DeviceSetting.SetValue(chkSecAlarmEn, val > 0.0);
 
             if (val == 0.0)
@@ -171,9 +171,9 @@ namespace Wpf_SelvaVio.MFLC.Settings
                 // if the device currently holds a nonzero value.
                 if (chkPriAlarmEn.IsChecked.Value == false)
                 {
-                    if (_proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Value[0] > 0.0)
+                    if (_proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Value[0] > 0.0)
                     {
-                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Primary, 0, 0);
+                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Pri, 0, 0);
                         hasChanged = true;
                     }
                 }
@@ -181,9 +181,9 @@ namespace Wpf_SelvaVio.MFLC.Settings
                 {
                     double val = (double)updPriAlarmTh.Value;
 
-                    if (val != _proc.PwrSuppliesTh[(int)PwrSupplySrc.Primary].Value[0])
+                    if (val != _proc.PwrSuppliesTh[(int)PwrSupplySrc.Pri].Value[0])
                     {
-                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Primary, 0, val);
+                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Pri, 0, val);
                         hasChanged = true;
                     }
                 }
@@ -202,9 +202,9 @@ namespace Wpf_SelvaVio.MFLC.Settings
                 // holds a nonzero threshold.
                 if (chkSecAlarmEn.IsChecked.Value == false)
                 {
-                    if (_proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Value[0] > 0.0)
+                    if (_proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Value[0] > 0.0)
                     {
-                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Secondary, 0, 0);
+                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Sec, 0, 0);
                         hasChanged = true;
                     }
                 }
@@ -212,9 +212,9 @@ namespace Wpf_SelvaVio.MFLC.Settings
                 {
                     double val = (double)updSecAlarmTh.Value;
 
-                    if (val != _proc.PwrSuppliesTh[(int)PwrSupplySrc.Secondary].Value[0])
+                    if (val != _proc.PwrSuppliesTh[(int)PwrSupplySrc.Sec].Value[0])
                     {
-                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Secondary, 0, val);
+                        _proc.SendCmd_WritePwrSupplyAlarmTh(PwrSupplySrc.Sec, 0, val);
                         hasChanged = true;
                     }
                 }

@@ -45,7 +45,7 @@ namespace Wpf_SelvaVio.MPA221.Settings
         /// </summary>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            if ((NETv2Msg.Cmd)e.Command == NETv2Msg.Cmd.TX_NAME_GET)
+            if ((NETv2Msg.Cmd)e.Command == NETv2Msg.Cmd.NAME)
                 UpdateName();
         }
 

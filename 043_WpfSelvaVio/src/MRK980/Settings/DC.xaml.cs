@@ -4,8 +4,8 @@ using System.Windows.Controls;
 using Norberio;
 using SeldeVo;
 using SeldeVo.DataList;
-using Norberio.MRK980;
-using Norberio.Protocol.Msg;
+using SeldeVo.MRK980;
+using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.MRK980;
 
 namespace Wpf_SelvaVio.MRK980.Settings
@@ -153,7 +153,7 @@ namespace Wpf_SelvaVio.MRK980.Settings
         private double GetAlarmTh()
         {
             // Converts millivolts to volts rounded to two decimals, so 12500 gives 12.5.
-            return Math.Round(Parameter.GetIntValue(_proc.Parameters[2]) / 1000.0, 2);
+            return Math.Round(_proc.Parameters[2].GetIntValue() / 1000.0, 2);
         }
 
         /// <summary>

@@ -8,9 +8,9 @@ using SeldeVo;
 using SeldeVo.MTK952;
 using static SeldeVo.MTK952.RfTx;
 using Norberio.Protocol;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
-using Norberio.Protocol.Transport;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
+using Norberio.Transport;
 
 using Wpf_SelvaVio.Plugin;
 

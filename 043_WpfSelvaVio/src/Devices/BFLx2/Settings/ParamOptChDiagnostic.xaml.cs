@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using Brarolio.Core.DataList;
 using SeldeVo.BFLx2;
-using SeldeVo.BFLx2.DataId;
+using static SeldeVo.BFLx2.DataId;
 using SeldeVo.Extensions;
 using Wpf_SelvaVio.Plugin;
 

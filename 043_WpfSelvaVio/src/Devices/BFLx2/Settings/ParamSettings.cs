@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using Brarolio.Core.DataList;
-using SeldeVo.BFLx2.DataList;
+using SeldeVo.BFLx2;
 using SeldeVo.Extensions;
 using Wpf_SelvaVio.Plugin;
 using UserId = SeldeVo.BFLx2.DataId.UserBasic.UserId;
@@ -39,35 +39,35 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
         protected override void IntilizeControls()
         {
             //boolean
-            DeviceSetting.InitializeComboBox(cmbBtEn, _proc.UserParameters[(uint)UserId.BtEn]);
-            DeviceSetting.InitializeComboBox(cmbSfpEn, _proc.UserParameters[(uint)UserId.SfpEn]);
+            DeviceSetting.InitializeComboBox(cmbBtEn, _proc.UserParameters[(uint)UserId.BT_ENABLE]);
+            DeviceSetting.InitializeComboBox(cmbSfpEn, _proc.UserParameters[(uint)UserId.SFP_ENABLE]);
             // Detection is read once. Later changes to this parameter are not reflected, because
             // the handler has no case for it.
-            txtSfpDetected.Text = _proc.UserParameters[(uint)UserId.SfpDetected].GetBoolean()
+            txtSfpDetected.Text = _proc.UserParameters[(uint)UserId.SFP_DETECT].GetBoolean()
                 ? "Yes"
                 : "No";
-            txtSfpFactoryModel.Text = _proc.UserParameters[(uint)UserId.SfpModel].GetStringValue();
-            txtSfpFactoryType.Text = _proc.UserParameters[(uint)UserId.SfpType].GetStringValue();
-            txtSfpFactoryWavelength.Text = _proc.UserParameters[(uint)UserId.SfpWavelength].GetStringValue();
-            InitializeTextBox(txtSfpUserModel, _proc.UserParameters[(uint)UserId.SfpUserModel]);
-            InitializeTextBox(txtSfpUserType, _proc.UserParameters[(uint)UserId.SfpUserType]);
-            InitializeTextBox(txtSfpUserWavelength, _proc.UserParameters[(uint)UserId.SfpUserWavelength]);
+            txtSfpFactoryModel.Text = _proc.UserParameters[(uint)UserId.SFP_MODEL].GetStringValue();
+            txtSfpFactoryType.Text = _proc.UserParameters[(uint)UserId.SFP_TYPE].GetStringValue();
+            txtSfpFactoryWavelength.Text = _proc.UserParameters[(uint)UserId.SFP_WAVELENGTH].GetStringValue();
+            InitializeTextBox(txtSfpUserModel, _proc.UserParameters[(uint)UserId.SFP_USER_MODEL]);
+            InitializeTextBox(txtSfpUserType, _proc.UserParameters[(uint)UserId.SFP_USER_TYPE]);
+            InitializeTextBox(txtSfpUserWavelength, _proc.UserParameters[(uint)UserId.SFP_USER_WAVELENGTH]);
 
             //uint8
-            DeviceSetting.InitializeNumericUpDown(updLedBrightness, _proc.UserParameters[(uint)UserId.LedBrightness]);
+            DeviceSetting.InitializeNumericUpDown(updLedBrightness, _proc.UserParameters[(uint)UserId.LED_BRIGHTNESS]);
 
             //enum
-            DeviceSetting.InitializeComboBox(cmbLedStyle, _proc.UserParameters[(uint)UserId.LedStyle],_proc.DataList.Enums);
+            DeviceSetting.InitializeComboBox(cmbLedStyle, _proc.UserParameters[(uint)UserId.LED_STYLE],_proc.DataList.Enums);
 
             //uint8
-            DeviceSetting.InitializeNumericUpDown(updDpyBrightness, _proc.UserParameters[(uint)UserId.DpyBrightness]);
+            DeviceSetting.InitializeNumericUpDown(updDpyBrightness, _proc.UserParameters[(uint)UserId.DPY_BRIGHTNESS]);
             
             //uint16
-            DeviceSetting.InitializeNumericUpDown(updDpyLowTimeout, _proc.UserParameters[(uint)UserId.DpyLowTimeout]);
-            DeviceSetting.InitializeNumericUpDown(updDpyOffTimeout, _proc.UserParameters[(uint)UserId.DpyOffTimeout]);
+            DeviceSetting.InitializeNumericUpDown(updDpyLowTimeout, _proc.UserParameters[(uint)UserId.DPY_LOW_TIMEOUT]);
+            DeviceSetting.InitializeNumericUpDown(updDpyOffTimeout, _proc.UserParameters[(uint)UserId.DPY_OFF_TIMEOUT]);
             
             //byte
-            DeviceSetting.InitializeComboBox(cmbDpyLockTimeout, _proc.UserParameters[(uint)UserId.DpyLockTimeout]);
+            DeviceSetting.InitializeComboBox(cmbDpyLockTimeout, _proc.UserParameters[(uint)UserId.DPY_LOCK_TIMEOUT]);
             // This discards whatever items InitializeComboBox added for this parameter. The lock
             // timeout offers only these four fixed choices, and each Tag holds the raw value: OFF
             // is 0, and the others are seconds.
@@ -93,8 +93,8 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
                 Tag = 60
             });
 
-            DeviceSetting.InitializeComboBox(cmbDcInAlarmEn, _proc.UserParameters[(uint)UserId.DcInAlarmEn]);
-            var th = _proc.UserParameters[(uint) UserId.DcInAlarmTh] as NumericParameter;
+            DeviceSetting.InitializeComboBox(cmbDcInAlarmEn, _proc.UserParameters[(uint)UserId.VIN_USER_ALARM_EN]);
+            var th = _proc.UserParameters[(uint) UserId.VIN_USER_THRESHOLD_LOW] as NumericParameter;
             // If the threshold is not a NumericParameter, the up-down keeps its default range and
             // step.
             if (th != null)
@@ -157,43 +157,43 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
             // read in IntilizeControls.
             switch ((UserId)parameter.ID)
             {
-                case UserId.DpyBrightness:
+                case UserId.DPY_BRIGHTNESS:
                     UpdateDisplayBrightness();
                     break;
-                case UserId.DpyLowTimeout:
+                case UserId.DPY_LOW_TIMEOUT:
                     UpdateDisplayLowTimeout();
                     break;
-                case UserId.DpyOffTimeout:
+                case UserId.DPY_OFF_TIMEOUT:
                     UpdateDisplayOffTimeout();
                     break;
-                case UserId.DpyLockTimeout:
+                case UserId.DPY_LOCK_TIMEOUT:
                     UpdateDisplayLockTimeout();
                     break;
-                case UserId.LedBrightness:
+                case UserId.LED_BRIGHTNESS:
                     UpdateLedBrightness();
                     break;
-                case UserId.LedStyle:
+                case UserId.LED_STYLE:
                     UpdateLedStyle();
                     break;
-                case UserId.BtEn:
+                case UserId.BT_ENABLE:
                     UpdateBt();
                     break;
-                case UserId.SfpEn:
+                case UserId.SFP_ENABLE:
                     UpdateSfp();
                     break;
-                case UserId.DcInAlarmEn:
+                case UserId.VIN_USER_ALARM_EN:
                     UpdateDcInAlarmEn();
                     break;
-                case UserId.DcInAlarmTh:
+                case UserId.VIN_USER_THRESHOLD_LOW:
                     UpdateDcInAlarmTh();
                     break;
-                case UserId.SfpUserModel:
+                case UserId.SFP_USER_MODEL:
                     UpdateSfpUserModel();
                     break;
-                case UserId.SfpUserType:
+                case UserId.SFP_USER_TYPE:
                     UpdateSfpUserType();
                     break;
-                case UserId.SfpUserWavelength:
+                case UserId.SFP_USER_WAVELENGTH:
                     UpdateSfpUserWavelength();
                     break;
                 default:
@@ -241,7 +241,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
             DeviceSetting.CheckChanged(txtSfpUserWavelength);
             DeviceSetting.CheckChanged(cmbDcInAlarmEn);
 
-            var th = _proc.UserParameters[(uint)UserId.DcInAlarmTh] as NumericParameter;
+            var th = _proc.UserParameters[(uint)UserId.VIN_USER_THRESHOLD_LOW] as NumericParameter;
             if (th != null)
             {
                 // The comparison value must be in the same volt scale as the control, or every
@@ -327,7 +327,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
         /// </summary>
         private void UpdateDcInAlarmTh()
         {
-            var th = _proc.UserParameters[(uint)UserId.DcInAlarmTh] as NumericParameter;
+            var th = _proc.UserParameters[(uint)UserId.VIN_USER_THRESHOLD_LOW] as NumericParameter;
             if (th != null)
             {
                 // The same divide by 1000 as in IntilizeControls keeps the displayed value
@@ -371,7 +371,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 
             packetSent |= UpdateParameter(cmbDcInAlarmEn);
 
-            var th = _proc.UserParameters[(uint)UserId.DcInAlarmTh] as NumericParameter;
+            var th = _proc.UserParameters[(uint)UserId.VIN_USER_THRESHOLD_LOW] as NumericParameter;
             if (th != null && updDcInAlarmTh.Value.HasValue)
             {
                 // This converts the volts shown back to the stored scale, so 12.5 becomes 12500. A

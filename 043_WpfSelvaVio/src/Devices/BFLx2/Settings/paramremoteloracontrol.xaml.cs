@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Brarolio.Core.Data;
 using Brarolio.Core.DataList;
 using SeldeVo.BFLx2;
-using Wpf_SelvaVio.Devices.BFLx2.Controls;
+using Wpf_SelvaVio.Devices.BFLx2;
 
 namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 {
@@ -55,7 +55,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
                 return;
             }
 
-            if (sender is Parameter param && param.DomainId == (int)DataDomain.Domain.User)
+            if (sender is Parameter param && param.DomainId == (int)DataId.DomainId.USER)
             {
                 DataId.UserBasic.UserId userId = (DataId.UserBasic.UserId)param.ID;
                 switch (userId)
@@ -92,7 +92,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
             // ControlControlCommandLora user parameter.
             var value = new[] { address, command };
 
-            _proc.SendCmd_DataListWriteData(_proc.UserParameters[DataId.User.ControlControlCommandLora], value);
+            _proc.SendCmd_DataListWriteData(_proc.UserParameters[(uint)DataId.UserBasic.UserId.LORA_RMT_MASTER_SEND_CMD], value);
         }
 
         #region Interface Events

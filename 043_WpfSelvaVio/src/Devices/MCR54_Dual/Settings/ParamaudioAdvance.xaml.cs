@@ -8,9 +8,6 @@ using SeldeVo;
 
 using SeldeVo.MCR54_Dual;
 using static Wpf_SelvaVio.Plugin.DeviceSetting;
-using Tibbo.ABS;
-using SelvaVio.DevicePlugins;
-using static SelvaVio.DevicePlugins.DevicePluginMCR54_dual;
 
 namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 {
@@ -121,7 +118,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             {
                 // Receiver parameters are subscribed as well, but only those whose domain is Proc1
                 // get past this check.
-                if (((DevicePluginMCR54_dual.DualDomain)par.DomainId) != DevicePluginMCR54_dual.DualDomain.Proc1) return;
+                if (par.DomainId != DataId.UserBasic.DOMAIN_ID) return;
                 switch (par.ID)
                 {
                     // A new Base1 or Top selection re-requests the visibility, enabled and

@@ -7,8 +7,6 @@ using SeldeVo.MCR54_Dual;
 
 using static Wpf_SelvaVio.Plugin.DeviceSetting;
 using System.Threading;
-using SelvaVio.DevicePlugins;
-using static SelvaVio.DevicePlugins.DevicePluginMCR54_dual;
 
 namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 {
@@ -79,7 +77,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             if (sender is Parameter par)
             {
-                if (((DevicePluginMCR54_dual.DualDomain)par.DomainId) != DevicePluginMCR54_dual.DualDomain.Proc1) return;
+                if (par.DomainId != DataId.UserBasic.DOMAIN_ID) return;
                 switch (par.ID)
                 {
                     case 23:

@@ -3,8 +3,6 @@ using SeldeVo.DataList;
 using SeldeVo.MCR54_Dual;
 
 using static Wpf_SelvaVio.Plugin.DeviceSetting;
-using SelvaVio.DevicePlugins;
-using static SelvaVio.DevicePlugins.DevicePluginMCR54_dual;
 
 namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 {
@@ -73,7 +71,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             {
                 // Parameters outside the Proc1 domain are ignored, even when their ID matches a
                 // voltage ID below.
-                if (((DevicePluginMCR54_dual.DualDomain)par.DomainId) != DevicePluginMCR54_dual.DualDomain.Proc1) return;
+                if (par.DomainId != DataId.UserBasic.DOMAIN_ID) return;
                 switch (par.ID)
                 {
                     // A change to any one of these refreshes all six main rails at once, which

@@ -1,6 +1,5 @@
 using System;
 using Brarolio.Core.DataList;
-using Brarolio.Core.Helpers;
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MRK16;
@@ -16,6 +15,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
     public abstract class MRK16DeviceSettings : DeviceSetting
     {
         protected Proc _proc;
+        protected int _chIndex => ChIndex;
 
         protected override void InitDevice()
         {
@@ -54,6 +54,16 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         {
             // The value is in millivolts and shown with two decimals, so 3300 becomes "3.30 V".
             control.Text = $"{Math.Round(param.GetDoubleValue() / 1000, 2):F2} V";
+        }
+
+        protected static void UpdateTemp(TextBlock control, Parameter param)
+        {
+            control.Text = Formatter.Temperature(param.GetDoubleValue());
+        }
+
+        protected void UpdateCurrentMilliAmpere(TextBlock control, Parameter param)
+        {
+            control.Text = Formatter.MilliAmpere(param.GetDoubleValue(), 0);
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using SeldeVo.MRK16;
-using SeldeVo.MRK16.DataId;
+using static SeldeVo.MRK16.DataId;
 using static Norberio.Protocol.Msg;
 using static Wpf_SelvaVio.Plugin.DeviceSetting;
 using UserId = SeldeVo.MRK16.DataId.UserBasic.UserId;
@@ -82,28 +82,28 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
                 for (int i = 0; i < chkEnable.Count; i++)
                 {
-                    var id = (uint)((int)UserId.Enable1 + _chIndex * 4);
+                    var id = (uint)((int)UserId.RX_1_PTT_EN + _chIndex * 4);
                     Console.WriteLine($"Enable[{i}].Key = {id}");
                     InitializeCheckBox(chkEnable[i], _proc.AudioParameters[i][id]);
                 }
 
                 for (int i = 0; i < cmbAnalog.Count; i++)
                 {
-                    var id = (uint)((int)UserId.Analog1 + _chIndex * 4);
+                    var id = (uint)((int)UserId.RX_1_PTT_AN_OUT + _chIndex * 4);
                     Console.WriteLine($"Analog[{i}].Key = {id}");
                     InitializeComboBox(cmbAnalog[i], _proc.AudioParameters[i][id], _proc.DataList.Enums);
                 }
 
                 for (int i = 0; i < cmbDante.Count; i++)
                 {
-                    var id = (uint)((int)UserId.Dante1 + _chIndex * 4);
+                    var id = (uint)((int)UserId.RX_1_PTT_DANTE_OUT + _chIndex * 4);
                     Console.WriteLine($"Dante[{i}].Key = {id}");
                     InitializeComboBox(cmbDante[i], _proc.AudioParameters[i][id], _proc.DataList.Enums);
                 }
 
                 for (int i = 0; i < cmbDigital.Count; i++)
                 {
-                    var id = (uint)((int)UserId.Digital1 + _chIndex * 4);
+                    var id = (uint)((int)UserId.RX_1_PTT_DIG_OUT + _chIndex * 4);
                     Console.WriteLine($"Digital[{i}].Key = {id}");
                     InitializeComboBox(cmbDigital[i], _proc.AudioParameters[i][id], _proc.DataList.Enums);
                 }
@@ -208,36 +208,36 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 {
                     switch ((UserId)p.ID)
                     {
-                        case UserId.Enable1:
-                        case UserId.Enable2:
-                        case UserId.Enable3:
-                        case UserId.Enable4:
+                        case UserId.RX_1_PTT_EN:
+                        case UserId.RX_2_PTT_EN:
+                        case UserId.RX_3_PTT_EN:
+                        case UserId.RX_4_PTT_EN:
                             {
-                                UpdateEnable((p.ID - (int)UserId.Enable1) / 4);
+                                UpdateEnable((p.ID - (int)UserId.RX_1_PTT_EN) / 4);
                                 break;
                             }
-                        case UserId.Analog1:
-                        case UserId.Analog2:
-                        case UserId.Analog3:
-                        case UserId.Analog4:
+                        case UserId.RX_1_PTT_AN_OUT:
+                        case UserId.RX_2_PTT_AN_OUT:
+                        case UserId.RX_3_PTT_AN_OUT:
+                        case UserId.RX_4_PTT_AN_OUT:
                             {
-                                UpdateAnalog((p.ID - (int)UserId.Analog1) / 4);
+                                UpdateAnalog((p.ID - (int)UserId.RX_1_PTT_AN_OUT) / 4);
                                 break;
                             }
-                        case UserId.Digital1:
-                        case UserId.Digital2:
-                        case UserId.Digital3:
-                        case UserId.Digital4:
+                        case UserId.RX_1_PTT_DIG_OUT:
+                        case UserId.RX_2_PTT_DIG_OUT:
+                        case UserId.RX_3_PTT_DIG_OUT:
+                        case UserId.RX_4_PTT_DIG_OUT:
                             {
-                                UpdateDigital((p.ID - (int)UserId.Digital1) / 4);
+                                UpdateDigital((p.ID - (int)UserId.RX_1_PTT_DIG_OUT) / 4);
                                 break;
                             }
-                        case UserId.Dante1:
-                        case UserId.Dante2:
-                        case UserId.Dante3:
-                        case UserId.Dante4:
+                        case UserId.RX_1_PTT_DANTE_OUT:
+                        case UserId.RX_2_PTT_DANTE_OUT:
+                        case UserId.RX_3_PTT_DANTE_OUT:
+                        case UserId.RX_4_PTT_DANTE_OUT:
                             {
-                                UpdateDante((p.ID - (int)UserId.Dante1) / 4);
+                                UpdateDante((p.ID - (int)UserId.RX_1_PTT_DANTE_OUT) / 4);
                                 break;
                             }
                     }

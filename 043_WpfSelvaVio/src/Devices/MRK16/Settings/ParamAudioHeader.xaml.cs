@@ -1,7 +1,4 @@
 using Brarolio.Core.DataList;
-using Brarolio.Core.DataList.Mapping;
-using Brarolio.Core.Helpers;
-using Brarolio.Core.Localization;
 using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings

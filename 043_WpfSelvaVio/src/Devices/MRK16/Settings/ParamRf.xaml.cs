@@ -3,8 +3,7 @@ using SeldeVo;
 using SeldeVo.MRK16;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
-using Brarolio.Core.Utility;
-using SeldeVo.MRK16.DataId.UserBasic;
+using static SeldeVo.MRK16.DataId;
 using Brarolio.Core.DataList;
 using System.Windows.Media;
 using System.Windows;
@@ -43,21 +42,21 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             // and then sent.
             txtName.MaxLength = _antenna.Name.Size;
             this.InitializeTextBox(this.txtName,
-                _antenna.UserParameters[(uint)UserBasic.UserId.AntennaName]);
+                _antenna.UserParameters[(uint)UserBasic.UserId.ANTENNA_NAME]);
 
             // The displayed number is one-based: channel index 0 shows as 1, index 1 as 2.
             anntennaId.ID = _chIndex + 1;
 
-            DeviceSetting.InitializeCheckBox(this.chkOn, _antenna.UserParameters[(uint)UserBasic.UserId.AntennaOnOff]);
-            DeviceSetting.InitializeComboBox(this.cmbRf, this._antenna.UserParameters[(uint)UserBasic.UserId.RFOuput]);
+            DeviceSetting.InitializeCheckBox(this.chkOn, _antenna.UserParameters[(uint)UserBasic.UserId.ANTENNA_ON]);
+            DeviceSetting.InitializeComboBox(this.cmbRf, this._antenna.UserParameters[(uint)UserBasic.UserId.RF]);
             // Tag carries the enum value and Content is only the label. The RF list has no off
             // entry, while the booster list below starts with OFF.
             cmbRf.Items.Add(new ComboBoxItem() { Content = "A-", Tag = RF.A });
             cmbRf.Items.Add(new ComboBoxItem() { Content = "-B", Tag = RF.B });
             cmbRf.Items.Add(new ComboBoxItem() { Content = "AB", Tag = RF.AB });
 
-            DeviceSetting.InitializeComboBox(this.cmbBooster, this._antenna.UserParameters[(uint)UserBasic.UserId.Booster]);
-            cmbBooster.Items.Add(new ComboBoxItem() { Content = "OFF", Tag = Booster.OFF });
+            DeviceSetting.InitializeComboBox(this.cmbBooster, this._antenna.UserParameters[(uint)UserBasic.UserId.BOOSTER]);
+            cmbBooster.Items.Add(new ComboBoxItem() { Content = "OFF", Tag = Booster.Off });
             cmbBooster.Items.Add(new ComboBoxItem() { Content = "A-", Tag = Booster.A });
             cmbBooster.Items.Add(new ComboBoxItem() { Content = "-B", Tag = Booster.B });
             cmbBooster.Items.Add(new ComboBoxItem() { Content = "AB", Tag = Booster.AB });
@@ -133,37 +132,37 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
             switch (param.ID)
             {
-                case (uint)UserBasic.UserId.AntennaName:
+                case (int)UserBasic.UserId.ANTENNA_NAME:
                     UpdateAntennaName();
                     break;
-                case (uint)UserBasic.UserId.RFOuput:
+                case (int)UserBasic.UserId.RF:
                     UpdateRf();
                     break;
 
                 // The booster decides which voltage and current readouts are live and the colour
                 // of the antenna badge, so the on state is refreshed with it.
-                case (uint)UserBasic.UserId.Booster:
+                case (int)UserBasic.UserId.BOOSTER:
                     UpdateBooster();
                     UpdateAntennaOn();
                     break;
 
-                case (uint)UserBasic.UserId.AntennaOnOff:
+                case (int)UserBasic.UserId.ANTENNA_ON:
                     UpdateAntennaOn();
                     break;
 
-                case (uint)UserBasic.UserId.BoaVolt:
+                case (int)UserBasic.UserId.V_MEAS_A:
                     UpdateVoltA();
                     break;
 
-                case (uint)UserBasic.UserId.BobVolt:
+                case (int)UserBasic.UserId.V_MEAS_B:
                     UpdateVoltB();
                     break;
 
-                case (uint)UserBasic.UserId.BoaCurrent:
+                case (int)UserBasic.UserId.I_MEAS_A:
                     UpdateCurrentA();
                     break;
 
-                case (uint)UserBasic.UserId.BobCurrent:
+                case (int)UserBasic.UserId.I_MEAS_B:
                     UpdateCurrentB();
                     break;
             }
@@ -179,23 +178,23 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         private void UpdateAntennaName()
         {
-            this.txtName.SetValue();
+            DeviceSetting.SetValue(this.txtName);
         }
 
         private void UpdateAntennaOn()
         {
-            this.chkOn.SetValue();
+            DeviceSetting.SetValue(this.chkOn);
             UpdateAntennaIdColor();
         }
 
         private void UpdateRf()
         {
-            this.cmbRf.SetValue();
+            DeviceSetting.SetValue(this.cmbRf);
         }
 
         private void UpdateBooster()
         {
-            this.cmbBooster.SetValue();
+            DeviceSetting.SetValue(this.cmbBooster);
             UpdateVoltA();
             UpdateVoltB();
             UpdateCurrentA();
@@ -214,7 +213,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 case Booster.A:
                 case Booster.AB:
-                    UpdateVolt(this.txtVoltA, this._antenna.UserParameters[(uint)UserBasic.UserId.BoaVolt]);
+                    SetVolt(this.txtVoltA, this._antenna.UserParameters[(uint)UserBasic.UserId.V_MEAS_A]);
                     break;
                 default:
                     txtVoltA.Text = "-";
@@ -228,7 +227,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 case Booster.B:
                 case Booster.AB:
-                    UpdateVolt(this.txtVoltB, this._antenna.UserParameters[(uint)UserBasic.UserId.BobVolt]);
+                    SetVolt(this.txtVoltB, this._antenna.UserParameters[(uint)UserBasic.UserId.V_MEAS_B]);
                     break;
                 default:
                     txtVoltB.Text = "-";
@@ -242,7 +241,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 case Booster.A:
                 case Booster.AB:
-                    UpdateCurrentMilliAmpere(this.txtCurrA, this._antenna.UserParameters[(uint)UserBasic.UserId.BoaCurrent]);
+                    UpdateCurrentMilliAmpere(this.txtCurrA, this._antenna.UserParameters[(uint)UserBasic.UserId.I_MEAS_A]);
                     break;
                 default:
                     txtCurrA.Text = "-";
@@ -256,7 +255,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 case Booster.B:
                 case Booster.AB:
-                    UpdateCurrentMilliAmpere(this.txtCurrB, this._antenna.UserParameters[(uint)UserBasic.UserId.BobCurrent]);
+                    UpdateCurrentMilliAmpere(this.txtCurrB, this._antenna.UserParameters[(uint)UserBasic.UserId.I_MEAS_B]);
                     break;
                 default:
                     txtCurrB.Text = "-";
@@ -288,7 +287,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             if (overload)
                 return Brushes.Red;
 
-            if (_antenna.Booster != Booster.OFF)
+            if (_antenna.Booster != Booster.Off)
                 return Brushes.Blue;
 
             return Brushes.Green;

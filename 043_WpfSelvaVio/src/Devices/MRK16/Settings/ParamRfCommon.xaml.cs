@@ -1,6 +1,6 @@
 using SeldeVo;
 using SeldeVo.MRK16;
-using SeldeVo.MRK16.DataId.UserBasic;
+using static SeldeVo.MRK16.DataId;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 using Brarolio.Core.DataList;
@@ -27,7 +27,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             // Caps input at the size of the device's name field.
             txtName.MaxLength = _proc.Name.Size;
             this.InitializeTextBox(this.txtName,
-                this._proc.UserParameters[(uint)UserBasic.UserId.DeviceName]);
+                this._proc.UserParameters[(uint)UserBasic.UserId.DEVICE_NAME]);
         }
 
         public override void AttachEvents()
@@ -81,7 +81,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
             switch (param.ID)
             {
-                case (uint)UserBasic.UserId.DeviceName:
+                case (int)UserBasic.UserId.DEVICE_NAME:
                     UpdateName();
                     break;
             }
@@ -94,7 +94,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         private void UpdateName()
         {
-            this.txtName.SetValue();
+            DeviceSetting.SetValue(this.txtName);
         }
 
         public override bool Apply()

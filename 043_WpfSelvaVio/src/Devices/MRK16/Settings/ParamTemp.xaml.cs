@@ -1,5 +1,5 @@
 using Brarolio.Core.DataList;
-using SeldeVo.MRK16.DataId.UserBasic;
+using static SeldeVo.MRK16.DataId;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings
@@ -63,7 +63,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
             switch (param.ID)
             {
-                case (uint)UserBasic.UserId.MainTemp:
+                case (int)UserBasic.UserId.DIAGNO_TEMP_MB:
                     UpdateMain();
                     break;
             }
@@ -76,7 +76,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         private void UpdateMain()
         {
-            DeviceSetting.UpdateTemp(this.txtMainTemp, this._proc.UserParameters[(uint)UserBasic.UserId.MainTemp]);
+            UpdateTemp(this.txtMainTemp, this._proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_TEMP_MB]);
         }
     }
 }

@@ -2,7 +2,7 @@ using Brarolio.Core.DataList;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using SeldeVo.MRK16.DataId.UserBasic;
+using static SeldeVo.MRK16.DataId;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings
@@ -27,20 +27,20 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         {
             // Dictionary.Add throws on a duplicate key. This must therefore run once per instance,
             // and each ID must resolve to a distinct Parameter.
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V1P1], txt1V1);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V1P2], txt1V2);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V1P8], txt1V8);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V1P8A], txt1V8A);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_1V1], txt1V1);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_1V2], txt1V2);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_1V8], txt1V8);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_1V8_A], txt1V8A);
 
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V3P3], txt3V3);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V12], txt12VA);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.Vm12], txtm12VA);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V12R], txt12VRaw);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_3V3], txt3V3);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_12V_A], txt12VA);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_MINUS_12V_A], txtm12VA);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_12V_RAW], txt12VRaw);
 
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.V5P], txt5VHp);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.VSense], txtXlrVSense);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.BSense], txtXlrBattSense);
-            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.VRef], txtVRef);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_5V_HP], txt5VHp);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_V_XLR_SENSE], txtXlrVSense);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_XLR_BATT_SENSE], txtXlrBattSense);
+            _txtControls.Add(_proc.UserParameters[(uint)UserBasic.UserId.DIAGNO_VREF], txtVRef);
         }
 
         public override void AttachEvents()
@@ -85,22 +85,22 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             // absent from _txtControls makes the indexer throw KeyNotFoundException.
             switch ((UserBasic.UserId)param.ID)
             {
-                case UserBasic.UserId.V1P1:
-                case UserBasic.UserId.V1P2:
-                case UserBasic.UserId.V1P8:
-                case UserBasic.UserId.V1P8A:
+                case UserBasic.UserId.DIAGNO_1V1:
+                case UserBasic.UserId.DIAGNO_1V2:
+                case UserBasic.UserId.DIAGNO_1V8:
+                case UserBasic.UserId.DIAGNO_1V8_A:
 
-                case UserBasic.UserId.V3P3:
+                case UserBasic.UserId.DIAGNO_3V3:
 
-                case UserBasic.UserId.V12:
-                case UserBasic.UserId.Vm12:
-                case UserBasic.UserId.V12R:
+                case UserBasic.UserId.DIAGNO_12V_A:
+                case UserBasic.UserId.DIAGNO_MINUS_12V_A:
+                case UserBasic.UserId.DIAGNO_12V_RAW:
 
-                case UserBasic.UserId.VSense:
-                case UserBasic.UserId.BSense:
-                case UserBasic.UserId.V5P:
-                case UserBasic.UserId.VRef:
-                    UpdateVolt(_txtControls[param], param);
+                case UserBasic.UserId.DIAGNO_V_XLR_SENSE:
+                case UserBasic.UserId.DIAGNO_XLR_BATT_SENSE:
+                case UserBasic.UserId.DIAGNO_5V_HP:
+                case UserBasic.UserId.DIAGNO_VREF:
+                    SetVolt(_txtControls[param], param);
                     break;
             }
         }
@@ -112,7 +112,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         {
             foreach (var control in _txtControls)
             {
-                UpdateVolt(control.Value, control.Key);
+                SetVolt(control.Value, control.Key);
             }
         }
     }

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows;
 using SeldeVo.xFA;
 using Wpf_SelvaVio.Plugin;
+using Wpf_SelvaVio.Plugin.AntennaDiscovery;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings
 {
@@ -46,7 +47,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
                 btnScanOnInput.Content = string.Format(
                     "Scan on input {0}...",
-                    _proc.GetInputName((AntennaInput)_initData.Channel));
+                    _proc.GetInputName(_initData.Channel));
                 cmbInput.Visibility = Visibility.Hidden;
             }
 
@@ -71,7 +72,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                     new ComboBoxItem()
                     {
                         // Label
-                        Content = _proc.GetInputName((AntennaInput)i),
+                        Content = _proc.GetInputName(i),
                         Tag = i
                     });
             }
@@ -128,11 +129,11 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         #region - Respond to DeviceDataChanged Events -
         protected override void _OnDeviceDataChanged(Msg.DataChangedEventArgs e)
         {
-            if (e.Group == (byte)Group.Scan)
+            if (e.Group == (byte)NETv21Msg.Group.Plm)
             {
                 switch ((NETv21Msg.Command)e.Command)
                 {
-                    case NETv21Msg.Command.ScanStatus:
+                    case NETv21Msg.Command.Plm_Discovery:
                         UpdateScan();
                         OnTreeViewEnableRequired();
 
@@ -142,13 +143,13 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                         {
                             txtScanCh.Text = "";
                             txtDevFound.Text = "";
-                            OnActivity(new ActivityEventArgs(ActivityType.Idle));
+                            OnActivity(new ActivityEventArgs(100));
                             txtScanCh.Text = "Scan completed. ";
                             txtDevFound.Text = "Please wait...";
                         }
                         break;
 
-                    case NETv21Msg.Command.ScanRunInfo:
+                    case NETv21Msg.Command.Plm_DiscoveryInfo:
                         // This uses the count stored by the last OnProc_ScanRunInfo event, which
                         // is reset to 0 when a scan starts. Counts 0 and 1 get their own wording
                         // and any other count gets the plural text.
@@ -171,7 +172,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                         }
                         break;
 
-                    case NETv21Msg.Command.AntennaScanMode:
+                    case NETv21Msg.Command.Plm_DiscoveryMode:
                         UpdateScanMode();
                         break;
                 }
@@ -290,7 +291,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 // The discovery mode is written before the start command, so the scan begins with
                 // the chosen mode.
                 _proc.SendCmd_WritePlmDiscoveryMode(mode);
-                _proc.SendCmd_SendCmd_WriteAntennaScanStart(ch);
+                _proc.SendCmd_WriteAntennaScanStart(ch);
             }
             catch (Exception ex)
             {
@@ -305,7 +306,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         void BtnStopScan_Click(object sender, RoutedEventArgs e)
         {
-            _proc.SendCmd_SendCmd_WriteAntennaScanStop();
+            _proc.SendCmd_WriteAntennaScanStop();
             // The device list is read right after stopping so the results gathered so far are
             // fetched.
             _proc.SendCmd_ReadPlmGetDevices();
@@ -323,7 +324,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 s = string.Format(
                     "All stored scan devices information on input {0} will be cleared.\n", 
-                    _proc.GetInputName((AntennaInput)_initData.Channel));
+                    _proc.GetInputName(_initData.Channel));
                 ch = (byte)_initData.Channel;
             }
             else
@@ -356,7 +357,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 return;
             }
 
-            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName((AntennaInput)e.ChRunning));
+            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName(e.ChRunning));
 
             // The count is kept for the completion message built when the device reports
             // ScanRunInfo.

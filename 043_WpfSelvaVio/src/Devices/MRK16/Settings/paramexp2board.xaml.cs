@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 using MahApps.Metro.IconPacks;
 using Brarolio.Core.DataList;
-using SeldeVo.MRK16.DataId;
+using static SeldeVo.MRK16.DataId;
 
 using Wpf_SelvaVio.Plugin;
 
@@ -28,9 +28,9 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             if (_proc.ExpBoardType != SeldeVo.MRK16.ExpBoardType.OpticalAmplifier)
                 this.rowT2.Height = new GridLength(0);
 
-            DeviceSetting.InitializeComboBox(cmbFiberOptActivation, _proc.UserParameters[UserBasic.FiberOpticsActivation]);
+            DeviceSetting.InitializeComboBox(cmbFiberOptActivation, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_ACTIVATION]);
 
-            lblSerial.Text = _proc.UserParameters[UserBasic.AuxBoardSerialNumber].GetStringValue();
+            lblSerial.Text = _proc.UserParameters[(uint)UserBasic.UserId.EXP2_SERIAL].GetStringValue();
             lblModel.Text = _proc.AuxBoardId.Model;
             lblHwRev.Text = _proc.AuxBoardId.HWRev.ToString();
             lblHwOpt.Text = _proc.AuxBoardId.Option.ToString();
@@ -71,26 +71,26 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 {
 
 
-                    case UserBasic.FiberOpticsActivation:
+                    case (int)UserBasic.UserId.EXP2_OPT_ACTIVATION:
                         // Voltage and power displays both depend on the activation state, so they
                         // are redrawn here as well as when their own parameters change.
                         UpdateFiberOpticaActivation();
-                        _proc.SendCmd_DataListReadData(_proc.UserParameters[UserBasic.FiberOpticsActivation]);
+                        _proc.SendCmd_DataListReadData(_proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_ACTIVATION]);
                         UpdateVoltages();
                         UpdateOpticalPowerLevels();
                         break;
 
-                    case UserBasic.OpticalPowerLevelA:
-                    case UserBasic.OpticalPowerLevelB:
+                    case (int)UserBasic.UserId.EXP2_OPT_LEV_A:
+                    case (int)UserBasic.UserId.EXP2_OPT_LEV_B:
                         UpdateOpticalPowerLevels();
                         break;
-                    case UserBasic.TemperatureSensorA:
-                    case UserBasic.TemperatureSensorB:
+                    case (int)UserBasic.UserId.EXP2_TEMP_PWR_SUPPLY:
+                    case (int)UserBasic.UserId.EXP2_TEMP_OPT_AMP:
                         UpdateTemp();
                         break;
 
-                    case UserBasic.Voltage3V3:
-                    case UserBasic.VoltageAMP:
+                    case (int)UserBasic.UserId.EXP2_VOLT_3V3:
+                    case (int)UserBasic.UserId.EXP2_VOLT_VAMP:
                         UpdateVoltages();
                         break;
 
@@ -122,10 +122,10 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         private void UpdateOpticalPowerLevels()
         {
             // With fibre optics off, both power readings show "-" instead of numbers.
-            if (_proc.UserParameters[UserBasic.FiberOpticsActivation].GetDoubleValue() != 0)
+            if (_proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_ACTIVATION].GetDoubleValue() != 0)
             {
-                UpdateOptPowerLevel(lblOptLevA, _proc.UserParameters[UserBasic.OpticalPowerLevelA]);
-                UpdateOptPowerLevel(lblOptLevB, _proc.UserParameters[UserBasic.OpticalPowerLevelB]);
+                UpdateOptPowerLevel(lblOptLevA, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_LEV_A]);
+                UpdateOptPowerLevel(lblOptLevB, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_LEV_B]);
             }
             else
             {
@@ -137,18 +137,18 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         private void UpdateTemp()
         {
-            DeviceSetting.UpdateTemp(txtT1, _proc.UserParameters[UserBasic.TemperatureSensorA]);
+            UpdateTemp(txtT1, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_TEMP_PWR_SUPPLY]);
 
             if (_proc.ExpBoardType == SeldeVo.MRK16.ExpBoardType.OpticalAmplifier)
-                DeviceSetting.UpdateTemp(txtT2, _proc.UserParameters[UserBasic.TemperatureSensorB]);
+                UpdateTemp(txtT2, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_TEMP_OPT_AMP]);
         }
 
 
         private void UpdateVoltages()
         {
-            SetVolt(txt3V3, _proc.UserParameters[UserBasic.Voltage3V3]);
-            if (_proc.UserParameters[UserBasic.FiberOpticsActivation].GetDoubleValue() > 0)
-                SetVolt(txtVAmp, _proc.UserParameters[UserBasic.VoltageAMP]);
+            SetVolt(txt3V3, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_VOLT_3V3]);
+            if (_proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_ACTIVATION].GetDoubleValue() > 0)
+                SetVolt(txtVAmp, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_VOLT_VAMP]);
             else
                 txtVAmp.Text = "-";
         }

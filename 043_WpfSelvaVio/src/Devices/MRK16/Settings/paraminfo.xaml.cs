@@ -5,8 +5,9 @@ using System.Windows.Controls;
 
 using SeldeVo;
 using SeldeVo.Extensions;
+using Brarolio.Core.DataList;
 using SeldeVo.MRK16;
-using SeldeVo.MRK16.DataId;
+using static SeldeVo.MRK16.DataId;
 using Norberio.Physical;
 
 using Wpf_SelvaVio.Plugin;
@@ -27,14 +28,14 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
         protected override void IntilizeControls()
         {
-            lblSerial.Text = _device.Serial();
-            lblVersion.Text = _device.ProductVer.Version();
-            lblMainOpt.Text = _device.HwOption();
-            lblMainHWrev.Text = _device.HwRev();
+            lblSerial.Text = Formatter.Serial(_device);
+            lblVersion.Text = Formatter.Version(_device.ProductVer);
+            lblMainOpt.Text = Formatter.HwOption(_device);
+            lblMainHWrev.Text = Formatter.HwRev(_device);
 
-            txtMac.Text = _proc.UserParameters[UserBasic.MacAddress].TextValue;
-            txtDanteMac1.Text = _proc.UserParameters[UserBasic.DanteMacAddressOut].TextValue;
-            txtDanteMac2.Text = _proc.UserParameters[UserBasic.DanteMacAddressIn].TextValue;
+            txtMac.Text = _proc.UserParameters[(uint)UserBasic.UserId.MAC_AD].TextValue;
+            txtDanteMac1.Text = _proc.UserParameters[(uint)UserBasic.UserId.DANTE1_MAC_AD].TextValue;
+            txtDanteMac2.Text = _proc.UserParameters[(uint)UserBasic.UserId.DANTE2_MAC_AD].TextValue;
 
 
             if (_device is IDeviceConnection connection)
@@ -42,7 +43,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 // Ethernet settings are editable only when the processor supports them and the
                 // connection goes over LAN. A device that is not an IDeviceConnection leaves this
                 // false, so Apply then writes nothing.
-                _ethSettingsEditable = _proc.AreEthSettingsSupported && connection.DevConnMgr.ConnectionData.LogicalPort == ConnectionData.LogicPort.LAN;
+                _ethSettingsEditable = _proc.AreEthSettingsSupported && connection.DevConnMgr.ConnectionData.LogicalPort == ConnectionData.LogicPort.Ethernet;
 
                 if (!_ethSettingsEditable)
                 {
@@ -54,11 +55,11 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             }
 
             // The checkbox is bound even when disabled, so it still shows the device value.
-            DeviceSetting.InitializeCheckBox(chkDhcp, _proc.UserParameters[UserBasic.EthDHCP]);
+            DeviceSetting.InitializeCheckBox(chkDhcp, _proc.UserParameters[(uint)UserBasic.UserId.DHCP]);
 
 
             // hide parameters not supported in a specific device
-            if (!_proc.UserParameters[UserBasic.EthDHCP].IsSupportedByTarget)
+            if (!_proc.UserParameters[(uint)UserBasic.UserId.DHCP].IsSupportedByTarget)
             {
                 // In a grid row MinHeight takes precedence over Height, so both are set to zero to
                 // collapse the row.
@@ -67,14 +68,14 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 this.chkDhcp.Visibility = Visibility.Collapsed;
             }
 
-            if (!_proc.UserParameters[UserBasic.EthStaticAddress].IsSupportedByTarget)
+            if (!_proc.UserParameters[(uint)UserBasic.UserId.STATIC_IP].IsSupportedByTarget)
             {
                 this.rowStaticIp.Height = new GridLength(0);
                 this.rowStaticIp.MinHeight = 0;
                 this.txtStaticIp.Visibility = Visibility.Collapsed;
             }
 
-            if (!_proc.UserParameters[UserBasic.EthNetMask].IsSupportedByTarget)
+            if (!_proc.UserParameters[(uint)UserBasic.UserId.NETMASK].IsSupportedByTarget)
             {
                 this.rowNetMask.Height = new GridLength(0);
                 this.rowNetMask.MinHeight = 0;
@@ -98,7 +99,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             // The panel is cleared first, so running initialization again does not duplicate the
             // board lines.
             pnlAuxBoards.Children.Clear();
-            if (_proc.Config.ExpBoard != ExpBoardType.NotPresent)
+            if (_proc.Config.ExpBoard != ExpBoardType.None)
                 pnlAuxBoards.Children.Add(new TextBlock()
                 {
                     HorizontalAlignment = HorizontalAlignment.Left,
@@ -173,13 +174,13 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             {
                 switch (param.ID)
                 {
-                    case UserBasic.EthDHCP:
+                    case (int)UserBasic.UserId.DHCP:
                         UpdateDhcp();
                         break;
-                    case UserBasic.EthStaticAddress:
+                    case (int)UserBasic.UserId.STATIC_IP:
                         UpdateStaticIp();
                         break;
-                    case UserBasic.EthNetMask:
+                    case (int)UserBasic.UserId.NETMASK:
                         UpdateSubnet();
                         break;
 
@@ -189,8 +190,8 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         }
 
         private void UpdateDhcp() { DeviceSetting.SetValue(chkDhcp); }
-        private void UpdateStaticIp() { txtStaticIp.Text = DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthStaticAddress].GetInt()).ToString(); }
-        private void UpdateSubnet() { txtSubnetMask.Text = DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthNetMask].GetInt()).ToString(); }
+        private void UpdateStaticIp() { txtStaticIp.Text = DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.STATIC_IP].GetDoubleValue()).ToString(); }
+        private void UpdateSubnet() { txtSubnetMask.Text = DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.NETMASK].GetDoubleValue()).ToString(); }
 
 
         protected override void EvidenceChanges()
@@ -198,8 +199,8 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
             DeviceSetting.CheckChanged(chkDhcp);
             // The box is compared with the device value in the same dotted form that
             // UpdateStaticIp displays, so only a real edit counts as a change.
-            DeviceSetting.CheckChanged(txtStaticIp, DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthStaticAddress].GetInt()).ToString());
-            DeviceSetting.CheckChanged(txtSubnetMask, DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthNetMask].GetInt()).ToString());
+            DeviceSetting.CheckChanged(txtStaticIp, DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.STATIC_IP].GetDoubleValue()).ToString());
+            DeviceSetting.CheckChanged(txtSubnetMask, DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.NETMASK].GetDoubleValue()).ToString());
         }
 
 
@@ -222,8 +223,8 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
 
                     // The new address is compared as text with the current value converted the
                     // same way, so an unchanged address is not written again.
-                    if (newStaticIp.ToString() != DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthStaticAddress].GetInt()).ToString())
-                        ((IDataListSupported)_device.MainProcessor).SendCmd_DataListWriteData(_proc.UserParameters[UserBasic.EthStaticAddress], BitConverter.ToUInt32(newStaticIp.GetAddressBytes(), 0));
+                    if (newStaticIp.ToString() != DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.STATIC_IP].GetDoubleValue()).ToString())
+                        ((IDataListSupported)_device.MainProcessor).SendCmd_DataListWriteData(_proc.UserParameters[(uint)UserBasic.UserId.STATIC_IP], BitConverter.ToUInt32(newStaticIp.GetAddressBytes(), 0));
                 }
                 catch { }
 
@@ -232,8 +233,8 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
                 {
                     IPAddress newSubnetMask = IPAddress.Parse(txtSubnetMask.Text.Trim());
 
-                    if (newSubnetMask.ToString() != DataConverter.IpFromUint32((uint)_proc.UserParameters[UserBasic.EthNetMask].GetInt()).ToString())
-                        ((IDataListSupported)_device.MainProcessor).SendCmd_DataListWriteData(_proc.UserParameters[UserBasic.EthNetMask], BitConverter.ToUInt32(newSubnetMask.GetAddressBytes(), 0));
+                    if (newSubnetMask.ToString() != DataConverter.IpFromUint32((uint)_proc.UserParameters[(uint)UserBasic.UserId.NETMASK].GetDoubleValue()).ToString())
+                        ((IDataListSupported)_device.MainProcessor).SendCmd_DataListWriteData(_proc.UserParameters[(uint)UserBasic.UserId.NETMASK], BitConverter.ToUInt32(newSubnetMask.GetAddressBytes(), 0));
                 }
                 catch { }
             }

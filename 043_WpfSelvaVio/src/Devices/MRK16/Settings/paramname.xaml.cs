@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Wpf_SelvaVio.Plugin;
-using Wpf_SelvaVio.Plugin.Validators;
 
 namespace Wpf_SelvaVio.Devices.MRK16.Settings
 {

@@ -1,4 +1,4 @@
-using Norberio.Common.Data;
+using Brarolio.Core.Data;
 using System.Windows;
 using System.Windows.Media;
 

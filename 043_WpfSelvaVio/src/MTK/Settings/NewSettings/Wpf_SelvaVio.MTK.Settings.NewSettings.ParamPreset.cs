@@ -3,9 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SeldeVo.MTK952;
-using SeldeVo.MTK952.FSProc;
-using Norberio.Protocol.Msg;
-using Norberio.Protocol.NETv2Msg;
+using static SeldeVo.MTK952.FSProc;
+using static Norberio.Protocol.Msg;
+using static Norberio.Protocol.NETv2Msg;
 using MsgCmd = Norberio.Protocol.NETv2Msg.Cmd;
 using Type = SeldeVo.MTK952.Preset.Type;
 
@@ -135,7 +135,7 @@ namespace Wpf_SelvaVio.MTK.Settings.NewSettings
                     case Norberio.Protocol.NETv2Msg.SubCmd.PRESET_LOAD:
                         UpdateParameters();
                         break;
-                    case Norberio.Protocol.NETv2Msg.SubCmd.PRESET_LOAD_ALL:
+                    case Norberio.Protocol.NETv2Msg.SubCmd.PRESET_MEM:
                         // A full preset reload can change which presets are valid or visible, so
                         // both lists are rebuilt. The rebuild clears the items, so the loaded
                         // selection is restored afterwards.
@@ -150,8 +150,8 @@ namespace Wpf_SelvaVio.MTK.Settings.NewSettings
 
         protected override void EvidenceChanges()
         {
-            Plugin.DeviceSetting.CheckChanged(cmbTx1Preset, GetLoadedPresetFullName(TX.INDEX_1));
-            Plugin.DeviceSetting.CheckChanged(cmbTx2Preset, GetLoadedPresetFullName(TX.INDEX_2));
+            Plugin.DeviceSetting.CheckChanged(cmbTx1Preset, GetLoadedPresetFullName(TX.TX0));
+            Plugin.DeviceSetting.CheckChanged(cmbTx2Preset, GetLoadedPresetFullName(TX.TX1));
         }
 
         private string GetLoadedPresetFullName(TX index)
@@ -180,8 +180,8 @@ namespace Wpf_SelvaVio.MTK.Settings.NewSettings
 
         protected override void UpdateParameters()
         {
-            UpdatePreset(cmbTx1Preset, TX.INDEX_1);
-            UpdatePreset(cmbTx2Preset, TX.INDEX_2);
+            UpdatePreset(cmbTx1Preset, TX.TX0);
+            UpdatePreset(cmbTx2Preset, TX.TX1);
         }
 
         private void UpdatePreset(ComboBox control, TX index)
@@ -195,8 +195,8 @@ namespace Wpf_SelvaVio.MTK.Settings.NewSettings
 
             // Use "|=" rather than "||" so the second transmitter is still applied after the first
             // reports a change.
-            @ret |= ApplyPresetSelection(cmbTx1Preset, TX.INDEX_1);
-            @ret |= ApplyPresetSelection(cmbTx2Preset, TX.INDEX_2);
+            @ret |= ApplyPresetSelection(cmbTx1Preset, TX.TX0);
+            @ret |= ApplyPresetSelection(cmbTx2Preset, TX.TX1);
 
             return @ret;
         }
