@@ -65,6 +65,12 @@ namespace SeldeVo.MRK920
         {
             private const int PAYLOAD_SIZE = 2;
 
+            /// <summary>
+            /// Squelch steps in dBuV by level ("OFF" is level 0), as the MRK9x0 receivers have them.
+            /// </summary>
+            public static readonly string[] SQUELCH_TAB = {
+                "OFF", "0", "3", "6", "9", "12", "15", "18", "21", "24", "28", "32", "36", "40", "46" };
+
             public int Level { get; private set; } = -1;
 
             public void SetFromPayload(byte[] data, int index)

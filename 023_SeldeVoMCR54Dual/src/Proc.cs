@@ -21,7 +21,7 @@ namespace SeldeVo.MCR54_Dual
     /// status block of each receiver. As a bridge, the unit hands the answers of the device reached
     /// through it to that device's processor.
     /// </summary>
-    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor
+    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor, IDataListSupported
     {
         private const string DATA_LIST_RESOURCE_PREFIX = "SeldeVo.MCR54_Dual.DL.";
 
@@ -440,6 +440,18 @@ namespace SeldeVo.MCR54_Dual
         public void SendCmd_DataListWriteData(Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
 
         public void SendCmd_DataListWriteData(Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
+
+        public void SendCmd_DataListReadData(Brarolio.Core.DataList.Parameter parameter) => _sender.SendCmd_DataListReadData(parameter);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
+
+        public void SendCmd_WriteActCodeSet(byte[] code) => ((NetV21CmdSender)_sender).SendCmd_WriteActCodeSet(code);
 
         #endregion
 

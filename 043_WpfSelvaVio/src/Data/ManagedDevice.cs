@@ -13,7 +13,7 @@ namespace Wpf_SelvaVio.Data
     /// A device the program knows of: found by discovery or loaded from a show, with the list
     /// control its plug-in made for it and the state the grid and the tools show.
     /// </summary>
-    public class ManagedDevice : ReactiveObject
+    public partial class ManagedDevice : ReactiveObject
     {
         private ManagedDeviceStatus _status;
         private int _connectionsLost;

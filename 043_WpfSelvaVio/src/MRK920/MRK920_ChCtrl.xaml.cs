@@ -399,18 +399,18 @@ namespace Wpf_SelvaVio.MRK920
                 switch ((MRKOldMsg.Cmd)e.Command)
                 {
                     //cambiato nome
-                    case MRKOldMsg.Cmd.Read_Name:
+                    case MRKOldMsg.Cmd.NAME_RD:
                     m_lTitle.Text = rx.Name.ToString();
                         break;
                     //cambiato canale
-                    case MRKOldMsg.Cmd.Read_TunedChannel:
+                    case MRKOldMsg.Cmd.CH_RD:
                         // Group is padded to two digits and channel is shown in hex. For example,
                         // group 3, channel 10 gives "G 03" over " Ch A".
-                        _TunedChannel = string.Format("{0} {1:D2}\r\n Ch {2:X}", rx.TunedChannel.GrType == SeldeVo.MRK920.GrType.G ? "G" : "U", rx.TunedChannel.Group, rx.TunedChannel.Channel);
+                        _TunedChannel = string.Format("{0} {1:D2}\r\n Ch {2:X}", rx.TunedChannel.GrType == SeldeVo.MRK920.GrType.Factory ? "G" : "U", rx.TunedChannel.Group, rx.TunedChannel.Channel);
                         _lGrCh.Content = (_TunedChannel);
                         break;
-                    case MRKOldMsg.Cmd.Read_TunedValues:
-                        _TunedChannel = string.Format("{0} {1:D2}\r\n Ch {2:X}", rx.TunedChannel.GrType == SeldeVo.MRK920.GrType.G ? "G" : "U", rx.TunedChannel.Group, rx.TunedChannel.Channel);
+                    case MRKOldMsg.Cmd.FREQ_RD:
+                        _TunedChannel = string.Format("{0} {1:D2}\r\n Ch {2:X}", rx.TunedChannel.GrType == SeldeVo.MRK920.GrType.Factory ? "G" : "U", rx.TunedChannel.Group, rx.TunedChannel.Channel);
                         _lGrCh.Content = (_TunedChannel);
 
                         _TunedFreq = string.Format("{0:F3}", rx.TunedFreq.FreqMHz, 3);
@@ -418,11 +418,11 @@ namespace Wpf_SelvaVio.MRK920
                         break;
 
                     //lock cambiato
-                    case MRKOldMsg.Cmd.Read_Status:
+                    case MRKOldMsg.Cmd.STATUS_RD:
                         _lock.IsLocked = rx.Status.RemoteControl;
                         break;
 
-                    case MRKOldMsg.Cmd.Read_Aux:
+                    case MRKOldMsg.Cmd.READ_RD:
                         break;
 
                 }
@@ -601,7 +601,7 @@ namespace Wpf_SelvaVio.MRK920
                 return;
             }
 
-            if (e.ParseError != Msg.ParseError.Ok)
+            if (e.ParseError != Msg.ParseError.NONE)
             {
                 var _ErrorMsg=NetMsg.GetResponseDescr(e.Code);
                 return;
@@ -657,7 +657,7 @@ namespace Wpf_SelvaVio.MRK920
                         m_lTitle.Text = _TxRx.Name.ToString();
 
                     Concentrator dev = (Concentrator)_Device.MainProcessor;
-                    _TunedChannel = string.Format("{0} {1:D2}\r\nCh {2:X}", _TxRx.TunedChannel.GrType == SeldeVo.MRK920.GrType.G ? "G" : "U", _TxRx.TunedChannel.Group, _TxRx.TunedChannel.Channel);
+                    _TunedChannel = string.Format("{0} {1:D2}\r\nCh {2:X}", _TxRx.TunedChannel.GrType == SeldeVo.MRK920.GrType.Factory ? "G" : "U", _TxRx.TunedChannel.Group, _TxRx.TunedChannel.Channel);
                     
                         _lGrCh.Content = (_TunedChannel);
                                               

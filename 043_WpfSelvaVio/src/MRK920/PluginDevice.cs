@@ -5,19 +5,14 @@ using System.Windows.Controls;
 using MahApps.Metro.Controls;
 using System.ServiceModel;
 using Wpf_SelvaVio;
-using Wpf_SelvaVio.Project;
 using Microsoft.Win32;
 using System.Windows;
 using MahApps.Metro.Controls.Dialogs;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Data;
-using Wpf_SelvaVio.MRK920.ChannelControl.SpectrumAnalyzer;
-using Wpf_SelvaVio.MRK920.ChannelControl;
-using Wpf_SelvaVio.MRK920._4ManComm.Live;
 using SeldeVo.MRK920;
-using SeldeVo.WLib;
 using System.Xml.Linq;
-using SeldeVo.WDevice;
+using static SeldeVo.WDevice;
 using SeldeVo;
 
 namespace Wpf_SelvaVio.MRK920

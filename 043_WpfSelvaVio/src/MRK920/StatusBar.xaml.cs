@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using ReactiveUI;
 using MahApps.Metro.Controls;
-using SeldeVo.WDevice;
+using static SeldeVo.WDevice;
 
 namespace Wpf_SelvaVio.MRK920
 {

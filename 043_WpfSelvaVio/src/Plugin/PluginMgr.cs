@@ -25,6 +25,7 @@ namespace Wpf_SelvaVio.Plugin
         {
             { WDevice.Device.MRK920, "Wpf_SelvaVio.MRK920" },
             { WDevice.Device.MFLC, "Wpf_SelvaVio.MFLC" },
+            { WDevice.Device.MFL, "Wpf_SelvaVio.MFL" },
             { WDevice.Device.MPA221, "Wpf_SelvaVio.MPA221" },
             { WDevice.Device.MPR30Eng, "Wpf_SelvaVio.MPR30_ENG" },
             { WDevice.Device.WMPR52, "Wpf_SelvaVio.MPR52_ENG" },

@@ -10,7 +10,7 @@ using SeldeVo;
 using SeldeVo.MPR60Iem;
 using SeldeVo.MPR60Iem.Data;
 using Norberio.Common.Extensions;
-using Led = Wpf_SelvaVio.Controls.Led;
+using Led = Wpf_SelvaVio.Led;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using ReactiveUI.Wpf;

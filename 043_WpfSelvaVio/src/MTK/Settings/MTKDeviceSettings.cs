@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using SeldeVo.MTK952;
 using Wpf_SelvaVio.Plugin;
 
@@ -5,16 +6,26 @@ namespace Wpf_SelvaVio.MTK.Settings
 {
     /// <summary>
     /// Base for the MTK952 settings pages; caches the FSProc processor, whose events reach the
-    /// page's _OnDeviceDataChanged.
+    /// page's _OnDeviceDataChanged, and the transmitter of the page's channel (ChIndex).
     /// </summary>
     public abstract class MTKDeviceSettings : DeviceSetting
     {
         protected FSProc _proc;
+        protected RfTx _tx;
 
         protected override void InitDevice()
         {
             _proc = _device.MainProcessor as FSProc;
             ExceptionHandler.Assert(_proc != null, "");
+            _tx = ((MTK952)_device).GetTransmitter((FSProc.TX)ChIndex);
+        }
+
+        /// <summary>
+        /// A control that may change a setting only while the page's transmitter is master.
+        /// </summary>
+        protected void AddMasterEnabledControl(Control control)
+        {
+            control.IsEnabled = _tx.IsMasterMode;
         }
 
         public override void AttachEvents()

@@ -159,7 +159,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
                 // A change directly from one non-Off mode to another first writes 0 to parameter
                 // 23, then writes the new mode. Changes to or from Off skip this step.
-                if (newCalToneActivation != oldCalToneActivation && newCalToneActivation != CalToneActivation.Off && oldCalToneActivation != CalToneActivation.Off)
+                if (newCalToneActivation != oldCalToneActivation && newCalToneActivation != CalToneActivation.OFF && oldCalToneActivation != CalToneActivation.OFF)
                 {
                     _proc.SendCmd_DataListWriteData(_proc.Parameters[23], 0);
                     // Blocks the calling thread for 100 ms between the two writes to parameter 23.

@@ -8,7 +8,7 @@ using Brarolio.Core.Data;
 using Brarolio.Core.DataList;
 using SeldeVo.MTP60;
 using Wpf_SelvaVio.Plugin;
-using Device = SeldeVo.MTP60.Device;
+using Device = SeldeVo.MTP60.MTP60;
 using Proc = SeldeVo.MTP60.Proc;
 
 namespace Wpf_SelvaVio.Devices.MTP60.Settings

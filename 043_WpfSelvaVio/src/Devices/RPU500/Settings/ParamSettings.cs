@@ -27,10 +27,10 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
             // Each control is bound to its processor parameter here; later update, check and apply
             // calls pass only the control.
-            DeviceSetting.InitializeNumericUpDown(updDpyBrightness, _proc.Parameters[DataList.PRM_DISPLAY_BRIGHTNESS_IDX]);
-            DeviceSetting.InitializeNumericUpDown(updDpyLowTimeout, _proc.Parameters[DataList.PRM_DISPLAY_LOW_TIMEOUT_IDX]);
-            DeviceSetting.InitializeNumericUpDown(updDpyOffTimeout, _proc.Parameters[DataList.PRM_DISPLAY_OFF_TIMEOUT_IDX]);
-            DeviceSetting.InitializeComboBox(cmbBatteryData, _proc.Parameters[DataList.PRM_BATTERY_DATA], _proc.DataList.Enums);
+            DeviceSetting.InitializeNumericUpDown(updDpyBrightness, _proc.Parameters[SeldeVo.RPU500.DataId.UserBasic.DPY_BR]);
+            DeviceSetting.InitializeNumericUpDown(updDpyLowTimeout, _proc.Parameters[SeldeVo.RPU500.DataId.UserBasic.DPY_LOW_TIMEOUT]);
+            DeviceSetting.InitializeNumericUpDown(updDpyOffTimeout, _proc.Parameters[SeldeVo.RPU500.DataId.UserBasic.DPY_OFF_TIMEOUT]);
+            DeviceSetting.InitializeComboBox(cmbBatteryData, _proc.Parameters[SeldeVo.RPU500.DataId.UserBasic.BATTERY_DATA], _proc.DataList.Enums);
         }
         public override void AttachEvents()
         {
@@ -60,10 +60,10 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
             {
                 switch (param.ID)
                 {
-                    case DataList.PRM_DISPLAY_BRIGHTNESS_IDX: UpdateDisplayBrightness(); break;
-                    case DataList.PRM_DISPLAY_LOW_TIMEOUT_IDX: UpdateDisplayLowTimeout(); break;
-                    case DataList.PRM_DISPLAY_OFF_TIMEOUT_IDX: UpdateDisplayOffimeout(); break;
-                    case DataList.PRM_BATTERY_DATA: UpdateBatteryData(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.DPY_BR: UpdateDisplayBrightness(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.DPY_LOW_TIMEOUT: UpdateDisplayLowTimeout(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.DPY_OFF_TIMEOUT: UpdateDisplayOffimeout(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.BATTERY_DATA: UpdateBatteryData(); break;
 				}
             }
         }

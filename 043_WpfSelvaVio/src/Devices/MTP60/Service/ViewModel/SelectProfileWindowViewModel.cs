@@ -1,5 +1,5 @@
-using AppSettings;
-using Common;
+using BrarolioLib.AppSettings;
+using Norberio.Common;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
@@ -159,7 +159,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service.ViewModel
                     {
                         Device = Device,
                         DisconnectOnDone = false,
-                        ActivityRequired = ActivityMgr.Activity.WrChmem,
+                        ActivityRequired = ActivityMgr.Activity.ChMemWr,
                         ChMemData = new ActivityMgr.ChMemData()
                         {
                             FileName = WdfFile,
@@ -196,7 +196,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service.ViewModel
                 }
             }
 
-            int loadedProfileIndex = (int)_proc.Parameters[208].GetDoubleValue();
+            int loadedProfileIndex = (int)Brarolio.Core.DataList.ParameterExtension.GetDoubleValue(_proc.Parameters[208]);
 
             // Stays null when the loaded profile is hidden or invalid. The write command is then
             // disabled until the user picks one.

@@ -13,6 +13,8 @@ using System.Windows.Media;
 using Brarolio.Core.DataList;
 using SeldeVo;
 using SeldeVo.MTP61;
+using Wpf_SelvaVio.Devices.MTP60.Service.ViewModel;
+using Unit = System.Reactive.Unit;
 
 
 
