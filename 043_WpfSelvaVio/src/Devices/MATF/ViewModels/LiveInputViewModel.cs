@@ -1,6 +1,5 @@
 using Aga.Controls.TreeModel;
 using DynamicData.Binding;
-using ManagerCommon.DeviceManager;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
@@ -13,20 +12,9 @@ using Wpf_SelvaVio.Plugin;
 using System.Windows.Media;
 using System.Windows;
 using SeldeVo.MATF;
-using Norberio.Core;
-using SeldeVo.MATF.Editor;
 using Wpf_SelvaVio.Views;
 using System.Runtime.CompilerServices;
-using SeldeVo.MATF.EditorNew;
-using SeldeVo.MATF.Commands;
 using static SeldeVo.MATF.Proc;
-using static SeldeVo.MATF.SpA.SpAnalyzer;
-using static SeldeVo.MATF.RFTrig.RFTrigExecutor;
-using static SeldeVo.MATF.RFTrig.TriggerMaker;
-using SeldeVo.MATF.RFTrig;
-using static SeldeVo.MATF.DataSource;
-using static SeldeVo.MATF.SpA.SweepTimeCalc;
-using SeldeVo.MATF.SpA;
 using System.Security.Policy;
 using Wpf_SelvaVio.ViewModels;
 
