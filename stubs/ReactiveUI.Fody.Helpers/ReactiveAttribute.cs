@@ -4,9 +4,8 @@ using System;
 namespace ReactiveUI.Fody.Helpers
 {
     /// <summary>
-    /// Marks a property whose change notification the ReactiveUI.Fody weaver adds at build time.
-    /// Fody weaving is not available here, so this is only a marker: properties marked with it
-    /// don't raise change notifications without the weaver.
+    /// Marks an auto-property of a ReactiveObject whose setter the weaver of Weaver/ (run by Fody at
+    /// build time, see 043's FodyWeavers.xml) turns into RaiseAndSetIfChanged.
     /// </summary>
     [AttributeUsage(AttributeTargets.Property)]
     public sealed class ReactiveAttribute : Attribute

@@ -863,7 +863,7 @@ namespace Wpf_SelvaVio.MFL
 
             // Blink replies return before the flag is set, so they never pause polling. The toggle
             // state is not refreshed here; EvidenceChanges reads IsBlinking on every tick instead.
-            if ((e.Command == (byte)Cmd.QueryBlink) || (e.Command == (byte)Cmd.WriteBlink))
+            if (e.Command == (byte)Cmd.BLINK)
             {
                 return;
             }
@@ -875,7 +875,7 @@ namespace Wpf_SelvaVio.MFL
 
             switch ((Cmd)e.Command)
             {
-                case Cmd.ReadErr:
+                case Cmd.ERRORS:
                     try
                     {
                         TreeItemErrors.Items.Clear();
@@ -903,7 +903,7 @@ namespace Wpf_SelvaVio.MFL
                     }
                     break;
 
-                case Cmd.QueryVoltages:
+                case Cmd.V_MONITOR:
                     lblSupply.Content = "";
                     if (fsProc.Status.LedAC)
                     {
@@ -920,15 +920,15 @@ namespace Wpf_SelvaVio.MFL
                     lblMainAn.Content = fsProc.VoltMonitor.Pos5Ana.ToString();
                     lblLaserSupply.Content = fsProc.VoltMonitor.Neg5Raw.ToString(); break;
 
-                case Cmd.Reset:
-                    // Only subcommand 1 of a Reset reply shows the power-cycle notice.
-                    if (e.SubCommand == (byte)1)
+                case Cmd.BOOTLOADER:
+                    // Only the reset subcommand of a bootloader reply shows the power-cycle notice.
+                    if (e.SubCommand == (byte)SubCmd.BL_RESET)
                     {
                         System.Windows.MessageBox.Show("Reset completed.\r\nSwitch off and on the device", "Info");
                     }
                     break;
 
-                case Cmd.QueryTemp:
+                case Cmd.TEMP:
                     for (int i = 0; i < fsProc.DeviceTemp.Values.Count(); i++)
                     {
                         switch (i)
@@ -952,22 +952,22 @@ namespace Wpf_SelvaVio.MFL
                     }
                     break;
 
-                case Cmd.WriteName:
+                case Cmd.NAME:
                     txtName.Text = fsProc.Name.Value;
                     break;
 
-                case Cmd.Display:
+                case Cmd.DISPLAY:
                     updDisBrightness.Value = fsProc.Display.Contrast;
                     updDisTimeout.Value = fsProc.Display.Timeout;
                     break;
 
-                case Cmd.RemoteLock:
+                case Cmd.LOCK:
                     chLocked.IsChecked = fsProc.IsPanelLocked;
                     break;
 
-                case Cmd.MFLSMx00Couple:
+                case Cmd.ALARM:
                     //value 0 (QueryHighOpticalPowerSettings)
-                    if ((SubCmd)e.SubCommand == (SubCmd)0)
+                    if ((SubCmd)e.SubCommand == SubCmd.ALARM_ENABLE)
                     {
                         if (fsProc.IsHighOpticalPwrAlarmSupported)
                             chkHiOptPwrAlarmEnabled.IsChecked = fsProc.HighOpticalPwrAlarmEnabled.Value;
@@ -994,7 +994,7 @@ namespace Wpf_SelvaVio.MFL
                 return;
             }
             string sMsg;
-            if (e.ParseError != ParseError.NoError)
+            if (e.ParseError != ParseError.NONE)
             {
                 sMsg = NetMsg.GetResponseDescr(e.Code);
             }
@@ -1084,8 +1084,8 @@ namespace Wpf_SelvaVio.MFL
                     return;
                 }
 
-                // Only event memory of the Normal type is erased.
-                fsProc.SendCmd_EvMemEraseAll(EvMem.Type.Normal);
+                // Only event memory of the Event type is erased.
+                fsProc.SendCmd_EvMemEraseAll(EvMem.Type.Event);
             }
             catch (Exception ex)
             {

@@ -81,7 +81,7 @@ namespace Wpf_SelvaVio.MFLC
             get { return _initialHeight; }
         }
 
-        public event EventHandler GlobalItemExpand;
+        public event System.EventHandler GlobalItemExpand;
 
         private SeldeVo.MFLC.MFLC _Device;
         private OptChTx _RfTx;

@@ -24,6 +24,7 @@ namespace Wpf_SelvaVio.Plugin
         private static readonly Dictionary<WDevice.Device, string> _pluginNamespaces = new Dictionary<WDevice.Device, string>()
         {
             { WDevice.Device.MRK920, "Wpf_SelvaVio.MRK920" },
+            { WDevice.Device.MRK980, "Wpf_SelvaVio.MRK980" },
             { WDevice.Device.MFLC, "Wpf_SelvaVio.MFLC" },
             { WDevice.Device.MFL, "Wpf_SelvaVio.MFL" },
             { WDevice.Device.MPA221, "Wpf_SelvaVio.MPA221" },

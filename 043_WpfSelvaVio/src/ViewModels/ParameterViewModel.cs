@@ -108,5 +108,12 @@ namespace Wpf_SelvaVio.ViewModels
             Parameter = parameter ?? throw new ArgumentNullException(nameof(parameter));
             _disposables.Add(this.WhenAnyValue(x => x.Parameter.Value).Subscribe(x => Value = format(x)));
         }
+
+        /// <summary>
+        /// A value that is only shown has no edit to revert.
+        /// </summary>
+        public void RevertChanges()
+        {
+        }
     }
 }

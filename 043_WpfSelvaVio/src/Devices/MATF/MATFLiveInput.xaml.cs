@@ -137,7 +137,7 @@ namespace Wpf_SelvaVio.Devices.MATF
 			if (ViewModel.InputSlot.SlotDetectionState != SlotDetectionState.Detected)
 				return;
 
-			if (ViewModel.InputSlot.InputSlotType == InputSlotType.Differential)
+			if (ViewModel.InputSlot.InputSlotType == InputSlotType.Optical)
 			{
 				var brushesList = new List<Brush>(3) {Brushes.Red, Brushes.Yellow, Brushes.Green};
 				barOpt.BrushesList = brushesList;
@@ -220,7 +220,7 @@ namespace Wpf_SelvaVio.Devices.MATF
 			if (ViewModel.InputSlot.SlotDetectionState != SlotDetectionState.Detected)
 				return;
 
-			if (bkgContext != null && ViewModel.InputSlot.InputSlotType == InputSlotType.Differential)
+			if (bkgContext != null && ViewModel.InputSlot.InputSlotType == InputSlotType.Optical)
 			{
 				// This control's origin is mapped into RenderRef coordinates, and its own
 				// rectangle is cleared so earlier pixels do not stay under the bar. FillRectangle
@@ -244,7 +244,7 @@ namespace Wpf_SelvaVio.Devices.MATF
 			if (ViewModel.InputSlot.SlotDetectionState != SlotDetectionState.Detected)
 				return;
 
-			if (ViewModel.InputSlot.InputSlotType == InputSlotType.Differential)
+			if (ViewModel.InputSlot.InputSlotType == InputSlotType.Optical)
 			{
 				// InputSlotId indexes both OpticalPowerLimits and InputStatuses, so it must lie
 				// within both arrays.

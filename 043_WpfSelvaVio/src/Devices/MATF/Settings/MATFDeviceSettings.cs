@@ -6,7 +6,6 @@ using SeldeVo;
 using SeldeVo.MATF;
 using SeldeVo.MATF.Data;
 using static Norberio.Protocol.Msg;
-using Wpf_SelvaVio.Settings;
 using Brarolio.Core.DataList;
 using Wpf_SelvaVio.Plugin;
 

@@ -72,7 +72,7 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
             // null.
             switch (InputSlot.SlotDetectionState)
             {
-                case SlotDetectionState.present:
+                case SlotDetectionState.Detected:
                     Name = new StringParameterViewModel(InputSlot.Name);
                     _disposables.Add(Name);
                     IsOn = new BoolParameterViewModel(InputSlot.IsOn);
@@ -80,7 +80,7 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
 
                     switch (inputSlot.InputSlotType)
                     {
-                        case InputSlotType.RF:
+                        case InputSlotType.Rf:
                             IconSource = new Uri("pack://application:,,,/Devices/MATF/Images/RF_Icon.svg");
                             break;
                         case InputSlotType.Optical:
@@ -94,13 +94,13 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
                         .WhenAnyValue(x => x._status.OpticalPowerStateA)
                         .ObserveOn(RxApp.MainThreadScheduler)
                         .Subscribe(x => OverloadLedA = UpdateOverloadLed(x))
-                        .DisposeWith(_disp);
+                        .DisposeWith(_disposables);
 
                     this
                         .WhenAnyValue(x => x._status.OpticalPowerStateB)
                         .ObserveOn(RxApp.MainThreadScheduler)
                         .Subscribe(x => OverloadLedB = UpdateOverloadLed(x))
-                        .DisposeWith(_disp);
+                        .DisposeWith(_disposables);
 
                     _disposables.Add(this.WhenAnyValue(x => x.InputSlot.LedColor)
                         .ObserveOn(RxApp.MainThreadScheduler)
@@ -112,8 +112,8 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
                                 InputLedColor.Red => Brushes.Red,
                                 InputLedColor.Green => Brushes.Green,
                                 InputLedColor.Blue => Brushes.Blue,
-                                InputLedColor.Purple => LedOffGreenBrush,
-                                InputLedColor.Amber => LedOffBlueBrush,
+                                InputLedColor.OffGreen => LedOffGreenBrush,
+                                InputLedColor.OffBlue => LedOffBlueBrush,
                                 _ => LedOffBrush,
                             };
                         }));
@@ -164,11 +164,11 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
                             }
                         });
                     break;
-                case SlotDetectionState.error_detection:
+                case SlotDetectionState.Error:
                     SlotErrorInfo = "Error";
                     SlotErrorInfoForeground = Brushes.OrangeRed;
                     break;
-                case SlotDetectionState.not_present:
+                case SlotDetectionState.NotPresent:
                     SlotErrorInfo = "Not present";
                     SlotErrorInfoForeground = (Brush)Application.Current.Resources["MaterialDesignBody"];
                     break;
@@ -180,7 +180,7 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
         /// </summary>
         Brush UpdateOverloadLed(OpticalPowerState powerState)
         {
-            if (powerState == OpticalPowerState.active_over_max)
+            if (powerState == OpticalPowerState.PowerOverload)
                 return Brushes.Red;
             else
                 return Brushes.LightGray;

@@ -54,7 +54,7 @@ namespace Wpf_SelvaVio.Devices.MATF.ViewModels
         /// </summary>
         System.Windows.Media.Color UpdateOverloadLed(OpticalPowerState powerState)
         {
-            if (powerState == OpticalPowerState.active_over_max)
+            if (powerState == OpticalPowerState.PowerOverload)
                 return Colors.Red;
             else
                 return Colors.Black;

@@ -62,8 +62,8 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
                     // changes.
                     switch ((NETv21Msg.Command)e.Command)
                     {
-                        case NETv21Msg.Command.RPU500.TxSetPower:
-                        case NETv21Msg.Command.RPU500.TxPower:
+                        case NETv21Msg.Command.System_Status_Ext:
+                        case NETv21Msg.Command.System_Status:
                             UpdatePower();
                             break;
                     }
@@ -83,12 +83,12 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
             if (param != null && param.DomainId == 0)
             {
-                switch ((NETv21Msg.Parameter.Id)param.ID)
+                switch (param.ID)
                 {
-                    case NETv21Msg.Parameter.Id.Vbatt: UpdateVext(); break;
-                    case NETv21Msg.Parameter.Id.Vdd: UpdateVdd(); break;
-                    case NETv21Msg.Parameter.Id.Idd: UpdateIdd(); break;
-                    case NETv21Msg.Parameter.Id.TemperatureSensor: UpdateTemperature(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.DC_EXT: UpdateVext(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.FIN_VOLT: UpdateVdd(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.FIN_CURR: UpdateIdd(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.TEMP: UpdateTemperature(); break;
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
             {
                 // The cast throws if the entry is missing or is not an IntParameter. The same
                 // holds for the other readings.
-                var param = (IntParameter)_transmitter.Parameters[(int)NETv21Msg.Parameter.Id.Vbatt];
+                var param = (IntParameter)_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.DC_EXT];
                 double vBatt = param.Value;
 
                 // The raw value is in millivolts. For example, 3300 becomes "3.30 V".
@@ -117,7 +117,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
         void UpdateVdd()
         {
-            var param = (IntParameter)_transmitter.Parameters[(int)NETv21Msg.Parameter.Id.Vdd];
+            var param = (IntParameter)_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.FIN_VOLT];
             double vDd = param.Value;
 
             txtVdd.Text = string.Format("{0:F2} V", Math.Round(vDd / 1000, 2));
@@ -125,7 +125,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
         void UpdateIdd()
         {
-            var param = (IntParameter)_transmitter.Parameters[(int)NETv21Msg.Parameter.Id.Idd];
+            var param = (IntParameter)_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.FIN_CURR];
             double iDd = param.Value;
 
             // Current is shown unscaled, as the raw integer.
@@ -134,7 +134,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
         void UpdateTemperature()
         {
-            var param = (IntParameter)_proc.Parameters[(int)NETv21Msg.Parameter.Id.TemperatureSensor];
+            var param = (IntParameter)_proc.Parameters[SeldeVo.RPU500.DataId.UserBasic.TEMP];
             // The cast to int drops any fraction, so only whole degrees are shown.
             int temp = (int)param.Value;
 

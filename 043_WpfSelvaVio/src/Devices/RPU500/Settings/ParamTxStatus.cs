@@ -45,10 +45,10 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
             // Going on air or to standby decides whether readings exist, so they are redrawn.
-            if (e.Group == (byte)CommandGroup.CGRP_DEVICE_SETTING)
+            if (e.Group == (byte)Group.Control)
             {
-                if (e.Command == (uint)Command.CMD_DEVICE_SETTING_START_ON_AIR ||
-                    e.Command == (uint)Command.CMD_DEVICE_SETTING_START_STANDBY)
+                if (e.Command == (uint)Command.Control_RfEnable ||
+                    e.Command == (uint)Command.Control_RfEnable)
                     UpdatePower();
             }
         }
@@ -66,14 +66,14 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
                 {
                     // Only target power reacts to parameter changes; forward power, reflected
                     // power and SWR come from transmitter status.
-                    case DataList.RF_PARM_TX_TARGET_POWER_IDX: UpdateTargetPower(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.TARGET_PWR: UpdateTargetPower(); break;
                 }
             }
         }
         private void UpdateTargetPower()
         {
             // The parameter is cast to IntParameter and its value truncated to whole milliwatts.
-            txtTargetPower.Text = string.Format("{0} mW", (int)((IntParameter)_transmitter.Parameters[DataList.RF_PARM_TX_TARGET_POWER_IDX]).Value);
+            txtTargetPower.Text = string.Format("{0} mW", (int)((IntParameter)_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TARGET_PWR]).Value);
         }
         private void UpdatePower()
         {
