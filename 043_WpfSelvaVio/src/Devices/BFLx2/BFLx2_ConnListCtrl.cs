@@ -74,8 +74,6 @@ namespace Wpf_SelvaVio.Devices.BFLx2
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Unit settings", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Antenna scan", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.Scan", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "REMOTE CONTROL", Title = "Remote LoRa control", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamRemoteLoraControl", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "DIAGNOSTIC", Title = "Diagnostic", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamDiagnostic", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "OPTICAL CHANNELS", Title = "Optical channel diagnostic", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamOptChDiagnostic", Level = 1, ParentHeader = "DIAGNOSTIC", ChannelsNum = _proc.OpticalChannels != null ? _proc.OpticalChannels.Count : 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
 
                 ShowParamWnd(600, 600);

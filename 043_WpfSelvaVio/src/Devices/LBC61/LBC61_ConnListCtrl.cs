@@ -77,7 +77,7 @@ namespace Wpf_SelvaVio.Devices.LBC61
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
-                _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.LBC61.Settings.ParamSettings";
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Charger name", TypeName = "Wpf_SelvaVio.Devices.LBC61.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SLOTS", Title = "MTP61 charging slots", TypeName = "Wpf_SelvaVio.Devices.LBC61.Settings.ParamMTP61", Level = 0, ChannelsNum = SeldeVo.LBC61.LBC61.SLOT_NUM });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.LBC61.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.ChannelsNum = SeldeVo.LBC61.LBC61.SLOT_NUM;

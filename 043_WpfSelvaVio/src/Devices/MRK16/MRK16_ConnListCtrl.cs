@@ -68,7 +68,7 @@ namespace Wpf_SelvaVio.Devices.MRK16
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
-                _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamName";
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "NAME", Title = "Unit name", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamName", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RF", Title = "Radio frequency settings", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamRfCommon", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "ANTENNAS", Title = "Antenna inputs", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamRf", Level = 0, ChannelsNum = (int)SeldeVo.MRK16.AntennaId.Antenna_Num });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MRK16.Settings.ParamAudio", Level = 0, ChannelsNum = SLOTS_NUM });

@@ -80,7 +80,7 @@ namespace Wpf_SelvaVio.Devices.MtpMth
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
-                _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.MtpMth.Settings.ParamName";
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "NAME", Title = "Transmitter name", TypeName = "Wpf_SelvaVio.Devices.MtpMth.Settings.ParamName", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MtpMth.Settings.ParamAudio", Level = 0, ChannelsNum = 1 });
                 if (_proc is SeldeVo.MtpMth.IAdvanceProc)
                 {

@@ -54,6 +54,14 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
             }
         }
 
+        /// <summary>
+        /// Foreground of an input whose value differs from the unit's (the view models' brushes).
+        /// </summary>
+        protected static System.Windows.Media.Brush IsChangedBrush(bool isChanged)
+        {
+            return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(isChanged ? "ForegroundParamValueChanged" : "ForegroundParamBrush");
+        }
+
         protected void SetVolt(TextBlock control, Parameter param)
         {
             // The raw value is read as thousandths of a volt. For example, 12340 gives 12.34,

@@ -70,7 +70,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
             ViewModel.Initialize(_proc);
             //Initialize rx bindings
             this.InitializeTextBox(this.txtName, ViewModel.Name);
-            this.InitializeNumericUpDown(updAlarmTh, ViewModel.DcInAlarmThreshold);
+            InitializeNumericUpDown(updAlarmTh, ViewModel.DcInAlarmThreshold);
             // Scales the limits and step by the same factor of 1000 as the binding, so they match
             // the volt values shown. This runs after InitializeNumericUpDown so the limits it sets
             // are the ones scaled.

@@ -70,7 +70,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
             lblMainHWrev.Text = Plugin.Formatter.HwRev(_device);
 
             //Configuration ------------------------
-            string config = ((StringParameter)_proc.Parameters[ParameterId.ConfigStr]).Value;
+            string config = ((StringParameter)_proc.Parameters[ParameterId.CONFIG_CONFIG_STR]).Value;
 
             //set elements
             try

@@ -31,28 +31,28 @@ public class ParamConfigViewModel : MATFViewModelBase
 			Name_5_8 = new StringParameterViewModel(Processor.Name_58);
 			_disposables.Add(Name_5_8);
 			// With `as`, a registered parameter of another type reaches the constructor as null.
-			Config = new EnumParameterViewModel<DL_Config>(Processor.Parameters[ParameterId.Config] as Norberio.Common.Data.EnumParameter<DL_Config>);
+			Config = new EnumParameterViewModel<DL_Config>(Processor.Parameters[ParameterId.CONFIG_CONFIG] as Norberio.Common.Data.EnumParameter<DL_Config>);
 			_disposables.Add(Config);
-			DcInAlarmEnabled = new BoolParameterViewModel(Processor.Parameters[ParameterId.DcInAlarmEnabled] as Norberio.Common.Data.BoolParameter);
+			DcInAlarmEnabled = new BoolParameterViewModel(Processor.Parameters[ParameterId.VIN_ALARM_ENABLE] as Norberio.Common.Data.BoolParameter);
 			_disposables.Add(DcInAlarmEnabled);
-			DcInAlarmThreshold = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.DcInAlarmThreshold] as Norberio.Common.Data.NumericParameter<ushort>);
+			DcInAlarmThreshold = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.VIN_ALARM_TH] as Norberio.Common.Data.NumericParameter<ushort>);
 			_disposables.Add(DcInAlarmThreshold);
 
 			// WhenAnyValue also fires for the current Config, so visibility is set right away.
-			// With _1_4 only Name shows; with _5_8 only the two split names show. Other values
+			// With _8to4 only Name shows; with _2x4to2 only the two split names show. Other values
 			// leave visibility as it is.
 			this.WhenAnyValue(x => x.Config.Value).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x => {
 				switch (x) {
-					case DL_Config._1_4: 
+					case DL_Config._8to4: 
 						Name.IsVisible = true;
 						Name_1_4.IsVisible = Name_5_8.IsVisible = false;
 						break;
-					case DL_Config._5_8: 
+					case DL_Config._2x4to2: 
 						Name.IsVisible = false;
 						Name_1_4.IsVisible = Name_5_8.IsVisible = true;
 						break;
 				}
-			}).DisposeWith(_disp);
+			}).DisposeWith(_disposables);
 	}
 	#region Public methods
 

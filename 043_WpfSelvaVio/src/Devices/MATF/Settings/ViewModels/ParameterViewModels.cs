@@ -21,7 +21,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             _disposables.Add(Name);
             // The as cast yields null if the stored parameter is of another type; the constructor
             // then receives null.
-            Config = new EnumParameterViewModel<DL_Config>(Processor.Parameters[ParameterId.ConfigDevice] as EnumParameter<DL_Config>);
+            Config = new EnumParameterViewModel<DL_Config>(Processor.Parameters[ParameterId.CONFIG_CONFIG] as EnumParameter<DL_Config>);
             _disposables.Add(Config);
         }
 
@@ -66,17 +66,17 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
 
             // Each lookup uses an as cast, so a parameter of an unexpected type is passed on as
             // null.
-            DpyBrightness = new EnumParameterViewModel<DL_DpyBl>(Processor.Parameters[ParameterId.DpyBrightness] as EnumParameter<DL_DpyBl>);
+            DpyBrightness = new EnumParameterViewModel<DL_DpyBl>(Processor.Parameters[ParameterId.DPY_BACKLIGHT_MODE] as EnumParameter<DL_DpyBl>);
             _disposables.Add(DpyBrightness);
-            DpyOffTimeout = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.DpyOffTimeout] as UInt8Parameter);
+            DpyOffTimeout = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.DPY_OFF_TIMEOUT] as UInt8Parameter);
             _disposables.Add(DpyOffTimeout);
-            ScreenSaver = new BoolParameterViewModel(Processor.Parameters[ParameterId.ScreenSaver] as BoolParameter);
+            ScreenSaver = new BoolParameterViewModel(Processor.Parameters[ParameterId.DPY_SCREENSAVER] as BoolParameter);
             _disposables.Add(ScreenSaver);
-            TouchScreen = new BoolParameterViewModel(Processor.Parameters[ParameterId.TouchScreen] as BoolParameter);
+            TouchScreen = new BoolParameterViewModel(Processor.Parameters[ParameterId.DPY_TOUCHSCREEN_DISABLE] as BoolParameter);
             _disposables.Add(TouchScreen);
-            DpyLockMode = new EnumParameterViewModel<DL_DpyLockMode>(Processor.Parameters[ParameterId.DpyLockMode] as EnumParameter<DL_DpyLockMode>);
+            DpyLockMode = new EnumParameterViewModel<DL_DpyLockMode>(Processor.Parameters[ParameterId.DPY_LOCK_MODE] as EnumParameter<DL_DpyLockMode>);
             _disposables.Add(DpyLockMode);
-            LedBrightness = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.LedBrightness] as UInt8Parameter);
+            LedBrightness = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.LED_BRIGHTNESS] as UInt8Parameter);
             _disposables.Add(LedBrightness);
         }
 
