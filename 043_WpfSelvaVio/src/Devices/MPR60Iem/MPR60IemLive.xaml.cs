@@ -89,13 +89,13 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x => UpdateName(x)));
 
-            _disposable.Add((_proc.Parameters[ParameterId.DL_COMPANDER] as EnumParameter<DL_Compander>)
+            _disposable.Add((_proc.Parameters[ParameterId.AUDIO_COMPANDER] as EnumParameter<DL_Compander>)
                 .WhenAnyValue(x => x.Value)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x => { try { _lEnr.Content = x.GetDescription(); } catch { _lEnr.Content = ""; } })
             );
 
-            _disposable.Add((_proc.Parameters[ParameterId.DL_SQUELCH_LEVEL] as EnumParameter<DL_SquelchLevel>)
+            _disposable.Add((_proc.Parameters[ParameterId.RF_SQUELCH_LEVEL] as EnumParameter<DL_SquelchLevel>)
                 .WhenAnyValue(x => x.Value)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(x => UpdateSquelchLevel((int)_squelchDict[(int)x]))
@@ -121,10 +121,10 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem
                 {0, 0.0}
             };
 
-            // Key 0 maps to 0.0. Each level from Db20 up to but excluding Off is added by parsing
+            // Key 0 (Off) maps to 0.0. Each level from _0Db up to _46Db is added by parsing
             // its name, with "Db" removed and the first character dropped, as an invariant-culture
             // number. A name that does not parse makes the constructor throw.
-            for (DL_SquelchLevel l = DL_SquelchLevel.Db20; (int)l < (int)DL_SquelchLevel.Off; l++)
+            for (DL_SquelchLevel l = DL_SquelchLevel._0Db; (int)l <= (int)DL_SquelchLevel._46Db; l++)
             {
                 string st = l.ToString().Replace("Db", "").Substring(1);
                 _squelchDict.Add((int)l, Double.Parse(st, System.Globalization.CultureInfo.InvariantCulture));

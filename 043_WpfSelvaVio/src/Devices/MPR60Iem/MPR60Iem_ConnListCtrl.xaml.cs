@@ -3,7 +3,6 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem {
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Windows;
-    using Norberio.Common;
     using SeldeVo;
     using SeldeVo.MPR60Iem.Data;
     using SeldeVo.MPR60Iem;
@@ -18,6 +17,32 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem {
         /// Counts Periodic ticks while connected; the battery is read on tick 0 of every 10.
         /// </summary>
         int _readPrescaler;
+
+        /// <summary>
+        /// Row of one unit (its single receiver is channel 0); without a device it is built around
+        /// a new MPR60Iem and marked Offline.
+        /// </summary>
+        public MPR60Iem_ConnListCtrl(SeldeVo.MPR60Iem.MPR60Iem device, SeldeVo.Version minVersion)
+            : base(LIST_CTRL_PRE_NAME, minVersion) {
+            InitializeComponent();
+            if (device == null) {
+                _device = new SeldeVo.MPR60Iem.MPR60Iem();
+                Offline = true;
+            } else {
+                _device = device;
+            }
+            _proc = _device.MainProcessor as Proc;
+            _receiver = _proc.Receiver;
+
+            AttachDeviceConnectionEvents(_device);
+
+            _chActive = new List<bool> { true };
+            _chSelected = new List<bool> { false };
+            _liveMonitorControls.Add(new MPR60IemLive((SeldeVo.MPR60Iem.MPR60Iem)_device, _receiver, this, 0));
+            _liveMonitorControls[0].MonitorChanged += OnCtrlMonitorChanged;
+
+            LayoutRoot.ContextMenu = _ctxMenu;
+        }
         #region live control attribute
         string _ch1_TunedFreq;
         public string Ch1_TunedFreq {
@@ -54,7 +79,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem {
                     OpenCloseConnection(0, _ch1_Selected);
                 } catch (Exception ex) {
                     Log.WriteStringToLog(ex);
-                    ex.TraceException();
+                    Norberio.Common.Log.TraceException(ex);
                     ExceptionHandler.Break();
                 }
                 OnPropertyChanged(nameof(Ch1_Selected));
@@ -198,7 +223,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem {
             // The live view takes a status when it is Normal, when the sender is null, or when it
             // comes from the main processor. Non-normal status from other senders is ignored.
             // _liveMonitorControls[0] must be an MPR60IemLive.
-            if ((_viewStatus == Formatter.DeviceViewStatus.Normal) || (sender == null) || (sender == _device.MainProcessor)) {
+            if ((_viewStatus == ViewStatus.Normal) || (sender == null) || (sender == _device.MainProcessor)) {
                 ((MPR60IemLive)_liveMonitorControls[0]).SetViewStatus(_viewStatus, ovr);
                 Ch1_TypeWarning = (int)_viewStatus;
             }

@@ -11,6 +11,13 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings {
         protected Proc _proc;
         protected Receiver _receiver;
 
+        /// <summary>
+        /// Foreground of an input whose value differs from the unit's (the view models' brushes).
+        /// </summary>
+        protected static System.Windows.Media.Brush IsChangedBrush(bool isChanged) {
+            return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(isChanged ? "ForegroundParamValueChanged" : "ForegroundParamBrush");
+        }
+
         protected override void InitDevice() {
             _proc = (_device.MainProcessor as Proc);
             ExceptionHandler.Assert(_proc != null);

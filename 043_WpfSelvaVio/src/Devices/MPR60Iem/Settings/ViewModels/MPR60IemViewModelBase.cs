@@ -23,7 +23,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
         /// </summary>
         protected bool IsIem(DL_OpMode mode)
         {
-            if (mode == DL_OpMode.IemMono || mode == DL_OpMode.IemStereo)
+            if (mode == DL_OpMode.Iem || mode == DL_OpMode.IemLl)
             {
                 return true;
             }

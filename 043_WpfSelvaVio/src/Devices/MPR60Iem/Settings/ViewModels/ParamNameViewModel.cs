@@ -49,11 +49,11 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 
             base.Initialize(processor);
 
-            Name = new StringParameterViewModel(Processor.Parameters[ParameterId.Id_TxName] as StringParameter);
+            Name = new StringParameterViewModel(Processor.Parameters[ParameterId.RF_NAME] as StringParameter);
 
             _disposables.Add(Name);
 
-            OpMode = new EnumParameterViewModel<DL_OpMode>(Processor.Parameters[ParameterId.Id_OpMode] as EnumParameter<DL_OpMode>);
+            OpMode = new EnumParameterViewModel<DL_OpMode>(Processor.Parameters[ParameterId.MISC_OP_MODE] as EnumParameter<DL_OpMode>);
 
             _disposables.Add(OpMode);
 
