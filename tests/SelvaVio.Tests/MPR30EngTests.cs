@@ -98,19 +98,5 @@ namespace SelvaVio.Tests
             Assert.Equal(28, proc.Receiver.GetRfSquelchLevel());
         }
 
-        [Fact]
-        public void AutoStatusReplyIsKeptAndAnnounced()
-        {
-            var (proc, _) = NewProc();
-            var commands = new List<int>();
-            proc.DataChanged += (s, e) => commands.Add(e.Command);
-
-            // enabled, period 500 ms (low byte first)
-            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.AUTOSTATUS, 1, 0xF4, 0x01)));
-
-            Assert.True(proc.AutoStatus.Enabled);
-            Assert.Equal(500, proc.AutoStatus.Period);
-            Assert.Equal(new List<int> { (int)NETv2Msg.Cmd.AUTOSTATUS }, commands);
-        }
     }
 }

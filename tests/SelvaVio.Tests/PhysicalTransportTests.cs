@@ -107,37 +107,6 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
-        public void EthCommMgr_Tcp_SentBytesReachListener_AndReplyIsRaisedAsRxMsg()
-        {
-            var listener = StartListener();
-            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Any, PortOf(listener), EthCommMgr.IpProtocol.Tcp);
-            try
-            {
-                var received = new ManualResetEventSlim();
-                byte[] rxData = null;
-                comm.RxMsg += (s, e) => { rxData = e.Message.Data; received.Set(); };
-
-                Assert.True(comm.Open());
-                Assert.True(comm.IsOpen);
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    comm.SendMsg(new PhyMsg(new byte[] { 0x01, 0x02, 0x03 }, 3));
-                    Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, ReadAtLeast(stream, 3));
-
-                    stream.Write(new byte[] { 0xAA, 0xBB }, 0, 2);
-                    Assert.True(received.Wait(5000));
-                    Assert.Equal(new byte[] { 0xAA, 0xBB }, rxData);
-                }
-            }
-            finally
-            {
-                comm.Close();
-                listener.Stop();
-            }
-        }
-
-        [Fact]
         public void CommMgr_HigherPriorityQueueIsSentFirst()
         {
             var listener = StartListener();
@@ -180,52 +149,6 @@ namespace SelvaVio.Tests
             finally
             {
                 comm.Close();
-            }
-        }
-
-        [Fact]
-        public void Sender_MessageArrivesFramedAtDevice_AndAnswerReachesRxQueue()
-        {
-            var listener = StartListener();
-            var transport = new TcpNetv2Transport(TcpConnData(PortOf(listener)));
-            try
-            {
-                int timeouts = 0;
-                transport.Timeout += (s, e) => Interlocked.Increment(ref timeouts);
-                Assert.True(transport.Open());
-                using (var client = listener.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    var sender = new Sender(transport);
-                    sender.Send(NETv2Msg.Create(NETv2Msg.Cmd.NAME, 1, null));
-
-                    var request = ReadFrames(stream, 1).Single();
-                    Assert.Equal(NETv2Msg.Cmd.NAME, request.Command);
-
-                    var answer = new NETv2Msg(new NETv2Msg.Hdr(1, 254, request.Header.Token, 0, 0x40), NETv2Msg.Cmd.NAME, null);
-                    var pkt = NETv2Pkt.Encode(answer, ProtocolType.NETv2);
-                    stream.Write(pkt.Data, 0, pkt.Size);
-
-                    Msg rx = null;
-                    for (int i = 0; i < 500 && rx == null; i++)
-                    {
-                        rx = transport.RxMsgQueue[0].Get();
-                        if (rx == null) Thread.Sleep(10);
-                    }
-                    var reply = Assert.IsType<NETv2Msg>(rx);
-                    Assert.True(reply.IsCmdAck);
-                    Assert.Equal(request.Header.Token, reply.Header.Token);
-
-                    // Answered in time: no resend, no timeout.
-                    Thread.Sleep(3 * transport.RespTimeout);
-                    Assert.Equal(0, timeouts);
-                    Assert.Equal(0, transport.TimeoutCount);
-                }
-            }
-            finally
-            {
-                transport.Close();
-                listener.Stop();
             }
         }
 

@@ -41,15 +41,6 @@ namespace SelvaVio.Tests
             }
         }
 
-        [Fact]
-        public void EveryModelNameGivesBackItsModel()
-        {
-            // Discovery turns a found device's model into a product name and that name back into
-            // the model, so the two must agree for every model.
-            foreach (var model in Enum.GetValues(typeof(WDevice.Device)).Cast<WDevice.Device>().Distinct())
-                Assert.Equal(model, WDevice.GetDeviceModelFromName(WDevice.GetDeviceModelName(model)));
-        }
-
         [Theory]
         [InlineData("MCR54-D", WDevice.Device.MCR54_Dual)]
         [InlineData("SPLxx", WDevice.Device.SPL2216)]

@@ -116,7 +116,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             if (sender is Parameter par)
             {
-                // Receiver parameters are subscribed as well, but only those whose domain is Proc1
+                // Receiver parameters are subscribed as well, but only those of the user domain
                 // get past this check.
                 if (par.DomainId != DataId.UserBasic.DOMAIN_ID) return;
                 switch (par.ID)

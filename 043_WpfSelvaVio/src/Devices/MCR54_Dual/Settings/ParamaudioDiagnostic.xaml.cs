@@ -69,7 +69,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             if (sender is Parameter par)
             {
-                // Parameters outside the Proc1 domain are ignored, even when their ID matches a
+                // Parameters outside the user domain are ignored, even when their ID matches a
                 // voltage ID below.
                 if (par.DomainId != DataId.UserBasic.DOMAIN_ID) return;
                 switch (par.ID)

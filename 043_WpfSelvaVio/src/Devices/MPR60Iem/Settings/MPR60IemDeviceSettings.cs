@@ -14,6 +14,16 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings {
         /// <summary>
         /// Foreground of an input whose value differs from the unit's (the view models' brushes).
         /// </summary>
+        protected static System.Windows.Media.Brush _colorParamChanged => IsChangedBrush(true);
+
+        protected static System.Windows.Visibility BoolToCollapsedVisibility(bool visible) {
+            return visible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        }
+
+        protected static System.Windows.Visibility BoolToInverseCollapsedVisibility(bool collapsed) {
+            return BoolToCollapsedVisibility(!collapsed);
+        }
+
         protected static System.Windows.Media.Brush IsChangedBrush(bool isChanged) {
             return (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(isChanged ? "ForegroundParamValueChanged" : "ForegroundParamBrush");
         }

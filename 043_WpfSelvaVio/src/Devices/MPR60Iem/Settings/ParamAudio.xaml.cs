@@ -223,11 +223,11 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                    .DisposeWith(d);
 
 
-                // Mixing can only be edited while the output mode is Dual.
+                // Mixing can only be edited while the output mode is Mix.
                 this.OneWayBind(ViewModel,
                    vm => vm.OutMode.Value,
                    v => v.updMixing.IsEnabled,
-                   x => x == DL_OutMode.Dual)
+                   x => x == DL_OutMode.Mix)
                    .DisposeWith(d);
 
                 //VolumeLockMode

@@ -156,15 +156,15 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
         internal override void Initialize(Proc processor)
         {
             base.Initialize(processor);
-            HpJack = new EnumParameterViewModel<DL_HeadphoneJack>(Processor.Parameters[ParameterId.Id_HeadphoneJack] as EnumParameter<DL_HeadphoneJack>);
+            HpJack = new EnumParameterViewModel<DL_HeadphoneJack>(Processor.Parameters[ParameterId.AUDIO_HEADPHONE_JACK] as EnumParameter<DL_HeadphoneJack>);
 
             _disposables.Add(HpJack);
 
-            VolumeBoost = new EnumParameterViewModel<DL_VolumeBoost>(Processor.Parameters[ParameterId.Id_VolumeBoost] as EnumParameter<DL_VolumeBoost>);
+            VolumeBoost = new EnumParameterViewModel<DL_VolumeBoost>(Processor.Parameters[ParameterId.AUDIO_VOLUME_BOOST] as EnumParameter<DL_VolumeBoost>);
 
             _disposables.Add(VolumeBoost);
 
-            OutMode = new EnumParameterViewModel<DL_OutMode>(Processor.Parameters[ParameterId.Id_OutMode] as EnumParameter<DL_OutMode>);
+            OutMode = new EnumParameterViewModel<DL_OutMode>(Processor.Parameters[ParameterId.AUDIO_OUT_MODE] as EnumParameter<DL_OutMode>);
 
             _disposables.Add(OutMode);
 
@@ -174,58 +174,58 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
             // the current values, so the flags start correct.
             _disposables.Add(this.WhenAnyValue(x => x.OutMode.Parameter.Value, x => x.OutMode.Value).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x =>
             {
-                IsBalanceVisible = x.Item1 == DL_OutMode.StereoOut && x.Item2 == DL_OutMode.StereoOut;
+                IsBalanceVisible = x.Item1 == DL_OutMode.Stereo && x.Item2 == DL_OutMode.Stereo;
 
-                IsMixingVisible = x.Item1 == DL_OutMode.MonoOut && x.Item2 == DL_OutMode.MonoOut;
+                IsMixingVisible = x.Item1 == DL_OutMode.Mono && x.Item2 == DL_OutMode.Mono;
             }));
 
-            Balance = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.Id_Balance] as Int8Parameter);
+            Balance = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.AUDIO_BALANCE] as Int8Parameter);
 
             _disposables.Add(Balance);
 
-            HpFilter = new EnumParameterViewModel<DL_HpFilter>(Processor.Parameters[ParameterId.Id_HpFilter] as EnumParameter<DL_HpFilter>);
+            HpFilter = new EnumParameterViewModel<DL_HpFilter>(Processor.Parameters[ParameterId.AUDIO_HP_FILTER] as EnumParameter<DL_HpFilter>);
 
             _disposables.Add(HpFilter);
 
-            PwrLimit = new EnumParameterViewModel<DL_PwrLimit>(Processor.Parameters[ParameterId.Id_PwrLimit] as EnumParameter<DL_PwrLimit>);
+            PwrLimit = new EnumParameterViewModel<DL_PwrLimit>(Processor.Parameters[ParameterId.AUDIO_PWR_LIMIT] as EnumParameter<DL_PwrLimit>);
 
             _disposables.Add(PwrLimit);
 
-            OutMono = new EnumParameterViewModel<DL_OutMono>(Processor.Parameters[ParameterId.Id_OutMono] as EnumParameter<DL_OutMono>);
+            OutMono = new EnumParameterViewModel<DL_OutMono>(Processor.Parameters[ParameterId.AUDIO_OUT_MONO] as EnumParameter<DL_OutMono>);
 
             _disposables.Add(OutMono);
 
-            Mixing = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.Id_Mixing] as Int8Parameter);
+            Mixing = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.AUDIO_MIX] as Int8Parameter);
 
             _disposables.Add(Mixing);
 
-            VolumeLockMode = new EnumParameterViewModel<DL_VolumeLockMode>(Processor.Parameters[ParameterId.Id_VolumeLockMode] as EnumParameter<DL_VolumeLockMode>);
+            VolumeLockMode = new EnumParameterViewModel<DL_VolumeLockMode>(Processor.Parameters[ParameterId.AUDIO_VOLUME_LOCK_MODE] as EnumParameter<DL_VolumeLockMode>);
 
             _disposables.Add(VolumeLockMode);
 
-            VolumeFixLockValue = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.Id_VolumeFixLockValue] as Int8Parameter);
+            VolumeFixLockValue = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.AUDIO_VOLUME_LOCK_VAL_1] as Int8Parameter);
 
             _disposables.Add(VolumeFixLockValue);
 
-            VolumeMaxLockValue = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.Id_VolumeMaxLockValue] as Int8Parameter);
+            VolumeMaxLockValue = new NumericParameterViewModel<sbyte>(Processor.Parameters[ParameterId.AUDIO_VOLUME_LOCK_VAL_0] as Int8Parameter);
 
             _disposables.Add(VolumeMaxLockValue);
 
-            VolumeLocked = new BoolParameterViewModel(Processor.Parameters[ParameterId.Id_VolumeLocked] as BoolParameter);
+            VolumeLocked = new BoolParameterViewModel(Processor.Parameters[ParameterId.MISC_VOLUME_LOCKED] as BoolParameter);
 
             _disposables.Add(VolumeLocked);
 
-            ShowVolume = new BoolParameterViewModel(Processor.Parameters[ParameterId.Id_ShowVolume] as BoolParameter);
+            ShowVolume = new BoolParameterViewModel(Processor.Parameters[ParameterId.AUDIO_SHOW_VOLUME] as BoolParameter);
 
             _disposables.Add(ShowVolume);
 
             // Read-only values shown as text. Compander goes through WDevice.GetNrName and channel
             // modulation uses the enum name. Neither takes part in RevertChanges or Apply.
-            Compander = new ReadOnlyStringParameterViewModel<DL_Compander>(Processor.Parameters[ParameterId.Id_Compander] as EnumParameter<DL_Compander>, x => WDevice.GetNrName(x));
+            Compander = new ReadOnlyStringParameterViewModel<DL_Compander>(Processor.Parameters[ParameterId.AUDIO_COMPANDER] as EnumParameter<DL_Compander>, x => WDevice.GetNrName((NR)(int)x));
 
             _disposables.Add(Compander);
 
-            ChannelModulation = new ReadOnlyStringParameterViewModel<DL_ChMod>(Processor.Parameters[ParameterId.Id_ChMod] as EnumParameter<DL_ChMod>, x => x.ToString());
+            ChannelModulation = new ReadOnlyStringParameterViewModel<DL_ChMod>(Processor.Parameters[ParameterId.AUDIO_CH_MOD] as EnumParameter<DL_ChMod>, x => x.ToString());
 
             _disposables.Add(ChannelModulation);
         }

@@ -36,31 +36,31 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 		{
 			base.Initialize(processor);
 			SquelchMode = new EnumParameterViewModel<DL_SquelchMode>(
-				Processor.Parameters[ParameterId.RfSquelchMode] as EnumParameter<DL_SquelchMode>);
+				Processor.Parameters[ParameterId.RF_SQUELCH_MODE] as EnumParameter<DL_SquelchMode>);
 			_disposables.Add(SquelchMode);
 			
 			Squelch = new EnumParameterViewModel<DL_SquelchLevel>(
-				Processor.Parameters[ParameterId.RfSquelchLevel] as EnumParameter<DL_SquelchLevel>);
+				Processor.Parameters[ParameterId.RF_SQUELCH_LEVEL] as EnumParameter<DL_SquelchLevel>);
 			_disposables.Add(Squelch);
 			
 			SqOnDelay = new NumericParameterViewModel<ushort>(
-				Processor.Parameters[ParameterId.RfSqOnDelay] as UInt16Parameter);
+				Processor.Parameters[ParameterId.RF_SQ_ON_DELAY] as UInt16Parameter);
 			_disposables.Add(SqOnDelay);
 			
 			NoiseSquelch = new NumericParameterViewModel<byte>(
-				Processor.Parameters[ParameterId.RfNoiseSquelch] as UInt8Parameter);
+				Processor.Parameters[ParameterId.RF_NOISE_SQ_LEVEL] as UInt8Parameter);
 			_disposables.Add(NoiseSquelch);
 			
 			PilotTone = new BoolParameterViewModel(
-				Processor.Parameters[ParameterId.WrlssPilotTone] as BoolParameter);
+				Processor.Parameters[ParameterId.AUDIO_PILOT_TONE] as BoolParameter);
 			_disposables.Add(PilotTone);
 			
 			Tsq = new EnumParameterViewModel<DL_Tsq>(
-				Processor.Parameters[ParameterId.RfTsq] as EnumParameter<DL_Tsq>);
+				Processor.Parameters[ParameterId.AUDIO_TSQ] as EnumParameter<DL_Tsq>);
 			_disposables.Add(Tsq);
 			
 			TsqOnDelay = new NumericParameterViewModel<ushort>(
-				Processor.Parameters[ParameterId.RfTsqOnDelay] as UInt16Parameter);
+				Processor.Parameters[ParameterId.AUDIO_TSQ_ON_DELAY] as UInt16Parameter);
 			_disposables.Add(TsqOnDelay);
 
 			// WhenAnyValue emits the current values on subscribe, so enable states are set once at
@@ -81,8 +81,8 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 						return;
 					}
 
-					// Outside IEM mode, every squelch control is usable only in Adaptive mode.
-					var isSquelchMode = x.Item2 == DL_SquelchMode.Adaptive;
+					// Outside IEM mode, every squelch control is usable only in User mode.
+					var isSquelchMode = x.Item2 == DL_SquelchMode.User;
 					Squelch.IsEnabled = isSquelchMode;
 					SqOnDelay.IsEnabled = isSquelchMode;
 					NoiseSquelch.IsEnabled = isSquelchMode;
