@@ -22,6 +22,11 @@ namespace SeldeVo.MTP60
     /// Data list IDs of the transmitter's tuning parameters.
     /// </summary>
     public enum TransmitterParameterIndex : int { Name = 0, TuneGroup = 1, TuneChannel = 2, FreqMHz = 3 }
+    /// <summary>
+    /// Data list IDs of the RF settings: the tuned group/channel/frequency and power of the
+    /// transmitter, the selected power profile of the processor.
+    /// </summary>
+    public enum ParameterListMTP : int { TUNED_CHANNEL_GR = 1, TUNED_CHANNEL_CH = 2, TUNED_CHANNEL_FREQ_HZ = 3, POWER_SET_IDX = 4, POWER_PROFILE_IDX = 208 }
 
     #endregion Enums
 }

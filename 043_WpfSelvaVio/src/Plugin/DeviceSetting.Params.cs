@@ -97,6 +97,21 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
+        /// Binds a caption (Label or TextBlock) to a parameter: with showName it shows the
+        /// parameter's display name (its Name when it has none), else its value.
+        /// </summary>
+        public static void InitializeLabel(FrameworkElement lbl, object parameter, bool showName)
+        {
+            var prm = parameter as SeldeVo.DataList.Parameter;
+            object text = showName && prm != null ? (string.IsNullOrEmpty(prm.DisplayName) ? prm.Name : prm.DisplayName) : parameter;
+            lbl.Tag = parameter;
+            if (lbl is TextBlock)
+                SetValue((TextBlock)lbl, text);
+            else if (lbl is Control)
+                SetValue((Control)lbl, text);
+        }
+
+        /// <summary>
         /// Binds a text box to a parameter and shows its value.
         /// </summary>
         protected void InitializeTextBox(TextBox txt, object parameter)

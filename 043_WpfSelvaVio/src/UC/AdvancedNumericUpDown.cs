@@ -20,7 +20,16 @@ namespace Wpf_SelvaVio.UC
         {
             Ranges.Clear();
             foreach (NumericUpDownRangeStep range in RangeSteps)
-                Ranges.Add(new NumRange() { Minimum = range.Min, Maximum = range.Max, Step = range.Step, Divisor = Divisor, NumDec = NumDec });
+                Ranges.Add(new NumRange() { Minimum = range.Min, Maximum = range.Max, Step = range.Step, Divisor = Divisor, NumDec = range.DecimalPlaces > 0 ? (uint)range.DecimalPlaces : NumDec });
+        }
+
+        /// <summary>
+        /// Hides the up/down buttons (the inverse of ShowButtons).
+        /// </summary>
+        public bool HideUpDownButtons
+        {
+            get { return !ShowButtons; }
+            set { ShowButtons = !value; }
         }
     }
 
@@ -32,5 +41,6 @@ namespace Wpf_SelvaVio.UC
         public double Min { get; set; }
         public double Max { get; set; }
         public double Step { get; set; }
+        public int DecimalPlaces { get; set; }
     }
 }

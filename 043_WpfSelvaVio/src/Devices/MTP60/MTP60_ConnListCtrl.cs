@@ -70,6 +70,7 @@ namespace Wpf_SelvaVio.Devices.MTP60
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RF", Title = "Radio frequency settings", TypeName = "Wpf_SelvaVio.Devices.MTP60.Settings.ParamRf", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Miscellaneous settings", TypeName = "Wpf_SelvaVio.Devices.MTP60.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
 
                 ShowParamWnd(600, 600);

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
 using static Norberio.Protocol.Msg;
-using Wpf_SelvaVio.Messages;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.ViewModels;
 using Wpf_SelvaVio.UC;

@@ -72,17 +72,17 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
                 }
             }
             // The power parameter is carried in Tag; later calls pass only the combo.
-            cmbPower.Tag = _transmitter.Parameters[DataList.RF_PARM_TX_POWER_IDX];
+            cmbPower.Tag = _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.RF_POWER];
 
-            DeviceSetting.InitializeComboBox(cmbModBw, _transmitter.Parameters[DataList.RF_PARM_MOD_BANDWIDTH_SETTING], _proc.DataList.Enums);
+            DeviceSetting.InitializeComboBox(cmbModBw, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.MOD_BANDW], _proc.DataList.Enums);
             // With the new start mode the choices come from the enum list; otherwise a plain
             // on/off combo gets the parameter in Tag by hand.
             if (_proc.IsNewStartTxModeSupported)
-                DeviceSetting.InitializeComboBox(cmbStartsOnAir, _transmitter.Parameters[DataList.RF_PARM_START_ON_AIR_SETTING], _proc.DataList.Enums);
+                DeviceSetting.InitializeComboBox(cmbStartsOnAir, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.STARTS_ON_AIR], _proc.DataList.Enums);
             else
             {
                 DeviceSetting.InitializeOnOffComboBox(cmbStartsOnAir);
-                cmbStartsOnAir.Tag = _transmitter.Parameters[DataList.RF_PARM_START_ON_AIR_SETTING];
+                cmbStartsOnAir.Tag = _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.STARTS_ON_AIR];
             }
 
             // While channel memory is being read or is incomplete, group, channel and the memory
@@ -148,13 +148,13 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
             {
                 switch (param.ID)
                 {
-                    case DataList.RF_PARM_RX_TUNED_FREQ_IDX: UpdateTunedFrequency(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ: UpdateTunedFrequency(); break;
                     // A group or a channel change refreshes both combos and the frequency.
-                    case DataList.RF_PARM_GROUP_IDX:
-                    case DataList.RF_PARM_CHANNEL_IDX: UpdateTunedChannel(); break;
-                    case DataList.RF_PARM_TX_POWER_IDX: UpdatePower(); break;
-                    case DataList.RF_PARM_MOD_BANDWIDTH_SETTING: UpdateModBw(); break;
-                    case DataList.RF_PARM_START_ON_AIR_SETTING: UpdateStartsOnAir(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.GROUP:
+                    case SeldeVo.RPU500.DataId.UserBasic.CHANNEL: UpdateTunedChannel(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.RF_POWER: UpdatePower(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.MOD_BANDW: UpdateModBw(); break;
+                    case SeldeVo.RPU500.DataId.UserBasic.STARTS_ON_AIR: UpdateStartsOnAir(); break;
                 }
             }
         }
@@ -175,9 +175,9 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
         {
             // Frequency, group and channel are compared against explicit parameters; the other
             // combos use the parameter in their Tag.
-            DeviceSetting.CheckChanged(updRxFreq, _transmitter.Parameters[DataList.RF_PARM_RX_TUNED_FREQ_IDX]);
-            DeviceSetting.CheckChanged(cmbGr, _transmitter.Parameters[DataList.RF_PARM_GROUP_IDX]);
-            DeviceSetting.CheckChanged(cmbCh, _transmitter.Parameters[DataList.RF_PARM_CHANNEL_IDX]);
+            DeviceSetting.CheckChanged(updRxFreq, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ]);
+            DeviceSetting.CheckChanged(cmbGr, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.GROUP]);
+            DeviceSetting.CheckChanged(cmbCh, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.CHANNEL]);
             DeviceSetting.CheckChanged(cmbPower);
             DeviceSetting.CheckChanged(cmbModBw);
             DeviceSetting.CheckChanged(cmbStartsOnAir);
@@ -197,12 +197,12 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
         }
         private void UpdateTunedFrequency()
         {
-            DeviceSetting.SetValue(updRxFreq, _transmitter.Parameters[DataList.RF_PARM_RX_TUNED_FREQ_IDX]);
+            DeviceSetting.SetValue(updRxFreq, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ]);
         }
         private void UpdateTunedChannel()
         {
             // The frequency is refreshed too, since a different channel brings its own frequency.
-            DeviceSetting.SetValue(updRxFreq, _transmitter.Parameters[DataList.RF_PARM_RX_TUNED_FREQ_IDX]);
+            DeviceSetting.SetValue(updRxFreq, _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ]);
             _chMemHelper.SetGroupChannel(cmbGr, _transmitter.TunedChannel.Group);
             // The sync group has no selectable channel, so the channel combo is cleared and
             // disabled.
@@ -331,7 +331,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
         }
         private void OnTmrReadFreq_Tick(object sender, EventArgs e)
         {
-            _proc.SendCmd_DataListReadData(_transmitter.Parameters[DataList.RF_PARM_RX_TUNED_FREQ_IDX]);
+            _proc.SendCmd_DataListReadData(_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ]);
             // The fifth read ends polling; StartReadFreqTimer resets the count for the next apply.
             if (++_freqReadCount == 5)
             {
@@ -378,7 +378,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
                 }
                 // Half-second pause on the UI thread, then one read of the tuned frequency.
                 System.Threading.Thread.Sleep(500);
-                _proc.SendCmd_DataListReadData(_transmitter.Parameters[DataList.RF_PARM_RX_TUNED_FREQ_IDX]);
+                _proc.SendCmd_DataListReadData(_transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.TUNED_FREQ]);
                 return true;
             }
             return false;
@@ -387,7 +387,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
         {
             // A negative index means no profile is selected, and every frequency passes. Otherwise
             // the profile must allow a maximum power above zero at that frequency.
-            int prfIdx = _transmitter.Parameters[DataList.RF_PARM_SEL_PWR_PROFILE].GetIntValue();
+            int prfIdx = _transmitter.Parameters[SeldeVo.RPU500.DataId.UserBasic.LOADED_PWR_PROFILE].GetIntValue();
             return prfIdx >= 0 ? _proc.PwrProfiles[prfIdx].GetMaxPowerOnFreq(freqHz) > 0 : true;
         }
         void ShowFreqProfileError(int freqHz)
