@@ -49,6 +49,10 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.TREMOLO, "Wpf_SelvaVio.Devices.MTP61" },
             { WDevice.Device.LBC61, "Wpf_SelvaVio.Devices.LBC61" },
             { WDevice.Device.MTP60, "Wpf_SelvaVio.Devices.MTP60" },
+            { WDevice.Device.SPL2216, "Wpf_SelvaVio.SPL22xx" },
+            { WDevice.Device.SPL2208, "Wpf_SelvaVio.SPL22xx" },
+            { WDevice.Device.MATF, "Wpf_SelvaVio.Devices.MATF" },
+            { WDevice.Device.MCR42, "Wpf_SelvaVio.MCR42" },
         };
 
         private static readonly Dictionary<WDevice.Device, object> _devicesByModel = new Dictionary<WDevice.Device, object>();
