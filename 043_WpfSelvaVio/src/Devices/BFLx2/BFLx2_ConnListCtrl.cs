@@ -72,7 +72,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Unit settings", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Antenna scan", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.Scan", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Antenna scan", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.Scan", Level = 0, ChannelsNum = 1, InitParameter = new Plugin.AntennaDiscovery.ScanInitData { Channel = -1 } });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "REMOTE CONTROL", Title = "Remote LoRa control", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamRemoteLoraControl", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
 
