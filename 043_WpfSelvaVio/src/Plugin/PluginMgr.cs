@@ -29,6 +29,8 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MFL, "Wpf_SelvaVio.MFL" },
             { WDevice.Device.MPA221, "Wpf_SelvaVio.MPA221" },
             { WDevice.Device.MPR30Eng, "Wpf_SelvaVio.MPR30_ENG" },
+            { WDevice.Device.MPR51Eng, "Wpf_SelvaVio.MPR51_ENG" },
+            { WDevice.Device.MPR50Ifb, "Wpf_SelvaVio.MPR50_IFB" },
             { WDevice.Device.WMPR52, "Wpf_SelvaVio.MPR52_ENG" },
             { WDevice.Device.MAT244, "Wpf_SelvaVio.MAT244" },
             { WDevice.Device.MAT288, "Wpf_SelvaVio.MAT288" },
@@ -53,6 +55,9 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.SPL2208, "Wpf_SelvaVio.SPL22xx" },
             { WDevice.Device.MATF, "Wpf_SelvaVio.Devices.MATF" },
             { WDevice.Device.MCR42, "Wpf_SelvaVio.MCR42" },
+            { WDevice.Device.MTK952, "Wpf_SelvaVio.MTK" },
+            { WDevice.Device.MTK952_PLUS, "Wpf_SelvaVio.MTK" },
+            { WDevice.Device.MTK982, "Wpf_SelvaVio.MTK" },
         };
 
         private static readonly Dictionary<WDevice.Device, object> _devicesByModel = new Dictionary<WDevice.Device, object>();
