@@ -14,6 +14,7 @@ namespace Wpf_SelvaVio
     {
         UserControl GetSaveConfigControl(WDevice Device);
         bool ControlLoadingFile(UserControl Ctrl, string FilePath);
+        bool StartConfigLoadAction(UserControl Ctrl, string FilePath);
         bool StartConfigSaveAction(UserControl Ctrl, string FilePath, bool Normal, bool Clone);
         /// <summary>
         /// ActivityDone is raised with the control as sender when its activity ends.

@@ -161,18 +161,18 @@ namespace Wpf_SelvaVio.Wdf_Loader_Tool
                 // Each job type sets the label and the starting text of its extra data field.
                 switch (value)
                 {
-                    case Activity.FW_SELECTION:
+                    case Activity.FwUpgrade:
                         ActInfo = "FW:";
                         ActInfoVisibility = Visibility.Visible;
                         ActDataInfo = "";
                         break;
-                    case Activity.LOG_MANAGER_READ_LOGFILES:
+                    case Activity.ChMemRd:
                         ActInfo = "Destination file:";
                         ActInfoVisibility = Visibility.Visible;
                         // Placeholder until a destination file is chosen.
                         ActDataInfo = "Select a file...";
                         break;
-                    case Activity.CAT_MANAGER_PU_DB_LIST:
+                    case Activity.ChMemWr:
                         ActInfo = "Group:";
                         ActInfoVisibility = Visibility.Visible;
                         ActDataInfo = "";
