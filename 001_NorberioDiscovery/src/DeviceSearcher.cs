@@ -811,11 +811,11 @@ namespace Norberio.Discovery
                     break;
                 case MAT288:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                    //deviceConnection = new SeldeVo.MAT2xx.MAT288(); // left out: no part of this version holds this class (README, Left out of the build)
+                    deviceConnection = new SeldeVo.MAT2xx.MAT288();
                     break;
                 case MAT244:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                    //deviceConnection = new SeldeVo.MAT2xx.MAT244(); // left out: no part of this version holds this class (README, Left out of the build)
+                    deviceConnection = new SeldeVo.MAT2xx.MAT244();
                     break;
                 case MATF:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
@@ -897,7 +897,7 @@ namespace Norberio.Discovery
                 // MTH610
                 case MTH610:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;
-                    //deviceConnection = new SeldeVo.MTH610.MTH610(); // left out: no part of this version holds this class (README, Left out of the build)
+                    deviceConnection = new SeldeVo.MTH610.MTH610();
                     break;
 
                 // BFLx2
@@ -998,12 +998,12 @@ namespace Norberio.Discovery
                 // FAN33
                 case FAN33:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                    //deviceConnection = new SeldeVo.FAN33.FAN33(); // left out: no part of this version holds this class (README, Left out of the build)
+                    deviceConnection = new SeldeVo.FAN33.FAN33();
                     break;
                 case FRKv6:
                 case FRKv5:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
-                    //deviceConnection = new SeldeVo.FAN33.FRKv5(); // left out: no part of this version holds this class (README, Left out of the build)
+                    deviceConnection = new SeldeVo.FAN33.FRKv5();
                     break;
                 case BBOX3:
                     connectionData.AppProtocol = ConnectionData.ApplicationProtocol.NETv21;

@@ -318,6 +318,35 @@ namespace SeldeVo.MRK920
             SendCmd_ReadStatus();
         }
 
+        /// <summary>
+        /// The receiver's name, kept over power off, followed by a read to show it.
+        /// </summary>
+        public void SendCmd_WriteName(string name)
+        {
+            CmdSender.SendCmd_WriteName(name, true);
+            SendCmd_ReadName();
+        }
+
+        /// <summary>
+        /// The squelch level (index of SQUELCH_TAB), kept over power off, followed by a read.
+        /// </summary>
+        public void SendCmd_WriteSquelch(int level)
+        {
+            CmdSender.SendCmd_WriteSquelch(level, true);
+            SendCmd_ReadSquelch();
+        }
+
+        /// <summary>
+        /// Tunes a channel of a factory or user group, followed by reads of the tuned channel and
+        /// frequency.
+        /// </summary>
+        public void SendCmd_WriteTunedChannel(GrType grType, int gr, int ch)
+        {
+            CmdSender.SendCmd_WriteCh(grType == GrType.User, gr, ch);
+            SendCmd_ReadTunedChannel();
+            SendCmd_ReadTunedFreq();
+        }
+
         private MRKOldCmdSender CmdSender { get { return (MRKOldCmdSender)_sender; } }
 
         public override AppMsgSender AppMsgSender

@@ -33,6 +33,10 @@ namespace SeldeVo.MRK980
         /// User domain parameters of the unit, keyed by DataId.UserBasic id.
         /// </summary>
         public Parameters Parameters { get; private set; } = new Parameters();
+        /// <summary>
+        /// Service domain parameters of the unit.
+        /// </summary>
+        public Parameters ServiceParameters { get; private set; } = new Parameters();
         public Receivers Receivers { get; } = new Receivers();
         public MainStatus Status { get; private set; }
         public Config Config { get; private set; }
@@ -82,6 +86,8 @@ namespace SeldeVo.MRK980
             DataList.Domains.TryGetValue(DataId.DOMAIN_SERVICE, out service);
             if (user != null)
                 Parameters = user.Parameters;
+            if (service != null)
+                ServiceParameters = service.Parameters;
             ((MRK980)_device).IsServiceSupportedByTargetDevice = service != null;
 
             foreach (var rx in Receivers)
@@ -379,6 +385,41 @@ namespace SeldeVo.MRK980
         public void SendCmd_WriteServiceCommandEnableNotchFilter() => SendCmd_WriteServiceCommand(ServiceCommand.NotchFilter, true);
 
         public void SendCmd_WriteServiceCommandDisableNotchFilter() => SendCmd_WriteServiceCommand(ServiceCommand.NotchFilter, false);
+
+        /// <summary>
+        /// Service commands on one receiver: the command, 1 or 0, the receiver index, then the
+        /// command's arguments.
+        /// </summary>
+        // layout not in the code: receiver index as one byte, each argument as a little-endian Int32 (a level as a float)
+        private void SendCmd_WriteServiceCommand(ServiceCommand command, bool on, Rx rx, params byte[][] args)
+        {
+            var payload = new List<byte> { (byte)command, (byte)(on ? 1 : 0), (byte)rx };
+            foreach (byte[] arg in args)
+                payload.AddRange(arg);
+            ((NetV21CmdSender)_sender).SendCmd_WriteServiceCommand(payload.ToArray());
+        }
+
+        /// <summary>
+        /// Starts the internal generator of a receiver: a tone of freqHz at levelDb; mode is sent
+        /// as given.
+        /// </summary>
+        public void SendCmd_WriteServiceCommandStartInternalGenerator(Rx rx, int mode, int freqHz, float levelDb) =>
+            SendCmd_WriteServiceCommand(ServiceCommand.InternalGenerator, true, rx, BitConverter.GetBytes(mode), BitConverter.GetBytes(freqHz), BitConverter.GetBytes(levelDb));
+
+        public void SendCmd_WriteServiceCommandStopInternalGenerator(Rx rx) => SendCmd_WriteServiceCommand(ServiceCommand.InternalGenerator, false, rx);
+
+        /// <summary>
+        /// Starts the RMS detector of a receiver: time constant, observation time and reporting
+        /// period in ms, and the number of reports.
+        /// </summary>
+        public void SendCmd_WriteServiceCommandStartRmsRivelator(Rx rx, int tauMs, int observeMs, int sendDataMs, int repetitions) =>
+            SendCmd_WriteServiceCommand(ServiceCommand.RmsRivelator, true, rx, BitConverter.GetBytes(tauMs), BitConverter.GetBytes(observeMs), BitConverter.GetBytes(sendDataMs), BitConverter.GetBytes(repetitions));
+
+        public void SendCmd_WriteServiceCommandStopRmsRivelator(Rx rx) => SendCmd_WriteServiceCommand(ServiceCommand.RmsRivelator, false, rx);
+
+        public void SendCmd_WriteServiceCommandEnableNotchFilter(Rx rx, int freqHz) => SendCmd_WriteServiceCommand(ServiceCommand.NotchFilter, true, rx, BitConverter.GetBytes(freqHz));
+
+        public void SendCmd_WriteServiceCommandDisableNotchFilter(Rx rx) => SendCmd_WriteServiceCommand(ServiceCommand.NotchFilter, false, rx);
 
         #endregion
 

@@ -268,7 +268,12 @@ namespace Norberio.Protocol
             WRONG_PAYLOAD_SIZE,
             RAISED_EX,
             ERROR_IDENTIFY,
-            UNHANDLED_CMD
+            UNHANDLED_CMD,
+            /// <summary>
+            /// No reply came in time; the screens show no box for it.
+            /// </summary>
+            Timeout,
+            DeviceReplyTimeout = Timeout
         }
     }
 }

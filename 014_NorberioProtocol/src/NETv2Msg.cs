@@ -116,6 +116,12 @@ namespace Norberio.Protocol
             POWER_MODULE,
             DATA,
             /// <summary>
+            /// Preset parameter lock flags and the full equalizer read of the MTK952 settings pages;
+            /// no unit of this version sends them (layout not in the code: the next free codes).
+            /// </summary>
+            PresetParametersLocked,
+            RSP_READ_ALL_EQ,
+            /// <summary>
             /// INTERDATA jumps to 0xFC, which makes DEBUG 0xFD.
             /// </summary>
             INTERDATA = 0xFC,
@@ -163,6 +169,8 @@ namespace Norberio.Protocol
 
             EQ_BAND = 0,
             EQ_BYPASS,
+
+            LoadLock = 0, // sub-command of PresetParametersLocked (layout not in the code)
 
             PWR_LIMIT_SELECT = 0,
             PWR_LIMIT_NAME,
@@ -234,6 +242,12 @@ namespace Norberio.Protocol
             ANTENNA_PLD_INFO, 
             ANTENNA_SCAN_RUN_INFO,
             ANTENNA_SCAN_MODE,
+            // layout not in the code: the MAT2xx antenna sub-commands below follow ANTENNA_SCAN_MODE
+            ANTENNA_NAME,
+            ANTENNA_ON_AFTER_PWR_ON,
+            ANTENNA_DIAG,
+            ANTENNA_GAIN_LIMITS,
+            ANTENNA_GAIN_A,
 
             /// <summary>
             /// FAN_MOD_CONN, PWR_SET_ENUM and OP_MODE are each the only named sub-command (0) of

@@ -22,7 +22,7 @@ namespace SeldeVo.MTP61
     /// MTP61 NETv2.1 device processor: decodes status, config, data list, preset and channel
     /// memory replies and sends the reads and writes of the MTP61 screens.
     /// </summary>
-    public class Proc : Processor, IChMemMgr, IChMemProcessor, IFwUpdateDevice
+    public class Proc : Processor, IChMemMgr, IChMemProcessor, IFwUpdateDevice, IDataListSupported
     {
         private readonly Netv21FwUpgrader _upgrader;
         private ChMemMgr _chMemWrManager;
@@ -426,6 +426,31 @@ namespace SeldeVo.MTP61
         public void SendCmd_DataListWriteData(Parameter parameter, double value)
         {
             _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListReadData(SeldeVo.DataList.Parameter parameter)
+        {
+            _sender.SendCmd_DataListReadData(parameter);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, string value)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, double value)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, value);
+        }
+
+        public void SendCmd_DataListWriteData(SeldeVo.DataList.Parameter parameter, byte[] data)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, data);
+        }
+
+        public void SendCmd_DataListWriteData(Parameter parameter, byte[] data)
+        {
+            _sender.SendCmd_DataListWriteData(parameter, data);
         }
 
         #endregion Cmd

@@ -18,7 +18,7 @@ namespace SeldeVo.MCR54
     /// on its own address (1 to 4). Device and receiver settings are data list parameters, described
     /// by the embedded data list; receiver settings are the indexed parameters of domain 0.
     /// </summary>
-    public class Proc : Processor
+    public class Proc : Processor, IDataListSupported
     {
         private const string DATA_LIST_RESOURCE = "SeldeVo.MCR54.DL.dl_mcr54.xml";
 
@@ -28,23 +28,65 @@ namespace SeldeVo.MCR54
         internal static readonly int[] SQUELCH_DBUV_TAB = { -10, 0, 3, 6, 9, 12, 15, 18, 21, 24, 28, 32, 36, 40, 46 };
 
         /// <summary>
+        /// SQUELCH_DBUV_TAB as text, by the same level: level 0 reads "OFF", the others the dBuV value.
+        /// </summary>
+        public static readonly string[] SQUELCH_DBUV_STRING_TAB = SQUELCH_DBUV_TAB.Select((v, i) => i == 0 ? "OFF" : string.Format("{0:F1}", v)).ToArray();
+
+        /// <summary>
         /// Noise squelch in dB by level 0 to 4; level 0 is off.
         /// </summary>
         internal static readonly int[] NOISE_SQUELCH_DB_TAB = { 0, 6, 12, 18, 24 };
 
+        /// <summary>
+        /// Data list ids of the receiver tuning parameters.
+        /// </summary>
+        public const int uid_Tuning_Rx_Name = (int)DataListId.DL_RX_NAME;
+        public const int uid_Tuning_Rx_GroupId = (int)DataListId.DL_RX_GROUP;
+        public const int uid_Tuning_Rx_ChannelId = (int)DataListId.DL_RX_CHANNEL;
+        public const int uid_Tuning_Rx_TunedFreq = (int)DataListId.DL_RX_FREQ;
+        // layout not in the code: compander status and level take the free receiver ids 1049 and 1050, the metadata flag the free unit id 529
+        public const int uid_Compander_Tx_Status = 1049;
+        public const int uid_Compander_Tx_AnalogLevelMax = 1050;
+        public const int uid_Rx_MetaData = 529;
+
+        /// <summary>
+        /// Unit data list ids: supply voltages (VBAT .. RF 1V8) and the board ids (ids as the MCR54-D's).
+        /// </summary>
+        private const int VOLT_VBAT = 519;
+        private const int VOLT_RF_1V8 = 526;
+        private const int RF_BOARD_ID = 513;
+        private const int BASE_BOARD_ID = 515;
+        private const int BASE_BOARD_SERIAL = 516;
+        private const int PANEL_BOARD_ID = 517;
+
         public DataList.DataList DataList { get; private set; }
         public Parameters Parameters { get; private set; } = new Parameters();
         public List<Receiver> Receivers { get; } = new List<Receiver>();
+        public Config Config { get; private set; }
+        public AutoStatus AutoStatus { get; private set; }
+        public Errors Errors { get; private set; }
+        public ID RfBoardId { get; } = new ID();
+        public ID PanelBoardId { get; } = new ID();
+        public ID BaseBoardId { get; } = new ID();
+        public Serial BaseBoardSerial { get; } = new Serial();
+        /// <summary>
+        /// No reply of this version carries it, so it stays null.
+        /// </summary>
+        public Version BlueToothVersion { get; private set; }
+        public int SyncGroup => 100;
 
         public Proc(WDevice device)
             : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0, 1, 2, 3, 4 }, null, WDevice.Endianness.Little, WDevice.Device.MCR54)
         {
+            Config = new Config(_endianness);
+            AutoStatus = new AutoStatus(_endianness);
+            Errors = new Errors();
             DataList = new DataList.DataList(WDevice.Device.MCR54);
             try
             {
                 var dl = GetType().Assembly.GetManifestResourceStream(DATA_LIST_RESOURCE);
                 if (dl != null)
-                    DataList.LoadFromXml(dl, null);
+                    DataList.LoadFromXml(dl, OnBinaryParameter);
             }
             catch (Exception ex)
             {
@@ -115,6 +157,20 @@ namespace SeldeVo.MCR54
                 {
                     return DecodeDataList(netMsg, null);
                 }
+                else if (netMsg.Header.Group == (byte)NETv21Msg.Group.System && netMsg.Header.Command == (byte)NETv21Msg.Command.System_Error)
+                {
+                    if (netMsg.PayloadSize >= 1)
+                        Errors.SetFromPayload(netMsg.Payload, 0);
+                }
+                else if (netMsg.Header.Group == (byte)NETv21Msg.Group.System && netMsg.Header.Command == (byte)NETv21Msg.Command.System_Config)
+                {
+                    Config.SetFromPayload(netMsg.Payload, 0);
+                }
+                else if (netMsg.Header.Group == (byte)NETv21Msg.Group.Control && netMsg.Header.Command == (byte)NETv21Msg.Command.Control_Autostatus)
+                {
+                    if (netMsg.PayloadSize >= AutoStatus.PAYLOAD_SIZE)
+                        AutoStatus.SetFromPayload(netMsg.Payload, 0);
+                }
                 else
                 {
                     return base.HandleRxMsg(netMsg);
@@ -168,6 +224,7 @@ namespace SeldeVo.MCR54
                         rx.BrowseIdentify();
                     break;
                 default:
+                    SendCmd_ReadConfig();
                     SendCmd_ReadStatusExt();
                     foreach (var p in Parameters.Values.Where(p => p.IsSupportedByTarget(_device.ProductVer)))
                         SendCmd_DataListReadData(p);
@@ -175,6 +232,48 @@ namespace SeldeVo.MCR54
                         rx.Browse();
                     break;
             }
+        }
+
+        // layout not in the code: board ids (binary parameters) hold the NETv2 ID layout, the base serial the 10-byte serial
+        private void OnBinaryParameter(object sender, SetFromPayloadEventEventArgs e)
+        {
+            switch (((Parameter)sender).ID)
+            {
+                case RF_BOARD_ID:
+                    RfBoardId.SetFromNetv2Payload(e.Data, e.Index);
+                    break;
+                case BASE_BOARD_ID:
+                    BaseBoardId.SetFromNetv2Payload(e.Data, e.Index);
+                    break;
+                case PANEL_BOARD_ID:
+                    PanelBoardId.SetFromNetv2Payload(e.Data, e.Index);
+                    break;
+                case BASE_BOARD_SERIAL:
+                    BaseBoardSerial.SetFromPayload(e.Data, e.Index);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Reads the unit's supply voltages (VBAT .. RF 1V8) that its data list holds.
+        /// </summary>
+        public void ReadAllVoltages()
+        {
+            for (int id = VOLT_VBAT; id <= VOLT_RF_1V8; id++)
+            {
+                if (Parameters.ContainsKey(id))
+                    SendCmd_DataListReadData(Parameters[id]);
+            }
+        }
+
+        public void SendCmd_ReadConfig()
+        {
+            ((NetV21CmdSender)_sender).SendCmd_ReadConfig();
+        }
+
+        public void SendCmd_WriteAutoStatus(bool enabled, int ms = 0)
+        {
+            ((NetV21CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
         }
 
         public void SendCmd_ReadStatusExt()
@@ -191,5 +290,27 @@ namespace SeldeVo.MCR54
         {
             _sender.SendCmd_DataListWriteData(parameter, value);
         }
+
+        public void SendCmd_DataListWriteData(Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
+
+        public void SendCmd_DataListReadData(Brarolio.Core.DataList.Parameter parameter) => _sender.SendCmd_DataListReadData(parameter);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
+
+        /// <summary>
+        /// Sends an activation code to the unit, which checks it (as the MCR54-D's).
+        /// </summary>
+        public void SendCmd_WriteActCodeSet(byte[] code) => ((NetV21CmdSender)_sender).SendCmd_WriteActCodeSet(code);
+
+        // layout not in the code: the unit's presets are NETv2.1 presets of type User, named by up to 16 characters (as the MTP61's)
+        public void SendCmd_PresetLoad(int index) => ((NetV21CmdSender)_sender).SendCmd_PresetLoad((int)PresetType.User, index);
+
+        public void SendCmd_PresetSave(int index, string name) => ((NetV21CmdSender)_sender).SendCmd_PresetSave((int)PresetType.User, index, name, 16);
     }
 }

@@ -31,6 +31,11 @@ namespace SeldeVo.MCR54_Dual
         internal static readonly int[] SQUELCH_DBUV_TAB = { -10, 0, 3, 6, 9, 12, 15, 18, 21, 24, 28, 32, 36, 40, 46 };
 
         /// <summary>
+        /// SQUELCH_DBUV_TAB as text, by the same level: level 0 reads "OFF", the others the dBuV value.
+        /// </summary>
+        public static readonly string[] SQUELCH_DBUV_STRING_TAB = SQUELCH_DBUV_TAB.Select((v, i) => i == 0 ? "OFF" : string.Format("{0:F1}", v)).ToArray();
+
+        /// <summary>
         /// Noise squelch in dB by level 0 to 4; level 0 is off.
         /// </summary>
         internal static readonly int[] NOISE_SQUELCH_DB_TAB = { 0, 6, 12, 18, 24 };
@@ -89,6 +94,33 @@ namespace SeldeVo.MCR54_Dual
         /// </summary>
         public Parameters Parameters { get; private set; } = new Parameters();
         public Receivers Receivers { get; } = new Receivers();
+
+        /// <summary>
+        /// Configuration of each compander (TSQ support, audio bands), shared by all processors.
+        /// </summary>
+        public static Dictionary<NR, NRConfig> Companders => _nrData;
+
+        /// <summary>
+        /// Companders the unit offers: the values of the receivers' compander parameter, from the data list.
+        /// </summary>
+        public EnabledNR EnabledNR
+        {
+            get
+            {
+                var enabled = new EnabledNR();
+                Domain user;
+                DataList.Domains.TryGetValue(DataId.UserBasic.DOMAIN_ID, out user);
+                var compander = user?.ChParameters.Values.Where(p => p.ContainsKey(DataId.UserBasic.Channeled.COMPANDER))
+                    .Select(p => p[DataId.UserBasic.Channeled.COMPANDER] as IntParameter).FirstOrDefault();
+                if (compander != null && DataList.Enums.ContainsKey(compander.EnumId))
+                    enabled.NoiseReduction.AddRange(DataList.Enums[compander.EnumId].Values.Keys.Select(k => (NR)k));
+                return enabled;
+            }
+        }
+
+        // layout not in the code: the compander a bandwidth change falls back to is ENS (it serves both bands)
+        public NR DefaultCompander => NR.D_DSP_ENS;
+
         public MainStatus Status { get; private set; }
         public Config Config { get; private set; }
         public AutoStatus AutoStatus { get; private set; }

@@ -15,7 +15,7 @@ namespace SeldeVo.MPA221
     /// 0 and 1, the unit itself on address 0. Replies are routed by source address to the
     /// transmit set; errors and events are decoded here and handed to the set that sent them.
     /// </summary>
-    public class FSProc : Processor
+    public partial class FSProc : Processor
     {
         public enum TX
         {
@@ -34,6 +34,7 @@ namespace SeldeVo.MPA221
             : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1 }, new List<DeviceMemory>(), WDevice.Endianness.Big, WDevice.Device.MPA221)
         {
             PwrTable = new PwrTable(_endianness);
+            InitUnitData();
             Transmitters.Add(new RfTx(device, _ad[(int)TX.TX1]));
             Transmitters.Add(new RfTx(device, _ad[(int)TX.TX2]));
         }
@@ -78,6 +79,19 @@ namespace SeldeVo.MPA221
                     case NETv2Msg.Cmd.EVENTS:
                         tx.SetEvents(netMsg.Payload, 0);
                         return true;
+                    case NETv2Msg.Cmd.APPVER:
+                    case NETv2Msg.Cmd.STATUS_EXT:
+                    case NETv2Msg.Cmd.PWR_SUPPLY:
+                    case NETv2Msg.Cmd.CONFIG:
+                    case NETv2Msg.Cmd.TEMP:
+                    case NETv2Msg.Cmd.V_MONITOR:
+                    case NETv2Msg.Cmd.CURRENT:
+                    case NETv2Msg.Cmd.DISPLAY:
+                    case NETv2Msg.Cmd.LOCK:
+                        if (!SetUnitData(netMsg))
+                            break;
+                        OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                        return true;
                     case NETv2Msg.Cmd.PWR:
                         if (netMsg.SubCommand != NETv2Msg.SubCmd.PWR_SET_ENUM)
                             break;
@@ -112,6 +126,7 @@ namespace SeldeVo.MPA221
                     break;
                 default:
                     ((NetV2CmdSender)_sender).SendCmd_ReadPwrSetEnum();
+                    BrowseUnit();
                     foreach (var tx in Transmitters)
                         tx.Browse();
                     break;

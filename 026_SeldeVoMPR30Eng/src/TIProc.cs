@@ -133,6 +133,7 @@ namespace SeldeVo.MPR30Eng
 				default:
 					SendCmd_ReadConfig();
 					SendCmd_ReadStatus();
+					SendCmd_ReadDisplay();
 					Receiver.Browse();
 					break;
 			}
@@ -156,6 +157,13 @@ namespace SeldeVo.MPR30Eng
 		public void SendCmd_SavePreset(int index) => ((NetV2CmdSender)_sender).SendCmd_SavePreset(index);
 
 		public void SendCmd_WriteAutoStatus(bool enabled, int ms) => ((NetV2CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
+
+		public void SendCmd_ReadDisplay() => ((NetV2CmdSender)_sender).SendCmd_ReadDisplay();
+
+		/// <summary>
+		/// Contrast first, then the low timeout in seconds, as the display reply holds them.
+		/// </summary>
+		public void SendCmd_WriteDisplay(int lowTimeout, int contrast) => ((NetV2CmdSender)_sender).SendCmd_WriteDisplay((byte)contrast, (byte)lowTimeout);
 
 		#region IChMemMgr, IChMemProcessor
 

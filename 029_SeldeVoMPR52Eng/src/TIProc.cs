@@ -27,10 +27,17 @@ namespace SeldeVo.MPR52Eng
 
         public ID RfBoardID { get; private set; } = new ID();
         public Receivers Receivers { get; } = new Receivers();
+        public Errors Errors { get; } = new Errors();
+        public AutoStatus AutoStatus { get; private set; }
+        public DivOpMode.DivOpModeData DivOpMode { get; } = new DivOpMode.DivOpModeData();
+        public int SyncGroup => 100;
+        public DisplayExt Display { get; } = new DisplayExt();
+        public OutLevel HpVolume { get; } = new OutLevel();
 
         public TIProc(WDevice device)
             : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2 }, null, WDevice.Endianness.Big, WDevice.Device.MPR52ENG)
         {
+            AutoStatus = new AutoStatus(_endianness);
             for (int i = 0; i < (int)RX.RX_NUM; i++)
                 Receivers.Add(new Rx(this, _ad[i + 1], (RX)i));
         }
@@ -57,6 +64,12 @@ namespace SeldeVo.MPR52Eng
             if (rx != null)
                 return rx.HandleRxMsg(netMsg);
 
+            if (netMsg.Header.Source == _ad[0] && NetMsg.IsPositiveResponse(netMsg.ResponseCode) && DecodeProcMsg(netMsg))
+            {
+                OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                return true;
+            }
+
             if (netMsg.Header.Source != _ad[0] || netMsg.Command != NETv2Msg.Cmd.STATUS || !NetMsg.IsPositiveResponse(netMsg.ResponseCode))
                 return base.HandleRxMsg(netMsg);
 
@@ -78,6 +91,43 @@ namespace SeldeVo.MPR52Eng
             return true;
         }
 
+        /// <summary>
+        /// Unit replies besides the status: errors, auto status and the diversity operating mode
+        /// (RF settings, sub-command OP_MODE, then the mode byte).
+        /// </summary>
+        private bool DecodeProcMsg(NETv2Msg msg)
+        {
+            switch (msg.Command)
+            {
+                case NETv2Msg.Cmd.ERRORS:
+                    if (msg.PayloadSize >= 1)
+                        Errors.SetFromPayload(msg.Payload, 0);
+                    return true;
+                case NETv2Msg.Cmd.AUTOSTATUS:
+                    if (msg.PayloadSize >= AutoStatus.PAYLOAD_SIZE)
+                        AutoStatus.SetFromPayload(msg.Payload, 0);
+                    return true;
+                case NETv2Msg.Cmd.RF_SETTINGS:
+                    if (msg.SubCommand != NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE)
+                        return false;
+                    DivOpMode.SetFromPayload(msg.Payload, 1);
+                    return true;
+                case NETv2Msg.Cmd.DISPLAY:
+                    Display.SetFromPayload(msg.Payload, 0);
+                    return true;
+                case NETv2Msg.Cmd.HPCONFIG:
+                    if (msg.SubCommand != NETv2Msg.SubCmd.HPCONFIG_VOL)
+                        return false;
+                    HpVolume.SetFromPayload(msg.Payload, 1);
+                    return true;
+                // Preset and activation code replies carry no state to keep.
+                case NETv2Msg.Cmd.PRESET:
+                case NETv2Msg.Cmd.ACT_CODE:
+                    return true;
+            }
+            return false;
+        }
+
         protected override void ExecBrowse()
         {
             base.ExecBrowse();
@@ -92,6 +142,9 @@ namespace SeldeVo.MPR52Eng
                     break;
                 default:
                     SendCmd_ReadStatus();
+                    SendCmd_ReadDivOpMode();
+                    SendCmd_ReadDisplay();
+                    SendCmd_ReadHpConfigVol();
                     foreach (var rx in Receivers)
                         rx.Browse();
                     break;
@@ -101,6 +154,65 @@ namespace SeldeVo.MPR52Eng
         public void SendCmd_ReadStatus()
         {
             ((NetV2CmdSender)_sender).SendCmd_ReadStatus();
+        }
+
+        public void SendCmd_ReadDivOpMode()
+        {
+            ((NetV2CmdSender)_sender).SendCmd_ReadRfSettingsOpMode();
+        }
+
+        public void SendCmd_WriteAutoStatus(bool enabled, int ms = 0)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
+        }
+
+        public void SendCmd_WriteDivOpMode(DivOpMode.Mode mode)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteRfSettingsOpMode((byte)mode);
+        }
+
+        public void SendCmd_ReadDisplay()
+        {
+            ((NetV2CmdSender)_sender).SendCmd_ReadDisplay();
+        }
+
+        /// <summary>
+        /// Contrast first, then the low timeout in seconds, as the display reply holds them.
+        /// </summary>
+        public void SendCmd_WriteDisplay(int lowTimeout, int contrast)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteDisplay((byte)contrast, (byte)lowTimeout);
+        }
+
+        public void SendCmd_ReadHpConfigVol()
+        {
+            ((NetV2CmdSender)_sender).SendCmd_ReadHpConfigVol();
+        }
+
+        public void SendCmd_WriteHpConfigVol(int vol)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteHpConfigVol(vol);
+        }
+
+        /// <summary>
+        /// Loads preset index into the device; an index past the presets (0xFF) restores the factory settings.
+        /// </summary>
+        public void SendCmd_LoadPreset(int index)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_LoadPreset(index);
+        }
+
+        public void SendCmd_SavePreset(int index)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_SavePreset(index);
+        }
+
+        /// <summary>
+        /// Sends the activation code as given; the unit checks it.
+        /// </summary>
+        public void SendCmd_WriteActCodeSet(byte[] code)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteActCodeSet(code);
         }
     }
 }

@@ -46,6 +46,22 @@ namespace SeldeVo.MRK16
         public Events Events { get; } = new Events();
 
         /// <summary>
+        /// Model, hardware revision and option of the expansion board, from its EXP2_ID parameter;
+        /// an empty ID until that parameter has been read.
+        /// </summary>
+        public ID AuxBoardId
+        {
+            get
+            {
+                var id = new ID();
+                // layout not in the code: EXP2_ID is taken as a binary parameter holding the board's ID in the NETv2 ID layout (7-byte model, option, class, revision)
+                if (UserParameters.TryGetValue((uint)DataId.UserBasic.UserId.EXP2_ID, out Parameter p) && p is BinaryParameter bin && bin.RawData.Length >= ID.ID_MODEL_LENGTH + 3)
+                    id.SetFromNetv2Payload(bin.RawData, 0);
+                return id;
+            }
+        }
+
+        /// <summary>
         /// Settings stored on a show; written to the unit when the next browse completes.
         /// </summary>
         internal XElement ShowSettings { get; set; }

@@ -45,6 +45,13 @@ namespace SeldeVo.MRK9x0
 
         public Dictionary<NR, NRConfig> NrData => _nrData;
 
+        public ModuleConfig Config { get; }
+
+        /// <summary>
+        /// The output levels are 6 dB higher (6/12/18 dBu instead of 0/6/12 dBu).
+        /// </summary>
+        public bool AddOutLevelOffset => Config.AddOutLevelOffset;
+
         /// <summary>
         /// No part tells from which firmware the modules answer the TSQ on-delay, output gain and
         /// transmitter battery decoding reads, so these stay unsupported and the receivers do not
@@ -66,6 +73,7 @@ namespace SeldeVo.MRK9x0
                 Receivers.Add(new Rx(device, rxAd));
             }
             _chMemWrManager = new ChMemMgr(this, 40, 60, 250, _endianness, SyncGroup);
+            Config = new ModuleConfig(_endianness);
         }
 
         public override Sender Sender
@@ -107,6 +115,11 @@ namespace SeldeVo.MRK9x0
                                 return true;
                             }
                             break;
+                        case NETv2Msg.Cmd.CONFIG:
+                            Config.SetFromPayload(netMsg.Payload, 0);
+                            _chMemWrManager.ValidationData = new ChMem.ValidationData(Config.MinFreqMHz * 1000000, Config.MaxFreqMHz * 1000000, Config.PllStepHz);
+                            OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                            return true;
                         case NETv2Msg.Cmd.NRSYSTEM:
                             if (netMsg.SubCommand == NETv2Msg.SubCmd.NRSYSTEM_ENUM)
                             {
@@ -147,6 +160,7 @@ namespace SeldeVo.MRK9x0
                     }
                     break;
                 default:
+                    ((NetV2CmdSender)_sender).SendCmd_ReadConfig();
                     ((NetV2CmdSender)_sender).SendCmd_ReadNrEnum();
                     foreach (var rx in Receivers)
                     {

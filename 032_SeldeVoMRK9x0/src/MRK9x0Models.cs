@@ -10,5 +10,11 @@ namespace SeldeVo.MRK9x0
         /// MRK950 series.
         /// </summary>
         public const WDevice.Device MRK964 = WDevice.Device.MRK960;
+
+        /// <summary>
+        /// The two module series, as the screens name them.
+        /// </summary>
+        public const WDevice.Device MRK960_Serie = WDevice.Device.MRK960;
+        public const WDevice.Device MRK950_Serie = WDevice.Device.MRK950;
     }
 }

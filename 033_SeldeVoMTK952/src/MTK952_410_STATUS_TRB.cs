@@ -30,6 +30,7 @@ namespace SeldeVo.MTK952
         MCR54_ENS_WB = 0x70,     /* MCR54 APP "ENSEMBLE WB" */
         MRK980_ENS_WB = 0x80,     /* MRK980 "ENSEMBLE WB" */
         MRK980_ENS_NB = 0x81,     /* MRK980 "ENSEMBLE NB" */
+        MRK920 = 0x82,     /* MRK920; layout not in the code: next free code of the MRK9x0 block */
         COM_WISY_50K = 0x90,     /* COM-WISY */
         COM_WISY_25K = 0x91,     /* COM-WISY */
         COM_WISY_20K = 0x92,     /* COM-WISY */

@@ -384,6 +384,10 @@ namespace SeldeVo
 
         public void SendCmd_ReadRfSettingsUserFreqTuneStep() => SendSubCmd(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_TUNE_STEP_SEL);
 
+        public void SendCmd_ReadRfSettingsOpMode() => SendSubCmd(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE);
+
+        public void SendCmd_WriteRfSettingsOpMode(byte mode) => SendSubCmd(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE, mode);
+
         public void SendCmd_WriteRfSettingsUserFreqTuneStep(byte value) => SendSubCmd(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_TUNE_STEP_SEL, value);
 
         public void SendCmd_ReadRfPowerProfile() => SendSubCmd(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_PWR_PROFILE);
@@ -528,6 +532,11 @@ namespace SeldeVo
         public void SendCmd_WriteFanModConnected(bool connected) => SendSubCmd(NETv2Msg.Cmd.FAN_MOD, NETv2Msg.SubCmd.FAN_MOD_CONN, ToByte(connected));
 
         public void SendCmd_ReadPwrSupplyEnum(int src) => SendSubCmd(NETv2Msg.Cmd.PWR_SUPPLY, NETv2Msg.SubCmd.PWR_SUPPLY_ENUM, (byte)src);
+
+        /// <summary>
+        /// The supplies the unit runs on (MPA221 diagnostic page).
+        /// </summary>
+        public void SendCmd_ReadPwrSupplySrc() => SendSubCmd(NETv2Msg.Cmd.PWR_SUPPLY, NETv2Msg.SubCmd.PWR_SUPPLY_SRC);
 
         public void SendCmd_ReadPwrSupplyTh(int src, int th) => SendSubCmd(NETv2Msg.Cmd.PWR_SUPPLY, NETv2Msg.SubCmd.PWR_SUPPLY_TH, (byte)src, (byte)th);
 

@@ -51,6 +51,11 @@ namespace Wpf_SelvaVio
 
         public Dictionary<WDevice, Dictionary<string, List<UserControl>>> DeviceMap => _DeviceMap;
 
+        /// <summary>
+        /// The program's product name (its assembly's AssemblyProduct), empty when it has none.
+        /// </summary>
+        public string ProductName => (GetType().Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyProductAttribute), true).FirstOrDefault() as System.Reflection.AssemblyProductAttribute)?.Product ?? string.Empty;
+
         private Dictionary<string, object> _DevicePortToAvoid;
         private readonly SplashWindow _splashWindow = new SplashWindow();
         private readonly DispatcherTimer _tmrDiscovery = new DispatcherTimer();

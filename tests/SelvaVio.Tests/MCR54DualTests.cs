@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
@@ -109,6 +111,28 @@ namespace SelvaVio.Tests
             Assert.Equal((byte)NETv21Msg.Group.Control, sent.Header.Group);
             Assert.Equal((byte)NETv21Msg.Command.Control_TunedCh, sent.Header.Command);
             Assert.Equal(new byte[] { 3, 7 }, sent.Payload);
+        }
+
+        [Fact]
+        public void OfferedCompandersAreTheValuesOfTheReceiversCompanderParameter()
+        {
+            var (proc, _) = NewProc();
+            Assert.Empty(proc.EnabledNR.NoiseReduction);
+
+            proc.DataList.LoadFromXml(new MemoryStream(Encoding.UTF8.GetBytes(
+                "<data_list><enums><enum id=\"9\" name=\"COMPANDER\"><item value=\"22\" name=\"ENS\" /><item value=\"27\" name=\"ENR\" /></enum></enums>" +
+                "<parameters><domain id=\"0\" name=\"USER\"><parameter id=\"1035\" name=\"COMPANDER\" type=\"UInt8\" access=\"RW\" index=\"2\" enum_id=\"9\" /></domain></parameters></data_list>")), null);
+
+            Assert.Equal(new[] { SeldeVo.NR.D_DSP_ENS, SeldeVo.NR.D_DSP_ENR }, proc.EnabledNR.NoiseReduction.ToArray());
+        }
+
+        [Fact]
+        public void SquelchTextsFollowTheDbuvTable_LevelZeroIsOff()
+        {
+            Assert.Equal(15, Proc.SQUELCH_DBUV_STRING_TAB.Length);
+            Assert.Equal("OFF", Proc.SQUELCH_DBUV_STRING_TAB[0]);
+            Assert.Equal(string.Format("{0:F1}", 0), Proc.SQUELCH_DBUV_STRING_TAB[1]);
+            Assert.Equal(string.Format("{0:F1}", 46), Proc.SQUELCH_DBUV_STRING_TAB[14]);
         }
     }
 }

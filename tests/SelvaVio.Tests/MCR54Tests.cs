@@ -121,5 +121,43 @@ namespace SelvaVio.Tests
             Assert.Equal(606125000, proc.Receivers[3].TunedChannel.FreqHz);
             Assert.Equal(0, proc.Receivers[0].TunedChannel.Group);
         }
+
+        [Fact]
+        public void ConfigReplyGivesBandsAndBaseUnit()
+        {
+            var (proc, _) = NewProc();
+
+            // 4 receivers, 6 groups, 32 channels, PLL step 25000 Hz, one band 470-608 MHz
+            // (12-byte record), base BPA54, external supply
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.System, NETv21Msg.Command.System_Config,
+                4, 6, 32, 0xA8, 0x61, 1,
+                0x80, 0xA1, 0x03, 0x1C, 0x00, 0x58, 0x3D, 0x24, 0, 0, 0, 0,
+                3, 1)));
+
+            Assert.Equal(25000, proc.Config.PllStep);
+            Assert.Equal(1, proc.Config.BandsNum);
+            Assert.Equal(470000000, proc.Config.Ranges[0].Min);
+            Assert.Equal(608000000, proc.Config.Ranges[0].Max);
+            Assert.Equal(BaseId.BPA54, proc.Config.BaseId);
+            Assert.Equal(SupplySource.External, proc.Config.SupplySource);
+        }
+
+        [Fact]
+        public void AutoStatusIsFollowedAndSwitchedOff()
+        {
+            var (proc, transport) = NewProc();
+
+            // enabled, every 500 ms
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.Control, NETv21Msg.Command.Control_Autostatus, 1, 0xF4, 0x01)));
+            Assert.True(proc.AutoStatus.Enabled);
+            Assert.Equal(500, proc.AutoStatus.Period);
+
+            proc.SendCmd_WriteAutoStatus(false);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(0, sent.Header.Destination);
+            Assert.Equal((byte)NETv21Msg.Command.Control_Autostatus, sent.Header.Command);
+            Assert.Equal(new byte[] { 0, 0, 0 }, sent.Payload);
+        }
     }
 }

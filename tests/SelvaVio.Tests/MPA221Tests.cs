@@ -102,5 +102,56 @@ namespace SelvaVio.Tests
             Assert.Equal(250, tx.RfTxPwr.Value);
             Assert.Equal(250, tx.PreviousRfPower);
         }
+
+        [Fact]
+        public void UnitMeasuresAndSuppliesAreDecodedFromAddressZero()
+        {
+            var (device, proc, transport) = NewDevice();
+
+            // primary supply only, in the PWR_SUPPLY source reply
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR_SUPPLY, (byte)NETv2Msg.SubCmd.PWR_SUPPLY_SRC, 0x01)));
+            Assert.True(proc.Status.PRI);
+            Assert.False(proc.Status.SEC);
+
+            // ext. DC pri 24 V, sec 0, 3.3 V, 5 V, 12.5 V, 12 V, 8 V, 8 V in mV, high byte first
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.V_MONITOR,
+                0x5D, 0xC0, 0x00, 0x00, 0x0C, 0xE4, 0x13, 0x88, 0x30, 0xD4, 0x2E, 0xE0, 0x1F, 0x40, 0x1F, 0x40)));
+            Assert.Equal(24.0, proc.VoltMonitor.ExtDCPri);
+            Assert.Equal(3.3, proc.VoltMonitor.P3v3);
+            Assert.Equal(12.0, proc.VoltMonitor.P12F);
+
+            // main current 800, then the drains 1A..4B
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.CURRENT,
+                0x03, 0x20, 0, 1, 0, 2, 0, 3, 0, 4, 0, 5, 0, 6, 0, 7, 0, 8)));
+            Assert.Equal(800, proc.Currents.MainCurrent);
+            Assert.Equal(5, proc.Currents.DRAIN_3A);
+            Assert.Equal(8, proc.Currents.DRAIN_4B);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.TEMP, 0x2A, 0xFB)));
+            Assert.Equal(42, proc.DeviceTemp.Micro);
+            Assert.Equal(-5, proc.DeviceTemp.RfAmplifier);
+
+            // a measure of the wrong size is refused and not passed to the transmitter
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.TEMP, 0x2A)));
+            Assert.Equal(42, proc.DeviceTemp.Micro);
+        }
+
+        [Fact]
+        public void DisplayAndPanelLockAreReadAndWrittenOnTheUnit()
+        {
+            var (device, proc, transport) = NewDevice();
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.DISPLAY, 30, 7)));
+            Assert.Equal(30, proc.Display.Timeout);
+            Assert.Equal(7, proc.Display.Contrast);
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.LOCK, 1)));
+            Assert.True(proc.IsPanelLocked);
+
+            proc.SendCmd_WriteDisplay(60, 15);
+            proc.SendCmd_WriteRemoteLock(false);
+            Assert.Equal(new[] { NETv2Msg.Cmd.DISPLAY, NETv2Msg.Cmd.LOCK }, transport.Sent.Select(m => m.Command).ToArray());
+            Assert.Equal(new byte[] { 60, 15 }, transport.Sent[0].Payload);
+            Assert.Equal(new byte[] { 0 }, transport.Sent[1].Payload);
+        }
     }
 }

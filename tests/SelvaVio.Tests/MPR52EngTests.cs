@@ -102,5 +102,21 @@ namespace SelvaVio.Tests
             Assert.Throws<InvalidParamException>(() => proc.Receivers[0].SendCmd_WriteOutGain(OutSel.Line, LineMode.Mode.ANALOG_LINE_MODE, -8));
             Assert.Empty(transport.Sent);
         }
+
+        [Fact]
+        public void DiversityModeIsReadFromTheUnit()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_ReadDivOpMode();
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.RF_SETTINGS, sent.Command);
+            Assert.Equal(0, sent.Header.Dest);
+            Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE }, sent.Payload);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.RF_SETTINGS, (byte)NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE, 2)));
+            Assert.Equal(SeldeVo.DivOpMode.Mode.Stereo_via_link_cable, proc.DivOpMode.Value);
+        }
     }
 }

@@ -117,5 +117,21 @@ namespace SelvaVio.Tests
             Assert.Equal(10, point.RssiA);
             Assert.Equal(-10, point.RssiB);
         }
+
+        [Fact]
+        public void ExpansionBoardIdIsDecodedFromItsParameter()
+        {
+            var (device, proc, transport) = NewDevice();
+            var exp2Id = new Brarolio.Core.DataList.BinaryParameter(10);
+            proc.UserParameters[(uint)DataId.UserBasic.UserId.EXP2_ID] = exp2Id;
+
+            // model "EXP2OA" padded with a NUL, option 'B', class 1, revision 3
+            exp2Id.SetFromPayload(System.Text.Encoding.ASCII.GetBytes("EXP2OA\0B").Concat(new byte[] { 1, 3 }).ToArray(), 0);
+
+            var id = proc.AuxBoardId;
+            Assert.Equal("EXP2OA", id.Model);
+            Assert.Equal('B', id.Option);
+            Assert.Equal(3, id.HWRev);
+        }
     }
 }

@@ -116,5 +116,20 @@ namespace SelvaVio.Tests
             Assert.Equal(Msg.ParseError.WRONG_PAYLOAD_SIZE, error.ParseError);
             Assert.Equal(-1, rx.Squelch.Level);
         }
+
+        [Fact]
+        public void ReceiverSettingsAreWrittenAndReadBack()
+        {
+            var transport = new CapturingTransport();
+            var rx = new Rx(new MRK920(), 0x31) { AppMsgSender = new MRKOldCmdSender(new Sender(transport), 0x31, WDevice.Endianness.Little) };
+
+            rx.SendCmd_WriteSquelch(5);
+            rx.SendCmd_WriteTunedChannel(GrType.User, 3, 11);
+
+            Assert.Equal(new[] { MRKOldMsg.Cmd.SQUELCH_WR, MRKOldMsg.Cmd.SQUELCH_RD, MRKOldMsg.Cmd.CH_WR, MRKOldMsg.Cmd.CH_RD, MRKOldMsg.Cmd.FREQ_RD },
+                transport.Sent.Select(m => m.Header.Command).ToArray());
+            Assert.Equal("051", Encoding.ASCII.GetString(transport.Sent[0].Payload));
+            Assert.Equal("U0311", Encoding.ASCII.GetString(transport.Sent[2].Payload));
+        }
     }
 }

@@ -151,5 +151,22 @@ namespace SelvaVio.Tests
             Assert.Equal((byte)NETv21Msg.Command.Net_Bridge_Enable, bridge.Header.Command);
             Assert.Equal(new byte[] { 1 }, bridge.Payload);
         }
+
+        [Fact]
+        public void ServiceCommandsOnAReceiverCarryTheReceiverAndTheirArguments()
+        {
+            var (_, proc, transport) = NewDevice();
+
+            proc.SendCmd_WriteServiceCommandStartInternalGenerator(Rx.RX1, 24, 1000, -14.2f);
+            proc.SendCmd_WriteServiceCommandStartRmsRivelator(Rx.RX2, 100, 2000, 100, 5);
+            proc.SendCmd_WriteServiceCommandStopRmsRivelator(Rx.RX2);
+
+            Assert.Equal(3, transport.Sent.Count);
+            Assert.All(transport.Sent, m => Assert.Equal((byte)NETv21Msg.Command.Service_Command, m.Header.Command));
+            var level = System.BitConverter.GetBytes(-14.2f);
+            Assert.Equal(new byte[] { (byte)ServiceCommand.InternalGenerator, 1, 0, 24, 0, 0, 0, 0xE8, 0x03, 0, 0 }.Concat(level), transport.Sent[0].Payload);
+            Assert.Equal(new byte[] { (byte)ServiceCommand.RmsRivelator, 1, 1, 100, 0, 0, 0, 0xD0, 0x07, 0, 0, 100, 0, 0, 0, 5, 0, 0, 0 }, transport.Sent[1].Payload);
+            Assert.Equal(new byte[] { (byte)ServiceCommand.RmsRivelator, 0, 1 }, transport.Sent[2].Payload);
+        }
     }
 }

@@ -125,5 +125,27 @@ namespace SelvaVio.Tests
             Assert.Equal(30, proc.Temp.Temperature);
             Assert.True(proc.Temp.Fan1Active);
         }
+
+        [Fact]
+        public void ModuleConfigReplyGivesRangeChMemSizeAndOutputs()
+        {
+            var module = new MRK9x0(new Rack(), 3);
+            var proc = (FSProc)module.MainProcessor;
+
+            // 470..865 MHz, 25 kHz step, 20 groups of 32 channels; COM XLR, AES and the +6 dB level offset
+            Assert.True(proc.HandleRxMsg(From(3, NETv2Msg.Cmd.CONFIG, 0xD6, 0x01, 0x61, 0x03, 0xA8, 0x61, 20, 32, 0x34)));
+
+            Assert.Equal(470, proc.Config.MinFreqMHz);
+            Assert.Equal(865, proc.Config.MaxFreqMHz);
+            Assert.Equal(25000, proc.Config.PllStepHz);
+            Assert.Equal(20, proc.Config.ChMemGroups);
+            Assert.Equal(32, proc.Config.ChMemChannels);
+            Assert.False(proc.Config.ComOutTrafo);
+            Assert.True(proc.Config.ComOutXLRPresent);
+            Assert.False(proc.Config.GPIOutPresent);
+            Assert.True(proc.Config.AESOutPresent);
+            Assert.True(proc.AddOutLevelOffset);
+            Assert.Equal(865000000, proc.ChMemValidationData.MaxFreqHz);
+        }
     }
 }

@@ -116,5 +116,36 @@ namespace SelvaVio.Tests
             Assert.Equal(1, sent.Header.Dest);
             Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.INPUT_LEVEL_MOD_GAIN, 0, 12 }, sent.Payload);
         }
+
+        [Fact]
+        public void EqFilter_GivesTheBandGainsAndTheFilterSlopes()
+        {
+            double[] freqs = { 20, 1500, 20000 };
+            double[] db = new double[3];
+
+            EqFilter.PeakingEQ(48000, 1500, 1, 6).CalcMagnitude(freqs, 48000, ref db, 0, 3);
+            Assert.Equal(6, db[1], 2);
+            Assert.InRange(db[0], -0.1, 0.1);
+
+            // A slope of 0, as the screen passes, still gives the full shelf gain.
+            EqFilter.LowShelf(48000, 160, 0, -12).CalcMagnitude(freqs, 48000, ref db, 0, 3);
+            Assert.Equal(-12, db[0], 0);
+            Assert.InRange(db[2], -0.1, 0.1);
+
+            EqFilter.HighShelf(48000, 5000, 0, 9).CalcMagnitude(freqs, 48000, ref db, 0, 3);
+            Assert.InRange(db[0], -0.1, 0.1);
+            Assert.Equal(9, db[2], 0);
+
+            // Cut-off at Q = 1/sqrt(2) lies 3 dB down; only points from start are written.
+            double[] cut = { 100, 1000, 10000 };
+            double[] hp = { 99, 99, 99 };
+            EqFilter.HighPassFilter(48000, 1000, (float)Math.Sqrt(0.5)).CalcMagnitude(cut, 48000, ref hp, 1, 2);
+            Assert.Equal(99, hp[0]);
+            Assert.Equal(-3.01, hp[1], 1);
+            Assert.InRange(hp[2], -0.1, 0.1);
+
+            EqFilter.LowPassFilter(48000, 1000, 1).CalcMagnitude(cut, 48000, ref hp, 0, 3);
+            Assert.True(hp[2] < -35);
+        }
     }
 }

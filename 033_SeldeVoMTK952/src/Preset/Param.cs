@@ -102,5 +102,9 @@ namespace SeldeVo.MTK952.Preset
         Receiver = 24,
     }
 
-    public enum Type { None, Default, User, Mode }
+    /// <summary>
+    /// UserMode (a user-defined mode loaded as preset) is named by the MTK952 config panel; no unit
+    /// of this version reports it (layout not in the code: the next value).
+    /// </summary>
+    public enum Type { None, Default, User, Mode, UserMode }
 }

@@ -87,12 +87,20 @@ namespace Wpf_SelvaVio.Frequency_Tool
             ResetAll();
             foreach (WDevice device in GetConnectedDevices(models))
             {
-                if ((selected == null || selected.Contains(device)) && device.MainProcessor is IChMemMgr mgr && mgr.ChMem != null)
+                if ((selected == null || selected.Contains(device)) && GetChMemMgr(device) is IChMemMgr mgr && mgr.ChMem != null)
                 {
                     _devices.Add(new TableDevice { Device = device, ChMemMgr = mgr, ChMem = new ChMem(mgr.ChMem) });
                 }
             }
             BuildTable();
+        }
+
+        /// <summary>
+        /// The channel memory of a device the table shows: its main processor's.
+        /// </summary>
+        protected virtual IChMemMgr GetChMemMgr(WDevice device)
+        {
+            return device.MainProcessor as IChMemMgr;
         }
 
         public void ResetAll()

@@ -22,6 +22,17 @@ namespace Wpf_SelvaVio.Frequency_Tool
         public WDevice Device { get; set; }
 
         /// <summary>
+        /// The receiver whose channel memory the table shows, for a device that keeps one per
+        /// receiver (MRK920); null shows the device's own.
+        /// </summary>
+        public IChMemMgr RfRx { get; set; }
+
+        protected override IChMemMgr GetChMemMgr(WDevice device)
+        {
+            return RfRx ?? base.GetChMemMgr(device);
+        }
+
+        /// <summary>
         /// Shows Device's channel memory and reads it from the device.
         /// </summary>
         public void StartReadingChMem(ChMemOpStatus status)

@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Xml.Linq;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {
@@ -1184,14 +1185,14 @@ namespace Wpf_SelvaVio.Intermodulation
         private void FreqRange_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if(e.Key == System.Windows.Input.Key.Delete)
-                if(FreqRange.dgvChMem.IsCellEditing == false)
+                if(FreqRange.dgvSolutions.IsEditing == false)
                     FreqRange.ClearSelectedSolutions();
         }
 
         private void FreqRangeAvoid_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == System.Windows.Input.Key.Delete)
-                if (FreqRangeAvoid.dgvChMem.IsCellEditing == false)
+                if (FreqRangeAvoid.dgvSolutions.IsEditing == false)
                     FreqRangeAvoid.ClearSelectedSolutions();
         }
 

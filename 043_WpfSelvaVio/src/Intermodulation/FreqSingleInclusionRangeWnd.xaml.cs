@@ -1,4 +1,3 @@
-using IntermodulationWrapper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -8,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Norberio.Core.Frequency;
+using Wpf_SelvaVio.Frequency_Tool;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MCR42;
 using SeldeVo.MCR42.Cpu;
@@ -279,7 +278,7 @@ namespace Wpf_SelvaVio.Intermodulation
                 RangeFreq t = new RangeFreq("", (double)((double)_RetSolutionsRanges[i].StartFreq * 1e6), (double)((double)_RetSolutionsRanges[i].StopFreq * 1e6), (double)0, false);
                 rangeList.Add(t);
             }
-            FreqRange.InitFromList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
+            FreqRange.InitFromRangeList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
 
             FreqRange.SettingFromRangeList(rangeList);
 
@@ -293,7 +292,7 @@ namespace Wpf_SelvaVio.Intermodulation
                 RangeFreq t = new RangeFreq("", (double)((double)_RetAvoidRanges[i].StartFreq * 1e6), (double)((double)_RetAvoidRanges[i].StopFreq * 1e6), (double)0, false);
                 rangeList.Add(t);
             }
-            FreqRangeAvoid.InitFromList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
+            FreqRangeAvoid.InitFromRangeList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
 
             FreqRangeAvoid.SettingFromRangeList(rangeList);
 
@@ -319,7 +318,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
             // Selection sort by StartFreq. Each pass moves the lowest start still left into
             // retList. Because the test is <=, the last of several equal starts is taken first.
-            List<RangeFreq> rngList = FreqRange.GetSelectedListMhz();
+            List<RangeFreq> rngList = FreqRange.GetSelectedRangeMhz();
             List<RangeFreq> retList = new List<RangeFreq>();
             //order rangelist
 
@@ -379,7 +378,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
 
             // The same sort and merge as above, applied to the exclusion ranges.
-            rngList = FreqRangeAvoid.GetSelectedListMhz();
+            rngList = FreqRangeAvoid.GetSelectedRangeMhz();
             retList.Clear();
 
             while (rngList.Count > 0)

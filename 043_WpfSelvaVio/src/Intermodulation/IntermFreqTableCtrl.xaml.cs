@@ -10,6 +10,7 @@ using System.Windows.Documents;
 using SeldeVo;
 using System.Windows.Threading;
 using Wpf_SelvaVio.Intermodulation.ViewModels;
+using Wpf_SelvaVio.Frequency_Tool;
 
 namespace Wpf_SelvaVio.Intermodulation
 {
@@ -115,7 +116,9 @@ namespace Wpf_SelvaVio.Intermodulation
         }
 
         public void ClearAll()
-        { }
+        {
+            _ranges.Clear();
+        }
 
         #region DRAG
         #region DRAG OVER
@@ -483,7 +486,7 @@ namespace Wpf_SelvaVio.Intermodulation
         {
             // Paste applies only when no device profile constraint is set, matching the Paste
             // menu's enabled state.
-            if (ViewModel.SolutionsCalculation.Profile != SeldeVo.DeviceConstraint.NONE)
+            if (ViewModel?.SolutionsCalculation.Profile != DeviceConstraint.NONE)
                 return;
             try
             {
@@ -526,7 +529,7 @@ namespace Wpf_SelvaVio.Intermodulation
         {
             // Menu states are recomputed on every open. Show frequency needs exactly one selected
             // row.
-            mnuPaste.IsEnabled = ViewModel.SolutionsCalculation.Profile == SeldeVo.DeviceConstraint.NONE;
+            mnuPaste.IsEnabled = ViewModel?.SolutionsCalculation.Profile == DeviceConstraint.NONE;
             mnuDelete.IsEnabled = dgvSolutions.SelectedItems.Count > 0;
             mnuShowFreq.IsEnabled = dgvSolutions.SelectedItems.Count == 1;
         }

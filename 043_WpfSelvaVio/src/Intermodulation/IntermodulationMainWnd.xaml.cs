@@ -36,6 +36,10 @@ namespace Wpf_SelvaVio.Intermodulation
     /// </summary>
     public partial class IntermodulationMainWnd : ReactiveUI.ReactiveWindow<Wpf_SelvaVio.Intermodulation.ViewModels.IntermodulationMainWndViewModel>
     {
+        /// <summary>
+        /// Drag-and-drop format of solutions dragged from a solutions table (FrequencyDragData).
+        /// </summary>
+        public const string DRAG_ASSIGN_FREQ = "DRAG_ASSIGN_FREQ"; // layout not in the code: the format name is the constant's name
         private Dictionary<String, List<RangeFreq>> _ChannelsFreq;
         private List<RangeFreq> _AvoidEditRange;
         private List<double> ListFreqFoundMhz;

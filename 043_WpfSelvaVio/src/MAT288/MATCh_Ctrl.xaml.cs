@@ -16,7 +16,7 @@ using System.Windows.Media.Imaging;
 using Wpf_SelvaVio.Devices;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.Remote;
-using Wpf_SelvaVio.UTILITY;
+using Wpf_SelvaVio.Plugin;
 using Norberio.Protocol;
 using SeldeVo;
 using SeldeVo.MAT2xx;
@@ -673,13 +673,13 @@ namespace Wpf_SelvaVio.MAT288
 			{
 				switch ((Norberio.Protocol.NETv2Msg.Cmd)e.Command)
 				{
-					case Norberio.Protocol.NETv2Msg.Cmd.DEVICE_NAME:
+					case Norberio.Protocol.NETv2Msg.Cmd.NAME:
 						m_lTitle.Text = _proc.Name.ToString();
 						break;
-					case Norberio.Protocol.NETv2Msg.Cmd.MATRIX_CFG:
+					case Norberio.Protocol.NETv2Msg.Cmd.ANTENNA:
 						// Only READ responses re-lay out the control, since they carry the
 						// device's actual matrix setting.
-						if (e.SubCommand == (int)Norberio.Protocol.NETv2Msg.RdCmd.READ && _proc != null)
+						if (e.SubCommand == (int)Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_MATRIX && _proc != null)
 							this.SetMatrixConfig(_proc.Matrix);
 						break;
 				}
@@ -728,7 +728,7 @@ namespace Wpf_SelvaVio.MAT288
 			}
 
 			string mess;
-			if (e.ParseError == Norberio.Protocol.Msg.ParseError.None)
+			if (e.ParseError == Norberio.Protocol.Msg.ParseError.NONE)
 			{
 				mess = NetMsg.GetResponseDescr(e.Code);
 			}
@@ -921,7 +921,7 @@ namespace Wpf_SelvaVio.MAT288
 
 			// When remote control locks the device as a slave, all eight antenna buttons are
 			// disabled. Any other mode enables them.
-			if (((SeldeVo.MAT2xx.MAT2xx)_device).SlaveControlMode == SlaveControlMode.Locked)
+			if (((SeldeVo.MAT2xx.MAT2xx)_device).SlaveControlMode == SlaveControlMode.Monitoring)
 				IsEnabled = false;
 			else
 				IsEnabled = true;
@@ -1485,7 +1485,7 @@ namespace Wpf_SelvaVio.MAT288
 			IRemotableDevice remote = this._device as IRemotableDevice;
 			// A device that neither controls nor follows remote control hides the button, whatever
 			// visibility the caller asked for.
-			if (remote.MasterControlMode == MasterControlAllowedMode.None && remote.SlaveControlMode == SlaveControlMode.Ignored)
+			if (remote.MasterControlMode == MasterControlAllowedMode.None && remote.SlaveControlMode == SlaveControlMode.None)
 				button.Visibility = Visibility.Hidden;
 			else
 				button.Visibility = visibility;

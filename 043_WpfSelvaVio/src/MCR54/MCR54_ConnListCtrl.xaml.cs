@@ -8,6 +8,7 @@ using SeldeVo.DataList;
 using SeldeVo.MCR54;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
+using Wpf_SelvaVio.MCR54.View;
 using Version = SeldeVo.Version;
 
 namespace Wpf_SelvaVio.MCR54
@@ -113,7 +114,7 @@ namespace Wpf_SelvaVio.MCR54
                 // Monitor changes from each live control are reported back to this row through
                 // OnCtrlMonitorChanged.
                 _liveMonitorControls[i].MonitorChanged +=
-                    new EventHandler(OnCtrlMonitorChanged);
+                    new System.EventHandler(OnCtrlMonitorChanged);
             }
             LayoutRoot.ContextMenu = _ctxMenu;
         }
@@ -297,9 +298,9 @@ namespace Wpf_SelvaVio.MCR54
                 if (!Offline && _device != null)
                 {
                     Receiver rx = _proc.Receivers[0];
-                    _ch1_GrCh = Formatter.GrCh(((IntParameter)
+                    _ch1_GrCh = Formatter.GrCh((int)((IntParameter)
                         rx.Parameters[Proc.uid_Tuning_Rx_GroupId]).Value,
-                        ((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
+                        (int)((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
                         _proc.SyncGroup);
                 }
                 return _ch1_GrCh;
@@ -318,9 +319,9 @@ namespace Wpf_SelvaVio.MCR54
                 if (!Offline && _device != null)
                 {
                     Receiver rx = _proc.Receivers[1];
-                    _ch2_GrCh = Formatter.GrCh(((IntParameter)
+                    _ch2_GrCh = Formatter.GrCh((int)((IntParameter)
                         rx.Parameters[Proc.uid_Tuning_Rx_GroupId]).Value,
-                        ((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
+                        (int)((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
                         _proc.SyncGroup);
                 }
                 return _ch2_GrCh;
@@ -339,9 +340,9 @@ namespace Wpf_SelvaVio.MCR54
                 if (!Offline && _device != null)
                 {
                     Receiver rx = _proc.Receivers[2];
-                    _ch3_GrCh = Formatter.GrCh(((IntParameter)
+                    _ch3_GrCh = Formatter.GrCh((int)((IntParameter)
                         rx.Parameters[Proc.uid_Tuning_Rx_GroupId]).Value,
-                        ((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
+                        (int)((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
                         _proc.SyncGroup);
                 }
                 return _ch3_GrCh;
@@ -360,9 +361,9 @@ namespace Wpf_SelvaVio.MCR54
                 if (!Offline && _device != null)
                 {
                     Receiver rx = _proc.Receivers[3];
-                    _ch4_GrCh = Formatter.GrCh(((IntParameter)
+                    _ch4_GrCh = Formatter.GrCh((int)((IntParameter)
                         rx.Parameters[Proc.uid_Tuning_Rx_GroupId]).Value,
-                        ((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
+                        (int)((IntParameter)rx.Parameters[Proc.uid_Tuning_Rx_ChannelId]).Value,
                         _proc.SyncGroup);
                 }
                 return _ch4_GrCh;
@@ -794,7 +795,7 @@ namespace Wpf_SelvaVio.MCR54
                         _periodicReadPrescaler = 0;
                         // Voltages are read only while bridge mode is Disable. In any other bridge
                         // mode this tick sends only the compander reads.
-                        if (((IBridgeService)_device).BridgeEnableMode == BridgeEnableMode.Disable)
+                        if (((_device as IBridgeService)?.BridgeEnableMode ?? BridgeEnableMode.Disabled) == BridgeEnableMode.Disabled)
                             _proc.ReadAllVoltages();
 
                         for (int i = 0; i < _proc.Receivers.Count; i++)
@@ -952,7 +953,7 @@ namespace Wpf_SelvaVio.MCR54
             /* Handle new style messages */
             if (!_OnNetv21_DeviceDataChanged(sender, e))
             {
-                if (e.Group == (byte)CmdGroup.SYS_QUERIES && e.Command == (int)CmdSysQueries.READ_GLOBAL_ERRORS)
+                if (e.Group == (byte)Norberio.Protocol.NETv21Msg.Group.System && e.Command == (int)Norberio.Protocol.NETv21Msg.Command.System_Error)
                     UpdateErrors(_proc.Errors);
             }
         }
@@ -1003,7 +1004,7 @@ namespace Wpf_SelvaVio.MCR54
 
             // Only global-error replies are acted on here. The errors are tagged with the receiver
             // index as text, for example "2".
-            if (e.Group == (byte)CmdGroup.SYS_QUERIES && e.Command == (int)CmdSysQueries.READ_GLOBAL_ERRORS)
+            if (e.Group == (byte)Norberio.Protocol.NETv21Msg.Group.System && e.Command == (int)Norberio.Protocol.NETv21Msg.Command.System_Error)
             {
                 if (sender is Receiver rx)
                     UpdateErrors(rx.Errors, $"{rx.RxIndex}");
@@ -1020,7 +1021,7 @@ namespace Wpf_SelvaVio.MCR54
             // The status is pushed to all four live controls and warning values when it is normal,
             // has no sender, or comes from the main processor or the first live control's channel.
             // A status from any other sender leaves them unchanged.
-            if (_viewStatus == ViewStatus.normal ||
+            if (_viewStatus == ViewStatus.Normal ||
                 sender == null ||
                 sender == _device.MainProcessor ||
                 _liveMonitorControls[0].Channel == sender)
@@ -1136,7 +1137,7 @@ namespace Wpf_SelvaVio.MCR54
                         Receiver rx = _proc.Receivers[i];
                         switch ((Rx)i)
                         {
-                            case Rx.A:
+                            case Rx.RX1:
                                 // The self-assignment is deliberate. The getter reads the current
                                 // device value into the cached field, and the setter raises
                                 // PropertyChanged, so the bindings refresh.
@@ -1148,21 +1149,21 @@ namespace Wpf_SelvaVio.MCR54
                                 if (Ch1_Selected)
                                     OnShowLiveCtrl(_liveMonitorControls[i], rx, i);
                                 break;
-                            case Rx.B:
+                            case Rx.RX2:
                                 Ch2_Name = Ch2_Name;
                                 Ch2_TunedFreq = Ch2_TunedFreq;
                                 Ch2_GrCh = Ch2_GrCh;
                                 if (Ch2_Selected)
                                     OnShowLiveCtrl(_liveMonitorControls[i], rx, i);
                                 break;
-                            case Rx.C:
+                            case Rx.RX3:
                                 Ch3_Name = Ch3_Name;
                                 Ch3_TunedFreq = Ch3_TunedFreq;
                                 Ch3_GrCh = Ch3_GrCh;
                                 if (Ch3_Selected)
                                     OnShowLiveCtrl(_liveMonitorControls[i], rx, i);
                                 break;
-                            case Rx.D:
+                            case Rx.RX4:
                                 Ch4_Name = Ch4_Name;
                                 Ch4_TunedFreq = Ch4_TunedFreq;
                                 Ch4_GrCh = Ch4_GrCh;

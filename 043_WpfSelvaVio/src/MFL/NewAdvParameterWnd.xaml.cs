@@ -55,9 +55,9 @@ namespace Wpf_SelvaVio.MFL
             {
                 if (_Device.GetLink((SeldeVo.MFL.FSProc.Link)i) != null)
                 {
-                    if (_Device.GetLink((SeldeVo.MFL.FSProc.Link)i).Type == ChType.Rx)
+                    if (_Device.GetLink((SeldeVo.MFL.FSProc.Link)i).Type == ChType.RX)
                         _ListChannels.Add(new NewAdvRxChannelParam(_Device, i, this));
-                    else if (_Device.GetLink((SeldeVo.MFL.FSProc.Link)i).Type == ChType.Tx)
+                    else if (_Device.GetLink((SeldeVo.MFL.FSProc.Link)i).Type == ChType.TX)
                         _ListChannels.Add(new NewAdvTxChannelParam(_Device, i, this));
                 }
             }

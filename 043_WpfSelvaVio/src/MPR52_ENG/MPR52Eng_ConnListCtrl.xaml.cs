@@ -403,7 +403,7 @@ namespace Wpf_SelvaVio.MPR52_ENG
                 //alla successiva lettura
                 try
                 {
-                    _device.FlushConnection();
+                    ((IDeviceConnection)_device).FlushConnection();
                 }
                 catch (Exception ex)
                 {
@@ -468,19 +468,19 @@ namespace Wpf_SelvaVio.MPR52_ENG
             var proc = _device.MainProcessor as TIProc;
             switch ((NETv2Msg.Cmd)e.Command)
             {
-                case NETv2Msg.Cmd.EP_FIRMWARE_INFO:
+                case NETv2Msg.Cmd.APPVER:
                     break;
 
-                case NETv2Msg.Cmd.EP_RF_LINK_CFG:
+                case NETv2Msg.Cmd.RXCONFIG:
                     break;
 
-                case NETv2Msg.Cmd.EP_ERROR_REPORT: 
+                case NETv2Msg.Cmd.ERRORS: 
                     if (Connected)
                         UpdateErrors(proc.Errors, "");
                     break;
 
-                case NETv2Msg.Cmd.EP_PROC_CFG:
-                    if (e.SubCommand == (int)NETv2Msg.SubProcCfg.NETv2_PROC_DIV_OP_MODE)
+                case NETv2Msg.Cmd.RF_SETTINGS:
+                    if (e.SubCommand == (int)NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE)
                     {
                         // The stored _divOpMode is the last mode this control acted on; comparing
                         // it with the device value is how a transition is detected. Repeated
@@ -531,14 +531,14 @@ namespace Wpf_SelvaVio.MPR52_ENG
 
             switch ((NETv2Msg.Cmd)e.Command)
             {
-                case NETv2Msg.Cmd.EP_RF_LINK_CFG:
+                case NETv2Msg.Cmd.ERRORS:
                     // Receiver RF errors carry an "RF " prefix plus the receiver id, which keeps
                     // them apart from the processor errors reported with an empty label.
                     if (Connected)
                         UpdateErrors((sender as Rx).Errors, "RF " + (sender as Rx).RxId.ToString());
                     break;
 
-                case NETv2Msg.Cmd.EP_AUDIO_LINK_CFG:
+                case NETv2Msg.Cmd.NAME:
                     switch ((sender as Rx).RxId)
                     {
                         case RX.RX1:
@@ -554,7 +554,7 @@ namespace Wpf_SelvaVio.MPR52_ENG
 
                 // Tuned channel and frequency only need a notification, because their getters
                 // re-read the receiver.
-                case NETv2Msg.Cmd.EP_TUNED_CHANNEL:
+                case NETv2Msg.Cmd.TUNECHANNEL:
                     switch ((sender as Rx).RxId)
                     {
                         case RX.RX1:
@@ -566,7 +566,7 @@ namespace Wpf_SelvaVio.MPR52_ENG
                     }
                     break;
 
-                case NETv2Msg.Cmd.EP_TUNED_FREQ:
+                case NETv2Msg.Cmd.TUNEFREQUENCY:
                     switch ((sender as Rx).RxId)
                     {
                         case RX.RX1:
@@ -591,7 +591,7 @@ namespace Wpf_SelvaVio.MPR52_ENG
             // Both channels are updated together when the status is None, when there is no
             // specific sender, or when the sender is the processor or RX1's channel (reference
             // comparison). A sender matching only RX2's channel changes nothing.
-            if (_viewStatus == UCViewStatus.None ||
+            if (_viewStatus == Wpf_SelvaVio.Plugin.ViewStatus.Normal ||
                 sender == null ||
                 sender == _device.MainProcessor ||
                 _liveMonitorControls[(int)RX.RX1].Channel == sender)
@@ -896,7 +896,7 @@ namespace Wpf_SelvaVio.MPR52_ENG
                                                                       WDevice.Device model = WDevice.Device.NONE)
         {
             //verifico se il device è corretto
-            if (Device != null && Device.DeviceModel != WDevice.Device.WMPR52) return null;
+            if (Device != null && Device.DeviceModel != WDevice.Device.WMPR52 && Device.DeviceModel != WDevice.Device.MPR52Eng) return null;
             // A null Device passes the model check and yields an offline control. Any other model
             // returns null.
             return new MPR52Eng_ConnListCtrl(Device as MPR52Eng, _minVersion);
@@ -922,6 +922,6 @@ namespace Wpf_SelvaVio.MPR52_ENG
         /// Device scanning is limited to the WMPR52 model.
         /// </summary>
         public PluginScanDevice()
-            : base(new List<WDevice.Device>() {WDevice.Device.WMPR52}) { }
+            : base(new List<WDevice.Device>() {WDevice.Device.WMPR52, WDevice.Device.MPR52Eng}) { }
     }
 }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MRK920;
+using Wpf_SelvaVio.Frequency_Tool;
 
 
 namespace Wpf_SelvaVio.MRK920 {

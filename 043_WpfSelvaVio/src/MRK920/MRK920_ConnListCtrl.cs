@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 
 using SeldeVo;
 using SeldeVo.MRK920;
@@ -17,6 +18,7 @@ namespace Wpf_SelvaVio.MRK920
     {
         private const string LIST_CTRL_PRE_NAME = "MRK920";
         private Concentrator _proc;
+        private NewAdvParameterWnd _paramWnd;
 
         /// <summary>
         /// The values PluginDevice.SetStateConnection passes (the base ConnectionState).
@@ -105,6 +107,22 @@ namespace Wpf_SelvaVio.MRK920
                 return;
             }
             this._OnNetv2_DeviceDataChanged(sender, e);
+        }
+
+        protected override void OnContexMenuProperties(object sender, RoutedEventArgs e)
+        {
+            if (_paramWnd == null)
+            {
+                _paramWnd = new NewAdvParameterWnd((SeldeVo.MRK920.MRK920)_device) { ParamChange = ParamChange };
+                _paramWnd.Owner = Window.GetWindow(this);
+                _paramWnd.Closed += (s, a) => _paramWnd = null;
+                _paramWnd.Closed += OnParamWndClosed;
+                _paramWnd.Show();
+            }
+            else if (_paramWnd.WindowState == WindowState.Minimized)
+                _paramWnd.WindowState = WindowState.Normal;
+            else
+                _paramWnd.Focus();
         }
     }
 }

@@ -10,18 +10,13 @@ using System.Net.Sockets;
 using System.Windows.Documents;
 using MahApps.Metro.Controls.Dialogs;
 using System.ServiceModel;
-using ABT;
-using ABT.ReactiveUI;
-using Wpf_SelvaVio.Plugin.Models;
 using Wpf_SelvaVio.Data;
-using AppSettings = Wpf_SelvaVio.Properties.Settings;
-using SeldeVo.WDevice.Interface;
-using Wpf_SelvaVio.MRK920.ChannelControl.SpectrumAnalyzer;
 using SeldeVo.MRK920;
 using System.Xml.Linq;
 using System.Net.Http;
 using Wpf_SelvaVio.MRK920.ConfigFiles;
-using SeldeVo.WDevice;
+using static SeldeVo.WDevice;
+using SeldeVo;
 
 namespace Wpf_SelvaVio.MRK920
 {

@@ -13,7 +13,10 @@ using System.Windows.Threading;
 
 using SeldeVo;
 using SeldeVo.MRK9x0;
+using Norberio.Protocol;
 using static Norberio.Protocol.NETv2Msg;
+using ParseError = Norberio.Protocol.Msg.ParseError;
+using DeviceModel = SeldeVo.MRK9x0.MRK9x0Models;
 using DataChangedEventArgs = Norberio.Protocol.Msg.DataChangedEventArgs;
 using ErrorMsgEventArgs = Norberio.Protocol.Msg.ErrorMsgEventArgs;
 using Norberio.Discovery;
@@ -1545,17 +1548,17 @@ namespace Wpf_SelvaVio.MRK9x0
 
             switch ((Cmd)e.Command)
             {
-                case Cmd.RW_RX_NAME:
+                case Cmd.NAME:
                     {
                         txtName.Text = _RfRx.Name.Value;
                     }
                     break;
-                case Cmd.READ_RX_FREQ_START_END:
+                case Cmd.CONFIG:
                     {
                         ControlFrequencyRange();
                     }
                     break;
-				case Cmd.RW_RX_ERRORS:
+				case Cmd.ERRORS:
 					{
 						try
 						{
@@ -1580,21 +1583,21 @@ namespace Wpf_SelvaVio.MRK9x0
 						}
 					}
 					break;
-				case Cmd.RW_FSPROC_PANEL_LOCK:
+				case Cmd.LOCK:
                     {
                         chLocked.IsChecked = _RfRx.IsPanelLocked;  
                     }
                     break;
 
-                case Cmd.RW_RX_SQUELCH_INDEX:
+                case Cmd.SQUELCH:
                     {
                         cbSquelch.SelectedIndex = _RfRx.SquelchIndex;
                     }
                     break;
-                case Cmd.RW_RX_EXPANDER:
+                case Cmd.NRSYSTEM:
                     {
                         // Only the NR-list subcommand reselects the NR item.
-                        if (e.SubCommand == (int)SubCmd.MRK9x0_RXNR_LIST)
+                        if (e.SubCommand == (int)SubCmd.NRSYSTEM_SELECT)
                         {
                             for (int i = 0; i < cbExpander.Items.Count; i++)
                             {
@@ -1609,7 +1612,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         }
                     }
                     break;
-                case Cmd.RW_DISPLAY:
+                case Cmd.DISPLAY:
                     {
                         if (_Device.DeviceModel == DeviceModel.MRK960_Serie)
                         {
@@ -1623,13 +1626,13 @@ namespace Wpf_SelvaVio.MRK9x0
                         }
                     }
                     break;
-                case Cmd.RW_RX_DISPLAY_OFF_TIMEOUT:
+                case Cmd.DISPLAY_OFF_TIMEOUT:
                     {
                         if (_Device.DeviceModel == DeviceModel.MRK960_Serie)
                             updOffTimeout.Value = _RfRx.DisplayOffTimeout;
                     }
                     break;
-                case Cmd.RW_RX_TUNED_SQ_CFG:
+                case Cmd.AUDIOMATRIX:
                     {
                         // iterate over and all elements of Tone/Squelch list then select the item that matches with device current Tone/Squelch state
                         for (int i = 0; i < cbToneSq.Items.Count; i++)
@@ -1656,7 +1659,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         this.AudioMatrixSettings();
                     }
                     break;
-                case Cmd.RW_RX_SEL_GROUP:
+                case Cmd.TUNECHANNEL:
                     {
                         // Both combos are reselected from the tuned channel, the group first so
                         // its handler relabels the channel list.
@@ -1669,7 +1672,7 @@ namespace Wpf_SelvaVio.MRK9x0
                     }
                     break;
 
-                case Cmd.RW_RX_SEL_CHANNEL:
+                case Cmd.TUNEFREQUENCY:
                     {
                         // Selecting a channel changes the tuned frequency, so the field is
                         // reloaded.
@@ -1679,14 +1682,14 @@ namespace Wpf_SelvaVio.MRK9x0
                     }
                     break;
 
-                case Cmd.RW_DEVICE_SPECIALFUNC:
+                case Cmd.FREQ_DIV:
                     {
                         if (_Device.DeviceModel == DeviceModel.MRK960_Serie)
                             chDiversity.IsChecked = _RfRx.IsFreqDivActive;
                     }
                     break;
 
-                case Cmd.RW_RX_OUTPUT_TYPE:
+                case Cmd.OUTPUT:
                     {
                         // iterate over and all elements of output level list then select the item that matches with device output level
                         for (int i = 0; i < cbOutLev.Items.Count; i++)
@@ -1703,7 +1706,7 @@ namespace Wpf_SelvaVio.MRK9x0
                     }
                     break;
 
-                case Cmd.RW_RX_RSSI_DETECTOR:
+                case Cmd.DETECTOR:
                     {
                         for (int i = 0; i < cmbRssiDetector.Items.Count; i++)
                         {
@@ -1717,18 +1720,18 @@ namespace Wpf_SelvaVio.MRK9x0
                     }
                     break;
 
-                case Cmd.READ_DEVICE_SPECIALFUNC:
+                case Cmd.AUDIO:
                     {
                         // Scan replies refresh the gain or delay fields; other subcommands are
                         // ignored.
                         switch ((SubCmd)e.SubCommand)
                         {
-                            case SubCmd.RXOUTGAIN_SCAN_ALL:
+                            case SubCmd.AUDIO_OUT_GAIN:
                                 {
                                     this.UpdateOutGain();
                                 }
                                 break;
-                            case SubCmd.TSQRXBATT_SCAN:
+                            case SubCmd.AUDIO_TSQ_DELAY:
                                 {
                                     this.UpdateTsqOnDelay();
                                 }
@@ -1736,9 +1739,9 @@ namespace Wpf_SelvaVio.MRK9x0
                         }
                     }
                     break;
-                case Cmd.RW_RX_VAR:
+                case Cmd.BATTERY:
                     {
-                        if (e.SubCommand == (int)SubCmd.RXBATTERY_TXBATTDECEN_READ)
+                        if (e.SubCommand == (int)SubCmd.BATTERY_TX_BATT_DEC_EN)
                             this.UpdateTxBattDecEn();
                     }
                     break;
@@ -1955,10 +1958,10 @@ namespace Wpf_SelvaVio.MRK9x0
 
                 // The (int) cast truncates; the gain control steps in whole units.
                 if (updAnGain.Value != _RfRx.OutLineAnLevel.Level)
-                    _RfRx.SendCmd_WriteOutGain(OutType.AES192, (int)updAnGain.Value);
+                    _RfRx.SendCmd_WriteOutGain(OutType.Codec, (int)updAnGain.Value);
 
                 if (updDigGain.Value != _RfRx.OutLineDigLevel.Level)
-                    _RfRx.SendCmd_WriteOutGain(OutType.DIG, (int)updDigGain.Value);
+                    _RfRx.SendCmd_WriteOutGain(OutType.AesEbu, (int)updDigGain.Value);
 
                 if (updTsqOnDelay.Value != _RfRx.TsqDelay.Value)
                     _RfRx.SendCmd_WriteTsqDelay((int)updTsqOnDelay.Value);

@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
+using SeldeVo.MRK9x0;
 using Wpf_SelvaVio.MRK9x0.ScanControl;
+using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MRK9x0
 {
@@ -11,15 +13,17 @@ namespace Wpf_SelvaVio.MRK9x0
     /// name. A null or foreign control gets a fallback (false, 0, -1, null or empty) instead of an
     /// exception.
     /// </summary>
-    class PluginScanDevice : IPluginScanDevice
+    class PluginScanDevice : PluginScanBase
     {
+        public PluginScanDevice() : base(new List<WDevice.Device>() { MRK9x0Models.MRK950_Serie, MRK9x0Models.MRK960_Serie }) { }
+
         public UserControl GetScanControl(WDevice Device, int minFreqHz, int maxFreqHz, Window WndParent)
         {
             // A null Device is not rejected. Only a non-null device of another model gets null, so
             // a null Device still produces a scan panel.
             if ((Device != null) &&
-                (Device.DeviceModel != Norberio.Defs.Models.Series.MRK9x4) &&
-                (Device.DeviceModel != Norberio.Defs.Models.Series.MRK9x8))
+                (Device.DeviceModel != MRK9x0Models.MRK950_Serie) &&
+                (Device.DeviceModel != MRK9x0Models.MRK960_Serie))
                 return null;
 
             return new ScanControl.ScanControl(Device, minFreqHz, maxFreqHz, WndParent);

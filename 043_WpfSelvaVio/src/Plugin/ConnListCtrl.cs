@@ -514,6 +514,18 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
+        /// Asks the main window to put on the canvas (show) or take off a tile that is no
+        /// LiveMonitorCtrl.
+        /// </summary>
+        protected void OnShowHideCtrl(UserControl ctrl, bool show)
+        {
+            if (show)
+                ShowCtrlLive?.Invoke(this, ctrl);
+            else
+                HideCtrlLive?.Invoke(this, ctrl);
+        }
+
+        /// <summary>
         /// A tile taken off the canvas clears its channel's "ChN_Selected" on the row.
         /// </summary>
         protected void OnCtrlMonitorChanged(object sender, EventArgs e)

@@ -26,6 +26,10 @@ namespace Wpf_SelvaVio.Plugin
         /// Layout grid of the page, set by the page.
         /// </summary>
         protected Grid _gridMain;
+        /// <summary>
+        /// Number of columns of _gridMain the page marks as hideable, set by the page.
+        /// </summary>
+        protected int _columnsToHide;
         private bool _controlsInitialized;
 
         public event System.EventHandler ApplyRequired;

@@ -39,6 +39,10 @@ namespace Wpf_SelvaVio.Plugin
 		public event UpdateTreeNodeEnableEventHandler UpdateTreeNodeEnableRequired;
 
 		public   String                      HeaderTypeName;
+		/// <summary>
+		/// Page of the MASTER REMOTE CONTROL node; a model with a remote page of its own sets it.
+		/// </summary>
+		public   String                      RemoteSettingsTypeName = "Wpf_SelvaVio.Plugin.Remote.DeviceRemoteSettings";
 		protected ChMemViewWnd[]             _chViewWnd = new ChMemViewWnd[2];                         // create one for each available ChMemViewWnd
 		protected Double                     _chMemWidth;                         // ChMem visualization window Width
 		protected Double                     _chMemHeight;                        // ChMem visualization window Height
@@ -270,7 +274,7 @@ namespace Wpf_SelvaVio.Plugin
 							{
 								Header = "MASTER REMOTE CONTROL",
 								Title = "Device Master remote control configuration",
-								TypeName = "Wpf_SelvaVio.Plugin.Remote.DeviceRemoteSettings",
+								TypeName = RemoteSettingsTypeName,
 								Level = 0,
 								ChannelsNum = 1
 							});

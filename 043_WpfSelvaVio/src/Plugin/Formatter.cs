@@ -76,6 +76,20 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
+        /// MAC address as six hex pairs joined by '-'; text that is not six dot-separated bytes is shown as it is.
+        /// </summary>
+        public static string FormatMacHex(string mac)
+        {
+            // layout not in the code: the connection's MAC is taken as dotted decimal bytes ("0.36.119.1.2.3")
+            string[] parts = (mac ?? "").Split('.');
+            byte[] bytes = new byte[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+                if (parts.Length != 6 || !byte.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out bytes[i]))
+                    return string.IsNullOrEmpty(mac) ? NO_VALUE : mac;
+            return System.BitConverter.ToString(bytes);
+        }
+
+        /// <summary>
         /// A negative number of decimals shows the value as it is.
         /// </summary>
         public static string Voltage(double volt, int decimals = -1)

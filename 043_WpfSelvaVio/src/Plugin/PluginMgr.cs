@@ -32,6 +32,7 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MPR51Eng, "Wpf_SelvaVio.MPR51_ENG" },
             { WDevice.Device.MPR50Ifb, "Wpf_SelvaVio.MPR50_IFB" },
             { WDevice.Device.WMPR52, "Wpf_SelvaVio.MPR52_ENG" },
+            { WDevice.Device.MPR52Eng, "Wpf_SelvaVio.MPR52_ENG" },
             { WDevice.Device.MAT244, "Wpf_SelvaVio.MAT244" },
             { WDevice.Device.MAT288, "Wpf_SelvaVio.MAT288" },
             { WDevice.Device.MTP30, "Wpf_SelvaVio.Devices.MtpMth.MTP30" },
@@ -40,6 +41,7 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MTB40S, "Wpf_SelvaVio.Devices.MtpMth.MTB40S" },
             { WDevice.Device.MTP41S, "Wpf_SelvaVio.Devices.MtpMth.MTP41S" },
             { WDevice.Device.MTH410, "Wpf_SelvaVio.Devices.MtpMth.MTH410" },
+            { WDevice.Device.MCR54, "Wpf_SelvaVio.MCR54" },
             { WDevice.Device.MCR54_Dual, "Wpf_SelvaVio.Devices.MCR54_Dual" },
             { WDevice.Device.BFLx2, "Wpf_SelvaVio.Devices.BFLx2" },
             { WDevice.Device.BFLx2LD, "Wpf_SelvaVio.Devices.BFLx2" },
@@ -58,6 +60,9 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MTK952, "Wpf_SelvaVio.MTK" },
             { WDevice.Device.MTK952_PLUS, "Wpf_SelvaVio.MTK" },
             { WDevice.Device.MTK982, "Wpf_SelvaVio.MTK" },
+            { WDevice.Device.MRK9x0, "Wpf_SelvaVio.MRK9x0" },
+            { WDevice.Device.MRK950, "Wpf_SelvaVio.MRK9x0" },
+            { WDevice.Device.MRK960, "Wpf_SelvaVio.MRK9x0" },
         };
 
         private static readonly Dictionary<WDevice.Device, object> _devicesByModel = new Dictionary<WDevice.Device, object>();

@@ -11,6 +11,11 @@ namespace Wpf_SelvaVio.UC
     {
         public ObservableCollection<NumericUpDownRangeStep> RangeSteps { get; } = new ObservableCollection<NumericUpDownRangeStep>();
 
+        /// <summary>
+        /// Composite format of the value as text, e.g. "{}{0} Hz".
+        /// </summary>
+        public string StringFormat { get; set; } = "{0}";
+
         public AdvancedNumericUpDown()
         {
             RangeSteps.CollectionChanged += OnRangeStepsChanged;

@@ -75,6 +75,8 @@ namespace Wpf_SelvaVio.Devices.BFLx2
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SCAN", Title = "Antenna scan", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.Scan", Level = 0, ChannelsNum = 1, InitParameter = new Plugin.AntennaDiscovery.ScanInitData { Channel = -1 } });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "REMOTE CONTROL", Title = "Remote LoRa control", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamRemoteLoraControl", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "DIAGNOSTIC", Title = "Supplies and temperatures", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamDiagnostic", Level = 0, ChannelsNum = 1, EnableApply = false, EnableRevert = false });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "OPTICAL CHANNELS", Title = "Optical channels diagnostic", TypeName = "Wpf_SelvaVio.Devices.BFLx2.Settings.ParamOptChDiagnostic", Level = 1, ParentHeader = "DIAGNOSTIC", ChannelsNum = _proc.Channels.Count, EnableApply = false, EnableRevert = false });
 
                 ShowParamWnd(600, 600);
             }

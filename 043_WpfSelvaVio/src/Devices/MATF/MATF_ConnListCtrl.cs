@@ -72,8 +72,10 @@ namespace Wpf_SelvaVio.Devices.MATF
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "NAME", Title = "Name and configuration", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamName", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "CONFIG", Title = "Configuration and alarms", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamConfig", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INPUTS", Title = "Input slots", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamInput", Level = 0, ChannelsNum = _proc.InputSlots.Count });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "PANEL", Title = "Front panel settings", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamPanel", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "DIAGNOSTIC", Title = "Supplies, temperatures and fans", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamDiagnostic", Level = 0, ChannelsNum = 1, EnableApply = false, EnableRevert = false });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device and boards information", TypeName = "Wpf_SelvaVio.Devices.MATF.Settings.ParamInfo", Level = 0, ChannelsNum = 1, EnableApply = false, EnableRevert = false });
 
                 ShowParamWnd(600, 600);
             }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using SeldeVo;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using static Norberio.Protocol.Msg;
 using Brarolio.Core.DataList;
 using Wpf_SelvaVio.Plugin;
@@ -105,7 +105,7 @@ namespace Wpf_SelvaVio.Devices.MTH610
 			{
 				if (!Offline && _device != null)
                 {
-					_ch1_TunedFreq = ((int)_transmitter.Parameters[3].GetDoubleValue()).FreqMHz();
+					_ch1_TunedFreq = Formatter.FreqMHz((int)_transmitter.Parameters[3].GetDoubleValue());
                 }
 				return _ch1_TunedFreq;
 			}
@@ -133,7 +133,7 @@ namespace Wpf_SelvaVio.Devices.MTH610
                 {
 					// Combines parameters 1 and 2 with the processor SyncGroup.
 					// Parameter_ValueChanged raises Ch1_GrCh when either ID changes.
-					_ch1_GrCh = ((int)_transmitter.Parameters[1].GetDoubleValue()).GrCh((int)_transmitter.Parameters[2].GetDoubleValue(), _proc.SyncGroup);
+					_ch1_GrCh = Formatter.GrCh((int)_transmitter.Parameters[1].GetDoubleValue(), (int)_transmitter.Parameters[2].GetDoubleValue(), _proc.SyncGroup);
                 }
 				return _ch1_GrCh;
             }
@@ -414,7 +414,7 @@ namespace Wpf_SelvaVio.Devices.MTH610
 		{
 			// sender == null -> common view status
 			// sender == _device.MainProcessor -> device->processor view status 
-			if ((_viewStatus == WarningTypeEnum.None) || (sender == null) || (sender == _device.MainProcessor))
+			if ((_viewStatus == ViewStatus.Normal) || (sender == null) || (sender == _device.MainProcessor))
 				Ch1_TypeWarning = (int)_viewStatus;
 		}
 

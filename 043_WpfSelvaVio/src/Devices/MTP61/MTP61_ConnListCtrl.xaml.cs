@@ -423,7 +423,7 @@ namespace Wpf_SelvaVio.Devices.MTP61
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device, MultipleColumnMinWidth = 120 };
 
-                _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamName";
+                _settingsWnd.HeaderTypeName = "Wpf_SelvaVio.Devices.MTH610.Settings.ParamName";
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RF", Title = "Radio frequency settings", TypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamRf", Level = 0, ChannelsNum = 1, HasChHeader = true });
 
@@ -431,11 +431,11 @@ namespace Wpf_SelvaVio.Devices.MTP61
                 // parent's Header must match exactly.
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "POWER PROFILES", Title = "RF power profiles vs frequency", TypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamPwrProfile", Level = 1, ChannelsNum = 1, ParentHeader = "RF" });
 
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamAudio", Level = 0, ChannelsNum = 1, HasChHeader = true });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio settings", TypeName = "Wpf_SelvaVio.Devices.MTH610.Settings.ParamAudio", Level = 0, ChannelsNum = 1, HasChHeader = true });
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Miscellaneous settings", TypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
 
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.MTP61.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "INFO", Title = "Device information", TypeName = "Wpf_SelvaVio.Devices.MTH610.Settings.ParamInfo", Level = 0, ChannelsNum = 1 });
 
                 _settingsWnd.ChannelsNum = _proc.Channels.Count;
 

@@ -73,6 +73,7 @@ namespace Wpf_SelvaVio.Devices.RPU500
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "NAME", Title = "Unit name", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamName", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "TX STATUS", Title = "Transmitter status", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamTxStatus", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RF", Title = "Radio frequency settings", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamRf", Level = 0, ChannelsNum = 1 });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "RECEIVER", Title = "Receiver settings", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamReceiver", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "BUTTONS", Title = "Buttons", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamButtons", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "SETTINGS", Title = "Miscellaneous settings", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamSettings", Level = 0, ChannelsNum = 1 });
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "DIAGNOSTIC", Title = "Diagnostic", TypeName = "Wpf_SelvaVio.Devices.RPU500.Settings.ParamDiagnostic", Level = 0, ChannelsNum = 1 });

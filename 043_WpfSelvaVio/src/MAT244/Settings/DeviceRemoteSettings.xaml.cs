@@ -192,19 +192,19 @@ namespace Wpf_SelvaVio.MAT244.Settings
                 //Ask for password or not, depending of User settings
                 _remotableDevice.MasterControlMode =
                     UserSettings.Instance.RemoteControl.IsPasswordRequired
-                        ? MasterControlAllowedMode.MonitorAskPasswordControlAllowsAllCommands
-                        : MasterControlAllowedMode.MonitorControlAllowsAllCommands;
+                        ? MasterControlAllowedMode.MonitoringControlPswReq
+                        : MasterControlAllowedMode.MonitoringControl;
 
             else if (chkEnableRemoteAntennaControl.IsChecked.Value)
                 //Ask for password or not, depending of User settings.
                 _remotableDevice.MasterControlMode =
                     UserSettings.Instance.RemoteControl.IsPasswordRequired
-                        ? MasterControlAllowedMode.MonitorAskPasswordControlAllowsPowerOnOffAndLibrary
-                        : MasterControlAllowedMode.MonitorControlAllowsPowerOnOffAndLibrary;
+                        ? MasterControlAllowedMode.MonitoringCustomControlPswReq
+                        : MasterControlAllowedMode.MonitoringCustomControl;
 
             else if (chkEnableRemoteMonitor.IsChecked.Value)
                 //Always allow the monitor
-                _remotableDevice.MasterControlMode = MasterControlAllowedMode.MonitorAlwaysAllowed;
+                _remotableDevice.MasterControlMode = MasterControlAllowedMode.Monitoring;
 
             else
                 //Disallow any remote toll
@@ -230,7 +230,7 @@ namespace Wpf_SelvaVio.MAT244.Settings
             }
             catch (Exception ex)
             {
-                ApplicationLog.WriteException(ex, "Apply");
+                Log.WriteStringToLog(ex, "Apply");
             }
             return false;
         }
@@ -301,9 +301,9 @@ namespace Wpf_SelvaVio.MAT244.Settings
         bool IsRemoteControlEnable()
         {
             // Full control covers two modes, with and without a password prompt.
-            return _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitorControlAllowsAllCommands ||
+            return _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitoringControl ||
                    _remotableDevice.MasterControlMode == MasterControlAllowedMode.
-                       MonitorAskPasswordControlAllowsAllCommands;
+                       MonitoringControlPswReq;
         }
 
         /// <summary>
@@ -315,9 +315,9 @@ namespace Wpf_SelvaVio.MAT244.Settings
             // Antennas control covers the power on/off and library modes, with and without a
             // password prompt.
             return _remotableDevice.MasterControlMode ==
-                       MasterControlAllowedMode.MonitorControlAllowsPowerOnOffAndLibrary ||
+                       MasterControlAllowedMode.MonitoringCustomControl ||
                    _remotableDevice.MasterControlMode ==
-                       MasterControlAllowedMode.MonitorAskPasswordControlAllowsPowerOnOffAndLibrary;
+                       MasterControlAllowedMode.MonitoringCustomControlPswReq;
         }
     }
 }

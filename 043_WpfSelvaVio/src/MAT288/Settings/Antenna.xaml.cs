@@ -108,34 +108,34 @@ namespace Wpf_SelvaVio.MAT288.Settings
         {
             switch ((Norberio.Protocol.NETv2Msg.Cmd)e.Command)
             {
-                case Norberio.Protocol.NETv2Msg.Cmd.Antenna_ChId:
+                case Norberio.Protocol.NETv2Msg.Cmd.STATUS_EXT:
                     UpdateChId();
                     break;
-                case Norberio.Protocol.NETv2Msg.Cmd.Antenna:
+                case Norberio.Protocol.NETv2Msg.Cmd.ANTENNA:
                     switch ((Norberio.Protocol.NETv2Msg.SubCmd)e.SubCommand)
                     {
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_Name:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_NAME:
                             UpdateName();
                             break;
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_On:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_ON:
                         // A change in on/off state also refreshes the booster readings.
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_OnAfterPwrOn:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_ON_AFTER_PWR_ON:
                             UpdateOn();
                             UpdateDiagno();
                             break;
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_Diversity:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_DIV:
                             UpdateRf();
                             break;
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_Booster:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_BOOST:
                             UpdateBooster();
                             break;
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_Diagno:
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_BoostDiagno:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_DIAG:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_BOOST_DIAG:
                             UpdateDiagno();
                             break;
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_Gain:
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_GainLimits:
-                        case Norberio.Protocol.NETv2Msg.SubCmd.Antenna_GainA:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_MATRIX_GAIN:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_GAIN_LIMITS:
+                        case Norberio.Protocol.NETv2Msg.SubCmd.ANTENNA_GAIN_A:
                             // Limits are set before the value, so a new value is not held to the
                             // previous range.
                             InitializeGain(updGainA, _antenna.Gain[(int)SeldeVo.MAT2xx.Antenna.DiversitySel.A]);
@@ -215,7 +215,7 @@ namespace Wpf_SelvaVio.MAT288.Settings
 
         private void UpdateGain(MahApps.Metro.Controls.NumericUpDown ctrl, SeldeVo.MAT2xx.Antenna.GainData gain)
         {
-            Plugin.DeviceSetting.SetValue(ctrl, gain.Value, true);
+            Plugin.DeviceSetting.SetValue(ctrl, gain.Value);
         }
 
         private void UpdateDiagno()
@@ -347,21 +347,21 @@ namespace Wpf_SelvaVio.MAT288.Settings
             switch (controlledDevice.SlaveControlMode) 
             {
                 // Remote lock: nothing on this row is editable.
-                case SlaveControlMode.RemoteLocalLock:
+                case SlaveControlMode.Monitoring:
                     allowMasterControl = false; allowAntennaActivationControl = false;
                 break;
 
-                case SlaveControlMode.RemoteChoosable: allowMasterControl = true; allowAntennaActivationControl = true; 
+                case SlaveControlMode.Control: allowMasterControl = true; allowAntennaActivationControl = true; 
                 break;
                 
                 // Only the on/off switch stays editable. Name, diversity, booster and gain are
                 // locked.
-                case SlaveControlMode.RemoteAllLocalOff:
+                case SlaveControlMode.CustomControl:
                     allowMasterControl = false;
                     allowAntennaActivationControl = true; 
                 break;
 
-                case SlaveControlMode.NoRemote:
+                case SlaveControlMode.None:
                     allowMasterControl = true; allowAntennaActivationControl = true;
                 break;
             }

@@ -131,28 +131,28 @@ namespace Wpf_SelvaVio.MAT288.Settings
             if (chkEnableRemoteControl.IsChecked==true)
             {
                  _remotableDevice.MasterControlMode = UserSettings.Instance.RemoteControl.IsPasswordRequired ?
-                    MasterControlAllowedMode.MonitorControlWithCode : MasterControlAllowedMode.MonitorControl;
+                    MasterControlAllowedMode.MonitoringControlPswReq : MasterControlAllowedMode.MonitoringControl;
             }
             else if (chkEnableRemoteAntennaControl.IsChecked==true)
             {
                 _remotableDevice.MasterControlMode = UserSettings.Instance.RemoteControl.IsPasswordRequired
-                    ? MasterControlAllowedMode.MonitorAntennasControlWithCode:
-                    MasterControlAllowedMode.MonitorAntennasControl;
+                    ? MasterControlAllowedMode.MonitoringCustomControlPswReq:
+                    MasterControlAllowedMode.MonitoringCustomControl;
             }
             else if (chkEnableRemoteMonitor.IsChecked==true)
             {
-                _remotableDevice.MasterControlMode = MasterControlAllowedMode.MonitorOnly;
+                _remotableDevice.MasterControlMode = MasterControlAllowedMode.Monitoring;
             }
             else
             {
-                _remotableDevice.MasterControlMode = MasterControlAllowedMode.NoMaster;
+                _remotableDevice.MasterControlMode = MasterControlAllowedMode.None;
             }
 
             // Failures while notifying the remote server are only logged. The mode assigned above
             // stays set on the device.
             try
             {
-                if (_remotableDevice.MasterControlMode != MasterControlAllowedMode.NoMaster)
+                if (_remotableDevice.MasterControlMode != MasterControlAllowedMode.None)
                 {
                     Norberio.RemoteControl.RemoteServer.Instance.LocalDeviceConnected(Device, _remotableDevice.MasterControlMode);
                 }
@@ -163,7 +163,7 @@ namespace Wpf_SelvaVio.MAT288.Settings
             }
             catch (System.Exception e)
             {
-                ApplicationLog.WriteException(e, "Apply");
+                Log.WriteStringToLog(e, "Apply");
             }
             return false;
         }
@@ -212,7 +212,7 @@ namespace Wpf_SelvaVio.MAT288.Settings
         /// </summary>
         bool IsRemoteControlEnable()
         {
-            return _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitorControl || _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitorControlWithCode;
+            return _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitoringControl || _remotableDevice.MasterControlMode == MasterControlAllowedMode.MonitoringControlPswReq;
         }
 
         /// <summary>
@@ -221,9 +221,9 @@ namespace Wpf_SelvaVio.MAT288.Settings
         bool IsRemoteCustomControlEnable()
         {
             return _remotableDevice.MasterControlMode ==
-                   MasterControlAllowedMode.MonitorAntennasControl ||
+                   MasterControlAllowedMode.MonitoringCustomControl ||
                     _remotableDevice.MasterControlMode ==
-                   MasterControlAllowedMode.MonitorAntennasControlWithCode;
+                   MasterControlAllowedMode.MonitoringCustomControlPswReq;
 
         }
     }

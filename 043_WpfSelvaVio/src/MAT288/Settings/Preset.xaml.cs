@@ -2,10 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using Norberio.Protocol.NETv2Msg;
-using Norberio.Protocol.MAT288;
-using Norberio.Protocol.Trace;
-using Norberio.Protocol.MAT288.Properties;
+using static Norberio.Protocol.NETv2Msg;
+using SeldeVo.MAT2xx;
+using Norberio.Protocol;
+using SeldeVo;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MAT288.Settings
@@ -70,15 +70,15 @@ namespace Wpf_SelvaVio.MAT288.Settings
         #region UC Event Handler
         protected override void _OnDeviceDataChanged(Norberio.Protocol.Msg.DataChangedEventArgs e)
         {
-            if (e.Command == (byte)Command.PRESET)
+            if (e.Command == (byte)Cmd.PRESET)
             {
                 switch ((SubCmd)e.SubCommand)
                 {
-                    case SubCmd.USER_PRESET_1:
+                    case SubCmd.PRESET_NAME:
                         // Preset data changed on the device, so names and validity are reloaded.
                         InitializePresetList();
                         break;
-                    case SubCmd.USER_PRESET_2:
+                    case SubCmd.PRESET_LOAD:
 
                         // Only a load started from this page is reported.
                         if (_prsId >= 0)
@@ -89,11 +89,11 @@ namespace Wpf_SelvaVio.MAT288.Settings
                             _prsId = -1;
                         }
                         break;
-                    case SubCmd.RESTORE_FACTORY:
+                    case SubCmd.PRESET_RESTORE_FACTORY:
                         MyMessageBox.Show(this, "Factory preset restored.", MessageBoxButton.OK,
                                                MessageBoxImage.Information);                      
                         break;
-                    case SubCmd.SAVE:
+                    case SubCmd.PRESET_SAVE:
                         if (_prsId >= 0)
                         {
                             MyMessageBox.Show(this, String.Format("Current device staus saved on preset User {0}.",
@@ -109,7 +109,7 @@ namespace Wpf_SelvaVio.MAT288.Settings
                         }
 
                         break;
-                    case SubCmd.CLEAR:
+                    case SubCmd.PRESET_VALID:
 
                         // For Clear All, the first CLEAR answer shows the message and leaves Count
                         // - 1 further answers to absorb. With 8 presets, 7 more follow, and the

@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 using Norberio.Common;
-using SeldeVo.MAT288;
-using Norberio.Protocol.Msg;
+using SeldeVo.MAT2xx;
+using static Norberio.Protocol.Msg;
 
 namespace Wpf_SelvaVio.MAT288.Settings
 {

@@ -21,7 +21,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
 
         protected override void IntilizeControls()
         {
-            DeviceSetting.SetValue(lblBaseName, _proc.Parameters[527], false);
+            DeviceSetting.SetValue(lblBaseName, _proc.Parameters[527]);
 
             // The Tag is set whether or not the combo is shown. When the visibility flag is false,
             // the read-only text block takes the combo's place.

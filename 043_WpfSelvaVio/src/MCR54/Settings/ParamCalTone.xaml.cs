@@ -133,7 +133,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
                 CalToneActivation dwSelectedValue = (CalToneActivation)nwSelectedItem.Tag;
                 // When switching directly between two non-Off modes, 0 is written first and the
                 // new mode follows 100 ms later. A switch to or from Off goes straight through.
-                if (dwSelectedValue != calToneActivation && dwSelectedValue != CalToneActivation.Off && calToneActivation != CalToneActivation.Off)
+                if (dwSelectedValue != calToneActivation && dwSelectedValue != CalToneActivation.OFF && calToneActivation != CalToneActivation.OFF)
                 {
                     _proc.SendCmd_DataListWriteData(_proc.Parameters[23], 0);
                     // Blocks the calling thread for the full 100 ms.

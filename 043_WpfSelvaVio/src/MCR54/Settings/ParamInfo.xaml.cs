@@ -37,13 +37,13 @@ namespace Wpf_SelvaVio.MCR54.Settings
             {
                 var band = (FreqRange)_proc.Config.Ranges[i];
                 _bands[i].Text = Formatter.FreqRange(
-                    band.Min.FreqHzToMHz(3), band.Max.FreqHzToMHz(3), @"MHz");
+                    ((double)band.Min).FreqHzToMHz(3), ((double)band.Max).FreqHzToMHz(3), @"MHz");
                 // The tooltip keeps the raw Hz limits beside the MHz text.
                 _bands[i].ToolTip = string.Format(
                     @"Minimum = {0} Hz; Maximum = {1} Hz", band.Min, band.Max);
             }
 
-            txtPllStep.Text = string.Format(@"{0} KHz", _proc.Config.PllStep.FreqHzToKHz());
+            txtPllStep.Text = string.Format(@"{0} KHz", ((double)_proc.Config.PllStep).FreqHzToKHz());
 
             lblVersion.Text = Formatter.Version(_device.ProductVer);
             lblBootVersion.Text = Formatter.Version(_device.BootloaderVer);
@@ -64,7 +64,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
             lblPanelOpt.Text = Formatter.HwOption(_proc.PanelBoardId);
             
             // Without a base unit the base board fields are never read and dashes are shown.
-            if (_proc.Config.BaseId != BaseId.NO_BASE)
+            if (_proc.Config.BaseId != BaseId.None)
             {
                 lblBaseHWrev.Text = Formatter.HwRev(_proc.BaseBoardId);
                 lblBaseOpt.Text = Formatter.HwOption(_proc.BaseBoardId);
@@ -77,7 +77,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
                 lblBaseSerial.Text = "-";
             }
 
-            DeviceSetting.SetValue(lblBaseName, _proc.Parameters[ParameterId.CustomLabelBaseUnit], false);
+            DeviceSetting.SetValue(lblBaseName, _proc.Parameters[ParameterId.CustomLabelBaseUnit]);
 
 
         }

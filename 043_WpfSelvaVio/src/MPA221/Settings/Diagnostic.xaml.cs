@@ -29,13 +29,13 @@ namespace Wpf_SelvaVio.MPA221.Settings
         {
             switch ((NETv2Msg.Cmd)e.Command)
             {
-                case NETv2Msg.Cmd.FS_STT:
-                case NETv2Msg.Cmd.FS_SRC:
+                case NETv2Msg.Cmd.STATUS_EXT:
+                case NETv2Msg.Cmd.PWR_SUPPLY:
                     {
                         UpdateSupplySource();
                     }
                     break;
-                case NETv2Msg.Cmd.TMP_GET:
+                case NETv2Msg.Cmd.TEMP:
                     {
                         UpdateTemperatures();
                     }
@@ -44,14 +44,14 @@ namespace Wpf_SelvaVio.MPA221.Settings
                 // Power depends on both a voltage and a current, so a voltage report and a current
                 // report each recompute it. That way the shown product follows whichever arrives
                 // last.
-                case NETv2Msg.Cmd.VLT_GET:
+                case NETv2Msg.Cmd.V_MONITOR:
                     {
                         UpdateSupplies();
                         UpdatePower();
                     }
                     break;
 
-                case NETv2Msg.Cmd.DRN_GET:
+                case NETv2Msg.Cmd.CURRENT:
                     {
                         UpdateCurrent();
                         UpdatePower();

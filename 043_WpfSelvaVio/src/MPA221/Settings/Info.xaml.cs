@@ -29,7 +29,7 @@ namespace Wpf_SelvaVio.MPA221.Settings
             // Through the slave manager, the remotely controlled device's IP is shown. Otherwise
             // it is the remote IP of the direct Ethernet connection.
             if (this._device.IsConnectedThroughSlaveManager)
-                this.txtIP.Text = this._device.RemoteControlledDevice.DeviceIP.ToString().Trim();
+                this.txtIP.Text = ((Norberio.RemoteControl.IRemotableDevice)this._device).MasterManagerIp.ToString().Trim();
             else
                 this.txtIP.Text = ((IDeviceConnection)this._device).ConnectionData.Eth.RemoteIP.ToString().Trim();
 

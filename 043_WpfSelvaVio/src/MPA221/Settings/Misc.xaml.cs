@@ -56,13 +56,13 @@ namespace Wpf_SelvaVio.MPA221.Settings
         {
             switch ((NETv2Msg.Cmd)e.Command)
             {
-                case NETv2Msg.Cmd.DSP_GET:
+                case NETv2Msg.Cmd.DISPLAY:
                     {
                         UpdateDisplay();
                     }
                     break;
 
-                case NETv2Msg.Cmd.REMOTE_LOCK_GET:
+                case NETv2Msg.Cmd.LOCK:
                     {
                         UpdateMiscLock();
                         break;
@@ -130,7 +130,7 @@ namespace Wpf_SelvaVio.MPA221.Settings
                 {
                     // Timeout goes first and brightness second. The ranges set in InitilizeDisplay
                     // keep both values within a byte.
-                    this._proc.SendCmd_WriteDisplay((byte)this.updDisTimeout.Value.Value, (byte)this.updDisBrightness.Value.Value);
+                    this._proc.SendCmd_WriteDisplay((byte)this.updDisTimeout.Value, (byte)this.updDisBrightness.Value.Value);
                     _applyOk = true;
                 }
             }

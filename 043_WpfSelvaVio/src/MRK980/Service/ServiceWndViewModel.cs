@@ -32,6 +32,7 @@ using Norberio.Transport;
 using Wpf_SelvaVio.Data;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Tools.Service;
+using Unit = System.Reactive.Unit;
 
 namespace Wpf_SelvaVio.MRK980.Service
 {
@@ -338,7 +339,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
         List<ServiceTestId> _testToRun;
 
-        ServiceTestId _runningTest;
+        ServiceTestId _runningTest = ServiceTestId.None;
 
         private readonly ObservableAsPropertyHelper<string> _testStartStopText;
         public string TestStartStopText => _testStartStopText.Value;
@@ -523,7 +524,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             // The bridge mode on entry is saved here and written back by ExitPage.
             _enteredBridgeMode = ((IBridgeService)Device).BridgeEnableMode;
 
-            ((IBridgeService)Device).SendCmd_WriteBridgeEnable(BridgeEnableMode.COMPLETE);
+            ((IBridgeService)Device).SendCmd_WriteBridgeEnable(BridgeEnableMode.EnabledService);
 
             _tmrPeriodic.Start();
 
@@ -597,7 +598,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 }
                 catch (SystemException ex)
                 {
-                    ApplicationLog.WriteException(ex, "CheckLogFilePath");
+                    Log.WriteStringToLog(ex, "CheckLogFilePath");
                     MyMessageBox.Show(_owner, ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -674,15 +675,15 @@ namespace Wpf_SelvaVio.MRK980.Service
             _rx2.SendCmd_WriteTuneFreqHz((double)_dutProc.Transmitter.TunedFreq.FreqHz);
             // Japanese DUTs pair with NR24 and others with NR27. OnTimerInitTest_Tick accepts
             // either value.
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1032], (double)(_dutProc.IsJapanModel ? (int)NR.NR24 : (int)NR.NR27));
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.WIDE);
+            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1032], (double)(_dutProc.IsJapanModel ? (int)NR.D_DSP_JNR : (int)NR.D_DSP_ENR));
+            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.Wide);
         }
 
         private void InitDutForTest()
         {
             // Gain -20, compander flag false and WIDE bandwidth. High-pass, input display and
             // limiter are resent unchanged.
-            _dutProc.SendCmd_WriteAudioExtended(-20, _dutProc.AudioSettings.HpFilter, _dutProc.AudioSettings.IsInputLevelShowed, false, _dutProc.AudioSettings.IsLimiterActive, SeldeVo.MtpMth.Data.ModulationBandwidth.WIDE);
+            _dutProc.SendCmd_WriteAudioExtended(-20, _dutProc.AudioSettings.HpFilter, _dutProc.AudioSettings.IsInputLevelShowed, false, _dutProc.AudioSettings.IsLimiterActive, SeldeVo.MtpMth.Data.ModulationBandwidth.Wide);
         }
 
         /// <summary>
@@ -707,7 +708,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             {
                 ConnectionData = new ConnectionData(Device.ConnectionData)
                 {
-                    LogicalPort = ConnectionData.LogicPort.BRIDGE
+                    LogicalPort = ConnectionData.LogicPort.Netv21Bridge
                 },
                 BridgeDevice = Device
             };
@@ -783,7 +784,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             _isDutFwValid = device.ProductVer >= SeldeVo.Version.CreateFromString(DUT_MIN_FW_VERSION, false);
             DutFwForeground = _isDutFwValid ? (Brush)Application.Current.Resources["ForegroundControlBrush"] : new SolidColorBrush(Colors.Red);
 
-            _dut.ConnectionData = new ConnectionData(Device.ConnectionData) { LogicalPort = ConnectionData.LogicPort.BRIDGE };
+            _dut.ConnectionData = new ConnectionData(Device.ConnectionData) { LogicalPort = ConnectionData.LogicPort.Netv21Bridge };
             if (_dut.VirtualConnect(_dut.ConnectionData, Device.DevConnMgr.CommMgr))
             {
                 _dut.BridgeDevice = Device;
@@ -912,9 +913,9 @@ namespace Wpf_SelvaVio.MRK980.Service
 
             if (_rx2.TunedFreq.FreqHz != _dutProc.Transmitter.TunedFreq.FreqHz)
                 error = "RX2 and DUT are not tuned on the same frequency.";
-            else if ((int)((IntParameter)_rx2.Parameters[1031]).Value != (int)RxBandwidth.WIDE)
+            else if ((int)((IntParameter)_rx2.Parameters[1031]).Value != (int)RxBandwidth.Wide)
                 error = "RX2 is not set on Wide modulation bandwidth.";
-            else if ((int)((IntParameter)_rx2.Parameters[1032]).Value != (int)NR.NR27 && (int)((IntParameter)_rx2.Parameters[1032]).Value != (int)NR.NR24)
+            else if ((int)((IntParameter)_rx2.Parameters[1032]).Value != (int)NR.D_DSP_ENR && (int)((IntParameter)_rx2.Parameters[1032]).Value != (int)NR.D_DSP_JNR)
                 error = "RX2 compander is not set on Norberio ENR/JNR.";
             else if (_dutProc.AudioSettings.IsCompanderEncJnc)
                 error = "DUT compander is not set on ENR/JNR.";
@@ -922,9 +923,9 @@ namespace Wpf_SelvaVio.MRK980.Service
             {
                 // If the DUT stays off WIDE after InitDutForTest, RX2 is switched to narrow to
                 // match and initialization continues.
-                if (_dutProc.AudioSettings.ModulationBandwidth != SeldeVo.MtpMth.Data.ModulationBandwidth.WIDE)
+                if (_dutProc.AudioSettings.ModulationBandwidth != SeldeVo.MtpMth.Data.ModulationBandwidth.Wide)
                 {
-                    _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.NARROW);
+                    _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.Narrow);
                 }
 
                 // The battery must be at least 50 %; exactly 50 passes. This matches the warning
@@ -996,13 +997,13 @@ namespace Wpf_SelvaVio.MRK980.Service
                     // MRK980 events.
                     switch (_runningTest)
                     {
-                        case ServiceTestId.SUB_CARRIER_MODULATION:
+                        case ServiceTestId.SubCarrierModulation:
                             ExecSubCarrierModulationTest(SubCarrierModulationTestData);
                             break;
-                        case ServiceTestId.TRANSMITTER_CAL:
+                        case ServiceTestId.SubCarrierCalibration:
                             ExecSubCarrierCalibrationTest(SubCarrierCalibrationTestData);
                             break;
-                        case ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT:
+                        case ServiceTestId.SubCarrierCalibrationUn:
                             ExecSubCarrierCalibrationTest(SubCarrierCalibrationUnTestData);
                             break;
                     }
@@ -1041,24 +1042,24 @@ namespace Wpf_SelvaVio.MRK980.Service
                         _testToRun.Clear();
                         switch (_runningTest)
                         {
-                            case ServiceTestId.TRANSMITTER_CAL:
-                                CloseSubCarrierCalibrationTest(SubCarrierCalibrationTestData, ServiceTestResult.STOP, false);
+                            case ServiceTestId.SubCarrierCalibration:
+                                CloseSubCarrierCalibrationTest(SubCarrierCalibrationTestData, ServiceTestResult.Cancelled, false);
                                 break;
-                            case ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT:
-                                CloseSubCarrierCalibrationTest(SubCarrierCalibrationUnTestData, ServiceTestResult.STOP, false);
+                            case ServiceTestId.SubCarrierCalibrationUn:
+                                CloseSubCarrierCalibrationTest(SubCarrierCalibrationUnTestData, ServiceTestResult.Cancelled, false);
                                 break;
-                            case ServiceTestId.SUB_CARRIER_MODULATION:
+                            case ServiceTestId.SubCarrierModulation:
                                 SubCarrierModulationTestDone(false);
                                 break;
-                            case ServiceTestId.AF_DISTORTION:
-                                CloseDistortionTest(ServiceTestResult.STOP);
+                            case ServiceTestId.Distortion1KHz:
+                                CloseDistortionTest(ServiceTestResult.Cancelled);
                                 break;
-                            case ServiceTestId.AF_SN_RATIO:
-                                CloseNotWeightedSNTest(ServiceTestResult.STOP);
+                            case ServiceTestId.NotWeightedSN:
+                                CloseNotWeightedSNTest(ServiceTestResult.Cancelled);
                                 break;
-                            case ServiceTestId.AF_FREQ_RESP:
+                            case ServiceTestId.FrequencyResponse:
                             default:
-                                _proc.SendCmd_WriteServiceStopTest(ServiceTestResult.STOP);
+                                _proc.SendCmd_WriteServiceStopTest(ServiceTestResult.Cancelled);
                                 break;
                         }
                         ResetDut();
@@ -1081,16 +1082,16 @@ namespace Wpf_SelvaVio.MRK980.Service
             {
                 switch ((Group)e.Group)
                 {
-                    case Group.DATALIST_MANAGER:
+                    case Group.DataList:
                         // A DATALIST_MANAGER reply with command 0 is treated as a test start,
                         // using the test id the processor reports as running.
                         if (e.Command == 0)
                             TestStarted(_proc.TransmitterCalibrationTest.RunningTest);
                         break;
-                    case Group.RECEIVER:
+                    case Group.System:
                         switch ((Command)e.Command)
                         {
-                            case Command.CMD_READ_RSSI:
+                            case Command.System_Status_Ext:
                                 UpdateRx1Rssi();
                                 UpdateRx2Rssi();
                                 break;
@@ -1106,11 +1107,11 @@ namespace Wpf_SelvaVio.MRK980.Service
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                if (e.Group == (ushort)Group.RECEIVER)
+                if (e.Group == (ushort)Group.System)
                 {
                     switch ((Command)e.Command)
                     {
-                        case Command.CMD_READ_RSSI:
+                        case Command.System_Status_Ext:
                             // The sender identifies the receiver: Receivers[0] is RX1, anything
                             // else is RX2.
                             if (sender == _proc.Receivers[0])
@@ -1161,7 +1162,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                     }
                     catch (Exception ex)
                     {
-                        ApplicationLog.WriteException(ex, "Parameter_ValueChanged");
+                        Log.WriteStringToLog(ex, "Parameter_ValueChanged");
                     }
                 }
             });
@@ -1178,39 +1179,39 @@ namespace Wpf_SelvaVio.MRK980.Service
                 {
                     switch ((Cmd)e.Command)
                     {
-                        case Cmd.PRODUCT_DATA:
+                        case Cmd.ID_RD:
                             UpdateDutFwVer();
                             UpdateDutHwRev();
                             break;
-                        case Cmd.DEVICE_SERIAL:
+                        case Cmd.SERIAL_RD:
                             UpdateDutModel();
                             break;
-                        case Cmd.FREQ_RANGE:
+                        case Cmd.RANGE_RD:
                             UpdateDutRange();
                             break;
-                        case Cmd.RF_TRANSMISSION_FREQ_HI_CURRENT:
-                        case Cmd.RF_CONTROL:
+                        case Cmd.TUNED_FREQ_RD:
+                        case Cmd.TUNED_CH_RD:
                             UpdateDutTunedFrequency();
                             break;
-                        case Cmd.AUDIO_SETTINGS:
+                        case Cmd.AUDIO_EXT_RD:
                             UpdateDutModBw();
                             UpdateDutCompander();
                             break;
-                        case Cmd.BATTERY:
+                        case Cmd.BATTERY_RD:
                             UpdateDutBatteryLevel();
                             break;
-                        case Cmd.PROCESSOR_DATA:
-                            if (e.SubCommand == (ushort)ProcessorDataCmd.DEBUG_VERSION)
+                        case Cmd.DEBUG:
+                            if (e.SubCommand == (ushort)SubCmd.DEBUG_NB_WB_CAL_RD)
                                 UpdateDutHwRev();
                             break;
-                        case Cmd.SALES_OPTION:
+                        case Cmd.SALES_OPT:
                             UpdateOptions();
                             break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    ApplicationLog.WriteException(ex, "Dut_DataChanged");
+                    Log.WriteStringToLog(ex, "Dut_DataChanged");
                 }
             });
         }
@@ -1394,17 +1395,17 @@ namespace Wpf_SelvaVio.MRK980.Service
                         FreqRespTestData.IsSelected = true;
 
                     if (FreqRespTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.AF_FREQ_RESP);
+                        _testToRun.Add(ServiceTestId.FrequencyResponse);
                     if (DistortionTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.AF_DISTORTION);
+                        _testToRun.Add(ServiceTestId.Distortion1KHz);
                     if (NotWeightedSNTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.AF_SN_RATIO);
+                        _testToRun.Add(ServiceTestId.NotWeightedSN);
                     if (SubCarrierModulationTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.SUB_CARRIER_MODULATION);
+                        _testToRun.Add(ServiceTestId.SubCarrierModulation);
                     if (SubCarrierCalibrationTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.TRANSMITTER_CAL);
+                        _testToRun.Add(ServiceTestId.SubCarrierCalibration);
                     if (SubCarrierCalibrationUnTestData.IsSelected)
-                        _testToRun.Add(ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT);
+                        _testToRun.Add(ServiceTestId.SubCarrierCalibrationUn);
 
                     RunNextTest();
                     break;
@@ -1417,14 +1418,14 @@ namespace Wpf_SelvaVio.MRK980.Service
                     ControlLogicState = ControlLogicState.TestCancelled;
                     switch (_runningTest)
                     {
-                        case ServiceTestId.AF_DISTORTION:
-                            CloseDistortionTest(ServiceTestResult.STOP);
+                        case ServiceTestId.Distortion1KHz:
+                            CloseDistortionTest(ServiceTestResult.Cancelled);
                             break;
-                        case ServiceTestId.AF_SN_RATIO:
-                            CloseNotWeightedSNTest(ServiceTestResult.STOP);
+                        case ServiceTestId.NotWeightedSN:
+                            CloseNotWeightedSNTest(ServiceTestResult.Cancelled);
                             break;
                         default:
-                            _proc.SendCmd_WriteServiceStopTest(ServiceTestResult.STOP);
+                            _proc.SendCmd_WriteServiceStopTest(ServiceTestResult.Cancelled);
                             break;
                     }
                     break;
@@ -1469,7 +1470,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 string msg = "Transmitter Sub Carrier Modulation data will be calibrated and UN option will be stored on device at the end.\nAre you sure?";
                 if (MyMessageBox.Show(_owner, msg, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
                 {
-                    _runningTest = ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT;
+                    _runningTest = ServiceTestId.SubCarrierCalibrationUn;
                     SubCarrierCalibrationUnTestData.ResultState = RUNNING;
                     SubCarrierCalibrationUnTestData.ResultColor = _brushTestDefault;
                     _proc.SendCmd_WriteServiceStartTest(_runningTest);
@@ -1486,8 +1487,8 @@ namespace Wpf_SelvaVio.MRK980.Service
                 SubCarrierCalibrationUnTestData.ResultState = FAILED;
                 SubCarrierCalibrationUnTestData.ResultColor = _brushTestFailed;
                 AddExecutionTestResult(SubCarrierCalibrationUnTestData, TestExecution.Fail);
-                if (_testToRun.Contains(ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT))
-                    _testToRun.Remove(ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT);
+                if (_testToRun.Contains(ServiceTestId.SubCarrierCalibrationUn))
+                    _testToRun.Remove(ServiceTestId.SubCarrierCalibrationUn);
             }
 
             return res;
@@ -1503,21 +1504,21 @@ namespace Wpf_SelvaVio.MRK980.Service
                 ControlLogicState = ControlLogicState.TestRunning;
                 switch (testToRun)
                 {
-                    case ServiceTestId.AF_FREQ_RESP:
+                    case ServiceTestId.FrequencyResponse:
                         _runningTest = testToRun;
                         _proc.SendCmd_WriteServiceStartTest(_runningTest);
                         break;
-                    case ServiceTestId.AF_DISTORTION:
-                    case ServiceTestId.AF_SN_RATIO:
+                    case ServiceTestId.Distortion1KHz:
+                    case ServiceTestId.NotWeightedSN:
                         _runningTest = testToRun;
                         _proc.SendCmd_WriteServiceStartTest(_runningTest);
                         break;
-                    case ServiceTestId.SUB_CARRIER_MODULATION:
+                    case ServiceTestId.SubCarrierModulation:
                         _runningTest = testToRun;
                         InitDevicesForSubCarrierDataModulationTest();
                         _proc.SendCmd_WriteServiceStartTest(_runningTest);
                         break;
-                    case ServiceTestId.TRANSMITTER_CAL:
+                    case ServiceTestId.SubCarrierCalibration:
                         if (MyMessageBox.Show(_owner, "Transmitter Sub Carrier Modulation data will be calibrated.\nAre you sure?", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
                         {
                             _runningTest = testToRun;
@@ -1530,18 +1531,18 @@ namespace Wpf_SelvaVio.MRK980.Service
                         {
                             // Declining removes the test and moves on. The recursion depth is
                             // bounded by the queue length.
-                            if (_testToRun.Contains(ServiceTestId.TRANSMITTER_CAL))
-                                _testToRun.Remove(ServiceTestId.TRANSMITTER_CAL);
+                            if (_testToRun.Contains(ServiceTestId.SubCarrierCalibration))
+                                _testToRun.Remove(ServiceTestId.SubCarrierCalibration);
                             RunNextTest();
                         }
                         break;
-                    case ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT:
+                    case ServiceTestId.SubCarrierCalibrationUn:
                         // A false result means the start rule failed or the user declined. Either
                         // way the test is dropped and the queue continues.
                         if (!ExecuteStartStopCalAndUnOptTest())
                         {
-                            if (_testToRun.Contains(ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT))
-                                _testToRun.Remove(ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT);
+                            if (_testToRun.Contains(ServiceTestId.SubCarrierCalibrationUn))
+                                _testToRun.Remove(ServiceTestId.SubCarrierCalibrationUn);
                             RunNextTest();
                         }
                         break;
@@ -1549,8 +1550,8 @@ namespace Wpf_SelvaVio.MRK980.Service
 
                 // Test selection stays locked while a test runs. It is re-enabled when every
                 // queued test was declined or refused.
-                EnableTestsExecution(_runningTest == ServiceTestId.NULL);
-                if (_runningTest != ServiceTestId.NULL)
+                EnableTestsExecution(_runningTest == ServiceTestId.None);
+                if (_runningTest != ServiceTestId.None)
                 {
                     // One execution record spans the whole queued run. A new one is opened only
                     // when none is running.
@@ -1560,7 +1561,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             }
             else
             {
-                _runningTest = ServiceTestId.NULL;
+                _runningTest = ServiceTestId.None;
                 if (ControlLogicState == ControlLogicState.TestRunning)
                     ControlLogicState = ControlLogicState.Ready;
                 EnableTestsExecution(true);
@@ -1613,42 +1614,42 @@ namespace Wpf_SelvaVio.MRK980.Service
         {
             lock (_locker)
             {
-                if (testId != ServiceTestId.NULL)
+                if (testId != ServiceTestId.None)
                     _log.AddToLog(string.Format("Started test {0}.", testId));
 
                 switch (testId)
                 {
-                    case ServiceTestId.AF_FREQ_RESP:
+                    case ServiceTestId.FrequencyResponse:
                         FreqRespTestData.ResultState = RUNNING;
                         FreqRespTestData.ResultColor = _brushTestDefault;
                         FreqRespTestData.Reset();
                         Graph.RenderableSeries[0].DataSeries.Clear();
                         break;
 
-                    case ServiceTestId.SUB_CARRIER_MODULATION:
+                    case ServiceTestId.SubCarrierModulation:
                         SubCarrierModulationTestData.ResultState = RUNNING;
                         SubCarrierModulationTestData.ResultColor = _brushTestDefault;
                         break;
 
-                    case ServiceTestId.TRANSMITTER_CAL:
+                    case ServiceTestId.SubCarrierCalibration:
                         SubCarrierCalibrationTestData.ResultState = RUNNING;
                         SubCarrierCalibrationTestData.ResultColor = _brushTestDefault;
                         break;
 
-                    case ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT:
+                    case ServiceTestId.SubCarrierCalibrationUn:
                         SubCarrierCalibrationUnTestData.ResultState = RUNNING;
                         SubCarrierCalibrationUnTestData.ResultColor = _brushTestDefault;
                         break;
 
                     // Distortion and S/N measurements are initialized only once the MRK980
                     // confirms the start.
-                    case ServiceTestId.AF_DISTORTION:
+                    case ServiceTestId.Distortion1KHz:
                         DistortionTestData.ResultState = RUNNING;
                         DistortionTestData.ResultColor = _brushTestDefault;
                         DistortionTestInit();
                         break;
 
-                    case ServiceTestId.AF_SN_RATIO:
+                    case ServiceTestId.NotWeightedSN:
                         NotWeightedSNTestData.ResultState = RUNNING;
                         NotWeightedSNTestData.ResultColor = _brushTestDefault;
                         NotWeightedSNTestInit();
@@ -1666,7 +1667,7 @@ namespace Wpf_SelvaVio.MRK980.Service
         {
             lock (_locker)
             {
-                if (testId != ServiceTestId.NULL)
+                if (testId != ServiceTestId.None)
                     _log.AddToLog(string.Format("Test {0} completed: {1}", testId, result));
 
                 // A stopped test always leaves the queue, whatever its result.
@@ -1687,95 +1688,95 @@ namespace Wpf_SelvaVio.MRK980.Service
                         {
                             switch (testId)
                             {
-                                case ServiceTestId.AF_FREQ_RESP:
+                                case ServiceTestId.FrequencyResponse:
                                     switch (result)
                                     {
-                                        case ServiceTestResult.SUCCESS:
+                                        case ServiceTestResult.Success:
                                             FreqRespTestData.ResultState = SUCCESS;
                                             FreqRespTestData.ResultState += string.Format(" [{0:F2} dB]", FreqRespTestData.TestAudioValue);
                                             FreqRespTestData.ResultColor = _brushTestPass;
                                             AddExecutionTestResult(FreqRespTestData, TestExecution.Pass);
                                             break;
-                                        case ServiceTestResult.FAILURE:
+                                        case ServiceTestResult.Failed:
                                             FreqRespTestData.ResultState = FAILED;
                                             FreqRespTestData.ResultState += string.Format(" [{0:F2} dB]", FreqRespTestData.TestAudioValue);
                                             FreqRespTestData.ResultColor = _brushTestFailed;
                                             AddExecutionTestResult(FreqRespTestData, TestExecution.Fail);
                                             break;
-                                        case ServiceTestResult.STOP:
+                                        case ServiceTestResult.Cancelled:
                                             FreqRespTestData.ResultState = string.Empty;
                                             FreqRespTestData.ResultColor = _brushTestDefault;
                                             break;
                                     }
                                     break;
 
-                                case ServiceTestId.AF_DISTORTION:
+                                case ServiceTestId.Distortion1KHz:
                                     switch (result)
                                     {
-                                        case ServiceTestResult.SUCCESS:
+                                        case ServiceTestResult.Success:
                                             DistortionTestData.ResultColor = _brushTestPass;
                                             AddExecutionTestResult(DistortionTestData, TestExecution.Pass);
                                             break;
-                                        case ServiceTestResult.FAILURE:
+                                        case ServiceTestResult.Failed:
                                             DistortionTestData.ResultColor = _brushTestFailed;
                                             AddExecutionTestResult(DistortionTestData, TestExecution.Fail);
                                             break;
-                                        case ServiceTestResult.STOP:
+                                        case ServiceTestResult.Cancelled:
                                             DistortionTestData.ResultState = string.Empty;
                                             DistortionTestData.ResultColor = _brushTestDefault;
                                             break;
                                     }
                                     break;
 
-                                case ServiceTestId.AF_SN_RATIO:
+                                case ServiceTestId.NotWeightedSN:
                                     switch (result)
                                     {
-                                        case ServiceTestResult.SUCCESS:
+                                        case ServiceTestResult.Success:
                                             NotWeightedSNTestData.ResultColor = _brushTestPass;
                                             AddExecutionTestResult(NotWeightedSNTestData, TestExecution.Pass);
                                             break;
-                                        case ServiceTestResult.FAILURE:
+                                        case ServiceTestResult.Failed:
                                             NotWeightedSNTestData.ResultColor = _brushTestFailed;
                                             AddExecutionTestResult(NotWeightedSNTestData, TestExecution.Fail);
                                             break;
-                                        case ServiceTestResult.STOP:
+                                        case ServiceTestResult.Cancelled:
                                             NotWeightedSNTestData.ResultState = string.Empty;
                                             NotWeightedSNTestData.ResultColor = _brushTestDefault;
                                             break;
                                     }
                                     break;
 
-                                case ServiceTestId.SUB_CARRIER_MODULATION:
+                                case ServiceTestId.SubCarrierModulation:
                                     switch (result)
                                     {
-                                        case ServiceTestResult.SUCCESS:
+                                        case ServiceTestResult.Success:
                                             AddExecutionTestResult(SubCarrierModulationTestData, TestExecution.Pass);
                                             break;
-                                        case ServiceTestResult.FAILURE:
+                                        case ServiceTestResult.Failed:
                                             AddExecutionTestResult(SubCarrierModulationTestData, TestExecution.Fail);
                                             break;
-                                        case ServiceTestResult.STOP:
+                                        case ServiceTestResult.Cancelled:
                                             SubCarrierModulationTestDone(true);
                                             SubCarrierModulationTestData.ResetResult();
                                             break;
                                     }
                                     break;
 
-                                case ServiceTestId.TRANSMITTER_CAL:
+                                case ServiceTestId.SubCarrierCalibration:
                                     // A STOP arriving after the state machine already set Pass or
                                     // Fail is ignored. Only a stop in mid-run tears the test down
                                     // here.
-                                    if (result == ServiceTestResult.STOP && SubCarrierCalibrationTestData.ResultState != SUCCESS && SubCarrierCalibrationTestData.ResultState != FAILED)
+                                    if (result == ServiceTestResult.Cancelled && SubCarrierCalibrationTestData.ResultState != SUCCESS && SubCarrierCalibrationTestData.ResultState != FAILED)
                                     {
-                                        CloseSubCarrierCalibrationTest(SubCarrierCalibrationTestData, ServiceTestResult.STOP, true);
+                                        CloseSubCarrierCalibrationTest(SubCarrierCalibrationTestData, ServiceTestResult.Cancelled, true);
                                         SubCarrierCalibrationTestData.ResetResult();
                                     }
                                     break;
 
-                                case ServiceTestId.TRANSMITTER_CAL_AND_UN_OPT:
-                                    if (result == ServiceTestResult.STOP && SubCarrierCalibrationUnTestData.ResultState != SUCCESS && SubCarrierCalibrationUnTestData.ResultState != FAILED)
+                                case ServiceTestId.SubCarrierCalibrationUn:
+                                    if (result == ServiceTestResult.Cancelled && SubCarrierCalibrationUnTestData.ResultState != SUCCESS && SubCarrierCalibrationUnTestData.ResultState != FAILED)
                                     {
-                                        CloseSubCarrierCalibrationTest(SubCarrierCalibrationUnTestData, ServiceTestResult.STOP, true);
+                                        CloseSubCarrierCalibrationTest(SubCarrierCalibrationUnTestData, ServiceTestResult.Cancelled, true);
                                         SubCarrierCalibrationUnTestData.ResetResult();
                                     }
                                     break;
@@ -1783,16 +1784,16 @@ namespace Wpf_SelvaVio.MRK980.Service
                         }
                         catch (Exception ex)
                         {
-                            ApplicationLog.WriteException(ex, "TestStopped");
+                            Log.WriteStringToLog(ex, "TestStopped");
                         }
                         finally
                         {
                             // STOP ends the whole run and closes the execution record; the rest of
                             // the queue stays until the next START clears it. Pass or fail moves
                             // on to the next queued test.
-                            if (result == ServiceTestResult.STOP)
+                            if (result == ServiceTestResult.Cancelled)
                             {
-                                _runningTest = ServiceTestId.NULL;
+                                _runningTest = ServiceTestId.None;
                                 if (ControlLogicState == ControlLogicState.TestRunning)
                                     ControlLogicState = ControlLogicState.Ready;
                                 EnableTestsExecution(true);
@@ -1892,7 +1893,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             _dutProc.SendCmd_ReadSubCarrierModulationPot();
             _dutProc.SendCmd_ReadNbWbCalibration();
 
-            _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.SUB_CARRIER);
+            _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Always1);
 
             // The backup must precede the write below. CloseSubCarrierCalibrationTest writes it
             // back on every exit path.
@@ -1959,11 +1960,11 @@ namespace Wpf_SelvaVio.MRK980.Service
         {
             switch (e.TestId)
             {
-                case ServiceTestId.AF_DISTORTION:
+                case ServiceTestId.Distortion1KHz:
                     DistortionTestRun_RmsData(e.Level, e.Done);
                     break;
 
-                case ServiceTestId.AF_SN_RATIO:
+                case ServiceTestId.NotWeightedSN:
                     NotWeightedSNTestRun_RmsData(e.Level, e.Done);
                     break;
             }
@@ -2013,7 +2014,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
                         _log.AddToLog(string.Format("Tuning DUT and MRK980 at freq[{0}]: {1} MHz.", testData.FrequencyIndex, freq));
                         _dutProc.SendCmd_WriteTunedFreqHiCurrentMHz(freq);
-                        _rx2.SendCmd_WriteTuneFreq(freq);
+                        _rx2.SendCmd_WriteTuneFreqHz(DataConverter.FreqMHzToHz(freq));
 
                         testData.TunedFrequencyMHz = freq;
                         testData.TunedFrequency = DataConverter.FreqMHzToHz(freq);
@@ -2433,7 +2434,7 @@ namespace Wpf_SelvaVio.MRK980.Service
         /// </summary>
         private void SubCarrierCalibrationTestFailed(SubCarrierCalibrationTestData data, string error, string header = "")
         {
-            CloseSubCarrierCalibrationTest(data, ServiceTestResult.FAILURE, true);
+            CloseSubCarrierCalibrationTest(data, ServiceTestResult.Failed, true);
             AddExecutionTestResult(SubCarrierCalibrationTestData, TestExecution.Fail);
 
             data.State = SubCarrierCalibrationTestState.Idle;
@@ -2451,7 +2452,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
         private void SubCarrierCalibrationTestDone(SubCarrierCalibrationTestData data)
         {
-            CloseSubCarrierCalibrationTest(data, ServiceTestResult.SUCCESS, true);
+            CloseSubCarrierCalibrationTest(data, ServiceTestResult.Success, true);
             data.State = SubCarrierCalibrationTestState.Idle;
             data.ResultState = SUCCESS;
             data.ResultColor = _brushTestPass;
@@ -2468,10 +2469,10 @@ namespace Wpf_SelvaVio.MRK980.Service
             _proc.SendCmd_WriteServiceStopTest(result);
             switch (result)
             {
-                case ServiceTestResult.SUCCESS:
+                case ServiceTestResult.Success:
                     AddExecutionTestResult(data, TestExecution.Pass);
                     break;
-                case ServiceTestResult.FAILURE:
+                case ServiceTestResult.Failed:
                     AddExecutionTestResult(data, TestExecution.Fail);
                     break;
             }
@@ -2479,10 +2480,10 @@ namespace Wpf_SelvaVio.MRK980.Service
             // is still restored because the local receiver stays reachable.
             if (sendAll)
             {
-                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.AUDIO);
+                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Normal);
                 _dutProc.Transmitter.SendCmd_WriteTuneCh(_dutProc.Transmitter.TunedChannel.Group, _dutProc.Transmitter.TunedChannel.Channel);
                 _dutProc.SendCmd_ReadTunedFrequency();
-                _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.POWER);
+                _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.Normal);
             }
             // RX2 returns to the frequency captured when initialization passed, not to the last
             // sweep frequency.
@@ -2601,8 +2602,8 @@ namespace Wpf_SelvaVio.MRK980.Service
         private void InitDevicesForSubCarrierDataModulationTest()
         {
             SubCarrierModulationTestData.State = SubCarrierModulationTestState.Idle;
-            _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.POWER);
-            _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.AUDIO);
+            _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.Normal);
+            _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Normal);
             // The verification bandwidth value is set here and written again at the end, not
             // restored from a backup.
             _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
@@ -2623,7 +2624,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             if (done)
             {
                 double nominalMaxDev;
-                if (_dutProc.IsJapanModel || _dutProc.AudioSettings.ModulationBandwidth == SeldeVo.MtpMth.Data.ModulationBandwidth.NARROW)
+                if (_dutProc.IsJapanModel || _dutProc.AudioSettings.ModulationBandwidth == SeldeVo.MtpMth.Data.ModulationBandwidth.Narrow)
                     nominalMaxDev = NOMINAL_JP_NB_MAX_DEV_KHZ;
                 else
                     nominalMaxDev = NOMINAL_MAX_DEV_KHZ;
@@ -2643,7 +2644,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 // After the final report, the DUT switches to sub-carrier mode and RX2 to the
                 // calibration bandwidth value. The 1 s Init wait then starts the per-frequency
                 // sweep run by ExecSubCarrierModulationTest.
-                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.SUB_CARRIER);
+                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Always1);
                 _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_CAL_FREQ);
 
                 SubCarrierModulationTestData.State = SubCarrierModulationTestState.Init;
@@ -2681,7 +2682,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
                         _log.AddToLog(string.Format("Tuning DUT and MRK980 at freq[{0}]: {1} MHz.", testData.FrequencyIndex, freq));
                         _dutProc.SendCmd_WriteTunedFreqHiCurrentMHz(freq);
-                        _rx2.SendCmd_WriteTuneFreq(freq);
+                        _rx2.SendCmd_WriteTuneFreqHz(DataConverter.FreqMHzToHz(freq));
 
                         testData.TunedFrequencyMHz = freq;
                         testData.TunedFrequency = DataConverter.FreqMHzToHz(freq);
@@ -2797,7 +2798,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
                 _log.AddToLog($"Test {SubCarrierModulationTestData.Name}: Success");
 
-                testResult = ServiceTestResult.SUCCESS;
+                testResult = ServiceTestResult.Success;
             }
             else
             {
@@ -2806,16 +2807,16 @@ namespace Wpf_SelvaVio.MRK980.Service
 
                 _log.AddToLog($"Test {SubCarrierModulationTestData.Name}: Failed");
 
-                testResult = ServiceTestResult.FAILURE;
+                testResult = ServiceTestResult.Failed;
             }
 
             _proc.SendCmd_WriteServiceStopTest(testResult);
             if (sendAll)
             {
-                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.AUDIO);
+                _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Normal);
                 _dutProc.Transmitter.SendCmd_WriteTuneCh(_dutProc.Transmitter.TunedChannel.Group, _dutProc.Transmitter.TunedChannel.Channel);
                 _dutProc.SendCmd_ReadTunedFrequency();
-                _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.POWER);
+                _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.Normal);
             }
             _rx2.SendCmd_WriteTuneFreqHz(_dutTunedFrequency);
             _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
@@ -2908,7 +2909,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                         }
                         else
                         {
-                            CloseDistortionTest(ServiceTestResult.FAILURE);
+                            CloseDistortionTest(ServiceTestResult.Failed);
                             DistortionTestData.ResultState = $"{FAILED} [{level:F2} dB]";
                         }
                     }
@@ -2972,9 +2973,9 @@ namespace Wpf_SelvaVio.MRK980.Service
                         // maximum deviation. Example: 0.4 % and 0.9 % pass; 0.5 % at nominal
                         // fails.
                         if (DistortionTestData.NominalDeviationDistortion < 0.5 && DistortionTestData.MaximumDeviationDistortion < 1)
-                            CloseDistortionTest(ServiceTestResult.SUCCESS);
+                            CloseDistortionTest(ServiceTestResult.Success);
                         else
-                            CloseDistortionTest(ServiceTestResult.FAILURE);
+                            CloseDistortionTest(ServiceTestResult.Failed);
                     }
                     break;
             }
@@ -3034,7 +3035,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                         }
                         else
                         {
-                            CloseNotWeightedSNTest(ServiceTestResult.FAILURE);
+                            CloseNotWeightedSNTest(ServiceTestResult.Failed);
                             NotWeightedSNTestData.ResultState = $"{FAILED} [{level:F2} dB]";
                         }
                     }
@@ -3077,7 +3078,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                         NotWeightedSNTestData.ResultState = $"S/N: {NotWeightedSNTestData.SNLevel:F2} dB";
 
                         // Pass needs an S/N above 100 dB; exactly 100 fails.
-                        CloseNotWeightedSNTest(NotWeightedSNTestData.SNLevel > 100 ? ServiceTestResult.SUCCESS : ServiceTestResult.FAILURE);
+                        CloseNotWeightedSNTest(NotWeightedSNTestData.SNLevel > 100 ? ServiceTestResult.Success : ServiceTestResult.Failed);
                     }
                     break;
             }

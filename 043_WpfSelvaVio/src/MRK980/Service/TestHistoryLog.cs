@@ -144,7 +144,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             {
                 // Errors are reported and swallowed. _doc and _root may then stay null, which
                 // makes AddRecord and Close do nothing.
-                ApplicationLog.WriteException(ex);
+                Log.WriteStringToLog(ex);
                 MyMessageBox.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -174,7 +174,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                         foreach (var el in node.Elements(Tags.TEST))
                         {
                             string code = el.Attribute(Tags.CODE).Value;
-                            TestExecution result = el.Attribute(Tags.RESULT).Value == "0" ?  TestExecution.Pass : TestExecution.Fail;
+                            TestExecution result = el.Attribute(Tags.RESULT).Value == "0" ?  TestExecution.Fail : TestExecution.Pass;
 
                             execRecord.AddTestResult(code, result);
                         }
@@ -281,7 +281,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 }
                 catch (Exception ex)
                 {
-                    ApplicationLog.WriteException(ex);
+                    Log.WriteStringToLog(ex);
                     MyMessageBox.Show(ex.Message, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }

@@ -18,6 +18,7 @@ using Wpf_SelvaVio.Plugin;
 namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
 {
     using MRK9x0 = SeldeVo.MRK9x0.MRK9x0;
+    using AlarmListWnd = Wpf_SelvaVio.MFL.AlarmListWnd;
 
     /// <summary>
     /// Interaction logic for ConfigFileCtrl.xaml
@@ -1371,7 +1372,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                                                             if (!Send)
                                                                 cmdDataList.Add(new CmdData(108, 0));
                                                             else
-                                                                rx.SendCmd_WriteOutGain(OutType.Aes_ebu, int.Parse(attrib_Tmp.Value));
+                                                                rx.SendCmd_WriteOutGain(OutType.AesEbu, int.Parse(attrib_Tmp.Value));
                                                         }
                                                     }
                                                     catch (Exception e)

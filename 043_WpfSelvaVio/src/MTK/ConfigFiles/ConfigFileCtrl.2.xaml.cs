@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Xml.Linq;
 using SeldeVo.MTK952;
+using Mode = SeldeVo.MTK952.Mode;
+using Preset = SeldeVo.MTK952.Preset;
 
 namespace Wpf_SelvaVio.MTK.ConfigFiles
 {
@@ -66,8 +68,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							PresetElement.Add(BuffElement);
 
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Group);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Group);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Gr);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Gr);
 							BuffElement = new XElement("GROUP");
 							BuffElement.Add(new XAttribute("Value", Pr.Data.GrIndex.ToString()));
 							BuffElement.Add(new XAttribute("Load", IsAllow ? "1" : "0"));
@@ -75,8 +77,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							PresetElement.Add(BuffElement);
 
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Channel);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Channel);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Ch);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Ch);
 							BuffElement = new XElement("CHANNEL");
 							BuffElement.Add(new XAttribute("Value", Pr.Data.ChIndex.ToString()));
 							BuffElement.Add(new XAttribute("Load", IsAllow ? "1" : "0"));
@@ -84,16 +86,16 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							PresetElement.Add(BuffElement);
 
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.RfPower);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.RfPower);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Pwr);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Pwr);
 							BuffElement = new XElement("PWR");
 							BuffElement.Add(new XAttribute("Value", Pr.Data.RfPower.Value));
 							BuffElement.Add(new XAttribute("Load", IsAllow ? "1" : "0"));
 							BuffElement.Add(new XAttribute("Lock", IsLock ? "1" : "0"));
 							PresetElement.Add(BuffElement);
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.PowerOnAction);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.PowerOnAction);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.PwrOnStartup);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.PwrOnStartup);
 							BuffElement = new XElement("PWRONSTART");
 							// The value is written as its number, not its name.
 							BuffElement.Add(new XAttribute("Value", ((int)Pr.Data.PwrOnStartup.Value).ToString()));
@@ -102,8 +104,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							PresetElement.Add(BuffElement);
 
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.MasterMode);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.MasterMode);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.TxMode);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.TxMode);
 							BuffElement = new XElement("MASTERMODE");
 							BuffElement.Add(new XAttribute("Value", Pr.Data.MasterMode ? "1" : "0"));
 							BuffElement.Add(new XAttribute("Load", IsAllow ? "1" : "0"));
@@ -122,8 +124,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							// The mode code always carries Wr="1". The parameters below take Wr
 							// from their own IsEditable.
 							bool IsWrable = true;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeCode);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeCode);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Mode);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Mode);
 
 							CodeElement.Add(new XAttribute("Wr", IsWrable ? "1" : "0"));
 							CodeElement.Add(new XAttribute("Load", IsAllow ? "1" : "0"));
@@ -141,10 +143,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							// Each block must set all of them before writing, or it would carry
 							// over the previous parameter's flags.
 							object Data = Pr.ModeData.Compander.Value;
-							Mode.ParamDataType DataType = Pr.ModeData.Compander.DataType;
+							System.Type DataType = Pr.ModeData.Compander.DataType;
 							IsWrable = Pr.ModeData.Compander.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Compander);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Compander);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeCompander);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeCompander);
 
 							if (Data != null)
 							{
@@ -163,8 +165,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.HPF.Value;
 							DataType = Pr.ModeData.HPF.DataType;
 							IsWrable = Pr.ModeData.HPF.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.HpFilter);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.HpFilter);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeHPF);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeHPF);
 
 							if (Data != null)
 							{
@@ -180,8 +182,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.LPF.Value;
 							DataType = Pr.ModeData.LPF.DataType;
 							IsWrable = Pr.ModeData.LPF.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.LpFilter);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.LpFilter);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeLPF);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeLPF);
 
 							if (Data != null)
 							{
@@ -196,8 +198,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.Preemphasis.Value;
 							DataType = Pr.ModeData.Preemphasis.DataType;
 							IsWrable = Pr.ModeData.Preemphasis.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.PreEmphasis);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.PreEmphasis);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModePre);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModePre);
 
 							if (Data != null)
 							{
@@ -213,8 +215,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.ParamPeakDev.Value;
 							DataType = Pr.ModeData.ParamPeakDev.DataType;
 							IsWrable = Pr.ModeData.ParamPeakDev.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.PeakDev);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.PeakDev);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeFmPeakDev);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeFmPeakDev);
 
 							if (Data != null)
 							{
@@ -230,8 +232,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.Tsq.Value;
 							DataType = Pr.ModeData.Tsq.DataType;
 							IsWrable = Pr.ModeData.Tsq.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Tsq);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Tsq);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeTsq);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeTsq);
 
 							if (Data != null)
 							{
@@ -247,8 +249,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.ModeData.TsqDev.Value;
 							DataType = Pr.ModeData.TsqDev.DataType;
 							IsWrable = Pr.ModeData.TsqDev.IsEditable;
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.TsqDev);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.TsqDev);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModeTsqDev);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModeTsqDev);
 
 							if (Data != null)
 							{
@@ -269,8 +271,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.ModulationGain.Value;
 							Type t = Pr.Data.Audio.ModulationGain.Value.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModulationGain);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModulationGain);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModGain);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModGain);
 
 							if (Data != null)
 							{
@@ -287,8 +289,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.Analog[0].Value;
 							t = Pr.Data.Audio.Analog[0].Value.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AnGain);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AnGain);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AfGain);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AfGain);
 
 							if (Data != null)
 							{
@@ -303,8 +305,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.Analog[1].Value;
 							t = Pr.Data.Audio.Analog[1].Value.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AnGain);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AnGain);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AfGain);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AfGain);
 
 							if (Data != null)
 							{
@@ -319,8 +321,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.Digital[0].Value;
 							t = Pr.Data.Audio.Digital[0].Value.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AnGain);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AnGain);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AfGain);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AfGain);
 
 							if (Data != null)
 							{
@@ -335,8 +337,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.Digital[1].Value;
 							t = Pr.Data.Audio.Digital[1].Value.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AnGain);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AnGain);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AfGain);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AfGain);
 
 							if (Data != null)
 							{
@@ -351,8 +353,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Audio.Linked;
 							t = Pr.Data.Audio.Linked.GetType();
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Linked);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Linked);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.LRGainLinked);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.LRGainLinked);
 
 							if (Data != null)
 							{
@@ -367,8 +369,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.Mono.Value;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Mono);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Mono);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ModSource);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ModSource);
 
 							if (Data != null)
 							{
@@ -383,8 +385,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.AudioSrc.Value;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.AudioSrc);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.AudioSrc);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.InSel);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.InSel);
 
 							if (Data != null)
 							{
@@ -402,8 +404,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.Equalizer.LowPass;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqLowPass);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqLowPass);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqCurve);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqCurve);
 
 							if (Data != null)
 							{
@@ -418,8 +420,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.Equalizer.BandPass;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqLowPass);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqLowPass);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqCurve);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqCurve);
 
 							if (Data != null)
 							{
@@ -437,8 +439,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.Equalizer.LowPass;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqLowPass);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqLowPass);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqCurve);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqCurve);
 
 							if (Data != null)
 							{
@@ -473,8 +475,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							// EXTATT goes directly under PRESET, as a sibling of MODE, AUDIO,
 							// EQUALIZER and DISPLAY, not inside any group.
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ExtAttn);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ExtAttn);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.ExtAttEn);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.ExtAttEn);
 
 							if (Data != null)
 							{
@@ -491,8 +493,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							Data = Pr.Data.Display.Contrast;
 
 							// Contrast and timeout share the single Display load/lock flag pair.
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Display);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Display);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Dpy);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Dpy);
 
 							if (Data != null)
 							{
@@ -509,8 +511,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
 							Data = Pr.Data.Display.Timeout;
 
-							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Display);
-							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Display);
+							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.Dpy);
+							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.Dpy);
 
 							if (Data != null)
 							{

@@ -3,7 +3,6 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
     #region Using Directives
     
     using Microsoft.Win32;
-    using Serilog;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -11,7 +10,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
     using System.Windows;
     using System.Windows.Controls;
     using System.Xml.Linq;
-    using SeldeVo.MTK952.RfTx.Equalizer;
+    using static SeldeVo.MTK952.RfTx.Equalizer;
 
     #endregion
 
@@ -158,20 +157,20 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     // PRESETS empty.
                     switch (Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).LoadedPreset.Type)
                     {
-                        case SeldeVo.MTK952.Preset.Type.FsPreset:
-                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.FsPreset).ToString()));
+                        case SeldeVo.MTK952.Preset.Type.Default:
+                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.Default).ToString()));
                             PresetSelected.Add(new XAttribute("Value", (Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).LoadedPreset.Index).ToString()));
                             Presets.Add(PresetSelected);
                             break;
                         // For the two mode types, Value holds the selected mode number rather than
                         // a preset index.
-                        case SeldeVo.MTK952.Preset.Type.FsMode:
-                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.FsMode).ToString()));
+                        case SeldeVo.MTK952.Preset.Type.Mode:
+                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.Mode).ToString()));
                             PresetSelected.Add(new XAttribute("Value", ((int)Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).SelectedMode).ToString()));
                             Presets.Add(PresetSelected);
                             break;
-                        case SeldeVo.MTK952.Preset.Type.UserPreset:
-                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.UserPreset).ToString()));
+                        case SeldeVo.MTK952.Preset.Type.User:
+                            PresetSelected.Add(new XAttribute("Type", ((int)SeldeVo.MTK952.Preset.Type.User).ToString()));
                             PresetSelected.Add(new XAttribute("Value", (Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).LoadedPreset.Index).ToString()));
                             Presets.Add(PresetSelected);
                             break;
@@ -201,7 +200,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement Appl_Compander = new XElement("COMPANDER");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Compander.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Compander.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Compander.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Compander.IsEditable;
                         // Unboxing requires the boxed value to be exactly Int32. Any other type
                         // throws, and the whole Channels section is lost.
@@ -215,7 +214,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement appl_HPF = new XElement("HP_FILTER");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.HPF.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.HPF.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.HPF.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.HPF.IsEditable;
                         appl_HPF.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         appl_HPF.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));
@@ -227,7 +226,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement appl_LPF = new XElement("LP_FILTER");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.LPF.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.LPF.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.LPF.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.LPF.IsEditable;
                         appl_LPF.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         appl_LPF.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));
@@ -238,7 +237,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement appl_PE = new XElement("PRE_EMPHASIS");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Preemphasis.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Preemphasis.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Preemphasis.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Preemphasis.IsEditable;
                         appl_PE.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         appl_PE.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));
@@ -249,7 +248,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement appl_Dev = new XElement("PEAK_DEV");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.PeakDev.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.PeakDev.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.PeakDev.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.PeakDev.IsEditable;
                         appl_Dev.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         appl_Dev.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));
@@ -260,7 +259,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement appl_Tsq = new XElement("TSQ");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Tsq.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Tsq.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Tsq.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.Tsq.IsEditable;
                         appl_Tsq.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         appl_Tsq.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));
@@ -271,7 +270,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     {
                         XElement Tsq_Dev = new XElement("TSQ_DEV");
                         object Value = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.TsqDev.Value;
-                        SeldeVo.MTK952.Mode.ParamType Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.TsqDev.DataType;
+                        System.Type Type = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.TsqDev.DataType;
                         bool IsEditable = Device.GetTransmitter((SeldeVo.MTK952.FSProc.TX)i).OpModeData.TsqDev.IsEditable;
                         Tsq_Dev.Add(new XAttribute("Value", ((Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture)))));
                         Tsq_Dev.Add(new XAttribute("Wr", (IsEditable ? "1" : "0")));

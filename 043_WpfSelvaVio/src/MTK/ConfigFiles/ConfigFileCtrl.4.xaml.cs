@@ -1,14 +1,8 @@
 namespace Wpf_SelvaVio.MTK.ConfigFiles
 {
     using Microsoft.Win32;
-    using MPR30Eng;
-    using MPR50Engine;
-    using MPR50Ifb;
-    using MPR51Eng;
-    using MPR52Engine;
     using MRK920;
     using MRK9x0;
-    using MTK952;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -17,11 +11,9 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
     using SeldeVo.MTK952;
     using Mode = SeldeVo.MTK952.Mode;
     using Preset = SeldeVo.MTK952.Preset;
-    using SeldeVo.MTK952.RfTx.Equalizer;
+    using static SeldeVo.MTK952.RfTx.Equalizer;
     using SeldeVo.MTP60;
     using SeldeVo.MTP61;
-    using SeldeVo.MWR20;
-    using SeldeVo.PsuDevices;
 
     /// <summary>
     /// Logica di interazione per ConfigFileCtrl.xaml
@@ -159,7 +151,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                     // than Base/User are skipped without any message in _cmdFailed.
                     if (Value >= 0)
                     {
-                        if (Type == Preset.Type.Base || Type == Preset.Type.User)
+                        if (Type == Preset.Type.Default || Type == Preset.Type.User)
                         {
 
 
@@ -226,7 +218,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
                                 // IsValid is kept false in this flags block. Validity is set by
                                 // the separate WritePresetValid call that comes after it.
-                                Preset.Flags flags = new Preset.Flags(SeldeVo.WDevice.Endianness.Me);
+                                Preset.Flags flags = new Preset.Flags(SeldeVo.WDevice.Endianness.Big);
 
                                 flags.IsValid = false;
                                 // This carries the Show attribute. Together with the other flags
@@ -236,7 +228,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                 // This collects the Load and Lock bits of every section read
                                 // below. It is sent once, after all parameters. A section that is
                                 // absent leaves its bits as the constructor set them.
-                                Preset.LoadLockFlags loadLock = new Preset.LoadLockFlags(SeldeVo.WDevice.Endianness.Me);
+                                Preset.LoadLockFlags loadLock = new Preset.LoadLockFlags(SeldeVo.WDevice.Endianness.Big);
 
                                 var XSection = preset.Element("NAME");
 
@@ -298,8 +290,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                     // Load and Lock are applied after all attributes are read, so
                                     // their position among the attributes does not matter. Missing
                                     // attributes give false.
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.TxName, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.TxName, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.Name, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.Name, bLock);
                                 }
 
                                 XSection = preset.Element("GROUP");
@@ -335,7 +327,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                     // The value is truncated to a byte in the default
                                                                     // unchecked context. Example: 300 is sent as 44, and
                                                                     // -1 as 255.
-                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.Group, (byte)int.Parse(attrib.Value));
+                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.Gr, (byte)int.Parse(attrib.Value));
                                                                 }
 
                                                             }
@@ -358,8 +350,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             }
                                         }
                                     }
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.Group, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.Group, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.Gr, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.Gr, bLock);
                                 }
 
                                 XSection = preset.Element("CHANNEL");
@@ -394,7 +386,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 {
                                                                     // The value is truncated to a byte. Example: 260 is
                                                                     // sent as 4.
-                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.Channel, (byte)int.Parse(attrib.Value));
+                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.Ch, (byte)int.Parse(attrib.Value));
                                                                 }
 
                                                             }
@@ -417,8 +409,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             }
                                         }
                                     }
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.Channel, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.Channel, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.Ch, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.Ch, bLock);
                                 }
 
                                 XSection = preset.Element("PWR");
@@ -452,7 +444,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 {
                                                                     // Power is written as 16 bits. Example: 70000 is
                                                                     // sent as 4464 (70000 - 65536), and -1 as 65535.
-                                                                    MWirelessProc.SendCmd_WritePresetMemParamUInt16(Type, Value, Preset.Param.TxPower, (ushort)int.Parse(attrib.Value));
+                                                                    MWirelessProc.SendCmd_WritePresetMemParamUInt16(Type, Value, Preset.Param.Pwr, (ushort)int.Parse(attrib.Value));
                                                                 }
 
                                                             }
@@ -475,8 +467,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             }
                                         }
                                     }
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.Power, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.Power, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.Pwr, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.Pwr, bLock);
                                 }
 
                                 XSection = preset.Element("PWRONSTART");
@@ -510,7 +502,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 {
                                                                     // The value is truncated to a byte, like GROUP and
                                                                     // CHANNEL.
-                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.PwrOnStart, (byte)int.Parse(attrib.Value));
+                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.PwrOnStartup, (byte)int.Parse(attrib.Value));
                                                                 }
 
                                                             }
@@ -533,8 +525,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             }
                                         }
                                     }
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.PwrOnStrtup, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.PwrOnStrtup, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.PwrOnStartup, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.PwrOnStartup, bLock);
                                 }
 
                                 XSection = preset.Element("MASTERMODE");
@@ -568,7 +560,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 {
                                                                     // The value is truncated to a byte. Example: 256 is
                                                                     // sent as 0.
-                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.MasterMode, (byte)int.Parse(attrib.Value));
+                                                                    MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.TxMode, (byte)int.Parse(attrib.Value));
                                                                 }
 
                                                             }
@@ -591,8 +583,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             }
                                         }
                                     }
-                                    loadLock.SetParamLoad(Preset.LoadLockParam.MasterMode, bLoad);
-                                    loadLock.SetParamLocked(Preset.LoadLockParam.MasterMode, bLock);
+                                    loadLock.SetParamLoad(Preset.LoadLockParam.TxMode, bLoad);
+                                    loadLock.SetParamLocked(Preset.LoadLockParam.TxMode, bLock);
                                 }
 
                                 // Section Mode
@@ -609,7 +601,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                     // This default is never used for lookups, because the sections
                                     // that index Modes.Data run only after SelectedCode parsed and
                                     // set bCodeOk.
-                                    Mode.Mode.CodeId codeId = Mode.Mode.CodeId.Bypass;
+                                    Mode.Mode.CodeId codeId = Mode.Mode.CodeId.ENS_ST;
 
                                     XSection = XMode.Element("CODE");
 
@@ -648,7 +640,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                         // The attribute is parsed a second time here and
                                                                         // truncated to a byte for the write. The enum value
                                                                         // from the line above is not what gets sent.
-                                                                        MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.Mode, (byte)int.Parse(attrib.Value));
+                                                                        MWirelessProc.SendCmd_WritePresetMemParamByte(Type, Value, Preset.Param.ModeSel, (byte)int.Parse(attrib.Value));
                                                                     }
                                                                 }
                                                                 else
@@ -699,10 +691,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.Compander;
+                                            var paramIndex = Mode.Param.Index.COMPANDER;
                                             var optionName = "Compander";
-                                            var param = Preset.Param.Compander;
-                                            var loadLockParam = Preset.LoadLockParam.Compander;
+                                            var param = Preset.Param.ModeCompander;
+                                            var loadLockParam = Preset.LoadLockParam.ModeCompander;
 
                                             // Attributes are processed in document order. Load,
                                             // Lock and Wr act independently of Value, so a Wr
@@ -811,10 +803,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.HP;
+                                            var paramIndex = Mode.Param.Index.HP_FILTER;
                                             var optionName = "Hp";
-                                            var param = Preset.Param.HpFilter;
-                                            var loadLockParam = Preset.LoadLockParam.HpFilter;
+                                            var param = Preset.Param.ModeHPF;
+                                            var loadLockParam = Preset.LoadLockParam.ModeHPF;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -901,10 +893,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.Lp;
+                                            var paramIndex = Mode.Param.Index.LP_FILTER;
                                             var optionName = "Lp";
-                                            var param = Preset.Param.LpFilter;
-                                            var loadLockParam = Preset.LoadLockParam.LpFilter;
+                                            var param = Preset.Param.ModeLPF;
+                                            var loadLockParam = Preset.LoadLockParam.ModeLPF;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -990,10 +982,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.Pre;
+                                            var paramIndex = Mode.Param.Index.PRE_EMPHASIS;
                                             var optionName = "Pre";
-                                            var param = Preset.Param.PreEmphasis;
-                                            var loadLockParam = Preset.LoadLockParam.PreEmphasis;
+                                            var param = Preset.Param.ModePre;
+                                            var loadLockParam = Preset.LoadLockParam.ModePre;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -1082,10 +1074,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.PeakDev;
+                                            var paramIndex = Mode.Param.Index.PEAK_DEV;
                                             var optionName = "Peak Dev";
-                                            var param = Preset.Param.PeakDev;
-                                            var loadLockParam = Preset.LoadLockParam.PeakDev;
+                                            var param = Preset.Param.ModeFmPeakDev;
+                                            var loadLockParam = Preset.LoadLockParam.ModeFmPeakDev;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -1174,10 +1166,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.FreqTsq;
+                                            var paramIndex = Mode.Param.Index.TSQ;
                                             var optionName = "Tsq";
-                                            var param = Preset.Param.Tsq;
-                                            var loadLockParam = Preset.LoadLockParam.Tsq;
+                                            var param = Preset.Param.ModeTsq;
+                                            var loadLockParam = Preset.LoadLockParam.ModeTsq;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -1270,10 +1262,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                 bLock = false,
                                                 bWrite = false;
 
-                                            var paramIndex = Mode.Param.Index.DevTsq;
+                                            var paramIndex = Mode.Param.Index.TSQ_DEV;
                                             var optionName = "Tsq dev";
-                                            var param = Preset.Param.DevTsq;
-                                            var loadLockParam = Preset.LoadLockParam.DevTsq;
+                                            var param = Preset.Param.ModeTsqDev;
+                                            var loadLockParam = Preset.LoadLockParam.ModeTsqDev;
 
                                             var attributes = XSection.Attributes();
                                             if (attributes != null)
@@ -1369,7 +1361,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Mode Gain";
-                                        var param = Preset.Param.ModGain;
+                                        var param = Preset.Param.AudioModGain;
                                         var loadLockParam = Preset.LoadLockParam.ModGain;
 
                                         var attributes = XSection.Attributes();
@@ -1434,13 +1426,13 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "An Left";
-                                        var param = Preset.Param.AnLeft_Gain;
+                                        var param = Preset.Param.AudioInAnalogGainL;
                                         // ANLEFT, ANRIGHT, DIGLEFT and DIGRIGHT all share
-                                        // LoadLockParam.Gain. Each section present overwrites the
+                                        // LoadLockParam.AfGain. Each section present overwrites the
                                         // bit, so the last present section in that order decides.
                                         // A section without Load or Lock attributes clears both
                                         // bits, even if an earlier section set them.
-                                        var loadLockParam = Preset.LoadLockParam.Gain;
+                                        var loadLockParam = Preset.LoadLockParam.AfGain;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1499,11 +1491,11 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "An Right";
-                                        var param = Preset.Param.AnRight_Gain;
-                                        // This shares LoadLockParam.Gain with ANLEFT. If both are
+                                        var param = Preset.Param.AudioInAnalogGainR;
+                                        // This shares LoadLockParam.AfGain with ANLEFT. If both are
                                         // present, the Load/Lock values of ANRIGHT replace those
                                         // of ANLEFT.
-                                        var loadLockParam = Preset.LoadLockParam.Gain;
+                                        var loadLockParam = Preset.LoadLockParam.AfGain;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1560,10 +1552,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Dig Left";
-                                        var param = Preset.Param.DigLeft_Gain;
-                                        // This shares LoadLockParam.Gain with the analog sections
+                                        var param = Preset.Param.AudioInDigitalGainL;
+                                        // This shares LoadLockParam.AfGain with the analog sections
                                         // and replaces whatever they set.
-                                        var loadLockParam = Preset.LoadLockParam.Gain;
+                                        var loadLockParam = Preset.LoadLockParam.AfGain;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1619,11 +1611,11 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Dig Right";
-                                        var param = Preset.Param.DigRight_Gain;
+                                        var param = Preset.Param.AudioInDigitalGainR;
                                         // DIGRIGHT is the last section that writes
-                                        // LoadLockParam.Gain, so when it is present its Load/Lock
+                                        // LoadLockParam.AfGain, so when it is present its Load/Lock
                                         // values are the ones sent.
-                                        var loadLockParam = Preset.LoadLockParam.Gain;
+                                        var loadLockParam = Preset.LoadLockParam.AfGain;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1680,8 +1672,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "L & R linked";
-                                        var param = Preset.Param.LR_Linked;
-                                        var loadLockParam = Preset.LoadLockParam.LR_Linked;
+                                        var param = Preset.Param.AudioLRLinked;
+                                        var loadLockParam = Preset.LoadLockParam.LRGainLinked;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1737,8 +1729,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Mono src";
-                                        var param = Preset.Param.MonoSrc;
-                                        var loadLockParam = Preset.LoadLockParam.MonoSrc;
+                                        var param = Preset.Param.AudioModSource;
+                                        var loadLockParam = Preset.LoadLockParam.ModSource;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1794,8 +1786,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Audio src";
-                                        var param = Preset.Param.AudioSrc;
-                                        var loadLockParam = Preset.LoadLockParam.AudioSrc;
+                                        var param = Preset.Param.AudioInSel;
+                                        var loadLockParam = Preset.LoadLockParam.InSel;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1861,7 +1853,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Low Pass";
-                                        var param = Preset.Param.LpGain;
+                                        var param = Preset.Param.EqLpGain;
                                         int[] freq = null;
 
                                         // This keeps the index of the last Freq match; -1 means
@@ -1869,10 +1861,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                         int i = -1;
 
                                         // LOWPASS, BANDPASS and HIGHPASS all share
-                                        // LoadLockParam.Eq. The last present section, HIGHPASS if
+                                        // LoadLockParam.EqCurve. The last present section, HIGHPASS if
                                         // there is one, decides the Load and Lock bits for the
                                         // whole equalizer.
-                                        var loadLockParam = Preset.LoadLockParam.Eq;
+                                        var loadLockParam = Preset.LoadLockParam.EqCurve;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -1914,12 +1906,12 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 // element, so a Gain attribute that comes after Freq
                                                                 // is written to the frequency parameter. Gain must
                                                                 // come before Freq in the file.
-                                                                param = Preset.Param.LpFrequency;
+                                                                param = Preset.Param.EqLpFreq;
 
                                                                 // The lookup table always comes from transmitter
                                                                 // Tx1, whatever the preset. A frequency is accepted
                                                                 // only if it appears exactly in that table.
-                                                                freq = Device.GetTransmitter(FSProc.TX.Tx1).Eq.LowPass.Frequencies;
+                                                                freq = Device.GetTransmitter(FSProc.TX.TX0).Eq.LowPass.Frequencies;
 
                                                                 int o = int.Parse(attrib.Value);
 
@@ -1988,16 +1980,16 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Band Pass";
-                                        var param = Preset.Param.BpGain;
+                                        var param = Preset.Param.EqMidGain;
                                         int[] freq = null;
                                         double[] q = null;
 
                                         int i = -1;
 
-                                        // This shares LoadLockParam.Eq with LOWPASS and overwrites
+                                        // This shares LoadLockParam.EqCurve with LOWPASS and overwrites
                                         // it. Missing Load or Lock attributes reset the bits to
                                         // false.
-                                        var loadLockParam = Preset.LoadLockParam.Eq;
+                                        var loadLockParam = Preset.LoadLockParam.EqCurve;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -2036,13 +2028,13 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 // neither switch is undone. A Gain attribute must
                                                                 // come before both, or it is written to whichever
                                                                 // parameter was selected last.
-                                                                param = Preset.Param.BpFrequency;
+                                                                param = Preset.Param.EqMidFreq;
 
                                                                 // The band-pass cell is cast to EqShelvingCell to
                                                                 // reach its frequency table. If it is another type,
                                                                 // the cast throws and the failure is reported as
                                                                 // "Band Pass Freq".
-                                                                freq = ((EqShelvingCell)Device.GetTransmitter(FSProc.TX.Tx1).Eq.BandPass).Frequencies;
+                                                                freq = ((EqShelvingCell)Device.GetTransmitter(FSProc.TX.TX0).Eq.BandPass).Frequencies;
 
                                                                 int o = int.Parse(attrib.Value);
 
@@ -2086,11 +2078,11 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 // BANDPASS, including a Gain or Freq that follows Q.
                                                                 // The Freq branch sets its own param again, so only
                                                                 // a later Gain is affected.
-                                                                param = Preset.Param.BpQFactor;
+                                                                param = Preset.Param.EqMidQ;
 
                                                                 // The Q table is taken from Tx1's band-pass cell
                                                                 // without the cast used for frequencies.
-                                                                q = Device.GetTransmitter(FSProc.TX.Tx1).Eq.BandPass.Qs;
+                                                                q = Device.GetTransmitter(FSProc.TX.TX0).Eq.BandPass.Qs;
 
                                                                 // Q is parsed with the invariant culture, so "0.7"
                                                                 // uses a dot on any system locale.
@@ -2159,7 +2151,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "High Pass";
-                                        var param = Preset.Param.HpGain;
+                                        var param = Preset.Param.EqHpGain;
                                         int[] freq = null;
 
                                         int i = -1;
@@ -2167,7 +2159,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                         // Of the three filter sections, HIGHPASS is processed
                                         // last, so its Load and Lock attributes are the ones that
                                         // end up in loadLock for Eq.
-                                        var loadLockParam = Preset.LoadLockParam.Eq;
+                                        var loadLockParam = Preset.LoadLockParam.EqCurve;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -2206,9 +2198,9 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                                 // As with LOWPASS, Freq switches param to
                                                                 // HpFrequency for the rest of the element, so Gain
                                                                 // must come before Freq.
-                                                                param = Preset.Param.HpFrequency;
+                                                                param = Preset.Param.EqHpFreq;
 
-                                                                freq = Device.GetTransmitter(FSProc.TX.Tx1).Eq.HighPass.Frequencies;
+                                                                freq = Device.GetTransmitter(FSProc.TX.TX0).Eq.HighPass.Frequencies;
 
                                                                 int o = int.Parse(attrib.Value);
 
@@ -2271,9 +2263,9 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                             bLock = false;
 
                                         string optionName = "Eq On";
-                                        var param = Preset.Param.EqOn;
+                                        var param = Preset.Param.EqBypass;
 
-                                        var loadLockParam = Preset.LoadLockParam.EqOn;
+                                        var loadLockParam = Preset.LoadLockParam.EqBypass;
 
                                         var attributes = XSection.Attributes();
                                         if (attributes != null)
@@ -2334,8 +2326,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
                                     string optionName = "Ext. Meas. Att.";
 
-                                    var param = Preset.Param.ExtMeasAtt;
-                                    var loadLockParam = Preset.LoadLockParam.ExtMeasAtt;
+                                    var param = Preset.Param.ExtAttEn;
+                                    var loadLockParam = Preset.LoadLockParam.ExtAttEn;
 
                                     var attributes = XSection.Attributes();
 
@@ -2401,10 +2393,10 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
                                         string optionName = "Display Contrast";
 
-                                        var param = Preset.Param.Contrast;
-                                        // This shares LoadLockParam.Display with TIMEOUT, which is
+                                        var param = Preset.Param.DpyBr;
+                                        // This shares LoadLockParam.Dpy with TIMEOUT, which is
                                         // processed next and overwrites these bits if present.
-                                        var loadLockParam = Preset.LoadLockParam.Display;
+                                        var loadLockParam = Preset.LoadLockParam.Dpy;
 
                                         var attributes = XSection.Attributes();
 
@@ -2455,7 +2447,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                     }
 
                                     // Like CONTRAST, TIMEOUT is read from the preset element
-                                    // itself. It shares LoadLockParam.Display with CONTRAST, so
+                                    // itself. It shares LoadLockParam.Dpy with CONTRAST, so
                                     // TIMEOUT's Load and Lock values win when both are present.
                                     XSection = preset.Element("TIMEOUT");
 
@@ -2466,8 +2458,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
                                         string optionName = "Display Timeout";
 
-                                        var param = Preset.Param.Timeout;
-                                        var loadLockParam = Preset.LoadLockParam.Display;
+                                        var param = Preset.Param.DpyTimeout;
+                                        var loadLockParam = Preset.LoadLockParam.Dpy;
 
                                         var attributes = XSection.Attributes();
 

@@ -1,6 +1,4 @@
-using Digi.Connector;
 using Microsoft.Extensions.Logging;
-using Physical;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -15,19 +13,9 @@ using System.Xml.Linq;
 using Norberio;
 using SeldeVo;
 using SeldeVo.MCR42;
-using SeldeVo.MCR42.AF;
 using SeldeVo.MRK9x0;
 using SeldeVo.MTK952;
 using SeldeVo.MTK952.Preset;
-using SeldeVo.MTK952.Presets;
-using SeldeVo.MTK952.RF;
-using SeldeVo.MTK952.Settings;
-using SeldeVo.MTK952.Tx;
-using SeldeVo.MTK952.UhfBandRanges;
-using SeldeVo.MTK952.UhfGroup;
-using SeldeVo.MTK952.UhfGroup.Entry;
-using SeldeVo.BaseClasses;
-using SelvaVio;
 
 namespace Wpf_SelvaVio.MTK.ConfigFiles
 {
@@ -254,7 +242,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
             Preset,
             AF,
             Tx,
-            Setting
+            Setting,
+            Params
         }
 
         private SaveOption _configoption = SaveOption.All;

@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 
 using SeldeVo;
 using SeldeVo.MTK952;
+using Preset = SeldeVo.MTK952.Preset;
 using static SeldeVo.MTK952.RfTx;
 using Norberio.Protocol;
 using static Norberio.Protocol.Msg;
@@ -67,9 +68,9 @@ namespace Wpf_SelvaVio.MTK.Settings
         public static void InitializeAudioSource(System.Windows.Controls.ComboBox control)
         {
             control.Items.Clear();
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.XLR, Tag = RfTx.AudioSource.Source.XLR });
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.Jack3mm, Tag = RfTx.AudioSource.Source.Jack3mm });
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.USBBT, Tag = RfTx.AudioSource.Source.USBBT });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.Analog, Tag = RfTx.AudioSource.Source.Analog });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.Digital, Tag = RfTx.AudioSource.Source.Digital });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = RfTx.AudioSource.Source.Auto, Tag = RfTx.AudioSource.Source.Auto });
         }
         private void InitializeModGain()
         {
@@ -109,9 +110,9 @@ namespace Wpf_SelvaVio.MTK.Settings
         public static void InitializeModSource(System.Windows.Controls.ComboBox control)
         {
             control.Items.Clear();
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "L + R", Tag = MonoConfig.Config.LeftPlusRight });
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "L", Tag = MonoConfig.Config.LeftOnly });
-            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "R", Tag = MonoConfig.Config.RightOnly });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "L + R", Tag = MonoConfig.Config.Mono });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "L", Tag = MonoConfig.Config.MonoL });
+            control.Items.Add(new System.Windows.Controls.ComboBoxItem() { Content = "R", Tag = MonoConfig.Config.MonoR });
         }
 
         protected override void UpdateParameters()
@@ -130,10 +131,10 @@ namespace Wpf_SelvaVio.MTK.Settings
         {
             switch (e.Command)
             {
-                case (byte)Cmd.AnalogDigitalAudioGroup:
+                case (byte)Cmd.INPUT_LEVEL:
                     switch ((SubCmd)e.SubCommand)
                     {
-                        case SubCmd.ModulationGain:
+                        case SubCmd.INPUT_LEVEL_MOD_GAIN:
                             {
                                 // AudioModeGain values
                                 // Updates Values
@@ -142,7 +143,7 @@ namespace Wpf_SelvaVio.MTK.Settings
                                 UpdateModulationGain();
                                 break;
                             }
-                        case SubCmd.AnalogGain:
+                        case SubCmd.INPUT_LEVEL_DSP_ANALOG:
                             {
                                 // AudioAnalogLevel values
                                 // Updates values
@@ -151,7 +152,7 @@ namespace Wpf_SelvaVio.MTK.Settings
                                 UpdateAnLevel();
                                 break;
                             }
-                        case SubCmd.DigitalGain:
+                        case SubCmd.INPUT_LEVEL_DSP_DIGITAL:
                             {
                                 // AudioDigitalLevel values
                                 // Updates values
@@ -160,7 +161,7 @@ namespace Wpf_SelvaVio.MTK.Settings
                                 UpdateDigLevel();
                                 break;
                             }
-                        case SubCmd.StereoLinked:
+                        case SubCmd.INPUT_LEVEL_LINKED:
                             {
                                 // AudioStereoLinked values
                                 UpdateLeftRightLinked();
@@ -168,10 +169,10 @@ namespace Wpf_SelvaVio.MTK.Settings
                             }
                     }
                     break;
-                case (byte)Cmd.OperatingMode:
+                case (byte)Cmd.MODE:
                     switch ((SubCmd)e.SubCommand)
                     {
-                        case SubCmd.ActualMode:
+                        case SubCmd.MODE_SELECT:
                         {
                             // OperatingActualMode values
                             UpdateModSourceVisibility();
@@ -180,30 +181,30 @@ namespace Wpf_SelvaVio.MTK.Settings
                         }
                     }
                     break;
-                case (byte)Cmd.AudioSource:
+                case (byte)Cmd.AUDIO_SRC:
                     // AudioSource values
                     UpdateAudioSource();
                     break;
-                case (byte)Cmd.MonoConfig:
+                case (byte)Cmd.MONO_CONFIG:
                     // MonoConfig values
                     UpdateModSource();
                     break;
-                case (byte)Cmd.Preset:
+                case (byte)Cmd.PRESET:
                     switch ((SubCmd)e.SubCommand)
                     {
-                        case SubCmd.LastLoadedIndex:
+                        case SubCmd.PRESET_LOAD:
                         {
                             UpdatePresetLoaded();
                             break;
                         }
                     }
                     break;
-                case (byte)Cmd.RfTxGroupEnable:
+                case (byte)Cmd.MASTER_SLAVE:
                     // RfTxGroupEnable values
                     UpdateMasterEnabledControls();
                     // Outside the stereo menu the channels are treated as unlinked, whatever the
                     // device reports.
-                    LeftRightChanged(_proc.MenuType == MenuType.Stereo ? _tx.Audio.Linked : false);
+                    LeftRightChanged(_proc.MenuType == MenuType.Advance ? _tx.Audio.Linked : false);
                     break;
                 case (byte)Cmd.PresetParametersLocked:
                     switch ((SubCmd)e.SubCommand)
@@ -273,7 +274,7 @@ namespace Wpf_SelvaVio.MTK.Settings
         }
         private void ChkLRLinked_Click(object sender, RoutedEventArgs e)
         {
-            LeftRightChanged(_proc.MenuType == MenuType.Stereo ? chkLRLinked.IsChecked.Value : false);
+            LeftRightChanged(_proc.MenuType == MenuType.Advance ? chkLRLinked.IsChecked.Value : false);
         }
         /// <summary>
         /// With an MRK920 receiver, the analog right spinner stays editable and the digital right
@@ -334,7 +335,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             chkLRLinked.IsChecked = _tx.Audio.Linked;
             // Linking is only offered in the stereo menu. A device-side link is still shown, but
             // it cannot be toggled there.
-            chkLRLinked.IsEnabled = _proc.MenuType == MenuType.Stereo;
+            chkLRLinked.IsEnabled = _proc.MenuType == MenuType.Advance;
             LeftRightChanged(_tx.Audio.Linked);
         }
 
@@ -342,21 +343,21 @@ namespace Wpf_SelvaVio.MTK.Settings
         private void UpdatePresetLoaded()
         {
             // New audio source
-            UpdatePresetLockParameter(lockInput, Preset.LoadLockParam.RFInput, cbAudioSrc, null);
+            UpdatePresetLockParameter(lockInput, Preset.LoadLockParam.InSel, cbAudioSrc, null);
             // New modulation gain
-            UpdatePresetLockParameter(modgain_locked, Preset.LoadLockParam.ModulationGain, updMaxINLev, null);
+            UpdatePresetLockParameter(modgain_locked, Preset.LoadLockParam.ModGain, updMaxINLev, null);
             // New analog left level
-            UpdatePresetLockParameter(lockAnLeftGain, Preset.LoadLockParam.InputGain, updAnLeftLev, null);
+            UpdatePresetLockParameter(lockAnLeftGain, Preset.LoadLockParam.AfGain, updAnLeftLev, null);
             // New analog right level
-            UpdatePresetLockParameter(lockAnRightGain, Preset.LoadLockParam.InputGain, updAnRightLev, null);
+            UpdatePresetLockParameter(lockAnRightGain, Preset.LoadLockParam.AfGain, updAnRightLev, null);
             // New digital left level
-            UpdatePresetLockParameter(lockDigLeftGain, Preset.LoadLockParam.InputGain, updDigLeftLev, null);
+            UpdatePresetLockParameter(lockDigLeftGain, Preset.LoadLockParam.AfGain, updDigLeftLev, null);
             // New digital right level
-            UpdatePresetLockParameter(lockDigRightGain, Preset.LoadLockParam.InputGain, updDigRightLev, null);
+            UpdatePresetLockParameter(lockDigRightGain, Preset.LoadLockParam.AfGain, updDigRightLev, null);
             // New mod source
-            UpdatePresetLockParameter(lockModSource, Preset.LoadLockParam.MonoConfig, cbMono, null);
+            UpdatePresetLockParameter(lockModSource, Preset.LoadLockParam.ModSource, cbMono, null);
             // Audio stereo linked
-            UpdatePresetLockParameter(lockLRLinked, Preset.LoadLockParam.StereoLink, chkLRLinked, null);
+            UpdatePresetLockParameter(lockLRLinked, Preset.LoadLockParam.LRGainLinked, chkLRLinked, null);
         }
 
         /// <summary>

@@ -226,19 +226,19 @@ namespace Wpf_SelvaVio.MTK.Settings
         {
             switch ((Cmd) e.Command)
             {
-                case Cmd.RSP_READ_BYPASS_EQ:
+                case Cmd.EQ:
                     UpdateEqParameters();
                     break;
                 // A bypass read or a full EQ read both refresh every EQ control.
                 case Cmd.RSP_READ_ALL_EQ:
                     UpdateEqParameters();
                     break;
-                case Cmd.EVENT_WRITE:
+                case Cmd.PRESET:
                     // Only a preset-loaded event changes the lock state.
-                    if (e.SubCommand == (int) EvtType.LOADED_PRESET)
+                    if (e.SubCommand == (int) SubCmd.PRESET_LOAD)
                         UpdatePresetLoaded();
                     break;
-                case Cmd.RSP_LOAD_PRESET:
+                case Cmd.MASTER_SLAVE:
                     UpdateMasterEnabledControls();
                     break;
             }
@@ -424,11 +424,11 @@ namespace Wpf_SelvaVio.MTK.Settings
         {
             // lockEqOn governs the checkbox. The shared lockEq governs all band controls, passed
             // in pairs with null where only one control remains.
-            UpdatePresetLockParameter(lockEqOn, LoadLockParam.DEFAULT_BYPASS_EQ, chkEqOn, null);
-            UpdatePresetLockParameter(lockEq, LoadLockParam.DEFAULT_EQ, updEqBassG, cbEqBassFr);
-            UpdatePresetLockParameter(lockEq, LoadLockParam.DEFAULT_EQ, updEqMidG, cbEqMidFr);
-            UpdatePresetLockParameter(lockEq, LoadLockParam.DEFAULT_EQ, cbEqMidQ, null);
-            UpdatePresetLockParameter(lockEq, LoadLockParam.DEFAULT_EQ, updEqTrebleG, cbEqTrebleFr);
+            UpdatePresetLockParameter(lockEqOn, LoadLockParam.EqBypass, chkEqOn, null);
+            UpdatePresetLockParameter(lockEq, LoadLockParam.EqCurve, updEqBassG, cbEqBassFr);
+            UpdatePresetLockParameter(lockEq, LoadLockParam.EqCurve, updEqMidG, cbEqMidFr);
+            UpdatePresetLockParameter(lockEq, LoadLockParam.EqCurve, cbEqMidQ, null);
+            UpdatePresetLockParameter(lockEq, LoadLockParam.EqCurve, updEqTrebleG, cbEqTrebleFr);
         }
 
         public override bool Apply()
@@ -440,21 +440,21 @@ namespace Wpf_SelvaVio.MTK.Settings
                 // into the device tables, in the same order as the combo items. Gain goes as whole
                 // dB.
                 if (updEqBassG.Value != _tx.Eq.LowPass.Gain)
-                    _tx.SendCmd_WriteEq(Band.LOW, Param.GAIN, (int) updEqBassG.Value.Value);
+                    _tx.SendCmd_WriteEq(Band.Low, Param.Gain, (int) updEqBassG.Value.Value);
                 if (cbEqBassFr.SelectedIndex != _tx.Eq.LowPass.FreqIndex)
-                    _tx.SendCmd_WriteEq(Band.LOW, Param.FREQ, cbEqBassFr.SelectedIndex);
+                    _tx.SendCmd_WriteEq(Band.Low, Param.Freq, cbEqBassFr.SelectedIndex);
 
                 if (updEqMidG.Value != _tx.Eq.BandPass.Gain)
-                    _tx.SendCmd_WriteEq(Band.MID, Param.GAIN, (int) updEqMidG.Value.Value);
+                    _tx.SendCmd_WriteEq(Band.Medium, Param.Gain, (int) updEqMidG.Value.Value);
                 if (cbEqMidFr.SelectedIndex != _tx.Eq.BandPass.FreqIndex)
-                    _tx.SendCmd_WriteEq(Band.MID, Param.FREQ, cbEqMidFr.SelectedIndex);
+                    _tx.SendCmd_WriteEq(Band.Medium, Param.Freq, cbEqMidFr.SelectedIndex);
                 if (cbEqMidQ.SelectedIndex != _tx.Eq.BandPass.QIndex)
-                    _tx.SendCmd_WriteEq(Band.MID, Param.Q, cbEqMidQ.SelectedIndex);
+                    _tx.SendCmd_WriteEq(Band.Medium, Param.Q, cbEqMidQ.SelectedIndex);
 
                 if (updEqTrebleG.Value != _tx.Eq.HighPass.Gain)
-                    _tx.SendCmd_WriteEq(Band.HIGH, Param.GAIN, (int) updEqTrebleG.Value.Value);
+                    _tx.SendCmd_WriteEq(Band.High, Param.Gain, (int) updEqTrebleG.Value.Value);
                 if (cbEqTrebleFr.SelectedIndex != _tx.Eq.HighPass.FreqIndex)
-                    _tx.SendCmd_WriteEq(Band.HIGH, Param.FREQ, cbEqTrebleFr.SelectedIndex);
+                    _tx.SendCmd_WriteEq(Band.High, Param.Freq, cbEqTrebleFr.SelectedIndex);
 
                 // The checkbox means "equalizer on", so the bypass flag sent is its inverse.
                 if (chkEqOn.IsChecked.Value != !_tx.Eq.IsBypass) _tx.SendCmd_WriteEqBypass(!chkEqOn.IsChecked.Value);

@@ -7,9 +7,7 @@ using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf_SelvaVio.Common;
 using Wpf_SelvaVio.MTK.Settings.ViewModels;
-using Wpf_SelvaVio.MPR.RemoteControl;
 
 namespace Wpf_SelvaVio.MTK.Settings
 {

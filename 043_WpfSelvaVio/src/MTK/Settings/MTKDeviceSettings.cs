@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Windows.Controls;
 using SeldeVo.MTK952;
+using SeldeVo.MTK952.Preset;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.MTK.Settings
@@ -12,6 +14,8 @@ namespace Wpf_SelvaVio.MTK.Settings
     {
         protected FSProc _proc;
         protected RfTx _tx;
+        private readonly List<Control> _masterEnabledControls = new List<Control>();
+        private readonly HashSet<Control> _lockedControls = new HashSet<Control>();
 
         protected override void InitDevice()
         {
@@ -25,7 +29,48 @@ namespace Wpf_SelvaVio.MTK.Settings
         /// </summary>
         protected void AddMasterEnabledControl(Control control)
         {
+            _masterEnabledControls.Add(control);
             control.IsEnabled = _tx.IsMasterMode;
+        }
+
+        /// <summary>
+        /// Enables the master-enabled controls while the transmitter is master, except those a
+        /// loaded preset locks.
+        /// </summary>
+        protected void UpdateMasterEnabledControls()
+        {
+            foreach (Control control in _masterEnabledControls)
+                control.IsEnabled = _tx.IsMasterMode && !_lockedControls.Contains(control);
+        }
+
+        /// <summary>
+        /// Shows whether the loaded preset (or the mode) locks param and disables its controls
+        /// while locked; null controls are skipped.
+        /// </summary>
+        protected void UpdatePresetLockParameter(Wpf_SelvaVio.Lock lockControl, LoadLockParam param, params Control[] controls)
+        {
+            lockControl.IsLocked = UpdatePresetLock(param, controls);
+        }
+
+        protected void UpdatePresetLockParameter(Lock lockControl, LoadLockParam param, params Control[] controls)
+        {
+            lockControl.IsLocked = UpdatePresetLock(param, controls);
+        }
+
+        private bool UpdatePresetLock(LoadLockParam param, Control[] controls)
+        {
+            bool locked = _tx.IsParamLocked(param);
+            foreach (Control control in controls)
+            {
+                if (control == null)
+                    continue;
+                if (locked)
+                    _lockedControls.Add(control);
+                else
+                    _lockedControls.Remove(control);
+                control.IsEnabled = !locked && (_tx.IsMasterMode || !_masterEnabledControls.Contains(control));
+            }
+            return locked;
         }
 
         public override void AttachEvents()

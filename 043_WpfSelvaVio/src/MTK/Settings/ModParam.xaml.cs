@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using SeldeVo;
 using SeldeVo.MTK952;
 using SeldeVo.MTK952.Mode;
+using Preset = SeldeVo.MTK952.Preset;
 using Norberio.Protocol;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.UC;
@@ -51,14 +52,14 @@ namespace Wpf_SelvaVio.MTK.Settings
 
         private void UpdatePresetLoaded()
         {
-            UpdatePresetLockParameter(lockMode, Preset.LoadLockParam.ModeData);
-            UpdatePresetLockParameter(lockCompander, Preset.LoadLockParam.ModeDataCompander, lockCompander);
-            UpdatePresetLockParameter(lockFmPeakDev, Preset.LoadLockParam.ModeDataPeakDev, updFmPeakDev);
-            UpdatePresetLockParameter(lockPre, Preset.LoadLockParam.ModeDataPreemphasis, cmbPre, updPre);
-            UpdatePresetLockParameter(lockHpFilt, Preset.LoadLockParam.ModeDataHPF, cmbHpFilt);
-            UpdatePresetLockParameter(lockLpFilt, Preset.LoadLockParam.ModeDataLPF, cmbLpFilt);
-            UpdatePresetLockParameter(lockTsqDev, Preset.LoadLockParam.ModeDataTsqDev, cmbTsqDev);
-            UpdatePresetLockParameter(lockTsqFreq, Preset.LoadLockParam.ModeDataTsqFreq, updTsqFreq);
+            UpdatePresetLockParameter(lockMode, Preset.LoadLockParam.Mode);
+            UpdatePresetLockParameter(lockCompander, Preset.LoadLockParam.ModeCompander, lockCompander);
+            UpdatePresetLockParameter(lockFmPeakDev, Preset.LoadLockParam.ModeFmPeakDev, updFmPeakDev);
+            UpdatePresetLockParameter(lockPre, Preset.LoadLockParam.ModePre, cmbPre, updPre);
+            UpdatePresetLockParameter(lockHpFilt, Preset.LoadLockParam.ModeHPF, cmbHpFilt);
+            UpdatePresetLockParameter(lockLpFilt, Preset.LoadLockParam.ModeLPF, cmbLpFilt);
+            UpdatePresetLockParameter(lockTsqDev, Preset.LoadLockParam.ModeTsqDev, cmbTsqDev);
+            UpdatePresetLockParameter(lockTsqFreq, Preset.LoadLockParam.ModeTsq, updTsqFreq);
         }
 
         /// <summary>
@@ -70,16 +71,16 @@ namespace Wpf_SelvaVio.MTK.Settings
         {
             switch ((NETv2Msg.Cmd)e.Command)
             {
-                case NETv2Msg.Cmd.TXM_DATA_MOD:
-                    if (e.SubCommand == (byte)NETv2Msg.Cmd_TXM_DATA_MOD_SubCmd.PARAM_GROUP)
+                case NETv2Msg.Cmd.MODE:
+                    if (e.SubCommand == (byte)NETv2Msg.SubCmd.MODE_CTRL)
                     {
                         UpdateModeParams(_tx.SelectedMode);
                         UpdatePresetLoaded();
                     }
                     break;
 
-                case NETv2Msg.Cmd.MAINTENANCE:
-                    if (e.SubCommand == (byte)NETv2Msg.Cmd_MAINTENANCE_SubCmd.PRELOAD_PART)
+                case NETv2Msg.Cmd.PRESET:
+                    if (e.SubCommand == (byte)NETv2Msg.SubCmd.PRESET_LOAD)
                         UpdatePresetLoaded();
                     break;
 
@@ -123,7 +124,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             // ignored, and a missing one asserts.
             if (control.Tag != null)
             {
-                NumericUpDown updControl = control.Tag as NumericUpDown;
+                AdvancedNumericUpDown updControl = control.Tag as AdvancedNumericUpDown;
                 if (updControl != null)
                 {
                     ShowUpDownOnComboSelection(control, updControl);
@@ -135,7 +136,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             }
         }
 
-        private void ShowUpDownOnComboSelection(ComboBox cmb, NumericUpDown upd)
+        private void ShowUpDownOnComboSelection(ComboBox cmb, AdvancedNumericUpDown upd)
         {
             // Index 0 hides the numeric box. Any other index shows it, including -1 when nothing
             // is selected.
@@ -158,7 +159,7 @@ namespace Wpf_SelvaVio.MTK.Settings
 
             try
             {
-                txtMode.Text = ((SeldeVo.Name)mode.Params[Param.Index.Name].Value).Value;
+                txtMode.Text = ((SeldeVo.Name)mode.Params[Param.Index.NAME].Value).Value;
                 txtModeMod.Visibility = _tx.Status.IsModeModified ? Visibility.Visible : Visibility.Collapsed;
             }
             catch (Exception ex)
@@ -171,7 +172,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.Mono;
+                iParam = Param.Index.MONO;
                 var itemRef = mode.Params[iParam];
 
                 DeviceSetting.SetValue(cmbMonoStero, (bool)_tx.OpModeData.Mono.Value);
@@ -188,7 +189,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.Compander;
+                iParam = Param.Index.COMPANDER;
 
                 // Items are rebuilt for each mode before SetValue, so the selection is made among
                 // the new mode's values.
@@ -223,7 +224,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.PeakDeviation;
+                iParam = Param.Index.PEAK_DEV;
 
                 updFmPeakDev.RangeSteps.Clear();
                 foreach (var r in mode.Params[iParam].Ranges)
@@ -244,7 +245,7 @@ namespace Wpf_SelvaVio.MTK.Settings
                 // The value is set after the limits above, because the numeric control coerces
                 // Value into Minimum..Maximum and would otherwise clip it against the previous
                 // mode's range.
-                DeviceSetting.SetValue(updFmPeakDev, Convert.ToDouble(_tx.OpModeData.PeakDev.Value), forceUpdate: true);
+                DeviceSetting.SetValue(updFmPeakDev, Convert.ToDouble(_tx.OpModeData.PeakDev.Value));
                 UpdateControlVisibility(txtFmPeakDev, updFmPeakDev, _tx.OpModeData.PeakDev.IsEditable);
                 txtFmPeakDevMod.Visibility = _tx.OpModeData.Modified[iParam] ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -258,7 +259,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.Preemphasis;
+                iParam = Param.Index.PRE_EMPHASIS;
 
                 // Items[0] below throws if the mode lists no ranges, and the catch logs it.
                 InitializeComboNumeric(mode.Params[iParam].Ranges, cmbPre, updPre, "us");
@@ -272,7 +273,7 @@ namespace Wpf_SelvaVio.MTK.Settings
 
                 double value = Convert.ToDouble(_tx.OpModeData.Preemphasis.Value);
                 SelectComboBoxItem(cmbPre, value);
-                DeviceSetting.SetValue(updPre, value, forceUpdate: true);
+                DeviceSetting.SetValue(updPre, value);
                 // The combo is hidden when the parameter is not editable or when it has no items.
                 cmbPre.Visibility = _tx.OpModeData.Preemphasis.IsEditable && cmbPre.Items.Count >= 1 ? Visibility.Visible : Visibility.Collapsed;
                 if (_tx.OpModeData.Preemphasis.IsEditable)
@@ -305,7 +306,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.HPF;
+                iParam = Param.Index.HP_FILTER;
 
                 cmbHpFilt.Items.Clear();
                 if (mode.Params[iParam].ValuesTable != null)
@@ -343,7 +344,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.LPF;
+                iParam = Param.Index.LP_FILTER;
 
                 cmbLpFilt.Items.Clear();
                 if (mode.Params[iParam].ValuesTable != null)
@@ -373,7 +374,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.TsqDev;
+                iParam = Param.Index.TSQ_DEV;
 
                 cmbTsqDev.Items.Clear();
                 // Deviation is offered only as the two ends of a single range, Min and Max. With
@@ -408,7 +409,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             try
             {
                 Param.Index iParam;
-                iParam = Param.Index.TsqFrequency;
+                iParam = Param.Index.TSQ;
 
                 updTsqFreq.RangeSteps.Clear();
                 foreach (var r in mode.Params[iParam].Ranges)
@@ -438,7 +439,7 @@ namespace Wpf_SelvaVio.MTK.Settings
                 updTsqFreq.Maximum = updTsqFreq.RangeSteps[updTsqFreq.RangeSteps.Count - 1].Max;
 
                 double value = Convert.ToDouble(_tx.OpModeData.Tsq.Value);
-                DeviceSetting.SetValue(updTsqFreq, value, forceUpdate: true);
+                DeviceSetting.SetValue(updTsqFreq, value);
                 updTsqFreq.Visibility = Visibility.Visible;
                 UpdateControlVisibility(txtTsqFreq, updTsqFreq, _tx.OpModeData.Tsq.IsEditable);
                 txtTsqFreqMod.Visibility = _tx.OpModeData.Modified[iParam] ? Visibility.Visible : Visibility.Collapsed;
@@ -517,7 +518,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             }
         }
 
-        private void UpdateControlVisibility(TextBlock txt, NumericUpDown control, bool isEditable)
+        private void UpdateControlVisibility(TextBlock txt, AdvancedNumericUpDown control, bool isEditable)
         {
             if (isEditable)
             {
@@ -528,7 +529,7 @@ namespace Wpf_SelvaVio.MTK.Settings
             {
                 control.Visibility = Visibility.Collapsed;
                 txt.Visibility = Visibility.Visible;
-                if (control.Value.HasValue)
+                if (!double.IsNaN(control.Value))
                     txt.Text = string.Format(control.StringFormat.Replace("{}", ""), control.Value);
                 else
                     txt.Text = string.Empty;

@@ -54,5 +54,23 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
             // "12.34 V".
             control.Text = string.Format("{0:F2} V", Math.Round(param.GetDoubleValue() / 1000d, 2));
         }
+
+        /// <summary>
+        /// Shows the voltage parameter held in the field's Tag; a field with no Tag is left as it is.
+        /// </summary>
+        protected void UpdateVolt(TextBlock control)
+        {
+            if (control.Tag is Parameter param)
+                SetVolt(control, param);
+        }
+
+        /// <summary>
+        /// Shows the current parameter (mA) held in the field's Tag; a field with no Tag is left as it is.
+        /// </summary>
+        protected void UpdateCurrentMilliAmpere(TextBlock control)
+        {
+            if (control.Tag is Parameter param)
+                control.Text = string.Format("{0:F0} mA", param.GetDoubleValue());
+        }
     }
 }

@@ -20,28 +20,28 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
         {
             // Each value field's Tag holds the parameter it shows. The Update methods below pass
             // only the control, so a field with no Tag has nothing to show.
-            txtVoltageDcIn.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.MainInputFiltered];
-            txtVoltageMain.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.MainVoltage];
-            txtVoltageMainEth.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.VccEth];
-            txtVoltageMainLogic.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.VccRf];
-            txtVoltageRf.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.Rf5vVoltage];
-            txtTempMain.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.MainBoardTemperature];
+            txtVoltageDcIn.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.VIN];
+            txtVoltageMain.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_P12V6];
+            txtVoltageMainEth.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_P3V3];
+            txtVoltageMainLogic.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_P1V1];
+            txtVoltageRf.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_P5V];
+            txtTempMain.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_TEMP_MAIN];
 
 
             // Link Vars
-            if (_proc.Config.RfType == RfType.BFLx2LD)
+            if (_proc.Config.RfType == RfType.TX)
             {
                 // LD units fill the laser row and take RF temperature from the optical sensor.
-                txtVoltageLaser.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.Vled];
+                txtVoltageLaser.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_M5V];
 
-                txtTempRf.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.OpticalTemperature1];
+                txtTempRf.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_TX_TEMP];
             }
             else
             {
                 // Units other than LD have no laser supply. The laser row collapses to zero height
                 // and its field gets no Tag. RF temperature comes from the RF sensor instead.
                 rowLaser.Height = new System.Windows.GridLength(0);
-                txtTempRf.Tag = _proc.DiagnosticParameters[DataId.Diagnostic.RfTemperature];
+                txtTempRf.Tag = _proc.DiagnosticParameters[(uint)DataId.UserBasic.UserId.DIAGNO_RX_TEMP];
 
             }
         }
@@ -102,35 +102,35 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
             if (param != null)
             {
                 // Parameters outside the User domain are ignored, even if their ID matches a case.
-                if (param.DomainId == (int)DataDomain.Domain.User)
+                if (param.DomainId == (int)DataId.DomainId.USER)
                 {
                     switch ((uint)param.ID)
                     {
-                        case DataId.Diagnostic.MainInputFiltered:
+                        case (uint)DataId.UserBasic.UserId.VIN:
                             UpdateVin();
                             break;
-                        case DataId.Diagnostic.MainVoltage:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_P12V6:
                             UpdateMain();
                             break;
-                        case DataId.Diagnostic.VccEth:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_P3V3:
                             UpdateMainEth();
                             break;
-                        case DataId.Diagnostic.VccRf:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_P1V1:
                             UpdateMainLogic();
                             break;
-                        case DataId.Diagnostic.Rf5vVoltage:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_P5V:
                             UpdateRf();
                             break;
-                        case DataId.Diagnostic.Vled:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_M5V:
                             UpdateLaser();
                             break;
-                        case DataId.Diagnostic.MainBoardTemperature:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_TEMP_MAIN:
                             UpdateTemperatureMain();
                             break;
                         // Both IDs update the same field, because IntilizeControls tags only one
                         // of them, depending on RfType.
-                        case DataId.Diagnostic.OpticalTemperature1:
-                        case DataId.Diagnostic.RfTemperature:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_TX_TEMP:
+                        case (uint)DataId.UserBasic.UserId.DIAGNO_RX_TEMP:
                             UpdateTemperatureRf();
                             break;
                     }
@@ -154,7 +154,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
         /// </summary>
         private void UpdateLaser()
         {
-            if (_proc.Config.RfType == RfType.BFLx2LD)
+            if (_proc.Config.RfType == RfType.TX)
                 UpdateVolt(txtVoltageLaser);
         }
 

@@ -41,7 +41,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 			{
 				// Tag carries the laser current parameter for this text block;
 				// UpdateTxLaserCurrent passes the block to UpdateCurrentMilliAmpere.
-				txtLaserCurrent.Tag = ch.DiagnosticParameters[(ushort)OpticalDx1.DiagnosticId.LaserCurrent];
+				txtLaserCurrent.Tag = ch.DiagnosticParameters[(ushort)UserBasic.UserId.DIAGNO_TX_LAS_DET_I];
 
 				var hide = true;
 				var config = _proc.Config.ChannelsConfig[ChIndex] as TxChannelConfig;
@@ -121,17 +121,17 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 				{
 					switch ((UserBasic.UserId)param.ID)
 					{
-						case UserBasic.UserId.RFPower:
-						case UserBasic.UserId.RFMute:
-						case UserBasic.UserId.BoosterEnable:
+						case UserBasic.UserId.TX_LINK_ENABLE:
+						case UserBasic.UserId.MODE:
+						case UserBasic.UserId.BOOST_DC:
 							UpdateAntennaIdColour();
 							break;
               
-						case UserBasic.UserId.ManualPowerSelection:
+						case UserBasic.UserId.TX_LINK_PWR:
 							UpdateSelectedPower();
 							break;
                   
-						case UserBasic.UserId.ActiveLaserCurrent:
+						case UserBasic.UserId.DIAGNO_TX_LAS_DET_I:
 							UpdateTxLaserCurrent();
 							break;
 					}
@@ -147,7 +147,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 				{
 					UpdateCurrentMilliAmpere(txtLaserCurrent);
 					
-					var laserCurrmA = ch.DiagnosticParameters[(uint)OpticalDx1.DiagnosticId.LaserCurrent].GetInt();
+					var laserCurrmA = ch.DiagnosticParameters[(uint)UserBasic.UserId.DIAGNO_TX_LAS_DET_I].GetInt();
 					var config = _proc.Config.ChannelsConfig[ChIndex] as TxChannelConfig;
 					if (config != null)
 					{
@@ -188,7 +188,7 @@ namespace Wpf_SelvaVio.Devices.BFLx2.Settings
 			try
 			{
 				// Stored for UpdateTxLaserCurrent; it is 0 until this first runs.
-				_activePower = _channel.UserParameters[(uint)OpticalDx1.UserId.ManualPowerSelection].GetInt();
+				_activePower = _channel.UserParameters[(uint)UserBasic.UserId.TX_LINK_PWR].GetInt();
 				switch (_activePower)
 				{
 					case 0:

@@ -92,9 +92,9 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
             int count = 0;
 
             //get options
-            for (ParameterId param = ParameterId.Option1Str; param <= ParameterId.Option10Str; param++)
+            for (ParameterId param = ParameterId.MB_OPTION_0; param <= ParameterId.MB_OPTION_9; param++)
             {
-                // The loop relies on Option1Str to Option10Str being consecutive enum values. Null
+                // The loop relies on MB_OPTION_0 to MB_OPTION_9 being consecutive enum values. Null
                 // or empty options are skipped and not counted.
                 string option = ((StringParameter)_proc.Parameters[param]).Value;
 

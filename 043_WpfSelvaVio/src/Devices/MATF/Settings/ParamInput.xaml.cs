@@ -173,7 +173,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
                     {
                         // DC boards show boost selection plus voltage and current for both
                         // channels; optical power stays empty.
-                        case InputBoardType.DcIn:
+                        case InputBoardType.IB1XX:
                             this.OneWayBind(ViewModel,
                                 vm => vm.Boost.Items,
                                 v => v.cmbDc.ItemsSource)
@@ -204,19 +204,19 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
                                 v => v.txtCurrB.Text)
                                 .DisposeWith(d);
                             break;
-                        case InputBoardType.ManualWideband:
-                        case InputBoardType.ManualNarrowband:
+                        case InputBoardType.IB2XX:
+                        case InputBoardType.IB2XX_M:
                             // For manual boards the DC selector is only visible for digital slots,
                             // and its items are not bound here. Hidden keeps the column width.
                             this.OneWayBind(ViewModel,
                                 vm => vm.InputSlot.InputSlotType,
                                 v => v.cmbDc.Visibility,
-                                x => (x == InputSlotType.Digital) ? Visibility.Visible : Visibility.Hidden)
+                                x => (x == InputSlotType.Rf) ? Visibility.Visible : Visibility.Hidden)
                                 .DisposeWith(d);
                             this.OneWayBind(ViewModel,
                                 vm => vm.InputSlot.InputSlotType,
                                 v => v.infoDc.Visibility,
-                                x => (x == InputSlotType.Digital) ? Visibility.Visible : Visibility.Hidden)
+                                x => (x == InputSlotType.Rf) ? Visibility.Visible : Visibility.Hidden)
                                 .DisposeWith(d);
                             this.OneWayBind(ViewModel,
                                 vm => vm.OpticalPowerA,

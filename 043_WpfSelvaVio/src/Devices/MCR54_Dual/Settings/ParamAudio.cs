@@ -36,20 +36,20 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
         protected override void IntilizeControls()
         {
-            InitializeNumericUpDown(updLineLevel, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxLineLevel]);
-            InitializeNumericUpDown(updAes3Level, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxAES3Level]);
-            InitializeNumericUpDown(updTopLevel, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxTopAudioLevel]);
+            InitializeNumericUpDown(updLineLevel, _receiver.Parameters[DataId.UserBasic.Channeled.LINE_AN_GAIN]);
+            InitializeNumericUpDown(updAes3Level, _receiver.Parameters[DataId.UserBasic.Channeled.LINE_DIG_GAIN]);
+            InitializeNumericUpDown(updTopLevel, _receiver.Parameters[DataId.UserBasic.Channeled.TOP_LEVEL]);
 
-            InitializeComboBox(cmbRxBandwidth, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxBandwidth], _proc.DataList.Enums);
+            InitializeComboBox(cmbRxBandwidth, _receiver.Parameters[DataId.UserBasic.Channeled.RX_BAND], _proc.DataList.Enums);
 
-            InitializeComboBox(cmbSigPhase, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxSignalingPhase], _proc.DataList.Enums);
+            InitializeComboBox(cmbSigPhase, _receiver.Parameters[DataId.UserBasic.Channeled.SIG_PHASE], _proc.DataList.Enums);
 
 
             // TSQ
-            InitializeComboBox(cmbTsq, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.TSQRXMode], _proc.DataList.Enums);
+            InitializeComboBox(cmbTsq, _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_SEL], _proc.DataList.Enums);
 
             //TSQ delay
-            InitializeNumericUpDown( updTsqDelay, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.TSQRXMinDelay] );
+            InitializeNumericUpDown( updTsqDelay, _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_ON_DELAY] );
 
             //Companders
             for (int i = 0; i < _proc.EnabledNR.NoiseReduction.Count; i++)
@@ -82,16 +82,16 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             // Items are built by hand above, so the expander parameter is attached through Tag
             // rather than through InitializeComboBox.
-            cmbExpander.Tag = _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.RxExpanderType];
+            cmbExpander.Tag = _receiver.Parameters[DataId.UserBasic.Channeled.COMPANDER];
 
             // TSQ controls are editable only while CurrentMode equals 3.
-            EnableControlsOnSquelchMode( (_receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.CurrentMode] as IntParameter).Value == 3 );
+            EnableControlsOnSquelchMode( (_receiver.Parameters[DataId.UserBasic.Channeled.SQ_MODE] as IntParameter).Value == 3 );
 
 
             //PTT
-            InitializeComboBox(cmbPtt, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.MultiPilotEn], true);
-            InitializeComboBox(cmbPttBase, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.MultiPilotBase], _proc.DataList.Enums);
-            InitializeComboBox(cmbPttTop, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.MultiPilotTop], _proc.DataList.Enums);
+            InitializeComboBox(cmbPtt, _receiver.Parameters[DataId.UserBasic.Channeled.PTT], true);
+            InitializeComboBox(cmbPttBase, _receiver.Parameters[DataId.UserBasic.Channeled.PTT_BASE], _proc.DataList.Enums);
+            InitializeComboBox(cmbPttTop, _receiver.Parameters[DataId.UserBasic.Channeled.PTT_TOP], _proc.DataList.Enums);
 
         }
 
@@ -111,7 +111,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                     // An "Unknown" item has a null Tag, and unboxing it throws here. That happens
                     // before the list is cleared, so cmbTsq keeps its previous items.
                     NR type = (NR)((ComboBoxItem)cmbExpander.SelectedItem).Tag;
-                    IntParameter param = _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.TSQRXMode] as IntParameter;
+                    IntParameter param = _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_SEL] as IntParameter;
 
                     cmbTsq.Items.Clear();
 
@@ -151,7 +151,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                     }
                     else
                     {
-                        InitializeComboBox(cmbTsq, _receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.TSQRXMode], _proc.DataList.Enums);
+                        InitializeComboBox(cmbTsq, _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_SEL], _proc.DataList.Enums);
                     }
 
                     // Reselects the device's TSQ value in the rebuilt list.
@@ -159,7 +159,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                 }
                 catch (Exception ex)
                 {
-                    ApplicationLog.WriteException(ex, "InitializeTsq");
+                    Log.WriteStringToLog(ex, "InitializeTsq");
                 }
             }
         }
@@ -215,55 +215,55 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             var argument = sender as Parameter;
 
-            if (argument.DomainId == (int)DomainID.MainAudio
+            if (argument.DomainId == DataId.UserBasic.DOMAIN_ID
             &&  argument != null)
             {
                 switch( argument.ID )
                 {
-                    case PrmID.RxLineLevel:
+                    case DataId.UserBasic.Channeled.LINE_AN_GAIN:
                         UpdatedLineLevel();
                     break;
-                    case PrmID.RxAES3Level:
+                    case DataId.UserBasic.Channeled.LINE_DIG_GAIN:
                         UpdatedAes3Level();
                     break;
-                    case PrmID.RxTopAudioLevel:
+                    case DataId.UserBasic.Channeled.TOP_LEVEL:
                         UpdatedTopLevel();
                     break;
 
-                    case PrmID.RxBandwidth:
+                    case DataId.UserBasic.Channeled.RX_BAND:
                         UpdateRxBandwidth();
                     break;
-                    case PrmID.RxExpanderType:
+                    case DataId.UserBasic.Channeled.COMPANDER:
                         UpdateExpander();
                         // The TSQ choices depend on the compander, so after they are rebuilt the
                         // TSQ mode is read back from the device. This runs on the UI thread, so
                         // the pause blocks the page.
                         Thread.Sleep(50);
-                        _proc.SendCmd_DataListReadData( _receiver.Parameters[PrmID.TSQRXMode] );
+                        _proc.SendCmd_DataListReadData( _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_SEL] );
                     break;
-                    case PrmID.TSQRXMode:
+                    case DataId.UserBasic.Channeled.TSQ_SEL:
                         UpdateTsq();
                     break;
-                    case PrmID.TSQRXMinDelay:
+                    case DataId.UserBasic.Channeled.TSQ_ON_DELAY:
                         UpdateTsqDelay();
                     break;
-                    case PrmID.RxSignalingPhase:
+                    case DataId.UserBasic.Channeled.SIG_PHASE:
                         UpdateSigPhase();
                     break;
 
 
-                    case PrmID.MultiPilotEn:
+                    case DataId.UserBasic.Channeled.PTT:
                         UpdatePtt();
                     break;
-                    case PrmID.MultiPilotBase:
+                    case DataId.UserBasic.Channeled.PTT_BASE:
                         UpdatePttBase();
                     break;
-                    case PrmID.MultiPilotTop:
+                    case DataId.UserBasic.Channeled.PTT_TOP:
                         UpdatePttTop();
                     break;
 
-                    case PrmID.CurrentMode:
-                        EnableControlsOnSquelchMode( (_receiver.Parameters[SeldeVo.MCR54_Dual.PrmID.CurrentMode] as IntParameter).Value == 3 );
+                    case DataId.UserBasic.Channeled.SQ_MODE:
+                        EnableControlsOnSquelchMode( (_receiver.Parameters[DataId.UserBasic.Channeled.SQ_MODE] as IntParameter).Value == 3 );
                     break;
 
                     default:
@@ -292,7 +292,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             // TSQ mode is then read fresh from the device, since its choices depend on the
             // compander.
-            _proc.SendCmd_DataListReadData( _receiver.Parameters[PrmID.TSQRXMode] );
+            _proc.SendCmd_DataListReadData( _receiver.Parameters[DataId.UserBasic.Channeled.TSQ_SEL] );
         }
 
         protected override void _OnDeviceDataChanged(Norberio.Protocol.Msg.DataChangedEventArgs e)
@@ -314,7 +314,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             CheckChanged(cmbSigPhase);
             CheckChanged(cmbPtt);
 
-            if( _receiver.Parameters[PrmID.MultiPilotEn].GetBoolValue() )
+            if( _receiver.Parameters[DataId.UserBasic.Channeled.PTT].GetBoolValue() )
             {
                 CheckChanged(cmbPttBase);
                 CheckChanged(cmbPttTop);
@@ -371,16 +371,16 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
         {
             SetValue(cmbPtt);
 
-            bool active = _receiver.Parameters[PrmID.MultiPilotEn].GetBoolValue();
+            bool active = _receiver.Parameters[DataId.UserBasic.Channeled.PTT].GetBoolValue();
 
-            UpdatePttSelection(cmbPttBase, active, _receiver.Parameters[PrmID.MultiPilotBase]);
-            UpdatePttSelection(cmbPttTop,  active, _receiver.Parameters[PrmID.MultiPilotTop]);
+            UpdatePttSelection(cmbPttBase, active, _receiver.Parameters[DataId.UserBasic.Channeled.PTT_BASE]);
+            UpdatePttSelection(cmbPttTop,  active, _receiver.Parameters[DataId.UserBasic.Channeled.PTT_TOP]);
         }
 
         void UpdatePttBase()
         {
             // Skipped while pilots are off, leaving the "-" placeholder shown.
-            if( _receiver.Parameters[PrmID.MultiPilotEn].GetBoolValue() )
+            if( _receiver.Parameters[DataId.UserBasic.Channeled.PTT].GetBoolValue() )
             {
                 SetValue( cmbPttBase );
             }
@@ -388,7 +388,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
         void UpdatePttTop()
         {
-            if( _receiver.Parameters[PrmID.MultiPilotEn].GetBoolValue() )
+            if( _receiver.Parameters[DataId.UserBasic.Channeled.PTT].GetBoolValue() )
             {
                 SetValue( cmbPttTop );
             }
@@ -427,7 +427,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             applied |= UpdateParameter(cmbPtt);
 
             // Reads the device's MultiPilotEn as it stands, not cmbPtt's selection.
-            if( _receiver.Parameters[PrmID.MultiPilotEn].GetBoolValue() )
+            if( _receiver.Parameters[DataId.UserBasic.Channeled.PTT].GetBoolValue() )
             {
                 applied |= UpdateParameter(cmbPttBase);
                 applied |= UpdateParameter(cmbPttTop);
@@ -439,9 +439,9 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
         /// <summary>
         /// Checks the selected compander's AudioBand against the selected bandwidth: bit 1 allows
-        /// Low, bit 2 allows Wide. Example: AudioBand 2 with Low selected gives 2 &amp; 1 = 0, a
+        /// Narrow, bit 2 allows Wide. Example: AudioBand 2 with Narrow selected gives 2 &amp; 1 = 0, a
         /// mismatch, and Wide is proposed. A compander missing from Proc.Companders, or a bandwidth
-        /// other than Low or Wide, also counts as a mismatch. Returns false when either combo has
+        /// other than Narrow or Wide, also counts as a mismatch. Returns false when either combo has
         /// no selection or the user declines.
         /// </summary>
         private bool CheckCompanderBandCompability()
@@ -461,13 +461,13 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                 {
                     switch (old_rxBandwidth)
                     {
-                        case RxBandwidth.Low:
+                        case RxBandwidth.Narrow:
                             result = ((int)Proc.Companders[new_expander].AudioBand & 1) != 0;
                             new_rxBandwidth = RxBandwidth.Wide;
                             break;
                         case RxBandwidth.Wide:
                             result = ((int)Proc.Companders[new_expander].AudioBand & 2) != 0;
-                            new_rxBandwidth = RxBandwidth.Low;
+                            new_rxBandwidth = RxBandwidth.Narrow;
                             break;
                     }
                 }
@@ -479,7 +479,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                     // A compander that differs from the device's value is kept, and the bandwidth
                     // is switched to fit it. Otherwise the selected bandwidth is kept and the
                     // default compander is selected.
-                    if (new_expander != (NR)((IntParameter)_receiver.Parameters[PrmID.RxExpanderType]).Value)
+                    if (new_expander != (NR)((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.COMPANDER]).Value)
                     {
                         msg = "Selected compander requires receiver bandwidth to be changed.\nContinue?";
 

@@ -28,7 +28,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             InitializeComponent();
             _gridMain = gridMain;
             // These three controls are enabled only while the squelch mode is
-            // RF_SQUELCH_MODE_NOISE.
+            // SquelchMode.User.
             _controlsOnSquelchMode.Add(cmbRfSquelch);
             _controlsOnSquelchMode.Add(updNoiseSquelch);
             _controlsOnSquelchMode.Add(updSquelchOnDelay);
@@ -37,7 +37,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
         // ========================================= Base methods override ===========================================
         protected override void IntilizeControls()
         {
-            DeviceSetting.InitializeCheckBox(chkPwrOn, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_PWR_ON]);
+            DeviceSetting.InitializeCheckBox(chkPwrOn, _receiver.Parameters[DataId.UserBasic.Channeled.PWR_ON]);
 
             // Channel Memory
             _chMemHelper = new ChMemHelper(this, _device, cmbGr, cmbCh, true, txtGrDescr, _receiver)
@@ -47,7 +47,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             cmbGr.SelectionChanged += _chMemHelper.OnGroupSelectionChanged;
             cmbCh.SelectionChanged += _chMemHelper.OnChannelSelectionChanged;
 
-            LegacyTunedFrequencyViewModel = new LegacyTunedFrequencyViewModel(_receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_FREQ] as IntParameter);
+            LegacyTunedFrequencyViewModel = new LegacyTunedFrequencyViewModel(_receiver.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ] as IntParameter);
             // Receiver Tuned Frequency-------------------------------------------------------
             foreach (FreqRange range in _proc.Config.Ranges)
                 updRxFreq.RangeSteps.Add(new NumericUpDownRangeStep()
@@ -74,7 +74,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
             // RF Squelch Mode Control
 
-            DeviceSetting.InitializeComboBox(cmbSquelchMode, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_MODE], _proc.DataList.Enums);
+            DeviceSetting.InitializeComboBox(cmbSquelchMode, _receiver.Parameters[DataId.UserBasic.Channeled.SQ_MODE], _proc.DataList.Enums);
 
             cmbRfSquelch.Items.Clear();
 
@@ -85,12 +85,12 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                 cmbRfSquelch.Items.Add(new ComboBoxItem() { Content = Proc.SQUELCH_DBUV_STRING_TAB[i] + " dBuV", Tag = i });
 
             // The combo keeps its receiver parameter in Tag, as updRxFreq keeps its view model.
-            cmbRfSquelch.Tag = _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH];
+            cmbRfSquelch.Tag = _receiver.Parameters[DataId.UserBasic.Channeled.SQ_INDEX];
 
             // Noise Squelch
-            DeviceSetting.InitializeNumericUpDown(updNoiseSquelch, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_NOISE_SQUELCH]);
+            DeviceSetting.InitializeNumericUpDown(updNoiseSquelch, _receiver.Parameters[DataId.UserBasic.Channeled.NOISE_SQ]);
 
-            DeviceSetting.InitializeComboBox(cmbDivMode, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_DIVERSITY_MODE], _proc.DataList.Enums);
+            DeviceSetting.InitializeComboBox(cmbDivMode, _receiver.Parameters[DataId.UserBasic.Channeled.DIVERSITY_MODE], _proc.DataList.Enums);
 
             // If channel memory is still being read or is incomplete, a new read starts and the
             // group, channel and View controls stay disabled until OnChMem_RdDone enables them
@@ -112,7 +112,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             _chMemHelper.ChGrSelectionChanged += OnChGrSelectionChanged;
             _chMemHelper.Init(_receiver.TunedChannel);
 
-            DeviceSetting.InitializeNumericUpDown(updSquelchOnDelay, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_ON_DELAY]);
+            DeviceSetting.InitializeNumericUpDown(updSquelchOnDelay, _receiver.Parameters[DataId.UserBasic.Channeled.SQ_ON_DELAY]);
 
         }
 
@@ -186,29 +186,29 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             if (param != null && param.DomainId == 0)
                 switch (param.ID)
                 {
-                    case Proc.PRM_PARAM_RECEIVER_RF_GROUP:
-                    case Proc.PRM_PARAM_RECEIVER_RF_CHANNEL:
+                    case DataId.UserBasic.Channeled.GROUP:
+                    case DataId.UserBasic.Channeled.CHANNEL:
                         UpdateTunedChannel();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_PWR_ON:
+                    case DataId.UserBasic.Channeled.PWR_ON:
                         UpdatePowerOn();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_MODE:
+                    case DataId.UserBasic.Channeled.SQ_MODE:
                         UpdateSquelchMode();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_SQUELCH:
+                    case DataId.UserBasic.Channeled.SQ_INDEX:
                         UpdateSquelch();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_NOISE_SQUELCH:
+                    case DataId.UserBasic.Channeled.NOISE_SQ:
                         UpdateNoiseSquelch();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_ON_DELAY:
+                    case DataId.UserBasic.Channeled.SQ_ON_DELAY:
                         UpdateSquelchOnDelay();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_DIVERSITY_MODE:
+                    case DataId.UserBasic.Channeled.DIVERSITY_MODE:
                         UpdateDiversityMode();
                         break;
-                    case Proc.PRM_PARAM_RECEIVER_RF_FREQ:
+                    case DataId.UserBasic.Channeled.TUNED_FREQ:
                         UpdateTunedFrequency();
                         break;
                 }
@@ -235,8 +235,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             {
                 DeviceSetting.CheckChanged(updRxFreq);
             }
-            DeviceSetting.CheckChanged(cmbGr, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_GROUP]);
-            DeviceSetting.CheckChanged(cmbCh, _receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_CHANNEL]);
+            DeviceSetting.CheckChanged(cmbGr, _receiver.Parameters[DataId.UserBasic.Channeled.GROUP]);
+            DeviceSetting.CheckChanged(cmbCh, _receiver.Parameters[DataId.UserBasic.Channeled.CHANNEL]);
             DeviceSetting.CheckChanged(cmbSquelchMode);
             DeviceSetting.CheckChanged(cmbRfSquelch);
             DeviceSetting.CheckChanged(updNoiseSquelch);
@@ -304,7 +304,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             DeviceSetting.SetValue(cmbSquelchMode);
             // Uses the device value; CmbSquelchMode_SelectionChanged applies the same rule to the
             // user's unsent selection.
-            EnableControlsOnSquelchMode(((IntParameter)_receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_MODE]).Value == Proc.RF_SQUELCH_MODE_NOISE);
+            EnableControlsOnSquelchMode(((IntParameter)_receiver.Parameters[DataId.UserBasic.Channeled.SQ_MODE]).Value == (int)SquelchMode.User);
         }
 
         private void UpdateSquelch()
@@ -407,9 +407,9 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
                 Thread.Sleep(100);
                 // Sleep blocks the calling thread for 100 ms before these reads.
-                _receiver.SendCmd_DataListReadData(_receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH]);
-                _receiver.SendCmd_DataListReadData(_receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_NOISE_SQUELCH]);
-                _receiver.SendCmd_DataListReadData(_receiver.Parameters[Proc.PRM_PARAM_RECEIVER_RF_SQUELCH_ON_DELAY]);
+                _receiver.SendCmd_DataListReadData(_receiver.Parameters[DataId.UserBasic.Channeled.SQ_INDEX]);
+                _receiver.SendCmd_DataListReadData(_receiver.Parameters[DataId.UserBasic.Channeled.NOISE_SQ]);
+                _receiver.SendCmd_DataListReadData(_receiver.Parameters[DataId.UserBasic.Channeled.SQ_ON_DELAY]);
 
                 _receiver.SendCmd_DataListReadData(_receiver.Parameters[1030]);
                 _receiver.SendCmd_DataListReadData(_receiver.Parameters[1033]);
@@ -454,7 +454,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                 // The frequency of every receiver on the processor is read back, not just this
                 // one's.
                 foreach (var rx in _proc.Receivers)
-                    _proc.SendCmd_DataListReadData(rx.Parameters[Proc.PRM_PARAM_RECEIVER_RF_FREQ]);
+                    _proc.SendCmd_DataListReadData(rx.Parameters[DataId.UserBasic.Channeled.TUNED_FREQ]);
                 return true;
             }
             return false;
@@ -464,7 +464,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
         private void CmbSquelchMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (cmbSquelchMode.SelectedItem != null)
-                EnableControlsOnSquelchMode((int)((ComboBoxItem)cmbSquelchMode.SelectedItem).Tag == Proc.RF_SQUELCH_MODE_NOISE);
+                EnableControlsOnSquelchMode((int)((ComboBoxItem)cmbSquelchMode.SelectedItem).Tag == (int)SquelchMode.User);
         }
     }
 }

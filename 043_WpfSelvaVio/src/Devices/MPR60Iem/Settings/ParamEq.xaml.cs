@@ -250,14 +250,14 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings {
       // Gain and Frequencies are read right after this call, so the view model must be initialised
       // first.
       ViewModel.Initialize(_proc);
-      InitializeSlider(sliBand1, ViewModel.Gain[0].GainParameterViewModel);
-      InitializeSlider(sliBand2, ViewModel.Gain[1].GainParameterViewModel);
-      InitializeSlider(sliBand3, ViewModel.Gain[2].GainParameterViewModel);
-      InitializeSlider(sliBand4, ViewModel.Gain[3].GainParameterViewModel);
-      InitializeSlider(sliBand5, ViewModel.Gain[4].GainParameterViewModel);
-      InitializeSlider(sliBand6, ViewModel.Gain[5].GainParameterViewModel);
-      InitializeSlider(sliBand7, ViewModel.Gain[6].GainParameterViewModel);
-      InitializeSlider(sliBand8, ViewModel.Gain[7].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand1, ViewModel.Gain[0].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand2, ViewModel.Gain[1].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand3, ViewModel.Gain[2].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand4, ViewModel.Gain[3].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand5, ViewModel.Gain[4].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand6, ViewModel.Gain[5].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand7, ViewModel.Gain[6].GainParameterViewModel);
+      InitializeNumericUpDown(sliBand8, ViewModel.Gain[7].GainParameterViewModel);
 
       InitializeChart();
 

@@ -296,10 +296,10 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                         .DisposeWith(d);
 
                     // Shows the battery model row only when the battery type is at or after
-                    // NH4_NH5_4AAA_NH90 in the enum's declared order. Reordering DL_BatteryType
+                    // Aa in the enum's declared order. Reordering DL_BatteryType
                     // changes which types show this row.
                     this.OneWayBind(ViewModel, vm => vm.BatteryType.Value, v => v.grdBatteryModel.Visibility,
-                        x => x >= DL_BatteryType.NH4_NH5_4AAA_NH90 ? Visibility.Visible : Visibility.Collapsed)
+                        x => x >= DL_BatteryType.Aa ? Visibility.Visible : Visibility.Collapsed)
                         .DisposeWith(d);
 
                     #endregion Battery Model

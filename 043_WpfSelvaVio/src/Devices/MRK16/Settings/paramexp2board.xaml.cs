@@ -25,7 +25,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         {
             // Only the optical amplifier board has a second temperature sensor. On other boards
             // its row is collapsed, and UpdateTemp leaves txtT2 untouched.
-            if (_proc.ExpBoardType != SeldeVo.MRK16.ExpBoardType.OpticalAmplifier)
+            if (_proc.Config.ExpBoard != SeldeVo.MRK16.ExpBoardType.Exp2)
                 this.rowT2.Height = new GridLength(0);
 
             DeviceSetting.InitializeComboBox(cmbFiberOptActivation, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_OPT_ACTIVATION]);
@@ -139,7 +139,7 @@ namespace Wpf_SelvaVio.Devices.MRK16.Settings
         {
             UpdateTemp(txtT1, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_TEMP_PWR_SUPPLY]);
 
-            if (_proc.ExpBoardType == SeldeVo.MRK16.ExpBoardType.OpticalAmplifier)
+            if (_proc.Config.ExpBoard == SeldeVo.MRK16.ExpBoardType.Exp2)
                 UpdateTemp(txtT2, _proc.UserParameters[(uint)UserBasic.UserId.EXP2_TEMP_OPT_AMP]);
         }
 

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Brarolio.Core.DataList;
 using SeldeVo;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using static Norberio.Protocol.Msg;
 using Wpf_SelvaVio.Plugin;
 

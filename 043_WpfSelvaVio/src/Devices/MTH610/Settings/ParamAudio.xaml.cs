@@ -5,8 +5,9 @@ using System.Windows.Controls;
 using Brarolio.Core.Data;
 using Brarolio.Core.DataList;
 using SeldeVo;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using static Norberio.Protocol.Msg;
+using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MTH610.Settings
 {

@@ -5,7 +5,7 @@ using System.Windows.Media;
 using Abt.Controls.SciChart.Model.DataSeries;
 using Abt.Controls.SciChart.Visuals.RenderableSeries;
 using Wpf_SelvaVio.Helper;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using Brarolio.Core.DataList;
 using System.Collections.ObjectModel;
 using SeldeVo;
@@ -21,7 +21,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
         private static readonly System.Windows.Media.Color DEVICE_BANDS_COLOR = Colors.Green;
         private static readonly System.Windows.Media.Color PWR_PROFILE_COLOR = Colors.Yellow;
 
-        private SeldeVo.MTH610.PwrProfile _pwrProfile = null;
+        private SeldeVo.MTP61.PwrProfile _pwrProfile = null;
         private int MaxPower;
         private FastLineRenderableSeries _deviceRangeData = new FastLineRenderableSeries();
         private FastLineRenderableSeries _profileData = new FastLineRenderableSeries();
@@ -179,12 +179,12 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
         protected override void EvidenceChanges()
         {
-            cmbPwrProfile.CheckChanged((int)_proc.Parameters[207].GetDoubleValue());
+            DeviceSetting.CheckChanged(cmbPwrProfile, (int)_proc.Parameters[207].GetDoubleValue());
         }
 
         private void UpdatePowerProfile()
         {
-            cmbPwrProfile.SetValue((int)_proc.Parameters[207].GetDoubleValue());
+            DeviceSetting.SetValue(cmbPwrProfile, (int)_proc.Parameters[207].GetDoubleValue());
         }
 
         private void UpdatePwrProfile(PwrProfile pwrProfile)

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using Brarolio.Core;
 using Brarolio.Core.DataList;
 using SeldeVo;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using Wpf_SelvaVio.Plugin;
 using Wpf_SelvaVio.Plugin.ViewModels;
 using Wpf_SelvaVio.UC;
@@ -56,9 +56,9 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 			{
 				updRxFreq.RangeSteps.Add(new NumericUpDownRangeStep
 				{
-					Max = i.Max.FreqHzToMHz(3),
-					Min = i.Min.FreqHzToMHz(3),
-					Step = _proc.Config.PllStep.FreqHzToMHz(3),
+					Max = DataConverter.FreqHzToMHz(i.Max, 3),
+					Min = DataConverter.FreqHzToMHz(i.Min, 3),
+					Step = DataConverter.FreqHzToMHz(_proc.Config.PllStep, 3),
 					DecimalPlaces = 3
 				});
 			}
@@ -194,10 +194,10 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
 		protected override void EvidenceChanges()
 		{
-			updRxFreq.CheckChanged();
-			cmbGr.CheckChanged(_transmitter.Parameters[1]);
-			cmbCh.CheckChanged(_transmitter.Parameters[2]);
-			cmbPower.CheckChanged();
+			DeviceSetting.CheckChanged(updRxFreq);
+			DeviceSetting.CheckChanged(cmbGr, _transmitter.Parameters[1]);
+			DeviceSetting.CheckChanged(cmbCh, _transmitter.Parameters[2]);
+			DeviceSetting.CheckChanged(cmbPower);
 		}
 
 		void ControlFrequencyRange()
@@ -209,7 +209,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 			// A zero frequency leaves the frequency box unchanged.
 			if (_chMemHelper.SelectetFreq != 0)
 			{
-				LegacyTunedFrequencyViewModel.FrequencyMHz = _chMemHelper.SelectetFreq.FreqHzToMHz(3);
+				LegacyTunedFrequencyViewModel.FrequencyMHz = DataConverter.FreqHzToMHz(_chMemHelper.SelectetFreq, 3);
 			}
 
 			// The frequency is editable only when the helper reports the selected group and
@@ -220,7 +220,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
 		void UpdateTunedFrequency()
 		{
-			updRxFreq.SetValue();
+			DeviceSetting.SetValue(updRxFreq);
 		}
 
 		void UpdateTunedChannel()
@@ -311,7 +311,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
 					if (!IsFrequencyAlloweByPwrProfile(Freq))
 					{
-						var str = string.Format("Frequency {0:F3} MHz not allowed by current power profile.", Freq.FreqHzToMHz(3));
+						var str = string.Format("Frequency {0:F3} MHz not allowed by current power profile.", DataConverter.FreqHzToMHz(Freq, 3));
 
 						str += Environment.NewLine;
 
@@ -386,7 +386,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
 		private void ShowFreqProfileError(int freqHz)
 		{
-			var str = string.Format("Frequency {0:F3} MHz not allowed by current power profile.", freqHz.FreqHzToMHz(3));
+			var str = string.Format("Frequency {0:F3} MHz not allowed by current power profile.", DataConverter.FreqHzToMHz(freqHz, 3));
 
 			str += Environment.NewLine;
 

@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 using Brarolio.Core.DataList;
 using SeldeVo;
-using SeldeVo.MTH610;
+using SeldeVo.MTP61;
 using Wpf_SelvaVio.Plugin;
 
 namespace Wpf_SelvaVio.Devices.MTH610.Settings
@@ -132,64 +132,64 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 
 		protected override void EvidenceChanges()
 		{
-			updDpyBrightness.CheckChanged();
-			updDpyLowTimeout.CheckChanged();
-			updDpyOffTimeout.CheckChanged();
-			cmbDpyLockTimeout.CheckChanged();
-			updLedBrightness.CheckChanged();
-			cmbLedStyle.CheckChanged();
-			cmbBatteryMode.CheckChanged();
-			cmbBatteryType.CheckChanged();
+			DeviceSetting.CheckChanged(updDpyBrightness);
+			DeviceSetting.CheckChanged(updDpyLowTimeout);
+			DeviceSetting.CheckChanged(updDpyOffTimeout);
+			DeviceSetting.CheckChanged(cmbDpyLockTimeout);
+			DeviceSetting.CheckChanged(updLedBrightness);
+			DeviceSetting.CheckChanged(cmbLedStyle);
+			DeviceSetting.CheckChanged(cmbBatteryMode);
+			DeviceSetting.CheckChanged(cmbBatteryType);
 			if(_btAvailable)
-				cmbBtEn.CheckChanged();
+				DeviceSetting.CheckChanged(cmbBtEn);
 		}
 
 		#region UpdateParameters
 
 		void UpdateDisplayBrightness()
 		{
-			updDpyBrightness.SetValue();
+			DeviceSetting.SetValue(updDpyBrightness);
 		}
 
 		void UpdateDisplayLowTimeout()
 		{
-			updDpyLowTimeout.SetValue();
+			DeviceSetting.SetValue(updDpyLowTimeout);
 		}
 
 		void UpdateDisplayOffTimeout()
 		{
-			updDpyOffTimeout.SetValue();
+			DeviceSetting.SetValue(updDpyOffTimeout);
 		}
 
 		void UpdateDisplayLockTimeout()
 		{
-			cmbDpyLockTimeout.SetValue();
+			DeviceSetting.SetValue(cmbDpyLockTimeout);
 		}
 
 		void UpdateLedBrightness()
 		{
-			updLedBrightness.SetValue();
+			DeviceSetting.SetValue(updLedBrightness);
 		}
 
 		void UpdateLedStyle()
 		{
-			cmbLedStyle.SetValue();
+			DeviceSetting.SetValue(cmbLedStyle);
 		}
 
 		void UpdateBatteryMode()
 		{
-			cmbBatteryMode.SetValue();
+			DeviceSetting.SetValue(cmbBatteryMode);
 		}
 
 		void UpdateBatteryType()
 		{
-			cmbBatteryType.SetValue();
+			DeviceSetting.SetValue(cmbBatteryType);
 		}
 
 		void UpdateBt()
 		{
 			if(_btAvailable)
-				cmbBtEn.SetValue();
+				DeviceSetting.SetValue(cmbBtEn);
 		}
 
 		#endregion

@@ -45,10 +45,10 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 			_receiver = _proc.Receiver;
 
 			//Power On Section
-			DeviceSetting.InitializeComboBox(cmbPowrOn, _receiver.Parameters[Receiver.PARAMID_POWERON], false);
+			DeviceSetting.InitializeComboBox(cmbPowrOn, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_PWR_ON], false);
 
 			//Name section
-			DeviceSetting.InitializeTextBox(txtName, _receiver.Parameters[(int)Receiver.ParameterIDs.Name]);
+			InitializeTextBox(txtName, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_NAME]);
 			txtName.MaxLength = _receiver.Name.Size;
 
 			//Channel Memory
@@ -119,9 +119,9 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 					Tag = i
 				});
 			}
-			cmbRfSquelch.Tag = _receiver.Parameters[(int)Receiver.ParameterIDs.RFSquelch];
+			cmbRfSquelch.Tag = _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_SQ_INDEX];
 
-			DeviceSetting.InitializeNumericUpDown(updNoiseSquelch, _receiver.Parameters[(int)Receiver.ParameterIDs.AFNoiseSquelch]);
+			DeviceSetting.InitializeNumericUpDown(updNoiseSquelch, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_NOISE_SQ]);
 
 			//Demodulation mode
 			cmbMode.Items.Clear();
@@ -135,9 +135,9 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 					Tag = i
 				});
 			}
-			cmbMode.Tag = _receiver.Parameters[(int)Receiver.ParameterIDs.DemoIndex];
+			cmbMode.Tag = _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_MODE];
 
-			DeviceSetting.InitializeComboBox(cmbTsq, _receiver.Parameters[(int)Receiver.ParameterIDs.TSQFreqIndex], _proc.DataList.Enums);
+			DeviceSetting.InitializeComboBox(cmbTsq, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TSQ_SEL], _proc.DataList.Enums);
 
 			// EnabledModes needs at least four entries; positions 1 to 3 name the COM1 to COM3
 			// modes.
@@ -145,13 +145,13 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 			lblCom2Ctcss.Text = Mode.GetNameById((Mode.ID)_receiver.EnabledModes[2]) + " CTCSS:";
 			lblCom3Ctcss.Text = Mode.GetNameById((Mode.ID)_receiver.EnabledModes[3]) + " CTCSS:";
 
-			InitCtcss(cmbCom1Ctcss, _receiver.Parameters[(int)Receiver.ParameterIDs.COM1_CTCSSFreqIndex]);
-			InitCtcss(cmbCom2Ctcss, _receiver.Parameters[(int)Receiver.ParameterIDs.COM2_CTCSSFreqIndex]);
+			InitCtcss(cmbCom1Ctcss, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM1_CTCSS_SEL]);
+			InitCtcss(cmbCom2Ctcss, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM2_CTCSS_SEL]);
 			// When the target lacks COM3 CTCSS the combo is never filled, and Apply,
 			// EvidenceChanges and UpdateCom3Ctcss skip it.
-			if (_receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex].IsSupportedByTarget(_device.ProductVer))
+			if (_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL].IsSupportedByTarget(_device.ProductVer))
 			{
-				InitCtcss(cmbCom3Ctcss, _receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex]);
+				InitCtcss(cmbCom3Ctcss, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL]);
 			}
 			else
 			{
@@ -253,50 +253,50 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 			{
 				switch (parameter.ID)
 				{
-					case Receiver.PARAMID_POWERON:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_PWR_ON:
 						UpdatePowerOn();
 						break;
 
-					case (int)Receiver.ParameterIDs.RFSquelch:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_SQ_INDEX:
 						UpdateRfSquelch();
 						break;
 
-					case (int)Receiver.ParameterIDs.AFNoiseSquelch:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_NOISE_SQ:
 						UpdateNoiseSquelch();
 						break;
 
-					case (int)Receiver.ParameterIDs.RXFreq:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ:
 						UpdateTunedFrequency();
 						break;
 
 					// A change to either half of the group/channel pair refreshes both lists and
 					// the frequency.
-					case (int)Receiver.ParameterIDs.ChMemIndex:
-					case (int)Receiver.ParameterIDs.ChMemGroup:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_CHANNEL:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_GROUP:
 						UpdateTunedChannel();
 						break;
 
-					case (int)Receiver.ParameterIDs.DemoIndex:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_MODE:
 						UpdateMode();
 						break;
 
-					case (int)Receiver.ParameterIDs.Name:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_NAME:
 						UpdateName();
 						break;
 
-					case (int)Receiver.ParameterIDs.TSQFreqIndex:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_TSQ_SEL:
 						UpdateTsq();
 						break;
 
-					case (int)Receiver.ParameterIDs.COM1_CTCSSFreqIndex:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_COM1_CTCSS_SEL:
 						UpdateCom1Ctcss();
 						break;
 
-					case (int)Receiver.ParameterIDs.COM2_CTCSSFreqIndex:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_COM2_CTCSS_SEL:
 						UpdateCom2Ctcss();
 						break;
 
-					case (int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex:
+					case SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL:
 						UpdateCom3Ctcss();
 						break;
 				}
@@ -326,16 +326,16 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 		{
 			DeviceSetting.CheckChanged(cmbPowrOn);
 			DeviceSetting.CheckChanged(txtName);
-			DeviceSetting.CheckChanged(updRxFreq, _receiver.Parameters[(int)Receiver.ParameterIDs.RXFreq]);
-			DeviceSetting.CheckChanged(cmbGr, _receiver.Parameters[(int)Receiver.ParameterIDs.ChMemGroup]);
-			DeviceSetting.CheckChanged(cmbCh, _receiver.Parameters[(int)Receiver.ParameterIDs.ChMemIndex]);
+			DeviceSetting.CheckChanged(updRxFreq, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ]);
+			DeviceSetting.CheckChanged(cmbGr, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_GROUP]);
+			DeviceSetting.CheckChanged(cmbCh, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_CHANNEL]);
 			DeviceSetting.CheckChanged(cmbRfSquelch);
 			DeviceSetting.CheckChanged(updNoiseSquelch);
 			DeviceSetting.CheckChanged(cmbMode);
 			DeviceSetting.CheckChanged(cmbTsq);
 			DeviceSetting.CheckChanged(cmbCom1Ctcss);
 			DeviceSetting.CheckChanged(cmbCom2Ctcss);
-			if (_receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex].IsSupportedByTarget(_device.ProductVer))
+			if (_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL].IsSupportedByTarget(_device.ProductVer))
 			{
 				DeviceSetting.CheckChanged(cmbCom3Ctcss);
 			}
@@ -384,12 +384,12 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
 		private void UpdateTunedFrequency()
 		{
-			DeviceSetting.SetValue(updRxFreq, _receiver.Parameters[(int)Receiver.ParameterIDs.RXFreq]);
+			DeviceSetting.SetValue(updRxFreq, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ]);
 		}
 
 		private void UpdateTunedChannel()
 		{
-			DeviceSetting.SetValue(updRxFreq, _receiver.Parameters[(int)Receiver.ParameterIDs.RXFreq]);
+			DeviceSetting.SetValue(updRxFreq, _receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ]);
 
 			_chMemHelper.SetGroupChannel(cmbGr, _receiver.TunedChannel.Group);
 
@@ -462,7 +462,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
 		private void UpdateCom3Ctcss()
 		{
-			if (_receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex].IsSupportedByTarget(_device.ProductVer))
+			if (_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL].IsSupportedByTarget(_device.ProductVer))
 			{
 				DeviceSetting.SetValue(cmbCom3Ctcss);
 			}
@@ -564,7 +564,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 			changed |= UpdateParameter(cmbTsq);
 			changed |= UpdateParameter(cmbCom1Ctcss);
 			changed |= UpdateParameter(cmbCom2Ctcss);
-			if (_receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex].IsSupportedByTarget(_device.ProductVer))
+			if (_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL].IsSupportedByTarget(_device.ProductVer))
 			{
 				changed |= UpdateParameter(cmbCom3Ctcss);
 			}
@@ -590,7 +590,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 		private void OnTmrReadFreq_Tick(object sender, EventArgs e)
 		{
 			//Get TunedFreq from device to refresh updated TunedFreq.
-			_proc.SendCmd_DataListReadData(_receiver.Parameters[(int)Receiver.ParameterIDs.RXFreq]);
+			_proc.SendCmd_DataListReadData(_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ]);
 
 			if (++_freqReadCount == 5)
 				_tmrReadFreq.Stop();
@@ -644,7 +644,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
 				//Also to update tuned frequency, wait for a while and re-read tuned frequency.
 				System.Threading.Thread.Sleep(500);
-				_proc.SendCmd_DataListReadData(_receiver.Parameters[(int)Receiver.ParameterIDs.RXFreq]);
+				_proc.SendCmd_DataListReadData(_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_TUNED_FREQ]);
 
 				return true;
 			}
@@ -674,7 +674,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 			{
 				// Row heights stay as they were if DemoIndex points outside EnabledModes or
 				// reading it fails, since the exception is swallowed.
-				int demoMode = _receiver.EnabledModes[_receiver.Parameters[(int)Receiver.ParameterIDs.DemoIndex].GetIntValue()];
+				int demoMode = _receiver.EnabledModes[_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_MODE].GetIntValue()];
 				if (demoMode == 23) //NFM: 23(0x17)
 				{
 					this.rowTsq.Height = (GridLength)this.Resources["SettingsGridRowHeight"];
@@ -691,22 +691,22 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 		{
 			try
 			{
-				int demoMode = _receiver.EnabledModes[_receiver.Parameters[(int)Receiver.ParameterIDs.DemoIndex].GetIntValue()];
+				int demoMode = _receiver.EnabledModes[_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_MODE].GetIntValue()];
 				switch ((Mode.ID)demoMode)
 				{
-					case Mode.ID.eNFM:
+					case Mode.ID.ENS_NB:
 						this.rowCom1Ctcss.Height = new GridLength(0);
 						this.rowCom2Ctcss.Height = new GridLength(0);
 						this.rowCom3Ctcss.Height = new GridLength(0);
 						break;
 
-					case Mode.ID.eUHFU1://COM1
+					case Mode.ID.COM_ENS_50K://COM1
 						this.rowCom1Ctcss.Height = (GridLength)this.Resources["SettingsGridRowHeight"];
 						this.rowCom2Ctcss.Height = new GridLength(0);
 						this.rowCom3Ctcss.Height = new GridLength(0);
 						break;
 
-					case Mode.ID.eUHFU2://COM2
+					case Mode.ID.COM_ENS_25K://COM2
 						this.rowCom1Ctcss.Height = new GridLength(0);
 						this.rowCom2Ctcss.Height = (GridLength)this.Resources["SettingsGridRowHeight"];
 						this.rowCom3Ctcss.Height = new GridLength(0);
@@ -714,10 +714,10 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
 					// The COM3 row is shown only when the target supports it; otherwise its height
 					// is left as it was.
-					case Mode.ID.eChanEco://COM3
+					case Mode.ID.COM_ENS_12K5://COM3
 						this.rowCom1Ctcss.Height = new GridLength(0);
 						this.rowCom2Ctcss.Height = new GridLength(0);
-						if (_receiver.Parameters[(int)Receiver.ParameterIDs.COM3_CTCSSFreqIndex].IsSupportedByTarget(_device.ProductVer))
+						if (_receiver.Parameters[SeldeVo.RPU500.DataId.UserBasic.RX_COM3_CTCSS_SEL].IsSupportedByTarget(_device.ProductVer))
 						{
 							this.rowCom3Ctcss.Height = (GridLength)this.Resources["SettingsGridRowHeight"];
 						}

@@ -42,7 +42,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
 
             foreach (InputSlot inputSlot in processor.InputSlots)
             {
-                if (inputSlot.SlotDetectionState == SlotDetectionState.Connected)
+                if (inputSlot.SlotDetectionState == SlotDetectionState.Detected)
                 {
                     BoardInfoItems.Add(new BoardInfoViewModel(inputSlot.Label, inputSlot.ID.Model, inputSlot.Serial.Value, inputSlot.OlBoard.Value, Formatter.HwRev(inputSlot.ID)));
                 }
@@ -50,7 +50,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
 
             foreach (OutputSlot outputSlot in processor.OutputSlots)
             {
-                if (outputSlot.SlotDetectionState == SlotDetectionState.Connected)
+                if (outputSlot.SlotDetectionState == SlotDetectionState.Detected)
                 {
                     BoardInfoItems.Add(new BoardInfoViewModel(outputSlot.Label, outputSlot.ID.Model, outputSlot.Serial.Value, outputSlot.OlBoard.Value, Formatter.HwRev(outputSlot.ID)));
                 }
@@ -71,9 +71,9 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             // These boards come from processor parameters and have no serial. Each cast throws if
             // the parameter holds another type. Revisions print as two uppercase hex digits, so 10
             // becomes "0A".
-            BoardInfoItems.Add(new BoardInfoViewModel("A2B", "", "", ((StringParameter)processor.Parameters[ParameterId.BoardProductName]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.BoardRevision]).Value:X02}"));
-            BoardInfoItems.Add(new BoardInfoViewModel("Matrix", "", "", ((StringParameter)processor.Parameters[ParameterId.MainBoardProdName]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.MainBoardBuildVersion]).Value:X02}"));
-            BoardInfoItems.Add(new BoardInfoViewModel("Panel", processor.Parent.DeviceID.Model, "", ((StringParameter)processor.Parameters[ParameterId.UiBoardProdName]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.UIProductionHwrevision]).Value:X02}"));
+            BoardInfoItems.Add(new BoardInfoViewModel("A2B", "", "", ((StringParameter)processor.Parameters[ParameterId.A2B_SN]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.A2B_HW_REV]).Value:X02}"));
+            BoardInfoItems.Add(new BoardInfoViewModel("Matrix", "", "", ((StringParameter)processor.Parameters[ParameterId.MAT3XX_SN]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.MAT3XX_HW_REV]).Value:X02}"));
+            BoardInfoItems.Add(new BoardInfoViewModel("Panel", processor.Parent.DeviceID.Model, "", ((StringParameter)processor.Parameters[ParameterId.MB_OL_BOARD]).Value, $"{((UInt8Parameter)processor.Parameters[ParameterId.MB_HW_REV_BOARD]).Value:X02}"));
 
         }
     }

@@ -104,15 +104,15 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             {
                 // The LED brush changes only while the slot is present. Otherwise it keeps the
                 // grey set in the constructor.
-                if (InputSlot.SlotDetectionState == SlotDetectionState.Present)
+                if (InputSlot.SlotDetectionState == SlotDetectionState.Detected)
                 {
                     PowerOnButtonLedColor = x switch
                     {
                         InputLedColor.Red => Brushes.Red,
                         InputLedColor.Green => Brushes.Green,
                         InputLedColor.Blue => Brushes.Blue,
-                        InputLedColor.LedOffGreen => LiveInputViewModel.LedOffGreenBrush,
-                        InputLedColor.LedOffBlue => LiveInputViewModel.LedOffBlueBrush,
+                        InputLedColor.OffGreen => LiveInputViewModel.LedOffGreenBrush,
+                        InputLedColor.OffBlue => LiveInputViewModel.LedOffBlueBrush,
                         _ => LiveInputViewModel.LedOffBrush,
                     };
                 }
@@ -121,10 +121,10 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             // Any other slot type leaves IconSource null.
             switch (InputSlot.InputSlotType)
             {
-                case InputSlotType.RF:
+                case InputSlotType.Rf:
                     IconSource = new Uri("pack://application:,,,/Devices/MATF/Images/RF_Icon.svg");
                     break;
-                case InputSlotType.FIBER:
+                case InputSlotType.Optical:
                     IconSource = new Uri("pack://application:,,,/Devices/MATF/Images/Fiber_Icon.svg");
                     break;
             }
@@ -133,9 +133,9 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             SlotType = InputSlot.SlotDetectionState != SlotDetectionState.NotPresent
                 ? InputSlot.InputBoardType switch
                 {
-                    InputBoardType.InputBoardType_RF => "RF",
-                    InputBoardType.InputBoardType_Fiber => "OPT",
-                    InputBoardType.InputBoardType_Fiber_MUX => "OPT+MUX",
+                    InputBoardType.IB1XX => "RF",
+                    InputBoardType.IB2XX => "OPT",
+                    InputBoardType.IB2XX_M => "OPT+MUX",
                     _ => "?",
                 }
                 : "";
@@ -144,7 +144,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             // ApplyAsync therefore check Present before touching them.
             switch (InputSlot.SlotDetectionState)
             {
-                case SlotDetectionState.Present:
+                case SlotDetectionState.Detected:
                     Name = new StringParameterViewModel(InputSlot.Name);
                     _disposables.Add(Name);
 
@@ -181,14 +181,14 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
                             .Subscribe(x =>
                             {
                                 // Selectability is toggled only for boost values from
-                                // DcType_15V_LOW through DcType_48V_HIGH. Each one is indexed by
+                                // HMinus through Hh. Each one is indexed by
                                 // its enum value, so Boost.Items must be ordered by DL_DcType
                                 // value.
                                 bool allowed = x.EventArgs.Contains(_slotId);
-                                for (DL_DcType dc = DL_DcType.DcType_15V_LOW; dc <= DL_DcType.DcType_48V_HIGH; dc++)
+                                for (DL_DcType dc = DL_DcType.HMinus; dc <= DL_DcType.Hh; dc++)
                                     Boost.Items[(int)dc].IsSelectable = allowed;
                             })
-                            .DisposeWith(_disp);
+                            .DisposeWith(_disposables);
 
                         // Send new booster when changed.
                         _disposables.Add(this.WhenAnyValue(x => x.Boost.Value)
@@ -252,7 +252,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
                                     OpticalPowerB = "-";
                                 }
                             })
-                            .DisposeWith(_disp);
+                            .DisposeWith(_disposables);
                     }
                     break;
 
@@ -271,11 +271,11 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
         private string FormatDiagnosticVoltage(bool on, DL_DcType dc, ushort voltage, bool isA)
         {
             // A reading is shown only while the slot is on and the boost is a real level up to
-            // DcType_48V_HIGH. The 12V/15V LOW levels are reported only on side A, and the 12V/15V
-            // HIGH levels only on side B. Any other combination shows "-".
-            if (!on || dc <= DL_DcType.DcType_OFF || dc > DL_DcType.DcType_48V_HIGH ||
-                (dc == DL_DcType.DcType_12V_LOW || dc == DL_DcType.DcType_15V_LOW) && !isA ||
-                (dc == DL_DcType.DcType_12V_HIGH || dc == DL_DcType.DcType_15V_HIGH) && isA)
+            // Hh. The A- and H- types feed only side A, and the -B and -H types only side B.
+            // Any other combination shows "-".
+            if (!on || dc <= DL_DcType.None || dc > DL_DcType.Hh ||
+                (dc == DL_DcType.AMinus || dc == DL_DcType.HMinus) && !isA ||
+                (dc == DL_DcType.MinusB || dc == DL_DcType.MinusH) && isA)
                 return "-";
 
             // The raw reading is divided by 1000 before formatting, e.g. 12000 becomes 12.0.
@@ -286,9 +286,9 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
         {
             // Uses the same visibility rules as FormatDiagnosticVoltage, so voltage and current
             // always show "-" together.
-            if (!on || dc <= DL_DcType.DcType_OFF || dc > DL_DcType.DcType_48V_HIGH ||
-                (dc == DL_DcType.DcType_12V_LOW || dc == DL_DcType.DcType_15V_LOW) && !isA ||
-                (dc == DL_DcType.DcType_12V_HIGH || dc == DL_DcType.DcType_15V_HIGH) && isA)
+            if (!on || dc <= DL_DcType.None || dc > DL_DcType.Hh ||
+                (dc == DL_DcType.AMinus || dc == DL_DcType.HMinus) && !isA ||
+                (dc == DL_DcType.MinusB || dc == DL_DcType.MinusH) && isA)
                 return "-";
 
             return Plugin.Formatter.Current(current, 2);
@@ -296,7 +296,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
 
         public void RevertChanges()
         {
-            if (InputSlot.SlotDetectionState == SlotDetectionState.Present)
+            if (InputSlot.SlotDetectionState == SlotDetectionState.Detected)
             {
                 Name.RevertChanges();
                 IsOn.RevertChanges();
@@ -314,7 +314,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings.ViewModels
             // The result is true if at least one parameter store returned true. A refused ON
             // change does not make it false by itself.
             bool success = false;
-            if (InputSlot.SlotDetectionState == SlotDetectionState.Present)
+            if (InputSlot.SlotDetectionState == SlotDetectionState.Detected)
             {
                 success |= Name.Store(Processor);
 

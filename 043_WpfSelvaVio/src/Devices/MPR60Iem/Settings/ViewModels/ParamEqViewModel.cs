@@ -4,6 +4,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
+using Norberio.Common.Data;
 using Wpf_SelvaVio.ViewModels;
 using SeldeVo.MPR60Iem;
 using SeldeVo.MPR60Iem.Data;
@@ -12,8 +13,8 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 {
     /// <summary>
     /// Displayed gain for one band. It reads 0 whenever the device's EQ mode, not the edited one,
-    /// is Flat. Otherwise it mirrors the edited gain. Both subscriptions are released through
-    /// _disp.
+    /// is Bypass. Otherwise it mirrors the edited gain. Both subscriptions are released through
+    /// _disposables.
     /// </summary>
     public class EqGainViewModel : ViewModelBase
     {
@@ -54,7 +55,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 
             this.WhenAnyValue(x => x.EqModeViewModel.Parameter.Value, x => x.GainParameterViewModel.Value).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x =>
             {
-                if (x.Item1 == DL_EqMode.Flat)
+                if (x.Item1 == DL_EqMode.ByPass)
                 {
                     Value = 0;
                 }
@@ -62,12 +63,12 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
                 {
                     Value = x.Item2;
                 }
-            }).DisposeWith(_disp);
+            }).DisposeWith(_disposables);
 
             this.WhenAnyValue(x => x.GainParameterViewModel.IsChanged).ObserveOn(RxApp.MainThreadScheduler).Subscribe(x =>
             {
                 IsChanged = x;
-            }).DisposeWith(_disp);
+            }).DisposeWith(_disposables);
         }
     }
 
@@ -110,20 +111,49 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
             private set;
         } = new List<NumericParameterViewModel<ushort>>();
 
+        /// <summary>
+        /// EQ mode, then per band the gain and frequency of element n of the two EQ arrays; the
+        /// availability and edit flags follow the unit's operation mode and the edited EQ mode.
+        /// </summary>
+        internal override void Initialize(Proc processor)
+        {
+            base.Initialize(processor);
+
+            EqMode = new EnumParameterViewModel<DL_EqMode>(Processor.Parameters[ParameterId.AUDIO_EQ_MODE] as EnumParameter<DL_EqMode>);
+            _disposables.Add(EqMode);
+
+            for (uint i = 0; i < 8; i++)
+            {
+                var gain = new NumericParameterViewModel<float>(Processor.Parameters[ParameterId.AUDIO_EQ_GAIN + i] as FloatParameter);
+                _disposables.Add(gain);
+                Gain.Add(new EqGainViewModel(gain, EqMode));
+                _disposables.Add(Gain[Gain.Count - 1]);
+
+                var freq = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.AUDIO_EQ_FREQ + i] as UInt16Parameter);
+                _disposables.Add(freq);
+                Frequencies.Add(freq);
+            }
+
+            var opMode = Processor.Parameters[ParameterId.MISC_OP_MODE] as EnumParameter<DL_OpMode>;
+            _disposables.Add(opMode.WhenAnyValue(x => x.Value).ObserveOn(RxApp.MainThreadScheduler).Subscribe(HandleOpMode));
+            _disposables.Add(this.WhenAnyValue(x => x.EqMode.Value).ObserveOn(RxApp.MainThreadScheduler).Subscribe(HandleEqMode));
+        }
+
         private void HandleOpMode(DL_OpMode x)
         {
-            IsEqNotAvailable = x == DL_OpMode.Transmitter;
+            // This version has no transmitter operation mode: only a mode it does not know has no EQ.
+            IsEqNotAvailable = !Enum.IsDefined(typeof(DL_OpMode), x);
         }
 
         /// <summary>
-        /// Gains are reverted only when the mode, after its own revert, is UserDefined. In any
+        /// Gains are reverted only when the mode, after its own revert, is User. In any
         /// other mode the gain edits stay in place.
         /// </summary>
         public void RevertChanges()
         {
             EqMode.RevertChanges();
 
-            if (EqMode.Value == DL_EqMode.UserDefined)
+            if (EqMode.Value == DL_EqMode.User)
             {
                 foreach (var gain in Gain)
                 {
@@ -133,7 +163,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
         }
 
         /// <summary>
-        /// EqMode is stored first. Gains are written only when the edited mode is UserDefined, so
+        /// EqMode is stored first. Gains are written only when the edited mode is User, so
         /// gain edits made under another mode are never sent. The |= runs every Store.
         /// </summary>
         public bool Apply()
@@ -142,7 +172,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 
             result |= EqMode.Store(Processor);
 
-            if (EqMode.Value == DL_EqMode.UserDefined)
+            if (EqMode.Value == DL_EqMode.User)
             {
                 foreach (var gain in Gain)
                 {
@@ -155,7 +185,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 
         private void HandleEqMode(DL_EqMode x)
         {
-            IsEqEditEnabled = x == DL_EqMode.UserDefined;
+            IsEqEditEnabled = x == DL_EqMode.User;
         }
     }
 }

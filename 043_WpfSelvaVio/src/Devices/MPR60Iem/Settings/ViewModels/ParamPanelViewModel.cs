@@ -61,58 +61,58 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
             // Each lookup uses an "as" cast, so a parameter of a different type passes null to the
             // view model instead of throwing at the cast. Every view model goes into _disposables
             // so it is disposed along with this panel.
-            DpyBrightness = new EnumParameterViewModel<DL_DpyBr>(Processor.Parameters[ParameterId.iemDpyBrightness] as EnumParameter<DL_DpyBr>);
+            DpyBrightness = new EnumParameterViewModel<DL_DpyBr>(Processor.Parameters[ParameterId.MISC_DPY_BRIGHTNESS] as EnumParameter<DL_DpyBr>);
             _disposables.Add(DpyBrightness);
 
-            DpyLowTimeout = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.iemDpyLowTimeout] as UInt16Parameter);
+            DpyLowTimeout = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.MISC_DPY_LOW_TIMEOUT] as UInt16Parameter);
             _disposables.Add(DpyLowTimeout);
 
-            DpyOffTimeout = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.iemDpyOffTimeout] as UInt16Parameter);
+            DpyOffTimeout = new NumericParameterViewModel<ushort>(Processor.Parameters[ParameterId.MISC_DPY_OFF_TIMEOUT] as UInt16Parameter);
             _disposables.Add(DpyOffTimeout);
 
-            DpyDirection = new EnumParameterViewModel<DL_DpyDirection>(Processor.Parameters[ParameterId.iemDpyDirection] as EnumParameter<DL_DpyDirection>);
+            DpyDirection = new EnumParameterViewModel<DL_DpyDirection>(Processor.Parameters[ParameterId.MISC_DPY_DIRECTION] as EnumParameter<DL_DpyDirection>);
             _disposables.Add(DpyDirection);
 
-            LockTimeout = new EnumParameterViewModel<DL_DpyLockTimeout>(Processor.Parameters[ParameterId.iemDpyLockTimeout] as EnumParameter<DL_DpyLockTimeout>);
+            LockTimeout = new EnumParameterViewModel<DL_DpyLockTimeout>(Processor.Parameters[ParameterId.MISC_DPY_LOCK_TIMEOUT] as EnumParameter<DL_DpyLockTimeout>);
             _disposables.Add(LockTimeout);
 
-            LedStyle = new EnumParameterViewModel<DL_Ledstyle>(Processor.Parameters[ParameterId.iemLedstyle] as EnumParameter<DL_Ledstyle>);
+            LedStyle = new EnumParameterViewModel<DL_Ledstyle>(Processor.Parameters[ParameterId.MISC_LED_STYLE] as EnumParameter<DL_Ledstyle>);
             _disposables.Add(LedStyle);
 
-            LedBrightness = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.iemLedBrightness] as UInt8Parameter);
+            LedBrightness = new NumericParameterViewModel<byte>(Processor.Parameters[ParameterId.MISC_LED_BRIGHTNESS] as UInt8Parameter);
             _disposables.Add(LedBrightness);
 
-            LedTop = new EnumParameterViewModel<DL_LedTop>(Processor.Parameters[ParameterId.iemLedTop] as EnumParameter<DL_LedTop>);
+            LedTop = new EnumParameterViewModel<DL_LedTop>(Processor.Parameters[ParameterId.MISC_LED_TOP] as EnumParameter<DL_LedTop>);
             _disposables.Add(LedTop);
 
-            // IFB quick menus drop the band-and-group and group entries. The same pair is removed
-            // from the 3-channel IFB menu below.
-            QuickMenuIfb = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.iemQuickMenuIfb] as EnumParameter<DL_QuickMenu>);
+            // IFB quick menus drop the channel editing and channel scroll entries. The same pair is
+            // removed from the 3-channel IFB menu below.
+            QuickMenuIfb = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.MISC_QUICK_MENU_0] as EnumParameter<DL_QuickMenu>);
             _disposables.Add(QuickMenuIfb);
-            QuickMenuIfb.Items.Remove(QuickMenuIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_BandAndGroup));
-            QuickMenuIfb.Items.Remove(QuickMenuIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_Group));
+            QuickMenuIfb.Items.Remove(QuickMenuIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.ChSel));
+            QuickMenuIfb.Items.Remove(QuickMenuIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.ChScroll));
 
-            // IEM quick menus, normal and LL, drop only the Central entry.
-            QuickMenuIem = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.iemQuickMenuIem] as EnumParameter<DL_QuickMenu>);
+            // IEM quick menus, normal and LL, drop only the 3ch-IFB subchannel scroll entry.
+            QuickMenuIem = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.MISC_QUICK_MENU_1] as EnumParameter<DL_QuickMenu>);
             _disposables.Add(QuickMenuIem);
-            QuickMenuIem.Items.Remove(QuickMenuIem.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_Central));
+            QuickMenuIem.Items.Remove(QuickMenuIem.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu._3ifbScroll));
 
-            QuickMenuIemLL = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.iemQuickMenuIemLL] as EnumParameter<DL_QuickMenu>);
+            QuickMenuIemLL = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.MISC_QUICK_MENU_2] as EnumParameter<DL_QuickMenu>);
             _disposables.Add(QuickMenuIemLL);
-            QuickMenuIemLL.Items.Remove(QuickMenuIemLL.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_Central));
+            QuickMenuIemLL.Items.Remove(QuickMenuIemLL.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu._3ifbScroll));
 
-            QuickMenu3chIfb = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.iemQuickMenu3chIfb] as EnumParameter<DL_QuickMenu>);
-            QuickMenu3chIfb.Items.Remove(QuickMenu3chIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_BandAndGroup));
-            QuickMenu3chIfb.Items.Remove(QuickMenu3chIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.DL_QMenu_Group));
+            QuickMenu3chIfb = new EnumParameterViewModel<DL_QuickMenu>(Processor.Parameters[ParameterId.MISC_QUICK_MENU_3] as EnumParameter<DL_QuickMenu>);
+            QuickMenu3chIfb.Items.Remove(QuickMenu3chIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.ChSel));
+            QuickMenu3chIfb.Items.Remove(QuickMenu3chIfb.Items.FirstOrDefault(x => x.Value == (int)DL_QuickMenu.ChScroll));
             _disposables.Add(QuickMenu3chIfb);
 
-            QuickScanMode = new EnumParameterViewModel<DL_ScanMode>(Processor.Parameters[ParameterId.iemQuickScanMode] as EnumParameter<DL_ScanMode>);
+            QuickScanMode = new EnumParameterViewModel<DL_ScanMode>(Processor.Parameters[ParameterId.MISC_SCAN_MODE] as EnumParameter<DL_ScanMode>);
             _disposables.Add(QuickScanMode);
 
-            BatteryType = new EnumParameterViewModel<DL_BatteryType>(Processor.Parameters[ParameterId.iemBatteryType] as EnumParameter<DL_BatteryType>);
+            BatteryType = new EnumParameterViewModel<DL_BatteryType>(Processor.Parameters[ParameterId.BATTERY_BATTERY_TYPE] as EnumParameter<DL_BatteryType>);
             _disposables.Add(BatteryType);
 
-            BatteryModel = new EnumParameterViewModel<DL_BatteryModel>(Processor.Parameters[ParameterId.iemBatteryModel] as EnumParameter<DL_BatteryModel>);
+            BatteryModel = new EnumParameterViewModel<DL_BatteryModel>(Processor.Parameters[ParameterId.MISC_BATTERY_MODEL] as EnumParameter<DL_BatteryModel>);
             _disposables.Add(BatteryModel);
 
             // The model list is narrowed once, from the battery type held when Initialize runs.
@@ -120,56 +120,56 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
             // type not named below keeps the full model list.
             switch (BatteryType.Parameter.Value)
             {
-                // Both AA types offer no battery model at all.
-                case  DL_BatteryType.DL_BattType_1_4_AA:
-                case  DL_BatteryType.DL_BattType_3_4_AA:
+                // Unknown and None/USB offer no battery model at all.
+                case  DL_BatteryType.Unknown:
+                case  DL_BatteryType.NoneUsb:
                 {
                     BatteryModel.Items.Clear();
                     break;  
                 }
-                // Li-Ion drops the three "H" models and GP_52H, keeping the "S" and "T" models.
-                case DL_BatteryType.DL_BattType_LiIon_MG:
+                // AA drops the three lithium models, keeping the AA cell models.
+                case DL_BatteryType.Aa:
                 {
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_85H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_GP_85H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_GP_52H));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumPack));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumPackXl));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumAa));
                     break;
                 }
 
-                // LiPo keeps NP_85H and GP_85H and drops GP_52H together with all "S" and "T"
+                // Lithium pack keeps MPRLBP and LBPXL and drops AA Ion-Li together with all AA cell
                 // models.
-                case DL_BatteryType.DL_BattType_LiPo_Zin:
+                case DL_BatteryType.LithiumPack:
                 {
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_GP_52H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_1000S));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_380S));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_4800T));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_1000S9));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_600S9));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_3800S9));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumAa));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Alkaline));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Eneloop));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Ladda));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LiEnergizer));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LiVarta));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LifeNice));
                     break;
                 }
-                // LiFePO4 drops every model the other cases drop one by one, so only choices
+                // Lithium AA drops every model the other cases drop one by one, so only choices
                 // outside these nine remain.
-                case DL_BatteryType.DL_BattType_AA_LiFePO4:
+                case DL_BatteryType.LithiumAa:
                 {
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_85H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_GP_85H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_GP_52H));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_1000S));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_380S));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_4800T));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_1000S9));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_600S9));
-                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.DL_BattModel_NP_3800S9));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumPack));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumPackXl));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LithiumAa));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Alkaline));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Eneloop));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.Ladda));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LiEnergizer));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LiVarta));
+                    BatteryModel.Items.Remove(BatteryModel.Items.FirstOrDefault(x => x.Value == (int)DL_BatteryModel.LifeNice));
                     break;
                 }
             }
 
-            AntennaAdvice = new BoolParameterViewModel(Processor.Parameters[ParameterId.rcvrAntennaAdvice] as BoolParameter);
+            AntennaAdvice = new BoolParameterViewModel(Processor.Parameters[ParameterId.MISC_ANTENNA_SUGGESTION_DIS] as BoolParameter);
             _disposables.Add(AntennaAdvice);
 
-            MainPageView = new BoolParameterViewModel(Processor.Parameters[ParameterId.iemMainPageView] as BoolParameter);
+            MainPageView = new BoolParameterViewModel(Processor.Parameters[ParameterId.MISC_MAIN_VIEW_MODE] as BoolParameter);
             _disposables.Add(MainPageView);
         }
 

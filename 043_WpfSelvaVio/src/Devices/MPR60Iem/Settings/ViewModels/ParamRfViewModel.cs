@@ -49,7 +49,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 				0);
 			_disposables.Add(TunableChannelViewModel);
 
-			AntennaTipParameter = Processor.Parameters[ParameterId.RfDLGetAntennaTip] as StringParameter;
+			AntennaTipParameter = Processor.Parameters[ParameterId.RF_ANTENNA_TIP] as StringParameter;
 			this
 				.WhenAnyValue(x => x.AntennaTipParameter.Value)
 				.ObserveOn(RxApp.MainThreadScheduler)
@@ -71,38 +71,38 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings.ViewModels
 				});
 
 			IfbLegacy = new EnumParameterViewModel<DL_IfbLegacy>(
-				Processor.Parameters[ParameterId.RfDLGetIfbLegacy] as EnumParameter<DL_IfbLegacy>);
+				Processor.Parameters[ParameterId.AUDIO_IFB_LEGACY] as EnumParameter<DL_IfbLegacy>);
 			_disposables.Add(IfbLegacy);
 			// Default items are cleared so the list offers exactly these values in this order: the
 			// numbered entries first, then the rest.
 			IfbLegacy.Items.Clear();
-			IfbLegacy.AddItem(DL_IfbLegacy.Off);        // 0
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy01);   // 1
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy02);   // 2
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy05);   // 5
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy06);   // 6
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy09);   // 9
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy10);   // 10
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy03);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy04);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy07);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy08);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy11);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy12);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy13);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy14);
-			IfbLegacy.AddItem(DL_IfbLegacy.Legacy15);
+			IfbLegacy.AddItem(DL_IfbLegacy.AutoSetup);        // 0
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx6EnsWb);   // 1
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx6EnsNb);   // 2
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4EnrWb);   // 5
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4EnrNb);   // 6
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4EncWb);   // 9
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4EncNb);   // 10
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx6JnsWb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx6JnsNb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4JnrWb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4JnrNb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4JncWb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Tx4JncNb);
+			IfbLegacy.AddItem(DL_IfbLegacy.Sen);
+			IfbLegacy.AddItem(DL_IfbLegacy.Evo);
+			IfbLegacy.AddItem(DL_IfbLegacy.MtkMpr50Ifb);
 
 			FreqPlan = new EnumParameterViewModel<DL_FreqPlan>(
-				Processor.Parameters[ParameterId.RfFreqPlan] as EnumParameter<DL_FreqPlan>);
+				Processor.Parameters[ParameterId.MISC_FREQ_PLAN] as EnumParameter<DL_FreqPlan>);
 			_disposables.Add(FreqPlan);
 			// Null or empty preset and label text both show as "-".
 			FreqPlanTitle = new ReadOnlyStringParameterViewModel<string>(
-				Processor.Parameters[ParameterId.MainLctnPreset] as StringParameter,
+				Processor.Parameters[ParameterId.MISC_FREQ_PLAN_TITLE] as StringParameter,
 				x => string.IsNullOrEmpty(x) ? "-" : x);
 			_disposables.Add(FreqPlanTitle);
 			FreqPlanDescription = new ReadOnlyStringParameterViewModel<string>(
-				Processor.Parameters[ParameterId.MainLctnLabel] as StringParameter,
+				Processor.Parameters[ParameterId.MISC_FREQ_PLAN_DESCR] as StringParameter,
 				x => string.IsNullOrEmpty(x) ? "-" : x);
 			_disposables.Add(FreqPlanDescription);
 		}
