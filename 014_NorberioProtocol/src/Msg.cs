@@ -270,7 +270,8 @@ namespace Norberio.Protocol
             ERROR_IDENTIFY,
             UNHANDLED_CMD,
             /// <summary>
-            /// No reply came in time; the screens show no box for it.
+            /// No reply came in time; the screens show no box for it. Nothing in this version
+            /// reports it yet (a reply timeout is the connection's Timeout event).
             /// </summary>
             Timeout,
             DeviceReplyTimeout = Timeout

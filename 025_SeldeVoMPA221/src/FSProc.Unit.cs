@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Norberio.Common.Exceptions;
 using Norberio.Protocol;
 
@@ -19,6 +20,15 @@ namespace SeldeVo.MPA221
         public DrainCurrents Currents { get; private set; }
         public Display Display { get; private set; }
         public bool IsPanelLocked { get; private set; }
+        public PwrLimit PowerLinit { get; private set; }
+
+        /// <summary>
+        /// Errors of the unit: it answers on address 0, which it shares with TX1.
+        /// </summary>
+        public Errors Errors
+        {
+            get { return Transmitters[(int)TX.TX1].Errors; }
+        }
 
         public Version AppVersion
         {
@@ -33,6 +43,7 @@ namespace SeldeVo.MPA221
             VoltMonitor = new Voltages(_endianness);
             Currents = new DrainCurrents(_endianness);
             Display = new Display(_endianness);
+            PowerLinit = new PwrLimit(_endianness);
         }
 
         /// <summary>
@@ -71,6 +82,11 @@ namespace SeldeVo.MPA221
                 case NETv2Msg.Cmd.DISPLAY:
                     Display.SetFromPayload(msg.Payload, 0);
                     return true;
+                case NETv2Msg.Cmd.PWR_LIMIT:
+                    if (msg.SubCommand != NETv2Msg.SubCmd.PWR_LIMIT_NAME && msg.SubCommand != NETv2Msg.SubCmd.PWR_LIMIT_DATA)
+                        return false;
+                    PowerLinit.SetFromPayload(msg.Payload, 1);
+                    return true;
                 case NETv2Msg.Cmd.LOCK:
                     if (msg.PayloadSize != 1)
                         throw new MsgPayloadSizeException("Lock: invalid payload data length.");
@@ -89,6 +105,12 @@ namespace SeldeVo.MPA221
             SendCmd_ReadPwrSupplySrc();
             SendCmd_ReadDisplay();
             SendCmd_ReadRemoteLock();
+            for (int t = 0; t < PwrLimit.TAB_SIZE; t++)
+            {
+                ((NetV2CmdSender)_sender).SendCmd_ReadPwrLimitName(t);
+                for (int r = 0; r < PwrLimit.RECORD_NUM; r++)
+                    ((NetV2CmdSender)_sender).SendCmd_ReadPwrLimitData(t, r);
+            }
         }
 
         public void SendCmd_ReadConfig()
@@ -131,6 +153,11 @@ namespace SeldeVo.MPA221
             ((NetV2CmdSender)_sender).SendCmd_WriteDisplay(timeout, contrast);
         }
 
+        public void SendCmd_WriteMessage(string text)
+        {
+            ((NetV2CmdSender)_sender).SendCmd_WriteMessage(text);
+        }
+
         public void SendCmd_ReadRemoteLock()
         {
             ((NetV2CmdSender)_sender).SendCmd_ReadRemoteLock();
@@ -171,11 +198,13 @@ namespace SeldeVo.MPA221
 
             public double MinFreqMHz { get { return _min.FreqHz / 1e6; } }
             public double MaxFreqMHz { get { return _max.FreqHz / 1e6; } }
+            public U16Data Boards { get; private set; }
 
             public Config(WDevice.Endianness endianness) : base(endianness)
             {
                 _min = new TunedFreq(endianness);
                 _max = new TunedFreq(endianness);
+                Boards = new U16Data(endianness);
             }
 
             public void SetFromPayload(byte[] data, int index)
@@ -186,6 +215,65 @@ namespace SeldeVo.MPA221
                 // tuned frequency as the transmitters send it
                 _min.SetFromPayload(data, index);
                 _max.SetFromPayload(data, index + 3);
+                // layout not in the code: the number of amplifier boards may follow as a 16-bit
+                // value
+                if (data.Length - index >= PAYLOAD_SIZE + 2)
+                    Boards.SetFromPayload(data, index + PAYLOAD_SIZE);
+            }
+        }
+
+        /// <summary>
+        /// Power limit over frequency (PWR_LIMIT), read as the MTK952 reads it: one table of
+        /// records, each the highest frequency of a band and the power allowed up to it.
+        /// </summary>
+        public class PwrLimit : DeviceData, ISetFromPayload
+        {
+            public class Profile
+            {
+                public class Data
+                {
+                    public int FreqHz { get; internal set; }
+                    public int Power { get; internal set; }
+                }
+
+                public string Name { get; internal set; }
+                public List<Data> Values { get; } = new List<Data>();
+            }
+
+            public const int TAB_SIZE = 1;
+            public const int RECORD_NUM = 8;
+            public const int NAME_SIZE = 12;
+
+            public List<Profile> Profiles { get; } = new List<Profile>();
+
+            public PwrLimit(WDevice.Endianness endianness) : base(endianness)
+            {
+                for (int i = 0; i < TAB_SIZE; i++)
+                    Profiles.Add(new Profile());
+            }
+
+            /// <summary>
+            /// The sub-command is payload byte 0; index points after it (table, then the name or
+            /// the record number, 4-byte frequency and 2-byte power).
+            /// </summary>
+            public void SetFromPayload(byte[] data, int index)
+            {
+                if (data == null || data.Length - index < 1 || data[index] >= TAB_SIZE)
+                    throw new MsgPayloadSizeException("PwrLimit: invalid payload data.");
+                Profile profile = Profiles[data[index++]];
+                if (data[0] == (byte)NETv2Msg.SubCmd.PWR_LIMIT_NAME)
+                {
+                    profile.Name = ExtractString(data, ref index, Math.Min(NAME_SIZE, data.Length - index)).Trim();
+                    return;
+                }
+                if (data.Length - index < 1 + sizeof(int) + sizeof(ushort))
+                    throw new MsgPayloadSizeException("PwrLimit: invalid payload data length.");
+                int record = data[index++];
+                while (profile.Values.Count <= record)
+                    profile.Values.Add(new Profile.Data());
+                profile.Values[record].FreqHz = ExtractInt32(data, ref index);
+                // the low 14 bits are the power, as on the MTK952
+                profile.Values[record].Power = ExtractUInt16(data, ref index) & 0x3FFF;
             }
         }
 

@@ -92,8 +92,9 @@ namespace SeldeVo.MPR52Eng
         }
 
         /// <summary>
-        /// Unit replies besides the status: errors, auto status and the diversity operating mode
-        /// (RF settings, sub-command OP_MODE, then the mode byte).
+        /// Unit replies besides the status: errors, auto status, the diversity operating mode
+        /// (RF settings, sub-command OP_MODE, then the mode byte), display, headphone volume,
+        /// presets and activation code.
         /// </summary>
         private bool DecodeProcMsg(NETv2Msg msg)
         {
@@ -166,6 +167,7 @@ namespace SeldeVo.MPR52Eng
             ((NetV2CmdSender)_sender).SendCmd_WriteAutoStatus(enabled, ms);
         }
 
+        // layout not in the code: sub-command OP_MODE, then the mode byte, as the reply holds it
         public void SendCmd_WriteDivOpMode(DivOpMode.Mode mode)
         {
             ((NetV2CmdSender)_sender).SendCmd_WriteRfSettingsOpMode((byte)mode);

@@ -37,6 +37,9 @@ namespace SeldeVo.MRK9x0
             InitMainProcessor();
             // The modules hear the rack's link after the system interface.
             _devConnMgr.RxMsg += OnModuleRxMsg;
+            // The modules talk over the rack's link: they take its sender on every open and close.
+            ConnectionOpened += (s, e) => SetModulesSender();
+            ConnectionClosed += (s, e) => SetModulesSender();
         }
 
         private void OnSiBrowseCompleted(object sender, EventArgs e)
@@ -80,6 +83,14 @@ namespace SeldeVo.MRK9x0
             {
                 module.MainProcessor.Sender = _mainProc.Sender;
                 module.Browse(BrowseData.Mode, BrowseData.Password);
+            }
+        }
+
+        private void SetModulesSender()
+        {
+            foreach (MRK9x0 module in _modules.Values)
+            {
+                module.MainProcessor.Sender = _mainProc.Sender;
             }
         }
 

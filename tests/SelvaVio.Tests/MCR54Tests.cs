@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
@@ -158,6 +159,23 @@ namespace SelvaVio.Tests
             Assert.Equal(0, sent.Header.Destination);
             Assert.Equal((byte)NETv21Msg.Command.Control_Autostatus, sent.Header.Command);
             Assert.Equal(new byte[] { 0, 0, 0 }, sent.Payload);
+        }
+
+        [Fact]
+        public void PresetIsSavedOnTheUnitAsUserPreset()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_PresetSave(2, "#3");
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(0, sent.Header.Destination);
+            Assert.Equal((byte)NETv21Msg.Group.Prs, sent.Header.Group);
+            Assert.Equal((byte)NETv21Msg.Command.Prs_Save, sent.Header.Command);
+            // type User (0), index 2, the name padded with spaces to 16 characters
+            Assert.Equal(new byte[] { 0, 2, (byte)'#', (byte)'3' }, sent.Payload.Take(4));
+            Assert.Equal(18, sent.Payload.Length);
+            Assert.All(sent.Payload.Skip(4), b => Assert.Equal((byte)' ', b));
         }
     }
 }

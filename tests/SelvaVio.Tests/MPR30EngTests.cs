@@ -98,5 +98,21 @@ namespace SelvaVio.Tests
             Assert.Equal(28, proc.Receiver.GetRfSquelchLevel());
         }
 
+        [Fact]
+        public void DisplayIsSentAndReadBack()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_WriteDisplay(30, 3);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.DISPLAY, sent.Command);
+            Assert.Equal(new byte[] { 3, 30 }, sent.Payload);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.DISPLAY, sent.Payload)));
+            Assert.Equal(3, proc.Display.Contrast);
+            Assert.Equal(30, proc.Display.LowTimeout);
+        }
+
     }
 }

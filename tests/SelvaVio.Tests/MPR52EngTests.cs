@@ -118,5 +118,65 @@ namespace SelvaVio.Tests
             Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.RF_SETTINGS, (byte)NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE, 2)));
             Assert.Equal(SeldeVo.DivOpMode.Mode.Stereo_via_link_cable, proc.DivOpMode.Value);
         }
+
+        [Fact]
+        public void DiversityModeIsWrittenToTheUnit()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_WriteDivOpMode(SeldeVo.DivOpMode.Mode.Stereo);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.RF_SETTINGS, sent.Command);
+            Assert.Equal(0, sent.Header.Dest);
+            Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.RF_SETTINGS_OP_MODE, 1 }, sent.Payload);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.RF_SETTINGS, sent.Payload)));
+            Assert.Equal(SeldeVo.DivOpMode.Mode.Stereo, proc.DivOpMode.Value);
+        }
+
+        [Fact]
+        public void HeadphoneVolumeIsSentAndReadBack()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_WriteHpConfigVol(-20);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.HPCONFIG, sent.Command);
+            Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.HPCONFIG_VOL, 0xEC }, sent.Payload);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.HPCONFIG, sent.Payload)));
+            Assert.Equal(-20, proc.HpVolume.Level);
+        }
+
+        [Fact]
+        public void DisplayIsSentAndReadBack()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_WriteDisplay(30, 3);
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.DISPLAY, sent.Command);
+            Assert.Equal(new byte[] { 3, 30 }, sent.Payload);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.DISPLAY, sent.Payload)));
+            Assert.Equal(3, proc.Display.Contrast);
+            Assert.Equal(30, proc.Display.LowTimeout);
+        }
+
+        [Fact]
+        public void ActivationCodeIsSentAsGiven()
+        {
+            var (proc, transport) = NewProc();
+
+            proc.SendCmd_WriteActCodeSet(new byte[] { 0x12, 0x34, 0xAB });
+
+            var sent = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.ACT_CODE, sent.Command);
+            Assert.Equal(0, sent.Header.Dest);
+            Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.ACT_CODE_SET, 0x12, 0x34, 0xAB }, sent.Payload);
+        }
     }
 }

@@ -10,13 +10,13 @@ using System.Windows.Input;
 using Wpf_SelvaVio.Frequency_Tool;
 using Wpf_SelvaVio.Plugin;
 using SeldeVo.MCR42;
-using SeldeVo.MCR42.Cpu;
-using SeldeVo.MCR42.WDevice;
+using RX = SeldeVo.MCR42.TIProc.RX;
+using DeviceType = SeldeVo.WDevice.Device;
 using SeldeVo.MRK9x0;
 using SeldeVo.MRK920;
-using SeldeVo.MTK952.WDevice;
-using SeldeVo.MTK952.Cpu;
-using SeldeVo.WDevice;
+using SeldeVo.MTK952;
+using static SeldeVo.WDevice;
+using WDevice = SeldeVo.WDevice;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Xml.Linq;
@@ -612,11 +612,11 @@ namespace Wpf_SelvaVio.Intermodulation
                             int freqInt;
                         
                         if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MCR42) ||
-                            (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MCR54))
+                            (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MCR4206))
                         {
-                            MCR42 mcr42dev = (MCR42)(devicesConn[i]);
+                            SeldeVo.MCR42.MCR42 mcr42dev = (SeldeVo.MCR42.MCR42)(devicesConn[i]);
 
-                            RX rxsel = RX.Rx_1;
+                            RX rxsel = RX.Rx1;
 
                             if (mcr42dev.GetReceiver(rxsel) != null)
                             {
@@ -636,10 +636,10 @@ namespace Wpf_SelvaVio.Intermodulation
                                 }
                             }
 
-                            // The MCR54 shares the MCR42 class but also has a second receiver.
-                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MCR54))
+                            // The MCR4206 is read through its second receiver as well.
+                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MCR4206))
                             {
-                                rxsel = RX.Rx_2;
+                                rxsel = RX.Rx2;
 
                                 if (mcr42dev.GetReceiver(rxsel) != null)
                                 {
@@ -661,14 +661,14 @@ namespace Wpf_SelvaVio.Intermodulation
 
                         }
 
-                            // The MRK982 and MRK980 are both read as MRK9x0, each through two
-                            // receivers.
-                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK982) ||
-                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK980))
+                            // The MRK960 and MRK950 rack modules are both read as MRK9x0, each
+                            // through two receivers.
+                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK960) ||
+                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK950))
                             {
-                                MRK9x0 mrk9dev = (MRK9x0)(devicesConn[i]);
+                                SeldeVo.MRK9x0.MRK9x0 mrk9dev = (SeldeVo.MRK9x0.MRK9x0)(devicesConn[i]);
 
-                                SeldeVo.MRK9x0.Cpu.FSProc.RX rxsel = SeldeVo.MRK9x0.Cpu.FSProc.RX.Rx_1;
+                                SeldeVo.MRK9x0.FSProc.RX rxsel = SeldeVo.MRK9x0.FSProc.RX.Rx1;
 
                                 if (mrk9dev.GetReceiver(rxsel) != null)
                                 {
@@ -685,7 +685,7 @@ namespace Wpf_SelvaVio.Intermodulation
                                     }
                                 }
 
-                                rxsel = SeldeVo.MRK9x0.Cpu.FSProc.RX.Rx_2;
+                                rxsel = SeldeVo.MRK9x0.FSProc.RX.Rx2;
 
                                 if (mrk9dev.GetReceiver(rxsel) != null)
                                 {
@@ -705,12 +705,12 @@ namespace Wpf_SelvaVio.Intermodulation
                             }
 
                             if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTK952) ||
-                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTK953) ||
-                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType._7US1_EVO_SLX))
+                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTK952A) ||
+                                (int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTK982))
                             {
-                                MTK952 mtk952Dev = (MTK952)(devicesConn[i]);
+                                SeldeVo.MTK952.MTK952 mtk952Dev = (SeldeVo.MTK952.MTK952)(devicesConn[i]);
 
-                                SeldeVo.MTK952.Cpu.FSProc.TX rxsel = SeldeVo.MTK952.Cpu.FSProc.TX.Tx_1;
+                                SeldeVo.MTK952.FSProc.TX rxsel = SeldeVo.MTK952.FSProc.TX.TX0;
 
                                 if (mtk952Dev.GetTransmitter(rxsel) != null)
                                 {
@@ -727,7 +727,7 @@ namespace Wpf_SelvaVio.Intermodulation
                                     }
                                 }
 
-                                rxsel = SeldeVo.MTK952.Cpu.FSProc.TX.Tx_2;
+                                rxsel = SeldeVo.MTK952.FSProc.TX.TX1;
 
                                 if (mtk952Dev.GetTransmitter(rxsel) != null)
                                 {
@@ -746,13 +746,13 @@ namespace Wpf_SelvaVio.Intermodulation
 
                             }
 
-                            // The MTP52 is read through the MTK952 class, with two transmitters,
+                            // The MTK952_PLUS is read through the MTK952 class, with two transmitters,
                             // in the same way as the MTK952 group above.
-                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTP52))
+                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MTK952_PLUS))
                             {
-                                MTK952 mtk952Dev = (MTK952)(devicesConn[i]);
+                                SeldeVo.MTK952.MTK952 mtk952Dev = (SeldeVo.MTK952.MTK952)(devicesConn[i]);
 
-                                SeldeVo.MTK952.Cpu.FSProc.TX rxsel = SeldeVo.MTK952.Cpu.FSProc.TX.Tx_1;
+                                SeldeVo.MTK952.FSProc.TX rxsel = SeldeVo.MTK952.FSProc.TX.TX0;
 
                                 if (mtk952Dev.GetTransmitter(rxsel) != null)
                                 {
@@ -769,7 +769,7 @@ namespace Wpf_SelvaVio.Intermodulation
                                     }
                                 }
 
-                                rxsel = SeldeVo.MTK952.Cpu.FSProc.TX.Tx_2;
+                                rxsel = SeldeVo.MTK952.FSProc.TX.TX1;
 
                                 if (mtk952Dev.GetTransmitter(rxsel) != null)
                                 {
@@ -789,15 +789,15 @@ namespace Wpf_SelvaVio.Intermodulation
                             }
 
 
-                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK16))
+                            if ((int)(devicesConn[i].DeviceModel) == (int)(DeviceType.MRK920))
                             {
-                                MRK920 mrk16Dev = (MRK920)(devicesConn[i]);
+                                SeldeVo.MRK920.MRK920 mrk16Dev = (SeldeVo.MRK920.MRK920)(devicesConn[i]);
 
-                                // Reads channels 0 to 7 by casting the index to ChannelNumber.
+                                // Reads receivers 0 to 7 by index.
                                 // Channels that return null are skipped.
                                 for (int j = 0; j < 8; j++)
                                 {
-                                    MRK920.ChannelNumber rxsel = (MRK920.ChannelNumber)j;
+                                    int rxsel = j;
 
                                     if (mrk16Dev.GetReceiver(rxsel) != null)
                                     {

@@ -15,6 +15,7 @@ using Hardcodet.Wpf.TaskbarNotification;
 using Norberio.Protocol;
 using static Norberio.Protocol.Msg;
 using static Norberio.Protocol.NETv2Msg;
+using EventHandler = System.EventHandler;
 
 using SeldeVo;
 using SeldeVo.MFLC;
@@ -89,6 +90,12 @@ namespace Wpf_SelvaVio.MFLC
         private bool _updating = false;
         private bool _firstTimeLoaded = false;
         private bool _ApplyBooster = false;
+
+        /// <summary>
+        /// LINK replies of the filter, band pass and booster settings (the second LINK case of
+        /// OnChannel_DataChanged); the other LINK replies go to the first one.
+        /// </summary>
+        private static readonly SubCmd[] LinkFilterSubCmds = { SubCmd.LINK_FILTER, SubCmd.LINK_BP_FREQ, SubCmd.LINK_BOOST, SubCmd.LINK_EXT_FIL_ATT, SubCmd.LINK_BP_INFO, SubCmd.LINK__EXT_FIL_TUN_BW };
 
         string ProductName;
         public NewAdvTxChannelParam(SeldeVo.MFLC.MFLC Device, int IndexCh, Window Wnd)
@@ -623,10 +630,10 @@ namespace Wpf_SelvaVio.MFLC
                 cbGainMode.Items.Clear();
                 // Order must match the GainMode numeric values. Apply casts the index to GainMode,
                 // other code compares it with (int)GainMode, and index 0 is taken as manual.
-                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Manual", Tag = SeldeVo.MFL.GainMode.MANUAL });
-                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Low noise", Tag = SeldeVo.MFL.GainMode.LOWNOISE });
-                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Normal", Tag = SeldeVo.MFL.GainMode.NORMAL });
-                cbGainMode.Items.Add(new ComboBoxItem() { Content = "High IP3", Tag = SeldeVo.MFL.GainMode.HIGHIP3 });
+                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Manual", Tag = SeldeVo.MFL.GainMode.Manual });
+                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Low noise", Tag = SeldeVo.MFL.GainMode.LowNoise });
+                cbGainMode.Items.Add(new ComboBoxItem() { Content = "Normal", Tag = SeldeVo.MFL.GainMode.Normal });
+                cbGainMode.Items.Add(new ComboBoxItem() { Content = "High IP3", Tag = SeldeVo.MFL.GainMode.HighIP3 });
                 cbGainMode.SelectionChanged += new SelectionChangedEventHandler(cbGainMode_SelectionChanged);
             }
             catch (Exception ex)
@@ -638,8 +645,8 @@ namespace Wpf_SelvaVio.MFLC
             {
                 // Items are added in the order of the Mode values. Reset, Apply and
                 // EvidenceChanges treat the selected index as the numeric Mode.
-                cbMode.Items.Add(Mode.FIXED);
-                cbMode.Items.Add(Mode.HYBRID);
+                cbMode.Items.Add(Mode.ANT);
+                cbMode.Items.Add(Mode.IFB);
                 cbMode.SelectionChanged += new SelectionChangedEventHandler(cbMode_SelectionChanged);
             }
             catch (Exception ex)
@@ -661,15 +668,15 @@ namespace Wpf_SelvaVio.MFLC
             try
             {
                 // The filter selector is only shown in FIXED mode.
-                cbFilter.Visibility = _RfTx.Mode == Mode.FIXED ? Visibility.Visible : Visibility.Collapsed;
-                cbFilter.Items.Add(new ComboBoxItem() { Content = "150-840", Tag = Filter.FIXED150840 });
-                cbFilter.Items.Add(new ComboBoxItem() { Content = "470-840", Tag = Filter.FIXED470840 });
+                cbFilter.Visibility = _RfTx.Mode == Mode.ANT ? Visibility.Visible : Visibility.Collapsed;
+                cbFilter.Items.Add(new ComboBoxItem() { Content = "150-840", Tag = Filter.INT_1 });
+                cbFilter.Items.Add(new ComboBoxItem() { Content = "470-840", Tag = Filter.INT_2 });
 
                 if (IsTunableFilterAvailable())
                 {
                     // Added hidden. ChangeVisibilityStatus shows it only when a validated tunable
                     // filter is present.
-                    cbFilter.Items.Add(new ComboBoxItem() { Content = "BPF", Tag = Filter.BPF, Visibility = Visibility.Collapsed });
+                    cbFilter.Items.Add(new ComboBoxItem() { Content = "BPF", Tag = Filter.BAND_PASS, Visibility = Visibility.Collapsed });
                 }
 
                 if (_RfTx.IsBPFilterPresent)
@@ -683,7 +690,7 @@ namespace Wpf_SelvaVio.MFLC
                         }
                     }
                 // EXTERNAL is always offered, whatever filter hardware is fitted.
-                cbFilter.Items.Add(new ComboBoxItem() { Content = "EXTERNAL", Tag = Filter.EXT });
+                cbFilter.Items.Add(new ComboBoxItem() { Content = "EXTERNAL", Tag = Filter.EXTERNAL });
             }
             catch (Exception ex)
             {
@@ -759,12 +766,12 @@ namespace Wpf_SelvaVio.MFLC
         {
             try
             {
-                bool modeVisibility = (_RfTx.Mode == Mode.FIXED);
+                bool modeVisibility = (_RfTx.Mode == Mode.ANT);
                 // With no filter selected, Items[-1] throws, and none of the visibility changes
                 // below are made.
                 var filterTag = (Filter)((ComboBoxItem)cbFilter.Items[cbFilter.SelectedIndex]).Tag;
 
-                bool isBPF = (filterTag == Filter.BPF);
+                bool isBPF = (filterTag == Filter.BAND_PASS);
 
                 // Filter selection, BP frequency and booster apply only in FIXED mode.
                 this.cbFilter.Visibility = modeVisibility ? Visibility.Visible : Visibility.Collapsed;
@@ -772,7 +779,7 @@ namespace Wpf_SelvaVio.MFLC
                 for (int i = 0; i < cbFilter.Items.Count; i++)
                 {
                     var item = (ComboBoxItem)cbFilter.Items[i];
-                    if ((Filter)item.Tag == Filter.BPF)
+                    if ((Filter)item.Tag == Filter.BAND_PASS)
                     {
                         if (IsTunableFilterAvailable())
                         {
@@ -944,7 +951,7 @@ namespace Wpf_SelvaVio.MFLC
                                 for (int i = 0; i < cbFilter.Items.Count; i++)
                                 {
                                     ComboBoxItem cbItem = (ComboBoxItem)cbFilter.Items[i];
-                                    if ((Filter)cbItem.Tag == Filter.BPF)
+                                    if ((Filter)cbItem.Tag == Filter.BAND_PASS)
                                     {
                                         // The BPF entry shows the tuned frequency, for example
                                         // "BPF 500 MHz".
@@ -1005,7 +1012,7 @@ namespace Wpf_SelvaVio.MFLC
                     // modes even when no event fired.
                     cbGainMode.SelectedIndex = (int)_RfTx.GainMode;
 
-                    if (_RfTx.GainMode != GainMode.MANUAL && updGain.IsEnabled)
+                    if (_RfTx.GainMode != GainMode.Manual && updGain.IsEnabled)
                     {
                         updGain.IsEnabled = false;
                     }
@@ -1035,7 +1042,7 @@ namespace Wpf_SelvaVio.MFLC
                     updExtFiltAtt.Value = (double)Convert.ChangeType(_RfTx.ExtFilterAtt.Value, typeof(double));
 
                     // The attenuation spinner is only shown for the external filter.
-                    if (_RfTx.Filter == Filter.EXT)
+                    if (_RfTx.Filter == Filter.EXTERNAL)
                     {
                         updExtFiltAtt.Visibility = Visibility.Visible;
                     }
@@ -1064,7 +1071,7 @@ namespace Wpf_SelvaVio.MFLC
                         lblBPSerial.Content = _RfTx.BandPassFilter.Serial.Value.Trim();
                         lblBPCentFreq.Content = string.Format("{0} - {1} MHz", _RfTx.BandPassFilter.Info.MinFreq, _RfTx.BandPassFilter.Info.MaxFreq);
                         BandPassFilter.Model filterModel = _RfTx.BandPassFilter.FilterModel;
-                        if (filterModel == BandPassFilter.Model.DUMMY)
+                        if (filterModel == BandPassFilter.Model.TBF01)
                         {
                             lblBPFiltBand.Content = string.Format("{0} MHz", _RfTx.BandPassFilter.Info.BandWidth);
                         }
@@ -1152,7 +1159,7 @@ namespace Wpf_SelvaVio.MFLC
 
             // Current readings are dropped before the flag is set, because this panel shows no
             // value for them.
-            if (e.Command == (int)NETv2Msg.Cmd.READ_CURR)
+            if (e.Command == (int)NETv2Msg.Cmd.CURRENT)
                 return;
 
             // While this is set, Reset, Apply and EvidenceChanges return at once. Nothing reads,
@@ -1165,15 +1172,15 @@ namespace Wpf_SelvaVio.MFLC
 
             switch (Cmd)
             {
-                case Cmd.READ_ID:
+                case Cmd.ID:
                     this.lblID.Content = _RfTx.ID.Model;
                     break;
 
-                case Cmd.READ_SERIAL:
+                case Cmd.SERIAL:
                     this.lblSerial.Content = _RfTx.Serial.ToString();
                     break;
 
-                case Cmd.READ_ERR_CODES:
+                case Cmd.ERRORS:
                     {
                         try
                         {
@@ -1203,18 +1210,18 @@ namespace Wpf_SelvaVio.MFLC
                     }
                     break;
 
-                case Cmd.READ_NAME:
+                case Cmd.NAME:
                     txtName.Text = _RfTx.Name.Value;
                     break;
 
-                case Cmd.READ_WORKTIME:
+                case Cmd.WORK_TIME:
                     lblLife.Content = string.Format("{0} d {1} h {2} m", _RfTx.WorkTime.Days, _RfTx.WorkTime.Hours, _RfTx.WorkTime.Minutes);
                     break;
 
-                case Cmd.LINK_CFG:
+                case Cmd.LINK when !LinkFilterSubCmds.Contains(SubCmd):
                     switch (SubCmd)
                     {
-                        case SubCmd.ON:
+                        case SubCmd.LINK_ACTIVATE:
                             try
                             {
                                 if (_RfTx.Status.On)
@@ -1233,14 +1240,14 @@ namespace Wpf_SelvaVio.MFLC
                             }
                             break;
 
-                        case SubCmd.MODE:
+                        case SubCmd.LINK_MODE:
                             // Setting the index fires cbMode_SelectionChanged, which applies the
                             // hybrid gain mode lock.
                             cbMode.SelectedIndex = (int)_RfTx.Mode;
                             this.ChangeVisibilityStatus();
                             break;
 
-                        case SubCmd.GAIN:
+                        case SubCmd.LINK_GAIN:
                             try
                             {
                                 updGain.Minimum = (double)Convert.ChangeType(_RfTx.GainRanges.NominalMin, typeof(double));
@@ -1254,7 +1261,7 @@ namespace Wpf_SelvaVio.MFLC
                             }
                             break;
 
-                        case SubCmd.FAILSAFE:
+                        case SubCmd.LINK_FAILSAFE:
                             try
                             {
                                 chkFailSafe.IsChecked = _RfTx.IsFailsafeActive;
@@ -1265,12 +1272,12 @@ namespace Wpf_SelvaVio.MFLC
                             }
                             break;
 
-                        case SubCmd.GAIN_MODE:
+                        case SubCmd.LINK_GAIN_MODE:
                             try
                             {
                                 cbGainMode.SelectedIndex = (int)_RfTx.GainMode;
 
-                                if (_RfTx.GainMode != GainMode.MANUAL && updGain.IsEnabled)
+                                if (_RfTx.GainMode != GainMode.Manual && updGain.IsEnabled)
                                 {
                                     updGain.IsEnabled = false;
                                 }
@@ -1281,13 +1288,13 @@ namespace Wpf_SelvaVio.MFLC
                             }
                             break;
 
-                        case SubCmd.GAIN_RANGE:
+                        case SubCmd.LINK_GAIN_RANGE:
                             // Only the limits change here; the gain value is left as shown.
                             updGain.Minimum = (double)Convert.ChangeType(_RfTx.GainRanges.NominalMin, typeof(double));
                             updGain.Maximum = (double)Convert.ChangeType(_RfTx.GainRanges.NominalMax, typeof(double));
                             break;
 
-                        case SubCmd.LASER_INFO:
+                        case SubCmd.LINK_LASER_CAL_DATA:
                             var ldata = (OptChTx.TxLaserCalData)_RfTx.Laser;
 
                             lblOptPw.Content = string.Format("{0} mW", ldata.OpticalPower);
@@ -1299,10 +1306,10 @@ namespace Wpf_SelvaVio.MFLC
                     }
                     break;
 
-                case Cmd.LINK_FILTER:
+                case Cmd.LINK:
                     switch (SubCmd)
                     {
-                        case SubCmd.FIXED:
+                        case SubCmd.LINK_FILTER:
                             try
                             {
                                 for (int i = 0; i < cbFilter.Items.Count; i++)
@@ -1315,7 +1322,7 @@ namespace Wpf_SelvaVio.MFLC
                                     }
                                 }
 
-                                if (_RfTx.Filter == Filter.EXT)
+                                if (_RfTx.Filter == Filter.EXTERNAL)
                                 {
                                     updExtFiltAtt.Visibility = Visibility.Visible;
                                 }
@@ -1332,7 +1339,7 @@ namespace Wpf_SelvaVio.MFLC
                             ChangeVisibilityStatus();
                             
                             break;
-                        case SubCmd.BAND:
+                        case SubCmd.LINK_BP_FREQ:
                             try
                             {
                                 if (_RfTx.IsBPFilterPresent)
@@ -1351,7 +1358,7 @@ namespace Wpf_SelvaVio.MFLC
                                             for (int i = 0; i < cbFilter.Items.Count; i++)
                                             {
                                                 ComboBoxItem cbItem = (ComboBoxItem)cbFilter.Items[i];
-                                                if ((Filter)cbItem.Tag == Filter.BPF)
+                                                if ((Filter)cbItem.Tag == Filter.BAND_PASS)
                                                 {
                                                     cbItem.Content = "BPF " + _RfTx.BandPassFilter.Param.FreqMHz + " MHz";
                                                 }
@@ -1364,7 +1371,7 @@ namespace Wpf_SelvaVio.MFLC
                                 Log.WriteStringToLog(ex);
                             }
                             break;
-                        case SubCmd.BOOSTER:
+                        case SubCmd.LINK_BOOST:
                             try
                             {
                                 // Only a reply to a booster change sent by Apply copies the device
@@ -1395,7 +1402,7 @@ namespace Wpf_SelvaVio.MFLC
                             }
 
                             break;
-                        case SubCmd.EXT_ATT:
+                        case SubCmd.LINK_EXT_FIL_ATT:
                             try
                             {
                                 updExtFiltAtt.Minimum = (double)Convert.ChangeType(_RfTx.ExtFilterAtt.Min, typeof(double));
@@ -1409,14 +1416,14 @@ namespace Wpf_SelvaVio.MFLC
                             }
                             break;
 
-                        case SubCmd.BAND_DATA:
+                        case SubCmd.LINK_BP_INFO:
                             if (_RfTx.IsBPFilterPresent && _RfTx.BandPassFilter.Info.Validated)
                                 {
                                     lblBPID.Content = _RfTx.BandPassFilter.ID.Model.Trim();
                                     lblBPSerial.Content = _RfTx.BandPassFilter.Serial.Value.Trim();
                                     lblBPCentFreq.Content = string.Format("{0} - {1} MHz", _RfTx.BandPassFilter.Info.MinFreq, _RfTx.BandPassFilter.Info.MaxFreq);
                                     BandPassFilter.Model filterModel = _RfTx.BandPassFilter.FilterModel;
-                                    if (filterModel == BandPassFilter.Model.DUMMY)
+                                    if (filterModel == BandPassFilter.Model.TBF01)
                                     {
                                         lblBPFiltBand.Content = string.Format("{0} MHz", _RfTx.BandPassFilter.Info.BandWidth);
                                     }
@@ -1434,7 +1441,7 @@ namespace Wpf_SelvaVio.MFLC
                                 }
                             break;
 
-                        case SubCmd.BAND_WIDTH:
+                        case SubCmd.LINK__EXT_FIL_TUN_BW:
                             UpdateTunableFilterBandWidth();
                             break;
 
@@ -1456,7 +1463,7 @@ namespace Wpf_SelvaVio.MFLC
             // Expired-protocol errors are dropped silently. Otherwise the text comes from the
             // exception message, then the response code description, then the parse error
             // description.
-            if (e.ParseError != ParseError.EXPIRED_PROTOCOL)
+            if (e.ParseError != ParseError.Timeout)
             {
                 string s;
                 if (e.Exception != null && e.Exception.Message != null)
@@ -1500,7 +1507,7 @@ namespace Wpf_SelvaVio.MFLC
                 this.cbMode.IsEnabled = lOn;
                 this.cbGainMode.IsEnabled = lOn;
 
-                if (_RfTx.GainMode == GainMode.MANUAL)
+                if (_RfTx.GainMode == GainMode.Manual)
                 {
                     updGain.IsEnabled = lOn;
                 }
@@ -1668,7 +1675,7 @@ namespace Wpf_SelvaVio.MFLC
                     {
                         // Gain is only sent when manual mode is in effect after this Apply. A
                         // switch away from manual in the same Apply does not also send a gain.
-                        if (newGainMode == GainMode.MANUAL)
+                        if (newGainMode == GainMode.Manual)
                         {
                             if (updGain.Value != (double)Convert.ChangeType(_RfTx.Gain.Value, typeof(double)))
                                 _RfTx.SendCmd_LinkWriteGain((double)Convert.ChangeType(updGain.Value, typeof(double)));
@@ -1737,11 +1744,11 @@ namespace Wpf_SelvaVio.MFLC
                     BandPassFilter.Model filterModel = _RfTx.BandPassFilter.FilterModel;
                     // SW80 filters show the bandwidth from the tuning parameters. DUMMY filters
                     // take it from the filter info in Reset and BAND_DATA.
-                    if (filterModel == BandPassFilter.Model.SW80)
+                    if (filterModel == BandPassFilter.Model.TBF04)
                     {
                         lblBPFiltBand.Content = string.Format("{0} MHz", _RfTx.BandPassFilter.Param.Bandwidth);
                     }
-                    if (_RfTx.Filter == Filter.BPF)
+                    if (_RfTx.Filter == Filter.BAND_PASS)
                     {
                         // A bandwidth of zero or less shows no range.
                         if (_RfTx.BandPassFilter.Param.Bandwidth > 0)

@@ -914,7 +914,7 @@ namespace Wpf_SelvaVio.MPA221
 
             FSProc mtk = (FSProc)_Device.MainProcessor;
             // Battery reads are dropped before _updating is set; nothing on this panel shows them.
-            if (((Cmd)e.Command == Cmd.READ_GPIO_BATTERY) || ((Cmd)e.Command == Cmd.READ_GPIO_BATTERY_STATUS))
+            if (((Cmd)e.Command == Cmd.STATUS_EXT) || ((Cmd)e.Command == Cmd.CURRENT))
                 return;
 
             // While this is set, EvidenceChanges, MonitorMeasure and Reset return early. They
@@ -924,7 +924,7 @@ namespace Wpf_SelvaVio.MPA221
 
             switch ((Cmd)e.Command)
             {
-                case Cmd.READ_ERROR:
+                case Cmd.ERRORS:
                     {
                         try
                         {
@@ -953,15 +953,15 @@ namespace Wpf_SelvaVio.MPA221
                         }
                     }
                     break;
-                case Cmd.MPA221_READ_CONFIG:
+                case Cmd.CONFIG:
                     this.lblRange.Content = String.Format("{0} - {1}", mtk.DeviceConfig.MinFreqMHz, mtk.DeviceConfig.MaxFreqMHz);
                     this.lblBoards.Content = mtk.DeviceConfig.Boards.Value.ToString();
                     break;
-                case Cmd.MPA221_READ_TEMP:
+                case Cmd.TEMP:
                     this.lblMtkTempMicro.Content = mtk.DeviceTemp.Micro.ToString();
                     this.lblMtkTempRfAmpli.Content = mtk.DeviceTemp.RfAmplifier.ToString();
                     break;
-                case Cmd.MPA221_READ_VOLTAGES:
+                case Cmd.V_MONITOR:
                     this.lblExtDCPri.Content = mtk.VoltMonitor.ExtDCPri.ToString();
                     this.lblExtDCSec.Content = mtk.VoltMonitor.ExtDCSec.ToString();
                     this.lblP12.Content = mtk.VoltMonitor.P12.ToString();
@@ -971,18 +971,18 @@ namespace Wpf_SelvaVio.MPA221
                     this.lblP8Tx1.Content = mtk.VoltMonitor.P8Tx1.ToString();
                     this.lblP8Tx2.Content = mtk.VoltMonitor.P8Tx2.ToString();
                     break;
-                case Cmd.MPA221_READ_DISPLAY:
+                case Cmd.DISPLAY:
                     this.updDisBrightness.Value = mtk.Display.Contrast;
                     this.updDisTimeout.Value = mtk.Display.Timeout;
                     break;
-                case Cmd.MPA221_READ_REMLOCK:
+                case Cmd.LOCK:
                     this.chLocked.IsChecked = mtk.IsPanelLocked;
                     break;
                 // Write acknowledgements change nothing here; the shown values follow only the
                 // read replies.
-                case Cmd.MPA221_WRITE_REMLOCK:
+                case Cmd.SAVE_PARAM:
                     break;
-                case Cmd.MPA221_WRITE_DISPLAY:
+                case Cmd.MESSAGE:
                     break;
                 default:
                     break;
@@ -1001,7 +1001,7 @@ namespace Wpf_SelvaVio.MPA221
 
             string sMsg;
 
-            if (e.ParseError != Norberio.Protocol.Msg.ParseError.PARSE_OK)
+            if (e.ParseError != Norberio.Protocol.Msg.ParseError.NONE)
             {
                 sMsg = Norberio.Protocol.NetMsg.GetResponseDescr(e.Code);
             }
@@ -1050,7 +1050,7 @@ namespace Wpf_SelvaVio.MPA221
                 }
 
                 // Save is sent on every Apply, even when no setting changed.
-                mtk.SendCmd_SaveParam();
+                mtk.SaveAllParameters();
             }
             catch (Exception ex)
             {

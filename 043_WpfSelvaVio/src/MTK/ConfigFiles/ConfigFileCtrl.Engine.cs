@@ -83,7 +83,6 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
             Idle = 0,
             Connecting,
             Connected,
-            Disconnecting,
             Reconnecting,
             Browsing,
             Browsed,
@@ -415,6 +414,12 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
         private void OnDeviceCommunicationTimeout(object sender, Norberio.Protocol.Msg.MsgEventArgs e)
         {
+            // Device events come on the device's thread; the run goes on on the UI thread.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke((Action)(() => OnDeviceCommunicationTimeout(sender, e)));
+                return;
+            }
             WDevice device = sender as WDevice;
             if (device != null && _activityData.ContainsKey(device))
             {
@@ -429,6 +434,11 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
         private void OnDeviceConnectionOpened(object sender, EventArgs e)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke((Action)(() => OnDeviceConnectionOpened(sender, e)));
+                return;
+            }
             WDevice device = sender as WDevice;
             if (device == null)
             {
@@ -450,6 +460,11 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 
         private void OnBrowseCompleted(object sender, EventArgs e)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke((Action)(() => OnBrowseCompleted(sender, e)));
+                return;
+            }
             Processor processor = sender as Processor;
             if (processor == null)
                 return;

@@ -1,0 +1,75 @@
+using System.ComponentModel;
+using SeldeVo.MCR54_Dual;
+using static Norberio.Protocol.Msg;
+using Wpf_SelvaVio.Plugin;
+
+namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
+{
+    /// <summary>
+    /// Channel header of the RF and AUDIO pages: the receiver's name (data list name parameter).
+    /// </summary>
+    public partial class ParamName : MCR54DualDeviceSettings
+    {
+        public ParamName()
+        {
+            InitializeComponent();
+            _gridMain = gridMain;
+        }
+
+        protected override void IntilizeControls()
+        {
+            // Labels count from 1: ChIndex 0 shows as RX1.
+            lblChInfo.Text = string.Format("RX{0}", ChIndex + 1);
+            txtName.MaxLength = _receiver.Name.Size;
+            InitializeTextBox(txtName, _receiver.Parameters[DataId.UserBasic.Channeled.RX_NAME]);
+        }
+
+        public override void AttachEvents()
+        {
+            base.AttachEvents();
+            foreach (var param in _receiver.Parameters.Values)
+                param.PropertyChanged += Parameter_ValueChanged;
+        }
+
+        public override void DetachEvents()
+        {
+            base.DetachEvents();
+            foreach (var param in _receiver.Parameters.Values)
+                param.PropertyChanged -= Parameter_ValueChanged;
+        }
+
+        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
+                return;
+            }
+            // Only the name shown here refreshes the box.
+            if (sender == txtName.Tag)
+                UpdateParameters();
+        }
+
+        /// <summary>
+        /// Status replies do not touch the name, so the text being typed is kept.
+        /// </summary>
+        protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
+        {
+        }
+
+        protected override void UpdateParameters()
+        {
+            DeviceSetting.SetValue(txtName);
+        }
+
+        protected override void EvidenceChanges()
+        {
+            DeviceSetting.CheckChanged(txtName);
+        }
+
+        public override bool Apply()
+        {
+            return UpdateParameter(txtName);
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ListViewVirtualize
+{
+    // The namespace NewMPA221DeviceParam names in a using; none of its types is used.
+}
