@@ -73,7 +73,7 @@ namespace SeldeVo.MTP60
         public readonly PresetsCollection Presets = new PresetsCollection(Version.CreateFromString("1.0.0"));
 
         /// <summary>
-        /// One transmitter shares the unit's NETv21 address. Parameters are the index 0 entries of
+        /// One transmitter shares the unit's NETv21 address. Parameters are the single and index 0 entries of
         /// the data list's first domain, shared with the transmitter. The channel memory manager is
         /// built when the config reply gives the group and channel counts.
         /// </summary>
@@ -98,7 +98,7 @@ namespace SeldeVo.MTP60
             Parameters = new Parameters();
             if (DataList.Domains.ContainsKey(0))
             {
-                foreach (Parameter p in DataList.Domains[0].Parameters.Values.Where(x => x.Index == 0))
+                foreach (Parameter p in DataList.Domains[0].Parameters.Values.Where(x => x.Index <= 0))
                     Parameters[(uint)p.ID] = p;
             }
             Transmitter.SetParameters(Parameters);

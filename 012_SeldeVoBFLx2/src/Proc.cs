@@ -246,9 +246,10 @@ namespace SeldeVo.BFLx2
 
             // diagnoChGroup stays null for any model other than the two handled above, which skips
             // this block. The block reads DataList.Domains[0] without the null check used above.
+            // The main board diagnostics (group DIAGNOSTIC without index) are common to both roles.
             if (!string.IsNullOrEmpty(diagnoChGroup))
             {
-                var commonGroup = DataList.Domains[0].Parameters.Where(x => x.Value.Index == -1 && x.Value.GroupName == diagnoChGroup);
+                var commonGroup = DataList.Domains[0].Parameters.Where(x => x.Value.Index == -1 && (x.Value.GroupName == diagnoChGroup || x.Value.GroupName == DataId.UserBasic.GroupNames.DIAGNOSTIC));
                 if (commonGroup != null)
                 {
                     foreach (var par in commonGroup)

@@ -31,7 +31,7 @@ namespace SeldeVo.MTP61
         public Transmitter Transmitter { get; private set; }
         public Brarolio.Core.DataList.DataList DataList { get; private set; }
         /// <summary>
-        /// UserBasic domain parameters of index 0, keyed by DataId.UserBasic id.
+        /// UserBasic domain parameters, single (Index -1) or of index 0, keyed by DataId.UserBasic id.
         /// </summary>
         public Parameters Parameters { get; private set; }
         public MainStatus Status { get; private set; }
@@ -100,7 +100,9 @@ namespace SeldeVo.MTP61
             DataList = new Brarolio.Core.DataList.DataList(null);
             Parameters = new Parameters();
             var asm = GetType().Assembly;
-            string resName = asm.GetManifestResourceNames().FirstOrDefault(n => n.StartsWith("SeldeVo.MTP61.DL.") && n.EndsWith(".xml"));
+            // An MTH610 runs on this processor with its own list.
+            string model = _device is MTH610.MTH610 ? "MTH610" : "MTP61";
+            string resName = asm.GetManifestResourceNames().FirstOrDefault(n => n.StartsWith("SeldeVo.MTP61.DL." + model) && n.EndsWith(".xml"));
             try
             {
                 if (resName != null)
@@ -124,7 +126,7 @@ namespace SeldeVo.MTP61
                         PwrProfiles.Add(new PwrProfile(_endianness));
                         p.PropertyChanged += PwrProfileItem_PropertyChanged;
                     }
-                    else if (p.Index == 0)
+                    else if (p.Index <= 0)
                         Parameters[(uint)p.ID] = p;
                 }
             }

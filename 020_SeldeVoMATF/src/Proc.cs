@@ -121,6 +121,7 @@ namespace SeldeVo.MATF
             _upgrader = new Netv21FwUpgrader(this);
             AutoStatus = new AutoStatus(_endianness);
             AlarmManager = new DeviceAlarmManager(this);
+            DeSerializesJsonAlarm();
             Events = new Events();
             Status = new Status(_endianness);
             Config = new Config(_endianness);

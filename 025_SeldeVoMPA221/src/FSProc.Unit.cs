@@ -54,13 +54,12 @@ namespace SeldeVo.MPA221
             switch (msg.Command)
             {
                 case NETv2Msg.Cmd.APPVER:
+                    if (msg.PayloadSize < 8)
+                        throw new MsgPayloadSizeException("AppVer: invalid payload data length.");
                     // layout not in the code: main version at 0, application version at 4, as the
                     // MFLC and MTK952 read it
                     _verMain = Version.CreateFromPayload(false, msg.Payload, 0, WDevice.Device.MPA221, true);
                     _verApp = Version.CreateFromPayload(false, msg.Payload, 4, WDevice.Device.MPA221, false);
-                    return true;
-                case NETv2Msg.Cmd.STATUS_EXT:
-                    Status.SetFromPayload(msg.Payload, 0);
                     return true;
                 case NETv2Msg.Cmd.PWR_SUPPLY:
                     if (msg.SubCommand != NETv2Msg.SubCmd.PWR_SUPPLY_SRC)
@@ -116,11 +115,6 @@ namespace SeldeVo.MPA221
         public void SendCmd_ReadConfig()
         {
             ((NetV2CmdSender)_sender).SendCmd_ReadConfig();
-        }
-
-        public void SendCmd_ReadStatusEx()
-        {
-            ((NetV2CmdSender)_sender).SendCmd_ReadStatusEx(Norberio.Physical.CommMgr.TxPriorityLevel.Medium);
         }
 
         public void SendCmd_ReadPwrSupplySrc()

@@ -80,7 +80,6 @@ namespace SeldeVo.MPA221
                         tx.SetEvents(netMsg.Payload, 0);
                         return true;
                     case NETv2Msg.Cmd.APPVER:
-                    case NETv2Msg.Cmd.STATUS_EXT:
                     case NETv2Msg.Cmd.PWR_SUPPLY:
                     case NETv2Msg.Cmd.CONFIG:
                     case NETv2Msg.Cmd.TEMP:
@@ -88,6 +87,7 @@ namespace SeldeVo.MPA221
                     case NETv2Msg.Cmd.CURRENT:
                     case NETv2Msg.Cmd.DISPLAY:
                     case NETv2Msg.Cmd.LOCK:
+                    case NETv2Msg.Cmd.PWR_LIMIT:
                         if (!SetUnitData(netMsg))
                             break;
                         OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);

@@ -56,6 +56,7 @@ namespace SeldeVo.MPR60Iem
             AutoStatus = new AutoStatus(_endianness);
             Events = new Events();
             AlarmManager = new DeviceAlarmManager(this);
+            DeserializesJsonAlarm();
             AvailableCompanders = new EnabledNR();
             RemoteScanRanges = new RemoteScanRanges();
             _upgrader = new Netv21FwUpgrader(this);

@@ -88,7 +88,8 @@ namespace SeldeVo.MRK16
 
         /// <summary>
         /// Loads the embedded data list definition, if the assembly holds one: the unit's user
-        /// parameters are those with Index 0, each antenna takes the ones with its Index.
+        /// parameters are the single ones (Index -1) and those with Index 0, each antenna takes the
+        /// ones with its Index.
         /// </summary>
         private void LoadDataList()
         {
@@ -109,7 +110,7 @@ namespace SeldeVo.MRK16
                 return;
             var parameters = DataList.Domains[(int)DataId.DomainId.USER].Parameters;
             Func<Parameter, bool> isAntennaParam = p => p.ID >= (int)DataId.UserBasic.UserId.ANTENNA_NAME && p.ID <= (int)DataId.UserBasic.UserId.RF;
-            foreach (var p in parameters.Values.Where(p => p.Index == 0 && !isAntennaParam(p)))
+            foreach (var p in parameters.Values.Where(p => p.Index <= 0 && !isAntennaParam(p)))
                 UserParameters[(uint)p.ID] = p;
             foreach (var p in parameters.Values.Where(p => p.ID >= (int)DataId.UserBasic.UserId.RX_1_PTT_EN && p.ID <= (int)DataId.UserBasic.UserId.RX_4_PTT_DIG_OUT && p.Index < AudioParameters.Count))
                 AudioParameters[p.Index][(uint)p.ID] = p;

@@ -181,5 +181,26 @@ namespace SelvaVio.Tests
             Assert.Equal(0, sent.Header.Destination);
             Assert.Equal(new byte[] { 1, 0xF4, 0x01 }, sent.Payload);
         }
+
+        [Fact]
+        public void EmbeddedDataListGivesBoardParametersAndAMacReplySetsTheMacAddress()
+        {
+            var unit = new BFLx2(WDevice.Device.BFLTX2);
+            var proc = (Proc)unit.MainProcessor;
+            proc.Sender = new Sender(new CapturingTransport());
+
+            Assert.True(proc.UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.MAC_ADDR));
+
+            // MAC_ADDR: domain 0, id 8, no index; twelve hex digits
+            var mac = new byte[] { 0x00, 0x00, 0x08, 0x00 }.Concat(Encoding.ASCII.GetBytes("001a2b3c4d5e\0")).ToArray();
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, mac)));
+            Assert.Equal("00-1A-2B-3C-4D-5E", proc.MacAddress);
+
+            // The links come with the config; the main board diagnostics are there for the role.
+            proc.HandleRxMsg(Reply(0, NETv21Msg.Group.System, NETv21Msg.Command.System_Config, 0, TxConfig));
+            Assert.True(proc.DiagnosticParameters.ContainsKey((uint)DataId.UserBasic.UserId.VIN));
+            Assert.True(proc.DiagnosticParameters.ContainsKey((uint)DataId.UserBasic.UserId.DIAGNO_TX_TEMP));
+            Assert.True(proc.OpticalChannels[1].UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.MODE));
+        }
     }
 }

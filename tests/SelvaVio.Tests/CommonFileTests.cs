@@ -97,5 +97,31 @@ namespace SelvaVio.Tests
             }
             finally { System.IO.File.Delete(path); }
         }
+
+        [Fact]
+        public void SavedPresetFileValidatesAndLoadsBack()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                var file = new NorberioDeviceConfigFile();
+                file.SavePreset(path, "MPR55-2", new[] { "Stage", "Hall" });
+
+                Assert.Equal(new[] { "Stage", "Hall" }, file.LoadPreset(path, "MPR55-2", 2));
+            }
+            finally { System.IO.File.Delete(path); }
+        }
+
+        [Fact]
+        public void PresetFileWithoutPresetNameFailsTheSchema()
+        {
+            var path = WriteTemp("<Norberio ver=\"1.0\" Creation=\"x\"><Device ID=\"MPR55-2\" ver=\"1.0\"><Presets User=\"1\"><Preset Index=\"0\"/></Presets></Device></Norberio>");
+            try
+            {
+                var ex = Assert.Throws<Exception>(() => new NorberioDeviceConfigFile().LoadPreset(path, "MPR55-2", 1));
+                Assert.Contains("Name", ex.Message);
+            }
+            finally { System.IO.File.Delete(path); }
+        }
     }
 }

@@ -81,6 +81,22 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void EmbeddedDataListGivesParametersAndANameReplyBecomesTheUnitName()
+        {
+            var proc = (Proc)new LBC61().MainProcessor;
+
+            Assert.True(proc.Parameters.ContainsKey((uint)DataId.UserBasic.UserId.STATIC_IP));
+
+            // address: domain 0, id 0 (NAME), index 0; then the text, NUL padded
+            var payload = new List<byte> { 0, 0, 0, 0 };
+            payload.AddRange(System.Text.Encoding.ASCII.GetBytes("Charger A"));
+            payload.AddRange(new byte[4]);
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, payload.ToArray())));
+
+            Assert.Equal("Charger A", proc.Name.Value);
+        }
+
+        [Fact]
         public void AutoStatusCannotBeEnabledWithoutPeriod()
         {
             var proc = (Proc)new LBC61().MainProcessor;

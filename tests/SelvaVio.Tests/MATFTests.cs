@@ -108,6 +108,23 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void AlarmStateReplyIsDescribedByTheEmbeddedAlarmList()
+        {
+            var (proc, _) = NewProc();
+
+            // type 0, code 0 (VIN alarm), index 0: enabled, active, once; device time 10 s
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.Alarm, NETv21Msg.Command.Alarms_State, 0,
+                0, 0, 0, 0x07, 0x10, 0x27, 0x00, 0x00)));
+
+            Assert.Equal("Power supply", proc.AlarmManager.GetTypeName(0));
+            var alarm = Assert.Single(proc.AlarmManager.Items);
+            Assert.True(alarm.IsActive);
+            Assert.Equal(SeldeVo.Alarms.Severity.Error, alarm.Severity);
+            Assert.Equal("DC input voltage under threshold", alarm.Description);
+            Assert.Equal("10s 000ms", alarm.State.FormattedDeviceTime);
+        }
+
+        [Fact]
         public void RefusedDataListReadRaisesCommunicationAlarmNamingTheParameter()
         {
             var (proc, _) = NewProc();

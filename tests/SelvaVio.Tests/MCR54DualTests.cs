@@ -98,10 +98,10 @@ namespace SelvaVio.Tests
             Assert.Equal(9, proc.Receivers[1].TunedChannel.Channel);
             Assert.Equal(0, proc.Receivers[0].TunedChannel.Group);
 
-            // a parameters-modified event of RX1 makes it read its tuning again
+            // a parameters-modified event of RX1 makes it read its tuning again, then its parameters
             Assert.True(proc.HandleRxMsg(Reply(1, NETv21Msg.Group.System, NETv21Msg.Command.System_Event, 1)));
-            var read = Assert.Single(transport.Sent);
-            Assert.Equal(1, read.Header.Destination);
+            var read = transport.Sent[0];
+            Assert.All(transport.Sent, m => Assert.Equal(1, m.Header.Destination));
             Assert.Equal((byte)NETv21Msg.Command.Control_TunedCh, read.Header.Command);
 
             transport.Sent.Clear();
@@ -117,7 +117,6 @@ namespace SelvaVio.Tests
         public void OfferedCompandersAreTheValuesOfTheReceiversCompanderParameter()
         {
             var (proc, _) = NewProc();
-            Assert.Empty(proc.EnabledNR.NoiseReduction);
 
             proc.DataList.LoadFromXml(new MemoryStream(Encoding.UTF8.GetBytes(
                 "<data_list><enums><enum id=\"9\" name=\"COMPANDER\"><item value=\"22\" name=\"ENS\" /><item value=\"27\" name=\"ENR\" /></enum></enums>" +
@@ -133,6 +132,21 @@ namespace SelvaVio.Tests
             Assert.Equal("OFF", Proc.SQUELCH_DBUV_STRING_TAB[0]);
             Assert.Equal(string.Format("{0:F1}", 0), Proc.SQUELCH_DBUV_STRING_TAB[1]);
             Assert.Equal(string.Format("{0:F1}", 46), Proc.SQUELCH_DBUV_STRING_TAB[14]);
+        }
+
+        [Fact]
+        public void EmbeddedDataListGivesUnitAndReceiverParameters_AndADataReplySetsTheTunedFrequency()
+        {
+            var (proc, _) = NewProc();
+            Assert.True(proc.Parameters.ContainsKey(DataId.UserBasic.Common.HP_VOL));
+            Assert.All(proc.Receivers, rx => Assert.True(rx.Parameters.ContainsKey(DataId.UserBasic.Channeled.COMPANDER)));
+
+            // address: domain 0, id 1028 (tuned frequency), index 1; then 606125000 Hz
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data,
+                1, 0, 0x04, 0x04, 0xC8, 0xBB, 0x20, 0x24)));
+
+            Assert.Equal(606125000, proc.Receivers[1].TunedFreq.FreqHz);
+            Assert.Equal(0, proc.Receivers[0].TunedFreq.FreqHz);
         }
     }
 }

@@ -177,5 +177,21 @@ namespace SelvaVio.Tests
             Assert.Equal(18, sent.Payload.Length);
             Assert.All(sent.Payload.Skip(4), b => Assert.Equal((byte)' ', b));
         }
+
+        [Fact]
+        public void EmbeddedDataListGivesUnitAndReceiverParameters_AndADataReplySetsTheReceiversName()
+        {
+            var (proc, _) = NewProc();
+            Assert.True(proc.Parameters.ContainsKey(SeldeVo.ConfigSpecs.ParameterId.HpVolCh43));
+            Assert.All(proc.Receivers, rx => Assert.True(rx.Parameters.ContainsKey(Proc.uid_Tuning_Rx_TunedFreq)));
+
+            // address: domain 0, id 1024 (name), index 2; then the 12 name bytes
+            var payload = new List<byte> { 2, 0, 0x00, 0x04 };
+            payload.AddRange(System.Text.Encoding.ASCII.GetBytes("Stage left\0\0"));
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, payload.ToArray())));
+
+            Assert.Equal("Stage left", proc.Receivers[2].Name.Value);
+            Assert.Equal("", proc.Receivers[1].Name.Value);
+        }
     }
 }

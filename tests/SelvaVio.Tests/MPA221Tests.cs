@@ -108,6 +108,11 @@ namespace SelvaVio.Tests
         {
             var (device, proc, transport) = NewDevice();
 
+            proc.SendCmd_ReadPwrSupplySrc();
+            var read = Assert.Single(transport.Sent);
+            Assert.Equal(NETv2Msg.Cmd.PWR_SUPPLY, read.Command);
+            Assert.Equal(new[] { (byte)NETv2Msg.SubCmd.PWR_SUPPLY_SRC }, read.Payload);
+
             // primary supply only, in the PWR_SUPPLY source reply
             Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR_SUPPLY, (byte)NETv2Msg.SubCmd.PWR_SUPPLY_SRC, 0x01)));
             Assert.True(proc.Status.PRI);
@@ -131,9 +136,34 @@ namespace SelvaVio.Tests
             Assert.Equal(42, proc.DeviceTemp.Micro);
             Assert.Equal(-5, proc.DeviceTemp.RfAmplifier);
 
+            // main 1.2.0-rc3, application 2.5.1
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.APPVER, 1, 2, 0, 3, 2, 5, 1, 0)));
+            Assert.Equal(2, proc.AppVersion.Major);
+            Assert.Equal(5, proc.AppVersion.Minor);
+            Assert.Equal(1, device.ProductVer.Major);
+
             // a measure of the wrong size is refused and not passed to the transmitter
             Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.TEMP, 0x2A)));
             Assert.Equal(42, proc.DeviceTemp.Micro);
+        }
+
+        [Fact]
+        public void PowerLimitProfileIsReadRecordByRecord()
+        {
+            var (device, proc, transport) = NewDevice();
+
+            proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR_LIMIT, (byte)NETv2Msg.SubCmd.PWR_LIMIT_NAME, 0,
+                (byte)'E', (byte)'U', (byte)' ', (byte)' ', 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20));
+            // record 1 arrives first: 606 MHz, power 250 with the limited flag (bit 15) set
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR_LIMIT, (byte)NETv2Msg.SubCmd.PWR_LIMIT_DATA, 0, 1,
+                0x24, 0x1E, 0xD3, 0x80, 0x80, 0xFA)));
+
+            var profile = Assert.Single(proc.PowerLinit.Profiles);
+            Assert.Equal("EU", profile.Name);
+            Assert.Equal(2, profile.Values.Count);
+            Assert.Equal(606000000, profile.Values[1].FreqHz);
+            Assert.Equal(250, profile.Values[1].Power);
+            Assert.Equal(0, profile.Values[0].Power);
         }
 
         [Fact]

@@ -66,6 +66,22 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void AlarmStateReplyOfTheEmbeddedAlarmTypeIsRecorded()
+        {
+            var (proc, _) = NewDevice();
+
+            // type 0 once, then code 5, index 1: enabled, active, once; device time 1500 ms
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.Alarm, NETv21Msg.Command.Alarms_State,
+                0, 5, 1, 0x07, 0xDC, 0x05, 0x00, 0x00)));
+
+            Assert.Equal("Device", proc.AlarmManager.GetTypeName(0));
+            var alarm = Assert.Single(proc.AlarmManager.Items);
+            Assert.Equal(SeldeVo.Alarms.AlarmData.CreateID(0, 5, 1), alarm.ID);
+            Assert.True(alarm.IsActive);
+            Assert.Equal("01s 500ms", alarm.State.FormattedDeviceTime);
+        }
+
+        [Fact]
         public void DataListRepliesSetParametersAndTuning_AndNameIsWrittenToItsAddress()
         {
             var (proc, transport) = NewDevice();

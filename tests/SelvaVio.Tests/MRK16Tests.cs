@@ -133,5 +133,21 @@ namespace SelvaVio.Tests
             Assert.Equal('B', id.Option);
             Assert.Equal(3, id.HWRev);
         }
+
+        [Fact]
+        public void EmbeddedDataListIsLoadedAndADataReplySwitchesAnAntennaOn()
+        {
+            var (_, proc, _) = NewDevice();
+
+            Assert.True(proc.UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.DEVICE_NAME));
+            Assert.True(proc.Antennas[1].UserParameters.ContainsKey((uint)DataId.UserBasic.UserId.ANTENNA_ON));
+            Assert.True(proc.AudioParameters[3].ContainsKey((uint)DataId.UserBasic.UserId.RX_4_PTT_DIG_OUT));
+
+            // ANTENNA_ON of antenna 2: domain 0, id 0x101, index 1; on
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0x01, 0x00, 0x01, 0x01, 1)));
+
+            Assert.True(proc.Antennas[1].IsOn);
+            Assert.False(proc.Antennas[0].IsOn);
+        }
     }
 }

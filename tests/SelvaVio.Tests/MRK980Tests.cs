@@ -168,5 +168,21 @@ namespace SelvaVio.Tests
             Assert.Equal(new byte[] { (byte)ServiceCommand.RmsRivelator, 1, 1, 100, 0, 0, 0, 0xD0, 0x07, 0, 0, 100, 0, 0, 0, 5, 0, 0, 0 }, transport.Sent[1].Payload);
             Assert.Equal(new byte[] { (byte)ServiceCommand.RmsRivelator, 0, 1 }, transport.Sent[2].Payload);
         }
+
+        [Fact]
+        public void EmbeddedDataListGivesUserAndServiceParameters_AndADataReplySetsTheReceiversFrequency()
+        {
+            var (device, proc, _) = NewDevice();
+            Assert.True(proc.Parameters.ContainsKey(DataId.UserBasic.EXT_DC_ALARM_TH));
+            Assert.True(proc.Receivers[1].ServiceParameters.ContainsKey(DataId.ServiceDomain.DC_CUT));
+            Assert.True(device.IsServiceSupportedByTargetDevice);
+
+            // address: domain 0, id 1047 (tuned frequency), index 1; then 606125000 Hz
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data,
+                1, 0, 0x17, 0x04, 0xC8, 0xBB, 0x20, 0x24)));
+
+            Assert.Equal(606125000, proc.Receivers[1].TunedFreq.FreqHz);
+            Assert.Equal(0, proc.Receivers[0].TunedFreq.FreqHz);
+        }
     }
 }

@@ -30,6 +30,21 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void ProcessorOfAnMth610LoadsTheMth610DataList()
+        {
+            var proc = (Proc)new MTH610().MainProcessor;
+
+            // 208 is the Bluetooth switch of the MTH610 pages (the power profile on an MTP61)
+            Assert.IsType<Brarolio.Core.DataList.EnumParameter>(proc.Parameters[208]);
+
+            // address: domain 0, id 224 (battery temperature), index 0; then -5 degrees
+            var data = new byte[] { 0, 0, 0, 254, 0, 0, (byte)NETv21Msg.Group.DataList, (byte)NETv21Msg.Command.DataList_Data, 5, 0, 0, 0, 224, 0, 0xFB };
+            Assert.True(proc.HandleRxMsg(new NETv21Msg(data, data.Length)));
+
+            Assert.Equal(-5, Brarolio.Core.DataList.ParameterExtension.GetDoubleValue(proc.Parameters[224]));
+        }
+
+        [Fact]
         public void RetuneOfTheRfPageBecomesTunedChannelFrameOfAnMth610()
         {
             var device = new MTH610();

@@ -67,6 +67,24 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void EmbeddedDataListGivesParametersAndAFrequencyReplyRetunesTheTransmitter()
+        {
+            var proc = (Proc)new MTP60().MainProcessor;
+            int changes = 0;
+            proc.Transmitter.TunedChannelParameterChanged += (s, e) => changes++;
+
+            Assert.True(proc.Parameters.ContainsKey((uint)ReqID.PWR_PROFILE));
+
+            // address: domain 0, id 3 (TUNED_CHANNEL_FREQ_HZ), index 0; then 606.5 MHz in Hz, little endian
+            var payload = new List<byte> { 0, 0, 3, 0 };
+            payload.AddRange(System.BitConverter.GetBytes(606500000u));
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, payload.ToArray())));
+
+            Assert.Equal(606500000, proc.Transmitter.TunedChannel.FreqHz);
+            Assert.True(changes > 0);
+        }
+
+        [Fact]
         public void RefusedSessionCommandIsSilentButOtherRefusalsAreReported()
         {
             var proc = (Proc)new MTP60().MainProcessor;

@@ -94,6 +94,21 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void EmbeddedDataListGivesParametersAndADataReplySetsBatteryLevel()
+        {
+            var (proc, _) = NewProc();
+
+            Assert.Equal(8, proc.PowerTable.Labels.Count);
+            Assert.Equal(4, proc.PwrProfiles.Count);
+            Assert.Equal(12, ((Brarolio.Core.DataList.StringParameter)proc.Transmitter.Parameters[(uint)DataId.UserBasic.NAME]).MaxLength);
+
+            // address: domain 0, id 215 (BAT_LEVEL), index 0; then 80 %
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0, 0, 215, 0, 80)));
+
+            Assert.Equal(80, Brarolio.Core.DataList.ParameterExtension.GetDoubleValue(proc.Parameters[(uint)DataId.UserBasic.BAT_LEVEL]));
+        }
+
+        [Fact]
         public void AutoStatusSettingBecomesControlFrame()
         {
             var (proc, transport) = NewProc();

@@ -107,5 +107,19 @@ namespace SelvaVio.Tests
             Assert.Equal(new byte[] { 2, 5 }, transport.Sent[0].Payload);
             Assert.Equal(new byte[] { 3, 7 }, transport.Sent[1].Payload);
         }
+
+        [Fact]
+        public void EmbeddedDataListGivesTheParameters_AndAPowerTableReplyFillsThePowerTable()
+        {
+            var (proc, _) = NewProc();
+            Assert.True(proc.Parameters.ContainsKey(DataId.UserBasic.RX_PWR_ON));
+            Assert.True(proc.DataList.Domains[DataId.Config.DOMAIN_ID].Parameters.ContainsKey(DataId.Config.POWER_TABLE));
+
+            // address: domain 10, id 2 (power table); then 8 powers in mW: 10, 50, 0, 100, 0, 0, 0, 250
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data,
+                0, 0, 0x02, 0xA0, 10, 0, 50, 0, 0, 0, 100, 0, 0, 0, 0, 0, 0, 0, 250, 0)));
+
+            Assert.Equal(new[] { 10, 50, 0, 100, 0, 0, 0, 250 }, proc.PowerTable.Data.ToArray());
+        }
     }
 }

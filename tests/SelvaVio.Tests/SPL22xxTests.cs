@@ -136,5 +136,19 @@ namespace SelvaVio.Tests
             Assert.Throws<InvalidParamException>(() => proc.SendCmd_WriteAutoStatus(true, 0));
             Assert.Equal(2, transport.Sent.Count);
         }
+
+        [Fact]
+        public void EmbeddedDataListIsLoadedAndADataReplySetsTheSupplyVoltage()
+        {
+            var (_, proc, _) = NewUnit();
+
+            Assert.IsType<SeldeVo.DataList.StringParameter>(proc.Parameters[DataId.UserBasic.DEVICE_NAME]);
+            Assert.True(proc.Parameters.ContainsKey(DataId.UserBasic.LOCK));
+
+            // VOL_12V: domain 0, id 0x040A, no index; 12000 mV
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.DataList, NETv21Msg.Command.DataList_Data, 0x00, 0x00, 0x0A, 0x04, 0xE0, 0x2E)));
+
+            Assert.Equal(12000, ((SeldeVo.DataList.IntParameter)proc.Parameters[DataId.UserBasic.VOL_12V]).Value);
+        }
     }
 }

@@ -75,6 +75,27 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void FullBrowseLoadsTheFilterDataListAndDecodesTunableInfo()
+        {
+            var filter = new xFA(new PLDevice()) { Channel = 2, Index = 3 };
+            filter.MainProcessor.AppMsgSender = new CapturingPlmSender();
+            filter.DeviceModel = WDevice.Device.BodyPackFilter;
+            var proc = (TIProc)filter.MainProcessor;
+
+            // the identity reply of a full browse loads the embedded data list
+            proc.Browse(WDevice.BrowsingMode.Full, "");
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.ID, 0x40, System.Text.Encoding.ASCII.GetBytes("XFA-TST\0\x01\x01Eu"))));
+            Assert.True(proc.Data.Domains[DataId.UserBasic.DOMAIN].Parameters.ContainsKey(DataId.UserBasic.FILTER_TYPE_NAME));
+
+            // data reply of TUN_INFO (address 0x00100000): 600 MHz in 470..790
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.DATA_LIST, 0x40, 1, 0x00, 0x00, 0x10, 0x00, 0x58, 0x02, 0xD6, 0x01, 0x16, 0x03)));
+
+            Assert.Equal(600, proc.TunableInfo.Frequency);
+            Assert.Equal(470, proc.TunableInfo.Minimum);
+            Assert.Equal(790, proc.TunableInfo.Maximum);
+        }
+
+        [Fact]
         public void NotSupportedReplyOutsideAnUpgradeSetsError()
         {
             var proc = NewFilterProc(new CapturingPlmSender());

@@ -19,7 +19,7 @@ namespace Wpf_SelvaVio.MFLC
     {
         #region --- Private Members ---
         
-        private MFLC _Device;
+        private SeldeVo.MFLC.MFLC _Device;
         private List<UserControl> _ListChannels;
         private bool _HorizontalLayout = true;
         private bool _ParamChange = true;
@@ -44,7 +44,7 @@ namespace Wpf_SelvaVio.MFLC
         }
         #endregion
         #region --- Constructors ---
-        public NewAdvParameterWnd(MFLC Device)
+        public NewAdvParameterWnd(SeldeVo.MFLC.MFLC Device)
         {
             InitializeComponent();
             

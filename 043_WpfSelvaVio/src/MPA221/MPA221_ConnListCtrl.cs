@@ -20,7 +20,6 @@ namespace Wpf_SelvaVio.MPA221
         private const string LIST_CTRL_PRE_NAME = "MPA221";
         private const int TX_NUM = 2;
         private FSProc _proc;
-        private NewAdvParameterWnd _paramWnd;
 
         /// <summary>
         /// The values PluginDevice.SetStateConnection passes (the base ConnectionState).
@@ -91,7 +90,7 @@ namespace Wpf_SelvaVio.MPA221
             {
                 ((SeldeVo.MPA221.MPA221)_device).GetTransmitter(FSProc.TX.TX1).SendCmd_ReadStatus();
                 ((SeldeVo.MPA221.MPA221)_device).GetTransmitter(FSProc.TX.TX2).SendCmd_ReadStatus();
-                _proc.SendCmd_ReadStatusEx();
+                _proc.SendCmd_ReadPwrSupplySrc();
                 _proc.SendCmd_ReadTemp();
                 _proc.SendCmd_ReadVoltages();
                 _proc.SendCmd_ReadCurrents();
@@ -121,24 +120,10 @@ namespace Wpf_SelvaVio.MPA221
         }
 
         /// <summary>
-        /// Opens the unit's settings window and, beside it, the parameter window of the unit and
-        /// its two transmit sets (or brings each back to the front).
+        /// Opens the unit's settings window (or brings it back to the front).
         /// </summary>
         protected override void OnContexMenuProperties(object sender, RoutedEventArgs e)
         {
-            if (_paramWnd == null)
-            {
-                _paramWnd = new NewAdvParameterWnd((SeldeVo.MPA221.MPA221)_device) { ParamChange = ParamChange };
-                _paramWnd.Owner = Window.GetWindow(this);
-                _paramWnd.Closed += (s, a) => _paramWnd = null;
-                _paramWnd.Closed += OnParamWndClosed;
-                _paramWnd.Show();
-            }
-            else if (_paramWnd.WindowState == WindowState.Minimized)
-                _paramWnd.WindowState = WindowState.Normal;
-            else
-                _paramWnd.Focus();
-
             if (_settingsWnd == null)
             {
                 _settingsWnd = new DeviceSettingsWnd { Device = _device, ChannelsNum = TX_NUM, HeaderTypeName = "Wpf_SelvaVio.MPA221.Settings.ParamName" };

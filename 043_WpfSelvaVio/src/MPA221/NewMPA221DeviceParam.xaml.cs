@@ -914,7 +914,7 @@ namespace Wpf_SelvaVio.MPA221
 
             FSProc mtk = (FSProc)_Device.MainProcessor;
             // Battery reads are dropped before _updating is set; nothing on this panel shows them.
-            if (((Cmd)e.Command == Cmd.STATUS_EXT) || ((Cmd)e.Command == Cmd.CURRENT))
+            if (((Cmd)e.Command == Cmd.PWR_SUPPLY) || ((Cmd)e.Command == Cmd.CURRENT))
                 return;
 
             // While this is set, EvidenceChanges, MonitorMeasure and Reset return early. They

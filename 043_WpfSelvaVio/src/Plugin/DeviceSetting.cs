@@ -303,6 +303,11 @@ namespace Wpf_SelvaVio.Plugin
         {
             if (value == null || value is IConvertible)
                 return value;
+            // Brarolio bool and string parameters keep their value in BooleanValue and TextValue.
+            if (value is Brarolio.Core.DataList.BoolParameter boolParameter)
+                return boolParameter.BooleanValue;
+            if (value is Brarolio.Core.DataList.StringParameter stringParameter)
+                return stringParameter.TextValue;
             PropertyInfo pi = value.GetType().GetProperty("Value");
             return pi != null ? pi.GetValue(value) : value;
         }

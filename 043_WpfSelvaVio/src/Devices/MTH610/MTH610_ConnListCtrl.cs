@@ -376,18 +376,18 @@ namespace Wpf_SelvaVio.Devices.MTH610
 				switch (par.ID)
 				{
 					case 3: // Freq
-						// The property name comes from the parameter index, e.g. Index 0 gives
-						// "Ch1_TunedFreq".
-						OnPropertyChanged("Ch" + (par.Index + 1) + "_TunedFreq");
+						// The property name comes from the parameter index, e.g. Index 0 (or -1 for a
+						// single parameter) gives "Ch1_TunedFreq".
+						OnPropertyChanged("Ch" + (Math.Max(par.Index, 0) + 1) + "_TunedFreq");
 						break;
 
 					case 0: // Name
-						OnPropertyChanged("Ch" + (par.Index + 1) + "_Name");
+						OnPropertyChanged("Ch" + (Math.Max(par.Index, 0) + 1) + "_Name");
 						break;
 
 					case 1: // CH
 					case 2: // GR
-						OnPropertyChanged("Ch" + (par.Index + 1) + "_GrCh");
+						OnPropertyChanged("Ch" + (Math.Max(par.Index, 0) + 1) + "_GrCh");
 						break;
 
 					default:

@@ -306,14 +306,14 @@ namespace Wpf_SelvaVio.Devices.MTP61
             var prm = sender as Parameter;
             if (prm != null)
             {
-                // Index + 1 builds the property name, so only index 0 maps to a Ch1_ property
-                // here. Other indexes raise names no property on this control has.
+                // Index + 1 builds the property name, so a single parameter (Index -1) and index 0
+                // map to a Ch1_ property here. Other indexes raise names no property on this control has.
                 if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.NAME)
-                    OnPropertyChanged(string.Format("Ch{0}_Name", prm.Index + 1));
+                    OnPropertyChanged(string.Format("Ch{0}_Name", Math.Max(prm.Index, 0) + 1));
                 else if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.GROUP || prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.CHANNEL)
-                    OnPropertyChanged(string.Format("Ch{0}_GrCh", prm.Index + 1));
+                    OnPropertyChanged(string.Format("Ch{0}_GrCh", Math.Max(prm.Index, 0) + 1));
                 else if (prm.ID == (uint)SeldeVo.MTP61.DataId.UserBasic.TUNED_FREQ)
-                    OnPropertyChanged(string.Format("Ch{0}_TunedFreq", prm.Index + 1));
+                    OnPropertyChanged(string.Format("Ch{0}_TunedFreq", Math.Max(prm.Index, 0) + 1));
             }
         }
 

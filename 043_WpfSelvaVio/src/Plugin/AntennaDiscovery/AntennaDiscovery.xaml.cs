@@ -95,15 +95,16 @@ namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
 
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e)
         {
-            // Two message families report the same scan events: Master/PwrLinePlug sub-commands
-            // and BracketCrb commands. Both branches update the page in the same way.
-            if (e.Group == TwinLanPlugProcM.BoardGroup.Master) 
+            // Two message families report the same scan events. This version's power-line masters
+            // report them in the Plm group only, so the first branch takes them and the second is
+            // never reached. Both branches update the page in the same way.
+            if (e.Group == (byte)NETv21Msg.Group.Plm) 
             {
-                if (e.Command == TwinLanPlugProcM.Command.PwrLinePlug)
+                if (e.Command != (byte)NETv21Msg.Command.Plm_Communication)  // not an antenna device's own reply
                 {
-                    switch ((NETv2Msg.SubCmd)e.SubCommand)
+                    switch ((NETv21Msg.Command)e.Command)
                     {
-                        case TwinLanPlugProcM.Command8.PlmGetDevices:
+                        case NETv21Msg.Command.Plm_Discovery:
                             UpdateScan();
                             OnTreeViewEnableRequired();
 
@@ -114,13 +115,13 @@ namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
                             {
                                 txtScanCh.Text = "";
                                 txtDevFound.Text = "";
-                                this.OnActivity(new ActivityEventArgs(ActivityEventArgs.ActType.Off));
+                                this.OnActivity(new ActivityEventArgs(100));
                                 txtScanCh.Text = "Scan completed. ";
                                 txtDevFound.Text = "Please wait...";
                             }
                             break;
 
-                        case TwinLanPlugProcM.Command8.PlmDiscoveryReport:
+                        case NETv21Msg.Command.Plm_GetDevices:
                             // _devicesFound holds the last count from ScanRunInfo, or 0 if none
                             // arrived after StartScan.
                             switch (_devicesFound)
@@ -141,10 +142,10 @@ namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
                     }
                 }
             }
-            else if (e.Group == (byte)DeviceGroup.BracketCrb)
+            else if (e.Group == (byte)NETv21Msg.Group.Plm)
             {
                 NETv21Msg.Command cmd = (NETv21Msg.Command)e.Command;
-                if (cmd == NETv21Msg.Command.PollDevicesReport)
+                if (cmd == NETv21Msg.Command.Plm_GetDevices)
                 {
                     switch (_devicesFound)
                     {
@@ -161,7 +162,7 @@ namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
                             break;
                     }
                 }
-                else if ((cmd == NETv21Msg.Command.TwinLanPlugData) || (cmd == NETv21Msg.Command.SctAntennaScanSignalReceived))
+                else if ((cmd == NETv21Msg.Command.Plm_Discovery) || (cmd == NETv21Msg.Command.Plm_DiscoveryInfo))
                 {
                     UpdateScan();
                     OnTreeViewEnableRequired();
@@ -170,7 +171,7 @@ namespace Wpf_SelvaVio.Plugin.AntennaDiscovery
                     {
                         txtScanCh.Text = "";
                         txtDevFound.Text = "";
-                        this.OnActivity(new ActivityEventArgs(ActivityEventArgs.ActType.Off));
+                        this.OnActivity(new ActivityEventArgs(100));
                         txtScanCh.Text = "Scan completed. ";
                         txtDevFound.Text = "Please wait...";
                     }

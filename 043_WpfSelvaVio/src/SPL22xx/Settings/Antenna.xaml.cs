@@ -51,7 +51,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings {
 
             txtName.MaxLength = ((StringParameter)_proc.Parameters[1]).MaxLength;
             DeviceSetting.InitializeCheckBox(chkOn, _proc.Parameters[5 + ChIndex]);
-            DeviceSetting.InitializeComboBox(cmbBooster, _proc.Parameters[9 + ChIndex], false);
+            DeviceSetting.InitializeComboBox(cmbBooster, _proc.Parameters[9 + ChIndex], _proc.DataList.Enums);
         }
 
         /// <summary>

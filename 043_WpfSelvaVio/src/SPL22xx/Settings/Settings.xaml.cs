@@ -27,7 +27,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings {
             // Parameter 0 is the device name and parameter 13 the front-panel lock. The text box
             // length is capped by the parameter's own MaxLength.
             txtName.MaxLength = ((StringParameter)_proc.Parameters[0]).MaxLength;
-            DeviceSetting.InitializeComboBox(cmbLock, _proc.Parameters[13], false);
+            DeviceSetting.InitializeComboBox(cmbLock, _proc.Parameters[13], _proc.DataList.Enums);
         }
 
         /// <summary>
