@@ -271,12 +271,12 @@ namespace Wpf_SelvaVio.Plugin
             return 0;
         }
 
-        public int GetCtrlID(UserControl ctrl)
+        public virtual int GetCtrlID(UserControl ctrl)
         {
             return _liveMonitorControls.IndexOf(ctrl as LiveMonitorCtrl);
         }
 
-        public UserControl GetCtrlFromID(int ctrlID)
+        public virtual UserControl GetCtrlFromID(int ctrlID)
         {
             return ctrlID >= 0 && ctrlID < _liveMonitorControls.Count ? _liveMonitorControls[ctrlID] : null;
         }

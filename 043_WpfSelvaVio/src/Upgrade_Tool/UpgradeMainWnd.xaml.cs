@@ -30,6 +30,7 @@ namespace Wpf_SelvaVio.Upgrade_Tool
             _activityMgr.Info += OnActivityInfo;
             _activityMgr.DeviceDone += OnActivityDeviceDone;
             _activityMgr.Done += OnActivityDone;
+            _activityMgr.WarningMessage += OnActivityWarning;
         }
 
         private void btnFindDevices_Click(object sender, RoutedEventArgs e)
@@ -170,6 +171,15 @@ namespace Wpf_SelvaVio.Upgrade_Tool
             Dispatcher.BeginInvoke(new Action(() => SetRunning(false)));
         }
 
+        /// <summary>
+        /// ActivityMgr names the serial of an MCR54 whose bootloader must be updated first.
+        /// </summary>
+        private void OnActivityWarning(object sender, string serial)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+                new MCR54BootloaderUpgradeWarningWindow { Owner = this, Serial = serial }.ShowDialog()));
+        }
+
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             if (_activityMgr.IsRunning)
@@ -184,6 +194,7 @@ namespace Wpf_SelvaVio.Upgrade_Tool
             _activityMgr.Info -= OnActivityInfo;
             _activityMgr.DeviceDone -= OnActivityDeviceDone;
             _activityMgr.Done -= OnActivityDone;
+            _activityMgr.WarningMessage -= OnActivityWarning;
         }
     }
 }
