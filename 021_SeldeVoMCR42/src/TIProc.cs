@@ -122,6 +122,10 @@ namespace SeldeVo.MCR42
         {
             switch (msg.Command)
             {
+                case NETv2Msg.Cmd.APPVER:
+                    // The main firmware version, which firmware upgrade and channel-memory writes check.
+                    _verMain = Version.CreateFromPayload(false, msg.Payload, 0, _device.DeviceModel, true);
+                    break;
                 case NETv2Msg.Cmd.STATUS_EXT:
                     Status.SetFromPayload(msg.Payload, 0);
                     int index = MainStatus.PAYLOAD_SIZE;

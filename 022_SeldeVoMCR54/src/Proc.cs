@@ -162,6 +162,11 @@ namespace SeldeVo.MCR54
                     if (netMsg.PayloadSize >= 1)
                         Errors.SetFromPayload(netMsg.Payload, 0);
                 }
+                else if (netMsg.Header.Group == (byte)NETv21Msg.Group.System && netMsg.Header.Command == (byte)NETv21Msg.Command.System_AppVer)
+                {
+                    // The main firmware version, which firmware upgrade and channel-memory writes check.
+                    _verMain = Version.CreateFromPayload(false, netMsg.Payload, 0, _device.DeviceModel, true, Version.GetFormatFromSize(netMsg.PayloadSize, 1));
+                }
                 else if (netMsg.Header.Group == (byte)NETv21Msg.Group.System && netMsg.Header.Command == (byte)NETv21Msg.Command.System_Config)
                 {
                     Config.SetFromPayload(netMsg.Payload, 0);

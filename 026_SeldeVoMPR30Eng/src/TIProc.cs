@@ -70,6 +70,10 @@ namespace SeldeVo.MPR30Eng
 			{
 				switch (netMsg.Command)
 				{
+					case NETv2Msg.Cmd.APPVER:
+						// The main firmware version, which firmware upgrade and channel-memory writes check.
+						_verMain = Version.CreateFromPayload(false, netMsg.Payload, 0, _device.DeviceModel, true);
+						break;
 					case NETv2Msg.Cmd.STATUS:
 						Status.SetFromPayload(netMsg.Payload, 0);
 						if (Status.Common.IsScanData)

@@ -52,6 +52,10 @@ namespace SeldeVo.MPR50Iem {
             bool handled = true;
             try {
                 switch (netMsg.Command) {
+                    case NETv2Msg.Cmd.APPVER:
+                        // The main firmware version, which firmware upgrade and channel-memory writes check.
+                        _verMain = Version.CreateFromPayload(false, netMsg.Payload, 0, _device.DeviceModel, true);
+                        break;
                     case NETv2Msg.Cmd.STATUS:
                         Status.SetFromPayload(netMsg.Payload, 0);
                         if (Status.IsScanData)

@@ -100,6 +100,10 @@ namespace SeldeVo.MPR52Eng
         {
             switch (msg.Command)
             {
+                case NETv2Msg.Cmd.APPVER:
+                    // The main firmware version, which firmware upgrade and channel-memory writes check.
+                    _verMain = Version.CreateFromPayload(false, msg.Payload, 0, _device.DeviceModel, true);
+                    break;
                 case NETv2Msg.Cmd.ERRORS:
                     if (msg.PayloadSize >= 1)
                         Errors.SetFromPayload(msg.Payload, 0);

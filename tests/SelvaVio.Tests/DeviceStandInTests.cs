@@ -323,5 +323,79 @@ namespace SelvaVio.Tests
                 File.Delete(file);
             }
         }
+
+        /// <summary>
+        /// The frequency loader's path: a frequency file goes into a connected device's channel
+        /// memory through ActivityMgr (ChMemWr), which reports the device done with success.
+        /// </summary>
+        [Fact]
+        public void FrequencyFile_WrittenByActivityMgr_IsInTheDevice()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wdf");
+            try
+            {
+                using (var source = new StandIn("MCR42", 0, null))
+                {
+                    var device = ConnectMcr42(source);
+                    try
+                    {
+                        var proc = (TIProc)device.MainProcessor;
+                        WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+                        proc.SendCmd_WriteCh(1, 2, 0x03, 606.125);
+                        WaitFor(() => proc.ChMem.Groups[1].Channels[2].Freq == 606125000);
+                        var read = new ManualResetEventSlim();
+                        proc.RdDone += (s, e) => read.Set();
+                        Assert.True(proc.ReadChMem(file, true));
+                        Assert.True(read.Wait(TimeoutMs));
+                    }
+                    finally
+                    {
+                        device.Disconnect();
+                    }
+                }
+
+                using (var target = new StandIn("MCR42", 0, null))
+                {
+                    var device = ConnectMcr42(target);
+                    try
+                    {
+                        var proc = (TIProc)device.MainProcessor;
+                        WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+                        var mgr = new ActivityMgr();
+                        ActivityMgr.DoneEventArgs done = null;
+                        var finished = new ManualResetEventSlim();
+                        mgr.DeviceDone += (s, e) => done = e;
+                        mgr.Done += (s, e) => finished.Set();
+
+                        mgr.Start(new List<ActivityMgr.Data>
+                        {
+                            new ActivityMgr.Data
+                            {
+                                ActivityRequired = ActivityMgr.Activity.ChMemWr,
+                                Device = device,
+                                DisconnectOnDone = false,
+                                ChMemData = new ActivityMgr.ChMemData { FileName = file }
+                            }
+                        });
+
+                        Assert.True(finished.Wait(TimeoutMs));
+                        Assert.True(done != null && done.Success, done == null ? "no device done" : done.Error + " " + done.AccesoryMsg);
+                        var read = new ManualResetEventSlim();
+                        proc.RdDone += (s, e) => read.Set();
+                        Assert.True(proc.ReadChMem(1, 1, 2, 1, false));
+                        Assert.True(read.Wait(TimeoutMs));
+                        Assert.Equal(606125000, proc.ChMem.Groups[1].Channels[2].Freq);
+                    }
+                    finally
+                    {
+                        device.Disconnect();
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
