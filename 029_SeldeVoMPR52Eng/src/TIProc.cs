@@ -64,9 +64,18 @@ namespace SeldeVo.MPR52Eng
             if (rx != null)
                 return rx.HandleRxMsg(netMsg);
 
-            if (netMsg.Header.Source == _ad[0] && NetMsg.IsPositiveResponse(netMsg.ResponseCode) && DecodeProcMsg(netMsg))
+            try
             {
-                OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                if (netMsg.Header.Source == _ad[0] && NetMsg.IsPositiveResponse(netMsg.ResponseCode) && DecodeProcMsg(netMsg))
+                {
+                    OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                    return true;
+                }
+            }
+            catch (MsgPayloadSizeException e)
+            {
+                Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
+                OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 return true;
             }
 

@@ -339,6 +339,7 @@ namespace SeldeVo
             { Device.MPR60Iem, "MPR60Iem" },
             { Device.MTP40S, "MTP40S" },
             { Device.MTP41S, "MTP41S" },
+            { Device.MTP61, "MTP61" },
         };
 
         /// <summary>

@@ -167,6 +167,18 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void ShortDisplayReplyIsReportedNotThrown()
+        {
+            var (proc, _) = NewProc();
+            var errors = new List<Msg.ParseError>();
+            proc.ErrorResponse += (s, e) => errors.Add(e.ParseError);
+
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.DISPLAY, 3)));
+
+            Assert.Equal(new[] { Msg.ParseError.WRONG_PAYLOAD_SIZE }, errors.ToArray());
+        }
+
+        [Fact]
         public void ActivationCodeIsSentAsGiven()
         {
             var (proc, transport) = NewProc();

@@ -136,19 +136,24 @@ namespace Wpf_SelvaVio.Config_Tool
 
 		private void btnStart_Click(object sender, RoutedEventArgs e)
 		{
-			foreach (UpgradeSaveDeviceItem item in _ListDevices.Where(x => x.SelectedSerial && x.FileMatched).ToList())
+			var items = _ListDevices.Where(x => x.SelectedSerial && x.FileMatched).ToList();
+			// All are counted as running before the first starts, so a load that ends at once does
+			// not end the run while others are still to start.
+			foreach (UpgradeSaveDeviceItem item in items)
+				_Running.Add(item.Data);
+			foreach (UpgradeSaveDeviceItem item in items)
 			{
 				try
 				{
 					IPluginConfigDevice config = PluginMgr.GetConfigInterface(item.Device.DeviceModel);
 					// The completion handler goes first, or an early completion would be missed.
 					config.InitializeActivityComplete(item.Data, On_ActivityEnded);
-					_Running.Add(item.Data);
 					if (!config.StartConfigLoadAction(item.Data, _FileLoadPath))
 						_Running.Remove(item.Data);
 				}
 				catch (Exception ex)
 				{
+					_Running.Remove(item.Data);
 					Log.WriteStringToLog(ex, "btnStart_Click");
 				}
 			}

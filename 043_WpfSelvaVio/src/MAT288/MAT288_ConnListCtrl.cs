@@ -72,12 +72,12 @@ namespace Wpf_SelvaVio.MAT288
             return _proc.Matrix == TIProc.MatrixSel.Ch1_4_5_8_2 ? 2 : 1;
         }
 
-        public new int GetCtrlID(UserControl ctrl)
+        public override int GetCtrlID(UserControl ctrl)
         {
             return _tiles.IndexOf(ctrl as MATCh_Ctrl);
         }
 
-        public new UserControl GetCtrlFromID(int ctrlID)
+        public override UserControl GetCtrlFromID(int ctrlID)
         {
             return ctrlID >= 0 && ctrlID < _tiles.Count ? _tiles[ctrlID] : null;
         }
