@@ -263,6 +263,78 @@ namespace SelvaVio.Tests
             }
         }
 
+        /// <summary>
+        /// The upgrade window's path: a firmware package of the library is written into the unit
+        /// through ActivityMgr (FwUpgrade), which reports the device done with success.
+        /// </summary>
+        [Fact]
+        public void FirmwarePackage_UpgradedByActivityMgr_IsInTheDevice()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var image = Enumerable.Range(0, 64).Select(i => (byte)(i * 3 + 2)).ToArray();
+            string hex = string.Join("\n", Enumerable.Range(0, 4)
+                .Select(i => HexRecord(0x8000 + 16 * i, 0, image.Skip(16 * i).Take(16).ToArray()))
+                .Concat(new[] { HexRecord(0, 1, new byte[0]) }));
+            string xml = "<UpgradePkg><Info><Ver>2.2</Ver><Date>2024/05/17 10:20:30</Date><PC>PC1</PC><User>tester</User></Info>"
+                + "<Upgrade><Device name=\"MCR42\"><Id>MCR42</Id><HwClass>01</HwClass></Device>"
+                + "<Fw Ver=\"v1.2.3\" Date=\"17/05/2024 10:20:30\"><File type=\".hex\" md5=\"00\">main.hex</File><Processor main=\"True\">Main</Processor></Fw>"
+                + "</Upgrade></UpgradePkg>";
+            var log = new LogLines();
+            try
+            {
+                SeldeVo.FwUpgrade.Pkg.WorkDir = Path.Combine(dir, "work");
+                Directory.CreateDirectory(SeldeVo.FwUpgrade.Pkg.WorkDir);
+                string file = Path.Combine(dir, "test" + SeldeVo.FwUpgrade.Pkg.PKG_FILE_EXT);
+                using (var zip = new Ionic.Zip.ZipFile())
+                {
+                    zip.AddEntry("upgrade.xml", Encoding.UTF8.GetBytes(xml));
+                    zip.AddEntry("main.hex", Encoding.ASCII.GetBytes(hex));
+                    zip.Save(file);
+                }
+                var pkg = new SeldeVo.FwUpgrade.Pkg();
+                pkg.Open(file, SeldeVo.FwUpgrade.Pkg.OpenMode.Inspect);
+
+                using (var standIn = new StandIn("MCR42", 0, log))
+                {
+                    var device = new FlashDevice();
+                    // The flash area is written by the running application: no bootloader needed.
+                    ((IFwUpdateDevice)device.MainProcessor).FwUpdateManager.IsBootRequired = false;
+                    Assert.True(device.Connect(EthernetTo(standIn)));
+                    try
+                    {
+                        var mgr = new ActivityMgr();
+                        ActivityMgr.DoneEventArgs done = null;
+                        var finished = new ManualResetEventSlim();
+                        // Success is reported once the unit, reset after the write, has closed.
+                        mgr.DeviceDone += (s, e) => { done = e; finished.Set(); };
+
+                        mgr.Start(new List<ActivityMgr.Data>
+                        {
+                            new ActivityMgr.Data
+                            {
+                                ActivityRequired = ActivityMgr.Activity.FwUpgrade,
+                                Device = device,
+                                DisconnectOnDone = false,
+                                FwLibIem = new SeldeVo.FwUpgrade.LibraryItem(pkg, file)
+                            }
+                        });
+
+                        Assert.True(finished.Wait(TimeoutMs));
+                        Assert.True(done != null && done.Success, done == null ? "no device done" : done.Error + " " + done.AccesoryMsg);
+                        WaitFor(() => log.Contains("DeviceStandIn: received 64 firmware bytes"));
+                    }
+                    finally
+                    {
+                        device.Disconnect();
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void ChannelMemory_SavedToFile_LoadsIntoAnotherDevice()
         {
