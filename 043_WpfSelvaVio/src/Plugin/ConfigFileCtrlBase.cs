@@ -2,39 +2,46 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 
 using SeldeVo;
-using SeldeVo.MRK920;
 
-namespace Wpf_SelvaVio.MRK920.ConfigFiles
+namespace Wpf_SelvaVio.Plugin
 {
     /// <summary>
-    /// Configuration file of one MRK920: saves the concentrator's and the receivers' settings as a
-    /// Device element of a FileConfig file, or loads them from one into the unit. A Device
-    /// element with the unit's serial, or a clone element of the same model, matches the unit.
+    /// Configuration file of one unit (the ConfigFileCtrl of MRK920, MFLC and MPA221): saves the
+    /// unit's settings as a Device element of a FileConfig file, or loads them from one into the
+    /// unit. A Device element with the unit's serial, or a clone element of the same model,
+    /// matches the unit. The model's class writes and reads the Params and Channels elements.
     /// </summary>
-    public partial class ConfigFileCtrl : UserControl
+    public abstract class ConfigFileCtrlBase : UserControl
     {
-        // layout not in the code: the MRK920 Device element follows the MRK9x0 one (Model, Serial
-        // or Clone, Format "1"; Params with NAME and BOOST; Channels with one Channel per receiver
-        // slot holding NAME, SQUELCH and TUNEDCHANNEL)
+        // layout not in the code: the Device element follows the MRK9x0 one (Model, Serial or
+        // Clone, Format "1"; Params with the unit's settings; Channels with one Channel per
+        // channel of the unit)
         private const string FORMAT = "1";
 
-        private readonly SeldeVo.MRK920.MRK920 _device;
+        protected readonly WDevice _device;
         private bool _load;
         private bool _loadComplete;
         private readonly List<XElement> _saveData = new List<XElement>();
+        private readonly Label lblStatus = new Label { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
         public event EventHandler Done;
 
-        public ConfigFileCtrl(WDevice Device, bool Load)
+        protected ConfigFileCtrlBase(WDevice device, bool load)
         {
-            InitializeComponent();
-            _device = (SeldeVo.MRK920.MRK920)Device;
-            _load = Load;
+            _device = device;
+            _load = load;
+            Content = new Grid { Children = { lblStatus } };
         }
+
+        /// <summary>
+        /// False for a model whose configuration is only loaded: a save then builds nothing.
+        /// </summary>
+        protected virtual bool Saves => true;
 
         private string ModelName => WDevice.GetDeviceModelName(_device.DeviceModel);
 
@@ -69,11 +76,14 @@ namespace Wpf_SelvaVio.MRK920.ConfigFiles
                 if (_load)
                 {
                     _loadComplete = false;
-                    Load(FindDevice(XDocument.Load(FilePath).Element("FileConfig")));
+                    XElement device = FindDevice(XDocument.Load(FilePath).Element("FileConfig"));
+                    if (device == null)
+                        throw new InvalidDataException("This file doesn't contain a device compatible with this device!");
+                    LoadSettings(device);
                     _loadComplete = true;
                     lblStatus.Content = "Configuration loaded";
                 }
-                else
+                else if (Saves)
                 {
                     _saveData.Clear();
                     if (Normal)
@@ -103,29 +113,13 @@ namespace Wpf_SelvaVio.MRK920.ConfigFiles
 
         private XElement CreateDeviceElement(bool clone)
         {
-            Concentrator proc = (Concentrator)_device.MainProcessor;
             XElement device = new XElement("Device", new XAttribute("Model", ModelName));
             if (clone)
                 device.Add(new XAttribute("Clone", true));
             else
                 device.Add(new XAttribute("Serial", _device.Serial.Value));
             device.Add(new XAttribute("Format", FORMAT));
-            device.Add(new XElement("Params",
-                new XElement("NAME", new XAttribute("Value", proc.Name.Value)),
-                new XElement("BOOST", new XAttribute("A", proc.Abias.AntennaA.CommandOn), new XAttribute("B", proc.Abias.AntennaB.CommandOn))));
-            XElement channels = new XElement("Channels");
-            for (int i = 0; i < SeldeVo.MRK920.MRK920.RX_NUM; i++)
-            {
-                Rx rx = _device.GetReceiver(i);
-                if (rx == null)
-                    continue;
-                channels.Add(new XElement("Channel", new XAttribute("Index", i),
-                    new XElement("Params",
-                        new XElement("NAME", new XAttribute("Value", rx.Name.Value)),
-                        new XElement("SQUELCH", new XAttribute("Value", rx.Squelch.Level)),
-                        new XElement("TUNEDCHANNEL", new XAttribute("Type", rx.TunedChannel.GrType), new XAttribute("Group", rx.TunedChannel.Group), new XAttribute("Channel", rx.TunedChannel.Channel)))));
-            }
-            device.Add(channels);
+            AddSettings(device);
             return device;
         }
 
@@ -142,28 +136,14 @@ namespace Wpf_SelvaVio.MRK920.ConfigFiles
         }
 
         /// <summary>
-        /// Sends the settings of a Device element to the unit; a receiver slot the unit lacks is
-        /// skipped.
+        /// Adds the Params and Channels elements of the unit's settings to a Device element (a
+        /// model that saves overrides it).
         /// </summary>
-        private void Load(XElement device)
-        {
-            if (device == null)
-                throw new InvalidDataException("This file doesn't contain a device compatible with this device!");
-            Concentrator proc = (Concentrator)_device.MainProcessor;
-            XElement param = device.Element("Params");
-            proc.SendCmd_WriteName((string)param.Element("NAME").Attribute("Value"), true);
-            proc.SendCmd_WriteAbias((bool)param.Element("BOOST").Attribute("A"), (bool)param.Element("BOOST").Attribute("B"));
-            foreach (XElement channel in device.Element("Channels").Elements("Channel"))
-            {
-                Rx rx = _device.GetReceiver((int)channel.Attribute("Index"));
-                if (rx == null)
-                    continue;
-                param = channel.Element("Params");
-                rx.SendCmd_WriteName((string)param.Element("NAME").Attribute("Value"));
-                rx.SendCmd_WriteSquelch((int)param.Element("SQUELCH").Attribute("Value"));
-                XElement tuned = param.Element("TUNEDCHANNEL");
-                rx.SendCmd_WriteTunedChannel((GrType)Enum.Parse(typeof(GrType), (string)tuned.Attribute("Type")), (int)tuned.Attribute("Group"), (int)tuned.Attribute("Channel"));
-            }
-        }
+        protected virtual void AddSettings(XElement device) { }
+
+        /// <summary>
+        /// Sends the settings of a matching Device element to the unit.
+        /// </summary>
+        protected abstract void LoadSettings(XElement device);
     }
 }
