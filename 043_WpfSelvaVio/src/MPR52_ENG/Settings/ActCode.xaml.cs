@@ -8,37 +8,11 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// Expanders activation code: the code the user types is sent to the unit as typed (hex
     /// digits); the unit checks it.
     /// </summary>
-    public partial class ActCode : DeviceSetting
+    public partial class ActCode : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
-
         public ActCode()
         {
             InitializeComponent();
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged += OnDeviceDataChanged;
-                _proc.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged -= OnDeviceDataChanged;
-                _proc.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         /// <summary>

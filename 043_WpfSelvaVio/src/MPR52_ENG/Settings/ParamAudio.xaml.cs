@@ -10,43 +10,14 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// Audio settings of the receiver ChIndex: expander (NR), analog and digital line out level
     /// and signal polarity inversion.
     /// </summary>
-    public partial class ParamAudio : DeviceSetting
+    public partial class ParamAudio : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
+        protected override bool PerReceiver => true;
 
         public ParamAudio()
         {
             InitializeComponent();
             _gridMain = gridMain;
-        }
-
-        private Rx Receiver
-        {
-            get { return _proc.Receivers[ChIndex]; }
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged += OnDeviceDataChanged;
-                Receiver.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged -= OnDeviceDataChanged;
-                Receiver.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         /// <summary>

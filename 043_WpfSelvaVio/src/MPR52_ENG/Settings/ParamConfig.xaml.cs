@@ -8,37 +8,11 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// <summary>
     /// General configuration: the diversity operating mode (combo index = Mode code).
     /// </summary>
-    public partial class ParamConfig : DeviceSetting
+    public partial class ParamConfig : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
-
         public ParamConfig()
         {
             InitializeComponent();
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged += OnDeviceDataChanged;
-                _proc.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged -= OnDeviceDataChanged;
-                _proc.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         protected override void UpdateParameters()

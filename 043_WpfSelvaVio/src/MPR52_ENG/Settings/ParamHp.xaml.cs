@@ -8,37 +8,11 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// <summary>
     /// Headphone settings: the headphone volume in dB.
     /// </summary>
-    public partial class ParamHp : DeviceSetting
+    public partial class ParamHp : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
-
         public ParamHp()
         {
             InitializeComponent();
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged += OnDeviceDataChanged;
-                _proc.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged -= OnDeviceDataChanged;
-                _proc.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         /// <summary>

@@ -9,43 +9,14 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// <summary>
     /// Channel header of the RF and AUDIO pages: the name of the receiver ChIndex.
     /// </summary>
-    public partial class ParamName : DeviceSetting
+    public partial class ParamName : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
+        protected override bool PerReceiver => true;
 
         public ParamName()
         {
             InitializeComponent();
             _gridMain = gridMain;
-        }
-
-        private Rx Receiver
-        {
-            get { return _proc.Receivers[ChIndex]; }
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged += OnDeviceDataChanged;
-                Receiver.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged -= OnDeviceDataChanged;
-                Receiver.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         protected override void IntilizeControls()

@@ -10,37 +10,11 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// Panel settings: display contrast and the time after which the display dims. Both go to the
     /// unit in one display command.
     /// </summary>
-    public partial class ParamPanel : DeviceSetting
+    public partial class ParamPanel : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
-
         public ParamPanel()
         {
             InitializeComponent();
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged += OnDeviceDataChanged;
-                _proc.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged -= OnDeviceDataChanged;
-                _proc.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         /// <summary>

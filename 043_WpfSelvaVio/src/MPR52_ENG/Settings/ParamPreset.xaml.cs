@@ -14,7 +14,7 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// <summary>
     /// Interaction logic for ParamPreset.xaml
     /// </summary>
-    public partial class ParamPreset : DeviceSetting
+    public partial class ParamPreset : MPR52EngDeviceSettings
     {
         #region Members
 
@@ -23,8 +23,6 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
         /// it before sending, so the reply shows the right text.
         /// </summary>
         private string _prsId;
-
-        private TIProc _proc;
 
         #endregion
 
@@ -35,30 +33,6 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
         }
 
         #endregion
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged += OnDeviceDataChanged;
-                _proc.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                _proc.DataChanged -= OnDeviceDataChanged;
-                _proc.ErrorResponse -= OnDeviceErrorResponse;
-            }
-        }
 
         #region DevData Handler
 

@@ -9,43 +9,14 @@ namespace Wpf_SelvaVio.MPR52_ENG.Settings
     /// RF settings of the receiver ChIndex: RF squelch (index of TIProc.SQUELCH_TAB) and tone
     /// squelch mode (combo index = TsqConfig.Type code).
     /// </summary>
-    public partial class ParamRf : DeviceSetting
+    public partial class ParamRf : MPR52EngDeviceSettings
     {
-        private TIProc _proc;
+        protected override bool PerReceiver => true;
 
         public ParamRf()
         {
             InitializeComponent();
             _gridMain = gridMain;
-        }
-
-        private Rx Receiver
-        {
-            get { return _proc.Receivers[ChIndex]; }
-        }
-
-        protected override void InitDevice()
-        {
-            _proc = _device.MainProcessor as TIProc;
-            ExceptionHandler.Assert(_proc != null, "");
-        }
-
-        public override void AttachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged += OnDeviceDataChanged;
-                Receiver.ErrorResponse += OnDeviceErrorResponse;
-            }
-        }
-
-        public override void DetachEvents()
-        {
-            if (_device != null)
-            {
-                Receiver.DataChanged -= OnDeviceDataChanged;
-                Receiver.ErrorResponse -= OnDeviceErrorResponse;
-            }
         }
 
         protected override void IntilizeControls()
