@@ -20,8 +20,6 @@ namespace Wpf_SelvaVio.MCR54.Settings
         private const int LINE_DIG_GAIN = 1039;
         private const int SIG_PHASE = 1040;
 
-        private readonly List<Control> _paramControls;
-
         public ParamAudio()
         {
             InitializeComponent();
@@ -41,27 +39,13 @@ namespace Wpf_SelvaVio.MCR54.Settings
         public override void AttachEvents()
         {
             base.AttachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged += Parameter_ValueChanged;
+            FollowParameters(_receiver.Parameters.Values, true);
         }
 
         public override void DetachEvents()
         {
             base.DetachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged -= Parameter_ValueChanged;
-        }
-
-        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
-                return;
-            }
-            // Only the control that shows the changed parameter is refreshed.
-            foreach (var control in _paramControls.Where(c => c.Tag == sender))
-                DeviceSetting.SetValue(control);
+            FollowParameters(_receiver.Parameters.Values, false);
         }
 
         /// <summary>
@@ -71,24 +55,10 @@ namespace Wpf_SelvaVio.MCR54.Settings
         {
         }
 
-        protected override void UpdateParameters()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.SetValue(control);
-        }
+        protected override void UpdateParameters() => UpdateParamControls();
 
-        protected override void EvidenceChanges()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.CheckChanged(control);
-        }
+        protected override void EvidenceChanges() => EvidenceParamControls();
 
-        public override bool Apply()
-        {
-            bool applied = false;
-            foreach (var control in _paramControls)
-                applied |= UpdateParameter(control);
-            return applied;
-        }
+        public override bool Apply() => ApplyParamControls();
     }
 }

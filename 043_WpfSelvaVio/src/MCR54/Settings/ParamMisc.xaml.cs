@@ -21,8 +21,6 @@ namespace Wpf_SelvaVio.MCR54.Settings
         private const int SONY2_OUT_ATT = 24;
         private const int SONY_OUT_ATT = 25;
 
-        private readonly List<Control> _paramControls;
-
         public ParamMisc()
         {
             InitializeComponent();
@@ -43,27 +41,13 @@ namespace Wpf_SelvaVio.MCR54.Settings
         public override void AttachEvents()
         {
             base.AttachEvents();
-            foreach (var param in _proc.Parameters.Values)
-                param.PropertyChanged += Parameter_ValueChanged;
+            FollowParameters(_proc.Parameters.Values, true);
         }
 
         public override void DetachEvents()
         {
             base.DetachEvents();
-            foreach (var param in _proc.Parameters.Values)
-                param.PropertyChanged -= Parameter_ValueChanged;
-        }
-
-        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
-                return;
-            }
-            // Only the control that shows the changed parameter is refreshed.
-            foreach (var control in _paramControls.Where(c => c.Tag == sender))
-                DeviceSetting.SetValue(control);
+            FollowParameters(_proc.Parameters.Values, false);
         }
 
         /// <summary>
@@ -73,24 +57,10 @@ namespace Wpf_SelvaVio.MCR54.Settings
         {
         }
 
-        protected override void UpdateParameters()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.SetValue(control);
-        }
+        protected override void UpdateParameters() => UpdateParamControls();
 
-        protected override void EvidenceChanges()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.CheckChanged(control);
-        }
+        protected override void EvidenceChanges() => EvidenceParamControls();
 
-        public override bool Apply()
-        {
-            bool applied = false;
-            foreach (var control in _paramControls)
-                applied |= UpdateParameter(control);
-            return applied;
-        }
+        public override bool Apply() => ApplyParamControls();
     }
 }

@@ -14,6 +14,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
         {
             InitializeComponent();
             _gridMain = gridMain;
+            _paramControls.Add(txtName);
         }
 
         protected override void IntilizeControls()
@@ -27,27 +28,13 @@ namespace Wpf_SelvaVio.MCR54.Settings
         public override void AttachEvents()
         {
             base.AttachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged += Parameter_ValueChanged;
+            FollowParameters(_receiver.Parameters.Values, true);
         }
 
         public override void DetachEvents()
         {
             base.DetachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged -= Parameter_ValueChanged;
-        }
-
-        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
-                return;
-            }
-            // Only the name shown here refreshes the box.
-            if (sender == txtName.Tag)
-                UpdateParameters();
+            FollowParameters(_receiver.Parameters.Values, false);
         }
 
         /// <summary>
@@ -57,19 +44,10 @@ namespace Wpf_SelvaVio.MCR54.Settings
         {
         }
 
-        protected override void UpdateParameters()
-        {
-            DeviceSetting.SetValue(txtName);
-        }
+        protected override void UpdateParameters() => UpdateParamControls();
 
-        protected override void EvidenceChanges()
-        {
-            DeviceSetting.CheckChanged(txtName);
-        }
+        protected override void EvidenceChanges() => EvidenceParamControls();
 
-        public override bool Apply()
-        {
-            return UpdateParameter(txtName);
-        }
+        public override bool Apply() => ApplyParamControls();
     }
 }

@@ -23,7 +23,6 @@ namespace Wpf_SelvaVio.MCR54.Settings
         private const int DL_RX_USER_NOISE_SQUELCH = 1031;
         private const int DL_RX_SQUELCH_NOISE_HOLD = 1032;
 
-        private readonly List<Control> _paramControls;
         /// <summary>
         /// Enabled only while the squelch mode is User.
         /// </summary>
@@ -69,29 +68,19 @@ namespace Wpf_SelvaVio.MCR54.Settings
         public override void AttachEvents()
         {
             base.AttachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged += Parameter_ValueChanged;
+            FollowParameters(_receiver.Parameters.Values, true);
             _receiver.TunedChannelParameterChanged += Receiver_TunedChannelParameterChanged;
         }
 
         public override void DetachEvents()
         {
             base.DetachEvents();
-            foreach (var param in _receiver.Parameters.Values)
-                param.PropertyChanged -= Parameter_ValueChanged;
+            FollowParameters(_receiver.Parameters.Values, false);
             _receiver.TunedChannelParameterChanged -= Receiver_TunedChannelParameterChanged;
         }
 
-        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
+        protected override void OnFollowedParameterChanged(object sender)
         {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
-                return;
-            }
-            // Only the control that shows the changed parameter is refreshed.
-            foreach (var control in _paramControls.Where(c => c.Tag == sender))
-                DeviceSetting.SetValue(control);
             if (sender == cmbSquelchMode.Tag)
                 EnableControlsOnSquelchMode(((Parameter)cmbSquelchMode.Tag).GetIntValue() == (int)SquelchMode.User);
         }
@@ -115,8 +104,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
 
         protected override void UpdateParameters()
         {
-            foreach (var control in _paramControls)
-                DeviceSetting.SetValue(control);
+            UpdateParamControls();
             UpdateTunedChannel();
             EnableControlsOnSquelchMode(((Parameter)cmbSquelchMode.Tag).GetIntValue() == (int)SquelchMode.User);
         }
@@ -130,8 +118,7 @@ namespace Wpf_SelvaVio.MCR54.Settings
 
         protected override void EvidenceChanges()
         {
-            foreach (var control in _paramControls)
-                DeviceSetting.CheckChanged(control);
+            EvidenceParamControls();
             DeviceSetting.CheckChanged(updRxFreq, ((double)_receiver.TunedFreq.FreqHz).FreqHzToMHz(3));
             DeviceSetting.CheckChanged(updGroup, _receiver.TunedChannel.Group);
             DeviceSetting.CheckChanged(updChannel, _receiver.TunedChannel.Channel);

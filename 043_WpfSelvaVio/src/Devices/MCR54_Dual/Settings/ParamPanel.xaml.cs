@@ -14,8 +14,6 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
     /// </summary>
     public partial class ParamPanel : MCR54DualDeviceSettings
     {
-        private readonly List<Control> _paramControls;
-
         public ParamPanel()
         {
             InitializeComponent();
@@ -37,27 +35,13 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
         public override void AttachEvents()
         {
             base.AttachEvents();
-            foreach (var param in _proc.Parameters.Values)
-                param.PropertyChanged += Parameter_ValueChanged;
+            FollowParameters(_proc.Parameters.Values, true);
         }
 
         public override void DetachEvents()
         {
             base.DetachEvents();
-            foreach (var param in _proc.Parameters.Values)
-                param.PropertyChanged -= Parameter_ValueChanged;
-        }
-
-        void Parameter_ValueChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => Parameter_ValueChanged(sender, e));
-                return;
-            }
-            // Only the control that shows the changed parameter is refreshed.
-            foreach (var control in _paramControls.Where(c => c.Tag == sender))
-                DeviceSetting.SetValue(control);
+            FollowParameters(_proc.Parameters.Values, false);
         }
 
         /// <summary>
@@ -67,24 +51,10 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
         {
         }
 
-        protected override void UpdateParameters()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.SetValue(control);
-        }
+        protected override void UpdateParameters() => UpdateParamControls();
 
-        protected override void EvidenceChanges()
-        {
-            foreach (var control in _paramControls)
-                DeviceSetting.CheckChanged(control);
-        }
+        protected override void EvidenceChanges() => EvidenceParamControls();
 
-        public override bool Apply()
-        {
-            bool applied = false;
-            foreach (var control in _paramControls)
-                applied |= UpdateParameter(control);
-            return applied;
-        }
+        public override bool Apply() => ApplyParamControls();
     }
 }
