@@ -5,13 +5,14 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build SelvaVio.sln -nologo -v:q -clp:ErrorsOnly
 runner="$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)/xunit.console.exe"
+log="$(mktemp)"
 set +e
-MONO_IOMAP=all mono "$runner" tests/SelvaVio.Tests/bin/Debug/net48/SelvaVio.Tests.dll -noshadow -parallel none "$@" | tee /tmp/selvavio-tests.log
+MONO_IOMAP=all mono "$runner" tests/SelvaVio.Tests/bin/Debug/net48/SelvaVio.Tests.dll -noshadow -parallel none "$@" | tee "$log"
 rc=${PIPESTATUS[0]}
 set -e
-total=$(grep -oE 'Total: [0-9]+' /tmp/selvavio-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
-failed=$(grep -oE 'Failed: [0-9]+' /tmp/selvavio-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
-errors=$(grep -oE 'Errors: [0-9]+' /tmp/selvavio-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
-skipped=$(grep -oE 'Skipped: [0-9]+' /tmp/selvavio-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
+total=$(grep -oE 'Total: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
+failed=$(grep -oE 'Failed: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
+errors=$(grep -oE 'Errors: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
+skipped=$(grep -oE 'Skipped: [0-9]+' "$log" | tail -1 | grep -oE '[0-9]+' || echo 0)
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
 exit $rc
