@@ -14,8 +14,9 @@ using Wpf_SelvaVio.Plugin;
 namespace Wpf_SelvaVio.MCR42
 {
     /// <summary>
-    /// Connection-list control of the MCR42: polled status of both receivers, the live tile of each
-    /// receiver and the settings window of the unit.
+    /// Connection-list control of the MCR42: polled status of both receivers and the live tile of each
+    /// receiver. It opens no settings window: no page of the unit is in the program, its parameters
+    /// are in the receivers' tiles.
     /// </summary>
     public class MCR42_ConnListCtrl : ConnListCtrl
     {
@@ -137,19 +138,6 @@ namespace Wpf_SelvaVio.MCR42
                 foreach (var tile in _tiles)
                     tile.StatusRefresh();
         }
-
-        protected override void OnContexMenuProperties(object sender, RoutedEventArgs e)
-        {
-            if (_settingsWnd == null)
-            {
-                _settingsWnd = new DeviceSettingsWnd { Device = _device };
-                ShowParamWnd(600, 600);
-            }
-            else if (_settingsWnd.WindowState == WindowState.Minimized)
-                _settingsWnd.WindowState = WindowState.Normal;
-            else
-                _settingsWnd.Focus();
-        }
     }
 
     class PluginDevice : PluginDeviceBase, IPluginDevice
@@ -165,7 +153,7 @@ namespace Wpf_SelvaVio.MCR42
 
         public System.Windows.Controls.UserControl GetInterfaceObject(WDevice Device, WDevice.Device model = WDevice.Device.UNKNOWN)
         {
-            if (Device != null && Device.DeviceModel != WDevice.Device.MCR42)
+            if (Device != null && Device.DeviceModel != WDevice.Device.MCR42 && Device.DeviceModel != WDevice.Device.MCR4206)
                 return null;
 
             return new MCR42_ConnListCtrl(Device as SeldeVo.MCR42.MCR42, _minVersion);

@@ -66,7 +66,8 @@ namespace Wpf_SelvaVio.MRK980
         {
             if (_settingsWnd == null)
             {
-                _settingsWnd = new DeviceSettingsWnd { Device = _device };
+                // One LOG page column per receiver (the window adds the page for the status logger).
+                _settingsWnd = new DeviceSettingsWnd { Device = _device, ChannelsNum = _device.MainProcessor.Channels.Count };
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "DC", Title = "Battery voltage and low voltage alarm", TypeName = "Wpf_SelvaVio.MRK980.Settings.ParamDc", Level = 0, ChannelsNum = 1 });
 

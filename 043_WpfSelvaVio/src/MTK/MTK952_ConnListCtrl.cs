@@ -71,9 +71,9 @@ namespace Wpf_SelvaVio.MTK
                 _settingsWnd = new DeviceSettingsWnd { Device = _device };
 
                 _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "PRESET", Title = "Preset settings", TypeName = "Wpf_SelvaVio.MTK.Settings.NewSettings.ParamPreset", Level = 0, ChannelsNum = 1 });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "MODE", Title = "Modulation parameters", TypeName = "Wpf_SelvaVio.MTK.Settings.ModParam", Level = 0, ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count, HasChHeader = true });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio input settings", TypeName = "Wpf_SelvaVio.MTK.Settings.Audio", Level = 0, ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count, HasChHeader = true });
-                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "EQUALIZER", Title = "Audio response", TypeName = "Wpf_SelvaVio.MTK.Settings.AudioResp", Level = 1, ParentHeader = "AUDIO", ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count, HasChHeader = true });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "MODE", Title = "Modulation parameters", TypeName = "Wpf_SelvaVio.MTK.Settings.ModParam", Level = 0, ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "AUDIO", Title = "Audio input settings", TypeName = "Wpf_SelvaVio.MTK.Settings.Audio", Level = 0, ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count });
+                _settingsWnd.Settings.Add(new DeviceSettingsDescr { Header = "EQUALIZER", Title = "Audio response", TypeName = "Wpf_SelvaVio.MTK.Settings.AudioResp", Level = 1, ParentHeader = "AUDIO", ChannelsNum = (int)SeldeVo.MTK952.FSProc.TX.Count });
 
                 ShowParamWnd(600, 600);
             }
@@ -97,7 +97,7 @@ namespace Wpf_SelvaVio.MTK
 
         public System.Windows.Controls.UserControl GetInterfaceObject(WDevice Device, WDevice.Device model = WDevice.Device.UNKNOWN)
         {
-            if (Device != null && Device.DeviceModel != WDevice.Device.MTK952 && Device.DeviceModel != WDevice.Device.MTK952_PLUS && Device.DeviceModel != WDevice.Device.MTK982)
+            if (Device != null && Device.DeviceModel != WDevice.Device.MTK952 && Device.DeviceModel != WDevice.Device.MTK952B && Device.DeviceModel != WDevice.Device.MTK952_PLUS && Device.DeviceModel != WDevice.Device.MTK982)
                 return null;
 
             return new MTK952_ConnListCtrl(Device as SeldeVo.MTK952.MTK952, _minVersion);

@@ -294,8 +294,8 @@ namespace Wpf_SelvaVio.Plugin
 					});
 				}
 
-				// Per-channel page. It relies on ChannelsNum and HeaderTypeName being set before
-				// the window loads.
+				// Per-channel page. It relies on ChannelsNum being set before the window loads; its
+				// channels get headers where the model has a header class (HeaderTypeName).
 				if (Device is IStatusLoggerDevice)
 				{
 					Settings.Add(new DeviceSettingsDescr()
@@ -305,7 +305,7 @@ namespace Wpf_SelvaVio.Plugin
 						TypeName = "Wpf_SelvaVio.Plugin.DeviceStatusLog.DeviceStatusLogEnabling",
 						Level = 0,
 						ChannelsNum = ChannelsNum,
-						HasChHeader = true,
+						HasChHeader = HeaderTypeName != null,
 					});
 				}
 

@@ -13,10 +13,18 @@ namespace Wpf_SelvaVio.Devices.BFLx2
         /// </summary>
         public PluginDevice() : this(Device.BFLx2) { }
 
-        public PluginDevice(Device device) : base(device, PluginMgr.GetMinimumFwVersion(device), "RF Distribution") { }
+        private readonly Device _model;
 
-        public UserControl GetInterfaceObject(SeldeVo.WDevice Device, Device model)
+        public PluginDevice(Device device) : base(device, PluginMgr.GetMinimumFwVersion(device), "RF Distribution") { _model = device; }
+
+        /// <summary>
+        /// Without a model (the grid passes only the unit), a row built without a unit is of this
+        /// plug-in's own model (BFLx2, BFLx2LD or BFLx2FD).
+        /// </summary>
+        public UserControl GetInterfaceObject(SeldeVo.WDevice Device, Device model = SeldeVo.WDevice.Device.None)
         {
+            if (model == SeldeVo.WDevice.Device.None)
+                model = _model;
             // A null unit skips the model check and still gets a list control. A non-null unit
             // that is not BFLx2, BFLx2LD or BFLx2FD gets null.
             if (Device != null)

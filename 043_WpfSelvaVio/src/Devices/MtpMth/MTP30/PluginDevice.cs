@@ -21,7 +21,8 @@ namespace Wpf_SelvaVio.Devices.MtpMth.MTP30
         {
             // A null device passes this check and yields an offline panel. A device of another
             // model gets null instead of a panel.
-            if (Device != null && Device.DeviceModel != WDevice.Device.MTP30)
+            if (Device != null && Device.DeviceModel != WDevice.Device.MTP30 && Device.DeviceModel != WDevice.Device.MTP30HF
+                && Device.DeviceModel != WDevice.Device.MTP30S && Device.DeviceModel != WDevice.Device.MTP30SHF)
                 return null;             
             return new Mtp30_ConnListCtrl((SeldeVo.MtpMth.MTP30.MTP30)Device, _minVersion);
         }
