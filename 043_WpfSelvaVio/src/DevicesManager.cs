@@ -84,10 +84,28 @@ namespace Wpf_SelvaVio
             Activity = DiscoveryActivity.Idle;
         }
 
+        /// <summary>
+        /// Lists a device discovery browsed; a unit whose model and serial a show's device has
+        /// joins that device's row instead.
+        /// </summary>
         private void AddDiscovered(WDevice device)
         {
-            if (device == null || DiscoveredDevices.Lookup(device.UniqueId).HasValue || ActiveDevices.Lookup(device.UniqueId).HasValue)
+            if (device == null || DiscoveredDevices.Lookup(device.UniqueId).HasValue)
                 return;
+            var active = ActiveDevices.Lookup(device.UniqueId);
+            if (active.HasValue)
+            {
+                try
+                {
+                    if (active.Value.ControlInterface is ConnListCtrl row && row.Offline)
+                        Grid?.Dispatcher.Invoke(() => { row.Join(device); Grid.RefreshConnections(row.OwnDevice); });
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteStringToLog(ex, "AddDiscovered");
+                }
+                return;
+            }
 
             var managedDevice = new ManagedDevice(device) { Status = ManagedDeviceStatus.Discovered };
             DiscoveredDevices.AddOrUpdate(managedDevice);

@@ -362,7 +362,8 @@ namespace Wpf_SelvaVio
         }
 
         /// <summary>
-        /// Opens the device's settings window: the Properties entry of its plug-in's context menu.
+        /// Opens the device's settings window: the "Properties..." entry of its plug-in's context menu,
+        /// unless the entry is disabled (locked show).
         /// </summary>
         public void ShowDeviceProperties(WDevice device)
         {
@@ -370,8 +371,9 @@ namespace Wpf_SelvaVio
                 return;
             dynamic client = PluginMgr.GetDevice(device.DeviceModel);
             ContextMenu menu = client?.GetContextMenu(_DeviceMap[device]["MainList"][0]);
-            MenuItem properties = menu?.Items.OfType<MenuItem>().FirstOrDefault(m => "Properties".Equals(m.Header as string, StringComparison.OrdinalIgnoreCase));
-            properties?.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            MenuItem properties = menu?.Items.OfType<MenuItem>().FirstOrDefault(m => "Properties...".Equals(m.Header as string, StringComparison.OrdinalIgnoreCase));
+            if (properties != null && properties.IsEnabled)
+                properties.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         }
         #endregion
 
@@ -389,9 +391,9 @@ namespace Wpf_SelvaVio
         }
 
         /// <summary>
-        /// Dropped on a scene, the dragged devices are selected in their plug-ins, which show their
-        /// live controls there (On_ReqShowTxWindowLive), and become active; dropped on the grid, the
-        /// row is moved.
+        /// Dropped on a scene, the dragged devices are selected in their plug-ins, become active and
+        /// are connected, and their rows show their live controls there (On_ReqShowTxWindowLive);
+        /// dropped on the grid, the row is moved.
         /// </summary>
         private void Window_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -414,6 +416,8 @@ namespace Wpf_SelvaVio
                             DevicesManager.Instance.DiscoveredDevices.RemoveKey(device.UniqueId);
                             DevicesManager.Instance.ActiveDevices.AddOrUpdate(managedDevice.Value);
                         }
+                        // Active first: its tiles are counted on the scene they go to.
+                        client?.Connect(ctrl, true, true);
                     }
                 }
                 else if (GridDrag.IsMouseOver)

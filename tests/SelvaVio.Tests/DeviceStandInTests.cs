@@ -120,6 +120,37 @@ namespace SelvaVio.Tests
             return device;
         }
 
+        /// <summary>
+        /// The unit the search browses on the stand-in's port, as discovery hands it on (its link
+        /// closed).
+        /// </summary>
+        private static WDevice Discover(StandIn standIn)
+        {
+            var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
+            WDevice found = null;
+            var browsed = new ManualResetEventSlim();
+            searcher.DeviceBrowsed += (s, e) => { found = e.Device; browsed.Set(); };
+            try
+            {
+                searcher.FindDevicesOnEthPort(IPAddress.Loopback, standIn.Port);
+                Assert.True(browsed.Wait(TimeoutMs));
+                return found;
+            }
+            finally
+            {
+                searcher.Cancel();
+            }
+        }
+
+        private static bool ReadsStatus(MCR42 device)
+        {
+            var proc = (TIProc)device.MainProcessor;
+            var statusRead = new ManualResetEventSlim();
+            proc.DataChanged += (s, e) => { if (e.Command == (byte)NETv2Msg.Cmd.STATUS_EXT) statusRead.Set(); };
+            proc.SendCmd_ReadStatusExt();
+            return statusRead.Wait(TimeoutMs) && device.GetReceiver(TIProc.RX.Rx2).Status.Common.RssiA == -60;
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(TimeoutMs);
@@ -159,6 +190,73 @@ namespace SelvaVio.Tests
                 finally
                 {
                     searcher.Cancel();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The library path of a grid row's connect and disconnect (ConnListCtrl, a WPF control):
+        /// the link of the unit discovery browsed and closed opens again, the row's status poll
+        /// reaches the unit, and the link closes.
+        /// </summary>
+        [Fact]
+        public void DiscoveredUnit_LinkOpenedAsTheRowConnects_AnswersItsStatusPoll()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var found = (MCR42)Discover(standIn);
+                IDeviceConnection link = WDevice.GetIConnection(found);
+                try
+                {
+                    Assert.False(found.IsPortOpened);
+                    Assert.True(link.Connect(link.ConnectionData));
+                    Assert.True(ReadsStatus(found));
+
+                    var closed = new ManualResetEventSlim();
+                    link.ConnectionClosed += (s, e) => closed.Set();
+                    link.Disconnect();
+                    Assert.True(closed.Wait(TimeoutMs));
+                }
+                finally
+                {
+                    link.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The library path of a show's row joining its unit (ConnListCtrl.ReadFromXml and Join):
+        /// the row's device keeps the saved serial, so it has the UniqueId of the unit discovery
+        /// finds (another serial, another entry); it takes the unit's link, reads the unit and its
+        /// receivers' status reaches it.
+        /// </summary>
+        [Fact]
+        public void ShowDevice_WithTheSavedSerial_JoinsTheDiscoveredUnit()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var showDevice = new MCR42();
+                showDevice.Serial.Value = "STANDIN001";
+                var otherDevice = new MCR42();
+                otherDevice.Serial.Value = "STANDIN002";
+                var found = Discover(standIn);
+                Assert.Equal(found.UniqueId, showDevice.UniqueId);
+                Assert.NotEqual(showDevice.UniqueId, otherDevice.UniqueId);
+
+                showDevice.ConnectionData = new ConnectionData(((IDeviceConnection)found).ConnectionData);
+                var browsed = new ManualResetEventSlim();
+                showDevice.BrowseCompleted += (s, e) => browsed.Set();
+                Assert.True(showDevice.Connect(showDevice.ConnectionData));
+                try
+                {
+                    showDevice.Browse(WDevice.BrowsingMode.CompleteReadOnly, showDevice.ConnectionData.Psw);
+                    Assert.True(browsed.Wait(TimeoutMs));
+                    Assert.Equal("STANDIN001", showDevice.Serial.Value);
+                    Assert.True(ReadsStatus(showDevice));
+                }
+                finally
+                {
+                    showDevice.Disconnect();
                 }
             }
         }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml.Linq;
+using Norberio.Physical;
 using Norberio.Protocol;
 using SeldeVo;
 using static Norberio.Protocol.Msg;
@@ -196,12 +197,16 @@ namespace Wpf_SelvaVio.Plugin
         #region Public methods
 
         /// <summary>
-        /// Starts handling the unit: its events, the rows' values and the periodic poll. All
-        /// channels' live tiles are shown with connectAllChild, else the ones selected before.
+        /// Opens the unit's link (when not open) and starts handling the unit: its events, the rows'
+        /// values and the periodic poll. All channels' live tiles are shown with connectAllChild,
+        /// else the ones selected before. Nothing starts when the link does not open.
         /// </summary>
         public void Connect(bool connectAllChild, bool fromUser)
         {
             if (Connected || Offline || _device == null)
+                return;
+            IDeviceConnection connection = WDevice.GetIConnection(_device);
+            if (connection != null && !_device.IsPortOpened && !connection.Connect(connection.ConnectionData))
                 return;
 
             _AttachEvents();
@@ -217,7 +222,7 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
-        /// Stops handling the unit; its live tiles are closed with closeLive.
+        /// Stops handling the unit and closes its link; its live tiles are closed with closeLive.
         /// </summary>
         public void Disconnect(bool fromUser, bool closeLive = true)
         {
@@ -228,6 +233,8 @@ namespace Wpf_SelvaVio.Plugin
             try
             {
                 _Disconnect();
+                // A rack member leaves the rack's link to the rack's other units.
+                (_device as IDeviceConnection)?.Disconnect();
             }
             catch (Exception ex)
             {
@@ -298,13 +305,15 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
-        /// Reads back what WriteToXml saved; the live tiles are shown when the unit connects.
+        /// Reads back what WriteToXml saved; the live tiles are shown when the unit connects. A row
+        /// built without a unit keeps the saved serial as its device's, so the unit of that serial
+        /// joins it (Join).
         /// </summary>
         public void ReadFromXml(XElement device)
         {
             XAttribute serial = device.Attribute("Serial");
             if (serial != null && Offline)
-                _serial = serial.Value;
+                _device.Serial.Value = _serial = serial.Value;
             foreach (XElement channel in device.Elements("Channel"))
             {
                 int i = (int)channel.Attribute("Index");
@@ -314,6 +323,24 @@ namespace Wpf_SelvaVio.Plugin
                     _chSelected[i] = (bool)channel.Attribute("Selected");
                 }
             }
+        }
+
+        /// <summary>
+        /// A row built without a unit (from a show) joins the unit discovery found with its model
+        /// and serial: the row's device takes the unit's link, connects, showing the tiles the show
+        /// had, and reads the unit.
+        /// </summary>
+        public void Join(WDevice unit)
+        {
+            IDeviceConnection connection = _device as IDeviceConnection;
+            ConnectionData unitLink = WDevice.GetIConnection(unit)?.ConnectionData;
+            if (!Offline || connection == null || unitLink == null)
+                return;
+            connection.ConnectionData = new ConnectionData(unitLink);
+            Offline = false;
+            Connect(false, false);
+            if (Connected)
+                connection.Browse(WDevice.BrowsingMode.CompleteReadOnly, unitLink.Psw);
         }
 
         #endregion
