@@ -95,15 +95,7 @@ namespace Wpf_SelvaVio
             var active = ActiveDevices.Lookup(device.UniqueId);
             if (active.HasValue)
             {
-                try
-                {
-                    if (active.Value.ControlInterface is ConnListCtrl row && row.Offline)
-                        Grid?.Dispatcher.Invoke(() => { row.Join(device); Grid.RefreshConnections(row.OwnDevice); });
-                }
-                catch (Exception ex)
-                {
-                    Log.WriteStringToLog(ex, "AddDiscovered");
-                }
+                Grid?.Dispatcher.Invoke(() => JoinShowDevice(active.Value, device));
                 return;
             }
 
@@ -136,9 +128,35 @@ namespace Wpf_SelvaVio
 
             var managedDevice = new ManagedDevice(device) { IsChildDevice = isChild, Status = ManagedDeviceStatus.DiscoveredPending };
             Attach(managedDevice, control);
+            var discovered = DiscoveredDevices.Lookup(device.UniqueId);
             DiscoveredDevices.RemoveKey(device.UniqueId);
             ActiveDevices.AddOrUpdate(managedDevice);
+            // A unit found before the show was opened joins once the whole show is read (the
+            // places of its tiles).
+            if (discovered.HasValue)
+                Grid.Dispatcher.BeginInvoke(new Action(() => JoinShowDevice(managedDevice, discovered.Value.Device)));
             return control;
+        }
+
+        /// <summary>
+        /// The unit discovery found with the model and serial of a show's device joins that
+        /// device's row, which takes the unit's link; the unit's own row, if listed, goes.
+        /// </summary>
+        private void JoinShowDevice(ManagedDevice showDevice, WDevice unit)
+        {
+            try
+            {
+                if (showDevice.ControlInterface is ConnListCtrl row && row.Offline)
+                {
+                    Grid.RemoveDeviceAfterDrop(unit);
+                    row.Join(unit);
+                    Grid.RefreshConnections(row.OwnDevice);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteStringToLog(ex, "JoinShowDevice");
+            }
         }
 
         private static void Attach(ManagedDevice managedDevice, UserControl control)
