@@ -35,7 +35,7 @@ namespace SeldeVo.MFLC
         /// created when the config reply arrives.
         /// </summary>
         public FSProc(WDevice device)
-            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, FAN_MOD_AD, PWR_MOD_AD }, null, WDevice.Endianness.Little, WDevice.Device.MFLC)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, FAN_MOD_AD, PWR_MOD_AD }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MFLC)
         {
             _optCh = new List<OpticalCh>(new OpticalCh[CHANNELS_NUM]);
             _upgrader = new Netv2FwUpgrader(this);

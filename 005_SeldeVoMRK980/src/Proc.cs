@@ -20,7 +20,7 @@ namespace SeldeVo.MRK980
     /// and then the status of each receiver. As a bridge, the unit also hands the answers of the
     /// device reached through it to that device's processor.
     /// </summary>
-    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor
+    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor, IDataListSupported
     {
         private const string DATA_LIST_RESOURCE_PREFIX = "SeldeVo.MRK980.DL.";
 
@@ -361,6 +361,16 @@ namespace SeldeVo.MRK980
         public void SendCmd_DataListWriteData(Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
 
         public void SendCmd_DataListWriteData(Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
+
+        public void SendCmd_DataListReadData(Brarolio.Core.DataList.Parameter parameter) => _sender.SendCmd_DataListReadData(parameter);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, string value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, double value) => _sender.SendCmd_DataListWriteData(parameter, value);
+
+        public void SendCmd_DataListWriteData(Brarolio.Core.DataList.Parameter parameter, byte[] data) => _sender.SendCmd_DataListWriteData(parameter, data);
 
         public void SendCmd_WriteServiceStartTest(ServiceTestId test) => ((NetV21CmdSender)_sender).SendCmd_WriteServiceStartTest((int)test);
 

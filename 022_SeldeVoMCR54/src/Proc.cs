@@ -76,7 +76,7 @@ namespace SeldeVo.MCR54
         public int SyncGroup => 100;
 
         public Proc(WDevice device)
-            : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0, 1, 2, 3, 4 }, null, WDevice.Endianness.Little, WDevice.Device.MCR54)
+            : base(device, ConnectionData.ApplicationProtocol.NETv21, new byte[] { 0, 1, 2, 3, 4 }, new List<DeviceMemory>(), WDevice.Endianness.Little, WDevice.Device.MCR54)
         {
             Config = new Config(_endianness);
             AutoStatus = new AutoStatus(_endianness);

@@ -485,6 +485,8 @@ namespace SeldeVo.MCR54_Dual
 
         public void SendCmd_WriteActCodeSet(byte[] code) => ((NetV21CmdSender)_sender).SendCmd_WriteActCodeSet(code);
 
+        public override void SaveAllParameters() => ((NetV21CmdSender)_sender).SendCmd_SaveAllParams();
+
         #endregion
 
         #region IChMemMgr

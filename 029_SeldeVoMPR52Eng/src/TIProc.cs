@@ -35,7 +35,7 @@ namespace SeldeVo.MPR52Eng
         public OutLevel HpVolume { get; } = new OutLevel();
 
         public TIProc(WDevice device)
-            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2 }, null, WDevice.Endianness.Big, WDevice.Device.MPR52ENG)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1, 2 }, new List<DeviceMemory>(), WDevice.Endianness.Big, WDevice.Device.MPR52ENG)
         {
             AutoStatus = new AutoStatus(_endianness);
             for (int i = 0; i < (int)RX.RX_NUM; i++)

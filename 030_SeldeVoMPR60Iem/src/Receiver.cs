@@ -269,7 +269,7 @@ namespace SeldeVo.MPR60Iem
         /// <param name="freq">RF channel frequency in MHz.</param>
         public void SendCmd_WriteTuneFreq(double freq)
         {
-            
+            _sender.SendCmd_WriteParameter(Parameters[ParameterId.RF_TUNED_FREQ], (uint)Math.Round(freq * 1000000.0));
         }
 
         /// <summary>

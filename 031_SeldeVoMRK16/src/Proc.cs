@@ -335,6 +335,11 @@ namespace SeldeVo.MRK16
             _sender.SendCmd_DataListWriteData(parameter, data);
         }
 
+        public override void SaveAllParameters()
+        {
+            ((NetV21CmdSender)_sender).SendCmd_SaveAllParams();
+        }
+
         /// <summary>
         /// Writes the settings MRK16.StoreOnShow saved: the unit name, then name, on state, RF and
         /// booster of each antenna in antenna order.

@@ -135,6 +135,21 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void SettingsApplySendsTheSaveAfterTheWrite()
+        {
+            var (proc, transport) = NewProc();
+
+            // as DeviceSettingsWnd Apply: the pages write their values, then the processor saves them
+            proc.SendCmd_DataListWriteData(proc.Parameters[DataId.UserBasic.Common.HP_VOL], 5);
+            proc.SaveAllParameters();
+
+            Assert.Equal(2, transport.Sent.Count);
+            Assert.Equal((byte)NETv21Msg.Command.DataList_Data, transport.Sent[0].Header.Command);
+            Assert.Equal((byte)NETv21Msg.Group.Control, transport.Sent[1].Header.Group);
+            Assert.Equal((byte)NETv21Msg.Command.Control_Save, transport.Sent[1].Header.Command);
+        }
+
+        [Fact]
         public void EmbeddedDataListGivesUnitAndReceiverParameters_AndADataReplySetsTheTunedFrequency()
         {
             var (proc, _) = NewProc();

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Norberio.Common.Data;
@@ -98,6 +99,18 @@ namespace SelvaVio.Tests
             var sent = transport.Sent.Last();
             Assert.Equal((byte)NETv21Msg.Command.DataList_Data, sent.Header.Command);
             Assert.Equal(new byte[] { 0, 0, 0, 0, (byte)'S', (byte)'T', (byte)'A', (byte)'G', (byte)'E', 0, 0, 0, 0, 0, 0, 0 }, sent.Payload);
+        }
+
+        [Fact]
+        public void RetuningWritesTheTunedFrequencyParameterInHz()
+        {
+            var (proc, transport) = NewDevice();
+
+            proc.Receiver.SendCmd_WriteTuneFreq(606.125);
+
+            var sent = transport.Sent.Last();
+            Assert.Equal((byte)NETv21Msg.Command.DataList_Data, sent.Header.Command);
+            Assert.Equal(new byte[] { 0, 0, 3, 0 }.Concat(BitConverter.GetBytes(606125000u)), sent.Payload);
         }
 
         [Fact]

@@ -115,6 +115,18 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void DcAlarmThresholdIsWrittenThroughTheDataListInterface_AsTheDcPageDoes()
+        {
+            var (device, proc, transport) = NewDevice();
+
+            ((IDataListSupported)device.MainProcessor).SendCmd_DataListWriteData(proc.Parameters[2], 12.5 * 1000);
+
+            var sent = transport.Sent.Last();
+            Assert.Equal((byte)NETv21Msg.Command.DataList_Data, sent.Header.Command);
+            Assert.Equal(System.BitConverter.GetBytes(proc.Parameters[2].Address).Concat(System.BitConverter.GetBytes((ushort)12500)), sent.Payload);
+        }
+
+        [Fact]
         public void BridgedAnswerGoesToTheDeviceBehindTheBridge()
         {
             var (device, proc, _) = NewDevice();
