@@ -165,12 +165,12 @@ namespace Norberio.RemoteControl
         public bool IsPasswordValidated { get; private set; }
 
         /// <summary>
-        /// Exact, case-sensitive comparison. The result is remembered in IsPasswordValidated until
-        /// the next call.
+        /// Exact, case-sensitive comparison; no password set (null or empty) validates nothing. The
+        /// result is remembered in IsPasswordValidated until the next call.
         /// </summary>
         public bool ValidatePassword(string password, string required)
         {
-            this.IsPasswordValidated = password == required ? true : false;
+            this.IsPasswordValidated = !string.IsNullOrEmpty(required) && password == required;
             return this.IsPasswordValidated;
         }
     }

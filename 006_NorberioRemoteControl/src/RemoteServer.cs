@@ -49,7 +49,7 @@ namespace Norberio.RemoteControl
                 if (_host == null)
                 {
                     _host = new ServiceHost(this);
-                    var baseAddress = new Uri(string.Format(CONNECTION_URI, LocalIp, SERVER_PORT));
+                    var baseAddress = new Uri(string.Format(CONNECTION_URI, LocalIp, Port));
                     var smb = new ServiceDiscoveryBehavior();
 
                     LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.OPEN, "Opening remote devices service on {Address:l}.", new object[]{baseAddress});

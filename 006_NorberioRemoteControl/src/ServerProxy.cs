@@ -51,7 +51,7 @@ namespace Norberio.RemoteControl
 
         #region Connection
         /// <summary>
-        /// Runs a UDP discovery of IRemoteServer for 2 seconds. It keeps endpoints on SERVER_PORT
+        /// Runs a UDP discovery of IRemoteServer for 2 seconds. It keeps endpoints on Port
         /// whose address does not contain the local IP. On any error it returns whatever was found
         /// so far.
         /// </summary>
@@ -73,7 +73,7 @@ namespace Norberio.RemoteControl
                     {
                         string ipAndPort = e.Address.ToString();
 
-                        if (ipAndPort.Contains(SERVER_PORT.ToString()) && !ipAndPort.Contains(localIp.ToString()))
+                        if (ipAndPort.Contains(Port.ToString()) && !ipAndPort.Contains(localIp.ToString()))
                         {
                             Log.Core.LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Debug, Log.Core.LogDomains.ID.App, Log.Core.LogEvents.Remote.SLAVE_MGR,
                                             "Founded remote SelvaVio master. Endpoint: {Endpoint:l}.",
@@ -122,7 +122,7 @@ namespace Norberio.RemoteControl
                                 "Connecting to master manager: {RemoteIp:l}.",
                                 remoteIp);
 
-                Uri uri = new Uri(string.Format(CONNECTION_URI, remoteIp, SERVER_PORT));
+                Uri uri = new Uri(string.Format(CONNECTION_URI, remoteIp, Port));
                 // The callback context is this singleton, so the master's DataReceived and
                 // disconnect calls arrive on this object.
                 DuplexChannelFactory<IRemoteServer> factory = new DuplexChannelFactory<IRemoteServer>(new InstanceContext(this), GetBinding(TimeSpan.FromSeconds(30)),

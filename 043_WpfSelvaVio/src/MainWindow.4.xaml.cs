@@ -594,6 +594,7 @@ namespace Wpf_SelvaVio
             }
 
             ServerProxy.Instance.DisconnectAllRemoteDevices();
+            StopRemoteService();
             // Kill the Ember + server
             CloseEmberPlusServer();
 

@@ -126,6 +126,7 @@ namespace Wpf_SelvaVio
             _tmrDiscovery.Tick += (s, a) => { if (!_AvoidDiscovery && !_mainWndClosing) DevicesManager.Instance.StartDiscovery(); };
             _tmrRestartDiscovery.Tick += (s, a) => { _tmrRestartDiscovery.Stop(); StartDiscovery(1000 * 6); };
             _tmrClose.Tick += (s, a) => { if (!DevicesManager.Instance.IsRunning) { _tmrClose.Stop(); Close(); } };
+            StartServices();
 
             ReadPwdFile(PWD_FILE);
             NewScene("Tab1");
@@ -211,19 +212,24 @@ namespace Wpf_SelvaVio
 
         #region User settings
         /// <summary>
-        /// Opens the options on the page whose menu text is page (else the first); true when the
-        /// user applied and saved them.
+        /// Opens the options on the page named page (class Option + page, e.g. "RemoteCtrl", else the
+        /// first); true when the user applied and saved them.
         /// </summary>
         public bool ShowUserSettings(string page)
         {
-            var pages = new List<IOptionControl> { new OptionAlarms { UserSettings = UserSettings.Instance } };
+            var pages = new List<IOptionControl>
+            {
+                new OptionAlarms { UserSettings = UserSettings.Instance },
+                new OptionEmberPlus { UserSettings = UserSettings.Instance },
+                new OptionRemoteCtrl { UserSettings = UserSettings.Instance },
+            };
             var tabs = new TabControl();
             foreach (IOptionControl option in pages)
             {
                 option.InitializeSettings();
                 tabs.Items.Add(new TabItem { Header = option.MenuText, Content = option, ToolTip = option.Title });
             }
-            tabs.SelectedIndex = Math.Max(0, pages.FindIndex(o => string.Equals(o.MenuText, page, StringComparison.OrdinalIgnoreCase)));
+            tabs.SelectedIndex = Math.Max(0, pages.FindIndex(o => string.Equals(o.GetType().Name, "Option" + page, StringComparison.OrdinalIgnoreCase)));
 
             var ok = new Button { Content = "OK", MinWidth = 75, Margin = new Thickness(5), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             var panel = new DockPanel();

@@ -1,3 +1,5 @@
+using Norberio.EmberPlusServer;
+
 namespace Wpf_SelvaVio
 {
     public partial class UserSettings
@@ -14,5 +16,16 @@ namespace Wpf_SelvaVio
         /// The user enabled the program's Ember+ provider.
         /// </summary>
         public bool IsProviderEnabled { get; set; }
+
+        /// <summary>
+        /// Starts the program's Ember+ provider when it is enabled, stops it when not.
+        /// </summary>
+        public void ApplyTo(EmberPlusServer server)
+        {
+            if (IsProviderEnabled)
+                server.StartServer();
+            else
+                server.StopServer();
+        }
     }
 }

@@ -1,3 +1,5 @@
+using Norberio.RemoteControl;
+
 namespace Wpf_SelvaVio
 {
     public partial class UserSettings
@@ -24,5 +26,28 @@ namespace Wpf_SelvaVio
         /// A remote manager must give the password before it controls a unit.
         /// </summary>
         public bool IsPasswordRequired { get; set; } = true;
+
+        /// <summary>
+        /// The password a remote manager gives to control a unit.
+        /// </summary>
+        public string Password { get; set; } = "";
+
+        /// <summary>
+        /// The mode a unit's page gives for control: the one asking for the password when a password
+        /// is required.
+        /// </summary>
+        public MasterControlAllowedMode GetControlMode()
+        {
+            return IsPasswordRequired ? MasterControlAllowedMode.MonitoringControlPswReq : MasterControlAllowedMode.MonitoringControl;
+        }
+
+        /// <summary>
+        /// Hands the password settings to the program's remote service.
+        /// </summary>
+        public void ApplyTo(RemoteServer server)
+        {
+            server.RemoteControlPassword = Password;
+            server.IsRemoteControlPasswordRequired = IsPasswordRequired;
+        }
     }
 }

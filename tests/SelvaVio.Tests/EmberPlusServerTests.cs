@@ -130,6 +130,42 @@ namespace SelvaVio.Tests
             }
         }
 
+        /// <summary>
+        /// The provider the user settings enable serves an MFL on the device stand-in, attached as
+        /// its "Ember+ monitoring" page applies it: the name the device answers shows in the tree.
+        /// Disabled, the provider stops.
+        /// </summary>
+        [Fact]
+        public void ProviderEnabledInTheSettings_ServesTheParametersOfAnAttachedDevice()
+        {
+            var settings = new Wpf_SelvaVio.EmberPlusData { IsProviderEnabled = true };
+            using (var standIn = new DeviceStandIn.StandIn("MCR42", 0, null))
+            {
+                var device = new SeldeVo.MFL.MFL();
+                Assert.True(device.Connect(DeviceStandInTests.EthernetTo(standIn)));
+                try
+                {
+                    settings.ApplyTo(EmberPlusServer.Instance);
+                    device.AttachToProvider();
+                    var provider = (EmberPlusProvider)typeof(EmberPlusServer).GetField("_provider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(EmberPlusServer.Instance);
+                    var name = Assert.IsType<StringParameter>(provider.GetElement("MFL_001_root/MFL_001_Common/MFL_001_name"));
+
+                    ((SeldeVo.MFL.FSProc)device.MainProcessor).SendCmd_ReadName();
+                    DeviceStandInTests.WaitFor(() => name.Value == "RX1");
+
+                    settings.IsProviderEnabled = false;
+                    settings.ApplyTo(EmberPlusServer.Instance);
+                    Assert.False(EmberPlusServer.Instance.IsRunning);
+                    Assert.False(EmberPlusServer.Instance.IsDeviceAttached(device));
+                }
+                finally
+                {
+                    EmberPlusServer.Instance.StopServer();
+                    device.Disconnect();
+                }
+            }
+        }
+
         [Fact]
         public void DeviceAskingDetachLeavesTheTree()
         {

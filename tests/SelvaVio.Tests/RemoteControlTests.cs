@@ -13,8 +13,9 @@ using Xunit;
 namespace SelvaVio.Tests
 {
     /// <summary>
-    /// Master side: RemoteServer hosted on 127.0.0.1 with the part's own binding and address (the
-    /// UDP discovery endpoints of OpenService are left out: they multicast). Slave side: ServerProxy.
+    /// Master side: RemoteServer hosted on 127.0.0.1, on a free port, with the part's own binding and
+    /// address (the UDP discovery endpoints of OpenService are left out: they multicast, and Mono's
+    /// discovery can't host them). Slave side: ServerProxy on the same port.
     /// </summary>
     public class RemoteControlTests : IClassFixture<RemoteControlTests.MasterHost>
     {
@@ -28,9 +29,13 @@ namespace SelvaVio.Tests
 
             public MasterHost()
             {
+                var free = new System.Net.Sockets.TcpListener(LocalIp, 0);
+                free.Start();
+                RemoteServer.Instance.Port = ServerProxy.Instance.Port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
                 _host = new ServiceHost(RemoteServer.Instance);
                 _host.AddServiceEndpoint(typeof(IRemoteServer), GetBinding(TimeSpan.FromMinutes(1)),
-                                         new Uri(string.Format(CONNECTION_URI, Local, SERVER_PORT)));
+                                         new Uri(string.Format(CONNECTION_URI, Local, RemoteServer.Instance.Port)));
                 _host.Open();
             }
 
@@ -143,6 +148,64 @@ namespace SelvaVio.Tests
                 Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
                 Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
 
+                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+            }
+        }
+
+        /// <summary>
+        /// The program's remote control settings require a password; an MFL on the device stand-in
+        /// is given control as its remote settings page applies it. A slave manager without the
+        /// password only monitors it; with the password it controls it, and its write reaches the
+        /// stand-in, whose answer comes back to both managers.
+        /// </summary>
+        [Fact]
+        public void PasswordRequiredBySettings_ControlOnlyWithIt_AndTheWriteReachesTheStandIn()
+        {
+            var settings = new Wpf_SelvaVio.RemoteControlData { IsPasswordRequired = true, Password = "secret" };
+            settings.ApplyTo(RemoteServer.Instance);
+            using (var standIn = new DeviceStandIn.StandIn("MCR42", 0, null))
+            {
+                var master = new SeldeVo.MFL.MFL();
+                var slave = new SeldeVo.MFL.MFL { IsRemoteDeviceProxy = true };
+                Assert.True(master.Connect(DeviceStandInTests.EthernetTo(standIn)));
+                try
+                {
+                    master.MasterControlMode = settings.GetControlMode();
+                    Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "").Result);
+                    Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+
+                    Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                    Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+
+                    ((SeldeVo.MFL.FSProc)slave.MainProcessor).SendCmd_WriteName("STAGE LEFT");
+                    DeviceStandInTests.WaitFor(() => ((SeldeVo.MFL.FSProc)master.MainProcessor).Name.Value == "STAGE LEFT");
+                    DeviceStandInTests.WaitFor(() => ((SeldeVo.MFL.FSProc)slave.MainProcessor).Name.Value == "STAGE LEFT");
+                    ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+                }
+                finally
+                {
+                    master.MasterControlMode = MasterControlAllowedMode.None;
+                    master.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
+        public void EmptyPassword_NeverGivesControl()
+        {
+            var master = new RemotableTestDevice("RC00000005") { MasterControlMode = MasterControlAllowedMode.MonitoringControlPswReq };
+            var slave = new RemotableTestDevice("RC00000005") { IsRemoteDeviceProxy = true };
+            new Wpf_SelvaVio.RemoteControlData().ApplyTo(RemoteServer.Instance);
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "").Result);
+                Assert.False(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, ""));
+                Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
                 ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
             }
             finally

@@ -50,12 +50,13 @@ namespace Wpf_SelvaVio.Plugin.Remote
         }
 
         /// <summary>
-        /// Control includes monitoring: control wins, then monitoring only, then nothing.
+        /// Control includes monitoring: control wins, then monitoring only, then nothing. Control
+        /// asks for the password when the user settings require one.
         /// </summary>
         public override bool Apply()
         {
             if (chkEnableRemoteControl.IsChecked == true)
-                _remotableDevice.MasterControlMode = MasterControlAllowedMode.MonitoringControl;
+                _remotableDevice.MasterControlMode = UserSettings.Instance.RemoteControl.GetControlMode();
             else if (chkEnableRemoteMonitor.IsChecked == true)
                 _remotableDevice.MasterControlMode = MasterControlAllowedMode.Monitoring;
             else
