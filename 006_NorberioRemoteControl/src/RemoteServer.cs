@@ -342,7 +342,7 @@ namespace Norberio.RemoteControl
             var device = (IRemotableDevice)ConnectedDevices.GetDevice(deviceUniqueId);
             if (device != null)
             {
-                switch (device.MasterControlMode)
+                switch (GetMasterControlMode(device))
                 {
                     case MasterControlAllowedMode.Monitoring:
                         slaveMode = SlaveControlMode.Monitoring;
@@ -377,6 +377,19 @@ namespace Norberio.RemoteControl
             return slaveMode;
         }
 
+        /// <summary>
+        /// The device's mode; while a password is required, its control modes ask for the password
+        /// (a unit given control before the password was required keeps no control without it).
+        /// </summary>
+        private MasterControlAllowedMode GetMasterControlMode(IRemotableDevice device)
+        {
+            if (IsRemoteControlPasswordRequired && device.MasterControlMode == MasterControlAllowedMode.MonitoringControl)
+                return MasterControlAllowedMode.MonitoringControlPswReq;
+            if (IsRemoteControlPasswordRequired && device.MasterControlMode == MasterControlAllowedMode.MonitoringCustomControl)
+                return MasterControlAllowedMode.MonitoringCustomControlPswReq;
+            return device.MasterControlMode;
+        }
+
         // check if password is valid based on master server settings
         public bool ApplyControlPassword(string clientIP, string deviceUniqueId, string password)
         {
@@ -386,8 +399,8 @@ namespace Norberio.RemoteControl
                 var device = ConnectedDevices.GetDevice(deviceUniqueId);
                 if (device != null)
                 {
-                    if (((IRemotableDevice)device).MasterControlMode == MasterControlAllowedMode.MonitoringControlPswReq
-                        || ((IRemotableDevice)device).MasterControlMode == MasterControlAllowedMode.MonitoringCustomControlPswReq)
+                    if (GetMasterControlMode((IRemotableDevice)device) == MasterControlAllowedMode.MonitoringControlPswReq
+                        || GetMasterControlMode((IRemotableDevice)device) == MasterControlAllowedMode.MonitoringCustomControlPswReq)
                     {
                         var monitoringClient = MonitoredDevices.GetClientMonitoringDevice(clientIP, deviceUniqueId);
                         if (monitoringClient != null)

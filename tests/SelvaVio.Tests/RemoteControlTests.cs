@@ -190,6 +190,7 @@ namespace SelvaVio.Tests
                 {
                     master.MasterControlMode = MasterControlAllowedMode.None;
                     master.Disconnect();
+                    RemoteServer.Instance.IsRemoteControlPasswordRequired = false;
                 }
             }
         }
@@ -211,6 +212,29 @@ namespace SelvaVio.Tests
             finally
             {
                 RemoteServer.Instance.LocalDeviceDisconnected(master);
+                RemoteServer.Instance.IsRemoteControlPasswordRequired = false;
+            }
+        }
+
+        [Fact]
+        public void ControlGivenBeforeThePasswordWasRequired_NowAsksForIt()
+        {
+            var master = new RemotableTestDevice("RC00000006") { MasterControlMode = MasterControlAllowedMode.MonitoringControl };
+            var slave = new RemotableTestDevice("RC00000006") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            new Wpf_SelvaVio.RemoteControlData { IsPasswordRequired = true, Password = "secret" }.ApplyTo(RemoteServer.Instance);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "").Result);
+                Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+                Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+                RemoteServer.Instance.IsRemoteControlPasswordRequired = false;
             }
         }
 
