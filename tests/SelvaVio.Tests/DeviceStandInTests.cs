@@ -130,7 +130,7 @@ namespace SelvaVio.Tests
             }
         }
 
-        private static string HexRecord(int address, byte type, byte[] data)
+        internal static string HexRecord(int address, byte type, byte[] data)
         {
             var bytes = new List<byte> { (byte)data.Length, (byte)(address >> 8), (byte)address, type };
             bytes.AddRange(data);

@@ -48,6 +48,29 @@ namespace SelvaVio.Tests
             return (proc, transport);
         }
 
+        /// <summary>
+        /// The upgrade loads the file (a null memory map made it throw); the unit's map holds no
+        /// flash area, so no record is written (README: which models the upgrade tool writes).
+        /// </summary>
+        [Fact]
+        public void FirmwareUpgrade_LoadsTheFile_AndWritesNoRecordOutsideTheMemoryMap()
+        {
+            var (proc, transport) = NewConfiguredProc();
+            transport.Sent.Clear();
+            var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".hex");
+            System.IO.File.WriteAllLines(file, new[] { DeviceStandInTests.HexRecord(0x8000, 0, new byte[] { 1, 2, 3, 4 }), DeviceStandInTests.HexRecord(0, 1, new byte[0]) });
+            try
+            {
+                proc.FwUpdateManager.FwUpgrade(file, SeldeVo.FwUpgrade.Pkg.FileType.Hex, false, null, 0);
+
+                Assert.Empty(transport.Sent);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+
         [Fact]
         public void ConfigAndStatusReplies_BuildAndFillTheChannels()
         {
