@@ -1,4 +1,10 @@
+using System.Collections.Generic;
+using System.Linq;
+using Splat;
+using Wpf_SelvaVio.Frequency_Tool;
 using Wpf_SelvaVio.Intermodulation;
+using Wpf_SelvaVio.Intermodulation.Models;
+using Wpf_SelvaVio.Intermodulation.ViewModels;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -41,6 +47,86 @@ namespace SelvaVio.Tests
             Assert.Equal(50, c.Distance);
             // At the 50 kHz limit the product no longer counts.
             Assert.Empty(Make(150, 50, 500000, 501000, 503000, 504050).CalcConflicts2()[503000]);
+        }
+
+        /// <summary>
+        /// No scan is loaded: solutions have no noise level.
+        /// </summary>
+        private class NoScan : INoiseLevelOnScanGetter
+        {
+            public double? GetNoiseLevelOnFrequency(double freqMhz) => null;
+        }
+
+        /// <summary>
+        /// The calculation ranges as the window takes them from SolutionRangeManager, in kHz.
+        /// </summary>
+        private static List<RangeFreq> CalculationRangesKHz(params RangeFreq[] avoidMHz)
+        {
+            Locator.CurrentMutable.RegisterConstant<INoiseLevelOnScanGetter>(new NoScan());
+            var manager = new SolutionRangeManager(null);
+            manager.UpdateCalculationRanges(avoidMHz.ToList(), 170.0, 1300.0, 0.025);
+            return manager.CalculationRanges.Select(r => new RangeFreq(r.Name, r.StartFreq * 1000, r.StopFreq * 1000)).ToList();
+        }
+
+        [Fact]
+        public void CalculationFindsTheAskedFrequenciesOnTheStepInRangeFreeOfProducts()
+        {
+            var level = ProtectionLevelData.ForLevel(ProtectionLevel.Standard);
+            var ranges = CalculationRangesKHz(new RangeFreq("", 170, 600), new RangeFreq("", 606, 610), new RangeFreq("", 622, 1300));
+            var interm = new Intermodulation { Spread_Ch32 = level.Tx2Intermodulation, Spread_Ch33 = level.Tx3Intermodulation, CarrierSpacing = level.ChannelsSpacing };
+
+            SolutionsCalculation calc = interm.CalcSolutions(DeviceConstraint.STANDARD, ranges, 25, 10, 0);
+
+            Assert.Equal(10, calc.Solutions.Count);
+            var check = Make(level.Tx2Intermodulation, level.Tx3Intermodulation);
+            foreach (FrequencySolution s in calc.Solutions)
+            {
+                Assert.Equal(0, s.Frequency % 25000);
+                Assert.Contains(ranges, r => s.Frequency >= r.StartFreq * 1000 && s.Frequency <= r.StopFreq * 1000);
+                check.AddSolution(s.Frequency / 1000.0);
+            }
+            Assert.All(check.CalcConflicts2(), x => Assert.Empty(x.Value));
+            var khz = calc.Solutions.Select(s => s.Frequency / 1000).OrderBy(f => f).ToList();
+            Assert.All(khz.Zip(khz.Skip(1), (a, b) => b - a), d => Assert.True(d >= level.ChannelsSpacing));
+        }
+
+        [Fact]
+        public void Mcr54GroupsFitTheInputFilterAndAvoidTheImposedFrequencyProducts()
+        {
+            var ranges = CalculationRangesKHz(new RangeFreq("", 170, 470), new RangeFreq("", 790, 1300));
+            var interm = new Intermodulation { Spread_Ch32 = 100, Spread_Ch33 = 50, CarrierSpacing = 300 };
+            interm.AddSolution(470500);
+            interm.AddSolution(471000);
+
+            SolutionsCalculation calc = interm.CalcSolutions(DeviceConstraint.MCR54_32MHz, ranges, 25, 12, 6);
+
+            Assert.Equal(6, calc.SolutionsGroupSize);
+            Assert.Equal(12, calc.Solutions.Count);
+            foreach (var group in calc.Solutions.GroupBy(s => s.GroupIndex))
+            {
+                Assert.Equal(6, group.Count());
+                Assert.True(group.Max(s => s.Frequency) - group.Min(s => s.Frequency) <= 32000000);
+            }
+            Assert.Equal(new[] { 0, 1 }, calc.Solutions.Select(s => s.GroupIndex).Distinct().OrderBy(g => g));
+            foreach (FrequencySolution s in calc.Solutions)
+                interm.AddSolution(s.Frequency / 1000.0);
+            Assert.All(interm.CalcConflicts2(), x => Assert.Empty(x.Value));
+        }
+
+        /// <summary>
+        /// The conflict check as the window's button runs it (MainWindow.ControlSolutions): spreads
+        /// of the protection level in use.
+        /// </summary>
+        [Fact]
+        public void ConflictCheckWithTheDefaultLevelFlagsAKnownProduct()
+        {
+            var level = ProtectionLevelData.ForLevel(ProtectionLevel.Robust);
+            // 2 x 600000 - 599000 = 601000 lies 50 kHz from 601050.
+            var dict = Make(level.Tx2Intermodulation, level.Tx3Intermodulation, 599000, 600000, 601050, 605000).CalcConflicts2();
+
+            var c = Assert.Single(dict[601050]);
+            Assert.Equal(601000, c.Product);
+            Assert.Empty(dict[605000]);
         }
     }
 }

@@ -111,6 +111,7 @@ namespace Wpf_SelvaVio.Intermodulation
             set
             {
                 this.RaiseAndSetIfChanged(ref _selectedProtectionLevel, value);
+                ApplyProtectionLevel(value);
                 this.RaisePropertyChanged(nameof(AreProtectionParametersEditable));
             }
         }
@@ -124,6 +125,27 @@ namespace Wpf_SelvaVio.Intermodulation
 
         [Reactive] public ModulationItem ChannelModulation { get; set; }
         public ObservableCollection<ModulationItem> ChannelModulationItems { get; } = new ObservableCollection<ModulationItem>();
+
+        /// <summary>
+        /// The criteria in use follow the selected protection level: a preset's values, or the
+        /// custom ones.
+        /// </summary>
+        private void ApplyProtectionLevel(ProtectionLevelItem item)
+        {
+            if (item == null)
+                return;
+            ProtectionLevelData data = ProtectionLevelData.ForLevel(item.Level);
+            if (data == null)
+            {
+                data = CustomProtectionLevelData;
+                ForbiddenArea = data.ForbiddenArea;
+                InterGapBandWidth = data.TvIntergapBw;
+            }
+            OtherCarrier = data.ChannelsSpacing;
+            InterMod2Tx = data.Tx2Intermodulation;
+            InterMod3Tx = data.Tx3Intermodulation;
+            AvoidCarrier = data.AvoidCarrier;
+        }
 
         /// <summary>
         /// Only the custom protection level lets the user edit the criteria.

@@ -276,6 +276,30 @@ namespace Wpf_SelvaVio.Intermodulation
         public double AvoidCarrier { get; set; }
         public double ForbiddenArea { get; set; }
         public double TvIntergapBw { get; set; }
+
+        /// <summary>
+        /// The criteria (kHz) of a preset protection level: carrier spacing, 2-Tx and 3-Tx spreads
+        /// and the distance from avoided carriers; null for Custom and None. Forbidden area and TV
+        /// intergap bandwidth are left to the custom criteria.
+        /// </summary>
+        public static ProtectionLevelData ForLevel(ProtectionLevel level)
+        {
+            // layout not in the code: the values of the preset levels, from the most protective
+            // (Robust) to the one giving most frequencies.
+            switch (level)
+            {
+                case ProtectionLevel.Robust:
+                    return new ProtectionLevelData { ChannelsSpacing = 400, Tx2Intermodulation = 150, Tx3Intermodulation = 100, AvoidCarrier = 400 };
+                case ProtectionLevel.Standard:
+                    return new ProtectionLevelData { ChannelsSpacing = 300, Tx2Intermodulation = 100, Tx3Intermodulation = 50, AvoidCarrier = 300 };
+                case ProtectionLevel.MoreFreq:
+                    return new ProtectionLevelData { ChannelsSpacing = 250, Tx2Intermodulation = 75, Tx3Intermodulation = 25, AvoidCarrier = 250 };
+                case ProtectionLevel.MoreFreqLinear:
+                    return new ProtectionLevelData { ChannelsSpacing = 200, Tx2Intermodulation = 50, Tx3Intermodulation = 25, AvoidCarrier = 200 };
+                default:
+                    return null;
+            }
+        }
     }
     public class ScanItemViewModel
     {

@@ -71,7 +71,7 @@ namespace Wpf_SelvaVio.Intermodulation.Models
 
         public List<RangeFreq> AvoidRanges { get; private set; }
 
-        ObservableCollection<RangeFreq> CalculationRanges { get; set; }
+        public ObservableCollection<RangeFreq> CalculationRanges { get; private set; }
         public double CalculationMinimumFrequency { get; private set; }
         public double CalculationMaximumFrequency { get; private set; }
 
