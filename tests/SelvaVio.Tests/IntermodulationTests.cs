@@ -1,5 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Threading;
+using DeviceStandIn;
+using Norberio.Physical;
+using SeldeVo;
+using SeldeVo.MCR42;
 using Splat;
 using Wpf_SelvaVio.Frequency_Tool;
 using Wpf_SelvaVio.Intermodulation;
@@ -127,6 +134,65 @@ namespace SelvaVio.Tests
             var c = Assert.Single(dict[601050]);
             Assert.Equal(601000, c.Product);
             Assert.Empty(dict[605000]);
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the device.");
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Writing a device's assignment (DeviceControllerViewModel.DeployAssignments): the group of
+        /// the stand-in's channel memory holds the frequencies from slot 1, the other slots hidden
+        /// at the lower end of the device's band.
+        /// </summary>
+        [Fact]
+        public void AssignmentIsWrittenIntoTheChannelMemoryGroup()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var connData = new ConnectionData
+                {
+                    LogicalPort = ConnectionData.LogicPort.Ethernet,
+                    PhysicalPort = ConnectionData.PhyPort.Ethernet,
+                    AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
+                    TransProtocol = ConnectionData.TransportProtocol.NETV2,
+                    RespTimeout = 1000,
+                    MaxTries = 3
+                };
+                connData.Eth.RemoteIP = IPAddress.Loopback;
+                connData.Eth.LocalIP = IPAddress.Loopback;
+                connData.Eth.IpPort = standIn.Port;
+                var device = new MCR42();
+                Assert.True(device.Connect(connData));
+                try
+                {
+                    device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+                    var proc = (TIProc)device.MainProcessor;
+                    WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+
+                    ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
+
+                    var read = new ManualResetEventSlim();
+                    proc.RdDone += (s, e) => read.Set();
+                    Assert.True(proc.ReadChMem(2, 1, 0, 8, false));
+                    Assert.True(read.Wait(10000));
+                    var channels = proc.ChMem.Groups[2].Channels;
+                    Assert.Equal(new[] { 470000000, 606125000, 610000000, 613250000, 470000000, 470000000, 470000000, 470000000 },
+                        channels.Select(c => c.Freq));
+                    Assert.Equal(new[] { true, false, false, false, true, true, true, true }, channels.Select(c => c.IsHidden));
+                    Assert.Equal("CALC", proc.ChMem.Groups[2].Name.Trim());
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
         }
     }
 }

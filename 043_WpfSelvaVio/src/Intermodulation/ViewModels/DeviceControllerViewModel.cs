@@ -575,41 +575,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 
                 AssignStatus = AssignStatus.Writing;
 
-                _chMemProcessor.SendCmd_WriteGrHeader(gr: SelectedGroupIndex, locked: false, hidden: false, name: GroupName, descr: "Calculated frequencies");
-
-                var validationData = _chMemMgr.ChMemValidationData;
-                // The placeholder frequency is the lower end of the first tuning range, or
-                // MinFreqHz when no ranges are listed.
-                double freqMHz = (validationData.Ranges != null && validationData.Ranges.Count > 0)
-                    ? DataConverter.FreqHzToMHz(validationData.Ranges[0].Min, 3)
-                    : DataConverter.FreqHzToMHz(validationData.MinFreqHz, 3);
-
-                // First frequency expected to be the first one in valid range
-                _chMemProcessor.SendCmd_WriteCh(gr: SelectedGroupIndex, ch: 0, flags: 0, freq: freqMHz);
-
-                // Slot i takes Frequencies[i - 1]. Slots past the last assigned frequency are
-                // written disabled at the placeholder frequency. With 16 slots and 3 frequencies,
-                // slots 1-3 are enabled and slots 0 and 4-15 are disabled.
-                for (int i = 1; i < _chMemMgr.ChMem.ChannelsNum; i++)
-                {
-                    byte enable = 0;
-                    int frqIx = i - 1;
-
-                    double mhz;
-
-                    if (frqIx < Frequencies.Count)
-                    {
-                        enable = 1;
-                        mhz = DataConverter.FreqHzToMHz(Frequencies[frqIx].FreqHz, 3);
-                    }
-                    else
-                    {
-                        enable = 0;
-                        mhz    = freqMHz;
-                    }           
-
-                    _chMemProcessor.SendCmd_WriteCh(gr: SelectedGroupIndex, ch: i, flags: enable, freq: mhz);
-                }
+                ChMemGroupWriter.WriteGroup(_chMemMgr, _chMemProcessor, SelectedGroupIndex, GroupName, Frequencies.Select(x => x.FreqHz).ToList());
 
                 foreach (DeviceControllerChannelViewModel channel in Channels)
                 {
