@@ -707,10 +707,13 @@ namespace Wpf_SelvaVio.Intermodulation
                     _intermodulationMainWndViewModel.Data.SelectedDeviceType = _intermodulationMainWndViewModel.Data.DeviceTypeItems.FirstOrDefault(x => x.Name == _fileCoordinationData.SelectedDeviceType.Name);
                     _intermodulationMainWndViewModel.Data.ChannelModulation = _intermodulationMainWndViewModel.Data.ChannelModulationItems.FirstOrDefault(x => x.Name == _fileCoordinationData.ChannelModulation.Name);
 
-                    // Both screen lists are emptied before the loaded lists go to the chart
-                    // manager.
+                    // The screen lists take the loaded ones, which also go to the chart manager.
                     _intermodulationMainWndViewModel.ImposedFrequencies.Clear();
                     _intermodulationMainWndViewModel.AvoidedFrequencies.Clear();
+                    foreach (var frequency in _imposedSolution)
+                        _intermodulationMainWndViewModel.ImposedFrequencies.Add(frequency);
+                    foreach (var frequency in _avoidedSolution)
+                        _intermodulationMainWndViewModel.AvoidedFrequencies.Add(frequency);
                     _intermodulationMainWndViewModel.ChartManager.UpdatedImposedAvoidedFrequencies(_imposedSolution, _avoidedSolution);
 
                     await Task.Delay(200);

@@ -48,7 +48,22 @@ namespace Wpf_SelvaVio.Intermodulation
             typeof(IntermFreqTableCtrl),
             new PropertyMetadata(false));
 
-        public SolutionCalculationViewModel ViewModel { get; internal set; }
+        /// <summary>
+        /// The calculation shown: its solutions are the rows, a row selected when its solution is.
+        /// </summary>
+        public SolutionCalculationViewModel ViewModel
+        {
+            get { return _viewModel; }
+            internal set
+            {
+                _viewModel = value;
+                Style rowStyle = new Style(typeof(DataGridRow));
+                rowStyle.Setters.Add(new Setter(DataGridRow.IsSelectedProperty, new System.Windows.Data.Binding("IsSelected") { Mode = System.Windows.Data.BindingMode.TwoWay }));
+                dgvSolutions.RowStyle = rowStyle;
+                dgvSolutions.ItemsSource = value?.Solutions;
+            }
+        }
+        private SolutionCalculationViewModel _viewModel;
 
         int prevRowIndex = -1;
         private object draggedItem;

@@ -71,6 +71,25 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
             return values;
         }
 
+        /// <summary>
+        /// Writes solutions (Hz) as the frequencies window imports them: Norberio, a text file of
+        /// one frequency in Hz a line; WorkBench, a custom group file (custom_groups/frequencies,
+        /// one channel a frequency in kHz).
+        /// </summary>
+        public static void ExportTxtFormat(string fname, TxtExportFormat format, IEnumerable<int> frequenciesHz)
+        {
+            if (format == TxtExportFormat.WorkBench)
+            {
+                var xfrequencies = new System.Xml.Linq.XElement("frequencies",
+                    frequenciesHz.Select(f => new System.Xml.Linq.XElement("channel", new System.Xml.Linq.XAttribute("frequency", (int)DataConverter.FreqHzToKHz(f)))));
+                new System.Xml.Linq.XDocument(new System.Xml.Linq.XElement("custom_groups", xfrequencies)).Save(fname);
+            }
+            else
+            {
+                File.WriteAllLines(fname, frequenciesHz.Select(f => f.ToString()));
+            }
+        }
+
         public void LoadCoordinationScanData(XyDataSeries<double, double> scanData, string scanName)
         {
             ScanName = scanName;

@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Windows.Media;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System;
 using Splat;
 using Wpf_SelvaVio.Intermodulation.Models;
@@ -30,6 +31,25 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 
         public event SolutionDoubleClickedHandler SolutionDoubleClicked;
         public event EventHandler CopyRequired;
+
+        /// <summary>
+        /// One calculation of the window: its solutions come with UpdateSolutions.
+        /// </summary>
+        public SolutionCalculationViewModel(IntermodulationMainWndViewModel parentViewModel)
+        {
+            _parentViewModel = parentViewModel;
+            Solutions = new ObservableCollection<SolutionViewModel>();
+
+            RemoveFromListCommand = ReactiveCommand.Create(RemoveCalculation);
+            ShowPopupCommand = ReactiveCommand.Create(ShowPopup);
+            AssignFrequenciesCommand = ReactiveCommand.Create(AssignFrequencies);
+            ShowHideCommand = ReactiveCommand.Create(ShowHide);
+
+            this.WhenAnyValue(x => x.SelectedColor)
+                .Skip(1)
+                .Where(x => SolutionsCalculation != null)
+                .Subscribe(SelectedColorChanged);
+        }
 
         /// <summary>
         /// Rebuilds the rows from scratch. A null Solutions leaves the list empty and SelectedColor
