@@ -1046,6 +1046,8 @@ namespace SeldeVo.MTK952
 				switch (msg.Command)
 				{
 					case NETv2Msg.Cmd.BOOTVER:
+						// The base processor keeps the bootloader version and ends the browse on it.
+						res = false;
 						break;
 
 					case NETv2Msg.Cmd.APPVER:

@@ -45,9 +45,11 @@ namespace SeldeVo
             MGP10,
             MTK952,
             mtk952 = MTK952,
-            MTK952A,
-            MTK952B = MTK952A,
+            // The unit the MTK952 processor knows as MTK952_PLUS names itself "MTK952A", which
+            // discovery calls MTK952B: one model under three names.
             MTK952_PLUS,
+            MTK952A = MTK952_PLUS,
+            MTK952B = MTK952_PLUS,
             MTK982,
             KT952,
             KT909,

@@ -18,7 +18,7 @@ namespace DeviceStandIn
     /// value, one carrying more writes those bytes over the start of the value, and both are answered
     /// with key and value. The firmware upgrader's bootloader commands fill a flash image.
     /// </summary>
-    internal class Mcr42
+    internal class Mcr42 : IDeviceModel
     {
         public const string Model = "MCR42";
 

@@ -9,7 +9,7 @@ namespace DeviceStandIn
     public static class Program
     {
         /// <summary>
-        /// DeviceStandIn.exe [--model MCR42] [--port N]: without them the Model and Port settings of
+        /// DeviceStandIn.exe [--model MCR42|MTK952_PLUS] [--port N]: without them the Model and Port settings of
         /// DeviceStandIn.exe.config are taken. Runs until Ctrl+C.
         /// </summary>
         public static int Main(string[] args)
@@ -45,7 +45,7 @@ namespace DeviceStandIn
 
         private static int Usage()
         {
-            Console.Error.WriteLine("usage: mono DeviceStandIn.exe [--model MCR42] [--port N]");
+            Console.Error.WriteLine("usage: mono DeviceStandIn.exe [--model MCR42|MTK952_PLUS] [--port N]");
             return 2;
         }
     }

@@ -20,7 +20,7 @@ namespace DeviceStandIn
     public class StandIn : IDisposable
     {
         private readonly TcpListener _listener;
-        private readonly Mcr42 _device;
+        private readonly IDeviceModel _device;
         private readonly TextWriter _log;
         private readonly List<TcpClient> _links = new List<TcpClient>();
 
@@ -30,13 +30,16 @@ namespace DeviceStandIn
         /// </summary>
         public StandIn(string model, int port, TextWriter log)
         {
-            if (!string.Equals(model, Mcr42.Model, StringComparison.OrdinalIgnoreCase))
-                throw new ArgumentException($"The stand-in plays no model '{model}' (only {Mcr42.Model}).");
             _log = TextWriter.Synchronized(log ?? TextWriter.Null);
-            _device = new Mcr42(_log);
+            if (string.Equals(model, Mcr42.Model, StringComparison.OrdinalIgnoreCase))
+                _device = new Mcr42(_log);
+            else if (string.Equals(model, Mtk952.Model, StringComparison.OrdinalIgnoreCase))
+                _device = new Mtk952(_log);
+            else
+                throw new ArgumentException($"The stand-in plays no model '{model}' (only {Mcr42.Model}, {Mtk952.Model}).");
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
-            _log.WriteLine($"DeviceStandIn: {Mcr42.Model} listening on 127.0.0.1:{Port}");
+            _log.WriteLine($"DeviceStandIn: {model.ToUpperInvariant()} listening on 127.0.0.1:{Port}");
             new Thread(AcceptLinks) { IsBackground = true, Name = "DeviceStandIn accept" }.Start();
         }
 

@@ -12,6 +12,7 @@ using Norberio.Protocol;
 using Norberio.Transport;
 using SeldeVo;
 using SeldeVo.MCR42;
+using SeldeVo.MTK952;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -159,6 +160,78 @@ namespace SelvaVio.Tests
                 finally
                 {
                     searcher.Cancel();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The program's unicast search on the stand-in's port: the unit it reports is browsed and
+        /// its connection closed again, as the device grid gets it.
+        /// </summary>
+        private static WDevice Find(StandIn standIn)
+        {
+            var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
+            WDevice found = null;
+            var browsed = new ManualResetEventSlim();
+            searcher.DeviceBrowsed += (s, e) => { found = e.Device; browsed.Set(); };
+            try
+            {
+                searcher.FindDevicesOnEthPort(IPAddress.Loopback, standIn.Port);
+                Assert.True(browsed.Wait(TimeoutMs));
+                return found;
+            }
+            finally
+            {
+                searcher.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// Connects a found MTK952 again and browses it as the processor reads its whole unit (the
+        /// browse of its own that needs the versions of a first browse); returns once the valid
+        /// preset has been read, the last reads of that browse.
+        /// </summary>
+        private static FSProc ConnectMtk952(MTK952 device)
+        {
+            var proc = (FSProc)device.MainProcessor;
+            var browsed = new ManualResetEventSlim();
+            var presetRead = new ManualResetEventSlim();
+            device.BrowseCompleted += (s, e) => browsed.Set();
+            proc.PresetReadComplete += (s, e) => presetRead.Set();
+            Assert.True(device.Connect(device.ConnectionData));
+            device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+            Assert.True(browsed.Wait(TimeoutMs));
+            device.Browse(WDevice.BrowsingMode.Self, "");
+            Assert.True(presetRead.Wait(TimeoutMs));
+            return proc;
+        }
+
+        [Fact]
+        public void SearchOnAnMtk952StandIn_FindsItsMtk952Plus_WhoseTransmittersAreRead()
+        {
+            using (var standIn = new StandIn("MTK952_PLUS", 0, null))
+            {
+                var device = Assert.IsType<MTK952>(Find(standIn));
+                Assert.Equal(WDevice.Device.MTK952_PLUS, device.DeviceModel);
+                Assert.Equal("STANDIN952", device.Serial.Value);
+                var errors = new List<Msg.ParseError>();
+                device.MainProcessor.ErrorResponse += (s, e) => { lock (errors) errors.Add(e.ParseError); };
+                var proc = ConnectMtk952(device);
+                try
+                {
+                    var tx2 = device.GetTransmitter(FSProc.TX.TX1);
+                    WaitFor(() => tx2.Name.Value == "TX2" && tx2.Audio.ModulationGain.Max == 30 && proc.PowerLimit.Profiles[0].Values.Count == 8);
+                    Assert.Equal(SeldeVo.MTK952.Mode.Mode.CodeId.ENS, tx2.SelectedMode);
+                    Assert.Equal(56000, Convert.ToInt32(tx2.OpModeData.PeakDev.Value));
+                    Assert.Equal(470100000, tx2.TunedFreq.FreqHz);
+                    Assert.Equal(100, tx2.MaxSettablePower);
+                    Assert.Equal("PRESET 1", proc.PresetMgr.DefaultPrs[0].Header.Name.Value);
+                    lock (errors)
+                        Assert.DoesNotContain(errors, e => e == Msg.ParseError.WRONG_PAYLOAD_SIZE || e == Msg.ParseError.RAISED_EX);
+                }
+                finally
+                {
+                    device.Disconnect();
                 }
             }
         }
