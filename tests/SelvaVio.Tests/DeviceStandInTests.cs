@@ -13,6 +13,7 @@ using Norberio.Transport;
 using SeldeVo;
 using SeldeVo.MCR42;
 using SeldeVo.MTK952;
+using Preset = SeldeVo.MTK952.Preset;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -24,49 +25,6 @@ namespace SelvaVio.Tests
     public class DeviceStandInTests
     {
         private const int TimeoutMs = 10000;
-
-        /// <summary>
-        /// A NETv2 unit with a flash area at 0x8000. The MCR42 processor has no firmware upgrader,
-        /// so the upgrader is given this one, on the stand-in's unit address.
-        /// </summary>
-        private class FlashProc : Processor, IFwUpdateDevice
-        {
-            private readonly Netv2FwUpgrader _upgrader;
-
-            public FlashProc(WDevice device)
-                : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0 },
-                      new List<DeviceMemory> { new DeviceMemory(0x8000, 0x400, WDevice.MemType.Flash, 0x200, true) },
-                      WDevice.Endianness.Big, WDevice.Device.MCR42)
-            {
-                _upgrader = new Netv2FwUpgrader(this);
-            }
-
-            public override Sender Sender
-            {
-                set { _sender = (value == null) ? null : new NetV2CmdSender(value, _ad[0], _endianness); }
-            }
-
-            public override bool HandleRxMsg(Msg msg)
-            {
-                if (msg is NETv2Msg reply && reply.Command == NETv2Msg.Cmd.BOOTLOADER && IsMsgForMe(reply.Header.Source))
-                {
-                    _upgrader.RxMsg(reply);
-                    return true;
-                }
-                return base.HandleRxMsg(msg);
-            }
-
-            public IFwUpdater FwUpdateManager => _upgrader;
-        }
-
-        private class FlashDevice : ConnectionDevice
-        {
-            public FlashDevice()
-            {
-                _mainProc = new FlashProc(this);
-                InitMainProcessor();
-            }
-        }
 
         /// <summary>
         /// Keeps the lines the stand-in prints; read while the stand-in may still be writing.
@@ -137,6 +95,17 @@ namespace SelvaVio.Tests
             bytes.AddRange(data);
             bytes.Add((byte)(0x100 - bytes.Sum(b => b) % 0x100));
             return ":" + BitConverter.ToString(bytes.ToArray()).Replace("-", "");
+        }
+
+        /// <summary>
+        /// HEX lines of an image in the first flash area of the MTK952_PLUS (0xE88000): an extended
+        /// linear address record, the data records of 16 bytes, the end record.
+        /// </summary>
+        private static IEnumerable<string> FlashHex(byte[] image)
+        {
+            return new[] { HexRecord(0, 4, new byte[] { 0x00, 0xE8 }) }
+                .Concat(Enumerable.Range(0, image.Length / 16).Select(i => HexRecord(0x8000 + 16 * i, 0, image.Skip(16 * i).Take(16).ToArray())))
+                .Concat(new[] { HexRecord(0, 1, new byte[0]) });
         }
 
         [Fact]
@@ -236,6 +205,76 @@ namespace SelvaVio.Tests
             }
         }
 
+        /// <summary>
+        /// The MTK952 configuration plug-in's path through the library (its panel is WPF, not run
+        /// here): the save takes the valid presets of a browsed unit from its PresetMgr; the load
+        /// writes each into another unit as PreparePresetsCmdList does (valid off, name and
+        /// parameters, load/lock masks, flags, valid on) and is done when every PRESET reply it
+        /// counts (57/5, 57/6) has come.
+        /// </summary>
+        [Fact]
+        public void Mtk952Configuration_SavedThroughThePluginPath_LoadsIntoAnotherUnit()
+        {
+            using (var source = new StandIn("MTK952_PLUS", 0, null))
+            using (var target = new StandIn("MTK952_PLUS", 0, null))
+            {
+                // The unit's first preset changed, as its preset page does.
+                var edited = (MTK952)Find(source);
+                var editProc = ConnectMtk952(edited);
+                try
+                {
+                    editProc.SendCmd_WritePresetMemParamString(Preset.Type.Default, 0, Preset.Param.Name, "STAGE LEFT");
+                    editProc.SendCmd_WritePresetMemParamByte(Preset.Type.Default, 0, Preset.Param.Gr, 3);
+                    WaitFor(() => editProc.PresetMgr.DefaultPrs[0].Data.GrIndex == 3);
+                }
+                finally
+                {
+                    edited.Disconnect();
+                }
+
+                var saving = (MTK952)Find(source);
+                var saved = ConnectMtk952(saving).PresetMgr.DefaultPrs.Where(p => p.IsValid).ToList();
+                saving.Disconnect();
+                Assert.Equal("STAGE LEFT", Assert.Single(saved).Header.Name.Value);
+
+                var loading = (MTK952)Find(target);
+                var loadProc = ConnectMtk952(loading);
+                try
+                {
+                    int replies = 0;
+                    loadProc.DataChanged += (s, e) =>
+                    {
+                        if (e.Command == (byte)NETv2Msg.Cmd.PRESET && (e.SubCommand == 5 || e.SubCommand == 6))
+                            Interlocked.Increment(ref replies);
+                    };
+                    foreach (var preset in saved)
+                    {
+                        loadProc.SendCmd_WritePresetValid(preset.Type, preset.Index, false);
+                        loadProc.SendCmd_WritePresetMemParamString(preset.Type, preset.Index, Preset.Param.Name, preset.Header.Name.Value);
+                        loadProc.SendCmd_WritePresetMemParamString(preset.Type, preset.Index, Preset.Param.TxName, preset.Data.Name.Value);
+                        loadProc.SendCmd_WritePresetMemParamByte(preset.Type, preset.Index, Preset.Param.Gr, (byte)preset.Data.GrIndex);
+                        loadProc.SendCmd_WritePresetMemParamByte(preset.Type, preset.Index, Preset.Param.Ch, (byte)preset.Data.ChIndex);
+                        loadProc.SendCmd_WritePresetMemParamUInt16(preset.Type, preset.Index, Preset.Param.Pwr, (ushort)preset.Data.RfPower.Value);
+                        loadProc.SendCmd_WritePresetMemLoadLockFlags(preset.Type, preset.Index, preset.Header.LoadLockFlags);
+                        loadProc.SendCmd_WritePresetMemFlags(preset.Type, preset.Index, preset.Header.Flags);
+                        loadProc.SendCmd_WritePresetValid(preset.Type, preset.Index, true);
+                    }
+                    // As the plug-in, counted until every write has its reply; a valid preset is read again after.
+                    WaitFor(() => Volatile.Read(ref replies) >= 9 * saved.Count);
+                }
+                finally
+                {
+                    loading.Disconnect();
+                }
+
+                var loaded = (MTK952)Find(target);
+                var loadedPreset = ConnectMtk952(loaded).PresetMgr.DefaultPrs[0];
+                loaded.Disconnect();
+                Assert.Equal("STAGE LEFT", loadedPreset.Header.Name.Value);
+                Assert.Equal(3, loadedPreset.Data.GrIndex);
+            }
+        }
+
         [Fact]
         public void Mcr42_ConnectsAndReadsItsStatus()
         {
@@ -295,20 +334,17 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
-        public void FirmwareHexFile_IsWrittenByTheUpgrader_AndReportedByTheDevice()
+        public void FirmwareHexFile_IsWrittenByTheMtk952Upgrader_AndReportedByTheDevice()
         {
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".hex");
-            var image = Enumerable.Range(0, 64).Select(i => (byte)(i * 7 + 1)).ToArray();
-            File.WriteAllLines(file, Enumerable.Range(0, 4)
-                .Select(i => HexRecord(0x8000 + 16 * i, 0, image.Skip(16 * i).Take(16).ToArray()))
-                .Concat(new[] { HexRecord(0, 1, new byte[0]) }));
+            File.WriteAllLines(file, FlashHex(Enumerable.Range(0, 64).Select(i => (byte)(i * 7 + 1)).ToArray()));
             var log = new LogLines();
             try
             {
-                using (var standIn = new StandIn("MCR42", 0, log))
+                using (var standIn = new StandIn("MTK952_PLUS", 0, log))
                 {
-                    var device = new FlashDevice();
-                    Assert.True(device.Connect(EthernetTo(standIn)));
+                    var device = (MTK952)Find(standIn);
+                    Assert.True(device.Connect(device.ConnectionData));
                     try
                     {
                         var upgrader = ((IFwUpdateDevice)device.MainProcessor).FwUpdateManager;
@@ -316,7 +352,7 @@ namespace SelvaVio.Tests
                         var done = new ManualResetEventSlim();
                         upgrader.Done += (s, e) => { result = e.Result; done.Set(); };
 
-                        // Erases the area, writes every record and reads each one back.
+                        // Erases the flash areas, writes every record and reads each one back.
                         upgrader.FwUpgrade(file, SeldeVo.FwUpgrade.Pkg.FileType.Hex, true, null, 0);
 
                         Assert.True(done.Wait(TimeoutMs));
@@ -337,19 +373,16 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// The upgrade window's path: a firmware package of the library is written into the unit
-        /// through ActivityMgr (FwUpgrade), which reports the device done with success.
+        /// The upgrade window's path: a firmware package of the library is written into a unit the
+        /// search found through ActivityMgr (FwUpgrade), which reports the device done with success.
         /// </summary>
         [Fact]
-        public void FirmwarePackage_UpgradedByActivityMgr_IsInTheDevice()
+        public void FirmwarePackage_UpgradedByActivityMgr_IsInTheMtk952()
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            var image = Enumerable.Range(0, 64).Select(i => (byte)(i * 3 + 2)).ToArray();
-            string hex = string.Join("\n", Enumerable.Range(0, 4)
-                .Select(i => HexRecord(0x8000 + 16 * i, 0, image.Skip(16 * i).Take(16).ToArray()))
-                .Concat(new[] { HexRecord(0, 1, new byte[0]) }));
+            string hex = string.Join("\n", FlashHex(Enumerable.Range(0, 64).Select(i => (byte)(i * 3 + 2)).ToArray()));
             string xml = "<UpgradePkg><Info><Ver>2.2</Ver><Date>2024/05/17 10:20:30</Date><PC>PC1</PC><User>tester</User></Info>"
-                + "<Upgrade><Device name=\"MCR42\"><Id>MCR42</Id><HwClass>01</HwClass></Device>"
+                + "<Upgrade><Device name=\"MTK952A\"><Id>MTK952A</Id><HwClass>01</HwClass></Device>"
                 + "<Fw Ver=\"v1.2.3\" Date=\"17/05/2024 10:20:30\"><File type=\".hex\" md5=\"00\">main.hex</File><Processor main=\"True\">Main</Processor></Fw>"
                 + "</Upgrade></UpgradePkg>";
             var log = new LogLines();
@@ -367,12 +400,11 @@ namespace SelvaVio.Tests
                 var pkg = new SeldeVo.FwUpgrade.Pkg();
                 pkg.Open(file, SeldeVo.FwUpgrade.Pkg.OpenMode.Inspect);
 
-                using (var standIn = new StandIn("MCR42", 0, log))
+                using (var standIn = new StandIn("MTK952_PLUS", 0, log))
                 {
-                    var device = new FlashDevice();
-                    // The flash area is written by the running application: no bootloader needed.
+                    var device = (MTK952)Find(standIn);
+                    // The flash areas are written by the running application: no bootloader needed.
                     ((IFwUpdateDevice)device.MainProcessor).FwUpdateManager.IsBootRequired = false;
-                    Assert.True(device.Connect(EthernetTo(standIn)));
                     try
                     {
                         var mgr = new ActivityMgr();
@@ -387,7 +419,6 @@ namespace SelvaVio.Tests
                             {
                                 ActivityRequired = ActivityMgr.Activity.FwUpgrade,
                                 Device = device,
-                                DisconnectOnDone = false,
                                 FwLibIem = new SeldeVo.FwUpgrade.LibraryItem(pkg, file)
                             }
                         });
