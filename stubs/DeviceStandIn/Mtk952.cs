@@ -83,8 +83,8 @@ namespace DeviceStandIn
         };
 
         /// <summary>
-        /// Preset types and how many presets each holds (Default, User); mode presets are one per
-        /// loadable mode, indexed by the mode code.
+        /// Preset types: 10 default and 4 user presets, and a mode preset per loadable mode, indexed
+        /// by the mode code.
         /// </summary>
         private const byte PresetDefault = 1;
         private const byte PresetUser = 2;
