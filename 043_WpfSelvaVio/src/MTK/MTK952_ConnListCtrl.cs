@@ -97,7 +97,7 @@ namespace Wpf_SelvaVio.MTK
 
         public System.Windows.Controls.UserControl GetInterfaceObject(WDevice Device, WDevice.Device model = WDevice.Device.UNKNOWN)
         {
-            if (Device != null && Device.DeviceModel != WDevice.Device.MTK952 && Device.DeviceModel != WDevice.Device.MTK952B && Device.DeviceModel != WDevice.Device.MTK952_PLUS && Device.DeviceModel != WDevice.Device.MTK982)
+            if (Device != null && Device.DeviceModel != WDevice.Device.MTK952 && Device.DeviceModel != WDevice.Device.MTK952_PLUS && Device.DeviceModel != WDevice.Device.MTK982)
                 return null;
 
             return new MTK952_ConnListCtrl(Device as SeldeVo.MTK952.MTK952, _minVersion);

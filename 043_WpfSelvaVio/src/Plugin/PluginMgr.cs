@@ -62,7 +62,6 @@ namespace Wpf_SelvaVio.Plugin
             { WDevice.Device.MCR42, "Wpf_SelvaVio.MCR42" },
             { WDevice.Device.MCR4206, "Wpf_SelvaVio.MCR42" },
             { WDevice.Device.MTK952, "Wpf_SelvaVio.MTK" },
-            { WDevice.Device.MTK952B, "Wpf_SelvaVio.MTK" }, // MTK952A is the same model
             { WDevice.Device.MTK952_PLUS, "Wpf_SelvaVio.MTK" },
             { WDevice.Device.MTK982, "Wpf_SelvaVio.MTK" },
             { WDevice.Device.MRK9x0, "Wpf_SelvaVio.MRK9x0" },
