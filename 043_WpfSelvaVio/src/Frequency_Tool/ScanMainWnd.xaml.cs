@@ -476,17 +476,17 @@ namespace Wpf_SelvaVio.Frequency_Tool
 						minFreqDev = remoteScanDevice.RemoteScanRanges.MinFreqHz;
 						maxFreqDev = remoteScanDevice.RemoteScanRanges.MaxFreqHz;
 					}
-					else if (ListConnected[i].DeviceModel == WDevice.Device.MCR_SD_UHF_M)
+					else if (ListConnected[i].DeviceModel == WDevice.Device.MCR42)
 					{
 						minFreqDev = ((SeldeVo.MCR42.MCR42)ListConnected[i]).GetReceiver(SeldeVo.MCR42.TIProc.RX.Rx1).Config.MinFreqMHz * 1000000;
 						maxFreqDev = ((SeldeVo.MCR42.MCR42)ListConnected[i]).GetReceiver(SeldeVo.MCR42.TIProc.RX.Rx1).Config.MaxFreqMHz * 1000000;
 					}
-					else if (ListConnected[i].DeviceModel == WDevice.Device.MCR_SD_UHF_L)
+					else if (ListConnected[i].DeviceModel == WDevice.Device.MCR4206)
 					{
 						minFreqDev = ((SeldeVo.MCR42.MCR42)ListConnected[i]).GetReceiver(SeldeVo.MCR42.TIProc.RX.Rx1).Config.MinFreqMHz * 1000000;
 						maxFreqDev = ((SeldeVo.MCR42.MCR42)ListConnected[i]).GetReceiver(SeldeVo.MCR42.TIProc.RX.Rx1).Config.MaxFreqMHz * 1000000;
 					}
-					else if ((ListConnected[i].DeviceModel == WDevice.Device.MRK_940)|| (ListConnected[i].DeviceModel == WDevice.Device.MRK_950))
+					else if ((ListConnected[i].DeviceModel == WDevice.Device.MRK950)|| (ListConnected[i].DeviceModel == WDevice.Device.MRK960))
 					{
 						minFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).ChMemValidationData.MinFreqHz;
 						maxFreqDev = ((SeldeVo.MRK9x0.FSProc)ListConnected[i].MainProcessor).ChMemValidationData.MaxFreqHz;
@@ -555,10 +555,10 @@ namespace Wpf_SelvaVio.Frequency_Tool
 								DevicesExcluded.Add(device);
 							}
 						}
-						else if (device.DeviceModel == WDevice.Device.MCR_SD_UHF_M || 
-								device.DeviceModel == WDevice.Device.MCR_SD_UHF_L ||
-								device.DeviceModel == WDevice.Device.MRK_940 ||
-								device.DeviceModel == WDevice.Device.MRK_950)
+						else if (device.DeviceModel == WDevice.Device.MCR42 || 
+								device.DeviceModel == WDevice.Device.MCR4206 ||
+								device.DeviceModel == WDevice.Device.MRK950 ||
+								device.DeviceModel == WDevice.Device.MRK960)
 						{
 							//Device is supported
 						}
