@@ -89,7 +89,7 @@ namespace SelvaVio.Tests
             }
         }
 
-        private static ConnectionData EthernetTo(StandIn standIn)
+        internal static ConnectionData EthernetTo(StandIn standIn)
         {
             var connData = new ConnectionData
             {
@@ -109,7 +109,7 @@ namespace SelvaVio.Tests
         /// <summary>
         /// Connects an MCR42 and browses it as the search does; returns once the browse completed.
         /// </summary>
-        private static MCR42 ConnectMcr42(StandIn standIn)
+        internal static MCR42 ConnectMcr42(StandIn standIn)
         {
             var device = new MCR42();
             var browsed = new ManualResetEventSlim();
@@ -120,7 +120,7 @@ namespace SelvaVio.Tests
             return device;
         }
 
-        private static void WaitFor(Func<bool> condition)
+        internal static void WaitFor(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(TimeoutMs);
             while (!condition())

@@ -137,11 +137,23 @@ namespace Wpf_SelvaVio.Frequency_Tool
             }
         }
 
+        /// <summary>
+        /// A memory the device refuses (a frequency out of its range or step) is reported with the
+        /// library's message.
+        /// </summary>
         public void ChMemWriteToDevice()
         {
             ApplyTable();
-            foreach (TableDevice device in _devices)
-                device.ChMemMgr.WriteChMem(device.ChMem);
+            try
+            {
+                foreach (TableDevice device in _devices)
+                    device.ChMemMgr.WriteChMem(device.ChMem);
+            }
+            catch (Exception ex)
+            {
+                Log.WriteStringToLog(ex, "ChMemWriteToDevice");
+                MessageBox.Show(ParentWnd, ex.Message, "SelvaVio", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         /// <summary>
