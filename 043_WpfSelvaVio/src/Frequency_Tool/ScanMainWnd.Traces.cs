@@ -47,6 +47,26 @@ namespace Wpf_SelvaVio.Frequency_Tool
         }
 
         /// <summary>
+        /// Saves the live traces to a scan file of the user's choice, as the autosave does; Load scan
+        /// reads it back.
+        /// </summary>
+        private void BtnSaveScan_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var fileDialog = new System.Windows.Forms.SaveFileDialog { Filter = "Scan file (*.csv)|*.csv" };
+            if (fileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                return;
+            try
+            {
+                ScanCsvFile.Write(fileDialog.FileName, GetLiveTrace("chkRssa"), GetLiveTrace("chkRssb"), GetLiveTrace("chkMaxRssa"), GetLiveTrace("chkMaxRssb"));
+            }
+            catch (Exception ex)
+            {
+                Log.WriteStringToLog(ex, "BtnSaveScan_Click");
+                System.Windows.MessageBox.Show(this, "Save operation failed", "SelvaVio", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+            }
+        }
+
+        /// <summary>
         /// Writes the live traces to the autosave file chosen with the autosave box.
         /// </summary>
         private void AutoSave1Min()
