@@ -16,7 +16,7 @@ namespace SeldeVo.MCR42
     /// <summary>
     /// RF Receiver Channel.
     /// </summary>
-    public class RfRx : Channel, ITunableChannel, INamedChannel, IWalkTestChannel
+    public class RfRx : Channel, ITunableChannel, INamedChannel, IWalkTestChannel, IRemoteScanChannel
     {
         // Fixed internal vars -------------------------------------------------
         internal const int NAME_SIZE = 12;
@@ -529,6 +529,12 @@ namespace SeldeVo.MCR42
                 }
             }
 
+            if (Status.Common.ScanData)
+            {
+                // A scan status carries the frequency scanned and the RSSI there.
+                OnNewScanData(Status.Common.RssiA, Status.Common.RssiB, Status.Scan.Freq);
+            }
+
             // Update walk test data.
             if (!Status.Common.ScanData)
             {
@@ -659,6 +665,36 @@ namespace SeldeVo.MCR42
         {
             ((NetV2CmdSender)_sender).SendCmd_StopRemoteScan();
         }
+
+        // =========================================
+        #region -= IRemoteScanChannel =-
+        // =========================================
+        public event EventHandler ScanData;
+
+        /// <summary>
+        /// The last scan reading: frequency and RSSI of both antennas (dBm), as the status gives them.
+        /// </summary>
+        public EvalScanData EvalScanData { get; } = new EvalScanData();
+
+        public bool IsScanRunning => Status.Common.ScanRunning;
+
+        /// <summary>
+        /// The receiver has no scan filter choice: bw is not sent.
+        /// </summary>
+        void IRemoteScanChannel.SendCmd_StartRemoteScan(int start, int stop, int step, int timeout, ScanFilterBw bw)
+        {
+            SendCmd_StartRemoteScan(start, stop, step, timeout);
+        }
+
+        internal void OnNewScanData(int rssiA, int rssiB, int freq)
+        {
+            EvalScanData.FreqHz = freq;
+            EvalScanData.RssiA = rssiA;
+            EvalScanData.RssiB = rssiB;
+            ScanData?.Invoke(this, EventArgs.Empty);
+        }
+        // =========================================
+        #endregion
 
         public void SendCmd_ReadSquelch()
         {

@@ -15,7 +15,7 @@ namespace SeldeVo.MCR42
     /// 1, the unit itself on address 0. The extended status holds the unit status byte and then the
     /// status blocks of both receivers.
     /// </summary>
-    public class TIProc : Processor, IChMemMgr, IChMemProcessor
+    public class TIProc : Processor, IChMemMgr, IChMemProcessor, IRemoteScanDevice
     {
         public enum RX
         {
@@ -246,6 +246,47 @@ namespace SeldeVo.MCR42
         {
             base.OnActivity(percentage, msg);
         }
+
+        #endregion
+
+        #region IRemoteScanDevice
+
+        /// <summary>
+        /// The bands of the receivers, as their RF configuration gives them (empty until it is read).
+        /// </summary>
+        public RemoteScanRanges RemoteScanRanges
+        {
+            get
+            {
+                var ranges = new RemoteScanRanges();
+                foreach (var config in Receivers.Select(rx => rx.Config).Where(c => c.MaxFreqMHz > 0).OrderBy(c => c.MinFreqMHz))
+                {
+                    if (!ranges.IsFreqInRange(config.MinFreqMHz * 1000000) || !ranges.IsFreqInRange(config.MaxFreqMHz * 1000000))
+                        ranges.Add(new RemoteScanRange { MinFreqHz = config.MinFreqMHz * 1000000, MaxFreqHz = config.MaxFreqMHz * 1000000 });
+                }
+                return ranges;
+            }
+        }
+
+        public bool IsFreqInRange(int freqHz) => RemoteScanRanges.IsFreqInRange(freqHz);
+
+        /// <summary>
+        /// layout not in the code: 5, as the other NETv2 receivers of this family (MPR51Eng).
+        /// </summary>
+        public int MinScanEvalTime => 5;
+
+        /// <summary>
+        /// The unit has no auto status: its scan readings come with the statuses read from it.
+        /// </summary>
+        public bool IsAutoStatusRequired => false;
+
+        public int ScanChannelsNum => Receivers.Count;
+
+        public List<RemoteScanRange> PredefinedSanRanges => null;
+
+        public List<int> ScanSteps => null;
+
+        public bool IsScanSupported => true;
 
         #endregion
     }

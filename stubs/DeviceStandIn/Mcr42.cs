@@ -1,6 +1,6 @@
 // Stand-in written for the WpfSelvaVio project: a SeldeVo device played in software, because no test or
 // run here has the hardware. This file holds the one model it plays, the MCR42 receiver, as far as the
-// program's connection, browse, settings, channel memory and firmware upgrade ask it.
+// program's connection, browse, settings, channel memory, remote scan and firmware upgrade ask it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,6 +65,8 @@ namespace DeviceStandIn
         private readonly Dictionary<string, byte[]> _values = new Dictionary<string, byte[]>();
         private readonly Dictionary<int, byte> _flash = new Dictionary<int, byte>();
         private int _firmwareBytes;
+        // The frequency each scanning receiver reports next.
+        private readonly Dictionary<byte, int> _scanFreqHz = new Dictionary<byte, int>();
 
         public Mcr42(TextWriter log)
         {
@@ -106,6 +108,8 @@ namespace DeviceStandIn
                 Set(ad, NETv2Msg.Cmd.SIG_INVERSION, new byte[] { 0 });
                 // Active, mode, level.
                 Set(ad, NETv2Msg.Cmd.CAL_TONE, new byte[3]);
+                // Remote scan start, stop and step frequency, timeout: all zero, not scanning.
+                Set(ad, NETv2Msg.Cmd.SCAN, new byte[3 * 3 + 2]);
                 // PLL locked; RSSI A and B in dBm; A receiving, line on; battery valid at level 5;
                 // RMS and peak deviation.
                 Set(ad, NETv2Msg.Cmd.STATUS, new byte[] { 0x04, unchecked((byte)-60), unchecked((byte)-62), 0x05, 0x52, 0, 0, 0, 0 });
@@ -150,13 +154,22 @@ namespace DeviceStandIn
                     // Unit status (nothing pending), then the status of each receiver.
                     if (ad != UnitAd || p.Length != 0)
                         return null;
-                    return new byte[] { 0 }.Concat(ReceiverAds.SelectMany(rx => _values[Key(rx, NETv2Msg.Cmd.STATUS, new byte[0])])).ToArray();
+                    return new byte[] { 0 }.Concat(ReceiverAds.SelectMany(rx => ReceiverStatus(rx))).ToArray();
                 case NETv2Msg.Cmd.BOOTLOADER:
                     return ad == UnitAd ? Bootloader(p) : null;
                 case NETv2Msg.Cmd.TUNECHANNEL:
                     if (p.Length == 2)
                         return TuneChannel(ad, p);
                     break;
+                case NETv2Msg.Cmd.STATUS:
+                    if (p.Length == 0 && _scanFreqHz.ContainsKey(ad))
+                        return ReceiverStatus(ad);
+                    break;
+                case NETv2Msg.Cmd.SCAN:
+                    byte[] settings = Setting(ad, cmd, p);
+                    if (settings != null && p.Length > 0)
+                        SetScan(ad, settings);
+                    return settings;
             }
             return Setting(ad, cmd, p);
         }
@@ -183,6 +196,36 @@ namespace DeviceStandIn
             byte[] freq = channel.Skip(1).ToArray();
             Setting(ad, NETv2Msg.Cmd.TUNEFREQUENCY, freq);
             return Setting(ad, NETv2Msg.Cmd.TUNECHANNEL, grCh.Concat(freq).ToArray());
+        }
+
+        /// <summary>
+        /// Scan settings written to a receiver start its scan at the start frequency; a zero start
+        /// (or step) stops it.
+        /// </summary>
+        private void SetScan(byte ad, byte[] settings)
+        {
+            if (!ReceiverAds.Contains(ad))
+                return;
+            if (Freq(settings, 0) == 0 || Freq(settings, 6) <= 0)
+                _scanFreqHz.Remove(ad);
+            else
+                _scanFreqHz[ad] = Freq(settings, 0);
+        }
+
+        /// <summary>
+        /// A receiver's status; while it scans, a scan status (scan running, scan data) with the
+        /// RSSI of its status and the frequency scanned, which then moves on by the step, back to
+        /// the start after the stop frequency.
+        /// </summary>
+        private byte[] ReceiverStatus(byte ad)
+        {
+            byte[] status = _values[Key(ad, NETv2Msg.Cmd.STATUS, new byte[0])];
+            if (!_scanFreqHz.TryGetValue(ad, out int freqHz))
+                return status;
+            byte[] settings = _values[Key(ad, NETv2Msg.Cmd.SCAN, new byte[0])];
+            int next = freqHz + Freq(settings, 6);
+            _scanFreqHz[ad] = next > Freq(settings, 3) ? Freq(settings, 0) : next;
+            return new byte[] { (byte)(status[0] | 0x30), status[1], status[2] }.Concat(Freq24(freqHz)).ToArray();
         }
 
         private byte[] Bootloader(byte[] p)
@@ -261,6 +304,11 @@ namespace DeviceStandIn
         {
             int f = freqHz / FreqUnitHz;
             return new[] { (byte)(f >> 16), (byte)(f >> 8), (byte)f };
+        }
+
+        private static int Freq(byte[] data, int index)
+        {
+            return ((data[index] << 16) | (data[index + 1] << 8) | data[index + 2]) * FreqUnitHz;
         }
 
         private static int Int32(byte[] data, int index)

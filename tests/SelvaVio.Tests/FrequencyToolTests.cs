@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DeviceStandIn;
+using Abt.Controls.SciChart.Model.DataSeries;
 using SeldeVo;
 using Wpf_SelvaVio;
 using Wpf_SelvaVio.Frequency_Tool;
+using Wpf_SelvaVio.Plugin;
+using Wpf_SelvaVio.Plugin.ScanControl;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -51,8 +55,10 @@ namespace SelvaVio.Tests
                 var device = DeviceStandInTests.ConnectMcr42(standIn);
                 try
                 {
-                    var mgr = (IChMemMgr)device.MainProcessor;
-                    DeviceStandInTests.WaitFor(() => mgr.ChMemValidationData != null);
+                    var proc = (SeldeVo.MCR42.TIProc)device.MainProcessor;
+                    // The browse's configuration and band replies set up the channel memory.
+                    DeviceStandInTests.WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+                    IChMemMgr mgr = proc;
                     var read = new ManualResetEventSlim();
                     mgr.RdDone += (s, e) => read.Set();
                     Assert.True(mgr.ReadChMem());
@@ -63,6 +69,44 @@ namespace SelvaVio.Tests
                     Exception refused = Assert.ThrowsAny<Exception>(() => mgr.WriteChMem(chMem));
 
                     Assert.Equal("GR[0] - CH[0]: frequency (900000000 Hz) greater than maximum (790000000 Hz)", refused.Message);
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The scan window's path: the scan plug-in of the MCR42 (the plug-in base) scans the
+        /// stand-in's first receiver over 470-471 MHz in 250 kHz steps; its readings fill the range's
+        /// data series, a finished sweep the last-sweep series.
+        /// </summary>
+        [Fact]
+        public void Mcr42Scan_ThroughThePluginBase_FillsTheDataSeries()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var device = DeviceStandInTests.ConnectMcr42(standIn);
+                try
+                {
+                    DeviceStandInTests.WaitFor(() => ((IRemoteScanDevice)device.MainProcessor).RemoteScanRanges.Count > 0);
+                    var plugin = (PluginScanBase)PluginMgr.GetScanControlInterface(WDevice.Device.MCR42);
+                    RemoteScan scan = plugin.CreateRemoteScan(device, 170000000, 1200000000, action => action());
+                    Assert.Equal(2, scan.GetNum());
+                    Assert.Equal(790000000, scan.GetMaxFreq(0));
+                    scan.Ranges[0].Clicked = true;
+                    Assert.True(scan.SetRangeScan(470000000, 471000000, 0, true));
+                    Assert.True(scan.SetSelStepFreq(0, 250000));
+
+                    scan.Start();
+                    XyDataSeries<double, double> lastSweep = scan.GetData(0, RemoteScan.TypeDataSeries.LastRssA);
+                    DeviceStandInTests.WaitFor(() => lastSweep.Count == 5);
+                    scan.Stop();
+
+                    Assert.Equal(new[] { 470.0, 470.25, 470.5, 470.75, 471.0 }, lastSweep.XValues.ToArray());
+                    Assert.All(lastSweep.YValues.ToArray(), level => Assert.Equal(-60, level));
+                    Assert.Equal(-62, scan.GetDataMin(0));
                 }
                 finally
                 {

@@ -17,7 +17,8 @@ namespace Wpf_SelvaVio.Plugin
         private static readonly Dictionary<WDevice.Device, object> _scanInterfaces = new Dictionary<WDevice.Device, object>();
 
         /// <summary>
-        /// The scan plug-in of a model; null for a model that cannot scan in this build.
+        /// The scan plug-in of a model, the one whose models (GetDeviceModels) name it; null for a
+        /// model that cannot scan in this build.
         /// </summary>
         public static dynamic GetScanControlInterface(WDevice.Device model)
         {
@@ -25,8 +26,7 @@ namespace Wpf_SelvaVio.Plugin
             {
                 if (!_scanInterfaces.TryGetValue(model, out object scanInterface))
                 {
-                    Type type = GetScanPluginType(model);
-                    scanInterface = type != null ? Activator.CreateInstance(type, true) : null;
+                    scanInterface = GetScanPlugins().FirstOrDefault(plugin => plugin.GetDeviceModels().Contains(model));
                     _scanInterfaces[model] = scanInterface;
                 }
                 return scanInterface;
@@ -34,11 +34,12 @@ namespace Wpf_SelvaVio.Plugin
         }
 
         /// <summary>
-        /// The models that have a scan plug-in.
+        /// The models a scan plug-in scans: only models whose library holds the scan commands are
+        /// named by one.
         /// </summary>
         public static List<WDevice.Device> GetFreqScanDevices()
         {
-            return _pluginNamespaces.Keys.Where(model => GetScanPluginType(model) != null).ToList();
+            return GetScanPlugins().SelectMany(plugin => plugin.GetDeviceModels()).Distinct().ToList();
         }
 
         /// <summary>
@@ -66,11 +67,15 @@ namespace Wpf_SelvaVio.Plugin
             return new List<WDevice.Device>();
         }
 
-        private static Type GetScanPluginType(WDevice.Device model)
+        /// <summary>
+        /// One scan plug-in of each plug-in namespace that holds one.
+        /// </summary>
+        private static IEnumerable<PluginScanBase> GetScanPlugins()
         {
-            return _pluginNamespaces.TryGetValue(model, out string ns)
-                ? Assembly.GetExecutingAssembly().GetType(ns + "." + PLUGIN_SCAN_CLASS)
-                : null;
+            return _pluginNamespaces.Values.Distinct()
+                .Select(ns => Assembly.GetExecutingAssembly().GetType(ns + "." + PLUGIN_SCAN_CLASS))
+                .Where(type => type != null && typeof(PluginScanBase).IsAssignableFrom(type))
+                .Select(type => (PluginScanBase)Activator.CreateInstance(type, true));
         }
     }
 }
