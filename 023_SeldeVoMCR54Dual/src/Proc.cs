@@ -21,7 +21,7 @@ namespace SeldeVo.MCR54_Dual
     /// status block of each receiver. As a bridge, the unit hands the answers of the device reached
     /// through it to that device's processor.
     /// </summary>
-    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor, IDataListSupported
+    public class Proc : Processor, IFwUpdateDevice, IChMemMgr, IChMemProcessor, IDataListSupported, IRemoteScanDevice
     {
         private const string DATA_LIST_RESOURCE_PREFIX = "SeldeVo.MCR54_Dual.DL.";
 
@@ -541,6 +541,44 @@ namespace SeldeVo.MCR54_Dual
         public void SendCmd_WriteChNameExp(int ch, string name, byte nr) => ((NetV21CmdSender)_sender).SendCmd_WriteChNameExp(ch, name, nr);
 
         public new void OnActivity(int percentage, string msg) => base.OnActivity(percentage, msg);
+        #endregion
+
+        #region IRemoteScanDevice
+
+        /// <summary>
+        /// The bands of the unit, as its configuration gives them (empty until it is read).
+        /// </summary>
+        public RemoteScanRanges RemoteScanRanges
+        {
+            get
+            {
+                var ranges = new RemoteScanRanges();
+                foreach (FreqRange range in Config.Ranges.OrderBy(r => r.Min))
+                    ranges.Add(new RemoteScanRange { MinFreqHz = range.Min, MaxFreqHz = range.Max });
+                return ranges;
+            }
+        }
+
+        public bool IsFreqInRange(int freqHz) => RemoteScanRanges.IsFreqInRange(freqHz);
+
+        /// <summary>
+        /// layout not in the code: 5, as the MPR60Iem on NETv21.
+        /// </summary>
+        public int MinScanEvalTime => 5;
+
+        /// <summary>
+        /// The unit's scan readings come with its statuses, as the MPR60Iem's.
+        /// </summary>
+        public bool IsAutoStatusRequired => false;
+
+        public int ScanChannelsNum => Receivers.Count;
+
+        public List<RemoteScanRange> PredefinedSanRanges => null;
+
+        public List<int> ScanSteps => null;
+
+        public bool IsScanSupported => true;
+
         #endregion
     }
 }

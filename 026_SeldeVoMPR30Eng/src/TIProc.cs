@@ -13,7 +13,7 @@ namespace SeldeVo.MPR30Eng
 	/// Main processor of the MPR30 engineering receiver: one NETv2 address serves the unit and its
 	/// receiver. Status, config and display replies are decoded here, the rest by the receiver.
 	/// </summary>
-	public class TIProc : Processor, IChMemMgr, IChMemProcessor
+	public class TIProc : Processor, IChMemMgr, IChMemProcessor, IRemoteScanDevice
 	{
 		public static string[] SQUELCH_TAB = {
 			"OFF", "0", "3", "6", "9", "12", "15", "18", "21", "24", "28", "32", "36", "40", "46" };
@@ -217,6 +217,44 @@ namespace SeldeVo.MPR30Eng
 		{
 			base.OnActivity(percentage, msg);
 		}
+
+		#endregion
+
+		#region IRemoteScanDevice
+
+		/// <summary>
+		/// The band of the receiver, as its RF configuration gives it (empty until it is read).
+		/// </summary>
+		public RemoteScanRanges RemoteScanRanges
+		{
+			get
+			{
+				var ranges = new RemoteScanRanges();
+				if (Receiver.RxConfig.MaxFreqMHz > 0)
+					ranges.Add(new RemoteScanRange { MinFreqHz = Receiver.RxConfig.MinFreqMHz * 1000000, MaxFreqHz = Receiver.RxConfig.MaxFreqMHz * 1000000 });
+				return ranges;
+			}
+		}
+
+		public bool IsFreqInRange(int freqHz) => RemoteScanRanges.IsFreqInRange(freqHz);
+
+		/// <summary>
+		/// layout not in the code: 5, as the MPR51Eng of this family.
+		/// </summary>
+		public int MinScanEvalTime => 5;
+
+		/// <summary>
+		/// Over Ethernet the unit sends no status unless auto status is on, as the MPR51Eng.
+		/// </summary>
+		public bool IsAutoStatusRequired => (_device as IDeviceConnection)?.ConnectionData?.LogicalPort == ConnectionData.LogicPort.Ethernet;
+
+		public int ScanChannelsNum => 1;
+
+		public List<RemoteScanRange> PredefinedSanRanges => null;
+
+		public List<int> ScanSteps => null;
+
+		public bool IsScanSupported => true;
 
 		#endregion
 	}

@@ -81,6 +81,10 @@ namespace SeldeVo.MPR52Eng
         public NR SelectedExpander { get; private set; }
         public bool SignalInversion { get; private set; }
         public CalTone CalTone { get; private set; }
+        /// <summary>
+        /// The receiver's band and tuning step, read on browse.
+        /// </summary>
+        public Config RxConfig { get; } = new Config();
         public RemoteScanData RemoteScanData { get; private set; }
         public RssiDetector RssiDetector { get; private set; }
         public EvalScanData EvalScanData { get; private set; }
@@ -198,6 +202,9 @@ namespace SeldeVo.MPR52Eng
                                 // A scan reply can change the scan-running state, so status is
                                 // refreshed straight after it.
                                 _proc.SendCmd_ReadStatus();
+                                break;
+                            case NETv2Msg.Cmd.RXCONFIG:
+                                this.RxConfig.SetFromPayload(recvMsg.Payload, 0);
                                 break;
                             case NETv2Msg.Cmd.AUDIOMATRIX:
                                 this.TsqConfig.SetFromPayload(recvMsg.Payload, 0);
@@ -535,6 +542,7 @@ namespace SeldeVo.MPR52Eng
         internal void Browse()
         {
             SendCmd_ReadName();
+            SendCmd_ReadRxConfig();
             SendCmd_ReadStatus();
             SendCmd_ReadSelectedNr();
             SendCmd_ReadTsq();

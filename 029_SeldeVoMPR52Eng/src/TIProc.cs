@@ -15,7 +15,7 @@ namespace SeldeVo.MPR52Eng
     /// address 0 and its two receivers on addresses 1 and 2. The device status holds the status
     /// blocks of both receivers, one after the other.
     /// </summary>
-    public class TIProc : Processor
+    public class TIProc : Processor, IRemoteScanDevice
     {
         public static string[] SQUELCH_TAB = {
             "OFF", "0", "3", "6", "9", "12", "15", "18", "21", "24", "28", "32", "36", "40", "46" };
@@ -229,5 +229,47 @@ namespace SeldeVo.MPR52Eng
         {
             ((NetV2CmdSender)_sender).SendCmd_WriteActCodeSet(code);
         }
+
+        #region IRemoteScanDevice
+
+        /// <summary>
+        /// The band of the receivers, as the first one's RF configuration gives it (empty until it is
+        /// read).
+        /// </summary>
+        public RemoteScanRanges RemoteScanRanges
+        {
+            get
+            {
+                var ranges = new RemoteScanRanges();
+                if (Receivers.Count > 0 && Receivers[0].RxConfig.MaxFreqMHz > 0)
+                    ranges.Add(new RemoteScanRange { MinFreqHz = Receivers[0].RxConfig.MinFreqMHz * 1000000, MaxFreqHz = Receivers[0].RxConfig.MaxFreqMHz * 1000000 });
+                return ranges;
+            }
+        }
+
+        public bool IsFreqInRange(int freqHz) => RemoteScanRanges.IsFreqInRange(freqHz);
+
+        /// <summary>
+        /// layout not in the code: 5, as the MPR51Eng of this family.
+        /// </summary>
+        public int MinScanEvalTime => 5;
+
+        /// <summary>
+        /// Over Ethernet the unit sends no status unless auto status is on, as the MPR51Eng.
+        /// </summary>
+        public bool IsAutoStatusRequired => (_device as IDeviceConnection)?.ConnectionData?.LogicalPort == ConnectionData.LogicPort.Ethernet;
+
+        /// <summary>
+        /// The scan runs on the first receiver, which reports the RSSI of both (A and B).
+        /// </summary>
+        public int ScanChannelsNum => 1;
+
+        public List<RemoteScanRange> PredefinedSanRanges => null;
+
+        public List<int> ScanSteps => null;
+
+        public bool IsScanSupported => true;
+
+        #endregion
     }
 }

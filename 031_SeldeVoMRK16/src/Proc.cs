@@ -19,7 +19,7 @@ namespace SeldeVo.MRK16
     /// the data list of the unit, its antennas (user parameters with the antenna's Index), the
     /// scan receiver and the antenna devices found on the power line.
     /// </summary>
-    public class Proc : PwrLineMasterProc, IFwUpdateDevice, IPowerLineDevMaster, IDataListSupported
+    public class Proc : PwrLineMasterProc, IFwUpdateDevice, IPowerLineDevMaster, IDataListSupported, IRemoteScanDevice
     {
         private static readonly Dictionary<AntennaInput, string> _inputNames = new Dictionary<AntennaInput, string>
         {
@@ -362,5 +362,46 @@ namespace SeldeVo.MRK16
                 SendCmd_DataListWriteData(parameters[(uint)DataId.UserBasic.UserId.BOOSTER], (int)antennas[i].Element(MRK16.XmlTags.BOSTER));
             }
         }
+
+        #region IRemoteScanDevice
+
+        /// <summary>
+        /// The bands of the unit, as its configuration gives them (empty until it is read).
+        /// </summary>
+        public RemoteScanRanges RemoteScanRanges
+        {
+            get
+            {
+                var ranges = new RemoteScanRanges();
+                foreach (FreqRange range in Config.Ranges.OrderBy(r => r.Min))
+                    ranges.Add(new RemoteScanRange { MinFreqHz = range.Min, MaxFreqHz = range.Max });
+                return ranges;
+            }
+        }
+
+        public bool IsFreqInRange(int freqHz) => RemoteScanRanges.IsFreqInRange(freqHz);
+
+        /// <summary>
+        /// layout not in the code: 5, as the MPR60Iem on NETv21.
+        /// </summary>
+        public int MinScanEvalTime => 5;
+
+        /// <summary>
+        /// The receiver sends its scan data itself.
+        /// </summary>
+        public bool IsAutoStatusRequired => false;
+
+        public int ScanChannelsNum => 1;
+
+        public List<RemoteScanRange> PredefinedSanRanges => null;
+
+        /// <summary>
+        /// The receiver scans in 50 kHz steps whatever step it is given.
+        /// </summary>
+        public List<int> ScanSteps => new List<int> { 50000 };
+
+        public bool IsScanSupported => true;
+
+        #endregion
     }
 }

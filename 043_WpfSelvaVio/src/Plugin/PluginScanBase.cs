@@ -37,8 +37,13 @@ namespace Wpf_SelvaVio.Plugin
         {
             if (Device == null || !_models.Contains(Device.DeviceModel) || !(Device.MainProcessor is IRemoteScanDevice))
                 return null;
-            return new RemoteScan(Device, minFreqHz, maxFreqHz, invoke, GetStatusReader(Device));
+            return new RemoteScan(Device, minFreqHz, maxFreqHz, invoke, GetStatusReader(Device)) { FilterBw = ScanFilter };
         }
+
+        /// <summary>
+        /// The scan filter the models' receivers take; None, the receivers' default.
+        /// </summary>
+        protected virtual ScanFilterBw ScanFilter => ScanFilterBw.None;
 
         /// <summary>
         /// How the device's status is read while it scans, for a model whose scan readings come

@@ -11,5 +11,10 @@ namespace Wpf_SelvaVio.Devices.MRK16
     {
         public PluginScanDevice() : base(new List<Device>() { Device.MRK16 })
         { }
+
+        /// <summary>
+        /// Its receiver takes only the wide scan filter.
+        /// </summary>
+        protected override SeldeVo.ScanFilterBw ScanFilter => SeldeVo.ScanFilterBw.Wide;
     }
 }

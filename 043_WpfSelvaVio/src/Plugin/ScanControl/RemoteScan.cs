@@ -100,6 +100,12 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         public IReadOnlyList<Range> Ranges => _ranges;
 
         /// <summary>
+        /// The scan filter the scan commands ask for; None, the channels' default, unless the
+        /// device's receivers need another.
+        /// </summary>
+        public ScanFilterBw FilterBw { get; set; } = ScanFilterBw.None;
+
+        /// <summary>
         /// invoke runs the series updates where the chart reads them (the window's thread);
         /// readStatus, when given, reads the device's status while a scan runs, for a device whose
         /// scan readings come with the statuses read from it.
@@ -142,7 +148,11 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             if (IsRunning)
                 return;
             foreach (Range range in _ranges)
+            {
                 range.Channel.ScanData += OnChannel_ScanData;
+                if (range.Channel is IRemoteScanChannelExt ext)
+                    ext.MultipleFreqScanData += OnChannel_MultipleFreqScanData;
+            }
             IsRunning = true;
         }
 
@@ -150,7 +160,11 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         {
             Stop();
             foreach (Range range in _ranges)
+            {
                 range.Channel.ScanData -= OnChannel_ScanData;
+                if (range.Channel is IRemoteScanChannelExt ext)
+                    ext.MultipleFreqScanData -= OnChannel_MultipleFreqScanData;
+            }
             IsRunning = false;
         }
 
@@ -163,7 +177,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             foreach (Range range in ClickedRanges())
             {
                 range.LastFreqHz = -1;
-                range.Channel.SendCmd_StartRemoteScan(range.SelMinHz, range.SelMaxHz, range.StepHz, SCAN_TIMEOUT);
+                range.Channel.SendCmd_StartRemoteScan(range.SelMinHz, range.SelMaxHz, range.StepHz, SCAN_TIMEOUT, FilterBw);
             }
             IsScanRunning = true;
             if (_scanDevice.IsAutoStatusRequired && _device.MainProcessor is ILiveControl live)
@@ -204,6 +218,22 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             double rssA = reading.RssiA;
             double rssB = reading.RssiB;
             _invoke(() => AddReading(range, freqHz, rssA, rssB));
+        }
+
+        /// <summary>
+        /// A channel that sends its readings in batches: each one is a reading.
+        /// </summary>
+        private void OnChannel_MultipleFreqScanData(object sender, MultipleFreqScanDataEventArgs e)
+        {
+            Range range = _ranges.FirstOrDefault(r => r.Channel == sender);
+            if (range == null || e.ScanData == null)
+                return;
+            List<EvalScanData> readings = e.ScanData.ToList();
+            _invoke(() =>
+            {
+                foreach (EvalScanData reading in readings)
+                    AddReading(range, reading.FreqHz, reading.RssiA, reading.RssiB);
+            });
         }
 
         private void AddReading(Range range, double freqHz, double rssA, double rssB)
