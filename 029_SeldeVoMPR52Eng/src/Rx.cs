@@ -33,6 +33,13 @@ namespace SeldeVo.MPR52Eng
             /// </summary>
             internal const int PAYLOAD_SIZE = 6;
 
+            private readonly WDevice.Endianness _endianness;
+
+            public Config(WDevice.Endianness endianness)
+            {
+                _endianness = endianness;
+            }
+
             // GETTERS/SETTERS
             public int MinFreqMHz { get; private set; }
             public UInt16 MaxFreqMHz { get; private set; }
@@ -53,9 +60,14 @@ namespace SeldeVo.MPR52Eng
 
                 // Read parameters
 
+                // The fields come in the receiver's byte order (high byte first).
+                if (WDevice.NeedArrayReverse(_endianness))
+                {
+                    Array.Reverse(data, index, 2);
+                    Array.Reverse(data, index + 2, 2);
+                    Array.Reverse(data, index + 4, 2);
+                }
                 MinFreqMHz = BitConverter.ToUInt16(data, index);
-                // BitConverter uses the host byte order here, not the channel's big-endian
-                // setting.
                 MaxFreqMHz = BitConverter.ToUInt16(data, index + 2);
                 PllStepHz = BitConverter.ToUInt16(data, index + 4);
             }
@@ -84,7 +96,7 @@ namespace SeldeVo.MPR52Eng
         /// <summary>
         /// The receiver's band and tuning step, read on browse.
         /// </summary>
-        public Config RxConfig { get; } = new Config();
+        public Config RxConfig { get; private set; }
         public RemoteScanData RemoteScanData { get; private set; }
         public RssiDetector RssiDetector { get; private set; }
         public EvalScanData EvalScanData { get; private set; }
@@ -110,6 +122,7 @@ namespace SeldeVo.MPR52Eng
             this.TunedChannel = new TunedChannel(_endianness);
             this.TunedFreq = new TunedFreq(_endianness);
             this.TsqConfig = new TsqConfig();
+            this.RxConfig = new Config(_endianness);
             this.RemoteScanData = new RemoteScanData(_endianness, true);
             this.RssiDetector = new RssiDetector();
             this.EvalScanData = new EvalScanData();
