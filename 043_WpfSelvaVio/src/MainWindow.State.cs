@@ -181,11 +181,12 @@ namespace Wpf_SelvaVio
         }
 
         /// <summary>
-        /// The running adapter the settings name (NetsIFDescr holds adapter descriptions), or null.
+        /// The running adapter the settings name, else the machine's first running IPv4 one (see
+        /// Global.GetSelectedNetworkInterface), or null.
         /// </summary>
         private NetworkInterface GetSelectedNetworkInterface()
         {
-            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && _settings.NetsIFDescr != null && _settings.NetsIFDescr.ContainsKey(n.Description));
+            return Global.GetSelectedNetworkInterface(_settings.NetsIFDescr);
         }
         #endregion
 

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using Wpf_SelvaVio.Classes;
 using Xunit;
 
@@ -33,6 +35,20 @@ namespace SelvaVio.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void DiscoveryInterface_IsTheOneTheSettingsName_ElseTheFirstRunningIPv4NonLoopback()
+        {
+            NetworkInterface[] netIfs = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface loopback = netIfs.First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            var named = new Dictionary<string, string> { { loopback.Description, "127.0.0.1" } };
+            Assert.Equal(loopback.Name, Global.GetSelectedNetworkInterface(named)?.Name);
+
+            NetworkInterface expected = netIfs.FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up
+                && n.NetworkInterfaceType != NetworkInterfaceType.Loopback && Global.GetIPAddressFromNetIf(n).Count > 0);
+            Assert.Equal(expected?.Name, Global.GetSelectedNetworkInterface(new Dictionary<string, string>())?.Name);
+            Assert.Equal(expected?.Name, Global.GetSelectedNetworkInterface(new Dictionary<string, string> { { "no such adapter", "0.0.0.0" } })?.Name);
         }
     }
 }

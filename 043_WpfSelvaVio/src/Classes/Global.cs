@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -55,6 +56,20 @@ namespace Wpf_SelvaVio.Classes {
             if (adapterProperties.DhcpServerAddresses.Count > 0)
                 return adapterProperties.DhcpServerAddresses[0].ToString();
             return "";
+        }
+
+        /// <summary>
+        /// The adapter discovery searches on: the first running one the settings name (netsIFDescr
+        /// holds adapter descriptions), else the machine's first running, non-loopback adapter with
+        /// an IPv4 address; null if there is none. Linux reports the loopback's status as Unknown, so
+        /// a loopback the settings name counts as running.
+        /// </summary>
+        public static NetworkInterface GetSelectedNetworkInterface(Dictionary<string, string> netsIFDescr) {
+            NetworkInterface[] netIfs = NetworkInterface.GetAllNetworkInterfaces();
+            return netIfs.FirstOrDefault(n => (n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                                              && netsIFDescr != null && netsIFDescr.ContainsKey(n.Description))
+                   ?? netIfs.FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                                                 && GetIPAddressFromNetIf(n).Count > 0);
         }
     }
 }
