@@ -29,6 +29,12 @@ namespace Norberio.Tibbo
         public const int UDP_REMOTE_PORT = 65535;
         private const int UDP_LOCAL_PORT = 65534;
 
+        /// <summary>
+        /// Address Search(timeout, localIP) sends the echo to; the broadcast address unless set
+        /// otherwise.
+        /// </summary>
+        public static string BroadcastAddress { get; set; } = IPAddress.Broadcast.ToString();
+
         #region Types
 
         public class DeviceData
@@ -146,7 +152,7 @@ namespace Norberio.Tibbo
         {
             Disconnect();
 
-            _commMgr = new EthCommMgr(System.Net.IPAddress.Broadcast, localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, false);
+            _commMgr = new EthCommMgr(IPAddress.Parse(BroadcastAddress), localIP, UDP_REMOTE_PORT, EthCommMgr.IpProtocol.Udp, false);
 
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;

@@ -16,7 +16,8 @@ namespace Wpf_SelvaVio
     /// <summary>
     /// Keeps the devices of the program: those discovery found (DiscoveredDevices) and those the
     /// show monitors (ActiveDevices). Discovery runs 001's DeviceSearcher on the Ethernet broadcast
-    /// of LocalIp; each device it browses is listed in Grid through its plug-in.
+    /// of LocalIp, inquires each unit found by its product and lists each device it browses in Grid
+    /// through its plug-in; composite units then join their parents.
     /// </summary>
     public class DevicesManager : ReactiveObject
     {
@@ -55,9 +56,28 @@ namespace Wpf_SelvaVio
 
         private DevicesManager()
         {
+            DeviceDiscovery.InquireNetDevices(_searcher);
             _searcher.DeviceBrowsed += (s, e) => AddDiscovered(e.Device);
             _searcher.RackFounded += (s, e) => e.Rack.Devices.ForEach(AddDiscovered);
-            _searcher.DiscoveryCompleted += (s, e) => Activity = DiscoveryActivity.Idle;
+            _searcher.DiscoveryCompleted += async (s, e) => await CheckCompositeDevices();
+        }
+
+        /// <summary>
+        /// After a search, the composite units found or monitored join their parents (see
+        /// DeviceDiscovery.RegisterCompositeDevicesAsync); then discovery is idle.
+        /// </summary>
+        private async Task CheckCompositeDevices()
+        {
+            Activity = DiscoveryActivity.CheckingCompositeDevices;
+            try
+            {
+                await DeviceDiscovery.RegisterCompositeDevicesAsync(DiscoveredDevices.Items.Concat(ActiveDevices.Items).Select(d => d.Device));
+            }
+            catch (Exception ex)
+            {
+                Log.WriteStringToLog(ex, "CheckCompositeDevices");
+            }
+            Activity = DiscoveryActivity.Idle;
         }
 
         public void StartDiscovery()

@@ -159,6 +159,8 @@ namespace Wpf_SelvaVio
             List<IPAddress> addresses = netIf == null ? null : Global.GetIPAddressFromNetIf(netIf);
             if (addresses != null && addresses.Count > 0)
                 DevicesManager.Instance.LocalIp = addresses[0].ToString();
+            if (!string.IsNullOrEmpty(_settings.DiscoveryAddress))
+                Norberio.Tibbo.TibboMgr.BroadcastAddress = Norberio.Digi.DigiMgr.GroupAddress = _settings.DiscoveryAddress;
 
             _tmrDiscovery.Interval = TimeSpan.FromMilliseconds(period);
             _tmrDiscovery.Start();

@@ -32,7 +32,8 @@ namespace DeviceStandIn
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             try
             {
-                using (new StandIn(model, portNumber, Console.Out))
+                using (var standIn = new StandIn(model, portNumber, Console.Out))
+                using (new NetModule(model, standIn.Port, Console.Out))
                     stop.WaitOne();
             }
             catch (Exception ex) when (ex is ArgumentException || ex is System.Net.Sockets.SocketException)

@@ -1,13 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using DeviceStandIn;
+using Norberio.Digi;
 using Norberio.Discovery;
 using Norberio.Physical;
+using Norberio.Physical.Net;
 using Norberio.Protocol;
+using Norberio.Tibbo;
 using SeldeVo;
+using Wpf_SelvaVio;
 using Xunit;
 using ProtocolType = Norberio.Protocol.ProtocolType;
 
@@ -43,6 +50,75 @@ namespace SelvaVio.Tests
             searcher.DevicesToAvoid = new System.Collections.Generic.List<WDevice.Device> { WDevice.Device.MTK952B };
             Assert.Equal(WDevice.Device.DC, searcher.GetNetDevice("MTK952A"));
             Assert.Equal(WDevice.Device.MRK980, searcher.GetNetDevice("MRK980"));
+        }
+
+        /// <summary>
+        /// The program's broadcast search (DeviceSearcher as DevicesManager joins it) with the
+        /// network modules' search address set to 127.0.0.1, against the device stand-in.
+        /// </summary>
+        [Fact]
+        public void BroadcastSearch_FindsTheStandIn_AndLeavesAProductWithNoModelUninquired()
+        {
+            string tibboAddress = TibboMgr.BroadcastAddress, digiAddress = DigiMgr.GroupAddress;
+            TibboMgr.BroadcastAddress = DigiMgr.GroupAddress = "127.0.0.1";
+            try
+            {
+                using (var standIn = new StandIn("MCR42", 0, null))
+                using (new NetModule("MCR42", standIn.Port, null))
+                {
+                    var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
+                    DeviceDiscovery.InquireNetDevices(searcher);
+                    var found = new List<NetDeviceFound>();
+                    var browsed = new List<WDevice>();
+                    var completed = new ManualResetEventSlim();
+                    searcher.NetDeviceFound += (s, e) => { lock (found) found.Add(e.Device); };
+                    searcher.DeviceBrowsed += (s, e) => { lock (browsed) browsed.Add(e.Device); };
+                    searcher.DiscoveryCompleted += (s, e) => completed.Set();
+
+                    searcher.SearchEthBroadcast(1000);
+
+                    Assert.True(completed.Wait(10000));
+                    NetDeviceFound unit = Assert.Single(found);
+                    Assert.Equal("MCR42", unit.Product);
+                    Assert.Equal(IPAddress.Loopback, unit.IP);
+                    Assert.Equal(standIn.Port, unit.Port);
+                    // GetNetDevice maps no product to the MCR42 (DC): the unit is not inquired.
+                    Assert.Empty(browsed);
+                }
+            }
+            finally
+            {
+                TibboMgr.BroadcastAddress = tibboAddress;
+                DigiMgr.GroupAddress = digiAddress;
+            }
+        }
+
+        private static T OnSocket<T>(T device, int port) where T : WDevice
+        {
+            var connData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet, PhysicalPort = ConnectionData.PhyPort.Ethernet };
+            connData.Eth.RemoteIP = IPAddress.Parse("127.0.0.1");
+            connData.Eth.IpPort = port;
+            ((IDeviceConnection)device).ConnectionData = connData;
+            return device;
+        }
+
+        [Fact]
+        public async Task CompositeCheck_JoinsEachChildUnitToItsParentOnce()
+        {
+            // Socket ids only: nothing is opened on these ports.
+            var lbc61 = OnSocket(new SeldeVo.LBC61.LBC61(), 40100);
+            var first = OnSocket(new SeldeVo.MTP61.MTP61(), 40101);
+            var third = OnSocket(new SeldeVo.MTP61.MTP61(), 40103);
+            var stranger = OnSocket(new SeldeVo.MTP61.MTP61(), 40110);
+            var devices = new WDevice[] { first, lbc61, third, stranger };
+
+            await DeviceDiscovery.RegisterCompositeDevicesAsync(devices);
+            await DeviceDiscovery.RegisterCompositeDevicesAsync(devices);
+
+            Assert.Equal(new object[] { first, third }, lbc61.Children.Cast<object>().OrderBy(c => ((SeldeVo.MTP61.MTP61)c).PortIndex));
+            Assert.Equal(0, first.PortIndex);
+            Assert.Equal(2, third.PortIndex);
+            Assert.Null(stranger.ParentDevice);
         }
     }
 }

@@ -17,6 +17,11 @@ namespace Wpf_SelvaVio.Classes {
         public Size MainFormSize { get; set; }
         public bool MainFormMaximized { get; set; }
         public Point MainFormLocation { get; set; }
+        /// <summary>
+        /// Where the network modules' discovery request goes (Tibbo broadcast, Digi group); empty
+        /// keeps each module's own address.
+        /// </summary>
+        public string DiscoveryAddress { get; set; }
         public Dictionary<string, string> NetsIFDescr {
             get { return _NetsIFDescr; }
             set { _NetsIFDescr = value; }
@@ -51,6 +56,7 @@ namespace Wpf_SelvaVio.Classes {
             public const string ListColSize = "ListColSize";
 
             public const string NetIf = "NetIf";
+            public const string DiscoveryAddress = "DiscoveryAddress";
         }
 
         /// <summary>
@@ -81,6 +87,7 @@ namespace Wpf_SelvaVio.Classes {
             MainFormMaximized = false;
             MainFormLocation = new Point(0, 0);
             NetsIFDescr = new Dictionary<string, string>();
+            DiscoveryAddress = "";
         }
 
         public void Save() {
@@ -115,6 +122,7 @@ namespace Wpf_SelvaVio.Classes {
             MainFormMaximized = (bool) apMgr.GetVal(SectNames.MAIN_FORM, KeyNames.Maximized, MainFormMaximized);
             MainFormLocation = (Point) apMgr.GetVal(SectNames.MAIN_FORM, KeyNames.Location, MainFormLocation);
 
+            DiscoveryAddress = (string) apMgr.GetVal(SectNames.CONNECTION, KeyNames.DiscoveryAddress, DiscoveryAddress);
             string sNetIfs = "";
             sNetIfs = (string) apMgr.GetVal(SectNames.CONNECTION, KeyNames.NetIf, sNetIfs);
             var s = sNetIfs.Split(';');
@@ -151,6 +159,7 @@ namespace Wpf_SelvaVio.Classes {
             foreach (var v in _NetsIFDescr) sNetIfs += v.Key + ";" + v.Value + ";";
 
             apMgr.SetVal(SectNames.CONNECTION, KeyNames.NetIf, sNetIfs);
+            apMgr.SetVal(SectNames.CONNECTION, KeyNames.DiscoveryAddress, DiscoveryAddress ?? "");
         }
     }
 }
