@@ -28,12 +28,13 @@ namespace DeviceStandIn
     {
         /// <summary>
         /// The product string a played model's module reports: the one DeviceSearcher.GetNetDevice
-        /// maps to the model the program inquires. A model not listed reports its own name; GetNetDevice
-        /// maps no product to the MCR42, so the program finds that unit but inquires nothing.
+        /// maps to the model the program inquires (an MTK952_PLUS names itself MTK952A). A model not
+        /// listed reports its own name; GetNetDevice maps no product to the MCR42, so the program finds
+        /// that unit but inquires nothing.
         /// </summary>
         public static readonly Dictionary<string, string> Products = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "MTK952_PLUS", "MTK952" },
+            { "MTK952_PLUS", "MTK952A" },
         };
 
         public const int TibboPort = 65535;
