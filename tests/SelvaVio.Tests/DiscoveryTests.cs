@@ -54,17 +54,17 @@ namespace SelvaVio.Tests
 
         /// <summary>
         /// The program's broadcast search (DeviceSearcher as DevicesManager joins it) with the
-        /// network modules' search address set to 127.0.0.1, against the device stand-in.
+        /// network modules' search address set to 127.0.0.1, against a stand-in playing the model;
+        /// returns once the search completed, with the units found and the devices browsed.
         /// </summary>
-        [Fact]
-        public void BroadcastSearch_FindsTheStandIn_AndLeavesAProductWithNoModelUninquired()
+        private static (List<NetDeviceFound> found, List<WDevice> browsed, int port) BroadcastSearch(string model)
         {
             string tibboAddress = TibboMgr.BroadcastAddress, digiAddress = DigiMgr.GroupAddress;
             TibboMgr.BroadcastAddress = DigiMgr.GroupAddress = "127.0.0.1";
             try
             {
-                using (var standIn = new StandIn("MCR42", 0, null))
-                using (new NetModule("MCR42", standIn.Port, null))
+                using (var standIn = new StandIn(model, 0, null))
+                using (new NetModule(model, standIn.Port, null))
                 {
                     var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
                     DeviceDiscovery.InquireNetDevices(searcher);
@@ -78,12 +78,7 @@ namespace SelvaVio.Tests
                     searcher.SearchEthBroadcast(1000);
 
                     Assert.True(completed.Wait(10000));
-                    NetDeviceFound unit = Assert.Single(found);
-                    Assert.Equal("MCR42", unit.Product);
-                    Assert.Equal(IPAddress.Loopback, unit.IP);
-                    Assert.Equal(standIn.Port, unit.Port);
-                    // GetNetDevice maps no product to the MCR42 (DC): the unit is not inquired.
-                    Assert.Empty(browsed);
+                    return (found, browsed, standIn.Port);
                 }
             }
             finally
@@ -91,6 +86,19 @@ namespace SelvaVio.Tests
                 TibboMgr.BroadcastAddress = tibboAddress;
                 DigiMgr.GroupAddress = digiAddress;
             }
+        }
+
+        [Fact]
+        public void BroadcastSearch_FindsTheStandIn_AndLeavesAProductWithNoModelUninquired()
+        {
+            var (found, browsed, port) = BroadcastSearch("MCR42");
+
+            NetDeviceFound unit = Assert.Single(found);
+            Assert.Equal("MCR42", unit.Product);
+            Assert.Equal(IPAddress.Loopback, unit.IP);
+            Assert.Equal(port, unit.Port);
+            // GetNetDevice maps no product to the MCR42 (DC): the unit is not inquired.
+            Assert.Empty(browsed);
         }
 
         private static T OnSocket<T>(T device, int port) where T : WDevice
