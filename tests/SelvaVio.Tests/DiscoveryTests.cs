@@ -101,6 +101,18 @@ namespace SelvaVio.Tests
             Assert.Empty(browsed);
         }
 
+        [Fact]
+        public void BroadcastSearch_FindsAnMtk952StandIn_AndBrowsesItOnItsPort()
+        {
+            var (found, browsed, port) = BroadcastSearch("MTK952_PLUS");
+
+            Assert.Equal("MTK952A", Assert.Single(found).Product);
+            var device = Assert.IsType<SeldeVo.MTK952.MTK952>(Assert.Single(browsed));
+            Assert.Equal(WDevice.Device.MTK952_PLUS, device.DeviceModel);
+            Assert.Equal(port, device.ConnectionData.Eth.IpPort);
+            Assert.Equal(IPAddress.Loopback, device.ConnectionData.Eth.RemoteIP);
+        }
+
         private static T OnSocket<T>(T device, int port) where T : WDevice
         {
             var connData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet, PhysicalPort = ConnectionData.PhyPort.Ethernet };
