@@ -160,6 +160,8 @@ namespace Wpf_SelvaVio
             List<IPAddress> addresses = netIf == null ? null : Global.GetIPAddressFromNetIf(netIf);
             if (addresses != null && addresses.Count > 0)
                 DevicesManager.Instance.LocalIp = addresses[0].ToString();
+            if (!string.IsNullOrEmpty(_settings.DiscoveryAddress))
+                Norberio.Tibbo.TibboMgr.BroadcastAddress = Norberio.Digi.DigiMgr.GroupAddress = _settings.DiscoveryAddress;
 
             _tmrDiscovery.Interval = TimeSpan.FromMilliseconds(period);
             _tmrDiscovery.Start();
@@ -182,11 +184,12 @@ namespace Wpf_SelvaVio
         }
 
         /// <summary>
-        /// The running adapter the settings name (NetsIFDescr holds adapter descriptions), or null.
+        /// The running adapter the settings name, else the machine's first running IPv4 one (see
+        /// Global.GetSelectedNetworkInterface), or null.
         /// </summary>
         private NetworkInterface GetSelectedNetworkInterface()
         {
-            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.OperationalStatus == OperationalStatus.Up && _settings.NetsIFDescr != null && _settings.NetsIFDescr.ContainsKey(n.Description));
+            return Global.GetSelectedNetworkInterface(_settings.NetsIFDescr);
         }
         #endregion
 
