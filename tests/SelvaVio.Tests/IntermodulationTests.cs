@@ -177,6 +177,8 @@ namespace SelvaVio.Tests
                     WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
 
                     ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
+                    // The unit answers each write with the value; the read counts only its own answers.
+                    WaitFor(() => proc.ChMem.Groups[2].Channels[7].Freq == 470000000);
 
                     var read = new ManualResetEventSlim();
                     proc.RdDone += (s, e) => read.Set();
