@@ -1,26 +1,12 @@
-using System;
-using System.Windows.Controls;
+using Wpf_SelvaVio.Plugin.ScanControl;
 
 namespace Wpf_SelvaVio.MRK9x0.ScanControl
 {
     /// <summary>
-    /// Scan panel of one device in the scan window; SelectionChange tells the window that a range
-    /// of the panel was selected or deselected.
+    /// Scan panel of one device in the scan window; its SelectionChange (ScanPanel) tells the window
+    /// that a range of the panel was selected or deselected.
     /// </summary>
-    public partial class ScanControl : UserControl
+    public partial class ScanControl : ScanPanel
     {
-        public class SelectionChangeEventArgs : EventArgs
-        {
-            public bool Selected { get; }
-            public int Index { get; }
-
-            public SelectionChangeEventArgs(bool selected, int index)
-            {
-                Selected = selected;
-                Index = index;
-            }
-        }
-
-        public event EventHandler<SelectionChangeEventArgs> SelectionChange;
     }
 }

@@ -32,32 +32,26 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             LastRssB = 6,
         }
 
-        /// <summary>
-        /// Without steps of its own a device offers multiples of its tuning step.
-        /// </summary>
-        private static readonly int[] STEP_FACTORS = { 1, 2, 4, 8 };
-        // layout not in the code: the tuning step when the device gives none, the status poll and
-        // auto status periods, and the scan timeout (0: the scan runs until it is stopped).
-        private const int DEFAULT_PLL_STEP_HZ = 25000;
+        // layout not in the code: the status poll and auto status periods, and the scan timeout (0:
+        // the scan runs until it is stopped).
         private const int STATUS_POLL_MS = 100;
         private const int AUTOSTATUS_PERIOD_MS = 100;
         private const int SCAN_TIMEOUT = 0;
 
-        public class Range : INotifyPropertyChanged
+        public class Range : ScanRange, INotifyPropertyChanged
         {
             private bool _clicked;
             private bool _selected;
 
-            public IRemoteScanChannel Channel { get; internal set; }
-            public string Title { get; internal set; }
-            public int MinHz { get; internal set; }
-            public int MaxHz { get; internal set; }
-            public int SelMinHz { get; internal set; }
-            public int SelMaxHz { get; internal set; }
-            public int StepHz { get; internal set; }
-            public List<int> Steps { get; internal set; }
-            internal double LastFreqHz = -1;
-            internal XyDataSeries<double, double>[] Series;
+            public IRemoteScanChannel Channel { get; }
+
+            internal Range(IRemoteScanChannel channel, WDevice device, int index, int minFreqHz, int maxFreqHz, bool limited, int limitMinHz, int limitMaxHz, List<int> steps)
+                : base(device, index, minFreqHz, maxFreqHz, limited, limitMinHz, limitMaxHz, steps)
+            {
+                Channel = channel;
+            }
+
+            public override void Tune(double freqMhz) => Channel.SendCmd_WriteTuneFreq(freqMhz);
 
             public event PropertyChangedEventHandler PropertyChanged;
 
@@ -81,7 +75,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
 
             public string Text => string.Format("{0:0.000}-{1:0.000} MHz, {2:0.###} kHz", SelMinHz / 1e6, SelMaxHz / 1e6, StepHz / 1e3);
 
-            internal void OnTextChanged()
+            protected override void OnSpanOrStepChanged()
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Text)));
             }
@@ -91,7 +85,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         private readonly IRemoteScanDevice _scanDevice;
         private readonly Action<Action> _invoke;
         private readonly Action _readStatus;
-        private readonly List<Range> _ranges = new List<Range>();
+        private readonly ScanRangeList<Range> _ranges = new ScanRangeList<Range>(r => r.Clicked);
         private Timer _pollTimer;
         private bool _stopAfterEveryScan;
 
@@ -119,25 +113,11 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
 
             RemoteScanRanges bands = _scanDevice.RemoteScanRanges;
             int pllStep = (device.MainProcessor as IChMemMgr)?.ChMemValidationData?.PllSteHz ?? 0;
-            List<int> steps = _scanDevice.ScanSteps ?? STEP_FACTORS.Select(f => f * (pllStep > 0 ? pllStep : DEFAULT_PLL_STEP_HZ)).ToList();
+            List<int> steps = _scanDevice.ScanSteps ?? ScanRange.StepMultiples(pllStep);
             IEnumerable<IRemoteScanChannel> channels = (device.MainProcessor.Channels ?? new List<Channel>()).OfType<IRemoteScanChannel>();
+            // The device's scan ranges, where it gives them, limit the window's.
             foreach (IRemoteScanChannel channel in channels.Take(_scanDevice.ScanChannelsNum))
-            {
-                var range = new Range
-                {
-                    Channel = channel,
-                    Title = string.Format("{0} RX{1}", device.Serial?.Value, _ranges.Count + 1),
-                    // The device's scan ranges, where it gives them, limit the window's.
-                    MinHz = bands.Count > 0 ? Math.Max(minFreqHz, bands.MinFreqHz) : minFreqHz,
-                    MaxHz = bands.Count > 0 ? Math.Min(maxFreqHz, bands.MaxFreqHz) : maxFreqHz,
-                    Steps = steps,
-                };
-                range.SelMinHz = range.MinHz;
-                range.SelMaxHz = range.MaxHz;
-                range.StepHz = steps[0];
-                range.Series = Enum.GetNames(typeof(TypeDataSeries)).Select(name => new XyDataSeries<double, double> { SeriesName = range.Title + " " + name, AcceptsUnsortedData = true }).ToArray();
-                _ranges.Add(range);
-            }
+                _ranges.Add(new Range(channel, device, _ranges.Count, minFreqHz, maxFreqHz, bands.Count > 0, bands.MinFreqHz, bands.MaxFreqHz, steps));
         }
 
         /// <summary>
@@ -204,10 +184,6 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             _stopAfterEveryScan = stop;
         }
 
-        /// <summary>
-        /// A reading adds its point to the range's series; a frequency below the previous one
-        /// begins a new sweep, which keeps the finished one as the last sweep.
-        /// </summary>
         private void OnChannel_ScanData(object sender, EventArgs e)
         {
             Range range = _ranges.FirstOrDefault(r => r.Channel == sender);
@@ -240,44 +216,11 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         {
             if (!IsScanRunning || !range.Clicked || freqHz == range.LastFreqHz)
                 return;
-            if (freqHz < range.LastFreqHz)
-            {
-                CopySeries(range.Series[(int)TypeDataSeries.RssA], range.Series[(int)TypeDataSeries.LastRssA]);
-                CopySeries(range.Series[(int)TypeDataSeries.RssB], range.Series[(int)TypeDataSeries.LastRssB]);
-                range.Series[(int)TypeDataSeries.RssA].Clear();
-                range.Series[(int)TypeDataSeries.RssB].Clear();
-                range.Series[(int)TypeDataSeries.RssAB].Clear();
-                if (_stopAfterEveryScan)
-                {
-                    Stop();
-                    return;
-                }
-            }
-            range.LastFreqHz = freqHz;
-            double freqMHz = freqHz / 1000000.0;
-            range.Series[(int)TypeDataSeries.RssA].Append(freqMHz, rssA);
-            range.Series[(int)TypeDataSeries.RssB].Append(freqMHz, rssB);
-            range.Series[(int)TypeDataSeries.RssAB].Append(freqMHz, Math.Max(rssA, rssB));
-            UpdateMax(range.Series[(int)TypeDataSeries.MaxRssA], freqMHz, rssA);
-            UpdateMax(range.Series[(int)TypeDataSeries.MaxRssB], freqMHz, rssB);
+            if (!range.AddReading(freqHz, rssA, rssB, _stopAfterEveryScan))
+                Stop();
         }
 
-        private static void CopySeries(XyDataSeries<double, double> from, XyDataSeries<double, double> to)
-        {
-            to.Clear();
-            to.Append(from.XValues.ToList(), from.YValues.ToList());
-        }
-
-        private static void UpdateMax(XyDataSeries<double, double> series, double freqMHz, double level)
-        {
-            int i = series.XValues.IndexOf(freqMHz);
-            if (i < 0)
-                series.Append(freqMHz, level);
-            else if (level > series.YValues[i])
-                series.YValues[i] = level;
-        }
-
-        private List<Range> ClickedRanges() => _ranges.Where(r => r.Clicked).ToList();
+        private List<Range> ClickedRanges() => _ranges.Chosen();
 
         public void SelectAll(bool select)
         {
@@ -293,20 +236,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         /// </summary>
         public int GetNumSelected() => ClickedRanges().Count;
 
-        /// <summary>
-        /// Sets the span of range index, kept inside its limits; with checkedonly only a clicked
-        /// range takes it.
-        /// </summary>
-        public bool SetRangeScan(double start, double stop, int index, bool checkedonly)
-        {
-            if (index < 0 || index >= _ranges.Count || start >= stop || (checkedonly && !_ranges[index].Clicked))
-                return false;
-            Range range = _ranges[index];
-            range.SelMinHz = (int)Math.Max(start, range.MinHz);
-            range.SelMaxHz = (int)Math.Min(stop, range.MaxHz);
-            range.OnTextChanged();
-            return true;
-        }
+        public bool SetRangeScan(double start, double stop, int index, bool checkedonly) => _ranges.SetRangeScan(start, stop, index, checkedonly);
 
         public int GetMinFreq(int index) => _ranges[index].MinHz;
 
@@ -318,53 +248,24 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
 
         public int GetSelStepFreq(int index) => _ranges[index].StepHz;
 
-        public bool SetSelStepFreq(int index, int stepHz)
-        {
-            if (index < 0 || index >= _ranges.Count || stepHz <= 0)
-                return false;
-            _ranges[index].StepHz = stepHz;
-            _ranges[index].OnTextChanged();
-            return true;
-        }
+        public bool SetSelStepFreq(int index, int stepHz) => _ranges.SetSelStepFreq(index, stepHz);
 
-        public List<List<int>> GetSteps() => _ranges.Select(r => r.Steps).ToList();
+        public List<List<int>> GetSteps() => _ranges.GetSteps();
 
-        public XyDataSeries<double, double> GetData(int index, TypeDataSeries type) => ClickedRanges()[index].Series[(int)type];
+        public XyDataSeries<double, double> GetData(int index, TypeDataSeries type) => ClickedRanges()[index].GetData(type);
 
-        public void ClearData(int index)
-        {
-            foreach (XyDataSeries<double, double> series in _ranges[index].Series)
-                series.Clear();
-        }
+        public void ClearData(int index) => _ranges[index].ClearData();
 
         /// <summary>
         /// The lowest and highest level the clicked range has shown.
         /// </summary>
-        public double GetDataMin(int index)
-        {
-            List<double> levels = ClickedRanges()[index].Series.SelectMany(s => s.YValues).ToList();
-            return levels.Count > 0 ? levels.Min() : 0.0;
-        }
+        public double GetDataMin(int index) => ClickedRanges()[index].GetDataMin();
 
-        public double GetDataMax(int index)
-        {
-            List<double> levels = ClickedRanges()[index].Series.SelectMany(s => s.YValues).ToList();
-            return levels.Count > 0 ? levels.Max() : 0.0;
-        }
+        public double GetDataMax(int index) => ClickedRanges()[index].GetDataMax();
 
         public string GetDataTitle(int index) => ClickedRanges()[index].Title;
 
-        /// <summary>
-        /// Tunes the channel of the range whose series is named serieName.
-        /// </summary>
-        public bool SetFrequency(string serieName, double freqMhz)
-        {
-            Range range = _ranges.FirstOrDefault(r => r.Series.Any(s => s.SeriesName == serieName));
-            if (range == null)
-                return false;
-            range.Channel.SendCmd_WriteTuneFreq(freqMhz);
-            return true;
-        }
+        public bool SetFrequency(string serieName, double freqMhz) => _ranges.SetFrequency(serieName, freqMhz);
 
         public bool SetSelected(int index, bool selected)
         {

@@ -28,7 +28,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
                 var select = new ToggleButton { Margin = new Thickness(2) };
                 select.SetBinding(ContentControl.ContentProperty, new Binding(nameof(RemoteScan.Range.Text)) { Source = range, Mode = BindingMode.OneWay });
                 select.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(RemoteScan.Range.Selected)) { Source = range, Mode = BindingMode.TwoWay });
-                select.Click += (s, e) => SelectionChange?.Invoke(this, new SelectionChangeEventArgs(select.IsChecked == true, index));
+                select.Click += (s, e) => OnSelectionChange(select.IsChecked == true, index);
                 row.Children.Add(box);
                 row.Children.Add(select);
                 panel.Children.Add(row);
