@@ -298,6 +298,7 @@ namespace Wpf_SelvaVio.Intermodulation
                 var table = new IntermFreqTableCtrl { ViewModel = calculation, ShowContextMenu = true };
                 table.CopyRequired += (s, e) => calculation.CopyRequiredHandler();
                 table.DeleteSelectedRequired += (s, e) => calculation.DeleteSelectedRequired();
+                table.ClearSelectedRequired += (s, e) => ViewModel.ClearSelectedRequired();
                 table.FrequencyDoubleClicked += (s, solution) => calculation.FireSolutionDoubleClick(s, solution);
 
                 var buttons = new WrapPanel();
@@ -372,6 +373,59 @@ namespace Wpf_SelvaVio.Intermodulation
         {
             foreach (DeviceControllerViewModel device in ViewModel.Devices.Where(x => x.IsActive))
                 device.DeployAssignments();
+        }
+
+        /// <summary>
+        /// The device (and the channel) under the pointer while solutions dragged from a solutions
+        /// table (DRAG_ASSIGN_FREQ) pass over the devices.
+        /// </summary>
+        private DeviceControllerViewModel DropTarget(DragEventArgs e, out DeviceControllerChannelViewModel channel)
+        {
+            var source = e.OriginalSource as DependencyObject;
+            channel = Util.FindAncestor<DeviceControllerChannel>(source)?.ViewModel;
+            return channel?.Parent ?? Util.FindAncestor<DeviceController>(source)?.ViewModel;
+        }
+
+        private void ClearDropChannels()
+        {
+            foreach (DeviceControllerViewModel device in ViewModel.Devices)
+                device.SelectDropChannels(0, device.Channels.Count, false, null);
+        }
+
+        /// <summary>
+        /// Marks the channels a drop would assign: one solution goes to the channel under the
+        /// pointer, several to the device's channels from the first (DeviceControllerViewModel.AssignFrequencies).
+        /// </summary>
+        private void lstDevices_DragOver(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+            _dragData = e.Data.GetData(DRAG_ASSIGN_FREQ) as FrequencyDragData;
+            DeviceControllerViewModel device = _dragData == null ? null : DropTarget(e, out _dragTargetChannel);
+            e.Effects = device != null && device.IsActive ? DragDropEffects.Copy : DragDropEffects.None;
+            if (e.Effects == DragDropEffects.Copy)
+            {
+                bool single = _dragData.Records.Count == 1 && _dragTargetChannel != null;
+                device.SelectDropChannels(single ? _dragTargetChannel.Id : 0, _dragData.Records.Count, true, Brushes.LightSkyBlue);
+            }
+            e.Handled = true;
+        }
+
+        private void lstDevices_DragLeave(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+        }
+
+        private void lstDevices_Drop(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+            _dragData = e.Data.GetData(DRAG_ASSIGN_FREQ) as FrequencyDragData;
+            DeviceControllerViewModel device = _dragData == null ? null : DropTarget(e, out _dragTargetChannel);
+            if (device == null || !device.IsActive)
+                return;
+            var frequencies = _dragData.Records.Select(x => Tuple.Create(x.Solution.Frequency, (Brush)x.Background, x.Solution.Name)).ToList();
+            int index = 0;
+            device.AssignFrequencies(frequencies, ref index, _dragTargetChannel);
+            e.Handled = true;
         }
 
         #endregion
