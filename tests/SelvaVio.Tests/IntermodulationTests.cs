@@ -146,6 +146,62 @@ namespace SelvaVio.Tests
             }
         }
 
+        private static MCR42 ConnectMcr42(StandIn standIn)
+        {
+            var connData = new ConnectionData
+            {
+                LogicalPort = ConnectionData.LogicPort.Ethernet,
+                PhysicalPort = ConnectionData.PhyPort.Ethernet,
+                AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
+                TransProtocol = ConnectionData.TransportProtocol.NETV2,
+                RespTimeout = 1000,
+                MaxTries = 3
+            };
+            connData.Eth.RemoteIP = IPAddress.Loopback;
+            connData.Eth.LocalIP = IPAddress.Loopback;
+            connData.Eth.IpPort = standIn.Port;
+            var device = new MCR42();
+            Assert.True(device.Connect(connData));
+            device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+            var proc = (TIProc)device.MainProcessor;
+            WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+            return device;
+        }
+
+        /// <summary>
+        /// A device added to the window (DeviceControllerViewModel) asks its group headers: the
+        /// selected group's name, given on an earlier connection, comes with the answer.
+        /// </summary>
+        [Fact]
+        public void GroupNameComesWithTheHeaderTheDeviceAnswers()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var first = ConnectMcr42(standIn);
+                var proc = (TIProc)first.MainProcessor;
+                proc.SendCmd_WriteGrHeader(3, false, false, "STAGE", "");
+                WaitFor(() => proc.ChMem.Groups[3].Name == "STAGE");
+                first.Disconnect();
+
+                var device = ConnectMcr42(standIn);
+                try
+                {
+                    proc = (TIProc)device.MainProcessor;
+                    string name = null;
+                    using (ChMemGroupWriter.GroupName(proc, 3).Subscribe(x => name = x))
+                    {
+                        Assert.Null(name);
+                        proc.SendCmd_ReadGrHeader(3);
+                        WaitFor(() => name == "STAGE");
+                    }
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
+        }
+
         /// <summary>
         /// Writing a device's assignment (DeviceControllerViewModel.DeployAssignments): the group of
         /// the stand-in's channel memory holds the frequencies from slot 1, the other slots hidden
@@ -156,25 +212,10 @@ namespace SelvaVio.Tests
         {
             using (var standIn = new StandIn("MCR42", 0, null))
             {
-                var connData = new ConnectionData
-                {
-                    LogicalPort = ConnectionData.LogicPort.Ethernet,
-                    PhysicalPort = ConnectionData.PhyPort.Ethernet,
-                    AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
-                    TransProtocol = ConnectionData.TransportProtocol.NETV2,
-                    RespTimeout = 1000,
-                    MaxTries = 3
-                };
-                connData.Eth.RemoteIP = IPAddress.Loopback;
-                connData.Eth.LocalIP = IPAddress.Loopback;
-                connData.Eth.IpPort = standIn.Port;
-                var device = new MCR42();
-                Assert.True(device.Connect(connData));
+                var device = ConnectMcr42(standIn);
                 try
                 {
-                    device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
                     var proc = (TIProc)device.MainProcessor;
-                    WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
 
                     ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
                     // The unit answers each write with the value; the read counts only its own answers.

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Reactive.Linq;
+using ReactiveUI;
 using SeldeVo;
 
 namespace Wpf_SelvaVio.Intermodulation.ViewModels
@@ -9,6 +12,17 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
     /// </summary>
     public static class ChMemGroupWriter
     {
+        /// <summary>
+        /// The name of a group of the device's channel memory: at once when its header has been
+        /// read, else when the device answers the header read (and on every later answer).
+        /// </summary>
+        public static IObservable<string> GroupName(IChMemMgr chMemMgr, int group)
+        {
+            return chMemMgr.ChMem.Groups[group].WhenAnyValue(g => g.IsRead, g => g.Name)
+                .Where(x => x.Item1)
+                .Select(x => x.Item2);
+        }
+
         public static void WriteGroup(IChMemMgr chMemMgr, IChMemProcessor chMemProcessor, int group, string name, IList<int> frequenciesHz)
         {
             chMemProcessor.SendCmd_WriteGrHeader(gr: group, locked: false, hidden: false, name: name, descr: "Calculated frequencies");

@@ -312,6 +312,15 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                         }
                     });
 
+                // The selected group's name follows its header once the device answers the reads
+                // above, so a group read after its selection shows (and writes) its name too.
+                this.WhenAnyValue(x => x.SelectedGroupIndex)
+                    .Where(x => x >= 0 && x < _chMemMgr.ChMem.GroupsNum)
+                    .Select(x => ChMemGroupWriter.GroupName(_chMemMgr, x))
+                    .Switch()
+                    .ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(x => GroupName = x);
+
                 // Status can change from device callbacks, so UI properties are updated on the
                 // main thread. Writing has no entry in _infos or _infoForegrounds, so the message
                 // and its colour keep their previous values during a write.
