@@ -146,6 +146,26 @@ namespace SelvaVio.Tests
             }
         }
 
+        /// <summary>
+        /// A scan above the exclusion threshold (here up to 601.000 MHz) leaves no solution there.
+        /// </summary>
+        [Fact]
+        public void CalculationLeavesOutWhereTheScanLiesAboveTheExclusionThreshold()
+        {
+            Locator.CurrentMutable.RegisterConstant<INoiseLevelOnScanGetter>(new NoScan());
+            var interm = new Intermodulation
+            {
+                Spread_Ch32 = 100, Spread_Ch33 = 50, CarrierSpacing = 300,
+                ScanLevel = f => f <= 601000 ? 40 : 10,
+                ExclusionThreshold = 20
+            };
+
+            SolutionsCalculation calc = interm.CalcSolutions(DeviceConstraint.STANDARD, new List<RangeFreq> { new RangeFreq("", 600000, 602000) }, 25, 3, 0);
+
+            Assert.Equal(3, calc.Solutions.Count);
+            Assert.All(calc.Solutions, s => Assert.True(s.Frequency > 601000000));
+        }
+
         private static MCR42 ConnectMcr42(StandIn standIn)
         {
             var connData = new ConnectionData

@@ -63,6 +63,17 @@ namespace Wpf_SelvaVio.Intermodulation
         /// </summary>
         public double AvoidCarrier { get; set; }
 
+        /// <summary>
+        /// Level of the loaded scan at a frequency (kHz), null where the scan has none; a frequency
+        /// whose level lies above ExclusionThreshold is no solution. Null: no scan.
+        /// </summary>
+        public Func<double, double?> ScanLevel { get; set; }
+
+        /// <summary>
+        /// The scan's exclusion threshold, in the unit of ScanLevel.
+        /// </summary>
+        public double ExclusionThreshold { get; set; }
+
         public void AddSolution(double freq)
         {
             _solutions.Add(freq);
@@ -123,7 +134,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
         /// <summary>
         /// Finds count new solutions (kHz) on multiples of stepKHz inside rangesKHz (ends included),
-        /// each at least CarrierSpacing from the others and from the solutions already added (which
+        /// not where the scan lies above the exclusion threshold, each at least CarrierSpacing from the others and from the solutions already added (which
         /// stay fixed and are not returned), AvoidCarrier from the avoided frequencies, and such that
         /// CalcConflicts2 finds no conflict in the whole set. Candidates are taken from the lowest
         /// frequency up. With the MCR54_32MHz profile the solutions come in groups of groupSize, one
@@ -176,7 +187,8 @@ namespace Wpf_SelvaVio.Intermodulation
                 {
                     for (long k = (long)Math.Ceiling(range.StartFreq / _step - 1e-9); k * _step <= range.StopFreq + 1e-9; k++)
                     {
-                        if (_candidates.Count == 0 || k > _candidates[_candidates.Count - 1])
+                        if ((_candidates.Count == 0 || k > _candidates[_candidates.Count - 1])
+                            && !(interm.ScanLevel?.Invoke(k * _step) > interm.ExclusionThreshold))
                             _candidates.Add(k);
                     }
                 }

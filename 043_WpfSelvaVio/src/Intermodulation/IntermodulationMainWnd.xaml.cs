@@ -232,13 +232,18 @@ namespace Wpf_SelvaVio.Intermodulation
             List<RangeFreq> rangesKHz = ViewModel.SolutionRangeManager.CalculationRanges
                 .Select(r => new RangeFreq(r.Name, r.StartFreq * 1000.0, r.StopFreq * 1000.0)).ToList();
             double stepKHz = ViewModel.FrequencyStep * 1000.0;
+            // The loaded scan (dBµV, as loaded) copied for the calculation thread.
+            double[] scanMHz = ViewModel.ChartManager.RawScanData?.XValues.ToArray();
+            double[] scanLevels = ViewModel.ChartManager.RawScanData?.YValues.ToArray();
 
             _ActiveInterm = new Intermodulation
             {
                 Spread_Ch32 = data.InterMod2Tx,
                 Spread_Ch33 = data.InterMod3Tx,
                 CarrierSpacing = data.OtherCarrier,
-                AvoidCarrier = data.AvoidCarrier
+                AvoidCarrier = data.AvoidCarrier,
+                ScanLevel = scanMHz == null || scanMHz.Length == 0 ? null : (Func<double, double?>)(fKHz => ScanLevelAt(scanMHz, scanLevels, fKHz / 1000.0)),
+                ExclusionThreshold = data.GetExclusionThreshold_dBuV()
             };
             foreach (FrequencyViewModel imposed in ViewModel.ImposedFrequencies)
                 _ActiveInterm.AddSolution(imposed.FrequencyKHz);
@@ -264,6 +269,21 @@ namespace Wpf_SelvaVio.Intermodulation
             })
             { IsBackground = true, Name = "Intermodulation calculation" };
             _threadRunCalculation.Start();
+        }
+
+        /// <summary>
+        /// The scan level at a frequency, interpolated between its two nearest points as
+        /// SciChartManager.GetNoiseLevelOnFrequency does; null outside the scan.
+        /// </summary>
+        private static double? ScanLevelAt(double[] xMHz, double[] levels, double fMHz)
+        {
+            int i = Array.BinarySearch(xMHz, fMHz);
+            if (i >= 0)
+                return levels[i];
+            i = ~i;
+            if (i == 0 || i == xMHz.Length)
+                return null;
+            return (levels[i - 1] * (xMHz[i] - fMHz) + levels[i] * (fMHz - xMHz[i - 1])) / (xMHz[i] - xMHz[i - 1]);
         }
 
         private void ShowCalculation(SolutionsCalculation calculation, Exception error, int count)
