@@ -147,6 +147,82 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
+        /// A scan above the exclusion threshold (here up to 601.000 MHz) leaves no solution there.
+        /// </summary>
+        [Fact]
+        public void CalculationLeavesOutWhereTheScanLiesAboveTheExclusionThreshold()
+        {
+            Locator.CurrentMutable.RegisterConstant<INoiseLevelOnScanGetter>(new NoScan());
+            var interm = new Intermodulation
+            {
+                Spread_Ch32 = 100, Spread_Ch33 = 50, CarrierSpacing = 300,
+                ScanLevel = f => f <= 601000 ? 40 : 10,
+                ExclusionThreshold = 20
+            };
+
+            SolutionsCalculation calc = interm.CalcSolutions(DeviceConstraint.STANDARD, new List<RangeFreq> { new RangeFreq("", 600000, 602000) }, 25, 3, 0);
+
+            Assert.Equal(3, calc.Solutions.Count);
+            Assert.All(calc.Solutions, s => Assert.True(s.Frequency > 601000000));
+        }
+
+        private static MCR42 ConnectMcr42(StandIn standIn)
+        {
+            var connData = new ConnectionData
+            {
+                LogicalPort = ConnectionData.LogicPort.Ethernet,
+                PhysicalPort = ConnectionData.PhyPort.Ethernet,
+                AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
+                TransProtocol = ConnectionData.TransportProtocol.NETV2,
+                RespTimeout = 1000,
+                MaxTries = 3
+            };
+            connData.Eth.RemoteIP = IPAddress.Loopback;
+            connData.Eth.LocalIP = IPAddress.Loopback;
+            connData.Eth.IpPort = standIn.Port;
+            var device = new MCR42();
+            Assert.True(device.Connect(connData));
+            device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+            var proc = (TIProc)device.MainProcessor;
+            WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+            return device;
+        }
+
+        /// <summary>
+        /// A device added to the window (DeviceControllerViewModel) asks its group headers: the
+        /// selected group's name, given on an earlier connection, comes with the answer.
+        /// </summary>
+        [Fact]
+        public void GroupNameComesWithTheHeaderTheDeviceAnswers()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var first = ConnectMcr42(standIn);
+                var proc = (TIProc)first.MainProcessor;
+                proc.SendCmd_WriteGrHeader(3, false, false, "STAGE", "");
+                WaitFor(() => proc.ChMem.Groups[3].Name == "STAGE");
+                first.Disconnect();
+
+                var device = ConnectMcr42(standIn);
+                try
+                {
+                    proc = (TIProc)device.MainProcessor;
+                    string name = null;
+                    using (ChMemGroupWriter.GroupName(proc, 3).Subscribe(x => name = x))
+                    {
+                        Assert.Null(name);
+                        proc.SendCmd_ReadGrHeader(3);
+                        WaitFor(() => name == "STAGE");
+                    }
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
         /// Writing a device's assignment (DeviceControllerViewModel.DeployAssignments): the group of
         /// the stand-in's channel memory holds the frequencies from slot 1, the other slots hidden
         /// at the lower end of the device's band.
@@ -156,25 +232,10 @@ namespace SelvaVio.Tests
         {
             using (var standIn = new StandIn("MCR42", 0, null))
             {
-                var connData = new ConnectionData
-                {
-                    LogicalPort = ConnectionData.LogicPort.Ethernet,
-                    PhysicalPort = ConnectionData.PhyPort.Ethernet,
-                    AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
-                    TransProtocol = ConnectionData.TransportProtocol.NETV2,
-                    RespTimeout = 1000,
-                    MaxTries = 3
-                };
-                connData.Eth.RemoteIP = IPAddress.Loopback;
-                connData.Eth.LocalIP = IPAddress.Loopback;
-                connData.Eth.IpPort = standIn.Port;
-                var device = new MCR42();
-                Assert.True(device.Connect(connData));
+                var device = ConnectMcr42(standIn);
                 try
                 {
-                    device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
                     var proc = (TIProc)device.MainProcessor;
-                    WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
 
                     ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
                     // The unit answers each write with the value; the read counts only its own answers.

@@ -232,13 +232,18 @@ namespace Wpf_SelvaVio.Intermodulation
             List<RangeFreq> rangesKHz = ViewModel.SolutionRangeManager.CalculationRanges
                 .Select(r => new RangeFreq(r.Name, r.StartFreq * 1000.0, r.StopFreq * 1000.0)).ToList();
             double stepKHz = ViewModel.FrequencyStep * 1000.0;
+            // The loaded scan (dBµV, as loaded) copied for the calculation thread.
+            double[] scanMHz = ViewModel.ChartManager.RawScanData?.XValues.ToArray();
+            double[] scanLevels = ViewModel.ChartManager.RawScanData?.YValues.ToArray();
 
             _ActiveInterm = new Intermodulation
             {
                 Spread_Ch32 = data.InterMod2Tx,
                 Spread_Ch33 = data.InterMod3Tx,
                 CarrierSpacing = data.OtherCarrier,
-                AvoidCarrier = data.AvoidCarrier
+                AvoidCarrier = data.AvoidCarrier,
+                ScanLevel = scanMHz == null || scanMHz.Length == 0 ? null : (Func<double, double?>)(fKHz => ScanLevelAt(scanMHz, scanLevels, fKHz / 1000.0)),
+                ExclusionThreshold = data.GetExclusionThreshold_dBuV()
             };
             foreach (FrequencyViewModel imposed in ViewModel.ImposedFrequencies)
                 _ActiveInterm.AddSolution(imposed.FrequencyKHz);
@@ -264,6 +269,21 @@ namespace Wpf_SelvaVio.Intermodulation
             })
             { IsBackground = true, Name = "Intermodulation calculation" };
             _threadRunCalculation.Start();
+        }
+
+        /// <summary>
+        /// The scan level at a frequency, interpolated between its two nearest points as
+        /// SciChartManager.GetNoiseLevelOnFrequency does; null outside the scan.
+        /// </summary>
+        private static double? ScanLevelAt(double[] xMHz, double[] levels, double fMHz)
+        {
+            int i = Array.BinarySearch(xMHz, fMHz);
+            if (i >= 0)
+                return levels[i];
+            i = ~i;
+            if (i == 0 || i == xMHz.Length)
+                return null;
+            return (levels[i - 1] * (xMHz[i] - fMHz) + levels[i] * (fMHz - xMHz[i - 1])) / (xMHz[i] - xMHz[i - 1]);
         }
 
         private void ShowCalculation(SolutionsCalculation calculation, Exception error, int count)
@@ -298,6 +318,7 @@ namespace Wpf_SelvaVio.Intermodulation
                 var table = new IntermFreqTableCtrl { ViewModel = calculation, ShowContextMenu = true };
                 table.CopyRequired += (s, e) => calculation.CopyRequiredHandler();
                 table.DeleteSelectedRequired += (s, e) => calculation.DeleteSelectedRequired();
+                table.ClearSelectedRequired += (s, e) => ViewModel.ClearSelectedRequired();
                 table.FrequencyDoubleClicked += (s, solution) => calculation.FireSolutionDoubleClick(s, solution);
 
                 var buttons = new WrapPanel();
@@ -372,6 +393,59 @@ namespace Wpf_SelvaVio.Intermodulation
         {
             foreach (DeviceControllerViewModel device in ViewModel.Devices.Where(x => x.IsActive))
                 device.DeployAssignments();
+        }
+
+        /// <summary>
+        /// The device (and the channel) under the pointer while solutions dragged from a solutions
+        /// table (DRAG_ASSIGN_FREQ) pass over the devices.
+        /// </summary>
+        private DeviceControllerViewModel DropTarget(DragEventArgs e, out DeviceControllerChannelViewModel channel)
+        {
+            var source = e.OriginalSource as DependencyObject;
+            channel = Util.FindAncestor<DeviceControllerChannel>(source)?.ViewModel;
+            return channel?.Parent ?? Util.FindAncestor<DeviceController>(source)?.ViewModel;
+        }
+
+        private void ClearDropChannels()
+        {
+            foreach (DeviceControllerViewModel device in ViewModel.Devices)
+                device.SelectDropChannels(0, device.Channels.Count, false, null);
+        }
+
+        /// <summary>
+        /// Marks the channels a drop would assign: one solution goes to the channel under the
+        /// pointer, several to the device's channels from the first (DeviceControllerViewModel.AssignFrequencies).
+        /// </summary>
+        private void lstDevices_DragOver(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+            _dragData = e.Data.GetData(DRAG_ASSIGN_FREQ) as FrequencyDragData;
+            DeviceControllerViewModel device = _dragData == null ? null : DropTarget(e, out _dragTargetChannel);
+            e.Effects = device != null && device.IsActive ? DragDropEffects.Copy : DragDropEffects.None;
+            if (e.Effects == DragDropEffects.Copy)
+            {
+                bool single = _dragData.Records.Count == 1 && _dragTargetChannel != null;
+                device.SelectDropChannels(single ? _dragTargetChannel.Id : 0, _dragData.Records.Count, true, Brushes.LightSkyBlue);
+            }
+            e.Handled = true;
+        }
+
+        private void lstDevices_DragLeave(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+        }
+
+        private void lstDevices_Drop(object sender, DragEventArgs e)
+        {
+            ClearDropChannels();
+            _dragData = e.Data.GetData(DRAG_ASSIGN_FREQ) as FrequencyDragData;
+            DeviceControllerViewModel device = _dragData == null ? null : DropTarget(e, out _dragTargetChannel);
+            if (device == null || !device.IsActive)
+                return;
+            var frequencies = _dragData.Records.Select(x => Tuple.Create(x.Solution.Frequency, (Brush)x.Background, x.Solution.Name)).ToList();
+            int index = 0;
+            device.AssignFrequencies(frequencies, ref index, _dragTargetChannel);
+            e.Handled = true;
         }
 
         #endregion
