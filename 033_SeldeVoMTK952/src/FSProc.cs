@@ -983,6 +983,8 @@ namespace SeldeVo.MTK952
 							{
 								VerifyModel();
 							}
+							else if (appMsg.Command == NETv2Msg.Cmd.WHO && _browseData.Browsing)
+								base.OnBrowseCompleted();
 						}
 					}
 				}
@@ -1020,6 +1022,8 @@ namespace SeldeVo.MTK952
 							{
 								VerifyModel();
 							}
+							else if (appMsg.Header.Group == (int)NETv21Msg.Group.System && appMsg.Header.Command == (int)NETv21Msg.Command.System_Who && _browseData.Browsing)
+								base.OnBrowseCompleted();
 						}
 					}
 				}
@@ -1046,7 +1050,7 @@ namespace SeldeVo.MTK952
 				switch (msg.Command)
 				{
 					case NETv2Msg.Cmd.BOOTVER:
-						// The base processor keeps the bootloader version and ends the browse on it.
+						// The base processor keeps the bootloader version (the browse ends on WHO, see OnBrowseCompleted).
 						res = false;
 						break;
 
@@ -1749,7 +1753,8 @@ namespace SeldeVo.MTK952
 
 		/// <summary>
 		/// Each validity reply reads the full preset if it is valid. When the last outstanding
-		/// validity reply arrives, the channel memory is read once for each tuned group.
+		/// validity reply arrives, the channel memory is read once for each tuned group, and a browse
+		/// reads WHO, its last read.
 		/// </summary>
 		private void OnPreset_ValidRead(object sender, Preset.ValidReadEventArgs e)
 		{
@@ -1779,6 +1784,8 @@ namespace SeldeVo.MTK952
 						}
 					}
 				}
+				if (_browseData.Browsing)
+					SendCmd_ReadWho();
 			}
 
 		}
@@ -2247,7 +2254,9 @@ namespace SeldeVo.MTK952
 		}
 
 		/// <summary>
-		/// Opening with the password comes before any reads. Read WHO is always sent last.
+		/// Opening with the password comes before any reads. Read WHO is always sent last: in the
+		/// full (Self) browse after the presets' reads, which follow their validity replies
+		/// (OnPreset_ValidRead).
 		/// </summary>
 		protected override void ExecBrowse()
 		{
@@ -2301,7 +2310,7 @@ namespace SeldeVo.MTK952
 						SendCmd_ReadAutoStatus();
 						SendCmd_ReadPanelCfgMenuType();
 						SendCmd_ReadRfPowerProfileInfo();
-
+						res = false;
 					}
 					break;
 				case WDevice.BrowsingMode.UnlockSlave:
@@ -2323,6 +2332,15 @@ namespace SeldeVo.MTK952
 			
 			if (res)
 				SendCmd_ReadWho();
+		}
+
+		/// <summary>
+		/// The base ends a browse on the bootloader version, which is read before this processor's
+		/// reads and only on a first browse: the browse ends on the WHO reply instead, read last in
+		/// every browse (HandleRxMsg), so the unit's reads and its bootloader state come first.
+		/// </summary>
+		protected override void OnBrowseCompleted()
+		{
 		}
 
 		private void ParModifiedBrowse()

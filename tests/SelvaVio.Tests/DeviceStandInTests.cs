@@ -232,23 +232,18 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// Connects a found MTK952 again and browses it as the processor reads its whole unit (the
-        /// browse of its own that needs the versions of a first browse); returns once the valid
-        /// preset has been read, the last reads of that browse.
+        /// Connects a found MTK952 again and browses it as its grid row and configuration plug-in
+        /// do (the processor's own browse, which reads the whole unit); returns once that browse
+        /// has completed.
         /// </summary>
         private static FSProc ConnectMtk952(MTK952 device)
         {
-            var proc = (FSProc)device.MainProcessor;
             var browsed = new ManualResetEventSlim();
-            var presetRead = new ManualResetEventSlim();
             device.BrowseCompleted += (s, e) => browsed.Set();
-            proc.PresetReadComplete += (s, e) => presetRead.Set();
             Assert.True(device.Connect(device.ConnectionData));
-            device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
-            Assert.True(browsed.Wait(TimeoutMs));
             device.Browse(WDevice.BrowsingMode.Self, "");
-            Assert.True(presetRead.Wait(TimeoutMs));
-            return proc;
+            Assert.True(browsed.Wait(TimeoutMs));
+            return (FSProc)device.MainProcessor;
         }
 
         [Fact]
@@ -265,7 +260,8 @@ namespace SelvaVio.Tests
                 try
                 {
                     var tx2 = device.GetTransmitter(FSProc.TX.TX1);
-                    WaitFor(() => tx2.Name.Value == "TX2" && tx2.Audio.ModulationGain.Max == 30 && proc.PowerLimit.Profiles[0].Values.Count == 8);
+                    // Read by the time the browse reports completion, as the settings pages and the plug-in take them.
+                    Assert.True(tx2.Name.Value == "TX2" && tx2.Audio.ModulationGain.Max == 30 && proc.PowerLimit.Profiles[0].Values.Count == 8);
                     Assert.Equal(SeldeVo.MTK952.Mode.Mode.CodeId.ENS, tx2.SelectedMode);
                     Assert.Equal(56000, Convert.ToInt32(tx2.OpModeData.PeakDev.Value));
                     Assert.Equal(470100000, tx2.TunedFreq.FreqHz);
@@ -308,10 +304,12 @@ namespace SelvaVio.Tests
                     edited.Disconnect();
                 }
 
+                // The plug-in's save takes the presets once its browse has completed.
                 var saving = (MTK952)Discover(source);
                 var saved = ConnectMtk952(saving).PresetMgr.DefaultPrs.Where(p => p.IsValid).ToList();
-                saving.Disconnect();
                 Assert.Equal("STAGE LEFT", Assert.Single(saved).Header.Name.Value);
+                Assert.Equal(3, saved[0].Data.GrIndex);
+                saving.Disconnect();
 
                 var loading = (MTK952)Discover(target);
                 var loadProc = ConnectMtk952(loading);
@@ -449,8 +447,10 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// The upgrade window's path: a firmware package of the library is written into a unit the
-        /// search found through ActivityMgr (FwUpgrade), which reports the device done with success.
+        /// The upgrade window's path: a firmware package of the library is written through
+        /// ActivityMgr (FwUpgrade) into a unit of the grid, connected and read by its row, which is
+        /// reset into its bootloader first (the boot step on, as the window runs it); the device is
+        /// reported done with success.
         /// </summary>
         [Fact]
         public void FirmwarePackage_UpgradedByActivityMgr_IsInTheMtk952()
@@ -479,8 +479,7 @@ namespace SelvaVio.Tests
                 using (var standIn = new StandIn("MTK952_PLUS", 0, log))
                 {
                     var device = (MTK952)Discover(standIn);
-                    // The flash areas are written by the running application: no bootloader needed.
-                    ((IFwUpdateDevice)device.MainProcessor).FwUpdateManager.IsBootRequired = false;
+                    ConnectMtk952(device);
                     try
                     {
                         var mgr = new ActivityMgr();
