@@ -33,6 +33,16 @@ namespace Wpf_SelvaVio.MTK
             this.ContextMenu = _ctxMenu;
         }
 
+        /// <summary>
+        /// The row's unit is read whole as the row connects (FSProc's Self browse: modes, presets,
+        /// transmitter settings), for its settings pages and configuration plug-in.
+        /// </summary>
+        protected override void InitAllChild()
+        {
+            IDeviceConnection connection = (IDeviceConnection)_device;
+            connection.Browse(WDevice.BrowsingMode.Self, connection.ConnectionData.Psw);
+        }
+
         protected override void Periodic()
         {
             if (Connected && !IsFwUpgradeRunning())

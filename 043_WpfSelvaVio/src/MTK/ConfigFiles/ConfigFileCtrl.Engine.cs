@@ -239,16 +239,17 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
         }
 
         /// <summary>
-        /// Both activities need a fully browsed unit; a unit browsed only partly is browsed again.
+        /// Both activities need a fully browsed unit (FSProc's Self browse, which reads the modes,
+        /// presets and transmitter settings); a unit browsed only partly is browsed again.
         /// </summary>
         private void BrowseIfNeeded(MTK952 device, ActivityData data)
         {
-            if (!device.MainProcessor.BrowseData.Browsed || device.MainProcessor.BrowseData.Mode != WDevice.BrowsingMode.Full)
+            if (!device.MainProcessor.BrowseData.Browsed || device.MainProcessor.BrowseData.Mode != WDevice.BrowsingMode.Self)
             {
                 data.State = State.Browsing;
                 OnInfo(device, "Browsing device...");
                 device.MainProcessor.BrowseCompleted += OnBrowseCompleted;
-                device.MainProcessor.Browse(WDevice.BrowsingMode.Full, "");
+                device.MainProcessor.Browse(WDevice.BrowsingMode.Self, "");
             }
             else
             {
