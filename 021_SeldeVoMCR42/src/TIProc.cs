@@ -101,10 +101,12 @@ namespace SeldeVo.MCR42
                         return true;
                     case NETv2Msg.Cmd.MEMCHANNEL:
                     case NETv2Msg.Cmd.MEMGROUP:
-                        // The channel memory manager reports its progress through its own events.
-                        if (ChMemMgr != null && ChMemMgr.RxMsg(netMsg))
-                            return true;
-                        break;
+                        // The channel memory manager reports its progress through its own events;
+                        // a reply it doesn't use (a write of the channel memory's own) is reported
+                        // as data changed, as the other processors do.
+                        if (ChMemMgr == null || !ChMemMgr.RxMsg(netMsg))
+                            OnDataChanged((byte)netMsg.Command, (byte)netMsg.SubCommand);
+                        return true;
                 }
                 if (netMsg.Header.Source != _ad[0] || !DecodeMainMsg(netMsg))
                     return rx.HandleRxMsg(netMsg) || base.HandleRxMsg(netMsg);

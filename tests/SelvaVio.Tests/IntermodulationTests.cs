@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading;
 using DeviceStandIn;
 using Norberio.Physical;
+using Norberio.Protocol;
 using SeldeVo;
 using SeldeVo.MCR42;
 using Splat;
@@ -236,10 +237,12 @@ namespace SelvaVio.Tests
                 try
                 {
                     var proc = (TIProc)device.MainProcessor;
+                    // The device controller counts the write's channel answers to report success.
+                    int answered = 0;
+                    proc.DataChanged += (s, e) => { if (e.Command == (byte)NETv2Msg.Cmd.MEMCHANNEL) Interlocked.Increment(ref answered); };
 
                     ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
-                    // The unit answers each write with the value; the read counts only its own answers.
-                    WaitFor(() => proc.ChMem.Groups[2].Channels[7].Freq == 470000000);
+                    WaitFor(() => Volatile.Read(ref answered) == proc.ChMem.ChannelsNum);
 
                     var read = new ManualResetEventSlim();
                     proc.RdDone += (s, e) => read.Set();
