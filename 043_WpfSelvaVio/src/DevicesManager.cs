@@ -145,6 +145,9 @@ namespace Wpf_SelvaVio
             WDevice device = client.GetDevice(control);
             if (device == null)
                 return control;
+            // A row built without a unit is of its plug-in's model; it takes the show's (MCR4206,
+            // MTP30HF ...), so the unit of that model and serial joins it.
+            device.DeviceModel = model;
 
             var managedDevice = new ManagedDevice(device) { IsChildDevice = isChild, Status = ManagedDeviceStatus.DiscoveredPending };
             Attach(managedDevice, control);
