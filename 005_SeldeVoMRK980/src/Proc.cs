@@ -336,6 +336,7 @@ namespace SeldeVo.MRK980
                     DataList.Browse(_verMain);
                     break;
             }
+            ((NetV21CmdSender)_sender).SendCmd_ReadWho();
         }
 
         #region send commands

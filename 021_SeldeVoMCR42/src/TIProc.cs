@@ -188,6 +188,7 @@ namespace SeldeVo.MCR42
                         rx.Browse();
                     break;
             }
+            ((NetV2CmdSender)_sender).SendCmd_ReadWho();
         }
 
         public void SendCmd_ReadStatusExt()

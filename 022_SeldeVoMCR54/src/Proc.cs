@@ -237,6 +237,7 @@ namespace SeldeVo.MCR54
                         rx.Browse();
                     break;
             }
+            ((NetV21CmdSender)_sender).SendCmd_ReadWho();
         }
 
         // layout not in the code: board ids (binary parameters) hold the NETv2 ID layout, the base serial the 10-byte serial

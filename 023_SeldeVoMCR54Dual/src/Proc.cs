@@ -394,6 +394,7 @@ namespace SeldeVo.MCR54_Dual
                         rx.Browse();
                     break;
             }
+            ((NetV21CmdSender)_sender).SendCmd_ReadWho();
         }
 
         /// <summary>

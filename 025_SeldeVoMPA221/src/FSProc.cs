@@ -131,6 +131,7 @@ namespace SeldeVo.MPA221
                         tx.Browse();
                     break;
             }
+            ((NetV2CmdSender)_sender).SendCmd_ReadWho();
         }
 
         public override void SaveAllParameters()

@@ -141,6 +141,7 @@ namespace SeldeVo.MPR30Eng
 					Receiver.Browse();
 					break;
 			}
+			((NetV2CmdSender)_sender).SendCmd_ReadWho();
 		}
 
 		public void SendCmd_ReadStatus()

@@ -113,6 +113,7 @@ namespace SeldeVo.MPR50Iem {
                     Receiver.Browse();
                     break;
             }
+            ((NetV2CmdSender)_sender).SendCmd_ReadWho();
         }
 
         public void SendCmd_ReadStatus() {

@@ -163,6 +163,7 @@ namespace SeldeVo.MPR52Eng
                         rx.Browse();
                     break;
             }
+            ((NetV2CmdSender)_sender).SendCmd_ReadWho();
         }
 
         public void SendCmd_ReadStatus()

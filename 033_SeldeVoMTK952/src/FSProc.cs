@@ -983,8 +983,6 @@ namespace SeldeVo.MTK952
 							{
 								VerifyModel();
 							}
-							else if (appMsg.Command == NETv2Msg.Cmd.WHO && _browseData.Browsing)
-								base.OnBrowseCompleted();
 						}
 					}
 				}
@@ -1022,8 +1020,6 @@ namespace SeldeVo.MTK952
 							{
 								VerifyModel();
 							}
-							else if (appMsg.Header.Group == (int)NETv21Msg.Group.System && appMsg.Header.Command == (int)NETv21Msg.Command.System_Who && _browseData.Browsing)
-								base.OnBrowseCompleted();
 						}
 					}
 				}
@@ -1050,7 +1046,7 @@ namespace SeldeVo.MTK952
 				switch (msg.Command)
 				{
 					case NETv2Msg.Cmd.BOOTVER:
-						// The base processor keeps the bootloader version (the browse ends on WHO, see OnBrowseCompleted).
+						// The base processor keeps the bootloader version (the browse ends on WHO, read last).
 						res = false;
 						break;
 
@@ -2332,15 +2328,6 @@ namespace SeldeVo.MTK952
 			
 			if (res)
 				SendCmd_ReadWho();
-		}
-
-		/// <summary>
-		/// The base ends a browse on the bootloader version, which is read before this processor's
-		/// reads and only on a first browse: the browse ends on the WHO reply instead, read last in
-		/// every browse (HandleRxMsg), so the unit's reads and its bootloader state come first.
-		/// </summary>
-		protected override void OnBrowseCompleted()
-		{
 		}
 
 		private void ParModifiedBrowse()

@@ -95,6 +95,7 @@ namespace SeldeVo
                         handled = true;
                         Serial.SetFromPayload(msg.Payload, 0);
                         break;
+                    case NETv1Msg.Cmd.ECHO:
                     case NETv1Msg.Cmd.STATUS_RD:
                         handled = true;
                         break;

@@ -251,7 +251,9 @@ namespace SeldeVo
                         }
                         break;
 
-                    case NETv1Msg.Cmd.STATUS_RD:
+                    // A browse ends on the reply to the read a processor queues last: the echo in NETv1
+                    // (the MTP/MTH processors end their browses with one), WHO in the other protocols.
+                    case NETv1Msg.Cmd.ECHO:
                         if (_browseData.Browsing)
                         {
 
@@ -344,7 +346,7 @@ namespace SeldeVo
                                     ExecBrowse();
                                 break;
 
-                            case NETv2Msg.Cmd.BOOTVER:
+                            case NETv2Msg.Cmd.WHO:
                                 if (_browseData.Browsing)
                                 {
                                     if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)
@@ -419,7 +421,7 @@ namespace SeldeVo
                                         ExecBrowse();
                                     break;
 
-                                case NETv21Msg.Command.System_BootVer:
+                                case NETv21Msg.Command.System_Who:
                                     if (_browseData.Browsing)
                                     {
                                         if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)
@@ -495,7 +497,7 @@ namespace SeldeVo
                                     ExecBrowse();
                                 break;
 
-                            case PLMsg.Cmd.BOOTVER:
+                            case PLMsg.Cmd.WHO:
                                 if (_browseData.Browsing)
                                 {
                                     if (_browseData.Mode == WDevice.BrowsingMode.FullDelayed)

@@ -56,7 +56,7 @@ namespace DeviceStandIn
 
         private static readonly HashSet<NETv2Msg.Cmd> ReadOnly = new HashSet<NETv2Msg.Cmd>
         {
-            NETv2Msg.Cmd.ID, NETv2Msg.Cmd.SERIAL, NETv2Msg.Cmd.APPVER, NETv2Msg.Cmd.BOOTVER,
+            NETv2Msg.Cmd.ID, NETv2Msg.Cmd.SERIAL, NETv2Msg.Cmd.WHO, NETv2Msg.Cmd.APPVER, NETv2Msg.Cmd.BOOTVER,
             NETv2Msg.Cmd.CONFIG, NETv2Msg.Cmd.RXCONFIG, NETv2Msg.Cmd.STATUS,
         };
 
@@ -77,6 +77,8 @@ namespace DeviceStandIn
             Set(UnitAd, NETv2Msg.Cmd.SERIAL, Ascii(Serial, 10, ' '));
             Set(UnitAd, NETv2Msg.Cmd.APPVER, new byte[] { 1, 0, 0, 0 });
             Set(UnitAd, NETv2Msg.Cmd.BOOTVER, new byte[] { 1, 0, 0, 0 });
+            // Receiver node, bootloader supported (not running): the processor reads it last in a browse.
+            Set(UnitAd, NETv2Msg.Cmd.WHO, new byte[] { 2, 0x01 });
             // Receivers, groups, channels, no base, no top feed (model and 3-character name), line
             // output present, first display type.
             Set(UnitAd, NETv2Msg.Cmd.CONFIG, new byte[] { (byte)ReceiverAds.Length, Groups, Channels, 0, 0, 0, 0, 0, 0x01, 0x00 });

@@ -232,6 +232,31 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
+        /// ActivityMgr's frequency load browses a unit its grid row has connected and browsed
+        /// (BrowseDevice, ChMemAccess): the second browse reads no bootloader version and ends on
+        /// WHO, read last.
+        /// </summary>
+        [Fact]
+        public void BrowsedMcr42_BrowsedAgainAsActivityMgrDoes_ReportsCompletion()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var device = ConnectMcr42(standIn);
+                try
+                {
+                    var browsed = new ManualResetEventSlim();
+                    device.MainProcessor.BrowseCompleted += (s, e) => browsed.Set();
+                    device.MainProcessor.Browse(WDevice.BrowsingMode.ChMemAccess, "");
+                    Assert.True(browsed.Wait(TimeoutMs));
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
         /// Connects a found MTK952 again and browses it as its grid row and configuration plug-in
         /// do (the processor's own browse, which reads the whole unit); returns once that browse
         /// has completed.

@@ -87,7 +87,7 @@ namespace SelvaVio.Tests
             rack.RackBuilt += (s, e) => built++;
 
             rack.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
-            rack.MainProcessor.HandleRxMsg(From(0, NETv2Msg.Cmd.BOOTVER, 1, 2, 0, 0));
+            rack.MainProcessor.HandleRxMsg(From(0, NETv2Msg.Cmd.WHO, 1, 0));
             Assert.Equal(NETv2Msg.Cmd.AUTOSTATUS_SI, transport.Sent.Last().Command);
 
             rack.MainProcessor.HandleRxMsg(From(0, NETv2Msg.Cmd.AUTOSTATUS_SI, 3, 9));
@@ -98,7 +98,7 @@ namespace SelvaVio.Tests
 
             foreach (MRK9x0 module in rack.Devices)
             {
-                module.MainProcessor.HandleRxMsg(From(module.MainProcessor.Adresses[0], NETv2Msg.Cmd.BOOTVER, 1, 0, 0, 0));
+                module.MainProcessor.HandleRxMsg(From(module.MainProcessor.Adresses[0], NETv2Msg.Cmd.WHO, 2, 0));
             }
 
             Assert.Equal(1, built);

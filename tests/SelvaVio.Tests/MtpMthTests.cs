@@ -78,6 +78,27 @@ namespace SelvaVio.Tests
             Assert.True(proc.IsJapanModel);
         }
 
+        /// <summary>
+        /// A NETv1 browse ends on the reply to the echo the processor queues last, after the unit's
+        /// reads.
+        /// </summary>
+        [Fact]
+        public void LightBrowse_EndsOnTheEchoQueuedLast()
+        {
+            var transport = new CapturingTransport();
+            var proc = Connect(new MTP40S(), transport);
+            bool completed = false;
+            proc.BrowseCompleted += (s, e) => completed = true;
+
+            proc.Browse(WDevice.BrowsingMode.LIGHT, "");
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.OPEN, (byte)NETv1Msg.MsgStatus.ACK)));
+            Assert.Equal(NETv1Msg.Cmd.ECHO, transport.Sent.Last().Header.Command);
+            Assert.False(completed);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.ECHO, 0x55)));
+            Assert.True(completed);
+        }
+
         [Fact]
         public void NackedWriteIsReportedAndNotReadBack()
         {

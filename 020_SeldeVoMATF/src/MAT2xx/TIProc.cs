@@ -195,6 +195,7 @@ namespace SeldeVo.MAT2xx
                     }
                     break;
             }
+            CmdSender.SendCmd_ReadWho();
         }
 
         public void SendCmd_ReadStatusExt()

@@ -20,5 +20,14 @@ namespace SeldeVo.FAN33
         {
             set { _sender = (value == null) ? null : new NetV2CmdSender(value, _ad[0], _endianness); }
         }
+
+        /// <summary>
+        /// The base reads; WHO, read last, ends the browse.
+        /// </summary>
+        protected override void ExecBrowse()
+        {
+            base.ExecBrowse();
+            ((NetV2CmdSender)_sender).SendCmd_ReadWho();
+        }
     }
 }
