@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using DeviceStandIn;
-using Norberio.Physical;
 using Norberio.Protocol;
 using SeldeVo;
 using SeldeVo.MCR42;
@@ -137,16 +135,6 @@ namespace SelvaVio.Tests
             Assert.Empty(dict[605000]);
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the device.");
-                Thread.Sleep(10);
-            }
-        }
-
         /// <summary>
         /// A scan above the exclusion threshold (here up to 601.000 MHz) leaves no solution there.
         /// </summary>
@@ -167,28 +155,6 @@ namespace SelvaVio.Tests
             Assert.All(calc.Solutions, s => Assert.True(s.Frequency > 601000000));
         }
 
-        private static MCR42 ConnectMcr42(StandIn standIn)
-        {
-            var connData = new ConnectionData
-            {
-                LogicalPort = ConnectionData.LogicPort.Ethernet,
-                PhysicalPort = ConnectionData.PhyPort.Ethernet,
-                AppProtocol = ConnectionData.ApplicationProtocol.NETv2,
-                TransProtocol = ConnectionData.TransportProtocol.NETV2,
-                RespTimeout = 1000,
-                MaxTries = 3
-            };
-            connData.Eth.RemoteIP = IPAddress.Loopback;
-            connData.Eth.LocalIP = IPAddress.Loopback;
-            connData.Eth.IpPort = standIn.Port;
-            var device = new MCR42();
-            Assert.True(device.Connect(connData));
-            device.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
-            var proc = (TIProc)device.MainProcessor;
-            WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
-            return device;
-        }
-
         /// <summary>
         /// A device added to the window (DeviceControllerViewModel) asks its group headers: the
         /// selected group's name, given on an earlier connection, comes with the answer.
@@ -198,13 +164,13 @@ namespace SelvaVio.Tests
         {
             using (var standIn = new StandIn("MCR42", 0, null))
             {
-                var first = ConnectMcr42(standIn);
+                var first = DeviceStandInTests.ConnectMcr42(standIn);
                 var proc = (TIProc)first.MainProcessor;
                 proc.SendCmd_WriteGrHeader(3, false, false, "STAGE", "");
-                WaitFor(() => proc.ChMem.Groups[3].Name == "STAGE");
+                DeviceStandInTests.WaitFor(() => proc.ChMem.Groups[3].Name == "STAGE");
                 first.Disconnect();
 
-                var device = ConnectMcr42(standIn);
+                var device = DeviceStandInTests.ConnectMcr42(standIn);
                 try
                 {
                     proc = (TIProc)device.MainProcessor;
@@ -213,7 +179,7 @@ namespace SelvaVio.Tests
                     {
                         Assert.Null(name);
                         proc.SendCmd_ReadGrHeader(3);
-                        WaitFor(() => name == "STAGE");
+                        DeviceStandInTests.WaitFor(() => name == "STAGE");
                     }
                 }
                 finally
@@ -233,7 +199,7 @@ namespace SelvaVio.Tests
         {
             using (var standIn = new StandIn("MCR42", 0, null))
             {
-                var device = ConnectMcr42(standIn);
+                var device = DeviceStandInTests.ConnectMcr42(standIn);
                 try
                 {
                     var proc = (TIProc)device.MainProcessor;
@@ -242,7 +208,7 @@ namespace SelvaVio.Tests
                     proc.DataChanged += (s, e) => { if (e.Command == (byte)NETv2Msg.Cmd.MEMCHANNEL) Interlocked.Increment(ref answered); };
 
                     ChMemGroupWriter.WriteGroup(proc, proc, 2, "CALC", new List<int> { 606125000, 610000000, 613250000 });
-                    WaitFor(() => Volatile.Read(ref answered) == proc.ChMem.ChannelsNum);
+                    DeviceStandInTests.WaitFor(() => Volatile.Read(ref answered) == proc.ChMem.ChannelsNum);
 
                     var read = new ManualResetEventSlim();
                     proc.RdDone += (s, e) => read.Set();
