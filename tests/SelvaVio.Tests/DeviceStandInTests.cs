@@ -83,7 +83,7 @@ namespace SelvaVio.Tests
         /// The unit the search browses on the stand-in's port, as discovery hands it on (its link
         /// closed).
         /// </summary>
-        private static WDevice Discover(StandIn standIn)
+        internal static WDevice Discover(StandIn standIn)
         {
             var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
             WDevice found = null;
@@ -261,7 +261,7 @@ namespace SelvaVio.Tests
         /// do (the processor's own browse, which reads the whole unit); returns once that browse
         /// has completed.
         /// </summary>
-        private static FSProc ConnectMtk952(MTK952 device)
+        internal static FSProc ConnectMtk952(MTK952 device)
         {
             var browsed = new ManualResetEventSlim();
             device.BrowseCompleted += (s, e) => browsed.Set();

@@ -8,6 +8,7 @@ using EmberPlusProviderClassLib.Model.Parameters;
 using Norberio.EmberPlusServer;
 using Norberio.Physical;
 using SeldeVo;
+using SeldeVo.MTK952;
 using Xunit;
 using Node = EmberPlusProviderClassLib.Model.Node;
 
@@ -131,27 +132,29 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// The provider the user settings enable serves an MFL on the device stand-in, attached as
-        /// its "Ember+ monitoring" page applies it: the name the device answers shows in the tree.
-        /// Disabled, the provider stops.
+        /// The provider the user settings enable serves an MTK952 on the device stand-in, attached as
+        /// its "Ember+ monitoring" page applies it: a transmitter's name read from the unit is in the
+        /// tree, and a consumer's write of it reaches the unit. Disabled, the provider stops.
         /// </summary>
         [Fact]
-        public void ProviderEnabledInTheSettings_ServesTheParametersOfAnAttachedDevice()
+        public void ProviderEnabledInTheSettings_ServesAnMtk952_WhoseNameAConsumerWrites()
         {
             var settings = new Wpf_SelvaVio.EmberPlusData { IsProviderEnabled = true };
-            using (var standIn = new DeviceStandIn.StandIn("MCR42", 0, null))
+            using (var standIn = new DeviceStandIn.StandIn("MTK952_PLUS", 0, null))
             {
-                var device = new SeldeVo.MFL.MFL();
-                Assert.True(device.Connect(DeviceStandInTests.EthernetTo(standIn)));
+                var device = (SeldeVo.MTK952.MTK952)DeviceStandInTests.Discover(standIn);
+                DeviceStandInTests.ConnectMtk952(device);
                 try
                 {
                     settings.ApplyTo(EmberPlusServer.Instance);
                     device.AttachToProvider();
                     var provider = (EmberPlusProvider)typeof(EmberPlusServer).GetField("_provider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(EmberPlusServer.Instance);
-                    var name = Assert.IsType<StringParameter>(provider.GetElement("MFL_001_root/MFL_001_Common/MFL_001_name"));
+                    string dn = device.DeviceModel.ToString(), path = $"{dn}_001_root/{dn}_001_TX_1_001/{dn}_001_tx_name_001";
+                    var name = Assert.IsType<StringParameter>(provider.GetElement(path));
+                    Assert.Equal("TX2", name.Value);
 
-                    ((SeldeVo.MFL.FSProc)device.MainProcessor).SendCmd_ReadName();
-                    DeviceStandInTests.WaitFor(() => name.Value == "RX1");
+                    provider.WriteFromConsumer(path, "STAGE");
+                    DeviceStandInTests.WaitFor(() => device.GetTransmitter(FSProc.TX.TX1).Name.Value == "STAGE");
 
                     settings.IsProviderEnabled = false;
                     settings.ApplyTo(EmberPlusServer.Instance);
