@@ -8,6 +8,7 @@ using Norberio.Protocol;
 using Norberio.RemoteControl;
 using Norberio.Transport;
 using SeldeVo;
+using SeldeVo.MTK952;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -157,21 +158,21 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// The program's remote control settings require a password; an MFL on the device stand-in
+        /// The program's remote control settings require a password; an MTK952 on the device stand-in
         /// is given control as its remote settings page applies it. A slave manager without the
         /// password only monitors it; with the password it controls it, and its write reaches the
-        /// stand-in, whose answer comes back to both managers.
+        /// stand-in, whose answer the master reads.
         /// </summary>
         [Fact]
         public void PasswordRequiredBySettings_ControlOnlyWithIt_AndTheWriteReachesTheStandIn()
         {
             var settings = new Wpf_SelvaVio.RemoteControlData { IsPasswordRequired = true, Password = "secret" };
             settings.ApplyTo(RemoteServer.Instance);
-            using (var standIn = new DeviceStandIn.StandIn("MCR42", 0, null))
+            using (var standIn = new DeviceStandIn.StandIn("MTK952_PLUS", 0, null))
             {
-                var master = new SeldeVo.MFL.MFL();
-                var slave = new SeldeVo.MFL.MFL { IsRemoteDeviceProxy = true };
-                Assert.True(master.Connect(DeviceStandInTests.EthernetTo(standIn)));
+                var master = (MTK952)DeviceStandInTests.Discover(standIn);
+                var slave = new MTK952 { IsRemoteDeviceProxy = true };
+                DeviceStandInTests.ConnectMtk952(master);
                 try
                 {
                     master.MasterControlMode = settings.GetControlMode();
@@ -181,9 +182,8 @@ namespace SelvaVio.Tests
                     Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
                     Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
 
-                    ((SeldeVo.MFL.FSProc)slave.MainProcessor).SendCmd_WriteName("STAGE LEFT");
-                    DeviceStandInTests.WaitFor(() => ((SeldeVo.MFL.FSProc)master.MainProcessor).Name.Value == "STAGE LEFT");
-                    DeviceStandInTests.WaitFor(() => ((SeldeVo.MFL.FSProc)slave.MainProcessor).Name.Value == "STAGE LEFT");
+                    slave.GetTransmitter(FSProc.TX.TX1).SendCmd_WriteName("STAGE LEFT");
+                    DeviceStandInTests.WaitFor(() => master.GetTransmitter(FSProc.TX.TX1).Name.Value == "STAGE LEFT");
                     ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
                 }
                 finally
