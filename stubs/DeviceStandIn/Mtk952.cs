@@ -6,20 +6,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Norberio.Protocol;
 
 namespace DeviceStandIn
 {
     /// <summary>
-    /// The MTK952_PLUS as the stand-in plays it: a two-transmitter unit on NETv2 whose multi-byte
-    /// fields go high byte first; the unit and the first transmitter answer on address 0, the second
-    /// transmitter on 1. As in the MCR42, every setting is a value kept per address and command,
-    /// behind a key for some commands (the sub-command and the bytes it names): a request carrying only
-    /// the key reads the value, one carrying more writes those bytes, and both are answered with key
-    /// and value. The bootloader commands fill a flash image made of the unit's sixteen flash areas.
+    /// The MTK952_PLUS as the stand-in plays it: a two-transmitter unit on NETv2 (NetV2Model); the
+    /// unit and the first transmitter answer on address 0, the second transmitter on 1. As in the
+    /// MCR42, settings are kept behind a key for some commands (the sub-command and the bytes it
+    /// names). The bootloader commands fill a flash image made of the unit's sixteen flash areas.
     /// </summary>
-    internal class Mtk952 : IDeviceModel
+    internal class Mtk952 : NetV2Model
     {
         public const string Model = "MTK952_PLUS";
 
@@ -47,11 +44,6 @@ namespace DeviceStandIn
         private const int SyncGroup = 100;
         private const int ChannelSpacingHz = 100000;
 
-        /// <summary>
-        /// Frequencies travel as 24 bits in 250 Hz units.
-        /// </summary>
-        private const int FreqUnitHz = 250;
-        private const byte UnitAd = 0;
         private static readonly byte[] TxAds = { 0, 1 };
 
         /// <summary>
@@ -59,9 +51,6 @@ namespace DeviceStandIn
         /// the unit address, which the processor takes them on (layout not in the code).
         /// </summary>
         private const byte AllAd = 0xFF;
-
-        private const byte AnswerStatus = 0x40 | (byte)NetMsg.RespCode.OK;
-        private const int BlHeaderSize = 1 + 4 + 4;
 
         /// <summary>
         /// The flash areas FSProc gives the MTK952_PLUS: sixteen areas of 0x4000 bytes, 0x10000 apart.
@@ -129,24 +118,15 @@ namespace DeviceStandIn
             Rule(NETv2Msg.Cmd.RF_SETTINGS, NETv2Msg.SubCmd.RF_SETTINGS_PWR_PROFILE),
         };
 
-        private readonly TextWriter _log;
-        private readonly object _lock = new object();
-        private readonly Dictionary<string, byte[]> _values = new Dictionary<string, byte[]>();
-        private readonly Dictionary<int, byte> _flash = new Dictionary<int, byte>();
-        private int _firmwareBytes;
         private bool _bootloaderRunning;
 
         public Mtk952(TextWriter log)
+            : base(log, TxAds, SubCommanded, KeyLengths, ReadOnly)
         {
-            _log = log;
-
-            // Model (7 characters), option, hardware class and revision (4: external attenuation
-            // measured), localization.
-            Set(UnitAd, NETv2Msg.Cmd.ID, Ascii(ProductName, 7, '\0').Concat(new byte[] { (byte)'A', 1, 4 }).Concat(Ascii("Eu", 2, ' ')));
-            Set(UnitAd, NETv2Msg.Cmd.SERIAL, Ascii(Serial, 10, ' '));
+            // Hardware class 1 revision 4: external attenuation measured.
+            SetIdentity(ProductName, 4, Serial);
             // Main, application and DSP versions.
             Set(UnitAd, NETv2Msg.Cmd.APPVER, MainVersion.Concat(MainVersion).Concat(DspVersion));
-            Set(UnitAd, NETv2Msg.Cmd.BOOTVER, new byte[] { 1, 0, 0, 0 });
             // HW type, boards (master/slave board), output, band, PLL step, channel memory size.
             Set(UnitAd, NETv2Msg.Cmd.CONFIG, new byte[] { 0 }.Concat(UInt16(0x0001)).Concat(new byte[] { 0 })
                 .Concat(UInt16(MinFreqMHz)).Concat(UInt16(MaxFreqMHz)).Concat(UInt16(PllStepHz)).Concat(new byte[] { Groups, Channels }));
@@ -204,8 +184,7 @@ namespace DeviceStandIn
                 Set(ad, NETv2Msg.Cmd.STATUS, new byte[] { 0x34, 0x00, 0x01 }.Concat(new[] { 0, 0, 0, 0, 0, 0, 500, 10, 490, 110 }.SelectMany(UInt16)));
                 Set(ad, NETv2Msg.Cmd.NAME, Ascii("TX" + (ad + 1), 12, ' '));
                 // Each transmitter starts tuned to its channel of group 0.
-                Set(ad, NETv2Msg.Cmd.TUNECHANNEL, new byte[] { 0, ad }.Concat(Freq24(ChannelFreqHz(0, ad))));
-                Set(ad, NETv2Msg.Cmd.TUNEFREQUENCY, Freq24(ChannelFreqHz(0, ad)));
+                SetTuned(ad, ChannelFreqHz(0, ad));
                 // Display timeout, contrast.
                 Set(ad, NETv2Msg.Cmd.DISPLAY, new byte[] { 45, 10 });
                 // RF power (mW) and RF on.
@@ -245,63 +224,35 @@ namespace DeviceStandIn
         }
 
         /// <summary>
-        /// The answer to a request, or null for one the stand-in doesn't understand.
+        /// Unit status: PLL locked, AC supply (FSProc reads a 48-byte unit status with both
+        /// transmitters' status).
         /// </summary>
-        public NETv2Msg Answer(NETv2Msg request)
-        {
-            byte[] payload;
-            lock (_lock)
-                payload = AnswerPayload(request.Header.Dest, request.Command, request.Payload ?? new byte[0]);
-            if (payload == null)
-                return null;
-            byte source = request.Header.Dest == AllAd ? UnitAd : request.Header.Dest;
-            var header = new NETv2Msg.Hdr(source, request.Header.Source, request.Header.Token, (byte)payload.Length, AnswerStatus);
-            return new NETv2Msg(header, request.Command, payload);
-        }
+        protected override byte[] UnitStatus => new byte[] { 0x50, 0x00 };
 
         /// <summary>
-        /// A firmware upgrade ends with a reset or run command or with the link: the bytes written
-        /// since the last report are reported.
+        /// The unit's errors and events, asked on AllAd, come from the unit address.
         /// </summary>
-        public void LinkClosed()
+        protected override byte AnswerSource(byte dest)
         {
-            lock (_lock)
-                ReportFirmware();
+            return dest == AllAd ? UnitAd : dest;
         }
 
-        private byte[] AnswerPayload(byte ad, NETv2Msg.Cmd cmd, byte[] p)
+        protected override byte[] AnswerPayload(byte ad, NETv2Msg.Cmd cmd, byte[] p)
         {
             switch (cmd)
             {
-                case NETv2Msg.Cmd.OPEN:
-                    // Any password opens the session: INFO byte with bit 0 clear.
-                    return ad == UnitAd ? new byte[] { 0 } : null;
                 case NETv2Msg.Cmd.CLOSE:
                     return ad == UnitAd && p.Length == 0 ? new byte[0] : null;
-                case NETv2Msg.Cmd.SAVE_PARAM:
-                    return TxAds.Contains(ad) && p.Length == 0 ? new byte[0] : null;
                 case NETv2Msg.Cmd.WHO:
                     // Transmitter node; bootloader supported, and running after a reset into it.
                     if (ad != UnitAd || p.Length != 0)
                         return null;
                     return new byte[] { 3, (byte)(0x01 | (_bootloaderRunning ? 0x02 : 0)) };
-                case NETv2Msg.Cmd.STATUS_EXT:
-                    // Unit status (PLL locked, AC supply), then the status of each transmitter, as
-                    // FSProc reads a 48-byte unit status.
-                    if (ad != UnitAd || p.Length != 0)
-                        return null;
-                    return new byte[] { 0x50, 0x00 }.Concat(TxAds.SelectMany(tx => _values[Key(tx, NETv2Msg.Cmd.STATUS, new byte[0])])).ToArray();
                 case NETv2Msg.Cmd.ERRORS:
                 case NETv2Msg.Cmd.EVENTS:
                     // The node the list is of (a transmitter, or 0xFF for the unit), then its codes:
                     // none pending.
                     return p.Length == 0 && (ad == AllAd || TxAds.Contains(ad)) ? new[] { ad } : null;
-                case NETv2Msg.Cmd.BOOTLOADER:
-                    return ad == UnitAd ? Bootloader(p) : null;
-                case NETv2Msg.Cmd.TUNECHANNEL:
-                    if (p.Length == 2)
-                        return TuneChannel(ad, p);
-                    break;
                 case NETv2Msg.Cmd.MODE:
                     if (p.Length == 2 && p[0] == (byte)NETv2Msg.SubCmd.MODE_SELECT)
                         return SelectMode(ad, p[1]);
@@ -323,41 +274,19 @@ namespace DeviceStandIn
                 case NETv2Msg.Cmd.PRESET:
                     // A name shorter than its field ends the stored one.
                     if (p.Length > 4 && p[0] == (byte)NETv2Msg.SubCmd.PRESET_MEM && ad == UnitAd
-                        && _values.TryGetValue(Key(ad, cmd, p.Take(4)), out byte[] stored) && (p[3] == 0x00 || p[3] == 0x10))
+                        && Value(ad, cmd, p.Take(4).ToArray()) is byte[] stored && (p[3] == 0x00 || p[3] == 0x10))
                         p = p.Concat(new byte[Math.Max(0, 4 + stored.Length - p.Length)]).ToArray();
                     break;
             }
-            return Setting(ad, cmd, p);
-        }
-
-        private byte[] Setting(byte ad, NETv2Msg.Cmd cmd, byte[] p)
-        {
-            if (SubCommanded.Contains(cmd) && p.Length == 0)
-                return null;
-            string rule = SubCommanded.Contains(cmd) ? Rule(cmd, (NETv2Msg.SubCmd)p[0]) : Rule(cmd);
-            if (!KeyLengths.TryGetValue(rule, out int keyLength))
-                keyLength = SubCommanded.Contains(cmd) ? 1 : 0;
-            if (p.Length < keyLength || !_values.TryGetValue(Key(ad, cmd, p.Take(keyLength)), out byte[] value))
-                return null;
-            // A transmitter's mode parameter answers with its editable flag before the value.
-            int offset = rule == Rule(NETv2Msg.Cmd.MODE, NETv2Msg.SubCmd.MODE_CTRL) ? 1 : 0;
-            int written = p.Length - keyLength;
-            if (written > 0 && (ReadOnly.Contains(rule) || offset + written > value.Length))
-                return null;
-            Array.Copy(p, keyLength, value, offset, written);
-            return p.Take(keyLength).Concat(value).ToArray();
+            return base.AnswerPayload(ad, cmd, p);
         }
 
         /// <summary>
-        /// Tuning a transmitter to a group and channel tunes it to that channel's frequency.
+        /// A transmitter's mode parameter answers with its editable flag before the value.
         /// </summary>
-        private byte[] TuneChannel(byte ad, byte[] grCh)
+        protected override int ValueOffset(string rule)
         {
-            if (!TxAds.Contains(ad) || !_values.TryGetValue(Key(UnitAd, NETv2Msg.Cmd.MEMCHANNEL, grCh), out byte[] channel))
-                return null;
-            byte[] freq = channel.Skip(1).ToArray();
-            Setting(ad, NETv2Msg.Cmd.TUNEFREQUENCY, freq);
-            return Setting(ad, NETv2Msg.Cmd.TUNECHANNEL, grCh.Concat(freq).ToArray());
+            return rule == Rule(NETv2Msg.Cmd.MODE, NETv2Msg.SubCmd.MODE_CTRL) ? 1 : 0;
         }
 
         /// <summary>
@@ -372,62 +301,23 @@ namespace DeviceStandIn
             return Setting(ad, NETv2Msg.Cmd.MODE, new[] { (byte)NETv2Msg.SubCmd.MODE_SELECT, code });
         }
 
-        private byte[] Bootloader(byte[] p)
-        {
-            if (p.Length == 0)
-                return null;
-            switch ((NETv2Msg.SubCmd)p[0])
-            {
-                case NETv2Msg.SubCmd.BL_ERASE:
-                    if (p.Length != BlHeaderSize || !InFlash(Int32(p, 1), Int32(p, 5)))
-                        return null;
-                    foreach (int a in Enumerable.Range(Int32(p, 1), Int32(p, 5)))
-                        _flash.Remove(a);
-                    return p;
-                case NETv2Msg.SubCmd.BL_WRITE:
-                    if (p.Length < BlHeaderSize || p.Length - BlHeaderSize != Int32(p, 5) || !InFlash(Int32(p, 1), Int32(p, 5)))
-                        return null;
-                    for (int i = BlHeaderSize; i < p.Length; i++)
-                        _flash[Int32(p, 1) + i - BlHeaderSize] = p[i];
-                    _firmwareBytes += p.Length - BlHeaderSize;
-                    return p.Take(BlHeaderSize).ToArray();
-                case NETv2Msg.SubCmd.BL_READ:
-                    // Sub-command and the bytes read; erased flash reads 0xFF.
-                    if (p.Length != BlHeaderSize || !InFlash(Int32(p, 1), Int32(p, 5)) || Int32(p, 5) > NETv2Msg.MAX_SIZE - NETv2Msg.NO_DATA_SIZE - 1)
-                        return null;
-                    return new[] { p[0] }.Concat(Enumerable.Range(Int32(p, 1), Int32(p, 5)).Select(a => _flash.TryGetValue(a, out byte b) ? b : (byte)0xFF)).ToArray();
-                case NETv2Msg.SubCmd.BL_RESET:
-                    // Reset into the bootloader (1) or the application (0).
-                    if (p.Length != 2)
-                        return null;
-                    _bootloaderRunning = p[1] != 0;
-                    ReportFirmware();
-                    return p;
-                case NETv2Msg.SubCmd.BL_MICRO:
-                    if (p.Length != 2)
-                        return null;
-                    ReportFirmware();
-                    return p;
-            }
-            return null;
-        }
-
         /// <summary>
         /// True when the size bytes from the address lie in one flash area.
         /// </summary>
-        private static bool InFlash(int address, int size)
+        protected override bool InFlash(int address, int size)
         {
             int offset = address - FlashBase;
             return size >= 0 && offset >= 0 && offset / FlashAreaSpacing < FlashAreas
                 && offset % FlashAreaSpacing + size <= FlashAreaSize;
         }
 
-        private void ReportFirmware()
+        /// <summary>
+        /// The unit runs the bootloader after a reset into it (WHO says so), the application after
+        /// a reset into that.
+        /// </summary>
+        protected override void Reset(bool intoBootloader)
         {
-            if (_firmwareBytes == 0)
-                return;
-            _log.WriteLine($"DeviceStandIn: received {_firmwareBytes} firmware bytes");
-            _firmwareBytes = 0;
+            _bootloaderRunning = intoBootloader;
         }
 
         /// <summary>
@@ -480,47 +370,9 @@ namespace DeviceStandIn
                 Set(UnitAd, NETv2Msg.Cmd.PRESET, new[] { (byte)NETv2Msg.SubCmd.PRESET_MEM, type, index, parameter.Key }, parameter.Value);
         }
 
-        /// <summary>
-        /// Visible and unlocked, 8-character name, 32-character description.
-        /// </summary>
-        private void SetGroup(int gr)
-        {
-            Set(UnitAd, NETv2Msg.Cmd.MEMGROUP, new[] { (byte)gr }, new byte[] { 0x03 }.Concat(Ascii("", 8, ' ')).Concat(Ascii("", 32, '\0')));
-        }
-
-        private void SetChannel(int gr, int ch, int freqHz)
-        {
-            Set(UnitAd, NETv2Msg.Cmd.MEMCHANNEL, new[] { (byte)gr, (byte)ch }, new byte[] { 0x03 }.Concat(Freq24(freqHz)));
-        }
-
-        private void Set(byte ad, NETv2Msg.Cmd cmd, IEnumerable<byte> value)
-        {
-            Set(ad, cmd, new byte[0], value);
-        }
-
-        private void Set(byte ad, NETv2Msg.Cmd cmd, byte[] key, IEnumerable<byte> value)
-        {
-            _values[Key(ad, cmd, key)] = value.ToArray();
-        }
-
         private static byte[] Sub(NETv2Msg.SubCmd sub)
         {
             return new[] { (byte)sub };
-        }
-
-        private static string Rule(NETv2Msg.Cmd cmd)
-        {
-            return ((int)cmd).ToString();
-        }
-
-        private static string Rule(NETv2Msg.Cmd cmd, NETv2Msg.SubCmd sub)
-        {
-            return $"{(int)cmd}/{(int)sub}";
-        }
-
-        private static string Key(byte ad, NETv2Msg.Cmd cmd, IEnumerable<byte> key)
-        {
-            return $"{ad}/{(int)cmd}/{BitConverter.ToString(key.ToArray())}";
         }
 
         private static int ChannelFreqHz(int gr, int ch)
@@ -537,32 +389,6 @@ namespace DeviceStandIn
             foreach (int code in codes)
                 map[code / 8] |= (byte)(1 << (code % 8));
             return map;
-        }
-
-        private static byte[] Ascii(string text, int size, char pad)
-        {
-            return Encoding.ASCII.GetBytes(text.PadRight(size, pad).Substring(0, size));
-        }
-
-        private static byte[] UInt16(int value)
-        {
-            return new[] { (byte)(value >> 8), (byte)value };
-        }
-
-        private static byte[] Int32(int value)
-        {
-            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
-        }
-
-        private static byte[] Freq24(int freqHz)
-        {
-            int f = freqHz / FreqUnitHz;
-            return new[] { (byte)(f >> 16), (byte)(f >> 8), (byte)f };
-        }
-
-        private static int Int32(byte[] data, int index)
-        {
-            return (data[index] << 24) | (data[index + 1] << 16) | (data[index + 2] << 8) | data[index + 3];
         }
     }
 }
