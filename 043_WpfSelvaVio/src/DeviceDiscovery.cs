@@ -10,8 +10,9 @@ namespace Wpf_SelvaVio
 {
     /// <summary>
     /// The steps of the discovery that DevicesManager joins to 001's DeviceSearcher and that hold no
-    /// screen: each unit the network modules report is inquired by its product, and once the search
-    /// is done the composite units browsed join their parents.
+    /// screen: each unit the network modules report is inquired by its product, the serial ports and
+    /// UPK300s are searched after the network, and once the searches are done the composite units
+    /// browsed join their parents.
     /// </summary>
     public static class DeviceDiscovery
     {
@@ -28,6 +29,33 @@ namespace Wpf_SelvaVio
                 if (model != WDevice.Device.DC)
                     searcher.InquireEthDevice(model, e.Device);
             };
+        }
+
+        /// <summary>
+        /// After the searcher's network search its serial ports, then its UPK300s (Silabs USB) are
+        /// searched, one search at a time (each starts from the DiscoveryCompleted of the one before),
+        /// while <paramref name="searching"/> holds; after the last, <paramref name="done"/> runs. A
+        /// search that can't run here (no WMI port list, no Silabs library) ends at once, or is
+        /// cancelled, which raises no DiscoveryCompleted: then the next follows at once.
+        /// </summary>
+        public static void SearchSerialAndUsbAfterNet(DeviceSearcher searcher, Func<bool> searching, Func<Task> done)
+        {
+            searcher.DiscoveryCompleted += async (s, e) => await SearchAfter(searcher, searcher.SearchMode, searching, done);
+        }
+
+        private static async Task SearchAfter(DeviceSearcher searcher, SearchMode finished, Func<bool> searching, Func<Task> done)
+        {
+            if (finished == SearchMode.Eth)
+                searcher.SearchOnSerialPorts();
+            else if (finished == SearchMode.Serial)
+                searcher.SearchOnUpk300(0);
+            else
+            {
+                await done();
+                return;
+            }
+            if (!searcher.IsRunning && searching())
+                await SearchAfter(searcher, searcher.SearchMode, searching, done);
         }
 
         /// <summary>

@@ -16,8 +16,9 @@ namespace Wpf_SelvaVio
     /// <summary>
     /// Keeps the devices of the program: those discovery found (DiscoveredDevices) and those the
     /// show monitors (ActiveDevices). Discovery runs 001's DeviceSearcher on the Ethernet broadcast
-    /// of LocalIp, inquires each unit found by its product and lists each device it browses in Grid
-    /// through its plug-in; composite units then join their parents.
+    /// of LocalIp, inquiring each unit found by its product, then on the serial ports and the UPK300s
+    /// (Silabs USB), and lists each device it browses in Grid through its plug-in; composite units
+    /// then join their parents.
     /// </summary>
     public class DevicesManager : ReactiveObject
     {
@@ -59,11 +60,11 @@ namespace Wpf_SelvaVio
             DeviceDiscovery.InquireNetDevices(_searcher);
             _searcher.DeviceBrowsed += (s, e) => AddDiscovered(e.Device);
             _searcher.RackFounded += (s, e) => e.Rack.Devices.ForEach(AddDiscovered);
-            _searcher.DiscoveryCompleted += async (s, e) => await CheckCompositeDevices();
+            DeviceDiscovery.SearchSerialAndUsbAfterNet(_searcher, () => Activity == DiscoveryActivity.SearchingDevices, CheckCompositeDevices);
         }
 
         /// <summary>
-        /// After a search, the composite units found or monitored join their parents (see
+        /// After the searches, the composite units found or monitored join their parents (see
         /// DeviceDiscovery.RegisterCompositeDevicesAsync); then discovery is idle.
         /// </summary>
         private async Task CheckCompositeDevices()

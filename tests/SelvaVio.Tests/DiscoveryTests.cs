@@ -113,6 +113,34 @@ namespace SelvaVio.Tests
             Assert.Equal(IPAddress.Loopback, device.ConnectionData.Eth.RemoteIP);
         }
 
+        [Fact]
+        public void AfterTheNetworkSearch_SerialPortsThenUpk300sAreSearched_ThenTheCompositeStageOnce_WhereTheyCantRun()
+        {
+            string tibboAddress = TibboMgr.BroadcastAddress, digiAddress = DigiMgr.GroupAddress;
+            TibboMgr.BroadcastAddress = DigiMgr.GroupAddress = "127.0.0.1";
+            try
+            {
+                // Joined as DevicesManager joins it; under Mono neither WMI nor the Silabs library is there.
+                var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback };
+                int compositeStages = 0;
+                DeviceDiscovery.SearchSerialAndUsbAfterNet(searcher, () => compositeStages == 0, () => { compositeStages++; return Task.CompletedTask; });
+
+                searcher.SearchEthBroadcast(500);
+
+                DeviceStandInTests.WaitFor(() => compositeStages > 0);
+                Thread.Sleep(200);
+                Assert.Equal(1, compositeStages);
+                Assert.Equal(SearchMode.Upk300, searcher.SearchMode);
+                // Not running: the next timer tick can search again.
+                Assert.False(searcher.IsRunning);
+            }
+            finally
+            {
+                TibboMgr.BroadcastAddress = tibboAddress;
+                DigiMgr.GroupAddress = digiAddress;
+            }
+        }
+
         private static T OnSocket<T>(T device, int port) where T : WDevice
         {
             var connData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet, PhysicalPort = ConnectionData.PhyPort.Ethernet };
