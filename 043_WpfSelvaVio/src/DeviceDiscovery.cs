@@ -62,7 +62,8 @@ namespace Wpf_SelvaVio
         /// The CheckingCompositeDevices stage: registers the composite parents among the devices
         /// (LBC61, MRK16) that are not registered yet by their network socket, then joins each child
         /// unit that has no parent yet (MTP61, MCR54 Dual): on the network by its socket (its port
-        /// follows its parent's), on a serial port by the USB hub the port hangs off.
+        /// follows its parent's), on a serial port by the USB hub the port hangs off (the hubs are
+        /// scanned first).
         /// </summary>
         public static async Task RegisterCompositeDevicesAsync(IEnumerable<WDevice> devices)
         {
@@ -74,6 +75,7 @@ namespace Wpf_SelvaVio
                     await CompositeDeviceManager.RegisterEthParentAsync((ICompositeParentDevice)device, SocketId(connData));
             }
 
+            await CompositeDeviceManager.ScanUsbAsync();
             foreach (WDevice device in list.Where(d => d is ICompositeChildDevice child && child.ParentDevice == null))
             {
                 ConnectionData connData = WDevice.GetIConnection(device)?.ConnectionData;
