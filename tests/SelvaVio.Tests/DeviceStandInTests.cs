@@ -232,6 +232,40 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
+        /// An MTK952_PLUS show's row joining its unit (Join): the join's read ends before the row's
+        /// connect starts its Self browse, as for a row connecting a unit discovery read, so the
+        /// unit is read whole (transmitter names, tuned frequencies, presets).
+        /// </summary>
+        [Fact]
+        public void ShowMtk952_JoiningItsUnit_ReadsItWhole()
+        {
+            using (var standIn = new StandIn("MTK952_PLUS", 0, null))
+            {
+                var showDevice = new MTK952 { DeviceModel = WDevice.Device.MTK952_PLUS };
+                showDevice.Serial.Value = "STANDIN952";
+                showDevice.ConnectionData = new ConnectionData(((IDeviceConnection)Discover(standIn)).ConnectionData);
+                var browsed = new ManualResetEventSlim();
+                showDevice.BrowseCompleted += (s, e) => browsed.Set();
+                Assert.True(showDevice.Connect(showDevice.ConnectionData));
+                try
+                {
+                    showDevice.Browse(WDevice.BrowsingMode.CompleteReadOnly, showDevice.ConnectionData.Psw);
+                    Assert.True(browsed.Wait(TimeoutMs));
+                    browsed.Reset();
+                    showDevice.Browse(WDevice.BrowsingMode.Self, showDevice.ConnectionData.Psw);
+                    Assert.True(browsed.Wait(TimeoutMs));
+                    var tx2 = showDevice.GetTransmitter(FSProc.TX.TX1);
+                    Assert.True(tx2.Name.Value == "TX2" && tx2.TunedFreq.FreqHz == 470100000);
+                    Assert.Equal("PRESET 1", ((FSProc)showDevice.MainProcessor).PresetMgr.DefaultPrs[0].Header.Name.Value);
+                }
+                finally
+                {
+                    showDevice.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
         /// ActivityMgr's frequency load browses a unit its grid row has connected and browsed
         /// (BrowseDevice, ChMemAccess): the second browse reads no bootloader version and ends on
         /// WHO, read last.

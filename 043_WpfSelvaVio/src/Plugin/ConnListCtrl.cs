@@ -327,8 +327,8 @@ namespace Wpf_SelvaVio.Plugin
 
         /// <summary>
         /// A row built without a unit (from a show) joins the unit discovery found with its model
-        /// and serial: the row's device takes the unit's link, connects, showing the tiles the show
-        /// had, and reads the unit.
+        /// and serial: the row's device takes the unit's link and reads the unit, then connects,
+        /// showing the tiles the show had, as a discovered row connects a unit discovery read.
         /// </summary>
         public void Join(WDevice unit)
         {
@@ -338,9 +338,12 @@ namespace Wpf_SelvaVio.Plugin
                 return;
             connection.ConnectionData = new ConnectionData(unitLink);
             Offline = false;
-            Connect(false, false);
-            if (Connected)
-                connection.Browse(WDevice.BrowsingMode.CompleteReadOnly, unitLink.Psw);
+            if (!connection.Connect(connection.ConnectionData))
+                return;
+            System.EventHandler read = null;
+            read = (s, e) => { connection.BrowseCompleted -= read; Dispatcher.BeginInvoke(new Action(() => Connect(false, false))); };
+            connection.BrowseCompleted += read;
+            connection.Browse(WDevice.BrowsingMode.CompleteReadOnly, unitLink.Psw);
         }
 
         #endregion
