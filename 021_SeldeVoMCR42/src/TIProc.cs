@@ -62,7 +62,7 @@ namespace SeldeVo.MCR42
         public bool IsBaseOutConfigSupported => DeviceConfig.Base != Base.Error;
 
         public TIProc(WDevice device)
-            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1 }, new List<DeviceMemory>(), WDevice.Endianness.Big, WDevice.Device.MCR42)
+            : base(device, ConnectionData.ApplicationProtocol.NETv2, new byte[] { 0, 1 }, new List<DeviceMemory>(), WDevice.Endianness.Big, WDevice.Device.MCR42, new List<WDevice.Device> { WDevice.Device.MCR42, WDevice.Device.MCR4206 })
         {
             Receivers.Add(new RfRx(this, _ad[0]));
             Receivers.Add(new RfRx(this, _ad[1]));

@@ -104,5 +104,18 @@ namespace SelvaVio.Tests
             Assert.Equal("MIC range not supported", ex.Message);
             Assert.Empty(transport.Sent);
         }
+
+        [Fact]
+        public void Mcr4206Id_IsASupportedModel()
+        {
+            var (device, proc, transport) = NewDevice();
+            var errors = new List<Msg.ParseError>();
+            proc.ErrorResponse += (s, e) => errors.Add(e.ParseError);
+
+            // model (7 characters), option, hardware class and revision, region
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.ID, System.Text.Encoding.ASCII.GetBytes("MCR4206A\u0001\u0001Eu"))));
+            Assert.Equal(SeldeVo.WDevice.Device.MCR4206, device.DeviceModel);
+            Assert.Empty(errors);
+        }
     }
 }
