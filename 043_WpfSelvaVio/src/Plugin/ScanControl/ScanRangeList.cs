@@ -26,7 +26,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         /// </summary>
         public bool SetRangeScan(double start, double stop, int index, bool checkedonly)
         {
-            if (index < 0 || index >= Count || start >= stop || (checkedonly && !_isChosen(this[index])))
+            if (index < 0 || index >= Count || Math.Max(start, this[index].MinHz) >= Math.Min(stop, this[index].MaxHz) || (checkedonly && !_isChosen(this[index])))
                 return false;
             this[index].SetSpan(start, stop);
             return true;
