@@ -5,6 +5,8 @@ using Norberio.Protocol;
 using Norberio.Transport;
 using SeldeVo;
 using SeldeVo.MPR52Eng;
+using Wpf_SelvaVio.Plugin;
+using Wpf_SelvaVio.Plugin.ScanControl;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -189,6 +191,26 @@ namespace SelvaVio.Tests
             Assert.Equal(NETv2Msg.Cmd.ACT_CODE, sent.Command);
             Assert.Equal(0, sent.Header.Dest);
             Assert.Equal(new byte[] { (byte)NETv2Msg.SubCmd.ACT_CODE_SET, 0x12, 0x34, 0xAB }, sent.Payload);
+        }
+
+        /// <summary>
+        /// Over Ethernet the unit sends no status unless auto status is on: the scan window's start
+        /// through the MPR52Eng scan plug-in switches it on besides the scan command.
+        /// </summary>
+        [Fact]
+        public void ScanStartOverEthernet_SwitchesAutoStatusOn()
+        {
+            var device = new MPR52Eng { ConnectionData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet } };
+            var transport = new CapturingTransport();
+            device.MainProcessor.Sender = new Sender(transport);
+            var plugin = (PluginScanBase)PluginMgr.GetScanControlInterface(WDevice.Device.MPR52Eng);
+            RemoteScan scan = plugin.CreateRemoteScan(device, 470000000, 790000000, action => action());
+            scan.SelectAll(true);
+
+            scan.Start();
+
+            Assert.Contains(transport.Sent, sent => sent.Command == NETv2Msg.Cmd.SCAN);
+            Assert.Contains(transport.Sent, sent => sent.Command == NETv2Msg.Cmd.AUTOSTATUS && sent.Payload[0] == 1);
         }
     }
 }

@@ -160,8 +160,8 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
                 range.Channel.SendCmd_StartRemoteScan(range.SelMinHz, range.SelMaxHz, range.StepHz, SCAN_TIMEOUT, FilterBw);
             }
             IsScanRunning = true;
-            if (_scanDevice.IsAutoStatusRequired && _device.MainProcessor is ILiveControl live)
-                live.SendCmd_WriteAutoStatus(true, AUTOSTATUS_PERIOD_MS);
+            if (_scanDevice.IsAutoStatusRequired)
+                WriteAutoStatus(true, AUTOSTATUS_PERIOD_MS);
             if (_readStatus != null)
                 _pollTimer = new Timer(s => { if (IsScanRunning) _readStatus(); }, null, STATUS_POLL_MS, STATUS_POLL_MS);
         }
@@ -175,8 +175,19 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
             _pollTimer = null;
             foreach (Range range in ClickedRanges())
                 range.Channel.SendCmd_StopRemoteScan();
-            if (_scanDevice.IsAutoStatusRequired && _device.MainProcessor is ILiveControl live)
-                live.SendCmd_WriteAutoStatus(false, 0);
+            if (_scanDevice.IsAutoStatusRequired)
+                WriteAutoStatus(false, 0);
+        }
+
+        /// <summary>
+        /// Switches the auto status through the processor's own member: ILiveControl's, or that of the
+        /// MPR30Eng and MPR52Eng processors, which declare no ILiveControl.
+        /// </summary>
+        private void WriteAutoStatus(bool enabled, int ms)
+        {
+            (_device.MainProcessor as ILiveControl)?.SendCmd_WriteAutoStatus(enabled, ms);
+            (_device.MainProcessor as SeldeVo.MPR30Eng.TIProc)?.SendCmd_WriteAutoStatus(enabled, ms);
+            (_device.MainProcessor as SeldeVo.MPR52Eng.TIProc)?.SendCmd_WriteAutoStatus(enabled, ms);
         }
 
         public void StopAfterEveryScan(bool stop)
