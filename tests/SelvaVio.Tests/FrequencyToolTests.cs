@@ -106,8 +106,8 @@ namespace SelvaVio.Tests
 
         /// <summary>
         /// The scan window's path: the scan plug-in of the MCR42 (the plug-in base) scans the
-        /// stand-in's first receiver over 470-471 MHz in 250 kHz steps; its readings fill the range's
-        /// data series, a finished sweep the last-sweep series.
+        /// stand-in's first receiver over 470-471 MHz in 250 kHz steps; its readings (dBm) fill the
+        /// range's data series in dBuV, a finished sweep the last-sweep series.
         /// </summary>
         [Fact]
         public void Mcr42Scan_ThroughThePluginBase_FillsTheDataSeries()
@@ -132,8 +132,8 @@ namespace SelvaVio.Tests
                     scan.Stop();
 
                     Assert.Equal(new[] { 470.0, 470.25, 470.5, 470.75, 471.0 }, lastSweep.XValues.ToArray());
-                    Assert.All(lastSweep.YValues.ToArray(), level => Assert.Equal(-60, level));
-                    Assert.Equal(-62, scan.GetDataMin(0));
+                    Assert.All(lastSweep.YValues.ToArray(), level => Assert.Equal(47, level));
+                    Assert.Equal(45, scan.GetDataMin(0));
                 }
                 finally
                 {

@@ -18,7 +18,7 @@ namespace Wpf_SelvaVio.Intermodulation
         /// <summary>
         /// 0 dBm on 50 ohm is 107 dBuV.
         /// </summary>
-        private const double DBM_TO_DBUV = 107.0;
+        internal const double DBM_TO_DBUV = 107.0;
 
         public static double dBuV2dBm(double dBuV) { return dBuV - DBM_TO_DBUV; }
         public static double dBm2dBuV(double dBm) { return dBm + DBM_TO_DBUV; }

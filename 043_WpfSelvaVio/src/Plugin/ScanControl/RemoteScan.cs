@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Abt.Controls.SciChart.Model.DataSeries;
 using SeldeVo;
+using Wpf_SelvaVio.Intermodulation;
 
 namespace Wpf_SelvaVio.Plugin.ScanControl
 {
@@ -13,8 +14,10 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
     /// channel (IRemoteScanChannel) of its main processor (IRemoteScanDevice), within the device's
     /// scan ranges and the scan window's limits. A range is clicked to be scanned and selected to
     /// take the range settings. The channels' scan readings fill each range's data series, which the
-    /// scan window draws. Frequencies are in Hz, the series' X values in MHz. The panel of the scan
-    /// window (ScanControl) shows it.
+    /// scan window draws. Frequencies are in Hz, the series' X values in MHz; the channels' levels,
+    /// in dBm, go into the series in dBuV, as the scan window holds them (InterModulationData's
+    /// dBm2dBuV offset, taken as its constant so that the class, which holds WPF types, is not loaded).
+    /// The panel of the scan window (ScanControl) shows it.
     /// </summary>
     public class RemoteScan
     {
@@ -227,7 +230,7 @@ namespace Wpf_SelvaVio.Plugin.ScanControl
         {
             if (!IsScanRunning || !range.Clicked || freqHz == range.LastFreqHz)
                 return;
-            if (!range.AddReading(freqHz, rssA, rssB, _stopAfterEveryScan))
+            if (!range.AddReading(freqHz, rssA + InterModulationData.DBM_TO_DBUV, rssB + InterModulationData.DBM_TO_DBUV, _stopAfterEveryScan))
                 Stop();
         }
 
