@@ -45,7 +45,7 @@ namespace Wpf_SelvaVio.Intermodulation
             foreach (Modulation modulation in Enum.GetValues(typeof(Modulation)))
                 if (modulation != Modulation.NONE)
                     ChannelModulationItems.Add(new ModulationItem(modulation, modulation.ToString()));
-            foreach (DeviceConstraint profile in Enum.GetValues(typeof(DeviceConstraint)))
+            foreach (DeviceConstraint profile in Enum.GetValues(typeof(DeviceConstraint)).Cast<DeviceConstraint>().OrderBy(p => p))
                 DeviceProfileItems.Add(GetDeviceProfileName(profile));
             foreach (ScanYAxis axis in Enum.GetValues(typeof(ScanYAxis)))
                 ScanYAxisItems.Add(axis.ToString());
