@@ -108,12 +108,13 @@ namespace SelvaVio.Tests
 
             Assert.Equal(6, calc.SolutionsGroupSize);
             Assert.Equal(12, calc.Solutions.Count);
-            foreach (var group in calc.Solutions.GroupBy(s => s.GroupIndex))
+            // Each MCR54 is assigned the next 6 (IntermodulationMainWndViewModel.AutomaticAssignFrequencies): one group.
+            for (int g = 0; g < 2; g++)
             {
-                Assert.Equal(6, group.Count());
+                var group = calc.Solutions.Skip(g * 6).Take(6).ToList();
+                Assert.All(group, s => Assert.Equal(g, s.GroupIndex));
                 Assert.True(group.Max(s => s.Frequency) - group.Min(s => s.Frequency) <= 32000000);
             }
-            Assert.Equal(new[] { 0, 1 }, calc.Solutions.Select(s => s.GroupIndex).Distinct().OrderBy(g => g));
             foreach (FrequencySolution s in calc.Solutions)
                 interm.AddSolution(s.Frequency / 1000.0);
             Assert.All(interm.CalcConflicts2(), x => Assert.Empty(x.Value));

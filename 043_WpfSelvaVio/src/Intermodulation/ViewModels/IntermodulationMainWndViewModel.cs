@@ -163,7 +163,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 
         /// <summary>
         /// Hands the solutions to the devices in list order (each device takes as many as it has
-        /// channels); the MCR54 profile gives every device the first `count` solutions.
+        /// channels); the MCR54 profile gives each device the next `count` solutions, one group.
         /// </summary>
         public void AutomaticAssignFrequencies(DeviceConstraint profile, List<SolutionViewModel> solutions, int count)
         {
@@ -174,7 +174,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                 if (profile == DeviceConstraint.MCR54_32MHz)
                 {
                     int start = 0;
-                    device.AssignFrequencies(frequencies.Take(count).ToList(), ref start);
+                    device.AssignFrequencies(frequencies.Skip(index++ * count).Take(count).ToList(), ref start);
                 }
                 else
                 {
