@@ -360,8 +360,8 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
         }
 
         /// <summary>
-        /// Each accepted device is connected at once. When its port is already open, Connect goes
-        /// straight on into Run. A null device, or for LoadConfig a missing file, is reported
+        /// Each accepted device is connected at once. When its port is already open, Connect
+        /// queues Run for after Start. A null device, or for LoadConfig a missing file, is reported
         /// through OnError and skipped, and LoadConfig needs d.FileData to be set. If no device is
         /// accepted, Done is raised at once.
         /// </summary>
@@ -1870,7 +1870,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                 {
                     data.DisconnectOnDone = false;
                     data.State = State.Connected;
-                    Run(device, data);
+                    Dispatcher.BeginInvoke((Action)(() => Run(device, data)));
                 }
             }
             else

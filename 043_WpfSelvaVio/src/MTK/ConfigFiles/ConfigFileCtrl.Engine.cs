@@ -356,7 +356,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
             {
                 data.DisconnectOnDone = false;
                 data.State = State.Connected;
-                Run(device, data);
+                Dispatcher.BeginInvoke((Action)(() => Run(device, data)));
             }
         }
 
