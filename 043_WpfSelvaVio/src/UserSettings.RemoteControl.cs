@@ -34,10 +34,12 @@ namespace Wpf_SelvaVio
 
         /// <summary>
         /// The mode a unit's page gives for control: the one asking for the password when a password
-        /// is required.
+        /// is required; monitoring only while control is not enabled.
         /// </summary>
         public MasterControlAllowedMode GetControlMode()
         {
+            if (!IsControlEnabled)
+                return MasterControlAllowedMode.Monitoring;
             return IsPasswordRequired ? MasterControlAllowedMode.MonitoringControlPswReq : MasterControlAllowedMode.MonitoringControl;
         }
 

@@ -238,6 +238,33 @@ namespace SelvaVio.Tests
             }
         }
 
+        /// <summary>
+        /// Control not enabled in the options: the mode a unit's remote page gives is monitoring, and
+        /// the right password gives no control.
+        /// </summary>
+        [Fact]
+        public void ControlNotEnabledBySettings_TheRightPasswordOnlyMonitors()
+        {
+            var settings = new Wpf_SelvaVio.RemoteControlData { IsControlEnabled = false, Password = "secret" };
+            settings.ApplyTo(RemoteServer.Instance);
+            var master = new RemotableTestDevice("RC00000007") { MasterControlMode = settings.GetControlMode() };
+            var slave = new RemotableTestDevice("RC00000007") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToServer(Local, Local));
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "secret").Result);
+                Assert.False(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
+                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+                RemoteServer.Instance.IsRemoteControlPasswordRequired = false;
+            }
+        }
+
         [Fact]
         public void DeviceWithoutAllowedMode_IsNotOffered()
         {

@@ -40,6 +40,7 @@ namespace Wpf_SelvaVio.Plugin.Remote
         {
             SetValue(chkEnableRemoteMonitor, _remotableDevice.MasterControlMode != MasterControlAllowedMode.None);
             SetValue(chkEnableRemoteControl, IsRemoteControlEnabled());
+            chkEnableRemoteControl.IsEnabled = UserSettings.Instance.RemoteControl.IsControlEnabled;
         }
 
         protected override void EvidenceChanges()
