@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using Norberio.EmberPlusServer;
@@ -35,7 +36,7 @@ namespace Wpf_SelvaVio
         {
             try
             {
-                UserSettings.Instance.EmberPlusData.ApplyTo(EmberPlusServer.Instance);
+                UserSettings.Instance.EmberPlusData.ApplyTo(EmberPlusServer.Instance, DevicesManager.Instance.DiscoveredDevices.Items.Concat(DevicesManager.Instance.ActiveDevices.Items).Select(d => d.Device));
             }
             catch (Exception ex)
             {

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using Norberio.EmberPlusServer;
+using SeldeVo;
 
 namespace Wpf_SelvaVio
 {
@@ -18,12 +21,18 @@ namespace Wpf_SelvaVio
         public bool IsProviderEnabled { get; set; }
 
         /// <summary>
-        /// Starts the program's Ember+ provider when it is enabled, stops it when not.
+        /// Starts the program's Ember+ provider when it is enabled, and attaches the units whose
+        /// EMBER+ page asks for it (AttchRequired, also when applied while it was off); stops it
+        /// when not.
         /// </summary>
-        public void ApplyTo(EmberPlusServer server)
+        public void ApplyTo(EmberPlusServer server, IEnumerable<WDevice> units)
         {
             if (IsProviderEnabled)
+            {
                 server.StartServer();
+                foreach (var device in units.OfType<IEmberPlusDevice>().Where(d => d.AttchRequired))
+                    device.AttachToProvider();
+            }
             else
                 server.StopServer();
         }

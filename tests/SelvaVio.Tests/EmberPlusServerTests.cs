@@ -146,7 +146,7 @@ namespace SelvaVio.Tests
                 DeviceStandInTests.ConnectMtk952(device);
                 try
                 {
-                    settings.ApplyTo(EmberPlusServer.Instance);
+                    settings.ApplyTo(EmberPlusServer.Instance, new[] { device });
                     device.AttachToProvider();
                     var provider = (EmberPlusProvider)typeof(EmberPlusServer).GetField("_provider", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(EmberPlusServer.Instance);
                     string dn = device.DeviceModel.ToString(), path = $"{dn}_001_root/{dn}_001_TX_1_001/{dn}_001_tx_name_001";
@@ -157,9 +157,37 @@ namespace SelvaVio.Tests
                     DeviceStandInTests.WaitFor(() => device.GetTransmitter(FSProc.TX.TX1).Name.Value == "STAGE");
 
                     settings.IsProviderEnabled = false;
-                    settings.ApplyTo(EmberPlusServer.Instance);
+                    settings.ApplyTo(EmberPlusServer.Instance, new[] { device });
                     Assert.False(EmberPlusServer.Instance.IsRunning);
                     Assert.False(EmberPlusServer.Instance.IsDeviceAttached(device));
+                }
+                finally
+                {
+                    EmberPlusServer.Instance.StopServer();
+                    device.Disconnect();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A unit of the program whose EMBER+ page was applied while the provider was off is
+        /// attached once the settings start the provider (the main window hands it its units).
+        /// </summary>
+        [Fact]
+        public void Mtk952AppliedWhileTheProviderWasOff_IsServedOnceTheSettingsStartIt()
+        {
+            using (var standIn = new DeviceStandIn.StandIn("MTK952_PLUS", 0, null))
+            {
+                var device = (SeldeVo.MTK952.MTK952)DeviceStandInTests.Discover(standIn);
+                DeviceStandInTests.ConnectMtk952(device);
+                try
+                {
+                    device.AttachToProvider();
+                    Assert.False(EmberPlusServer.Instance.IsDeviceAttached(device));
+
+                    new Wpf_SelvaVio.EmberPlusData { IsProviderEnabled = true }.ApplyTo(EmberPlusServer.Instance, new[] { device });
+
+                    Assert.True(EmberPlusServer.Instance.IsDeviceAttached(device));
                 }
                 finally
                 {
