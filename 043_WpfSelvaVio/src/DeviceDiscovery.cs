@@ -59,23 +59,25 @@ namespace Wpf_SelvaVio
         }
 
         /// <summary>
-        /// The CheckingCompositeDevices stage: registers the composite parents among the devices
-        /// (LBC61, MRK16) that are not registered yet by their network socket, then joins each child
-        /// unit that has no parent yet (MTP61, MCR54 Dual): on the network by its socket (its port
-        /// follows its parent's), on a serial port by the USB hub the port hangs off (the hubs are
-        /// scanned first).
+        /// The CheckingCompositeDevices stage: scans the USB hubs, registers the composite parents
+        /// among the devices (LBC61, MRK16) that are not registered yet, by their network socket or
+        /// by the USB device their serial port belongs to, then joins each child unit that has no
+        /// parent yet (MTP61, MCR54 Dual): on the network by its socket (its port follows its
+        /// parent's), on a serial port by the USB hub the port hangs off.
         /// </summary>
         public static async Task RegisterCompositeDevicesAsync(IEnumerable<WDevice> devices)
         {
             List<WDevice> list = devices.ToList();
+            await CompositeDeviceManager.ScanUsbAsync();
             foreach (WDevice device in list.Where(d => d is ICompositeParentDevice parent && string.IsNullOrEmpty(parent.CompositeParentDeviceID)))
             {
                 ConnectionData connData = WDevice.GetIConnection(device)?.ConnectionData;
                 if (connData?.LogicalPort == ConnectionData.LogicPort.Ethernet)
                     await CompositeDeviceManager.RegisterEthParentAsync((ICompositeParentDevice)device, SocketId(connData));
+                else if (connData?.PhysicalPort == ConnectionData.PhyPort.Serial)
+                    await CompositeDeviceManager.RegisterUsbParentAsync((ICompositeParentDevice)device, (await DeviceHelpers.GetDeviceIDFromCOMPortNameAsync(connData.Serial.Name))?.ParentDeviceId);
             }
 
-            await CompositeDeviceManager.ScanUsbAsync();
             foreach (WDevice device in list.Where(d => d is ICompositeChildDevice child && child.ParentDevice == null))
             {
                 ConnectionData connData = WDevice.GetIConnection(device)?.ConnectionData;
