@@ -78,33 +78,6 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
-        /// Set ranges of 800-850 MHz on the 470-790 MHz unit: the span, wholly outside its band, is
-        /// refused as a reversed one is, and the range keeps its span.
-        /// </summary>
-        [Fact]
-        public void Mcr42ScanSpan_OutsideTheUnitsBand_IsRefused()
-        {
-            using (var standIn = new StandIn("MCR42", 0, null))
-            {
-                var device = DeviceStandInTests.ConnectMcr42(standIn);
-                try
-                {
-                    DeviceStandInTests.WaitFor(() => ((IRemoteScanDevice)device.MainProcessor).RemoteScanRanges.Count > 0);
-                    var plugin = (PluginScanBase)PluginMgr.GetScanControlInterface(WDevice.Device.MCR42);
-                    RemoteScan scan = plugin.CreateRemoteScan(device, 170000000, 1200000000, action => action());
-                    scan.Ranges[0].Clicked = true;
-
-                    Assert.False(scan.SetRangeScan(800000000, 850000000, 0, false));
-                    Assert.Equal(790000000, scan.GetSelMaxFreq(0));
-                }
-                finally
-                {
-                    device.Disconnect();
-                }
-            }
-        }
-
-        /// <summary>
         /// The scan window's path: the scan plug-in of the MCR42 (the plug-in base) scans the
         /// stand-in's first receiver over 470-471 MHz in 250 kHz steps; its readings (dBm) fill the
         /// range's data series in dBuV, a finished sweep the last-sweep series.
@@ -123,6 +96,9 @@ namespace SelvaVio.Tests
                     Assert.Equal(2, scan.GetNum());
                     Assert.Equal(790000000, scan.GetMaxFreq(0));
                     scan.Ranges[0].Clicked = true;
+                    // A span wholly outside the band is refused as a reversed one; the range keeps its span.
+                    Assert.False(scan.SetRangeScan(800000000, 850000000, 0, false));
+                    Assert.Equal(790000000, scan.GetSelMaxFreq(0));
                     Assert.True(scan.SetRangeScan(470000000, 471000000, 0, true));
                     Assert.True(scan.SetSelStepFreq(0, 250000));
 
