@@ -1037,9 +1037,9 @@ namespace Norberio.Discovery
                 if (deviceConnection is WRack)
                 {
                     ((WRack)deviceConnection).RackBuilt += OnRackBuilded;
-                    // Every rack adds to _racksBuilding. The count only drops in OnRackFounded, so
-                    // a rack that never reaches a complete read keeps timeouts and net-search ends
-                    // from reaching CheckCompletion.
+                    // Every rack adds to _racksBuilding. The count drops in OnRackFounded, on a
+                    // rack timeout or when a rack runs its bootloader; while it is above zero,
+                    // timeouts and net-search ends do not reach CheckCompletion.
                     _racksBuilding++;
                 }
 
@@ -1215,9 +1215,10 @@ namespace Norberio.Discovery
                 {
                     if (DevicesToAvoid.Contains(dev.DeviceModel))
                     {
-                        // This path does not remove the probe from _browsingDevices, so completion
-                        // still waits on it.
+                        // The probe also leaves _browsingDevices, so completion does not wait on
+                        // it.
                         _lstPortOpened.Remove(((SeldeVo.IDeviceConnection)dev).ConnectionData.UniqueId);
+                        RemoveBrowsingDevice((IDeviceConnection)dev);
                         CheckCompletion();
                         return;
                     }
@@ -1357,8 +1358,14 @@ namespace Norberio.Discovery
                 _lstPortOpened.Remove(device.ConnectionData.UniqueId);
                 RemoveBrowsingDevice(device);
 
+                if (device is WRack)
+                {
+                    ((WRack)device).RackBuilt -= OnRackBuilded;
+                    _racksBuilding--;
+                }
+
                 // While racks are still building, a timeout does not end the search; the last
-                // OnRackFounded runs the check instead.
+                // rack to finish runs the check instead.
                 if (_racksBuilding == 0)
                 {
                     CheckCompletion();
@@ -1375,8 +1382,8 @@ namespace Norberio.Discovery
                 switch (r.BrowseData.Mode)
                 {
                     // A status read is the first pass of a rack. A full read follows only when no
-                    // device in the rack runs its bootloader; otherwise the rack stays as it is
-                    // and is never reported.
+                    // device in the rack runs its bootloader; otherwise the rack is disconnected
+                    // and never reported.
                     case WDevice.BrowsingMode.StatusRead:
                         bool inBootloader = false;
                         foreach (WDevice device in r.Devices)
@@ -1390,6 +1397,15 @@ namespace Norberio.Discovery
 
                         if (inBootloader)
                         {
+                            r.Timeout -= OnDeviceCommTimeout;
+                            r.RackBuilt -= OnRackBuilded;
+                            r.Disconnect();
+                            _lstPortOpened.Remove(r.ConnectionData.UniqueId);
+                            RemoveBrowsingDevice(r);
+                            if (--_racksBuilding == 0)
+                            {
+                                CheckCompletion();
+                            }
                             break;
                         }
 
