@@ -761,9 +761,13 @@ namespace Norberio.Discovery
                         // The timer is stopped while the port details are queried, so the query
                         // time is not counted against the search timeout. The timer then restarts
                         // with its full interval.
+                        bool timerWasOn = _timer.Enabled;
                         _timer.Stop();
                         _comports = COMPortInfo.GetCOMPortsInfo();
-                        _timer.Start();
+                        if (timerWasOn)
+                        {
+                            _timer.Start();
+                        }
                     }
                 }
             }
@@ -1846,12 +1850,13 @@ namespace Norberio.Discovery
                 }
                 if (done || Timeout)
                 {
+                    var found = new ObservableCollection<WDevice>(_lstFoundDevices);
                     _lstFoundDevices.Clear();
                     Cancel();
                     if (DiscoveryCompleted != null)
                     {
-                        Result resul = _lstFoundDevices.Count > 0 ? Result.Completed : Result.Timeout;
-                        DiscoveryCompleted(this, new DiscoveryCompletedEventArgs(resul, _lstFoundDevices));
+                        Result resul = found.Count > 0 ? Result.Completed : Result.Timeout;
+                        DiscoveryCompleted(this, new DiscoveryCompletedEventArgs(resul, found));
                     }
                 }
             }
@@ -1862,12 +1867,13 @@ namespace Norberio.Discovery
                 // always learns that a timed-out search has ended.
                 if (Timeout)
                 {
+                    var found = new ObservableCollection<WDevice>(_lstFoundDevices);
                     _lstFoundDevices.Clear();
                     Cancel();
                     if (DiscoveryCompleted != null)
                     {
-                        Result resul = _lstFoundDevices.Count > 0 ? Result.Completed : Result.Timeout;
-                        DiscoveryCompleted(this, new DiscoveryCompletedEventArgs(resul, _lstFoundDevices));
+                        Result resul = found.Count > 0 ? Result.Completed : Result.Timeout;
+                        DiscoveryCompleted(this, new DiscoveryCompletedEventArgs(resul, found));
                     }
                 }
             }
