@@ -58,15 +58,14 @@ namespace Norberio.Discovery
         }
         private bool HandleRxNetv1Msg(NETv1Msg msg)
         {
-            // A reply is acted on only if the base processor accepts it first.
+            // Each reply reaches the base processor once; an open reply is followed by the ID
+            // read even when the base does not accept it.
             bool r = base.HandleRxMsg(msg);
-            if (r == true)
             {
                 NETv1Msg.Cmd command = msg.Header.Command;
                 switch (command)
                 {
                     case NETv1Msg.Cmd.ID_RD:
-                        r = base.HandleRxMsg(msg);
                         if (r)
                         {
                             this.OnBrowseCompleted();
