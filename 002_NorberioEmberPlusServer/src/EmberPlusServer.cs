@@ -236,7 +236,9 @@ namespace Norberio.EmberPlusServer
                 if (p is Element e)
                 {
                     // Forwards a remotely written value to the device that owns the parameter.
-                    foreach (var d in Instance._devices)
+                    List<KeyValuePair<IEmberPlusDevice, DeviceSubscriptionData>> devices;
+                    lock (Instance._lock) { devices = Instance._devices.ToList(); }
+                    foreach (var d in devices)
                     {
                         // Channel index is the position in Children.Values, not the dictionary
                         // key, so it matches the channel number only when keys were added in order
