@@ -1591,7 +1591,7 @@ namespace SeldeVo.MFLC
                         this.Wavelength = (Int32)BitConverter.ToInt16(data, (int)(index + 8 + 2));
                         // Only the low two bits of the high byte are kept for the half band. The
                         // top two bits of the last byte are read separately as the direction.
-                        Byte[] raw = new Byte[2] { data[index + 8 + 4], (Byte)(data[index + 8 + 5] & 0x03FF) };
+                        Byte[] raw = new Byte[2] { data[index + 8 + 4], (Byte)(data[index + 8 + 5] & 0x03) };
                         if (WDevice.NeedArrayReverse(_endianness))
                         {
                             Array.Reverse(raw, 0, 2);
