@@ -130,6 +130,7 @@ namespace SeldeVo.MRK920
 
 			// Take first device component and process upgrade.
 			_upgProcIndex = 0;
+			IsRunning = true;
 			// Receivers are upgraded first, the main processor last; each next step is started
 			// from OnProcUpgradeDone.
 			UpgradeProcessor(_upgData[_upgProcIndex].Processor, _upgData[_upgProcIndex].File);
@@ -201,6 +202,7 @@ namespace SeldeVo.MRK920
 
 		private void OnDone(ActivityResultCode code, string msg)
 		{
+			IsRunning = false;
 			if (Done != null)
 				Done(this, new ActivityDoneEventArgs(code, msg));
 		}
