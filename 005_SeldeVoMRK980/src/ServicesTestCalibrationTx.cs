@@ -172,11 +172,11 @@ namespace SeldeVo.MRK980
         internal void SetTestStoppedFromPayload(byte[] data, int index)
         {
             // An empty payload is reported as a cancelled test.
-            if (data.Length > 0)
+            if (data.Length > index)
             {
                 // In case of cancelled test: device seems to have test running id set to cancelled test id
                 // In case of done test: device seems to have test running id set to test to done
-                FireTestStopped(RunningTest, (ServiceTestResult)data[0]);
+                FireTestStopped(RunningTest, (ServiceTestResult)data[index]);
             }
             else
             {
