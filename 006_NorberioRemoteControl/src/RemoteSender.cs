@@ -47,8 +47,10 @@ namespace Norberio.RemoteControl
                     // The proxy may not be a communication object; in that case the state check is
                     // skipped and the call is attempted.
                     ICommunicationObject commObj = _remoteServer as ICommunicationObject;
-                    // A channel that is not Opened drops the message silently without faulting the
-                    // sender, so it can still recover.
+                    // A Faulted channel faults the sender; any other channel that is not Opened drops
+                    // the message silently without faulting the sender, so it can still recover.
+                    if (commObj != null && commObj.State == CommunicationState.Faulted)
+                        throw new CommunicationObjectFaultedException("The remote channel is faulted.");
                     if (commObj != null && commObj.State != CommunicationState.Opened)
                         return;
 
