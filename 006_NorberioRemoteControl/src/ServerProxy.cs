@@ -206,6 +206,7 @@ namespace Norberio.RemoteControl
                             remoteIp);
 
             DisconnectFromService(remoteIp);
+            _servers.TryRemove(remoteIp, out var temp);
             ConnectToServer(localIp, remoteIp);
         }
 
