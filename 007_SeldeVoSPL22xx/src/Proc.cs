@@ -129,7 +129,7 @@ namespace SeldeVo.SPL22xx
                 }
             );
             alarms.Add(
-                208,
+                204,
                 new Alarm
                 {
                     Code = 0xCC, //204
@@ -137,7 +137,7 @@ namespace SeldeVo.SPL22xx
                 }
             );
             alarms.Add(
-                209,
+                205,
                 new Alarm
                 {
                     Code = 0xCD, //205
@@ -145,7 +145,7 @@ namespace SeldeVo.SPL22xx
                 }
             );
             alarms.Add(
-                210,
+                206,
                 new Alarm
                 {
                     Code = 0xCE, //206
@@ -153,7 +153,7 @@ namespace SeldeVo.SPL22xx
                 }
             );
             alarms.Add(
-                211,
+                207,
                 new Alarm
                 {
                     Code = 0xCF, //207
@@ -599,15 +599,17 @@ namespace SeldeVo.SPL22xx
                                 byte InputId = msg.Payload[2];
                                 PLDevice.Type deviceType = (PLDevice.Type)msg.Payload[3];
                                 
-                                // Bytes 4 to 7 hold the bus id; they are reversed in place first
+                                // Bytes 4 to 7 hold the bus id; a copy of them is reversed first
                                 // when the device byte order differs from the host, so
                                 // BitConverter reads the right value.
+                                byte[] busIdBytes = new byte[4];
+                                Array.Copy(msg.Payload, 4, busIdBytes, 0, 4);
                                 if (WDevice.NeedArrayReverse(this._endianness))
                                 {
-                                    Array.Reverse(msg.Payload, 4, 4);
+                                    Array.Reverse(busIdBytes);
                                 }
                                 
-                                uint busId = BitConverter.ToUInt32(msg.Payload, 4);
+                                uint busId = BitConverter.ToUInt32(busIdBytes, 0);
                                 
                                 PLDevice dev;
                                 switch (deviceType)
