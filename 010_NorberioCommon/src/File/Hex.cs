@@ -108,9 +108,9 @@ namespace Norberio.Common.File
 
 					this._checksum = CalculateChecksum();
 
-					// The ushort cast drops the upper address bits, so a record that was shifted
-					// by an extended linear offset loses them.
-					ushort addr = (ushort)(this._loadOffset + this._dataLen);
+					// The full address is kept, so a record that was shifted by an extended
+					// linear offset keeps its upper bits.
+					uint addr = (uint)(this._loadOffset + this._dataLen);
 					return new Record((byte)remSize, addr, _type, remData);
 				}
 				return null;
@@ -253,12 +253,19 @@ namespace Norberio.Common.File
 			StreamWriter writer = new StreamWriter(fileName, false);
 			try
 			{
+				uint upper = 0;
 				for (int i = 0; i < Records.Count; i++)
 				{
 					var record = (Records[i] as Record);
-					// LoadOffset is written in X4 format, so a value above 0xFFFF produces more
-					// than four hex digits and the line is no longer valid HEX.
-					var line = $":{record.DataLen:X2}{record.LoadOffset:X4}{(int)record.RecordType:X2}";
+					if ((record.LoadOffset >> 16) != upper)
+					{
+						upper = record.LoadOffset >> 16;
+						byte extChecksum = (byte)(0x100 - ((6 + (upper >> 8) + (upper & 0xFF)) & 0xFF));
+						writer.WriteLine($":02000004{upper:X4}{extChecksum:X2}");
+					}
+					// The upper address bits go into an extended linear address record, and
+					// only the low 16 bits of LoadOffset are written in X4 format.
+					var line = $":{record.DataLen:X2}{(record.LoadOffset & 0xFFFF):X4}{(int)record.RecordType:X2}";
 					for(int j=0; j < record.DataLen; j++)
 					{
 						line+= $"{record.Data[j]:X2}";
