@@ -25,11 +25,13 @@ namespace Norberio.Common.File
 			public Record(byte len, uint loadOffset, Type type, byte[] data) : base(len, loadOffset, data)
 			{
 				this._type = type;
+				this._len = CountByte();
 				this._checksum = CalculateChecksum(); 
 			}
 			public Record(Record record) : base(record)
 			{
 				this._type = record._type;
+				this._len = record._len;
 			}
 			/// <summary>
 			/// Parses one S-record line and throws if the line is malformed or its checksum does
@@ -140,6 +142,7 @@ namespace Norberio.Common.File
 					byte[] remData = InitSplit(maxSize);
 
 					// The head's checksum must be recomputed because its data changed.
+					this._len = CountByte();
 					this._checksum = CalculateChecksum();
 
 					uint addr = (uint)(this._loadOffset + this._dataLen);
@@ -177,7 +180,28 @@ namespace Norberio.Common.File
 
 			public override void UpdateChecksum()
 			{
+				_len = CountByte();
 				_checksum = CalculateChecksum();
+			}
+
+			private byte CountByte()
+			{
+				int addrSize;
+				switch (_type)
+				{
+					case Type.S2:
+					case Type.S8:
+						addrSize = 3;
+						break;
+					case Type.S3:
+					case Type.S7:
+						addrSize = 4;
+						break;
+					default:
+						addrSize = 2;
+						break;
+				}
+				return (byte)(_dataLen + addrSize + 1);
 			}
 
 			public Type RecordType { get { return _type; } }
@@ -239,6 +263,7 @@ namespace Norberio.Common.File
 										if ((next == record.LoadOffset) && ((end - rebuiltRecord.LoadOffset) <= maxBuffSize))
 										{
 											rebuiltRecord.Add(record.Data);
+											rebuiltRecord.UpdateChecksum();
 										}
 										else
 										{
