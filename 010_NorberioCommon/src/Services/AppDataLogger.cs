@@ -150,12 +150,11 @@ namespace Norberio.Common.Services
         }
 
         /// <summary>
-        /// async void: callers cannot await completion, and an exception inside would not reach
-        /// them.
+        /// Blocks until the buffered events have been written.
         /// </summary>
-        public async void Close()
+        public void Close()
         {
-            await Flush(this._file, true);
+            Flush(this._file, true).Wait();
         }
 
         String CreateFileName(string path, string name)
@@ -226,8 +225,7 @@ namespace Norberio.Common.Services
                 try
                 {
                     Monitor.TryEnter(this._locker, LOCK_TAKE_TIMEOUT, ref lockTaken);
-                    // With the lock not taken, nothing is written; the finally block still clears
-                    // the buffer when clearEvents is set, so those events are lost.
+                    // With the lock not taken, nothing is written and the buffer is kept.
                     if (lockTaken && _logevents.Count > 0)
                     {
                         // Save log events
@@ -269,6 +267,9 @@ namespace Norberio.Common.Services
                                 w.WriteLine(l);
                             }
                         }
+                        // Only cleared once written, while the lock is still held.
+                        if (clearEvents)
+                            _logevents.Clear();
                     }
                 }
                 catch (Exception ex)
@@ -277,10 +278,6 @@ namespace Norberio.Common.Services
                 }
                 finally
                 {
-                    // Runs even when writing failed, so a failed flush with clearEvents discards
-                    // the buffered events.
-                    if (clearEvents)
-                        _logevents.Clear();
                     if (lockTaken)
                         Monitor.Exit(this._locker);
                 }
