@@ -343,12 +343,11 @@ namespace SeldeVo.BFLx2
                             {
                                 Log.TraceException(ex);
                             }
-                            // In the RX role, both this call and the one above go through
-                            // SetUserParameters, while the TX branch uses SetDiagnosticParameters
-                            // for its diagnostic group.
+                            // In the RX role, this call goes through SetDiagnosticParameters,
+                            // as the TX branch does for its diagnostic group.
                             try
                             {
-                                channel.SetUserParameters(DataList.Domains[0].Parameters.Where(x =>
+                                channel.SetDiagnosticParameters(DataList.Domains[0].Parameters.Where(x =>
                                     x.Value.GroupName == DataId.UserBasic.GroupNames.DIAGNOSTIC_RX &&
                                     x.Value.Index == idx));
                             }
