@@ -69,6 +69,10 @@ namespace SeldeVo.LBC61
         {
             get
             {
+                if (base.ConnectionData == null)
+                {
+                    return 0;
+                }
                 switch (base.ConnectionData.LogicalPort)
                 {
 
