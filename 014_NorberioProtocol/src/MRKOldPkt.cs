@@ -104,9 +104,9 @@ namespace Norberio.Protocol
                         break;
 
                     case Status.Data:
-                        // Frames reaching 64 bytes are discarded even though the buffer holds 131,
-                        // so the buffer index stays within range.
-                        if(_rxIdx >= 64)
+                        // Frames that fill the buffer are discarded, so the buffer index stays
+                        // within range.
+                        if(_rxIdx >= _rxData.Length)
                         {
                             ResetRx();
 							break;
