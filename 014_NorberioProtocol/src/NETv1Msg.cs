@@ -296,7 +296,7 @@ namespace Norberio.Protocol
         /// <summary>
         /// Membership decides, in the reconstructive constructor, whether a reply's last byte is
         /// read as its status. Because of shared enum values, listing RANGE_RD also covers
-        /// RESET_EXEC_APP, AUDIO_EXT_RD covers READ, AUDIO_EXT_WR covers WRITE and TUNED_CH_RD
+        /// RESET_EXEC_APP, AUDIO_EXT_RD covers READ and TUNED_CH_RD
         /// covers CRC_RD.
         /// </summary>
         static NETv1Msg()
@@ -311,7 +311,7 @@ namespace Norberio.Protocol
                 Cmd.RF_POWER_RD, Cmd.BATTERY_RD, Cmd.BATTERY_MODE_RD,
                 Cmd.LED_MODE_RD, Cmd.LOCK_RD, Cmd.HIDDEN_RD, Cmd.SALES_OPT,
                 Cmd.RF_POWER_TAB_SIZE, Cmd.RF_POWER_TAB, Cmd.RF_POWER_PROFILE_TAB_SIZE,
-                Cmd.RF_POWER_PROFILE_TAB, Cmd.ECHO, Cmd.AUDIO_EXT_RD, Cmd.AUDIO_EXT_WR, Cmd.DEBUG };
+                Cmd.RF_POWER_PROFILE_TAB, Cmd.ECHO, Cmd.AUDIO_EXT_RD, Cmd.DEBUG };
         }
 
         // Construction from header and optionally payload
