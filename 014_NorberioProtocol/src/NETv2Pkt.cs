@@ -226,9 +226,9 @@ namespace Norberio.Protocol
             }
             set
             {
-                // The buffer is reallocated only on an actual change, and no received bytes are
-                // kept.
-                if (_protocolType != value)
+                // The buffer is reallocated only on an actual change or when none exists yet, and
+                // no received bytes are kept.
+                if (_protocolType != value || _rxData == null)
                 {
                     switch (value)
                     {
