@@ -420,15 +420,14 @@ namespace SeldeVo.RPU500
                 var b = data[index++];
                 IsValid = (b & 0x01) != 0;
                 IsVisible = (b & 0x02) != 0;
-                // Mask 0x03 is true when either of the two lowest bits is set.
-                StayUnderLimit = (b & 0x03) != 0;
+                // Mask 0x04 reads the stay-under-limit bit.
+                StayUnderLimit = (b & 0x04) != 0;
 
                 // One reserved byte follows the flags byte.
                 index++; // reserved
 
-                // Slots never filled stay null, and the break on freq == 0 in the loop below
-                // dereferences them, so fewer than 20 pairs relies on a zero-frequency pair in the
-                // data.
+                // Slots never filled stay null, and the loop below stops at the first null slot
+                // or zero-frequency pair.
                 var pwrData = new PwrData[ITEMS_NUM2];
 
                 int i = 0;
@@ -453,7 +452,7 @@ namespace SeldeVo.RPU500
                 {
                     // A zero frequency, or an unfilled slot, ends the list; later entries are
                     // ignored.
-                    if (pwrData[i].freq == 0) break;
+                    if (pwrData[i] == null || pwrData[i].freq == 0) break;
 
                     int fromFreq, toFreq;
                     if (i == 0)
