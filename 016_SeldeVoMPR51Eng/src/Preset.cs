@@ -46,9 +46,9 @@ namespace SeldeVo.MPR51Eng
 
             if (data[index] == 2)
             {
-                // The name is read from offset 2 of the array, whatever index was passed. The
+                // The name is read from offset 2 after the passed index. The
                 // data[index] check reads from index and throws if index is out of range.
-                Name.SetFromPayload(data, 2);
+                Name.SetFromPayload(data, index + 2);
                 OnBrowseCompleted();
             }
         }
