@@ -9,13 +9,13 @@ namespace SeldeVo.MPR51Eng
 {
     /// <summary>
     /// Status frame. It starts with a 4-byte common part, followed by either 3 bytes of scan data
-    /// while a scan runs or 6 bytes of audio and battery data otherwise.
+    /// while a scan runs or 8 bytes of audio and battery data otherwise.
     /// </summary>
     public class Status : DeviceData, ISetFromPayload
     {
         internal const int COMMON_PAYLOAD_SIZE = 4;
         internal const int SCAN_PAYLOAD_SIZE = 3;
-        internal const int NO_SCAN_PAYLOAD_SIZE = 6;
+        internal const int NO_SCAN_PAYLOAD_SIZE = 8;
 
         public class CommonData
         {
