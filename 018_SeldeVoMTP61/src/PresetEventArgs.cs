@@ -98,12 +98,12 @@ namespace SeldeVo.MTP61
          switch ((NETv21Msg.Command)msg.Header.Command)
          {
             case NETv21Msg.Command.Prs_Enum:
-               // The enumerate reply must be exactly 4 bytes. The count at byte 1 sizes both lists
-               // before both are browsed.
+               // The enumerate reply must be exactly 4 bytes. The count at byte 1 sizes the user list
+               // and the count at byte 3 sizes the factory list before both are browsed.
                if (msg.PayloadSize == 4)
                {
                   _presetsNum[PresetType.User] = msg.Payload[1];
-                  _presetsNum[PresetType.Preset] = msg.Payload[1];
+                  _presetsNum[PresetType.Preset] = msg.Payload[3];
                    // The second browse overwrites _browsingType. BrowseCompleted therefore fires
                    // only on the last Preset reply.
                    BrowsePresets(PresetType.User);

@@ -86,11 +86,11 @@ namespace SelvaVio.Tests
         {
             var (proc, transport) = NewProc();
 
-            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.Prs, NETv21Msg.Command.Prs_Enum, 0, 2, 0, 0)));
+            Assert.True(proc.HandleRxMsg(Reply(NETv21Msg.Group.Prs, NETv21Msg.Command.Prs_Enum, 0, 2, 0, 3)));
 
-            Assert.Equal(4, transport.Sent.Count);
+            Assert.Equal(5, transport.Sent.Count);
             Assert.All(transport.Sent, m => Assert.Equal((byte)NETv21Msg.Command.Prs_GetInfo, m.Header.Command));
-            Assert.Equal(new byte[] { 1, 1 }, transport.Sent[3].Payload);
+            Assert.Equal(new byte[] { 1, 2 }, transport.Sent[4].Payload);
         }
 
         [Fact]
