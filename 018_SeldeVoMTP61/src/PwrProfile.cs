@@ -99,7 +99,7 @@ namespace SeldeVo.MTP61
             byte props = data[index++];
             IsValid = (props & 0x1) != 0;
             IsVisible = (props & 0x2) != 0;
-            StayUnderLimit = (props & 0x3) != 0;
+            StayUnderLimit = (props & 0x4) != 0;
             index++; // 1 reserved byte
 
             PwrData[] pwrData = new PwrData[ITEMS_NUM];
