@@ -140,14 +140,18 @@ namespace SeldeVo.MATF.Data
                 //Connection global
                 DetectedConnectionBoard = (ConnectionBoardType)ExtractInt8(data, ref index);
 
-                // Padding
-                ExtractUInt8(data, ref index);
+                if (size >= 24)
+                {
+                    // Padding
+                    ExtractUInt8(data, ref index);
 
-                //SA
-                IsSASupported = ExtractBool(data, ref index);
+                    //SA
+                    IsSASupported = ExtractBool(data, ref index);
+                }
 
                 //PLM initialized
-                PlmInitialized = ExtractBool(data, ref index);
+                if (size >= 25)
+                    PlmInitialized = ExtractBool(data, ref index);
             }            
         }
         
