@@ -175,8 +175,8 @@ namespace SeldeVo.MATF
                 {
                     //Create the slot with no input module
                     InitializeOutputSlot(slotId,
-                                         Config.DetectedOutput[(int)slotId],
-                                         Config.ConfigurationOutput[(int)slotId]);
+                                         Config.ConfigurationOutput[(int)slotId],
+                                         Config.DetectedOutput[(int)slotId]);
                 }
 
                 anySlotCreated |= OutputSlots.Count > 0;
@@ -219,7 +219,7 @@ namespace SeldeVo.MATF
 
                 InterConnection.SlotDetectionState = SlotDetectionState.Detected;
             }
-            else
+            else if (InterConnection != null)
             {
                 InterConnection.SlotDetectionState = SlotDetectionState.NotPresent;
             }
@@ -1466,7 +1466,7 @@ namespace SeldeVo.MATF
                 ((IDeviceSaveConfig)slot).NodeSaveConfig(device);
             }
 
-            InterConnection.NodeSaveConfig(device);
+            InterConnection?.NodeSaveConfig(device);
 
             SpectrumAnalyzer.NodeSaveConfig(device);
 
