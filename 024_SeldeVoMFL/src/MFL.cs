@@ -468,6 +468,7 @@ namespace SeldeVo.MFL
 
 
                 int idx = 0;
+                int streamId = 1;
 
                 data.Children.Add(nodeIndex, new Dictionary<string, Element>());
 
@@ -537,11 +538,10 @@ namespace SeldeVo.MFL
                         // names UpdateOnDevice handles.
                         data.Children[nodeIndex].Add("gain_level", chNode.AddRealParameter(idx++, funcCreateIdentifier("MFL", id, "gain_level", nodeIndex), provider, true, ch.Gain.Value, -40, 40, "Gain level"));
                         tmp = chNode.AddIntegerParameter(idx, funcCreateIdentifier("MFL", id, "rf_level", nodeIndex), provider, false, (int)ch.Status.RFLevel, -40, 10, "RF level [dB]");
-                        // The parameter is added with idx, not idx++, because the stream
-                        // identifier needs the same index; idx is advanced afterwards. For a
-                        // receiver on node 1, rf_level sits at index 9, giving stream 1 * 4 + 9 =
-                        // 13.
-                        tmp.StreamIdentifier = nodeIndex * 4 + idx;
+                        // The parameter is added with idx, not idx++; idx is advanced afterwards.
+                        // Stream identifiers come from one counter shared by all channels, so
+                        // each streamed parameter of the device gets its own identifier.
+                        tmp.StreamIdentifier = streamId++;
                         data.Children[nodeIndex].Add("rf_level", tmp);
                         idx++;
                         data.Children[nodeIndex].Add("fail_safe", chNode.AddBooleanParameter(idx++, funcCreateIdentifier("MFL", id, "fail_safe", nodeIndex), provider, false, ch.IsFailsafeActive, "Fail safe activation"));
@@ -549,11 +549,11 @@ namespace SeldeVo.MFL
                         // Booster voltage and current follow the same stream identifier rule as
                         // rf_level.
                         tmp = chNode.AddRealParameter(idx, funcCreateIdentifier("MFL", id, "booster_v", nodeIndex), provider, false, proc.GetBoosterVoltage(ch), 0, 20, "Booster voltage [V]");
-                        tmp.StreamIdentifier = nodeIndex * 4 + idx;
+                        tmp.StreamIdentifier = streamId++;
                         data.Children[nodeIndex].Add("booster_v", tmp);
                         idx++;
                         tmp = chNode.AddRealParameter(idx, funcCreateIdentifier("MFL", id, "booster_i", nodeIndex), provider, false, proc.GetBoosterCurrent(ch), 0, 2000, "Booster current [mA]");
-                        tmp.StreamIdentifier = nodeIndex * 4 + idx;
+                        tmp.StreamIdentifier = streamId++;
                         data.Children[nodeIndex].Add("booster_i", tmp);
                         idx++;
 
@@ -564,7 +564,7 @@ namespace SeldeVo.MFL
                             // opt_level exists only on receivers and takes the next index and
                             // stream identifier after booster_i.
                             tmp = chNode.AddRealParameter(idx, funcCreateIdentifier("MFL", id, "opt_level", nodeIndex), provider, false, ((OptChRx.RxStatus)rx.Status).OpticalRxPower, 0, 10, "Optical power level [mW]");
-                            tmp.StreamIdentifier = nodeIndex * 4 + idx;
+                            tmp.StreamIdentifier = streamId++;
                             data.Children[nodeIndex].Add("opt_level", tmp);
                             idx++;
 
