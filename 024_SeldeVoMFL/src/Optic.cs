@@ -223,7 +223,7 @@ namespace SeldeVo.MFL
                 this.OpticalRxPower = (BitConverter.ToInt16(data, index + 1)) / 100.0;
                 // Boost voltage and current exist only in the extended 11-byte reply; a 7-byte
                 // reply leaves them at their previous values instead of clearing them.
-                if ((data.Length - index) >= RxStatus.PAYLOAD_SIZE_EXT)
+                if ((data.Length - (index - 4)) >= RxStatus.PAYLOAD_SIZE_EXT)
                 {
                     if (WDevice.NeedArrayReverse(_endianness))
                     {
