@@ -118,14 +118,28 @@ namespace SeldeVo.MPA221
 
 			byte n = ExtractUInt8(data, ref index);
 			// An out-of-range slot number is silently ignored; because Values[n] is written by
-			// position, this also assumes SetFromPayload has not shortened the list below n + 1.
+			// position, a list shortened by SetFromPayload is first padded with zeros up to slot n.
 			if (n < TAB_SIZE)
 			{
 				UInt16 val = ExtractUInt16(data, ref index);
 				if (val > 0)
 				{
+					while (Values.Count <= n)
+					{
+						Values.Add(0);
+					}
+
 					Values[n] = val;
-					this.MaxPower = val;
+					int max = 0;
+					foreach (int v in Values)
+					{
+						if (v > max)
+						{
+							max = v;
+						}
+					}
+
+					this.MaxPower = max;
 				}
 			}
 		}
