@@ -597,6 +597,7 @@ namespace SeldeVo.MPR50Ifb
                         case NETv2Msg.SubCmd.PANEL_CFG_QUICK_MENU2:
                         {
                             IemIfb.Mode mode = (IemIfb.Mode)msg.Payload[1];
+                            QuickMenus[mode] = (QuickMenu)msg.Payload[2];
                             break;
                         }
                         case NETv2Msg.SubCmd.PANEL_CFG_LED_BRIGHTNESS:
