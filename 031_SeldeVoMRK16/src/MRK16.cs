@@ -203,7 +203,7 @@ namespace SeldeVo.MRK16
 
         public bool RemoteControlled { get; set; }
 
-        public bool ControlledBySlaveManager { get; private set; }
+        public bool ControlledBySlaveManager { get; private set; } = true;
 
         /// <summary>
         /// Data from the remote manager is decoded as a NETv2.1 message and handled like one that
