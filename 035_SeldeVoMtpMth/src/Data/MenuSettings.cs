@@ -66,8 +66,8 @@ namespace SeldeVo.MtpMth.Data
 
         /// <summary>
         /// The first 8 ids, up to Lpf, map to bits 0 to 7 of BaseFlags. Ids from Compander to
-        /// InfoSales are shifted down so that Compander is bit 0 of ExtendedFlags. For example, Hpf
-        /// is bit 2 and InfoSales is bit 6. Any later id reads as false.
+        /// HpfSLope are shifted down so that Compander is bit 0 of ExtendedFlags. For example, Hpf
+        /// is bit 1, InfoSales is bit 6 and HpfSLope is bit 7. Any later id reads as false.
         /// </summary>
         public bool IsMenuSet(Id id)
         {
@@ -78,7 +78,7 @@ namespace SeldeVo.MtpMth.Data
                 mask = (byte)(1 << (int)id);
                 flg = BaseFlags;
             }
-            else if (id <= Id.InfoSales)
+            else if (id <= Id.HpfSLope)
             {
                  // This is an extended flags id.
                 id -= (int)Id.Compander;
@@ -95,7 +95,7 @@ namespace SeldeVo.MtpMth.Data
         }
 
         /// <summary>
-        /// Uses the same bit mapping as IsMenuSet. Unlike IsMenuSet, an id past InfoSales throws
+        /// Uses the same bit mapping as IsMenuSet. Unlike IsMenuSet, an id past HpfSLope throws
         /// InvalidParamException instead of being ignored.
         /// </summary>
         public void SetMenu(Id id, bool value)
@@ -109,7 +109,7 @@ namespace SeldeVo.MtpMth.Data
                 if (value) BaseFlags |= mask;
                 else BaseFlags &= (byte)~mask;
             }
-            else if (id <= Id.InfoSales)
+            else if (id <= Id.HpfSLope)
             {
                 // This is an extended flags id.
                 id -= (int)Id.Compander;
