@@ -12,7 +12,7 @@ namespace SeldeVo.MtpMth.Data
     /// </summary>
     public class PowerProfileTable : DeviceData, ISetFromPayload
     {
-        internal const int PAYLOAD_SIZE = 4;
+        internal const int PAYLOAD_SIZE = 5;                                    // <MaxFreq MHz (2 Bytes) + MaxFreq kHz (2 Bytes) + Power (1 Byte)>.
 
         private int _maxPower;
         private int _rdIndex;                
