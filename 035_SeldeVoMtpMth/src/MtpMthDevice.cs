@@ -319,7 +319,7 @@ namespace SeldeVo.MtpMth
         {
             Proc mproc = MainProcessor as Proc;
             // May be null for a device whose processor is not an AdvProc; the lock and hidden
-            // lines below dereference it without a check.
+            // lines below are then skipped.
             AdvProc aproc = MainProcessor as AdvProc;
             XElement ele;
 
@@ -367,17 +367,20 @@ namespace SeldeVo.MtpMth
             ele.Add(new XElement("LedLight", mproc.LedSettings.Intensity));
 
             // Locks
-            ele = new XElement("Lock");
-            user.Add(ele);
-            // Lock and hidden flags are saved as attributes on the user section, while preset lock
-            // and set flags are saved as child elements; the loaders read each form accordingly.
-            ele.Add(new XAttribute("Base", aproc.MenuLocked.BaseFlags));
-            ele.Add(new XAttribute("Ext", aproc.MenuLocked.ExtendedFlags));
+            if (aproc != null)
+            {
+                ele = new XElement("Lock");
+                user.Add(ele);
+                // Lock and hidden flags are saved as attributes on the user section, while preset lock
+                // and set flags are saved as child elements; the loaders read each form accordingly.
+                ele.Add(new XAttribute("Base", aproc.MenuLocked.BaseFlags));
+                ele.Add(new XAttribute("Ext", aproc.MenuLocked.ExtendedFlags));
 
-            ele = new XElement("Hidden");
-            user.Add(ele);
-            ele.Add(new XAttribute("Base", aproc.MenuHidden.BaseFlags));
-            ele.Add(new XAttribute("Ext", aproc.MenuHidden.ExtendedFlags));
+                ele = new XElement("Hidden");
+                user.Add(ele);
+                ele.Add(new XAttribute("Base", aproc.MenuHidden.BaseFlags));
+                ele.Add(new XAttribute("Ext", aproc.MenuHidden.ExtendedFlags));
+            }
         }
 
         private void SaveSettingsPresets(XElement root)
@@ -512,9 +515,10 @@ namespace SeldeVo.MtpMth
             ele = XmlParser.GetElement(rf, "Power", true);
             int pwrIndex = -1;
             XmlParser.GetAttribute(ele, "Index", ref pwrIndex, true);
-            // Power index is checked against the AdvProc power table, so this line needs
-            // MainProcessor to be an AdvProc even for the user section.
-            CheckParam(pwrIndex, 0, aproc.PowerTable.Items.Count, "RF power");
+            // Power index is checked against the AdvProc power table when MainProcessor is an
+            // AdvProc.
+            if (aproc != null)
+                CheckParam(pwrIndex, 0, aproc.PowerTable.Items.Count, "RF power");
             settingsData.Add("RfPowerIndex", pwrIndex);
 
             // Audio
@@ -531,7 +535,9 @@ namespace SeldeVo.MtpMth
             settingsData.Add("IsCompanderC", cmpnd);
             int hpf = -1;
             XmlParser.GetElementValue(audio, "HPF", ref hpf, true);
-            CheckParam(hpf, 0, pproc.HP_FILTER_TAB.Length, "High pass filter");
+            // The high pass filter table is set only by an AdvProc.
+            if (pproc.HP_FILTER_TAB != null)
+                CheckParam(hpf, 0, pproc.HP_FILTER_TAB.Length, "High pass filter");
             settingsData.Add("HPF", hpf);
 
             int lpf = -1;
@@ -602,22 +608,25 @@ namespace SeldeVo.MtpMth
             settingsData.Add("LedLight", ledLight);
 
             // Locks
-            XElement lck = XmlParser.GetElement(user, "Lock", true);
-            int lockBase = -1;
-            XmlParser.GetAttribute(lck, "Base", ref lockBase, true);
-            settingsData.Add("LockBase", lockBase);
-            int lockExt = -1;
-            XmlParser.GetAttribute(lck, "Ext", ref lockExt, true);
-            settingsData.Add("LockExt", lockExt);
-            ele = XmlParser.GetElement(user, "Hidden", true);
-            lockBase = -1;
-            XmlParser.GetAttribute(ele, "Base", ref lockBase, true);
-            settingsData.Add("HiddenBase", lockBase);
-            lockExt = -1;
-            XmlParser.GetAttribute(ele, "Ext", ref lockExt, true);
-            // Key spelling is shared with SendPresetDataToDevice, which reads the same string
-            // back.
-            settingsData.Add("HiddenkExt", lockExt);
+            if (aproc != null)
+            {
+                XElement lck = XmlParser.GetElement(user, "Lock", true);
+                int lockBase = -1;
+                XmlParser.GetAttribute(lck, "Base", ref lockBase, true);
+                settingsData.Add("LockBase", lockBase);
+                int lockExt = -1;
+                XmlParser.GetAttribute(lck, "Ext", ref lockExt, true);
+                settingsData.Add("LockExt", lockExt);
+                ele = XmlParser.GetElement(user, "Hidden", true);
+                lockBase = -1;
+                XmlParser.GetAttribute(ele, "Base", ref lockBase, true);
+                settingsData.Add("HiddenBase", lockBase);
+                lockExt = -1;
+                XmlParser.GetAttribute(ele, "Ext", ref lockExt, true);
+                // Key spelling is shared with SendPresetDataToDevice, which reads the same string
+                // back.
+                settingsData.Add("HiddenkExt", lockExt);
+            }
         }
 
         private void LoadSettingsPresets(XElement root, Dictionary<string, object> settingsData)
@@ -795,10 +804,9 @@ namespace SeldeVo.MtpMth
                 Preset presets = (Preset)settingsData["Presets"];
                 if (presets != null)
                 {
-                    // Iterates over the device's preset count, not the file's. If the file held
-                    // fewer presets than the device, presets.Data[i] goes past the loaded list
-                    // here.
-                    for (int i = 0; i < aproc.Presets.Data.Count; i++)
+                    // Iterates over the presets present both on the device and in the file;
+                    // device presets missing from the file keep their device values.
+                    for (int i = 0; i < aproc.Presets.Data.Count && i < presets.Data.Count; i++)
                     {
                         // Name and data are written separately, each only where the device marks
                         // that preset as editable; read-only presets keep their device values.
