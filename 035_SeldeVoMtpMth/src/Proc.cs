@@ -1000,7 +1000,7 @@ namespace SeldeVo.MtpMth
         /// <param name="freq"></param>
         public void SendCmd_WriteCh(int gr, int ch, byte flags, double freq)
         {
-            ((NetV1CmdSender)_sender).SendCmd_WriteChMemFreq(gr, ch, flags, (int)(freq * 1000));
+            ((NetV1CmdSender)_sender).SendCmd_WriteChMemFreq(gr, ch, flags, (int)Math.Round(freq * 1000));
         }
         /// <summary>
         /// Send cmd to read channel freq and flags
