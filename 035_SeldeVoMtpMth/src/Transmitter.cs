@@ -128,8 +128,8 @@ namespace SeldeVo.MtpMth
             get
             {
                 // Convert to the format expected at UI level.
-                _tunedCh.Channel = _tunedChannel.Group;
-                _tunedCh.Group   = _tunedChannel.Channel;
+                _tunedCh.Channel = _tunedChannel.Channel;
+                _tunedCh.Group   = _tunedChannel.Group;
                 _tunedCh.FreqHz  = _tunedFrequency.ValueHz;
                 return _tunedCh;
             }
