@@ -152,8 +152,9 @@ namespace Norberio.Physical
                 {
                     // Prendo informazioni dall'HUB affinchè possa associarlo alla porta controllando che ci sia attinenza nella parte di stringa di "DeviceID"
 
-                    string desc = (string)queryObj.GetPropertyValue("Description");
-                    string deviceID = (string)queryObj.GetPropertyValue("DeviceID");
+                    ManagementObject hub = new ManagementObject((string)queryObj.GetPropertyValue("Dependent"));
+                    string desc = (string)hub.GetPropertyValue("Description");
+                    string deviceID = (string)hub.GetPropertyValue("DeviceID");
 
                     Console.WriteLine("Hub Description: " + desc);  // USB2.0 HUB
                     Console.WriteLine("Hub DeviceID: " + deviceID);  // USB2\VID_155C&PID_1826\000000000001
