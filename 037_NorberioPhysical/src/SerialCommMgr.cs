@@ -210,7 +210,7 @@ namespace Norberio.Physical
 							n = buf.Length;
 						}
 
-						_serial.Read(buf, 0, n);
+						n = _serial.Read(buf, 0, n);
 						TraceData(false, buf, n);
 						// buf is reused on every pass, so OnRxMsg handlers must not keep the array
 						// past the call.
