@@ -100,9 +100,10 @@ namespace Norberio.Physical
 		/// </summary>
 		public bool OpenToTest()
 		{
-			if (SLUSBXpressDLL.SI_Open(_siUsbDevIndex, ref _hSiUSBDevice) == 0)
+			uint hTest = 0;
+			if (SLUSBXpressDLL.SI_Open(_siUsbDevIndex, ref hTest) == 0)
 			{
-				SLUSBXpressDLL.SI_Close(_hSiUSBDevice);
+				SLUSBXpressDLL.SI_Close(hTest);
 				return true;
 			}
 			return false;
@@ -123,7 +124,7 @@ namespace Norberio.Physical
 
 					Name = "SLB: " + _siUsbDevIndex;
 
-					StringBuilder buffer = new StringBuilder();
+					StringBuilder buffer = new StringBuilder(256);
 					SLUSBXpressDLL.SI_GetProductString(_siUsbDevIndex, buffer, 0);
 					// The product string is lower-cased, so the "upk300" match ignores case.
 					DeviceName = buffer.ToString().ToLower();
