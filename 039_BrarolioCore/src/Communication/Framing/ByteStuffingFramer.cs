@@ -102,7 +102,7 @@ namespace Brarolio.Core.Communication.Framing
 			int bufferIndex = 1;
 
 			// Perform byte stuffing
-			for (int i = 0; i < message.Data.Length; i++)
+			for (int i = 0; i < message.Size; i++)
 			{
 				byte value = message.Data[i];
 
