@@ -226,11 +226,11 @@ namespace Brarolio.Core.Communication.Physical
             // link last closed does not block the new task.
             if (_waitRx != null)
             {
-                _waitRx.Release();
+                ReleaseSemaphore();
                 _waitRx.Dispose();
                 _waitRx = null;
             }
-            _waitRx = new SemaphoreSlim(1);
+            _waitRx = new SemaphoreSlim(1, 1);
 
             _keepTxRunning = true;
             _taskTransmitCancToken = new CancellationTokenSource();
@@ -329,6 +329,8 @@ namespace Brarolio.Core.Communication.Physical
                     // Blocks until the previous message got its reply, timed out or failed,
                     // keeping at most one message awaiting a reply.
                     TakeSemaphore();
+                    if (!_keepTxRunning)
+                        break;
 
                     try
                     {
@@ -336,6 +338,8 @@ namespace Brarolio.Core.Communication.Physical
                         // through the timer keep counting.
                         _sendAttempt = 0;
                         TransmitMessage(message);
+                        if (!message.RxRequired)
+                            ReleaseSemaphore();
                     }
                     catch (Exception ex)
                     {
@@ -445,7 +449,7 @@ namespace Brarolio.Core.Communication.Physical
             try
             {
                 _logger.Log(LOG_COMMUNICATION, Level.Verbose, "Taking semaphore...");
-                _waitRx.Wait();
+                _waitRx.Wait(_taskTransmitCancToken.Token);
                 _logger.Log(LOG_COMMUNICATION, Level.Verbose, "Semaphore taken.");
             }
             catch (Exception ex)
