@@ -167,9 +167,9 @@ namespace Brarolio.Core.Communication.Physical
         /// </summary>
         protected void AppendString(byte[] payload, ref int index, string str, int maxLength)
         {
-            // A null or empty string writes nothing and leaves index unchanged, so later fields
-            // shift unlike with a padded string.
-            if (!string.IsNullOrEmpty(str))
+            // A null or empty string is written as maxLength spaces, like any padded string.
+            str = str ?? string.Empty;
+            if (maxLength > 0)
             {
                 int stringLength = Math.Min(str.Length, maxLength);
                 for (int i = 0; i < stringLength; i++)
