@@ -234,7 +234,7 @@ namespace Brarolio.Core.Communication.Physical
 							rxCount = buffer.Length;
 						}
 						
-						_serial.Read(buffer, 0, rxCount);
+						rxCount = _serial.Read(buffer, 0, rxCount);
 
 						// Fire data received event
 						FireDataReceivedEvent(buffer, rxCount);
@@ -275,6 +275,12 @@ namespace Brarolio.Core.Communication.Physical
 		/// </summary>
 		public void Dispose()
 		{
+			if (_keepRxRunning)
+			{
+				StopTransmitTask();
+				StopReceiveTask();
+			}
+
 			if (_serial != null)
 			{
 				_serial.Dispose();
