@@ -102,14 +102,14 @@ namespace Brarolio.Core.Communication.Protocol.Netv21
         public void SendCmd_DataListWriteData(Parameter parameter, string value)
         {
             int index = 0;
-            // The buffer is sized by PayloadDataSize; a longer ASCII string would overflow it in
+            // The buffer is sized by PayloadDataSize; a longer ASCII string is truncated in
             // the copy below, and a shorter one leaves zero padding.
             byte[] data = new byte[Marshal.SizeOf(parameter.Address) + parameter.PayloadDataSize];
             AppendUInt32(data, ref index, parameter.Address);
 
             // Characters outside ASCII are encoded as '?'.
             byte[] stringData = Encoding.ASCII.GetBytes(value);
-            Array.Copy(stringData, 0, data, index, stringData.Length);
+            Array.Copy(stringData, 0, data, index, Math.Min(stringData.Length, data.Length - index));
 
             SendMessage(Netv21Message.Create(Group.DataList, Command.System_Close, parameter.ProtocolDestionationAddress, data, this.MessageTimeout), TxPriorityLevel.Medium);
         }
