@@ -147,13 +147,15 @@ namespace Brarolio.Core.DataList
 
         public void Reconnect()
         {
+            AttachToReceiverEvents();
+            if (_connectionManager != null && !_connectionManager.IsOpened) ConnectionStatus = ConnectionStatus.OpeningCommunicationChannel;
             _connectionManager?.Open();
         }
 
         /// <summary>
         /// Blocks the caller until the checker loop and the connection manager drive the status to
-        /// Disconnected. With an open handshake, it waits for the target's close reply or for the
-        /// channel to close.
+        /// Disconnected. With an open handshake, it waits for the target's close reply, a
+        /// communication timeout, or for the channel to close.
         /// </summary>
         public void Disconnect()
         {
@@ -216,6 +218,7 @@ namespace Brarolio.Core.DataList
             // Only a timeout while Connected counts as a lost link. Timeouts during the open
             // handshake leave the state as it is.
             if (ConnectionStatus == ConnectionStatus.Connected) ConnectionStatus = ConnectionStatus.ConnectionLost;     // E' stata persa la connessione con il DataList
+            else if (ConnectionStatus == ConnectionStatus.ClosingCommunication) ConnectionStatus = ConnectionStatus.CommunicationClosed;
             FireCommnicationTimeoutEvent(e);
         }
         private void ConnectionManager_TransmitError(object sender, ExceptionEventArgs e)
