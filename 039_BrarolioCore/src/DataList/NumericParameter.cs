@@ -386,9 +386,8 @@ namespace Brarolio.Core.DataList
             if (Step != 1)
             {
                 // The decimal places come from the step: step 0.01 gives log10(100) = 2, so "F2";
-                // step 0.25 gives ceil(0.6) = 1, so "F1". A step above 1 gives zero or fewer
-                // places.
-                format = string.Format("F{0}", ((int)Math.Ceiling(Math.Log10(1/Step)))); // Based on step calculate decimal counts
+                // step 0.25 gives ceil(0.6) = 1, so "F1". A step above 1 gives zero places.
+                format = string.Format("F{0}", Math.Max(0, (int)Math.Ceiling(Math.Log10(1/Step)))); // Based on step calculate decimal counts
             }
             else
             {
