@@ -180,9 +180,9 @@ namespace Brarolio.Core.Log
         /// </summary>
         public void Flush()
         {
-            try
+            lock (_locker)
             {
-                lock (_locker)
+                try
                 {
                     if (_logevents.Count > 0)
                     {
@@ -203,14 +203,14 @@ namespace Brarolio.Core.Log
                         }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                Trace.WriteLine(ex.ToString());
-            }
-            finally
-            {
-                _logevents.Clear();
+                catch (Exception ex)
+                {
+                    Trace.WriteLine(ex.ToString());
+                }
+                finally
+                {
+                    _logevents.Clear();
+                }
             }
         }
 
@@ -377,10 +377,13 @@ namespace Brarolio.Core.Log
         {
             LogEvent logEvent = new LogEvent(level, domain, message, GetTimeStamps(), details);
             FireNewLogEvent(logEvent);
-            _logevents.Add(logEvent);
-            if (_logevents.Count == FlushEveryEventsNumber)
+            lock (_locker)
             {
-                Flush();
+                _logevents.Add(logEvent);
+                if (_logevents.Count == FlushEveryEventsNumber)
+                {
+                    Flush();
+                }
             }
         }
 
