@@ -773,6 +773,8 @@ namespace Norberio.Tibbo
                                     {
                                         this.SendCmd_ReadBroadcastIp();
                                     }
+                                    else
+                                        done = true;
                                     break;
                             }
                             break;
