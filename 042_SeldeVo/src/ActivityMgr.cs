@@ -288,12 +288,13 @@ namespace SeldeVo
         /// </summary>
         public void Start(List<Data> data)
         {
-            _activityData.Clear();
             if (IsRunning)
             {
                 // Only one batch may run at a time.
                 throw new Exception("Last run activity is not terminated.");
             }
+            _activityData.Clear();
+            _netDevices.Clear();
             if (data != null)
             {
                 IsRunning = true;
@@ -349,11 +350,12 @@ namespace SeldeVo
                 {
                     WDevice device = item.Device;
                     bool go = true;
-                    // A null device is reported, and the later checks still run for it.
+                    // A null device is reported and skipped.
                     if (device == null)
                     {
                         OnError(null, ErrorCode.NullDeviceData);
                         go = false;
+                        continue;
                     }
                     switch (item.ActivityRequired)
                     {
@@ -450,11 +452,17 @@ namespace SeldeVo
             {
                 item.StopTimer();
                 item.State = State.Idle;
-                IDeviceConnection conn = item.Device as IDeviceConnection;
+                IDeviceConnection conn = GetConnection(item.Device);
                 if (conn != null)
                 {
                     conn.ConnectionOpened -= OnDeviceConnectionOpened;
                     conn.Timeout -= OnDeviceCommunicationTimeout;
+                    conn.ConnectionClosed -= OnDeviceConnectionClosed;
+                    WRack rack = conn as WRack;
+                    if (rack != null)
+                    {
+                        rack.RackBuilt -= OnRackBuilt;
+                    }
                 }
                 item.TimerElaplsed -= OnDataTimerElaplsed;
                 if (item.Activity == Activity.FwUpgrade)
@@ -467,9 +475,23 @@ namespace SeldeVo
                     }
                     item.Device.MainProcessor.Activity -= OnDeviceMainProcessorActivity;
                 }
+                else
+                {
+                    foreach (var chMemProc in item.Device.ListChMemProc)
+                    {
+                        chMemProc.RdDone -= OnChMemMgrRdDone;
+                        chMemProc.WrDone -= OnChMemMgrWrDone;
+                        ((Processor)chMemProc).Activity -= OnDeviceMainProcessorActivity;
+                    }
+                    if (item.ChMemData != null && item.ChMemData.ChMemMgr != null)
+                    {
+                        item.ChMemData.ChMemMgr.WrDone -= OnChMemMgrWrDone;
+                    }
+                }
                 item.Device.MainProcessor.BrowseCompleted -= OnBrowseCompleted;
             }
             _activityData.Clear();
+            IsRunning = false;
         }
         #endregion
 
@@ -940,7 +962,10 @@ namespace SeldeVo
                     if (device.BootloaderVer.Equals(fourVersion))
                     {
                         WarningMessage?.Invoke(this, device.Serial.Value);
-                        ResetDevice(device.MainProcessor, data, false);
+                        if (data != null)
+                        {
+                            ResetDevice(device.MainProcessor, data, false);
+                        }
                     }
                 }
                 if (IsActivityCompleted())
@@ -1010,12 +1035,12 @@ namespace SeldeVo
         private void ActivityCompleted()
         {
             IsRunning = false;
+            // Releases the token frozen in StartActivity, even when no frozen model took part.
+            NETv2Msg.TokenFrezeed = false;
             if (Done != null)
             {
                 Done(this, EventArgs.Empty);
             }
-            // Releases the token frozen in StartActivity, even when no frozen model took part.
-            NETv2Msg.TokenFrezeed = false;
         }
 
         private void ExecConnectionClosed(WDevice device)
@@ -1089,13 +1114,16 @@ namespace SeldeVo
         /// <summary>
         /// A single entry is started directly. Otherwise the first net slave found starts alone,
         /// because slaves share one link, while all composite children start together. Returns
-        /// whether anything was started.
+        /// whether anything was started or is still running.
         /// </summary>
         private bool StartNewDeviceOnNetList(List<Data> list)
         {
             if (list.Count == 1)
             {
-                StartActivity(list[0].Device, list[0]);
+                if (!_activityData.ContainsKey(list[0].Device))
+                {
+                    StartActivity(list[0].Device, list[0]);
+                }
                 return true;
             }
             else if (list.Count > 0)
@@ -1110,7 +1138,10 @@ namespace SeldeVo
                     }
                     else if (item.Device is ICompositeChildDevice)
                     {
-                        StartActivity(item.Device, item);
+                        if (!_activityData.ContainsKey(item.Device))
+                        {
+                            StartActivity(item.Device, item);
+                        }
                         ret = true;
                     }
                 }
@@ -1365,6 +1396,10 @@ namespace SeldeVo
                             if ((data.Device is INetSlave)
                                 || ((data.Device is ICompositeChildDevice) && (((ICompositeChildDevice)data.Device).ParentDevice != null)))
                             {
+                                if ((data.Device is INetSlave) && data.Success)
+                                {
+                                    OnDoneOnDevice(data.Device);
+                                }
                                 if (IsOnNetDeviceList(data.Device))
                                 {
                                     if (!RemoveFromNetDeviceList(data.Device, true))
@@ -1493,7 +1528,8 @@ namespace SeldeVo
                 IMultiFwUpdaterDevice multiFwUpdaterDevice = processor as IMultiFwUpdaterDevice;
                 if (multiFwUpdaterDevice != null && multiFwUpdaterDevice.MultiFwUpdateManager.IsFwUpdateSupported)
                 {
-                    // A true return means another image write or boot step is in flight.
+                    // A true return means another image write or boot step is in flight, or the
+                    // device has already been failed.
                     // OnUpgradeDone then keeps its handlers subscribed and waits for the next
                     // Done.
                     int i = fwUpdateDevice.FwUpdateManager.UpdatingFwIndex;
@@ -1521,32 +1557,43 @@ namespace SeldeVo
         private bool StartSecondaryFwUpdate(IFwUpdateDevice fwUpdateDevice, IMultiFwUpdaterDevice multiFwUpdaterDevice,
                                             ActivityData data, int fwFileIndex)
         {
-            try
+            lock (_lock)
             {
-                // The package is reopened for each secondary image because the extracted files are
-                // removed after every write attempt, in the finally block below.
-                data.LibraryItem.Package.Open(data.LibraryItem.File, FwUpgrade.Pkg.OpenMode.Download);
-                // A file index beyond the package's FW list means there is nothing to write, and
-                // the upgrade completes.
-                if (fwFileIndex < data.LibraryItem.Package.Upgrade.FW.Count)
+                try
                 {
-                    var pkgUpdateFwData = data.LibraryItem.Package.Upgrade.FW[fwFileIndex];
-                    if (multiFwUpdaterDevice.MultiFwUpdateManager.IsFwUpdateRequired(fwFileIndex, pkgUpdateFwData.Version))
+                    // The package is reopened for each secondary image because the extracted files are
+                    // removed after every write attempt, in the finally block below.
+                    data.LibraryItem.Package.Open(data.LibraryItem.File, FwUpgrade.Pkg.OpenMode.Download);
+                    // A file index beyond the package's FW list means there is nothing to write, and
+                    // the upgrade completes.
+                    if (fwFileIndex < data.LibraryItem.Package.Upgrade.FW.Count)
                     {
-                        fwUpdateDevice.FwUpdateManager.FwUpgrade(Path.Combine(FwUpgrade.Library.WorkingDir,
-                                                                              data.LibraryItem.Package.Upgrade.FW[fwFileIndex].FileName),
-                                                                              data.LibraryItem.Package.Upgrade.FW[fwFileIndex].FileType,
-                                                                              false,
-                                                                              data.LibraryItem.Package.Upgrade.FW[fwFileIndex].Version,
-                                                                              fwFileIndex, false);
-                        multiFwUpdaterDevice.MultiFwUpdateManager.SetFwFileState(fwFileIndex, FwUpdateState.Writing);
-                        return true;
+                        var pkgUpdateFwData = data.LibraryItem.Package.Upgrade.FW[fwFileIndex];
+                        if (multiFwUpdaterDevice.MultiFwUpdateManager.IsFwUpdateRequired(fwFileIndex, pkgUpdateFwData.Version))
+                        {
+                            fwUpdateDevice.FwUpdateManager.FwUpgrade(Path.Combine(FwUpgrade.Library.WorkingDir,
+                                                                                  data.LibraryItem.Package.Upgrade.FW[fwFileIndex].FileName),
+                                                                                  data.LibraryItem.Package.Upgrade.FW[fwFileIndex].FileType,
+                                                                                  false,
+                                                                                  data.LibraryItem.Package.Upgrade.FW[fwFileIndex].Version,
+                                                                                  fwFileIndex, false);
+                            multiFwUpdaterDevice.MultiFwUpdateManager.SetFwFileState(fwFileIndex, FwUpdateState.Writing);
+                            return true;
+                        }
                     }
                 }
-            }
-            finally
-            {
-                FwUpgrade.Pkg.RemoveAllFiles();
+                catch (Exception e)
+                {
+                    Log.TraceException(e);
+                    fwUpdateDevice.FwUpdateManager.Done -= OnUpgradeDone;
+                    data.Device.MainProcessor.Activity -= OnDeviceMainProcessorActivity;
+                    Failed(data.Device, data, ErrorCode.Exception, e.Message);
+                    return true;
+                }
+                finally
+                {
+                    FwUpgrade.Pkg.RemoveAllFiles();
+                }
             }
             return false;
         }
@@ -1578,6 +1625,11 @@ namespace SeldeVo
                 if (_activityData.ContainsKey(proc.Parent))
                 {
                     var data = _activityData[proc.Parent];
+                    if (e.Result != ActivityResultCode.Success)
+                    {
+                        Failed(proc.Parent, data, ErrorCode.None, e.Message);
+                        return;
+                    }
                     // Reads move on to the next processor until the list is exhausted. Later reads
                     // use FileName only, not the group and channel range.
                     data.ProcessorIndex++;
@@ -1638,6 +1690,11 @@ namespace SeldeVo
                 if (_activityData.ContainsKey(proc.Parent))
                 {
                     var data = _activityData[proc.Parent];
+                    if (e.Result != ActivityResultCode.Success)
+                    {
+                        Failed(proc.Parent, data, ErrorCode.None, e.Message);
+                        return;
+                    }
                     // Each write uses the same source, either ChMem or FileName, for every
                     // processor in turn.
                     data.ProcessorIndex++;
