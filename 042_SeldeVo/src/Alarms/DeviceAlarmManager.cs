@@ -437,9 +437,9 @@ namespace SeldeVo.Alarms
 			var alarm = Descriptor.Alarms.FirstOrDefault(x => x.Descriptor.Type == type && x.Descriptor.Code == code);
 			if (alarm != null)
 			{
-				// Index is used directly into IndexNames, so an index past the end throws. Without
-				// names, the label is one-based, so index 0 gives "#1".
-				if (alarm.Descriptor.IndexNames != null)
+				// Index is used directly into IndexNames; an index past the end falls back to the
+				// numbered label. Without names, the label is one-based, so index 0 gives "#1".
+				if (alarm.Descriptor.IndexNames != null && index < alarm.Descriptor.IndexNames.Count)
 					return alarm.Descriptor.IndexNames[index];
 				return string.Format("#{0}", index + 1);
 			}
