@@ -280,9 +280,8 @@ namespace SeldeVo
         /// </summary>
         protected void AppendString(byte[] payload, ref int index, string str, int maxLength)
         {
-            // A null or empty string writes nothing and leaves index unchanged, so the field is
-            // not padded.
-            if (!string.IsNullOrEmpty(str))
+            // A null string is treated as empty, so the field is still padded to maxLength.
+            str = str ?? string.Empty;
             {
                 int i = Math.Min(str.Length, maxLength);
                 for (int j = 0; j < i; j++)
