@@ -87,9 +87,10 @@ namespace SeldeVo
 			byte freeFlags = (byte)(Group.GroupFlags.Visible | Group.GroupFlags.Unlocked);
 			for (int i = 0; i < nGroups; i++)
 			{
+				byte groupFlags = freeFlags;
 				if (i < nFirstGroupLocked)
-					freeFlags = (byte)Group.GroupFlags.Visible;
-				_groups.Add(new Group(i, nChannels, freeFlags));
+					groupFlags = (byte)Group.GroupFlags.Visible;
+				_groups.Add(new Group(i, nChannels, groupFlags));
 			}
 
 			ChNameExpMem = new Dictionary<int, ChNameExp>(nChannels);
@@ -169,6 +170,16 @@ namespace SeldeVo
 			}
 
 			SyncGroupIndex = chMem.SyncGroupIndex;
+			FreeGroupIndex = chMem.FreeGroupIndex;
+			GroupsNum = chMem.GroupsNum;
+			ChannelsNum = chMem.ChannelsNum;
+			TuningChannelsCount = chMem.TuningChannelsCount;
+			HasSyncGroup = chMem.HasSyncGroup;
+			HasFreeGroup = chMem.HasFreeGroup;
+			if (chMem.SyncGroup != null)
+				SyncGroup = new Group(SyncGroupIndex, chMem.SyncGroup.Channels.Count, chMem.SyncGroup.Flags) { Name = chMem.SyncGroup.Name };
+			if (chMem.FreeGroup != null)
+				FreeGroup = new Group(FreeGroupIndex, chMem.FreeGroup.Channels.Count, chMem.FreeGroup.Flags) { Name = chMem.FreeGroup.Name };
 		}
 
 		/// <summary>
@@ -334,7 +345,7 @@ namespace SeldeVo
 			if (ChNameExpMem.Count > 0)
 			{
 				strGroup = "BYNAME";
-				for (int ch = firstCh; ch < numCh; ch++)
+				for (int ch = firstCh; ch < firstCh + numCh && ch < ChNameExpMem.Count; ch++)
 				{
 					if (ch < ChNameExpMem.Count)
 					{
@@ -365,7 +376,7 @@ namespace SeldeVo
 			iniFile.IniAppendValue(strGroup, "DATE", strDate);
 
 			// Write frequency, name, description and block level for every group/channel
-			for (int gr = firstGr; gr < numGroups; gr++)
+			for (int gr = firstGr; gr < firstGr + numGroups; gr++)
 			{
 				// Write gr name and description
 				if (Groups[gr].IsRead)
@@ -379,7 +390,7 @@ namespace SeldeVo
 					iniFile.IniAppendValue(strGroup, "HIDDEN", tmp.ToString());
 
 					// Write channels frequency, hide and lock states
-					for (int ch = firstCh; ch < numCh && ch < Groups[gr].Channels.Count; ch++)
+					for (int ch = firstCh; ch < firstCh + numCh && ch < Groups[gr].Channels.Count; ch++)
 					{
 						// Channels that were never read are left out of the file, and ReadFromWDF
 						// then leaves them unread.
@@ -438,12 +449,12 @@ namespace SeldeVo
 			fileInfox.Add(new XAttribute("Format", 1));
 			fileInfox.Add(new XAttribute("Date", strDate));
 			XElement freqsx = new XElement("Frequencies");
-			for (int gr = firstGr; gr < numGroups; gr++)
+			for (int gr = firstGr; gr < firstGr + numGroups; gr++)
 			{
 				XElement groupx = new XElement("FrequencyList");
 				groupx.Add(new XAttribute("Index", gr.ToString()));
 
-				for (int ch = firstCh; ch < numCh && ch < Groups[gr].Channels.Count; ch++)
+				for (int ch = firstCh; ch < firstCh + numCh && ch < Groups[gr].Channels.Count; ch++)
 				{
 					if (Groups[gr].Channels[ch].IsRead)
 					{
@@ -462,7 +473,7 @@ namespace SeldeVo
 			fileInfox.Add(freqsx);
 
 			XElement groupsx = new XElement("Groups");
-			for (int gr = firstGr; gr < numGroups; gr++)
+			for (int gr = firstGr; gr < firstGr + numGroups; gr++)
 			{
 				// Write gr name and description
 				if (Groups[gr].IsRead)
@@ -482,7 +493,7 @@ namespace SeldeVo
 			if (ChNameExpMem != null && ChNameExpMem.Count > 0)
 			{
 				XElement channelsx = new XElement("Channels");
-				for (int ch = firstCh; ch < numCh && ch < ChNameExpMem.Count; ch++)
+				for (int ch = firstCh; ch < firstCh + numCh && ch < ChNameExpMem.Count; ch++)
 				{
 					if (ChNameExpMem.ContainsKey(ch) && ChNameExpMem[ch] != null)
 					{
@@ -1266,7 +1277,7 @@ namespace SeldeVo
 					throw new Exception("Invalid number of channels to clear.");
 
 				Reset();
-				for (int i = firstCh; i < nCh; i++)
+				for (int i = firstCh; i < firstCh + nCh; i++)
 					Channels[i].Reset();
 			}
 
