@@ -40,14 +40,14 @@ namespace SeldeVo.DataList
         [Description("mA")] mA,
         [Description("A")] A,
         /// <summary>
-        /// KA shows "A", the same as the A unit.
+        /// KA shows "KA".
         /// </summary>
-        [Description("A")] KA,
+        [Description("KA")] KA,
 
         /// <summary>
-        /// pW shows "KW", the same as the KW unit.
+        /// pW shows "pW".
         /// </summary>
-        [Description("KW")] pW,
+        [Description("pW")] pW,
         [Description("nW")] nW,
         [Description("uW")] uW,
         [Description("mW")] mW,
