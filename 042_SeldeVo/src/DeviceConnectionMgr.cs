@@ -219,7 +219,7 @@ namespace SeldeVo
             if (_connData == null || _transport == null)
                 throw new System.Exception("Connection parameters not defined.");
             
-            StartRxThread();
+            _runThreads = true;
             return _transport.Open();
         }
         public void Disconnect()
@@ -415,9 +415,8 @@ namespace SeldeVo
                             for (int i = 0; i < msg.Data.Length; i++)
                                 txt += string.Format("{0:X2} ", msg.Data[i]);
                             txt += "\n";
-                            // Rethrowing ends the loop on this background thread with an unhandled
-                            // exception, and in .NET that ends the process.
-                            throw new Exception(txt, ex);
+                            // The error is logged and the loop goes on with the next message.
+                            Log.Trace(_logHeader + " - " + txt);
                         }
                     }
                 }
