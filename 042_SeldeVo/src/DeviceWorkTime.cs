@@ -38,8 +38,8 @@ namespace SeldeVo
             }
 
             Days = BitConverter.ToInt32(data, index);
-            Hours = data[4];
-            Minutes = data[5];
+            Hours = data[index + 4];
+            Minutes = data[index + 5];
         }
     }
 }
