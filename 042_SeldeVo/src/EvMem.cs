@@ -52,23 +52,23 @@ namespace SeldeVo
                 throw new MsgPayloadSizeException("EvMem: no sub command in payload data.");
             }
 
-            byte subCommand = data[0];
+            byte subCommand = data[index];
 
             
             
             switch (subCommand)
             {
                 case (byte)WDevice.EvMemGetAlarmSubCmd.REPORT_ALARM:
-                    if (data[1] == (byte)Type.Alarm)
+                    if (data[index + 1] == (byte)Type.Alarm)
                     {
                         if (data.Length - index != AlarmRecord.PAYLOAD_SIZE)
                         {
                             throw new MsgPayloadSizeException("EvMem: invalid payload data length for alarm record.");
                         }
-                        var ind = data[2];
+                        var ind = data[index + 2];
                         if (ind < this.MaxCount)
                         {
-                            ((AlarmRecord)Records[ind]).SetFromPayload(data, 3);
+                            ((AlarmRecord)Records[ind]).SetFromPayload(data, index + 3);
                             LastReadIndex = ind;
                         }
                         else
