@@ -111,6 +111,7 @@ namespace SeldeVo.FwUpgrade
             {
                 System.Console.WriteLine("Error parsing version " + version + ".");
                 System.Console.WriteLine(e.Message);
+                throw;
             }
         }
 
@@ -563,6 +564,7 @@ namespace SeldeVo.FwUpgrade
             {
                 Device = new DeviceData();
                 FW = new List<FwData>();
+                Serials = new List<Serial>();
             }
 
             internal static UpgradeInfo Load(XmlNode root, string ver)
