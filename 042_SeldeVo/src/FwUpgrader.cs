@@ -27,7 +27,8 @@ namespace SeldeVo
             Idle = 0,
             Erasing = 1,
             Writing = 2,
-            Reading = 3
+            Reading = 3,
+            Executing = 4
         }
 
         public event ActivityDoneEventHandler Done;
@@ -117,6 +118,7 @@ namespace SeldeVo
                     ((IFwUpgrader)_processor.AppMsgSender).SendCmd_UpdateSize(_updateFwSize, (byte)(updateBootloader ? 1 : 0));
                     _status = Status.Writing;
                     _pktIdx = 0;
+                    _wrMemAdH = 0;
                     _percentage = 0;
                     LoadAndWriteNextRecord();
                 }
@@ -201,6 +203,7 @@ namespace SeldeVo
         public void Execute(int operation)
         {
             OnActivity(0, 100, "Starting operation executing...");
+            _status = Status.Executing;
             ((IFwUpgrader)_processor.AppMsgSender).SendCmd_BootloaderExecute(operation);
         }
 
@@ -621,6 +624,7 @@ namespace SeldeVo
 
         protected void OnDone(ActivityResultCode result, string msg)
         {
+            _status = Status.Idle;
 		    if (Done != null)
             {
                 Done(_processor, new ActivityDoneEventArgs(result, msg));
