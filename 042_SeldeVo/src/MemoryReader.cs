@@ -50,6 +50,10 @@ namespace SeldeVo
             try
             {
                 var fInfo = new DirectoryInfo(Path.GetDirectoryName(fname));
+                if (!fInfo.Exists)
+                {
+                    throw new FileNotFoundException("Destination file directory doesn't exist.");
+                }
             }
             catch (Exception e)
             {
@@ -106,7 +110,7 @@ namespace SeldeVo
             //Identify the device memory location for the data to write to
             foreach (var memory in _readData.Keys)
             {
-                if (deviceAddress + size >= memory.BaseAd && deviceAddress + size <= memory.BaseAd + memory.Size)
+                if (deviceAddress >= memory.BaseAd && deviceAddress + size <= memory.BaseAd + memory.Size)
                 {
                     memoryName = memory.Name;
                     var memoryOffset = (int)(deviceAddress - memory.BaseAd);
