@@ -921,7 +921,7 @@ namespace SeldeVo
                     AppendUInt32(payload, ref offset, (uint)((DataList.NumericParameter)parameter).GetProtocolValue(value));
                     break;
                 case DataList.DataType.Float32:
-                    AppendFloat(payload, ref offset, (uint)((DataList.FloatParameter)parameter).GetProtocolValue(value));
+                    AppendFloat(payload, ref offset, (float)((DataList.FloatParameter)parameter).GetProtocolValue(value));
                     break;
             }
 
