@@ -74,7 +74,7 @@ namespace SeldeVo
                 throw new MsgPayloadSizeException("OpticalConnDescr: null payload data.");
             }
 
-            switch (data[0])
+            switch (data[index])
             {
                 case (int)WDevice.OpticalConnDescrSubCommand.FACTORY:
                     if (data.Length - index != PAYLOAD_SIZE_READ_FACTORY)
@@ -82,8 +82,8 @@ namespace SeldeVo
                         throw new MsgPayloadSizeException("OpticalConnDescr: invalid payload data length.");
                     }
 
-                    LastIndexRead = ReadConnectorIndex(data);
-                    Factory[LastIndexRead].SetFromPayload(data, 2);
+                    LastIndexRead = ReadConnectorIndex(data, index);
+                    Factory[LastIndexRead].SetFromPayload(data, index + 2);
                     break;
 
                 case (int)WDevice.OpticalConnDescrSubCommand.USER:
@@ -92,8 +92,8 @@ namespace SeldeVo
                         throw new MsgPayloadSizeException("OpticalConnDescr: invalid payload data length.");
                     }
 
-                    LastIndexRead = ReadConnectorIndex(data);
-                    User[LastIndexRead].SetFromPayload(data, 2);
+                    LastIndexRead = ReadConnectorIndex(data, index);
+                    User[LastIndexRead].SetFromPayload(data, index + 2);
                     break;
 
                 case (int)WDevice.OpticalConnDescrSubCommand.SET_SELECTION:
@@ -102,8 +102,8 @@ namespace SeldeVo
                         throw new MsgPayloadSizeException("OpticalConnDescr: invalid payload data length.");
                     }
 
-                    LastIndexRead = ReadConnectorIndex(data);
-                    UserSelected[LastIndexRead] = data[2] != 0;
+                    LastIndexRead = ReadConnectorIndex(data, index);
+                    UserSelected[LastIndexRead] = data[index + 2] != 0;
                     break;
 
                 default:
@@ -111,9 +111,9 @@ namespace SeldeVo
             }
         }
 
-        private int ReadConnectorIndex(byte[] data)
+        private int ReadConnectorIndex(byte[] data, int index)
         {
-            int connectorIndex = data[1];
+            int connectorIndex = data[index + 1];
             if (connectorIndex >= _connectorsNum)
             {
                 throw new MsgPayloadSizeException("OpticalConnDescr: invalid connector index.");
