@@ -68,10 +68,10 @@ namespace SeldeVo
         {
             if (IsFreqInRange(freq))
                 return freq;
-            foreach (RemoteScanRange range in this)
+            for (int i = Count - 1; i >= 0; i--)
             {
-                if (freq > range.MaxFreqHz)
-                    return range.MinFreqHz;
+                if (freq > this[i].MaxFreqHz)
+                    return this[i].MaxFreqHz;
             }
             return this[0].MaxFreqHz;
         }
