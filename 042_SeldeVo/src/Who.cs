@@ -35,15 +35,15 @@ namespace SeldeVo
             {
                 throw new MsgPayloadSizeException("Invalid payload data length for Who creation.");
             }
-            // Fields are read from payload positions 0 and 1, not from index, so only index 0
-            // gives the bytes the length check covers.
-            Type = (NodeType)payload[0];
+            // Fields are read from payload positions index and index + 1, the bytes the
+            // length check covers.
+            Type = (NodeType)payload[index];
             // Flags in byte 1: bit 0 boot loader supported, bit 1 boot loader running, bit 2
             // virtual node, bit 3 network commands supported.
-            IsBlSupported = ((payload[1] & 0x1) != 0);
-            IsBLRunning = ((payload[1] & 0x2) != 0);
-            IsVirtualNode = ((payload[1] & 0x4) != 0);
-            NetCmdSupported = ((payload[1] & 0x8) != 0);
+            IsBlSupported = ((payload[index + 1] & 0x1) != 0);
+            IsBLRunning = ((payload[index + 1] & 0x2) != 0);
+            IsVirtualNode = ((payload[index + 1] & 0x4) != 0);
+            NetCmdSupported = ((payload[index + 1] & 0x8) != 0);
         }
 
         public Who()
