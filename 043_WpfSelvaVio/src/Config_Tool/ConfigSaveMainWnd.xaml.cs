@@ -297,7 +297,7 @@ namespace Wpf_SelvaVio.Config_Tool
 							bFound = true;
 							break; // exit for loop;
 						}
-						else if (_ListDevices[i].Device.Serial.Value != device.Serial.Value)
+						else if ((_ListDevices[i].Device.Serial == null ? "" : _ListDevices[i].Device.Serial.Value) != ser)
 						{
 							string textconnection = "";
 							if (ConnData != null)
@@ -957,6 +957,14 @@ namespace Wpf_SelvaVio.Config_Tool
 							default:
 								_SavingTick = 1;
 								break;
+						}
+						if (_SavingTick == 0)
+						{
+							m_btnStart.IsEnabled = true;
+							btnBrowse.IsEnabled = true;
+							btnFindDevices.IsEnabled = true;
+							m_btnSelectAll.IsEnabled = true;
+							m_btnDeselectAll.IsEnabled = true;
 						}
 						_AskingQuestion = false;
 					}
