@@ -257,7 +257,7 @@ namespace Wpf_SelvaVio.Devices.MATF
 					_optPwrBarPropertyProxy.RightBarValue = ViewModel.Processor.Status.InputStatuses[id].OpticalPower_dB[1];
 					barOpt.RangeMin = Math.Min(ViewModel.Processor.Status.InputStatuses[id].OpticalPowerRangeMinimum[0],
 						ViewModel.Processor.Status.InputStatuses[id].OpticalPowerRangeMinimum[1]);
-					barOpt.RangeMax = Math.Min(ViewModel.Processor.Status.InputStatuses[id].OpticalPowerRangeMaximum[0],
+					barOpt.RangeMax = Math.Max(ViewModel.Processor.Status.InputStatuses[id].OpticalPowerRangeMaximum[0],
 						ViewModel.Processor.Status.InputStatuses[id].OpticalPowerRangeMaximum[1]);
 					LogWrapper.LogMessage(
 						LogEventLevel.Verbose,
