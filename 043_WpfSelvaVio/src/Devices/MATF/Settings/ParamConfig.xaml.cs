@@ -86,6 +86,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
         //Dispose binding on the view model
         public override void DetachEvents()
         {
+            base.DetachEvents();
             ViewModel.Dispose();
         }
 
