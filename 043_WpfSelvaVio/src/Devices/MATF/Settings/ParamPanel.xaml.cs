@@ -70,7 +70,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
 
 
                 //parametr ScreenSaver
-                this.Bind(ViewModel, vm => vm.ScreenSaver.Value, v => v.chkScreenSaver.IsChecked.Value)
+                this.Bind(ViewModel, vm => vm.ScreenSaver.Value, v => v.chkScreenSaver.IsChecked, x => x, x => x.Value)
                     .DisposeWith(d);
                 this.OneWayBind(ViewModel, vm => vm.ScreenSaver.IsChanged, v => v.chkScreenSaver.Foreground, IsChangedBrush)
                     .DisposeWith(d);
