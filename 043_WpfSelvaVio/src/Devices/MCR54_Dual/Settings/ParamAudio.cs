@@ -451,6 +451,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
             ComboBoxItem rxBandwidth_item = cmbRxBandwidth.SelectedItem as ComboBoxItem;
 
             if (expander_item != null
+            &&  expander_item.Tag != null
             &&  rxBandwidth_item != null)
             {
                 NR new_expander = (NR)expander_item.Tag;
