@@ -63,11 +63,17 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
         private void InitBase1()
         {
+            bool visible = _proc.Parameters[534].GetBoolValue();
+            cmbBase1.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            txtBase1.Visibility = visible ? Visibility.Collapsed : Visibility.Visible;
             InitOutSelectionComboBox(cmbBase1, _proc.Parameters[534], _proc.Parameters[537], _proc.Parameters[540]);
         }
 
         private void InitTop()
         {
+            bool visible = _proc.Parameters[536].GetBoolValue();
+            cmbTop.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            txtTop.Visibility = visible ? Visibility.Collapsed : Visibility.Visible;
             InitOutSelectionComboBox(cmbTop, _proc.Parameters[536], _proc.Parameters[539], _proc.Parameters[542]);
         }
 
@@ -130,11 +136,15 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
 
                     // The combo list is rebuilt from the new mask, and then the current value is
                     // selected again, because rebuilding clears the items.
+                    case 534:
+                    case 537:
                     case 540:
                         InitBase1();
                         UpdateBase1OutSel();
                         break;
 
+                    case 536:
+                    case 539:
                     case 542:
                         InitTop();
                         UpdateTopOutSel();
