@@ -671,7 +671,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem
                     }
                     else
                     {
-                        sb.AppendLine("  [" + Formatter.FreqMHz(DataConverter.FreqMHzToHz(_proc.Config.Ranges[0].Min)) + "-" + Formatter.FreqMHz(DataConverter.FreqMHzToHz(_proc.Config.Ranges[0].Max)) + "] MHz]");
+                        sb.AppendLine("  not configured");
                     }
                 }
                 MyMessageBox.Show(sb.ToString(), MessageBoxButton.OK, MessageBoxImage.Warning);
