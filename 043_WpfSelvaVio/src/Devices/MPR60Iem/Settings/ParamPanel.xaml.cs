@@ -94,11 +94,11 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                     #region Low Timeout
 
                     // The view model value goes to the spinner through a byte. Going back, the
-                    // double is cast to byte, so 12.7 becomes 12. A null spinner value throws on
-                    // x.Value.
+                    // double is cast to byte, so 12.7 becomes 12. A null spinner value keeps the
+                    // current value.
                     this.Bind(ViewModel, vm => vm.DpyLowTimeout.Value, v => v.updDpyLowTimeout.Value,
                         x => (double?)(byte)x,
-                        x => (byte)x.Value).DisposeWith(d);
+                        x => x.HasValue ? (byte)x.Value : ViewModel.DpyLowTimeout.Value).DisposeWith(d);
 
                     this.OneWayBind(ViewModel, vm => vm.DpyLowTimeout.IsChanged, v => v.updDpyLowTimeout.Foreground,
                         x => IsChangedBrush(x)).DisposeWith(d);
@@ -110,10 +110,10 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
 
                     #region Off Timeout
 
-                    // Same byte round trip as the low timeout. A cleared spinner makes x.Value
-                    // throw.
+                    // Same byte round trip as the low timeout. A cleared spinner keeps the
+                    // current value.
                     this.Bind(ViewModel, vm => vm.DpyOffTimeout.Value, v => v.updDpyOffTimeout.Value, x => (double?)(byte)x,
-                        x => (byte)x.Value).DisposeWith(d);
+                        x => x.HasValue ? (byte)x.Value : ViewModel.DpyOffTimeout.Value).DisposeWith(d);
 
                     this.OneWayBind(ViewModel, vm => vm.DpyOffTimeout.IsChanged, v => v.updDpyOffTimeout.Foreground,
                         x => IsChangedBrush(x)).DisposeWith(d);
@@ -174,9 +174,9 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                     #region Led Brightness
 
                     // Only the view-to-model direction casts to byte. The fraction is dropped, so
-                    // 40.9 becomes 40, and a null value throws.
+                    // 40.9 becomes 40, and a null value keeps the current value.
                     this.Bind(ViewModel, vm => vm.LedBrightness.Value, v => v.updLedBrightness.Value, x => (double?)x,
-                        x => (byte)x.Value).DisposeWith(d);
+                        x => x.HasValue ? (byte)x.Value : ViewModel.LedBrightness.Value).DisposeWith(d);
 
                     this.OneWayBind(ViewModel, vm => vm.LedBrightness.IsChanged, v => v.updLedBrightness.Foreground,
                         x => IsChangedBrush(x)).DisposeWith(d);
