@@ -295,7 +295,7 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 					e += "Please select another one";
 					MyMessageBox.Show(this, e, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				}
-				else if (grId != _proc.SyncGroup && _proc.ChMem.Groups[grId].Channels[chId].IsHidden)
+				else if (grId != _proc.SyncGroup && chId != -1 && _proc.ChMem.Groups[grId].Channels[chId].IsHidden)
 				{
 					string e;
 					e = "Selected channel is hidden.\n";
@@ -303,13 +303,14 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 					e += "Please select another one";
 					MyMessageBox.Show(this, e, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				}
-				else
+				// A memory group is tuned only with a selected channel.
+				else if (chId != -1 || grId == _proc.SyncGroup)
 				{
 					// The power-profile check uses the channel's stored frequency, not the value
 					// in the box.
-					var Freq = _proc.ChMem.Groups[grId].Channels[chId].Freq;
+					var Freq = grId != _proc.SyncGroup ? _proc.ChMem.Groups[grId].Channels[chId].Freq : 0;
 
-					if (!IsFrequencyAlloweByPwrProfile(Freq))
+					if (grId != _proc.SyncGroup && !IsFrequencyAlloweByPwrProfile(Freq))
 					{
 						var str = string.Format("Frequency {0:F3} MHz not allowed by current power profile.", DataConverter.FreqHzToMHz(Freq, 3));
 
