@@ -353,7 +353,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Settings
                         goto exit;
                     }
 
-                    if (proc.ChMem.Groups[group].Channels[channel].IsHidden)
+                    if (channel != -1 && proc.ChMem.Groups[group].Channels[channel].IsHidden)
                     {
                         string message = "Selected channel is hidden.\n";
                         message += "Please select another one";
@@ -363,9 +363,9 @@ namespace Wpf_SelvaVio.Devices.MTP60.Settings
                     }
                 }
 
-                int freqHz = proc.ChMem.Groups[group].Channels[channel].Freq;
+                int freqHz = (channel != -1) ? proc.ChMem.Groups[group].Channels[channel].Freq : 0;
 
-                if (!IsFrequencyAlloweByPwrProfile(freqHz))
+                if (channel != -1 && !IsFrequencyAlloweByPwrProfile(freqHz))
                 {
                     string message = $"Frequency {DataConverter.FreqHzToMHz(freqHz, 3):F3} MHz not allowed by current power profile.";
                     message += Environment.NewLine;
@@ -373,7 +373,8 @@ namespace Wpf_SelvaVio.Devices.MTP60.Settings
 
                     MyMessageBox.Show(this, message, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
-                else
+                // A memory group is tuned only with a selected channel.
+                else if (channel != -1 || group == proc.SyncGroup)
                 {
                     try
                     {
