@@ -78,24 +78,24 @@ namespace Wpf_SelvaVio.Devices.MTP60.Settings
                 // Battery types are listed in the fixed order 5, 0, 1, 3, 2, 4 rather than by key.
                 // Each item's Tag carries the enum key, so the list position and the key differ
                 // (the first item holds key 5).
-                KeyValuePair<int, EnumValue>? kv = p.Enum.Values.FirstOrDefault(x => x.Key == 5);
+                KeyValuePair<int, EnumValue>? kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 5);
                 if (kv.HasValue)
                     cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
-                kv = p.Enum.Values.FirstOrDefault(x => x.Key == 0);
+                kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 0);
                 if (kv.HasValue)
                     cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
-                kv = p.Enum.Values.FirstOrDefault(x => x.Key == 1);
+                kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 1);
                 if (kv.HasValue) cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
-                kv = p.Enum.Values.FirstOrDefault(x => x.Key == 3);
+                kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 3);
                 if (kv.HasValue) cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
-                kv = p.Enum.Values.FirstOrDefault(x => x.Key == 2);
+                kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 2);
                 if (kv.HasValue) cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
-                kv = p.Enum.Values.FirstOrDefault(x => x.Key == 4);
+                kv = p.Enum.Values.Select(x => (KeyValuePair<int, EnumValue>?)x).FirstOrDefault(x => x.Value.Key == 4);
                 if (kv.HasValue) cmbBatteryType.Items.Add(new ComboBoxItem() { Content = kv.Value.Value.Display, Tag = kv.Value.Key });
 
                 // This combo is filled by hand instead of through
