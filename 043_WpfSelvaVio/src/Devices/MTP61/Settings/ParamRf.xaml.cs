@@ -315,7 +315,7 @@ namespace Wpf_SelvaVio.Devices.MTP61.Settings
 						MyMessageBox.Show(this, msg, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 						hidden = true;
 					}
-					else if (_proc.ChMem.Groups[group].Channels[chan].IsHidden)
+					else if (chan != -1 && _proc.ChMem.Groups[group].Channels[chan].IsHidden)
 					{
 						string msg = "Selected channel is hidden.\n";
 						msg += "Please select another one";
@@ -324,7 +324,7 @@ namespace Wpf_SelvaVio.Devices.MTP61.Settings
 					}
 				}
 
-				if (!hidden)
+				if (!hidden && chan != -1)
 				{
 					int freqHz = _proc.ChMem.Groups[group].Channels[chan].Freq;
 					if (!IsFrequencyAlloweByPwrProfile(freqHz))
