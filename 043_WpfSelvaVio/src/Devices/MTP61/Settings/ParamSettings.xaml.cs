@@ -126,10 +126,15 @@ namespace Wpf_SelvaVio.Devices.MTP61.Settings
 			// Проверка на общий домен и номер параметра
 			if ((parameter != null) && (parameter.DomainId == 0))
 			{
-				// Parameter 209 (Bluetooth) has no case here, so cmbBtEn is refreshed only through
-				// UpdateParameters.
+				// Parameter 209 (Bluetooth) refreshes cmbBtEn through UpdateBt, which checks
+				// _btAvailable.
 				switch (parameter.ID)
 				{
+					case 209:
+						{
+							UpdateBt();
+						}
+						break;
 					case 202:
 						{
 							UpdateDisplayBrightness();
