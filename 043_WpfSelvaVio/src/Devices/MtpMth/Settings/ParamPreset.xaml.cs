@@ -97,6 +97,8 @@ namespace Wpf_SelvaVio.Devices.MtpMth.Settings
         public override bool Apply()
         {
             bool result = false;
+            if (_advanceProc == null)
+                return result;
 
             // Starts from the loaded preset, so c keeps that value if no selection is read from
             // the combo box.
