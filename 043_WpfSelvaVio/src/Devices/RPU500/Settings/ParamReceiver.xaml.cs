@@ -511,7 +511,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 						MyMessageBox.Show(this, strNote, MessageBoxButton.OK, MessageBoxImage.Warning);
 						channelAccepted = false;
 					}
-					else if (_receiver.ChMem.Groups[selectedGroup].Channels[selectedChannel].IsHidden)
+					else if (selectedChannel != -1 && _receiver.ChMem.Groups[selectedGroup].Channels[selectedChannel].IsHidden)
 					{
 						strNote = "Selected channel is hidden.\n";
 						strNote += "Please select another one";
@@ -520,7 +520,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 					}
 				}
 
-				if (channelAccepted)
+				if (channelAccepted && selectedChannel != -1)
 				{
 					int selectedFreq = _receiver.ChMem.Groups[selectedGroup].Channels[selectedChannel].Freq;
 					// The wait below happens only when SaveFrequency stored a new frequency, and
@@ -610,7 +610,8 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
 
 			// Returning false here means no save, tune or re-read happens when the entered
 			// frequency equals the one stored on the selected channel.
-			if (tunedFrequencyHz == _receiver.ChMem.Groups[grIndex].Channels[chIndex].Freq)
+			if (grIndex != -1 && chIndex != -1
+				&& tunedFrequencyHz == _receiver.ChMem.Groups[grIndex].Channels[chIndex].Freq)
 				return false;
 
 			//Check first if this frequency can be tuned,
