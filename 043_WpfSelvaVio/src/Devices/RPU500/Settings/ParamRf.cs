@@ -257,6 +257,9 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
             // differs from the tuned channel.
             if ((newGroup != -1 && newGroup != _transmitter.TunedChannel.Group) || (newChannel != -1 && newChannel != _transmitter.TunedChannel.Channel))
             {
+                // Without a selected channel nothing is tuned.
+                if (newChannel == -1)
+                    goto EXIT;
                 // Hidden checks apply to memory groups, not to the sync group.
                 if (newGroup != _proc.SyncGroup)
                 {
@@ -351,7 +354,7 @@ namespace Wpf_SelvaVio.Devices.RPU500.Settings
             int newFreq = (int)updRxFreq.Value;
             int group = _chMemHelper.GetSelGroupChannel(cmbGr, -1);
             int channel = _chMemHelper.GetSelGroupChannel(cmbCh, -1);
-            if (newFreq == _proc.ChMem.Groups[group].Channels[channel].Freq)
+            if (group != -1 && channel != -1 && newFreq == _proc.ChMem.Groups[group].Channels[channel].Freq)
                 return false;
             if (!_transmitter.CanFreqBeTuned(newFreq))
             {
