@@ -1305,7 +1305,7 @@ namespace Wpf_SelvaVio
         {
             DevicesGridChItem mouseOverItem = (DevicesGridChItem)DiscoveredChannels.SelectedItem;
 
-            if (mouseOverItem == null || !ReferenceEquals(DraggedItem, mouseOverItem))
+            if (mouseOverItem != null && !ReferenceEquals(DraggedItem, mouseOverItem))
             {
                 // Removal comes before IndexOf, so the index is taken in the shortened list.
                 // Dragging A onto C in A, B, C, D yields B, A, C, D; dragging D onto B yields A,
@@ -1786,7 +1786,11 @@ namespace Wpf_SelvaVio
                 return;
 
             DevicesGridChItem currentItem = (DevicesGridChItem)currentRow.Item;
+            if (currentItem == null || currentItem.Device == null)
+                return;
             dynamic client = PluginMgr.GetDevice(currentItem.Device.DeviceModel);
+            if (client == null)
+                return;
             ContextMenu ctxtMenu = client.GetContextMenu((UserControl)currentItem.InterfaceObject);
             ctxtMenu.PlacementTarget = currentRow;
             ctxtMenu.IsOpen = true;
