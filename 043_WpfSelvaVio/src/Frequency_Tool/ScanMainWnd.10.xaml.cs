@@ -72,8 +72,8 @@ public partial class ScanMainWnd
                 return;
             }
 
-            // This pass resets every range on every receiver, whether or not it is clicked. The
-            // selected flag only decides whether the count check above passes.
+            // This pass resets the ranges counted above: with selected set, only clicked ranges;
+            // without it, every range on every receiver.
             for (int i = 0; i < _ListDevices.Count; i++)
             {
                 try
@@ -86,6 +86,7 @@ public partial class ScanMainWnd
                     List<List<int>> Steps = sci.GetSteps(_ListDevices[i].ScanControl);
                     for (int z = 0; z < num; z++)
                     {
+                        if (selected && !sci.IsClicked(_ListDevices[i].ScanControl, z)) continue;
                         // Each range goes back to its first step frequency and to its full span,
                         // from the plugin's minimum to its maximum for that range.
                         sci.SetSelStepFreq(_ListDevices[i].ScanControl, z, Steps[z][0]);
