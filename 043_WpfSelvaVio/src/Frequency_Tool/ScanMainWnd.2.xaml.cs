@@ -71,8 +71,23 @@ namespace Wpf_SelvaVio.Frequency_Tool
                             _ListDevices[i].CheckEnabled = true;
                             _ListDevices[i].Selected = Selected;
                             _ListDevices[i].Serial = serial;
-                            // The reused slot gets the panel as it is; no SelectionChange handler
-                            // is attached on this path.
+                            // The reused slot gets the panel with its SelectionChange handler.
+                            if (tmpscan != null)
+                            {
+                                try
+                                {
+                                    if (tmpscan.GetType() == typeof(Wpf_SelvaVio.Plugin.ScanControl.ScanControl))
+                                        ((Wpf_SelvaVio.Plugin.ScanControl.ScanControl)tmpscan).SelectionChange += ScanControl_SelectionChange;
+                                    else if (tmpscan.GetType() == typeof(Wpf_SelvaVio.MCR42.ScanControl.ScanControl))
+                                        ((Wpf_SelvaVio.MCR42.ScanControl.ScanControl)tmpscan).SelectionChange += ScanMCR42_SelectionChange;
+                                    else if (tmpscan.GetType() == typeof(Wpf_SelvaVio.MRK9x0.ScanControl.ScanControl))
+                                        ((Wpf_SelvaVio.MRK9x0.ScanControl.ScanControl)tmpscan).SelectionChange += ScanMRK9x0_SelectionChange;
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.WriteStringToLog(ex, "ProcessDeviceFounded");
+                                }
+                            }
                             _ListDevices[i].ScanControl = tmpscan;
                             _ListDevices[i].ItemVisibility = Visibility.Visible;
                             found = true;
@@ -82,7 +97,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
                         {
                             // Another device already holds this connection, so a separate entry is
                             // appended rather than overwriting it.
-                            if (_ListDevices[i].Device.Serial.Value != NewDev.Serial.Value)
+                            if ((_ListDevices[i].Device.Serial?.Value ?? "") != serial)
                             {
                                 string linkName = "";
                                 if (ConnData != null)
@@ -125,11 +140,15 @@ namespace Wpf_SelvaVio.Frequency_Tool
                                 found = true;
                                 break;
                             }
+                            else
+                            {
+                                found = true;
+                                break;
+                            }
                         }
                     }
                 }
-                // Reached when no slot matched the connection, and also when the matching occupied
-                // slot has the same serial.
+                // Reached when no slot matched the connection.
                 if (found == false)
                 {
                     string linkName = "";
