@@ -51,11 +51,10 @@ namespace Wpf_SelvaVio.Frequency_Tool
                                             jStart = j;
                                     }
 
-                                    if (iEnd < i)
+                                    if (iEnd <= i)
                                     {
                                         iEnd = i;
-                                        if (jEnd < j)
-                                            jEnd = j;
+                                        jEnd = j;
                                     }
                                 }
                             }
@@ -73,7 +72,7 @@ namespace Wpf_SelvaVio.Frequency_Tool
                             {
                                 if (i == iStart)
                                 {
-                                    if (j >= jStart)
+                                    if (j >= jStart && (i != iEnd || j <= jEnd))
                                     {
                                         control.SetSelected(_ListDevices[i].ScanControl,j,true);
                                     }
