@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -293,10 +294,9 @@ namespace Wpf_SelvaVio.Intermodulation
                         {
                             try
                             {
-                                // double.Parse uses the current culture, so the decimal separator
-                                // in the file must match it. Example: "470.5" gives 470500 kHz
-                                // where '.' is the separator.
-                                dStart = (double.Parse(sLine.Replace("FSTART_MHZ=", ""))) * 1000;
+                                // double.Parse uses the invariant culture, so the file uses '.'
+                                // as the decimal separator. Example: "470.5" gives 470500 kHz.
+                                dStart = (double.Parse(sLine.Replace("FSTART_MHZ=", ""), CultureInfo.InvariantCulture)) * 1000;
                                 iStep += 1;
                             }
                             catch (Exception ex)
@@ -309,7 +309,7 @@ namespace Wpf_SelvaVio.Intermodulation
                         {
                             try
                             {
-                                dStop = (double.Parse(sLine.Replace("FSTOP_MHZ=", ""))) * 1000;
+                                dStop = (double.Parse(sLine.Replace("FSTOP_MHZ=", ""), CultureInfo.InvariantCulture)) * 1000;
 
                                 if (iStep == 2)
                                     RangeList.Add(new RangeFreq(sName, dStart, dStop, 0, false));
