@@ -109,7 +109,7 @@ namespace Wpf_SelvaVio.Intermodulation
                     // Two digits, e.g. 5 shows as "05". Items 00 to 39 sit at their own index.
                     this.cbnGrIndex.Items.Add(string.Format("{0:D2}", i));
                 }
-                this.cbnGrIndex.SelectedIndex = 0;
+                this.cbnGrIndex.SelectedIndex = GroupIndex ?? 0;
 
                 // A null property shows the box as indeterminate.
                 this.chkGrInsideLocked.IsChecked = IsGroupInsideLocked;
