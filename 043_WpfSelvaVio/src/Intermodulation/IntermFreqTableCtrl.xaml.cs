@@ -308,7 +308,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                Point position = e.GetPosition(null);
+                Point position = e.GetPosition(dgvSolutions);
                 var movement = _startDragPosition - position;
                 // System drag thresholds keep small pointer jitter from starting a drag.
                 if (Math.Abs(movement.X) > SystemParameters.MinimumHorizontalDragDistance ||
