@@ -483,7 +483,7 @@ namespace Wpf_SelvaVio.Intermodulation.Models
             if ( min < max )
             {
                 _userNoWorkRange.Add( new RangeFreq( "work", 170.0, min ) );
-                _userNoWorkRange.Add( new RangeFreq( "work", max, 1300.0, min ) );
+                _userNoWorkRange.Add( new RangeFreq( "work", max, 1300.0 ) );
             }
 
             UpdateAvoidRanges();
