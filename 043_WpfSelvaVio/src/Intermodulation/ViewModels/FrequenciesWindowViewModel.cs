@@ -182,7 +182,7 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
 								_activeList.RemoveAt(i);
 						}
 					}
-					index = firstSelectedIndex;
+					index = firstSelectedIndex >= 0 ? firstSelectedIndex : 0;
 				}
 				else
 					index = 0;
