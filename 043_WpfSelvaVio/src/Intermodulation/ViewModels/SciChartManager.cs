@@ -775,11 +775,20 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                     // point after it.
                     if (data.YValues[i] < -10)
                     {
-                        endX = data.XValues[i - 1];
-                        ranges.Add(new RangeFreq("ScanRange", from, endX, 0, false));
-                        while (data.YValues[i] < -10)
+                        if (i > 0)
+                        {
+                            endX = data.XValues[i - 1];
+                            ranges.Add(new RangeFreq("ScanRange", from, endX, 0, false));
+                        }
+                        while (i < data.Count && data.YValues[i] < -10)
                         {
                             i++;
+                        }
+
+                        if (i == data.Count)
+                        {
+                            from = double.NaN;
+                            break;
                         }
 
                         from = data.XValues[i];
@@ -789,8 +798,12 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                     }
                 }
 
-                // The last range always ends at the last X, even when the scan has no holes.
-                ranges.Add(new RangeFreq("ScanRange", from, data.XValues.Last(), 0, false));
+                // The last range ends at the last X, even when the scan has no holes; it is
+                // skipped when the scan ends in a hole.
+                if (!double.IsNaN(from))
+                {
+                    ranges.Add(new RangeFreq("ScanRange", from, data.XValues.Last(), 0, false));
+                }
 
                 // The span includes any fill points, so it runs from the first to the last sample.
                 ViewModel.ScanMinimumFrequency = data.XValues[0];
@@ -1264,8 +1277,8 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
                 _zoomSolutionAnnotations.Add(zoomLine);
             }
 
-            _mainChartAnnotations.AddRange(_mainSolutionAnnotations);
-            _zoomChartAnnotations.AddRange(_zoomSolutionAnnotations);
+            _mainChartAnnotations.AddRange(_mainSolutionAnnotations.Where(a => !_mainChartAnnotations.Contains(a)).ToList());
+            _zoomChartAnnotations.AddRange(_zoomSolutionAnnotations.Where(a => !_zoomChartAnnotations.Contains(a)).ToList());
         }
 
         /// <summary>
