@@ -1332,10 +1332,9 @@ namespace Wpf_SelvaVio.MAT288
 
 				if (!bIncrease)
 				{
-					// This reads the raw field, not the property. In the 8×1 layouts the field is
-					// half of DefaultWidth, so the shrink-to-step-4 width threshold there is 118,
-					// not 236.
-					DefaultWidth = _DefaultWidth;						//La dimensione di default per lo step 1
+					// This reads the property, not the raw field. In the 8×1 layouts the
+					// shrink-to-step-4 width threshold there is 236.
+					DefaultWidth = this.DefaultWidth;						//La dimensione di default per lo step 1
 					DefaultHeight = _DefaultHeight;
 
 					// Both dimensions must fall below a threshold to select that step. Thresholds
