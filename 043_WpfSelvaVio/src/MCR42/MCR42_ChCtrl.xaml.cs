@@ -92,8 +92,9 @@ namespace Wpf_SelvaVio.MCR42
 
                         _tmrAutoRunning.Elapsed += OnTmrAutoRunning_Elapsed;
 
-                        _tmrAutoRunning.Start();
                     }
+
+                    _tmrAutoRunning.Start();
                 }
                 else if (_tmrAutoRunning != null)
                 {
@@ -465,8 +466,8 @@ namespace Wpf_SelvaVio.MCR42
                 if (devValue >= _devPercRemapTable.Length) devValue = _devPercRemapTable.Length - 1;
                 _DevBarPropertyProxy.LeftPeakBarValue = _devPercRemapTable[devValue];
 
-                // Red only when the mapped peak exceeds 125, the bar maximum.
-                if (_DevBarPropertyProxy.LeftPeakBarValue > 125)
+                // Red only when the reported peak exceeds 125, the bar maximum.
+                if (_TxRx.Status.NoScan.DevPeakPerc > 125)
                 {
                     if (_DevLedState != "red")
                     {
