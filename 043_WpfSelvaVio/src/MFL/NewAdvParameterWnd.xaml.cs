@@ -316,9 +316,12 @@ namespace Wpf_SelvaVio.MFL
                 index1++;
             }
 
-            for (int i = 0; i < _ListChannels.Count; i++)
+            // Buttons follow the grid order: Tx channels first, then Rx.
+            List<UserControl> ordered = _ListChannels.FindAll(c => c.GetType() == typeof(NewAdvTxChannelParam));
+            ordered.AddRange(_ListChannels.FindAll(c => c.GetType() == typeof(NewAdvRxChannelParam)));
+            for (int i = 0; i < ordered.Count; i++)
             {
-                ISetting it = (ISetting)_ListChannels[i];
+                ISetting it = (ISetting)ordered[i];
                 cd = new ColumnDefinition();
                 int with1 = 0;
                 int with2 = 0;
