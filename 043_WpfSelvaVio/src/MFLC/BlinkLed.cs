@@ -114,6 +114,8 @@ namespace Wpf_SelvaVio.MFLC
 
 		void OnBlinkTimerElapsed(object sender, ElapsedEventArgs e)
 		{
+			Dispatcher.BeginInvoke(new Action(() =>
+			{
 			_StatesBlinkIndex += 1;
 			// The index wraps to 0 at the end of the list. With an empty list it stays 0, and the
 			// render check then skips the circle.
@@ -122,6 +124,7 @@ namespace Wpf_SelvaVio.MFLC
 				_StatesBlinkIndex = 0;
 			}
 			InvalidateVisual();
+			}));
 		}
 
 		double _BlinkRate = 500;
@@ -168,6 +171,7 @@ namespace Wpf_SelvaVio.MFLC
                         {
                             _timerblink.Stop();
                             _timerblink.Interval = _BlinkRate;
+                            _timerblink.Start();
                         }
                         else
                         {
