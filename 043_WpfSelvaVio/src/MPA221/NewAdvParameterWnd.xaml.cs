@@ -150,6 +150,7 @@ namespace Wpf_SelvaVio.MPA221
 
 
             // se non devono essere visualizzati cambio visibilita del controllo
+            _ParamWnd.Visibility = Visibility.Visible;
             if (Advanced == true)
             {                
                 _bd.Visibility = Visibility.Visible;                              
