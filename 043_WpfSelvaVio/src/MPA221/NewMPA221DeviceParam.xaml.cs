@@ -688,6 +688,8 @@ namespace Wpf_SelvaVio.MPA221
                     {
                         // recursively drill down the tree
                         foundChild = FindChild(child, childName, childType);
+                        if (foundChild != null)
+                            break;
                     }
                     else if (!string.IsNullOrEmpty(childName))
                     {
