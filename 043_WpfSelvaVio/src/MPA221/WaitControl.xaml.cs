@@ -43,7 +43,7 @@ namespace Wpf_SelvaVio.MPA221
         {
             animationTimer.Stop();
 
-            System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
+            System.Windows.Input.Mouse.OverrideCursor = null;
 
             // Removal works with a new delegate instance, since equality is by target and method.
             animationTimer.Tick -= new EventHandler(HandleAnimationTick);
