@@ -26,7 +26,7 @@ namespace Wpf_SelvaVio.MPR30_ENG
         ProviderBar _AfBarPropertyProxy;
         ProviderBar _DevBarPropertyProxy;
 
-        private bool _isPllLocked;
+        private bool _isPllLocked = true;
 
         public MPR30EngLive(SeldeVo.MPR30Eng.MPR30Eng device, Rx rx, object deviceInterface, int index)
             : base(device, deviceInterface, index)
@@ -425,7 +425,7 @@ namespace Wpf_SelvaVio.MPR30_ENG
             SeldeVo.MPR30Eng.Status status = _proc.Status;
 
             // Brush and tooltip are changed only when the lock state flips. The field starts
-            // false, so a first status with the PLL unlocked leaves the label as it is.
+            // true, so a first status with the PLL unlocked shows the warning.
             if (_isPllLocked != status.Common.PllLocked)
             {
                 _isPllLocked = status.Common.PllLocked;
