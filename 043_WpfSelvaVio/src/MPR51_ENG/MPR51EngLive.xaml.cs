@@ -42,7 +42,7 @@ namespace Wpf_SelvaVio.MPR51_ENG
         Backup _backup;
         private ProviderBar _AfBarPropertyProxy;
         private ProviderBar _DevBarPropertyProxy;
-        bool _isPllLocked = false;
+        bool _isPllLocked = true;
 
         public MPR51EngLive(MPR51Eng device, Rx rx, Object deviceInterface, int index)
             : base(device, deviceInterface, index)
@@ -411,7 +411,7 @@ namespace Wpf_SelvaVio.MPR51_ENG
             SeldeVo.MPR51Eng.Status s = _proc.Status;
 
             // Background and tooltip change only when the lock state differs from the last one
-            // stored in _isPllLocked, which starts as false.
+            // stored in _isPllLocked, which starts as true.
             if (_isPllLocked != s.Common.PllLocked)
             {
                 _isPllLocked = s.Common.PllLocked;
