@@ -97,8 +97,8 @@ namespace Wpf_SelvaVio.MRK9x0
         }
 
         /// <summary>
-        /// Both branches stop the timer. True also copies BlinkRate into Interval, so a BlinkRate
-        /// change applies only at the next true.
+        /// Both branches stop the timer. True also copies BlinkRate into Interval and starts the
+        /// timer again, so a BlinkRate change applies only at the next true.
         /// </summary>
         public bool Blink
         {
@@ -116,7 +116,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         {
                             _timerblink.Stop();
                             _timerblink.Interval = _BlinkRate;
-
+                            _timerblink.Start();
                         }
                         else
                         {
@@ -252,7 +252,7 @@ namespace Wpf_SelvaVio.MRK9x0
             // draws no circle.
             if(_StatesBlinkIndex >= _StatesBlink.Count)
                 _StatesBlinkIndex = 0;
-            InvalidateVisual();    
+            Dispatcher.BeginInvoke(new Action(InvalidateVisual));
          }
         #endregion
     }
