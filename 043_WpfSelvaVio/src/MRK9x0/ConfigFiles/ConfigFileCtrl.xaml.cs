@@ -374,6 +374,8 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
 
             if (data != null)
             {
+                _running = true;
+
                 foreach (Data d in data)
                 {
                     WDevice device = d.Device;
@@ -406,9 +408,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
 
                 }
 
-                _running = (_activityData.Count > 0);
-
-                if (!_running)
+                if (_activityData.Count == 0)
                 {
                     ActivityCompleted();
                 }
@@ -1523,9 +1523,9 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                                         {
                                             data.FileData.XDeviceList = XFormat;
 
-                                            // Handlers are attached once per control.
-                                            // _EventsAttached is cleared only in
-                                            // ConfigControl_Unloaded.
+                                            // Handlers are attached once per load.
+                                            // _EventsAttached is cleared in OnConfigLoadDone
+                                            // and ConfigControl_Unloaded.
                                             if (!_EventsAttached)
                                             {
                                                 device.MainProcessor.DataChanged += new Norberio.Protocol.Msg.DataChangedEventHandler(OnDataChanged);
@@ -1551,6 +1551,9 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                                             // and the alarm list drops the repeats.
                                             PrepareCmdList(false, device, data, null);
                                             PrepareCmdList(true, device, data, null);
+
+                                            if (data.FileData.CmdToSend.Values.All(l => l == null || l.Count == 0))
+                                                Dispatcher.Invoke((Action)(() => RefreshInfoAdvanced(data)));
                                         }
                                         else
                                         {
@@ -1704,14 +1707,15 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                         {
                             for (int i = 0; i < cmdList.Count; i++)
                             {
-                                // A reply adds one received entry for every list entry with the
-                                // same Cmd and SubCmd. A list holding one pair twice therefore
-                                // counts a single reply twice. For example, (108, 0) is registered
-                                // for both Codec and Aes-Ebu on the same receiver.
+                                // A reply adds one received entry when a list entry has the same
+                                // Cmd and SubCmd. A list holding one pair twice therefore needs
+                                // two replies. For example, (108, 0) is registered for both Codec
+                                // and Aes-Ebu on the same receiver.
                                 if (cmdList[i].Cmd == e.Command && cmdList[i].SubCmd == e.SubCommand)
                                 {
                                     kvp.Value.FileData.CmdReceived[sender].Add(new CmdData(e.Command, e.SubCommand));
                                     RefreshInfoAdvanced(kvp.Value);
+                                    break;
                                 }
                             }
                         }
@@ -1853,6 +1857,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                     // The control closes only connections it opened itself. This flag is true here
                     // and false when the port was already open.
                     data.DisconnectOnDone = true;
+                    conn.ConnectionOpened -= OnDeviceConnectionOpened;
                     conn.ConnectionOpened += OnDeviceConnectionOpened;
                     conn.Timeout += OnDeviceCommunicationTimeout;
 
@@ -2245,6 +2250,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                         device.GetReceiver((FSProc.RX)i).DataChanged -= new Norberio.Protocol.Msg.DataChangedEventHandler(OnDataChanged);
                         ((SeldeVo.Channel)device.GetReceiver((FSProc.RX)i)).ErrorResponse -= new Norberio.Protocol.Msg.ErrorEventHandler(On_ErrorResponse);
                     }
+                    _EventsAttached = false;
                 }
 
                 if (_activityData.ContainsKey(device))
