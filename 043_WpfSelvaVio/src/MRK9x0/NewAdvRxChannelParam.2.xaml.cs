@@ -836,7 +836,7 @@ namespace Wpf_SelvaVio.MRK9x0
                 // creo un evento di attesa per la prima volta (TunedGroup)
                 StartReadingChMem(ChMemOpStatus.WaitRdTunedGroupOperation, indexGroup);
                 // creo un evento di attesa per la seconda volta (TunedChList)
-                if (indexGroup < FsProc.Config.ChMemGroups && FsProc.ChMem.Groups != null && indexGroup < FsProc.ChMem.Groups.Count && FsProc.ChMem.Groups[indexGroup].IsRead == false)
+                if (indexGroup < FsProc.Config.ChMemGroups && (FsProc.ChMem == null || (FsProc.ChMem.Groups != null && indexGroup < FsProc.ChMem.Groups.Count && FsProc.ChMem.Groups[indexGroup].IsRead == false)))
                 {
                     StartReadingChMem(ChMemOpStatus.WaitRdTunedChListOperation, indexGroup);
                 }
@@ -2315,7 +2315,7 @@ namespace Wpf_SelvaVio.MRK9x0
                                 // Cont counts the leading channels already read, as in
                                 // InitializeWindow. A group that has been read but still has an
                                 // unread channel is read again.
-                                for (Cont = 0; Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count && FsProc.ChMem.Groups[_GroupToRead].Channels[Cont].IsRead == true; Cont++)
+                                for (Cont = 0; FsProc.ChMem != null && Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count && FsProc.ChMem.Groups[_GroupToRead].Channels[Cont].IsRead == true; Cont++)
                                 {
                                 }
                                 if (FsProc.ChMem == null || (FsProc.ChMem.Groups[_GroupToRead].IsRead == true && Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count))
