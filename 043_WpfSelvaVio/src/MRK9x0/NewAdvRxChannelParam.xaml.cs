@@ -861,7 +861,7 @@ namespace Wpf_SelvaVio.MRK9x0
                 // creo un evento di attesa per la prima volta (TunedGroup)
                 StartReadingChMem(ChMemOpStatus.WaitRdTunedGroupOperation, indexGroup);
                 // creo un evento di attesa per la seconda volta (TunedChList)
-                if (indexGroup < FsProc.Config.ChMemGroups && FsProc.ChMem.Groups != null && indexGroup < FsProc.ChMem.Groups.Count && FsProc.ChMem.Groups[indexGroup].IsRead == false)
+                if (indexGroup < FsProc.Config.ChMemGroups && (FsProc.ChMem == null || (FsProc.ChMem.Groups != null && indexGroup < FsProc.ChMem.Groups.Count && FsProc.ChMem.Groups[indexGroup].IsRead == false)))
                 {
                     StartReadingChMem(ChMemOpStatus.WaitRdTunedChListOperation, indexGroup);
                 }
@@ -1546,6 +1546,8 @@ namespace Wpf_SelvaVio.MRK9x0
             // Selection handlers raised by these assignments still run.
             _updating = true;
 
+            try
+            {
             switch ((Cmd)e.Command)
             {
                 case Cmd.NAME:
@@ -1748,7 +1750,11 @@ namespace Wpf_SelvaVio.MRK9x0
                 default:
                     break;
             }
-            _updating = false;
+            }
+            finally
+            {
+                _updating = false;
+            }
         }
 
         /// <summary>
