@@ -160,8 +160,7 @@ namespace Wpf_SelvaVio.MRK9x0
                 string tname = Ctrl.GetType().Name;
                 if (tname == "ScanControl")
                 {
-                    ((ScanControl.ScanControl)Ctrl).IsScanEnabled();
-                    return true;
+                    return ((ScanControl.ScanControl)Ctrl).IsScanEnabled();
                 }
             }
 
