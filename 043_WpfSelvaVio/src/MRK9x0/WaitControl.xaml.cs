@@ -42,7 +42,7 @@ namespace Wpf_SelvaVio.MRK9x0
         public void Stop()
         {
             animationTimer.Stop();
-            System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
+            System.Windows.Input.Mouse.OverrideCursor = null;
             // A fresh delegate still removes the earlier one, because delegates compare by target
             // and method.
             animationTimer.Tick -= new EventHandler(HandleAnimationTick);
