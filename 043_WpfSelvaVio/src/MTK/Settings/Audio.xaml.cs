@@ -82,25 +82,25 @@ namespace Wpf_SelvaVio.MTK.Settings
         }
         private void InitializeAnLevels()
         {
-            updAnLeftLev.Minimum = 0;
-            // The analog and digital spinners run from 0 to Max - Min and show Offset0DB - device
-            // value, so a higher spinner value means a lower device value. With Offset0DB 20, Min
-            // 0, Max 40 and a device value of 14, the spinner shows 6.
-            updAnLeftLev.Maximum = (int)_tx.Audio.Analog[0].Max - (int)_tx.Audio.Analog[0].Min;
+            updAnLeftLev.Minimum = (int)_tx.Audio.Analog[0].Offset0DB - (int)_tx.Audio.Analog[0].Max;
+            // The analog and digital spinners run from Offset0DB - Max to Offset0DB - Min and show
+            // Offset0DB - device value, so a higher spinner value means a lower device value. With
+            // Offset0DB 20, Min 0, Max 40 and a device value of 14, the spinner shows 6.
+            updAnLeftLev.Maximum = (int)_tx.Audio.Analog[0].Offset0DB - (int)_tx.Audio.Analog[0].Min;
             // Tag stores Offset0DB as an int. The ValueChanged handlers, EvidenceChanges and Apply
             // all cast it back, so it must be set before any of them runs.
             updAnLeftLev.Tag = (int)_tx.Audio.Analog[0].Offset0DB;
-            updAnRightLev.Minimum = 0;
-            updAnRightLev.Maximum = (int)_tx.Audio.Analog[1].Max - (int)_tx.Audio.Analog[1].Min;
+            updAnRightLev.Minimum = (int)_tx.Audio.Analog[1].Offset0DB - (int)_tx.Audio.Analog[1].Max;
+            updAnRightLev.Maximum = (int)_tx.Audio.Analog[1].Offset0DB - (int)_tx.Audio.Analog[1].Min;
             updAnRightLev.Tag = (int)_tx.Audio.Analog[1].Offset0DB;
         }
         private void InitializeDigLevels()
         {
-            updDigLeftLev.Maximum = (int)_tx.Audio.Digital[0].Max - (int)_tx.Audio.Digital[0].Min;
-            updDigLeftLev.Minimum = 0;
+            updDigLeftLev.Maximum = (int)_tx.Audio.Digital[0].Offset0DB - (int)_tx.Audio.Digital[0].Min;
+            updDigLeftLev.Minimum = (int)_tx.Audio.Digital[0].Offset0DB - (int)_tx.Audio.Digital[0].Max;
             updDigLeftLev.Tag = (int)_tx.Audio.Digital[0].Offset0DB;
-            updDigRightLev.Maximum = (int)_tx.Audio.Digital[1].Max - (int)_tx.Audio.Digital[1].Min;
-            updDigRightLev.Minimum = 0;
+            updDigRightLev.Maximum = (int)_tx.Audio.Digital[1].Offset0DB - (int)_tx.Audio.Digital[1].Min;
+            updDigRightLev.Minimum = (int)_tx.Audio.Digital[1].Offset0DB - (int)_tx.Audio.Digital[1].Max;
             updDigRightLev.Tag = (int)_tx.Audio.Digital[1].Offset0DB;
         }
         /// <summary>
