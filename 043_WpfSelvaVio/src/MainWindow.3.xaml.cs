@@ -253,12 +253,15 @@ namespace Wpf_SelvaVio
 
                 xmlDocument.Add(showRootNode);
 
-                // If Save then throws, the earlier file has already been deleted and false is
-                // returned.
-                if (File.Exists(filepath))
-                    File.Delete(filepath);
+                // The document is written to a temporary file first. If Save then throws, the
+                // earlier file is left in place and false is returned.
+                System.String tempPath = filepath + ".tmp";
+                xmlDocument.Save(tempPath);
 
-                xmlDocument.Save(filepath);
+                if (File.Exists(filepath))
+                    File.Replace(tempPath, filepath, null);
+                else
+                    File.Move(tempPath, filepath);
 
                 // The title changes only after a successful write.
                 SetTitleText(filepath);
