@@ -58,7 +58,11 @@ namespace Wpf_SelvaVio
                     _DevicePosMap.Clear();
 
                     Dictionary<int, WDevice> MasterDeviceMap = new Dictionary<int, WDevice>();
-                    var showDoc = XDocument.Load(new StreamReader(new FileStream(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)));
+                    XDocument showDoc;
+                    using (var showReader = new StreamReader(new FileStream(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)))
+                    {
+                        showDoc = XDocument.Load(showReader);
+                    }
                     XElement showFile = showDoc.Element("ShowFile");
                     // Only Format "1" is read. For any other Format value the body is skipped, and
                     // the method still returns true with the maps already cleared.
