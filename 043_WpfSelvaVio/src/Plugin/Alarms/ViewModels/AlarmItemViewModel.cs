@@ -37,8 +37,6 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
 
         public bool CanBeReset { get; private set; }
 
-        internal static Action<AlarmData> ResetAlarm;
-
         internal ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ResetCommand { get; private set; }
 
         private AlarmItemViewModel(AlarmData alarmData, Action<AlarmData> resetAlarm)
@@ -46,7 +44,6 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
             ItemFontWeight = FontWeights.Normal;
 
             AlarmData = alarmData;
-            ResetAlarm = resetAlarm;
 
             AlarmData.WhenAnyValue(x => x.State.IsActive).
                 ObserveOn(RxApp.MainThreadScheduler).
@@ -71,7 +68,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
                     }
                 }).DisposeWith(_disposables);
 
-            ResetCommand = ReactiveCommand.Create(() => ResetAlarm?.Invoke(AlarmData));
+            ResetCommand = ReactiveCommand.Create(() => resetAlarm?.Invoke(AlarmData));
         }
 
         /// <summary>
