@@ -172,7 +172,7 @@ namespace Wpf_SelvaVio.Plugin.Alarms.ViewModels
             ResetCommand = ReactiveCommand.Create(() =>
                 {
                     foreach (var item in 
-                        Items.Where(x => x.IsSelected && x.AlarmData.IsActive))
+                        Items.Where(x => x.IsSelected && x.AlarmData.IsActive && x.CanBeReset))
                     {
                         // Execute on a ReactiveCommand is cold, so without Subscribe the per-item
                         // reset would never run.
