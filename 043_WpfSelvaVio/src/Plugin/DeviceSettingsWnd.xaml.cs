@@ -415,7 +415,7 @@ namespace Wpf_SelvaVio.Plugin
 
 							Headers.Add(hd);
 						}
-						if (dsd.CommonHeader != null)
+						if (dsd.CommonHeader != null && i == 0)
 						{
 							dsd.CommonHeader.Owner = dsd;
 							dsd.CommonHeader.Device = Device;
@@ -622,8 +622,9 @@ namespace Wpf_SelvaVio.Plugin
 						if (dsd.HasChHeader)
 						{
 							gridHeaders.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto), SharedSizeGroup = String.Format("Header_{0}", seq) });
-							// Headers is indexed by the count of visible settings, so Headers must
+							// Headers is indexed by the setting's channel, so Headers must
 							// hold one entry per channel in the same order as dsd.Settings.
+							hidx = ds.ChIndex;
 							Headers[hidx].Margin = new Thickness(5);
 							Grid.SetRow(Headers[hidx], 0);
 							Grid.SetColumn(Headers[hidx], seq);
@@ -1063,12 +1064,12 @@ namespace Wpf_SelvaVio.Plugin
 						break;
 				}
 
-				gridHeaders.IsEnabled = true;
-				gridSetting.IsEnabled = true;
+				gridHeaders.IsEnabled = _controlEnabled || (_shownSettingsDescriptor != null && _shownSettingsDescriptor.IsAlwaysEnabled);
+				gridSetting.IsEnabled = _controlEnabled || (_shownSettingsDescriptor != null && _shownSettingsDescriptor.IsAlwaysEnabled);
 				if (_shownSettingsDescriptor != null)
 				{
-					btnApply.IsEnabled = _shownSettingsDescriptor.EnableApply;
-					btnRevert.IsEnabled = _shownSettingsDescriptor.EnableRevert;
+					btnApply.IsEnabled = (_shownSettingsDescriptor.EnableApply && _controlEnabled) || _shownSettingsDescriptor.IsAlwaysEnabled;
+					btnRevert.IsEnabled = (_shownSettingsDescriptor.EnableRevert && _controlEnabled) || _shownSettingsDescriptor.IsAlwaysEnabled;
 				}
 			}
 		}
