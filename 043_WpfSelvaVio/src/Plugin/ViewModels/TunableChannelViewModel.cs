@@ -96,7 +96,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
                                 ChannelItems.Add(new ChMemChannelViewModel(channel));
                             }
                             // ------------------------------
-                            if (selectedCh >= 0 && !x.Group.Channels[selectedCh].IsHidden) { SelectedChannel = ChannelItems[selectedCh]; }
+                            if (selectedCh >= 0 && selectedCh < ChannelItems.Count && !x.Group.Channels[selectedCh].IsHidden) { SelectedChannel = ChannelItems[selectedCh]; }
                             else
                             {
                                 // If every channel is hidden, SelectedChannel is left as it was.
@@ -268,12 +268,14 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
                 }
                 else if (_tunableChannel.TunedChannel.Group == _chMemMgr.ChMem.SyncGroupIndex)
                 {
+                    SelectedGroup = GroupItems.FirstOrDefault(x => x.Value == _tunableChannel.TunedChannel.Group);
                     // The sync and free lists hold exactly one item.
                     SelectedChannel = ChannelItems[0];
 
                 }
                 else if (_tunableChannel.TunedChannel.Group == _chMemMgr.ChMem.FreeGroupIndex)
                 {
+                    SelectedGroup = GroupItems.FirstOrDefault(x => x.Value == _tunableChannel.TunedChannel.Group);
                     SelectedChannel = ChannelItems[0];
                 }
             }
@@ -368,7 +370,7 @@ namespace Wpf_SelvaVio.Plugin.ViewModels
                         return isTuned;
                     }
                     // ------------------------------
-                    if (SelectedGroup.Value < _chMemMgr.ChMem.ChannelsNum)
+                    if (SelectedGroup.Value < _chMemMgr.ChMem.Groups.Count)
                     {
                         if (_chMemMgr.ChMem.IsChannelHidden(SelectedGroup.Value, SelectedChannel.Value))
                         {
