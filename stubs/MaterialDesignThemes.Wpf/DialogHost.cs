@@ -74,6 +74,11 @@ namespace MaterialDesignThemes.Wpf
             _window = window;
         }
 
+        /// <summary>
+        /// What the dialog shows.
+        /// </summary>
+        public object Content => _window.Content;
+
         public void Close()
         {
             _window.Close();

@@ -15,13 +15,13 @@ namespace Wpf_SelvaVio.Services
             // second dialog while one is open.
             session?.Close();
 
-            // This call is not awaited, so the three-second timer starts right away. Whatever
-            // dialog is open on the identifier after 3000 ms is closed.
+            // This call is not awaited, so the three-second timer starts right away. After 3000 ms
+            // the notification is closed if it is still the open dialog on the identifier.
             DialogHost.Show(nv, dialogIdentifier);
 
             await Task.Delay(3000);
 
-            if (DialogHost.IsDialogOpen(dialogIdentifier))
+            if (DialogHost.IsDialogOpen(dialogIdentifier) && DialogHost.GetDialogSession(dialogIdentifier)?.Content == nv)
                 DialogHost.Close(dialogIdentifier);  
         }
     }
