@@ -9,9 +9,9 @@ namespace Wpf_SelvaVio.Tools
         {
             // The value must be a bool, or the cast throws. True gives 50 and false gives 0.
             if ((bool)value)
-                return 50;
+                return 50.0;
             else
-                return 0;
+                return 0.0;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
