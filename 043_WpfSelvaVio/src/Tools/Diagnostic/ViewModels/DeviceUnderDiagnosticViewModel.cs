@@ -50,9 +50,9 @@ namespace Wpf_SelvaVio.Tools.Diagnostic.ViewModels
 
         [Reactive] public int TimeoutCount { get; private set; }                
 
-        public SolidColorBrush ConnectionsLostForeground { get => _connectionsLostForeground.Value; }
+        public SolidColorBrush ConnectionsLostForeground { get => _connectionsLostForeground?.Value ?? DEFAULT_BRUSH; }
 
-		public SolidColorBrush TimeoutCountForeground { get => _timeoutCountForeground.Value; }
+		public SolidColorBrush TimeoutCountForeground { get => _timeoutCountForeground?.Value ?? DEFAULT_BRUSH; }
 
         [Reactive] public Color ConnectionLedColor { get; private set; }
 
