@@ -128,7 +128,7 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService
 				}
 				catch (Exception ex)
 				{
-					throw new Exception("Remote service RefreshRequests failed.\n" + ex.Message);
+					LogWrapper.LogMessage(LogEventLevel.Error, LogDomains.ID.App, LogEvents.App.GUI, ex, "Remote service RefreshRequests failed.");
 				}
 			}
 		}
