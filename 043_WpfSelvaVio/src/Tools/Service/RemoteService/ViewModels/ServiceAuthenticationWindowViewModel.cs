@@ -8,15 +8,12 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
 {
     public class ServiceAuthenticationWindowViewModel : ViewModelBase
     {
-        [Reactive]
         public string Email { get => _Email; set => this.RaiseAndSetIfChanged(ref _Email, value); }
         private string _Email;
 
-        [Reactive]
         public string Password { get => _Password; set => this.RaiseAndSetIfChanged(ref _Password, value); }
         private string _Password;
 
-        [Reactive]
         public bool IsOkEnabled
         {
             get { return _IsOkEnabled; }
