@@ -23,15 +23,15 @@ namespace Wpf_SelvaVio.UC.Log
 
             this.WhenActivated(d =>
             {
-                // Each radio button is checked while ExportMode equals its own mode, and any
-                // change to the button writes that mode back.
-                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportCurrentDay.IsChecked, x => x == LogExportMode.CurrentDay, x => LogExportMode.CurrentDay)
+                // Each radio button is checked while ExportMode equals its own mode, and checking
+                // the button writes that mode back.
+                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportCurrentDay.IsChecked, x => x == LogExportMode.CurrentDay, x => x == true ? LogExportMode.CurrentDay : ViewModel.ExportMode)
                 .DisposeWith(d);
 
-                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportAll.IsChecked, x => x == LogExportMode.All, x => LogExportMode.All)
+                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportAll.IsChecked, x => x == LogExportMode.All, x => x == true ? LogExportMode.All : ViewModel.ExportMode)
                 .DisposeWith(d);
 
-                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportDates.IsChecked, x => x == LogExportMode.DateSelection, x => LogExportMode.DateSelection)
+                this.Bind(ViewModel, vm => vm.ExportMode, v => v.rbExportDates.IsChecked, x => x == LogExportMode.DateSelection, x => x == true ? LogExportMode.DateSelection : ViewModel.ExportMode)
                 .DisposeWith(d);
             });
         }
@@ -50,10 +50,14 @@ namespace Wpf_SelvaVio.UC.Log
                 {
                     Filter = "SelvaVio logs archive (*.zip)|*.zip"
                 };
-                // ShowDialog returns a nullable bool, so this cast throws if it comes back null.
-                if ((bool)saveFileDlg.ShowDialog())
+                // ShowDialog returns a nullable bool; anything but true leaves the window open.
+                if (saveFileDlg.ShowDialog() == true)
                 {
                     ExportLogSettings.ExportFile = saveFileDlg.FileName;
+                }
+                else
+                {
+                    return;
                 }
 
             }
