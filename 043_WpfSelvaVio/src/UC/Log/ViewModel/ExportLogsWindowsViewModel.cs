@@ -126,13 +126,14 @@ namespace Wpf_SelvaVio.UC.Log.ViewModel
             CurrentDayExportFiles = FormatExportFilesString(GetExportedFiles(LogExportMode.CurrentDay, StartDate, StopDate));
 
             //get exported files and subscribe to changes
-            this.WhenAnyValue(x => x.StartDate, x => x.StopDate)
+            this.WhenAnyValue(x => x.ExportMode, x => x.StartDate, x => x.StopDate)
                 .Subscribe(x =>
                 {
-                    // Rescans the folder on every date change. Item1 is StartDate and Item2 is
-                    // StopDate.
-                    _exportingFilesCount = GetExportedFiles(LogExportMode.DateSelection, x.Item1, x.Item2);
-                    DateSelectionExportFiles = FormatExportFilesString(_exportingFilesCount);
+                    // Rescans the folder on every mode or date change. Item1 is ExportMode, Item2 is
+                    // StartDate and Item3 is StopDate.
+                    var dateSelectionCount = GetExportedFiles(LogExportMode.DateSelection, x.Item2, x.Item3);
+                    _exportingFilesCount = x.Item1 == LogExportMode.DateSelection ? dateSelectionCount : GetExportedFiles(x.Item1, x.Item2, x.Item3);
+                    DateSelectionExportFiles = FormatExportFilesString(dateSelectionCount);
                 });
 
             //enbale datepickera for DateSelection mode
@@ -146,7 +147,7 @@ namespace Wpf_SelvaVio.UC.Log.ViewModel
             this.WhenAnyValue(x => x._exportingFilesCount)
                 .Subscribe(x =>
                 {
-                    // OK stays disabled while the date-range count is 0.
+                    // OK stays disabled while the count for the selected mode is 0.
                     IsOkButtonEnabled = x > 0 ? true : false;
                 });
         }
