@@ -220,8 +220,8 @@ namespace Wpf_SelvaVio.UC.Log.ViewModel
                 await ShowEventsSettingsInteraction.Handle(Unit.Default);
             });
 
-            MarkWarningsAsReadCommand = ReactiveCommand.Create(() => { UnreadWarningCount = 0; });
-            MarkErrorsAsReadCommand = ReactiveCommand.Create(() => { UnreadErrorCount = 0; });
+            MarkWarningsAsReadCommand = ReactiveCommand.Create(() => { foreach (var log in _items.Where(l => l.LogLevel == LogLevel.Warning)) log.Seen = true; UnreadWarningCount = 0; });
+            MarkErrorsAsReadCommand = ReactiveCommand.Create(() => { foreach (var log in _items.Where(l => l.LogLevel == LogLevel.Error)) log.Seen = true; UnreadErrorCount = 0; });
 
             SelectAllDomainsCommand = ReactiveCommand.Create(() =>
             {
