@@ -78,6 +78,8 @@ namespace Wpf_SelvaVio
             // The binding built in SetDecimationBinding has path "Value" and no source, so it
             // resolves through this DataContext.
             this.MainGrid.DataContext = this;
+            btnUp.LostMouseCapture += btnUp_LostMouseCapture;
+            btnDown.LostMouseCapture += btnDown_LostMouseCapture;
         }
         #endregion
 
@@ -433,7 +435,7 @@ namespace Wpf_SelvaVio
         {
             try
             {
-                // Below Minimum, with Ranges set, Value becomes the Maximum of the first range in
+                // Below Minimum, with Ranges set, Value becomes the Maximum of the last range in
                 // list order whose Maximum is at or below Value − Step. With no match, or without
                 // ranges, Value stays unchanged.
                 if (this.Value - this.Step >= this.Minimum)
@@ -441,8 +443,9 @@ namespace Wpf_SelvaVio
                 else if (Ranges != null)
                 {
                     double tmp_value = this.Value - this.Step;
-                    foreach (NumRange rng in Ranges)
+                    for (int i = Ranges.Count - 1; i >= 0; i--)
                     {
+                        NumRange rng = Ranges[i];
                         if (tmp_value >= rng.Maximum)
                         {
                             this.Value = rng.Maximum;
@@ -574,9 +577,8 @@ namespace Wpf_SelvaVio
         private static void ValuePropertyChangeCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             UnMeasUpDown c = (UnMeasUpDown)d;
-            // Change notifications are held back while either repeat timer runs. The step made on
-            // button release, after the timers are stopped, raises one ValueChanged for the whole
-            // hold.
+            // Change notifications are held back while either repeat timer runs. Releasing the
+            // held button stops the timer and raises ValueChanged for the hold.
             if (!c.upTimer.IsEnabled && !c.downTimer.IsEnabled)
                 c.OnValueChanged();
 
@@ -617,8 +619,9 @@ namespace Wpf_SelvaVio
                     c.SetDecimationBinding(Convert.ToUInt32(e.NewValue));
                 if (c != null)
                 {
-                    c.Increment();
-                    c.Decrement();
+                    BindingExpression be = c.tbValue.GetBindingExpression(TextBox.TextProperty);
+                    if (be != null)
+                        be.UpdateTarget();
                 }
             }
             catch (Exception ex)
@@ -680,6 +683,28 @@ namespace Wpf_SelvaVio
             downTimer.Interval = new TimeSpan(0, 0, 0, 0, 300);
             downTimer.Start();
             dwTimercnt = 0;
+        }
+
+        private void btnUp_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            upTimer.Stop();
+            if (upTimercnt > 0)
+            {
+                upTimercnt = 0;
+                ValueWritten = true;
+                OnValueChanged();
+            }
+        }
+
+        private void btnDown_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            downTimer.Stop();
+            if (dwTimercnt > 0)
+            {
+                dwTimercnt = 0;
+                ValueWritten = true;
+                OnValueChanged();
+            }
         }
 
 
