@@ -146,24 +146,32 @@ namespace Wpf_SelvaVio.ViewModels.Service
                             OpState = RecoveryAssignIpState.Connected;
 
                             await Task.Delay(200);
+                            if (OpState == RecoveryAssignIpState.Error) return;
                             tibboMgr.SendCmd_BroadcastLogin("");
                             OpState = RecoveryAssignIpState.Login;
 
                             await Task.Delay(200);
+                            if (OpState == RecoveryAssignIpState.Error) return;
                             tibboMgr.SendCmd_WriteIpBroadcast(IPAddress.Parse(IpAddress));
                             OpState = RecoveryAssignIpState.SetIp;
 
                             await Task.Delay(500);
+                            if (OpState == RecoveryAssignIpState.Error) return;
                             tibboMgr.SendCmd_BroadcastReboot();
                             OpState = RecoveryAssignIpState.Reboot;
 
                             // Success follows fixed waits, not a reply from the device. Only an
                             // ErrorResp event reports failure.
                             await Task.Delay(4000);
+                            if (OpState == RecoveryAssignIpState.Error) return;
                             OpState = RecoveryAssignIpState.Success;
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        _tibboErrorResponse = ex.Message;
+                        OpState = RecoveryAssignIpState.Error;
+                    }
                     finally
                     {
                         // Unsubscribing stops this discarded manager from changing OpState later.
