@@ -79,7 +79,7 @@ namespace Wpf_SelvaVio.WalkTest
 			if (this._device is not null)
 			{
 				// The main processor must implement IWalkTestDevice. The cast yields null
-				// otherwise, and GetWalkTestChannels below is read through it.
+				// otherwise, and WalkTestChannels below then stays null.
 				this.Device = this._device.MainProcessor as IWalkTestDevice;
 				this.DeviceName = WDevice.GetCommercialName(this._device.DeviceModel);
 
@@ -104,7 +104,7 @@ namespace Wpf_SelvaVio.WalkTest
 
                 // Read once here and handed to every channel parameter below. OnConfigParamChanged
                 // also indexes it.
-                this.WalkTestChannels = this.Device.GetWalkTestChannels;
+                this.WalkTestChannels = this.Device?.GetWalkTestChannels;
                 this.ChName = new ConfigParam
                 {
                     Device = this.Device,
