@@ -1000,7 +1000,9 @@ namespace Wpf_SelvaVio.WalkTest
 		}
 
         private void ResetZoom_Executed(object sender, ExecutedRoutedEventArgs e) {
-			ResetGraphs();
+			chartRssi.ZoomExtents();
+			chartMod.ZoomExtents();
+			chartBattery.ZoomExtents();
 		}
 
         private void ResetZoom_Enabled(object sender, CanExecuteRoutedEventArgs e) {
@@ -1245,8 +1247,10 @@ namespace Wpf_SelvaVio.WalkTest
 		            _dwellTimer.Start();
 		        } else {
 		            // In sample mode, time stamps come from this stopwatch rather than from the
-		            // dwell timer ticks.
+		            // dwell timer ticks. The timer still runs for the clock text and stop time.
 		            _sampleWatch.Restart();
+		            _dwellPrescaler = 0;
+		            _dwellTimer.Start();
 		        }
 		        _dwellTick = 0;
 		        _execTime = 0;
@@ -1286,7 +1290,7 @@ namespace Wpf_SelvaVio.WalkTest
 				_dwellTimer.Stop();
                 _sampleWatch.Stop();
                 foreach (WalkTestDevice d in _devices) {
-					if (d.Visible) {
+					if (d.Visible || d.WalkTestChannels.Cast<IWalkTestChannel>().Any(c => c.IsWalkTestRunning)) {
 						bool deactivateAutostatus = false;
 						int ch = 0;
 						foreach (IWalkTestChannel channel in d.WalkTestChannels) {
@@ -1321,9 +1325,13 @@ namespace Wpf_SelvaVio.WalkTest
         private void OnDwellTimer_Tick(object sender, EventArgs e) {
 		    _dwellTick++;
 		    // This advances 0.1 s on every tick, whatever the prescaler, so the clock text updates
-		    // every 100 ms while samples are taken less often.
-		    _execTime += (((double) DWELL_BASIC_TIME_MS) / 1000);
-		    TimeSpan time = TimeSpan.FromSeconds(_execTime);
+		    // every 100 ms while samples are taken less often. In sample mode the stopwatch gives
+		    // the elapsed time instead.
+		    if (_dwellPrescaler > 0) {
+		        _execTime += (((double) DWELL_BASIC_TIME_MS) / 1000);
+		    }
+		    double elapsed = _dwellPrescaler > 0 ? _execTime : _sampleWatch.Elapsed.TotalSeconds;
+		    TimeSpan time = TimeSpan.FromSeconds(elapsed);
 		    txtExecTime.Text = $"{time.Hours:D2}:{time.Minutes:D2}:{time.Seconds:D2}";
 		    // A sample is recorded only when the tick count reaches the prescaler; the count then
 		    // restarts from zero.
@@ -1334,7 +1342,7 @@ namespace Wpf_SelvaVio.WalkTest
 		    }
 		    // A stop time of zero or less never stops the run automatically. GetStopTime returns
 		    // zero when the custom time is zero.
-		    if (_stopTime > 0 && _execTime >= _stopTime) {
+		    if (_stopTime > 0 && elapsed >= _stopTime) {
 		        Stop();
 		    }
 		}
