@@ -58,14 +58,14 @@ namespace SeldeVo.xFA
             // before each name is read.
             string returnStr = "";
 
-            // The scan has no limit at PAYLOAD_SIZE, so it relies on a zero byte that falls inside
+            // The scan has no limit at PAYLOAD_SIZE, so it stops at a zero byte or at the end of
             // the array.
-            while (data[index] == 0)
+            while (index < data.Length && data[index] == 0)
                 index++;
 
             // Each byte becomes one char, so only single-byte character values come through
             // unchanged.
-            while (data[index] != 0)
+            while (index < data.Length && data[index] != 0)
                 returnStr += ((char)data[index++]).ToString();
 
             return returnStr.Trim();
