@@ -24,7 +24,7 @@ namespace SeldeVo.MPR30Eng
 		/// <summary>
 		/// The expected payload size for NoScan part.
 		/// </summary>
-		internal const int NO_SCAN_PAYLOAD_SIZE = 6;
+		internal const int NO_SCAN_PAYLOAD_SIZE = 8;
 
 		#endregion
 
