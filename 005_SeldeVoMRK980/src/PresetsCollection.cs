@@ -66,10 +66,10 @@ namespace SeldeVo.MRK980
                 case NETv21Msg.Command.Prs_Enum:
                     if (msg.PayloadSize == 4)
                     {
-                        // Both preset types take their count from the same byte, so user and
-                        // factory lists always have the same length.
+                        // The count at byte 1 sizes the user list and the count at byte 3 the
+                        // factory list.
                         _presetsNum[PresetType.User] = msg.Payload[1];
-                        _presetsNum[PresetType.Preset] = msg.Payload[1];
+                        _presetsNum[PresetType.Preset] = msg.Payload[3];
                         // The second browse overwrites the browsing type, so completion is
                         // signalled only by the last reply for the factory list.
                         BrowsePresets(PresetType.User);
