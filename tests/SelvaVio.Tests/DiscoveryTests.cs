@@ -52,6 +52,30 @@ namespace SelvaVio.Tests
             Assert.Equal(WDevice.Device.MRK980, searcher.GetNetDevice("MRK980"));
         }
 
+        [Fact]
+        public void SearchOnAPort_WhoseModelIsAvoided_Completes_WithoutInquiringIt()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var searcher = new DeviceSearcher { LocalIP = IPAddress.Loopback, DevicesToAvoid = new List<WDevice.Device> { WDevice.Device.MCR42 } };
+                int browsed = 0;
+                var completed = new ManualResetEventSlim();
+                searcher.DeviceBrowsed += (s, e) => Interlocked.Increment(ref browsed);
+                searcher.DiscoveryCompleted += (s, e) => completed.Set();
+                try
+                {
+                    searcher.FindDevicesOnEthPort(IPAddress.Loopback, standIn.Port);
+
+                    Assert.True(completed.Wait(10000));
+                    Assert.Equal(0, browsed);
+                }
+                finally
+                {
+                    searcher.Cancel();
+                }
+            }
+        }
+
         /// <summary>
         /// The program's broadcast search (DeviceSearcher as DevicesManager joins it) with the
         /// network modules' search address set to 127.0.0.1, against a stand-in playing the model;
