@@ -104,6 +104,21 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void TableEntryPastAShortTable_IsAdded_AndTheMaximumStaysTheLargestLevel()
+        {
+            var (device, proc, _) = NewDevice();
+            var table = new byte[1 + PwrTable.PAYLOAD_SIZE];
+            table[2] = 10; table[4] = 50; table[6] = 100;
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR, table)));
+
+            // slot 5 set to 30, past the three levels the table holds
+            Assert.True(proc.HandleRxMsg(Reply(0, NETv2Msg.Cmd.PWR, 0, 5, 0x00, 0x1E)));
+
+            Assert.Equal(new[] { 10, 50, 100, 0, 0, 30 }, proc.PwrTable.Values);
+            Assert.Equal(100, device.GetTransmitter(FSProc.TX.TX1).MaxSettablePower);
+        }
+
+        [Fact]
         public void UnitMeasuresAndSuppliesAreDecodedFromAddressZero()
         {
             var (device, proc, transport) = NewDevice();
