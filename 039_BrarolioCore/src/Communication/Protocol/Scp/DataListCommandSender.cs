@@ -86,10 +86,10 @@ namespace Brarolio.Core.Communication.Protocol.Scp
       byte[] data = new byte[Marshal.SizeOf<uint>(parameter.Address) + parameter.PayloadDataSize];
 
       AppendUInt32(data, ref index, parameter.Address);
-      // ASCII encoding gives one byte per char; a value longer than PayloadDataSize throws in
-      // Array.Copy.
+      // ASCII encoding gives one byte per char; a value longer than PayloadDataSize is
+      // truncated.
       var v = System.Text.Encoding.ASCII.GetBytes(value);
-      Array.Copy(v, 0, data, index, v.Length);
+      Array.Copy(v, 0, data, index, Math.Min(v.Length, data.Length - index));
 
       ScpMessage message = ScpMessage.Create(Group.DataList, Command.System_Close, parameter.ProtocolDestionationAddress, data, MessageTimeout, 1);
       SendMessage(message, TxPriorityLevel.Medium);
