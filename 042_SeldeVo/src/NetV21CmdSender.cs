@@ -881,14 +881,13 @@ namespace SeldeVo
         public override void SendCmd_DataListWriteData(uint address, int dataSize, string value)
         {
             int offset = 0;
-            // The payload is sized as the address plus dataSize. The value bytes are then copied
-            // in full, so a value longer than dataSize throws ArgumentException. A shorter value
-            // is zero-padded.
+            // The payload is sized as the address plus dataSize. A value longer than dataSize is
+            // truncated; a shorter value is zero-padded.
             var payload = new byte[Marshal.SizeOf(address) + dataSize];
             AppendUInt32(payload, ref offset, address);
             // The value is converted with ASCII encoding, so any non-ASCII character becomes '?'.
             var asciiValue = Encoding.ASCII.GetBytes(value);
-            Array.Copy(asciiValue, 0, payload, offset, asciiValue.Length);
+            Array.Copy(asciiValue, 0, payload, offset, Math.Min(asciiValue.Length, payload.Length - offset));
 
             Send(NETv21Msg.Create(MsgGroup.DATALIST, MsgCommand.DATALIST.DataList, _ad, payload));
         }
