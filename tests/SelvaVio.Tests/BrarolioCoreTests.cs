@@ -1,4 +1,5 @@
 using Brarolio.Core.Communication.Framing;
+using Brarolio.Core.Communication.Physical;
 using Brarolio.Core.Communication.Protocol;
 using Brarolio.Core.DataList;
 using Brarolio.Core.Log;
@@ -7,6 +8,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SelvaVio.Tests
@@ -129,6 +132,37 @@ namespace SelvaVio.Tests
             Assert.Same(gain, dataList.Data_SetFromPayload(payload, 0));
             Assert.Equal(12, gain.NumericValue);
             Assert.Contains("NumericValue", changed);
+        }
+
+        /// <summary>
+        /// A link that keeps what it transmits; nothing goes on a wire.
+        /// </summary>
+        private class CapturingLink : CommunicationManager
+        {
+            public readonly List<Message> Sent = new List<Message>();
+
+            public CapturingLink() : base(new DataLogger()) { }
+
+            protected override void TransmitMessage(Message message)
+            {
+                lock (Sent) Sent.Add(message);
+                base.TransmitMessage(message);
+            }
+        }
+
+        [Fact]
+        public void LinkSendsEveryQueuedMessageThatNeedsNoReply()
+        {
+            var link = new CapturingLink();
+            link.Open();
+
+            link.SendMessage(Message.Create(new byte[] { 1 }, 1));
+            link.SendMessage(Message.Create(new byte[] { 2 }, 1));
+            link.SendMessage(Message.Create(new byte[] { 3 }, 1));
+            SpinWait.SpinUntil(() => { lock (link.Sent) return link.Sent.Count == 3; }, 2000);
+
+            Assert.True(Task.Run(() => link.Close()).Wait(2000));
+            Assert.Equal(new byte[] { 1, 2, 3 }, link.Sent.Select(m => m.Data[0]));
         }
     }
 }
