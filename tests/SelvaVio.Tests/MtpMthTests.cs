@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Norberio.Physical;
 using Norberio.Protocol;
@@ -111,6 +112,44 @@ namespace SelvaVio.Tests
 
             Assert.NotNull(error);
             Assert.Empty(transport.Sent);
+        }
+
+        [Fact]
+        public void TunedChannelReplyGivesGroupAndChannel()
+        {
+            var transport = new CapturingTransport();
+            var proc = Connect(new MTP40S(), transport);
+
+            // group 2, channel 5
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.TUNED_CH_RD, 2, 5)));
+
+            Assert.Equal(2, proc.Transmitter.TunedChannel.Group);
+            Assert.Equal(5, proc.Transmitter.TunedChannel.Channel);
+        }
+
+        /// <summary>
+        /// The MTP30's processor is no AdvProc: it has no menu locks, power table or presets.
+        /// </summary>
+        [Fact]
+        public void Mtp30SettingsAreSavedAndLoadedBack()
+        {
+            var transport = new CapturingTransport();
+            var device = new SeldeVo.MtpMth.MTP30.MTP30(WDevice.Device.MTP30);
+            var proc = Connect(device, transport);
+            Assert.True(proc.HandleRxMsg(Reply(NETv1Msg.Cmd.CH_MEM_INFO_RD, 2, 4)));
+            string file = Path.GetTempFileName();
+            try
+            {
+                device.SaveDeviceSettings(file);
+                Assert.NotNull(System.Xml.Linq.XDocument.Load(file).Root.Element("UserSettings"));
+
+                device.LoadDeviceSettings(file);
+                Assert.Contains(transport.Sent, m => m.Header.Command == NETv1Msg.Cmd.TUNED_CH_WR);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
