@@ -707,5 +707,69 @@ namespace SelvaVio.Tests
                 File.Delete(file);
             }
         }
+
+        /// <summary>
+        /// A frequency load cancelled while it writes stops: the manager no longer runs, the
+        /// device's own end of the write reports nothing through it, and a new load runs.
+        /// </summary>
+        [Fact]
+        public void FrequencyLoad_CancelledWhileWriting_StopsAndRunsAgain()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wdf");
+            try
+            {
+                using (var standIn = new StandIn("MCR42", 0, null))
+                {
+                    var device = ConnectMcr42(standIn);
+                    try
+                    {
+                        var proc = (TIProc)device.MainProcessor;
+                        WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+                        var read = new ManualResetEventSlim();
+                        proc.RdDone += (s, e) => read.Set();
+                        Assert.True(proc.ReadChMem(file, true));
+                        Assert.True(read.Wait(TimeoutMs));
+
+                        var mgr = new ActivityMgr();
+                        var events = new List<string>();
+                        mgr.DeviceDone += (s, e) => { lock (events) events.Add("device done " + e.Success + " " + e.Error); };
+                        mgr.Done += (s, e) => { lock (events) events.Add("done"); };
+                        var load = new List<ActivityMgr.Data>
+                        {
+                            new ActivityMgr.Data
+                            {
+                                ActivityRequired = ActivityMgr.Activity.ChMemWr,
+                                Device = device,
+                                ChMemData = new ActivityMgr.ChMemData { FileName = file }
+                            }
+                        };
+                        mgr.Start(load);
+                        var written = new ManualResetEventSlim();
+                        proc.WrDone += (s, e) => written.Set();
+                        mgr.Cancel();
+
+                        Assert.False(mgr.IsRunning);
+                        Assert.True(written.Wait(TimeoutMs));
+                        lock (events)
+                            Assert.Empty(events);
+
+                        var finished = new ManualResetEventSlim();
+                        mgr.Done += (s, e) => finished.Set();
+                        mgr.Start(load);
+                        Assert.True(finished.Wait(TimeoutMs));
+                        lock (events)
+                            Assert.Equal(new[] { "device done True None", "done" }, events);
+                    }
+                    finally
+                    {
+                        device.Disconnect();
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
