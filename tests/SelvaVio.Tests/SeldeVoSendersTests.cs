@@ -59,6 +59,20 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void NetV21EmptyChannelNameIsPaddedSoTheCompanderKeepsItsPlace()
+        {
+            var transport = new CapturingTransport();
+            var sender = new NetV21CmdSender(new Sender(transport), 0x01, WDevice.Endianness.Little);
+
+            // channel, a 12-byte name field of spaces, then the compander byte
+            sender.SendCmd_WriteChNameExp(3, "", 1);
+
+            var sent = Assert.IsType<NETv21Msg>(Assert.Single(transport.Sent).Key);
+            var msg = new NETv21Msg(sent.Data, sent.Data.Length);
+            Assert.Equal(new byte[] { 3 }.Concat(Enumerable.Repeat((byte)' ', 12)).Concat(new byte[] { 1 }), msg.Payload);
+        }
+
+        [Fact]
         public void ConfigBandsInMhzAreKeptInHz()
         {
             // two 16-bit big endian limits: 470 and 790 MHz
