@@ -58,9 +58,10 @@ namespace SeldeVo.MtpMth.Data
                 throw new MsgPayloadSizeException("PowerTable: invalid payload data length.");
             }
 
-            // Each item is a 3-character label followed by a 1-byte power level.
+            // Each item is a 3-character label followed by a 1-byte power level. ExtractString
+            // stops at a NUL that ends a shorter label, so the power is read at its fixed place.
+            int power = data[index + 3];
             string mnemoniq = ExtractString(data, ref index, 3);
-            int power = ExtractUInt8(data, ref index);
             // Items past the announced size are dropped, so Items.Count never exceeds Size.
             if (_rdIndex < Size)
             {
