@@ -44,6 +44,33 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
+        /// Write to file and Read from file of the frequency table, on its copy of a unit's channel
+        /// memory: the copy of a unit with a channel name saves a .wdf, and the copy's group and
+        /// channel counts read the frequency back.
+        /// </summary>
+        [Fact]
+        public void TableCopyOfAChannelMemory_SavesToWdf_AndReadsItBack()
+        {
+            var unit = new ChMem(2, 4);
+            unit.ChNameExpMem.Add(0, new ChMem.ChNameExp(0, "VOX", 0, "NONE"));
+            unit.Groups[1].IsRead = true;
+            unit.Groups[1].Channels[2].Freq = 606125000;
+            var copy = new ChMem(unit);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wdf");
+            try
+            {
+                copy.SaveToWDF(path);
+                ChMem read = ChMem.ReadFromWDF(path, copy.GroupsNum, copy.ChannelsNum);
+
+                Assert.Equal(606125000, read.Groups[1].Channels[2].Freq);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        /// <summary>
         /// Write Device of the frequency table: a channel of 900 MHz on the 470-790 MHz unit is
         /// refused by the library with the message the table shows.
         /// </summary>
