@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Norberio.Physical;
 using Norberio.Protocol;
 using Norberio.Transport;
@@ -70,6 +73,24 @@ namespace SelvaVio.Tests
             var sent = Assert.IsType<NETv21Msg>(Assert.Single(transport.Sent).Key);
             var msg = new NETv21Msg(sent.Data, sent.Data.Length);
             Assert.Equal(new byte[] { 3 }.Concat(Enumerable.Repeat((byte)' ', 12)).Concat(new byte[] { 1 }), msg.Payload);
+        }
+
+        [Fact]
+        public void NetV21DataListFloatWriteKeepsFractionAndSign()
+        {
+            var list = new SeldeVo.DataList.DataList(WDevice.Device.PFLX);
+            list.LoadFromXml(new MemoryStream(Encoding.UTF8.GetBytes(
+                "<data_list><parameters><domain id=\"1\" name=\"audio\">"
+                + "<parameter id=\"5\" name=\"gain\" type=\"float32\" access=\"rw\"/></domain></parameters></data_list>")), null);
+            var transport = new CapturingTransport();
+            var sender = new NetV21CmdSender(new Sender(transport), 0x02, WDevice.Endianness.Little);
+
+            sender.SendCmd_DataListWriteData(list.Domains[1].Parameters[5], -2.5);
+
+            var sent = Assert.IsType<NETv21Msg>(Assert.Single(transport.Sent).Key);
+            var msg = new NETv21Msg(sent.Data, sent.Data.Length);
+            Assert.Equal(8, msg.Payload.Length);
+            Assert.Equal(-2.5f, BitConverter.ToSingle(msg.Payload, 4));
         }
 
         [Fact]
