@@ -368,7 +368,7 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                         MyMessageBox.Show(this, msg, MessageBoxButton.OK, MessageBoxImage.Warning);
                         isHidden = true;
                     }
-                    else if (_proc.ChMem.Groups[grId].Channels[chId].IsHidden)
+                    else if (chId != -1 && _proc.ChMem.Groups[grId].Channels[chId].IsHidden)
                     {
                         string msg = "Selected channel is hidden.\n";
                         msg += "Please select another one";
@@ -376,7 +376,8 @@ namespace Wpf_SelvaVio.Devices.MCR54_Dual.Settings
                         isHidden = true;
                     }
                 }
-                if (!isHidden)
+                // A memory group is tuned only with a selected channel.
+                if (!isHidden && (chId != -1 || grId == _proc.SyncGroup))
                 {
                     try
                     {
