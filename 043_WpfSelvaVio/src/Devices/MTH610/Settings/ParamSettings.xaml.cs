@@ -82,11 +82,14 @@ namespace Wpf_SelvaVio.Devices.MTH610.Settings
 			}
 
 			var param = sender as Parameter;
-			// Parameter 208 (Bluetooth) has no case here, so cmbBtEn is refreshed only by
-			// UpdateParameters.
+			// Parameter 208 (Bluetooth) refreshes cmbBtEn through UpdateBt, which checks
+			// _btAvailable.
 			if (param != null && param.DomainId == 0)
 				switch (param.ID)
 				{
+					case 208:
+						UpdateBt();
+						break;
 					case 202:
 						UpdateDisplayBrightness();
 						break;
