@@ -83,6 +83,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // Assumes IntilizeControls already ran, because ViewModel is null otherwise and this
             // throws. The disposed view model stays assigned afterwards.
             ViewModel.Dispose();
