@@ -330,6 +330,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
         /// </summary>
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // The view model is disposed here, so it must not be used after events are detached.
             ViewModel.Dispose();
         }
