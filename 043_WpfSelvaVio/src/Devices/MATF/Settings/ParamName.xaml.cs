@@ -54,6 +54,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // The view model is created only in the constructor, so after this the control keeps a
             // disposed one.
             ViewModel.Dispose();
