@@ -125,6 +125,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
         /// </summary>
         public override void DetachEvents() 
         {
+            base.DetachEvents();
             ViewModel.Dispose();
         }
 
