@@ -361,6 +361,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // Disposes the view model created in the constructor. Nothing here creates a new one,
             // so the panel keeps a disposed view model afterwards.
             ViewModel.Dispose();
