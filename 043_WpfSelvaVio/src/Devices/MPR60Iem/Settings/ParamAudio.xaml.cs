@@ -365,6 +365,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
         /// </summary>
         public override void DetachEvents()
         {
+            base.DetachEvents();
             ViewModel.Dispose();
         }
 
