@@ -89,6 +89,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             ViewModel.Dispose();
         }
 
