@@ -260,6 +260,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // Only the constructor creates a view model, so after this the page holds a disposed
             // one.
             ViewModel.Dispose();
