@@ -101,6 +101,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
         /// </summary>
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // Suppress all changes
             ViewModel.Dispose();
         }
