@@ -63,6 +63,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
 
         public override void DetachEvents()
         {
+            base.DetachEvents();
             // Suppress all changes
             ViewModel.Dispose();
         }
