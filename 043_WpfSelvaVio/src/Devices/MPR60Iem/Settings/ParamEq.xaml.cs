@@ -327,7 +327,11 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings {
     /// <summary>
     /// Detaching disposes the view model, so it must not be used after this.
     /// </summary>
-    public override void DetachEvents() => ViewModel.Dispose();
+    public override void DetachEvents()
+    {
+        base.DetachEvents();
+        ViewModel.Dispose();
+    }
 
     /// <summary>
     /// Refreshing parameters discards unapplied edits by reverting to the stored values.
