@@ -105,7 +105,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                     vm => vm.Balance.Value,
                     v => v.updBalance.Value,
                     x => (double)x,
-                    x => (sbyte)x.Value)
+                    x => x.HasValue ? (sbyte)x.Value : ViewModel.Balance.Value)
                     .DisposeWith(d);
 
                 // The suffix shows the side: 5 shows as "5 R" and -5 as "-5 L", because {0} keeps
@@ -200,7 +200,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                    vm => vm.Mixing.Value,
                    v => v.updMixing.Value,
                    x => (double)x,
-                   x => (sbyte)x.Value)
+                   x => x.HasValue ? (sbyte)x.Value : ViewModel.Mixing.Value)
                    .DisposeWith(d);
 
                 // As with balance, positive values lean to CH2 and negative values lean to CH1.
@@ -251,7 +251,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                    vm => vm.VolumeFixLockValue.Value,
                    v => v.updVolumeFixLockValue.Value,
                    x => (double)x,
-                   x => (sbyte)x.Value)
+                   x => x.HasValue ? (sbyte)x.Value : ViewModel.VolumeFixLockValue.Value)
                    .DisposeWith(d);
 
                 this.OneWayBind(ViewModel,
@@ -270,7 +270,7 @@ namespace Wpf_SelvaVio.Devices.MPR60Iem.Settings
                    vm => vm.VolumeMaxLockValue.Value,
                    v => v.updVolumeMaxLockValue.Value,
                    x => (double)x,
-                   x => (sbyte)x.Value)
+                   x => x.HasValue ? (sbyte)x.Value : ViewModel.VolumeMaxLockValue.Value)
                    .DisposeWith(d);
 
                 this.OneWayBind(ViewModel,
