@@ -61,7 +61,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
 
                 //parametr Dpy.OffTimeout
                 this.Bind(ViewModel, vm => vm.DpyOffTimeout.Value, v => v.updDpyOffTimeout.Value,
-                        x => x, x => (byte)x.Value) 
+                        x => x, x => x.HasValue ? (byte)x.Value : ViewModel.DpyOffTimeout.Value) 
                     .DisposeWith(d);
                 this.OneWayBind(ViewModel, vm => vm.DpyOffTimeout.IsChanged, v => v.updDpyOffTimeout.Foreground, IsChangedBrush)
                     .DisposeWith(d);
@@ -98,7 +98,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
 
                 //parametr Led.Brightness
                 this.Bind(ViewModel, vm => vm.LedBrightness.Value, v => v.updLedBrightness.Value,
-                        x => x, x => (byte)x.Value) 
+                        x => x, x => x.HasValue ? (byte)x.Value : ViewModel.LedBrightness.Value) 
                     .DisposeWith(d);
                 this.OneWayBind(ViewModel, vm => vm.LedBrightness.IsChanged, v => v.updLedBrightness.Foreground, IsChangedBrush)
                     .DisposeWith(d);
