@@ -55,7 +55,7 @@ namespace Wpf_SelvaVio.Devices.MATF.Settings
                 // 11499. The ushort range caps the threshold at 65.535 V.
                 this.Bind(ViewModel, vm => vm.DcInAlarmThreshold.Value, v => v.updAlarmTh.Value,   
                     x => (double)(x / 1000.0),
-                    x => (ushort)Math.Round(x.Value * 1000) ).DisposeWith(d);
+                    x => x.HasValue ? (ushort)Math.Round(x.Value * 1000) : ViewModel.DcInAlarmThreshold.Value).DisposeWith(d);
                 this.OneWayBind(ViewModel, vm => vm.DcInAlarmThreshold.IsChanged, v => v.updAlarmTh.Foreground, x => IsChangedBrush(x)).DisposeWith(d);
                 this.OneWayBind(ViewModel, vm => vm.DcInAlarmThreshold.Description, v => v.infoAlarmTh.InfoText).DisposeWith(d);
 
