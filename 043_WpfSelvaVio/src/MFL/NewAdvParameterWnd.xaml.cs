@@ -121,6 +121,7 @@ namespace Wpf_SelvaVio.MFL
             Grid.SetColumn(_bd, 0);
             Grid.SetRow(_bd, 0);
 
+            _ParamWnd.Visibility = Visibility.Visible;
             if (Advanced)
                 _bd.Visibility = Visibility.Visible;
             else

@@ -133,6 +133,7 @@ namespace Wpf_SelvaVio.MFLC
             Grid.SetColumn(_bd, 0);
             Grid.SetRow(_bd, 0);
 
+            _ParamWnd.Visibility = Visibility.Visible;
             if (Advanced == true)
                 _bd.Visibility = Visibility.Visible;
             else

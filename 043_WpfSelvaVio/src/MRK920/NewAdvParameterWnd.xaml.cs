@@ -156,6 +156,7 @@ namespace Wpf_SelvaVio.MRK920
             m_RootGrid.Children.Add(_bd);
             Grid.SetColumn(_bd, 0);
             Grid.SetRow(_bd, 0);
+            _ParamWnd.Visibility = Visibility.Visible;
             if (_Advanced)
                 _bd.Visibility = Visibility.Visible;
             else

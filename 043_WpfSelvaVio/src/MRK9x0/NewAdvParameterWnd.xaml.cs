@@ -139,6 +139,7 @@ namespace Wpf_SelvaVio.MRK9x0
             Grid.SetColumn(_bd, 0);
             Grid.SetRow(_bd, 0);
 
+            _ParamWnd.Visibility = Visibility.Visible;
             if (Advanced)
             {
                 _bd.Visibility = Visibility.Visible;
