@@ -352,9 +352,12 @@ namespace Wpf_SelvaVio.MFLC
                 Grid.SetColumn(btn, count2++);
             }
 
-            for (int i = 0; i < _ListChannels.Count; i++)
+            // Buttons follow the grid order: TX panels first, then RX.
+            List<UserControl> ordered = _ListChannels.FindAll(c => c.GetType() == typeof(NewAdvTxChannelParam));
+            ordered.AddRange(_ListChannels.FindAll(c => c.GetType() == typeof(NewAdvRxChannelParam)));
+            for (int i = 0; i < ordered.Count; i++)
             {
-                ISetting parameters = (ISetting)_ListChannels[i];
+                ISetting parameters = (ISetting)ordered[i];
 
                 cd = new ColumnDefinition();
                 int w = 0;
