@@ -1258,9 +1258,9 @@ namespace Wpf_SelvaVio.MRK920
                         // runs off the UI thread.
                         _tmrAutoRunning.Interval = 30;
                         _tmrAutoRunning.Elapsed += new ElapsedEventHandler(OnTmrAutoRunning_Elapsed);
-
-                        _tmrAutoRunning.Start();
                     }
+
+                    _tmrAutoRunning.Start();
                 }
                 else
                 {
