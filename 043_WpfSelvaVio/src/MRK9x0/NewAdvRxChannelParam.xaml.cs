@@ -2338,7 +2338,7 @@ namespace Wpf_SelvaVio.MRK9x0
                                 // Cont counts the leading channels already read, as in
                                 // InitializeWindow. A group that has been read but still has an
                                 // unread channel is read again.
-                                for (Cont = 0; Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count && FsProc.ChMem.Groups[_GroupToRead].Channels[Cont].IsRead == true; Cont++)
+                                for (Cont = 0; FsProc.ChMem != null && Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count && FsProc.ChMem.Groups[_GroupToRead].Channels[Cont].IsRead == true; Cont++)
                                 {
                                 }
                                 if (FsProc.ChMem == null || (FsProc.ChMem.Groups[_GroupToRead].IsRead == true && Cont < FsProc.ChMem.Groups[_GroupToRead].Channels.Count))
