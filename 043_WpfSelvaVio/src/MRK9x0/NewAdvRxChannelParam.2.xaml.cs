@@ -1523,6 +1523,8 @@ namespace Wpf_SelvaVio.MRK9x0
             // Selection handlers raised by these assignments still run.
             _updating = true;
 
+            try
+            {
             switch ((Cmd)e.Command)
             {
                 case Cmd.RW_RX_NAME:
@@ -1726,7 +1728,11 @@ namespace Wpf_SelvaVio.MRK9x0
                 default:
                     break;
             }
-            _updating = false;
+            }
+            finally
+            {
+                _updating = false;
+            }
         }
 
         /// <summary>
