@@ -96,6 +96,26 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void FilterTypeNamesReadALastNameThatFillsThePayload()
+        {
+            var filter = new xFA(new PLDevice()) { Channel = 2, Index = 3 };
+            filter.MainProcessor.AppMsgSender = new CapturingPlmSender();
+            filter.DeviceModel = WDevice.Device.BodyPackFilter;
+            var proc = (TIProc)filter.MainProcessor;
+            proc.Browse(WDevice.BrowsingMode.Full, "");
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.ID, 0x40, System.Text.Encoding.ASCII.GetBytes("XFA-TST\0\x01\x01Eu"))));
+
+            // data reply of FILTER_TYPE_NAME (address 0x00130000): 30 bytes, the last name runs to the end
+            var reply = new List<byte> { 1, 0x00, 0x00, 0x13, 0x00 };
+            reply.AddRange(System.Text.Encoding.ASCII.GetBytes("TUNABLE\0NARROW\0WIDEBAND 470790"));
+            Assert.True(proc.HandleRxMsg(Reply(PLMsg.Cmd.DATA_LIST, 0x40, reply.ToArray())));
+
+            Assert.Equal("TUNABLE", proc.FilterTypeNames.TunableName);
+            Assert.Equal("NARROW", proc.FilterTypeNames.NarrowBandName);
+            Assert.Equal("WIDEBAND 470790", proc.FilterTypeNames.WideBandName);
+        }
+
+        [Fact]
         public void NotSupportedReplyOutsideAnUpgradeSetsError()
         {
             var proc = NewFilterProc(new CapturingPlmSender());
