@@ -799,7 +799,9 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                 btnAlarmWarning.Visibility = Visibility.Collapsed;
                 lblProgrPerc.Content = "";
 
-                XDocument doc = XDocument.Load(new StreamReader(new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read)));
+                XDocument doc;
+                using (var sr = new StreamReader(new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                    doc = XDocument.Load(sr);
                 XElement FormatNode = doc.Element("FileConfig");
 
                 if (FormatNode != null && FormatNode.Attribute("Format").Value == "1")
@@ -1514,7 +1516,9 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                                     // Start has already rejected a missing file for LoadConfig.
                                     if (!String.IsNullOrEmpty(data.FileData.FileName))
                                     {
-                                        XDocument doc = XDocument.Load(new StreamReader(new FileStream(data.FileData.FileName, FileMode.Open, FileAccess.Read, FileShare.Read)));
+                                        XDocument doc;
+                                        using (var sr = new StreamReader(new FileStream(data.FileData.FileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                                            doc = XDocument.Load(sr);
                                         XElement XFormat = doc.Element("FileConfig");
 
                                         // A FileConfig without a Format attribute throws here and
