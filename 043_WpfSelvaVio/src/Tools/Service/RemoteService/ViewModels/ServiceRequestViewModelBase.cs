@@ -91,7 +91,6 @@ namespace Wpf_SelvaVio.Tools.Service.RemoteService.ViewModels
         /// Set only through SetTargetDeviceStatus, SetTargetFailure or the derived Execute path.
         /// The watchdog below keys on its changes.
         /// </summary>
-        [Reactive]
         public bool IsRunning
         { 
             get { return _IsRunning; }
