@@ -736,7 +736,6 @@ namespace Wpf_SelvaVio.Intermodulation.ViewModels
     {
         private string _scanName;
 
-        [Reactive]
         public string ScanName
         {
             get { return _scanName; }
