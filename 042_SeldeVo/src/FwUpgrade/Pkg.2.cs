@@ -1,5 +1,0 @@
-using Ionic.Zip;
-
-namespace SeldeVo.FwUpgrade
-{
-}
