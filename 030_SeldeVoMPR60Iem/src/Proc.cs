@@ -91,10 +91,10 @@ namespace SeldeVo.MPR60Iem
         {
             var handled = false;
             var raiseEvt = true;
-            // Only protocol v2.1 messages are expected here. Any other message type makes msg2
+            // Only protocol v2.1 messages are expected here. Any other message type makes netMsg
             // null, and the next line would fail.
-            var msg2 = msg as NETv21Msg;
-            if (NetMsg.IsPositiveResponse(msg2.ResponseCode))
+            var netMsg = msg as NETv21Msg;
+            if (NetMsg.IsPositiveResponse(netMsg.ResponseCode))
             {
                 try
                 {
@@ -103,43 +103,43 @@ namespace SeldeVo.MPR60Iem
                     handled = Receiver.HandleRxMsg(msg);
                     if (!handled)
                     {
-                        handled = DecodeRxMsg(msg2, out raiseEvt);
+                        handled = DecodeRxMsg(netMsg, out raiseEvt);
                         if (!handled)
                         {
-                            handled = base.HandleRxMsg(msg2);
+                            handled = base.HandleRxMsg(netMsg);
                         }
                     }
                     if (!handled)
                     {
-                        OnErrorResponse(msg2, Msg.ParseError.UNHANDLED_CMD, null);
+                        OnErrorResponse(netMsg, Msg.ParseError.UNHANDLED_CMD, null);
                     }
                     else
                     {
                         if (raiseEvt)
                         {
-                            OnDataChanged((NETv21Msg.Group) msg2.Header.Group, (NETv21Msg.Command) msg2.Header.Command);
+                            OnDataChanged((NETv21Msg.Group) netMsg.Header.Group, (NETv21Msg.Command) netMsg.Header.Command);
                         }
                     }
                 }
                 catch (MsgPayloadSizeException e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg2, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
+                    OnErrorResponse(netMsg, Msg.ParseError.WRONG_PAYLOAD_SIZE, e);
                 }
                 catch (Exception e)
                 {
                     Log.TraceException(e, WDevice.GetCommercialName(_device.DeviceModel));
-                    OnErrorResponse(msg2, Msg.ParseError.RAISED_EX, e);
+                    OnErrorResponse(netMsg, Msg.ParseError.RAISED_EX, e);
                 }
                 // After an exception this still returns whatever the handler chain reported before
                 // the throw.
                 return handled;
             }
-            switch ((NETv21Msg.Group) msg2.Header.Group)
+            switch ((NETv21Msg.Group) netMsg.Header.Group)
             {
                 case NETv21Msg.Group.Bootloader:
                 {
-                    switch ((NETv21Msg.Command) msg2.Header.Command)
+                    switch ((NETv21Msg.Command) netMsg.Header.Command)
                     {
                         case NETv21Msg.Command.Bootloader_UpdateSize:
                         case NETv21Msg.Command.Bootloader_Erase:
@@ -149,38 +149,38 @@ namespace SeldeVo.MPR60Iem
                             // reply from an earlier session cannot disturb the upgrader.
                             if (_upgrader.Running)
                             {
-                                _upgrader.RxMsg(msg2);
+                                _upgrader.RxMsg(netMsg);
                             }
                             return handled;
                         default:
-                            OnErrorResponse(msg2, Msg.ParseError.NONE, null);
+                            OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                             return handled;
                     }
                 }
                 case NETv21Msg.Group.DataList:
                 {
-                    if (msg2.Header.Command != (byte) NETv21Msg.Command.DataList_Data)
+                    if (netMsg.Header.Command != (byte) NETv21Msg.Command.DataList_Data)
                     {
                         return handled;
                     }
-                    var text8 = "DataList Rd/Wr error.";
+                    var reason = "DataList Rd/Wr error.";
                     // The first four payload bytes are read as the parameter address only when
                     // they exist. Otherwise the warning keeps just the generic text.
-                    if (msg2.PayloadSize >= 4)
+                    if (netMsg.PayloadSize >= 4)
                     {
                         var parameterFromAddress = Parameter.GetParameterFromAddress(_parameters,
-                            BitConverter.ToUInt32(msg2.Payload, 0));
+                            BitConverter.ToUInt32(netMsg.Payload, 0));
                         if (parameterFromAddress != null)
                         {
-                            text8 = text8 + " Parameter: " + parameterFromAddress.QualifiedName;
+                            reason = reason + " Parameter: " + parameterFromAddress.QualifiedName;
                         }
                     }
-                    AlarmManager.SetCommunicationAlarm(254, "Main", Severity.Warning, msg2.Header.Group,
-                        msg2.Header.Command, text8);
+                    AlarmManager.SetCommunicationAlarm(254, "Main", Severity.Warning, netMsg.Header.Group,
+                        netMsg.Header.Command, reason);
                     return handled;
                 }
                 default:
-                    OnErrorResponse(msg2, Msg.ParseError.NONE, null);
+                    OnErrorResponse(netMsg, Msg.ParseError.NONE, null);
                     return handled;
             }
         }
@@ -193,7 +193,7 @@ namespace SeldeVo.MPR60Iem
         /// </summary>
         private bool DecodeRxMsg(NETv21Msg msg, out bool raiseEvt)
         {
-            var flag = true;
+            var handled = true;
             raiseEvt = true;
             switch ((NETv21Msg.Group) msg.Header.Group)
             {
@@ -253,21 +253,21 @@ namespace SeldeVo.MPR60Iem
                             // Example: ranges 470–550 MHz and 600–690 MHz give an overall window
                             // of 470–690 MHz. The per-range list is passed on as well, so the gap
                             // between the two ranges can still be checked.
-                            int num = 2147483647;
-                            int num2 = -2147483648;
+                            int minFreqHz = 2147483647;
+                            int maxFreqHz = -2147483648;
                             // The scan ranges are rebuilt from scratch on every RF configuration
                             // reply. A shorter reply therefore removes ranges left over from an
                             // earlier one.
                             RemoteScanRanges.Clear();
                             for (int i = 0; i < Config.Ranges.Count; i++)
                             {
-                                if (Config.Ranges[i].Min < num)
+                                if (Config.Ranges[i].Min < minFreqHz)
                                 {
-                                    num = Config.Ranges[i].Min;
+                                    minFreqHz = Config.Ranges[i].Min;
                                 }
-                                if (Config.Ranges[i].Max > num2)
+                                if (Config.Ranges[i].Max > maxFreqHz)
                                 {
-                                    num2 = Config.Ranges[i].Max;
+                                    maxFreqHz = Config.Ranges[i].Max;
                                 }
                                 RemoteScanRanges.Add(new RemoteScanRange
                                 {
@@ -276,11 +276,11 @@ namespace SeldeVo.MPR60Iem
                                 });
                             }
                             _chMemWrManager.ValidationData =
-                                new ChMem.ValidationData(num, num2, Config.PllStep, Config.Ranges);
+                                new ChMem.ValidationData(minFreqHz, maxFreqHz, Config.PllStep, Config.Ranges);
                             break;
                         }
                         default:
-                            flag = false;
+                            handled = false;
                             break;
                     }
                     break;
@@ -304,7 +304,7 @@ namespace SeldeVo.MPR60Iem
                             _availableCompandersChanged.OnNext(Unit.Default);
                             break;
                         default:
-                            flag = false;
+                            handled = false;
                             break;
                     }
                     break;
@@ -319,7 +319,7 @@ namespace SeldeVo.MPR60Iem
                     {
                         if (command != 1)
                         {
-                            flag = false;
+                            handled = false;
                         }
                         else
                         {
@@ -345,19 +345,19 @@ namespace SeldeVo.MPR60Iem
                             // reply differ only in the last flag passed to the alarm manager.
                             if (msg.PayloadSize > 0)
                             {
-                                var index2 = 0;
-                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref index2, false);
+                                var index = 0;
+                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref index, false);
                             }
                             break;
                         case NETv21Msg.Command.Alarms_State:
                             if (msg.PayloadSize > 0)
                             {
-                                var index3 = 0;
-                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref index3, true);
+                                var index = 0;
+                                AlarmManager.SetState(msg.Header.Source, "Main", msg.Payload, ref index, true);
                             }
                             break;
                         default:
-                            flag = false;
+                            handled = false;
                             break;
                     }
                     break;
@@ -378,23 +378,23 @@ namespace SeldeVo.MPR60Iem
                             }
                             else
                             {
-                                flag = false;
+                                handled = false;
                             }
 
                             break;
                         default:
-                            flag = false;
+                            handled = false;
                             break;
                     }
 
                     break;
                 }
                 default:
-                    flag = false;
+                    handled = false;
                     break;
             }
 
-            return flag;
+            return handled;
         }
 
         /// <summary>
@@ -437,20 +437,20 @@ namespace SeldeVo.MPR60Iem
         private void BrowseMain()
         {
             SendCmd_ReadStatusExt();
-            var num = 0;
-            foreach (var iparameter in Parameters.Values)
+            var index = 0;
+            foreach (var parameter in Parameters.Values)
             {
-                if (iparameter == null)
+                if (parameter == null)
                 {
                     continue;
                 }
-                if (iparameter.Address >= 50331648U)
+                if (parameter.Address >= 50331648U)
                 {
                     return;
                 }
-                Console.WriteLine(string.Format("{0:D02}: {1}, 0x{2:X08}, Access = {3}", num++, iparameter.Name,
-                    iparameter.Address, iparameter.Descriptor.Access));
-                ((IParameterCommandSender) _sender).SendCmd_ReadParameter(iparameter);
+                Console.WriteLine(string.Format("{0:D02}: {1}, 0x{2:X08}, Access = {3}", index++, parameter.Name,
+                    parameter.Address, parameter.Descriptor.Access));
+                ((IParameterCommandSender) _sender).SendCmd_ReadParameter(parameter);
             }
         }
 
@@ -742,13 +742,13 @@ namespace SeldeVo.MPR60Iem
         /// </summary>
         public void ReadBatteryData()
         {
-            foreach (var iparameter in from x in Parameters.Values
+            foreach (var parameter in from x in Parameters.Values
                 where x != null && x.Address >= 25165824U && x.Address <= 25559040U
                 select x)
             {
-                Console.WriteLine(string.Format("{0}, 0x{1:X08}, Access = {2}", iparameter.Name, iparameter.Address,
-                    iparameter.Descriptor.Access));
-                ((IParameterCommandSender) _sender).SendCmd_ReadParameter(iparameter);
+                Console.WriteLine(string.Format("{0}, 0x{1:X08}, Access = {2}", parameter.Name, parameter.Address,
+                    parameter.Descriptor.Access));
+                ((IParameterCommandSender) _sender).SendCmd_ReadParameter(parameter);
             }
         }
 
