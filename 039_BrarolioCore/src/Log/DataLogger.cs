@@ -134,21 +134,21 @@ namespace Brarolio.Core.Log
         {
             DateTime now = DateTime.Now;
             name = string.Format("{0}_{1:D4}{2:D2}{3:D2}", name, now.Year, now.Month, now.Day);
-            int num = 0;
-            string text = Path.Combine(path, name + ".log");
+            int suffix = 0;
+            string filePath = Path.Combine(path, name + ".log");
 
             do
             {
-                if (num > 0)
+                if (suffix > 0)
                 {
-                    text = Path.Combine(path, name + "(" + num.ToString() + ").log");
+                    filePath = Path.Combine(path, name + "(" + suffix.ToString() + ").log");
                 }
 
-                num++;
+                suffix++;
             }
-            while (File.Exists(text));
+            while (File.Exists(filePath));
 
-            return text;
+            return filePath;
         }
 
         private void CleanOlgLog(string path, int days)
@@ -229,10 +229,10 @@ namespace Brarolio.Core.Log
             result += log.Message;
             if (!string.IsNullOrEmpty(log.Details))
             {
-                string[] array = log.Details.Split('\n');
-                foreach (string text in array)
+                string[] detailLines = log.Details.Split('\n');
+                foreach (string line in detailLines)
                 {
-                    result = result + "\n" + text;
+                    result = result + "\n" + line;
                 }
             }
 
@@ -350,22 +350,22 @@ namespace Brarolio.Core.Log
         {
             if (data != null && data.Length != 0 && size != 0 && size <= data.Length && IsLevelEnabled(domain, level))
             {
-                string text = message;
-                string text2 = "";
+                string hexText = message;
+                string charText = "";
                 if (data != null)
                 {
-                    text += ": ";
-                    for (int num = 0; num < size; num++)
+                    hexText += ": ";
+                    for (int i = 0; i < size; i++)
                     {
-                        text += $"{data[num]:X2} ";
-                        text2 += ((char)data[num]).ToString();
+                        hexText += $"{data[i]:X2} ";
+                        charText += ((char)data[i]).ToString();
                     }
 
                     // Drops the trailing space after the last hex byte.
-                    text = text.Substring(0, text.Length - 1);
+                    hexText = hexText.Substring(0, hexText.Length - 1);
                 }
 
-                AddLog(domain, level, text + " - " + text2);
+                AddLog(domain, level, hexText + " - " + charText);
             }
         }
 
