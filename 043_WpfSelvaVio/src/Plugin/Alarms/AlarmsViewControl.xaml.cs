@@ -245,10 +245,10 @@ namespace Wpf_SelvaVio.Plugin.Alarms
                             // For example, with row 2 selected and row 5 clicked, rows 2 to 5 are
                             // added and other selected rows stay selected.
                             var firstValue = lv.SelectedItem;
-                            int num1 = lv.Items.IndexOf(firstValue);
-                            int num2 = lv.Items.IndexOf(alm);
-                            int start = Math.Min(num1, num2);
-                            int end = Math.Max(num1, num2);
+                            int firstIndex = lv.Items.IndexOf(firstValue);
+                            int clickedIndex = lv.Items.IndexOf(alm);
+                            int start = Math.Min(firstIndex, clickedIndex);
+                            int end = Math.Max(firstIndex, clickedIndex);
 
                             //all the data between start and end are selected
                             for (int i = start; i <= end; ++i)
