@@ -213,19 +213,19 @@ namespace Wpf_SelvaVio.MRK9x0
 
             // The old buttons are unhooked before the grid is cleared. The match is on the Content
             // text, so the captions must stay exactly "Apply" and "Reset".
-            Button b1 = null;
+            Button button = null;
             for (int i = 0; i < m_ApplyResetGrid.Children.Count; i++)
             {
                 if (m_ApplyResetGrid.Children[i].GetType() == typeof(Button))
                 {
-                    b1 = (Button)m_ApplyResetGrid.Children[i];
-                    if ((string)b1.Content == "Apply")
+                    button = (Button)m_ApplyResetGrid.Children[i];
+                    if ((string)button.Content == "Apply")
                     {
-                        b1.Click -= btnApply_Click;
+                        button.Click -= btnApply_Click;
                     }
-                    if ((string)b1.Content == "Reset")
+                    if ((string)button.Content == "Reset")
                     {
-                        b1.Click -= btnReset_Click;
+                        button.Click -= btnReset_Click;
                     }
                 }
                 if (m_ApplyResetGrid.Children[i].GetType() == typeof(System.Windows.Controls.Primitives.ToggleButton))
@@ -269,23 +269,23 @@ namespace Wpf_SelvaVio.MRK9x0
                 m_ApplyResetGrid.Children.Add(tgl);
                 Grid.SetColumn(tgl, 0);
 
-                b1 = new Button();
-                b1.Content = "Reset";
-                b1.Click += new RoutedEventHandler(btnReset_Click);
-                b1.BorderThickness = new Thickness(0);
-                b1.Margin = new Thickness(2);
-                b1.Tag = _ParamWnd;
-                m_ApplyResetGrid.Children.Add(b1);
-                Grid.SetColumn(b1, cnt_items++);
+                button = new Button();
+                button.Content = "Reset";
+                button.Click += new RoutedEventHandler(btnReset_Click);
+                button.BorderThickness = new Thickness(0);
+                button.Margin = new Thickness(2);
+                button.Tag = _ParamWnd;
+                m_ApplyResetGrid.Children.Add(button);
+                Grid.SetColumn(button, cnt_items++);
 
-                b1 = new Button();
-                b1.Content = "Apply";
-                b1.Click += new RoutedEventHandler(btnApply_Click);
-                b1.BorderThickness = new Thickness(0);
-                b1.Margin = new Thickness(2);
-                b1.Tag = _ParamWnd;
-                m_ApplyResetGrid.Children.Add(b1);
-                Grid.SetColumn(b1, cnt_items++);
+                button = new Button();
+                button.Content = "Apply";
+                button.Click += new RoutedEventHandler(btnApply_Click);
+                button.BorderThickness = new Thickness(0);
+                button.Margin = new Thickness(2);
+                button.Tag = _ParamWnd;
+                m_ApplyResetGrid.Children.Add(button);
+                Grid.SetColumn(button, cnt_items++);
             }
             for (int i = 0; i < _ListChannels.Count; i++)
             {
@@ -316,23 +316,23 @@ namespace Wpf_SelvaVio.MRK9x0
                 cd.Width = new GridLength(paramWidth);
                 m_ApplyResetGrid.ColumnDefinitions.Add(cd);
 
-                b1 = new Button();
-                b1.Content = "Reset";
-                b1.Click += new RoutedEventHandler(btnReset_Click);
-                b1.BorderThickness = new Thickness(0);
-                b1.Margin = new Thickness(2);
-                b1.Tag = wnd;
-                m_ApplyResetGrid.Children.Add(b1);
-                Grid.SetColumn(b1, cnt_items++);
+                button = new Button();
+                button.Content = "Reset";
+                button.Click += new RoutedEventHandler(btnReset_Click);
+                button.BorderThickness = new Thickness(0);
+                button.Margin = new Thickness(2);
+                button.Tag = wnd;
+                m_ApplyResetGrid.Children.Add(button);
+                Grid.SetColumn(button, cnt_items++);
 
-                b1 = new Button();
-                b1.Content = "Apply";
-                b1.Click += new RoutedEventHandler(btnApply_Click);
-                b1.BorderThickness = new Thickness(0);
-                b1.Margin = new Thickness(2);
-                b1.Tag = wnd;
-                m_ApplyResetGrid.Children.Add(b1);
-                Grid.SetColumn(b1, cnt_items++);
+                button = new Button();
+                button.Content = "Apply";
+                button.Click += new RoutedEventHandler(btnApply_Click);
+                button.BorderThickness = new Thickness(0);
+                button.Margin = new Thickness(2);
+                button.Tag = wnd;
+                m_ApplyResetGrid.Children.Add(button);
+                Grid.SetColumn(button, cnt_items++);
 
             }
         }
