@@ -436,7 +436,7 @@ namespace SeldeVo.MTK952
 
                 res.Children = new Dictionary<int, Dictionary<string, EmberPlusProviderClassLib.Model.Element>>();
 
-                int num = 0;
+                int channel = 0;
                 int idx = 0;
 
                 foreach (RfTx item in fsProc.Transmitters)
@@ -444,13 +444,13 @@ namespace SeldeVo.MTK952
                     if (item != null)
                     {
                         Dictionary<string, EmberPlusProviderClassLib.Model.Element> x = new Dictionary<string, EmberPlusProviderClassLib.Model.Element>();
-                        res.Children.Add(num, x);
-                        // num counts only non-null transmitters, so channel numbers match
+                        res.Children.Add(channel, x);
+                        // channel counts only non-null transmitters, so channel numbers match
                         // Transmitters indexes only while no earlier slot is null. UpdateOnDevice
                         // indexes Transmitters directly with the channel.
-                        EmberPlusProviderClassLib.Model.Node n = new EmberPlusProviderClassLib.Model.Node(num, root, funcCreateIdentifier(dn, id, $"TX_{num}", num)) 
+                        EmberPlusProviderClassLib.Model.Node n = new EmberPlusProviderClassLib.Model.Node(channel, root, funcCreateIdentifier(dn, id, $"TX_{channel}", channel)) 
                         { 
-                            Description = $"TRANSMITTER_{num}"
+                            Description = $"TRANSMITTER_{channel}"
                         };
 
                         idx = 0;
@@ -459,31 +459,31 @@ namespace SeldeVo.MTK952
                         // added: name 0, freq_hz 1, tx_power 2, vu_audio 3, vu_audio_peak 4. The
                         // dictionary keys are the names UpdateOnDevice switches on, so a rename
                         // must change both places.
-                        x.Add("name", n.AddStringParameter(idx++, funcCreateIdentifier(dn, id, "tx_name", num), provider, true, item.Name.Value, "Name"));
+                        x.Add("name", n.AddStringParameter(idx++, funcCreateIdentifier(dn, id, "tx_name", channel), provider, true, item.Name.Value, "Name"));
                         // The frequency range runs from the minimum of the first configured range
                         // to the maximum of the last one, which assumes Ranges is non-empty and
                         // sorted ascending. Gaps between ranges are not reflected.
-                        x.Add("freq_hz", n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "freq_hz", num), provider, true, item.TunedFreq.FreqHz,
+                        x.Add("freq_hz", n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "freq_hz", channel), provider, true, item.TunedFreq.FreqHz,
                             fsProc.DeviceConfig.Ranges[0].Min,
                             fsProc.DeviceConfig.Ranges[fsProc.DeviceConfig.Ranges.Count - 1].Max,
                             "Transmitter tuned frequency [Hz]"));
-                        x.Add("tx_power", n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "tx_power", num), provider, true, item.RfTxPwr.Value,
+                        x.Add("tx_power", n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "tx_power", channel), provider, true, item.RfTxPwr.Value,
                             0, item.MaxSettablePower, "TX RF power"));
 
                         // Meter stream ids are spaced ten apart per transmitter, so transmitter 2
                         // gets 20 for RMS and 21 for peak. This keeps them unique as long as each
                         // transmitter takes fewer than ten streams.
-                        var streamId = num * 10;
-                        var vu = n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "vu_audio_rms", num), provider, false, 0, 0, 100, "Audio RMS VU meter");
+                        var streamId = channel * 10;
+                        var vu = n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "vu_audio_rms", channel), provider, false, 0, 0, 100, "Audio RMS VU meter");
                         vu.StreamIdentifier = streamId++;
                         x.Add("vu_audio", vu);
 
-                        vu = n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "vu_audio_peak", num), provider, false, 0, 0, 100, "Audio RMS VU peak");
+                        vu = n.AddIntegerParameter(idx++, funcCreateIdentifier(dn, id, "vu_audio_peak", channel), provider, false, 0, 0, 100, "Audio RMS VU peak");
                         vu.StreamIdentifier = streamId++;
                         x.Add("vu_audio_peak", vu);
 
 
-                        num++;
+                        channel++;
                     }
                 }
 
