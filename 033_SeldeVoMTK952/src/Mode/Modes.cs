@@ -556,8 +556,8 @@ namespace SeldeVo.MTK952.Mode
                         // bit check.
                         for (int j = 0; j < 8; j++)
                         {
-                            int num = 1 << j;
-                            if ((data[index+i] & num) == num)
+                            int mask = 1 << j;
+                            if ((data[index+i] & mask) == mask)
                             {
                                 // Codes are added in ascending order, and each code at most once
                                 // per enumeration.
