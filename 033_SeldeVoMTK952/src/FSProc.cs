@@ -880,24 +880,24 @@ namespace SeldeVo.MTK952
 			// being used before they exist.
 			if (_device.IsConnectedThroughSlaveManager && !_idModelVerified)
 			{
-				NETv2Msg msg1 = appMsg as NETv2Msg;
-				if (msg1 != null)
+				NETv2Msg v2Msg = appMsg as NETv2Msg;
+				if (v2Msg != null)
                 {
-					if (msg1.Command != NETv2Msg.Cmd.ID)
+					if (v2Msg.Command != NETv2Msg.Cmd.ID)
 					{
-						Console.WriteLine($"Skipped msg {msg1.Command}");
+						Console.WriteLine($"Skipped msg {v2Msg.Command}");
 						return false;
 					}
 				}
 				else
 				{
-					NETv21Msg msg2 = appMsg as NETv21Msg;
-					if (msg2 != null)
+					NETv21Msg v21Msg = appMsg as NETv21Msg;
+					if (v21Msg != null)
                     {
-						if(msg2.Header.Group != (int)NETv21Msg.Group.System || msg2.Header.Command != (int)NETv21Msg.Command.System_Id)
+						if(v21Msg.Header.Group != (int)NETv21Msg.Group.System || v21Msg.Header.Command != (int)NETv21Msg.Command.System_Id)
 						{
-							string data = (msg2.PayloadSize > 0) ? msg2.Payload[0].ToString("X2") : "";
-							Console.WriteLine($"Skipped msg {(NETv21Msg.Group)msg2.Header.Group}.{(NETv21Msg.Command)msg2.Header.Command} - {data}");
+							string data = (v21Msg.PayloadSize > 0) ? v21Msg.Payload[0].ToString("X2") : "";
+							Console.WriteLine($"Skipped msg {(NETv21Msg.Group)v21Msg.Header.Group}.{(NETv21Msg.Command)v21Msg.Header.Command} - {data}");
 							return false;
 						}
 					}
@@ -912,17 +912,17 @@ namespace SeldeVo.MTK952
 				{
 					try
 					{
-						NETv2Msg msg1 = appMsg as NETv2Msg;
-						if (msg1 != null)
+						NETv2Msg v2Msg = appMsg as NETv2Msg;
+						if (v2Msg != null)
 						{
-							res = HandleRxMsg(msg1);
+							res = HandleRxMsg(v2Msg);
 						}
 						else
 						{
-							NETv21Msg msg2 = appMsg as NETv21Msg;
-							if (msg2 != null)
+							NETv21Msg v21Msg = appMsg as NETv21Msg;
+							if (v21Msg != null)
 							{
-								res = HandleRxMsg(msg2);
+								res = HandleRxMsg(v21Msg);
 							}
 						}
 
