@@ -85,39 +85,39 @@ namespace Norberio.Transport
 								if (netMsg.ResponseCode == NetMsg.RespCode.OK &&
 									netMsg.SubCommand == NETv2Msg.SubCmd.NET_RAW)
 								{
-									Msg msg2 = null;
+									Msg appMsg = null;
 									// The first good reply fixes the protocol: the NETv2 format is
 									// tried before NETv1, and later replies use only the chosen
 									// format.
 									if (AppProtocol == ConnectionData.ApplicationProtocol.Undef)
 									{
-										msg2 = UPKminiPkt.ExtractNetV2Msg(netMsg);
-										if (msg2 != null)
+										appMsg = UPKminiPkt.ExtractNetV2Msg(netMsg);
+										if (appMsg != null)
 										{
 											AppProtocol = ConnectionData.ApplicationProtocol.NETv2;
 										}
 										else
 										{
-											msg2 = UPKminiPkt.ExtractNetV1Msg(netMsg);
-											if (msg2 != null)
+											appMsg = UPKminiPkt.ExtractNetV1Msg(netMsg);
+											if (appMsg != null)
 												AppProtocol = ConnectionData.ApplicationProtocol.NETv1;
 										}
-										if (msg2 != null)
-											RxMsgQueue[0].Put(msg2);
+										if (appMsg != null)
+											RxMsgQueue[0].Put(appMsg);
 									}
 									else
 									{
 										switch (AppProtocol)
 										{
 											case Physical.ConnectionData.ApplicationProtocol.NETv1:
-												msg2 = UPKminiPkt.ExtractNetV1Msg(netMsg);
+												appMsg = UPKminiPkt.ExtractNetV1Msg(netMsg);
 												break;
 											case Physical.ConnectionData.ApplicationProtocol.NETv2:
-												msg2 = UPKminiPkt.ExtractNetV2Msg(netMsg);
+												appMsg = UPKminiPkt.ExtractNetV2Msg(netMsg);
 												break;
 										}
-										if (msg2 != null)
-											RxMsgQueue[0].Put(msg2);
+										if (appMsg != null)
+											RxMsgQueue[0].Put(appMsg);
 									}
 								}
 								else if (netMsg.ResponseCode == NetMsg.RespCode.NET_BUSY) //Busy
