@@ -50,14 +50,14 @@ namespace SeldeVo
             Model = tmp.TrimEnd();
 
             Option = (char)payload[index + ID_MODEL_LENGTH];
-            byte num;
-            num = payload[index + ID_MODEL_LENGTH + 1];
+            byte tens;
+            tens = payload[index + ID_MODEL_LENGTH + 1];
             // Bytes below '0' count as zero; bytes above '9' are not rejected, so the digit can
             // come out above 9.
-            if (num >= (byte)'0')
-                num -= (byte)'0'; // convert digit to number.
+            if (tens >= (byte)'0')
+                tens -= (byte)'0'; // convert digit to number.
             else
-                num = 0;
+                tens = 0;
             byte dec;
             dec = payload[index + ID_MODEL_LENGTH + 2];
             if (dec >= (byte)'0')
@@ -66,7 +66,7 @@ namespace SeldeVo
                 dec = 0;
 
             // Two digits form the revision, e.g. '1' and '4' give 1 * 10 + 4 = 14.
-            HWRev = (byte)(num * 10 + dec);
+            HWRev = (byte)(tens * 10 + dec);
         }
 
         /// <summary>
