@@ -49,8 +49,8 @@ public partial class ScanMainWnd
                 try
                 {
                     var sci = PluginMgr.GetScanControlInterface(_ListDevices[i].Device.DeviceModel);
-                    int num = sci.GetNum(_ListDevices[i].ScanControl);
-                    for (int z = 0; z < num; z++)
+                    int rangeCount = sci.GetNum(_ListDevices[i].ScanControl);
+                    for (int z = 0; z < rangeCount; z++)
                     {
                         if (selected)
                         {
@@ -79,12 +79,12 @@ public partial class ScanMainWnd
                 try
                 {
                     var sci = PluginMgr.GetScanControlInterface(_ListDevices[i].Device.DeviceModel);
-                    int num = sci.GetNum(_ListDevices[i].ScanControl);
+                    int rangeCount = sci.GetNum(_ListDevices[i].ScanControl);
                     // Steps[z][0] assumes GetSteps has an entry for every range and that each
                     // entry is non-empty. If it does not, the device's catch logs the error and
                     // skips that device's remaining ranges.
                     List<List<int>> Steps = sci.GetSteps(_ListDevices[i].ScanControl);
-                    for (int z = 0; z < num; z++)
+                    for (int z = 0; z < rangeCount; z++)
                     {
                         if (selected && !sci.IsClicked(_ListDevices[i].ScanControl, z)) continue;
                         // Each range goes back to its first step frequency and to its full span,
@@ -267,8 +267,8 @@ public partial class ScanMainWnd
                     try
                     {
                         var sci = PluginMgr.GetScanControlInterface(dev.Device.DeviceModel);
-                        int num = sci.GetNum(dev.ScanControl);
-                        for (int z = 0; z < num; z++)
+                        int rangeCount = sci.GetNum(dev.ScanControl);
+                        for (int z = 0; z < rangeCount; z++)
                             sci.ClearData(dev.ScanControl, z);
                     }
                     catch (Exception exception)
