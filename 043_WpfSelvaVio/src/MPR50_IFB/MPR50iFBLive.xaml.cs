@@ -97,8 +97,8 @@ namespace Wpf_SelvaVio.MPR50_IFB
             {
                 // Parsed with the invariant culture, so the decimal point does not depend on the
                 // user's locale. A malformed entry throws from the constructor.
-                double num = double.Parse(SeldeVo.MPR50Ifb.TIProc.SQUELCH_TAB[i], numfmt);
-                _squelchDict.Add(i, num);
+                double squelchValue = double.Parse(SeldeVo.MPR50Ifb.TIProc.SQUELCH_TAB[i], numfmt);
+                _squelchDict.Add(i, squelchValue);
             }
         }
 
