@@ -1664,7 +1664,7 @@ namespace Wpf_SelvaVio
                     {
                         if (InitialSelectedRow.ActualWidth > 0 && InitialSelectedRow.ActualHeight > 0)
                         {
-                            if (this.mainWndRef.IsDragging)
+                            if (this.mainWndRef.CanDragDevices)
                             {
                                 IsDragging = true;
 

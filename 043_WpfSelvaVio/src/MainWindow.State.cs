@@ -98,7 +98,7 @@ namespace Wpf_SelvaVio
         /// <summary>
         /// Devices may be dragged from the grid onto a scene while the show is unlocked.
         /// </summary>
-        public bool IsDragging => ParamChange;
+        public bool CanDragDevices => ParamChange;
 
         public DraggedDevice DraggedDeviceItem { get; set; }
 
