@@ -64,16 +64,16 @@ namespace SeldeVo.SPL22xx
             // newly opened transport before listeners hear of the connection.
             _mainProc.Sender = new Sender((ISender)_devConnMgr.Transport);
             if (this.ConnectionOpened != null)
-                ConnectionOpened((object)sender, e);
+                ConnectionOpened(sender, e);
         }
 
         private void OnConnectionClosed(object sender, System.EventArgs e)
         {
             // Clearing the sender keeps the processor from writing to a transport that has just
             // closed.
-            _mainProc.Sender = (Sender)null;
+            _mainProc.Sender = null;
             if (this.ConnectionClosed != null)
-                this.ConnectionClosed((object)sender, e);
+                this.ConnectionClosed(sender, e);
         }
 
         /// <summary>
