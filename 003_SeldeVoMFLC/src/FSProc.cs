@@ -561,7 +561,7 @@ namespace SeldeVo.MFLC
                                             this.PwrSuppliesTh.Add((Int32)pwrsrc, new PwrSupplyTh(_endianness, pwrsrc, thCount));
                                             for (int i = 0; i < thCount; i++)
                                             {
-                                                this.SendCmd_ReadPwrSupplyTh((PwrSupplySrc)pwrsrc, i);
+                                                this.SendCmd_ReadPwrSupplyTh(pwrsrc, i);
                                             }
                                         }
                                     }
@@ -1579,7 +1579,7 @@ namespace SeldeVo.MFLC
                             throw new MsgPayloadSizeException("Connection.Node: invalid payload data length.");
                         }
 
-                        this.Description.SetFromPayload(data, (int)index);
+                        this.Description.SetFromPayload(data, index);
                         if (WDevice.NeedArrayReverse(_endianness))
                         {
                             // The bytes are swapped in place in the caller's payload, so parsing
@@ -1587,8 +1587,8 @@ namespace SeldeVo.MFLC
                             Array.Reverse(data, index + 8, 2);
                             Array.Reverse(data, index + 8 + 2, 2);
                         }
-                        this.Attenuation = ((Int16)BitConverter.ToInt16(data, (int)(index + 8))) * 0.1;
-                        this.Wavelength = (Int32)BitConverter.ToInt16(data, (int)(index + 8 + 2));
+                        this.Attenuation = BitConverter.ToInt16(data, index + 8) * 0.1;
+                        this.Wavelength = (Int32)BitConverter.ToInt16(data, index + 8 + 2);
                         // Only the low two bits of the high byte are kept for the half band. The
                         // top two bits of the last byte are read separately as the direction.
                         Byte[] raw = new Byte[2] { data[index + 8 + 4], (Byte)(data[index + 8 + 5] & 0x03) };
@@ -1670,7 +1670,7 @@ namespace SeldeVo.MFLC
                     {
                         throw new MsgPayloadSizeException("Component: invalid payload data length.");
                     }
-                    this.Description.SetFromPayload(data, (int)index);
+                    this.Description.SetFromPayload(data, index);
                 }
                 #endregion
                 #region Consts
@@ -1742,10 +1742,10 @@ namespace SeldeVo.MFLC
                         Array.Reverse(data, index + 5, 2);
                         Array.Reverse(data, index + 7, 2);
                     }
-                    UInt16 readSprt = BitConverter.ToUInt16(data, (int)(index + 1));
-                    UInt16 readMin = BitConverter.ToUInt16(data, (int)(index + 3));
-                    UInt16 readMax = BitConverter.ToUInt16(data, (int)(index + 5));
-                    Double step = (Double)BitConverter.ToUInt16(data, (int)(index + 7));
+                    UInt16 readSprt = BitConverter.ToUInt16(data, index + 1);
+                    UInt16 readMin = BitConverter.ToUInt16(data, index + 3);
+                    UInt16 readMax = BitConverter.ToUInt16(data, index + 5);
+                    Double step = (Double)BitConverter.ToUInt16(data, index + 7);
 
                     // The raw setpoint, min and max are divided by the raw step divisor and
                     // rounded to one decimal. Example: a setpoint of 1200 with a step of 100 gives
