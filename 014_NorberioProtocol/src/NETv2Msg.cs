@@ -471,7 +471,7 @@ namespace Norberio.Protocol
         public NETv2Msg(byte[] data, int length)
         {
             Data = new byte[length];
-            for (int nb = 0; nb < (int)length; nb++)
+            for (int nb = 0; nb < length; nb++)
             {
                 Data[nb] = data[nb];
             }

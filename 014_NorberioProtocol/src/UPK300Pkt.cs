@@ -131,15 +131,15 @@ namespace Norberio.Protocol
             //Decoded at least size min - 0xFF, count, size, 2 check to EOP buffer
             if ((size - start) > 4)
             {
-                if ((data[start] == (byte)START_PACKET) &&
+                if ((data[start] == START_PACKET) &&
                     (data[start + 1] == (byte)CMD.IR))
                 {
                     int msgSize = data[start + 2];
                     // The byte after the payload may be ACK or EOP. Both terminate a complete
                     // frame.
                     if ((start + 3 + msgSize < size) &&
-                        ((data[start + 3 + msgSize] == (byte)ACK) ||
-                        (data[start + 3 + msgSize] == (byte)EOP)))
+                        ((data[start + 3 + msgSize] == ACK) ||
+                        (data[start + 3 + msgSize] == EOP)))
                     {
                         byte[] stream = new byte[msgSize];
                         for (int i = 0; i < msgSize; i++)
@@ -175,13 +175,13 @@ namespace Norberio.Protocol
             //Decoded at least size min - 0xFF, count, size, 2 check to EOP buffer
             if ((size - start) > 4)
             {
-                if ((data[start] == (byte)START_PACKET) &&
+                if ((data[start] == START_PACKET) &&
                     (data[start + 1] == (byte)CMD.IR))
                 {
                     int msgSize = data[start + 2];
                     if ((start + 3 + msgSize < size) &&
-                        ((data[start + 3 + msgSize] == (byte)ACK) ||
-                        (data[start + 3 + msgSize] == (byte)EOP)))
+                        ((data[start + 3 + msgSize] == ACK) ||
+                        (data[start + 3 + msgSize] == EOP)))
                     {
                         byte[] stream = new byte[msgSize];
                         for (int i = 0; i < msgSize; i++)
