@@ -320,7 +320,7 @@ namespace SeldeVo.MFL
                 {
                     _slaveControlMode = value;
                     // ControlledBySlaveManager is true for every mode except OFF.
-                    ControlledBySlaveManager = ((SlaveControlMode)_slaveControlMode != SlaveControlMode.None);
+                    ControlledBySlaveManager = (_slaveControlMode != SlaveControlMode.None);
                     OnPropertyChanged("SlaveControlMode");
                 }
             }
