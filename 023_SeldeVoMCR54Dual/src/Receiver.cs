@@ -351,14 +351,14 @@ namespace SeldeVo.MCR54_Dual
 				WalkTestDataItem data_item = new WalkTestDataItem();
 				data_item.RssiA = Status.Common.Rssi[0];
 				data_item.RssiB = Status.Common.Rssi[1];
-				data_item.ChannelNoiseA = (int)0;
-				data_item.ChannelNoiseB = (int)0;
-				data_item.ChannelMarginA = (int)0;
-				data_item.ChannelMarginB = (int)0;
+				data_item.ChannelNoiseA = 0;
+				data_item.ChannelNoiseB = 0;
+				data_item.ChannelMarginA = 0;
+				data_item.ChannelMarginB = 0;
 				// A battery reading that is not valid is recorded as 0 percent.
 				data_item.BatteryLevel = Status.NoScan.BatteryValid ? Status.NoScan.TrasmitterBatteryPercentage : 0;
-				data_item.AudioDevRms = (int)Status.NoScan.AudioDevLevel;
-				data_item.AudioDevPeak = (int)Status.NoScan.AudioDevPeak;
+				data_item.AudioDevRms = Status.NoScan.AudioDevLevel;
+				data_item.AudioDevPeak = Status.NoScan.AudioDevPeak;
 				data_item.SubCarrier = Status.NoScan.TsqDetected;
 				_walkTestMgr.AddData(data_item);
 			}
