@@ -271,17 +271,17 @@ namespace SeldeVo.MTK952.Mode
             ValuesTable = new object[9];
             for (int i = 0; i < ValuesTable.Length; i++)
             {
-                ValuesTable[i] = (int)0;
+                ValuesTable[i] = 0;
             }
-            ValuesTable[0] = (int)0;
-            ValuesTable[1] = (int)20;
-            ValuesTable[2] = (int)40;
-            ValuesTable[3] = (int)60;
-            ValuesTable[4] = (int)80;
-            ValuesTable[5] = (int)120;
-            ValuesTable[6] = (int)170;
-            ValuesTable[7] = (int)250;
-            ValuesTable[8] = (int)300;
+            ValuesTable[0] = 0;
+            ValuesTable[1] = 20;
+            ValuesTable[2] = 40;
+            ValuesTable[3] = 60;
+            ValuesTable[4] = 80;
+            ValuesTable[5] = 120;
+            ValuesTable[6] = 170;
+            ValuesTable[7] = 250;
+            ValuesTable[8] = 300;
             // Value starts at the first table entry (0 Hz), replacing the default passed to the
             // constructor.
             Value = ValuesTable[0];
@@ -336,7 +336,7 @@ namespace SeldeVo.MTK952.Mode
                 ValuesTable = new object[values.Length];
                 for (int i = 0; i < ValuesTable.Length; i++)
                 {
-                    ValuesTable[i] = (int)0;
+                    ValuesTable[i] = 0;
                     ValuesTable[i] = values[i];
                 }
                 // Value starts at the first given entry only when a values array is supplied.
@@ -511,7 +511,7 @@ namespace SeldeVo.MTK952.Mode
             {
                 // The low band allows 30 to 260 Hz in 0.1 Hz steps. The high band allows 18000 to
                 // 34000 Hz in 1 Hz steps.
-                Ranges.Add(new Range() { Min = 30, Max = 260, Step = (double)0.1 });
+                Ranges.Add(new Range() { Min = 30, Max = 260, Step = 0.1 });
             }
             if ((rangeSel & RangeSel.High) != 0)
             {
