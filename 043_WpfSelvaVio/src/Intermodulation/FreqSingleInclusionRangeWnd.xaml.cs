@@ -275,10 +275,10 @@ namespace Wpf_SelvaVio.Intermodulation
             {
                 // StartFreq and StopFreq are in MHz here; multiplying by 1e6 gives Hz. For
                 // example, 606.5 becomes 606500000.
-                RangeFreq t = new RangeFreq("", (double)((double)_RetSolutionsRanges[i].StartFreq * 1e6), (double)((double)_RetSolutionsRanges[i].StopFreq * 1e6), (double)0, false);
+                RangeFreq t = new RangeFreq("", _RetSolutionsRanges[i].StartFreq * 1e6, _RetSolutionsRanges[i].StopFreq * 1e6, (double)0, false);
                 rangeList.Add(t);
             }
-            FreqRange.InitFromRangeList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
+            FreqRange.InitFromRangeList(rangeList, (int)(_StartFreqMHz * 1e6), (int)(_StopFreqMHz * 1e6), (int)(_StepFreqMHz * 1e6), true);
 
             FreqRange.SettingFromRangeList(rangeList);
 
@@ -289,10 +289,10 @@ namespace Wpf_SelvaVio.Intermodulation
 
             for (int i = 0; i < _RetAvoidRanges.Count(); i++)
             {
-                RangeFreq t = new RangeFreq("", (double)((double)_RetAvoidRanges[i].StartFreq * 1e6), (double)((double)_RetAvoidRanges[i].StopFreq * 1e6), (double)0, false);
+                RangeFreq t = new RangeFreq("", _RetAvoidRanges[i].StartFreq * 1e6, _RetAvoidRanges[i].StopFreq * 1e6, (double)0, false);
                 rangeList.Add(t);
             }
-            FreqRangeAvoid.InitFromRangeList(rangeList, (int)((double)_StartFreqMHz * 1e6), (int)((double)_StopFreqMHz * 1e6), (int)((double)_StepFreqMHz * 1e6), true);
+            FreqRangeAvoid.InitFromRangeList(rangeList, (int)(_StartFreqMHz * 1e6), (int)(_StopFreqMHz * 1e6), (int)(_StepFreqMHz * 1e6), true);
 
             FreqRangeAvoid.SettingFromRangeList(rangeList);
 

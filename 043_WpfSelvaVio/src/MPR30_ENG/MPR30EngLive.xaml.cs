@@ -105,7 +105,7 @@ namespace Wpf_SelvaVio.MPR30_ENG
         {
             // FormatGrCh takes group first and channel second, which is the reverse of this
             // method's parameter order.
-            _lGrCh.Content = FormatGrCh((int)gr, (int)ch, _proc.SyncGroup);
+            _lGrCh.Content = FormatGrCh(gr, ch, _proc.SyncGroup);
         }
 
         void UpdateFreq(int freqHz)

@@ -441,7 +441,7 @@ namespace Wpf_SelvaVio.MRK920
         private double ConvertFrom_4_12bit(ushort Val)
         {
             double Int_Val = (double)(Val & 0x0FFF);                                            // 0x0FFF ==> 12 bits Mask
-            return ((double)(Val >> 12) + (double)Int_Val * Div_Not_4_12);                          // [ X1 X2 X3 X4 . F1 F2 F3 F4 F5 F6 F7 F8 F9 F10 F11 F12 ]
+            return ((double)(Val >> 12) + Int_Val * Div_Not_4_12);                          // [ X1 X2 X3 X4 . F1 F2 F3 F4 F5 F6 F7 F8 F9 F10 F11 F12 ]
         }
 
         public void SetName(string sName)

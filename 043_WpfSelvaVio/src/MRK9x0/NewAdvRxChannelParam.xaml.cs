@@ -452,7 +452,7 @@ namespace Wpf_SelvaVio.MRK9x0
 
                 // Only the checkboxes of the selected mode are compared. The boxes of the other
                 // modes are collapsed and keep their last colour.
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)0)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 0)
                 {
                     // IsChecked is read with .Value, which throws on null. These checkboxes are
                     // two-state and are only ever assigned bools here.
@@ -465,7 +465,7 @@ namespace Wpf_SelvaVio.MRK9x0
                     else
                         chComOff.Background = Brushes.Transparent;
                 }
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)1)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 1)
                 {
                     if (chLineOn.IsChecked.Value != _RfRx.TsqConfig.OnLine)
                         chLineOn.Background = redBrush;
@@ -476,7 +476,7 @@ namespace Wpf_SelvaVio.MRK9x0
                     else
                         chComOn.Background = Brushes.Transparent;
                 }
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)2)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 2)
                 {
                     if (chLinePttPush.IsChecked.Value != _RfRx.TsqConfig.AdvLinePttPush)
                         chLinePttPush.Background = redBrush;
@@ -669,23 +669,23 @@ namespace Wpf_SelvaVio.MRK9x0
                         Boolean OnEnabled = true;
                         if (CfgNR.TsqAdvSupported == false)
                         {
-                            if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)2)
+                            if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 2)
                                 if (cbToneSq.Items.Count > 0)
                                     cbToneSq.SelectedIndex = 0;
                             AdvancedEnabled = false;
                         }
                         if (CfgNR.TsqOnSupported == false)
                         {
-                            if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)1)
+                            if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 1)
                                 if (cbToneSq.Items.Count > 0)
                                     cbToneSq.SelectedIndex = 0;
                             OnEnabled = false;
                         }
                         for (int i = 0; i < cbToneSq.Items.Count; i++)
                         {
-                            if ((Double)((ComboBoxItem)cbToneSq.Items[i]).Tag == (int)2)
+                            if ((Double)((ComboBoxItem)cbToneSq.Items[i]).Tag == 2)
                                 ((ComboBoxItem)cbToneSq.Items[i]).IsEnabled = AdvancedEnabled;
-                            if ((Double)((ComboBoxItem)cbToneSq.Items[i]).Tag == (int)1)
+                            if ((Double)((ComboBoxItem)cbToneSq.Items[i]).Tag == 1)
                                 ((ComboBoxItem)cbToneSq.Items[i]).IsEnabled = OnEnabled;
                         }
                     }
@@ -1839,7 +1839,7 @@ namespace Wpf_SelvaVio.MRK9x0
                 Boolean Modified = false;
                 if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag != (int)_RfRx.TsqConfig.SelectedIndex)
                     Modified = true;
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)0)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 0)
                 {
                     if (chLineOff.IsChecked.Value != _RfRx.TsqConfig.OffLine)
                         Modified = true;
@@ -1851,7 +1851,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         Modified = false;
                     }
                 }
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)1)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 1)
                 {
                     if (chLineOn.IsChecked.Value != _RfRx.TsqConfig.OnLine)
                         Modified = true;
@@ -1863,7 +1863,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         Modified = false;
                     }
                 }
-                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == (int)2)
+                if ((Double)((ComboBoxItem)cbToneSq.SelectedItem).Tag == 2)
                 {
                     if (chLinePttPush.IsChecked.Value != _RfRx.TsqConfig.AdvLinePttPush)
                         Modified = true;

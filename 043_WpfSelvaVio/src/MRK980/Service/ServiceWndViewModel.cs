@@ -637,8 +637,8 @@ namespace Wpf_SelvaVio.MRK980.Service
         private void RestoreRx2Data()
         {
             _rx2.SendCmd_WriteTuneCh(_rx2Backup.TunedChannel.Group, _rx2Backup.TunedChannel.Channel);
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1032], (double)(int)_rx2Backup.Compander);
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)_rx2Backup.Bandwidth);
+            _proc.SendCmd_DataListWriteData(_rx2.Parameters[1032], (double)(int)_rx2Backup.Compander);
+            _proc.SendCmd_DataListWriteData(_rx2.Parameters[1031], (double)(int)_rx2Backup.Bandwidth);
         }
 
         private void BackupDutData()
@@ -675,8 +675,8 @@ namespace Wpf_SelvaVio.MRK980.Service
             _rx2.SendCmd_WriteTuneFreqHz((double)_dutProc.Transmitter.TunedFreq.FreqHz);
             // Japanese DUTs pair with NR24 and others with NR27. OnTimerInitTest_Tick accepts
             // either value.
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1032], (double)(_dutProc.IsJapanModel ? (int)NR.D_DSP_JNR : (int)NR.D_DSP_ENR));
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.Wide);
+            _proc.SendCmd_DataListWriteData(_rx2.Parameters[1032], (double)(_dutProc.IsJapanModel ? (int)NR.D_DSP_JNR : (int)NR.D_DSP_ENR));
+            _proc.SendCmd_DataListWriteData(_rx2.Parameters[1031], (double)(int)RxBandwidth.Wide);
         }
 
         private void InitDutForTest()
@@ -925,7 +925,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 // match and initialization continues.
                 if (_dutProc.AudioSettings.ModulationBandwidth != SeldeVo.MtpMth.Data.ModulationBandwidth.Wide)
                 {
-                    _proc.SendCmd_DataListWriteData((Parameter)_rx2.Parameters[1031], (double)(int)RxBandwidth.Narrow);
+                    _proc.SendCmd_DataListWriteData(_rx2.Parameters[1031], (double)(int)RxBandwidth.Narrow);
                 }
 
                 // The battery must be at least 50 %; exactly 50 passes. This matches the warning
@@ -1898,7 +1898,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             // The backup must precede the write below. CloseSubCarrierCalibrationTest writes it
             // back on every exit path.
             data.BackupSubCarrierBw = (float)((FloatParameter)_rx2.ServiceParameters[0]).Value;
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_CAL_FREQ);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[0], SUB_CARRIER_BW_CAL_FREQ);
 
             data.ClearResultInfo();
             data.State = SubCarrierCalibrationTestState.Init;
@@ -2080,7 +2080,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                             _log.AddToLog($"RSSI level: {rssi1}, {rssi2}. Start sub carrier modulation verification.");
                         else
                             _log.AddToLog($"RSSI level: {rssi1}, {rssi2}. Start sub carrier modulation calibration.");
-                        _proc.SendCmd_DataListReadData((Parameter)_rx2.ServiceParameters[1]);
+                        _proc.SendCmd_DataListReadData(_rx2.ServiceParameters[1]);
                         testData.Timeout = RMS_OBSERVE_MS;
                         testData.State = SubCarrierCalibrationTestState.WaitForStableSubCarrierDeviation;
                         // Zeroing PotChange makes the first adjustment at this frequency a
@@ -2102,7 +2102,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                     break;
 
                 case SubCarrierCalibrationTestState.WaitForStableSubCarrierDeviation:
-                    _proc.SendCmd_DataListReadData((Parameter)_rx2.ServiceParameters[1]);
+                    _proc.SendCmd_DataListReadData(_rx2.ServiceParameters[1]);
                     testData.PrevMaxDev = testData.MaxDev;
                     testData.MaxDev = GetRx2SubCarrierLevel();
                     testData.ResultState = TestSubCarrierGetRunningInfo(testData, false);
@@ -2489,7 +2489,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             // sweep frequency.
             _rx2.SendCmd_WriteTuneFreqHz(_dutTunedFrequency);
             // Writes back the sub-carrier bandwidth saved in InitSubCarrierCalibrationTest.
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], data.BackupSubCarrierBw);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[0], data.BackupSubCarrierBw);
         }
 
         /// <summary>
@@ -2606,7 +2606,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Normal);
             // The verification bandwidth value is set here and written again at the end, not
             // restored from a backup.
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
             SubCarrierModulationTestData.ClearResultInfo();
         }
 
@@ -2645,7 +2645,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 // calibration bandwidth value. The 1 s Init wait then starts the per-frequency
                 // sweep run by ExecSubCarrierModulationTest.
                 _dutProc.SendCmd_WriteTxSubCarrierMode(SeldeVo.MtpMth.Data.BatteryTxMode.Always1);
-                _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_CAL_FREQ);
+                _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[0], SUB_CARRIER_BW_CAL_FREQ);
 
                 SubCarrierModulationTestData.State = SubCarrierModulationTestState.Init;
                 SubCarrierModulationTestData.ExecuteForVerification = false;
@@ -2724,7 +2724,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                     if (rssi1 >= 60 || rssi2 >= 60)
                     {
                         _log.AddToLog($"RSSI level: {rssi1}, {rssi2}. Start sub carrier modulation verification.");
-                        _proc.SendCmd_DataListReadData((Parameter)_rx2.ServiceParameters[1]);
+                        _proc.SendCmd_DataListReadData(_rx2.ServiceParameters[1]);
                         testData.Timeout = RMS_OBSERVE_MS;
                         testData.State = SubCarrierModulationTestState.WaitForStableSubCarrierDeviation;
                         testData.StabilityDevCounter = 0;
@@ -2742,7 +2742,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                     break;
 
                 case SubCarrierModulationTestState.WaitForStableSubCarrierDeviation:
-                    _proc.SendCmd_DataListReadData((Parameter)_rx2.ServiceParameters[1]);
+                    _proc.SendCmd_DataListReadData(_rx2.ServiceParameters[1]);
                     testData.PrevMaxDev = testData.MaxDev;
                     testData.MaxDev = GetRx2SubCarrierLevel();
                     testData.ResultState = TestSubCarrierGetRunningInfo(testData, true);
@@ -2819,7 +2819,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                 _dutProc.SendCmd_WriteBatteryMode(SeldeVo.MtpMth.Data.BatteryDataMode.Normal);
             }
             _rx2.SendCmd_WriteTuneFreqHz(_dutTunedFrequency);
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[0], SUB_CARRIER_BW_VER_FREQ);
         }
 
         /// <summary>
@@ -2861,7 +2861,7 @@ namespace Wpf_SelvaVio.MRK980.Service
 
             // Saved before it is overwritten with 120, and restored when the test closes.
             DistortionTestData.DcCutBackup = _rx2.ServiceParameters[2].GetDoubleValue();
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[2], 120);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[2], 120);
             _proc.SendCmd_WriteServiceCommandDisableNotchFilter(Rx.RX2);
             Thread.Sleep(100);
 
@@ -2988,7 +2988,7 @@ namespace Wpf_SelvaVio.MRK980.Service
         private void CloseDistortionTest(ServiceTestResult result)
         {
             SendStopGenerator(Rx.RX1, 50);
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[2], DistortionTestData.DcCutBackup);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[2], DistortionTestData.DcCutBackup);
             _proc.SendCmd_WriteServiceCommandDisableNotchFilter(Rx.RX2);
             _proc.SendCmd_WriteServiceStopTest(result);
             DistortionTestData.State = DistortionTestState.Idle;
@@ -3004,7 +3004,7 @@ namespace Wpf_SelvaVio.MRK980.Service
             NotWeightedSNTestData.Reset();
 
             NotWeightedSNTestData.DcCutBackup = _rx2.ServiceParameters[2].GetDoubleValue();
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[2], 120);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[2], 120);
             _proc.SendCmd_WriteServiceCommandDisableNotchFilter(Rx.RX2);
 
             _proc.SendCmd_WriteServiceCommandStartInternalGenerator(Rx.RX1, 24, 1000, -14.2f);
@@ -3056,7 +3056,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                         SendStopGenerator(Rx.RX1, 50);
                         // Noise is measured with the generator off and _proc.ServiceParameters[3]
                         // at 0. CloseNotWeightedSNTest writes it back to 1 on every exit.
-                        _proc.SendCmd_DataListWriteData((Parameter)_proc.ServiceParameters[3], 0);
+                        _proc.SendCmd_DataListWriteData(_proc.ServiceParameters[3], 0);
                         _proc.SendCmd_WriteServiceCommandStartRmsRivelator(Rx.RX2, RMS_TAU_MS, RMS_OBSERVE_MS, RMS_SEND_DATA_MS, 5);
                         NotWeightedSNTestData.State = NotWeightedSNTestState.MeasureNoise;
                     }
@@ -3095,8 +3095,8 @@ namespace Wpf_SelvaVio.MRK980.Service
                     SendStopGenerator(Rx.RX1, 50);
                     break;
             }
-            _proc.SendCmd_DataListWriteData((Parameter)_rx2.ServiceParameters[2], NotWeightedSNTestData.DcCutBackup);
-            _proc.SendCmd_DataListWriteData((Parameter)_proc.ServiceParameters[3], 1);
+            _proc.SendCmd_DataListWriteData(_rx2.ServiceParameters[2], NotWeightedSNTestData.DcCutBackup);
+            _proc.SendCmd_DataListWriteData(_proc.ServiceParameters[3], 1);
             _proc.SendCmd_WriteServiceStopTest(result);
             NotWeightedSNTestData.State = NotWeightedSNTestState.Idle;
         }

@@ -339,7 +339,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
 
             _Clone = Clone;
             _Normal = Normal;
-            currData.Device = (MRK9x0)_Device;
+            currData.Device = _Device;
 
             ConfigData configData = new ConfigData();
             _FilePath = FilePath;
@@ -1817,7 +1817,7 @@ namespace Wpf_SelvaVio.MRK9x0.ConfigFiles
                     percerntage = 100;
                 else
                     percerntage = Convert.ToInt32(Convert.ToDouble(nrOfCmdReceived) / Convert.ToDouble(nrOfCmdToSend) * 100);
-                OnInfo(Data.Device, "Loading Config...", (int)percerntage);
+                OnInfo(Data.Device, "Loading Config...", percerntage);
 
                 // Completion happens only at exactly 100.
                 if (percerntage == 100)

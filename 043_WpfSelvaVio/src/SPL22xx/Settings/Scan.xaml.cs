@@ -44,7 +44,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
                 // Zero height collapses the row that holds btnScanAll.
                 rowScanAll.Height = new System.Windows.GridLength(0);
 
-                btnScanOnInput.Content = string.Format("Scan on input {0}...", _proc.GetInputName((int)_initData.Channel));
+                btnScanOnInput.Content = string.Format("Scan on input {0}...", _proc.GetInputName(_initData.Channel));
 
                 // Hidden keeps the combo's layout space, so the button column does not shift.
                 cmbInput.Visibility = System.Windows.Visibility.Hidden;
@@ -67,7 +67,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
 
             for (int i = 0; i < 4; i++)
             {
-                cmbInput.Items.Add(new ComboBoxItem { Content = _proc.GetInputName((int)i), Tag = i });
+                cmbInput.Items.Add(new ComboBoxItem { Content = _proc.GetInputName(i), Tag = i });
             }
 
             cmbInput.SelectedIndex = 0;
@@ -281,7 +281,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             // A page bound to one input clears only that input; otherwise AntennaId.None is sent.
             if (_initData.Channel >= (int)AntennaId.Ant1A)
             {
-                sMsg = $"All stored scan devices information on input {_proc.GetInputName((int)_initData.Channel)} will be cleared.\n";
+                sMsg = $"All stored scan devices information on input {_proc.GetInputName(_initData.Channel)} will be cleared.\n";
                 inputId = (byte)_initData.Channel;
             }
             else
@@ -310,7 +310,7 @@ namespace Wpf_SelvaVio.SPL22xx.Settings
             }
             
             // display channel and device found
-            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName((int)e.ChRunning));
+            txtScanCh.Text = string.Format("Scan running on input: {0}", _proc.GetInputName(e.ChRunning));
 
             _devicesFound = e.DevicesFound;
             txtDevFound.Text = string.Format("Devices found: {0}", e.DevicesFound);

@@ -114,10 +114,10 @@ namespace Wpf_SelvaVio.Devices.MTP60.Settings
             // Whatever items InitializeComboBox added are replaced by a fixed list. Each Tag is
             // the timeout in seconds as an int, and 0 stands for OFF.
             cmbDpyLockTimeout.Items.Clear();
-            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "OFF", Tag = (int)0 });
-            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "15s", Tag = (int)15 });
-            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "30s", Tag = (int)30 });
-            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "60s", Tag = (int)60 });
+            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "OFF", Tag = 0 });
+            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "15s", Tag = 15 });
+            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "30s", Tag = 30 });
+            cmbDpyLockTimeout.Items.Add(new ComboBoxItem() { Content = "60s", Tag = 60 });
         }
 
         public override void AttachEvents()
