@@ -389,8 +389,7 @@ namespace Norberio.Protocol
             // 2 header bytes + 64 payload + 1 status = 67; anything longer returns null instead of
             // throwing. No lower limit is checked here.
             if (length > (Hdr.SIZE + MAX_PAYLOAD_SIZE + sizeof(byte))) return null;
-            NETv1Msg msg = new NETv1Msg(stream, length);
-            return msg;
+            return new NETv1Msg(stream, length);
         }
 
         #endregion
