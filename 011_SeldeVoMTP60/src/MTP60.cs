@@ -475,8 +475,7 @@ namespace SeldeVo.MTP60
         public Dictionary<int, object> LoadPreset(string fileName)
         {
             var doc = XDocument.Load(fileName);
-            var preset = LoadPresetXml(doc);
-            return preset;
+            return LoadPresetXml(doc);
         }
 
         public void CopyPresetInMemory(Preset preset)
