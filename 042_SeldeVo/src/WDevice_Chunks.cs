@@ -50,8 +50,7 @@ namespace SeldeVo
         /// </summary>
         protected Boolean ExtractBool(byte[] data, ref int index)
         {
-            bool value = data[index++] != 0;
-            return value;
+            return data[index++] != 0;
         }
         protected Byte ExtractUInt8(byte[] data, ref int index)
         {
