@@ -229,8 +229,7 @@ namespace Wpf_SelvaVio.Intermodulation
 
         public override string ToString()
         {
-            string s = base.ToString();
-            return s;
+            return base.ToString();
         }
     }
     public class CalculationData

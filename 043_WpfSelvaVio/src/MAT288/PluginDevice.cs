@@ -40,8 +40,7 @@ namespace Wpf_SelvaVio.MAT288
             }
             // The cast assumes every device reporting the MAT288 model is a MAT2xx.MAT288
             // instance.
-            MAT288_ConnListCtrl  DestCtrl = new MAT288_ConnListCtrl((SeldeVo.MAT2xx.MAT288) Device);
-            return DestCtrl;
+            return new MAT288_ConnListCtrl((SeldeVo.MAT2xx.MAT288) Device);
         }
 
         public UserControl GetLiveMonitorControl()

@@ -38,8 +38,7 @@ namespace Wpf_SelvaVio.MPA221
             if (Device != null && Device.DeviceModel != WDevice.Device.MPA221)
                 return null;
 
-            var ctrl = new MPA221_ConnListCtrl((SeldeVo.MPA221.MPA221)Device);
-            return ctrl;
+            return new MPA221_ConnListCtrl((SeldeVo.MPA221.MPA221)Device);
         }
 
         public UserControl GetLiveMonitorControl() { return null; }

@@ -51,8 +51,7 @@ namespace Wpf_SelvaVio.MRK920
                 return null;
             // Any subclass of MRK920_ConnListCtrl has a different type name, so the other methods
             // here would reject it.
-            UserControl ctrl = new MRK920_ConnListCtrl((SeldeVo.MRK920.MRK920)Device);
-            return ctrl; 
+            return new MRK920_ConnListCtrl((SeldeVo.MRK920.MRK920)Device);
         }
 
         /// <summary>

@@ -89,8 +89,7 @@ namespace Wpf_SelvaVio.ViewModels
         protected ComboBoxItemViewModel SelectComboBoxItem(IEnumerable<ComboBoxItemViewModel> list, int value)
         {
             // Returns null when no item has this value, and the first match when several do.
-            var item = list.FirstOrDefault(item => item.Value == value);
-            return item;
+            return list.FirstOrDefault(item => item.Value == value);
         }
 
         protected void OnChanged(bool isChanged, IEnumerable<ComboBoxItemViewModel> list)

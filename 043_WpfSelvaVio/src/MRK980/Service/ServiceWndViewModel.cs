@@ -2518,8 +2518,7 @@ namespace Wpf_SelvaVio.MRK980.Service
         /// </summary>
         private string TestSubCarrierGetRunningInfo(SubCarrierCalibrationTestData data, bool verify)
         {
-            string nfo = string.Format("{0} {1}/{2}: {3:F2}K @ {4:F1}M", verify ? "Verify" : "Step", data.FrequencyIndex + 1, 6, data.MaxDev, data.TunedFrequencyMHz);
-            return nfo;
+            return string.Format("{0} {1}/{2}: {3:F2}K @ {4:F1}M", verify ? "Verify" : "Step", data.FrequencyIndex + 1, 6, data.MaxDev, data.TunedFrequencyMHz);
         }
 
         /// <summary>
