@@ -273,8 +273,7 @@ namespace Norberio.Tibbo
             _commMgr.RxMsg += OxRxMsg;
             _commMgr.TxMsg += OnTxMsg;
 
-            // Same value as UDP_LOCAL_PORT.
-            _commMgr.IpLocalPort = 65534;
+            _commMgr.IpLocalPort = UDP_LOCAL_PORT;
 
 
             try
