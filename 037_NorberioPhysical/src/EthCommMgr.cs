@@ -29,7 +29,7 @@ namespace Norberio.Physical
 		{
 			public Socket workSocket = null;
 			public const int BUFFER_SIZE = 2048;
-			public byte[] buffer = new byte[2048];
+			public byte[] buffer = new byte[BUFFER_SIZE];
 		}
 
 		/// <summary>
