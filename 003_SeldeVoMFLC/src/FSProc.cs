@@ -717,21 +717,19 @@ namespace SeldeVo.MFLC
 
         public void SendCmd_ReadAllOptConnections(OpticalConnection.View view)
         {
-            // The loop counts match COMPONENT_NUM, INT_CONNECTOR_NUM, EXT_CONNECTOR_NUM and
-            // CONNECTION_NUM.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < OpticalConnection.COMPONENT_NUM; i++)
             {
                 SendCmd_ReadOptComponent(view, i);
             }
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < OpticalConnection.INT_CONNECTOR_NUM; i++)
             {
                 SendCmd_ReadOptConnector(view, OpticalConnection.ConnectorType.Internal, i);
             }
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < OpticalConnection.EXT_CONNECTOR_NUM; i++)
             {
                 SendCmd_ReadOptConnector(view, OpticalConnection.ConnectorType.External, i);
             }
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < OpticalConnection.CONNECTION_NUM; i++)
             {
                 SendCmd_ReadOptConnection(view, i);
             }
@@ -740,7 +738,7 @@ namespace SeldeVo.MFLC
         public void SendCmd_ReadOptConnection(OpticalConnection.View view, int index)
         {
             // Only the upper bound is checked, so a negative index is passed through.
-            if (index < 32)
+            if (index < OpticalConnection.CONNECTION_NUM)
             {
                 ((NetV2CmdSender)_sender).SendCmd_ReadOptConnection((int)view, index);
             }
@@ -753,7 +751,7 @@ namespace SeldeVo.MFLC
             switch (type)
             {
                 case OpticalConnection.ConnectorType.Internal:
-                    if (index < 24)
+                    if (index < OpticalConnection.INT_CONNECTOR_NUM)
                     {
                         ((NetV2CmdSender)_sender).SendCmd_ReadOptConnector((int)view, (int)type, index);
                     }
@@ -761,7 +759,7 @@ namespace SeldeVo.MFLC
                         throw new InvalidParamException("Invalid internal connector index.");
                     break;
                 case OpticalConnection.ConnectorType.External:
-                    if (index < 8)
+                    if (index < OpticalConnection.EXT_CONNECTOR_NUM)
                     {
                         ((NetV2CmdSender)_sender).SendCmd_ReadOptConnector((int)view, (int)type, index);
                     }
@@ -775,7 +773,7 @@ namespace SeldeVo.MFLC
 
         public void SendCmd_ReadOptComponent(OpticalConnection.View view, int index)
         {
-            if (index < 8)
+            if (index < OpticalConnection.COMPONENT_NUM)
             {
                 ((NetV2CmdSender)_sender).SendCmd_ReadOptComponent((int)view, index);
             }

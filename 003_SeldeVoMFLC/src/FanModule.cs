@@ -322,7 +322,7 @@ namespace SeldeVo.MFLC
 
                 // Exactly 12 bytes means 6 duty bytes; anything longer is treated as 7. For
                 // example, 13 bytes gives 7 fans and the duties sit at offsets 6 to 12.
-                var totalFans = (data.Length - index) == 12 ? 6 : 7;
+                var totalFans = (data.Length - index) == PAYLOAD_SIZE ? 6 : 7;
 
                 var time = (data[index]);
 
