@@ -253,8 +253,8 @@ namespace SeldeVo.MPR60Iem
                             // Example: ranges 470–550 MHz and 600–690 MHz give an overall window
                             // of 470–690 MHz. The per-range list is passed on as well, so the gap
                             // between the two ranges can still be checked.
-                            int minFreqHz = 2147483647;
-                            int maxFreqHz = -2147483648;
+                            int minFreqHz = int.MaxValue;
+                            int maxFreqHz = int.MinValue;
                             // The scan ranges are rebuilt from scratch on every RF configuration
                             // reply. A shorter reply therefore removes ranges left over from an
                             // earlier one.
@@ -444,7 +444,7 @@ namespace SeldeVo.MPR60Iem
                 {
                     continue;
                 }
-                if (parameter.Address >= 50331648U)
+                if (parameter.Address >= (uint)ParameterId.CLONES__GROUP_FIRST)
                 {
                     return;
                 }
