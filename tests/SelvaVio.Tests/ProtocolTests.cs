@@ -13,9 +13,11 @@ namespace SelvaVio.Tests
             var msg = NETv2Msg.Create(NETv2Msg.Cmd.SERIAL, 0x05, payload);
             var pkt = NETv2Pkt.Encode(msg, ProtocolType.NETv2);
 
-            // 0xC0 and 0x7D travel escaped as 7D E0 and 7D 5D
+            // 0xC0 and 0x7D travel escaped as 7D E0 and 7D 5D, after BOF, the six header bytes and the
+            // payload's 0x01; the token counts up across the run, and a token that is escaped too takes a byte more
             var wire = pkt.Data.Take(pkt.Size).ToArray();
-            Assert.Equal(new byte[] { 0x7D, 0xE0, 0x7D, 0x5D }, wire.Skip(8).Take(4).ToArray());
+            int escapedInHeader = msg.Data.Take(6).Count(b => b == NETv2Pkt.WP_ESC || (b >= NETv2Pkt.WP_BOF && b <= NETv2Pkt.WP_EOF));
+            Assert.Equal(new byte[] { 0x7D, 0xE0, 0x7D, 0x5D }, wire.Skip(8 + escapedInHeader).Take(4).ToArray());
 
             int start = 0;
             var back = new NETv2Pkt(ProtocolType.NETv2).Decode(wire, wire.Length, ref start) as NETv2Msg;
