@@ -253,15 +253,8 @@ namespace Wpf_SelvaVio
 
                 xmlDocument.Add(showRootNode);
 
-                // The document is written to a temporary file first. If Save then throws, the
-                // earlier file is left in place and false is returned.
-                System.String tempPath = filepath + ".tmp";
-                xmlDocument.Save(tempPath);
-
-                if (File.Exists(filepath))
-                    File.Replace(tempPath, filepath, null);
-                else
-                    File.Move(tempPath, filepath);
+                // If the save throws, the earlier file is left in place and false is returned.
+                SaveShowFile(xmlDocument, filepath);
 
                 // The title changes only after a successful write.
                 SetTitleText(filepath);
@@ -277,6 +270,21 @@ namespace Wpf_SelvaVio
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Writes the show to a temporary file first, then puts it in place of the earlier file,
+        /// so a failed save leaves the earlier file as it was.
+        /// </summary>
+        private static void SaveShowFile(System.Xml.Linq.XDocument document, System.String filepath)
+        {
+            System.String tempPath = filepath + ".tmp";
+            document.Save(tempPath);
+
+            if (File.Exists(filepath))
+                File.Replace(tempPath, filepath, null);
+            else
+                File.Move(tempPath, filepath);
         }
 
         private void CheckLastNetIf()

@@ -233,13 +233,7 @@ namespace Wpf_SelvaVio
                     {
                         if (msgResult == MessageBoxResult.Yes)
                         {
-                            // Written to a temporary file first, so a failed save leaves the
-                            // earlier file in place.
-                            xmlDoc.Save(filepath + ".tmp");
-                            if (File.Exists(filepath))
-                                File.Replace(filepath + ".tmp", filepath, null);
-                            else
-                                File.Move(filepath + ".tmp", filepath);
+                            SaveShowFile(xmlDoc, filepath);
                         }
                     }
                     else
