@@ -1036,7 +1036,8 @@ namespace SeldeVo
         }
 
         /// <summary>
-        /// Completion always raises AllChMemWritten, even during a read.
+        /// Completion raises AllChMemRead during a read, saving the file as OnSetCh does, and
+        /// AllChMemWritten during a write.
         /// </summary>
         void OnSetGr()
         {
@@ -1056,9 +1057,22 @@ namespace SeldeVo
 
                 if (_rxCmd == _txCmd)
                 {
-                    _processor.OnActivity(100, "Channels memory written.");
+                    if (_status == Status.Reading)
+                    {
+                        if (!string.IsNullOrEmpty(_rdFile))
+                        {
+                            ChMem.SaveToWDF(_rdFile);
+                        }
+                        _processor.OnActivity(100, "Channels memory read.");
 
-                    OnAllChMemWritten(ActivityResultCode.Success, "");
+                        OnAllChMemRead(ActivityResultCode.Success, "");
+                    }
+                    else
+                    {
+                        _processor.OnActivity(100, "Channels memory written.");
+
+                        OnAllChMemWritten(ActivityResultCode.Success, "");
+                    }
                 }
             }
         }

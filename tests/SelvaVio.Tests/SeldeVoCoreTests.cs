@@ -5,8 +5,10 @@ using System.Net.Sockets;
 using System.Threading;
 using Norberio.Physical;
 using Norberio.Protocol;
+using DeviceStandIn;
 using Norberio.Transport;
 using SeldeVo;
+using SeldeVo.MCR42;
 using Xunit;
 using ProtocolType = Norberio.Protocol.ProtocolType;
 
@@ -104,6 +106,34 @@ namespace SelvaVio.Tests
             finally
             {
                 listener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A read of a group's header alone ends on the header reply, and reports the read done.
+        /// </summary>
+        [Fact]
+        public void ChannelMemoryReadEndingOnGroupHeader_ReportsReadDone()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var device = DeviceStandInTests.ConnectMcr42(standIn);
+                try
+                {
+                    var proc = (TIProc)device.MainProcessor;
+                    DeviceStandInTests.WaitFor(() => proc.ChMemMgr != null && proc.ChMemValidationData != null);
+                    var read = new ManualResetEventSlim();
+                    proc.RdDone += (s, e) => read.Set();
+
+                    Assert.True(proc.ReadChMem(1, 1, 0, 0, false));
+
+                    Assert.True(read.Wait(10000));
+                    Assert.False(proc.Running);
+                }
+                finally
+                {
+                    device.Disconnect();
+                }
             }
         }
     }
