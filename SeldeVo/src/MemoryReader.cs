@@ -125,6 +125,7 @@ namespace SeldeVo
             if (_receiveResponses == _sentCommands)
             {
                 IsRunning = false;
+                var done = new ActivityDoneEventArgs(ActivityResultCode.Success, "Memories read.");
 
                 try
                 {
@@ -133,11 +134,12 @@ namespace SeldeVo
                 catch (Exception e)
                 {
                     Log.TraceException(e, "");
+                    done = new ActivityDoneEventArgs(ActivityResultCode.Error, e.Message);
                 }
 
                 if (ReadCompleted != null)
                 {
-                    ReadCompleted(this, new ActivityDoneEventArgs(ActivityResultCode.Success, "Memories read."));
+                    ReadCompleted(this, done);
                 }
             }
         }
