@@ -1073,10 +1073,10 @@ namespace SeldeVo
                     result = "RX board EEPROM TEST_RX area 2 not valid";
                     break;
                 case Errors.Code.RX_TEST_MEM_INVALID:
-                    result = "RX board EEPROM TEST_RX not calibrated";
+                    result = "RX board EEPROM TEST_RX not valid";
                     break;
                 case Errors.Code.RX_TEST_MEM_UNCAL:
-                    result = "RX board EEPROM TEST_RX not valid";
+                    result = "RX board EEPROM TEST_RX not calibrated";
                     break;
                 // 0xFF has its own text, so it never reaches the device-specific getter.
                 case Errors.Code.NULL:

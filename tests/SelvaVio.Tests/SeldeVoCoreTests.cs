@@ -136,5 +136,21 @@ namespace SelvaVio.Tests
                 }
             }
         }
+
+        /// <summary>
+        /// A device's error list, as the grid describes it: each code by its own text.
+        /// </summary>
+        [Fact]
+        public void ErrorCodesFromPayloadAreDescribedByTheirOwnText()
+        {
+            var errors = new Errors();
+            errors.SetFromPayload(new byte[] { 178, 179 }, 0);
+
+            Assert.Equal(new[]
+            {
+                "[B2] - RX board EEPROM TEST_RX not valid.",
+                "[B3] - RX board EEPROM TEST_RX not calibrated."
+            }, errors.Codes.Select(c => Errors.GetErrorDescr(c)));
+        }
     }
 }
