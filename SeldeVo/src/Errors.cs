@@ -854,7 +854,7 @@ namespace SeldeVo
                     result = "Master/Slave board: input RF frequency unstable";
                     break;
                 case Errors.Code.MS_FREQ_OUT_OF_RANGE:
-                    result = "Master/Slave board: input RF frequency not stable";
+                    result = "Master/Slave board: input RF frequency out of range";
                     break;
                 case Errors.Code.MS_FREQ_NOT_ALLOWED:
                     // Two-line text; the hex prefix and trailing period still wrap the whole

@@ -144,10 +144,11 @@ namespace SelvaVio.Tests
         public void ErrorCodesFromPayloadAreDescribedByTheirOwnText()
         {
             var errors = new Errors();
-            errors.SetFromPayload(new byte[] { 178, 179 }, 0);
+            errors.SetFromPayload(new byte[] { 68, 178, 179 }, 0);
 
             Assert.Equal(new[]
             {
+                "[44] - Master/Slave board: input RF frequency out of range.",
                 "[B2] - RX board EEPROM TEST_RX not valid.",
                 "[B3] - RX board EEPROM TEST_RX not calibrated."
             }, errors.Codes.Select(c => Errors.GetErrorDescr(c)));
