@@ -62,7 +62,7 @@ namespace SeldeVo.MATF
             // outside the try block.
             NETv21Msg rxMsg = msg as NETv21Msg;
             // Only messages whose source is this board's address are handled; anything else
-            // returns true without being parsed.
+            // returns false without being parsed.
             if (rxMsg.Header.Source == Address)
             {
                 try
@@ -140,6 +140,10 @@ namespace SeldeVo.MATF
                     Log.TraceException(ex, WDevice.GetCommercialName(ParentProcessor.Parent.DeviceModel));
                     OnErrorResponse(rxMsg, NETv21Msg.ParseError.RAISED_EX, ex);
                 }
+            }
+            else
+            {
+                rc = false;
             }
             return rc;
         }

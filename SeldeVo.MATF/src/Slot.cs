@@ -105,6 +105,10 @@ public abstract class Slot : Board
                 OnErrorResponse(rxMsg, NETv21Msg.ParseError.RAISED_EX, ex);
             }
         }
+        else
+        {
+            rc = false;
+        }
         return rc;
     }
 

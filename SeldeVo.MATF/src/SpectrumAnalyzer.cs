@@ -116,6 +116,10 @@ namespace SeldeVo.MATF
                     OnErrorResponse(m, Msg.ParseError.RAISED_EX, ex);
                 }
             }
+            else
+            {
+                handle = false;
+            }
 
             return handle;
         }
