@@ -264,12 +264,12 @@ namespace SeldeVo.MCR54_Dual
         {
             get
             {
-                // Only a USB connection is gated on the bootloader; any other logical port, or no
-                // connection data at all, falls through to the final return and reports the
-                // firmware as updatable.
-                if (_devConnMgr.ConnectionData != null && _devConnMgr.ConnectionData.LogicalPort == ConnectionData.LogicPort.SiUSB)
+                // A USB connection, or no connection data at all, falls through to the final
+                // return and reports the firmware as updatable; any other logical port is gated
+                // on the bootloader.
+                if (_devConnMgr.ConnectionData != null && _devConnMgr.ConnectionData.LogicalPort != ConnectionData.LogicPort.SiUSB)
                 {
-                    // An unknown bootloader version on USB refuses the update without setting
+                    // An unknown bootloader version off USB refuses the update without setting
                     // FwCantUpdateMessage, so any earlier message is left as it was.
                     if (BootloaderVer != null)
                     {

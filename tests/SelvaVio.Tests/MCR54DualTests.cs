@@ -150,6 +150,20 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void FirmwareCanBeUpdatedOverUsb_ElsewhereOnlyFromBootloader12()
+        {
+            var device = new MCR54_Dual();
+            device.ConnectionData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.SiUSB };
+            Assert.True(device.FwCanBeUpdated);
+
+            // bootloader v1.1.0-rc0 over Ethernet
+            Assert.True(device.MainProcessor.HandleRxMsg(Reply(0, NETv21Msg.Group.System, NETv21Msg.Command.System_BootVer, 1, 1, 0, 0)));
+            device.ConnectionData = new ConnectionData { LogicalPort = ConnectionData.LogicPort.Ethernet };
+            Assert.False(device.FwCanBeUpdated);
+            Assert.Equal("Required bootloader v1.2 or USB connection.", device.FwCantUpdateMessage);
+        }
+
+        [Fact]
         public void EmbeddedDataListGivesUnitAndReceiverParameters_AndADataReplySetsTheTunedFrequency()
         {
             var (proc, _) = NewProc();
