@@ -2108,7 +2108,8 @@ namespace Wpf_SelvaVio.MRK980.Service
                     testData.ResultState = TestSubCarrierGetRunningInfo(testData, false);
                     // Readings during the first RMS_OBSERVE_MS (2000 ms, 20 ticks) are shown but
                     // not judged. After that, 10 consecutive readings must each lie within 0.02
-                    // kHz of the previous one. Any larger jump restarts the count.
+                    // kHz of the previous one. Any larger jump restarts the count and takes the
+                    // timeout on below zero; the test fails after RMS_OBSERVE_MS of such jumps.
                     if (testData.Timeout > 0)
                         testData.Timeout -= PERIODIC_TIMER;
                     else
@@ -2181,7 +2182,7 @@ namespace Wpf_SelvaVio.MRK980.Service
                             testData.StabilityDevCounter = 0;
 
                             testData.Timeout -= PERIODIC_TIMER;
-                            if (testData.Timeout == 0)
+                            if (testData.Timeout == -RMS_OBSERVE_MS)
                             {
                                 SubCarrierCalibrationTestFailed(testData, "Modulation deviation not stable.", null);
                             }
@@ -2771,9 +2772,9 @@ namespace Wpf_SelvaVio.MRK980.Service
                             testData.StabilityDevCounter = 0;
 
                             testData.Timeout -= PERIODIC_TIMER;
-                            if (testData.Timeout == 0)
+                            if (testData.Timeout == -RMS_OBSERVE_MS)
                             {
-                                SubCarrierCalibrationTestFailed(testData, "Modulation deviation not stable.", null);
+                                SubCarrierModulationTestFailed(false, "Modulation deviation not stable.");
                             }
                         }
                     }
