@@ -157,9 +157,8 @@ namespace SeldeVo.MRK9x0
                         break;
                     case NETv2Msg.Cmd.EVENTS:
                         break;
-                    // The status reply is decoded only as the unit name, starting at the first
-                    // payload byte.
-                    case NETv2Msg.Cmd.STATUS:
+                    // The name reply holds the unit name from the first payload byte.
+                    case NETv2Msg.Cmd.NAME:
                         Name.SetFromPayload(msg.Payload, 0);
                         break;
                     // The whole payload is the list of real-time devices, one byte each. The list

@@ -78,6 +78,19 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void NameReplyOfTheSiFillsName()
+        {
+            var transport = new CapturingTransport();
+            var proc = CreateSiProc(transport);
+
+            proc.SendCmd_ReadName();
+            Assert.Equal(NETv2Msg.Cmd.NAME, Assert.Single(transport.Sent).Command);
+
+            Assert.True(proc.HandleRxMsg(Reply(NETv2Msg.Cmd.NAME, (byte)'R', (byte)'A', (byte)'C', (byte)'K', (byte)' ', (byte)'1', 0, 0)));
+            Assert.Equal("RACK 1", proc.Name.Value);
+        }
+
+        [Fact]
         public void RackBrowsesTheModulesOfTheSiDeviceList_ThenRaisesRackBuilt()
         {
             var transport = new CapturingTransport();
