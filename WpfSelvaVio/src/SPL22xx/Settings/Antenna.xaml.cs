@@ -79,9 +79,9 @@ namespace Wpf_SelvaVio.SPL22xx.Settings {
         /// </summary>
         /// <param name="e"></param>
         protected override void _OnDeviceDataChanged(DataChangedEventArgs e) {
-            // Only group 0 messages with this command value refresh the alarm LEDs. Parameter
-            // values arrive through Parameter_ValueChanged instead.
-            if (e.Group == 0 && e.Command == READ_DIAGNO_PRESCALER)
+            // Only the status reply, which carries the alarms, refreshes the alarm LEDs.
+            // Parameter values arrive through Parameter_ValueChanged instead.
+            if (e.Group == 0 && e.Command == (int)Norberio.Protocol.NETv21Msg.Command.System_Status)
                 UpdateAntennaLabel();
         }
 
