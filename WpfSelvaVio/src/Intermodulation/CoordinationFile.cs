@@ -172,12 +172,13 @@ namespace Wpf_SelvaVio.Intermodulation
                     
 					doc.Save(fname);
 					// The names are set only after doc.Save succeeds. Any failure leaves them
-					// unchanged, and the returned task still completes normally.
+					// unchanged and faults the returned task.
 					FileName = new FileInfo(fname).Name;
 					FullPathFileName = fname;
 				}
-				catch (System.Exception)
+				catch (System.Exception e)
 				{
+					throw new Exception("Error occurred saving coordination file.", e);
 				}
 				
 				return;
