@@ -53,7 +53,7 @@ namespace Wpf_SelvaVio.MTK.Settings
         private void UpdatePresetLoaded()
         {
             UpdatePresetLockParameter(lockMode, Preset.LoadLockParam.Mode);
-            UpdatePresetLockParameter(lockCompander, Preset.LoadLockParam.ModeCompander, lockCompander);
+            UpdatePresetLockParameter(lockCompander, Preset.LoadLockParam.ModeCompander, cmbCompander);
             UpdatePresetLockParameter(lockFmPeakDev, Preset.LoadLockParam.ModeFmPeakDev, updFmPeakDev);
             UpdatePresetLockParameter(lockPre, Preset.LoadLockParam.ModePre, cmbPre, updPre);
             UpdatePresetLockParameter(lockHpFilt, Preset.LoadLockParam.ModeHPF, cmbHpFilt);
