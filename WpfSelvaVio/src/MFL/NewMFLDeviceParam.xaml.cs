@@ -994,7 +994,7 @@ namespace Wpf_SelvaVio.MFL
                 return;
             }
             string sMsg;
-            if (e.ParseError != ParseError.NONE)
+            if (e.ParseError == ParseError.NONE)
             {
                 sMsg = NetMsg.GetResponseDescr(e.Code);
             }

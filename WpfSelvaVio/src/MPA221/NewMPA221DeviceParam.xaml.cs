@@ -1003,7 +1003,7 @@ namespace Wpf_SelvaVio.MPA221
 
             string sMsg;
 
-            if (e.ParseError != Norberio.Protocol.Msg.ParseError.NONE)
+            if (e.ParseError == Norberio.Protocol.Msg.ParseError.NONE)
             {
                 sMsg = Norberio.Protocol.NetMsg.GetResponseDescr(e.Code);
             }
