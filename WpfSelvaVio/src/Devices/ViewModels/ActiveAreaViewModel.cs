@@ -110,9 +110,9 @@ namespace Wpf_SelvaVio.Devices.ViewModels
                 });
 
 
-            // This is re-evaluated when the device set or a device Status changes. Only top-level
-            // selection is checked, because checkChildren is false.
-            var canRunLiveMonitoring = managedDevices.Connect().AutoRefresh(x => x.Status).Select(x => IsOneItemSelected());
+            // This is re-evaluated when the device set, a device Status or a selection changes. A
+            // selected child counts too, as the command activates it.
+            var canRunLiveMonitoring = managedDevices.Connect().AutoRefresh(x => x.Status).AutoRefresh(x => x.IsSelected).Select(x => IsOneItemSelected(true));
 
             // Define commands
 
