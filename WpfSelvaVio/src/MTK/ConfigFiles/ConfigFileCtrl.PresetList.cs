@@ -437,7 +437,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
 							}
 
 
-							Data = Pr.Data.Equalizer.LowPass;
+							Data = Pr.Data.Equalizer.HighPass;
 
 							IsAllow = Pr.Header.LoadLockFlags.IsParamLodable(Preset.LoadLockParam.EqCurve);
 							IsLock = Pr.Header.LoadLockFlags.IsParamLocked(Preset.LoadLockParam.EqCurve);
