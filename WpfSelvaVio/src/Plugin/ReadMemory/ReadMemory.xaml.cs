@@ -109,9 +109,10 @@ namespace Wpf_SelvaVio.Plugin.ReadMemory
                 return;
             }
 
+            bool saved = e.Result == ActivityResultCode.Success;
             MyMessageBox.Show(this,
-                              "Device memory content saved.",
-                              MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                              saved ? "Device memory content saved." : e.Message,
+                              MessageBoxButton.OK, saved ? MessageBoxImage.Asterisk : MessageBoxImage.Error);
 
             btnStart.IsEnabled = true;
         }
