@@ -322,7 +322,8 @@ namespace Norberio.RemoteControl
                 return;
 
             var device = (IRemotableDevice)ConnectedDevices.GetDevice(deviceUniqueId);
-            if (device != null)
+            // only a caller given control (or custom control) of the device may send it commands
+            if (device != null && GetAllowedSlaveControlMode(GetClientIP(), deviceUniqueId) >= SlaveControlMode.Control)
             {
                 try
                 {

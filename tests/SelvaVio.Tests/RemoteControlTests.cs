@@ -2,6 +2,9 @@ using System;
 using System.Linq;
 using System.Net;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using System.Threading;
 using Norberio.Physical;
 using Norberio.Protocol;
@@ -36,8 +39,33 @@ namespace SelvaVio.Tests
                 free.Stop();
                 _host = new ServiceHost(RemoteServer.Instance);
                 _host.AddServiceEndpoint(typeof(IRemoteServer), GetBinding(TimeSpan.FromMinutes(1)),
-                                         new Uri(string.Format(CONNECTION_URI, Local, RemoteServer.Instance.Port)));
+                                         new Uri(string.Format(CONNECTION_URI, Local, RemoteServer.Instance.Port)))
+                     .EndpointBehaviors.Add(new CallerAddress());
                 _host.Open();
+            }
+
+            /// <summary>
+            /// Mono's net.tcp gives the service no caller address, as .NET's does; the host listens on
+            /// 127.0.0.1 only, so that is every caller's address.
+            /// </summary>
+            private class CallerAddress : IEndpointBehavior, IDispatchMessageInspector
+            {
+                public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+                {
+                    endpointDispatcher.DispatchRuntime.MessageInspectors.Add(this);
+                }
+
+                public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+                {
+                    if (!request.Properties.ContainsKey(RemoteEndpointMessageProperty.Name))
+                        request.Properties.Add(RemoteEndpointMessageProperty.Name, new RemoteEndpointMessageProperty(Local, 0));
+                    return null;
+                }
+
+                public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
+                public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
+                public void Validate(ServiceEndpoint endpoint) { }
+                public void BeforeSendReply(ref Message reply, object correlationState) { }
             }
 
             public void Dispose()
@@ -149,6 +177,32 @@ namespace SelvaVio.Tests
                 Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
                 Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
 
+                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+            }
+        }
+
+        [Fact]
+        public void PasswordMode_CommandsReachTheDeviceOnlyWithTheRightPassword()
+        {
+            var master = new RemotableTestDevice("RC00000008") { MasterControlMode = MasterControlAllowedMode.MonitoringControlPswReq };
+            var slave = new RemotableTestDevice("RC00000008") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.RemoteControlPassword = "secret";
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "wrong").Result);
+                var cmd = new NETv2Msg(new NETv2Msg.Hdr(254, 7, 1, 0, 0), NETv2Msg.Cmd.CLOSE, null);
+                slave.RemoteSender.Send(cmd);
+                Assert.False(master.Got.Wait(1000));
+
+                Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                slave.RemoteSender.Send(cmd);
+                Assert.True(master.Got.Wait(5000));
+                Assert.Equal(cmd.Data, master.Command);
                 ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
             }
             finally
