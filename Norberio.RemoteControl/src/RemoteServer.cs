@@ -253,6 +253,8 @@ namespace Norberio.RemoteControl
         // websudio: monitored device are websudio selectable devices
         public bool ConnectToDevice(string clientIP, string machineName, string userName, string deviceUniqueId, string password = "")
         {
+            // the caller is known by its real address, not by the IP it gives
+            clientIP = GetClientIP();
             LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}.{Machine:l}.{User:l}) required to connect to local device {DeviceId:l}.", new object[]{clientIP, machineName, userName, deviceUniqueId});
             try
             {
@@ -285,6 +287,7 @@ namespace Norberio.RemoteControl
 
         public bool DisconnectFromDevice(string clientIP, string deviceUniqueId)
         {
+            clientIP = GetClientIP();
             LogWrapper.LogMessage(Serilog.Events.LogEventLevel.Verbose, LogDomain.Remote, RemoteControl_Events.SLAVE_MGR, "RPC: slave Manager ({clientIp:l}) required to disconnect from local device {DeviceId:l}.", new object[]{clientIP, deviceUniqueId});
             return DisconnectRemotedDevice(clientIP, ConnectedDevices.GetDevice(deviceUniqueId));
         }
@@ -339,6 +342,7 @@ namespace Norberio.RemoteControl
 
         public SlaveControlMode GetAllowedSlaveControlMode(string clientIP, string deviceUniqueId)
         {
+            clientIP = GetClientIP();
             SlaveControlMode slaveMode = SlaveControlMode.None;
             var device = (IRemotableDevice)ConnectedDevices.GetDevice(deviceUniqueId);
             if (device != null)
@@ -394,7 +398,7 @@ namespace Norberio.RemoteControl
         // check if password is valid based on master server settings
         public bool ApplyControlPassword(string clientIP, string deviceUniqueId, string password)
         {
-
+            clientIP = GetClientIP();
             try
             {
                 var device = ConnectedDevices.GetDevice(deviceUniqueId);

@@ -320,6 +320,25 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void SlaveIsKnownByTheAddressItCallsFrom_NotTheOneItGives()
+        {
+            var master = new RemotableTestDevice("RC00000009") { MasterControlMode = MasterControlAllowedMode.MonitoringControl };
+            var slave = new RemotableTestDevice("RC00000009") { IsRemoteDeviceProxy = true };
+            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
+            try
+            {
+                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice("192.0.2.10", Local, master.UniqueId, slave).Result);
+                Assert.Equal(new[] { Local }, RemoteServer.Instance.GetClientsMonitoringDevice(master.UniqueId).Keys);
+                Assert.True(ServerProxy.Instance.DisconnectFromRemoteDevice("192.0.2.10", Local, master.UniqueId).Result);
+                Assert.False(master.RemoteControlled);
+            }
+            finally
+            {
+                RemoteServer.Instance.LocalDeviceDisconnected(master);
+            }
+        }
+
+        [Fact]
         public void DeviceWithoutAllowedMode_IsNotOffered()
         {
             var master = new RemotableTestDevice("RC00000003");
