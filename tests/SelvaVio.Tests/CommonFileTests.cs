@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Norberio.Common.File;
 using Xunit;
 
@@ -96,6 +98,39 @@ namespace SelvaVio.Tests
                 Assert.Contains("Invalid checksum", ex.Message);
             }
             finally { System.IO.File.Delete(path); }
+        }
+
+        /// <summary>
+        /// Twenty contiguous 16-byte records at 0x1000 load as one 320-byte block; split for a small
+        /// link, the tail holds the other 304 bytes.
+        /// </summary>
+        [Fact]
+        public void SplittingAMergedBlockKeepsTheWholeTail()
+        {
+            var data = Enumerable.Range(0, 320).Select(i => (byte)i).ToArray();
+            var srecLines = new List<string>();
+            var hexLines = new List<string>();
+            for (int at = 0; at < data.Length; at += 16)
+            {
+                var chunk = data.Skip(at).Take(16).ToArray();
+                var s1 = new[] { (byte)0x13, (byte)((0x1000 + at) >> 8), (byte)at }.Concat(chunk).ToArray();
+                srecLines.Add("S1" + BitConverter.ToString(s1).Replace("-", "") + $"{(byte)~s1.Sum(b => b):X2}");
+                var h = new[] { (byte)16, (byte)((0x1000 + at) >> 8), (byte)at, (byte)0 }.Concat(chunk).ToArray();
+                hexLines.Add(":" + BitConverter.ToString(h).Replace("-", "") + $"{(byte)-h.Sum(b => b):X2}");
+            }
+            foreach (var (file, lines) in new (UpgradeFile, List<string>)[] { (new SRec(), srecLines), (new Hex(), hexLines) })
+            {
+                var path = WriteTemp(lines.ToArray());
+                try
+                {
+                    file.Load(path, 1024);
+                    var tail = Assert.Single(file.Records).Split(16);
+
+                    Assert.Equal(0x1010u, tail.LoadOffset);
+                    Assert.Equal(data.Skip(16).ToArray(), tail.Data);
+                }
+                finally { System.IO.File.Delete(path); }
+            }
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace Norberio.Common.File
 			private Type _type;
 
 			private Record() { }
-			public Record(byte len, uint loadOffset, Type type, byte[] data) : base(len, loadOffset, data)
+			public Record(ushort len, uint loadOffset, Type type, byte[] data) : base(len, loadOffset, data)
 			{
 				this._type = type;
 				// The checksum is computed from the type as well, so _type has to be set before
@@ -111,7 +111,7 @@ namespace Norberio.Common.File
 					// The full address is kept, so a record that was shifted by an extended
 					// linear offset keeps its upper bits.
 					uint addr = (uint)(this._loadOffset + this._dataLen);
-					return new Record((byte)remSize, addr, _type, remData);
+					return new Record((ushort)remSize, addr, _type, remData);
 				}
 				return null;
 			}

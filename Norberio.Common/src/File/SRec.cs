@@ -22,7 +22,7 @@ namespace Norberio.Common.File
 			/// The checksum is computed at construction, so the length, offset and data passed in
 			/// must already be final.
 			/// </summary>
-			public Record(byte len, uint loadOffset, Type type, byte[] data) : base(len, loadOffset, data)
+			public Record(ushort len, uint loadOffset, Type type, byte[] data) : base(len, loadOffset, data)
 			{
 				this._type = type;
 				this._len = CountByte();
@@ -146,7 +146,7 @@ namespace Norberio.Common.File
 					this._checksum = CalculateChecksum();
 
 					uint addr = (uint)(this._loadOffset + this._dataLen);
-					return new Record((byte)remSize, addr, _type, remData);
+					return new Record((ushort)remSize, addr, _type, remData);
 				}
 				return null;
 			}
