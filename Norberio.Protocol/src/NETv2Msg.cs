@@ -532,10 +532,10 @@ namespace Norberio.Protocol
         /// </summary>
         public static NETv2Msg CreateFromStream(byte[] stream, int length)
         {
-            // Only 7 to 63 bytes are accepted. Seven is the smallest frame (empty payload). The
+            // Only 7 to 64 bytes are accepted. Seven is the smallest frame (empty payload). The
             // constructor reads Data[0] to Data[5] without bounds checks, so this guard is what
             // keeps short input from throwing.
-            if (length >= MAX_SIZE || length < NO_DATA_SIZE)
+            if (length > MAX_SIZE || length < NO_DATA_SIZE)
             {
                 return null;
             }

@@ -30,6 +30,20 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void NetV2FrameOfFullSizeIsDecoded()
+        {
+            var payload = Enumerable.Repeat((byte)0x11, 57).ToArray();
+            var msg = NETv2Msg.Create(NETv2Msg.Cmd.SERIAL, 0x05, payload);
+            var pkt = NETv2Pkt.Encode(msg, ProtocolType.NETv2);
+
+            int start = 0;
+            var back = new NETv2Pkt(ProtocolType.NETv2).Decode(pkt.Data, pkt.Size, ref start) as NETv2Msg;
+            Assert.NotNull(back);
+            Assert.Equal(64, back.Data.Length);
+            Assert.Equal(payload, back.Payload);
+        }
+
+        [Fact]
         public void NetV2FrameWithBadChecksumIsSkipped()
         {
             var good = NETv2Msg.Create(NETv2Msg.Cmd.ID, 0x01, new byte[] { 0x10 });
