@@ -123,10 +123,10 @@ namespace Norberio.Discovery
             bool r = false;
             if (connData != null)
             {
-                if (connData.PhysicalPort == ConnectionData.PhyPort.Ethernet)
+                if (connData.PhysicalPort == ConnectionData.PhyPort.Ethernet && _tibboMgr != null)
                 {
-                    // On the network port the Tibbo search runs alongside the protocol probe;
-                    // whichever identifies the device first completes the browse.
+                    // On the network port a network probe runs the Tibbo search alongside the
+                    // protocol probe; whichever identifies the device first completes the browse.
                     _tibboMgr.Search(1, connData.Eth.RemoteIP, connData.Eth.LocalIP);
                 }
                 r = _devConnMgr.Connect(connData);

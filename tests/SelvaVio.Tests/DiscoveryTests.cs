@@ -41,6 +41,28 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void ProbeBuiltAsNonNetwork_ConnectsOverTheNetwork_AndFindsTheModel()
+        {
+            using (var standIn = new StandIn("MCR42", 0, null))
+            {
+                var probe = new SearchingDevice(false);
+                var browsed = new ManualResetEventSlim();
+                probe.BrowseCompleted += (s, e) => browsed.Set();
+                try
+                {
+                    Assert.True(probe.Connect(DeviceStandInTests.EthernetTo(standIn)));
+                    probe.Browse(WDevice.BrowsingMode.CompleteReadOnly, "");
+                    Assert.True(browsed.Wait(10000));
+                    Assert.Equal(WDevice.Device.MCR42, probe.DeviceModel);
+                }
+                finally
+                {
+                    probe.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
         public void NetProductName_GivesModel_UnlessTheModelIsAvoided()
         {
             var searcher = new DeviceSearcher();
