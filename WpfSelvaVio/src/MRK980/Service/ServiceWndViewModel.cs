@@ -2436,7 +2436,7 @@ namespace Wpf_SelvaVio.MRK980.Service
         private void SubCarrierCalibrationTestFailed(SubCarrierCalibrationTestData data, string error, string header = "")
         {
             CloseSubCarrierCalibrationTest(data, ServiceTestResult.Failed, true);
-            AddExecutionTestResult(SubCarrierCalibrationTestData, TestExecution.Fail);
+            AddExecutionTestResult(data, TestExecution.Fail);
 
             data.State = SubCarrierCalibrationTestState.Idle;
             string msg;
