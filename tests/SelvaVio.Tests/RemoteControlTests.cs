@@ -173,36 +173,16 @@ namespace SelvaVio.Tests
                 Assert.True(ServerProxy.Instance.ConnectToServer(Local, Local));
                 Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "wrong").Result);
                 Assert.Equal(SlaveControlMode.Monitoring, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
-
-                Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
-                Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
-
-                ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
-            }
-            finally
-            {
-                RemoteServer.Instance.LocalDeviceDisconnected(master);
-            }
-        }
-
-        [Fact]
-        public void PasswordMode_CommandsReachTheDeviceOnlyWithTheRightPassword()
-        {
-            var master = new RemotableTestDevice("RC00000008") { MasterControlMode = MasterControlAllowedMode.MonitoringControlPswReq };
-            var slave = new RemotableTestDevice("RC00000008") { IsRemoteDeviceProxy = true };
-            RemoteServer.Instance.RemoteControlPassword = "secret";
-            RemoteServer.Instance.LocalDeviceConnected(master, master.MasterControlMode);
-            try
-            {
-                Assert.True(ServerProxy.Instance.ConnectToRemoteDevice(Local, Local, master.UniqueId, slave, "wrong").Result);
                 var cmd = new NETv2Msg(new NETv2Msg.Hdr(254, 7, 1, 0, 0), NETv2Msg.Cmd.CLOSE, null);
                 slave.RemoteSender.Send(cmd);
                 Assert.False(master.Got.Wait(1000));
 
                 Assert.True(ServerProxy.Instance.ApplyControlPassword(Local, Local, master.UniqueId, "secret"));
+                Assert.Equal(SlaveControlMode.Control, ServerProxy.Instance.GetAllowedSlaveControlMode(Local, Local, master.UniqueId));
                 slave.RemoteSender.Send(cmd);
                 Assert.True(master.Got.Wait(5000));
                 Assert.Equal(cmd.Data, master.Command);
+
                 ServerProxy.Instance.DisconnectFromRemoteDevice(Local, Local, master.UniqueId).Wait();
             }
             finally
