@@ -1947,7 +1947,7 @@ namespace Wpf_SelvaVio.MRK9x0
 
                 // The (int) cast truncates; the gain control steps in whole units.
                 if (updAnGain.Value != _RfRx.OutLineAnLevel.Level)
-                    _RfRx.SendCmd_WriteOutGain(OutType.AES192, (int)updAnGain.Value);
+                    _RfRx.SendCmd_WriteOutGain(OutType.Codec, (int)updAnGain.Value);
 
                 if (updDigGain.Value != _RfRx.OutLineDigLevel.Level)
                     _RfRx.SendCmd_WriteOutGain(OutType.DIG, (int)updDigGain.Value);
