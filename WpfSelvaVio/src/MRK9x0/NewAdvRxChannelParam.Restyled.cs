@@ -1825,7 +1825,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         Modified = true;
                     if (Modified == true)
                     {
-                        _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create(TsqConfig.Type.Off, chLineOff.IsChecked.Value, chComOff.IsChecked.Value, _RfRx.TsqConfig.OnLine, _RfRx.TsqConfig.OnCom, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush));
+                        _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create(TsqConfig.Type.Off, chLineOff.IsChecked.Value, chComOff.IsChecked.Value, _RfRx.TsqConfig.OnLine, _RfRx.TsqConfig.OnCom, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvComPttRel, _RfRx.TsqConfig.AdvGpiPttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush, _RfRx.TsqConfig.AdvGpiPttPush));
                         Modified = false;
                     }
                 }
@@ -1837,7 +1837,7 @@ namespace Wpf_SelvaVio.MRK9x0
                         Modified = true;
                     if (Modified == true)
                     {
-                        _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create(TsqConfig.Type.On, _RfRx.TsqConfig.OffLine, _RfRx.TsqConfig.OffCom, chLineOn.IsChecked.Value, chComOn.IsChecked.Value, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush));
+                        _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create(TsqConfig.Type.On, _RfRx.TsqConfig.OffLine, _RfRx.TsqConfig.OffCom, chLineOn.IsChecked.Value, chComOn.IsChecked.Value, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvComPttRel, _RfRx.TsqConfig.AdvGpiPttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush, _RfRx.TsqConfig.AdvGpiPttPush));
                         Modified = false;
                     }
                 }
@@ -1863,7 +1863,7 @@ namespace Wpf_SelvaVio.MRK9x0
                 }
                 if (Modified == true)
                 {
-                    _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create((TsqConfig.Type)((ComboBoxItem)cbToneSq.SelectedItem).Tag, _RfRx.TsqConfig.OffLine, _RfRx.TsqConfig.OffCom, _RfRx.TsqConfig.OnLine, _RfRx.TsqConfig.OnCom, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush));
+                    _RfRx.SendCmd_WriteTsqConfig(TsqConfig.Create((TsqConfig.Type)((ComboBoxItem)cbToneSq.SelectedItem).Tag, _RfRx.TsqConfig.OffLine, _RfRx.TsqConfig.OffCom, _RfRx.TsqConfig.OnLine, _RfRx.TsqConfig.OnCom, _RfRx.TsqConfig.AdvLinePttRel, _RfRx.TsqConfig.AdvComPttRel, _RfRx.TsqConfig.AdvGpiPttRel, _RfRx.TsqConfig.AdvLinePttPush, _RfRx.TsqConfig.AdvComPttPush, _RfRx.TsqConfig.AdvGpiPttPush));
                 }
 
                 if ((NR)((ComboBoxItem)cbExpander.SelectedItem).Tag != _RfRx.SelectedExpander)
