@@ -2377,14 +2377,13 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                     loadLock.SetParamLocked(loadLockParam, bLock);
                                 }
 
-                                XSection = preset.Element("DISPLAY");
+                                var XDisplay = preset.Element("DISPLAY");
 
-                                if (XSection != null)
+                                if (XDisplay != null)
                                 {
-                                    // CONTRAST is looked up as a child of PRESET, not of DISPLAY.
-                                    // DISPLAY only has to exist for this and TIMEOUT to be read. A
-                                    // CONTRAST element nested inside DISPLAY is not found.
-                                    XSection = preset.Element("CONTRAST");
+                                    // CONTRAST and TIMEOUT are children of DISPLAY, as the export
+                                    // writes them.
+                                    XSection = XDisplay.Element("CONTRAST");
 
                                     if (XSection != null)
                                     {
@@ -2446,10 +2445,9 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                         loadLock.SetParamLocked(loadLockParam, bLock);
                                     }
 
-                                    // Like CONTRAST, TIMEOUT is read from the preset element
-                                    // itself. It shares LoadLockParam.Dpy with CONTRAST, so
+                                    // TIMEOUT shares LoadLockParam.Dpy with CONTRAST, so
                                     // TIMEOUT's Load and Lock values win when both are present.
-                                    XSection = preset.Element("TIMEOUT");
+                                    XSection = XDisplay.Element("TIMEOUT");
 
                                     if (XSection != null)
                                     {
