@@ -1878,6 +1878,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Gain":
                                                             try
                                                             {
+                                                                param = Preset.Param.EqLpGain;
                                                                 int o = int.Parse(attrib.Value);
 
                                                                 if (!Send)
@@ -1901,11 +1902,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Freq":
                                                             try
                                                             {
-                                                                // Attribute order matters here. Reading Freq
-                                                                // switches param to LpFrequency for the rest of this
-                                                                // element, so a Gain attribute that comes after Freq
-                                                                // is written to the frequency parameter. Gain must
-                                                                // come before Freq in the file.
+                                                                // Gain and Freq each select their own parameter, so
+                                                                // the attribute order does not matter.
                                                                 param = Preset.Param.EqLpFreq;
 
                                                                 // The lookup table always comes from transmitter
@@ -2003,6 +2001,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Gain":
                                                             try
                                                             {
+                                                                param = Preset.Param.EqMidGain;
                                                                 int o = int.Parse(attrib.Value);
 
                                                                 if (!Send)
@@ -2023,11 +2022,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Freq":
                                                             try
                                                             {
-                                                                // Attribute order matters here. Freq switches param
-                                                                // to BpFrequency and Q switches it to BpQFactor, and
-                                                                // neither switch is undone. A Gain attribute must
-                                                                // come before both, or it is written to whichever
-                                                                // parameter was selected last.
+                                                                // Gain, Freq and Q each select their own parameter,
+                                                                // so the attribute order does not matter.
                                                                 param = Preset.Param.EqMidFreq;
 
                                                                 // The band-pass cell is cast to EqShelvingCell to
@@ -2074,10 +2070,6 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Q":
                                                             try
                                                             {
-                                                                // This reassigns param for every later attribute of
-                                                                // BANDPASS, including a Gain or Freq that follows Q.
-                                                                // The Freq branch sets its own param again, so only
-                                                                // a later Gain is affected.
                                                                 param = Preset.Param.EqMidQ;
 
                                                                 // The Q table is taken from Tx1's band-pass cell
@@ -2173,6 +2165,7 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Gain":
                                                             try
                                                             {
+                                                                param = Preset.Param.EqHpGain;
                                                                 int o = int.Parse(attrib.Value);
 
                                                                 if (!Send)
@@ -2195,9 +2188,8 @@ namespace Wpf_SelvaVio.MTK.ConfigFiles
                                                         case "Freq":
                                                             try
                                                             {
-                                                                // As with LOWPASS, Freq switches param to
-                                                                // HpFrequency for the rest of the element, so Gain
-                                                                // must come before Freq.
+                                                                // As with LOWPASS, the attribute order does not
+                                                                // matter.
                                                                 param = Preset.Param.EqHpFreq;
 
                                                                 freq = Device.GetTransmitter(FSProc.TX.TX0).Eq.HighPass.Frequencies;
