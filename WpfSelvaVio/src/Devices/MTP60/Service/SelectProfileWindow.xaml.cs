@@ -20,6 +20,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service
             InitializeComponent();
             ViewModel = new ViewModel.SelectProfileWindowViewModel(device);
             DataContext = ViewModel;
+            Closed += (s, e) => ViewModel.Dispose();
 
             // These bindings and handlers exist only while the window is activated, and are
             // disposed together on deactivation.

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -78,7 +79,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service.ViewModel
                         }
                         catch { }
                     }
-                });
+                }).DisposeWith(_disposables);
 
             this.WhenAnyValue(x => x._selectedProfileParameter.NumericValue)
                 .Skip(1)
@@ -90,7 +91,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service.ViewModel
                         MyMessageBox.Show($"RF profile '{SelectedProfile.Name}' enabled.{Environment.NewLine}"
                                       + $"Please remember to load new frequencies plan.", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
-                });
+                }).DisposeWith(_disposables);
 
             // The bar is visible only while progress is above 0. The done handlers reset it to 0,
             // which hides it.
@@ -126,7 +127,7 @@ namespace Wpf_SelvaVio.Devices.MTP60.Service.ViewModel
                         _proc.SendCmd_ReadConfig();
                     }
                 }
-            }, canWriteProfile);
+            }, canWriteProfile).DisposeWith(_disposables);
 
             SelectWdfFileCommand = ReactiveCommand.CreateFromTask(async () =>
             {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -129,7 +130,7 @@ namespace Wpf_SelvaVio.Devices.MTP61.Service.ViewModel
                             catch { }
                         }
                     }
-                );
+                ).DisposeWith(_disposables);
 
             // Skip(1) drops the value present at construction. The message appears only when the
             // device later reports the selected profile as active, which is after the config
@@ -144,7 +145,7 @@ namespace Wpf_SelvaVio.Devices.MTP61.Service.ViewModel
                         MyMessageBox.Show("RF profile '" + SelectedProfile.Name + "' enabled." + Environment.NewLine + 
                             "Please remember to load new frequencies plan.", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
-                });
+                }).DisposeWith(_disposables);
 
             // The bar is shown only while the progress is above 0. Both completion handlers reset
             // it to 0 to hide it.
@@ -182,7 +183,7 @@ namespace Wpf_SelvaVio.Devices.MTP61.Service.ViewModel
                         }
                     }
                 }, _selectPowerProfileObservable 
-            );
+            ).DisposeWith(_disposables);
 
             // select .WDF file
             SelectWdfFileCommand = ReactiveCommand.CreateFromTask(async () =>
