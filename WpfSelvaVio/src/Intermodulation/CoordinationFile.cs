@@ -342,9 +342,8 @@ namespace Wpf_SelvaVio.Intermodulation
             xSettings.Add(new XElement(XML_TAGS.DEVICES, _intermodulationMainWndViewModel.Data.NumberOfMcr54));
             xSettings.Add(new XElement(XML_TAGS.SPARE_SOL, _intermodulationMainWndViewModel.Data.SpareSolutions));
             xSettings.Add(new XElement(XML_TAGS.FREQ_LAYOUT, _intermodulationMainWndViewModel.Data.FrequencyLayout));
-            // The step is stored in kHz; loading parses it as an int, so it must be a whole number
-            // of kHz.
-            var xFreqStep = new XElement(XML_TAGS.FREQ_STEP, _intermodulationMainWndViewModel.Data.FrequencyStepSelection.Value.FreqMHzToKHz());
+            // The step is stored in kHz, with its fraction: 0.0125 MHz is written as 12.5.
+            var xFreqStep = new XElement(XML_TAGS.FREQ_STEP, Math.Round(_intermodulationMainWndViewModel.Data.FrequencyStepSelection.Value * 1000.0, 3));
             xFreqStep.Add(new XAttribute(XML_TAGS.FREQ_UNIT, "KHz"));
 
             xSettings.Add(xFreqStep);
@@ -623,10 +622,10 @@ namespace Wpf_SelvaVio.Intermodulation
                 _fileCoordinationData.SpareSolutions = int.Parse(xSettings.GetElement(XML_TAGS.SPARE_SOL).Value);
                 _fileCoordinationData.FrequencyLayout = xSettings.GetElement(XML_TAGS.FREQ_LAYOUT).Value.ToEnum(Wpf_SelvaVio.Intermodulation.FreqLayout.RF_SORTED);
 
-                // The step is stored as whole kHz and turned back into MHz before matching, e.g.
-                // "25" gives 0.025. The match is exact, so a stored step that is not one of
-                // FrequencyStepItems gives null.
-                _fileCoordinationData.FrequencyStepSelection = _fileCoordinationData.FrequencyStepItems.FirstOrDefault(x => x.Value == int.Parse(xSettings.GetElement(XML_TAGS.FREQ_STEP).Value).FreqKHzToMHz(3));
+                // The step is stored in kHz and turned back into MHz before matching, e.g.
+                // "25" gives 0.025 and "12.5" gives 0.0125. The match is exact, so a stored step
+                // that is not one of FrequencyStepItems gives null.
+                _fileCoordinationData.FrequencyStepSelection = _fileCoordinationData.FrequencyStepItems.FirstOrDefault(x => x.Value == ((double)xSettings.GetElement(XML_TAGS.FREQ_STEP)).FreqKHzToMHz(4));
 
                 _fileCoordinationData.DigitalTvIntergap = xSettings.GetElement(XML_TAGS.TV_INTERGAP).Value.ToEnum(DigitalTvIntergap.No);
             }
