@@ -645,7 +645,7 @@ namespace Norberio.Physical
 						return;
 
 					// A return of zero means the peer closed the connection; no message is raised,
-					// and Connected decides whether the next receive is armed.
+					// the link is closed and no next receive is armed.
 					int n = client.EndReceive(ar);
 
 					if (n > 0)
@@ -654,6 +654,11 @@ namespace Norberio.Physical
 						// PhyMsg gets the shared buffer plus the byte count n, e.g. 37 bytes out
 						// of the 2048 buffer.
 						OnRxMsg(new PhyMsg(state.buffer, n));
+					}
+					else
+					{
+						Close();
+						return;
 					}
 				}
 

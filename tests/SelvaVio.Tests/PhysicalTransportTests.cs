@@ -153,6 +153,28 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void EthCommMgr_PeerClosesGracefully_LinkCloses()
+        {
+            var listener = StartListener();
+            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Any, PortOf(listener), EthCommMgr.IpProtocol.Tcp);
+            try
+            {
+                var closed = new ManualResetEventSlim();
+                comm.Closed += (s, e) => closed.Set();
+                Assert.True(comm.Open());
+                // The peer ends the connection with a FIN: the link's receive reads zero bytes.
+                listener.AcceptTcpClient().Close();
+                Assert.True(closed.Wait(5000));
+                Assert.False(comm.IsOpen);
+            }
+            finally
+            {
+                comm.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void Transport_UnansweredMessage_IsSentMaxTriesThenTimesOut()
         {
             var listener = StartListener();
