@@ -775,7 +775,12 @@ namespace Norberio.Physical
 			{
         switch (se.SocketErrorCode)
         {
+          // A UDP receive fails this way (Windows: reset, Linux: refused) when an earlier send got a
+          // port unreachable answer; the link is still good, so the next receive is armed.
           case SocketError.ConnectionReset:
+          case SocketError.ConnectionRefused:
+            if (!_closing)
+              ReceiveUdp(_socketTx);
             break;
           case SocketError.Shutdown:
             break;

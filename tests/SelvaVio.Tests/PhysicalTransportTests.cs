@@ -175,6 +175,31 @@ namespace SelvaVio.Tests
         }
 
         [Fact]
+        public void EthCommMgr_UdpSendUnanswered_ReceivingGoesOn()
+        {
+            int FreePort() { using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
+            int remotePort = FreePort();
+            var comm = new EthCommMgr(IPAddress.Loopback, IPAddress.Loopback, remotePort, EthCommMgr.IpProtocol.Udp, true) { IpLocalPort = FreePort() };
+            try
+            {
+                var received = new ManualResetEventSlim();
+                comm.RxMsg += (s, e) => received.Set();
+                Assert.True(comm.Open());
+                // Nothing listens on the remote port yet: the send comes back as port unreachable,
+                // which fails the pending receive.
+                comm.SendNoQueue(new PhyMsg(new byte[] { 1 }, 1) { ResponseRequired = false });
+                Thread.Sleep(300);
+                using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, remotePort)))
+                    peer.Send(new byte[] { 2 }, 1, new IPEndPoint(IPAddress.Loopback, comm.IpLocalPort));
+                Assert.True(received.Wait(3000));
+            }
+            finally
+            {
+                comm.Close();
+            }
+        }
+
+        [Fact]
         public void Transport_UnansweredMessage_IsSentMaxTriesThenTimesOut()
         {
             var listener = StartListener();
