@@ -858,7 +858,6 @@ namespace SeldeVo
 							}
 							else if (hideFreq)
 							{
-								Groups[gr].Channels[ch].Freq = (int)maxFreqHz;
 								Groups[gr].Channels[ch].IsHidden = true;
 							}
 							else

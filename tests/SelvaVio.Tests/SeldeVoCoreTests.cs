@@ -138,6 +138,22 @@ namespace SelvaVio.Tests
         }
 
         /// <summary>
+        /// Validated with hideFreq, a channel off the PLL step keeps its frequency and is hidden.
+        /// </summary>
+        [Fact]
+        public void ChannelOffThePllStep_ValidatedWithHideFreq_KeepsItsFrequency()
+        {
+            var chMem = new ChMem(1, 1);
+            var channel = chMem.Groups[0].Channels[0];
+            channel.Freq = 500010000;
+
+            Assert.True(chMem.Validate(470000000f, 600000000f, 25000, false, true));
+
+            Assert.Equal(500010000, channel.Freq);
+            Assert.True(channel.IsHidden);
+        }
+
+        /// <summary>
         /// A device's error list, as the grid describes it: each code by its own text.
         /// </summary>
         [Fact]
