@@ -100,6 +100,27 @@ namespace SelvaVio.Tests
             finally { System.IO.File.Delete(path); }
         }
 
+        private static readonly byte[] BlockData = Enumerable.Range(0, 320).Select(i => (byte)i).ToArray();
+
+        /// <summary>
+        /// BlockData as twenty contiguous 16-byte records at 0x1000, as an S-record and as an Intel
+        /// HEX file.
+        /// </summary>
+        private static (UpgradeFile, List<string>)[] BlockFiles()
+        {
+            var srecLines = new List<string>();
+            var hexLines = new List<string>();
+            for (int at = 0; at < BlockData.Length; at += 16)
+            {
+                var chunk = BlockData.Skip(at).Take(16).ToArray();
+                var s1 = new[] { (byte)0x13, (byte)((0x1000 + at) >> 8), (byte)at }.Concat(chunk).ToArray();
+                srecLines.Add("S1" + BitConverter.ToString(s1).Replace("-", "") + $"{(byte)~s1.Sum(b => b):X2}");
+                var h = new[] { (byte)16, (byte)((0x1000 + at) >> 8), (byte)at, (byte)0 }.Concat(chunk).ToArray();
+                hexLines.Add(":" + BitConverter.ToString(h).Replace("-", "") + $"{(byte)-h.Sum(b => b):X2}");
+            }
+            return new (UpgradeFile, List<string>)[] { (new SRec(), srecLines), (new Hex(), hexLines) };
+        }
+
         /// <summary>
         /// Twenty contiguous 16-byte records at 0x1000 load as one 320-byte block; split for a small
         /// link, the tail holds the other 304 bytes.
@@ -107,18 +128,8 @@ namespace SelvaVio.Tests
         [Fact]
         public void SplittingAMergedBlockKeepsTheWholeTail()
         {
-            var data = Enumerable.Range(0, 320).Select(i => (byte)i).ToArray();
-            var srecLines = new List<string>();
-            var hexLines = new List<string>();
-            for (int at = 0; at < data.Length; at += 16)
-            {
-                var chunk = data.Skip(at).Take(16).ToArray();
-                var s1 = new[] { (byte)0x13, (byte)((0x1000 + at) >> 8), (byte)at }.Concat(chunk).ToArray();
-                srecLines.Add("S1" + BitConverter.ToString(s1).Replace("-", "") + $"{(byte)~s1.Sum(b => b):X2}");
-                var h = new[] { (byte)16, (byte)((0x1000 + at) >> 8), (byte)at, (byte)0 }.Concat(chunk).ToArray();
-                hexLines.Add(":" + BitConverter.ToString(h).Replace("-", "") + $"{(byte)-h.Sum(b => b):X2}");
-            }
-            foreach (var (file, lines) in new (UpgradeFile, List<string>)[] { (new SRec(), srecLines), (new Hex(), hexLines) })
+            var data = BlockData;
+            foreach (var (file, lines) in BlockFiles())
             {
                 var path = WriteTemp(lines.ToArray());
                 try
@@ -128,6 +139,29 @@ namespace SelvaVio.Tests
 
                     Assert.Equal(0x1010u, tail.LoadOffset);
                     Assert.Equal(data.Skip(16).ToArray(), tail.Data);
+                }
+                finally { System.IO.File.Delete(path); }
+            }
+        }
+
+        /// <summary>
+        /// Loaded with a merge limit of 288 bytes, the records make a 288-byte and a 32-byte block;
+        /// saved, every line has a one-byte count and a matching checksum, so the file loads back.
+        /// </summary>
+        [Fact]
+        public void SavingMergedBlocksWritesLinesThatLoadBack()
+        {
+            foreach (var (file, lines) in BlockFiles())
+            {
+                var path = WriteTemp(lines.ToArray());
+                try
+                {
+                    file.Load(path, 288);
+                    file.Save(path);
+                    var saved = file is SRec ? (UpgradeFile)new SRec() : new Hex();
+                    saved.Load(path, 1024);
+
+                    Assert.Equal(BlockData, Assert.Single(saved.Records).Data);
                 }
                 finally { System.IO.File.Delete(path); }
             }

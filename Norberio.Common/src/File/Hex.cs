@@ -202,6 +202,7 @@ namespace Norberio.Common.File
 									if(( next== record.LoadOffset) && ((end- rebuiltRecord.LoadOffset) <= maxBuffSize))
                                     {
 										rebuiltRecord.Add(record.Data);
+										rebuiltRecord.UpdateChecksum();
 									}
 									else
 									{
@@ -254,9 +255,15 @@ namespace Norberio.Common.File
 			try
 			{
 				uint upper = 0;
-				for (int i = 0; i < Records.Count; i++)
+				// Copies, so that splitting a long block for writing leaves the loaded records whole.
+				var records = Records.ConvertAll(r => (UpgradeRecord)new Record((Record)r));
+				for (int i = 0; i < records.Count; i++)
 				{
-					var record = (Records[i] as Record);
+					var record = (records[i] as Record);
+					// One count byte holds at most 255 data bytes, so a longer block goes out as
+					// several lines.
+					var tail = record.Split(0xFF);
+					if (tail != null) records.Insert(i + 1, tail);
 					if ((record.LoadOffset >> 16) != upper)
 					{
 						upper = record.LoadOffset >> 16;

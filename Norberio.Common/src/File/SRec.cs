@@ -308,17 +308,22 @@ namespace Norberio.Common.File
 		}
 
 		/// <summary>
-		/// Writes one line per record, rebuilding the count byte as data length plus address size
-		/// plus one checksum byte.
+		/// Writes one line per record, a record longer than one count byte allows as several lines,
+		/// rebuilding the count byte as data length plus address size plus one checksum byte.
 		/// </summary>
 		public override void Save(string fileName)
 		{
 			StreamWriter writer = new StreamWriter(fileName, false);
 			try
 			{
-				for (int i = 0; i < Records.Count; i++)
+				// Copies, so that splitting a long block for writing leaves the loaded records whole.
+				var records = Records.ConvertAll(r => (UpgradeRecord)new Record((Record)r));
+				for (int i = 0; i < records.Count; i++)
 				{
-					var record = (Records[i] as Record);
+					var record = (records[i] as Record);
+					// 250 data bytes plus a four-byte address and the checksum fill the count byte.
+					var tail = record.Split(0xFF - 4 - 1);
+					if (tail != null) records.Insert(i + 1, tail);
 					var line = record.RecordType.ToString();
 					switch (record.RecordType)
 					{
