@@ -270,6 +270,7 @@ namespace SeldeVo
         #region Members
         private Dictionary<WDevice, ActivityData> _activityData;
         private Dictionary<WDevice, List<Data>> _netDevices;
+        // Start, Cancel and each handler hold it, as timers and device events come on other threads.
         object _lock = new object();
         #endregion
 
@@ -288,137 +289,140 @@ namespace SeldeVo
         /// </summary>
         public void Start(List<Data> data)
         {
-            if (IsRunning)
+            lock (_lock)
             {
-                // Only one batch may run at a time.
-                throw new Exception("Last run activity is not terminated.");
-            }
-            _activityData.Clear();
-            _netDevices.Clear();
-            if (data != null)
-            {
-                IsRunning = true;
-                // Create the net device dictionary
-                foreach (var item in data)
+                if (IsRunning)
                 {
-                    WDevice device = item.Device;
-                    // A master's own item goes into its list before its slaves, because the slaves
-                    // are added in the next pass.
-                    if (device is INetMaster)
-                    {
-                        if (!_netDevices.ContainsKey(device))
-                            _netDevices.Add(device, new List<Data>());
-
-                        _netDevices[device].Add(item);
-                    }
-                    else if (device is ICompositeParentDevice)
-                    {
-                        if (!_netDevices.ContainsKey(device))
-                            _netDevices.Add(device, new List<Data>());
-
-                        _netDevices[device].Add(item);
-                    }
+                    // Only one batch may run at a time.
+                    throw new Exception("Last run activity is not terminated.");
                 }
-                foreach (var item in data)
+                _activityData.Clear();
+                _netDevices.Clear();
+                if (data != null)
                 {
-                    WDevice device = item.Device;
-                    if (device is INetSlave)
+                    IsRunning = true;
+                    // Create the net device dictionary
+                    foreach (var item in data)
                     {
-                        INetSlave netSlave = device as INetSlave;
-                        if (!_netDevices.ContainsKey(netSlave.NetParent))
-                            _netDevices.Add(netSlave.NetParent, new List<Data>());
-
-                        _netDevices[netSlave.NetParent].Add(item);
-                    }
-                    else if (device is ICompositeChildDevice)
-                    {
-                        ICompositeChildDevice child = device as ICompositeChildDevice;
-                        if (child.ParentDevice != null)
+                        WDevice device = item.Device;
+                        // A master's own item goes into its list before its slaves, because the slaves
+                        // are added in the next pass.
+                        if (device is INetMaster)
                         {
-                            WDevice parentDevice = child.ParentDevice as WDevice;
-                            if (parentDevice != null)
-                            {
-                                if (!_netDevices.ContainsKey(parentDevice))
-                                    _netDevices.Add(parentDevice, new List<Data>());
+                            if (!_netDevices.ContainsKey(device))
+                                _netDevices.Add(device, new List<Data>());
 
-                                _netDevices[parentDevice].Add(item);
+                            _netDevices[device].Add(item);
+                        }
+                        else if (device is ICompositeParentDevice)
+                        {
+                            if (!_netDevices.ContainsKey(device))
+                                _netDevices.Add(device, new List<Data>());
+
+                            _netDevices[device].Add(item);
+                        }
+                    }
+                    foreach (var item in data)
+                    {
+                        WDevice device = item.Device;
+                        if (device is INetSlave)
+                        {
+                            INetSlave netSlave = device as INetSlave;
+                            if (!_netDevices.ContainsKey(netSlave.NetParent))
+                                _netDevices.Add(netSlave.NetParent, new List<Data>());
+
+                            _netDevices[netSlave.NetParent].Add(item);
+                        }
+                        else if (device is ICompositeChildDevice)
+                        {
+                            ICompositeChildDevice child = device as ICompositeChildDevice;
+                            if (child.ParentDevice != null)
+                            {
+                                WDevice parentDevice = child.ParentDevice as WDevice;
+                                if (parentDevice != null)
+                                {
+                                    if (!_netDevices.ContainsKey(parentDevice))
+                                        _netDevices.Add(parentDevice, new List<Data>());
+
+                                    _netDevices[parentDevice].Add(item);
+                                }
                             }
                         }
                     }
-                }
-                foreach (var item in data)
-                {
-                    WDevice device = item.Device;
-                    bool go = true;
-                    // A null device is reported and skipped.
-                    if (device == null)
+                    foreach (var item in data)
                     {
-                        OnError(null, ErrorCode.NullDeviceData);
-                        go = false;
-                        continue;
-                    }
-                    switch (item.ActivityRequired)
-                    {
-                        case Activity.FwUpgrade:
-                            if (item.FwLibIem == null)
-                            {
-                                OnError(device, ErrorCode.NullPkgData);
-                                go = false;
-                            }
-                            if (!(device.MainProcessor is IFwUpdateDevice))
-                            {
-                                OnError(device, ErrorCode.UpgradableIfNotSupported);
-                                go = false;
-                            }
-                            break;
-                        case Activity.ChMemWr:
-                            {
-                                if (device.ListChMemProc.Count == 0)
-                                {
-                                    OnError(device, ErrorCode.CheMemIfNotSupported);
-                                    go = false;
-                                }
-                                // A write needs either an in-memory ChMem or an existing file.
-                                if ((item.ChMemData.ChMem == null) && (!File.Exists(item.ChMemData.FileName)))
-                                {
-                                    OnError(device, ErrorCode.ChMemFileNotExist);
-                                    go = false;
-                                }
-                                break;
-                            }
-                        case Activity.ChMemRd:
-                            {
-                                if (device.ListChMemProc.Count == 0)
-                                {
-                                    OnError(device, ErrorCode.CheMemIfNotSupported);
-                                    go = false;
-                                }
-                                break;
-                            }
-                    }
-                    if (go)
-                    {
-                        // Devices on a shared-connection list are not started here. They are
-                        // started in list order below.
-                        if (!IsOnNetDeviceList(device))
+                        WDevice device = item.Device;
+                        bool go = true;
+                        // A null device is reported and skipped.
+                        if (device == null)
                         {
-                            StartActivity(device, item);
+                            OnError(null, ErrorCode.NullDeviceData);
+                            go = false;
+                            continue;
+                        }
+                        switch (item.ActivityRequired)
+                        {
+                            case Activity.FwUpgrade:
+                                if (item.FwLibIem == null)
+                                {
+                                    OnError(device, ErrorCode.NullPkgData);
+                                    go = false;
+                                }
+                                if (!(device.MainProcessor is IFwUpdateDevice))
+                                {
+                                    OnError(device, ErrorCode.UpgradableIfNotSupported);
+                                    go = false;
+                                }
+                                break;
+                            case Activity.ChMemWr:
+                                {
+                                    if (device.ListChMemProc.Count == 0)
+                                    {
+                                        OnError(device, ErrorCode.CheMemIfNotSupported);
+                                        go = false;
+                                    }
+                                    // A write needs either an in-memory ChMem or an existing file.
+                                    if ((item.ChMemData.ChMem == null) && (!File.Exists(item.ChMemData.FileName)))
+                                    {
+                                        OnError(device, ErrorCode.ChMemFileNotExist);
+                                        go = false;
+                                    }
+                                    break;
+                                }
+                            case Activity.ChMemRd:
+                                {
+                                    if (device.ListChMemProc.Count == 0)
+                                    {
+                                        OnError(device, ErrorCode.CheMemIfNotSupported);
+                                        go = false;
+                                    }
+                                    break;
+                                }
+                        }
+                        if (go)
+                        {
+                            // Devices on a shared-connection list are not started here. They are
+                            // started in list order below.
+                            if (!IsOnNetDeviceList(device))
+                            {
+                                StartActivity(device, item);
+                            }
+                        }
+                        else
+                        {
+                            // A rejected device is dropped from its list so it never blocks the
+                            // devices after it.
+                            RemoveFromNetDeviceList(device, false);
                         }
                     }
-                    else
+                    foreach (var list in _netDevices.Values)
                     {
-                        // A rejected device is dropped from its list so it never blocks the
-                        // devices after it.
-                        RemoveFromNetDeviceList(device, false);
+                        StartNewDeviceOnNetList(list);
                     }
-                }
-                foreach (var list in _netDevices.Values)
-                {
-                    StartNewDeviceOnNetList(list);
-                }
-                if (IsActivityCompleted())
-                {
-                    ActivityCompleted();
+                    if (IsActivityCompleted())
+                    {
+                        ActivityCompleted();
+                    }
                 }
             }
         }
@@ -448,50 +452,53 @@ namespace SeldeVo
         /// </summary>
         public void Cancel()
         {
-            foreach (var item in _activityData.Values)
+            lock (_lock)
             {
-                item.StopTimer();
-                item.State = State.Idle;
-                IDeviceConnection conn = GetConnection(item.Device);
-                if (conn != null)
+                foreach (var item in _activityData.Values)
                 {
-                    conn.ConnectionOpened -= OnDeviceConnectionOpened;
-                    conn.Timeout -= OnDeviceCommunicationTimeout;
-                    conn.ConnectionClosed -= OnDeviceConnectionClosed;
-                    WRack rack = conn as WRack;
-                    if (rack != null)
+                    item.StopTimer();
+                    item.State = State.Idle;
+                    IDeviceConnection conn = GetConnection(item.Device);
+                    if (conn != null)
                     {
-                        rack.RackBuilt -= OnRackBuilt;
+                        conn.ConnectionOpened -= OnDeviceConnectionOpened;
+                        conn.Timeout -= OnDeviceCommunicationTimeout;
+                        conn.ConnectionClosed -= OnDeviceConnectionClosed;
+                        WRack rack = conn as WRack;
+                        if (rack != null)
+                        {
+                            rack.RackBuilt -= OnRackBuilt;
+                        }
                     }
+                    item.TimerElaplsed -= OnDataTimerElaplsed;
+                    if (item.Activity == Activity.FwUpgrade)
+                    {
+                        IFwUpdateDevice dev = item.Device.MainProcessor as IFwUpdateDevice;
+                        if (dev != null)
+                        {
+                            dev.FwUpdateManager.Done -= OnUpgradeDone;
+                            dev.FwUpdateManager.IsFwUpdateProcessActive = false;
+                        }
+                        item.Device.MainProcessor.Activity -= OnDeviceMainProcessorActivity;
+                    }
+                    else
+                    {
+                        foreach (var chMemProc in item.Device.ListChMemProc)
+                        {
+                            chMemProc.RdDone -= OnChMemMgrRdDone;
+                            chMemProc.WrDone -= OnChMemMgrWrDone;
+                            ((Processor)chMemProc).Activity -= OnDeviceMainProcessorActivity;
+                        }
+                        if (item.ChMemData != null && item.ChMemData.ChMemMgr != null)
+                        {
+                            item.ChMemData.ChMemMgr.WrDone -= OnChMemMgrWrDone;
+                        }
+                    }
+                    item.Device.MainProcessor.BrowseCompleted -= OnBrowseCompleted;
                 }
-                item.TimerElaplsed -= OnDataTimerElaplsed;
-                if (item.Activity == Activity.FwUpgrade)
-                {
-                    IFwUpdateDevice dev = item.Device.MainProcessor as IFwUpdateDevice;
-                    if (dev != null)
-                    {
-                        dev.FwUpdateManager.Done -= OnUpgradeDone;
-                        dev.FwUpdateManager.IsFwUpdateProcessActive = false;
-                    }
-                    item.Device.MainProcessor.Activity -= OnDeviceMainProcessorActivity;
-                }
-                else
-                {
-                    foreach (var chMemProc in item.Device.ListChMemProc)
-                    {
-                        chMemProc.RdDone -= OnChMemMgrRdDone;
-                        chMemProc.WrDone -= OnChMemMgrWrDone;
-                        ((Processor)chMemProc).Activity -= OnDeviceMainProcessorActivity;
-                    }
-                    if (item.ChMemData != null && item.ChMemData.ChMemMgr != null)
-                    {
-                        item.ChMemData.ChMemMgr.WrDone -= OnChMemMgrWrDone;
-                    }
-                }
-                item.Device.MainProcessor.BrowseCompleted -= OnBrowseCompleted;
+                _activityData.Clear();
+                IsRunning = false;
             }
-            _activityData.Clear();
-            IsRunning = false;
         }
         #endregion
 
@@ -1154,16 +1161,19 @@ namespace SeldeVo
         #region Interface Event Handlers
         private void OnDeviceCommunicationTimeout(object sender, MsgEventArgs e)
         {
-            if (sender is WRack)
+            lock (_lock)
             {
-                foreach (WDevice item in (sender as WRack).Devices)
+                if (sender is WRack)
                 {
-                    OnDeviceTimeout(item);
+                    foreach (WDevice item in (sender as WRack).Devices)
+                    {
+                        OnDeviceTimeout(item);
+                    }
                 }
-            }
-            else
-            {
-                OnDeviceTimeout(sender as WDevice);
+                else
+                {
+                    OnDeviceTimeout(sender as WDevice);
+                }
             }
         }
 
@@ -1187,72 +1197,78 @@ namespace SeldeVo
 
         private void OnDeviceConnectionOpened(object sender, EventArgs e)
         {
-            IDeviceConnection conn = sender as IDeviceConnection;
-            string errorMsg = "Error occurred in connection opened event handler";
-            if (conn != null)
+            lock (_lock)
             {
-                conn.ConnectionOpened -= OnDeviceConnectionOpened;
-                // A rack connection is not complete until the rack is built. Devices move to
-                // Connected in OnRackBuilt, not here.
-                if (sender is WRack)
+                IDeviceConnection conn = sender as IDeviceConnection;
+                string errorMsg = "Error occurred in connection opened event handler";
+                if (conn != null)
                 {
-                    (sender as WRack).RackBuilt += OnRackBuilt;
-                    (sender as WRack).Browse(BrowsingMode.ChMemAccess, "");
-                }
-                else
-                {
-                    WDevice device = sender as WDevice;
-                    ActivityData data = GetActivityData(device);
-                    if (data != null)
+                    conn.ConnectionOpened -= OnDeviceConnectionOpened;
+                    // A rack connection is not complete until the rack is built. Devices move to
+                    // Connected in OnRackBuilt, not here.
+                    if (sender is WRack)
                     {
-                        // The open event is accepted only while Connecting. Any other state means
-                        // the event is out of sequence.
-                        if (data.State == State.Connecting)
-                        {
-                            data.State = State.Connected;
-                            data.StopTimer();
-                            Run(data.Device, data);
-                        }
-                        else
-                        {
-                            Failed(data.Device, data, ErrorCode.InvalidState, errorMsg);
-                        }
+                        (sender as WRack).RackBuilt += OnRackBuilt;
+                        (sender as WRack).Browse(BrowsingMode.ChMemAccess, "");
                     }
                     else
                     {
-                        Failed(device, null, ErrorCode.DeviceUnknown, errorMsg);
+                        WDevice device = sender as WDevice;
+                        ActivityData data = GetActivityData(device);
+                        if (data != null)
+                        {
+                            // The open event is accepted only while Connecting. Any other state means
+                            // the event is out of sequence.
+                            if (data.State == State.Connecting)
+                            {
+                                data.State = State.Connected;
+                                data.StopTimer();
+                                Run(data.Device, data);
+                            }
+                            else
+                            {
+                                Failed(data.Device, data, ErrorCode.InvalidState, errorMsg);
+                            }
+                        }
+                        else
+                        {
+                            Failed(device, null, ErrorCode.DeviceUnknown, errorMsg);
+                        }
                     }
                 }
-            }
-            else
-            {
-                OnError(null, ErrorCode.EventNotFromDevice);
+                else
+                {
+                    OnError(null, ErrorCode.EventNotFromDevice);
+                }
             }
         }
 
         private void OnDeviceConnectionClosed(object sender, EventArgs e)
         {
-            IDeviceConnection conn = sender as IDeviceConnection;
-            if (conn != null)
+            lock (_lock)
             {
-                conn.ConnectionClosed -= OnDeviceConnectionClosed;
-
-                if (sender is WRack)
+                IDeviceConnection conn = sender as IDeviceConnection;
+                if (conn != null)
                 {
-                    foreach (WDevice device in (sender as WRack).Devices)
+                    conn.ConnectionClosed -= OnDeviceConnectionClosed;
+
+                    if (sender is WRack)
                     {
+                        foreach (WDevice device in (sender as WRack).Devices)
+                        {
+                            ExecConnectionClosed(device);
+                        }
+                    }
+                    else
+                    {
+                        WDevice device = sender as WDevice;
                         ExecConnectionClosed(device);
                     }
                 }
                 else
                 {
-                    WDevice device = sender as WDevice;
-                    ExecConnectionClosed(device);
+                    OnError(null, ErrorCode.EventNotFromDevice);
                 }
-            }
-            else
-            {
-                OnError(null, ErrorCode.EventNotFromDevice);
             }
         }
 
@@ -1281,57 +1297,63 @@ namespace SeldeVo
 
         private void OnBrowseCompleted(object sender, EventArgs e)
         {
-            string errorMsg = "Error occured in browse completed event handler";
-            Processor proc = sender as Processor;
-            if (proc != null)
+            lock (_lock)
             {
-                proc.BrowseCompleted -= OnBrowseCompleted;
-                var serial = proc.Parent.Serial.Value;
-                if (_activityData.ContainsKey(proc.Parent))
+                string errorMsg = "Error occured in browse completed event handler";
+                Processor proc = sender as Processor;
+                if (proc != null)
                 {
-                    var data = _activityData[proc.Parent];
-                    // Only a browse this manager requested is accepted; any other completion fails
-                    // the device.
-                    if (data.State == State.Browsing)
+                    proc.BrowseCompleted -= OnBrowseCompleted;
+                    var serial = proc.Parent.Serial.Value;
+                    if (_activityData.ContainsKey(proc.Parent))
                     {
-                        data.State = State.Browsed;
-                        Run(proc.Parent, data);
+                        var data = _activityData[proc.Parent];
+                        // Only a browse this manager requested is accepted; any other completion fails
+                        // the device.
+                        if (data.State == State.Browsing)
+                        {
+                            data.State = State.Browsed;
+                            Run(proc.Parent, data);
+                        }
+                        else
+                        {
+                            Failed(proc.Parent, data, ErrorCode.InvalidState, errorMsg);
+                        }
                     }
                     else
                     {
-                        Failed(proc.Parent, data, ErrorCode.InvalidState, errorMsg);
+                        Failed(proc.Parent, null, ErrorCode.DeviceUnknown, errorMsg);
                     }
-                }
-                else
-                {
-                    Failed(proc.Parent, null, ErrorCode.DeviceUnknown, errorMsg);
                 }
             }
         }
 
         private void OnRackBuilt(object sender, EventArgs e)
         {
-            string errorMsg = "Error occured in rack built completed event handler";
-            if (sender is WRack)
+            lock (_lock)
             {
-                (sender as WRack).RackBuilt -= OnRackBuilt;
-                foreach (var device in (sender as WRack).Devices)
+                string errorMsg = "Error occured in rack built completed event handler";
+                if (sender is WRack)
                 {
-                    var serial = device.Serial.Value;
-                    ReplaceRackDevice(serial, device);
-                    if (_activityData.ContainsKey(device))
+                    (sender as WRack).RackBuilt -= OnRackBuilt;
+                    foreach (var device in (sender as WRack).Devices)
                     {
-                        var data = _activityData[device];
-                        // After the rack is built, each member that was Connecting moves on.
-                        // Members in other states are failed.
-                        if (data.State == State.Connecting)
+                        var serial = device.Serial.Value;
+                        ReplaceRackDevice(serial, device);
+                        if (_activityData.ContainsKey(device))
                         {
-                            data.State = State.Connected;
-                            Run(device, data);
-                        }
-                        else
-                        {
-                            Failed(device, data, ErrorCode.InvalidState, errorMsg);
+                            var data = _activityData[device];
+                            // After the rack is built, each member that was Connecting moves on.
+                            // Members in other states are failed.
+                            if (data.State == State.Connecting)
+                            {
+                                data.State = State.Connected;
+                                Run(device, data);
+                            }
+                            else
+                            {
+                                Failed(device, data, ErrorCode.InvalidState, errorMsg);
+                            }
                         }
                     }
                 }
@@ -1359,164 +1381,172 @@ namespace SeldeVo
 
         private void OnDataTimerElaplsed(object sender, EventArgs e)
         {
-            ActivityData data = sender as ActivityData;
-            if (data != null)
+            lock (_lock)
             {
-                data.StopTimer();
-                // Ignores timers whose data is no longer tracked, for example after Cancel or a
-                // rack re-key.
-                if (_activityData.ContainsValue(data))
+                ActivityData data = sender as ActivityData;
+                if (data != null)
                 {
-                    switch (data.State)
+                    data.StopTimer();
+                    // Ignores timers whose data is no longer tracked, for example after Cancel or a
+                    // rack re-key.
+                    if (_activityData.ContainsValue(data))
                     {
-                        // Running needs nothing from the timer; the activity's own Done event
-                        // drives it forward.
-                        case State.Running:
-                            break;
-                        case State.Reset:
-                            if (data.Device is INetSlave)
-                            {
-                                data.State = State.Reset;
-                                Run(data.Device, data);
-                            }
-                            else
-                            {
-                                Disconnect(data.Device, data, true);
-                            }
-                            break;
-                        case State.WaitOthers:
-                            Run(data.Device, data);
-                            break;
-                        case State.Failed:
-                        case State.Success:
-                            data.TimerElaplsed -= OnDataTimerElaplsed;
-                            // Devices that share a parent connection hand over to the next device
-                            // on the same list. Disconnect and the completion check run only when
-                            // nothing else was started.
-                            if ((data.Device is INetSlave)
-                                || ((data.Device is ICompositeChildDevice) && (((ICompositeChildDevice)data.Device).ParentDevice != null)))
-                            {
-                                if ((data.Device is INetSlave) && data.Success)
+                        switch (data.State)
+                        {
+                            // Running needs nothing from the timer; the activity's own Done event
+                            // drives it forward.
+                            case State.Running:
+                                break;
+                            case State.Reset:
+                                if (data.Device is INetSlave)
                                 {
-                                    OnDoneOnDevice(data.Device);
+                                    data.State = State.Reset;
+                                    Run(data.Device, data);
                                 }
-                                if (IsOnNetDeviceList(data.Device))
+                                else
                                 {
-                                    if (!RemoveFromNetDeviceList(data.Device, true))
+                                    Disconnect(data.Device, data, true);
+                                }
+                                break;
+                            case State.WaitOthers:
+                                Run(data.Device, data);
+                                break;
+                            case State.Failed:
+                            case State.Success:
+                                data.TimerElaplsed -= OnDataTimerElaplsed;
+                                // Devices that share a parent connection hand over to the next device
+                                // on the same list. Disconnect and the completion check run only when
+                                // nothing else was started.
+                                if ((data.Device is INetSlave)
+                                    || ((data.Device is ICompositeChildDevice) && (((ICompositeChildDevice)data.Device).ParentDevice != null)))
+                                {
+                                    if ((data.Device is INetSlave) && data.Success)
                                     {
-                                        // A net slave's connection belongs to its master, so it is
-                                        // never closed here.
-                                        if (!(data.Device is INetSlave))
+                                        OnDoneOnDevice(data.Device);
+                                    }
+                                    if (IsOnNetDeviceList(data.Device))
+                                    {
+                                        if (!RemoveFromNetDeviceList(data.Device, true))
                                         {
-                                            Disconnect(data.Device, data, false);
-                                        }
-                                        if (IsActivityCompleted())
-                                        {
-                                            ActivityCompleted();
+                                            // A net slave's connection belongs to its master, so it is
+                                            // never closed here.
+                                            if (!(data.Device is INetSlave))
+                                            {
+                                                Disconnect(data.Device, data, false);
+                                            }
+                                            if (IsActivityCompleted())
+                                            {
+                                                ActivityCompleted();
+                                            }
                                         }
                                     }
                                 }
-                            }
-                            else
-                            {
-                                if (!(data.Device is INetSlave))
+                                else
                                 {
-                                    Disconnect(data.Device, data, false);
+                                    if (!(data.Device is INetSlave))
+                                    {
+                                        Disconnect(data.Device, data, false);
+                                    }
+                                    if (IsActivityCompleted())
+                                    {
+                                        ActivityCompleted();
+                                    }
                                 }
-                                if (IsActivityCompleted())
-                                {
-                                    ActivityCompleted();
-                                }
-                            }
-                            break;
-                        // Both retry paths simply try Connect again.
-                        case State.DisconnAndReconn:
-                        case State.Reconnecting:
-                            Connect(data.Device, data);
-                            break;
+                                break;
+                            // Both retry paths simply try Connect again.
+                            case State.DisconnAndReconn:
+                            case State.Reconnecting:
+                                Connect(data.Device, data);
+                                break;
+                        }
                     }
                 }
             }
-
         }
 
         private void OnDeviceMainProcessorActivity(object sender, ActivityEventArgs e)
         {
-            string errorMsg = "Error occured in processor activity event handler";
-            Processor proc = sender as Processor;
-            if (proc != null)
+            lock (_lock)
             {
-                var serial = proc.Parent.Serial.Value;
-                if (_activityData.ContainsKey(proc.Parent))
+                string errorMsg = "Error occured in processor activity event handler";
+                Processor proc = sender as Processor;
+                if (proc != null)
                 {
-                    if ((_activityData[proc.Parent].Activity == Activity.FwUpgrade)|| (proc.Parent.ListChMemProc.Count == 1))
+                    var serial = proc.Parent.Serial.Value;
+                    if (_activityData.ContainsKey(proc.Parent))
                     {
-                        OnInfo(proc.Parent, e.Message, e.Percentage);
-                    }
-                    else
-                    {
-                        // Only the last processor's 100% is reported as-is, so the bar does not
-                        // show complete after each intermediate processor.
-                        if ((e.Percentage == 100) && ((_activityData[proc.Parent].ProcessorIndex + 1) == proc.Parent.ListChMemProc.Count))
+                        if ((_activityData[proc.Parent].Activity == Activity.FwUpgrade)|| (proc.Parent.ListChMemProc.Count == 1))
                         {
                             OnInfo(proc.Parent, e.Message, e.Percentage);
                         }
                         else
                         {
-                            // Maps one processor's progress into its share of the whole device.
-                            // For example, with 3 processors, index 1 and 50%: 50/3 = 16 plus
-                            // 100*1/3 = 33 gives 49%. Integer division means the total can fall
-                            // short of 100, which is why the last processor's 100% is passed
-                            // straight through above.
-                            int percentage = (e.Percentage / proc.Parent.ListChMemProc.Count) + ((100 * _activityData[proc.Parent].ProcessorIndex) / proc.Parent.ListChMemProc.Count);
-                            OnInfo(proc.Parent, string.Format("{0}/{1} ", (_activityData[proc.Parent].ProcessorIndex + 1), proc.Parent.ListChMemProc.Count) + e.Message, percentage);
+                            // Only the last processor's 100% is reported as-is, so the bar does not
+                            // show complete after each intermediate processor.
+                            if ((e.Percentage == 100) && ((_activityData[proc.Parent].ProcessorIndex + 1) == proc.Parent.ListChMemProc.Count))
+                            {
+                                OnInfo(proc.Parent, e.Message, e.Percentage);
+                            }
+                            else
+                            {
+                                // Maps one processor's progress into its share of the whole device.
+                                // For example, with 3 processors, index 1 and 50%: 50/3 = 16 plus
+                                // 100*1/3 = 33 gives 49%. Integer division means the total can fall
+                                // short of 100, which is why the last processor's 100% is passed
+                                // straight through above.
+                                int percentage = (e.Percentage / proc.Parent.ListChMemProc.Count) + ((100 * _activityData[proc.Parent].ProcessorIndex) / proc.Parent.ListChMemProc.Count);
+                                OnInfo(proc.Parent, string.Format("{0}/{1} ", (_activityData[proc.Parent].ProcessorIndex + 1), proc.Parent.ListChMemProc.Count) + e.Message, percentage);
+                            }
                         }
                     }
-                }
-                else
-                {
-                    Failed(proc.Parent, null, ErrorCode.DeviceUnknown, errorMsg);
+                    else
+                    {
+                        Failed(proc.Parent, null, ErrorCode.DeviceUnknown, errorMsg);
+                    }
                 }
             }
         }
 
         private void OnUpgradeDone(object sender, ActivityDoneEventArgs e)
         {
-            IFwUpdateDevice dev = sender as IFwUpdateDevice;
-            Processor proc = sender as Processor;
-            if (proc != null
-                && _activityData.ContainsKey(proc.Parent))
+            lock (_lock)
             {
-                var data = _activityData[proc.Parent];
-                if ((ActivityResultCode)e.Result == ActivityResultCode.Success)
+                IFwUpdateDevice dev = sender as IFwUpdateDevice;
+                Processor proc = sender as Processor;
+                if (proc != null
+                    && _activityData.ContainsKey(proc.Parent))
                 {
-                    // A started secondary step returns early, leaving State, Success and the
-                    // subscriptions untouched for the next Done.
-                    if (IsSecondaryFwUpdateStarted(proc, data))
+                    var data = _activityData[proc.Parent];
+                    if ((ActivityResultCode)e.Result == ActivityResultCode.Success)
                     {
-                        return;
-                    }
+                        // A started secondary step returns early, leaving State, Success and the
+                        // subscriptions untouched for the next Done.
+                        if (IsSecondaryFwUpdateStarted(proc, data))
+                        {
+                            return;
+                        }
 
-                    data.State = State.Success;
-                    data.Success = true;
-                    // Success is recorded before the reset. When the reset timer fires,
-                    // OnDataTimerElaplsed sees Success, disconnects and releases the next device
-                    // on the net list.
-                    ResetDevice(proc, data, false);
+                        data.State = State.Success;
+                        data.Success = true;
+                        // Success is recorded before the reset. When the reset timer fires,
+                        // OnDataTimerElaplsed sees Success, disconnects and releases the next device
+                        // on the net list.
+                        ResetDevice(proc, data, false);
+                    }
+                    else
+                    {
+                        data.State = State.Failed;
+                        data.Success = false;
+                        // State is already Failed here, so Failed only reports, advances the net list
+                        // and checks completion.
+                        Failed(proc.Parent, data, ErrorCode.None, e.Message);
+                    }
+                    if (dev != null)
+                    {
+                        dev.FwUpdateManager.Done -= OnUpgradeDone;
+                    }
+                    proc.Activity -= OnDeviceMainProcessorActivity;
                 }
-                else
-                {
-                    data.State = State.Failed;
-                    data.Success = false;
-                    // State is already Failed here, so Failed only reports, advances the net list
-                    // and checks completion.
-                    Failed(proc.Parent, data, ErrorCode.None, e.Message);
-                }
-                if (dev != null)
-                {
-                    dev.FwUpdateManager.Done -= OnUpgradeDone;
-                }
-                proc.Activity -= OnDeviceMainProcessorActivity;
             }
         }
 
@@ -1615,133 +1645,139 @@ namespace SeldeVo
 
         private void OnChMemMgrRdDone(object sender, ActivityDoneEventArgs e)
         {
-            (sender as IChMemMgr).RdDone -= OnChMemMgrRdDone;
-            Processor proc = sender as Processor;
-            if (proc != null)
+            lock (_lock)
             {
-                proc.Activity -= OnDeviceMainProcessorActivity;
-                IChMemMgr chMem = null;
-                var serial = proc.Parent.Serial.Value;
-                if (_activityData.ContainsKey(proc.Parent))
+                (sender as IChMemMgr).RdDone -= OnChMemMgrRdDone;
+                Processor proc = sender as Processor;
+                if (proc != null)
                 {
-                    var data = _activityData[proc.Parent];
-                    if (e.Result != ActivityResultCode.Success)
+                    proc.Activity -= OnDeviceMainProcessorActivity;
+                    IChMemMgr chMem = null;
+                    var serial = proc.Parent.Serial.Value;
+                    if (_activityData.ContainsKey(proc.Parent))
                     {
-                        Failed(proc.Parent, data, ErrorCode.None, e.Message);
-                        return;
-                    }
-                    // Reads move on to the next processor until the list is exhausted. Later reads
-                    // use FileName only, not the group and channel range.
-                    data.ProcessorIndex++;
-                    if (data.ProcessorIndex < proc.Parent.ListChMemProc.Count)
-                    {
-                        ((Processor)proc.Parent.ListChMemProc[data.ProcessorIndex]).Activity += OnDeviceMainProcessorActivity;
-                        chMem = proc.Parent.ListChMemProc[data.ProcessorIndex];
-                    }
-                    // No next processor means every processor is finished, and the device is
-                    // marked Success.
-                    if (chMem != null)
-                    {
-                        try
+                        var data = _activityData[proc.Parent];
+                        if (e.Result != ActivityResultCode.Success)
                         {
-                            chMem.RdDone += OnChMemMgrRdDone;
-                            chMem.ReadChMem(data.ChMemData.FileName, true);
+                            Failed(proc.Parent, data, ErrorCode.None, e.Message);
+                            return;
                         }
-                        catch (Exception ex)
+                        // Reads move on to the next processor until the list is exhausted. Later reads
+                        // use FileName only, not the group and channel range.
+                        data.ProcessorIndex++;
+                        if (data.ProcessorIndex < proc.Parent.ListChMemProc.Count)
                         {
-                            Log.TraceException(ex);
-                            Failed(proc.Parent, data, ErrorCode.Exception, ex.Message);
+                            ((Processor)proc.Parent.ListChMemProc[data.ProcessorIndex]).Activity += OnDeviceMainProcessorActivity;
+                            chMem = proc.Parent.ListChMemProc[data.ProcessorIndex];
                         }
-                    }
-                    else
-                    {
-                        data.State = State.Success;
-                        data.Success = true;
-                        data.TimerElaplsed -= OnDataTimerElaplsed;
-                        // When DisconnectOnDone is false the connection stays open and the device
-                        // is reported done at once.
-                        if (data.DisconnectOnDone)
+                        // No next processor means every processor is finished, and the device is
+                        // marked Success.
+                        if (chMem != null)
                         {
-                            Disconnect(proc.Parent, data, false);
+                            try
+                            {
+                                chMem.RdDone += OnChMemMgrRdDone;
+                                chMem.ReadChMem(data.ChMemData.FileName, true);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.TraceException(ex);
+                                Failed(proc.Parent, data, ErrorCode.Exception, ex.Message);
+                            }
                         }
                         else
                         {
-                            OnDoneOnDevice(proc.Parent);
+                            data.State = State.Success;
+                            data.Success = true;
+                            data.TimerElaplsed -= OnDataTimerElaplsed;
+                            // When DisconnectOnDone is false the connection stays open and the device
+                            // is reported done at once.
+                            if (data.DisconnectOnDone)
+                            {
+                                Disconnect(proc.Parent, data, false);
+                            }
+                            else
+                            {
+                                OnDoneOnDevice(proc.Parent);
+                            }
                         }
                     }
                 }
-            }
-            // Checked on every Done, including ones from unknown senders.
-            if (IsActivityCompleted())
-            {
-                ActivityCompleted();
+                // Checked on every Done, including ones from unknown senders.
+                if (IsActivityCompleted())
+                {
+                    ActivityCompleted();
+                }
             }
         }
 
         private void OnChMemMgrWrDone(object sender, ActivityDoneEventArgs e)
         {
-            (sender as IChMemMgr).WrDone -= OnChMemMgrWrDone;
-            Processor proc = sender as Processor;
-            if (proc != null)
+            lock (_lock)
             {
-                proc.Activity -= OnDeviceMainProcessorActivity;
-                IChMemMgr chMem = null;
-                var serial = proc.Parent.Serial.Value;
-                if (_activityData.ContainsKey(proc.Parent))
+                (sender as IChMemMgr).WrDone -= OnChMemMgrWrDone;
+                Processor proc = sender as Processor;
+                if (proc != null)
                 {
-                    var data = _activityData[proc.Parent];
-                    if (e.Result != ActivityResultCode.Success)
+                    proc.Activity -= OnDeviceMainProcessorActivity;
+                    IChMemMgr chMem = null;
+                    var serial = proc.Parent.Serial.Value;
+                    if (_activityData.ContainsKey(proc.Parent))
                     {
-                        Failed(proc.Parent, data, ErrorCode.None, e.Message);
-                        return;
-                    }
-                    // Each write uses the same source, either ChMem or FileName, for every
-                    // processor in turn.
-                    data.ProcessorIndex++;
-                    if (data.ProcessorIndex < proc.Parent.ListChMemProc.Count)
-                    {
-                        ((Processor)proc.Parent.ListChMemProc[data.ProcessorIndex]).Activity += OnDeviceMainProcessorActivity;
-                        chMem = proc.Parent.ListChMemProc[data.ProcessorIndex];
-                    }
-                    if (chMem != null)
-                    {
-                        try
+                        var data = _activityData[proc.Parent];
+                        if (e.Result != ActivityResultCode.Success)
                         {
-                            chMem.WrDone += OnChMemMgrWrDone;
-                            if (data.ChMemData.ChMem == null)
-                            {
-                                chMem.WriteChMem(data.ChMemData.FileName, true);
-                            }
-                            else
-                            {
-                                chMem.WriteChMem(data.ChMemData.ChMem, true);
-                            }
+                            Failed(proc.Parent, data, ErrorCode.None, e.Message);
+                            return;
                         }
-                        catch (Exception ex)
+                        // Each write uses the same source, either ChMem or FileName, for every
+                        // processor in turn.
+                        data.ProcessorIndex++;
+                        if (data.ProcessorIndex < proc.Parent.ListChMemProc.Count)
                         {
-                            Log.TraceException(ex);
-                            Failed(proc.Parent, data, ErrorCode.Exception, ex.Message);
+                            ((Processor)proc.Parent.ListChMemProc[data.ProcessorIndex]).Activity += OnDeviceMainProcessorActivity;
+                            chMem = proc.Parent.ListChMemProc[data.ProcessorIndex];
                         }
-                    }
-                    else
-                    {
-                        data.State = State.Success;
-                        data.Success = true;
-                        data.TimerElaplsed -= OnDataTimerElaplsed;
-                        if (data.DisconnectOnDone)
+                        if (chMem != null)
                         {
-                            Disconnect(proc.Parent, data, false);
+                            try
+                            {
+                                chMem.WrDone += OnChMemMgrWrDone;
+                                if (data.ChMemData.ChMem == null)
+                                {
+                                    chMem.WriteChMem(data.ChMemData.FileName, true);
+                                }
+                                else
+                                {
+                                    chMem.WriteChMem(data.ChMemData.ChMem, true);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.TraceException(ex);
+                                Failed(proc.Parent, data, ErrorCode.Exception, ex.Message);
+                            }
                         }
                         else
                         {
-                            OnDoneOnDevice(proc.Parent);
+                            data.State = State.Success;
+                            data.Success = true;
+                            data.TimerElaplsed -= OnDataTimerElaplsed;
+                            if (data.DisconnectOnDone)
+                            {
+                                Disconnect(proc.Parent, data, false);
+                            }
+                            else
+                            {
+                                OnDoneOnDevice(proc.Parent);
+                            }
                         }
                     }
                 }
-            }
-            if (IsActivityCompleted())
-            {
-                ActivityCompleted();
+                if (IsActivityCompleted())
+                {
+                    ActivityCompleted();
+                }
             }
         }
         #endregion
