@@ -325,8 +325,9 @@ namespace Norberio.RemoteControl
                 return;
 
             var device = (IRemotableDevice)ConnectedDevices.GetDevice(deviceUniqueId);
-            // only a caller given control (or custom control) of the device may send it commands
-            if (device != null && GetAllowedSlaveControlMode(GetClientIP(), deviceUniqueId) >= SlaveControlMode.Control)
+            // only a caller given control (or custom control) of the device may send it commands;
+            // GetAllowedSlaveControlMode looks the caller up itself
+            if (device != null && GetAllowedSlaveControlMode(null, deviceUniqueId) >= SlaveControlMode.Control)
             {
                 try
                 {
